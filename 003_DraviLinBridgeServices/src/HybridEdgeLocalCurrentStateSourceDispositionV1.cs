@@ -1,0 +1,12 @@
+namespace DraviLin.Bridge.Services;
+
+/// <summary>
+/// Only VerifiedCurrentState is a usable source; the rest describe why it is not.
+/// </summary>
+enum HybridEdgeLocalCurrentStateSourceDispositionV1
+{
+    VerifiedCurrentState,
+    Missing,
+    Incomplete,
+    MigrationPending
+}

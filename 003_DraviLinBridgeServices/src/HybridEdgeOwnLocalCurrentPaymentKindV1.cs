@@ -1,0 +1,11 @@
+namespace DraviLin.Bridge.Services;
+
+/// <summary>
+/// Create is the default value, so always set the kind explicitly.
+/// </summary>
+enum HybridEdgeOwnLocalCurrentPaymentKindV1
+{
+    Create,
+    Reversal,
+    Stop
+}

@@ -1,0 +1,11 @@
+namespace DraviLin.Bridge.Services;
+
+/// <summary>
+/// Same three intake kinds as the other item commands.
+/// </summary>
+enum HybridEdgePosOrderItemQuantityCommandIntakeResultKindV2
+{
+    Accepted,
+    RequiresOnline,
+    Rejected
+}

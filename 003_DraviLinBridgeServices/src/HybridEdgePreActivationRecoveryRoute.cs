@@ -1,0 +1,13 @@
+namespace DraviLin.Bridge.Services;
+
+/// <summary>
+/// PassThrough is the default value, so an unset route passes requests on.
+/// </summary>
+enum HybridEdgePreActivationRecoveryRoute
+{
+    PassThrough,
+    Health,
+    IssueDiscardChallenge,
+    AcceptDiscard,
+    Reject,
+}

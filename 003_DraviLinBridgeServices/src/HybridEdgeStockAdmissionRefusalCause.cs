@@ -1,0 +1,10 @@
+namespace DraviLin.Bridge.Services;
+
+/// <summary>
+/// Two refusal causes; NoUsableBase is the default value.
+/// </summary>
+enum HybridEdgeStockAdmissionRefusalCause
+{
+    NoUsableBase,
+    NewEntriesNeedInternet,
+}

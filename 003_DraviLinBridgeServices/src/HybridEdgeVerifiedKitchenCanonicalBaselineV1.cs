@@ -1,0 +1,11 @@
+namespace DraviLin.Bridge.Services;
+
+/// <summary>
+/// PR-W0-KERNEL-12 — Edge dogrulanmis Kitchen baseline.
+/// </summary>
+internal sealed record HybridEdgeVerifiedKitchenCanonicalBaselineV1(
+    string OrderSyncId,
+    long ExpectedOrderVersion,
+    string ExpectedKitchenSnapshotSha256,
+    string KernelCanonicalInputHash,
+    string DeterministicResultHash);

@@ -1,0 +1,11 @@
+namespace DraviLin.Bridge.Services;
+
+/// <summary>
+/// Unprotect must get the same entropy that was passed to Protect.
+/// </summary>
+interface IBridgeSecretProtector
+    {
+        BridgeSecretProtectionScope Scope { get; }
+        byte[] Protect(byte[] plaintext, byte[] entropy);
+        byte[] Unprotect(byte[] protectedValue, byte[] entropy);
+    }

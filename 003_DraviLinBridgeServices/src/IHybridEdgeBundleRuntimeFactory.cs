@@ -1,0 +1,9 @@
+namespace DraviLin.Bridge.Services;
+
+interface IHybridEdgeBundleRuntimeFactory
+{
+    /// <summary>
+    /// Each call creates a new activation.
+    /// </summary>
+    HybridEdgeBundleRuntimeActivation Create();
+}

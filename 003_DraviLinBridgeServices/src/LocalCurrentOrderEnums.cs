@@ -1,0 +1,72 @@
+namespace DraviLin.Bridge.Services
+{
+    internal enum LocalCurrentOrderFactState
+    {
+        Unknown = 0,
+        Known = 1,
+    }
+
+    /// <summary>
+    /// Values are powers of two and can be combined. `All` is 63, which is 1+2+4+8+16+32, every
+    /// fact at once.
+    /// </summary>
+    [Flags]
+    internal enum LocalCurrentOrderHistoryFactSet
+    {
+        None = 0,
+        OrderSnapshot = 1,
+        PaymentHistory = 2,
+        RefundHistory = 4,
+        ItemReturns = 8,
+        StockMovementReferences = 16,
+        OpaqueStockMovements = 32,
+        All = 63,
+    }
+
+    internal enum LocalCurrentOrderHistoryVerdictV1
+    {
+        HoldsCloudCopy = 0,
+        DeferredForLocalWork = 1,
+    }
+
+    /// <summary>
+    /// `Unknown` is 0, so a default value means the lifecycle is unknown.
+    /// </summary>
+    internal enum LocalCurrentOrderPaymentLifecycle
+    {
+        Unknown = 0,
+        Tendered = 1,
+        Captured = 2,
+        Settled = 3,
+        Reversed = 4,
+    }
+
+    /// <summary>
+    /// `Stale` is kept apart from `Available`, so callers can tell old data from current data.
+    /// </summary>
+    internal enum LocalCurrentOrderPolicyReadKind
+    {
+        Available = 0,
+        Missing = 1,
+        Stale = 2,
+    }
+
+    internal enum LocalCurrentOrderReadKind
+    {
+        Available = 0,
+        Missing = 1,
+        Stale = 2,
+    }
+
+    /// <summary>
+    /// `Unknown` is 0, so a default value means the refund kind is unknown.
+    /// </summary>
+    internal enum LocalCurrentOrderRefundKind
+    {
+        Unknown = 0,
+        Payment = 1,
+        Order = 2,
+        Reversal = 3,
+        Historical = 4,
+    }
+}

@@ -1,0 +1,69 @@
+namespace DraviLin.Bridge.Services;
+
+/// <summary>
+/// Validation outcomes for a local custom operation that is rejected.
+/// </summary>
+public enum LocalNodeOperationValidationFailure
+{
+    OperationRequestInvalid,
+    OperationRetired,
+    CashShiftRequired,
+    OrderCustomerBindingOrderIdentityInvalid,
+    OrderCustomerBindingRequiredFieldsMissing,
+    OrderCustomerBindingCustomerIdInvalid,
+    OrderCustomerBindingCustomerSyncIdInvalid,
+    OrderCustomerBindingPetRecordIdInvalid,
+    OrderCustomerBindingPetRecordSyncIdInvalid,
+    OrderCustomerBindingCustomerNameInvalid,
+    OrderCustomerBindingCustomerNameTooLong,
+    OrderCustomerBindingCustomerPhoneInvalid,
+    OrderCustomerBindingCustomerPhoneTooLong,
+    /// <summary>
+    /// A pet record can only be bound to an order that also names a customer.
+    /// </summary>
+    OrderCustomerBindingPetRequiresCustomer,
+    OrderCustomerBindingEnvelopeIdentityMismatch,
+    OrderCustomerBindingOrderSnapshotMissing,
+    OrderCustomerBindingCustomerSnapshotMissingOrInactive,
+    OrderCustomerBindingPetSnapshotMissingOrInactive,
+}
+
+/// <summary>
+/// Outcomes of claiming a receipt print. Started is the only value where the caller may go ahead
+/// and print; the others mean the print already happened, its acknowledgement is unknown, the claim
+/// clashes, or the claim store could not be reached.
+/// </summary>
+internal enum PrintLineageClaimDisposition
+{
+    Started,
+    AlreadyPrinted,
+    PrintAckUncertain,
+    Conflict,
+    StoreUnavailable,
+}
+
+/// <summary>
+/// Lifecycle of the SignalR connection.
+/// </summary>
+public enum SignalRConnectionState
+{
+    Disconnected,
+    Connecting,
+    Connected,
+    Subscribing,
+    Ready,
+    PollingOnly,
+    Error,
+}
+
+/// <summary>
+/// Fault points for the realtime replay.
+/// </summary>
+internal enum LocalNodeRealtimeReplayFaultStage
+{
+    /// <summary>
+    /// Faults injected after the batch query and after the final publication check.
+    /// </summary>
+    AfterBatchQuery,
+    AfterFinalPublicationValidation,
+}

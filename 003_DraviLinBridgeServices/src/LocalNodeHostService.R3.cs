@@ -1,0 +1,3 @@
+namespace DraviLin.Bridge.Services;
+
+public sealed partial class LocalNodeHostService;

@@ -1,0 +1,322 @@
+using System.Collections.Immutable;
+using System.IO.Pipes;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Runtime.ExceptionServices;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.Logging;
+using DraviLin.Edge.Contracts.Bundles;
+using DraviLin.Edge.Contracts.Transport;
+using DraviLin.PosKernel;
+using DraviLin.Shared.Api;
+using DraviLin.Shared.Security;
+
+namespace DraviLin.Bridge.Services;
+
+public sealed partial class LocalNodeHostService
+{
+    private async Task<bool> TryStepLocalCurrentPaymentHostAsync(
+        Stream stream,
+        HybridEdgeOperationIntakeRequestV2 request,
+        LocalNodeDeviceLeaseValidationResult protectedLease,
+        CancellationToken cancellationToken)
+    {
+        // A refund takes the refund path only on the local cash lane; other payment or reversal
+        // operations go through the policy-refresh path.
+        var refundEntry = request.EntityType == "order"
+            && request.OperationType == "payment.refunded"
+            && UsesLocalCashLane();
+        // Returns false so the caller handles the request some other way; nothing is written to
+        // the stream.
+        if (_hybridEdgeLocalCurrentPaymentHostServiceV1 is null
+            || !(IsHybridEdgePosPaymentOperation(request)
+                || refundEntry
+                || (request.EntityType == "order"
+                    && request.OperationType == "payment.reversed")))
+        {
+            return false;
+        }
+
+        // The placeholder result carries "policy-refresh-pending" and Handled false, so the fill
+        // step sees a not-yet-handled payment for this business, device and warehouse.
+        Func<CancellationToken, Task<bool>> fillMissingPaymentPolicy =
+            stepCancellationToken => TryFillMissingPaymentPolicyAsync(
+                result: new HybridEdgeLocalCurrentPaymentHostResult(
+                    false,
+                    string.Empty,
+                    "policy-refresh-pending",
+                    _nodeId,
+                    (int)request.BusinessId,
+                    protectedLease.DeviceId,
+                    protectedLease.DesiredWarehouseId,
+                    null,
+                    Handled: false),
+                request: request,
+                protectedLease: protectedLease,
+                cancellationToken: stepCancellationToken);
+
+        var result = refundEntry
+            ? await _hybridEdgeLocalCurrentPaymentHostServiceV1.TryAcceptRefundAsync(
+                request,
+                protectedLease,
+                cancellationToken).ConfigureAwait(false)
+            : await _hybridEdgeLocalCurrentPaymentHostServiceV1.TryAcceptWithPolicyRefreshAsync(
+            request,
+            protectedLease,
+            (reason, stepCancellationToken) => TryPublishLocalPaymentRuntimeForcedRefreshAsync(
+                reason,
+                stepCancellationToken),
+            cancellationToken,
+            fillMissingPaymentPolicy).ConfigureAwait(false);
+        // Runs even after the refresh path, so a result still missing its policy gets one more
+        // plain accept once the policy is filled; the two false flags stop this retry from
+        // refreshing or filling again.
+        if (await TryFillMissingPaymentPolicyAsync(
+                result,
+                request,
+                protectedLease,
+                cancellationToken).ConfigureAwait(false))
+        {
+            result = await _hybridEdgeLocalCurrentPaymentHostServiceV1.TryAcceptAsync(
+                request,
+                protectedLease,
+                cancellationToken,
+                fillMissingPaymentPolicy,
+                false,
+                false).ConfigureAwait(false);
+        }
+
+        // An unhandled result writes nothing and returns false, leaving the response to the
+        // caller.
+        if (!result.Handled)
+        {
+            return false;
+        }
+
+        var accepted = result.IsAccepted;
+        var statusAndMessage = ResolveHybridEdgeLocalCurrentPaymentStatus(result);
+        if (stream is OperationalResponseStream operationalResponseStream)
+        {
+            // A kernel rejection or an unassigned courier collection means nothing was committed,
+            // so the stream keeps a second status that can be sent once that is proven.
+            var isNoCommitRefusal = result.KernelResult?.Disposition == PosPaymentCreateDisposition.Rejected
+                || string.Equals(
+                    result.Reason,
+                    "local-current-courier-collection-unassigned",
+                    StringComparison.Ordinal);
+            if (isNoCommitRefusal)
+            {
+                operationalResponseStream.StatusAfterNoCommitProof =
+                    ResolveHybridEdgeLocalCurrentPaymentStatus(
+                        result with { KnownNotCommitted = true });
+            }
+        }
+
+        if (!accepted)
+        {
+            _logger.LogError(
+                BridgeErrorMonitoringCollector.MoneyRefusalEvent,
+                "Local-current payment was not accepted. Order={OrderSyncId}, Command={CommandType}, Disposition={Disposition}, Reason={Reason}, RejectionCode={RejectionCode}, KnownNotCommitted={KnownNotCommitted}",
+                PaymentOrderSyncId(request),
+                request.OperationType,
+                result.Disposition,
+                result.Reason,
+                result.KernelResult?.RejectionCode,
+                result.KnownNotCommitted);
+        }
+
+        var kernelResult = result.KernelResult;
+        object? resultForResponse;
+        // A ready-made accepted response is preferred, then the accepted result's totals; a
+        // refusal falls back to the kernel totals, or null when the kernel gave none.
+        if (accepted && result.AcceptedResponseResult is { } acceptedResponseResult)
+        {
+            resultForResponse = acceptedResponseResult;
+        }
+        else if (accepted && result.AcceptedResult is { } acceptedResult)
+        {
+            resultForResponse = new
+            {
+                status = acceptedResult.Status,
+                resultingOrderVersion = acceptedResult.ResultingOrderVersion,
+                amountPaid = acceptedResult.AmountPaid,
+                amountDue = acceptedResult.AmountDue,
+                changeAmount = acceptedResult.ChangeAmount,
+                resultingItems = acceptedResult.ResultingItems
+            };
+        }
+        else
+        {
+            resultForResponse = kernelResult is null
+                ? null
+                : new
+                {
+                    status = kernelResult.Status,
+                    resultingOrderVersion = kernelResult.ResultingOrderVersion,
+                    amountPaid = kernelResult.AmountPaid,
+                    amountDue = kernelResult.AmountDue,
+                    changeAmount = kernelResult.ChangeAmount,
+                    resultingItems = kernelResult.ResultingOrder?.Items
+                        .Select(item => new
+                        {
+                            orderItemStableSyncId = item.OrderItemStableSyncId,
+                            version = item.Version,
+                            quantityPaid = item.QuantityPaid,
+                            status = item.Status
+                        })
+                        .ToImmutableArray()
+                };
+        }
+
+        var payload = JsonSerializer.Serialize(
+            new
+            {
+                accepted,
+                reason = result.Reason,
+                operationId = result.IsAccepted ? result.OperationId : null,
+                receiptId = result.ReceiptId,
+                localSequence = result.LocalSequence,
+                resultSha256 = result.ResultSha256,
+                knownNotCommitted = result.KnownNotCommitted,
+                result = resultForResponse
+            },
+            JsonOptions);
+        // The connection is closed after this single response.
+        await WriteResponseAsync(
+            stream,
+            statusAndMessage.Item1,
+            statusAndMessage.Item2,
+            payload,
+            cancellationToken,
+            closeConnection: true).ConfigureAwait(false);
+        return true;
+    }
+
+    public async Task TryPublishBundleCacheReadyAsync(
+        HybridEdgeBundleAcquisitionResult servedAcquisition,
+        HybridEdgeBundleAcquisitionResult refreshed,
+        string bundleType,
+        HybridEdgeBundleAcquisitionRequest request,
+        LocalNodeDeviceLeaseValidationResult lease,
+        CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        var servedGenerationId = servedAcquisition.GenerationId;
+        // Publishes only when a refreshed generation differs from a served one; if the served
+        // bundle is available but has no generation id, the change cannot be proven and nothing is
+        // published.
+        if (_localNodeDatabase is null
+            || (!HybridEdgeBundleRefreshProtocol.IsBackgroundCacheFirstBundleType(bundleType)
+                && !string.Equals(
+                    bundleType,
+                    "pos-inventory-order-lifecycle-catalog-v2",
+                    StringComparison.Ordinal))
+            || !refreshed.IsAvailable
+            || refreshed.VerifiedEnvelope?.Manifest is not { } manifest
+            || string.IsNullOrWhiteSpace(refreshed.GenerationId)
+            || (servedAcquisition.IsAvailable
+                && (string.IsNullOrWhiteSpace(servedGenerationId)
+                    || string.Equals(servedGenerationId, refreshed.GenerationId, StringComparison.Ordinal)))
+            || !string.Equals(manifest.BundleType, bundleType, StringComparison.Ordinal)
+            || request.BusinessId is < 1 or > int.MaxValue
+            || !lease.IsValid
+            || lease.BusinessId != (int)request.BusinessId
+            || string.IsNullOrWhiteSpace(lease.NodeId))
+        {
+            return;
+        }
+
+        // An inventory refresh that is fresh on both sides, served under the manifest lifetime and
+        // carrying the same content, has nothing new to announce, so no event is written.
+        if (bundleType == "pos-inventory-order-lifecycle-catalog-v2"
+            && servedAcquisition.IsAvailable
+            && servedAcquisition.Freshness == HybridEdgeBundleFreshness.Fresh
+            && refreshed.Freshness == HybridEdgeBundleFreshness.Fresh
+            && servedAcquisition.AuthorizationBasis == HybridEdgeBundleAuthorizationBasis.ManifestLifetime
+            && servedAcquisition.VerifiedEnvelope is { } previousEnvelope
+            && HasSameInventoryRefreshContent(previousEnvelope, refreshed.VerifiedEnvelope))
+        {
+            return;
+        }
+
+        // The operation id is built from the generation id, so the same refresh maps to the same
+        // durable row and a repeat does not publish twice.
+        var sourceOperationId = BundleCacheReadyOperationIdPrefix
+            + refreshed.GenerationId;
+        // Both timestamps come from the manifest issue time, so every node that records this
+        // generation stores the same values.
+        var publishedAt = manifest.IssuedAtUtc;
+        var localEvent = new LocalNodeRealtimeEvent(
+            AggregateType: "order",
+            EntityType: "order",
+            OperationType: bundleType,
+            EntityId: sourceOperationId,
+            BusinessId: checked((int)request.BusinessId),
+            WarehouseId: null,
+            NodeId: lease.NodeId,
+            OrderSyncId: null,
+            UserId: request.UserId?.ToString("D"),
+            SourceOperationType: BundleCacheReadyOperationType,
+            CreatedMachine: null,
+            VectorVersion: 0,
+            CreatedAt: publishedAt,
+            ReceivedAt: publishedAt,
+            MirrorVersion: 0);
+
+        var writerTurn = await _localNodeDatabase.WriterQueue.AcquireBackgroundAsync(
+            cancellationToken,
+            nameof(TryPublishBundleCacheReadyAsync))
+            .ConfigureAwait(false);
+        using (writerTurn)
+        {
+            await using var connection = await _localNodeDatabase.OpenConnectionAsync(cancellationToken)
+                .ConfigureAwait(false);
+            // Opened as an immediate transaction so the write lock is held from the start rather
+            // than taken on the first write.
+            await using var transaction = connection.BeginTransaction(deferred: false);
+            LocalNodeDurableEventWriteResult? write = null;
+            var committed = false;
+            try
+            {
+                // The event is published only after its durable row is committed.
+                write = await LocalNodeDurableEventStore.AppendReconciliationAsync(
+                    connection,
+                    transaction,
+                    sourceOperationId,
+                    localEvent,
+                    manifest.PayloadSha256,
+                    cancellationToken).ConfigureAwait(false);
+                await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+                committed = true;
+                // Checked after commit and before publish: a cancelled call leaves the durable row
+                // in place, and the event can still go out from that row, but is not broadcast
+                // here.
+                cancellationToken.ThrowIfCancellationRequested();
+                if (write.ShouldPublish)
+                {
+                    _eventBroadcastService?.Publish(write.Event);
+                }
+            }
+            catch (Exception exception)
+            {
+                // Once the commit has succeeded the row is kept, so only a failure before commit
+                // is rolled back; a rollback error is swallowed so the original exception is
+                // rethrown with its stack.
+                if (!committed)
+                {
+                    try
+                    {
+                        await transaction.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
+                    }
+                    catch
+                    {
+                    }
+                }
+
+                ExceptionDispatchInfo.Capture(exception).Throw();
+            }
+        }
+    }
+}

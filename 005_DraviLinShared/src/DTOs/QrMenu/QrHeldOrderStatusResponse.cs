@@ -1,0 +1,12 @@
+namespace DraviLin.Shared.DTOs.QrMenu;
+
+/// <summary>
+/// QR müşteri siparişinin yönetici onayı öncesi veya redde uğramadan kalan durumu (SEC-BL-06).
+/// </summary>
+public sealed record QrHeldOrderStatusResponse(
+    bool Held,
+    Guid HoldId,
+    string Status,
+    DateTime ExpiresAt,
+    int? OrderId,
+    string Message);

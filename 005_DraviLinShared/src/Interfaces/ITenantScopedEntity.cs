@@ -1,0 +1,6 @@
+namespace DraviLin.Shared.Interfaces;
+
+public interface ITenantScopedEntity
+{
+    int BusinessId { get; set; }
+}

@@ -1,0 +1,13 @@
+namespace DraviLin.PosKernel;
+
+/// <summary>
+/// Unknown is the default zero value.
+/// </summary>
+public enum LocalCurrentOrderPaymentLifecycle
+{
+    Unknown,
+    Tendered,
+    Captured,
+    Settled,
+    Reversed,
+}

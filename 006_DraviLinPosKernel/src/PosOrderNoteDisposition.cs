@@ -1,0 +1,11 @@
+using System.Text.Json;
+using DraviLin.Determinism;
+
+namespace DraviLin.PosKernel;
+
+public enum PosOrderNoteDisposition
+{
+    Accepted = 0,
+    Rejected = 1,
+    RequiresOnlineEvaluation = 2,
+}
