@@ -456,7 +456,7 @@ public static class PosOrderDiscountRuntimeAdapter
 
             var context = new PosKernelExecutionContext(
                 binding.BusinessId,
-                branchId: null,
+                BranchId: null,
                 binding.NodeId,
                 binding.DeviceId,
                 binding.UserId,
@@ -479,7 +479,7 @@ public static class PosOrderDiscountRuntimeAdapter
             snapshot = new PosOrderDiscountSnapshot(
                 snapshotBinding,
                 binding.BusinessId,
-                branchId: null,
+                BranchId: null,
                 binding.UserId,
                 binding.UserScopeSha256,
                 binding.RoleVersion,

@@ -33,7 +33,7 @@ public static class PosOrderItemChangePrintIntents
 		DateTimeOffset createdAtUtc)
 	{
 		ArgumentNullException.ThrowIfNull(result);
-		if (result.Disposition != PosOrderItemQuantityDisposition.Changed ||
+		if (result.Disposition != PosOrderItemQuantityDisposition.Accepted ||
 			result.ResultingOrder is null ||
 			result.UpdatedLines.IsDefaultOrEmpty)
 		{
@@ -99,7 +99,7 @@ public static class PosOrderItemChangePrintIntents
 		DateTimeOffset createdAtUtc)
 	{
 		ArgumentNullException.ThrowIfNull(result);
-		if (result.Disposition != PosOrderItemNoteDisposition.Changed ||
+		if (result.Disposition != PosOrderItemNoteDisposition.Accepted ||
 			result.ResultingOrder is null ||
 			result.UpdatedLines.IsDefaultOrEmpty)
 		{
@@ -151,7 +151,7 @@ public static class PosOrderItemChangePrintIntents
 		DateTimeOffset createdAtUtc)
 	{
 		ArgumentNullException.ThrowIfNull(result);
-		if (result.Disposition != PosOrderItemOptionsDisposition.Changed ||
+		if (result.Disposition != PosOrderItemOptionsDisposition.Accepted ||
 			result.ResultingOrder is null ||
 			result.ChangedLines.IsDefaultOrEmpty)
 		{

@@ -23,7 +23,7 @@ public static class PosOrderItemFirePrintIntents
         ArgumentNullException.ThrowIfNull(result);
         // Only a Fired disposition with a resulting order and at least one fired id produces
         // ticket lines.
-        if (result.Disposition != PosOrderItemFireDisposition.Fired
+        if (result.Disposition != PosOrderItemFireDisposition.Accepted
             || result.ResultingOrder is not { } order
             || result.FiredOrderItemStableSyncIds.IsDefaultOrEmpty)
         {

@@ -26,7 +26,7 @@ public static class PosOrderItemMovePrintIntents
     public static ImmutableArray<PosOpenOrderItemSnapshot> KitchenLines(PosOrderItemMoveResult result)
     {
         ArgumentNullException.ThrowIfNull(result);
-        if (result.Disposition != PosOrderItemMoveDisposition.Succeeded ||
+        if (result.Disposition != PosOrderItemMoveDisposition.Accepted ||
             result.ResultingTargetOrder is null ||
             result.MovedLines.IsDefaultOrEmpty)
             return ImmutableArray<PosOpenOrderItemSnapshot>.Empty;

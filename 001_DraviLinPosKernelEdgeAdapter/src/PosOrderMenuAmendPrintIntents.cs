@@ -25,7 +25,7 @@ public static class PosOrderMenuAmendPrintIntents
 		DateTimeOffset createdAtUtc)
 	{
 		ArgumentNullException.ThrowIfNull(result);
-		if (result.Disposition != PosOrderMenuAmendDisposition.Changed ||
+		if (result.Disposition != PosOrderMenuAmendDisposition.Accepted ||
 			result.ResultingOrder is null ||
 			(result.AddedLines.IsDefaultOrEmpty && result.RemovedLines.IsDefaultOrEmpty))
 		{
@@ -114,7 +114,7 @@ public static class PosOrderMenuAmendPrintIntents
 	public static IReadOnlyList<string> KitchenLineIds(PosOrderMenuAmendResult result)
 	{
 		ArgumentNullException.ThrowIfNull(result);
-		if (result.Disposition != PosOrderMenuAmendDisposition.Changed ||
+		if (result.Disposition != PosOrderMenuAmendDisposition.Accepted ||
 			result.AddedLines.IsDefaultOrEmpty)
 		{
 			return [];

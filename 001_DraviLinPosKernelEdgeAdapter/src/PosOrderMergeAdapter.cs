@@ -3,7 +3,6 @@ using System.Numerics;
 using System.Text;
 using System.Text.Json;
 using DraviLin.Determinism;
-using DraviLin.Edge.Contracts.Runtime;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.PosKernel;
 

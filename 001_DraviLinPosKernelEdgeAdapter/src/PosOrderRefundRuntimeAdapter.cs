@@ -144,16 +144,16 @@ public static class PosOrderRefundRuntimeAdapter
                 UserId: transport.UserId,
                 OperationId: transport.OperationId,
                 IdempotencyKey: transport.IdempotencyKey,
-                OccurredAtUtc: transport.CreatedAtUtc,
+                CreatedAtUtc: transport.CreatedAtUtc,
                 // The source authority is limited to an owner or explicit permission snapshot. The
                 // already-signed transport remains unchanged; the portable kernel gets only its result.
-                HasValidRefundAuthority: authorityVerified && (
+                IsRefundAuthorityVerified: authorityVerified && (
                     bootstrap.IsBusinessOwner ||
                     bootstrap.GrantedPermissions.Contains(
                         "CanIssueRefund",
                         StringComparer.Ordinal)),
-                HasApprovedDiscountOverride: false,
-                DiscountEvidenceIsComplete: true);
+                IsCanonicalCloudWriter: false,
+                SupportsLocalGiftCardLedger: true);
             // This selects the base state the refund is evaluated against, in three cases. A
             // caller state with a local current proof is used as is, but only if it names the same
             // floor and target payloads as the pinned artifacts. A caller state created locally is
@@ -214,7 +214,7 @@ public static class PosOrderRefundRuntimeAdapter
         ArgumentNullException.ThrowIfNull(floor);
         ArgumentNullException.ThrowIfNull(targets);
         if (!Sha(floorPayloadSha256) || !Sha(reversalTargetsPayloadSha256)) throw Invalid();
-        if (floor.OrderDetails.State != PosBundleSectionStateV1.Present ||
+        if (floor.OrderDetails.State != PosBundleSectionStateV1.Available ||
             floor.OrderDetails.Data is null) throw Invalid();
         // Take(2) is enough to tell a missing order from a duplicated one, and either case is
         // rejected.
@@ -448,7 +448,7 @@ public static class PosOrderRefundRuntimeAdapter
     internal static bool HasSignedFloorOrder(PosFloorPayloadV2 floor, string orderStableSyncId)
     {
         ArgumentNullException.ThrowIfNull(floor);
-        return floor.OrderDetails.State == PosBundleSectionStateV1.Present &&
+        return floor.OrderDetails.State == PosBundleSectionStateV1.Available &&
             floor.OrderDetails.Data is not null &&
             floor.OrderDetails.Data.OpenOrders.Any(order => string.Equals(
                 order.SyncId,

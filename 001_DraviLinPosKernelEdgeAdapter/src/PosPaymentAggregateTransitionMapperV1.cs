@@ -23,7 +23,7 @@ public static class PosPaymentAggregateTransitionMapperV1
 
         // Any non-success disposition returns null rather than throwing, so rejected results
         // produce no transition.
-        if (result.Disposition != PosPaymentCreateDisposition.Success)
+        if (result.Disposition != PosPaymentCreateDisposition.Accepted)
         {
             return null;
         }
@@ -92,7 +92,7 @@ public static class PosPaymentAggregateTransitionMapperV1
         ArgumentNullException.ThrowIfNull(result);
         ArgumentNullException.ThrowIfNull(paymentType);
 
-        if (result.Disposition != PosPaymentReversalDisposition.Success)
+        if (result.Disposition != PosPaymentReversalDisposition.Accepted)
         {
             return null;
         }

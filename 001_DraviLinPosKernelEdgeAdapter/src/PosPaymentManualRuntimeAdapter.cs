@@ -208,20 +208,20 @@ public static class PosPaymentManualRuntimeAdapter
         }
 
         var context = new PosKernelExecutionContext(
-            businessId: transport.BusinessId,
-            cashRegisterId: null,
-            nodeId: transport.NodeId,
-            deviceId: transport.DeviceId,
-            userId: transport.UserId,
-            engineVersion: "pos-payment-create-kernel-v2",
-            eventType: "payment-created-v1",
-            snapshotType: "payment-create-snapshot-v1",
-            correlationId: transport.OperationId,
-            operationId: transport.IdempotencyKey,
-            createdAtUtc: transport.CreatedAtUtc,
-            bridgeSessionId: bootstrap.Policy,
-            parentBridgeSessionId: null,
-            generation: 0);
+            BusinessId: transport.BusinessId,
+            BranchId: null,
+            NodeId: transport.NodeId,
+            DeviceId: transport.DeviceId,
+            UserId: transport.UserId,
+            EngineVersion: "pos-payment-create-kernel-v2",
+            ContractVersion: "payment-created-v1",
+            SnapshotVersion: "payment-create-snapshot-v1",
+            OperationId: transport.OperationId,
+            IdempotencyKey: transport.IdempotencyKey,
+            CreatedAtUtc: transport.CreatedAtUtc,
+            Policy: bootstrap.Policy,
+            UserScopeSha256: null,
+            RoleVersion: 0);
         var authorizationLease =
             MapLease(
                 transport,
@@ -290,41 +290,41 @@ public static class PosPaymentManualRuntimeAdapter
         // this record, then set with a with-expression.
         var snapshotWithoutHash = new PosPaymentCreateSnapshot(
             SnapshotSha256: string.Empty,
-            ActivePins: pins,
+            BundlePins: pins,
             Order: order,
-            TenderPolicy: tender,
+            PaymentType: tender,
             AuthorizationLease: authorizationLease,
-            CloudBridgeDeviceId:
+            AuthorizationCloudBridgeDeviceId:
                 authorizationLease.CloudBridgeDeviceId,
-            BridgeTokenId:
+            AuthorizationBridgeTokenId:
                 authorizationLease.BridgeTokenId,
-            ParentPrincipalLeaseId:
+            AuthorizationParentPrincipalLeaseId:
                 authorizationLease.ParentPrincipalLeaseId,
             transport.PermissionLeaseId,
-            AuthorizationFencingEpoch:
+            EnvelopeAuthorizationFencingEpoch:
                 transport.FencingEpoch,
-            RevenueCenterStableSyncId:
+            OrderRevenueCenterStableSyncId:
                 revenueCenterStableSyncId,
             CustomerStableSyncId:
                 customerStableSyncId,
-            OrderHasPreviousCustomerOrOpenAccountLedgerHistory:
+            HasCustomerOrOpenAccountLedgerHistory:
                 currentOrderState?.HasCustomerOrOpenAccountLedgerHistory
                 ?? HasCustomerOrLedgerRisk(pinnedOrder!.Risk),
-            OrderIsCourierCollection:
+            IsCourierCollection:
                 currentOrderState?.IsCourierCollection
                 ?? pinnedOrder!.Risk.RequiresOnlineCourierSettlement,
-            OrderHasUnsupportedPaymentHistory:
+            HasUnsupportedPaymentHistory:
                 currentOrderState?
                     .HasUnsupportedPaymentHistory
                 ?? HasUnsupportedHistory(pinnedOrder!.Risk),
-            ReceiptSideEffectRequiresPinnedPrinter:
+            RequiresReceiptSideEffect:
                 pinnedTender.RequiresReceiptSideEffect,
             CashState: cashState,
-            CashRegisterFence: cashFence,
-            OrderHasQualifiedItemReturnCollection:
+            OpenCashRegisterFence: cashFence,
+            HasQualifiedItemReturnCollection:
                 currentOrderState
                     ?.HasQualifiedItemReturnCollection == true,
-            OrderHasProtectedLocalFiscalCollection: false);
+            HasOnlyPaymentRefundHistory: false);
         // The hash is computed over the record whose SnapshotSha256 is the empty string.
         var snapshot = snapshotWithoutHash with
         {
@@ -495,7 +495,7 @@ public static class PosPaymentManualRuntimeAdapter
                 root.GetProperty("orderSyncId").GetString()!,
             ExpectedOrderVersion:
                 root.GetProperty("expectedOrderVersion").GetInt64(),
-            OperationId:
+            PaymentStableSyncId:
                 transport.OperationId,
             PaymentTypeStableSyncId:
                 root.GetProperty("paymentTypeSyncId").GetString()!,
@@ -503,7 +503,7 @@ public static class PosPaymentManualRuntimeAdapter
                 root.GetProperty("amount").GetDecimal(),
             CurrencyCode:
                 root.GetProperty("currencyCode").GetString()!,
-            AuthorizationLeaseId:
+            PermissionLeaseId:
                 transport.PermissionLeaseId,
             AuthorizationFencingEpoch:
                 transport.FencingEpoch,
@@ -831,7 +831,7 @@ public static class PosPaymentManualRuntimeAdapter
                 descriptor.RequiredPermission,
                 StringComparer.Ordinal);
         return new PosPaymentAuthorizationLeaseSnapshot(
-            TokenSha256: lease.TokenSha256,
+            SnapshotSha256: lease.TokenSha256,
             LeaseId: lease.LeaseId.ToString("D"),
             BusinessId: lease.BusinessId,
             BranchId: null,
@@ -847,19 +847,19 @@ public static class PosPaymentManualRuntimeAdapter
                 lease.ParentPrincipalLeaseId.ToString("D"),
             UserScopeSha256: lease.UserScopeSha256,
             RoleVersion: lease.RoleVersion,
-            IsValid: true,
-            HasPermission: hasPermission,
-            Permission: descriptor.RequiredPermission,
+            IsUserScopeVerified: true,
+            IsRequiredPermissionVerified: hasPermission,
+            RequiredUserPermission: descriptor.RequiredPermission,
             ScopeKey: lease.ScopeKey,
             Capability: lease.Capability,
-            LeasePermission: lease.Permission,
+            Permission: lease.Permission,
             CommandType: lease.CommandType,
             CommandContractVersion: lease.CommandContractVersion,
             EngineVersion: lease.EngineVersion,
-            RevocationChecksUnavailable: false,
+            IsRevoked: false,
             FencingEpoch: lease.FencingEpoch,
-            CurrentFencingEpoch: activeFencingEpoch,
-            ActiveRenewTokenSha256: lease.TokenSha256,
+            MinimumValidFencingEpoch: activeFencingEpoch,
+            TokenSha256: lease.TokenSha256,
             IssuedAtUtc: lease.IssuedAtUtc,
             NotBeforeUtc: lease.NotBeforeUtc,
             ExpiresAtUtc: lease.ExpiresAtUtc);
@@ -957,7 +957,7 @@ public static class PosPaymentManualRuntimeAdapter
             transport.UserScopeSha256,
             transport.RoleVersion);
         if (floor.OrderDetails.State !=
-                PosBundleSectionStateV1.Present ||
+                PosBundleSectionStateV1.Available ||
             floor.OrderDetails.Data is null)
         {
             throw new InvalidDataException(
@@ -1037,7 +1037,7 @@ public static class PosPaymentManualRuntimeAdapter
             transport.UserScopeSha256,
             transport.RoleVersion);
         if (floor.CustomerContacts.State !=
-                PosBundleSectionStateV1.Present ||
+                PosBundleSectionStateV1.Available ||
             floor.CustomerContacts.Data is null)
         {
             return null;
@@ -1241,9 +1241,9 @@ public static class PosPaymentManualRuntimeAdapter
                 ?? 1_000_000m,
             1_000_000m);
         return new PosPaymentTypePolicySnapshot(
-            Sha256: policySha256,
+            SnapshotSha256: policySha256,
             PaymentTypeStableSyncId: tender.SyncId,
-            Name: tender.Name,
+            PaymentTypeName: tender.Name,
             IsActive: tender.IsActive,
             Category: category,
             CollectionMode: collectionMode,
@@ -1258,8 +1258,8 @@ public static class PosPaymentManualRuntimeAdapter
             PrintReceipt: tender.PrintReceipt,
             AffectsCashDrawer: tender.AffectsCashDrawer,
             restricted,
-            EligibleRevenueCenters: eligibleRevenueCenters,
-            ValueLedgerPolicy: PosPaymentValueLedgerPolicy.Resolve(
+            AllowedRevenueCenterStableSyncIds: eligibleRevenueCenters,
+            RequiredValueLedgerKind: PosPaymentValueLedgerPolicy.Resolve(
                 tender.Code,
                 tender.Name,
                 category == PosPaymentTenderCategory.Voucher,
@@ -1309,17 +1309,17 @@ public static class PosPaymentManualRuntimeAdapter
                 "The cash payment claim does not match its exact cash-register fence.");
         }
         return new PosOpenCashRegisterFenceSnapshot(
-            ArtifactSha256: artifact.Pin.PayloadSha256,
+            SnapshotSha256: artifact.Pin.PayloadSha256,
             BusinessId: fence.Scope.BusinessId,
             BranchId: null,
             NodeId: fence.Scope.NodeId,
             DeviceId: fence.Scope.LocalDeviceId,
-            PrincipalUserId: fence.Scope.UserId,
+            UserId: fence.Scope.UserId,
             AuthorizationLeaseId:
                 fence.AuthorizationLeaseId,
-            CloudBridgeDeviceId:
+            AuthorizationCloudBridgeDeviceId:
                 fence.Scope.CloudBridgeDeviceId,
-            BridgeTokenId:
+            AuthorizationBridgeTokenId:
                 fence.Scope.BridgeTokenId,
             AuthorizationFencingEpoch:
                 fence.AuthorizationFencingEpoch,
@@ -1333,9 +1333,9 @@ public static class PosPaymentManualRuntimeAdapter
                 fence.Currency,
             IsOpen:
                 true,
-            WindowNotBeforeUtc:
+            IssuedAtUtc:
                 fence.NotBeforeUtc,
-            WindowExpiresAtUtc:
+            ExpiresAtUtc:
                 fence.ExpiresAtUtc);
     }
 

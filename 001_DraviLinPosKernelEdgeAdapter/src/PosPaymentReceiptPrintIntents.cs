@@ -26,7 +26,7 @@ public static class PosPaymentReceiptPrintIntents
 		// Repeat payments can reuse side-effect idempotency; receipt completion never does.
 		if (!side.IsDefaultOrEmpty ||
 			!autoPrintReceipts ||
-			result.Disposition != PosPaymentCreateDisposition.Committed ||
+			result.Disposition != PosPaymentCreateDisposition.Accepted ||
 			result.ResultingOrder is null ||
 			string.IsNullOrWhiteSpace(result.PaymentStableSyncId))
 		{

@@ -48,7 +48,7 @@ public static class PosOrderItemCancelCloudRuntimeAdapter
     /// </summary>
     private static PosOrderItemCancelResult RejectBoundary()
         => new(
-            PosOrderItemCancelDisposition.AuthorityRejected,
+            PosOrderItemCancelDisposition.Rejected,
             "cloud-authority-boundary-invalid",
             "The cloud-authoritative cancellation boundary is invalid.",
             null,

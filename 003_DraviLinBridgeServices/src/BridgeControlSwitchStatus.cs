@@ -9,8 +9,8 @@ namespace DraviLin.Bridge.Services;
 internal sealed record BridgeControlSwitchStatus(
     string State,
     string Message,
-    string? BlockingItem,
-    int? BlockingCount);
+    string? BlockingItem = null,
+    int? BlockingCount = null);
 
 internal static class BridgeControlSwitchStates
 {

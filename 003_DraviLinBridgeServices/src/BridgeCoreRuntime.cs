@@ -110,7 +110,8 @@ internal sealed class BridgeCoreRuntime : IBridgeServiceRuntime
             await _environment.WaitForPreviousPairingInstanceAsync(_arguments);
             var e2ePairingBootstrap = _environment.TakeE2EPairingBootstrap();
 
-            (_runtimeLease, _runtimeLeaseOwned) = _environment.CreateRuntimeLease();
+            (_runtimeLease, var alreadyRunning) = _environment.CreateRuntimeLease();
+            _runtimeLeaseOwned = !alreadyRunning;
             // Not owning the lease means another instance already holds it. This one exits before
             // it builds any services.
             if (!_runtimeLeaseOwned)
@@ -159,7 +160,7 @@ internal sealed class BridgeCoreRuntime : IBridgeServiceRuntime
 
             // Applying a staged update in tray mode ends this process before any database or
             // identity work starts.
-            if (BridgeRuntimeEnvironment.HostMode == BridgeHostMode.DesktopTray
+            if (BridgeRuntimeEnvironment.HostMode == BridgeHostMode.Desktop
                 && updateService.TryApplyStagedStartupUpdate(
                     _arguments.Contains(
                         "--minimized",
@@ -466,7 +467,7 @@ internal sealed class BridgeCoreRuntime : IBridgeServiceRuntime
     {
         // The tray host applies the startup recovery update itself, and the outcome of that call
         // decides the preflight result.
-        if (BridgeRuntimeEnvironment.HostMode == BridgeHostMode.DesktopTray)
+        if (BridgeRuntimeEnvironment.HostMode == BridgeHostMode.Desktop)
         {
             return updateService.TryApplyStartupRecoveryAsync;
         }

@@ -112,7 +112,7 @@ internal static class BridgeMachineInstall
         try
         {
             // Every state but Absent counts, so a stopped service still owns this PC.
-            return queryService("DraviLinBridge") != BridgeWindowsServiceState.Absent;
+            return queryService("DraviLinBridge") != BridgeWindowsServiceState.NotInstalled;
         }
         catch (Exception x) when (x is Win32Exception || x is InvalidDataException)
         {

@@ -404,7 +404,7 @@ internal sealed class BridgeServiceControl : IBridgeControlRequestHandler, IAsyn
 
         // Pending sync and review counts are read only when the hybrid edge gateway has started.
         // Otherwise both are reported as 0.
-        var monitoring = HybridEdgeGatewayRuntimeBinding.Current(services)?.Started == true
+        var monitoring = services?.GetService<BridgeIdentityBoundRuntimeState>()?.Started == true
             ? services!.GetService<HybridEdgeBridgeMonitoringReader>()
             : null;
         HybridEdgeBridgeMonitoringV1? readiness = null;
@@ -945,7 +945,7 @@ internal sealed class BridgeServiceControl : IBridgeControlRequestHandler, IAsyn
             _usedPrinters.TryAdd(target, 0);
         }
 
-        Broadcast("printjob.changed", new BridgeControlPrintJobEvent(JobId(e), Status: "received", target, Message: null));
+        Broadcast("printjob.changed", new BridgeControlPrintJobEvent(JobId(e), State: "received", target, Message: null));
     }
 
     private void OnJobCompleted(object? sender, PrintJobEventArgs e)

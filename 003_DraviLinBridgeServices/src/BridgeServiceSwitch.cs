@@ -67,7 +67,7 @@ internal sealed partial class BridgeServiceSwitch
     /// <param name="setupPath">
     /// Retained on the interface for callers; a non-empty value is refused.
     /// </param>
-    internal BridgeControlSwitchStatus Start(string? setupPath)
+    internal BridgeControlSwitchStatus Start(string? setupPath = null)
     {
         // A non-empty setup path is refused before the lock, so it neither marks the switch
         // running nor changes the reported status.

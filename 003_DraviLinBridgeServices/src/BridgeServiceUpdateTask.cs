@@ -368,7 +368,7 @@ internal static class BridgeServiceUpdateTask
             // Only Win32Exception and TimeoutException are caught, so any other failure leaves
             // this method.
             BridgeWindowsServiceControl.StartAndWaitAsync(
-                    serviceName, BridgeTrayProgram.ServiceStartTimeout, CancellationToken.None)
+                    serviceName, BridgeWindowsServiceControl.ServiceStartTimeout, CancellationToken.None)
                 .GetAwaiter().GetResult();
         }
         catch (Exception exception) when (exception is System.ComponentModel.Win32Exception or TimeoutException)

@@ -53,7 +53,7 @@ internal static class BridgeTestTicketV1
         // ticket shows the same totals.
         PosOrderTaxResult vat = PosOrderTaxCalculator.Calculate(560m, 10m, true);
         (TicketJobKindV1 kind, JsonObject payload) = TicketSampleOrdersV1.Create(
-            TicketSamplePaperV1.Receipt80, (JsonObject)template.DeepClone(),
+            TicketSamplePaperV1.Adisyon, (JsonObject)template.DeepClone(),
             new TicketSampleTaxV1(10m, vat.TaxAmount, vat.FinalAmount), nowUtc);
         TicketLayoutV1 layout = AppendLastLine(
             TicketComposerV1.Compose(kind, payload,

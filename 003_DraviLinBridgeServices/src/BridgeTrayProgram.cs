@@ -26,9 +26,6 @@ internal static class BridgeTrayProgram
     /// </summary>
     internal const int ErrorCancelled = 1223;
 
-    /// <summary>How long a service start may take before it counts as failed.</summary>
-    internal static readonly TimeSpan ServiceStartTimeout = TimeSpan.FromSeconds(60);
-
     /// <summary>The exit an administrator declining the consent prompt leaves.</summary>
     internal const int DeclinedExitCode = 3;
 
@@ -210,7 +207,7 @@ internal static class BridgeTrayProgram
         {
             // Blocks up to ServiceStartTimeout (60 s) for the service to report a state.
             var state = BridgeWindowsServiceControl
-                .StartAndWaitAsync("DraviLinBridge", ServiceStartTimeout, CancellationToken.None)
+                .StartAndWaitAsync("DraviLinBridge", BridgeWindowsServiceControl.ServiceStartTimeout, CancellationToken.None)
                 .GetAwaiter()
                 .GetResult();
             // Any state other than Running, such as a still-pending start, counts as failure and

@@ -11,6 +11,9 @@ internal static class BridgeWindowsServiceControl
 {
     private static readonly TimeSpan StatePollInterval = TimeSpan.FromMilliseconds(250);
 
+    /// <summary>How long a service start may take before it counts as failed.</summary>
+    internal static readonly TimeSpan ServiceStartTimeout = TimeSpan.FromSeconds(60);
+
     private const string ServicesRegistryKey =
         @"SYSTEM\CurrentControlSet\Services\";
 

@@ -126,9 +126,9 @@ internal enum BridgeStartupPreflightOutcome
 internal static class BridgeTicketLayoutDefaultV1
 {
     /// <summary>
-    /// Wide is the fallback layout only when no machine ticket layout record can be read.
+    /// Standard is the fallback layout only when no machine ticket layout record can be read.
     /// </summary>
-    internal const TicketLayoutModeV1 Default = TicketLayoutModeV1.Wide;
+    internal const TicketLayoutModeV1 Default = TicketLayoutModeV1.Standard;
 }
 
 /// <summary>Why the tray could not reach the machine service.</summary>
@@ -169,4 +169,118 @@ internal enum BridgeDeviceSessionRejectionOutcome
     CredentialCleared,
     CredentialRetainedForManualRecovery,
     Superseded,
+}
+
+/// <summary>
+/// Runs a Bridge service runtime under the Windows Service Control Manager: reports its start,
+/// running and stop through the status tracker, and hands stop, shutdown, session and power
+/// controls to the runtime.
+/// </summary>
+internal sealed class BridgeWindowsServiceHost : IBridgeServiceStatusSink
+{
+    private static readonly TimeSpan StartWaitHint = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan StopWaitHint = TimeSpan.FromSeconds(60);
+
+    private readonly string _serviceName;
+    private readonly IBridgeServiceRuntime _runtime;
+    private readonly Microsoft.Extensions.Logging.ILogger _logger;
+    private readonly BridgeWindowsServiceStatusTracker _status = new();
+    private readonly BridgeWindowsServiceNative.ServiceMainFunction _serviceMain;
+    private readonly BridgeWindowsServiceNative.ServiceControlHandler _handler;
+    private nint _statusHandle;
+    private BridgeServiceExitCode _exitCode = BridgeServiceExitCode.Success;
+
+    private BridgeWindowsServiceHost(string serviceName, IBridgeServiceRuntime runtime, Microsoft.Extensions.Logging.ILogger logger)
+    {
+        _serviceName = serviceName;
+        _runtime = runtime;
+        _logger = logger;
+        // Both callbacks are held in fields so the delegates outlive every native call into them.
+        _serviceMain = ServiceMain;
+        _handler = Handle;
+    }
+
+    /// <summary>Blocks until the service has stopped; returns the process exit code.</summary>
+    internal static int Run(string serviceName, IBridgeServiceRuntime runtime, Microsoft.Extensions.Logging.ILogger logger)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(serviceName);
+        ArgumentNullException.ThrowIfNull(runtime);
+        ArgumentNullException.ThrowIfNull(logger);
+        var host = new BridgeWindowsServiceHost(serviceName, runtime, logger);
+        var table = new[]
+        {
+            new BridgeWindowsServiceNative.ServiceTableEntry { ServiceName = serviceName, ServiceProc = host._serviceMain },
+            new BridgeWindowsServiceNative.ServiceTableEntry(),
+        };
+        if (!BridgeWindowsServiceNative.StartServiceCtrlDispatcherW(table))
+        {
+            var error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
+            if (error == BridgeWindowsServiceNative.ErrorFailedServiceControllerConnect)
+            {
+                Console.Error.WriteLine("--service is started by the Windows Service Control Manager only.");
+                return BridgeServiceExitCodes.NotStartedByServiceControlManager;
+            }
+
+            throw new System.ComponentModel.Win32Exception(error);
+        }
+
+        GC.KeepAlive(host);
+        return host._exitCode.ProcessExitCode;
+    }
+
+    public void Report(BridgeWindowsServiceNative.ServiceStatus status)
+    {
+        if (_statusHandle != nint.Zero && !BridgeWindowsServiceNative.SetServiceStatus(_statusHandle, ref status))
+        {
+            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(_logger, "The Bridge service could not report its status {State}.", status.CurrentState);
+        }
+    }
+
+    private void ServiceMain(int argumentCount, nint arguments)
+    {
+        _statusHandle = BridgeWindowsServiceNative.RegisterServiceCtrlHandlerExW(_serviceName, _handler, nint.Zero);
+        Report(_status.StartPending(StartWaitHint));
+        try
+        {
+            // The runtime's own start-up continues behind the running service; trays see its state.
+            var starting = _runtime.StartAsync(CancellationToken.None);
+            Report(_status.Running());
+            starting.GetAwaiter().GetResult();
+            _exitCode = _runtime.Completion.GetAwaiter().GetResult();
+        }
+        catch (Exception exception)
+        {
+            Microsoft.Extensions.Logging.LoggerExtensions.LogCritical(_logger, exception, "The Bridge service failed.");
+            _exitCode = BridgeServiceExitCode.ServiceSpecific(BridgeServiceExitCodes.RuntimeFailed);
+        }
+
+        Report(_status.Stopped(_exitCode));
+    }
+
+    private int Handle(int control, int eventType, nint eventData, nint context)
+    {
+        switch (control)
+        {
+            case BridgeWindowsServiceNative.ServiceControlStopCode:
+            case BridgeWindowsServiceNative.ServiceControlShutdown:
+            case BridgeWindowsServiceNative.ServiceControlPreshutdown:
+                Report(_status.StopPending(StopWaitHint));
+                _ = _runtime.StopAsync(
+                    control == BridgeWindowsServiceNative.ServiceControlStopCode ? BridgeServiceStopReason.ServiceStop : BridgeServiceStopReason.SystemShutdown,
+                    CancellationToken.None);
+                return 0;
+            case BridgeWindowsServiceNative.ServiceControlInterrogate:
+                Report(_status.Current);
+                return 0;
+            case BridgeWindowsServiceNative.ServiceControlSessionChange:
+                // WTSSESSION_NOTIFICATION: cbSize, then the session id.
+                _runtime.OnSessionChanged(new BridgeServiceSessionChange(eventType, System.Runtime.InteropServices.Marshal.ReadInt32(eventData, 4)));
+                return 0;
+            case BridgeWindowsServiceNative.ServiceControlPowerEvent:
+                _runtime.OnPowerEvent(eventType);
+                return 0;
+            default:
+                return BridgeWindowsServiceNative.ErrorCallNotImplemented;
+        }
+    }
 }

@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.InteropServices;
@@ -310,6 +311,77 @@ internal static partial class BridgeWindowsTimeResync
     }
 
     /// <summary>
+    /// The pass itself: only while the Bridge service is not running, only when the strict-mode
+    /// rule allows it, with the time service started when needed, and one retry of a failed run;
+    /// every step ends before <see cref="BudgetReserve"/>.
+    /// </summary>
+    private static (string Outcome, string Detail) Execute(
+        IResyncHost host,
+        ILogger logger,
+        TimeSpan budget,
+        TimeProvider timeProvider)
+    {
+        try
+        {
+            long started = timeProvider.GetTimestamp();
+            TimeSpan Remaining() => budget - BudgetReserve - timeProvider.GetElapsedTime(started);
+
+            BridgeWindowsServiceState bridge = host.QueryBridgeState();
+            if (bridge is not (BridgeWindowsServiceState.Stopped or BridgeWindowsServiceState.NotInstalled))
+            {
+                logger.LogInformation("Windows time resync skipped: the Bridge service is {State}.", bridge);
+                return (Outcomes.SkippedBridgeRunning, bridge.ToString());
+            }
+
+            if (DecideStrictModeSkip(host.ReadConfiguredSimpleTrust(), host.ReadState()) is { } skip)
+            {
+                logger.LogInformation("Windows time resync skipped: {Reason}.", skip);
+                return (Outcomes.SkippedStrictMode, skip);
+            }
+
+            BridgeWindowsServiceState time = host.QueryTimeServiceState();
+            if (time == BridgeWindowsServiceState.NotInstalled)
+            {
+                logger.LogInformation("Windows time resync skipped: the {Service} service is not installed.", WindowsTimeServiceName);
+                return (Outcomes.TimeServiceMissing, WindowsTimeServiceName);
+            }
+
+            if (time != BridgeWindowsServiceState.Running)
+            {
+                TimeSpan startWait = Remaining() < TimeServiceStartTimeout ? Remaining() : TimeServiceStartTimeout;
+                time = startWait > TimeSpan.Zero ? host.StartTimeService(startWait) : time;
+                if (time != BridgeWindowsServiceState.Running)
+                {
+                    logger.LogInformation("Windows time resync skipped: the {Service} service did not start ({State}).", WindowsTimeServiceName, time);
+                    return (Outcomes.TimeServiceNotStarted, time.ToString());
+                }
+            }
+
+            ResyncRun run = host.RunResync(Remaining() > MinimumRunTime ? Remaining() : MinimumRunTime);
+            if (!(run.Finished && run.ExitCode == 0) && Remaining() - RetryDelay >= MinimumRunTime)
+            {
+                logger.LogInformation("Windows time resync failed ({Output}); it runs once more.", run.Output);
+                host.Wait(RetryDelay);
+                run = host.RunResync(Remaining());
+            }
+
+            if (run.Finished && run.ExitCode == 0)
+            {
+                logger.LogInformation("Windows time was resynced at the Bridge service start.");
+                return (Outcomes.Resynced, Shorten(run.Output));
+            }
+
+            logger.LogWarning("Windows time resync failed; the Bridge service starts as usual. {Output}", run.Output);
+            return (run.Finished ? Outcomes.Failed : Outcomes.TimedOut, Shorten(run.Output));
+        }
+        catch (Exception ex) when (ex is Win32Exception or InvalidOperationException or InvalidDataException or IOException)
+        {
+            logger.LogWarning(ex, "Windows time resync failed; the Bridge service starts as usual.");
+            return (Outcomes.Error, ex.GetType().Name);
+        }
+    }
+
+    /// <summary>
     /// The strict-mode decision, kept apart from system-state collection.
     /// </summary>
     /// <returns>
@@ -437,6 +509,23 @@ internal static partial class BridgeWindowsTimeResync
         if (!TryWrite(dataDirectory, ResultFileName, new ClockSyncResult(outcome, DateTimeOffset.UtcNow, detail)))
         {
             logger.LogDebug("The Windows time resync outcome could not be saved for the service.");
+        }
+    }
+
+    /// <summary>
+    /// Reads one JSON file of the data folder (the environment's when none is given); null when
+    /// it is missing or unreadable.
+    /// </summary>
+    private static T? TryRead<T>(string? dataDirectory, string fileName) where T : class
+    {
+        try
+        {
+            string path = Path.Combine(dataDirectory ?? BridgeRuntimeEnvironment.ResolveDataDirectoryFromEnvironment(), fileName);
+            return File.Exists(path) ? JsonSerializer.Deserialize<T>(File.ReadAllText(path), Json) : null;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or JsonException or InvalidOperationException)
+        {
+            return null;
         }
     }
 

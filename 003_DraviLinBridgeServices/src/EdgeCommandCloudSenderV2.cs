@@ -65,10 +65,10 @@ internal sealed record HybridEdgeCommandCloudSendResultV2(
         // cannot pass silently as applied.
         var responseClass = response.Disposition switch
         {
-            HybridEdgeCommandDispatchResponseDispositionV2.Accepted
+            HybridEdgeCommandDispatchResponseDispositionV2.Applied
             or HybridEdgeCommandDispatchResponseDispositionV2.Replayed
                 => HybridEdgeCommandVerifiedResponseClassV2.AppliedOrReplayed,
-            HybridEdgeCommandDispatchResponseDispositionV2.Rejected
+            HybridEdgeCommandDispatchResponseDispositionV2.PermanentlyRejected
             or HybridEdgeCommandDispatchResponseDispositionV2.Conflict
                 => HybridEdgeCommandVerifiedResponseClassV2.TerminalRejected,
             HybridEdgeCommandDispatchResponseDispositionV2.Deferred

@@ -65,7 +65,7 @@ internal sealed partial class HybridEdgeAggregateOverlayTerminalAckV2
             || entry.AggregateType != "order"
             || entry.CommandType is not ("order.note-updated" or "order.item-note-updated")
             || response.Disposition is not
-                (HybridEdgeCommandDispatchResponseDispositionV2.Applied or HybridEdgeCommandDispatchResponseDispositionV2.Duplicate)
+                (HybridEdgeCommandDispatchResponseDispositionV2.Applied or HybridEdgeCommandDispatchResponseDispositionV2.Replayed)
             || !string.Equals(response.OperationId, entry.OperationId, StringComparison.Ordinal)
             || response.ResultingAggregateVersion is not { } responseVersion
             || responseVersion < entry.ResultingAggregateVersion

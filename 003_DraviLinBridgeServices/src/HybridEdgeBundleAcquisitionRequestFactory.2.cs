@@ -5,7 +5,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Transport;
-using DraviLin.Bridge.Models;
 
 namespace DraviLin.Bridge.Services;
 

@@ -52,9 +52,9 @@ internal static class HybridEdgeBundleSizeLimits
         // limit.
         maximumBytes = bundleType switch
         {
-            EdgeBundleTypes.PosBootstrap => MaximumPosBootstrapEnvelopeBytes,
+            EdgeBundleTypes.PosBootstrapV1 => MaximumPosBootstrapEnvelopeBytes,
             HybridEdgeBundleTypes.PosCatalog => MaximumPosCatalogEnvelopeBytes,
-            EdgeBundleTypes.PosFloor => MaximumPosFloorEnvelopeBytes,
+            EdgeBundleTypes.PosFloorV1 => MaximumPosFloorEnvelopeBytes,
             EdgeBundleTypes.PosFloorV2 => MaximumPosFloorEnvelopeBytes,
             HybridEdgeBundleTypes.PosFloorV3 => MaximumPosFloorEnvelopeBytes,
             HybridEdgeBundleTypes.PosPaymentPolicy =>
@@ -65,7 +65,7 @@ internal static class HybridEdgeBundleSizeLimits
                 MaximumPosPaymentReversalTargetsEnvelopeBytes,
             HybridEdgeBundleTypes.PosDiscountLedger =>
                 MaximumPosDiscountLedgerEnvelopeBytes,
-            EdgeBundleTypes.PosInventoryAuthority =>
+            EdgeBundleTypes.PosInventoryAuthorityV1 =>
                 MaximumPosInventoryAuthorityEnvelopeBytes,
             HybridEdgeBundleTypes.PosInventoryOrderLifecycleCatalog =>
                 MaximumPosInventoryOrderLifecycleCatalogEnvelopeBytes,
@@ -99,12 +99,12 @@ internal static class HybridEdgeBundleSizeLimits
                 MaximumPosAggregateOverlayCanonicalInclusionEnvelopeBytes,
             HybridEdgeBundleTypes.PosCashRegisterFence =>
                 MaximumPosCashRegisterFenceEnvelopeBytes,
-            EdgeBundleTypes.LanLeader => MaximumManagedLanAuthorityEnvelopeBytes,
-            EdgeBundleTypes.WriterAuthority => MaximumManagedLanAuthorityEnvelopeBytes,
-            EdgeBundleTypes.LanSession => MaximumManagedLanAuthorityEnvelopeBytes,
-            EdgeBundleTypes.OfflineUserProvisionProof =>
+            EdgeBundleTypes.HybridEdgeLanLeaderV1 => MaximumManagedLanAuthorityEnvelopeBytes,
+            EdgeBundleTypes.HybridEdgeWriterAuthorityV1 => MaximumManagedLanAuthorityEnvelopeBytes,
+            EdgeBundleTypes.HybridEdgeLanSessionV1 => MaximumManagedLanAuthorityEnvelopeBytes,
+            EdgeBundleTypes.HybridEdgeOfflineUserProvisionProofV1 =>
                 MaximumOfflineUserProvisionProofEnvelopeBytes,
-            EdgeBundleTypes.OfflineUserNodeVerifier =>
+            EdgeBundleTypes.HybridEdgeOfflineUserNodeVerifierV1 =>
                 MaximumOfflineUserProvisionProofEnvelopeBytes,
             _ => 0,
         };

@@ -269,7 +269,7 @@ internal sealed partial class HybridEdgeCommandDispatchResponseVerifierV2
             {
                 Disposition:
                     HybridEdgeCommandDispatchResponseDispositionV2.Applied or
-                    HybridEdgeCommandDispatchResponseDispositionV2.Declined
+                    HybridEdgeCommandDispatchResponseDispositionV2.PermanentlyRejected
             } response)
             return result;
         var bytes = response.CanonicalResponseBody.Length;

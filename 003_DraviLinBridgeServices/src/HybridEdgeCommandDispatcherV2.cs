@@ -224,7 +224,7 @@ internal sealed class HybridEdgeCommandDispatcherV2
                 inquiry,
                 cancellationToken)
             .ConfigureAwait(false);
-        if (result.Kind != HybridEdgeCommandStatusInquiryCloudKindV2.Success
+        if (result.Kind != HybridEdgeCommandStatusInquiryCloudResultKindV2.Verified
             || result.Response is null)
         {
             return Result(
@@ -234,7 +234,7 @@ internal sealed class HybridEdgeCommandDispatcherV2
         // A contract mismatch is not applied, so the row stays ack_uncertain instead of taking an
         // answer that does not fit the request.
         if (result.Response.Response.Disposition
-            == HybridEdgeCommandStatusInquiryDispositionV2.ContractMismatch)
+            == HybridEdgeCommandStatusInquiryDispositionV2.Deferred)
         {
             return Result(
                 HybridEdgeCommandDispatchCycleKind.AckUncertain,
@@ -249,7 +249,7 @@ internal sealed class HybridEdgeCommandDispatcherV2
                 CancellationToken.None)
             .ConfigureAwait(false);
         if (result.Response.Response.Disposition
-            == HybridEdgeCommandStatusInquiryDispositionV2.TerminalRejected)
+            == HybridEdgeCommandStatusInquiryDispositionV2.PermanentlyRejected)
         {
             // Here permanentlyRejected is always true because the disposition was just checked to
             // be TerminalRejected.
@@ -436,7 +436,7 @@ internal sealed class HybridEdgeCommandDispatcherV2
             claim.OperationId,
             aggregateId,
             response.Disposition
-                == HybridEdgeCommandDispatchResponseDispositionV2.TerminalRejected,
+                == HybridEdgeCommandDispatchResponseDispositionV2.PermanentlyRejected,
             response.Disposition.ToString(),
             response.ReasonCode,
             response.CanonicalResultJson);
@@ -623,7 +623,7 @@ internal sealed class HybridEdgeCommandDispatcherV2
                 .ConfigureAwait(false);
             if (sent is
                 {
-                    Kind: HybridEdgeCommandCloudSendKindV2.Success,
+                    Kind: HybridEdgeCommandCloudSendKind.Verified,
                     Response: not null,
                     VerifiedResponseClass: not null,
                 })
@@ -680,7 +680,7 @@ internal sealed class HybridEdgeCommandDispatcherV2
             if (!claimsByOperation.TryGetValue(item.OperationId, out claim)
                 || item.Result is not
                 {
-                    Kind: HybridEdgeCommandCloudSendKindV2.Success,
+                    Kind: HybridEdgeCommandCloudSendKind.Verified,
                     Response: not null,
                     VerifiedResponseClass: not null,
                 }

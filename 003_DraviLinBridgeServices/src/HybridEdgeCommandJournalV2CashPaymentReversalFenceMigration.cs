@@ -332,7 +332,7 @@ internal static class HybridEdgeCommandJournalV2CashPaymentReversalFenceMigratio
                 transaction,
                 cancellationToken).ConfigureAwait(false);
 
-            // includeRoleVersionColumn is false when installing here, while
+            // allowLocalCurrentSource is false when installing here, while
             // EnsureExistingFencesAreExactAsync below receives true; both flags go to the helper
             // as they are and must keep their present values.
             await HybridEdgeCommandJournalV2PaymentReversalDescriptorFenceMigration
@@ -341,7 +341,7 @@ internal static class HybridEdgeCommandJournalV2CashPaymentReversalFenceMigratio
                     transaction,
                     ExactFenceDescriptors,
                     cancellationToken,
-                    includeRoleVersionColumn: false)
+                    allowLocalCurrentSource: false)
                 .ConfigureAwait(false);
             await ReplaceProtectedValidationTriggerAsync(
                 connection,
@@ -446,7 +446,7 @@ internal static class HybridEdgeCommandJournalV2CashPaymentReversalFenceMigratio
                     transaction,
                     appliedAsSuccessor ? HybridEdgeCommandJournalV2InventoryLifecycleDescriptorFenceMigration.ExactFenceDescriptors : ExactFenceDescriptors,
                     cancellationToken,
-                    includeRoleVersionColumn: false).ConfigureAwait(false);
+                    allowLocalCurrentSource: false).ConfigureAwait(false);
             await ReplaceProtectedValidationTriggerAsync(
                     connection,
                     transaction,
@@ -536,7 +536,7 @@ internal static class HybridEdgeCommandJournalV2CashPaymentReversalFenceMigratio
                 connection,
                 transaction,
                 ExactFenceDescriptors,
-                includeRoleVersionColumn: true,
+                allowTerminalizedLegacyTwoPinOrders: true,
                 cancellationToken).ConfigureAwait(false);
     }
 
@@ -682,13 +682,13 @@ internal static class HybridEdgeCommandJournalV2CashPaymentReversalFenceMigratio
                         .CreateFenceGuardSqlForDescriptors(
                             "INSERT",
                             ExactFenceDescriptors,
-                            includeRoleVersionColumn: false),
+                            allowLocalCurrentSource: false),
                 [UpdateFenceTriggerName] =
                     HybridEdgeCommandJournalV2PaymentReversalDescriptorFenceMigration
                         .CreateFenceGuardSqlForDescriptors(
                             "UPDATE",
                             ExactFenceDescriptors,
-                            includeRoleVersionColumn: false),
+                            allowLocalCurrentSource: false),
             };
 
         // Both sides are normalised by the helper before the ordinal comparison, and the counts
@@ -836,7 +836,7 @@ internal static class HybridEdgeCommandJournalV2CashPaymentReversalFenceMigratio
                     HybridEdgeBridgeOperationRetentionSchema
                         .IsCompatibleCommandJournalV2RetentionDeleteGuard(
                             pair.Key[("trigger:".Length)..],
-                            schemaType: "trigger",
+                            storedType: "trigger",
                             actual);
             });
     }

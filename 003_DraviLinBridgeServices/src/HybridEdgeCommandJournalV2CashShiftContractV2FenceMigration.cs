@@ -116,14 +116,14 @@ internal static class HybridEdgeCommandJournalV2CashShiftContractV2FenceMigratio
                 .ConfigureAwait(false);
 
             // Before anything is replaced, the existing fences must already match the new
-            // descriptor set, and requireAllFences demands that every descriptor has one. A
+            // descriptor set; settled legacy two-pin orders are allowed. A
             // mismatch throws and rolls back.
             await HybridEdgeCommandJournalV2PaymentReversalDescriptorFenceMigration
                 .EnsureExistingFencesAreExactAsync(
                     connection,
                     transaction,
                     ExactFenceDescriptors,
-                    requireAllFences: true,
+                    allowTerminalizedLegacyTwoPinOrders: true,
                     cancellationToken)
                 .ConfigureAwait(false);
 
@@ -210,7 +210,7 @@ internal static class HybridEdgeCommandJournalV2CashShiftContractV2FenceMigratio
                 connection,
                 transaction,
                 ExactFenceDescriptors,
-                requireAllFences: true,
+                allowTerminalizedLegacyTwoPinOrders: true,
                 cancellationToken)
             .ConfigureAwait(false);
     }

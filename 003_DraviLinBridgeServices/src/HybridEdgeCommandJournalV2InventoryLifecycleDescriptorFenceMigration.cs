@@ -370,7 +370,7 @@ internal static class HybridEdgeCommandJournalV2InventoryLifecycleDescriptorFenc
                     transaction,
                     ExactFenceDescriptors,
                     cancellationToken,
-                    rebuildExistingJournalPins: false)
+                    allowLocalCurrentSource: false)
                 .ConfigureAwait(false);
             await WriteMarkerAsync(connection, transaction, cancellationToken)
                 .ConfigureAwait(false);
@@ -425,7 +425,7 @@ internal static class HybridEdgeCommandJournalV2InventoryLifecycleDescriptorFenc
                     transaction,
                     ExactFenceDescriptors,
                     cancellationToken,
-                    rebuildExistingJournalPins: false)
+                    allowLocalCurrentSource: false)
                 .ConfigureAwait(false);
             await ValidateAppliedAsync(connection, transaction, cancellationToken)
                 .ConfigureAwait(false);
@@ -461,7 +461,7 @@ internal static class HybridEdgeCommandJournalV2InventoryLifecycleDescriptorFenc
                 connection,
                 transaction,
                 ExactFenceDescriptors,
-                includeGenericUpperBounds: true,
+                allowTerminalizedLegacyTwoPinOrders: true,
                 cancellationToken)
             .ConfigureAwait(false);
     }
@@ -482,12 +482,12 @@ internal static class HybridEdgeCommandJournalV2InventoryLifecycleDescriptorFenc
                 HybridEdgeCommandJournalV2PaymentReversalDescriptorFenceMigration
                     .CreateFenceGuardSqlForDescriptors(
                         "INSERT", ExactFenceDescriptors,
-                        includeGenericUpperBounds: false),
+                        allowLocalCurrentSource: false),
             [UpdateTriggerName] =
                 HybridEdgeCommandJournalV2PaymentReversalDescriptorFenceMigration
                     .CreateFenceGuardSqlForDescriptors(
                         "UPDATE", ExactFenceDescriptors,
-                        includeGenericUpperBounds: false)
+                        allowLocalCurrentSource: false)
         };
         // Any extra or missing trigger, or any SQL mismatch, makes the migration invalid.
         if (stored.Count != expected.Count ||

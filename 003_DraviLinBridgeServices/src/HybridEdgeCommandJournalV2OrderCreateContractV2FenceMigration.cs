@@ -106,7 +106,7 @@ internal static class HybridEdgeCommandJournalV2OrderCreateContractV2FenceMigrat
                     connection,
                     transaction,
                     SuccessorFenceDescriptors,
-                    requireEveryDescriptor: true,
+                    allowTerminalizedLegacyTwoPinOrders: true,
                     cancellationToken)
                 .ConfigureAwait(false);
             // When the table-move floor v3 step already ran, its descriptor set is kept for the
@@ -233,7 +233,7 @@ internal static class HybridEdgeCommandJournalV2OrderCreateContractV2FenceMigrat
                 connection,
                 transaction,
                 CurrentFenceDescriptors,
-                requireEveryDescriptor: true,
+                allowTerminalizedLegacyTwoPinOrders: true,
                 cancellationToken)
             .ConfigureAwait(false);
     }
@@ -292,11 +292,11 @@ internal static class HybridEdgeCommandJournalV2OrderCreateContractV2FenceMigrat
             [InsertTriggerName] = CreateFenceGuardSqlForDescriptors(
                 "INSERT",
                 descriptors,
-                requireOrderIdentityPin: false),
+                allowLocalCurrentSource: false),
             [UpdateTriggerName] = CreateFenceGuardSqlForDescriptors(
                 "UPDATE",
                 descriptors,
-                requireOrderIdentityPin: false),
+                allowLocalCurrentSource: false),
         };
         // Triggers are compared by name with ordinal matching after NormalizeSql on both sides, so
         // an extra, missing or renamed trigger fails even if the other one matches.

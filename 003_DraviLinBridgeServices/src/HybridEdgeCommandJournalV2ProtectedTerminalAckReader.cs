@@ -330,8 +330,8 @@ internal static class HybridEdgeCommandJournalV2ProtectedTerminalAckReader
             var verified = verification.Response;
             if (!verification.IsValid || verified is null ||
                 verified.Disposition is not (
-                    HybridEdgeCommandDispatchResponseDispositionV2.Succeeded or
-                    HybridEdgeCommandDispatchResponseDispositionV2.Failed) ||
+                    HybridEdgeCommandDispatchResponseDispositionV2.Applied or
+                    HybridEdgeCommandDispatchResponseDispositionV2.PermanentlyRejected) ||
                 !string.Equals(verified.CloudReceiptId, reader.GetString(20), StringComparison.Ordinal) ||
                 !string.Equals(verified.ServerWatermark, reader.GetString(21), StringComparison.Ordinal))
                 throw Invalid();

@@ -695,7 +695,7 @@ operation_admission_state TEXT NULL
     /// table without the admission column, and it omits edge_cache_manifests, which the pins table
     /// and pins trigger reference.
     /// </summary>
-    internal static readonly (string Type, string Sql)[] RequiredSchemaObjects =
+    internal static readonly (string Name, string Sql)[] RequiredSchemaObjects =
     {
         ("hybrid_edge_command_v2_journal", JournalTableSql),
         ("hybrid_edge_command_v2_bundle_pins", PinsTableSql),

@@ -368,7 +368,7 @@ SELECT EXISTS (
         }
 
         var response = verifiedResponse.Response;
-        if (response.Disposition != HybridEdgeCommandStatusInquiryDispositionV2.Technical ||
+        if (response.Disposition != HybridEdgeCommandStatusInquiryDispositionV2.PermanentlyRejected ||
             !string.Equals(response.ReasonCode, expectedReasonCode, StringComparison.Ordinal) ||
             string.IsNullOrWhiteSpace(response.CloudReceiptId) ||
             string.IsNullOrWhiteSpace(response.ResultSha256) ||
@@ -413,8 +413,8 @@ SELECT EXISTS (
         // committed dispositions are combined with every following identity and non-empty receipt
         // check.
         return status.Disposition
-            is HybridEdgeCommandStatusInquiryDispositionV2.CommittedCurrent
-                or HybridEdgeCommandStatusInquiryDispositionV2.CommittedStale &&
+            is HybridEdgeCommandStatusInquiryDispositionV2.Applied
+                or HybridEdgeCommandStatusInquiryDispositionV2.Replayed &&
             status.OperationId == operationId &&
             status.OriginalAttemptId == attemptId &&
             FixedTimeSha256Equals(status.OriginalRequestSha256, requestSha256) &&

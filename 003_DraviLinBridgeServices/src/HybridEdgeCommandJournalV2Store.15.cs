@@ -365,7 +365,7 @@ internal sealed partial class HybridEdgeCommandJournalV2Store : IHybridEdgeComma
         {
             HybridEdgeOrderItemQuantityLeaseDirectionV2.Decrease,
             HybridEdgeOrderItemQuantityLeaseDirectionV2.Increase,
-            HybridEdgeOrderItemQuantityLeaseDirectionV2.Remove,
+            HybridEdgeOrderItemQuantityLeaseDirectionV2.Mixed,
         })
         {
             var candidate = HybridEdgeOrderItemQuantityLeaseBindingV2.Require(direction);

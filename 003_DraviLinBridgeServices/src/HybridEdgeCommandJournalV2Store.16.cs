@@ -17,7 +17,6 @@ using DraviLin.PosKernel;
 using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Codecs;
 using DraviLin.Edge.Contracts.Commands;
-using DraviLin.Edge.Contracts.Security;
 using DraviLin.PosKernel.V2;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.EdgeAdapter;
@@ -240,15 +239,5 @@ namespace DraviLin.Bridge.Services
             /// </summary>
             internal bool IsEmpty => Required.IsDefaultOrEmpty && Optional.IsDefaultOrEmpty;
         }
-
-        private sealed partial record PaymentPredecessorBinding(
-            string OperationId,
-            long LocalSequence,
-            long ExpectedAggregateVersion,
-            string ReceiptId,
-            string ResultSha256,
-            string CommandType,
-            string CloudReceiptId,
-            string TransportState);
     }
 }

@@ -22,20 +22,15 @@ internal sealed partial class HybridEdgeCommandJournalV2Store : IHybridEdgeComma
     /// different commands.
     /// </summary>
     private sealed record AggregateFence(string LatestOperationId, long LatestLocalSequence, long LatestExpectedAggregateVersion);
-    private sealed partial record StoredBinding(
-        long LocalSequence, string ReceiptId, string OperationId, string IdempotencyKey, string CommandType,
-        int BusinessId, long? BranchId, string NodeId, string DeviceId, string UserId, string UserScopeSha256,
-        int RoleVersion, int CommandContractVersion, string EngineVersion, string AggregateType, string AggregateId,
-        long ExpectedAggregateVersion, string PredecessorOperationId, string CreatedAtUtc, string PermissionLeaseId,
-        long FencingEpoch, string CapabilityTokenSha256, Guid? CloudBridgeDeviceId, Guid? BridgeTokenId,
-        Guid? ParentPrincipalLeaseId, ImmutableArray<string> RequiredUserPermissions, string RequiredUserPermissionsSha256,
-        string RequestFingerprintSha256, string CommandProtectionKeyId, string ProtectedCommandSha256,
-        byte[] ProtectedCommandBlob, string CommandSha256, string CommandPayloadSha256, string KernelCanonicalInputHash,
-        string DeterministicResultHash, string TransportState, long RetryCount, long BranchAuthorityEpoch,
-        string BranchAuthorityDigestSha256, string LastErrorCode);
-    private sealed partial record OperationalIdentityCandidate(
-        string OperationId, string IdempotencyKey, string EnvelopeSha256, int? BoundBusinessId,
-        string? BoundNodeId, string? BoundReceiptId, long? BoundLocalSequence,
-        HybridEdgeCommandJournalV2OperationalIdentitySummary Summary,
-        int BusinessId, string NodeId, ImmutableArray<string> RequiredPermissions);
+
+    /// <summary>
+    /// The predecessor a stored row was journaled behind. Sequence and version are filled by
+    /// ReadRequiredDispatchBindingAsync from the predecessor's own row; null when it has none.
+    /// </summary>
+    private sealed partial record StoredBinding
+    {
+        internal string? RequiredPredecessorOperationId => PredecessorOperationId;
+        internal long? RequiredPredecessorLocalSequence { get; init; }
+        internal long? RequiredPredecessorExpectedAggregateVersion { get; init; }
+    }
 }

@@ -17,7 +17,7 @@ internal sealed partial class HybridEdgeCommandJournalV2Store
     /// plus TerminalState and OperationalEnvelopeSha256. It has no protected blob, lease or
     /// transport fields, so the command cannot be rebuilt from it.
     /// </summary>
-    private sealed record CompactBinding(
+    private sealed partial record CompactBinding(
         string ReceiptId, string OperationId, string IdempotencyKey, string CommandType, int BusinessId, long? BranchId,
         string NodeId, string DeviceId, string UserId, string UserScopeSha256, int RoleVersion, int CommandContractVersion,
         string EngineVersion, string AggregateType, string AggregateId, long ExpectedAggregateVersion,
@@ -32,7 +32,7 @@ internal sealed partial class HybridEdgeCommandJournalV2Store
     /// ProtectedCommandBlob and the ImmutableArray by reference, not by content, so two rows read
     /// separately never compare equal.
     /// </summary>
-    private sealed record StoredBinding(
+    private sealed partial record StoredBinding(
         long LocalSequence, string ReceiptId, string OperationId, string IdempotencyKey, string CommandType,
         int BusinessId, long? BranchId, string NodeId, string DeviceId, string UserId, string UserScopeSha256,
         int RoleVersion, int CommandContractVersion, string EngineVersion, string AggregateType, string AggregateId,

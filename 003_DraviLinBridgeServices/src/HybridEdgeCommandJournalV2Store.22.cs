@@ -111,9 +111,4 @@ internal sealed partial class HybridEdgeCommandJournalV2Store :
             }
         }
     }
-
-    private sealed partial record VerifiedSecondaryAggregateFenceRecovery(
-        string OperationId,
-        long LocalSequence,
-        long ExpectedAggregateVersion);
 }

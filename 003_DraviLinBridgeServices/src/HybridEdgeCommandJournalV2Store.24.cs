@@ -38,24 +38,5 @@ internal sealed partial class HybridEdgeCommandJournalV2Store
         string HeadState,
         ImmutableArray<string> UnsentLocalTableChanges);
 
-    private sealed partial record TechnicalConflictRedispatchRawEvidence(
-        string OperationId,
-        string AttemptId,
-        long AttemptNumber,
-        string AttemptNonceSha256,
-        string RequestSha256,
-        long RequestLength,
-        string RequestProtectionKeyId,
-        string? ProtectedRequestSha256,
-        byte[]? ProtectedRequestBlob,
-        string ResponseSha256,
-        string ResponseSigningKeyId,
-        string ResponseSignature,
-        string ResponseProtectionKeyId,
-        string? ProtectedResponseSha256,
-        byte[]? ProtectedResponseBlob,
-        string ConflictReasonCode,
-        string TerminalizedAtUtc,
-        string? RequiredUserPermissionsJson);
 
 }

@@ -169,10 +169,10 @@ WHERE operation_id = $operation AND receipt_id = $receipt
                         "order",
                         item.AggregateId,
                         reasonCode,
-                        retryable: null,
+                        canonicalResultJson: null,
                         nowText,
                         item.Amount,
-                        visibleToUser: true,
+                        staffVisible: true,
                         cancellationToken)
                     .ConfigureAwait(false);
                 endedRows.Add(new HybridEdgeLocalCurrentExpiredMoneyQuarantineV1(item.OperationId, item.AggregateId, item.EventType, item.LastError, item.Amount));

@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using DraviLin.Bridge.Models;
 
 namespace DraviLin.Bridge.Services;
 

@@ -8,7 +8,6 @@ using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Commands;
 using DraviLin.Edge.Contracts.Operations;
 using DraviLin.Edge.Contracts.Secrets;
-using DraviLin.Edge.Contracts.Security;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.PosKernel;
 using Microsoft.Data.Sqlite;
@@ -71,8 +70,8 @@ internal sealed partial class HybridEdgeCommandJournalV2Store
             connection,
             transaction,
             realtimeEvent,
-            initialDisposition: true,
-            exactPayloadCanonicalHash: exactPayloadCanonicalHash,
+            publish: true,
+            payloadCanonicalHash: exactPayloadCanonicalHash,
             cancellationToken).ConfigureAwait(false);
     }
 

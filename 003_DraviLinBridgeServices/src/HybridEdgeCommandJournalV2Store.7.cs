@@ -12,6 +12,7 @@ using DraviLin.Edge.Contracts.Invariants;
 using DraviLin.Edge.Contracts.Registry;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.Shared;
+using DraviLin.PosKernel;
 
 namespace DraviLin.Bridge.Services;
 
@@ -463,7 +464,7 @@ DROP TRIGGER IF EXISTS {triggerName};
             await ResolvePaymentPredecessorAsync(
                     connection, transaction, command,
                     stored.RequiredPredecessorOperationId,
-                    predecessorMustBeTerminal: false, cancellationToken)
+                    requireExpectedVersion: false, cancellationToken)
                 .ConfigureAwait(false);
         // The stored predecessor must still sit at the recorded sequence and version and be
         // pending, dispatching, ack_uncertain or acked. A rejected predecessor cannot anchor the
@@ -485,7 +486,7 @@ DROP TRIGGER IF EXISTS {triggerName};
                 connection, transaction,
                 new LocalCurrentOrderKey(
                     command.BusinessId, command.NodeId, command.AggregateId),
-                expectedAggregateVersion: command.ExpectedAggregateVersion!.Value,
+                requiredRevision: command.ExpectedAggregateVersion!.Value,
                 cancellationToken)
             .ConfigureAwait(false);
         // The local projection must exist at exactly the command's expected version. Otherwise the
@@ -552,7 +553,7 @@ WHERE business_id = $businessId AND node_id = $nodeId
             await ResolvePaymentPredecessorAsync(
                     connection, transaction, command,
                     fence.LatestOperationId,
-                    predecessorMustBeTerminal: false, cancellationToken)
+                    requireExpectedVersion: false, cancellationToken)
                 .ConfigureAwait(false);
         // The fence head must still be the live row recorded in the fence, with the same sequence,
         // version and a non-rejected transport state.
@@ -573,7 +574,7 @@ WHERE business_id = $businessId AND node_id = $nodeId
                     connection, transaction,
                     new LocalCurrentOrderKey(
                         command.BusinessId, command.NodeId, command.AggregateId),
-                    expectedAggregateVersion: version, cancellationToken)
+                    requiredRevision: version, cancellationToken)
                 .ConfigureAwait(false);
         if (!LocalCurrentOrderStore.TryCreateOperationalProjection(
                 currentOrder, out PosOpenOrderSnapshot projection) ||
@@ -634,7 +635,7 @@ WHERE business_id = $businessId AND node_id = $nodeId
                     new LocalCurrentOrderKey(
                         request.BusinessId, request.NodeId,
                         request.OrderStableSyncId),
-                    expectedAggregateVersion: request.ExpectedOrderRevision,
+                    requiredRevision: request.ExpectedOrderRevision,
                     cancellationToken)
                 .ConfigureAwait(false);
         // Only a historical capture whose revision, generation and watermark
@@ -733,7 +734,7 @@ WHERE operation_id = $operationId
         }
         // The upper bound is long.MaxValue, so the chain may extend up to any later version. The
         // resolved chain's operation id is returned, or null when no verified chain exists.
-        PaymentPredecessorBinding binding =
+        VerifiedSecondaryAggregateFenceRecovery? binding =
             await TryResolveVerifiedSecondaryAggregateChainAsync(
                     connection, transaction, request.BusinessId,
                     request.NodeId, "order", request.OrderStableSyncId,

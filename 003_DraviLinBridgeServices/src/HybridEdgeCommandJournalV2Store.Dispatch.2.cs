@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Immutable;
-using DraviLin.Edge.Contracts.Security;
 using DraviLin.Edge.Contracts.Transport;
 using System.Collections.Generic;
 using IO=System.IO;
@@ -25,8 +24,8 @@ internal sealed partial class HybridEdgeCommandJournalV2Store : IHybridEdgeComma
         // belong to this exact attempt, may be written as an ack. Anything else is rejected before
         // a connection is opened.
         if (response.Disposition is not (
-                HybridEdgeCommandDispatchResponseDispositionV2.Acked
-                or HybridEdgeCommandDispatchResponseDispositionV2.DuplicateAccepted)
+                HybridEdgeCommandDispatchResponseDispositionV2.Applied
+                or HybridEdgeCommandDispatchResponseDispositionV2.Replayed)
             || response.CloudReceiptId is null
             || response.ServerWatermark is null
             || !ResponseMatchesClaim(claim, response))

@@ -260,7 +260,7 @@ WHERE operation_id = $operationId
         // Conflict travels the same path as permanent rejection. Whether it is quarantined or
         // rejected is decided later from the stored command type.
         bool permanentDisposition = response.Disposition is
-            HybridEdgeCommandDispatchResponseDispositionV2.PermanentRejection or
+            HybridEdgeCommandDispatchResponseDispositionV2.PermanentlyRejected or
             HybridEdgeCommandDispatchResponseDispositionV2.Conflict;
         // A missing reason code is refused before any connection opens. Both the conflict resolver
         // lookup and the stored error code depend on it.
@@ -288,7 +288,7 @@ WHERE operation_id = $operationId
             .OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
         // The writer-queue slot is held for the whole transaction. Every mutation in this file
         // takes it before BeginTransaction, so writers are serialized before SQLite's own locking.
-        await using IAsyncDisposable _ = await _database.WriterQueue.AcquireBackgroundAsync(
+        using LocalNodeSqliteWriterTurn _ = await _database.WriterQueue.AcquireBackgroundAsync(
             cancellationToken).ConfigureAwait(false);
         await using SqliteTransaction transaction = connection.BeginTransaction(
             System.Data.IsolationLevel.Serializable);
@@ -313,7 +313,7 @@ WHERE operation_id = $operationId
                               Edge.Contracts.Transport.HybridEdgeConflictResolverRegistryV1
                                       .Require(stored.CommandType, terminalReasonCode) ==
                               Edge.Contracts.Transport.HybridEdgeConflictResolutionKindV1
-                                  .QuarantineForManualReview;
+                                  .OwnerTask;
             // The response body is encrypted with a context built from the stored binding. The
             // same stored row is therefore needed to decrypt the blob later.
             responseBody = CopyAndValidateResponseBody(response);
@@ -482,7 +482,7 @@ WHERE operation_id = $operationId
         string formattedNow = HybridEdgeCommandJournalV2Fingerprint.FormatTimestamp(now);
         await using SqliteConnection connection = await _database
             .OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
-        await using IAsyncDisposable _ = await _database.WriterQueue.AcquireBackgroundAsync(
+        using LocalNodeSqliteWriterTurn _ = await _database.WriterQueue.AcquireBackgroundAsync(
             cancellationToken).ConfigureAwait(false);
         await using SqliteTransaction transaction = connection.BeginTransaction(
             System.Data.IsolationLevel.Serializable);
@@ -586,7 +586,7 @@ WHERE operation_id = $operationId
 
         await using SqliteConnection connection = await _database
             .OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
-        await using IAsyncDisposable _ = await _database.WriterQueue.AcquireBackgroundAsync(
+        using LocalNodeSqliteWriterTurn _ = await _database.WriterQueue.AcquireBackgroundAsync(
             cancellationToken).ConfigureAwait(false);
         await using SqliteTransaction transaction = connection.BeginTransaction(
             System.Data.IsolationLevel.Serializable);
@@ -666,7 +666,7 @@ WHERE operation_id = $operationId
 
         await using SqliteConnection connection = await _database
             .OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
-        await using IAsyncDisposable _ = await _database.WriterQueue.AcquireBackgroundAsync(
+        using LocalNodeSqliteWriterTurn _ = await _database.WriterQueue.AcquireBackgroundAsync(
             cancellationToken).ConfigureAwait(false);
         await using SqliteTransaction transaction = connection.BeginTransaction(
             System.Data.IsolationLevel.Serializable);

@@ -569,8 +569,8 @@ internal sealed partial class HybridEdgeCommandJournalV2Store
             connection,
             transaction,
             realtime,
-            isCurrent: true,
-            durableIntentSha256Override: commandPayloadSha256,
+            publish: true,
+            payloadCanonicalHash: commandPayloadSha256,
             cancellationToken);
     }
 

@@ -92,10 +92,10 @@ internal sealed partial class HybridEdgeCommandJournalV2Store
                             "order",
                             claim.OrderStableSyncId,
                             ReversalRebasedOutcome,
-                            customerUpdateAvailable: null,
+                            canonicalResultJson: null,
                             nowText,
                             ReadReversedAmount(completion.Response!),
-                            surfaceToStaff: false,
+                            staffVisible: false,
                             cancellationToken).ConfigureAwait(false);
                         await RecordCloudRebuildMarkerAsync(
                             connection,
@@ -130,12 +130,12 @@ internal sealed partial class HybridEdgeCommandJournalV2Store
                                 "order",
                                 claim.OrderStableSyncId,
                                 overpaid ? PaymentOverpaidOutcome : PaymentRebasedOutcome,
-                                customerUpdateAvailable: null,
+                                canonicalResultJson: null,
                                 nowText,
                                 overpaid
                                     ? ReadOwedBackAmount(claim, completion.Response!)
                                     : ReadPaymentAmount(completion.Response!),
-                                surfaceToStaff: overpaid,
+                                staffVisible: overpaid,
                                 cancellationToken).ConfigureAwait(false);
                         }
                         // Every rebased payment, including a courier collection, marks the order
@@ -244,10 +244,10 @@ internal sealed partial class HybridEdgeCommandJournalV2Store
                             "order",
                             claim.OrderStableSyncId,
                             MoneyWaitingOutcome,
-                            customerUpdateAvailable: null,
+                            canonicalResultJson: null,
                             nowText,
                             attemptedAmount,
-                            surfaceToStaff: false,
+                            staffVisible: false,
                             cancellationToken,
                             attentionId: MoneyWaitingNoticePrefix + claim.OperationId).ConfigureAwait(false);
                     }
@@ -272,10 +272,10 @@ internal sealed partial class HybridEdgeCommandJournalV2Store
                             "order",
                             claim.OrderStableSyncId,
                             reason,
-                            customerUpdateAvailable: null,
+                            canonicalResultJson: null,
                             nowText,
                             attemptedAmount,
-                            surfaceToStaff: true,
+                            staffVisible: true,
                             cancellationToken).ConfigureAwait(false);
                     }
 

@@ -399,9 +399,9 @@ internal static class HybridEdgeCommandJournalV2TerminalAckEvidenceMigration
         if (!verification.IsValid || verified is null ||
             verified.Disposition is not
                 (DraviLin.Edge.Contracts.Transport
-                    .HybridEdgeCommandDispatchResponseDispositionV2.Acked or
+                    .HybridEdgeCommandDispatchResponseDispositionV2.Applied or
                 DraviLin.Edge.Contracts.Transport
-                    .HybridEdgeCommandDispatchResponseDispositionV2.AlreadyResolved) ||
+                    .HybridEdgeCommandDispatchResponseDispositionV2.Replayed) ||
             !string.Equals(verified.CloudReceiptId, cloudReceiptId, StringComparison.Ordinal) ||
             !string.Equals(verified.ServerWatermark, serverWatermark, StringComparison.Ordinal))
         {

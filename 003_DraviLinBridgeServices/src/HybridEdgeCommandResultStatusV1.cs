@@ -34,8 +34,8 @@ internal static class HybridEdgeCommandResultStatusV1
         // Status is read only from Acked or AlreadyResolved replies; any other disposition yields
         // null.
         if (response.Disposition is not
-            (HybridEdgeCommandDispatchResponseDispositionV2.Acked or
-             HybridEdgeCommandDispatchResponseDispositionV2.AlreadyResolved))
+            (HybridEdgeCommandDispatchResponseDispositionV2.Applied or
+             HybridEdgeCommandDispatchResponseDispositionV2.Replayed))
         {
             return null;
         }

@@ -139,8 +139,8 @@ internal static class HybridEdgeCorrectedOrderFenceMigrationV1
     }
 
     internal static async Task<bool> ValidateInstalledAsync(
-        SqliteConnection connection, SqliteTransaction transaction,
-        CancellationToken cancellationToken)
+        SqliteConnection connection, SqliteTransaction? transaction = null,
+        CancellationToken cancellationToken = default)
     {
         await using SqliteCommand command = connection.CreateCommand();
         command.Transaction = transaction;

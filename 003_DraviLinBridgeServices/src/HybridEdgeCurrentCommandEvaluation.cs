@@ -23,11 +23,11 @@ internal sealed class HybridEdgeCurrentCommandRejectedException(bool requiresOnl
     internal string Reason { get; } = reason;
 }
 
-internal sealed class HybridEdgeCurrentStockBaseUnavailableException(HybridEdgeStockAdmissionRefusalCause cause) : Exception("The authoritative stock base is unavailable.")
+internal sealed class HybridEdgeCurrentStockBaseUnavailableException(HybridEdgeStockCloudContinuationEvidence evidence, HybridEdgeStockAdmissionRefusalCause cause) : Exception("The authoritative stock base is unavailable.")
 {
     /// <summary>
-    /// Evidence is built from fixed values and is identical for every instance; only Cause varies.
+    /// The journal's continuation evidence at the time of the refusal.
     /// </summary>
-    internal HybridEdgeStockCloudContinuationEvidence Evidence { get; } = new(1, "unknown", "unknown-stock", "unknown-device", 0, false, true, false, string.Empty);
+    internal HybridEdgeStockCloudContinuationEvidence Evidence { get; } = evidence;
     internal HybridEdgeStockAdmissionRefusalCause Cause { get; } = cause;
 }

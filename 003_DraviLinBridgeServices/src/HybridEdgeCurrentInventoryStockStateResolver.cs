@@ -351,7 +351,7 @@ internal sealed class HybridEdgeCurrentInventoryStockStateResolver
         var rows = ingredients ? body.EnumerateArray() : body.GetProperty("data").EnumerateArray();
         JsonElement row;
         JsonElement product = default;
-        if (baseline.ItemKind == PosInventoryItemKind.Variant)
+        if (baseline.ItemKind == PosInventoryItemKind.ProductVariant)
         {
             // A variant's row is nested under its parent product row, which is kept for the cost
             // fallback.
@@ -381,7 +381,7 @@ internal sealed class HybridEdgeCurrentInventoryStockStateResolver
         {
             var cost = row.GetProperty(ingredients ? "costPerUnit" : "costPrice");
             // A variant without its own cost inherits the parent product's cost price.
-            if (cost.ValueKind == JsonValueKind.Null && baseline.ItemKind == PosInventoryItemKind.Variant)
+            if (cost.ValueKind == JsonValueKind.Null && baseline.ItemKind == PosInventoryItemKind.ProductVariant)
                 cost = product.GetProperty("costPrice");
             // A null product cost becomes zero, but a null ingredient cost, or any non-number, is
             // invalid.

@@ -1204,13 +1204,13 @@ internal sealed class HybridEdgeCurrentKitchenOrderStateResolver
                 throw Invalid();
             switch (reservation.Source)
             {
-                case PosInventoryCatalogComponentSourceV2.MenuItem:
-                case PosInventoryCatalogComponentSourceV2.OptionItem:
+                case PosInventoryCatalogComponentSourceV2.Product:
+                case PosInventoryCatalogComponentSourceV2.ProductVariant:
                     components.Add(CreateDirectProofComponent(reservation, overlay.Catalog));
                     directCount++;
                     break;
-                case PosInventoryCatalogComponentSourceV2.RecipeIngredientItem:
-                case PosInventoryCatalogComponentSourceV2.RecipeIngredientItemCost:
+                case PosInventoryCatalogComponentSourceV2.RecipeIngredient:
+                case PosInventoryCatalogComponentSourceV2.ProductOptionIngredient:
                     components.Add(CreateIngredientProofComponent(reservation));
                     ingredientCount++;
                     break;
@@ -1309,7 +1309,7 @@ internal sealed class HybridEdgeCurrentKitchenOrderStateResolver
     {
         // Recipe-sourced components must point at a restaurant ingredient. The proof keeps the
         // reservation's base unit and per-unit quantity.
-        if (reservation.InventoryItemKind != PosInventoryItemKind.RestaurantIngredient) throw Invalid();
+        if (reservation.InventoryItemKind != PosInventoryItemKind.Ingredient) throw Invalid();
         return new PosStockReversalComponentSnapshot(
             "ingredient",
             reservation.InventoryItemStableSyncId,
@@ -1465,7 +1465,7 @@ internal sealed class HybridEdgeCurrentKitchenOrderStateResolver
                 command.BusinessId,
                 command.UserScopeSha256,
                 command.RoleVersion);
-            if (floor.OrderDetails.State != PosBundleSectionStateV1.Loaded || floor.OrderDetails.Data is null)
+            if (floor.OrderDetails.State != PosBundleSectionStateV1.Available || floor.OrderDetails.Data is null)
                 throw Invalid();
             var v1Orders = floor.OrderDetails.Data.OpenOrders
                 .Where(order => order.SyncId == command.AggregateId)
@@ -1492,7 +1492,7 @@ internal sealed class HybridEdgeCurrentKitchenOrderStateResolver
             command.BusinessId,
             command.UserScopeSha256,
             command.RoleVersion);
-        if (typedFloor.OrderDetails.State != PosBundleSectionStateV1.Loaded || typedFloor.OrderDetails.Data is null)
+        if (typedFloor.OrderDetails.State != PosBundleSectionStateV1.Available || typedFloor.OrderDetails.Data is null)
             throw Invalid();
         var orders = typedFloor.OrderDetails.Data.OpenOrders
             .Where(order => string.Equals(order.SyncId, command.AggregateId, StringComparison.Ordinal))

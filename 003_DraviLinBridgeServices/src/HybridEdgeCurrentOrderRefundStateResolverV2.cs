@@ -1,4 +1,3 @@
-using DraviLin.Bridge.Models;
 using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Commands;
 using DraviLin.Edge.Contracts.Transitions;
@@ -999,7 +998,7 @@ internal sealed class HybridEdgeCurrentOrderRefundStateResolverV2
         ArgumentNullException.ThrowIfNull(floor);
         // The order counts as signed only when the order-details section is published and lists it
         // as open.
-        return floor.OrderDetails.State == PosBundleSectionStateV1.Published
+        return floor.OrderDetails.State == PosBundleSectionStateV1.Available
             && floor.OrderDetails.Data is { } details
             && details.OpenOrders.Any(order => string.Equals(order.SyncId, orderStableSyncId, StringComparison.Ordinal));
     }

@@ -284,7 +284,7 @@ internal sealed class HybridEdgeCurrentPaymentOrderStateResolver
             command.RoleVersion);
         // The floor bundle's order-details section must be present; an absent section cannot tell
         // a missing order apart from missing data.
-        if (floorPayload.OrderDetails.State != PosBundleSectionStateV1.Present
+        if (floorPayload.OrderDetails.State != PosBundleSectionStateV1.Available
             || floorPayload.OrderDetails.Data is null)
         {
             throw Invalid();

@@ -132,16 +132,16 @@ internal sealed class HybridEdgeCustomerCreateAdmissionStrategyV2 : IHybridEdgeP
         var createdVerdict = PosCustomerCreateRuntimeAdapter.Execute(runtimeRequest, bootstrapData, kernelData);
         // RequiresOnline is checked first so the command is deferred rather than rejected; a null
         // rejection code falls back to a generic reason.
-        if (createdVerdict.Disposition == PosCustomerCreateDisposition.RequiresOnline)
+        if (createdVerdict.Disposition == PosCustomerCreateDisposition.RequiresOnlineEvaluation)
             return HybridEdgePosCommandAdmissionEvaluationV2.RequiresOnline(createdVerdict.RejectionCode
                 ?? "customer_create_requires_online");
-        if (createdVerdict is not { Disposition: PosCustomerCreateDisposition.Applied, Contact: { } created,
+        if (createdVerdict is not { Disposition: PosCustomerCreateDisposition.Accepted, Contact: { } created,
             PreStateSha256: { Length: 64 }, ResultSha256: { Length: 64 } })
             return HybridEdgePosCommandAdmissionEvaluationV2.Rejected(createdVerdict.RejectionCode ?? "customer_create_rejected");
         // Re-runs the creation against the exact kernel snapshot; only these hashes go into the
         // plan, so both snapshots must accept the same request or the command is rejected.
         var exactVerdict = PosCustomerCreateRuntimeAdapter.Execute(runtimeRequest, bootstrapData, exactKernel);
-        if (exactVerdict is not { Disposition: PosCustomerCreateDisposition.Applied, PreStateSha256: { Length: 64 },
+        if (exactVerdict is not { Disposition: PosCustomerCreateDisposition.Accepted, PreStateSha256: { Length: 64 },
             ResultSha256: { Length: 64 } })
             return HybridEdgePosCommandAdmissionEvaluationV2.Rejected("customer_create_exact_evidence_invalid");
         var canonicalPayload = edgeCommand.CreateCanonicalPayload();

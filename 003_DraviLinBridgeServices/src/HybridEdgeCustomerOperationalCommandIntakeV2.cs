@@ -83,7 +83,7 @@ internal sealed class HybridEdgeCustomerOperationalArtifactAcquisitionV1(ILocalN
         var targetedRead = targetedFloorOrder is not null;
         var pins = ImmutableArray.CreateBuilder<HybridEdgeCommandDispatchBundlePinV2>(2);
         List<HybridEdgeCommandJournalV2ExactGeneration> generations = [];
-        foreach (var bundleType in descriptor.RequiredSnapshotBundleTypes)
+        foreach (var bundleType in descriptor.RequiredBundleTypes)
         {
             var scopedRequest = request with
             {

@@ -194,11 +194,11 @@ internal sealed partial class HybridEdgeCustomerOperationalKernelEvidenceEvaluat
             null,
             tableHeldByAnotherOpenOrder,
             customer.CurrentBalance,
-            CustomerLedgerIncluded: true);
+            CanIssueRefund: true);
         var result = DraviLin.PosKernel.Customers.PosOrderCustomerAccountTransferReversalKernel.Evaluate(
             request,
             reversalState,
-            DraviLin.PosKernel.Customers.PosOrderCustomerAccountTransferReversalMode.Confirm);
+            DraviLin.PosKernel.Customers.PosOrderCustomerAccountTransferReversalMode.FirstDecision);
         // A refusal with no rejection code is reported as "order-changed".
         if (result.Disposition != DraviLin.PosKernel.Customers.PosOrderCustomerAccountTransferReversalDisposition.Accepted)
             throw new HybridEdgeCustomerAccountTransferReversalRefusedException(result.RejectionCode ?? "order-changed");

@@ -4,7 +4,6 @@ using Microsoft.Data.Sqlite;
 using DraviLin.Edge.Contracts;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.PosKernel;
-using DraviLin.Shared.Api;
 
 namespace DraviLin.Bridge.Services;
 

@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using DraviLin.Bridge.Infrastructure;
 using DraviLin.Edge.Contracts.Transport;
 using Microsoft.Extensions.Logging;
 

@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using DraviLin.Edge.Contracts.HybridEdge;
-using DraviLin.Bridge.Models;
 
 namespace DraviLin.Bridge.Services;
 

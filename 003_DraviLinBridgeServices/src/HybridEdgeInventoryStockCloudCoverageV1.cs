@@ -54,7 +54,7 @@ internal static class HybridEdgeInventoryStockCloudCoverageV1
     {
         // Only Created or Replayed responses with a non-empty result body can carry a rebased
         // version.
-        if (disposition is not (HybridEdgeCommandDispatchResponseDispositionV2.Created or
+        if (disposition is not (HybridEdgeCommandDispatchResponseDispositionV2.Applied or
                 HybridEdgeCommandDispatchResponseDispositionV2.Replayed) ||
             canonicalResultJson is not { Length: > 0 } json) return null;
         try

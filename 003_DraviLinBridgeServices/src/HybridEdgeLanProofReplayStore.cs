@@ -12,7 +12,6 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.PosKernel;
-using DraviLin.PosKernel.WireContracts.V2;
 using Microsoft.Data.Sqlite;
 
 namespace DraviLin.Bridge.Services;

@@ -40,19 +40,19 @@ public sealed class HybridEdgeLanReadinessService
         return new HybridEdgeLanReadinessV1(
             State: state,
             Reason: reason,
-            GatewayState: context.Gateway.State,
+            ManagedGatewayState: context.Gateway.State,
             CloudReachable: context.Cloud.IsReachable,
-            LanAccessEnabled: context.Gateway.LanAccessEnabled && sessionMatchesLeader,
+            LanReachable: context.Gateway.LanAccessEnabled && sessionMatchesLeader,
             LeaderNodeId: context.Gateway.Leader?.NodeId,
             LeaderFencingEpoch: context.Gateway.Leader?.FencingEpoch,
             PendingCount: Math.Max(0, context.PendingCount),
             AckUncertainCount: Math.Max(0, context.AckUncertainCount),
-            LastSuccessfulCloudSyncUtc: context.Cloud.LastSuccessUtc,
-            LastLocalSyncAtUtc: context.LastCloudSyncUtc,
+            LastCloudSuccessUtc: context.Cloud.LastSuccessUtc,
+            LastCloudSyncUtc: context.LastCloudSyncUtc,
             IsReconciling: context.IsReconciling,
             QuarantineReason: Normalize(context.QuarantineReason) ?? context.Gateway.QuarantineReason,
             VersionCompatible: context.VersionCompatible,
-            ClientSession: context.PrincipalSession is null
+            Session: context.PrincipalSession is null
                 ? null
                 : new HybridEdgeLanSessionScopeV1(
                     context.PrincipalSession.UserId,

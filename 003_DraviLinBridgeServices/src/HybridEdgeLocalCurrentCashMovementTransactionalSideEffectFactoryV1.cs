@@ -629,7 +629,7 @@ internal sealed partial class HybridEdgeLocalCurrentCashMovementTransactionalSid
             input.Actor is not PosPaymentReversalLocalCurrentActor actor ||
             input.CashState is not PosPaymentLocalCurrentCashState cash ||
             input.CashClaim is null ||
-            result.KernelResult.Disposition != PosPaymentReversalDisposition.Executed ||
+            result.KernelResult.Disposition != PosPaymentReversalDisposition.Accepted ||
             result.KernelResult.ResultSha256 is null ||
             result.KernelResult.ReversalIntents.Length != 1 ||
             result.CashMovementIntent is null ||

@@ -50,6 +50,27 @@ internal sealed partial class HybridEdgeLocalCurrentOrderVerifiedSideEffectFacto
             cancellationToken).ConfigureAwait(false);
     }
 
+    /// <summary>
+    /// Order creation is re-evaluated from the verified command and generations; the result must
+    /// carry the same kernel evidence the journal verified before it becomes the order's first
+    /// local revision.
+    /// </summary>
+    private async ValueTask<IHybridEdgeCommandJournalV2TransactionalSideEffect?> CreateGenesisAsync(
+        HybridEdgeCommandJournalV2VerifiedSideEffectContext context,
+        CancellationToken cancellationToken)
+    {
+        var command = context.Command;
+        var evaluation = await _orderCreateEvaluator.EvaluateExactAsync(
+            command, context.ExactGenerations, context.OfflineLeaseBinding, cancellationToken)
+            .ConfigureAwait(false);
+        RequireSameEvidence(context.KernelEvidence, evaluation.KernelEvidence);
+        var write = LocalCurrentOrderStore.CreateGenesisWrite(
+            new LocalCurrentOrderKey(command.BusinessId, command.NodeId, command.AggregateId),
+            evaluation.KernelResult,
+            evaluation.KernelEvidence.DeterministicResultHash);
+        return _store.CreateApplyAcceptedTransactionalSideEffect(write);
+    }
+
     private static void RequireSameEvidence(
         DraviLin.Edge.Contracts.Transport.HybridEdgeCommandKernelEvidenceV2 expected,
         DraviLin.Edge.Contracts.Transport.HybridEdgeCommandKernelEvidenceV2 actual)

@@ -1165,7 +1165,7 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
         // Only immediate-collection payment types can be refunded locally. An unavailable policy
         // or a missing one also rejects the source.
         if (!policyRead.IsAvailable
-            || policyRead.Current?.PaymentTypePolicy.CollectionMode != PosPaymentCollectionMode.Immediate)
+            || policyRead.Current?.PaymentTypePolicy.CollectionMode != PosPaymentCollectionMode.ManualExternalRecord)
         {
             return null;
         }

@@ -138,7 +138,7 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
                 actor.BusinessId, actor.NodeId, actor.DeviceId, actor.UserId, request.OperationId, request.IdempotencyKey,
                 request.CreatedAtUtc!.Value, command.OrderStableSyncId, command.ExpectedOrderVersion, command.ExpectedOrderVersion,
                 command.PaymentStableSyncId, command.PaymentTypeStableSyncId, command.Amount, command.CurrencyCode, command.PaidItems,
-                command.CourierCollection is not null ? PosPaymentCreateLocalCurrentCommandKind.CourierCollection : command.CommandType == "payment.cash-created" ? PosPaymentCreateLocalCurrentCommandKind.Cash : PosPaymentCreateLocalCurrentCommandKind.Generic,
+                command.CourierCollection is not null ? PosPaymentCreateLocalCurrentCommandKind.CourierCollection : command.CommandType == "payment.cash-created" ? PosPaymentCreateLocalCurrentCommandKind.Cash : PosPaymentCreateLocalCurrentCommandKind.Manual,
                 policySnapshot.BusinessPolicy, policy, actor,
                 HasExistingPayments: existingPayments,
                 HasMaterializedGatewayAuthorization: hasGatewayAuthorization,

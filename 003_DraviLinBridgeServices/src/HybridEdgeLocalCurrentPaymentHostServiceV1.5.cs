@@ -222,17 +222,17 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
 
         var context = new PosKernelExecutionContext(
             BusinessId: actor.BusinessId,
-            TenantId: null,
+            BranchId: null,
             NodeId: actor.NodeId,
             DeviceId: actor.DeviceId,
             UserId: actor.UserId,
-            CommandSchemaVersion: "pos-payment-reversal-kernel-v2",
-            CommandType: "payment-reversed-v1",
-            SnapshotSchemaVersion: "payment-reversal-snapshot-v1",
+            EngineVersion: "pos-payment-reversal-kernel-v2",
+            ContractVersion: "payment-reversed-v1",
+            SnapshotVersion: "payment-reversal-snapshot-v1",
             OperationId: request.OperationId,
             IdempotencyKey: request.IdempotencyKey,
             CreatedAtUtc: request.CreatedAtUtc.Value,
-            BusinessPolicy: policyRead.Current.BusinessPolicy,
+            Policy: policyRead.Current.BusinessPolicy,
             UserScopeSha256: actor.UserScopeSha256,
             RoleVersion: actor.RoleVersion);
 

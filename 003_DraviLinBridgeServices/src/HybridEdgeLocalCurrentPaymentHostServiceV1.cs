@@ -221,8 +221,8 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
             userId,
             actorStableSyncId,
             authorityEpoch,
-            IsActive: true,
-            CanCapturePayment: true,
+            IsAuthenticated: true,
+            IsReversalPermissionVerified: true,
             UserScopeSha256: userScopeHash,
             RoleVersion: lease.RoleVersion!.Value);
         reason = string.Empty;
@@ -362,7 +362,7 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
             payload.OriginalPaymentResultSha256,
             payload.OriginalPaymentResultSha256,
             payload.RemainingReversibleAmount,
-            AffectsCashDrawer: true);
+            IsReceiptVerified: true);
         reason = string.Empty;
         return true;
     }

@@ -364,7 +364,7 @@ internal sealed class HybridEdgeLocalCurrentPaymentRuntimeAdapter
         // movement at all.
         var entersDrawer = PosPaymentDrawerImpact.EntersDrawer(
             input.PaymentType.AffectsCashDrawer,
-            input.CommandKind == PosPaymentCreateLocalCurrentCommandKind.CreateSplitCashAdjustmentV2);
+            input.CommandKind == PosPaymentCreateLocalCurrentCommandKind.CourierCollection);
 
         if (!entersDrawer)
         {
@@ -919,14 +919,14 @@ internal sealed class HybridEdgeLocalCurrentPaymentRuntimeAdapter
             // allocation likewise falls back to the payment's historical identity.
             var resultOperationId = allocation.SourceOperationId
                 ?? payment.SourceOperationId;
-            var resultHistoricalIdentity = allocationSourceKind == PosPaymentLocalCurrentSourceKind.HistoricalProjection
+            var resultHistoricalIdentity = allocationSourceKind == PosPaymentLocalCurrentSourceKind.Historical
                 ? allocation.HistoricalIdentity ?? historicalIdentity
                 : null;
             // Local allocations must have an operation id and no historical identity. Historical
             // ones must have a historical identity, and an operation id is optional.
-            if ((allocationSourceKind == PosPaymentLocalCurrentSourceKind.LocalOperation
+            if ((allocationSourceKind == PosPaymentLocalCurrentSourceKind.LocalAccepted
                     && (!HasCanonicalBoundedIdentity(resultOperationId, 160) || resultHistoricalIdentity is not null))
-                || (allocationSourceKind == PosPaymentLocalCurrentSourceKind.HistoricalProjection
+                || (allocationSourceKind == PosPaymentLocalCurrentSourceKind.Historical
                     && ((resultOperationId is not null && !HasCanonicalBoundedIdentity(resultOperationId, 160))
                         || !HasCanonicalBoundedIdentity(resultHistoricalIdentity, 160))))
             {
@@ -939,7 +939,7 @@ internal sealed class HybridEdgeLocalCurrentPaymentRuntimeAdapter
                 allocation.AllocationStableSyncId,
                 allocation.OrderItemStableSyncId,
                 allocation.AllocatedAmount,
-                allocationSourceKind == PosPaymentLocalCurrentSourceKind.HistoricalProjection
+                allocationSourceKind == PosPaymentLocalCurrentSourceKind.Historical
                     && allocation.AllocatedQuantity == 0m
                     ? null
                     : allocation.AllocatedQuantity,
@@ -1040,12 +1040,12 @@ internal sealed class HybridEdgeLocalCurrentPaymentRuntimeAdapter
 
             var resultOperationId = allocation.SourceOperationId
                 ?? refund.SourceOperationId;
-            var resultHistoricalIdentity = allocationSourceKind == PosPaymentLocalCurrentSourceKind.HistoricalProjection
+            var resultHistoricalIdentity = allocationSourceKind == PosPaymentLocalCurrentSourceKind.Historical
                 ? allocation.HistoricalIdentity ?? historicalIdentity
                 : null;
-            if ((allocationSourceKind == PosPaymentLocalCurrentSourceKind.LocalOperation
+            if ((allocationSourceKind == PosPaymentLocalCurrentSourceKind.LocalAccepted
                     && (!HasCanonicalBoundedIdentity(resultOperationId, 160) || resultHistoricalIdentity is not null))
-                || (allocationSourceKind == PosPaymentLocalCurrentSourceKind.HistoricalProjection
+                || (allocationSourceKind == PosPaymentLocalCurrentSourceKind.Historical
                     && ((resultOperationId is not null && !HasCanonicalBoundedIdentity(resultOperationId, 160))
                         || !HasCanonicalBoundedIdentity(resultHistoricalIdentity, 160))))
             {
@@ -1102,7 +1102,7 @@ internal sealed class HybridEdgeLocalCurrentPaymentRuntimeAdapter
     {
         if (string.Equals(value, "local-operation", StringComparison.Ordinal))
         {
-            sourceKind = PosPaymentLocalCurrentSourceKind.LocalOperation;
+            sourceKind = PosPaymentLocalCurrentSourceKind.LocalAccepted;
             return true;
         }
 
@@ -1111,7 +1111,7 @@ internal sealed class HybridEdgeLocalCurrentPaymentRuntimeAdapter
         if (LocalCurrentOrderSourceKinds.IsHistorical(value)
             && HasCanonicalBoundedIdentity(value, 160))
         {
-            sourceKind = PosPaymentLocalCurrentSourceKind.HistoricalProjection;
+            sourceKind = PosPaymentLocalCurrentSourceKind.Historical;
             return true;
         }
 
@@ -1175,23 +1175,23 @@ internal sealed class HybridEdgeLocalCurrentPaymentRuntimeAdapter
                 || proof.OccurredAtUtc == default
                 || proof.OccurredAtUtc.Offset != TimeSpan.Zero
                 || refund.RefundKind is not (
-                    PosPaymentLocalCurrentRefundKind.SaleReturn
-                    or PosPaymentLocalCurrentRefundKind.ItemReturnWithMoney))
+                    PosPaymentLocalCurrentRefundKind.Order
+                    or PosPaymentLocalCurrentRefundKind.Item))
             {
                 reason = "local-current-item-return-proof-invalid";
                 return false;
             }
 
-            var resultOperationId = sourceKind == PosPaymentLocalCurrentSourceKind.LocalOperation
+            var resultOperationId = sourceKind == PosPaymentLocalCurrentSourceKind.LocalAccepted
                 ? proof.SourceOperationId ?? refund.SourceOperationId
                 : null;
-            var resultHistoricalIdentity = sourceKind == PosPaymentLocalCurrentSourceKind.HistoricalProjection
+            var resultHistoricalIdentity = sourceKind == PosPaymentLocalCurrentSourceKind.Historical
                 ? proof.HistoricalIdentity ?? refund.HistoricalIdentity
                 : null;
-            if ((sourceKind == PosPaymentLocalCurrentSourceKind.LocalOperation
+            if ((sourceKind == PosPaymentLocalCurrentSourceKind.LocalAccepted
                     && (!HasCanonicalBoundedIdentity(resultOperationId, 160)
                         || resultHistoricalIdentity is not null))
-                || (sourceKind == PosPaymentLocalCurrentSourceKind.HistoricalProjection
+                || (sourceKind == PosPaymentLocalCurrentSourceKind.Historical
                     && ((resultOperationId is not null && !HasCanonicalBoundedIdentity(resultOperationId, 160))
                         || !HasCanonicalBoundedIdentity(resultHistoricalIdentity, 160)))
                 || (proof.ResultSha256 is not null && !IsLowercaseSha256(proof.ResultSha256)))
@@ -1274,22 +1274,22 @@ internal sealed class HybridEdgeLocalCurrentPaymentRuntimeAdapter
                 return false;
             }
 
-            var historicalCanonicalIdentity = sourceKind == PosPaymentLocalCurrentSourceKind.HistoricalProjection
+            var historicalCanonicalIdentity = sourceKind == PosPaymentLocalCurrentSourceKind.Historical
                 ? payment.HistoricalIdentity ?? payment.PaymentStableSyncId
                 : null;
-            var resultOperationId = sourceKind == PosPaymentLocalCurrentSourceKind.LocalOperation
+            var resultOperationId = sourceKind == PosPaymentLocalCurrentSourceKind.LocalAccepted
                 ? payment.SourceOperationId
                 : payment.SourceOperationId;
             // Local payments need a unique operation id, an idempotency key and a result hash, and
             // no historical identity. For historical ones, these are optional but must be well
             // formed when present.
-            if ((sourceKind == PosPaymentLocalCurrentSourceKind.LocalOperation
+            if ((sourceKind == PosPaymentLocalCurrentSourceKind.LocalAccepted
                     && (!HasCanonicalBoundedIdentity(resultOperationId, 160)
                         || !operationIds.Add(resultOperationId!)
                         || payment.HistoricalIdentity is not null
                         || !HasCanonicalIdempotencyKey(payment.IdempotencyKey)
                         || !IsLowercaseSha256(payment.ResultSha256)))
-                || (sourceKind == PosPaymentLocalCurrentSourceKind.HistoricalProjection
+                || (sourceKind == PosPaymentLocalCurrentSourceKind.Historical
                     && ((resultOperationId is not null && !HasCanonicalBoundedIdentity(resultOperationId, 160))
                         || !HasCanonicalBoundedIdentity(historicalCanonicalIdentity, 160)
                         || (payment.IdempotencyKey is not null && !HasCanonicalIdempotencyKey(payment.IdempotencyKey))
@@ -1380,19 +1380,19 @@ internal sealed class HybridEdgeLocalCurrentPaymentRuntimeAdapter
                 return false;
             }
 
-            var historicalCanonicalIdentity = sourceKind == PosPaymentLocalCurrentSourceKind.HistoricalProjection
+            var historicalCanonicalIdentity = sourceKind == PosPaymentLocalCurrentSourceKind.Historical
                 ? refund.HistoricalIdentity ?? refund.RefundStableSyncId
                 : null;
-            var resultOperationId = sourceKind == PosPaymentLocalCurrentSourceKind.LocalOperation
+            var resultOperationId = sourceKind == PosPaymentLocalCurrentSourceKind.LocalAccepted
                 ? refund.SourceOperationId
                 : refund.SourceOperationId;
-            if ((sourceKind == PosPaymentLocalCurrentSourceKind.LocalOperation
+            if ((sourceKind == PosPaymentLocalCurrentSourceKind.LocalAccepted
                     && (!HasCanonicalBoundedIdentity(resultOperationId, 160)
                         || !sourceOperationIds.Add(resultOperationId!)
                         || refund.HistoricalIdentity is not null
                         || (refund.IdempotencyKey is not null && !HasCanonicalIdempotencyKey(refund.IdempotencyKey))
                         || (refund.ResultSha256 is not null && !IsLowercaseSha256(refund.ResultSha256))))
-                || (sourceKind == PosPaymentLocalCurrentSourceKind.HistoricalProjection
+                || (sourceKind == PosPaymentLocalCurrentSourceKind.Historical
                     && ((resultOperationId is not null && !HasCanonicalBoundedIdentity(resultOperationId, 160))
                         || !HasCanonicalBoundedIdentity(historicalCanonicalIdentity, 160)
                         || (refund.IdempotencyKey is not null && !HasCanonicalIdempotencyKey(refund.IdempotencyKey))
@@ -1444,8 +1444,8 @@ internal sealed class HybridEdgeLocalCurrentPaymentRuntimeAdapter
             // Return-type refunds under qualification must have explicit allocations. These
             // refunds cannot fall back to the historical reversal binding below.
             var requiresAllocation = requireQualifiedRefundFacts
-                && refundKind is PosPaymentLocalCurrentRefundKind.SaleReturn
-                    or PosPaymentLocalCurrentRefundKind.ItemReturnWithMoney;
+                && refundKind is PosPaymentLocalCurrentRefundKind.Order
+                    or PosPaymentLocalCurrentRefundKind.Item;
             var refundAllocationSource = ResolveRefundAllocations(refund, allocationSource);
             ImmutableArray<PosPaymentLocalCurrentRefundPaymentAllocation> allocations = default;
             if (!refundAllocationSource.IsDefault && !refundAllocationSource.IsEmpty)
@@ -1521,7 +1521,7 @@ internal sealed class HybridEdgeLocalCurrentPaymentRuntimeAdapter
         out PosPaymentLocalCurrentRefundPaymentAllocation allocation)
     {
         allocation = null!;
-        if (sourceKind != PosPaymentLocalCurrentSourceKind.HistoricalProjection
+        if (sourceKind != PosPaymentLocalCurrentSourceKind.Historical
             || refundKind != PosPaymentLocalCurrentRefundKind.Reversal
             || historicalIdentity is null
             || payment is null
@@ -1540,7 +1540,7 @@ internal sealed class HybridEdgeLocalCurrentPaymentRuntimeAdapter
             refund.OccurredAtUtc,
             null,
             historicalIdentity,
-            PosPaymentLocalCurrentSourceKind.HistoricalProjection);
+            PosPaymentLocalCurrentSourceKind.Historical);
         return true;
     }
 

@@ -10,7 +10,8 @@ internal sealed record LocalCurrentOrderHistoricalRefundBinding(
     string SourceOperationId,
     string OriginalPaymentSourceOperationId,
     string? IdempotencyKey = null,
-    string? OriginalPaymentHistoricalIdentity = null);
+    string? OriginalPaymentHistoricalIdentity = null,
+    bool AdmittedByCurrentBounded = false);
 
 internal static class HybridEdgeLocalCurrentRefundOverlayBinderV1
 {

@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using DraviLin.PosKernel.Data;
 
 namespace DraviLin.Bridge.Services;
 

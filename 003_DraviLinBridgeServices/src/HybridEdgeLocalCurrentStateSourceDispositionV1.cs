@@ -8,5 +8,10 @@ enum HybridEdgeLocalCurrentStateSourceDispositionV1
     VerifiedCurrentState,
     Missing,
     Incomplete,
-    MigrationPending
+    MigrationPending,
+    // Names the callers use for the same dispositions.
+    Complete = VerifiedCurrentState,
+    CompleteAndUnchanged = VerifiedCurrentState,
+    CarriesAuthoritativeFacts = VerifiedCurrentState,
+    Unavailable = Missing,
 }

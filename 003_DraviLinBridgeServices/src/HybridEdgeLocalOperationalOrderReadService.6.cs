@@ -152,7 +152,7 @@ internal sealed partial class HybridEdgeLocalOperationalOrderReadService
                     cancellationToken: cancellationToken).ConfigureAwait(false);
             // A payment type with no current policy is left out of the set.
             if (policy.Current?.PaymentTypePolicy.RequiredValueLedgerKind ==
-                PosPaymentValueLedgerKind.PrepaidVoucher)
+                PosPaymentValueLedgerKind.GiftCard)
             {
                 enforcedPaymentTypeIds.Add(paymentTypeId);
             }

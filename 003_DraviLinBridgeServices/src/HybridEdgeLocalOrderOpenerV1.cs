@@ -1,6 +1,4 @@
 using System.Text.Json.Nodes;
-using DraviLin.Data;
-using DraviLin.Data.Services;
 using Microsoft.Data.Sqlite;
 
 

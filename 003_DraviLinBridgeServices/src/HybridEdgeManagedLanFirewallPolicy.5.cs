@@ -7,7 +7,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Threading;
-using DraviLin.Bridge.Models;
 using Management = System.Management;
 using Microsoft.Extensions.Logging;
 using Diagnostics = System.Diagnostics;

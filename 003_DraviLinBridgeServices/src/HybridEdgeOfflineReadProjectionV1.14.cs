@@ -447,7 +447,7 @@ internal sealed partial class HybridEdgeOfflineReadProjectionV1
         foreach (var item in snapshot.Items.Where(item => !item.IsCanceled))
         {
             var projected = BuildWorkflowItemCore(snapshot, item, tableId, null, kitchen, notes, kitchen && HasTrustedKitchenSnapshot ? TrustedKitchenSnapshotSha256 : null, !kitchen && snapshot.OrderType != "Delivery" ? HybridEdgePosDeliveryLifecycleKernelEvidenceEvaluatorV2.ComputeCanonicalOrderSnapshotHash(snapshot, _businessId) : null);
-            var existingItem = matches.FirstOrDefault(row => StringValue(row, "syncId") == item.ItemStableSyncId);
+            var existingItem = matches.FirstOrDefault(row => StringValue(row, "syncId") == item.OrderItemStableSyncId);
             if (existingItem is not null)
             {
                 // Server-assigned identity and menu fields are kept from the row being replaced.

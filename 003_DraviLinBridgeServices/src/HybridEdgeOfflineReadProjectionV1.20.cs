@@ -87,8 +87,8 @@ internal sealed partial class HybridEdgeOfflineReadProjectionV1
         {
             var kind = source.StockKind switch
             {
-                PurchaseStockKind.Item => PosInventoryItemKind.Item,
-                PurchaseStockKind.Good => PosInventoryItemKind.Good,
+                PurchaseStockKind.Ingredient => PosInventoryItemKind.Ingredient,
+                PurchaseStockKind.Product => PosInventoryItemKind.Product,
                 PurchaseStockKind.ProductVariant => PosInventoryItemKind.ProductVariant,
                 _ => throw InvalidOverlay(),
             };
@@ -157,7 +157,7 @@ internal sealed partial class HybridEdgeOfflineReadProjectionV1
             {
                 // Items store cost as costPerUnit, while goods and variants use costPrice. The
                 // value is rounded to two decimals away from zero, so 1.005 becomes 1.01.
-                target[source.StockKind == PurchaseStockKind.Item
+                target[source.StockKind == PurchaseStockKind.Ingredient
                     ? "costPerUnit"
                     : "costPrice"] = decimal.Round(
                         source.UnitCost,
@@ -253,7 +253,7 @@ internal sealed partial class HybridEdgeOfflineReadProjectionV1
         // service line fails the lookup below.
         var balances = existing?.Balances.ToDictionary(balance => balance.LineId)
             ?? overlay.Document.Calculation.Lines
-                .Where(line => line.StockKind != PurchaseStockKind.Service)
+                .Where(line => line.StockKind != PurchaseStockKind.NonStock)
                 .ToDictionary(
                     line => line.Id,
                     line => new PurchaseDocumentReceiptBalance(
@@ -292,7 +292,7 @@ internal sealed partial class HybridEdgeOfflineReadProjectionV1
         var state = new PurchaseDocumentState(
             overlay.DocumentId,
             overlay.PreviousRevision + 1L,
-            calculation.Status,
+            overlay.Calculation.Status,
             PurchaseDocumentIdentity.GetDocumentKey(
                 catalog.BusinessId,
                 overlay.Document.SupplierId,
@@ -365,7 +365,7 @@ internal sealed partial class HybridEdgeOfflineReadProjectionV1
                 || source["hasRecipe"]?.GetValue<bool>() == true
                 || (kind == PurchaseStockKind.ProductVariant
                     && source["usesProductStock"]?.GetValue<bool>() != false)
-                || (kind == PurchaseStockKind.Good
+                || (kind == PurchaseStockKind.Product
                     && source["hasVariants"]?.GetValue<bool>() == true
                     && source["hasSharedVariantStock"]?.GetValue<bool>() != true))
             {
@@ -396,7 +396,7 @@ internal sealed partial class HybridEdgeOfflineReadProjectionV1
             }
             // Values are cloned because a JsonNode can have only one parent.
             source["stockQuantity"] = target["stockQuantity"]?.DeepClone();
-            source["unitCost"] = target[kind == PurchaseStockKind.Item
+            source["unitCost"] = target[kind == PurchaseStockKind.Ingredient
                 ? "costPerUnit"
                 : "costPrice"]?.DeepClone();
         }

@@ -395,7 +395,7 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
         // Only acked or replayed responses for this same operation and resulting version carry a
         // usable canonical result.
         if (response.Disposition is not (
-                HybridEdgeCommandDispatchResponseDispositionV2.Acked or
+                HybridEdgeCommandDispatchResponseDispositionV2.Applied or
                 HybridEdgeCommandDispatchResponseDispositionV2.Replayed) ||
             !string.Equals(
                 response.OperationId,

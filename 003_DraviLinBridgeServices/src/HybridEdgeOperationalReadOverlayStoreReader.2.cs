@@ -8,7 +8,6 @@ using DraviLin.Edge.Contracts.Transport;
 using DraviLin.Bridge.Services.Pairing;
 using DraviLin.PosKernel;
 using DraviLin.PosKernel.EdgeAdapter;
-using DraviLin.Shared.Security;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Hosting;
 using Serilog;
@@ -450,7 +449,7 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
         // The refund root needs the order from the signed floor itself. An empty, failed or
         // missing order-details section leaves nothing to compare against.
         if (floorPayload.OrderDetails.State
-                != PosBundleSectionStateV1.SuccessfulNonEmpty
+                != PosBundleSectionStateV1.Available
             || floorPayload.OrderDetails.Data is null)
         {
             throw InvalidCurrentLocalOverlay();

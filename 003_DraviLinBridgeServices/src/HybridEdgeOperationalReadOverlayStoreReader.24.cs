@@ -117,7 +117,7 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
                     }
                     var operationVersions = package.Operations
                         .Where(operation => string.Equals(
-                            operation.OrderStableSyncId,
+                            operation.PrimaryAggregateId,
                             orderStableSyncId,
                             StringComparison.Ordinal))
                         .Select(operation => operation.ResultingPrimaryAggregateVersion)

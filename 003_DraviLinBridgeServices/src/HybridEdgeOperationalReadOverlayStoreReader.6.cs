@@ -355,8 +355,8 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
             // The stored command and the verified response must both agree with the overlay entry
             // on type, operation id and version step. Any mismatch rejects the overlay instead of
             // skipping the entry.
-            if (!(response.Disposition is HybridEdgeCommandDispatchResponseDispositionV2.Success or
-                    HybridEdgeCommandDispatchResponseDispositionV2.IdempotentSuccess) ||
+            if (!(response.Disposition is HybridEdgeCommandDispatchResponseDispositionV2.Applied or
+                    HybridEdgeCommandDispatchResponseDispositionV2.Replayed) ||
                 !string.Equals(command.CommandType, primaryEntry.CommandType, StringComparison.Ordinal) ||
                 command.ExpectedAggregateVersion != primaryEntry.PreviousAggregateVersion ||
                 !string.Equals(command.OperationId, primaryEntry.OperationId, StringComparison.Ordinal) ||

@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
 using DraviLin.Edge.Contracts.Observability;
-using DraviLin.Edge.Contracts.Security;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.Edge.Contracts.Transitions;
 using DraviLin.PosKernel;

@@ -350,7 +350,7 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
                     scope.RoleVersion);
                 if (payload.OrderDetails is not
                     {
-                        State: PosBundleSectionStateV1.VerifiedDataBearing,
+                        State: PosBundleSectionStateV1.Available,
                         Data: { } orderDetails
                     })
                 {

@@ -79,7 +79,7 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
                     payloadBytes, businessId, scope.UserScopeSha256, scope.RoleVersion);
                 // The order-details section may be absent or unset in a valid payload; in that
                 // case no order state can be derived.
-                if (floor.OrderDetails.State != PosBundleSectionStateV1.Present ||
+                if (floor.OrderDetails.State != PosBundleSectionStateV1.Available ||
                     floor.OrderDetails.Data is null)
                     return ImmutableDictionary<string, HybridEdgeCurrentOrderStateV1>.Empty
                         .WithComparers(StringComparer.Ordinal);
@@ -169,7 +169,7 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
         ArgumentNullException.ThrowIfNull(customerContacts);
         // The contacts section may be absent or unset in a valid payload; then no financial base
         // is produced and the order is still returned with a null base.
-        if (customerContacts.State != PosBundleSectionStateV1.Present ||
+        if (customerContacts.State != PosBundleSectionStateV1.Available ||
             customerContacts.Data is not { } contacts)
         {
             return null;
@@ -192,7 +192,7 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
         ArgumentNullException.ThrowIfNull(floor);
         if (floor.OrderDetails is not
             {
-                State: PosBundleSectionStateV1.Present,
+                State: PosBundleSectionStateV1.Available,
                 Data: { } orderDetails
             })
         {
@@ -223,7 +223,7 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
         ArgumentNullException.ThrowIfNull(floor);
         if (floor.OrderDetails is not
             {
-                State: PosBundleSectionStateV1.Present,
+                State: PosBundleSectionStateV1.Available,
                 Data: { } orderDetails
             })
         {
@@ -254,7 +254,7 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
         ArgumentNullException.ThrowIfNull(floor);
         if (floor.OrderDetails is not
             {
-                State: PosBundleSectionStateV1.Present,
+                State: PosBundleSectionStateV1.Available,
                 Data: { } orderDetails
             })
         {
@@ -286,7 +286,7 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
         ArgumentNullException.ThrowIfNull(floor);
         if (floor.OrderDetails is not
             {
-                State: PosBundleSectionStateV1.Present,
+                State: PosBundleSectionStateV1.Available,
                 Data: { } orderDetails
             })
         {

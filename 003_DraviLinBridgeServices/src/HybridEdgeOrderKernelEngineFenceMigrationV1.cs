@@ -182,7 +182,7 @@ internal static class HybridEdgeOrderKernelEngineFenceMigrationV1
                 transaction,
                 CurrentFenceDescriptors,
                 cancellationToken,
-                useFrozenGenericBundlePinOrdinals: false)
+                allowLocalCurrentSource: false)
             .ConfigureAwait(false);
         await using (var marker = connection.CreateCommand())
         {
@@ -489,24 +489,24 @@ internal static class HybridEdgeOrderKernelEngineFenceMigrationV1
                 "pos-payment-open-orders-v1",
                 "pos-cash-shift-lifecycle-snapshot-v1",
             ], new HybridEdgeCommandJournalV2PaymentReversalDescriptorFenceMigration.ExactProtectedPin(
-                CommandContractVersion: 5,
-                ProfileVersion: "pos-cash-register-fence-v2")),
+                Ordinal: 5,
+                BundleType: "pos-cash-register-fence-v2")),
             new("payment.reversed", [1], "pos-payment-reversal-kernel-v2", [
                 "pos-bootstrap-v1",
                 "pos-payment-policy-v1",
                 "pos-payment-reversal-targets-v2",
                 "pos-cash-shift-lifecycle-snapshot-v1",
             ], new HybridEdgeCommandJournalV2PaymentReversalDescriptorFenceMigration.ExactProtectedPin(
-                CommandContractVersion: 4,
-                ProfileVersion: "pos-cash-register-fence-v2")),
+                Ordinal: 4,
+                BundleType: "pos-cash-register-fence-v2")),
             new("payment.refunded", [1], "pos-payment-refund-kernel-v1", [
                 "pos-bootstrap-v1",
                 "pos-payment-policy-v1",
                 "pos-payment-reversal-targets-v2",
                 "pos-cash-shift-lifecycle-snapshot-v1",
             ], new HybridEdgeCommandJournalV2PaymentReversalDescriptorFenceMigration.ExactProtectedPin(
-                CommandContractVersion: 4,
-                ProfileVersion: "pos-cash-register-fence-v2")),
+                Ordinal: 4,
+                BundleType: "pos-cash-register-fence-v2")),
             new("order.refunded", [1], "pos-order-refund-kernel-v1", [
                 "pos-bootstrap-v1",
                 "pos-floor-v2",

@@ -319,4 +319,54 @@ internal static partial class HybridEdgeOwnLocalCurrentPaymentFoldReaderV1
                 transportState, resultSha256, kind, stopReason, createResult,
                 reversalResult, appliedAtExactly);
     }
+
+    /// <summary>
+    /// An acked row counts as applied only when its stored acknowledgement names this exact
+    /// operation, receipt, sequence, version and result, and carries Cloud's verified applied or
+    /// replayed evidence for the stored payment.
+    /// </summary>
+    private static bool IsAppliedAtExactly(
+        SqliteDataReader reader,
+        string operationId,
+        string idempotencyKey,
+        string receiptId,
+        long localSequence,
+        int businessId,
+        string nodeId,
+        string orderStableSyncId,
+        long previousVersion,
+        string resultSha256,
+        byte[] sourcePayload,
+        byte[] stored)
+    {
+        if (Enumerable.Range(11, 4).Any(reader.IsDBNull))
+            return false;
+        var responseBytes = (byte[])reader.GetValue(11);
+        try
+        {
+            var response = HybridEdgeLocalCurrentPaymentIngestResponseV1.Parse(responseBytes);
+            return response.OperationId == operationId &&
+                response.IdempotencyKey == idempotencyKey &&
+                response.LocalReceiptId == receiptId &&
+                response.LocalSequence == localSequence &&
+                response.ExpectedOrderRevision == previousVersion &&
+                response.ResultSha256 == resultSha256 &&
+                HybridEdgeLocalCurrentPaymentCloudSenderV1.HasVerifiedCloudAppliedOrReplayedEvidence(
+                    new HybridEdgeLocalCurrentPaymentDispatchClaimV1(
+                        operationId, idempotencyKey, receiptId, localSequence, businessId, nodeId,
+                        reader.GetString(12), reader.GetString(13), reader.GetInt32(14),
+                        orderStableSyncId, previousVersion, resultSha256, sourcePayload,
+                        string.Empty, string.Empty, string.Empty, stored),
+                    response);
+        }
+        catch (Exception exception) when (exception is InvalidDataException or JsonException or
+            FormatException or ArgumentException or InvalidOperationException)
+        {
+            return false;
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(responseBytes);
+        }
+    }
 }

@@ -7,5 +7,8 @@ enum HybridEdgeOwnLocalCurrentPaymentKindV1
 {
     Create,
     Reversal,
-    Stop
+    Stop,
+    // A create or reversal row that is ready to fold.
+    ApplyReady = Create,
+    ReversalApplyReady = Reversal,
 }

@@ -135,10 +135,10 @@ internal sealed class HybridEdgePosCashMovementKernelEvidenceEvaluatorV2
             connection,
             transaction,
             isExisting: false).ConfigureAwait(false);
-        if (exact.KernelResult.Disposition != PosCashMovementDisposition.Applied)
+        if (exact.KernelResult.Disposition != PosCashMovementDisposition.Accepted)
         {
             throw new HybridEdgeCurrentCommandRejectedException(
-                exact.KernelResult.Disposition == PosCashMovementDisposition.ConflictRequiresReview,
+                exact.KernelResult.Disposition == PosCashMovementDisposition.RequiresOnline,
                 HybridEdgePosCashMovementCommandIntakeServiceV2
                     .MapKernelDisposition(exact.KernelResult.Disposition));
         }
@@ -217,7 +217,7 @@ internal sealed class HybridEdgePosCashMovementKernelEvidenceEvaluatorV2
             isExisting).ConfigureAwait(false);
         // Only an Applied disposition produces evidence; every other disposition, including review
         // conflicts, is reported as missing evidence here.
-        if (exact.KernelResult.Disposition != PosCashMovementDisposition.Applied)
+        if (exact.KernelResult.Disposition != PosCashMovementDisposition.Accepted)
         {
             throw InvalidEvidence();
         }

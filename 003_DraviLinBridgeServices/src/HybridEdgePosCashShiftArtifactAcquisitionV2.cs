@@ -183,7 +183,7 @@ internal sealed class HybridEdgePosCashShiftArtifactAcquisitionServiceV2
                 pins.Add(new HybridEdgeCommandDispatchBundlePinV2(
                     bundleType,
                     checked((int)request.BusinessId),
-                    cloudBusinessLicenseId: null,
+                    branchId: null,
                     request.UserScopeSha256,
                     request.RoleVersion,
                     nodeId,

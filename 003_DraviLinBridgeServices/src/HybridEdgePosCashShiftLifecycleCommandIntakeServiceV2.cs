@@ -218,8 +218,8 @@ internal sealed partial class HybridEdgePosCashShiftLifecycleCommandIntakeServic
     internal static string? MapKernelDisposition(PosCashShiftLifecycleDisposition disposition) =>
         disposition switch
         {
-            PosCashShiftLifecycleDisposition.Committed => null,
-            PosCashShiftLifecycleDisposition.ProcessorRejected => "edge_pos_cash_shift_kernel_rejected",
+            PosCashShiftLifecycleDisposition.Accepted => null,
+            PosCashShiftLifecycleDisposition.Rejected => "edge_pos_cash_shift_kernel_rejected",
             PosCashShiftLifecycleDisposition.RequiresOnline => "edge_pos_cash_shift_requires_online",
             _ => "edge_pos_cash_shift_kernel_rejected"
         };

@@ -553,7 +553,7 @@ internal sealed class HybridEdgePosCommandKernelEvidenceEvaluatorV2
                 offlineLeaseBinding, cancellationToken).ConfigureAwait(false);
             // Only an Executed disposition is accepted. Any other kernel outcome for the refund is
             // refused here, even though an evaluation object was returned.
-            if (evaluation.Runtime.KernelResult.Disposition != PosOrderRefundOperationalDisposition.Executed)
+            if (evaluation.Runtime.KernelResult.Disposition != PosOrderRefundOperationalDisposition.Accepted)
                 throw new InvalidDataException(
                     "The current order-refund shared kernel rejected the command.");
             return evaluation.Evidence;

@@ -113,7 +113,7 @@ internal sealed partial class HybridEdgePosDeliveryLifecycleKernelEvidenceEvalua
         if (evaluation.KernelResult.Disposition != PosDeliveryLifecycleDisposition.Accepted)
         {
             throw new HybridEdgeCurrentCommandRejectedException(
-                evaluation.KernelResult.Disposition == PosDeliveryLifecycleDisposition.StaleRejected,
+                evaluation.KernelResult.Disposition == PosDeliveryLifecycleDisposition.RequiresOnline,
                 evaluation.KernelResult.RejectionCode);
         }
 
@@ -676,7 +676,7 @@ internal sealed partial class HybridEdgePosDeliveryLifecycleKernelEvidenceEvalua
             command.UserId,
             bootstrap.UserScopeSha256,
             bootstrap.RoleVersion,
-            canManageDelivery: bootstrap.IsBusinessOwner ||
+            CanManageDelivery: bootstrap.IsBusinessOwner ||
                 bootstrap.GrantedPermissions.Contains("CanManageDelivery", StringComparer.Ordinal));
         var orderSnapshot = new PosDeliveryOrderSnapshot(
             snapshotHash,
@@ -751,7 +751,7 @@ internal sealed partial class HybridEdgePosDeliveryLifecycleKernelEvidenceEvalua
             command.UserId,
             bootstrap.UserScopeSha256,
             bootstrap.RoleVersion,
-            canManageDelivery: bootstrap.IsBusinessOwner ||
+            CanManageDelivery: bootstrap.IsBusinessOwner ||
                 bootstrap.GrantedPermissions.Contains("CanManageDelivery", StringComparer.Ordinal));
         var orderSnapshot = new PosDeliveryOrderSnapshot(
             snapshotHash,

@@ -6,7 +6,6 @@ using System.Text.Json;
 using DraviLin.Edge.Contracts;
 using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Transport;
-using DraviLin.PosKernel.Commands;
 
 namespace DraviLin.Bridge.Services;
 

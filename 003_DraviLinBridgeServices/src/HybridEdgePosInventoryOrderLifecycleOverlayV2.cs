@@ -101,7 +101,7 @@ internal sealed record HybridEdgePosInventoryOrderLifecycleOverlayV2(
         ArgumentNullException.ThrowIfNull(result);
         // Only a fresh committed result becomes a record; duplicates, other dispositions and
         // results without hashes or reservation are rejected.
-        if (result.Disposition != PosInventoryOrderLifecycleDispositionV2.ReturnedCommit
+        if (result.Disposition != PosInventoryOrderLifecycleDispositionV2.Accepted
             || result.IsDuplicate
             || result.ResultingReservation is null
             || result.CommandSha256 is null
@@ -289,7 +289,7 @@ internal sealed record HybridEdgePosInventoryOrderLifecycleOverlayV2(
             && !value.ComponentDeltas.IsDefault
             && !value.Warnings.IsDefault
             && (value.AuthorityReceiptSha256 is null || Sha(value.AuthorityReceiptSha256))
-            && (action == PosInventoryOrderLifecycleActionV2.Finalize
+            && (action == PosInventoryOrderLifecycleActionV2.RecordAuthorizedWaste
                 || value.AuthorityReceiptSha256 is null)
             && reservation.Components
                 .Select(component => component.ComponentKeySha256)

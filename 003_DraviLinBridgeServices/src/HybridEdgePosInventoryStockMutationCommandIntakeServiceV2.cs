@@ -122,7 +122,7 @@ internal sealed partial class HybridEdgePosInventoryStockMutationCommandIntakeSe
     /// Accepted maps to null, meaning no rejection. Structural rejection and any unlisted
     /// disposition both map to the generic kernel-rejected reason.
     /// </summary>
-    internal static string? MapKernelDisposition(PosInventoryStockDisposition disposition) => disposition switch { PosInventoryStockDisposition.Accepted => null, PosInventoryStockDisposition.RequiresOnlineAuthority => HybridEdgePosInventoryStockMutationIntakeResultV2.RequiresOnlineReason, PosInventoryStockDisposition.StructurallyRejected => HybridEdgePosInventoryStockMutationIntakeResultV2.KernelRejectedReason, _ => HybridEdgePosInventoryStockMutationIntakeResultV2.KernelRejectedReason };
+    internal static string? MapKernelDisposition(PosInventoryStockDisposition disposition) => disposition switch { PosInventoryStockDisposition.Accepted => null, PosInventoryStockDisposition.RequiresOnline => HybridEdgePosInventoryStockMutationIntakeResultV2.RequiresOnlineReason, PosInventoryStockDisposition.Rejected => HybridEdgePosInventoryStockMutationIntakeResultV2.KernelRejectedReason, _ => HybridEdgePosInventoryStockMutationIntakeResultV2.KernelRejectedReason };
     /// <summary>
     /// An exact duplicate is reported as accepted with its original receipt, but only a fresh
     /// insert wakes the dispatcher. Either outcome still needs a non-empty receipt and a positive

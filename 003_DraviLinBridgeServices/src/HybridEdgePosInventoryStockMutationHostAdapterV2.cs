@@ -4,7 +4,6 @@ namespace DraviLin.Bridge.Services;
 
 using DraviLin.Bridge.Persistence;
 using DraviLin.Edge.Contracts.Bundles;
-using DraviLin.Edge.Contracts.Cryptography;
 using DraviLin.Edge.Contracts.Identity;
 using DraviLin.Edge.Contracts.Protection;
 using DraviLin.Edge.Contracts.Transport;
@@ -162,7 +161,7 @@ internal static class HybridEdgePosInventoryStockMutationCommandParserV2
             payload.NegativeStockPolicy == nameof(
                     PosInventoryNegativeStockPolicy.ClampToZero)
                 ? PosInventoryNegativeStockPolicy.ClampToZero
-                : PosInventoryNegativeStockPolicy.RejectIfResultWouldBeNegative,
+                : PosInventoryNegativeStockPolicy.Reject,
             payload.ParentProductStableSyncId);
     }
 

@@ -49,7 +49,7 @@ internal sealed class HybridEdgePosInventoryStockMutationKernelEvidenceEvaluator
             throw;
         }
 
-        if (evaluation.KernelResult.Disposition != PosInventoryStockDisposition.Applied)
+        if (evaluation.KernelResult.Disposition != PosInventoryStockDisposition.Accepted)
         {
             await RefuseAsBeforeTheLiftAsync(
                 connection,
@@ -58,7 +58,7 @@ internal sealed class HybridEdgePosInventoryStockMutationKernelEvidenceEvaluator
                 generations,
                 cancellationToken).ConfigureAwait(false);
             throw new HybridEdgeCurrentCommandRejectedException(
-                evaluation.KernelResult.Disposition == PosInventoryStockDisposition.Blocked,
+                evaluation.KernelResult.Disposition == PosInventoryStockDisposition.RequiresOnline,
                 HybridEdgePosInventoryStockMutationCommandIntakeServiceV2.MapKernelDisposition(
                     evaluation.KernelResult.Disposition));
         }
@@ -175,7 +175,7 @@ internal sealed class HybridEdgePosInventoryStockMutationKernelEvidenceEvaluator
         var result = await EvaluateExactAsync(
             command, exactGenerations, offlineLeaseBinding, cancellationToken)
             .ConfigureAwait(false);
-        if (result.KernelResult.Disposition != PosInventoryStockDisposition.Applied)
+        if (result.KernelResult.Disposition != PosInventoryStockDisposition.Accepted)
         {
             throw InvalidEvidence();
         }
@@ -488,7 +488,7 @@ internal sealed class HybridEdgePosInventoryStockMutationKernelEvidenceEvaluator
     {
         var result = await EvaluateExactAsync(
             command, generations, lease, cancellationToken, connection, transaction).ConfigureAwait(false);
-        if (result.KernelResult.Disposition != PosInventoryStockDisposition.Applied)
+        if (result.KernelResult.Disposition != PosInventoryStockDisposition.Accepted)
         {
             throw InvalidEvidence();
         }
@@ -731,7 +731,7 @@ internal sealed class HybridEdgePosInventoryStockMutationKernelEvidenceEvaluator
         // signed CurrentQuantity, and the delta is zero. Its evidence hashes are the ones stored
         // with the replay, not freshly computed ones.
         var result = new PosInventoryStockMutationResult(
-            PosInventoryStockDisposition.Applied,
+            PosInventoryStockDisposition.Accepted,
             null,
             null,
             replay.CommandPayloadSha256,

@@ -47,7 +47,7 @@ internal sealed record HybridEdgePosInventoryStockMutationOverlayV2(
         PosInventoryStockMutationResult result = evaluation.KernelResult;
         // Only a successful, non-duplicate result with a resulting item, a result hash and an item
         // id can become an overlay. Its version must advance by exactly one, for example 7 to 8.
-        if (result.Disposition != PosInventoryStockDisposition.Success
+        if (result.Disposition != PosInventoryStockDisposition.Accepted
             || result.IsDuplicate
             || result.ResultingItem is null
             || result.ResultSha256 is null

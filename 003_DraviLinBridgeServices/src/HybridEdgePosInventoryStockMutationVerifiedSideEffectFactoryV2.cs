@@ -86,7 +86,7 @@ internal sealed class HybridEdgePosInventoryStockMutationVerifiedSideEffectFacto
         // Any mismatch or a non-success disposition rejects the command instead of skipping it.
         if (!FixedSha(kernelEvidence.KernelCanonicalInputHash, evaluation.Evidence.KernelCanonicalInputHash)
             || !FixedSha(kernelEvidence.DeterministicResultHash, evaluation.Evidence.DeterministicResultHash)
-            || result.Disposition != PosInventoryStockDisposition.Success) {
+            || result.Disposition != PosInventoryStockDisposition.Accepted) {
             throw new InvalidDataException("The inventory overlay evidence does not match the journal.");
         }
         // A duplicate or an unchanged item version writes no overlay. Create would reject both

@@ -100,7 +100,7 @@ internal sealed class HybridEdgePosKitchenItemWorkflowKernelEvidenceEvaluatorV2
         {
             throw new HybridEdgeCurrentCommandRejectedException(
                 evaluation.KernelResult.Disposition
-                    == PosKitchenItemWorkflowDisposition.NoOp,
+                    == PosKitchenItemWorkflowDisposition.RequiresOnline,
                 evaluation.KernelResult.RejectionCode);
         }
 
@@ -635,7 +635,7 @@ internal sealed class HybridEdgePosKitchenItemWorkflowKernelEvidenceEvaluatorV2
         string orderStableSyncId)
     {
         // A missing or non-data order-details section is an error, not "no courier".
-        if (floor.OrderDetails.State != PosBundleSectionStateV1.Data
+        if (floor.OrderDetails.State != PosBundleSectionStateV1.Available
             || floor.OrderDetails.Data is null)
         {
             throw InvalidEvidence();
@@ -775,7 +775,7 @@ internal sealed class HybridEdgePosKitchenItemWorkflowKernelEvidenceEvaluatorV2
             payload.ExpectedKitchenSnapshotSha256,
             payload.Action == "MarkReady"
                 ? PosKitchenItemWorkflowAction.MarkReady
-                : PosKitchenItemWorkflowAction.MarkOutForDelivery,
+                : PosKitchenItemWorkflowAction.UndoReady,
             payload.Items
                 .Select(item => new PosKitchenItemWorkflowLineCommand(
                     item.OrderItemSyncId,

@@ -55,7 +55,7 @@ internal sealed record HybridEdgePosKitchenItemWorkflowOverlayV2(
         var result = evaluation.KernelResult;
         // Only a completed result with an order, an order id and a result SHA can become a durable
         // fact; anything else is rejected before construction.
-        if (result.Disposition != PosKitchenItemWorkflowDisposition.Completed ||
+        if (result.Disposition != PosKitchenItemWorkflowDisposition.Accepted ||
             result.ResultingOrder is null ||
             result.OrderStableSyncId is null ||
             result.ResultSha256 is null)

@@ -106,7 +106,7 @@ internal sealed class HybridEdgePosKitchenItemWorkflowVerifiedSideEffectFactoryV
         // evaluation exactly, so a command whose recomputed result drifted from what the journal
         // recorded fails rather than producing overlays.
         if (exact.KernelResult.Disposition !=
-                DraviLin.PosKernel.PosKitchenItemWorkflowDisposition.Changed ||
+                DraviLin.PosKernel.PosKitchenItemWorkflowDisposition.Accepted ||
             !FixedSha(kernelEvidence.KernelCanonicalInputHash, exact.Evidence.KernelCanonicalInputHash) ||
             !FixedSha(kernelEvidence.DeterministicResultHash, exact.Evidence.DeterministicResultHash))
         {

@@ -152,7 +152,7 @@ internal sealed class HybridEdgePosKitchenLinkedInventoryLifecycleMaterializerV2
         // Only a freshly created or replayed MarkReady may link stock. Any other action or
         // disposition here means the caller routed the wrong command.
         if (kitchenPayload.Action != "MarkReady" ||
-            kitchenResult.Disposition != PosKitchenItemWorkflowDisposition.CreatedOrReplayed ||
+            kitchenResult.Disposition != PosKitchenItemWorkflowDisposition.Accepted ||
             kitchenResult.ItemTransitions.Length > MaximumLinkedLifecycleCount)
             throw Invalid();
         // Kitchen row transitions are definitive. Order.Status/Version can move or
@@ -294,7 +294,7 @@ internal sealed class HybridEdgePosKitchenLinkedInventoryLifecycleMaterializerV2
         // is accepted. The connection and transaction pairing rule matches the kitchen path.
         if (parentCommand.CommandType != "delivery.lifecycle" ||
             parentCommand.CommandContractVersion != 2 ||
-            result.Disposition != PosDeliveryLifecycleDisposition.CreatedOrReplayed ||
+            result.Disposition != PosDeliveryLifecycleDisposition.Accepted ||
             order.OrderStableSyncId != parentCommand.AggregateId ||
             order.Version != result.PreviousOrderVersion ||
             (connection is null) != (transaction is null) ||
@@ -401,7 +401,7 @@ internal sealed class HybridEdgePosKitchenLinkedInventoryLifecycleMaterializerV2
         // A missing catalog means the evaluation carried no inventory authority, and this is
         // reported as a skip.
         if (evaluation.InventoryCatalog is null ||
-            evaluation.Result.Disposition != PosOrderOperationalStateDisposition.CreatedOrReplayed)
+            evaluation.Result.Disposition != PosOrderOperationalStateDisposition.Accepted)
             throw Invalid();
 
         // Only item status transitions that consume stock are linked.
@@ -509,14 +509,14 @@ internal sealed class HybridEdgePosKitchenLinkedInventoryLifecycleMaterializerV2
         var request = new PosInventoryOrderLifecycleCommandV2(
             OrderStableSyncId: evaluation.InputOrder.OrderStableSyncId,
             OrderItemStableSyncId: item.OrderItemStableSyncId,
-            DesiredOrderItemVersion: localHead.Overlay.ResultingLifecycleVersion,
+            ExpectedOrderItemLifecycleVersion: localHead.Overlay.ResultingLifecycleVersion,
             Action: PosInventoryOrderLifecycleActionV2.Consume,
             ProductStableSyncId: item.ProductStableSyncId,
             VariantStableSyncId: item.VariantStableSyncId,
             SelectedOptionStableSyncIds: optionIds,
             DesiredOrderItemQuantity: item.Quantity,
-            ConsumedQuantity: item.Quantity,
-            ContributionScopeSha256: new string('0', 64));
+            TransitionOrderItemQuantity: item.Quantity,
+            ExpectedCatalogRevisionSha256: new string('0', 64));
         var catalog = PosInventoryOrderLifecycleRuntimeAdapterV2.SelectCatalogSnapshot(evaluation.InventoryCatalog, request, localHead.Overlay.Catalog);
         var availability = PosInventoryOrderLifecycleRuntimeAdapterV2.MaterializeCatalogAvailability(
             evaluation.InventoryCatalog, catalog, localHead.Overlay.Reservation, effectiveAvailability, localHead.Overlay.CatalogAvailability);
@@ -556,7 +556,7 @@ internal sealed class HybridEdgePosKitchenLinkedInventoryLifecycleMaterializerV2
         // The child must create a new reservation exactly one version above the head. The checked
         // addition throws OverflowException at long.MaxValue, which BindOrSkipAsync does not
         // catch.
-        if (result.Disposition != PosInventoryOrderLifecycleDispositionV2.ReservationCreated ||
+        if (result.Disposition != PosInventoryOrderLifecycleDispositionV2.Accepted ||
             result.IsDuplicate || result.ResultingReservation is null || result.ResultSha256 is null ||
             result.ResultingLifecycleVersion != checked(localHead.Overlay.ResultingLifecycleVersion + 1))
         {
@@ -631,14 +631,14 @@ internal sealed class HybridEdgePosKitchenLinkedInventoryLifecycleMaterializerV2
         var request = new PosInventoryOrderLifecycleCommandV2(
             OrderStableSyncId: order.OrderStableSyncId,
             OrderItemStableSyncId: item.OrderItemStableSyncId,
-            DesiredOrderItemVersion: baseline?.ResultingLifecycleVersion ?? 0,
+            ExpectedOrderItemLifecycleVersion: baseline?.ResultingLifecycleVersion ?? 0,
             Action: PosInventoryOrderLifecycleActionV2.Consume,
             ProductStableSyncId: item.ProductStableSyncId,
             VariantStableSyncId: item.VariantStableSyncId,
             SelectedOptionStableSyncIds: optionIds,
             DesiredOrderItemQuantity: item.Quantity,
-            ConsumedQuantity: item.Quantity,
-            ContributionScopeSha256: new string('0', 64));
+            TransitionOrderItemQuantity: item.Quantity,
+            ExpectedCatalogRevisionSha256: new string('0', 64));
         var componentCatalog = PosInventoryOrderLifecycleRuntimeAdapterV2.SelectCatalogSnapshot(
             catalog, request, baseline?.Catalog);
         // A first consumption with no prior reservation is only allowed when the selected catalog
@@ -681,7 +681,7 @@ internal sealed class HybridEdgePosKitchenLinkedInventoryLifecycleMaterializerV2
         // The previous version must equal the baseline version, or 0 when there is none, and the
         // result must be exactly one above it. For example, a baseline of 3 requires previous 3
         // and resulting 4.
-        if (result.Disposition != PosInventoryOrderLifecycleDispositionV2.ReservationCreated ||
+        if (result.Disposition != PosInventoryOrderLifecycleDispositionV2.Accepted ||
             result.IsDuplicate || result.ResultingReservation is null || result.CommandSha256 is null || result.ResultSha256 is null ||
             result.PreviousLifecycleVersion != (baseline?.ResultingLifecycleVersion ?? 0) ||
             result.ResultingLifecycleVersion != checked((baseline?.ResultingLifecycleVersion ?? 0) + 1))

@@ -433,8 +433,8 @@ internal sealed class HybridEdgePosLocalPaymentSourceEvidenceResolverV1
         // payment.
         var exactAck =
             exactTransition && retained.PaymentTerminalAck.Disposition is
-                HybridEdgeCommandDispatchResponseDispositionV2.Accepted or
-                HybridEdgeCommandDispatchResponseDispositionV2.Duplicate &&
+                HybridEdgeCommandDispatchResponseDispositionV2.Applied or
+                HybridEdgeCommandDispatchResponseDispositionV2.Replayed &&
             Fixed(
                 retained.PaymentTerminalAck.OperationId,
                 entry.OperationId) &&

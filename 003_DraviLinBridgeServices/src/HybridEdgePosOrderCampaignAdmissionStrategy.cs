@@ -218,16 +218,16 @@ internal class HybridEdgePosOrderCampaignAdmissionStrategyV2 :
             return Reject(HybridEdgePosOrderCampaignCommandIntakeResultV2.RejectedReason);
         // Every non-applied disposition records its refusal code, including RequiresOnline, before
         // the branches below.
-        if (result.Disposition != PosOrderCampaignDisposition.Applied)
+        if (result.Disposition != PosOrderCampaignDisposition.Accepted)
             HybridEdgeOperationRefusalCode.Record(result.RejectionCode);
         // RequiresOnline gets its own outcome, so the caller can report that the command needs the
         // online path rather than a plain rejection.
-        if (result.Disposition == PosOrderCampaignDisposition.RequiresOnline)
+        if (result.Disposition == PosOrderCampaignDisposition.RequiresOnlineEvaluation)
             return HybridEdgePosCommandAdmissionEvaluationV2.RequiresOnline(
                 HybridEdgePosOrderCampaignCommandIntakeResultV2.RequiresOnlineReason);
         // An Applied disposition is still rejected if either hash or the current order is missing,
         // because the runtime plan needs them all.
-        if (result.Disposition != PosOrderCampaignDisposition.Applied ||
+        if (result.Disposition != PosOrderCampaignDisposition.Accepted ||
             result.KernelInputSha256 is null ||
             result.ResultSha256 is null ||
             currentOrder is null)

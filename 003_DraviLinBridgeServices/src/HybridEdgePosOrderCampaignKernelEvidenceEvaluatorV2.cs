@@ -435,7 +435,7 @@ internal sealed class HybridEdgePosOrderCampaignKernelEvidenceEvaluatorV2 :
         // The order counts as omitted only when the order-details section is present and lacks it.
         // An absent or withheld section makes this false, so the floor mapper below runs and
         // decides instead.
-        return floor.OrderDetails.State == PosBundleSectionStateV1.Present &&
+        return floor.OrderDetails.State == PosBundleSectionStateV1.Available &&
             floor.OrderDetails.Data is { } details &&
             !details.OpenOrders.Any(order => string.Equals(
                 order.SyncId,
@@ -461,7 +461,7 @@ internal sealed class HybridEdgePosOrderCampaignKernelEvidenceEvaluatorV2 :
         PosOrderCampaignResult result,
         long expectedOrderVersion)
     {
-        if (result.Disposition != PosOrderCampaignDisposition.Applied ||
+        if (result.Disposition != PosOrderCampaignDisposition.Accepted ||
             !IsSha256(result.KernelInputSha256) ||
             !IsSha256(result.ResultSha256) ||
             result.PreviousOrderVersion != expectedOrderVersion ||
@@ -480,7 +480,7 @@ internal sealed class HybridEdgePosOrderCampaignKernelEvidenceEvaluatorV2 :
         long expectedOrderVersion)
     {
         var financial = result.FinancialResult;
-        if (result.Disposition != PosOrderCampaignDisposition.Applied ||
+        if (result.Disposition != PosOrderCampaignDisposition.Accepted ||
             !IsSha256(result.KernelInputSha256) ||
             !IsSha256(result.ResultSha256) ||
             financial.PreviousOrderVersion != expectedOrderVersion ||

@@ -149,7 +149,7 @@ internal sealed class HybridEdgePosOrderItemCancelAggregateTransitionV2
         ArgumentNullException.ThrowIfNull(result);
         // Only an applied kernel result with every identity and hash present can become a
         // transition. Any other disposition has no order state to record.
-        if (result.Disposition != PosOrderItemCancelDisposition.Applied ||
+        if (result.Disposition != PosOrderItemCancelDisposition.Accepted ||
             result.ResultingOrder is null ||
             result.OrderStableSyncId is null ||
             result.CommandSha256 is null ||

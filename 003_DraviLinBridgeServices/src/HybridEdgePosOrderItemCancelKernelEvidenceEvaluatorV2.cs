@@ -451,7 +451,7 @@ internal sealed class HybridEdgePosOrderItemCancelKernelEvidenceEvaluatorV2 :
             command.BusinessId,
             command.UserScopeSha256,
             command.RoleVersion);
-        if (validated.OrderDetails.State != PosBundleSectionStateV1.Present
+        if (validated.OrderDetails.State != PosBundleSectionStateV1.Available
             || validated.OrderDetails.Data is null)
         {
             throw new InvalidDataException(

@@ -81,7 +81,7 @@ internal sealed class HybridEdgePosOrderItemCancelLinkedInventoryLifecycleMateri
         // linked lifecycle.
         if ((connection is null) != (transaction is null) ||
             (connection is not null && !ReferenceEquals(transaction!.Connection, connection)) ||
-            evaluation.KernelResult.Disposition != PosOrderItemCancelDisposition.Executable ||
+            evaluation.KernelResult.Disposition != PosOrderItemCancelDisposition.Accepted ||
             evaluation.Command.Items.IsDefaultOrEmpty ||
             evaluation.Command.Items.Length > MaximumLinkedLifecycleCount)
         {
@@ -171,7 +171,7 @@ internal sealed class HybridEdgePosOrderItemCancelLinkedInventoryLifecycleMateri
         ImmutableArray<PosOrderRefundOperationalItem> returns = evaluation.Runtime.KernelResult.ItemReturns;
         // At most 31 returns are accepted, matching the cancel path. Unlike cancellation, an empty
         // return list is valid and yields no overlays.
-        if (evaluation.Runtime.KernelResult.Disposition != PosOrderRefundOperationalDisposition.Executable ||
+        if (evaluation.Runtime.KernelResult.Disposition != PosOrderRefundOperationalDisposition.Accepted ||
             returns.Length > MaximumLinkedLifecycleCount)
         {
             throw Invalid();
@@ -456,7 +456,7 @@ internal sealed class HybridEdgePosOrderItemCancelLinkedInventoryLifecycleMateri
         // The runtime must report a fresh execution with all outputs present, advancing the
         // lifecycle by exactly one from the baseline, for example from 4 to 5. The checked
         // addition throws on overflow at long.MaxValue.
-        if (lifecycle.Disposition != PosInventoryOrderLifecycleDispositionV2.Executable || lifecycle.IsDuplicate ||
+        if (lifecycle.Disposition != PosInventoryOrderLifecycleDispositionV2.Accepted || lifecycle.IsDuplicate ||
             lifecycle.ResultingReservation is null || lifecycle.CommandSha256 is null || lifecycle.ResultSha256 is null ||
             lifecycle.PreviousLifecycleVersion != baseline.ResultingLifecycleVersion ||
             lifecycle.ResultingLifecycleVersion != checked(baseline.ResultingLifecycleVersion + 1L))
@@ -666,7 +666,7 @@ internal sealed class HybridEdgePosOrderItemCancelLinkedInventoryLifecycleMateri
             evaluation.InventoryCatalog);
         // The same rule as for refunds applies: a fresh executable result that advances the
         // version by exactly one. A duplicate from the runtime is treated as an error.
-        if (lifecycle.Disposition != PosInventoryOrderLifecycleDispositionV2.Executable ||
+        if (lifecycle.Disposition != PosInventoryOrderLifecycleDispositionV2.Accepted ||
             lifecycle.IsDuplicate ||
             lifecycle.ResultingReservation is null ||
             lifecycle.CommandSha256 is null ||

@@ -118,7 +118,7 @@ internal sealed class HybridEdgePosOrderItemMoveAdmissionStrategyV2 {
         }
         // An accepted verdict without both state hashes is treated as a kernel rejection, because
         // the plan cannot be pinned without them.
-        if (result.Disposition != PosOrderItemMoveDisposition.AcceptedLocal ||
+        if (result.Disposition != PosOrderItemMoveDisposition.Accepted ||
             result.PreStateSha256 is null || result.ResultSha256 is null) {
             _logger?.LogInformation(
                 "Local item move refused by the shared kernel. Code={Code}",

@@ -103,7 +103,7 @@ internal sealed class HybridEdgePosOrderItemMutationLinkedInventoryLifecycleMate
         ArgumentNullException.ThrowIfNull(evaluation);
         // An add must be proposed, must carry between 1 and 31 added lines, and must have a
         // resulting order.
-        if (evaluation.KernelResult.Disposition != PosOrderItemAddDisposition.Proposed ||
+        if (evaluation.KernelResult.Disposition != PosOrderItemAddDisposition.Accepted ||
             evaluation.KernelResult.AddedLines.IsDefaultOrEmpty ||
             evaluation.KernelResult.AddedLines.Length > MaximumLinkedLifecycleCount ||
             evaluation.KernelResult.ResultingOrder is not { } resultingOrder)
@@ -233,7 +233,7 @@ internal sealed class HybridEdgePosOrderItemMutationLinkedInventoryLifecycleMate
         ArgumentNullException.ThrowIfNull(inputOrder);
         ArgumentNullException.ThrowIfNull(result);
         // Removed and added lines together count against the limit of 31 linked operations.
-        if (result.Disposition != PosOrderMenuAmendDisposition.Proposed ||
+        if (result.Disposition != PosOrderMenuAmendDisposition.Accepted ||
             result.ResultingOrder is not { } resultingOrder ||
             result.AddedLines.Length + result.RemovedLines.Length >
             MaximumLinkedLifecycleCount)
@@ -521,7 +521,7 @@ internal sealed class HybridEdgePosOrderItemMutationLinkedInventoryLifecycleMate
         // The release must be a fresh proposal that moves the lifecycle from the baseline version
         // to exactly one above it. Any other disposition or version pair is rejected with the
         // kernel's disposition and rejection code.
-        if (result.Disposition != PosInventoryOrderLifecycleDispositionV2.Proposed ||
+        if (result.Disposition != PosInventoryOrderLifecycleDispositionV2.Accepted ||
             result.IsDuplicate ||
             result.ResultingReservation is null ||
             result.CommandSha256 is null ||
@@ -555,7 +555,7 @@ internal sealed class HybridEdgePosOrderItemMutationLinkedInventoryLifecycleMate
         CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(evaluation);
-        if (evaluation.KernelResult.Disposition != PosOrderItemQuantityDisposition.Proposed ||
+        if (evaluation.KernelResult.Disposition != PosOrderItemQuantityDisposition.Accepted ||
             evaluation.KernelResult.UpdatedLines.IsDefaultOrEmpty ||
             evaluation.KernelResult.UpdatedLines.Length > MaximumLinkedLifecycleCount)
         {
@@ -821,7 +821,7 @@ internal sealed class HybridEdgePosOrderItemMutationLinkedInventoryLifecycleMate
         // exactly one from the baseline version, or from 0 when there is no baseline. For example,
         // previous version 4 must give 5. The checked addition throws on overflow rather than
         // wrapping.
-        if (result.Disposition != PosInventoryOrderLifecycleDispositionV2.Proposed ||
+        if (result.Disposition != PosInventoryOrderLifecycleDispositionV2.Accepted ||
             result.IsDuplicate ||
             result.ResultingReservation is null ||
             result.CommandSha256 is null ||

@@ -141,7 +141,7 @@ internal sealed class HybridEdgePosOrderItemNoteCommandIntakeCoreServiceV2
         PosOrderItemNoteResult kernelResult = runtimeResult.KernelResult;
         // RequiresOnline is a separate result and not a rejection. Its kernel refusal code is
         // still recorded.
-        if (kernelResult.Disposition == PosOrderItemNoteDisposition.RequiresOnline)
+        if (kernelResult.Disposition == PosOrderItemNoteDisposition.RequiresOnlineEvaluation)
         {
             HybridEdgeOperationRefusalCode.Record(kernelResult.RejectionCode);
             return HybridEdgePosOrderItemNoteCommandIntakeResultV2.RequiresOnline();
@@ -149,7 +149,7 @@ internal sealed class HybridEdgePosOrderItemNoteCommandIntakeCoreServiceV2
         // A Succeeded disposition is not enough on its own. The resulting order and all three
         // digests must be present, and each digest must be lowercase SHA-256 hex, because they go
         // into the journal as kernel evidence.
-        if (kernelResult.Disposition != PosOrderItemNoteDisposition.Succeeded
+        if (kernelResult.Disposition != PosOrderItemNoteDisposition.Accepted
             || kernelResult.ResultingOrder is null
             || !HybridEdgeOfflineCapabilityLeaseStateContractV2
                 .IsLowercaseSha256(kernelResult.CommandSha256)

@@ -104,7 +104,7 @@ internal sealed class HybridEdgePosOrderItemNoteVerifiedSideEffectFactoryV2 :
         // Only an Applied result with a resulting order is written. The stored input hash and
         // result hash must equal the recomputed ones, and the kernel's own ResultSha256 must equal
         // the recomputed deterministic hash. Any mismatch throws instead of writing.
-        if (result.Disposition != PosOrderItemNoteDisposition.Applied
+        if (result.Disposition != PosOrderItemNoteDisposition.Accepted
             || result.ResultingOrder is null
             || !FixedSha(
                 kernelEvidence.KernelCanonicalInputHash,

@@ -49,10 +49,10 @@ internal sealed class HybridEdgePosOrderItemOptionsKernelEvidenceEvaluatorV2 : I
   var options=PosOrderItemOptionsKernel.Replace(new PosKernelExecutionContext(command.BusinessId,null,command.NodeId,command.DeviceId,command.UserId,"pos-order-item-options-kernel-v1","pos-order-item-options-v1",SnapshotVersion(command.BundlePins),command.OperationId,command.IdempotencyKey,command.CreatedAtUtc,bootstrap.Policy,command.UserScopeSha256,command.RoleVersion),optionsCommand,order,catalogSnapshot);
   // Only when the caller asks for it, a delivery edit lock is raised as its own exception so the
   // caller can tell it apart from a generic invalid result.
-  if(surfaceDeliveryLock&&options.Disposition==PosOrderItemOptionsDisposition.Failure&&options.RejectionCode=="delivery-item-edit-locked"){throw new HybridEdgePosOrderItemOptionsDeliveryLockedException();}
+  if(surfaceDeliveryLock&&options.Disposition==PosOrderItemOptionsDisposition.Rejected&&options.RejectionCode=="delivery-item-edit-locked"){throw new HybridEdgePosOrderItemOptionsDeliveryLockedException();}
   // Any non-applied outcome, or an applied one missing hashes or the resulting order, is rejected;
   // with surfaceDeliveryLock the rejection code is recorded first.
-  if(options.Disposition!=PosOrderItemOptionsDisposition.Applied||options.KernelInputSha256==null||options.ResultSha256==null||options.ResultingOrder==null){if(surfaceDeliveryLock){HybridEdgeOperationRefusalCode.Record(options.RejectionCode);}throw Invalid();}
+  if(options.Disposition!=PosOrderItemOptionsDisposition.Accepted||options.KernelInputSha256==null||options.ResultSha256==null||options.ResultingOrder==null){if(surfaceDeliveryLock){HybridEdgeOperationRefusalCode.Record(options.RejectionCode);}throw Invalid();}
   var overlays=await EvaluateInventoryAsync(connection,transaction,command,options,bootstrap,catalogProjection,baseline.Pin.SnapshotVersion,availability.Pin.SnapshotVersion,cancellationToken).ConfigureAwait(false);
   return new(new HybridEdgeCommandKernelEvidenceV2(options.KernelInputSha256,options.ResultSha256),options,overlays,order);
  }
@@ -86,7 +86,7 @@ internal sealed class HybridEdgePosOrderItemOptionsKernelEvidenceEvaluatorV2 : I
    var adapterCommand=PosInventoryOrderLifecycleRuntimeAdapterV2.MapCommand(provisional with{ExpectedOrderItemLifecycleVersion=baseline.ResultingLifecycleVersion});var catalogSnapshot=PosInventoryOrderLifecycleRuntimeAdapterV2.SelectCatalogSnapshot(catalog,adapterCommand,baseline.Catalog);
    var availabilityReplacement=PosInventoryOrderLifecycleRuntimeAdapterV2.MaterializeCatalogAvailability(catalog,catalogSnapshot,baseline.Reservation,effective,baseline.CatalogAvailability);
    var bundleCommand=provisional with{ExpectedCatalogRevisionSha256=catalogSnapshot.CatalogRevisionSha256,ExpectedOrderItemLifecycleVersion=baseline.ResultingLifecycleVersion};
-   var request=new PosInventoryOrderLifecycleRuntimeRequestV2(bootstrapVersion,inventoryVersion,linkedOperation,linkedIdempotency,command.CreatedAtUtc,bundleCommand,baseline.Reservation,null,null,availabilityReplacement,baseline.Catalog);var result=PosInventoryOrderLifecycleRuntimeAdapterV2.Execute(request,bootstrap,catalog);if(result.Disposition!=PosInventoryOrderLifecycleDispositionV2.Applied||result.ResultingReservation==null){throw Invalid();}
+   var request=new PosInventoryOrderLifecycleRuntimeRequestV2(bootstrapVersion,inventoryVersion,linkedOperation,linkedIdempotency,command.CreatedAtUtc,bundleCommand,baseline.Reservation,null,null,availabilityReplacement,baseline.Catalog);var result=PosInventoryOrderLifecycleRuntimeAdapterV2.Execute(request,bootstrap,catalog);if(result.Disposition!=PosInventoryOrderLifecycleDispositionV2.Accepted||result.ResultingReservation==null){throw Invalid();}
    overlays.Add(HybridEdgePosInventoryOrderLifecycleOverlayV2.CreateLinked(command,linkedOperation,result,catalogSnapshot,availabilityReplacement));
   }return overlays.MoveToImmutable(); }
  /// <summary>

@@ -233,12 +233,12 @@ internal sealed class HybridEdgePosOrderMenuAmendKernelEvidenceEvaluatorV2
             // A NotExecuted result is refused with retry allowed. Any other non-Applied result is
             // refused as final. When the kernel gives no code, the code falls back to
             // "menu-change-rejected".
-            if (result.Disposition != PosOrderMenuAmendDisposition.Applied)
+            if (result.Disposition != PosOrderMenuAmendDisposition.Accepted)
             {
                 throw HybridEdgePosOrderMenuAmendRefusal.Create(
                     result.RejectionCode ?? "menu-change-rejected",
                     retry: result.Disposition ==
-                        PosOrderMenuAmendDisposition.NotExecuted);
+                        PosOrderMenuAmendDisposition.RequiresOnlineEvaluation);
             }
             // An Applied result must carry both hashes and the resulting order, because the
             // evidence and inventory steps below depend on them.

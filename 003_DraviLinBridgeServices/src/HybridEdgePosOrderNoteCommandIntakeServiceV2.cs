@@ -268,7 +268,7 @@ internal sealed class HybridEdgePosOrderNoteAdmissionStrategyV2 : IHybridEdgePos
         }
         // Online-only is checked before the accept and hash checks, so it is never reported as a
         // kernel rejection.
-        if (runtimeResult.KernelResult.Disposition == PosOrderNoteDisposition.RequiresOnline)
+        if (runtimeResult.KernelResult.Disposition == PosOrderNoteDisposition.RequiresOnlineEvaluation)
         {
             HybridEdgeOperationRefusalCode.Record(runtimeResult.KernelResult.RejectionCode);
             return HybridEdgePosCommandAdmissionEvaluationV2.RequiresOnline(

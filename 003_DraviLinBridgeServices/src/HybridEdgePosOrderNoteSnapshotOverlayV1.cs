@@ -47,7 +47,7 @@ internal static class HybridEdgePosOrderNoteSnapshotOverlayV1
         // Every check must pass before anything is written. The result must be Applied and must
         // move the order exactly one version, e.g. expected 7 gives previous 7 and resulting 8.
         // long.MaxValue is excluded so the increment cannot overflow.
-        if (result.Disposition != PosOrderNoteDisposition.Applied
+        if (result.Disposition != PosOrderNoteDisposition.Accepted
             || !string.Equals(command.AggregateType, "order", StringComparison.Ordinal)
             || !string.Equals(command.CommandType, "order.note-updated", StringComparison.Ordinal)
             || command.BranchId is not null

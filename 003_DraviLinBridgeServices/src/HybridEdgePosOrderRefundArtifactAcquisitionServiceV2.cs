@@ -170,16 +170,16 @@ internal sealed class HybridEdgePosOrderRefundArtifactAcquisitionServiceV2 : IHy
                 // BusinessId is narrowed with checked, so an out-of-range id throws
                 // OverflowException instead of wrapping into another business.
                 var pin = new HybridEdgeCommandDispatchBundlePinV2(
-                    BundleType: bundleType,
-                    BusinessId: checked((int)request.BusinessId),
-                    StoreId: null,
-                    UserScopeSha256: request.UserScopeSha256,
-                    RoleVersion: request.RoleVersion,
-                    NodeId: nodeId,
-                    DeviceId: request.LocalDeviceId,
-                    GenerationId: generationId,
-                    SnapshotVersion: envelope.Manifest.SnapshotVersion,
-                    PayloadSha256: envelope.PayloadSha256);
+                    bundleType: bundleType,
+                    businessId: checked((int)request.BusinessId),
+                    branchId: null,
+                    userScopeSha256: request.UserScopeSha256,
+                    roleVersion: request.RoleVersion,
+                    nodeId: nodeId,
+                    deviceId: request.LocalDeviceId,
+                    generationId: generationId,
+                    snapshotVersion: envelope.Manifest.SnapshotVersion,
+                    payloadSha256: envelope.PayloadSha256);
                 pins.Add(pin);
                 // The artifact keeps its own immutable copy of the payload, so the buffer can be
                 // wiped afterwards.

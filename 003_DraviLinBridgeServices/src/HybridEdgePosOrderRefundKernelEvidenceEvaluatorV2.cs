@@ -76,7 +76,7 @@ internal sealed class HybridEdgePosOrderRefundKernelEvidenceEvaluatorV2
     {
         // CloudRequired is tested first so callers can tell "needs head-office approval" apart
         // from an outright rejection, which becomes InvalidDataException.
-        if (evaluation.Runtime.KernelResult.Disposition == PosOrderRefundOperationalDisposition.CloudRequired)
+        if (evaluation.Runtime.KernelResult.Disposition == PosOrderRefundOperationalDisposition.RequiresOnline)
             throw new HybridEdgePosOrderRefundKernelRequiresOnlineExceptionV2(
                 "The exact order-refund evidence requires Cloud authority.");
         if (evaluation.Runtime.KernelResult.Disposition != PosOrderRefundOperationalDisposition.Accepted)

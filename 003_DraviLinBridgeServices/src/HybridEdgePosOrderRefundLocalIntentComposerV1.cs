@@ -449,8 +449,8 @@ internal sealed class HybridEdgePosOrderRefundLocalIntentComposerV1(
         PosInventoryOrderLifecycleCommandV2 command = new(
             orderStableSyncId,
             item!.OrderItemStableSyncId,
-            ExpectedProjectionRevision: 0L,
-            PosInventoryOrderLifecycleActionV2.ConfirmAvailability,
+            ExpectedOrderItemLifecycleVersion: 0L,
+            PosInventoryOrderLifecycleActionV2.ReconcileReservation,
             productStableSyncId,
             item.VariantStableSyncId,
             [.. item.SelectedOptions.Select(option => option.OptionStableSyncId).Order(

@@ -47,7 +47,7 @@ internal sealed record HybridEdgePosOrderRefundOverlayV2(
         var operation = evaluation.Runtime.Command;
         // Only a committed result that has a result hash and a resulting status can become an
         // overlay.
-        if (result.Disposition != PosOrderRefundOperationalDisposition.Committed
+        if (result.Disposition != PosOrderRefundOperationalDisposition.Accepted
             || result.ResultSha256 is null
             || result.ResultingOrderStatus is null)
             throw Invalid();

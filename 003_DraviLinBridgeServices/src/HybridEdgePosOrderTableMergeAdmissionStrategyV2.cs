@@ -159,7 +159,7 @@ internal sealed class HybridEdgePosOrderTableMergeAdmissionStrategyV2 : IHybridE
 
         // Accepting requires Applied plus all three kernel hashes. Anything else, including an
         // unknown disposition, is rejected.
-        if (runtime.KernelResult.Disposition != PosOrderMergeDisposition.Applied
+        if (runtime.KernelResult.Disposition != PosOrderMergeDisposition.Accepted
             || runtime.KernelResult.CommandSha256 is null
             || runtime.KernelResult.PreStateSha256 is null
             || runtime.KernelResult.ResultSha256 is null)

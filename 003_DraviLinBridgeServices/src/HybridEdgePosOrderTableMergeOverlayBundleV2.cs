@@ -30,7 +30,7 @@ internal static class HybridEdgePosOrderTableMergeOverlayBundleV2
         // Rejects anything but an applied merge that carries both resulting orders, exactly two
         // table transitions and lowercase 64-hex hashes.
         if (businessId <= 0 || string.IsNullOrWhiteSpace(nodeId)
-            || result.Disposition != PosOrderMergeDisposition.Applied
+            || result.Disposition != PosOrderMergeDisposition.Accepted
             || result.ResultingSourceOrder is null || result.ResultingTargetOrder is null
             || result.TableTransitions.Length != 2
             || !IsSha(journalCommandSha256) || !IsSha(result.CommandSha256) || !IsSha(result.ResultSha256))

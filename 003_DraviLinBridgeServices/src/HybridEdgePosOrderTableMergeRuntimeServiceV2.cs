@@ -304,7 +304,7 @@ internal sealed class HybridEdgePosOrderTableMoveAdmissionStrategyV2 : IHybridEd
         }
         // Any disposition other than Ready records the kernel rejection code, including
         // RequiresOnline, which is then returned separately below.
-        if (result.KernelResult.Disposition != DraviLin.PosKernel.PosOrderTableMoveDisposition.Ready)
+        if (result.KernelResult.Disposition != DraviLin.PosKernel.PosOrderTableMoveDisposition.Accepted)
         {
             HybridEdgeOperationRefusalCode.Record(result.KernelResult.RejectionCode);
         }
@@ -314,7 +314,7 @@ internal sealed class HybridEdgePosOrderTableMoveAdmissionStrategyV2 : IHybridEd
                 HybridEdgePosOrderTableMoveIntakeResultV2.RequiresOnlineReason);
         }
         if (result.KernelResult.Disposition !=
-                DraviLin.PosKernel.PosOrderTableMoveDisposition.Ready ||
+                DraviLin.PosKernel.PosOrderTableMoveDisposition.Accepted ||
             result.KernelResult.CommandSha256 is null ||
             result.KernelResult.PreStateSha256 is null ||
             result.KernelResult.ResultSha256 is null)

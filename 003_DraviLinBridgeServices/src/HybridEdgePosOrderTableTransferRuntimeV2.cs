@@ -115,7 +115,7 @@ internal sealed class HybridEdgePosOrderTableTransferKernelEvidenceEvaluatorV2
                 // Any disposition other than Moved throws, and so does every other rejection in
                 // this method, so the caller's transaction can roll back instead of recording
                 // evidence for a command that did nothing.
-                if (result.Disposition != PosOrderTableMoveDisposition.Moved)
+                if (result.Disposition != PosOrderTableMoveDisposition.Accepted)
                 {
                     throw new InvalidDataException("The current table move was rejected by the kernel.");
                 }
@@ -163,7 +163,7 @@ internal sealed class HybridEdgePosOrderTableTransferKernelEvidenceEvaluatorV2
                         move),
                     expected,
                     snapshot);
-                if (result.Disposition != PosOrderItemMoveDisposition.Moved)
+                if (result.Disposition != PosOrderItemMoveDisposition.Accepted)
                 {
                     throw new InvalidDataException("The current item move was rejected by the kernel.");
                 }
@@ -216,7 +216,7 @@ internal sealed class HybridEdgePosOrderTableTransferKernelEvidenceEvaluatorV2
                 var result = evaluation.Result;
                 // A success that fired no items still counts as a rejection, so an empty fire is
                 // never journaled.
-                if (result.Disposition != PosOrderItemFireDisposition.Succeeded ||
+                if (result.Disposition != PosOrderItemFireDisposition.Accepted ||
                     result.FiredOrderItemStableSyncIds.IsDefaultOrEmpty)
                 {
                     throw new InvalidDataException(
@@ -265,7 +265,7 @@ internal sealed class HybridEdgePosOrderTableTransferKernelEvidenceEvaluatorV2
                     merge),
                 expected,
                 mergeSnapshot);
-            if (mergeResult.Disposition != PosOrderMergeDisposition.Merged)
+            if (mergeResult.Disposition != PosOrderMergeDisposition.Accepted)
             {
                 throw new InvalidDataException("The current table merge was rejected by the kernel.");
             }

@@ -93,7 +93,7 @@ internal sealed class HybridEdgePosPaymentManualKernelAdapterV2
     /// </summary>
     private static HybridEdgeCommandKernelEvidenceV2? CreateEvidence(
         PosPaymentCreateResult result) =>
-        result.Disposition == PosPaymentCreateDisposition.Created
+        result.Disposition == PosPaymentCreateDisposition.Accepted
             ? new HybridEdgeCommandKernelEvidenceV2(
                 result.CommandSha256,
                 result.ResultSha256)

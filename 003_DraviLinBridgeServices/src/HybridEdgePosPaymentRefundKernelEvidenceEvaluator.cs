@@ -875,17 +875,17 @@ internal sealed partial class HybridEdgePosPaymentRefundKernelEvidenceEvaluator(
                 .ConfigureAwait(false);
             PosKernelExecutionContext executionContext = new(
                 command.BusinessId,
-                WorkspaceStableSyncId: null,
+                BranchId: null,
                 command.NodeId,
                 command.DeviceId,
                 command.UserId,
                 "pos-payment-reversal-kernel-v2",
-                PayloadContractVersion: "payment-reversed-v1",
-                SnapshotContractVersion: "payment-reversal-snapshot-v1",
+                ContractVersion: "payment-reversed-v1",
+                SnapshotVersion: "payment-reversal-snapshot-v1",
                 OperationId: command.OperationId,
                 IdempotencyKey: command.IdempotencyKey,
-                ClientRequestedAtUtc: command.CreatedAtUtc,
-                BusinessPolicy: bootstrap.Policy);
+                CreatedAtUtc: command.CreatedAtUtc,
+                Policy: bootstrap.Policy);
             PosPaymentReversalCommand kernelCommand = new(
                 payload.OrderStableSyncId,
                 payload.ExpectedOrderVersion,
@@ -939,7 +939,7 @@ internal sealed partial class HybridEdgePosPaymentRefundKernelEvidenceEvaluator(
                 snapshot);
             // A cloud-required result is reported separately so the caller can route it to Cloud
             // instead of treating it as bad evidence.
-            if (result.Disposition == PosPaymentReversalDisposition.RequiresCloud)
+            if (result.Disposition == PosPaymentReversalDisposition.RequiresOnline)
                 throw new HybridEdgePosPaymentReversalRequiresCloudException(
                     result.RejectionCode ?? "The payment reversal requires Cloud authority.");
             if (result.Disposition != PosPaymentReversalDisposition.Accepted ||
@@ -1169,7 +1169,7 @@ internal sealed partial class HybridEdgePosPaymentRefundKernelEvidenceEvaluator(
             lease.ParentPrincipalLeaseId.ToString("D"),
             lease.UserScopeSha256,
             lease.RoleVersion,
-            IsActive: true,
+            IsUserScopeVerified: true,
             hasPermission,
             descriptor.RequiredPermission,
             lease.ScopeKey,
@@ -1178,7 +1178,7 @@ internal sealed partial class HybridEdgePosPaymentRefundKernelEvidenceEvaluator(
             lease.CommandType,
             lease.CommandContractVersion,
             lease.EngineVersion,
-            PermissionRevoked: false,
+            IsRevoked: false,
             lease.FencingEpoch,
             minimumValidFencingEpoch,
             lease.TokenSha256,

@@ -8,7 +8,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using DraviLin.Bridge.Models;
 using DraviLin.Edge.Contracts.Transport;
 
 internal sealed class HybridEdgePosPaymentReturnAuthorityContextServiceV2

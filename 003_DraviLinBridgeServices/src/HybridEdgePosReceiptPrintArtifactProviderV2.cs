@@ -331,7 +331,7 @@ internal sealed partial class HybridEdgePosReceiptPrintArtifactProviderV2
             roleVersion);
         // Take(2) stops the scan at two hits; any hit at all means the order is still open on the
         // floor, so the target is not absent.
-        return floor.OrderDetails.State == PosBundleSectionStateV1.Present &&
+        return floor.OrderDetails.State == PosBundleSectionStateV1.Available &&
                floor.OrderDetails.Data is not null &&
                !floor.OrderDetails.Data.OpenOrders
                    .Where(value => Exact(value.SyncId, orderStableSyncId))

@@ -266,13 +266,13 @@ internal sealed class HybridEdgePosReceiptPrintKernelEvidenceEvaluatorV2 :
         string snapshotVersion) =>
         new(
             command.BusinessId,
-            branchId: null,
+            BranchId: null,
             command.NodeId,
             command.DeviceId,
             command.UserId,
-            kernelId: "pos-receipt-print-kernel-v1",
-            kernelVersion: "pos-receipt-print-request-v1",
-            kernelSnapshotVersion: snapshotVersion,
+            EngineVersion: "pos-receipt-print-kernel-v1",
+            ContractVersion: "pos-receipt-print-request-v1",
+            SnapshotVersion: snapshotVersion,
             command.OperationId,
             command.IdempotencyKey,
             command.CreatedAtUtc,
@@ -284,10 +284,10 @@ internal sealed class HybridEdgePosReceiptPrintKernelEvidenceEvaluatorV2 :
                 true,
                 true,
                 CurrencyCode: "TRY",
-                TrustedScaleCookedGrams: 10,
-                AllowNegativeStock: false,
-                AllowReturns: true,
-                AllowStockAdjustment: false),
+                DefaultTaxPercentage: 10,
+                TaxIncludedInPrices: false,
+                StockModuleEnabled: true,
+                ProductTaxRates: false),
             command.UserScopeSha256,
             command.RoleVersion);
 }

@@ -109,7 +109,7 @@ internal sealed class HybridEdgePosTableOperationalStateAdmissionStrategyV2 :
 
         // Applied alone is not enough. Both the pre-state hash and the result hash are needed for
         // the plan.
-        if (runtime.KernelResult.Disposition != DraviLin.PosKernel.PosTableOperationalStateDisposition.Applied ||
+        if (runtime.KernelResult.Disposition != DraviLin.PosKernel.PosTableOperationalStateDisposition.Accepted ||
             runtime.KernelResult.PreStateSha256 is null ||
             runtime.KernelResult.ResultSha256 is null)
         {

@@ -23,7 +23,7 @@ internal static class HybridEdgePosTableOperationalStateOverlayV2
         // Only an applied result with every hash and status present, tied to a table command with
         // no branch whose aggregate and expected version match the result, may become an overlay
         // write.
-        if (result.Disposition != PosTableOperationalStateDisposition.Applied ||
+        if (result.Disposition != PosTableOperationalStateDisposition.Accepted ||
             result.TableStableSyncId == null || result.PreviousStatus == null || result.ResultingStatus == null ||
             result.CommandSha256 == null || result.ResultSha256 == null ||
             command.CommandType != "table.operational-state-changed" ||

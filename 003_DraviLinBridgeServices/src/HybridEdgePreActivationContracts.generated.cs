@@ -1,4 +1,3 @@
-using DraviLin.Shared.Hybrid;
 using PosKernelTableResult = DraviLin.PosKernel.PosTableOperationalStateResult;
 using PosKernelTableRuntimeResult = DraviLin.PosKernel.EdgeAdapter.PosTableOperationalStateRuntimeResult;
 using PosKernelTableAdapter = DraviLin.PosKernel.EdgeAdapter.PosTableOperationalStateRuntimeAdapter;

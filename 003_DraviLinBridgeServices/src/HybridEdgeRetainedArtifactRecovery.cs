@@ -20,7 +20,7 @@ internal sealed class HybridEdgeRetainedArtifactRecovery(LocalNodeDatabaseServic
     {
         // Only a not-portable result whose reason code names both "artifact" and "unavailable"
         // starts recovery; every other response returns without any work.
-        if (response.Disposition != HybridEdgeCommandDispatchResponseDispositionV2.ResultNotPortable ||
+        if (response.Disposition != HybridEdgeCommandDispatchResponseDispositionV2.Deferred ||
             response.ReasonCode?.Contains("artifact", StringComparison.Ordinal) != true ||
             response.ReasonCode?.Contains("unavailable", StringComparison.Ordinal) != true) return;
         var restored = await TryRestorePinsAsync(authority, command, ct).ConfigureAwait(false);

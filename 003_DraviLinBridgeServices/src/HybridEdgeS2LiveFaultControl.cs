@@ -455,7 +455,7 @@ internal sealed class HybridEdgeS2LiveFaultControl : IDisposable
             "conflict" =>
                 HybridEdgeCommandDispatchResponseDispositionV2.Conflict,
             "rejected" =>
-                HybridEdgeCommandDispatchResponseDispositionV2.Rejected,
+                HybridEdgeCommandDispatchResponseDispositionV2.PermanentlyRejected,
             _ => (HybridEdgeCommandDispatchResponseDispositionV2?)null
         };
         if (!disposition.HasValue)

@@ -15,7 +15,6 @@ using System.Threading.Tasks;
 using DraviLin.Bridge.Services.EdgeNodeEvents;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.Edge.Contracts.Bundles;
-using DraviLin.Edge.Contracts.Permissions;
 using DraviLin.Edge.Contracts.Integrations.Cashier;
 using DraviLin.PosKernel.EdgeAdapter;
 using DraviLin.Shared.Operations;

@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using DraviLin.Bridge.Models;
 using DraviLin.Bridge.Services;
 using DraviLin.PosKernel.EdgeAdapter;
 

@@ -6,6 +6,6 @@ namespace DraviLin.Bridge.Services;
 interface IBridgeSecretProtector
     {
         BridgeSecretProtectionScope Scope { get; }
-        byte[] Protect(byte[] plaintext, byte[] entropy);
-        byte[] Unprotect(byte[] protectedValue, byte[] entropy);
+        byte[] Protect(byte[] plaintext, byte[]? entropy = null);
+        byte[] Unprotect(byte[] protectedValue, byte[]? entropy = null);
     }

@@ -8,5 +8,5 @@ interface IHybridEdgeCommandDispatchAuthorityResolverV2
     /// <summary>
     /// Resolves the next dispatch authority.
     /// </summary>
-    Task<HybridEdgeResolvedCommandDispatchAuthorityV2> ResolveNextAsync(CancellationToken cancellationToken);
+    Task<HybridEdgeResolvedCommandDispatchAuthorityV2?> ResolveNextAsync(CancellationToken cancellationToken);
 }

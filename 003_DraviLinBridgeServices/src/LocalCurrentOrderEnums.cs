@@ -4,6 +4,11 @@ namespace DraviLin.Bridge.Services
     {
         Unknown = 0,
         Known = 1,
+        // A read that could not load the whole ledger.
+        Unavailable = 2,
+        // History that lacks a fact leaves it unknown; history that carries it replaces it.
+        Absent = Unknown,
+        Replace = Known,
     }
 
     /// <summary>
@@ -39,6 +44,8 @@ namespace DraviLin.Bridge.Services
         Captured = 2,
         Settled = 3,
         Reversed = 4,
+        Recorded = 5,
+        Completed = 6,
     }
 
     /// <summary>
@@ -54,6 +61,7 @@ namespace DraviLin.Bridge.Services
     internal enum LocalCurrentOrderReadKind
     {
         Available = 0,
+        Found = Available,
         Missing = 1,
         Stale = 2,
     }
@@ -68,5 +76,11 @@ namespace DraviLin.Bridge.Services
         Order = 2,
         Reversal = 3,
         Historical = 4,
+        Item = 5,
+        Stock = 6,
+        Cancellation = 7,
+        TenderOnlyCorrection = 8,
+        Standard = Order,
+        Ordinary = Payment,
     }
 }

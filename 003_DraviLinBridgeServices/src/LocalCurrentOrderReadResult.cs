@@ -41,7 +41,7 @@ namespace DraviLin.Bridge.Services
         /// These init-only members sit outside the positional constructor, so the factories never
         /// set them; they keep their defaults unless a caller uses a with or object initializer.
         /// </summary>
-        internal ImmutableArray<(string AliasType, string AliasSubKey)> VerifiedPaymentAliases { get; init; }
+        internal ImmutableArray<(string SourceOperationId, string HistoricalOperationId)> VerifiedPaymentAliases { get; init; }
         internal string? LastAcceptedOperationId { get; init; }
         internal string? LastAcceptedResultSha256 { get; init; }
         internal HybridEdgeLocalDailyOrderNumberV1.DisplayDaily? LocalDaily { get; init; }

@@ -1,5 +1,3 @@
-using DraviLin.PosKernel.Infrastructure.Fingerprinting;
-using DraviLin.PosKernel.Infrastructure.StableSync;
 namespace DraviLin.Bridge.Services;
 
 /// <summary>

@@ -1,8 +1,6 @@
 using System.Data;
 using System.Text.Json.Nodes;
 using DraviLin.Determinism;
-using DraviLin.Edge.Contracts.Aggregates.Frames;
-using DraviLin.Edge.Contracts.V1;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.PosKernel;
 using Microsoft.Data.Sqlite;

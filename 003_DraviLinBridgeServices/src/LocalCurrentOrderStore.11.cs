@@ -77,9 +77,9 @@ internal sealed partial class LocalCurrentOrderStore
                         refund.Amount,
                         refund.OccurredAtUtc,
                         refund.SourceKind,
-                        SourceId: null,
+                        SourceOperationId: null,
                         HistoricalIdentity: refundHistoricalId,
-                        PaymentHistoricalIdentity: null)
+                        ResultSha256: null)
                 ],
                 ItemReturns = ImmutableArray<LocalCurrentOrderItemReturnFact>.Empty
             };
@@ -256,12 +256,12 @@ internal sealed partial class LocalCurrentOrderStore
                 entry.ResultSha256,
                 entry.TransportState,
                 entry.ResultingAggregateVersion,
-                PaymentMethodKind: "GiftCard",
-                RefundReconciliationRequired: false,
-                RefundableAmount: null,
-                PaymentResultEvidence: evidence,
-                PaymentResultEvidenceError: null,
-                Historical: null);
+                PaymentMethod: "GiftCard",
+                AffectsCashDrawer: false,
+                CanonicalPaymentId: null,
+                OriginalResult: evidence,
+                CashShiftStableSyncId: null,
+                CurrentState: null);
         }
         finally
         {
@@ -335,7 +335,7 @@ internal sealed partial class LocalCurrentOrderStore
             scope.LocalDeviceId,
             metadata.Cursor,
             metadata.CoverageWatermark,
-            isPersisted: true);
+            IsPersisted: true);
     }
 
     public async Task CommitHistoryCursorAsync(

@@ -51,7 +51,7 @@ internal sealed partial class LocalCurrentOrderStore : ILocalCurrentOrderStore,
         // The read proof is held for the whole transaction, until the method returns.
         using var proof = await _database.WriterQueue.AcquireReadProofAsync(
             cancellationToken,
-            operationSiteId:
+            callerMember:
             nameof(ApplyPaymentPolicyCoreAsync)).ConfigureAwait(false);
         await using var connection =
             await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);

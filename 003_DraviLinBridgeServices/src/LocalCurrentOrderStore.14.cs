@@ -30,7 +30,7 @@ internal sealed partial class LocalCurrentOrderStore :
         // OpaqueStockMovements is flagged as available its array must be non-default even if
         // empty.
         if (materialization is null ||
-            materialization.ApplyMode != HybridEdgeLocalCurrentStateApplicationMode.Complete ||
+            materialization.ApplyMode != HybridEdgeLocalCurrentStateStoreApplyModeV1.MergeVerifiedFactsPreserveNewerLocalTail ||
             state is null ||
             order is null ||
             materialization.LogicalRevision is not > 0 ||

@@ -9,7 +9,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using DraviLin.Edge.Contracts.Bundles;
-using DraviLin.Edge.Contracts.Signatures;
 using DraviLin.Edge.Contracts.Transport;
 
 namespace DraviLin.Bridge.Services;
@@ -185,7 +184,7 @@ internal sealed partial class LocalCurrentOrderStore : ILocalCurrentOrderStore, 
              current.AmountPaid != captured - returned))
             return null;
         if (current.DiscountAmount > 0 &&
-            !await HasVerifiedManualDiscountSourceAsync(
+            !await BelongsToCompleteQuantityManualLedgerAsync(
                 connection, transaction, key, facts, localTransitions, cancellationToken)
                 .ConfigureAwait(false))
             return null;
@@ -225,24 +224,33 @@ internal sealed partial class LocalCurrentOrderStore : ILocalCurrentOrderStore, 
         long currentRevision,
         CancellationToken cancellationToken)
     {
-        var reader = await connection.CreateCommand().Scoped(out var command);
+        // The reversal is the journal's own payment.reversed row for this order: one step from
+        // its expected version, no later than the current revision, with its receipt and result.
+        await using var command = connection.CreateCommand();
         command.Transaction = transaction;
-        return await PaymentEffectJournal.ReadForNodeAsync(
-                command, key.NodeId, refund.NodeSequence, cancellationToken)
-            .ConfigureAwait(false) is not
-            {
-                CommandType: PosCommandTypesV1.PaymentReversed,
-                BaseOrderStableSyncId: var orderId,
-                VersionFrom: var from,
-                VersionTo: var to,
-                ReceiptId: var receiptId,
-                PriorResultSha256: var prior,
-                ResultSha256: var after
-            } effect || orderId != key.OrderStableSyncId || from + 1 != to ||
-            to > currentRevision ||
-            !PosSemanticDigestV1.IsValid(receiptId) || !PosSemanticDigestV1.IsValid(prior) ||
-            !PosSemanticDigestV1.IsValid(after)
-            ? null : new PaymentSourceTransition(effect.CommandId, receiptId, refund.NodeSequence, from, to, after);
+        command.CommandText = """
+            SELECT receipt_id, local_sequence, expected_aggregate_version, deterministic_result_hash
+            FROM hybrid_edge_command_v2_journal
+            WHERE operation_id = $operationId AND business_id = $businessId AND node_id = $nodeId
+              AND branch_id IS NULL AND aggregate_type = 'order'
+              AND aggregate_id = $orderStableSyncId AND command_type = 'payment.reversed'
+            LIMIT 2;
+            """;
+        AddKeyParameters(command, key);
+        AddParameter(command, "$operationId", refund.SourceOperationId);
+        await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
+        if (!await reader.ReadAsync(cancellationToken).ConfigureAwait(false) ||
+            Enumerable.Range(0, 4).Any(reader.IsDBNull))
+            return null;
+        var receiptId = reader.GetString(0);
+        var sequence = reader.GetInt64(1);
+        var from = reader.GetInt64(2);
+        var after = reader.GetString(3);
+        return await reader.ReadAsync(cancellationToken).ConfigureAwait(false) ||
+            from <= 0 || from + 1 > currentRevision || sequence <= 0 ||
+            !IsBounded(receiptId, 128) || !IsSha256(after)
+            ? null
+            : new PaymentSourceTransition(refund.SourceOperationId, receiptId, sequence, from, from + 1, after);
     }
 
     /// <summary>

@@ -226,7 +226,7 @@ SELECT EXISTS (
     {
         // SingleOrDefault throws when more than one generation of the floor bundle type is
         // present; none, or one whose envelope signature is unverified, yields no baseline.
-        var generation = context.ExactGenerations.Generations.SingleOrDefault(static value => value.Pin.BundleType == BundleContracts.PosFloorType);
+        var generation = context.ExactGenerations.Generations.SingleOrDefault(static value => value.Pin.BundleType == EdgeBundleTypes.PosFloorV2);
         if (generation is null || !generation.IsEnvelopeSignatureVerified)
         {
             return null;
@@ -273,11 +273,11 @@ SELECT EXISTS (
         var snapshot = FromOpenOrder(
             key,
             order,
-            journalHash: null,
-            journalCountIsComplete: false,
-            paymentHistoryState: LocalCurrentOrderFactState.Known,
-            refundHistoryState: LocalCurrentOrderFactState.Known,
-            campaignHistoryState: LocalCurrentOrderFactState.Unknown);
+            returnedByItemId: null,
+            migrationPending: false,
+            paymentLedgerState: LocalCurrentOrderFactState.Known,
+            refundLedgerState: LocalCurrentOrderFactState.Known,
+            stockMovementState: LocalCurrentOrderFactState.Unknown);
         return new LocalCurrentOrderHistoryBatch(
             key,
             order.Version,

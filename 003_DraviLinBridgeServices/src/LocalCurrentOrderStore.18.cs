@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using DraviLin.Edge.Contracts;
 using DraviLin.PosKernel;
 using Microsoft.Data.Sqlite;
-using DraviLin.Bridge.Models;
 namespace DraviLin.Bridge.Services;
 internal sealed partial class LocalCurrentOrderStore : ILocalCurrentOrderStore, ILocalCurrentOrderHistoryCursorStore, ILocalCurrentOrderHistoryRepairStore
 {
@@ -58,30 +57,4 @@ internal sealed partial class LocalCurrentOrderStore : ILocalCurrentOrderStore, 
     private sealed record CloudRejectedCandidate(LocalCurrentOrderKey Key, long Revision, long AcceptedRevision, string AcceptedOperationId, string RejectedOperationId);
     private sealed record ComplimentaryRecord(ComplimentaryEntry[] Items);
     private sealed record ComplimentaryEntry(string OrderItemStableSyncId, PosOpenOrderItemComplimentarySnapshot Complimentary);
-    private sealed partial record Header(
-        long Revision,
-        string Status,
-        string CurrencyCode,
-        string TotalAmount,
-        string DiscountAmount,
-        string TaxAmount,
-        string FinalAmount,
-        string AmountPaid,
-        string AmountDue,
-        string ChangeAmount,
-        string TableStableSyncId,
-        string OrderType,
-        string DeliveryStatus,
-        int? IsPrePaid,
-        int? IsActuallyDelivered,
-        int? IsDeliveryWorkflowBypassed,
-        LocalCurrentOrderFactState PaymentLedgerState,
-        LocalCurrentOrderFactState RefundLedgerState,
-        LocalCurrentOrderFactState StockMovementState,
-        bool MigrationPending,
-        bool IsInvalidated,
-        string InvalidationReason,
-        string LastOperationId,
-        string LastResultSha256,
-        string UpdatedAtUtc);
 }

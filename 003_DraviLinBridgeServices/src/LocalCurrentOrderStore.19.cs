@@ -1,6 +1,4 @@
 using System.Collections.Immutable;
-using DraviLin.Contracts.Outbox;
-using DraviLin.Contracts.Stock;
 using Microsoft.Data.Sqlite;
 
 
@@ -88,7 +86,7 @@ internal sealed partial class LocalCurrentOrderStore : ILocalCurrentOrderStore, 
 
             // The rebuild is given the expected revision, so a concurrent change to the order
             // surfaces inside this transaction rather than being overwritten.
-            await store.ApplyOverlayMaterializationAsync(
+            await store.ApplySnapshotCoreV1Async(
                     connection,
                     transaction,
                     context,
@@ -195,7 +193,7 @@ internal sealed partial class LocalCurrentOrderStore : ILocalCurrentOrderStore, 
         int Count,
         bool Reversed);
 
-    private sealed record HistoryCursorMetadata(
+    private sealed partial record HistoryCursorMetadata(
         int BusinessId,
         string NodeId,
         string LocalDeviceId,

@@ -326,7 +326,7 @@ WHERE r.business_id = $businessId AND r.node_id = $nodeId
                 // LINES of cached JSON. v1.0.113 (P4-1).
                 var fromPages = (await ReadPaymentPageOrderCoreAsync(
                         connection, tx, businessId, nodeId, candidate.OrderStableSyncId, ct)
-                    .ConfigureAwait(false)).Core
+                    .ConfigureAwait(false)).Rows
                     .Select(static row => row["paymentMethod"] is JsonValue value &&
                                           value.TryGetValue<string>(out var designated)
                         ? designated.Trim() : string.Empty)

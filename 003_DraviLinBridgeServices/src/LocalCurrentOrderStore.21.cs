@@ -140,8 +140,7 @@ internal sealed partial class LocalCurrentOrderStore : ILocalCurrentOrderStore,
     private sealed record ItemHoldEntry(
         string OrderItemStableSyncId,
         DateTimeOffset? FiredAtUtc);
-    private sealed record ItemHoldRecord(ItemHoldEntry[] Items);
-    private sealed record TaxRateRecord(TaxRateEntry[] Items);
+    private sealed partial record TaxRateRecord(TaxRateEntry[] Items);
     private sealed record PaymentPagePosition(long Ticks, string Key);
     private sealed record PaymentSourceTransition(string OperationId, string ReceiptId, long LocalSequence,
         long PreviousVersion, long ResultingVersion, string ResultSha256);

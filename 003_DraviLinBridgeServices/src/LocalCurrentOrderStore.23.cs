@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using DraviLin.PosKernel;
-using DraviLin.PosKernel.Persistence;
 using Microsoft.Data.Sqlite;
 
 namespace DraviLin.Bridge.Services;
@@ -15,7 +14,7 @@ internal sealed partial class LocalCurrentOrderStore :
         SqliteTransaction transaction,
         LocalCurrentOrderHistoryBatch entry,
         HistoryApplyTurn turn,
-        HistoryApplyProgress progress,
+        HistoryEntryProgress progress,
         CancellationToken cancellationToken)
     {
         // Counted before binding so the shrink in ledger length can be detected afterwards; a
@@ -76,7 +75,7 @@ internal sealed partial class LocalCurrentOrderStore :
         if (header is { IsInvalidated: false })
         {
             currentResult = await ReadCoreAsync(
-                    connection, transaction, key, null, cancellationToken, selectOnly: true)
+                    connection, transaction, key, null, cancellationToken, includeOperationalContext: false)
                 .ConfigureAwait(false);
             // An unreadable live order cannot be compared or merged, so the batch waits.
             if (!currentResult.IsAvailable || currentResult.Current is null)
@@ -262,14 +261,14 @@ internal sealed partial class LocalCurrentOrderStore :
         // though those records were appended above.
         if (staleHistoryApplied)
             return incomingHasNoMutableRecords
-                ? LocalCurrentOrderHistoryApplyOutcome.DuplicateNoop
+                ? LocalCurrentOrderHistoryApplyOutcome.Replayed
                 : LocalCurrentOrderHistoryApplyOutcome.Conflict;
         // Applied is reported whenever a rejected-cloud retire erased the row or a watermark was
         // forced forward, even if the stored revision already equals the incoming one; otherwise
         // an equal stored revision means this batch was already seen.
         return !eraseForRejectedCloud && !monotonicWatermarkApplied &&
             metadata?.LogicalCanonicalRevision == entry.LogicalCanonicalRevision
-            ? LocalCurrentOrderHistoryApplyOutcome.DuplicateNoop
+            ? LocalCurrentOrderHistoryApplyOutcome.Replayed
             : LocalCurrentOrderHistoryApplyOutcome.Applied;
     }
 }

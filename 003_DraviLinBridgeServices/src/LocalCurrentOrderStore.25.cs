@@ -3,7 +3,6 @@ using System.IO;
 using Microsoft.Extensions.Logging;
 using Microsoft.Data.Sqlite;
 using DraviLin.PosKernel;
-using DraviLin.PosKernel.Persistence.Sqlite;
 using DraviLin.Edge.Contracts.Transport;
 using System.Text.Json;
 using System.Text.Json.Nodes;

@@ -74,8 +74,8 @@ ORDER BY local_sequence LIMIT $limit;
             // newer than the snapshot are skipped, not treated as errors, because they say nothing
             // about the history the snapshot already reflects.
             if (response is null ||
-                response.Disposition is not (HybridEdgeCommandDispatchResponseDispositionV2.Acknowledged or
-                    HybridEdgeCommandDispatchResponseDispositionV2.Duplicate) ||
+                response.Disposition is not (HybridEdgeCommandDispatchResponseDispositionV2.Applied or
+                    HybridEdgeCommandDispatchResponseDispositionV2.Replayed) ||
                 !HybridEdgeCommandResultStatusV1.HasCanonicalEffect(response) ||
                 response.ResultingAggregateVersion is not { } resultingAggregateVersion ||
                 resultingAggregateVersion > snapshot.Revision ||
@@ -115,9 +115,8 @@ ORDER BY local_sequence LIMIT $limit;
             // below are fatal.
             if (historicalIndexes.Length == 0) continue;
             var sourcePayments = payments.Where(payment =>
-                    payment.Kind ==
-                        LocalCurrentOrderPaymentLedgerFactKind.Historical &&
-                    payment.PaymentOperationIdentity == paymentSource.GetString())
+                    payment.SourceKind == "historical-api-domain-v1" &&
+                    payment.SourceOperationId == paymentSource.GetString())
                 .Take(2).ToArray();
             if (sourcePayments.Length == 0) continue;
             // The bound set rejects a second acknowledgement that points at a refund already
@@ -169,124 +168,5 @@ ORDER BY local_sequence LIMIT $limit;
         // the early return.
         return BindHistoricalPaymentRefundKeys(
             key.BusinessId, resultingRefunds.ToImmutable(), payments);
-    }
-
-    private async Task<bool> ReconcilePaymentSourceTransitionsAsync(
-        LocalCurrentOrderKey key,
-        LocalCurrentOrderReadResult facts,
-        SqliteConnection connection,
-        SqliteTransaction transaction,
-        IReadOnlyList<LocalCurrentOrderStore.PaymentSourceTransition> localTransitions,
-        CancellationToken cancellationToken)
-    {
-        var transitions =
-            new Dictionary<long, HybridEdgePosOrderPaymentSourceTransitionV2>();
-        // Later local transitions for the same bridge payment overwrite earlier ones, so at most
-        // one transition remains per bridge payment.
-        foreach (var transition in localTransitions) transitions[transition.BridgePaymentId] = new(
-            transition.BridgePaymentId, transition.HubPaymentId,
-            transition.SourceAttemptOperationId, transition.IdempotencyKey);
-        foreach (var (local, hub) in transitions.Values.Select(static item =>
-                     (item.BridgePaymentId, item.HubPaymentId))
-                 .Intersect(transitions.Values.Select(static item =>
-                     (item.BridgePaymentId, item.HubPaymentId))))
-            if (local != hub)
-                return false;
-
-        if (_database.TerminalAckResponseVerifierV2 is { } verifier)
-            AddAcknowledgedPaymentSourceTransitions(
-                key, facts, transitions, verifier);
-        // Only manual payments with a bridge id whose stable sync id appears exactly once are
-        // required; payments sharing a sync id are left out.
-        var required = facts.Payments.Where(payment =>
-                payment.Kind == LocalCurrentOrderPaymentLedgerFactKind.Manual &&
-                payment.BridgePaymentId > 0)
-            .GroupBy(static payment => payment.PaymentStableSyncId,
-                StringComparer.Ordinal)
-            .Where(static group => group.Count() == 1)
-            .Select(static group => group.Single())
-            .ToArray();
-        // Each required payment must have a transition whose source attempt matches its operation
-        // identity, and transitions may not outnumber the required payments; otherwise the merge
-        // is refused.
-        if (required.Length < transitions.Count ||
-            required.Any(payment =>
-                payment.BridgePaymentId == 0 ||
-                !transitions.TryGetValue(payment.BridgePaymentId, out var transition) ||
-                payment.PaymentOperationIdentity !=
-                    transition.SourceAttemptOperationId))
-            return false;
-        var revision = facts.Snapshot.Revision;
-        // The limit is one more than the revision, matching the bounded read used for transition
-        // data.
-        var transitionData = await GetPaymentSourceTransitionDataAsync(false,
-                key.OrderStableSyncId, (int)revision, limit: revision + 1,
-                connection, transaction, cancellationToken)
-            .ConfigureAwait(false);
-        var overlay = transitionData.Overlay;
-        if (_database.TerminalAckResponseVerifierV2 is { } transitionVerifier)
-        {
-            // Acknowledged transitions are added again at this point, and then every source
-            // attempt must have a journal entry with complete, well-formed expected history and
-            // fully signed membership.
-            AddAcknowledgedPaymentSourceTransitions(
-                key, facts, transitions, transitionVerifier);
-            if (transitions.Values.Any(transition =>
-                    _database.TryGetHybridEdgeCommandV2JournalEntry(
-                            transition.SourceAttemptOperationId,
-                            out var attempt) != true ||
-                        attempt is not { ExpectedAggregateHistoryComplete: true,
-                            MalformedExpectedHistory: false } ||
-                        attempt.CommandAuthenticityStatus !=
-                            HybridEdgeCommandEnvelopeAuthenticityStatusV1
-                                .CompleteSignedMembership))
-                return false;
-        }
-        // Transitions already in the overlay take precedence; incoming ones are appended only for
-        // bridge payments the overlay does not already hold.
-        var currentSource = overlay.PaymentSourceTransitions
-            .Select(static value => value.Command).ToArray();
-        // Only the overlay's existing transitions are passed as encoded source versions; appended
-        // transitions carry none.
-        var encodedSource = overlay.PaymentSourceTransitions.Select(static value =>
-            (value.AggregateVersion, value.SourceAttemptOperationId)).ToArray();
-        var updated = new HybridEdgePosOrderCommandStateV2(Copy(overlay.Command),
-            Copy(overlay.PaymentAttempt), Copy(overlay.PaymentVoid),
-            Copy(overlay.PaymentCapture), Copy(overlay.PaymentRefund),
-            Copy(overlay.Void), Copy(overlay.OrderEdit),
-            overlay.ManualDiscounts.ToArray(),
-            currentSource.Concat(transitions.Values.Where(transition =>
-                    currentSource.All(value =>
-                        value.BridgePaymentId !=
-                            transition.BridgePaymentId)))
-                .ToArray(),
-            Copy(overlay.MultiTicket),
-            overlay.LastTableTransfer is null ? null : new(
-                overlay.LastTableTransfer.AggregateVersion,
-                overlay.LastTableTransfer.SourceTableIdentity,
-                overlay.LastTableTransfer.DestinationTableIdentity,
-                overlay.LastTableTransfer.OperationId));
-        var encoded = HybridEdgePosOrderCommandStateCodecV2.EncodeWithSourceTransitions(
-            key.StoreInstallationId, key.VenueOrAccountId, key.OrderStableSyncId,
-            updated, encodedSource);
-        await using var command = connection.CreateCommand();
-        command.Transaction = transaction;
-        command.CommandText = """
-UPDATE pos_order_command_state_v2
-SET protection_payload_version = $protectionPayloadVersion,
-    protection_key_identity = $protectionKeyIdentity,
-    protected_payload = $protectedPayload
-WHERE store_instance_id = $storeInstanceId
-  AND venue_or_account_id = $venueOrAccountId
-  AND order_stable_sync_id = $orderStableSyncId;
-""";
-        AddKeyParameters(command, key);
-        AddParameter(command, "$protectionPayloadVersion", encoded.PayloadVersion);
-        AddParameter(command, "$protectionKeyIdentity", encoded.ProtectionKeyIdentity);
-        AddParameter(command, "$protectedPayload", encoded.ProtectedPayload);
-        // Success requires that exactly one existing command-state row was updated; a missing row
-        // returns false.
-        return await command.ExecuteNonQueryAsync(cancellationToken)
-            .ConfigureAwait(false) == 1;
     }
 }

@@ -14,10 +14,7 @@ using System.Text.Unicode;
 using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
-using DraviLin.Edge.Contracts.Application;
 using DraviLin.Edge.Contracts.Commands;
-using DraviLin.Edge.Contracts.Events;
-using DraviLin.Edge.Contracts.Problems;
 using DraviLin.PosKernel;
 using Microsoft.Data.Sqlite;
 

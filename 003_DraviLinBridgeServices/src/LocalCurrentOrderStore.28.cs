@@ -2,8 +2,6 @@ using System.Collections.Immutable;
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
 using DraviLin.Shared.HybridEdge;
-using DraviLin.Edge.Contracts.Events;
-using DraviLin.Edge.Contracts.Payments;
 using Microsoft.Data.Sqlite;
 
 namespace DraviLin.Bridge.Services;
@@ -19,10 +17,10 @@ internal sealed partial class LocalCurrentOrderStore
     /// requiredRevision, and Available otherwise. Stock, history, display and delivery data are
     /// read only when includeOperationalContext is true.
     /// </summary>
-    public async Task<LocalCurrentOrderReadResult> ReadAsync(
+    private async Task<LocalCurrentOrderReadResult> ReadCoreAsync(
         SqliteConnection connection,
         SqliteTransaction? transaction,
-        LocalOrderKey key,
+        LocalCurrentOrderKey key,
         long? requiredRevision,
         CancellationToken cancellationToken,
         bool includeOperationalContext = false)
@@ -163,14 +161,14 @@ internal sealed partial class LocalCurrentOrderStore
         ValidateSnapshot(snapshot, key);
 
         HybridEdgeLocalOperationalOrderPredecessorV1? operationalPredecessor = includeOperationalContext
-            ? await ReadOperationalPredecessorAsync(
+            ? await ResolveOperationalCurrentOrderPredecessorAsync(
+                    key,
+                    snapshot,
+                    header,
+                    metadata?.SourceKind!,
+                    payments,
                     connection,
                     transaction,
-                    key,
-                    header,
-                    metadata?.SourceKind,
-                    snapshot,
-                    payments,
                     cancellationToken)
                 .ConfigureAwait(false)
             : null;
@@ -190,13 +188,13 @@ internal sealed partial class LocalCurrentOrderStore
         {
             effectivePayments = effectivePayments with
             {
-                Refunds = await BindHistoricalPaymentRefundsAsync(
+                Refunds = await BackfillPaymentRefundKindsAsync(
+                        key,
+                        effectivePayments.Refunds,
+                        effectivePayments.Payments,
                         connection,
                         transaction,
-                        key,
                         snapshot,
-                        effectivePayments.Payments,
-                        effectivePayments.Refunds,
                         cancellationToken)
                     .ConfigureAwait(false)
             };
@@ -220,11 +218,11 @@ internal sealed partial class LocalCurrentOrderStore
             effectivePayments.Payments,
             effectivePayments.Refunds,
             stocks,
-            paymentLedgerState: effectivePayments.IsComplete
+            paymentState: effectivePayments.IsComplete
                 ? header.PaymentLedgerState
                 : LocalCurrentOrderFactState.Unavailable,
-            refundLedgerState: header.RefundLedgerState,
-            stockMovementState: includeOperationalContext
+            refundState: header.RefundLedgerState,
+            stockState: includeOperationalContext
                 ? header.StockMovementState
                 : LocalCurrentOrderFactState.Unavailable,
             paymentItemAllocations: [.. effectivePayments.Payments
@@ -235,15 +233,15 @@ internal sealed partial class LocalCurrentOrderStore
                 .SelectMany(fact => fact.PaymentAllocations.IsDefault
                     ? ImmutableArray<LocalCurrentOrderRefundPaymentAllocationFact>.Empty
                     : fact.PaymentAllocations)],
-            itemReturns: [.. effectivePayments.Refunds
+            itemReturnFacts: [.. effectivePayments.Refunds
                 .SelectMany(fact => fact.ItemReturns.IsDefault
                     ? ImmutableArray<LocalCurrentOrderItemReturnFact>.Empty
                     : fact.ItemReturns)],
-            operationalCanonicalRevision: metadata?.LogicalCanonicalRevision,
-            operationalSourceKind: metadata?.SourceKind,
-            operationalSourceGenerationId: metadata?.SourceGenerationId,
-            operationalSourceWatermark: metadata?.SourceWatermark,
-            opaqueStockMovementFacts: opaque,
+            logicalCanonicalRevision: metadata?.LogicalCanonicalRevision,
+            sourceKind: metadata?.SourceKind,
+            sourceGenerationId: metadata?.SourceGenerationId,
+            sourceWatermark: metadata?.SourceWatermark,
+            opaqueStockMovements: opaque,
             operationalPredecessor: operationalPredecessor,
             displayIdentity: includeOperationalContext
                 ? await ReadDisplayIdentityAsync(
@@ -253,7 +251,7 @@ internal sealed partial class LocalCurrentOrderStore
                         cancellationToken)
                     .ConfigureAwait(false)
                 : null,
-            localNumber: includeOperationalContext
+            localOrderNumber: includeOperationalContext
                 ? await HybridEdgeLocalOrderNumberService.ReadNumberAsync(
                         connection,
                         transaction,
@@ -280,7 +278,7 @@ internal sealed partial class LocalCurrentOrderStore
         // ordinally. They are also dropped when their revision is newer than the header revision.
         // For example, facts at revision 8 are dropped for a header at revision 7, so the result
         // never carries delivery data ahead of the order it describes.
-        result.DeliveryFacts = includeOperationalContext &&
+        result = result with { DeliveryFacts = includeOperationalContext &&
             string.Equals(snapshot.OrderType, "Delivery", StringComparison.Ordinal) &&
             await ReadCloudDeliveryFactsAsync(
                     connection,
@@ -290,7 +288,7 @@ internal sealed partial class LocalCurrentOrderStore
                 .ConfigureAwait(false) is { } deliveryFacts &&
             deliveryFacts.Revision <= header.Revision
                 ? deliveryFacts
-                : null;
+                : null };
         return result;
     }
 }

@@ -29,10 +29,10 @@ internal sealed partial class LocalCurrentOrderStore : ILocalCurrentOrderStore, 
         var history = await ReadHistoryMetadataAsync(connection, transaction, key, cancellationToken)
             .ConfigureAwait(false);
         return new LocalCurrentOrderCloudCopyFactV1(
-            Present: true,
+            Exists: true,
             Invalidated: header.IsInvalidated,
-            LogicalRevisionOfCopy: history?.LogicalCanonicalRevision ?? header.Revision,
-            CopyIsLocallyCompleteHistory: IsCompleteHistorySourceKind(history?.SourceKind),
+            LogicalRevision: history?.LogicalCanonicalRevision ?? header.Revision,
+            CloudSourced: IsCompleteHistorySourceKind(history?.SourceKind),
             Terminal: header.Status is not null && TerminalOrderStatuses.Contains(header.Status));
     }
 
@@ -66,10 +66,10 @@ internal sealed partial class LocalCurrentOrderStore : ILocalCurrentOrderStore, 
             var history = await ReadHistoryMetadataAsync(connection, transaction, key, cancellationToken)
                 .ConfigureAwait(false);
             facts[index] = new LocalCurrentOrderCloudCopyFactV1(
-                Present: true,
+                Exists: true,
                 Invalidated: header.IsInvalidated,
-                LogicalRevisionOfCopy: history?.LogicalCanonicalRevision ?? header.Revision,
-                CopyIsLocallyCompleteHistory: IsCompleteHistorySourceKind(history?.SourceKind),
+                LogicalRevision: history?.LogicalCanonicalRevision ?? header.Revision,
+                CloudSourced: IsCompleteHistorySourceKind(history?.SourceKind),
                 Terminal: header.Status is not null && TerminalOrderStatuses.Contains(header.Status));
         }
 

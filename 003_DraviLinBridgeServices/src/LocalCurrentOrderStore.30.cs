@@ -18,12 +18,12 @@ internal sealed partial class LocalCurrentOrderStore : ILocalCurrentOrderStore,
     ILocalCurrentOrderHistoryCursorStore,
     ILocalCurrentOrderHistoryRepairStore
 {
-    public async Task<IReadOnlyList<LocalCurrentPaymentHistoryOrder>> ReadPaymentHistoryOrdersAsync(
-        string businessId,
+    public async Task<IReadOnlyList<LocalCurrentPaymentHistoryOrder>> ReadOperationalPaymentHistoryAsync(
+        int businessId,
         string nodeId,
         IReadOnlyList<string> scopedOrderIds,
-        IReadOnlyDictionary<string, long> signedBaseVersions,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default,
+        IReadOnlyDictionary<string, long>? signedBaseVersions = null)
     {
         ArgumentNullException.ThrowIfNull(scopedOrderIds);
         // Duplicate ids in the scope are rejected rather than collapsed.
@@ -147,7 +147,7 @@ WHERE payment.business_id = $businessId AND payment.node_id = $nodeId
             // A default array, or two aliases sharing one candidate id, would give two payments
             // the same canonical number, so the whole read fails instead.
             if (aliases.IsDefault || aliases
-                    .Select(alias => alias.CandidateSourceOperationId)
+                    .Select(alias => alias.HistoricalOperationId)
                     .Distinct(StringComparer.Ordinal)
                     .Count() != aliases.Length)
             {
@@ -160,7 +160,7 @@ WHERE payment.business_id = $businessId AND payment.node_id = $nodeId
             var aliasIndex = aliases.ToDictionary(
                 alias => alias.SourceOperationId,
                 alias => int.Parse(
-                    alias.CandidateSourceOperationId.AsSpan(alias.CandidateSourceOperationId.LastIndexOf(':') + 1),
+                    alias.HistoricalOperationId.AsSpan(alias.HistoricalOperationId.LastIndexOf(':') + 1),
                     CultureInfo.InvariantCulture),
                 StringComparer.Ordinal);
             var rows = ImmutableArray.CreateBuilder<LocalCurrentPaymentHistoryRow>();

@@ -7,7 +7,7 @@ namespace DraviLin.Bridge.Services;
 
 internal sealed partial class LocalCurrentOrderStore : ILocalCurrentOrderStore, ILocalCurrentOrderHistoryCursorStore, ILocalCurrentOrderHistoryRepairStore
 {
-    public static async Task<HybridEdgeLocalOperationalOrderPredecessorV1?> ResolveOperationalCurrentOrderPredecessorAsync(
+    private static async Task<HybridEdgeLocalOperationalOrderPredecessorV1?> ResolveOperationalCurrentOrderPredecessorAsync(
         LocalCurrentOrderKey key,
         LocalCurrentOrderSnapshot snapshot,
         Header header,

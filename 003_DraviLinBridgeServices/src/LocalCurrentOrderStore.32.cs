@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
-using DraviLin.Bridge.Models;
 using DraviLin.Shared;
 using Microsoft.Data.Sqlite;
 
@@ -142,7 +141,7 @@ internal sealed partial class LocalCurrentOrderStore :
             await ReadCloudRejectedCandidatesAsync(
                     connection,
                     transaction,
-                    key: null,
+                    only: null,
                     cancellationToken)
                 .ConfigureAwait(false);
         // Queued and behind-order lists hold the same keys in the same order; queued is what

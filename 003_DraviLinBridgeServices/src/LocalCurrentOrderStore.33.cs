@@ -3,8 +3,6 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using DraviLin.Edge.Contracts;
-using DraviLin.PosKernel.CloudConflict;
-using DraviLin.PosKernel.OrderSync;
 
 namespace DraviLin.Bridge.Services;
 

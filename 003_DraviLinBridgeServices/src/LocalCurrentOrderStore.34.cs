@@ -11,7 +11,7 @@ namespace DraviLin.Bridge.Services;
 
 internal sealed partial class LocalCurrentOrderStore : ILocalCurrentOrderStore, ILocalCurrentOrderHistoryCursorStore, ILocalCurrentOrderHistoryRepairStore
 {
-    private enum CloudRebuildDue
+    internal enum CloudRebuildDue
     {
         NotDue,
         Retired,

@@ -2,7 +2,7 @@ using System.Collections.Immutable;
 using System.Globalization;
 using System.Text.Json;
 using DraviLin.PosKernel;
-using DraviLin.PosKernel.Hybrid;
+using Microsoft.Extensions.Logging;
 using Microsoft.Data.Sqlite;
 
 namespace DraviLin.Bridge.Services;
@@ -145,7 +145,7 @@ internal sealed partial class LocalCurrentOrderStore
         // CommitAsync rolls back.
         var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
         await using var _ = connection.ConfigureAwait(false);
-        await using var transaction = await connection
+        await using var transaction = (SqliteTransaction)await connection
             .BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
 
         // Markers parked by the durable-claim reactions are promoted once
@@ -159,7 +159,7 @@ internal sealed partial class LocalCurrentOrderStore
         var rebuilding = new List<LocalCurrentOrderKey>();
         var marked = new List<string>();
         var stillWaiting = await ProcessOldestCloudRebuildMarkersInTransactionAsync(
-                connection, transaction, cancellationToken)
+                connection, transaction, due, rebuilding, cancellationToken)
             .ConfigureAwait(false);
 
         // Even when nothing is due, the commit still runs. It persists the marker promotion done
@@ -171,7 +171,7 @@ internal sealed partial class LocalCurrentOrderStore
                 "Local current-order Cloud-rebased reset deferred for {Count} order row(s) "
                 + "until their durable installed Snapshot V2.",
                 stillWaiting);
-            return LocalCurrentOrderRebuildPassResult.FullSyncRequired;
+            return new LocalCurrentOrderRebuildPassResult([], []) { FullSyncRequired = true };
         }
 
         foreach (var d in due)
@@ -580,7 +580,7 @@ internal sealed partial class LocalCurrentOrderStore
     {
         var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
         await using var _ = connection.ConfigureAwait(false);
-        await using var transaction = await connection
+        await using var transaction = (SqliteTransaction)await connection
             .BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
         var result = await RetireCloudRejectedLocalOperationsInTransactionAsync(
                 connection, transaction, null, cancellationToken)
@@ -606,7 +606,7 @@ internal sealed partial class LocalCurrentOrderStore
     {
         var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
         await using var _ = connection.ConfigureAwait(false);
-        await using var transaction = await connection
+        await using var transaction = (SqliteTransaction)await connection
             .BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
         var due = await TakeDueCloudRejectedRetireInTransactionAsync(
                 connection, transaction, key, carriesSnapshot, cancellationToken)
@@ -779,32 +779,4 @@ internal sealed partial class LocalCurrentOrderStore
             + Uri.EscapeDataString(key.NodeId) + ":" + key.OrderStableSyncId;
     }
 
-    /// Stores the order's complimentary item facts under its own metadata key.
-    private static async Task WriteComplimentaryAsync(
-        SqliteConnection connection, SqliteTransaction transaction,
-        LocalCurrentOrderKey key, ImmutableArray<LocalCurrentOrderItemFact> items,
-        CancellationToken cancellationToken)
-    {
-        // Serialization uses the source-generated history protocol context.
-        var json = JsonSerializer.Serialize(items, new JsonSerializerOptions
-        {
-            TypeInfoResolver = HybridEdgeHistoryProtocolJsonContext.Default,
-        });
-        var metadataKey = ComplimentaryMetadataKey(key);
-        // The upsert replaces any earlier complimentary data for this order, so the latest write
-        // wins.
-        const string upsert = """
-            INSERT INTO local_node_metadata (key, value, updated_at_utc)
-            VALUES ($key, $value, $at)
-            ON CONFLICT(key) DO UPDATE SET value = excluded.value,
-                updated_at_utc = excluded.updated_at_utc;
-            """;
-        await using var command = connection.CreateCommand();
-        command.Transaction = transaction;
-        command.CommandText = upsert;
-        AddParameter(command, "$key", metadataKey);
-        AddParameter(command, "$value", json);
-        AddParameter(command, "$at", FormatUtc(DateTimeOffset.UtcNow));
-        await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
-    }
 }

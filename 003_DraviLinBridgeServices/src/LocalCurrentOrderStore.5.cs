@@ -11,7 +11,6 @@ using System.Text;
 using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
-using DraviLin.Bridge.LocalNode;
 using DraviLin.Edge.Contracts.Commands;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.PosKernel;
@@ -250,7 +249,7 @@ internal sealed partial class LocalCurrentOrderStore
                 key,
                 expectedRevision,
                 tableMergeBinding: null,
-                invalidateBaseline: baseline);
+                baseline: baseline);
         }
 
         return invalidate;
@@ -303,7 +302,7 @@ internal sealed partial class LocalCurrentOrderStore
                     key,
                     null,
                     cancellationToken,
-                    includeServiceTableScope: true).ConfigureAwait(false));
+                    includeOperationalContext: true).ConfigureAwait(false));
             }
 
             await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
@@ -450,7 +449,7 @@ internal sealed partial class LocalCurrentOrderStore
             key,
             requiredRevision,
             cancellationToken,
-            includeServiceTableScope: true).ConfigureAwait(false);
+            includeOperationalContext: true).ConfigureAwait(false);
     }
 
     internal Task<LocalCurrentOrderReadResult> ReadAsync(
@@ -465,7 +464,7 @@ internal sealed partial class LocalCurrentOrderStore
             ValidateKey(key),
             requiredRevision,
             cancellationToken,
-            includeServiceTableScope: true);
+            includeOperationalContext: true);
     }
     public IHybridEdgeCommandJournalV2TransactionalSideEffect CreateApplyAcceptedTransactionalSideEffect(
         LocalCurrentOrderAcceptedWrite write)
@@ -494,7 +493,7 @@ internal sealed partial class LocalCurrentOrderStore
             key,
             expectedRevision,
             tableMergeBinding: null,
-            invalidateBaseline: null);
+            baseline: null);
     }
 
     // Full-cart table-merge admission has exactly two local effects in one
@@ -525,13 +524,13 @@ internal sealed partial class LocalCurrentOrderStore
                 binding.SourceKey,
                 binding.ExpectedSourceRevision,
                 binding,
-                invalidateBaseline: null),
+                baseline: null),
             new OverlayMaterializeSideEffect(
                 this,
                 binding.TargetKey,
                 binding.ExpectedTargetRevision,
                 binding,
-                invalidateBaseline: null));
+                baseline: null));
     }
 
     internal IHybridEdgeCommandJournalV2TransactionalSideEffect ComposeTransactionalSideEffects(
@@ -565,18 +564,18 @@ internal sealed partial class LocalCurrentOrderStore
             key,
             orderSnapshot,
             lines,
-            paymentsKnown: false,
-            paymentFacts: LocalCurrentOrderFactState.Known,
-            refundFacts: LocalCurrentOrderFactState.Known,
-            stockFacts: result.StockIntents.IsDefaultOrEmpty
+            migrationPending: false,
+            paymentLedgerState: LocalCurrentOrderFactState.Known,
+            refundLedgerState: LocalCurrentOrderFactState.Known,
+            stockMovementState: result.StockIntents.IsDefaultOrEmpty
                 ? LocalCurrentOrderFactState.Known
                 : LocalCurrentOrderFactState.Unknown,
-            settlement: null);
+            stockRefByItemId: null);
         var payments = ImmutableArray<LocalCurrentOrderPaymentLedgerFact>.Empty;
         var refunds = ImmutableArray<LocalCurrentOrderRefundLedgerFact>.Empty;
         return new LocalCurrentOrderAcceptedWrite(
             key,
-            expectedRevision: 0L,
+            PreviousRevision: 0L,
             snapshot,
             RequireResultSha(resultSha256 ?? result.DeterministicResultHash),
             payments,

@@ -248,7 +248,7 @@ internal sealed partial class LocalCurrentOrderStore :
 
         // Complimentary, tax-rate and hold rows refer to the item rows, so they are written only
         // after every item has been inserted.
-        await WriteComplimentaryAsync(
+        await RecordComplimentaryHistoryCoreAsync(
             connection,
             transaction,
             key,
@@ -632,7 +632,7 @@ internal sealed partial class LocalCurrentOrderStore :
         return incoming.SourceKind == "historical-api-domain-v1"
             && incoming.SourceOperationId is null
             && incoming.HistoricalIdentity is not null
-            && incoming.Lifecycle == PaymentLifecycleState.NotApplicable
+            && incoming.Lifecycle == LocalCurrentOrderPaymentLifecycle.Unknown
             && incoming.Captured is > 0m
             && IsHistoricalCapturedStatus(storedStatus)
             && IsHistoricalCapturedStatus(incoming.Status);

@@ -7,8 +7,6 @@ using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using DraviLin.Edge.Contracts.Transport;
-using DraviLin.PosKernel.Hybrid.Commands;
-using DraviLin.PosKernel.IdentityV2;
 using Microsoft.Data.Sqlite;
 
 namespace DraviLin.Bridge.Services;
@@ -37,12 +35,12 @@ internal sealed partial class LocalCurrentOrderStore : ILocalCurrentOrderStore, 
             return new EffectivePaymentFacts(payments, refunds, true, null, []);
         }
 
-        var aliases = await ReadVerifiedPaymentAliasesAsync(
+        var aliases = await ResolveVerifiedPaymentAliasesAsync(
             connection,
             transaction,
             key,
-            snapshot.Revision,
             local,
+            snapshot.Revision,
             cancellationToken).ConfigureAwait(false);
         // A null result means verification could not complete. The whole fact set is then reported
         // as not effective instead of being partially linked.

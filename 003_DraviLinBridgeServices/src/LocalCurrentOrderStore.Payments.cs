@@ -13,11 +13,8 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
-using DraviLin.Bridge.Generated;
 using DraviLin.Edge.Contracts;
 using DraviLin.Edge.Contracts.Bundles;
-using DraviLin.Edge.Contracts.Json;
-using DraviLin.Edge.Contracts.Lifecycle;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.PosKernel;
 using DraviLin.Shared;
@@ -230,8 +227,8 @@ ORDER BY j.local_sequence DESC LIMIT 16;
                 return false;
             chain = await _aggregateOverlays.ReadActiveChainAsync(connection, transaction, key.BusinessId,
                 key.NodeId, "order", key.OrderStableSyncId, cancellationToken,
-                includeAcked: true, rebalanceExpired: false,
-                protectedOperationId: operationId).ConfigureAwait(false);
+                includeCanonicalized: true, includeCorrectedStockHistory: false,
+                exactOperationId: operationId).ConfigureAwait(false);
             // Single throws if the protected operation is absent from the chain or appears twice.
             var entry = chain.Single(value => value.OperationId == operationId);
             var accepted = await _aggregateOverlays
@@ -248,7 +245,7 @@ ORDER BY j.local_sequence DESC LIMIT 16;
                 overlay.PreviousVersion != previous)
                 throw InvalidCurrentRow("The refund projection repair differs from its acknowledged command.");
             var current = await ReadCoreAsync(connection, transaction, key, previous,
-                cancellationToken, preserveActivePresentation: true).ConfigureAwait(false);
+                cancellationToken, includeOperationalContext: true).ConfigureAwait(false);
             canonicalPaymentAliases = await ReadCanonicalPaymentAliasesAsync(
                 connection, transaction, current, cancellationToken).ConfigureAwait(false);
             write = CreatePaymentRefundWrite(
@@ -342,7 +339,7 @@ ORDER BY j.local_sequence DESC LIMIT 16;
         }
         var result = new LocalCurrentOrderAcceptedWrite(current.Key,
             overlay.PreviousVersion, document, overlay.KernelResultSha256,
-            RefundLedgerFacts: new[] { refund }.ToImmutableArray());
+            RefundLedger: new[] { refund }.ToImmutableArray());
         // Validated before being returned, so an inconsistent write is never handed to the caller.
         ValidateAcceptedWrite(result);
         return result;

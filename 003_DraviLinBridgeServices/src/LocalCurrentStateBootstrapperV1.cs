@@ -159,7 +159,7 @@ internal static class HybridEdgeLocalCurrentStateBootstrapperSourcesV1
                     signed,
                     HybridEdgeLocalCurrentStateFactSetV1.None,
                     HybridEdgeLocalCurrentStateFactSetV1.None.All(),
-                    orderStateVersion: signed.Order.Version));
+                    observedAggregateVersion: signed.Order.Version));
         }
 
         // Unlike the history path, this path adds pending identities for any businessId and

@@ -18,7 +18,6 @@ using Microsoft.Extensions.Logging;
 using DraviLin.Bridge.Configuration;
 using DraviLin.Bridge.Diagnostics;
 using DraviLin.Bridge.Runtime;
-using DraviLin.Bridge.Data.Offline;
 using DraviLin.Bridge.Startup;
 using DraviLin.Edge.Contracts;
 using DraviLin.Edge.Contracts.Bundles;

@@ -12,7 +12,6 @@ using System.Text.Json.Serialization;
 using DraviLin.Bridge.Contracts;
 using DraviLin.Bridge.EscPos;
 using DraviLin.Shared.Contracts;
-using DraviLin.Shared.Security;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 

@@ -29,9 +29,9 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
             return null;
         }
 
-        // Repair validation markers are allowed here, so guard rows left by an earlier partial
-        // repair do not abort the replacement.
-        await HybridEdgeCommandJournalV2PaymentReversalDescriptorFenceMigration.ReplaceFenceGuardsAsync(connection, transaction, HybridEdgeCommandJournalV2InventoryLifecycleDescriptorFenceMigration.OperationalFenceDescriptors, cancellationToken, allowRepairValidationMarkers: true).ConfigureAwait(false);
+        // The guards are rebuilt in the plain, non-source-aware form the current reference
+        // carries.
+        await HybridEdgeCommandJournalV2PaymentReversalDescriptorFenceMigration.ReplaceFenceGuardsAsync(connection, transaction, HybridEdgeCommandJournalV2InventoryLifecycleDescriptorFenceMigration.OperationalFenceDescriptors, cancellationToken, allowLocalCurrentSource: false).ConfigureAwait(false);
         // The post-repair fingerprint covers the whole schema, guards included, and must equal the
         // caller's current reference exactly.
         var repairedFingerprint = await ComputeCurrentOperationalSchemaFingerprintAsync(connection, transaction, cancellationToken).ConfigureAwait(false);
@@ -209,10 +209,9 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
             // This fingerprint covers everything except the purchase-document table. The startups
             // may only add or alter objects outside that table, never the table itself.
             var messageBefore = await ComputeCurrentOperationalSchemaFingerprintAsync(connection, transaction, ct, boundaryObjects).ConfigureAwait(false);
-            // The startups take only the connection. They are expected to run under the
-            // transaction already open on it.
-            await HybridEdgeLocalPurchaseLifecycleSchemaStartup.EnsureAsync(connection).ConfigureAwait(false);
-            await HybridEdgeSynchronizationReceiptPropertyTransactionStartup.EnsureAsync(connection).ConfigureAwait(false);
+            // The startups run under the transaction already open on the connection.
+            await HybridEdgeLocalPurchaseLifecycleSchemaStartup.EnsureAsync(connection, transaction, ct).ConfigureAwait(false);
+            await HybridEdgeSynchronizationReceiptPropertyTransactionStartup.EnsureAsync(connection, transaction, ct).ConfigureAwait(false);
             var messageAfter = await ComputeCurrentOperationalSchemaFingerprintAsync(connection, transaction, ct, boundaryObjects).ConfigureAwait(false);
             if (messageBefore != messageAfter)
                 throw new InvalidDataException("The purchase lifecycle upgrade changed the attested purchase-document schema.");

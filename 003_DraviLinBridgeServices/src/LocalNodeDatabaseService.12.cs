@@ -2,7 +2,6 @@ using System.Globalization;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text.Json;
-using DraviLin.Bridge.Models;
 using DraviLin.PosKernel.Persistence;
 using DraviLin.PosKernel.Persistence.LocalNode;
 using Microsoft.Data.Sqlite;
@@ -97,12 +96,12 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
                         connection,
                         attestation,
                         cancellationToken,
-                        omittedObjectNames: TerminalAggregateVersionSlotReleaseSchemaUpgradeObjectNames,
-                        omittedMigrationIds: TerminalAggregateVersionSlotReleaseSchemaUpgradeMigrationIds).ConfigureAwait(false);
+                        schemaObjectNamesToExclude: TerminalAggregateVersionSlotReleaseSchemaUpgradeObjectNames,
+                        migrationIdsToExcludeFromAppliedMigrationDigest: TerminalAggregateVersionSlotReleaseSchemaUpgradeMigrationIds).ConfigureAwait(false);
                     var referenceNeutralFingerprint = await ComputeReferenceCurrentOperationalSchemaFingerprintAsync(
                         cancellationToken,
-                        omittedObjectNames: TerminalAggregateVersionSlotReleaseSchemaUpgradeObjectNames,
-                        omittedMigrationIds: TerminalAggregateVersionSlotReleaseSchemaUpgradeMigrationIds).ConfigureAwait(false);
+                        schemaObjectNamesToExclude: TerminalAggregateVersionSlotReleaseSchemaUpgradeObjectNames,
+                        migrationIdsToExcludeFromAppliedMigrationDigest: TerminalAggregateVersionSlotReleaseSchemaUpgradeMigrationIds).ConfigureAwait(false);
                     if (string.IsNullOrWhiteSpace(storedFingerprint)
                         || !string.Equals(storedFingerprint, actualFingerprint, StringComparison.Ordinal)
                         || !string.Equals(
@@ -247,12 +246,12 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
                     connection,
                     transaction,
                     cancellationToken,
-                    omittedObjectNames: TerminalAggregateVersionSlotReleaseSchemaUpgradeObjectNames,
-                    omittedMigrationIds: TerminalAggregateVersionSlotReleaseSchemaUpgradeMigrationIds).ConfigureAwait(false);
+                    schemaObjectNamesToExclude: TerminalAggregateVersionSlotReleaseSchemaUpgradeObjectNames,
+                    migrationIdsToExcludeFromAppliedMigrationDigest: TerminalAggregateVersionSlotReleaseSchemaUpgradeMigrationIds).ConfigureAwait(false);
                 var referenceNeutralFingerprint = await ComputeReferenceCurrentOperationalSchemaFingerprintAsync(
                     cancellationToken,
-                    omittedObjectNames: TerminalAggregateVersionSlotReleaseSchemaUpgradeObjectNames,
-                    omittedMigrationIds: TerminalAggregateVersionSlotReleaseSchemaUpgradeMigrationIds).ConfigureAwait(false);
+                    schemaObjectNamesToExclude: TerminalAggregateVersionSlotReleaseSchemaUpgradeObjectNames,
+                    migrationIdsToExcludeFromAppliedMigrationDigest: TerminalAggregateVersionSlotReleaseSchemaUpgradeMigrationIds).ConfigureAwait(false);
                 // Proves the upgrade touched nothing outside its boundary and left no foreign-key
                 // violations while enforcement was off.
                 if (!string.Equals(
@@ -321,12 +320,12 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
             connection,
             transaction,
             cancellationToken,
-            omittedObjectNames: TerminalAggregateVersionSlotReleaseSchemaUpgradeObjectNames,
-            omittedMigrationIds: TerminalAggregateVersionSlotReleaseSchemaUpgradeMigrationIds).ConfigureAwait(false);
+            schemaObjectNamesToExclude: TerminalAggregateVersionSlotReleaseSchemaUpgradeObjectNames,
+            migrationIdsToExcludeFromAppliedMigrationDigest: TerminalAggregateVersionSlotReleaseSchemaUpgradeMigrationIds).ConfigureAwait(false);
         var referenceNeutralFingerprint = await ComputeReferenceCurrentOperationalSchemaFingerprintAsync(
             cancellationToken,
-            omittedObjectNames: TerminalAggregateVersionSlotReleaseSchemaUpgradeObjectNames,
-            omittedMigrationIds: TerminalAggregateVersionSlotReleaseSchemaUpgradeMigrationIds).ConfigureAwait(false);
+            schemaObjectNamesToExclude: TerminalAggregateVersionSlotReleaseSchemaUpgradeObjectNames,
+            migrationIdsToExcludeFromAppliedMigrationDigest: TerminalAggregateVersionSlotReleaseSchemaUpgradeMigrationIds).ConfigureAwait(false);
         if (!string.Equals(
                 actualNeutralFingerprint,
                 referenceNeutralFingerprint,
@@ -513,12 +512,12 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
                 connection,
                 transaction,
                 cancellationToken,
-                omittedObjectNames: UnifiedPaymentReversalAndOrderKernelEngineFenceObjectNames,
-                omittedMigrationIds: UnifiedPaymentReversalAndOrderKernelEngineFenceMigrationIds).ConfigureAwait(false);
+                schemaObjectNamesToExclude: UnifiedPaymentReversalAndOrderKernelEngineFenceObjectNames,
+                migrationIdsToExcludeFromAppliedMigrationDigest: UnifiedPaymentReversalAndOrderKernelEngineFenceMigrationIds).ConfigureAwait(false);
             var predecessorNeutralFingerprint = await ComputeReferenceCurrentOperationalSchemaFingerprintAsync(
                 cancellationToken,
-                omittedObjectNames: UnifiedPaymentReversalAndOrderKernelEngineFenceObjectNames,
-                omittedMigrationIds: UnifiedPaymentReversalAndOrderKernelEngineFenceMigrationIds).ConfigureAwait(false);
+                schemaObjectNamesToExclude: UnifiedPaymentReversalAndOrderKernelEngineFenceObjectNames,
+                migrationIdsToExcludeFromAppliedMigrationDigest: UnifiedPaymentReversalAndOrderKernelEngineFenceMigrationIds).ConfigureAwait(false);
             if (!string.Equals(actualNeutralFingerprint, predecessorNeutralFingerprint, StringComparison.Ordinal))
             {
                 throw new InvalidDataException(

@@ -82,7 +82,7 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
     /// This field keeps the migration class's own set instance rather than a copy. Any change made
     /// through either reference is seen by both.
     /// </summary>
-    private static readonly HashSet<string> TerminalAggregateClaimReleaseSchemaUpgradeObjectNames =
+    private static readonly IReadOnlySet<string> TerminalAggregateClaimReleaseSchemaUpgradeObjectNames =
         HybridEdgeTerminalAggregateClaimReleaseMigrationV1.UpgradeBoundaryObjectNames;
     private static readonly HashSet<string> TerminalAggregateClaimReleaseSchemaUpgradeMigrationIds = new(StringComparer.Ordinal)
     {

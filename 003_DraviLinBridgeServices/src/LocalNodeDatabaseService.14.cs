@@ -2,10 +2,10 @@ namespace DraviLin.Bridge.Services;
 
 public sealed partial class LocalNodeDatabaseService : IDisposable
 {
-    internal static string sok(string sql) => HybridEdgeCommandJournalV2PaymentReversalDescriptorFenceMigration.NormalizeSql(sql);
+    internal static string NormalizeSchemaSql(string sql) => HybridEdgeCommandJournalV2PaymentReversalDescriptorFenceMigration.NormalizeSql(sql);
 
     /// <summary>
-    /// Gives the same result as sok for any input, since both delegate to one normalizer.
+    /// Gives the same result as NormalizeSchemaSql for any input, since both delegate to one normalizer.
     /// </summary>
     internal static string sol(string sql) => HybridEdgeCommandJournalV2PaymentReversalDescriptorFenceMigration.NormalizeSql(sql);
 

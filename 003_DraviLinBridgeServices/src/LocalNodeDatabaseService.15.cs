@@ -5,7 +5,7 @@ namespace DraviLin.Bridge.Services;
 
 public sealed partial class LocalNodeDatabaseService : IDisposable
 {
-    public async System.Threading.Tasks.Task<LocalNodeUnpairedPairingDurableState>
+    internal async System.Threading.Tasks.Task<LocalNodeUnpairedPairingDurableState>
         GetUnpairedPairingDurableStateAsync(
             System.Threading.CancellationToken cancellationToken)
     {
@@ -28,8 +28,8 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
             {
                 await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
                 return new LocalNodeUnpairedPairingDurableState(
-                    HasDurableWork: false,
-                    LegacyCutoverQuarantineRowCount: null);
+                    HasUnresolvedDurableState: false,
+                    CarryForwardBusinessId: null);
             }
 
             // A stored device session or a blank node id makes the print-job ownership check
@@ -39,8 +39,8 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
             {
                 await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
                 return new LocalNodeUnpairedPairingDurableState(
-                    HasDurableWork: true,
-                    LegacyCutoverQuarantineRowCount: null);
+                    HasUnresolvedDurableState: true,
+                    CarryForwardBusinessId: null);
             }
 
             var currentLocalNodeId = configuration.LocalNode.NodeId.Trim();
@@ -81,8 +81,8 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
                 {
                     await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
                     return new LocalNodeUnpairedPairingDurableState(
-                        HasDurableWork: true,
-                        LegacyCutoverQuarantineRowCount: null);
+                        HasUnresolvedDurableState: true,
+                        CarryForwardBusinessId: null);
                 }
             }
 
@@ -98,8 +98,8 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
             {
                 await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
                 return new LocalNodeUnpairedPairingDurableState(
-                    HasDurableWork: true,
-                    LegacyCutoverQuarantineRowCount: null);
+                    HasUnresolvedDurableState: true,
+                    CarryForwardBusinessId: null);
             }
 
             await using var durableJobsCommand = connection.CreateCommand();
@@ -136,8 +136,8 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
                 {
                     await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
                     return new LocalNodeUnpairedPairingDurableState(
-                        HasDurableWork: true,
-                        LegacyCutoverQuarantineRowCount: null);
+                        HasUnresolvedDurableState: true,
+                        CarryForwardBusinessId: null);
                 }
 
                 rowCount = reader.GetInt64(0);
@@ -166,8 +166,8 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
             {
                 await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
                 return new LocalNodeUnpairedPairingDurableState(
-                    HasDurableWork: true,
-                    LegacyCutoverQuarantineRowCount: null);
+                    HasUnresolvedDurableState: true,
+                    CarryForwardBusinessId: null);
             }
 
             var businessId = firstUnscopedBindingFingerprint.Value;
@@ -177,8 +177,8 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
             {
                 await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
                 return new LocalNodeUnpairedPairingDurableState(
-                    HasDurableWork: true,
-                    LegacyCutoverQuarantineRowCount: null);
+                    HasUnresolvedDurableState: true,
+                    CarryForwardBusinessId: null);
             }
 
             // One final check runs before a business id is reported: if another tenant binding
@@ -193,22 +193,22 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
             {
                 await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
                 return new LocalNodeUnpairedPairingDurableState(
-                    HasDurableWork: true,
-                    LegacyCutoverQuarantineRowCount: null);
+                    HasUnresolvedDurableState: true,
+                    CarryForwardBusinessId: null);
             }
 
             await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
             return new LocalNodeUnpairedPairingDurableState(
-                HasDurableWork: true,
-                LegacyCutoverQuarantineRowCount: businessId);
+                HasUnresolvedDurableState: true,
+                CarryForwardBusinessId: businessId);
         }
         catch (SqliteException)
         {
             await transaction.RollbackAsync(System.Threading.CancellationToken.None)
                 .ConfigureAwait(false);
             return new LocalNodeUnpairedPairingDurableState(
-                HasDurableWork: true,
-                LegacyCutoverQuarantineRowCount: null);
+                HasUnresolvedDurableState: true,
+                CarryForwardBusinessId: null);
         }
         catch (Exception)
         {

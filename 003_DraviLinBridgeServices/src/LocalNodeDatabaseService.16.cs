@@ -22,7 +22,7 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
     /// </summary>
     private async Task RetireLegacyAlternatePaymentWriterSchemaAsync(
         SqliteConnection connection,
-        bool validationStage,
+        LegacyPaymentRetirementValidationStage validationStage,
         CancellationToken cancellationToken)
     {
         const string migrationId = "20260826_0114_legacy_alternate_payment_writer_retirement_v1";
@@ -95,7 +95,7 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
                 await RequireExactLegacyPaymentRetirementNeutralFingerprintAsync(
                     connection,
                     transaction,
-                    requireChanged: false,
+                    predecessor: false,
                     validationStage,
                     cancellationToken).ConfigureAwait(false);
                 await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
@@ -147,13 +147,13 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
                 }
             }
 
-            // Before anything is dropped, requireChanged is true, while after the drop and on
+            // Before anything is dropped, predecessor is true, while after the drop and on
             // re-runs it is false. So the same neutral-fingerprint check runs before and after the
             // cutover with different expectations.
             await RequireExactLegacyPaymentRetirementNeutralFingerprintAsync(
                 connection,
                 transaction,
-                requireChanged: true,
+                predecessor: true,
                 validationStage,
                 cancellationToken).ConfigureAwait(false);
 
@@ -195,7 +195,7 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
             await RequireExactLegacyPaymentRetirementNeutralFingerprintAsync(
                 connection,
                 transaction,
-                requireChanged: false,
+                predecessor: false,
                 validationStage,
                 cancellationToken).ConfigureAwait(false);
             // The fingerprint is recomputed from the post-drop schema, so the stored attestation

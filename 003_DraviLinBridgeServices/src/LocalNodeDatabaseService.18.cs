@@ -6,8 +6,6 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using DraviLin.Edge.Contracts;
-using DraviLin.Bridge.Edge;
-using DraviLin.Bridge.Models;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Http;
 using Microsoft.Extensions.Logging;

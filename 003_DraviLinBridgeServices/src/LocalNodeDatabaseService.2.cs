@@ -38,12 +38,12 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
                 connection,
                 transaction,
                 cancellationToken,
-                schemaObjectNamesToIgnore: HybridEdgeCanonicalOrderHeadAttachmentMigrationV1.UpgradeBoundaryObjectNames,
-                migrationMarkerIdsToIgnore: HybridEdgeCanonicalOrderHeadAttachmentMigrationV1.UpgradeBoundaryMigrationIds).ConfigureAwait(false);
+                schemaObjectNamesToExclude: HybridEdgeCanonicalOrderHeadAttachmentMigrationV1.UpgradeBoundaryObjectNames,
+                migrationIdsToExcludeFromAppliedMigrationDigest: HybridEdgeCanonicalOrderHeadAttachmentMigrationV1.UpgradeBoundaryMigrationIds).ConfigureAwait(false);
             var referenceNeutralFingerprint = await ComputeReferenceCurrentOperationalSchemaFingerprintAsync(
                 cancellationToken,
-                schemaObjectNamesToIgnore: HybridEdgeCanonicalOrderHeadAttachmentMigrationV1.UpgradeBoundaryObjectNames,
-                migrationMarkerIdsToIgnore: HybridEdgeCanonicalOrderHeadAttachmentMigrationV1.UpgradeBoundaryMigrationIds).ConfigureAwait(false);
+                schemaObjectNamesToExclude: HybridEdgeCanonicalOrderHeadAttachmentMigrationV1.UpgradeBoundaryObjectNames,
+                migrationIdsToExcludeFromAppliedMigrationDigest: HybridEdgeCanonicalOrderHeadAttachmentMigrationV1.UpgradeBoundaryMigrationIds).ConfigureAwait(false);
             if (!string.Equals(actualNeutralFingerprint, referenceNeutralFingerprint, StringComparison.Ordinal))
             {
                 throw new InvalidDataException("The current Local Node schema differs outside the canonical-order head attachment repair boundary.");
@@ -442,7 +442,7 @@ DELETE FROM schema_migrations WHERE id = '20260928_0600_hybrid_edge_cash_movemen
 
         // excludedSchemaObjectNames lets a caller hash this image while leaving out named objects;
         // null hashes everything.
-        return await ComputeCurrentOperationalSchemaFingerprintAsync(reference, null, cancellationToken, schemaObjectNamesToIgnore: excludedSchemaObjectNames).ConfigureAwait(false);
+        return await ComputeCurrentOperationalSchemaFingerprintAsync(reference, null, cancellationToken, schemaObjectNamesToExclude: excludedSchemaObjectNames).ConfigureAwait(false);
     }
 
     private async Task<bool> TryApplyAttestedCaughtUpCashFenceRebaseAsync(SqliteConnection connection, CancellationToken cancellationToken)

@@ -207,11 +207,11 @@ AND transport_state IN ('pending', 'dispatching', 'ack_uncertain');";
                         HybridEdgeCommandJournalV2InventoryLifecycleDescriptorFenceMigration
                             .ExactFenceDescriptors,
                         cancellationToken,
-                        transitionSource: false)
+                        allowLocalCurrentSource: false)
                     .ConfigureAwait(false);
             }
             await HybridEdgeCommandJournalCurrentProtectedPinOrdinalMigration.ValidateCurrentSchemaAsync(
-                    connection, transaction, expectedMigrationId: null, cancellationToken)
+                    connection, transaction, expectedDeleteGuardSql: null, cancellationToken)
                 .ConfigureAwait(false);
             // The full fingerprint is taken after validation and becomes the new stored
             // attestation. The boundary-neutral check below only gates the commit.

@@ -7,7 +7,6 @@ using System.Text.Json;
 using DraviLin.Bridge.Authorization;
 using DraviLin.Bridge.Billing;
 using DraviLin.Bridge.GitHub;
-using DraviLin.Bridge.Models;
 using DraviLin.Bridge.PaymentGateway;
 using DraviLin.Bridge.PosGateway;
 using DraviLin.Bridge.Runtime;
@@ -130,17 +129,17 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
                             connection,
                             transaction,
                             cancellationToken,
-                            objectNamesToOmit:
+                            schemaObjectNamesToExclude:
                                 TerminalAggregateClaimAndVersionSlotReleaseUpgradeObjectNames,
-                            migrationIdsToOmit:
+                            migrationIdsToExcludeFromAppliedMigrationDigest:
                                 TerminalAggregateClaimAndVersionSlotReleaseUpgradeMigrationIds)
                         .ConfigureAwait(false);
                 var expectedComparableFingerprint =
                     await ComputeReferenceCurrentOperationalSchemaFingerprintAsync(
                             cancellationToken,
-                            objectNamesToOmit:
+                            schemaObjectNamesToExclude:
                                 TerminalAggregateClaimAndVersionSlotReleaseUpgradeObjectNames,
-                            migrationIdsToOmit:
+                            migrationIdsToExcludeFromAppliedMigrationDigest:
                                 TerminalAggregateClaimAndVersionSlotReleaseUpgradeMigrationIds)
                         .ConfigureAwait(false);
                 // An already-current schema is accepted only if the stored fingerprint is present,
@@ -206,17 +205,17 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
                         connection,
                         transaction,
                         cancellationToken,
-                        objectNamesToOmit:
+                        schemaObjectNamesToExclude:
                             TechnicalRedispatchOverlaySetAndTerminalReleaseUpgradeObjectNames,
-                        migrationIdsToOmit:
+                        migrationIdsToExcludeFromAppliedMigrationDigest:
                             TechnicalRedispatchOverlaySetAndTerminalReleaseUpgradeMigrationIds)
                     .ConfigureAwait(false);
             var expectedNeutralFingerprint =
                 await ComputeReferenceCurrentOperationalSchemaFingerprintAsync(
                         cancellationToken,
-                        objectNamesToOmit:
+                        schemaObjectNamesToExclude:
                             TechnicalRedispatchOverlaySetAndTerminalReleaseUpgradeObjectNames,
-                        migrationIdsToOmit:
+                        migrationIdsToExcludeFromAppliedMigrationDigest:
                             TechnicalRedispatchOverlaySetAndTerminalReleaseUpgradeMigrationIds)
                     .ConfigureAwait(false);
             if (!string.Equals(
@@ -994,17 +993,17 @@ INSERT INTO schema_migrations (id, applied_at_utc) VALUES ($migrationId, $applie
                         connection,
                         transaction,
                         cancellationToken,
-                        objectNamesToOmit:
+                        schemaObjectNamesToExclude:
                             TerminalAggregateClaimAndVersionSlotReleaseUpgradeObjectNames,
-                        migrationIdsToOmit:
+                        migrationIdsToExcludeFromAppliedMigrationDigest:
                             TerminalAggregateClaimAndVersionSlotReleaseUpgradeMigrationIds)
                     .ConfigureAwait(false);
             var expectedUpgradedComparableFingerprint =
                 await ComputeReferenceCurrentOperationalSchemaFingerprintAsync(
                         cancellationToken,
-                        objectNamesToOmit:
+                        schemaObjectNamesToExclude:
                             TerminalAggregateClaimAndVersionSlotReleaseUpgradeObjectNames,
-                        migrationIdsToOmit:
+                        migrationIdsToExcludeFromAppliedMigrationDigest:
                             TerminalAggregateClaimAndVersionSlotReleaseUpgradeMigrationIds)
                     .ConfigureAwait(false);
             if (!string.Equals(

@@ -207,7 +207,8 @@ LIMIT 1;
 
         await UpgradeAttestedLegacyPaymentBaselineAggregateVersionZeroSchemaAsync(
                 connection,
-                cancellationToken);
+                cancellationToken,
+                requireCurrentReference: false);
         // SQLite ignores a change to foreign_keys inside an open transaction, so it is switched
         // off here, before the upgrade transaction begins. It must run on the connection with no
         // transaction attached.
@@ -239,8 +240,8 @@ LIMIT 1;
                 .ApplyCurrentSchemaAsync(connection, transaction, cancellationToken);
             await HybridEdgeCommandJournalV2LocalCurrentSourceMigrationV1
                 .ApplyAttestedUpgradeAsync(connection, transaction, cancellationToken);
-            // createMissing: true lets this call add fence guards that are absent as well as
-            // replace existing ones. An empty predecessor does not have to carry every current
+            // The replacement drops and recreates both fence guards, so absent guards are added as
+            // well as existing ones replaced. An empty predecessor does not have to carry every current
             // descriptor.
             await HybridEdgeCommandJournalV2PaymentReversalDescriptorFenceMigration
                 .ReplaceFenceGuardsAsync(
@@ -249,7 +250,7 @@ LIMIT 1;
                     HybridEdgeCommandJournalV2InventoryLifecycleDescriptorFenceMigration
                         .OperationalFenceDescriptors,
                     cancellationToken,
-                    createMissing: true);
+                    allowLocalCurrentSource: false);
             // The upgraded store must match the reference schema exactly. Any difference throws
             // before commit, so the transaction is disposed uncommitted and every step above is
             // discarded together.

@@ -1,5 +1,4 @@
 using System.Data;
-using DraviLin.Bridge.Models;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -770,8 +769,8 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
             // With no source marker, a complete boundary means the local-current predecessor and
             // an absent one means the legacy predecessor.
             return localCurrentComplete
-                ? LocalCurrentOrderCashSourceStartupTopology.LocalCurrentPredecessor
-                : LocalCurrentOrderCashSourceStartupTopology.LegacyPredecessor;
+                ? LocalCurrentOrderCashSourceStartupTopology.CompleteSourcePredecessor
+                : LocalCurrentOrderCashSourceStartupTopology.AbsentSourcePredecessor;
         }
         catch
         {

@@ -1,5 +1,3 @@
-using DraviLin.Bridge.Infrastructure;
-using DraviLin.Bridge.Models;
 using DraviLin.Shared.EdgeContracts;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
@@ -701,22 +699,22 @@ WHERE key = $fingerprintKey;
             }
 
             // Before replacement, the existing rows must be compatible with the earlier
-            // descriptors. allowPreviousRows permits rows that were written under the old fences.
+            // descriptors. allowTerminalizedLegacyTwoPinOrders permits settled legacy two-pin order rows.
             await HybridEdgeCommandJournalV2PaymentReversalDescriptorFenceMigration.EnsureExistingFencesAreSourceAwareAsync(
                     connection,
                     transaction,
                     previous,
-                    allowPreviousRows: true,
+                    allowTerminalizedLegacyTwoPinOrders: true,
                     cancellationToken: cancellationToken)
                 .ConfigureAwait(false);
-            // requireSourceAwareTarget makes the replacement insist that every new trigger has the
+            // allowLocalCurrentSource makes the replacement insist that every new trigger has the
             // source-aware form.
             await HybridEdgeCommandJournalV2PaymentReversalDescriptorFenceMigration.ReplaceFenceGuardsAsync(
                     connection,
                     transaction,
                     current,
                     cancellationToken,
-                    requireSourceAwareTarget: true)
+                    allowLocalCurrentSource: true)
                 .ConfigureAwait(false);
             // Re-read and prove every target descriptor has the source-aware
             // shape and immutable object-only marker after replacement. Do not
@@ -725,7 +723,7 @@ WHERE key = $fingerprintKey;
                     connection,
                     transaction,
                     current,
-                    allowPreviousRows: true,
+                    allowTerminalizedLegacyTwoPinOrders: true,
                     cancellationToken: cancellationToken)
                 .ConfigureAwait(false);
 

@@ -115,11 +115,11 @@ public sealed partial class LocalNodeDatabaseService
 
             // Verify both named order identities first. A same-label previous-source recreation must be removed before
             // concurrent v2 admission can observe a column-complete fence carrying a stale identity oracle source.
-            await HybridEdgeCommandJournalV2PaymentReversalDescriptorFenceMigration.EnsureExistingFencesAreExactAsync(
+            await HybridEdgeCommandJournalV2PaymentReversalDescriptorFenceMigration.EnsureExistingFencesAreSourceAwareAsync(
                 connection,
                 transaction,
                 predecessorFenceDescriptors,
-                allowLocalCurrentSource: true,
+                allowTerminalizedLegacyTwoPinOrders: false,
                 cancellationToken).ConfigureAwait(false);
 
             // The polluted layout is rewritten to the clean predecessor guards before the current
@@ -142,11 +142,11 @@ public sealed partial class LocalNodeDatabaseService
                 cancellationToken).ConfigureAwait(false);
             // The replaced triggers are checked again, so a guard that was replaced but still
             // differs aborts the transaction before the attestation is re-signed.
-            await HybridEdgeCommandJournalV2PaymentReversalDescriptorFenceMigration.EnsureExistingFencesAreExactAsync(
+            await HybridEdgeCommandJournalV2PaymentReversalDescriptorFenceMigration.EnsureExistingFencesAreSourceAwareAsync(
                 connection,
                 transaction,
                 HybridEdgeCommandJournalV2InventoryLifecycleDescriptorFenceMigration.OperationalFenceDescriptors,
-                allowLocalCurrentSource: true,
+                allowTerminalizedLegacyTwoPinOrders: false,
                 cancellationToken).ConfigureAwait(false);
 
             var upgradedFingerprint = await ComputeCurrentOperationalSchemaFingerprintAsync(

@@ -5,7 +5,6 @@ using System.Security;
 using System.Security.Cryptography;
 using System.Text.Json;
 using DraviLin.Edge.Contracts.Bundle;
-using DraviLin.Edge.Contracts.Runtime;
 using DraviLin.Edge.Contracts.Transport;
 using Microsoft.Data.Sqlite;
 namespace DraviLin.Bridge.Services;

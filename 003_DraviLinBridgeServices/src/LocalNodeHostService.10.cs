@@ -6,10 +6,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using System.Text.Json;
-using DraviLin.Contracts.Mobile;
-using DraviLin.Contracts.Terminals;
 using DraviLin.Edge.Contracts;
-using DraviLin.Shared.Security;
 using Microsoft.Extensions.Logging;
 
 namespace DraviLin.Bridge.Services;

@@ -5,13 +5,7 @@ using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using DraviLin.Shared.Diagnostics;
-using DraviLin.Shared.Platform;
-using DraviLin.Bridge.Models;
-using DraviLin.Bridge.MLFM.Reservation;
-using DraviLin.Bridge.MLFM.LocalReplica;
-using DraviLin.Bridge.MLFM.BidirectionalSync;
 using DraviLin.PosKernel;
-using DraviLin.Edge.Contracts.Diagnostics;
 using DraviLin.Edge.Contracts.Transport;
 using Microsoft.Extensions.Logging;
 

@@ -14,7 +14,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using DraviLin.Shared;
-using DraviLin.Bridge.Infrastructure;
 using DraviLin.PosKernel;
 using DraviLin.Edge.Contracts.Bundles;
 
@@ -42,6 +41,18 @@ public sealed partial class LocalNodeHostService : IDisposable
               configuredNodeId,
               lease.NodeId,
               StringComparison.Ordinal);
+    }
+
+    /// <summary>
+    /// The same check against this node's configured business and node.
+    /// </summary>
+    private bool HasExactLocalOperationalOrderReadScope(LocalNodeDeviceLeaseValidationResult? lease)
+    {
+        var configuration = _configurationService.GetConfiguration();
+        return HasExactLocalOperationalOrderReadScope(
+            lease,
+            configuration.BusinessId,
+            configuration.LocalNode?.NodeId);
     }
 
     private static Task WriteLocalOperationalOrderReadResponseAsync(

@@ -12,14 +12,8 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using DraviLin.Edge.LocalNode;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.PosKernel;
-using DraviLin.PosKernel.Commands;
-using DraviLin.PosKernel.State;
-using DraviLin.PosKernel.Hardware;
-using DraviLin.PosKernel.Device;
-using DraviLin.PosKernel.HybridEdge;
 using Microsoft.Extensions.Logging;
 
 namespace DraviLin.Bridge.Services;

@@ -14,7 +14,6 @@ using System.Threading.Channels;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
-using DraviLin.Edge.AdapterKit;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.Shared;
 using DraviLin.Shared.Edge;
@@ -410,9 +409,14 @@ public sealed partial class LocalNodeHostService : IDisposable
         return true;
     }
 
+    /// <summary>
+    /// A caller that authorizes no lease (authorizeLease false) only needs the reconciling state, so
+    /// it reads availability without waiting for the publication fence.
+    /// </summary>
     private async Task<HybridEdgeRuntimeAvailability> GetRuntimeAvailabilityAsync(
         CancellationToken cancellationToken,
-        bool publicationFenceAlreadyHeld = false)
+        bool publicationFenceAlreadyHeld = false,
+        bool authorizeLease = true)
     {
         // With no availability service registered, the runtime always reports unavailable with
         // "branch_authority_not_registered".
@@ -420,11 +424,12 @@ public sealed partial class LocalNodeHostService : IDisposable
         {
             return new HybridEdgeRuntimeAvailability(
                 false,
-                "branch_authority_not_registered");
+                "branch_authority_not_registered",
+                EpochId: null);
         }
         return await _runtimeAvailability.GetAsync(
                 cancellationToken,
-                publicationFenceAlreadyHeld)
+                publicationFenceAlreadyHeld || !authorizeLease)
             .ConfigureAwait(false);
     }
 

@@ -12,7 +12,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using DraviLin.Edge.Contracts;
 using DraviLin.Bridge.Diagnostics;
-using DraviLin.Bridge.Models;
 using DraviLin.Bridge.Security;
 using DraviLin.PosKernel;
 using Microsoft.Data.Sqlite;

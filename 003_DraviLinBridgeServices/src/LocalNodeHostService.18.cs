@@ -16,6 +16,15 @@ public sealed partial class LocalNodeHostService : IDisposable
         public string AggregateType { get => afzd; init => afzd = value; }
         public string AggregateId { get => afze; init => afze = value; }
         public HybridEdgeCommandStatusRealtimeRootBinding RootBinding { get => afzf; init => afzf = value; }
+
+        private int afyy;
+        private string afyz = string.Empty;
+        private string afza = string.Empty;
+        private string afzb = string.Empty;
+        private string afzc = string.Empty;
+        private string afzd = string.Empty;
+        private string afze = string.Empty;
+        private HybridEdgeCommandStatusRealtimeRootBinding afzf = null!;
     }
     private sealed record HybridEdgeCommandStatusRealtimeRootBinding(
         string StreamName,
@@ -23,7 +32,7 @@ public sealed partial class LocalNodeHostService : IDisposable
         string EntityId);
     private sealed record LocalNodeRealtimePreparedEvent(
         LocalNodeRealtimeEvent Event,
-        object? CommandStatusPayload);
+        object? CommandStatusPayload = null);
     /// <summary>
     /// The requested stream names are kept beside the authorized ones, so a connection can ask for
     /// more streams than it is allowed to receive.

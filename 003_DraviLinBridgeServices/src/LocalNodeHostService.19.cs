@@ -2,8 +2,6 @@ using System;
 using System.Threading;
 using DraviLin.PosKernel;
 using DraviLin.PosKernel.EdgeAdapter;
-using DraviLin.PosKernel.Local;
-using DraviLin.PosKernel.Operational.Persistence;
 using DraviLin.Shared;
 
 namespace DraviLin.Bridge.Services;

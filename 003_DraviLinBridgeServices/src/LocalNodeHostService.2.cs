@@ -3,20 +3,14 @@ using System.IO.Pipes;
 using System.Net.WebSockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using DraviLin.Shared.Authorization;
 using System.Security.Principal;
 using System.Security.Cryptography;
-using DraviLin.Bridge.Models;
-using DraviLin.Edge.Contracts.Authority;
-using DraviLin.Edge.Contracts.Control;
 using DraviLin.Edge.Contracts.Commands;
-using DraviLin.Edge.Contracts.Realtime;
 using DraviLin.Edge.Contracts.Transport;
-using DraviLin.Shared.Security;
-using DraviLin.PosKernel.EdgeAdapter.V2;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Data.Sqlite;
-using DraviLin.PosKernel.EdgeAdapter.V3;
 
 namespace DraviLin.Bridge.Services;
 
@@ -53,7 +47,8 @@ public sealed partial class LocalNodeHostService : IDisposable
         IReadOnlySet<string> authorizedStreamNames,
         string authorizedPermissionStamp,
         CancellationToken cancellationToken,
-        bool publicationFenceAlreadyHeld = false)
+        bool publicationFenceAlreadyHeld = false,
+        bool authenticateConfiguredAccessToken = true)
     {
         if (!await RevalidateRealtimeLeaseBindingAsync(
                 accessToken,
@@ -62,7 +57,8 @@ public sealed partial class LocalNodeHostService : IDisposable
                 authorizedNodeId,
                 authorizedConfigurationRevision,
                 cancellationToken,
-                publicationFenceAlreadyHeld).ConfigureAwait(false))
+                publicationFenceAlreadyHeld,
+                authenticateConfiguredAccessToken).ConfigureAwait(false))
             return false;
 
         // This offline-user check runs only when the service is registered and the lease is valid.
@@ -77,7 +73,7 @@ public sealed partial class LocalNodeHostService : IDisposable
             // Anything other than an online-authoritative decision ends the stream, even if the
             // offline store still has a valid lease. The effective lease must also keep the same
             // scope and expire no earlier than the authorised one.
-            if (authorization.State != HybridEdgeOfflineUserOperationalAuthorizationState.OnlineAuthoritative
+            if (authorization.State != HybridEdgeOfflineUserOperationalAccessStateV1.Allowed
                 || authorization.EffectiveLease is not { IsValid: true } effective
                 || !OfflineEffectiveScopeRemainsCurrent(effective, authorizedLease))
                 return false;
@@ -116,7 +112,8 @@ public sealed partial class LocalNodeHostService : IDisposable
         string authorizedNodeId,
         long authorizedConfigurationRevision,
         CancellationToken cancellationToken,
-        bool publicationFenceAlreadyHeld = false)
+        bool publicationFenceAlreadyHeld = false,
+        bool authenticateConfiguredAccessToken = true)
     {
         // While the node is reconciling, every realtime authorisation is refused. Clients must
         // reconnect once runtime availability settles.
@@ -143,6 +140,10 @@ public sealed partial class LocalNodeHostService : IDisposable
         {
             if (offlineTransportLease.ManagedLanSessionBinding is { } offlineSession)
                 return _lanPrincipalSessionResolver.IsCurrent(offlineSession);
+            // Without token authentication the transport lease only has to be unexpired.
+            if (!authenticateConfiguredAccessToken)
+                return offlineTransportLease.LeaseExpiresAtUtc is { } offlineExpiresAtUtc
+                       && offlineExpiresAtUtc > DateTimeOffset.UtcNow;
             return _deviceLeaseService is not null
                    && !string.IsNullOrWhiteSpace(accessToken)
                    && RealtimeAuthorizationScopeRemainsCurrent(
@@ -161,6 +162,9 @@ public sealed partial class LocalNodeHostService : IDisposable
             authorizedLease.LeaseExpiresAtUtc is not { } leaseExpiresAtUtc ||
             leaseExpiresAtUtc <= DateTimeOffset.UtcNow)
             return false;
+        // The token itself is authenticated again at each publication step.
+        if (!authenticateConfiguredAccessToken)
+            return true;
 
         // Leases without an explicit LAN session are validated again through their access token
         // before a long realtime connection is allowed to keep its old authorisation.
@@ -772,5 +776,76 @@ public sealed partial class LocalNodeHostService : IDisposable
                 exception,
                 "Cloud-behind marks were not loaded; intake opens without them.");
         }
+    }
+
+    /// <summary>
+    /// Strict reading of the second-approval body: exact camelCase names, unknown members and
+    /// numbers given as strings are refused.
+    /// </summary>
+    private static readonly JsonSerializerOptions CashShiftSecondApprovalJsonOptions = new(JsonSerializerDefaults.General)
+    {
+        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+        PropertyNameCaseInsensitive = false,
+        NumberHandling = System.Text.Json.Serialization.JsonNumberHandling.Strict,
+        UnmappedMemberHandling = System.Text.Json.Serialization.JsonUnmappedMemberHandling.Disallow,
+    };
+
+    /// <summary>
+    /// Streams that carry domain events (everything but command status).
+    /// </summary>
+    private static readonly IReadOnlySet<string> LocalNodeDomainRealtimeStreams =
+        new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "order", "kitchen", "delivery", "operation" };
+
+    private static readonly string[] CommandStatusRealtimePermissionNames =
+    [
+        "CanCreateNewOrder", "CanTakePayments", "CanCancelOrder", "CanIssueRefund", "CanMoveTable",
+        "CanGiveComplimentary", "CanManageKitchen", "CanManageDelivery", "CanManageCashShift",
+        "CanManageExpenses", "CanAdjustInventory", "CanManagePurchasing", "CanManageCustomerBalance",
+    ];
+
+    private static readonly string[] OrderRealtimePermissionNames = PermissionReadAccess.OrderReadPermissions;
+
+    private static readonly string[] InventoryAvailabilityRealtimePermissionNames =
+        ["CanViewInventory", "CanAdjustInventory", "CanManageProducts"];
+
+    private static readonly string[] OrderCustomerAccountTransferRealtimePermissionNames =
+        ["CanViewCustomerAccounts", "CanManageCustomerBalance"];
+
+    private static readonly string[] KitchenRealtimePermissionNames = ["CanViewKitchen", "CanManageKitchen"];
+
+    private static readonly string[] DeliveryRealtimePermissionNames = ["CanViewDelivery", "CanManageDelivery"];
+
+    private static readonly string[] OperationRealtimePermissionNames =
+        ["CanManageCashShift", "CanManageExpenses", "CanViewFinancialReports", "CanViewBasicReports"];
+
+    /// <summary>
+    /// Every realtime permission once, in a fixed order; the permission stamp lists them in this
+    /// order.
+    /// </summary>
+    private static readonly string[] RealtimePermissionNames = CommandStatusRealtimePermissionNames
+        .Concat(OrderRealtimePermissionNames)
+        .Concat(InventoryAvailabilityRealtimePermissionNames)
+        .Concat(OrderCustomerAccountTransferRealtimePermissionNames)
+        .Concat(KitchenRealtimePermissionNames)
+        .Concat(DeliveryRealtimePermissionNames)
+        .Concat(OperationRealtimePermissionNames)
+        .Distinct(StringComparer.Ordinal)
+        .ToArray();
+
+    /// <summary>
+    /// The shared operational-read policy applied to a role snapshot: owners, super admins and the
+    /// role override read every bundle; others need the bundle's permissions.
+    /// </summary>
+    private static bool CanReadHybridEdgeOperationalRead(JsonObject permissionSnapshot, string bundleType)
+    {
+        var privileged = HasExplicitPermission(permissionSnapshot, LocalNodeRoleOverridePermission) ||
+            IsTruthyRoleClaim(permissionSnapshot, "isSuperAdmin") ||
+            IsTruthyRoleClaim(permissionSnapshot, "IsSuperAdmin") ||
+            IsTruthyRoleClaim(permissionSnapshot, "isBusinessOwner") ||
+            IsTruthyRoleClaim(permissionSnapshot, "IsBusinessOwner");
+        return HybridEdgeOperationalReadAccessPolicy.CanRead(
+            bundleType,
+            privileged,
+            permission => HasExplicitPermission(permissionSnapshot, permission));
     }
 }

@@ -7,7 +7,6 @@ using System.Runtime;
 using System.Security.Principal;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using DraviLin.Bridge.Replication;
 using DraviLin.Edge.Contracts;
 using DraviLin.PosKernel;
 using DraviLin.PosKernel.EdgeAdapter;

@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using DraviLin.Edge.Contracts.Transport;
-using DraviLin.Bridge.Models;
 using DraviLin.Shared;
 
 namespace DraviLin.Bridge.Services;

@@ -5,7 +5,6 @@ using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using DraviLin.Bridge.Contracts;
-using DraviLin.Bridge.Models;
 using DraviLin.Edge.Contracts;
 using DraviLin.PosKernel.EdgeAdapter;
 using DraviLin.Shared;

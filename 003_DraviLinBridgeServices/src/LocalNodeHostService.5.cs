@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using DraviLin.Edge.Contracts.Transport;
-using DraviLin.Shared.Sales;
 using Microsoft.Data.Sqlite;
 
 namespace DraviLin.Bridge.Services;
@@ -423,7 +422,7 @@ public sealed partial class LocalNodeHostService : IDisposable
         if (!RequiresMandatoryDeviceLease(request) &&
             ShouldBypassDeviceLease(request.RemoteAddress))
         {
-            return ProtectedLocalNodeAuthorization.Authorized(protectedLease: null);
+            return ProtectedLocalNodeAuthorization.Authorized(lease: null);
         }
 
         if (_deviceLeaseService is null)

@@ -8,7 +8,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Channels;
 using DraviLin.Shared;
-using DraviLin.Shared.LocalNode;
 using Microsoft.Extensions.Logging;
 
 namespace DraviLin.Bridge.Services;
@@ -644,6 +643,49 @@ public sealed partial class LocalNodeHostService : IDisposable
                 lastEventId,
                 cancellationToken)
             .ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Replays the finalized durable events after lastEventId; null means the replay could not be
+    /// served (the projection is reconciling).
+    /// </summary>
+    private Task<long?> WriteDurableRealtimeEventsAsync(
+        Stream stream,
+        LocalNodeRealtimeReplayScope replayScope,
+        LocalNodeRealtimePublicationContext publicationContext,
+        long lastEventId,
+        CancellationToken cancellationToken)
+        => PublishRealtimeCandidateSequenceAsync(
+            stream,
+            replayScope,
+            publicationContext,
+            lastEventId,
+            cancellationToken);
+
+    /// <summary>
+    /// One SSE frame whose id is the durable event id. A command-status event carries its prepared
+    /// payload; any other event carries the event itself.
+    /// </summary>
+    private static Task WriteLocalNodeRealtimeSseEventAsync(
+        Stream stream,
+        LocalNodeRealtimeEvent localEvent,
+        DateTimeOffset? leaseExpiresAtUtc,
+        CancellationToken cancellationToken,
+        object? commandStatusPayload = null)
+    {
+        var (eventName, data) = commandStatusPayload is null
+            ? (LocalNodeDomainRealtimeEventName, JsonSerializer.Serialize(localEvent, JsonOptions))
+            : (HybridEdgeCommandStatusRealtimeEventName,
+                JsonSerializer.Serialize(commandStatusPayload, commandStatusPayload.GetType(), JsonOptions));
+        var frame =
+            $"id: {localEvent.EventId.ToString(CultureInfo.InvariantCulture)}\n" +
+            $"event: {eventName}\n" +
+            $"data: {data}\n\n";
+        return WriteBoundedRealtimeFrameAsync(
+            stream,
+            System.Text.Encoding.UTF8.GetBytes(frame),
+            leaseExpiresAtUtc,
+            cancellationToken);
     }
 
     /// <summary>

@@ -13,17 +13,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using DraviLin.Bridge.Backups;
-using DraviLin.Bridge.Commissioning;
-using DraviLin.Bridge.Data.CanonicalStorage;
-using DraviLin.Bridge.Data.EdgeBundles;
-using DraviLin.Bridge.Data.LocalStorage;
-using DraviLin.Bridge.Edge;
-using DraviLin.Bridge.Health;
-using DraviLin.Bridge.Payments;
-using DraviLin.Bridge.Printing;
 using DraviLin.Bridge.Runtime;
-using DraviLin.Shared.Localization;
 using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Transport;
 using Microsoft.Extensions.DependencyInjection;
@@ -36,7 +26,8 @@ public sealed partial class LocalNodeHostService : IDisposable
     private async Task EnsureRealtimePublicationAuthorizedAsync(
         LocalNodeRealtimePublicationContext publicationContext,
         CancellationToken cancellationToken,
-        bool publicationFenceAlreadyHeld = false)
+        bool publicationFenceAlreadyHeld = false,
+        bool authenticateConfiguredAccessToken = true)
     {
         // The revision is read before revalidation runs. A mutation that lands during the await
         // then leaves the stored revision behind, so the next call revalidates instead of trusting
@@ -78,7 +69,8 @@ public sealed partial class LocalNodeHostService : IDisposable
             publicationContext.AuthorizedStreamNames,
             publicationContext.AuthorizedPermissionStamp,
             cancellationToken,
-            publicationFenceAlreadyHeld).ConfigureAwait(false);
+            publicationFenceAlreadyHeld,
+            authenticateConfiguredAccessToken).ConfigureAwait(false);
         if (!validAuthorization)
         {
             throw new LocalNodeRealtimeAuthorizationChangedException();
@@ -301,7 +293,12 @@ public sealed partial class LocalNodeHostService : IDisposable
         string reason,
         string body,
         CancellationToken cancellationToken,
-        bool noStore = false)
+        bool noStore = false,
+        bool close = true,
+        bool keepAlive = false,
+        bool closeConnection = false,
+        bool corsAllowed = true,
+        bool appendCommandSummary = false)
     {
         // Operational streams capture the status, reason and body instead of writing HTTP bytes.
         // No headers or CORS values are produced on that path.
@@ -311,11 +308,21 @@ public sealed partial class LocalNodeHostService : IDisposable
             return;
         }
 
+        // The connection stays open for another request only when the caller asks for it and
+        // nothing asks to close it.
+        var keepConnection = (keepAlive || !close) && !closeConnection;
+        if (CurrentConnection.Value is { } connection)
+        {
+            connection.KeepAlive = keepConnection;
+        }
+
         var bodyBytes = Encoding.UTF8.GetBytes(body);
-        var corsHeaders = CreateCorsHeaders();
+        var corsHeaders = corsAllowed ? CreateCorsHeaders() : string.Empty;
+        // A command summary (money state at this instant) is never cached, like a no-store answer.
         var header = $"HTTP/1.1 {statusCode} {reason}\r\nContent-Type: application/json; charset=utf-8\r\nContent-Length: {bodyBytes.Length}\r\n" +
-            (noStore ? "Cache-Control: no-store\r\n" : string.Empty) +
-            $"Connection: close\r\n{corsHeaders}\r\n";
+            (noStore || appendCommandSummary ? "Cache-Control: no-store\r\n" : string.Empty) +
+            (keepConnection ? "Connection: keep-alive\r\n" : "Connection: close\r\n") +
+            $"{corsHeaders}\r\n";
         var headerBytes = Encoding.ASCII.GetBytes(header);
         // One linked timeout covers both the header and body writes. The two writes share a single
         // window rather than getting one each.
@@ -380,7 +387,8 @@ public sealed partial class LocalNodeHostService : IDisposable
         long eventId,
         DateTimeOffset? leaseExpiresAtUtc,
         CancellationToken cancellationToken,
-        bool allowZero = false)
+        bool allowZero = false,
+        bool includeInitialProjectionServingManifest = false)
     {
         // Event id zero is rejected unless allowZero is set, and negative ids are always rejected.
         if (eventId < 0 || (!allowZero && eventId == 0))
@@ -391,7 +399,11 @@ public sealed partial class LocalNodeHostService : IDisposable
         var frame =
             $"id: {eventId.ToString(CultureInfo.InvariantCulture)}\n" +
             "event: local-node-cursor\n" +
-            "data: {}\n\n";
+            // The first cursor of a connection tells the client the projection was serving
+            // (not reconciling) when its baseline was taken.
+            (includeInitialProjectionServingManifest
+                ? "data: {\"initialProjectionServing\":true}\n\n"
+                : "data: {}\n\n");
         var bytes = Encoding.UTF8.GetBytes(frame);
         await WriteBoundedRealtimeFrameAsync(
                 stream,
@@ -635,5 +647,92 @@ public sealed partial class LocalNodeHostService : IDisposable
         _operationalReadCoalescer?.Dispose();
         _acceptedClientAdmission.Dispose();
         _realtimeClientAdmission.Dispose();
+    }
+
+    /// <summary>
+    /// Domain events reach a leased client only when it holds a permission of the event's stream.
+    /// The loopback test bypass carries no lease; its streams were fixed when it connected.
+    /// </summary>
+    private static bool ShouldDeliverDomainRealtimeEvent(
+        LocalNodeRealtimeEvent localEvent,
+        LocalNodeRealtimePublicationContext publicationContext)
+    {
+        if (publicationContext.AuthorizedLease is not { IsValid: true })
+        {
+            return true;
+        }
+
+        var permissions = publicationContext.AuthorizedPermissionNames;
+        return localEvent.StreamName.ToLowerInvariant() switch
+        {
+            "order" => HasAnyAuthorizedRealtimePermission(
+                permissions,
+                OrderRealtimePermissionNames
+                    .Concat(InventoryAvailabilityRealtimePermissionNames)
+                    .Concat(OrderCustomerAccountTransferRealtimePermissionNames)
+                    .Concat(KitchenRealtimePermissionNames)
+                    .Concat(DeliveryRealtimePermissionNames)),
+            "kitchen" => HasAnyAuthorizedRealtimePermission(permissions, KitchenRealtimePermissionNames),
+            "delivery" => HasAnyAuthorizedRealtimePermission(permissions, DeliveryRealtimePermissionNames),
+            "operation" => HasAnyAuthorizedRealtimePermission(permissions, OperationRealtimePermissionNames),
+            _ => false,
+        };
+    }
+
+    /// <summary>
+    /// A command-status event names a receipt. It is delivered only when the journal still holds
+    /// that receipt for this principal; the payload then carries the current summary and the
+    /// stream the command's aggregate belongs to.
+    /// </summary>
+    private async Task<object?> ShouldDeliverHybridEdgeCommandStatusRealtimeEventAsync(
+        LocalNodeRealtimeEvent localEvent,
+        LocalNodeRealtimePublicationContext publicationContext,
+        CancellationToken cancellationToken)
+    {
+        var lease = publicationContext.AuthorizedLease;
+        if (_hybridEdgeCommandStatusService is null ||
+            lease is not { IsValid: true, BusinessId: > 0 } ||
+            string.IsNullOrWhiteSpace(lease.NodeId) ||
+            string.IsNullOrWhiteSpace(lease.UserId) ||
+            string.IsNullOrWhiteSpace(localEvent.EntityId) ||
+            !HasAnyAuthorizedRealtimePermission(
+                publicationContext.AuthorizedPermissionNames,
+                CommandStatusRealtimePermissionNames))
+        {
+            return null;
+        }
+
+        var principal = HybridEdgeCommandJournalV2CommandStatusPrincipal.FromAuthoritativePermissionEvaluator(
+            lease.BusinessId.Value,
+            lease.NodeId,
+            lease.UserId,
+            publicationContext.AuthorizedPermissionNames.Contains);
+        var result = await _hybridEdgeCommandStatusService
+            .ReadAsync(
+                HybridEdgeCommandJournalV2CommandStatusLookup.ByReceiptId(localEvent.EntityId),
+                principal,
+                cancellationToken)
+            .ConfigureAwait(false);
+        if (result.Kind != HybridEdgeCommandJournalV2CommandStatusResultKind.Found ||
+            result.Summary is not { } summary ||
+            result.RealtimeBinding is not { } binding)
+        {
+            return null;
+        }
+
+        return new HybridEdgeCommandStatusRealtimePayloadV2
+        {
+            Version = summary.Version,
+            ReceiptId = summary.ReceiptId,
+            TransportState = summary.TransportState,
+            UpdatedAtUtc = summary.UpdatedAtUtc,
+            CommandType = binding.CommandType,
+            AggregateType = binding.AggregateType,
+            AggregateId = binding.AggregateId,
+            RootBinding = new HybridEdgeCommandStatusRealtimeRootBinding(
+                binding.StreamName,
+                binding.EntityType,
+                binding.AggregateId),
+        };
     }
 }

@@ -482,4 +482,92 @@ public sealed partial class LocalNodeHostService
             json.ToJsonString(JsonOptions), ct, appendCommandSummary: true).ConfigureAwait(false);
     }
 
+    private static Task WriteLocalCashErrorAsync(Stream stream, int statusCode, string reason,
+        string error, string message, CancellationToken ct)
+        => WriteResponseAsync(stream, statusCode, reason,
+            new JsonObject { ["error"] = error, ["message"] = message }.ToJsonString(JsonOptions),
+            ct, appendCommandSummary: true);
+
+    /// <summary>
+    /// A string value, trimmed; a missing, blank or non-string value reads as null.
+    /// </summary>
+    private static string? OptionalText(JsonObject body, string name)
+    {
+        if (body[name] is not JsonValue value || !value.TryGetValue<string>(out var text))
+            return null;
+        text = text.Trim();
+        return text.Length == 0 ? null : text;
+    }
+
+    private static string RequiredText(JsonObject body, string name)
+        => OptionalText(body, name) ?? throw new LocalCashRefusedException($"'{name}' alanı gerekli.");
+
+    /// <summary>
+    /// An amount given as a JSON number or a numeric string in invariant culture.
+    /// </summary>
+    private static decimal RequiredAmount(JsonObject body, string name)
+    {
+        if (body[name] is JsonValue value)
+        {
+            if (value.TryGetValue<decimal>(out var amount))
+                return amount;
+            if (value.TryGetValue<string>(out var text)
+                && decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out amount))
+                return amount;
+        }
+        throw new LocalCashRefusedException($"'{name}' tutarı geçersiz.");
+    }
+
+    /// <summary>
+    /// A positive integer id given as a JSON number or a numeric string; a missing value is null.
+    /// </summary>
+    private static int? OptionalId(JsonObject body, string name)
+    {
+        if (body[name] is null)
+            return null;
+        if (body[name] is JsonValue value)
+        {
+            if (value.TryGetValue<int>(out var id) && id > 0)
+                return id;
+            if (value.TryGetValue<string>(out var text)
+                && int.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out id) && id > 0)
+                return id;
+        }
+        throw new LocalCashRefusedException($"'{name}' kimliği geçersiz.");
+    }
+
+    private static JsonObject ToLocalCashJson(LocalCashShiftView view)
+    {
+        var shift = view.Shift;
+        return new JsonObject
+        {
+            ["shiftSyncId"] = shift.ShiftSyncId,
+            ["cloudShiftSyncId"] = shift.CloudShiftSyncId,
+            ["registerSyncId"] = shift.RegisterSyncId,
+            ["registerEpoch"] = shift.RegisterEpoch,
+            ["isOpen"] = shift.IsOpen,
+            ["openedAtUtc"] = shift.OpenedAtUtc.ToString("O", CultureInfo.InvariantCulture),
+            ["openedByUserId"] = shift.OpenedByUserId,
+            ["openingAmount"] = shift.OpeningAmount,
+            ["closedAtUtc"] = shift.ClosedAtUtc?.ToString("O", CultureInfo.InvariantCulture),
+            ["closedByUserId"] = shift.ClosedByUserId,
+            ["actualClosingAmount"] = shift.ActualClosingAmount,
+            ["expectedClosingAmount"] = view.ExpectedClosingAmount,
+            ["balanceVersion"] = view.BalanceVersion,
+            ["source"] = shift.Source,
+            ["cloudReason"] = shift.CloudReason,
+            ["updatedAtUtc"] = shift.UpdatedAtUtc.ToString("O", CultureInfo.InvariantCulture),
+            ["movements"] = new JsonArray(view.Movements.Select(movement => (JsonNode)new JsonObject
+            {
+                ["operationId"] = movement.OperationId,
+                ["movementType"] = movement.MovementType,
+                ["paymentMethod"] = movement.PaymentMethod,
+                ["amount"] = movement.Amount,
+                ["signedAmount"] = movement.SignedAmount,
+                ["description"] = movement.Description,
+                ["userId"] = movement.UserId,
+                ["occurredAtUtc"] = movement.OccurredAtUtc.ToString("O", CultureInfo.InvariantCulture)
+            }).ToArray())
+        };
+    }
 }

@@ -10,8 +10,6 @@ using Microsoft.Extensions.Logging;
 using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.PosKernel;
-using DraviLin.Shared.Api;
-using DraviLin.Shared.Security;
 
 namespace DraviLin.Bridge.Services;
 

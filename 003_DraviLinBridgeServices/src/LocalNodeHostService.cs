@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -37,84 +38,21 @@ public sealed partial class LocalNodeHostService : IDisposable
     private const long MaximumSafeInteger = 9_007_199_254_740_991;
     private readonly HybridEdgeCloudBehindOrderMarksV1 _cloudBehindMarks;
     private readonly HybridEdgeCommandJournalV2Store? _cloudBehindTraceStore;
-    private readonly HybridEdgeCloudOrderHeadPollerV1? _orderHeadPoller;
     private CancellationTokenSource _cts;
-    private readonly ConfigurationService _configurationService;
     private readonly LocalNodeStatusProvider _statusProvider;
     private readonly HybridEdgeOperationalHealthSnapshotReader _operationalHealthSnapshotReader;
-    private readonly LocalNodeDurableRealtimeReader _durableRealtimeReader;
-    private readonly IHybridEdgePosOrderCreateCommandIntakeService _hybridEdgePosOrderCreateCommandIntakeService;
-    private readonly HybridEdgePosOrderItemAddCommandIntakeServiceV2 _hybridEdgePosOrderItemAddCommandIntakeServiceV2;
-    private readonly HybridEdgePosOrderItemCancelCommandIntakeServiceV2 _hybridEdgePosOrderItemCancelCommandIntakeServiceV2;
-    private readonly HybridEdgePosOrderItemQuantityCommandIntakeServiceV2 _hybridEdgePosOrderItemQuantityCommandIntakeServiceV2;
-    private readonly HybridEdgePosOrderItemOptionsCommandIntakeServiceV2 _hybridEdgePosOrderItemOptionsCommandIntakeServiceV2;
     private readonly HybridEdgePosOrderMenuAmendCommandIntakeServiceV2 _hybridEdgePosOrderMenuAmendCommandIntakeServiceV2;
     private readonly HybridEdgePosOrderItemComplimentaryCommandIntakeServiceV2 _hybridEdgePosOrderItemComplimentaryCommandIntakeServiceV2;
     private readonly HybridEdgePosOrderGuestCountCommandIntakeServiceV2 _hybridEdgePosOrderGuestCountCommandIntakeServiceV2;
     private readonly HybridEdgePosOrderItemFireCommandIntakeServiceV2 _hybridEdgePosOrderItemFireCommandIntakeServiceV2;
-    private readonly HybridEdgePosOrderOperationalStateCommandIntakeServiceV2 _hybridEdgePosOrderOperationalStateCommandIntakeServiceV2;
-    private readonly HybridEdgePosOrderItemNoteCommandIntakeServiceV2 _hybridEdgePosOrderItemNoteCommandIntakeServiceV2;
-    private readonly HybridEdgePosOrderNoteCommandIntakeServiceV2 _hybridEdgePosOrderNoteCommandIntakeServiceV2;
-    private readonly HybridEdgeCustomerCreateCommandIntakeServiceV2 _hybridEdgeCustomerCreateCommandIntakeServiceV2;
-    private readonly HybridEdgeCustomerOperationalCommandIntakeServiceV2 _hybridEdgeCustomerOperationalCommandIntakeServiceV2;
-    private readonly HybridEdgeCustomerBundleSnapshotProvider _hybridEdgeCustomerBundleSnapshotProvider;
-    private readonly HybridEdgePosReceiptPrintCommandIntakeServiceV2 _hybridEdgePosReceiptPrintCommandIntakeServiceV2;
-    private readonly HybridEdgePosOrderTableMoveCommandIntakeServiceV2 _hybridEdgePosOrderTableMoveCommandIntakeServiceV2;
-    private readonly HybridEdgePosOrderTableMergeCommandIntakeServiceV2 _hybridEdgePosOrderTableMergeCommandIntakeServiceV2;
     private readonly HybridEdgePosOrderItemMoveCommandIntakeServiceV2 _hybridEdgePosOrderItemMoveCommandIntakeServiceV2;
-    private readonly HybridEdgePosTableOperationalStateCommandIntakeServiceV2 _hybridEdgePosTableOperationalStateCommandIntakeServiceV2;
-    private readonly HybridEdgePosOrderDiscountCommandIntakeServiceV2 _hybridEdgePosOrderDiscountCommandIntakeServiceV2;
-    private readonly HybridEdgePosOrderCampaignCommandIntakeServiceV2 _hybridEdgePosOrderCampaignCommandIntakeServiceV2;
-    private readonly HybridEdgePosPaymentCommandIntakeServiceV2 _hybridEdgePosPaymentCommandIntakeServiceV2;
-    private readonly HybridEdgeLocalCurrentPaymentHostServiceV1 _hybridEdgeLocalCurrentPaymentHostServiceV1;
-    private readonly IHybridEdgePosPaymentArtifactAcquisitionServiceV2 _hybridEdgePosPaymentArtifactAcquisitionServiceV2;
-    private readonly HybridEdgePosPaymentRefundCommandIntakeService _hybridEdgePosPaymentRefundCommandIntakeService;
-    private readonly HybridEdgePosCashShiftLifecycleCommandIntakeServiceV2 _hybridEdgePosCashShiftLifecycleCommandIntakeServiceV2;
-    private readonly HybridEdgePosCashMovementCommandIntakeServiceV2 _hybridEdgePosCashMovementCommandIntakeServiceV2;
-    private readonly HybridEdgePosKitchenItemWorkflowCommandIntakeServiceV2 _hybridEdgePosKitchenItemWorkflowCommandIntakeServiceV2;
-    private readonly HybridEdgePosDeliveryLifecycleCommandIntakeServiceV2 _hybridEdgePosDeliveryLifecycleCommandIntakeServiceV2;
-    private readonly HybridEdgePosInventoryStockMutationCommandIntakeServiceV2 _hybridEdgePosInventoryStockMutationCommandIntakeServiceV2;
-    private readonly HybridEdgePosInventoryOrderLifecycleCommandIntakeServiceV2 _hybridEdgePosInventoryOrderLifecycleCommandIntakeServiceV2;
-    private readonly HybridEdgePosPurchaseOrderLifecycleCommandIntakeServiceV2 _hybridEdgePosPurchaseOrderLifecycleCommandIntakeServiceV2;
-    private readonly HybridEdgePosLowStockAcknowledgementCommandIntakeServiceV2 _hybridEdgePosLowStockAcknowledgementCommandIntakeServiceV2;
-    private readonly HybridEdgePosProductSoldOutCommandIntakeServiceV2 _hybridEdgePosProductSoldOutCommandIntakeServiceV2;
-    private readonly HybridEdgePosOrderRefundCommandIntakeServiceV2 _hybridEdgePosOrderRefundCommandIntakeServiceV2;
-    private readonly HybridEdgePosOrderRefundReadinessPrefetchServiceV1 _hybridEdgePosOrderRefundReadinessPrefetchServiceV1;
-    private readonly HybridEdgePosPaymentCashContextServiceV2 _hybridEdgePosPaymentCashContextServiceV2;
-    private readonly HybridEdgePosPaymentManualAuthorityContextServiceV2 _hybridEdgePosPaymentManualAuthorityContextServiceV2;
-    private readonly IHybridEdgePosOrderCreatePrefetchServiceV2 _hybridEdgePosOrderCreatePrefetchServiceV2;
-    private readonly HybridEdgeFullOfflineShiftAuthorityAdmissionV1 _hybridEdgeFullOfflineShiftAuthorityAdmissionV1;
-    private readonly HybridEdgeFullOfflineAuthorityGateV1 _hybridEdgeFullOfflineAuthorityGateV1;
-    private readonly HybridEdgeCommandJournalV2CommandStatusService _hybridEdgeCommandStatusService;
-    private readonly HybridEdgeTechnicalConflictRedispatchServiceV1 _hybridEdgeTechnicalConflictRedispatchService;
-    private readonly LocalNodeSupportExportService _supportExportService;
-    private readonly LocalNodeDeviceLeaseService _deviceLeaseService;
-    private readonly LocalNodePairingSessionService _pairingSessionService;
-    private readonly LocalNodeEventBroadcastService _eventBroadcastService;
-    private readonly LocalNodeDatabaseService _localNodeDatabase;
-    private readonly IHybridEdgeRuntimeAvailability _runtimeAvailability;
     private readonly ILocalNodeEdgeBundleAcquisition _edgeBundleAcquisition;
-    private readonly IHybridEdgeAggregateOverlayCanonicalInclusionWakeSignalV1 _canonicalOrderHeadRefreshSignal;
-    private readonly IHybridEdgeBundleClockHighWater _edgeBundleClock;
-    private readonly IHybridEdgeLanPrincipalSessionResolver _lanPrincipalSessionResolver;
-    private readonly HybridEdgeManagedLanGatewaySecret _managedLanGatewaySecret;
-    private readonly IHybridEdgeFullOfflineShiftReadAuthorizationResolverV1 _hybridEdgeShiftReadAuthorizationResolver;
-    private readonly HybridEdgeOfflineUserAuthenticationService _hybridEdgeOfflineUserAuthenticationService;
     private readonly HybridEdgeOfflineRosterLeaseService _hybridEdgeOfflineRosterLeaseService;
-    private readonly HybridEdgeCashShiftSecondApprovalService _hybridEdgeCashShiftSecondApprovalService;
-    private readonly HybridEdgeLocalOperationBoundPrintJobStoreV1 _hybridEdgeLocalOperationBoundPrintJobStoreV1;
-    private readonly HybridEdgeLocalOperationBoundPrintDispatcherV1 _hybridEdgeLocalOperationBoundPrintDispatcherV1;
     private readonly BridgeUpdateQuietTime _updateQuietTime;
     private readonly Func<IBridgeWaitingUpdate?> _bridgeUpdate;
     private readonly Func<int?> _bridgeUpdateDowntimeSeconds;
     private readonly BridgeSubscriptionStanding _subscriptionStanding;
-    private readonly ILogger<LocalNodeHostService> _logger;
-    private readonly Func<LocalNodeRealtimeReplayFaultStage, CancellationToken, Task>? _realtimeReplayFaultInjector;
-    private readonly LocalNodeRealtimePublicationFence _realtimePublicationFence;
-    private readonly bool _ownsRealtimePublicationFence;
     private readonly LocalNodeDatabaseAccessGate _databaseAccessGate;
-    private readonly bool _ownsDatabaseAccessGate;
-    private readonly bool _requireDeviceLeaseOnLoopback;
     private TcpListener? _listener;
     private Task? _acceptLoop;
     private Task? _stopTask;
@@ -245,8 +183,6 @@ public sealed partial class LocalNodeHostService : IDisposable
     /// </summary>
     private const int MaximumBusinessDayCutoffMinutes = 360;
     private int? _cachedBusinessDayCutoff;
-    private readonly Action _requestLocalCurrentHistoryRefresh;
-    private readonly Action<HybridEdgeAggregateOverlayCanonicalOrderHeadRefreshTargetV1> _requestLocalCurrentOrderRefresh;
     private const string PosBootstrapEdgeBundlePath = "/local-node/bundles/pos-bootstrap";
     private const string PosCatalogEdgeBundlePath = "/local-node/bundles/pos-catalog";
     private const string PosFloorV3EdgeBundlePath = "/local-node/bundles/pos-floor";
@@ -284,10 +220,8 @@ public sealed partial class LocalNodeHostService : IDisposable
     private readonly IHybridEdgeCommandDispatchWakeSignal _guestServiceWake;
     private const string PendingSeatMessage = "İnternet yok; rezervasyon Bridge'de \"Geldi\" olarak işaretlendi. İnternet gelince Rezervasyonlar ekranına da yazılır.";
     private const string HybridEdgePosPaymentReturnAuthorityContextPath = "/local-node/hybrid-edge/payments/return-authority-context";
-    private readonly HybridEdgePosPaymentReturnAuthorityContextServiceV2 _hybridEdgePosPaymentReturnAuthorityContextServiceV2;
     private const string HybridEdgePosInventoryAvailabilityPath = "/local-node/hybrid-edge/inventory/availability";
     private const string InventoryAvailabilityLocalUnavailableReason = "inventory-availability-local-unavailable";
-    private readonly HybridEdgePosInventoryAvailabilityReadComposer _hybridEdgePosInventoryAvailabilityReadComposer;
     private const long InventoryForcedRefreshOverflowLogInterval = 300_000;
     private long _inventoryForcedRefreshOverflowLoggedAt;
     private const string InventoryCountPath = "/local-node/inventory/count-sessions";
@@ -328,7 +262,6 @@ public sealed partial class LocalNodeHostService : IDisposable
     private const string LocalUnsyncedMoneyWorkPath = "/local-node/hybrid-edge/operational-read/orders/unsynced-money-work";
     private const string HybridEdgeLocalOperationalTerminalReceiptOrderQuery = "orderSyncId=";
     private const string HybridEdgeLocalOperationalTerminalReceiptOrderIdQuery = "orderId=";
-    private readonly HybridEdgeLocalOperationalOrderReadService _hybridEdgeLocalOperationalOrderReadService;
     private const string ComplimentaryOptInQuery = "complimentary=v1";
     private const string OrderExtrasOptInQuery = "orderExtras=v1";
     private const int MaximumScopeFailureNotes = 256;
@@ -336,7 +269,6 @@ public sealed partial class LocalNodeHostService : IDisposable
     internal const string HybridEdgeLocalOperationalTableReadPath = "/local-node/hybrid-edge/operational-read/table";
     private const string HybridEdgeLocalOperationalTableSyncIdQuery = "tableSyncId=";
     private const string HybridEdgeLocalOperationalTableIdQuery = "tableId=";
-    private readonly HybridEdgeLocalOperationalTableReadService _hybridEdgeLocalOperationalTableReadService;
     private const string ManualPrintPath = "/local-node/manual-print";
     private readonly LocalManualPrintService _manualPrint;
     private const string HybridEdgeOperationalReadPath = "/local-node/hybrid-edge/operational-read";
@@ -347,8 +279,6 @@ public sealed partial class LocalNodeHostService : IDisposable
     private const string HybridEdgeOperationalReadDeltaHeader = "X-Hybrid-Edge-Unprojected-Deltas";
     private const string HybridEdgeOperationalReadProjectedDeltaHeader = "X-Hybrid-Edge-Projected-Deltas";
     private const string HybridEdgeOperationalReadOrderScopeHeader = "X-Hybrid-Edge-Order-Scope";
-    private readonly HybridEdgeOperationalReadComposer _hybridEdgeOperationalReadComposer;
-    private readonly HybridEdgeOperationalReadCoalescer _operationalReadCoalescer;
     private int _foregroundOperationCount;
     private TaskCompletionSource? _foregroundOperationsDrained;
     private const string OrderCampaignReadinessPath = "/local-node/operations/order-campaign/readiness";
@@ -358,21 +288,17 @@ public sealed partial class LocalNodeHostService : IDisposable
     private const string AutomaticLocalOnlyMarkerProperty = "automaticLocalOnly";
     private const string HybridEdgePosOrderRefundIntentPath = "/local-node/hybrid-edge/refund-intents/order";
     internal const string HybridEdgePosOrderRefundPreviewPath = "/local-node/hybrid-edge/refund-intents/order/preview";
-    private readonly HybridEdgePosOrderRefundLocalIntentComposerV1 _hybridEdgePosOrderRefundLocalIntentComposerV1;
     private PaymentPolicyFill? _paymentPolicyFill;
     private long _paymentPolicyFollowedAt;
     private string? _followedPaymentTypeListDigest;
     private const string HybridEdgePosPaymentRefundIntentPath = "/local-node/hybrid-edge/refund-intents/payment";
-    private readonly HybridEdgePosPaymentRefundLocalIntentComposer _hybridEdgePosPaymentRefundLocalIntentComposer;
     internal const string HybridEdgePreActivationDiscardPath = "/local-node/recovery/hybrid-edge/legacy-operation-discard";
     private HybridEdgePreActivationRecoveryState? _hybridEdgePreActivationRecoveryState;
     private HybridEdgeLegacyOperationDiscardService? _hybridEdgeLegacyOperationDiscardService;
     private const string LocalNodePrinterJobsPath = "/local-node/printer-jobs";
     private const string LocalNodePrinterJobDispositionSuffix = "/disposition";
-    private readonly HybridEdgePurchaseDocumentIntake _purchaseDocumentIntake;
     private const string PurchaseDocumentPreviewPath = "/local-node/purchase-documents/preview";
     private const string HybridEdgeBranchReconciliationPath = "/local-node/hybrid-edge/branch-authority/reconcile";
-    private readonly HybridEdgeBranchReconciliationService _hybridEdgeBranchReconciliationService;
     private HybridEdgeFailedRefreshRetry? _failedRefreshRetry;
     private HybridEdgeReconnectRefresh? _reconnectRefresh;
     internal const string RosterReadGapMessage = "Roster read preparation left a staff member without a usable copy.";
@@ -768,5 +694,402 @@ public sealed partial class LocalNodeHostService : IDisposable
             }, JsonOptions),
             cancellationToken,
             corsAllowed: false);
+    }
+
+    /// <summary>
+    /// Local-node API bodies: web (camelCase) names; non-ASCII text such as Turkish messages is
+    /// written as is.
+    /// </summary>
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web)
+    {
+        Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
+    };
+
+    /// <summary>
+    /// Browser origins outside loopback that may call this node over https.
+    /// </summary>
+    private static readonly IReadOnlySet<string> AllowedProductionCorsHosts =
+        new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        {
+            "pos-cloud.example",
+            "www.pos-cloud.example",
+        };
+
+    private static readonly TimeSpan LocalNodeResponseWriteTimeout = TimeSpan.FromSeconds(10);
+    private static readonly TimeSpan EdgeBundleResponseWriteTimeout = TimeSpan.FromSeconds(15);
+    private static readonly TimeSpan LocalNodeRequestReadTimeout = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan LocalNodeRealtimeFrameWriteTimeout = TimeSpan.FromSeconds(5);
+    private static readonly TimeSpan LocalNodeRealtimeHeartbeatInterval = TimeSpan.FromSeconds(15);
+    private static readonly TimeSpan LocalNodeRealtimeMinimumHeartbeatInterval = TimeSpan.FromSeconds(5);
+    private static readonly TimeSpan LocalNodeRealtimeMaximumHeartbeatInterval = TimeSpan.FromSeconds(60);
+    private static readonly TimeSpan LocalNodeRealtimeAuthorizationRevalidationInterval = TimeSpan.FromSeconds(30);
+
+    /// <summary>
+    /// The approved CORS origin of the request being served, or null. Set per request by the
+    /// connection loop, read by the response writers.
+    /// </summary>
+    private static readonly AsyncLocal<string?> CurrentCorsAllowOrigin = new();
+    private static readonly AsyncLocal<bool> CurrentCorsAllowPrivateNetwork = new();
+
+    /// <summary>
+    /// Per-request connection state: a response writer records whether the connection stays open
+    /// for another request.
+    /// </summary>
+    private static readonly AsyncLocal<LocalNodeConnectionState?> CurrentConnection = new();
+
+    private sealed class LocalNodeConnectionState
+    {
+        internal bool KeepAlive { get; set; }
+    }
+
+    /// <summary>
+    /// Binds the listener to the configured host and port and starts accepting requests. The host
+    /// goes through ResolveBindAddress, so any non-loopback host still binds loopback.
+    /// </summary>
+    private void StartCore(CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        lock (_lifecycleLock)
+        {
+            ObjectDisposedException.ThrowIf(_disposed, this);
+            if (IsRunning)
+            {
+                return;
+            }
+
+            var node = _configurationService.GetConfiguration().LocalNode ?? new LocalNodeConfiguration();
+            if (!node.Enabled)
+            {
+                _logger.LogInformation("Local Node host is disabled in the configuration.");
+                return;
+            }
+
+            var bindAddress = ResolveBindAddress(node.Host, node.AllowLanAccess);
+            var listener = new TcpListener(bindAddress, node.Port);
+            listener.Start(MaximumConcurrentAcceptedClients);
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            _cts = new CancellationTokenSource();
+            var hostToken = _cts.Token;
+            _listener = listener;
+            _stopTask = null;
+            BindAddress = bindAddress;
+            BaseUri = new UriBuilder(Uri.UriSchemeHttp, ResolveClientHost(bindAddress), port).Uri;
+            IsRunning = true;
+            _acceptLoop = Task.Run(() => AcceptLoopAsync(listener, hostToken), CancellationToken.None);
+            StartOrderHeadPoller(hostToken);
+            _startupOperationalWarmupTask = Task.Run(
+                () => PrewarmCurrentLocalOperatorsAsync(hostToken),
+                CancellationToken.None);
+            _logger.LogInformation("Local Node host is listening on {BaseUri}.", BaseUri);
+        }
+    }
+
+    /// <summary>
+    /// Stops accepting, cancels every open request and waits for them to end. Concurrent callers
+    /// share one stop.
+    /// </summary>
+    public Task StopAsync()
+    {
+        lock (_lifecycleLock)
+        {
+            return _stopTask ??= StopCoreAsync();
+        }
+    }
+
+    private async Task StopCoreAsync()
+    {
+        var cts = _cts;
+        var listener = _listener;
+        _listener = null;
+        IsRunning = false;
+        cts?.Cancel();
+        listener?.Stop();
+        var pending = new List<Task>();
+        if (_acceptLoop is { } acceptLoop)
+        {
+            pending.Add(acceptLoop);
+        }
+
+        if (_startupOperationalWarmupTask is { } warmup)
+        {
+            pending.Add(warmup);
+        }
+
+        lock (_acceptedClientTasksLock)
+        {
+            pending.AddRange(_acceptedClientTasks);
+        }
+
+        try
+        {
+            await Task.WhenAll(pending).ConfigureAwait(false);
+        }
+        catch (Exception exception) when (exception is OperationCanceledException or ObjectDisposedException)
+        {
+        }
+        catch (Exception exception)
+        {
+            _logger.LogWarning(exception, "Local Node host work ended with an error while stopping.");
+        }
+
+        BaseUri = null;
+        BindAddress = null;
+    }
+
+    private async Task AcceptLoopAsync(TcpListener listener, CancellationToken cancellationToken)
+    {
+        while (!cancellationToken.IsCancellationRequested)
+        {
+            TcpClient client;
+            try
+            {
+                await _acceptedClientAdmission.WaitAsync(cancellationToken).ConfigureAwait(false);
+                try
+                {
+                    client = await listener.AcceptTcpClientAsync(cancellationToken).ConfigureAwait(false);
+                }
+                catch
+                {
+                    _acceptedClientAdmission.Release();
+                    throw;
+                }
+            }
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+            {
+                break;
+            }
+            catch (ObjectDisposedException)
+            {
+                break;
+            }
+            catch (SocketException exception)
+            {
+                if (cancellationToken.IsCancellationRequested)
+                {
+                    break;
+                }
+
+                _logger.LogDebug(exception, "Local Node host could not accept a connection.");
+                continue;
+            }
+
+            var clientTask = Task.Run(() => HandleClientAsync(client, cancellationToken), CancellationToken.None);
+            lock (_acceptedClientTasksLock)
+            {
+                _acceptedClientTasks.Add(clientTask);
+            }
+
+            // Attached after the task is recorded, so the removal always follows the add.
+            _ = clientTask.ContinueWith(
+                completed =>
+                {
+                    lock (_acceptedClientTasksLock)
+                    {
+                        _acceptedClientTasks.Remove(completed);
+                    }
+                },
+                CancellationToken.None,
+                TaskContinuationOptions.ExecuteSynchronously,
+                TaskScheduler.Default);
+        }
+    }
+
+    /// <summary>
+    /// Serves one connection: one request, or several while each response keeps it alive.
+    /// </summary>
+    private async Task HandleClientAsync(TcpClient client, CancellationToken cancellationToken)
+    {
+        try
+        {
+            using (client)
+            {
+                client.NoDelay = true;
+                var remoteAddress = (client.Client.RemoteEndPoint as IPEndPoint)?.Address;
+                var stream = client.GetStream();
+                await using (stream.ConfigureAwait(false))
+                {
+                    while (!cancellationToken.IsCancellationRequested)
+                    {
+                        var acceptedAt = Stopwatch.GetTimestamp();
+                        LocalNodeHttpRequest? request;
+                        using (var readDeadline = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
+                        {
+                            readDeadline.CancelAfter(LocalNodeRequestReadTimeout);
+                            try
+                            {
+                                request = await ReadRequestAsync(stream, remoteAddress, readDeadline.Token)
+                                    .ConfigureAwait(false);
+                            }
+                            catch (LocalNodeHttpRequestRejectedException rejected)
+                            {
+                                await WriteResponseAsync(
+                                        stream,
+                                        rejected.StatusCode,
+                                        rejected.Reason,
+                                        JsonSerializer.Serialize(new { error = rejected.Error }, JsonOptions),
+                                        cancellationToken)
+                                    .ConfigureAwait(false);
+                                return;
+                            }
+                            catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+                            {
+                                // An idle or too slow client is dropped.
+                                return;
+                            }
+                        }
+
+                        if (request is null)
+                        {
+                            return;
+                        }
+
+                        var connection = new LocalNodeConnectionState();
+                        CurrentConnection.Value = connection;
+                        CurrentCorsAllowOrigin.Value = ResolveCorsAllowOrigin(request.Headers);
+                        CurrentCorsAllowPrivateNetwork.Value = CurrentCorsAllowOrigin.Value is not null &&
+                            IsPrivateNetworkAccessPreflight(request.Headers);
+                        LocalNodeRequestPhases.Begin();
+                        var handlerStartedAt = Stopwatch.GetTimestamp();
+                        await RouteRequestAsync(stream, request, cancellationToken).ConfigureAwait(false);
+                        ReportSlowRequest(request, acceptedAt, handlerStartedAt);
+                        if (!connection.KeepAlive)
+                        {
+                            return;
+                        }
+                    }
+                }
+            }
+        }
+        catch (Exception exception) when (
+            exception is IOException or SocketException or ObjectDisposedException ||
+            (exception is OperationCanceledException && cancellationToken.IsCancellationRequested))
+        {
+            // The client went away or the host is stopping.
+        }
+        catch (Exception exception)
+        {
+            _logger.LogWarning(exception, "Local Node request failed.");
+        }
+        finally
+        {
+            _acceptedClientAdmission.Release();
+        }
+    }
+
+    /// <summary>
+    /// Ends one foreground operation; the last one out wakes whoever waits for the drain.
+    /// </summary>
+    private void LeaveForegroundOperation()
+    {
+        TaskCompletionSource? drained = null;
+        lock (_foregroundOperationGate)
+        {
+            if (_foregroundOperationCount > 0 && --_foregroundOperationCount == 0)
+            {
+                drained = _foregroundOperationsDrained;
+                _foregroundOperationsDrained = null;
+            }
+        }
+
+        drained?.TrySetResult();
+    }
+
+    private ForegroundOperationLease EnterForegroundOperation()
+    {
+        lock (_foregroundOperationGate)
+        {
+            _foregroundOperationCount++;
+        }
+
+        return new ForegroundOperationLease(this);
+    }
+
+    /// <summary>
+    /// Work an intake asks to run after its reply: an operational response stream keeps it until
+    /// the captured reply is delivered; a socket reply has already been written, so it runs now.
+    /// </summary>
+    private void RunAfterOperationResponse(Stream stream, Action? afterResponse)
+    {
+        if (afterResponse is null)
+        {
+            return;
+        }
+
+        if (stream is OperationalResponseStream operationalStream)
+        {
+            operationalStream.AfterResponse(afterResponse);
+            return;
+        }
+
+        RunAfterResponseCallback(afterResponse);
+    }
+
+    private void RunAfterResponseCallback(Action callback)
+    {
+        try
+        {
+            callback();
+        }
+        catch (Exception exception) when (exception is not OutOfMemoryException)
+        {
+            _logger.LogWarning(exception, "Work queued after a Local Node response failed.");
+        }
+    }
+
+    /// <summary>
+    /// The trusted bundle clock's current time, or null while the clock is unavailable.
+    /// </summary>
+    private async Task<DateTimeOffset?> TryGetTrustedEdgeBundleUtcNowAsync(CancellationToken cancellationToken)
+    {
+        if (_edgeBundleClock is null)
+        {
+            return null;
+        }
+
+        try
+        {
+            var now = await _edgeBundleClock.GetTrustedUtcNowAsync(cancellationToken).ConfigureAwait(false);
+            return now == default || now.Offset != TimeSpan.Zero ? null : now;
+        }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        {
+            throw;
+        }
+        catch (Exception exception) when (exception is not OutOfMemoryException)
+        {
+            _logger.LogDebug(exception, "The trusted edge bundle clock is unavailable.");
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Builds the bundle acquisition request the lease is entitled to at the trusted time.
+    /// </summary>
+    private bool TryCreateEdgeBundleAcquisitionRequest(
+        LocalNodeDeviceLeaseValidationResult lease,
+        DateTimeOffset trustedNowUtc,
+        out HybridEdgeBundleAcquisitionRequest? request,
+        out string failureReason)
+    {
+        var result = new HybridEdgeBundleAcquisitionRequestFactory(_configurationService)
+            .Create(lease, null, trustedNowUtc);
+        request = result.IsCreated ? result.Binding?.AcquisitionRequest : null;
+        failureReason = result.Reason;
+        return request is not null;
+    }
+
+    /// <summary>
+    /// True when two keys differ only in letter case, so one identity field could be read from
+    /// either copy.
+    /// </summary>
+    private static bool DictionaryContainsDuplicateKeys<TValue>(IReadOnlyDictionary<string, TValue>? values)
+    {
+        if (values is null)
+        {
+            return false;
+        }
+
+        var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        return values.Keys.Any(key => !seen.Add(key));
     }
 }

@@ -571,7 +571,7 @@ namespace DraviLin.Bridge.Services
             {
                 return TicketComposerV1.ResolveLayout(
                     payload?["template"] as System.Text.Json.Nodes.JsonObject,
-                    defaultLayout: TicketLayoutModeV1.Standard);
+                    releaseDefault: TicketLayoutModeV1.Standard);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {

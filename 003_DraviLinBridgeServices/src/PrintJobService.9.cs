@@ -95,7 +95,7 @@ namespace DraviLin.Bridge.Services
 
             // A null or non-object payload, or any layout other than StandardV1, leaves the job to
             // the legacy renderer. An explicit layoutMode overrides what the payload declares.
-            if (payload is null || (layoutMode ?? ResolveTicketLayout(payload)) != TicketLayoutModeV1.StandardV1)
+            if (payload is null || (layoutMode ?? ResolveTicketLayout(payload)) != TicketLayoutModeV1.Standard)
             {
                 return null;
             }

@@ -18,7 +18,7 @@ internal sealed class BridgeUserSecretProtector : IBridgeSecretProtector
     public BridgeSecretProtectionScope Scope =>
         BridgeSecretProtectionScope.CurrentUser;
 
-    public byte[] Protect(byte[] plaintext, byte[] entropy)
+    public byte[] Protect(byte[] plaintext, byte[]? entropy)
     {
         return ProtectedData.Protect(
             plaintext,
@@ -26,7 +26,7 @@ internal sealed class BridgeUserSecretProtector : IBridgeSecretProtector
             DataProtectionScope.CurrentUser);
     }
 
-    public byte[] Unprotect(byte[] protectedValue, byte[] entropy)
+    public byte[] Unprotect(byte[] protectedValue, byte[]? entropy)
     {
         return ProtectedData.Unprotect(
             protectedValue,
@@ -50,7 +50,7 @@ internal sealed class BridgeMachineSecretProtector : IBridgeSecretProtector
     public BridgeSecretProtectionScope Scope =>
         BridgeSecretProtectionScope.LocalMachine;
 
-    public byte[] Protect(byte[] plaintext, byte[] entropy)
+    public byte[] Protect(byte[] plaintext, byte[]? entropy)
     {
         return ProtectedData.Protect(
             plaintext,
@@ -58,7 +58,7 @@ internal sealed class BridgeMachineSecretProtector : IBridgeSecretProtector
             DataProtectionScope.LocalMachine);
     }
 
-    public byte[] Unprotect(byte[] protectedValue, byte[] entropy)
+    public byte[] Unprotect(byte[] protectedValue, byte[]? entropy)
     {
         return ProtectedData.Unprotect(
             protectedValue,
@@ -84,7 +84,8 @@ internal sealed class BridgeSecretProtectorSelection
             lock (_gate)
             {
                 // Reading before any Use call locks in the per-user scope.
-                return _selected ??= BridgeUserSecretProtector.Instance;
+                // Outside Windows there is no DPAPI; the file-key stand-in seals instead.
+                return _selected ??= OperatingSystem.IsWindows() ? BridgeUserSecretProtector.Instance : BridgeFileKeySecretProtector.Instance;
             }
         }
     }

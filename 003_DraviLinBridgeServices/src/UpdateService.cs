@@ -1559,7 +1559,7 @@ namespace DraviLin.Bridge.Services
                     _logger.LogInformation(
                         "Applying already downloaded update {Version}...", pendingRestart.Version);
                     await PrepareForUpdateApplyAsync();
-                    ApplyAsDeliberateExit(() => applier.Apply(updateManager, pendingRestart));
+                    ApplyAsDeliberateExit(() => applier.Apply(updateManager, pendingRestart, false));
                     return true;
                 }
 
@@ -1580,7 +1580,7 @@ namespace DraviLin.Bridge.Services
                     // and falls back to the feed's asset.
                     var assetToApply = updateManager.UpdatePendingRestart ?? update.TargetFullRelease;
                     await PrepareForUpdateApplyAsync();
-                    ApplyAsDeliberateExit(() => applier.Apply(updateManager, assetToApply));
+                    ApplyAsDeliberateExit(() => applier.Apply(updateManager, assetToApply, false));
                     return true;
                 }
 

@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using System.Text.Json.Serialization;
-using DraviLin.PosKernel.Invariants;
 
 namespace DraviLin.PosKernel;
 

@@ -10,4 +10,6 @@ public enum LocalCurrentOrderPaymentLifecycle
     Captured,
     Settled,
     Reversed,
+    Recorded,
+    Completed,
 }

@@ -15,7 +15,13 @@ public sealed record PosPaymentLocalCurrentActor(
     bool IsAuthenticated,
     bool IsPaymentPermissionVerified,
     string? UserScopeSha256 = null,
-    long RoleVersion = 0);
+    long RoleVersion = 0)
+{
+    /// <summary>
+    /// The actor's local business date, set by the host that knows it; null while unknown.
+    /// </summary>
+    public DateOnly? LocalDate { get; init; }
+}
 
 public sealed record PosPaymentLocalCurrentCashState(
     string RegisterStableSyncId,

@@ -110,7 +110,7 @@ public enum PosFolioChargeStrategy
 /// Execution context a command runs under, listing the mutation classes and durability capabilities
 /// it permits and its platform parallelism limits.
 /// </summary>
-public sealed record PosKernelExecutionContext(
+public sealed record PosKernelDispatchContext(
     string ContextId,
     PosKernelContextKind Kind,
     PosProtocolTraceRequirement ProtocolTrace,
@@ -219,7 +219,7 @@ public sealed record PosKernelPolicyConstants
 /// the revision pair carries the caller's expected revision alongside the current one.
 /// </summary>
 public sealed record PosKernelDispatchInput(
-    PosKernelExecutionContext Context,
+    PosKernelDispatchContext Context,
     PosKernelContextKind RequestedKind,
     ImmutableArray<PosStateMutationClass> RequestedMutationClasses,
     string VerifiedMenuPublicationReceiptStableSyncId,

@@ -253,10 +253,10 @@ public static class PosCashShiftLifecycleKernel
             ExpectedClosingAmount: command.OpeningAmount,
             ActualClosingAmount: decimal.Zero,
             DifferenceAmount: decimal.Zero,
-            ExpectedCashShiftVersion: 0,
-            ResultingCashShiftVersion: 1,
-            OriginOperationId: context.OperationId,
-            OriginIdempotencyKey: context.IdempotencyKey,
+            PreviousVersion: 0,
+            ResultingVersion: 1,
+            SourceOperationId: context.OperationId,
+            IdempotencyKey: context.IdempotencyKey,
             OccurredAtUtc: context.CreatedAtUtc);
         return Accept(commandSha256, snapshot, command.CashShiftStableSyncId, 0, 1, intent, "cash-shift.opened");
     }
@@ -349,10 +349,10 @@ public static class PosCashShiftLifecycleKernel
             ExpectedClosingAmount: target.ExpectedClosingAmount,
             ActualClosingAmount: command.ActualClosingAmount.Value,
             DifferenceAmount: difference,
-            ExpectedCashShiftVersion: target.Version,
-            ResultingCashShiftVersion: target.Version + 1,
-            OriginOperationId: context.OperationId,
-            OriginIdempotencyKey: context.IdempotencyKey,
+            PreviousVersion: target.Version,
+            ResultingVersion: target.Version + 1,
+            SourceOperationId: context.OperationId,
+            IdempotencyKey: context.IdempotencyKey,
             OccurredAtUtc: context.CreatedAtUtc);
         return Accept(
             commandSha256,
@@ -381,7 +381,7 @@ public static class PosCashShiftLifecycleKernel
             CashShiftStableSyncId: cashShiftStableSyncId,
             RegisterStableSyncId: intent.RegisterStableSyncId,
             UserId: intent.UserId,
-            ResultingCashShiftVersion: resultingVersion,
+            ResultingVersion: resultingVersion,
             OccurredAtUtc: intent.OccurredAtUtc));
         var resultSha256 = ComputeResultSha256(
             commandSha256,
@@ -393,15 +393,15 @@ public static class PosCashShiftLifecycleKernel
         return new PosCashShiftLifecycleResult(
             Disposition: PosCashShiftLifecycleDisposition.Accepted,
             RejectionCode: null,
-            Message: null,
+            RejectionMessage: null,
             CommandSha256: commandSha256,
             PreStateSha256: snapshot.SnapshotSha256,
             ResultSha256: resultSha256,
             CashShiftStableSyncId: cashShiftStableSyncId,
-            PreviousCashShiftVersion: previousVersion,
-            ResultingCashShiftVersion: resultingVersion,
+            PreviousVersion: previousVersion,
+            ResultingVersion: resultingVersion,
             CashShiftIntents: cashShiftIntents,
-            EventIntents: eventIntents);
+            CashShiftEventIntents: eventIntents);
     }
 
     private static PosCashShiftLifecycleResult Reject(
@@ -459,15 +459,15 @@ public static class PosCashShiftLifecycleKernel
         return new PosCashShiftLifecycleResult(
             Disposition: disposition,
             RejectionCode: code,
-            Message: message,
+            RejectionMessage: message,
             CommandSha256: commandSha256,
             PreStateSha256: preStateSha256,
             ResultSha256: resultSha256,
             CashShiftStableSyncId: command?.CashShiftStableSyncId,
-            PreviousCashShiftVersion: snapshot?.TargetShift?.Version ?? 0,
-            ResultingCashShiftVersion: snapshot?.TargetShift?.Version ?? 0,
+            PreviousVersion: snapshot?.TargetShift?.Version ?? 0,
+            ResultingVersion: snapshot?.TargetShift?.Version ?? 0,
             CashShiftIntents: cashShiftIntents,
-            EventIntents: eventIntents);
+            CashShiftEventIntents: eventIntents);
     }
 
     private static bool HasStructuralInput(

@@ -156,13 +156,13 @@ public static class PosInventoryStockMutationKernel
             : command.QuantityDelta;
         var rawNext = item.StockQuantity + requestedDelta;
         if (rawNext < 0m &&
-            command.NegativeStockPolicy == PosInventoryNegativeStockPolicy.RejectIfInsufficient)
+            command.NegativeStockPolicy == PosInventoryNegativeStockPolicy.Reject)
         {
             return Reject(commandSha256, preStateSha256, item,
                 "quantity-exceeds-current-stock", "Quantity exceeds current stock.");
         }
 
-        // With a policy other than RejectIfInsufficient, the stock is clamped at zero, so the
+        // With a policy other than Reject, the stock is clamped at zero, so the
         // applied delta can be smaller than the requested one: stock 4, waste 10 gives rawNext -6,
         // nextQuantity 0 and appliedDelta -4.
         var nextQuantity = Math.Max(0m, rawNext);
@@ -171,7 +171,7 @@ public static class PosInventoryStockMutationKernel
         // left out here, so waste against zero stock still advances the version and writes both
         // ledgers.
         if (appliedDelta == 0m && command.Action is
-            PosInventoryStockAction.Adjust or PosInventoryStockAction.PhysicalCount)
+            PosInventoryStockAction.ManualAdjustment or PosInventoryStockAction.PhysicalCount)
         {
             return Accept(commandSha256, preStateSha256, item, item, appliedDelta, false,
                 [], []);

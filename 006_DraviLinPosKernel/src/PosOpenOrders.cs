@@ -43,7 +43,24 @@ public sealed record PosOpenOrderItemSnapshot(
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     bool IsHeld = false,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    DateTimeOffset? FiredAtUtc = null);
+    DateTimeOffset? FiredAtUtc = null)
+{
+    // Read-side facts a host may add from its own ledger; they stay out of the hashed JSON.
+    [JsonIgnore]
+    public bool IsCanceled => string.Equals(Status, "Cancelled", StringComparison.Ordinal);
+
+    [JsonIgnore]
+    public string? OrderStableSyncId { get; init; }
+
+    [JsonIgnore]
+    public string? DeliveryStatus { get; init; }
+
+    [JsonIgnore]
+    public bool IsCancellationRequested { get; init; }
+
+    [JsonIgnore]
+    public decimal ReturnedQuantity { get; init; }
+}
 
 /// <summary>
 /// Holds the original pricing alongside a complimentary line; it is written only when present,

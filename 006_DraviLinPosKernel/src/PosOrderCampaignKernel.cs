@@ -66,7 +66,7 @@ public static class PosOrderCampaignKernel
                 value.item.UnitPrice, value.item.OptionsExtraPerUnit, value.item.ExtraChargePerUnit, value.item.TotalPrice, 0m, value.item.TotalPrice)).ToImmutableArray(),
             order.OrderType, order.TotalAmount, trustedNowUtc);
         if (!materialized.Accepted || materialized.Materializations.Length != 1)
-            return Reject(command, order, inputSha256, (materialized.RejectionCode ?? "campaign-not-applicable", materialized.RejectionMessage ?? "Campaign could not be materialized."), materialized.RejectionCode == "campaign-cloud-evaluation-required" ? PosOrderCampaignDisposition.PendingEvaluation : PosOrderCampaignDisposition.Rejected);
+            return Reject(command, order, inputSha256, (materialized.RejectionCode ?? "campaign-not-applicable", materialized.RejectionMessage ?? "Campaign could not be materialized."), materialized.RejectionCode == "campaign-cloud-evaluation-required" ? PosOrderCampaignDisposition.RequiresOnlineEvaluation : PosOrderCampaignDisposition.Rejected);
         var materialization = materialized.Materializations[0];
         return Accept(command, order, ledger, inputSha256, materialization.DiscountAmount, materialization);
     }

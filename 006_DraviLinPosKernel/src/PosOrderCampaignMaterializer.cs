@@ -197,7 +197,7 @@ public static class PosOrderCampaignMaterializer
             {
                 "Product" when rule.EntityStableSyncId is not null => productIds.Contains(rule.EntityStableSyncId),
                 "Category" when rule.EntityStableSyncId is not null => categoryIds.Contains(rule.EntityStableSyncId),
-                "MinimumQuantity" when rule.Value is { } value && value > 0 => totalQuantity >= value.Value,
+                "MinimumQuantity" when rule.Value is { } value && value > 0 => totalQuantity >= value,
                 "OrderType" => MatchesCanonicalList(rule.TextValue, orderType),
                 _ => false,
             };

@@ -483,7 +483,7 @@ public static class PosOrderCreateKernel
             RejectionCode: null,
             RejectionMessage: null,
             CanonicalPayloadHash: canonicalHash,
-            CanonicalResultHash: resultHash,
+            DeterministicResultHash: resultHash,
             OrderStableId: orderStableId,
             TotalAmount: subTotal.Value,
             TaxAmount: taxAmount.TaxAmount,
@@ -563,29 +563,29 @@ public static class PosOrderCreateKernel
 
         return new PosOpenOrderSnapshot(
             SnapshotHash: snapshotHash,
-            StableSyncId: orderStableId.ToString("D"),
-            RowVersion: 1,
+            OrderStableSyncId: orderStableId.ToString("D"),
+            Version: 1,
             TableStableSyncId: command.TableStableSyncId,
             OrderType: orderType,
             Status: "New",
             CurrencyCode: context.Policy.CurrencyCode,
             TotalAmount: totalAmount,
-            CampaignDiscountAmount: campaignDiscountAmount,
+            DiscountAmount: campaignDiscountAmount,
             TaxAmount: taxAmount,
             FinalAmount: finalAmount,
-            PaidAmount: 0m,
-            RemainingAmount: remainingAmount,
-            RoundingAdjustmentAmount: allocatedRounding,
-            SplitBillingActive: false,
+            AmountPaid: 0m,
+            AmountDue: remainingAmount,
+            ChangeAmount: allocatedRounding,
+            IsPrePaid: false,
             DeliveryStatus: orderType == "Delivery" && context.Policy.DeliveryModuleEnabled
                 ? "Preparing"
                 : orderType == "Delivery" ? "Delivered" : null,
-            DeliveryShortcutAvailable: orderType == "Delivery" && !context.Policy.DeliveryModuleEnabled,
-            ComplimentaryClosureAvailable: false,
-            CanonicalUnbilledLinesAvailable: false,
-            CampaignCorrectionAvailable: command.AppliedCampaignStableSyncIds.Length > 0,
+            IsDeliveryWorkflowBypassed: orderType == "Delivery" && !context.Policy.DeliveryModuleEnabled,
+            HasPaymentHistory: false,
+            HasRefundHistory: false,
+            HasCampaignHistory: command.AppliedCampaignStableSyncIds.Length > 0,
             Items: items,
-            HasAdvancedDiningMutation: false);
+            IsActuallyDelivered: false);
     }
 
     private static PosOpenOrderItemSnapshot CreateResultingOrderItem(
@@ -606,13 +606,13 @@ public static class PosOrderCreateKernel
             && !context.Policy.DeliveryModuleEnabled;
 
         return new PosOpenOrderItemSnapshot(
-            StableSyncId: line.LineStableId.ToString("D"),
+            OrderItemStableSyncId: line.LineStableId.ToString("D"),
             Quantity: line.Quantity,
-            PaidQuantity: 0m,
+            QuantityPaid: 0m,
             TotalPrice: line.TotalPrice,
             Status: "Pending",
             PreparationStatus: preparationStatus,
-            PreparationCompleted: preparationCompleted,
+            IsPreparationWorkflowBypassed: preparationCompleted,
             ProductStableSyncId: line.ProductStableSyncId,
             ProductName: line.ProductName,
             VariantStableSyncId: line.VariantStableSyncId,
@@ -621,10 +621,10 @@ public static class PosOrderCreateKernel
             UnitPrice: line.UnitPrice,
             OptionsExtraPerUnit: line.OptionsExtraPerUnit,
             Notes: command.Notes,
-            AddedAtUtc: context.CreatedAtUtc,
+            CreatedAtUtc: context.CreatedAtUtc,
             MenuStableSyncId: command.MenuStableSyncId,
             ExtraChargePerUnit: line.ExtraChargePerUnit,
-            LineRowVersion: 1,
+            Version: 1,
             MenuItemSyncId: command.MenuItemSyncId,
             MenuItemInstanceIndex: command.MenuItemInstanceIndex,
             MenuInstance: command.MenuInstance,
@@ -632,7 +632,7 @@ public static class PosOrderCreateKernel
             MenuChoiceGroupName: command.MenuChoiceGroupName,
             Complimentary: null,
             TaxPercentage: line.TaxPercentage,
-            Hold: command.Hold);
+            IsHeld: command.Hold);
     }
 
     private static PosOrderCreateResult Reject(string code, string message, string? canonicalPayloadHash = null)

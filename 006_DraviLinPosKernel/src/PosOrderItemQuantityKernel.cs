@@ -1,4 +1,3 @@
-using DraviLin.Determinism.Canonical;
 using System.Collections.Immutable;
 
 namespace DraviLin.PosKernel;

@@ -1,8 +1,5 @@
 using System.Collections.Immutable;
 using DraviLin.Determinism;
-using DraviLin.PosKernel.DataStore;
-using DraviLin.PosKernel.Interfaces;
-using UiModels = DraviLin.PosKernel.Models;
 
 namespace DraviLin.PosKernel;
 

@@ -330,7 +330,9 @@ public static class PosOrderRefundKernel
             ImmutableArray<PosOrderRefundPersistIntent>.Empty,
             ImmutableArray<PosOrderRefundPaymentAllocationIntent>.Empty,
             ImmutableArray<PosOrderRefundItemReturnIntent>.Empty,
-            ImmutableArray<PosOrderRefundedEventIntent>.Empty);
+            ImmutableArray<PosOrderRefundedEventIntent>.Empty,
+            null,
+            null);
     }
 
     /// <summary>

@@ -153,8 +153,8 @@ public static partial class PosPaymentCreateKernel
         // Loyalty and balance tenders draw on a particular customer's value ledger, so the claimed
         // customer must be the order's customer. With no order customer, the comparison against
         // null fails for any claimed id.
-        if (command.ValueLedgerKind is PosPaymentValueLedgerKind.CuratedLoyaltyRedeem or
-            PosPaymentValueLedgerKind.BalanceCash &&
+        if (command.ValueLedgerKind is PosPaymentValueLedgerKind.Loyalty or
+            PosPaymentValueLedgerKind.StoreCredit &&
             !string.Equals(
                 command.ValueLedgerCustomerStableSyncId,
                 evaluation.CustomerStableSyncId,

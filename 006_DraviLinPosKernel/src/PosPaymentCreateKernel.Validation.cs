@@ -857,8 +857,8 @@ public static partial class PosPaymentCreateKernel
     }
 
     private static bool HasValidValueLedgerCustomerBinding(PosPaymentCreateCommand command) =>
-        command.ValueLedgerKind is PosPaymentValueLedgerKind.CuratedLoyaltyRedeem or
-                PosPaymentValueLedgerKind.BalanceCash
+        command.ValueLedgerKind is PosPaymentValueLedgerKind.Loyalty or
+                PosPaymentValueLedgerKind.StoreCredit
             ? IsCanonicalStableId(command.ValueLedgerCustomerStableSyncId)
             : command.ValueLedgerCustomerStableSyncId == null;
 

@@ -26,4 +26,6 @@ public enum PosPaymentLocalCurrentRefundKind
     Order = 2,
     Reversal = 3,
     Historical = 4,
+    // An item return that paid money back; the name matches the stored refund kind it is read from.
+    Item = 5,
 }

@@ -32,6 +32,17 @@ public enum PosPaymentTenderCategory
     BankTransfer = 12,
     Check = 13,
     Other = 14,
+    CardIntegrated = 15,
+    OnlinePlatform = 16,
+    Complimentary = 17,
+    CourierCollection = 18,
+    LoyaltyPoints = 19,
+    Campaign = 20,
+    MobilePayment = 21,
+    BankPaymentChannel = 22,
+    OnlinePayment = 23,
+    PublicInstitutionSupport = 24,
+    MealCard = 25,
 }
 
 /// <summary>

@@ -215,6 +215,40 @@ public static class PosPaymentReversalKernel
 
 
     /// <summary>
+    /// Local-current reversal: the exact order, tender, actor, source payment, history and drawer
+    /// facts are checked in turn, and the first that fails names the refusal.
+    /// </summary>
+    public static PosPaymentReversalLocalCurrentResult EvaluateLocalCurrent(PosPaymentReversalLocalCurrentInput input)
+    {
+        ArgumentNullException.ThrowIfNull(input);
+        if (!HasBoundedLocalReversalInput(input))
+            return RejectLocalReversal("local-reversal-input-invalid");
+        if (!HasExactLocalReversalActor(input))
+            return RejectLocalReversal("local-reversal-actor-invalid");
+        if (!TryNormalizeReason(input.Command.Reason, out var reason))
+            return RejectLocalReversal("local-reversal-reason-invalid");
+        if (!HasValidMoney(input.Command.Amount, true) || !HasExactLocalReversalOrder(input))
+            return RejectLocalReversal("local-reversal-order-mismatch");
+        if (!HasSupportedLocalReversalTender(input))
+            return RejectLocalReversal("local-reversal-tender-unsupported");
+        var sources = input.PaymentFacts
+            .Where(payment => payment.SourceOperationId == input.Command.PaymentSourceOperationId)
+            .ToArray();
+        if (sources.Length != 1)
+            return RejectLocalReversal("local-reversal-source-missing");
+        var source = sources[0];
+        if (IsRefundedLocalReversalSource(input, source))
+            return RejectLocalReversal("local-reversal-source-refunded");
+        if (!HasExactLocalReversalSource(input, source))
+            return RejectLocalReversal("local-reversal-source-mismatch");
+        if (!HasExactLocalReversalHistory(input, source))
+            return RejectLocalReversal("local-reversal-history-mismatch");
+        if (!HasExactLocalReversalCash(input))
+            return RejectLocalReversal("local-reversal-cash-mismatch");
+        return AcceptLocalReversal(input, source, reason);
+    }
+
+    /// <summary>
     /// Collection sizes are capped before any hashing or nested scans so work stays bounded;
     /// default arrays are refused except refund allocations, where default means none.
     /// </summary>
@@ -307,7 +341,7 @@ public static class PosPaymentReversalKernel
         return input.Context.Policy.PosModuleEnabled
             && input.PaymentType.IsActive
             && input.PaymentType.CollectionMode == PosPaymentCollectionMode.ManualExternalRecord
-            && input.PaymentType.RequiredValueLedgerKind == PosPaymentRequiredValueLedgerKind.None
+            && input.PaymentType.RequiredValueLedgerKind == PosPaymentValueLedgerKind.None
             && !input.HasCustomerOrOpenAccountLedgerHistory
             && !input.IsCourierCollection
             && !input.HasUnsupportedPaymentHistory
@@ -452,7 +486,7 @@ public static class PosPaymentReversalKernel
                 || (!localAccepted && refund.Status != "Completed")
                 || refund.OccurredAtUtc == default || refund.OccurredAtUtc.Offset != TimeSpan.Zero
                 || refund.OccurredAtUtc > input.Context.CreatedAtUtc || refund.RefundKind is null
-                || !Enum.IsDefined(refund.RefundKind.Value) || refund.RefundKind == PosPaymentLocalCurrentRefundKind.None
+                || !Enum.IsDefined(refund.RefundKind.Value) || refund.RefundKind == PosPaymentLocalCurrentRefundKind.Unknown
                 || (localAccepted && (!IsCanonicalStableId(refund.RefundStableSyncId)
                     || !IsCanonicalStableId(refund.SourceOperationId) || !LocalIdentity(refund.IdempotencyKey)
                     || !IsLowercaseSha256(refund.ResultSha256)))

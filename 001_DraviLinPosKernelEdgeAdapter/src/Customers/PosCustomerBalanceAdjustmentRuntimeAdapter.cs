@@ -118,7 +118,7 @@ public static class PosCustomerBalanceAdjustmentRuntimeAdapter
     /// kernel.
     /// </summary>
     private static PosCustomerBalanceAdjustmentResult Rejected(string code) => new(
-        PosCustomerBalanceAdjustmentDisposition.InvalidRequest, code,
+        PosCustomerBalanceAdjustmentDisposition.Rejected, code,
         "Customer balance runtime binding is invalid.", null, null, null, 0, 0, null, null, null,
         ImmutableArray<PosSideEffectIntent>.Empty);
 }

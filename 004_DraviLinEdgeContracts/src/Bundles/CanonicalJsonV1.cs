@@ -16,10 +16,10 @@ public static class CanonicalJsonV1
     /// same signed bytes.
     /// </summary>
     public static byte[] CanonicalizeToUtf8(string json)
-        => DeterminismCanonicalJsonV1.CanonicalizeToUtf8(json, CanonicalJsonProfileV1.Rfc8785);
+        => DeterminismCanonicalJsonV1.CanonicalizeToUtf8(json, CanonicalJsonProfileV1.EdgeBundle);
 
     public static byte[] CanonicalizeToUtf8(ReadOnlySpan<byte> jsonUtf8)
-        => DeterminismCanonicalJsonV1.CanonicalizeToUtf8(jsonUtf8, CanonicalJsonProfileV1.Rfc8785);
+        => DeterminismCanonicalJsonV1.CanonicalizeToUtf8(jsonUtf8, CanonicalJsonProfileV1.EdgeBundle);
 
     /// <summary>
     /// Expects bytes already canonicalised; hashing raw input would not match the manifest hash.

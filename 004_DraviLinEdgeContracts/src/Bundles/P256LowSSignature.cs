@@ -117,6 +117,21 @@ public static partial class P256LowSSignature
     }
 
     /// <summary>
+    /// Big-endian compare of two equal-length scalars: -1, 0 or 1. Every byte is read; the first
+    /// differing byte decides.
+    /// </summary>
+    private static int CompareUnsigned(ReadOnlySpan<byte> left, ReadOnlySpan<byte> right)
+    {
+        var result = 0;
+        for (var index = 0; index < ScalarLength; index++)
+        {
+            var difference = left[index] - right[index];
+            if (result == 0) result = Math.Sign(difference);
+        }
+        return result;
+    }
+
+    /// <summary>
     /// Big-endian subtraction from the last byte. Since value &lt; order, the final borrow is
     /// always zero. Example: for a last byte of 0x60, 0x51 - 0x60 = -15 becomes 241 with a borrow
     /// of 1.

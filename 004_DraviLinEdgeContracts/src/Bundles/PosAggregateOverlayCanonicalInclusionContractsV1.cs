@@ -182,7 +182,7 @@ public static class PosAggregateOverlayCanonicalInclusionPayloadValidatorV1
         if (canonicalUtf8Json.IsEmpty ||
             canonicalUtf8Json.Length > 4194304)
             throw new ArgumentOutOfRangeException(nameof(canonicalUtf8Json));
-        var parsed = PosBundlePayloadParserV1.ParseAndValidate(
+        var parsed = PosBundlePayloadParserV1.ParseAndValidate<PosAggregateOverlayCanonicalInclusionPayloadV1>(
             canonicalUtf8Json, expectedBusinessId, expectedUserScopeSha256, expectedRoleVersion,
             value => value.Scope.BusinessId, value => value.Scope.UserScopeSha256,
             value => value.Scope.RoleVersion);

@@ -120,7 +120,7 @@ internal static partial class PosBundleContractGuardV1
     /// enumerating all of it; with a bound of 10, the 11th item triggers the error.
     /// </summary>
     internal static ImmutableArray<T> MaterializeBounded<T>(
-        IEnumerable<T> values,
+        this IEnumerable<T> values,
         int maximumCount,
         string parameterName)
     {
@@ -180,7 +180,7 @@ internal static partial class PosBundleContractGuardV1
     /// an unbounded one is never stopped.
     /// </summary>
     internal static void EnsureUnique<T>(
-        IEnumerable<T> values,
+        this IEnumerable<T> values,
         Func<T, string> keySelector,
         string parameterName)
     {
@@ -230,7 +230,7 @@ internal static partial class PosBundleContractGuardV1
     /// from the available set is rejected.
     /// </summary>
     internal static void EnsureReferencesExist(
-        IEnumerable<string?> references,
+        this IEnumerable<string?> references,
         IReadOnlySet<string> available,
         string parameterName)
     {

@@ -4,7 +4,6 @@ using System.Net.Mail;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
-using DraviLin.Contracts.Sync;
 using DraviLin.Determinism;
 
 namespace DraviLin.Edge.Contracts.Bundles;

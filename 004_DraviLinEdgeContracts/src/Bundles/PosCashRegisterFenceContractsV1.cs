@@ -186,7 +186,7 @@ public static class PosCashRegisterFencePayloadV1Validator
         int expectedRoleVersion)
     {
         EnsureCanonicalPayloadSize(canonicalUtf8Json.Length);
-        var expectation = PosBundlePayloadParserV1.ParseAndValidate(
+        var expectation = PosBundlePayloadParserV1.ParseAndValidate<PosCashRegisterFencePayloadV1>(
             canonicalUtf8Json,
             expectedBusinessId,
             expectedUserScopeSha256,

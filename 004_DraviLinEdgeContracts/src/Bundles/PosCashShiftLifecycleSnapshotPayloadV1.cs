@@ -294,14 +294,13 @@ public static class PosCashShiftLifecycleSnapshotPayloadV1Validator
 
         // The last three selectors bind the parsed scope to the expected business, user scope hash
         // and role version.
-        return PosBundlePayloadParserV1.ParseAndValidate(
+        return PosBundlePayloadParserV1.ParseAndValidate<PosCashShiftLifecycleSnapshotPayloadV1>(
             canonicalUtf8Json,
             expectedBusinessId,
             expectedUserScopeSha256,
             expectedRoleVersion,
             value => value.Scope.BusinessId,
             value => value.Scope.UserScopeSha256,
-            value => value.Scope.RoleVersion,
-            utcNow: null);
+            value => value.Scope.RoleVersion);
     }
 }

@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using System.Text.Json.Serialization;
 using System.Text.Json;
-using DraviLin.Edge.Contracts.Runtime;
 
 namespace DraviLin.Edge.Contracts.Bundles;
 

@@ -68,7 +68,7 @@ public static class PosInventoryOrderLifecycleCatalogPayloadV2Validator
         // The payload must be non-empty and at most 16 MiB (16,777,216 bytes).
         if (canonicalUtf8Json.Length is <= 0 or > 16_777_216) throw new ArgumentOutOfRangeException(nameof(canonicalUtf8Json));
         // A role version above int.MaxValue throws OverflowException here, before any parsing.
-        var payload = PosBundlePayloadParserV1.ParseAndValidate(
+        var payload = PosBundlePayloadParserV1.ParseAndValidate<PosInventoryOrderLifecycleCatalogPayloadV2>(
             canonicalUtf8Json,
             expectedBusinessId,
             expectedUserScopeSha256,

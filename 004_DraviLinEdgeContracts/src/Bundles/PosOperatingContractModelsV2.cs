@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using DraviLin.Edge.Contracts.PaymentAuthority;
 using DraviLin.Edge.Contracts.Transport;
 
 namespace DraviLin.Edge.Contracts.Bundles;
@@ -131,7 +130,7 @@ public static class PosInventoryAuthorityPayloadV1Validator
         // Empty input and anything over 16 MiB are refused before parsing.
         if (canonicalUtf8Json.Length <= 0 || canonicalUtf8Json.Length > PosInventoryAuthorityPayloadV1.MaximumCanonicalPayloadBytes)
             throw new ArgumentOutOfRangeException(nameof(canonicalUtf8Json));
-        var value = PosBundlePayloadParserV1.ParseAndValidate(canonicalUtf8Json, expectedBusinessId, expectedUserScopeSha256,
+        var value = PosBundlePayloadParserV1.ParseAndValidate<PosInventoryAuthorityPayloadV1>(canonicalUtf8Json, expectedBusinessId, expectedUserScopeSha256,
             expectedRoleVersion, value => value.Scope.BusinessId, value => value.Scope.UserScopeSha256,
             value => value.Scope.RoleVersion);
         // Business, user scope and role version are checked by the shared parser; branch, node,

@@ -87,7 +87,7 @@ public sealed record PosOperationalReadModelPayloadV1
 
         if (string.Equals(
                 bundleType,
-                EdgeBundleTypes.CashReadV1,
+                EdgeBundleTypes.PosCashReadV1,
                 StringComparison.Ordinal)
             && !IsValidCashShiftReadResource(copiedResources, scope.BusinessId))
         {
@@ -98,7 +98,7 @@ public sealed record PosOperationalReadModelPayloadV1
 
         if (string.Equals(
                 bundleType,
-                EdgeBundleTypes.FloorScreenReadV1,
+                EdgeBundleTypes.PosFloorScreenReadV1,
                 StringComparison.Ordinal)
             && !IsValidFloorScreenReadResource(copiedResources))
         {
@@ -109,7 +109,7 @@ public sealed record PosOperationalReadModelPayloadV1
 
         if (string.Equals(
             bundleType,
-            EdgeBundleTypes.IdentitySettingsReadV1,
+            EdgeBundleTypes.PosIdentitySettingsReadV1,
             StringComparison.Ordinal)
             && !IsValidIdentitySettingsReadResource(copiedResources))
         {
@@ -121,7 +121,7 @@ public sealed record PosOperationalReadModelPayloadV1
 
         if (string.Equals(
             bundleType,
-            EdgeBundleTypes.PaymentsReadV1,
+            EdgeBundleTypes.PosPaymentsReadV1,
             StringComparison.Ordinal)
             && !IsValidPaymentTypesReadResource(copiedResources))
         {
@@ -187,7 +187,7 @@ public sealed record PosOperationalReadModelPayloadV1
         try
         {
             return resources[0].ReadResponseIndex(
-                requireCompleteSweep: false) is not null;
+                caseSensitive: false) is not null;
         }
         catch (JsonException)
         {
@@ -210,7 +210,7 @@ public sealed record PosOperationalReadModelPayloadV1
 
         try
         {
-            var index = resources[0].ReadResponseIndex(requireCompleteSweep: false);
+            var index = resources[0].ReadResponseIndex(caseSensitive: false);
             // Request keys must match exactly and in this order. The constant array is already
             // ordinally sorted, so one missing, extra or reordered response fails.
             return index is not null
@@ -239,7 +239,7 @@ public sealed record PosOperationalReadModelPayloadV1
 
         try
         {
-            var index = resources[0].ReadResponseIndex(requireCompleteSweep: false);
+            var index = resources[0].ReadResponseIndex(caseSensitive: false);
             // Only payment types have their first response inspected. It must have an empty header
             // object and an array body.
             return index is not null
@@ -286,7 +286,7 @@ public sealed record PosOperationalReadModelPayloadV1
             var coverage = JsonSerializer.Deserialize<PosCashShiftDetailCoverageV1>(
                 resources[0].Data,
                 ScreenReadJson);
-            var responses = resources[1].ReadResponseIndex(requireCompleteSweep: false);
+            var responses = resources[1].ReadResponseIndex(caseSensitive: false);
             if (coverage is null || responses is null)
             {
                 return false;
@@ -427,7 +427,7 @@ public sealed record PosOperationalReadModelPayloadV1
         try
         {
             var responses = responseResource.ReadResponseIndex(
-                requireCompleteSweep: false);
+                caseSensitive: false);
             if (responses is null)
             {
                 return false;

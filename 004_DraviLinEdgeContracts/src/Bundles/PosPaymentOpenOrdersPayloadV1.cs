@@ -59,7 +59,7 @@ public sealed record PosPaymentOpenOrderV1
         Version = version;
         Status = status;
         OrderType = PosBundleContractGuardV1.ValidateAllowlistedValue(
-            orderType, PosFloorContractValuesV1.OrderTypes, maximumLength: 20, nameof(orderType));
+            orderType, PosFloorContractValuesV1.OrderTypes, maximumUtf8Bytes: 20, nameof(orderType));
         // Null means no revenue center and is kept as null; any non-null value, including an empty
         // one, must pass the sync-ID check.
         RevenueCenterStableSyncId = revenueCenterStableSyncId is null

@@ -340,7 +340,7 @@ public static class PosPaymentPolicyPayloadV1Validator
         int expectedRoleVersion)
     {
         EnsureCanonicalPayloadSize(canonicalUtf8Json.Length);
-        return PosBundlePayloadParserV1.ParseAndValidate(
+        return PosBundlePayloadParserV1.ParseAndValidate<PosPaymentPolicyPayloadV1>(
             canonicalUtf8Json,
             expectedBusinessId,
             expectedUserScopeSha256,

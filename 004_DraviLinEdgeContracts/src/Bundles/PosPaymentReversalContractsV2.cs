@@ -243,6 +243,9 @@ public sealed record PosPaymentReversalTargetV2
     [JsonIgnore] public bool IsReversed => Target.IsReversed;
     [JsonIgnore] public ImmutableArray<string> ReversalOperationIds => Target.ReversalOperationIds;
     [JsonIgnore] public decimal RefundedAmount => Target.RefundedAmount;
+    [JsonIgnore] public decimal SourcePaymentAmount => Target.Amount;
+    /// <summary>What this capture can still return: captured less already refunded.</summary>
+    [JsonIgnore] public decimal RemainingReturnCapacity => CapturedAmount - RefundedAmount;
     [JsonIgnore] public ImmutableArray<string> RefundOperationIds => Target.RefundOperationIds;
     [JsonIgnore] public bool IsReversalEligible => Target.IsReversalEligible;
 }

@@ -34,7 +34,8 @@ internal static class PosStockRecipeReadSnapshotIdentityV1
             payload.Scope,
             payload.Resources);
         var canonical = Determinism.CanonicalJsonV1.CanonicalizeToUtf8(
-            JsonSerializer.SerializeToUtf8Bytes(semantic, WebJson));
+            JsonSerializer.SerializeToUtf8Bytes(semantic, WebJson),
+            Determinism.CanonicalJsonProfileV1.EdgeBundle);
         var digest = Determinism.CanonicalJsonV1.ComputeSha256Hex(canonical);
         // Only the first 32 of the 64 hex characters are kept, giving a 128-bit identifier after
         // the prefix.

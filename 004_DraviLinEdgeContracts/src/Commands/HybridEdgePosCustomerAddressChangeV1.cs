@@ -21,6 +21,29 @@ public sealed record HybridEdgePosCustomerAddressChangeV1(
     private static readonly string[] ExactPropertyNames =
         ["action", "addressLine1", "city", "directions", "district", "id", "label"];
 
+    /// <summary>
+    /// An array of 0 to 10 changes, each valid, with no address id named twice.
+    /// </summary>
+    internal static bool TryParseList(
+        JsonElement element,
+        out IReadOnlyList<HybridEdgePosCustomerAddressChangeV1>? changes)
+    {
+        changes = null;
+        if (element.ValueKind != JsonValueKind.Array || element.GetArrayLength() > MaximumChanges) return false;
+        var parsed = new List<HybridEdgePosCustomerAddressChangeV1>();
+        foreach (var item in element.EnumerateArray())
+        {
+            if (!TryParse(item, out var change) ||
+                parsed.Any(existing => string.Equals(existing.Id, change!.Id, StringComparison.Ordinal)))
+            {
+                return false;
+            }
+            parsed.Add(change!);
+        }
+        changes = parsed;
+        return true;
+    }
+
     private static bool TryParse(
         JsonElement element,
         out HybridEdgePosCustomerAddressChangeV1? change)

@@ -52,6 +52,50 @@ public sealed record HybridEdgePosCustomerCardV1(
             ["taxOffice"] = TaxOffice
         };
 
+    /// <summary>
+    /// Exact key set, each value in its canonical form, and the card rules satisfied; anything
+    /// else returns false.
+    /// </summary>
+    internal static bool TryParse(JsonElement element, out HybridEdgePosCustomerCardV1? card)
+    {
+        card = null;
+        if (element.ValueKind != JsonValueKind.Object) return false;
+        var names = element.EnumerateObject().Select(static property => property.Name).ToArray();
+        try
+        {
+            if (names.Length != ExactPropertyNames.Length ||
+                names.Distinct(StringComparer.Ordinal).Count() != names.Length ||
+                !names.All(name => ExactPropertyNames.Contains(name, StringComparer.Ordinal)) ||
+                !TryInt(element, "birthDay", out var birthDay) ||
+                !TryInt(element, "birthMonth", out var birthMonth) ||
+                !TryInt(element, "birthYear", out var birthYear) ||
+                element.GetProperty("marketingConsent").ValueKind is not (JsonValueKind.True or JsonValueKind.False) ||
+                !TryText(element, "invoiceType", 16, out var invoiceType) ||
+                !TryText(element, "taxNumberAction", 8, out var taxNumberAction) || taxNumberAction is null ||
+                !TryText(element, "taxNumberMasked", 16, out var taxNumberMasked) ||
+                !TryText(element, "taxNumberSealed", HybridEdgeCustomerTaxSealV1.MaximumSealedLength, out var taxNumberSealed) ||
+                !TryText(element, "taxOffice", HybridEdgeCustomerCardRulesV1.MaximumTaxOfficeLength, out var taxOffice) ||
+                !TryText(element, "invoiceTitle", HybridEdgeCustomerCardRulesV1.MaximumInvoiceTitleLength, out var invoiceTitle) ||
+                !TryText(element, "invoiceAddress", HybridEdgeCustomerCardRulesV1.MaximumInvoiceAddressLength, out var invoiceAddress))
+            {
+                return false;
+            }
+
+            var parsed = new HybridEdgePosCustomerCardV1(
+                birthDay, birthMonth, birthYear,
+                element.GetProperty("marketingConsent").GetBoolean(),
+                invoiceType!, taxNumberAction, taxNumberMasked, taxNumberSealed,
+                taxOffice, invoiceTitle, invoiceAddress);
+            if (HybridEdgeCustomerCardRulesV1.Validate(parsed) is not null) return false;
+            card = parsed;
+            return true;
+        }
+        catch (ArgumentException)
+        {
+            return false;
+        }
+    }
+
     private static bool TryInt(JsonElement element, string name, out int? value)
     {
         value = null;

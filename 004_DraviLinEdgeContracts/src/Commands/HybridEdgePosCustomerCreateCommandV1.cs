@@ -24,6 +24,36 @@ public sealed record HybridEdgePosCustomerCreateCommandV1(
 
     public const string CurrentEngineVersion = "pos-customer-create-kernel-v1";
 
+    /// <summary>
+    /// Exact six-key shape with every value already in its normalized form; false otherwise.
+    /// </summary>
+    public static bool TryParse(JsonElement payload, out HybridEdgePosCustomerCreateCommandV1? command)
+    {
+        command = null;
+        try
+        {
+            if (!HasExactShape(payload)
+                || !TryCanonicalStableId(payload, "customerStableSyncId", out var customerStableSyncId)
+                || !TryRequiredText(payload, "name", PosCustomerContactV1.MaximumNameLength, out var name)
+                || !TryOptionalText(payload, "phone", PosCustomerContactV1.MaximumPhoneLength, out var phone)
+                || !TryEmail(payload, out var email)
+                || !TryOptionalText(payload, "address", PosCustomerContactV1.MaximumAddressLength, out var address)
+                || !payload.TryGetProperty("isActive", out var isActive)
+                || isActive.ValueKind is not (JsonValueKind.True or JsonValueKind.False))
+            {
+                return false;
+            }
+
+            command = new HybridEdgePosCustomerCreateCommandV1(
+                customerStableSyncId!, name!, phone, email, address, isActive.GetBoolean());
+            return true;
+        }
+        catch (InvalidOperationException)
+        {
+            return false;
+        }
+    }
+
     public byte[] CreateCanonicalPayload()
     {
         // The anonymous type is serialized in PascalCase, unlike the camelCase names in

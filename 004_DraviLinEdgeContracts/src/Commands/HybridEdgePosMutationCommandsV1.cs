@@ -49,6 +49,54 @@ public sealed record HybridEdgePosCustomerUpdateCommandV1
     public HybridEdgePosCustomerCardV1? Card { get; init; }
     public IReadOnlyList<HybridEdgePosCustomerAddressChangeV1>? Addresses { get; init; }
 
+    /// <summary>
+    /// Reads one of the three canonical shapes (contact only, with card, with addresses); every
+    /// value must already be in its normalized form. Returns false for anything else.
+    /// </summary>
+    public static bool TryParse(JsonElement payload, out HybridEdgePosCustomerUpdateCommandV1? command)
+    {
+        command = null;
+        try
+        {
+            if (!HasExactShape(payload)
+                || !TryCanonicalStableId(payload, "customerStableSyncId", out string customerStableSyncId)
+                || !TryExpectedRevision(payload, out long expectedRevision)
+                || !TryRequiredText(payload, "name", PosCustomerContactV1.MaximumNameLength, out string name)
+                || !TryOptionalText(payload, "phone", PosCustomerContactV1.MaximumPhoneLength, out string phone)
+                || !TryEmail(payload, out string email)
+                || !TryOptionalText(payload, "address", PosCustomerContactV1.MaximumAddressLength, out string address)
+                || !TryOptionalText(payload, "notes", 1000, out string notes)
+                || !payload.TryGetProperty("isActive", out JsonElement isActive)
+                || isActive.ValueKind is not (JsonValueKind.True or JsonValueKind.False))
+            {
+                return false;
+            }
+
+            HybridEdgePosCustomerCardV1? card = null;
+            IReadOnlyList<HybridEdgePosCustomerAddressChangeV1>? addresses = null;
+            if (payload.TryGetProperty(HybridEdgePosCustomerCardV1.PropertyName, out JsonElement cardElement)
+                && !HybridEdgePosCustomerCardV1.TryParse(cardElement, out card))
+            {
+                return false;
+            }
+            if (payload.TryGetProperty(HybridEdgePosCustomerAddressChangeV1.PropertyName, out JsonElement addressElement)
+                && !HybridEdgePosCustomerAddressChangeV1.TryParseList(addressElement, out addresses))
+            {
+                return false;
+            }
+
+            command = new HybridEdgePosCustomerUpdateCommandV1(
+                customerStableSyncId, expectedRevision, name, phone, email, address, notes,
+                isActive.GetBoolean(), card, addresses);
+            return true;
+        }
+        catch (Exception exception) when (exception is ArgumentException or InvalidOperationException)
+        {
+            command = null;
+            return false;
+        }
+    }
+
     public byte[] CreateCanonicalPayload()
     {
         // Addresses take priority over Card: when both are set, the addresses payload is built and
@@ -429,6 +477,18 @@ public sealed partial record HybridEdgePosOrderCampaignCommandV1
         }
         value = candidate;
         return true;
+    }
+
+    /// <summary>
+    /// An object holding exactly these keys, each once.
+    /// </summary>
+    private static bool HasExactKeys(JsonElement payload, string[] keys)
+    {
+        if (payload.ValueKind != JsonValueKind.Object) return false;
+        var names = payload.EnumerateObject().Select(property => property.Name).ToArray();
+        return names.Length == keys.Length
+            && names.Distinct(StringComparer.Ordinal).Count() == names.Length
+            && names.All(name => keys.Contains(name, StringComparer.Ordinal));
     }
 
     private static bool TryPositiveVersion(JsonElement payload, out long version)

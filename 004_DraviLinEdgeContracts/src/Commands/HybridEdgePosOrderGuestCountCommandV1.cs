@@ -54,6 +54,44 @@ public sealed partial record HybridEdgePosOrderGuestCountCommandV1(
         }
     }
 
+    /// <summary>
+    /// Exact keys, a canonical order id, a version in (0, long.MaxValue) and a guest count that is
+    /// null or 1 to 99; false otherwise.
+    /// </summary>
+    public static bool TryParse(JsonElement payload, out HybridEdgePosOrderGuestCountCommandV1? command)
+    {
+        command = null;
+        if (payload.ValueKind != JsonValueKind.Object) return false;
+        var names = payload.EnumerateObject().Select(property => property.Name).ToArray();
+        if (names.Length != RootKeys.Length
+            || names.Distinct(StringComparer.Ordinal).Count() != names.Length
+            || !names.All(name => RootKeys.Contains(name, StringComparer.Ordinal)))
+        {
+            return false;
+        }
+
+        var order = payload.GetProperty("orderSyncId");
+        var version = payload.GetProperty("expectedOrderVersion");
+        var guests = payload.GetProperty("guestCount");
+        int? guestCount = null;
+        if (order.ValueKind != JsonValueKind.String
+            || !CanonicalGuid(order.GetString()!, out var orderSyncId)
+            || version.ValueKind != JsonValueKind.Number
+            || !version.TryGetInt64(out var expectedVersion)
+            || expectedVersion is <= 0 or long.MaxValue)
+        {
+            return false;
+        }
+        if (guests.ValueKind != JsonValueKind.Null)
+        {
+            if (guests.ValueKind != JsonValueKind.Number || !guests.TryGetInt32(out var count)) return false;
+            guestCount = count;
+        }
+        if (!IsValidGuestCount(guestCount)) return false;
+        command = new HybridEdgePosOrderGuestCountCommandV1(orderSyncId, expectedVersion, guestCount);
+        return true;
+    }
+
     public byte[] CreateCanonicalPayload()
     {
         var value = new

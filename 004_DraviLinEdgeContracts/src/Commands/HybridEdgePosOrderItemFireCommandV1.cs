@@ -39,6 +39,26 @@ public sealed partial record HybridEdgePosOrderItemFireCommandV1(
         catch (JsonException) { return false; }
     }
 
+    /// <summary>
+    /// Exact keys, a canonical order id, a version in (0, long.MaxValue) and 1 to 128 ascending
+    /// line ids; false otherwise.
+    /// </summary>
+    public static bool TryParse(JsonElement payload, out HybridEdgePosOrderItemFireCommandV1? command)
+    {
+        command = null;
+        if (!HasExactKeys(payload, RootKeys)
+            || !TryGuid(payload, "orderSyncId", out var orderSyncId)
+            || payload.GetProperty("expectedOrderVersion") is not { ValueKind: JsonValueKind.Number } versionElement
+            || !versionElement.TryGetInt64(out var version)
+            || version is <= 0 or long.MaxValue
+            || !TryLines(payload.GetProperty("lines"), out var lines))
+        {
+            return false;
+        }
+        command = new HybridEdgePosOrderItemFireCommandV1(orderSyncId!, version, lines);
+        return true;
+    }
+
     public byte[] CreateCanonicalPayload()
     {
         var draft = JsonSerializer.SerializeToUtf8Bytes(new
@@ -90,6 +110,17 @@ public sealed partial record HybridEdgePosOrderItemFireCommandV1(
         }
         lineIds = ids.MoveToImmutable();
         return true;
+    }
+    /// <summary>
+    /// An object holding exactly these keys, each once.
+    /// </summary>
+    private static bool HasExactKeys(JsonElement value, string[] keys)
+    {
+        if (value.ValueKind != JsonValueKind.Object) return false;
+        var names = value.EnumerateObject().Select(property => property.Name).ToArray();
+        return names.Length == keys.Length
+               && names.Distinct(StringComparer.Ordinal).Count() == names.Length
+               && names.All(name => keys.Contains(name, StringComparer.Ordinal));
     }
     private static bool TryGuid(JsonElement value, string name, out string? result)
     {

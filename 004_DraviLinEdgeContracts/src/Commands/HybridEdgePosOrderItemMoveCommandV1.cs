@@ -49,6 +49,37 @@ public sealed partial record HybridEdgePosOrderItemMoveCommandV1(
         catch (JsonException) { return false; }
     }
 
+    /// <summary>
+    /// Exact keys, canonical ids, positive versions, a lowercase floor hash and 1 to 100 ascending
+    /// item ids; the source and target order must differ. False otherwise.
+    /// </summary>
+    public static bool TryParse(JsonElement payload, out HybridEdgePosOrderItemMoveCommandV1? command)
+    {
+        command = null;
+        if (!HasExactKeys(payload, RootKeys)
+            || !TryGuid(payload, "sourceOrderSyncId", out var sourceOrder)
+            || !TryGuid(payload, "targetOrderSyncId", out var targetOrder)
+            || !TryGuid(payload, "sourceTableSyncId", out var sourceTable)
+            || !TryGuid(payload, "targetTableSyncId", out var targetTable)
+            || !TryVersion(payload, "expectedSourceOrderVersion", out var sourceOrderVersion)
+            || !TryVersion(payload, "expectedTargetOrderVersion", out var targetOrderVersion)
+            || !TryVersion(payload, "expectedSourceTableOccupancyVersion", out var sourceTableVersion)
+            || !TryVersion(payload, "expectedTargetTableOccupancyVersion", out var targetTableVersion)
+            || payload.GetProperty("expectedFloorSha256").ValueKind != JsonValueKind.String
+            || payload.GetProperty("expectedFloorSha256").GetString() is not { } floorSha256
+            || !IsLowercaseSha256(floorSha256)
+            || string.Equals(sourceOrder, targetOrder, StringComparison.Ordinal)
+            || !TryItems(payload.GetProperty("items"), out var items))
+        {
+            return false;
+        }
+        command = new HybridEdgePosOrderItemMoveCommandV1(
+            sourceOrder!, sourceOrderVersion, targetOrder!, targetOrderVersion,
+            sourceTable!, sourceTableVersion, targetTable!, targetTableVersion,
+            floorSha256, items);
+        return true;
+    }
+
     public byte[] CreateCanonicalPayload()
     {
         var draft = JsonSerializer.SerializeToUtf8Bytes(new
@@ -130,6 +161,17 @@ public sealed partial record HybridEdgePosOrderItemMoveCommandV1(
     private static bool IsLowercaseSha256(string? value)
         => value is { Length: 64 }
            && value.All(character => character is (>= '0' and <= '9') or (>= 'a' and <= 'f'));
+    /// <summary>
+    /// An object holding exactly these keys, each once.
+    /// </summary>
+    private static bool HasExactKeys(JsonElement value, string[] keys)
+    {
+        if (value.ValueKind != JsonValueKind.Object) return false;
+        var names = value.EnumerateObject().Select(property => property.Name).ToArray();
+        return names.Length == keys.Length
+               && names.Distinct(StringComparer.Ordinal).Count() == names.Length
+               && names.All(name => keys.Contains(name, StringComparer.Ordinal));
+    }
     private static bool TryGuid(JsonElement value, string name, out string? result)
     {
         result = null;

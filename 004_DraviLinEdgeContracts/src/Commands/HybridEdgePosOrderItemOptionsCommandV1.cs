@@ -46,6 +46,78 @@ public sealed record HybridEdgePosOrderItemOptionsCommandV1(
         finally { global::System.Security.Cryptography.CryptographicOperations.ZeroMemory(raw); }
     }
 
+    /// <summary>
+    /// Exact keys, a canonical order id, a version in (0, long.MaxValue) and 1 to 128 items, each
+    /// with a distinct canonical item id, up to 64 sorted unique option ids and, when present, an
+    /// extra charge from 0 to MaximumExtraCharge with at most two decimals. False otherwise.
+    /// </summary>
+    public static bool TryParse(JsonElement payload, out HybridEdgePosOrderItemOptionsCommandV1? command)
+    {
+        command = null;
+        if (!HasExactKeys(payload, RootKeys)
+            || !TryGuid(payload, "orderSyncId", out var orderSyncId)
+            || payload.GetProperty("expectedOrderVersion") is not { ValueKind: JsonValueKind.Number } versionElement
+            || !versionElement.TryGetInt64(out var version)
+            || version is <= 0 or long.MaxValue
+            || payload.GetProperty("items") is not { ValueKind: JsonValueKind.Array } itemsElement
+            || itemsElement.GetArrayLength() is < 1 or > HybridEdgePosOrderCommandGuardV1.MaximumItems)
+        {
+            return false;
+        }
+
+        var items = ImmutableArray.CreateBuilder<HybridEdgePosOrderItemOptionsLineV1>(itemsElement.GetArrayLength());
+        foreach (var item in itemsElement.EnumerateArray())
+        {
+            decimal? extraCharge = null;
+            if (!(HasExactKeys(item, ItemKeys) || HasExactKeys(item, ItemKeysWithExtraCharge))
+                || !TryGuid(item, "orderItemSyncId", out var orderItemSyncId)
+                || items.Any(existing => existing.OrderItemStableSyncId == orderItemSyncId)
+                || item.GetProperty("optionStableSyncIds") is not { ValueKind: JsonValueKind.Array } optionsElement
+                || optionsElement.GetArrayLength() > HybridEdgePosOrderCommandGuardV1.MaximumOptionsPerItem)
+            {
+                return false;
+            }
+
+            var options = ImmutableArray.CreateBuilder<string>(optionsElement.GetArrayLength());
+            foreach (var option in optionsElement.EnumerateArray())
+            {
+                // Option ids must be strictly ascending, which also rules out repeats.
+                if (option.ValueKind != JsonValueKind.String
+                    || !CanonicalGuid(option.GetString(), out var optionId)
+                    || options.Count > 0 && string.CompareOrdinal(options[^1], optionId) >= 0)
+                {
+                    return false;
+                }
+                options.Add(optionId);
+            }
+
+            if (item.TryGetProperty("extraCharge", out var chargeElement))
+            {
+                if (chargeElement.ValueKind != JsonValueKind.Number
+                    || !chargeElement.TryGetDecimal(out var charge)
+                    || charge < 0m || charge > MaximumExtraCharge
+                    || decimal.Round(charge, 2, MidpointRounding.ToZero) != charge)
+                {
+                    return false;
+                }
+                extraCharge = charge;
+            }
+            items.Add(new HybridEdgePosOrderItemOptionsLineV1(orderItemSyncId, options.MoveToImmutable(), extraCharge));
+        }
+
+        command = new HybridEdgePosOrderItemOptionsCommandV1(orderSyncId, version, items.MoveToImmutable());
+        return true;
+    }
+
+    private static bool HasExactKeys(JsonElement value, string[] keys)
+    {
+        if (value.ValueKind != JsonValueKind.Object) return false;
+        var names = value.EnumerateObject().Select(property => property.Name).ToArray();
+        return names.Length == keys.Length
+            && names.Distinct(StringComparer.Ordinal).Count() == names.Length
+            && names.All(name => keys.Contains(name, StringComparer.Ordinal));
+    }
+
     private static bool TryGuid(JsonElement value, string name,
         out string result)
     {

@@ -45,6 +45,34 @@ public sealed partial record HybridEdgePosOrderMenuAmendCommandV1
         // canonical copy leaves this method.
         try { return CanonicalJsonV1.CanonicalizeToUtf8(raw); } finally { CryptographicOperations.ZeroMemory(raw); }
     }
+    /// <summary>
+    /// Reads the canonical amendment: required and optional root keys only, canonical ids, a
+    /// positive version and menu instance, up to MaximumLines removed ids (sorted, unique) and
+    /// added lines, at least one change in all and no item id used twice. False otherwise.
+    /// </summary>
+    public static bool TryParse(JsonElement payload, out HybridEdgePosOrderMenuAmendCommandV1? command)
+    {
+        command = null;
+        if (!HasExactKeys(payload, RootKeys, OptionalRootKeys) || !TryGuid(payload, "orderSyncId", out string order) || !TryGuid(payload, "menuStableSyncId", out string menu) || payload.GetProperty("expectedOrderVersion") is not { ValueKind: JsonValueKind.Number } versionElement || !versionElement.TryGetInt64(out long version) || version <= 0 || version == long.MaxValue || payload.GetProperty("menuInstance") is not { ValueKind: JsonValueKind.Number } instanceElement || !instanceElement.TryGetInt32(out int instance) || instance <= 0 || instance > 10000 || !TrySortedGuids(payload, "removedOrderItemSyncIds", 0, MaximumLines, out ImmutableArray<string> removed) || payload.GetProperty("addedItems") is not { ValueKind: JsonValueKind.Array } addedElement || addedElement.GetArrayLength() > MaximumLines) return false;
+        var added = ImmutableArray.CreateBuilder<HybridEdgePosOrderMenuAmendAddedLineV1>(addedElement.GetArrayLength());
+        foreach (JsonElement item in addedElement.EnumerateArray()) { if (!TryParseItem(item, out HybridEdgePosOrderMenuAmendAddedLineV1? line)) return false; added.Add(line!); }
+        string? header = null, reason = null, notes = null;
+        if (payload.TryGetProperty("headerOrderItemSyncId", out _) && !TryGuid(payload, "headerOrderItemSyncId", out header!)) return false;
+        if (payload.TryGetProperty("cancellationReason", out JsonElement reasonElement)) { if (reasonElement.ValueKind != JsonValueKind.String || !CanonicalReason(reasonElement.GetString())) return false; reason = reasonElement.GetString(); }
+        if (payload.TryGetProperty("cancellationNotes", out JsonElement notesElement)) { if (notesElement.ValueKind != JsonValueKind.String || !CanonicalNotes(notesElement.GetString())) return false; notes = notesElement.GetString(); }
+        var itemIds = removed.Concat(added.Select(line => line.OrderItemStableSyncId)).ToArray();
+        if (itemIds.Length == 0 || itemIds.Distinct(StringComparer.Ordinal).Count() != itemIds.Length) return false;
+        command = new(order, version, menu, instance, removed, added.MoveToImmutable(), header, reason, notes); return true;
+    }
+    /// <summary>
+    /// An object whose keys are all the required ones plus any of the optional ones, each once.
+    /// </summary>
+    private static bool HasExactKeys(JsonElement value, string[] required, string[] optional)
+    {
+        if (value.ValueKind != JsonValueKind.Object) return false;
+        string[] names = value.EnumerateObject().Select(property => property.Name).ToArray();
+        return names.Distinct(StringComparer.Ordinal).Count() == names.Length && required.All(key => names.Contains(key, StringComparer.Ordinal)) && names.All(name => required.Contains(name, StringComparer.Ordinal) || optional.Contains(name, StringComparer.Ordinal));
+    }
     private static bool TryParseItem(JsonElement item, out HybridEdgePosOrderMenuAmendAddedLineV1? line)
     {
         // Rejects the element unless its keys are exactly the required ones plus any of the

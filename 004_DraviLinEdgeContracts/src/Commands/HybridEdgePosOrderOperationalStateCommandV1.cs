@@ -162,6 +162,18 @@ public sealed partial record HybridEdgePosOrderOperationalStateCommandV1(
         };
 
     /// <summary>
+    /// An object holding exactly the six root keys, each once.
+    /// </summary>
+    private static bool HasExactKeys(JsonElement payload)
+    {
+        if (payload.ValueKind != JsonValueKind.Object) return false;
+        var names = payload.EnumerateObject().Select(property => property.Name).ToArray();
+        return names.Length == RootKeys.Length
+               && names.Distinct(StringComparer.Ordinal).Count() == names.Length
+               && names.All(name => RootKeys.Contains(name, StringComparer.Ordinal));
+    }
+
+    /// <summary>
     /// Requires lowercase hyphenated "D" form, non-empty, and exact string equality with the
     /// reformatted Guid, so uppercase or braced forms are rejected. The last clause only assigns
     /// result.

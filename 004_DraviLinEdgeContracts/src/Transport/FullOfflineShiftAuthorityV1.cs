@@ -453,6 +453,78 @@ public sealed class FullOfflineShiftAuthorityV1
     }
 
     /// <summary>
+    /// Strict parse of either contract version: exact member set, every constructor rule (a
+    /// historical profile binding is accepted), then the exact canonical bytes. Any failure is an
+    /// InvalidDataException.
+    /// </summary>
+    public static FullOfflineShiftAuthorityV1 Parse(ReadOnlySpan<byte> canonicalJsonUtf8)
+    {
+        if (canonicalJsonUtf8.IsEmpty || canonicalJsonUtf8.Length > MaximumCanonicalPayloadBytes)
+            throw new InvalidDataException("The full-offline shift authority payload size is invalid.");
+        var original = canonicalJsonUtf8.ToArray();
+        var canonical = Array.Empty<byte>();
+        try
+        {
+            using var document = JsonDocument.Parse(original);
+            var root = document.RootElement;
+            if (root.ValueKind != JsonValueKind.Object)
+                throw new InvalidDataException("A full-offline authority object is invalid.");
+            var contractVersion = RequiredInt32(root, "contractVersion");
+            RequireExactObject(
+                root,
+                contractVersion == LegacyContractVersion
+                    ? LegacyPayloadPropertyNames
+                    : CurrentPayloadPropertyNames);
+            var authority = new FullOfflineShiftAuthorityV1(
+                contractVersion,
+                RequiredInt32(root, "businessId"),
+                contractVersion == LegacyContractVersion
+                    ? null
+                    : RequiredNullableInt32(root, "branchId"),
+                RequiredGuid(root, "userId"),
+                RequiredString(root, "nodeId"),
+                RequiredString(root, "localDeviceId"),
+                RequiredGuid(root, "cloudBridgeDeviceId"),
+                RequiredGuid(root, "bridgeTokenId"),
+                RequiredGuid(root, "parentPrincipalLeaseId"),
+                RequiredInt32(root, "roleVersion"),
+                RequiredInt32(root, "cashShiftId"),
+                RequiredGuid(root, "cashShiftSyncId"),
+                RequiredInt64(root, "cashShiftVersion"),
+                RequiredBoolean(root, "cashShiftIsOpen"),
+                RequiredInt64(root, "deviceSessionRevision"),
+                RequiredInt64(root, "runtimePolicyRevision"),
+                RequiredTimestamp(root, "issuedAtUtc"),
+                RequiredTimestamp(root, "notBeforeUtc"),
+                RequiredTimestamp(root, "expiresAtUtc"),
+                RequiredString(root, "fullOfflineProfileId"),
+                ParseCommandContracts(root.GetProperty("commandContracts")),
+                RequiredString(root, "fullOfflineProfileTupleSha256"),
+                ParseReadBundleContracts(root.GetProperty("allowedReadBundleContracts")),
+                RequiredString(root, "signingKeyId"),
+                allowCompatibleHistoricalProfile: true);
+            canonical = authority.GetCanonicalJsonUtf8();
+            if (!CryptographicOperations.FixedTimeEquals(original, canonical))
+                throw new InvalidDataException("The full-offline shift authority payload is not canonical.");
+            return authority;
+        }
+        catch (InvalidDataException)
+        {
+            throw;
+        }
+        catch (Exception exception) when (exception is ArgumentException or JsonException or
+            InvalidOperationException or FormatException or OverflowException or KeyNotFoundException)
+        {
+            throw new InvalidDataException("The full-offline shift authority payload is invalid.", exception);
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(original);
+            CryptographicOperations.ZeroMemory(canonical);
+        }
+    }
+
+    /// <summary>
     /// Scope, profile and signing key are kept out of the text so that logs never show authority
     /// details.
     /// </summary>

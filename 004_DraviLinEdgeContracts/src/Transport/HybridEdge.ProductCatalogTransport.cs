@@ -50,6 +50,45 @@ public sealed record HybridEdgePosProductSoldOutPayloadV1(
 
     public byte[] CreateCanonicalPayload() => CreateCanonicalPayload(this);
 
+    /// <summary>
+    /// Accepts only the exact canonical bytes CreateCanonicalPayload writes for the parsed value;
+    /// anything else is an InvalidDataException.
+    /// </summary>
+    public static HybridEdgePosProductSoldOutPayloadV1 Parse(ReadOnlySpan<byte> canonicalPayloadJsonUtf8)
+    {
+        if (canonicalPayloadJsonUtf8.IsEmpty || canonicalPayloadJsonUtf8.Length > MaximumCanonicalPayloadBytes)
+            throw Invalid();
+        var expected = canonicalPayloadJsonUtf8.ToArray();
+        byte[]? regenerated = null;
+        try
+        {
+            using var document = JsonDocument.Parse(expected);
+            var root = document.RootElement;
+            if (root.ValueKind != JsonValueKind.Object ||
+                !root.EnumerateObject().Select(property => property.Name).SequenceEqual(Properties, StringComparer.Ordinal) ||
+                root.GetProperty("productStableSyncId").ValueKind != JsonValueKind.String)
+            {
+                throw Invalid();
+            }
+            var value = new HybridEdgePosProductSoldOutPayloadV1(
+                root.GetProperty("productStableSyncId").GetString()!,
+                root.GetProperty("soldOut").GetBoolean());
+            regenerated = CreateCanonicalPayload(value);
+            if (!System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(expected, regenerated))
+                throw Invalid();
+            return value;
+        }
+        catch (Exception exception) when (exception is JsonException or ArgumentException or InvalidOperationException)
+        {
+            throw Invalid(exception);
+        }
+        finally
+        {
+            System.Security.Cryptography.CryptographicOperations.ZeroMemory(expected);
+            if (regenerated is not null) System.Security.Cryptography.CryptographicOperations.ZeroMemory(regenerated);
+        }
+    }
+
     private static HybridEdgePosProductSoldOutPayloadV1 Validate(
         HybridEdgePosProductSoldOutPayloadV1 value)
     {

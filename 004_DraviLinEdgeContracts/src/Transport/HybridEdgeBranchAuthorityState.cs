@@ -195,6 +195,70 @@ public static class HybridEdgeBranchAuthorityStateCodecV1
         return bytes;
     }
 
+    /// <summary>
+    /// Reads a stored state back: exact member set for its version, every state rule, the stored
+    /// digest equal to the recomputed one and the bytes equal to what GetCanonicalJsonUtf8 writes.
+    /// Any failure is an InvalidDataException.
+    /// </summary>
+    public static HybridEdgeBranchAuthorityStateV1 ParseAndValidate(ReadOnlySpan<byte> canonicalJsonUtf8)
+    {
+        if (canonicalJsonUtf8.IsEmpty || canonicalJsonUtf8.Length > MaximumCanonicalJsonBytes)
+        {
+            throw InvalidState();
+        }
+
+        var original = canonicalJsonUtf8.ToArray();
+        var canonical = Array.Empty<byte>();
+        try
+        {
+            using var document = JsonDocument.Parse(original);
+            var root = document.RootElement;
+            var contractVersion = root.ValueKind == JsonValueKind.Object
+                ? ReadInt32(root, "contractVersion")
+                : throw InvalidState();
+            RequireExactRoot(root, contractVersion);
+            var state = HybridEdgeBranchAuthorityStateV1.RestoreValidated(
+                ReadInt32(root, "businessId"),
+                ReadOptionalInt32(root, "branchId"),
+                ReadString(root, "mode"),
+                ReadString(root, "writer"),
+                ReadInt64(root, "authorityEpoch"),
+                ReadOptionalGuid(root, "bridgeDeviceId"),
+                ReadOptionalGuid(root, "authorityId"),
+                ReadOptionalString(root, "authorityDigestSha256"),
+                ReadOptionalTimestamp(root, "authorityIssuedAtUtc"),
+                ReadOptionalTimestamp(root, "authorityExpiresAtUtc"),
+                ReadInt32(root, "pendingJournalCount"),
+                ReadInt32(root, "ackUncertainCount"),
+                ReadTimestamp(root, "changedAtUtc"),
+                ReadString(root, "reason"),
+                contractVersion,
+                contractVersion == 2 ? ReadOptionalInt32(root, "parentAuthorityContractVersion") : null);
+            canonical = GetCanonicalJsonUtf8(state);
+            if (!string.Equals(ReadString(root, "stateDigestSha256"), state.StateDigestSha256, StringComparison.Ordinal)
+                || !CryptographicOperations.FixedTimeEquals(original, canonical))
+            {
+                throw InvalidState();
+            }
+
+            return state;
+        }
+        catch (InvalidDataException)
+        {
+            throw;
+        }
+        catch (Exception exception) when (exception is ArgumentException or JsonException or
+            InvalidOperationException or FormatException or KeyNotFoundException)
+        {
+            throw InvalidState(exception);
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(original);
+            CryptographicOperations.ZeroMemory(canonical);
+        }
+    }
+
     private static void RequireExactRoot(JsonElement root, int contractVersion)
     {
         if (root.ValueKind != JsonValueKind.Object)

@@ -5,6 +5,7 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Determinism;
+using CanonicalJsonV1 = DraviLin.Edge.Contracts.Bundles.CanonicalJsonV1;
 
 namespace DraviLin.Edge.Contracts.Transport;
 

@@ -9,6 +9,8 @@ namespace DraviLin.Edge.Contracts.Transport;
 /// </summary>
 internal static class HybridEdgeCommandTransportGuardV1
 {
+    internal const int Sha256HexLength = 64;
+
     /// <summary>
     /// Gives 64 lowercase hex characters, the same form ValidateSha256 accepts.
     /// </summary>
@@ -34,7 +36,7 @@ internal static class HybridEdgeCommandTransportGuardV1
 
     internal static void ValidateSha256(string? value, string parameterName)
     {
-        if (value is not { Length: 64 } || value.Any(character =>
+        if (value is not { Length: Sha256HexLength } || value.Any(character =>
                 character is not (>= '0' and <= '9' or >= 'a' and <= 'f')))
             throw new ArgumentException("A lowercase SHA-256 value is required.", parameterName);
     }

@@ -115,5 +115,5 @@ public sealed record HybridEdgeLanReadinessV1(
     bool IsReconciling,
     string? QuarantineReason,
     bool VersionCompatible,
-    HybridEdgeLanSessionScopeV1 Session,
+    HybridEdgeLanSessionScopeV1? Session,
     IReadOnlyList<HybridEdgeOperationAdmissionV1> Admissions);

@@ -32,4 +32,12 @@ public sealed record HybridEdgeLocalCurrentOrderHistoryItemComplimentaryV1(
     [property: JsonPropertyName("totalPrice")] decimal TotalPrice,
     [property: JsonPropertyName("reason")] string Reason,
     [property: JsonPropertyName("byUserId")] string ByUserId,
-    [property: JsonPropertyName("atUtc")] DateTimeOffset AtUtc);
+    [property: JsonPropertyName("atUtc")] DateTimeOffset AtUtc)
+{
+    // Merged from the projection file's record of the same name; optional, absent in most payloads.
+    [JsonPropertyName("note")]
+    public string? Note { get; init; }
+
+    [JsonPropertyName("authorizedUserName")]
+    public string? AuthorizedUserName { get; init; }
+}

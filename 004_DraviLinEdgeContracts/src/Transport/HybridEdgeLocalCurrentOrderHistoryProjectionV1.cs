@@ -74,19 +74,3 @@ public sealed record HybridEdgeLocalCurrentOrderHistoryItemV1(
     [property: JsonPropertyName("taxPercentage")]
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     decimal? TaxPercentage = null);
-
-public sealed record HybridEdgeLocalCurrentOrderHistoryItemComplimentaryV1
-{
-    [JsonPropertyName("note")]
-    public string? Note { get; init; }
-
-    [JsonPropertyName("authorizedUserName")]
-    public string? AuthorizedUserName { get; init; }
-
-    /// <summary>
-    /// Not nullable in the type, but the default! only silences warnings; a payload without
-    /// "reason" still leaves it null.
-    /// </summary>
-    [JsonPropertyName("reason")]
-    public string Reason { get; init; } = default!;
-}

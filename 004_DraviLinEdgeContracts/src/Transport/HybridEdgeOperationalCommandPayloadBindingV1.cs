@@ -180,6 +180,107 @@ internal static partial class HybridEdgeOperationalCommandPayloadBindingV1
     }
 
     /// <summary>
+    /// Accepts a stock mutation rebound to the item's current head: the item version may only
+    /// move forward and the inventory snapshot hash may change with it. Every operator-entered
+    /// value must be unchanged.
+    /// </summary>
+    internal static bool HasExactInventoryCurrentStateBinding(
+        HybridEdgeTypedPosCommandV2 command,
+        HybridEdgeOperationalCommandEnvelope envelope)
+    {
+        if (command.CommandType != "inventory.stock-mutation" ||
+            envelope.CommandType != command.CommandType ||
+            command.CommandContractVersion != 1 ||
+            command.ExpectedAggregateVersion is not { } boundVersion ||
+            boundVersion < envelope.ExpectedAggregateVersion)
+        {
+            return false;
+        }
+
+        var canonicalCommandPayload = command.GetCanonicalPayloadJsonUtf8();
+        try
+        {
+            var requestedUtf8 = CanonicalJsonV1.CanonicalizeToUtf8(
+                JsonSerializer.SerializeToUtf8Bytes(envelope.Payload));
+            var requested = HybridEdgePosInventoryStockMutationPayloadV1.Parse(requestedUtf8);
+            var bound = HybridEdgePosInventoryStockMutationPayloadV1.Parse(canonicalCommandPayload);
+            return requested.ExpectedItemVersion == envelope.ExpectedAggregateVersion &&
+                bound.ExpectedItemVersion == boundVersion &&
+                requested with
+                {
+                    ExpectedItemVersion = boundVersion,
+                    ExpectedInventorySnapshotSha256 = bound.ExpectedInventorySnapshotSha256
+                } == bound;
+        }
+        catch (Exception exception) when (exception is ArgumentException or
+            InvalidDataException or
+            JsonException)
+        {
+            return false;
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(canonicalCommandPayload);
+        }
+    }
+
+    /// <summary>
+    /// Accepts a delivery lifecycle command whose order version and item versions moved forward,
+    /// as for kitchen workflow. Action, order, snapshot hash, courier, target status and item order
+    /// must stay the same.
+    /// </summary>
+    internal static bool HasExactDeliveryCurrentStateBinding(
+        HybridEdgeTypedPosCommandV2 command,
+        HybridEdgeOperationalCommandEnvelope envelope)
+    {
+        if (command.CommandType != "delivery.lifecycle" ||
+            envelope.CommandType != command.CommandType ||
+            command.CommandContractVersion is not (1 or 2) ||
+            command.ExpectedAggregateVersion is not { } boundVersion ||
+            boundVersion < envelope.ExpectedAggregateVersion)
+        {
+            return false;
+        }
+
+        var canonicalCommandPayload = command.GetCanonicalPayloadJsonUtf8();
+        try
+        {
+            var requestedUtf8 = CanonicalJsonV1.CanonicalizeToUtf8(
+                JsonSerializer.SerializeToUtf8Bytes(envelope.Payload));
+            var requested = HybridEdgePosDeliveryLifecyclePayloadV1.Parse(requestedUtf8);
+            var bound = HybridEdgePosDeliveryLifecyclePayloadV1.Parse(canonicalCommandPayload);
+            return requested.ExpectedOrderVersion == envelope.ExpectedAggregateVersion &&
+                bound.ExpectedOrderVersion == boundVersion &&
+                requested.Action == bound.Action &&
+                requested.OrderSyncId == bound.OrderSyncId &&
+                requested.ExpectedDeliverySnapshotSha256 == bound.ExpectedDeliverySnapshotSha256 &&
+                requested.CourierName == bound.CourierName &&
+                requested.CourierStableSyncId == bound.CourierStableSyncId &&
+                requested.CourierUserStableSyncId == bound.CourierUserStableSyncId &&
+                requested.ExpectedCourierRevision == bound.ExpectedCourierRevision &&
+                requested.TargetDeliveryStatus == bound.TargetDeliveryStatus &&
+                requested.Items.Length == bound.Items.Length &&
+                requested.Items.Zip(bound.Items).All(pair =>
+                    pair.First.OrderItemSyncId == pair.Second.OrderItemSyncId &&
+                    IsWorkflowItemVersionAdvance(
+                        pair.First.ExpectedItemVersion,
+                        pair.Second.ExpectedItemVersion,
+                        requested.ExpectedOrderVersion,
+                        boundVersion));
+        }
+        catch (Exception exception) when (exception is ArgumentException or
+            InvalidDataException or
+            JsonException)
+        {
+            return false;
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(canonicalCommandPayload);
+        }
+    }
+
+    /// <summary>
     /// Accepts a kitchen workflow command whose order version and item versions moved forward.
     /// Action, order, snapshot hash and item order must stay the same.
     /// </summary>

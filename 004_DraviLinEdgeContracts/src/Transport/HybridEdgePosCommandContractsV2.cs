@@ -95,7 +95,7 @@ public static class HybridEdgeRequiredUserPermissionsV2
     public static ImmutableArray<string> RequireExact(
         HybridEdgePosCommandDescriptorV2 descriptor,
         ImmutableArray<string> requiredUserPermissions,
-        bool allowDescriptorDefault)
+        bool allowDescriptorDefault = false)
     {
         ArgumentNullException.ThrowIfNull(descriptor);
         // This is reference equality, not value equality. A descriptor that equals a registered

@@ -25,12 +25,13 @@ public sealed record HybridEdgePosCommandDescriptorV2
         string requiredLeasePermission,
         ImmutableArray<string> requiredBundleTypes,
         TimeSpan maximumLeaseLifetime,
-        bool requiresExpectedAggregateVersion,
-        bool offlineAdmissionEnabled,
+        bool requiresExpectedAggregateVersion = true,
+        bool offlineAdmissionEnabled = true,
         int payloadSchemaVersion = 1,
         string? increaseRequiredPermission = null,
         string? decreaseRequiredPermission = null,
-        ImmutableArray<HybridEdgePosAggregateClaimDescriptorV2> requiredAggregateClaims = default)
+        ImmutableArray<HybridEdgePosAggregateClaimDescriptorV2> requiredAggregateClaims = default,
+        bool journalAdmissionEnabled = true)
     {
         CommandType = commandType;
         CommandContractVersion = commandContractVersion;
@@ -50,6 +51,7 @@ public sealed record HybridEdgePosCommandDescriptorV2
         MaximumLeaseLifetime = maximumLeaseLifetime;
         RequiresExpectedAggregateVersion = requiresExpectedAggregateVersion;
         OfflineAdmissionEnabled = offlineAdmissionEnabled;
+        JournalAdmissionEnabled = journalAdmissionEnabled;
         // Payload schema versions start at 1; zero or negative throws.
         if (payloadSchemaVersion <= 0)
             throw new ArgumentOutOfRangeException(nameof(payloadSchemaVersion));
@@ -78,6 +80,10 @@ public sealed record HybridEdgePosCommandDescriptorV2
     public TimeSpan MaximumLeaseLifetime { get; }
     public bool RequiresExpectedAggregateVersion { get; }
     public bool OfflineAdmissionEnabled { get; }
+    /// <summary>
+    /// False for historical contracts: they still resolve, but admit no new commands.
+    /// </summary>
+    public bool JournalAdmissionEnabled { get; }
     public int PayloadSchemaVersion { get; }
     public string? IncreaseRequiredPermission { get; }
     public string? DecreaseRequiredPermission { get; }

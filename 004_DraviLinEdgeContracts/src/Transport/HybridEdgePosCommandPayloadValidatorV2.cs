@@ -10,8 +10,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using DraviLin.Edge.Contracts.Commands;
-using DraviLin.Edge.Contracts.Inventory;
-using DraviLin.Edge.Contracts.PurchaseDocuments;
 
 namespace DraviLin.Edge.Contracts.Transport;
 
@@ -21,6 +19,80 @@ namespace DraviLin.Edge.Contracts.Transport;
 /// </summary>
 internal static class HybridEdgePosCommandPayloadValidatorV2
 {
+    /// <summary>
+    /// Routes the payload to the checks of its command type and binds it to the transport
+    /// aggregate id and expected version. Types without payload checks here are left to their
+    /// kernels. Every failure is an ArgumentException.
+    /// </summary>
+    internal static void Validate(
+        HybridEdgePosCommandDescriptorV2 descriptor,
+        ReadOnlySpan<byte> canonicalPayloadJsonUtf8,
+        string aggregateId,
+        long? expectedAggregateVersion)
+    {
+        ArgumentNullException.ThrowIfNull(descriptor);
+        switch (descriptor.CommandType)
+        {
+            case "inventory.order-stock-lifecycle":
+                ValidateInventoryOrderLifecycle(canonicalPayloadJsonUtf8, aggregateId, expectedAggregateVersion);
+                return;
+            case "low-stock.acknowledgement":
+                ValidateLowStockAcknowledgement(canonicalPayloadJsonUtf8, aggregateId, expectedAggregateVersion);
+                return;
+            case "catalog.product-sold-out-set":
+                ValidateProductSoldOut(canonicalPayloadJsonUtf8, aggregateId, expectedAggregateVersion);
+                return;
+            case "purchase-document.post":
+                ValidatePurchaseDocumentPost(canonicalPayloadJsonUtf8, aggregateId, expectedAggregateVersion);
+                return;
+            case "purchase-order.lifecycle":
+                ValidatePurchaseOrderLifecycle(canonicalPayloadJsonUtf8, aggregateId, expectedAggregateVersion);
+                return;
+        }
+
+        Action<JsonElement>? validate = descriptor.CommandType switch
+        {
+            "order.item-added" => root => ValidateOrderItemAdded(root, aggregateId, expectedAggregateVersion),
+            "order.item-cancelled" => root => ValidateOrderItemCancelled(root, aggregateId, expectedAggregateVersion),
+            "order.item-quantity-updated" => root => ValidateOrderItemQuantityUpdated(root, aggregateId, expectedAggregateVersion),
+            "order.item-note-updated" => root => ValidateOrderItemNoteUpdated(root, aggregateId, expectedAggregateVersion),
+            "order.note-updated" => root => ValidateOrderNoteUpdated(root, aggregateId, expectedAggregateVersion),
+            "order.items-fired" => root => ValidateOrderItemsFired(root, aggregateId, expectedAggregateVersion),
+            "order.items-moved" => root => ValidateOrderItemsMoved(root, aggregateId, expectedAggregateVersion),
+            "order.guest-count-set" => root => ValidateOrderGuestCountSet(root, aggregateId, expectedAggregateVersion),
+            "order.table-move-requested" => root => ValidateOrderTableMove(root, aggregateId, expectedAggregateVersion),
+            "order.table-merge-requested" => root => ValidateOrderTableMerge(root, aggregateId, expectedAggregateVersion),
+            "table.operational-state-changed" => root => ValidateTableOperationalState(root, aggregateId, expectedAggregateVersion),
+            "order.discount-applied" => root => ValidateOrderDiscountApplied(
+                root, aggregateId, expectedAggregateVersion, descriptor.CommandContractVersion),
+            "order.discount-reversed" => root => ValidateOrderDiscountReversed(
+                root, aggregateId, expectedAggregateVersion, descriptor.CommandContractVersion),
+            "payment.manual-created" => root => HybridEdgePosPaymentCommandPayloadValidatorV2.ValidateManual(
+                root, aggregateId, expectedAggregateVersion),
+            "payment.cash-created" => root => HybridEdgePosPaymentCommandPayloadValidatorV2.ValidateCash(
+                root, aggregateId, expectedAggregateVersion),
+            _ => null
+        };
+        if (validate is null)
+        {
+            return;
+        }
+
+        try
+        {
+            using var document = JsonDocument.Parse(canonicalPayloadJsonUtf8.ToArray());
+            validate(document.RootElement);
+        }
+        catch (Exception exception) when (exception is JsonException or InvalidDataException or
+            InvalidOperationException or KeyNotFoundException or FormatException or OverflowException)
+        {
+            throw new ArgumentException(
+                "The command payload is invalid.",
+                nameof(canonicalPayloadJsonUtf8),
+                exception);
+        }
+    }
+
 #pragma warning disable S1144
     private static readonly string[] ItemAddRootProperties =
         ["expectedOrderVersion", "items", "orderSyncId"];

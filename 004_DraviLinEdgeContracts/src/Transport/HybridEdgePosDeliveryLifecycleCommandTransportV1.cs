@@ -179,6 +179,35 @@ public sealed partial record HybridEdgePosDeliveryLifecyclePayloadV1(
         }
     }
 
+    /// <summary>
+    /// Returns the payload in its exact form: a known action, canonical ids and snapshot hash,
+    /// positive versions, bounded courier name and status, and unique items; throws otherwise.
+    /// </summary>
+    private static HybridEdgePosDeliveryLifecyclePayloadV1 Validate(HybridEdgePosDeliveryLifecyclePayloadV1 payload)
+    {
+        if (payload.Action is not (HybridEdgePosDeliveryLifecycleActionsV1.AssignCourier
+                or HybridEdgePosDeliveryLifecycleActionsV1.UpdateStatus
+                or HybridEdgePosDeliveryLifecycleActionsV1.MarkItemsDelivered
+                or HybridEdgePosDeliveryLifecycleActionsV1.UndoDeliveredItems
+                or HybridEdgePosDeliveryLifecycleActionsV1.CustomerDelivered)
+            || payload.ExpectedOrderVersion is <= 0 or long.MaxValue
+            || payload.ExpectedCourierRevision is <= 0 or long.MaxValue)
+        {
+            throw Invalid();
+        }
+
+        return payload with
+        {
+            CourierName = OptionalBounded(payload.CourierName, 100),
+            CourierStableSyncId = OptionalExactId(payload.CourierStableSyncId),
+            CourierUserStableSyncId = OptionalExactId(payload.CourierUserStableSyncId),
+            ExpectedDeliverySnapshotSha256 = ExactSha(payload.ExpectedDeliverySnapshotSha256),
+            Items = NormalizeItems(payload.Items),
+            OrderSyncId = ExactId(payload.OrderSyncId),
+            TargetDeliveryStatus = OptionalBounded(payload.TargetDeliveryStatus, 32)
+        };
+    }
+
     private static ImmutableArray<HybridEdgePosDeliveryLifecycleLinePayloadV1> NormalizeItems(
         ImmutableArray<HybridEdgePosDeliveryLifecycleLinePayloadV1> items)
     {

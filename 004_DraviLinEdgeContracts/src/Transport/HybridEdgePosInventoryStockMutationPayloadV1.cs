@@ -221,7 +221,7 @@ public sealed record HybridEdgePosInventoryStockMutationPayloadV1(
 
     private static string ExactId(string value)
     {
-        string normalized = HybridEdgePosOrderCommandGuardV1.NormalizeStableId(value);
+        string normalized = HybridEdgePosOrderCommandGuardV1.NormalizeStableId(value, nameof(value));
         // The ID must already be in normalized form; a value the guard would change is rejected
         // rather than silently rewritten.
         return normalized == value ? normalized : throw Invalid();

@@ -27,6 +27,82 @@ public sealed class HybridEdgePurchaseDocumentPostPayloadV1
     /// </summary>
     public byte[] GetCanonicalJsonUtf8() => _canonical.ToArray();
 
+    /// <summary>
+    /// Accepts canonical JSON only, at most MaximumPayloadBytes: the posting request (document,
+    /// lines, receivedAt, reviewSha256) with its document header and receive lines in their exact
+    /// shape. Anything else is an InvalidDataException.
+    /// </summary>
+    public static HybridEdgePurchaseDocumentPostPayloadV1 Parse(ReadOnlySpan<byte> canonicalJsonUtf8)
+    {
+        if (canonicalJsonUtf8.IsEmpty || canonicalJsonUtf8.Length > MaximumPayloadBytes)
+            throw Invalid();
+        var owned = canonicalJsonUtf8.ToArray();
+        var canonical = Array.Empty<byte>();
+        try
+        {
+            canonical = DraviLin.Edge.Contracts.Bundles.CanonicalJsonV1.CanonicalizeToUtf8(owned);
+            if (!CryptographicOperations.FixedTimeEquals(owned, canonical))
+                throw Invalid();
+            using var json = JsonDocument.Parse(owned);
+            var root = json.RootElement;
+            RequireProperties(root, ["document", "lines", "receivedAt", "reviewSha256"]);
+            var document = root.GetProperty("document");
+            RequireProperties(
+                document,
+                ["calculation", "documentDate", "documentId", "documentNumber", "documentType",
+                 "electronicDocumentId", "exchangeRateDate", "expectedRevision", "isCorrection",
+                 "supplierId"],
+                ["supplierName"]);
+            var documentId = RequiredGuid(document, "documentId");
+            RequiredGuid(document, "supplierId");
+            if (!document.GetProperty("expectedRevision").TryGetInt64(out var revision) || revision < 0 ||
+                document.GetProperty("calculation").ValueKind != JsonValueKind.Object ||
+                root.GetProperty("reviewSha256").GetString() is not { Length: 64 } review ||
+                !review.All(character => character is (>= '0' and <= '9') or (>= 'a' and <= 'f')) ||
+                root.GetProperty("receivedAt").ValueKind != JsonValueKind.String ||
+                root.GetProperty("lines").ValueKind != JsonValueKind.Array)
+            {
+                throw Invalid();
+            }
+            var lineIds = new HashSet<Guid>();
+            foreach (var line in root.GetProperty("lines").EnumerateArray())
+            {
+                RequireProperties(line, ["baseQuantity", "lineId"]);
+                if (!lineIds.Add(RequiredGuid(line, "lineId")) ||
+                    line.GetProperty("baseQuantity").GetDecimal() <= 0m)
+                {
+                    throw Invalid();
+                }
+            }
+
+            var result = new HybridEdgePurchaseDocumentPostPayloadV1(canonical, documentId, revision);
+            canonical = Array.Empty<byte>();
+            return result;
+        }
+        catch (InvalidDataException)
+        {
+            throw;
+        }
+        catch (Exception exception) when (exception is JsonException or ArgumentException or
+            InvalidOperationException or FormatException or KeyNotFoundException)
+        {
+            throw Invalid(exception);
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(owned);
+            CryptographicOperations.ZeroMemory(canonical);
+        }
+    }
+
+    private static Guid RequiredGuid(JsonElement owner, string name)
+        => owner.GetProperty(name).GetString() is { } text &&
+           Guid.TryParseExact(text, "D", out var value) &&
+           value != Guid.Empty &&
+           text == value.ToString("D")
+            ? value
+            : throw Invalid();
+
     private static void RequireProperties(
         JsonElement value, string[] names, string[]? optionalNames = null)
     {

@@ -78,6 +78,19 @@ public sealed class HybridEdgeTypedPosCommandV2
     public string AggregateId { get; }
     public long? ExpectedAggregateVersion { get; }
     public ImmutableArray<HybridEdgeCommandDispatchBundlePinV2> BundlePins { get; }
+    public int PayloadSchemaVersion => Descriptor.PayloadSchemaVersion;
+
+    /// <summary>
+    /// The canonical payload as a detached JSON value; each read parses a fresh copy.
+    /// </summary>
+    public JsonElement Payload
+    {
+        get
+        {
+            using var document = JsonDocument.Parse(canonicalPayloadJsonUtf8);
+            return document.RootElement.Clone();
+        }
+    }
 
     public static HybridEdgeTypedPosCommandV2 Create(
         HybridEdgePosCommandDescriptorV2 descriptor,

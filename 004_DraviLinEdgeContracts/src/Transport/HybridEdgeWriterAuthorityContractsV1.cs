@@ -5,7 +5,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using DraviLin.Edge.Contracts.Bundles;
-using DraviLin.Edge.Contracts.Security;
 
 namespace DraviLin.Edge.Contracts.Transport;
 

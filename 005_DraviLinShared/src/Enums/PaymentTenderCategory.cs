@@ -22,5 +22,15 @@ public enum PaymentTenderCategory
     DebitCard = 9,
     DigitalWallet = 10,
     Voucher = 11,
-    CustomerAccount = 12
+    CustomerAccount = 12,
+
+    /// <summary>
+    /// From 13 up, tenders that the POS kernel names on its own and reversals map back to.
+    /// </summary>
+    MobilePayment = 13,
+    BankPaymentChannel = 14,
+    OnlinePayment = 15,
+    GiftCard = 16,
+    PublicInstitutionSupport = 17,
+    MealCard = 18
 }

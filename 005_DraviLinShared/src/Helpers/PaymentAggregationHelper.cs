@@ -206,7 +206,7 @@ public static class PaymentAggregationHelper
             aggregation.DrawerAffectingTotal = MoneyRounding.RoundMoney(aggregation.DrawerAffectingTotal + amount, 2);
         else if (semantics.Category == PaymentTenderCategory.Cash)
             aggregation.UndrawnCashTotal = MoneyRounding.RoundMoney(aggregation.UndrawnCashTotal + amount, 2);
-        else if (semantics.Category is PaymentTenderCategory.Card or PaymentTenderCategory.OnlineCard or PaymentTenderCategory.External)
+        else if (semantics.Category is PaymentTenderCategory.Card or PaymentTenderCategory.CreditCard or PaymentTenderCategory.DebitCard)
             aggregation.CardTotal = MoneyRounding.RoundMoney(aggregation.CardTotal + amount, 2);
     }
 

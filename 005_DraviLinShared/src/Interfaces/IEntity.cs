@@ -17,3 +17,8 @@ public interface IEntity<TKey>
     /// </summary>
     DateTime? UpdatedAt { get; set; }
 }
+
+/// <summary>
+/// An entity keyed by an int id.
+/// </summary>
+public interface IEntity : IEntity<int>;

@@ -18,7 +18,7 @@ public static class PurchaseCostAnalysis
             .GroupBy(h => (h.Kind, h.SourceId))
             .ToDictionary(g => g.Key, g => g.OrderByDescending(h => h.ReceivedAt).ThenByDescending(h => h.PostedAt).ToArray());
         foreach (var source in catalog.Sources.Where(s => s.IsActive && !s.HasRecipe &&
-            s.Kind != PurchaseStockKind.Recipe))
+            s.Kind != PurchaseStockKind.NonStock))
         {
             if (source.Kind == PurchaseStockKind.ProductVariant && source.UsesProductStock == true)
                 continue;

@@ -45,7 +45,7 @@ public static class PurchaseDocumentCalculator
         // Lines flagged AllocateToStock are extra costs: their whole cost basis is spread over
         // stock lines instead of being stocked themselves.
         var expenseWeights = lines.Select((line, index) => line.AllocateToStock ? costBasis[index] : decimal.Zero).ToArray();
-        var stockWeights = lines.Select((line, index) => line.StockKind is PurchaseStockKind.None ? decimal.Zero : costBasis[index]).ToArray();
+        var stockWeights = lines.Select((line, index) => line.StockKind is PurchaseStockKind.NonStock ? decimal.Zero : costBasis[index]).ToArray();
         // Expense with no weighted stock line would divide by a zero total in Allocate, so it is
         // rejected first.
         if (expenseWeights.Sum() > decimal.Zero && stockWeights.Sum() == decimal.Zero) return Invalid([new(null, "lines", "expense_allocation_requires_cost", "Gideri dağıtmak için maliyeti bulunan bir stok kalemi seçiniz.")]);
@@ -54,14 +54,14 @@ public static class PurchaseDocumentCalculator
         for (var i = 0; i < lines.Count; i++)
         {
             var line = lines[i];
-            var stockQuantity = line.StockKind is PurchaseStockKind.None
+            var stockQuantity = line.StockKind is PurchaseStockKind.NonStock
                 ? decimal.Zero
                 : (line.Quantity + line.FreeQuantity) * line.BaseUnitsPerUnit;
             // Stock quantity must fit three decimals; e.g. 1.5 × 0.3333 = 0.49995 is rejected
             // rather than rounded.
             if (stockQuantity > MaximumQuantity || decimal.Round(stockQuantity, 3) != stockQuantity)
                 issues.Add(new(line.Id, "baseUnitsPerUnit", "stock_quantity_precision", "Temel stok miktarı en fazla üç ondalık basamakla ve stok sınırları içinde ifade edilmelidir."));
-            var stockCost = line.StockKind is PurchaseStockKind.None
+            var stockCost = line.StockKind is PurchaseStockKind.NonStock
                 ? decimal.Zero
                 : Money((costBasis[i] + allocatedExpense[i]) * input.ExchangeRate);
             // Unit cost is null for non-stock lines, which avoids dividing by zero.
@@ -140,7 +140,7 @@ public static class PurchaseDocumentCalculator
             if (line.TaxRate < 0m || line.TaxRate > 100m || decimal.Round(line.TaxRate, 4) != line.TaxRate) Add(line, "taxRate", "tax_rate_invalid", "Vergi oranı 0 ile 100 arasında olmalıdır.");
             if (line.BaseUnitsPerUnit <= 0m || line.BaseUnitsPerUnit > 1000000m || decimal.Round(line.BaseUnitsPerUnit, 6) != line.BaseUnitsPerUnit)
                 Add(line, "baseUnitsPerUnit", "conversion_required", "Geçerli ambalaj/birim dönüşümünü giriniz.");
-            if (line.StockKind is not PurchaseStockKind.None)
+            if (line.StockKind is not PurchaseStockKind.NonStock)
             {
                 if ((line.StockSourceId is null || line.StockSourceId == Guid.Empty) || (line.BaseUnitId is null || line.BaseUnitId == Guid.Empty))
                     Add(line, "stockSourceId", "stock_source_required", "Kalemin stok kaynağını ve temel birimini seçiniz.");

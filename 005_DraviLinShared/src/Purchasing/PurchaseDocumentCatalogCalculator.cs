@@ -110,7 +110,7 @@ public static class PurchaseDocumentCatalogCalculator
         var sources = catalog.Sources.ToDictionary(s => (s.Kind, s.Id));
         var resolutions = new Dictionary<Guid, PurchaseDocumentSourceResolution>();
         // Lines with no stock kind have no stock effect and are not resolved.
-        foreach (var line in request.Calculation.Lines.Where(static l => l.StockKind != PurchaseStockKind.None))
+        foreach (var line in request.Calculation.Lines.Where(static l => l.StockKind != PurchaseStockKind.NonStock))
         {
             // A line without a source id is looked up under Guid.Empty and normally reports
             // stock_source_not_found.

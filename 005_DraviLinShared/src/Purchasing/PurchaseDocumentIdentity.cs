@@ -87,7 +87,7 @@ public static class PurchaseDocumentIdentity
         var raw = JsonSerializer.SerializeToUtf8Bytes(payload);
         // The raw serialization is canonicalized before hashing, so the hash does not follow the
         // serializer's own output.
-        var canonical = CanonicalJsonV1.CanonicalizeToUtf8(raw, CanonicalJsonProfileV1.YValues);
+        var canonical = CanonicalJsonV1.CanonicalizeToUtf8(raw, CanonicalJsonProfileV1.EdgeBundle);
         return Convert.ToHexStringLower(SHA256.HashData(canonical));
     }
 }

@@ -95,7 +95,7 @@ public static class PurchaseDocumentPostingCalculator
     /// yields the same ids.
     /// </summary>
     public static Guid GetLineId(Guid postingId, Guid lineId)
-        => Determinism.DeterministicUuidV8.Create("purchase-document.posting-line/v1", JsonSerializer.SerializeToUtf8Bytes(new[] { postingId, lineId }));
+        => DraviLin.Determinism.DeterministicUuidV8.Create("purchase-document.posting-line/v1", JsonSerializer.SerializeToUtf8Bytes(new[] { postingId, lineId }));
 
     private static PurchaseDocumentPostingCalculation Invalid(string field, string code, string message)
         => new(Guid.Empty, null, null, null, Array.Empty<PurchaseDocumentIncomingEffect>(), Array.Empty<PurchaseDocumentIncomingSource>(),

@@ -32,7 +32,7 @@ public static class PurchaseDocumentStockSourceResolver
 
         // Rejects undefined enum values, None, an empty id and inactive sources before anything
         // else reads the source's flags.
-        if (!Enum.IsDefined<PurchaseStockKind>(selected.Kind) || selected.Kind == PurchaseStockKind.None || selected.Id == Guid.Empty || !selected.IsActive)
+        if (!Enum.IsDefined<PurchaseStockKind>(selected.Kind) || selected.Kind == PurchaseStockKind.NonStock || selected.Id == Guid.Empty || !selected.IsActive)
         {
             return Invalid(
                 "stock_source_inactive",

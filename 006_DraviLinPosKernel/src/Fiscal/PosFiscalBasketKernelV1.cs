@@ -35,7 +35,7 @@ public static class PosFiscalBasketKernelV1
 
         if (!TryReadInput(input, out var read))
         {
-            return Result(PosFiscalBasketStatusV1.InvalidInput, new[]
+            return Result(PosFiscalBasketStatusV1.Rejected, new[]
             {
                 Issue("fiscal-input-invalid", PosFiscalBasketIssueSeverityV1.Blocking,
                     "Siparişin verisi mali sepet için okunamadı; fiş hazırlanmadı. Sipariş numarasıyla destek ekibine bildirin.")
@@ -99,7 +99,7 @@ public static class PosFiscalBasketKernelV1
         // receipt.
         if (sellable.Count == 0 || read.FinalMinor == 0)
         {
-            return Result(PosFiscalBasketStatusV1.NothingToIssue, new[]
+            return Result(PosFiscalBasketStatusV1.NotRequired, new[]
             {
                 Issue("fiscal-nothing-to-issue", PosFiscalBasketIssueSeverityV1.Info,
                     "Siparişte ücretli kalem yok (hepsi ikram ya da 0 ₺); mali fiş gerekmez, bilgi fişi yeterli.")
@@ -287,7 +287,7 @@ public static class PosFiscalBasketKernelV1
         var status = issues.Any(static issue => issue.Severity == PosFiscalBasketIssueSeverityV1.Blocking)
             ? PosFiscalBasketStatusV1.Blocked
             : paymentTotal < read.FinalMinor
-                ? PosFiscalBasketStatusV1.PaymentPending
+                ? PosFiscalBasketStatusV1.AwaitingPayment
                 : PosFiscalBasketStatusV1.Ready;
 
         return Result(status, issues, basket);

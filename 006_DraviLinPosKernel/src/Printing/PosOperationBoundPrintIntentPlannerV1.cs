@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using DraviLin.PosKernel.CommandOwnership;
 
 namespace DraviLin.PosKernel.Printing;
 

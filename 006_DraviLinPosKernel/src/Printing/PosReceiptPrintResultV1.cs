@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.IO.Compression;
 using DraviLin.Determinism;
-using DraviLin.PosKernel.Snapshot;
 
 namespace DraviLin.PosKernel.Printing;
 

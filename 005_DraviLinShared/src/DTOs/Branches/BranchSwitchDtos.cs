@@ -92,7 +92,7 @@ public sealed record BranchOverviewDto
     public string PublishedBridgeVersion { get; init; } = string.Empty;
 
     public IReadOnlyList<BranchOverviewRowDto> Branches { get; init; } = [];
-    public BranchOverviewTotalsDto Totals { get; init; } = new();
+    public BranchOverviewTotalsDto Totals { get; init; } = new() { BranchCount = 0, Revenue = 0m, OrderCount = 0, AverageOrderValue = 0m, OpenTableCount = 0, OpenOrderCount = 0 };
 }
 
 /// <summary>

@@ -48,8 +48,8 @@ public static class TicketComposerV1
     }
 
     private static bool IsItemLine(TicketLineKindV1 kind) => kind is
-        TicketLineKindV1.Item or TicketLineKindV1.Modifier or
-        TicketLineKindV1.Ingredient or TicketLineKindV1.Note or TicketLineKindV1.Cancelled;
+        TicketLineKindV1.Product or TicketLineKindV1.StruckProduct or
+        TicketLineKindV1.MenuHeader or TicketLineKindV1.StruckMenuHeader or TicketLineKindV1.MenuPart;
 
     private static void CheckItemLines(TicketDocumentV1 document, IReadOnlyList<TicketLineV1> lines)
     {

@@ -110,7 +110,7 @@ public static class TicketLineResolverV1
         // On receipt paper, an add-only ticket whose items pair up one-to-one by position with the
         // lines is matched positionally, keeping duplicates of the same product in order.
         if (receiptPaper &&
-            direction == TicketResolveDirectionV1.AddOnly &&
+            direction == TicketResolveDirectionV1.Forward &&
             !perItem &&
             own is null &&
             items.Count > 0 &&
@@ -133,7 +133,7 @@ public static class TicketLineResolverV1
                     pick = j;
                     // Add-only takes the first free candidate; other directions keep scanning and
                     // take the last one.
-                    if (direction == TicketResolveDirectionV1.AddOnly)
+                    if (direction == TicketResolveDirectionV1.Forward)
                         break;
                 }
 

@@ -190,7 +190,7 @@ internal static class TicketLinesV1
             rule = menuGroup;
             if (parts.Count > 0)
             {
-                lines.Add(ProductLine(head, cancel ? TicketLineKindV1.ItemParentOfMenuCancel : TicketLineKindV1.ItemParentOfMenu, cancel, null, head.Mark));
+                lines.Add(ProductLine(head, cancel ? TicketLineKindV1.StruckMenuHeader : TicketLineKindV1.MenuHeader, cancel, null, head.Mark));
                 KitchenDetails(head, 1, part: false, perItemReasons, reasonLabel, lines);
                 foreach (var part in parts)
                 {
@@ -232,14 +232,14 @@ internal static class TicketLinesV1
                     // A block without a menu name paints flat.
                     foreach (var item in block ?? new List<TicketItemV1> { head })
                     {
-                        lines.Add(ProductLine(item, cancel ? TicketLineKindV1.ItemCancel : TicketLineKindV1.Item, cancel, null, item.Mark));
+                        lines.Add(ProductLine(item, cancel ? TicketLineKindV1.StruckProduct : TicketLineKindV1.Product, cancel, null, item.Mark));
                         KitchenDetails(item, 1, part: false, perItemReasons, reasonLabel, lines);
                     }
                 }
             }
             else
             {
-                lines.Add(ProductLine(head, cancel ? TicketLineKindV1.ItemCancel : TicketLineKindV1.Item, cancel, null, head.Mark));
+                lines.Add(ProductLine(head, cancel ? TicketLineKindV1.StruckProduct : TicketLineKindV1.Product, cancel, null, head.Mark));
                 KitchenDetails(head, 1, part: false, perItemReasons, reasonLabel, lines);
             }
         }
@@ -267,7 +267,7 @@ internal static class TicketLinesV1
         // loop below.
         foreach (var option in item.Options.Where(option => !option.Name.StartsWith(PreviousPrefix, StringComparison.Ordinal)))
         {
-            lines.Add(new TicketLineV1(part ? TicketLineKindV1.OptionPart : TicketLineKindV1.Option)
+            lines.Add(new TicketLineV1(part ? TicketLineKindV1.PartOption : TicketLineKindV1.Option)
             {
                 IndentLevel = level,
                 Prefix = "• ",
@@ -287,7 +287,7 @@ internal static class TicketLinesV1
 
         if (item.Notes is not null)
         {
-            var notes = part ? TicketLineKindV1.NotePart : TicketLineKindV1.Note;
+            var notes = part ? TicketLineKindV1.PartNote : TicketLineKindV1.Note;
             // The removed-note marker prints bare, without the "NOT: " prefix, so it does not read
             // as a note itself.
             lines.Add(item.Notes == NoteRemoved
@@ -478,7 +478,7 @@ internal static class TicketLinesV1
         // therefore becomes an orphan here.
         foreach (var (head, parts, orphan, block) in Group(doc.Items.Where(item => !item.SkippedOnAdisyon).ToList()))
         {
-            var type = parts.Count > 0 ? TicketLineKindV1.ItemParentOfMenu : TicketLineKindV1.Item;
+            var type = parts.Count > 0 ? TicketLineKindV1.MenuHeader : TicketLineKindV1.Product;
             // An orphan group prints every part in its Block as a priced product line. Every other
             // group prints just its head.
             foreach (var item in block ?? new() { head })
@@ -656,8 +656,8 @@ internal static class TicketLinesV1
 
     private static void AdisyonDetails(TicketItemV1 item, int level, bool part, List<TicketLineV1> lines)
     {
-        var plain = part ? TicketLineKindV1.OptionPart : TicketLineKindV1.OptionJoined;
-        var priced = part ? TicketLineKindV1.OptionPart : TicketLineKindV1.OptionPricedTrailed;
+        var plain = part ? TicketLineKindV1.PartOption : TicketLineKindV1.OptionsJoined;
+        var priced = part ? TicketLineKindV1.PartOption : TicketLineKindV1.PricedOption;
         var options = item.Options.Where(option => option.ExtraPrice <= 0).Select(option => option.Name).ToList();
         if (options.Count > 0)
         {
@@ -676,7 +676,7 @@ internal static class TicketLinesV1
 
         if (item.Notes is not null)
         {
-            lines.Add(new TicketLineV1(part ? TicketLineKindV1.NotePart : TicketLineKindV1.Note) { IndentLevel = level, Prefix = "Not: ", Body = item.Notes, BreakAtCommas = false });
+            lines.Add(new TicketLineV1(part ? TicketLineKindV1.PartNote : TicketLineKindV1.Note) { IndentLevel = level, Prefix = "Not: ", Body = item.Notes, BreakAtCommas = false });
         }
     }
 

@@ -86,7 +86,7 @@ public static partial class TicketPayloadReaderV1
                 || string.Equals(String(payload, "kind"), "KITCHEN_CANCELLATION", StringComparison.OrdinalIgnoreCase));
         bool isRefund = kind == TicketJobKindV1.Receipt && Bool(payload, "isRefund");
         TicketPaperV1 paper = kind == TicketJobKindV1.Kitchen
-            ? (isCancellation ? TicketPaperV1.KitchenCancellation : TicketPaperV1.Kitchen)
+            ? (isCancellation ? TicketPaperV1.KitchenCancel : TicketPaperV1.Kitchen)
             : (isRefund ? TicketPaperV1.Refund : TicketPaperV1.Adisyon);
 
         // Header text is split on newlines, then each line is trimmed and blank lines are dropped.
@@ -315,29 +315,29 @@ public static partial class TicketPayloadReaderV1
             Kind: kind,
             Paper: paper,
             Template: template,
-            HeaderLines: lines.ToImmutableArray(),
+            BusinessLines: lines.ToImmutableArray(),
             Title: title,
             Subtitle: subtitle,
-            Area: area,
-            OrderNo: displayOrderNumber,
-            OrderNoIsFallback: displayOrderNumberIsFallback,
-            OrderRef: orderRef,
-            ChannelOrWaiter: channelOrWaiter,
-            PrintedAt: printedAt,
+            Band: area,
+            Number: displayOrderNumber,
+            NumberSynthetic: displayOrderNumberIsFallback,
+            RecordNumber: orderRef,
+            RightText: channelOrWaiter,
+            PrintTime: printedAt,
             OrderNote: Clean(String(payload, "orderNote")),
             Items: itemBuilder.ToImmutable(),
-            TotalAmount: totalAmount,
-            DiscountAmount: discountAmount,
-            VatAmount: vatAmount,
-            FinalAmount: finalAmount,
+            Total: totalAmount,
+            Discount: discountAmount,
+            Vat: vatAmount,
+            Final: finalAmount,
             Payments: paymentBuilder.ToImmutable(),
             AmountPaid: Decimal(payload, "amountPaid"),
             AmountDue: Decimal(payload, "amountDue"),
             CashTendered: Decimal(payload, "cashTendered"),
             ChangeAmount: Decimal(payload, "changeAmount"),
             CashierName: Clean(String(payload, "cashierName")),
-            ShowNetSection: isCancellation && refundTitle == "İADE",
-            PlatformBlock: paper == TicketPaperV1.Adisyon
+            RefundSlip: isCancellation && refundTitle == "İADE",
+            Platform: paper == TicketPaperV1.Adisyon
                 ? ReadPlatform(payload[PlatformKey] as JsonObject)
                 : null);
     }
@@ -524,11 +524,11 @@ public static partial class TicketPayloadReaderV1
             Options: optionBuilder.ToImmutable(),
             UnitPrice: Decimal(item, "unitPrice") ?? 0m,
             ExtraCharge: Decimal(item, "extraCharge") ?? 0m,
-            Amount: Decimal(item, "total") ?? 0m,
+            Total: Decimal(item, "total") ?? 0m,
             TaxPercentage: item["taxPercentage"] is JsonValue tax && tax.GetValueKind() == JsonValueKind.Number
                 ? Decimal(item, "taxPercentage")
                 : null,
-            CancellationNote: TicketTextV1.CancelReason(reason),
+            Reason: TicketTextV1.CancelReason(reason),
             Status: Clean(String(item, "status")),
             Menu: menu,
             Mark: ItemMark(item));

@@ -25,11 +25,11 @@ public static class TicketSampleOrdersV1
 
         // Only Receipt and Payment carry totals. This flag also decides the job kind returned at
         // the end, so Addition and Cancel go out as Kitchen jobs.
-        var hasTotals = paper is TicketSamplePaperV1.Receipt or TicketSamplePaperV1.Payment;
+        var hasTotals = paper is TicketSamplePaperV1.Adisyon or TicketSamplePaperV1.Payment;
         var body = new JsonObject
         {
             ["kind"] = paper is TicketSamplePaperV1.Cancel ? "KITCHEN_CANCELLATION"
-                : paper is TicketSamplePaperV1.Receipt or TicketSamplePaperV1.Payment ? "RECEIPT" : "KITCHEN",
+                : paper is TicketSamplePaperV1.Adisyon or TicketSamplePaperV1.Payment ? "RECEIPT" : "KITCHEN",
             ["orderId"] = 0,
             ["orderNumber"] = "1234",
             ["tableNo"] = "SALON 7",

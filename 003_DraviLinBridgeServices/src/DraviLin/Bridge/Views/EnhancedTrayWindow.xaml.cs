@@ -794,7 +794,7 @@ namespace DraviLin.Bridge.Views
             // If no health reader is registered, only this session's unsettled prints are counted.
             // The result may be null, and it is shown as "-".
             if (healthReader is null)
-                return sessionQueued?.Queued;
+                return sessionQueued?.Needing;
 
             var health = await healthReader.ReadAsync(CancellationToken.None).ConfigureAwait(false);
             var counts = health.PrintJobStatusCounts;
@@ -802,7 +802,7 @@ namespace DraviLin.Bridge.Views
             // executing 1, session queued 4 gives 7.
             var ledgerQueued = counts.GetValueOrDefault("pending") + counts.GetValueOrDefault("executing");
 
-            return ledgerQueued + (sessionQueued?.Queued ?? 0);
+            return ledgerQueued + (sessionQueued?.Needing ?? 0);
         }
 
         private void UpdateJobCounters()

@@ -1,0 +1,8 @@
+namespace DraviLin.Shared.Models;
+
+/// <summary>
+/// Sales of one category in a sales report. Nothing in this program reads its fields, so none are held.
+/// </summary>
+public class CategorySalesReport
+{
+}
