@@ -63,7 +63,7 @@ public static class PosBootstrapKernelSnapshotMapper
         // Scope values are read from the validated payload, which was checked against the expected
         // business, scope and role version.
         PosBootstrapKernelSnapshot snapshot = new(
-            ExpectedPayloadSha256: expectedPayloadSha256,
+            SnapshotHash: expectedPayloadSha256,
             BusinessId: payload.Scope.BusinessId,
             UserScopeSha256: payload.Scope.UserScopeSha256,
             RoleVersion: payload.Scope.RoleVersion,
@@ -99,7 +99,7 @@ public static class PosBootstrapKernelSnapshotMapper
         TrustedCanonicalPayloadDigestStatus status = TrustedCanonicalPayloadDigest.Validate(
             canonicalPayloadUtf8,
             expectedPayloadSha256);
-        if (status == TrustedCanonicalPayloadDigestStatus.Verified)
+        if (status == TrustedCanonicalPayloadDigestStatus.Valid)
         {
             return;
         }

@@ -310,7 +310,7 @@ public static class PosCatalogSnapshotMapper
         TrustedCanonicalPayloadDigestStatus status = TrustedCanonicalPayloadDigest.Validate(
             canonicalPayloadUtf8,
             expectedPayloadSha256);
-        if (status == TrustedCanonicalPayloadDigestStatus.Verified)
+        if (status == TrustedCanonicalPayloadDigestStatus.Valid)
         {
             return;
         }

@@ -755,7 +755,7 @@ public static class PosFloorOpenOrderSnapshotMapper
         var digestStatus = TrustedCanonicalPayloadDigest.Validate(
             canonicalPayloadUtf8,
             expectedPayloadSha256);
-        if (digestStatus == TrustedCanonicalPayloadDigestStatus.Matches)
+        if (digestStatus == TrustedCanonicalPayloadDigestStatus.Valid)
         {
             return;
         }

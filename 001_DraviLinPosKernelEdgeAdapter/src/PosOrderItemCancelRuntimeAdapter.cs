@@ -176,9 +176,9 @@ public static class PosOrderItemCancelRuntimeAdapter
                     request.IdempotencyKey,
                     batchCommand),
                 currentState);
-            // A Ready disposition with a null command still rejects, so the kernel never receives
+            // An Accepted disposition with a null command still rejects, so the kernel never receives
             // a null command.
-            if (batch.Disposition != PosFullOrderCancellationBatchDisposition.Ready
+            if (batch.Disposition != PosFullOrderCancellationBatchDisposition.Accepted
                 || batch.Command is null)
             {
                 return Reject(

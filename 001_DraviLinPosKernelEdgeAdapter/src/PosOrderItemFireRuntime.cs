@@ -1,6 +1,5 @@
 using System;
 using DraviLin.Edge.Contracts;
-using DraviLin.PosKernel.Outbox;
 
 namespace DraviLin.PosKernel.EdgeAdapter;
 

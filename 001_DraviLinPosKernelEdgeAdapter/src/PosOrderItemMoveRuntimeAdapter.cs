@@ -6,21 +6,6 @@ using DraviLin.Edge.Contracts.Transport;
 
 namespace DraviLin.PosKernel.EdgeAdapter;
 
-public sealed record PosOrderItemQuantityRuntimeRequest(
-    int BusinessId,
-    string? BranchId,
-    string NodeId,
-    string? DeviceId,
-    string UserId,
-    string UserScopeSha256,
-    int RoleVersion,
-    string BootstrapSnapshotVersion,
-    string FloorSnapshotVersion,
-    string OperationId,
-    string IdempotencyKey,
-    DateTimeOffset CreatedAtUtc,
-    PosOrderItemQuantityCommand Command);
-
 /// <summary>The edge item-move command payload is already the single logical
 /// wire authority; parsing it here avoids a second move vocabulary.</summary>
 public static class PosOrderItemMoveCommandPayloadParser

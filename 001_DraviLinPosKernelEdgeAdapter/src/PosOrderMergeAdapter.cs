@@ -8,13 +8,6 @@ using DraviLin.PosKernel;
 
 namespace DraviLin.PosKernel.EdgeAdapter;
 
-public sealed record PosOrderMergeRuntimeRequest(int BusinessId, string BranchId, string NodeId, string DeviceId,
-    string UserId, string UserScopeSha256, int RoleVersion, string BootstrapSnapshotVersion,
-    string FloorSnapshotVersion, string OperationId, string IdempotencyKey, DateTimeOffset CreatedAtUtc,
-    PosOrderMergeCommand Command);
-
-public sealed record PosOrderMergeRuntimeResult(PosKernelExecutionContext Context, PosOrderMergeResult Result);
-
 public static class PosOrderTableMoveRuntimeAdapter
 {
     public const string RequiredPermission = "CanMoveTable";

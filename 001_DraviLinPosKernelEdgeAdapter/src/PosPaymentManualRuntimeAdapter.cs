@@ -1280,18 +1280,18 @@ public static class PosPaymentManualRuntimeAdapter
                 "The cash payment command is missing its cash-register claim.");
         var fence = PosCashRegisterFencePayloadV2Validator.ParseAndValidate(
             AsReadOnlyMemory(artifact),
-            businessId: authorizationLease.BusinessId,
-            nodeId: authorizationLease.NodeId,
-            localDeviceId: authorizationLease.LocalDeviceId,
-            cloudBridgeDeviceId: authorizationLease.CloudBridgeDeviceId,
-            bridgeTokenId: authorizationLease.BridgeTokenId,
-            userId: authorizationLease.UserId,
-            userScopeSha256: authorizationLease.UserScopeSha256,
-            roleVersion: authorizationLease.RoleVersion,
-            authorizationLeaseId: authorizationLease.LeaseId,
-            authorizationFencingEpoch:
+            expectedBusinessId: authorizationLease.BusinessId,
+            expectedNodeId: authorizationLease.NodeId,
+            expectedLocalDeviceId: authorizationLease.LocalDeviceId,
+            expectedCloudBridgeDeviceId: authorizationLease.CloudBridgeDeviceId,
+            expectedBridgeTokenId: authorizationLease.BridgeTokenId,
+            expectedUserId: authorizationLease.UserId,
+            expectedUserScopeSha256: authorizationLease.UserScopeSha256,
+            expectedRoleVersion: authorizationLease.RoleVersion,
+            expectedAuthorizationLeaseId: authorizationLease.LeaseId,
+            expectedAuthorizationFencingEpoch:
                 authorizationLease.FencingEpoch,
-            expectedRegisterStableSyncId:
+            expectedRegisterSyncId:
                 claim.RegisterStableSyncId,
             expectedRegisterEpoch:
                 claim.RegisterEpoch);

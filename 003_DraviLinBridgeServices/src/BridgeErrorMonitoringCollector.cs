@@ -26,6 +26,8 @@ internal sealed class BridgeErrorMonitoringCollector
 
     // Log lines with this event id carry the properties of a refused money operation.
     internal static readonly EventId MoneyRefusalEvent = new(5410, "MoneyRefusal");
+    // Log lines with this event id report a command the cloud rejected for good.
+    internal static readonly EventId TerminalRejectionEvent = new(5411, "TerminalRejection");
     private const string OwnCategory = "DraviLin.Bridge.Services.BridgeErrorMonitoring";
 
     // Properties of a money refusal line and the keys they travel under.

@@ -17,8 +17,8 @@ internal sealed class BridgeServiceSession : IBridgeServiceRuntime, IBridgeRunti
     private readonly Action<ServiceCollection> _configureServices;
     private readonly TaskCompletionSource<BridgeServiceExitCode> _end =
         new(TaskCreationOptions.RunContinuationsAsynchronously);
+    private readonly Lazy<Task<BridgeServiceExitCode>> _completion;
     private BridgeCoreRuntime? _runtime;
-    private int _finished;
 
     internal BridgeServiceSession(
         string[] arguments,
@@ -32,10 +32,11 @@ internal sealed class BridgeServiceSession : IBridgeServiceRuntime, IBridgeRunti
         _configureServices = configureServices ?? throw new ArgumentNullException(nameof(configureServices));
         _handover = handover;
         _control = new BridgeServiceControl(pipeOptions, logger, RequestEnd, BridgeRuntimeEnvironment.GetEnvironmentName(), handover);
+        _completion = new Lazy<Task<BridgeServiceExitCode>>(FinishAsync);
     }
 
     /// <summary>Completes, once the session has wound down, with the exit code the host reports.</summary>
-    public Task<BridgeServiceExitCode> Completion => FinishAsync();
+    public Task<BridgeServiceExitCode> Completion => _completion.Value;
 
     /// <summary>
     /// Serves the control pipe, then starts the runtime, unless a handover is pending: the service
@@ -115,18 +116,14 @@ internal sealed class BridgeServiceSession : IBridgeServiceRuntime, IBridgeRunti
 
     private void RequestEnd(BridgeServiceExitCode exitCode) => _end.TrySetResult(exitCode);
 
-    /// <summary>Waits for the end, then stops the workers, the runtime and the pipe, once.</summary>
+    /// <summary>Waits for the end, then stops the workers, the runtime and the pipe (run once, through <see cref="Completion"/>).</summary>
     private async Task<BridgeServiceExitCode> FinishAsync()
     {
         var exitCode = await _end.Task.ConfigureAwait(false);
-        if (Interlocked.Exchange(ref _finished, 1) == 0)
-        {
-            _control.StopRuntimeWork();
-            _runtime?.Stop(exitCode.ProcessExitCode);
-            await _control.DisposeAsync().ConfigureAwait(false);
-            _logger.LogInformation("The Bridge service ended with {ExitCode}.", exitCode.ProcessExitCode);
-        }
-
+        _control.StopRuntimeWork();
+        _runtime?.Stop(exitCode.ProcessExitCode);
+        await _control.DisposeAsync().ConfigureAwait(false);
+        _logger.LogInformation("The Bridge service ended with {ExitCode}.", exitCode.ProcessExitCode);
         return exitCode;
     }
 

@@ -98,6 +98,148 @@ internal sealed partial class BridgeServiceSwitch
     }
 
     /// <summary>
+    /// The switch of a paired desktop Bridge: wait for its work to settle, stop its cloud work,
+    /// pack its identity and data for the machine service, install the service with that package
+    /// (Windows asks an administrator), and hand over through the service's pipe. Anything that
+    /// fails before the commit starts this desktop Bridge again.
+    /// </summary>
+    private async Task RunAsync(string? setupPath)
+    {
+        string? package = null;
+        try
+        {
+            var gate = await EvaluateGateOnceQuietAsync().ConfigureAwait(false);
+            var printers = gate.IsOpen ? await CheckPrintersAsync().ConfigureAwait(false) : null;
+            gate = printers?.Gate ?? gate;
+            if (!gate.IsOpen)
+            {
+                // Nothing was stopped yet: the desktop Bridge goes on as it was.
+                Report("blocked", gate.Message, gate.BlockingItem, gate.Count);
+                return;
+            }
+
+            Report("quiescing", "Bridge'in bulut işleri durduruluyor...");
+            await StopCloudWorkersAsync().ConfigureAwait(false);
+            gate = await EvaluateGateAsync(CancellationToken.None).ConfigureAwait(false);
+            if (!gate.IsOpen)
+            {
+                await RollBackAsync(gate.Message, gate.BlockingItem, gate.Count).ConfigureAwait(false);
+                return;
+            }
+
+            Report("packaging", "Bridge kimliği ve verileri hizmete devir için hazırlanıyor...");
+            BridgeHandoverManifest manifest;
+            (package, manifest) = await WritePackageAsync(printers!.ReceiptPrinter).ConfigureAwait(false);
+
+            Report("installing", "Windows yönetici onayı bekleniyor; Bridge hizmeti kuruluyor...");
+            var exitCode = await RunMachineInstallAsync(package, setupPath ?? string.Empty).ConfigureAwait(false);
+            if (exitCode != 0)
+            {
+                await RollBackAsync(
+                    exitCode switch
+                    {
+                        null => UnansweredMessage,
+                        3 => DeclinedMessage,
+                        _ => $"Bridge hizmeti kurulamadı (kod {exitCode}).",
+                    },
+                    null,
+                    null,
+                    package).ConfigureAwait(false);
+                return;
+            }
+
+            Report("committing", "Bridge kimliği Windows hizmetine devrediliyor...");
+            await using var client = await ConnectToServiceAsync().ConfigureAwait(false);
+            if (await HandOverAsync(client, manifest).ConfigureAwait(false))
+            {
+                FinishOnDesktop(manifest, package);
+                return;
+            }
+
+            await RollBackAsync("Bridge hizmeti devri kabul etmedi.", null, null, package).ConfigureAwait(false);
+        }
+        catch (Exception exception) when (exception is not OutOfMemoryException)
+        {
+            _logger.LogError(exception, "The switch to the Bridge service failed.");
+            await RollBackAsync("Hizmete geçiş tamamlanamadı: " + exception.Message, null, null, package).ConfigureAwait(false);
+        }
+        finally
+        {
+            lock (_gate)
+            {
+                _running = false;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Writes the handover package: the configuration sealed for the machine, consistent copies of
+    /// the operations and identity databases, and the manifest with their SHA-256.
+    /// </summary>
+    private async Task<(string Package, BridgeHandoverManifest Manifest)> WritePackageAsync(string? receiptPrinter)
+    {
+        var configurationService = _services.GetRequiredService<ConfigurationService>();
+        var configuration = configurationService.GetConfiguration();
+        var handoverId = Guid.NewGuid().ToString("N");
+        var package = Path.Combine(Path.GetTempPath(), "DraviLin", "Bridge", "handover", handoverId);
+        Directory.CreateDirectory(Path.Combine(package, "local-node"));
+
+        var files = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var configurationFile = ConfigurationService.ConfigurationFileName;
+        var sealedConfiguration = OperatingSystem.IsWindows()
+            ? BridgeSecretProtectors.For(BridgeSecretProtectionScope.LocalMachine).Protect(JsonSerializer.SerializeToUtf8Bytes(configuration))
+            : throw new PlatformNotSupportedException("The switch to the Windows service runs on Windows only.");
+        await File.WriteAllBytesAsync(Path.Combine(package, configurationFile), sealedConfiguration).ConfigureAwait(false);
+        files[configurationFile] = Sha256(Path.Combine(package, configurationFile));
+
+        await using (var source = await _services.GetRequiredService<LocalNodeDatabaseService>().OpenConnectionAsync(CancellationToken.None).ConfigureAwait(false))
+        {
+            files[Backup(source, package, ConfigurationService.LocalNodeDatabaseFileName)] = Sha256(Path.Combine(package, "local-node", ConfigurationService.LocalNodeDatabaseFileName));
+        }
+
+        await using (var source = await _services.GetRequiredService<LocalNodeIdentityDatabaseService>().OpenConnectionAsync(CancellationToken.None).ConfigureAwait(false))
+        {
+            files[Backup(source, package, ConfigurationService.LocalNodeIdentityDatabaseFileName)] = Sha256(Path.Combine(package, "local-node", ConfigurationService.LocalNodeIdentityDatabaseFileName));
+        }
+
+        using var user = System.Security.Principal.WindowsIdentity.GetCurrent();
+        var manifest = new BridgeHandoverManifest(
+            BridgeServiceHandoverPackage.FormatVersion,
+            handoverId,
+            configuration.BusinessId ?? 0,
+            configuration.DeviceId?.ToString("D") ?? string.Empty,
+            configuration.LocalNode.NodeId ?? string.Empty,
+            configuration.DeviceSessionRevision,
+            configurationService.GetDataPath(),
+            user.User!.Value,
+            BridgeRuntimeVersion.Value,
+            receiptPrinter ?? string.Empty,
+            DateTimeOffset.UtcNow,
+            files,
+            await ReadLeftForReviewAsync().ConfigureAwait(false));
+        await File.WriteAllTextAsync(
+            Path.Combine(package, BridgeServiceHandoverPackage.ManifestFileName),
+            JsonSerializer.Serialize(manifest, WebJson)).ConfigureAwait(false);
+        return (package, manifest);
+    }
+
+    /// <summary>A consistent copy of an open SQLite database into the package; its relative path.</summary>
+    private static string Backup(SqliteConnection source, string package, string fileName)
+    {
+        var relative = Path.Combine("local-node", fileName);
+        using var destination = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = Path.Combine(package, relative) }.ToString());
+        destination.Open();
+        source.BackupDatabase(destination);
+        return relative;
+    }
+
+    private static string Sha256(string path)
+    {
+        using var stream = File.OpenRead(path);
+        return Convert.ToHexString(SHA256.HashData(stream));
+    }
+
+    /// <summary>
     /// Everything a desktop Bridge checks before it offers or starts the
     /// switch: the gate first, then the printers it uses.
     /// </summary>

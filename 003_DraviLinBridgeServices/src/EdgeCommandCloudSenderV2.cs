@@ -2,7 +2,6 @@ using System.IO;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
-using DraviLin.Edge.Contracts.Identity;
 using DraviLin.Edge.Contracts.Transport;
 
 namespace DraviLin.Bridge.Services;

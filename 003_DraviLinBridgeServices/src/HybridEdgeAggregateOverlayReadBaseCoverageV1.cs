@@ -1438,7 +1438,7 @@ internal sealed class HybridEdgeAggregateOverlayReadBaseCoverageV1
           ? (long)2
           : 1;
       versions.Add(new HybridEdgeOfflineReadBaseVersionV1(
-          BundleType: "cash-shift",
+          AggregateType: "cash-shift",
           AggregateId: stableId,
           Version: checked(movementCount + lifecycleCount)));
     }

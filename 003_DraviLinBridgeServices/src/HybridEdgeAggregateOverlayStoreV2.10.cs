@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Transport;
-using DraviLin.Edge.Contracts.Visible;
 using DraviLin.PosKernel;
 using DraviLin.PosKernel.EdgeAdapter;
 using Microsoft.Data.Sqlite;
@@ -169,7 +168,7 @@ internal sealed partial class HybridEdgeAggregateOverlayStoreV2
         // Epoch precedence: projection, then the Open entry, then the signed register. For
         // example, projection absent, Open at 4, signed 5 gives 4, which then fails below unless a
         // projection shows catch-up.
-        var historyEpoch = history.Projection?.Balance.RegisterEpoch
+        var historyEpoch = history.LocalCurrent?.Balance.RegisterEpoch
             ?? requiredOpenRegisterEpoch
             ?? signed.Register.RegisterEpoch;
         if (historyEpoch > signed.Register.RegisterEpoch ||
@@ -193,17 +192,17 @@ internal sealed partial class HybridEdgeAggregateOverlayStoreV2
             nodeId,
             currentCash,
             history.Entries,
-            history.Projection,
+            history.LocalCurrent,
             historicalVersion ?? Math.Max(
                 original.Version,
                 Math.Max(
-                    history.Projection?.Balance.CashShiftVersion
+                    history.LocalCurrent?.Balance.CashShiftVersion
                         ?? original.Version,
                     history.Entries.Select(entry =>
                             entry.ResultingAggregateVersion)
                         .DefaultIfEmpty(original.Version)
                         .Max())));
-        if (history.Projection is { } historyProjection)
+        if (history.LocalCurrent is { } historyProjection)
         {
             // Only continuity-sourced movements with a nonzero session need their lifecycle
             // sources confirmed.

@@ -236,8 +236,24 @@ internal sealed partial class HybridEdgeAggregateOverlayStoreV2
         string? canonicalizedCashReadBaseJson = null,
         bool excludeReconciledMoneyOperations = false,
         string? canonicalTableOperationIdsJson = null,
-        string? retiredStockIdsJson = null)
+        string? retiredStockIdsJson = null,
+        bool requireSingleSegment = false,
+        string? operationId = null,
+        bool active = false,
+        bool includeBounded = false,
+        string? parentOperationId = null,
+        bool requireCompleteClaimBundle = false)
     {
+        // operationId and parentOperationId both pin the read to one operation; active keeps
+        // canonicalized rows out, includeBounded lets them in.
+        exactOperationId ??= operationId ?? parentOperationId;
+        includeCanonicalized = !active && (includeCanonicalized || includeBounded);
+        if (requireCompleteClaimBundle)
+        {
+            await RequireCompleteClaimBundlesAsync(connection, transaction, businessId, nodeId,
+                aggregateType, aggregateId, cancellationToken, exactOperationId: exactOperationId)
+                .ConfigureAwait(false);
+        }
         SqliteCommand command = connection.CreateCommand();
         try
         {
@@ -467,7 +483,7 @@ internal sealed partial class HybridEdgeAggregateOverlayStoreV2
                     // effective result backs it. Otherwise the row is skipped, not rejected.
                     if (correctedHistory
                         && !await HasVerifiedTerminalAckResultAsync(connection, transaction,
-                            entry, cancellationToken, requireEffectiveResult: true)
+                            entry, cancellationToken)
                             .ConfigureAwait(false))
                     {
                         continue;
@@ -528,6 +544,9 @@ internal sealed partial class HybridEdgeAggregateOverlayStoreV2
                         cancellationToken).ConfigureAwait(false);
                     RequireOrderedNonOverlapping(entries);
                 }
+                // A single-segment read names one operation, so more than one row is invalid.
+                if (requireSingleSegment && entries.Count > 1)
+                    throw InvalidOverlay();
                 return entries;
             }
             finally

@@ -5,7 +5,6 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using DraviLin.Edge.Contracts.Transport;
-using DraviLin.PosKernel.Authority;
 
 namespace DraviLin.Bridge.Services;
 internal sealed partial class HybridEdgeAggregateOverlayStoreV2

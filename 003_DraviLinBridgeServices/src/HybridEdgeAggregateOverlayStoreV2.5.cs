@@ -5,9 +5,6 @@ using System.Security.Cryptography;
 using System.Text;
 using DraviLin.Bridge.Services;
 using DraviLin.Edge.Contracts.Bundles;
-using DraviLin.Edge.Contracts.HybridEdge;
-using DraviLin.Edge.Contracts.Internal;
-using DraviLin.Edge.Contracts.PointOfSale;
 using DraviLin.Edge.Contracts.Transport;
 using Microsoft.Data.Sqlite;
 

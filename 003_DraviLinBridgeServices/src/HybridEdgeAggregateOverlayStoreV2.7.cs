@@ -428,7 +428,7 @@ internal sealed partial class HybridEdgeAggregateOverlayStoreV2
                     HybridEdgeTypedPosCommandV2>.Key(
                 scope,
                 entry.OperationId,
-                evidence.Canonical);
+                evidence.Item1);
         // A cache hit skips decryption entirely, so the cache scope and the fingerprint carry the
         // whole burden of detecting a changed row.
         if (_verifiedProtectedCommands.TryGet(

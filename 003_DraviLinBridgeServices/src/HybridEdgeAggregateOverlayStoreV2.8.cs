@@ -4,7 +4,6 @@ using System.Data.Common;
 using System.Security.Cryptography;
 using System.Text.Json;
 using DraviLin.Edge.Contracts.Bundles;
-using DraviLin.Edge.Contracts.Http;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.PosKernel;
 using Microsoft.Data.Sqlite;

@@ -17,24 +17,25 @@ internal sealed partial class HybridEdgeAggregateOverlayStoreV2
     /// retired-stock exclusions are resolved first because both the scope query and the per-scope
     /// row reads take their id lists as parameters. The result is in replay order.
     /// </summary>
-    public async Task<IReadOnlyList<HybridEdgeAggregateOverlayEntryV2>> GetProjectionEntriesAsync(
+    internal async Task<IReadOnlyList<HybridEdgeAggregateOverlayEntryV2>> ReadActiveProjectionEntriesInTransactionAsync(
         SqliteConnection connection,
         SqliteTransaction transaction,
         int businessId,
         string nodeId,
-        string orderProjectionId,
-        bool inventoryEvidenceOnly,
-        bool includeInventoryStock,
-        DateTimeOffset? canonicalInventoryReadBaseUtc,
-        bool includeCanonicalInventoryPredecessors,
-        IReadOnlyList<string> replayedCanonicalTableOperationIds,
-        IReadOnlyList<HybridEdgeOfflineReadBaseVersionV1> canonicalTableReadBaseVersions,
-        IReadOnlyList<HybridEdgeOfflineReadBaseVersionV1> canonicalCustomerReadBaseVersions,
-        IReadOnlyList<HybridEdgeOfflineReadBaseVersionV1> canonicalCashReadBaseVersions,
-        bool includeCanonicalCashMovements,
-        HybridEdgeRetiredStockExclusionV1 retiredStockExclusion,
         CancellationToken cancellationToken,
-        HybridEdgeSettledExclusionWindowV1 settledExclusion = null)
+        IReadOnlyList<HybridEdgeOfflineReadBaseVersionV1>? canonicalCustomerReadBaseVersions = null,
+        bool includeCanonicalCashMovements = false,
+        bool inventoryEvidenceOnly = false,
+        bool includeInventoryStock = false,
+        DateTimeOffset? canonicalInventoryReadBaseUtc = null,
+        string? orderProjectionId = null,
+        bool includeCanonicalInventoryPredecessors = false,
+        IReadOnlyList<HybridEdgeOfflineReadBaseVersionV1>? canonicalCashReadBaseVersions = null,
+        IReadOnlyList<HybridEdgeOfflineReadBaseVersionV1>? canonicalTableReadBaseVersions = null,
+        ICollection<string>? replayedCanonicalTableOperationIds = null,
+        IReadOnlyDictionary<string, long>? tableKnownVersions = null,
+        HybridEdgeSettledExclusionV1? settledExclusion = null,
+        HybridEdgeRetiredStockExclusionV1? retiredStockExclusion = null)
     {
         ArgumentNullException.ThrowIfNull(connection);
         ArgumentNullException.ThrowIfNull(transaction);
@@ -66,7 +67,7 @@ internal sealed partial class HybridEdgeAggregateOverlayStoreV2
         // Starts empty so the per-scope RemoveAll has a set to test even when no settled exclusion
         // was given.
         IReadOnlySet<string> settledIds = new HashSet<string>(StringComparer.Ordinal);
-        string settledIdsJson = null;
+        string? settledIdsJson = null;
         if (settledExclusion is not null)
         {
             // A settled window built for an inventory-only read cannot be applied to a full read
@@ -93,7 +94,7 @@ internal sealed partial class HybridEdgeAggregateOverlayStoreV2
         }
 
         (string LineScopesJson, string ItemScopesJson, string PurchaseScopesJson)? retiredScopes = null;
-        string retiredStockIdsJson = null;
+        string? retiredStockIdsJson = null;
         // Retired-stock exclusion is skipped when predecessors are requested but no
         // retired-history query is available.
         if (retiredStockExclusion is not null && _database.RetiredStockLines.IsActive
@@ -141,7 +142,7 @@ internal sealed partial class HybridEdgeAggregateOverlayStoreV2
             : JsonSerializer.Serialize(
                 canonicalTableReadBaseVersions.Where(static value => value.AggregateType == "table")
                 .Select(static value => new { AppTableId = value.AggregateId, BaseVersion = value.Version, BaseUpdatedAtUtc = value.AggregateUpdatedAtUtc }));
-        string replayedCanonicalTableOperationIdsJson = null;
+        string? replayedCanonicalTableOperationIdsJson = null;
         if (replayedCanonicalTableIdsJson is not null)
         {
             replayedCanonicalTableOperationIdsJson = await ReadCanonicalTableReplayOperationIdsAsync(
@@ -151,6 +152,7 @@ internal sealed partial class HybridEdgeAggregateOverlayStoreV2
                 nodeId,
                 replayedCanonicalTableIdsJson,
                 replayedCanonicalTableOperationIds,
+                tableKnownVersions,
                 cancellationToken).ConfigureAwait(false);
         }
 
@@ -165,7 +167,7 @@ internal sealed partial class HybridEdgeAggregateOverlayStoreV2
                 orderProjectionId is not null, canonicalizedCashReadBaseJson is not null,
                 replayedCanonicalTableOperationIdsJson is not null,
                 settledIdsJson is null ? SettledScopeExclusion.None
-                    : inventoryEvidenceOnly ? SettledScopeExclusion.InventoryOnly : SettledScopeExclusion.Unrestricted,
+                    : inventoryEvidenceOnly ? SettledScopeExclusion.InventoryLines : SettledScopeExclusion.WholeOperations,
                 retiredScopes.HasValue);
             if (settledIdsJson is not null)
             {
@@ -234,7 +236,7 @@ internal sealed partial class HybridEdgeAggregateOverlayStoreV2
                 scope.AggregateType,
                 scope.AggregateId,
                 cancellationToken,
-                includeInventory: includeCanonicalInventoryPredecessors
+                includeCanonicalized: includeCanonicalInventoryPredecessors
                     || (includeCanonicalCashMovements
                         && string.Equals(scope.AggregateType, "cash-shift", StringComparison.Ordinal))
                     || (replayedCanonicalTableOperationIdsJson is not null
@@ -243,21 +245,21 @@ internal sealed partial class HybridEdgeAggregateOverlayStoreV2
                         && string.Equals(scope.AggregateType, "customer", StringComparison.Ordinal)),
                 null,
                 null,
-                requireCustomerReadBase: canonicalizedCustomerReadBaseJson,
+                canonicalizedCustomerReadBaseJson: canonicalizedCustomerReadBaseJson,
                 null,
-                requireCashReadBase: includeCanonicalCashMovements && scope.AggregateType == "cash-shift",
+                canonicalizedCashMovementsOnly: includeCanonicalCashMovements && scope.AggregateType == "cash-shift",
                 null,
-                requireCompleteSummaryRowMigration: false,
-                includeInventoryPredecessors: includeCanonicalInventoryPredecessors,
+                includeCorrectedOrderHistory: false,
+                canonicalizedInventoryPredecessorsOnly: includeCanonicalInventoryPredecessors,
                 null,
-                scope.AggregateType == "inventory-item",
+                includeCorrectedStockHistory: scope.AggregateType == "inventory-item",
                 canonicalInventoryReadBaseUtc: canonicalInventoryReadBaseUtc,
                 orderProjectionId: orderProjectionId,
                 canonicalInventoryOperationIdsJson: canonicalInventoryOperationIdsJson,
-                includeCurrentRetiredStockMarkers: true,
-                requireCurrentCashLiveWorkflowState: includeCanonicalCashMovements && scope.AggregateType == "cash-shift",
-                requireCashShiftOpenBase: scope.AggregateType == "cash-shift" ? canonicalizedCashReadBaseJson : null,
-                applySelectorScopeFilters: false,
+                attachDisjointTerminalAcks: true,
+                includeCorrectedCashLifecycleHistory: includeCanonicalCashMovements && scope.AggregateType == "cash-shift",
+                canonicalizedCashReadBaseJson: scope.AggregateType == "cash-shift" ? canonicalizedCashReadBaseJson : null,
+                excludeReconciledMoneyOperations: false,
                 canonicalTableOperationIdsJson: scope.AggregateType == "table" ? replayedCanonicalTableOperationIdsJson : null,
                 retiredStockIdsJson: retiredStockIdsJson).ConfigureAwait(false));
             if (settledIdsJson is not null)
@@ -305,7 +307,7 @@ WHERE +o.business_id = $businessId AND +o.node_id = $nodeId AND +o.state = 'acti
             if (inventoryEvidenceOnly)
             {
                 // Evidence-only reads keep just the maximum, so they do not need the whole ledger.
-                settledExclusion.DroppedMaximumLocalSequence = await ReadSettledInventoryMaximumLocalSequenceAsync(
+                settledExclusion!.DroppedMaximumLocalSequence = await ReadSettledInventoryMaximumLocalSequenceAsync(
                     connection, transaction, businessId, nodeId, settledIdsJson, cancellationToken)
                     .ConfigureAwait(false);
             }
@@ -313,7 +315,7 @@ WHERE +o.business_id = $businessId AND +o.node_id = $nodeId AND +o.state = 'acti
             {
                 // Full reads append the membership of the settled operations that were dropped.
                 // Evidence-only reads get only the maximum sequence.
-                settledExclusion.Membership.AddRange(await ReadSettledMembershipAsync(
+                settledExclusion!.Membership.AddRange(await ReadSettledMembershipAsync(
                     connection, transaction, businessId, nodeId, settledIdsJson, cancellationToken)
                     .ConfigureAwait(false));
             }

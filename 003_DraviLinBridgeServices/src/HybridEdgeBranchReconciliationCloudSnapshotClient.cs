@@ -71,7 +71,7 @@ internal sealed class HybridEdgeBranchReconciliationCloudSnapshotClient
         CancellationToken cancellationToken)
     {
         // An unusable configured API URL denies the request before any network call is made.
-        if (!TryCreateEndpoint(configurationService.LoadApiUrl(), out Uri endpoint)) return Denied("reconciliation_cloud_snapshot_client_unavailable");
+        if (!TryCreateEndpoint(configurationService.GetConfiguration().ApiUrl, out Uri endpoint)) return Denied("reconciliation_cloud_snapshot_client_unavailable");
         using CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         // The token is linked, so caller cancellation still applies on top of the five-minute
         // limit.
@@ -155,7 +155,7 @@ internal sealed class HybridEdgeBranchReconciliationCloudSnapshotClient
         // id, a non-empty user id, and a session id that is either absent or non-empty.
         if (expected.BundleModuleVersion > 0 && !HasExactAuthorizationShape(acquisition))
             return PinnedDenied("reconciliation_snapshot_principal_invalid");
-        if (!TryCreatePinnedBundleEndpoint(configurationService.LoadApiUrl(),
+        if (!TryCreatePinnedBundleEndpoint(configurationService.GetConfiguration().ApiUrl,
             descriptor.SnapshotId, expected.BundleType, out Uri endpoint))
             return PinnedDenied("reconciliation_pinned_bundle_client_unavailable");
         using CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);

@@ -46,7 +46,7 @@ internal static class HybridEdgeCommandJournalCurrentProtectedPinOrdinalMigratio
     /// catches that case.
     /// </summary>
     internal static readonly string CurrentTableSql =
-        HybridEdgeCommandJournalCurrentProtectedPinMigration.CurrentTableSql.Replace(
+        HybridEdgeCommandJournalV2CashPaymentReversalFenceMigration.ProtectedPinsTableSql.Replace(
             "CHECK (pin_ordinal = 4)",
             "CHECK (pin_ordinal BETWEEN 0 AND 15)",
             StringComparison.Ordinal);
@@ -426,7 +426,7 @@ internal static class HybridEdgeCommandJournalCurrentProtectedPinOrdinalMigratio
         if (sql is null ||
             (!SqlEquals(
                 sql,
-                HybridEdgeCommandJournalCurrentProtectedPinMigration.DeleteGuardSql) &&
+                HybridEdgeCommandJournalV2CashPaymentReversalFenceMigration.ProtectedPinsDeleteGuardTriggerSql) &&
              !HybridEdgeBridgeOperationRetentionSchema
                  .IsCompatibleCommandJournalV2RetentionDeleteGuard(
                      DeleteGuardTriggerName,

@@ -125,7 +125,7 @@ internal static class HybridEdgeCommandJournalV2OrderCreateContractV2FenceMigrat
                         ? TableMoveFloorV3FenceDescriptors
                         : CurrentFenceDescriptors,
                     cancellationToken,
-                    ownsTransaction: false)
+                    allowLocalCurrentSource: false)
                 .ConfigureAwait(false);
 
             await using var marker = connection.CreateCommand();

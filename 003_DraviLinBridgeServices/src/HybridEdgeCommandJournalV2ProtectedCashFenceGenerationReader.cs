@@ -220,8 +220,8 @@ internal sealed class HybridEdgeCommandJournalV2ProtectedCashFenceGenerationRead
                 ? checked((int)branchId)
                 : null,
             nodeId: command.NodeId,
-            deviceId: command.DeviceId,
-            cloudBridgeDeviceId: binding.CloudBridgeDeviceId,
+            localDeviceId: command.DeviceId,
+            cloudDeviceId: binding.CloudBridgeDeviceId,
             bridgeTokenId: binding.BridgeTokenId,
             userId,
             command.UserScopeSha256,

@@ -242,7 +242,7 @@ internal static class HybridEdgeCommandJournalV2ProtectedTerminalAckReader
                 HybridEdgeVerifiedEvidenceReadCache<HybridEdgeVerifiedCommandDispatchResponseV2>.CreateScope(
                     reader.GetInt32(1), reader.GetString(2), reader.GetString(5), reader.GetString(6)),
                 reader.GetString(0),
-                fingerprint.Digest);
+                fingerprint.Sha256);
             // A cached result is returned only while the row's stored signing key is still a
             // retained trusted key. A key that drops out of that set forces the row through full
             // verification again.
@@ -253,7 +253,7 @@ internal static class HybridEdgeCommandJournalV2ProtectedTerminalAckReader
             try
             {
                 var verified = VerifyRowCore(reader, responseVerifier, protector, allowLegacyJournalBody);
-                cache.Remember(key, verified, fingerprint.Length);
+                cache.Remember(key, verified, fingerprint.Bytes);
                 return verified;
             }
             finally

@@ -31,7 +31,7 @@ internal sealed record HybridEdgeCommandJournalV2ProtectionContext(
 /// </summary>
 internal sealed class HybridEdgeCommandJournalV2ProtectionException : CryptographicException
 {
-    internal HybridEdgeCommandJournalV2ProtectionException(string message, Exception innerException)
+    internal HybridEdgeCommandJournalV2ProtectionException(string message, Exception? innerException = null)
         : base(message, innerException)
     {
     }
@@ -56,6 +56,65 @@ internal sealed class HybridEdgeCommandJournalV2Protector : IHybridEdgeCommandJo
     public string KeyId
     {
         get { return ProductionKeyId; }
+    }
+
+    /// <summary>
+    /// DPAPI (current user) with entropy bound to the command identity, so a blob decrypts only
+    /// under the exact context it was written for.
+    /// </summary>
+    public byte[] Protect(ReadOnlySpan<byte> plaintext, HybridEdgeCommandJournalV2ProtectionContext context)
+    {
+        if (plaintext.IsEmpty || plaintext.Length > MaximumProtectedBytes)
+        {
+            throw CreateProtectionException();
+        }
+        return Transform(plaintext, context, protect: true);
+    }
+
+    public byte[] Unprotect(ReadOnlySpan<byte> protectedValue, HybridEdgeCommandJournalV2ProtectionContext context)
+    {
+        if (protectedValue.IsEmpty || protectedValue.Length > MaximumProtectedBytes)
+        {
+            throw CreateProtectionException();
+        }
+        return Transform(protectedValue, context, protect: false);
+    }
+
+    private static byte[] Transform(
+        ReadOnlySpan<byte> input,
+        HybridEdgeCommandJournalV2ProtectionContext context,
+        bool protect)
+    {
+        byte[] entropy = CreateEntropy(context);
+        byte[] copy = input.ToArray();
+        try
+        {
+            // Outside Windows there is no DPAPI; the file-key stand-in seals with the same entropy.
+            byte[] output = OperatingSystem.IsWindows()
+                ? protect
+                    ? ProtectedData.Protect(copy, entropy, DataProtectionScope.CurrentUser)
+                    : ProtectedData.Unprotect(copy, entropy, DataProtectionScope.CurrentUser)
+                : protect
+                    ? BridgeFileKeySecretProtector.Instance.Protect(copy, entropy)
+                    : BridgeFileKeySecretProtector.Instance.Unprotect(copy, entropy);
+            if (output.Length == 0 || output.Length > MaximumProtectedBytes)
+            {
+                CryptographicOperations.ZeroMemory(output);
+                throw CreateProtectionException();
+            }
+            return output;
+        }
+        catch (Exception exception) when (
+            exception is CryptographicException and not HybridEdgeCommandJournalV2ProtectionException
+            or PlatformNotSupportedException)
+        {
+            throw CreateProtectionException(exception);
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(copy);
+            CryptographicOperations.ZeroMemory(entropy);
+        }
     }
 
     private static byte[] CreateEntropy(HybridEdgeCommandJournalV2ProtectionContext context)

@@ -9,15 +9,8 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using DraviLin.Application.Abstractions;
-using DraviLin.Domain.Business;
-using DraviLin.Domain.Cash;
-using DraviLin.Domain.Permissions;
-using DraviLin.Domain.Tables;
-using DraviLin.Domain.Time;
 using DraviLin.Edge.Contracts;
 using DraviLin.Edge.Contracts.Transport;
-using DraviLin.Edge.Contracts.V2;
 using Microsoft.Data.Sqlite;
 using Serilog;
 

@@ -7,7 +7,6 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using DraviLin.Edge.Contracts.Activation;
 using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Transport;
 using Microsoft.Data.Sqlite;

@@ -475,12 +475,12 @@ WHERE operation_id = $operationId
     {
         try
         {
-            if (await TryRequeueVerifiedStockAdmissionAsync(cancellationToken, false))
+            if (await TryRequeueVerifiedStockAdmissionAsync(null, false, cancellationToken))
             {
                 return true;
             }
 
-            if (await TryRequeueTechnicalRejectionAsync(cancellationToken))
+            if (await TryReconcileProvableTechnicalRejectionToPendingAsync(cancellationToken))
             {
                 return true;
             }

@@ -11,10 +11,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Linq;
 using Microsoft.Data.Sqlite;
-using DraviLin.Edge.Contracts.MasterData;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.PosKernel;
-using DraviLin.Shared.MasterData.Outbox;
 using Polly;
 using Serilog;
 

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Security.Cryptography;
 using DraviLin.Edge.Contracts.Transport;
-using DraviLin.PosKernel.Contracts;
 
 namespace DraviLin.Bridge.Services;
 
@@ -301,7 +300,7 @@ internal sealed partial class HybridEdgeCommandJournalV2Store : IHybridEdgeComma
         var expectedPermissions = HybridEdgeRequiredUserPermissionsV2.RequireExact(
             command.Descriptor,
             binding.RequiredUserPermissions,
-            rejectUnknownCommandType: false);
+            allowDescriptorDefault: false);
         if (!string.Equals(
             HybridEdgeRequiredUserPermissionsV2.ComputeSha256(expectedPermissions),
             binding.RequiredUserPermissionsSha256,

@@ -15,14 +15,8 @@ using Microsoft.Data.Sqlite;
 using Serilog;
 using DraviLin.PosKernel;
 using DraviLin.Edge.Contracts.Bundles;
-using DraviLin.Edge.Contracts.Codecs;
 using DraviLin.Edge.Contracts.Commands;
-using DraviLin.PosKernel.V2;
 using DraviLin.Edge.Contracts.Transport;
-using DraviLin.EdgeAdapter;
-using DraviLin.EdgeAdapter.Migrations.Sqlite;
-using DraviLin.EdgeAdapter.Queries;
-using DraviLin.EdgeAdapter.Transport;
 using DraviLin.Shared.Models;
 #pragma warning disable CS0612, CS0618
 #pragma warning disable CA2252

@@ -1,7 +1,6 @@
 using System.Data;
 using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
-using DraviLin.Shared.Payment;
 
 namespace DraviLin.Bridge.Services;
 

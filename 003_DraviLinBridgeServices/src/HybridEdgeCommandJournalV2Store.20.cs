@@ -21,7 +21,21 @@ internal sealed partial class HybridEdgeCommandJournalV2Store : IHybridEdgeComma
     /// should be replaced together; updating only one would leave the fence pointing at two
     /// different commands.
     /// </summary>
-    private sealed record AggregateFence(string LatestOperationId, long LatestLocalSequence, long LatestExpectedAggregateVersion);
+    private sealed partial record AggregateFence(string LatestOperationId, long LatestLocalSequence, long LatestExpectedAggregateVersion);
+
+    /// <summary>
+    /// The remote-presence evidence a fence may carry for its latest operation. The fence table
+    /// keeps none of it, so a fence read from SQLite leaves all four unset and any check that
+    /// needs them fails closed.
+    /// </summary>
+    private sealed partial record AggregateFence
+    {
+        internal string OperationId => LatestOperationId;
+        internal long? RemotePresenceAuthorityEpoch { get; init; }
+        internal string? RemotePresenceAuthorityDigest { get; init; }
+        internal string? RemotePresenceBranchDeviceLeaseId { get; init; }
+        internal string? RemotePresenceBranchLeaseProofSha256 { get; init; }
+    }
 
     /// <summary>
     /// The predecessor a stored row was journaled behind. Sequence and version are filled by

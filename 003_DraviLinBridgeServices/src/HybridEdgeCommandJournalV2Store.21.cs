@@ -3,8 +3,6 @@ using System.Data;
 using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using System.Text.Json;
-using DraviLin.Edge.Contracts.ClosedCamelCaseEnums;
-using DraviLin.PosKernel.Contracts;
 using Microsoft.Data.Sqlite;
 
 namespace DraviLin.Bridge.Services;

@@ -5,7 +5,6 @@ using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Channels;
-using DraviLin.Shared.Protocol;
 using Microsoft.Data.Sqlite;
 using Serilog;
 using SqlCommand = Microsoft.Data.Sqlite.SqliteCommand;

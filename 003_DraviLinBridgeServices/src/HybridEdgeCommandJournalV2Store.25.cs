@@ -5,7 +5,6 @@ using Serilog;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
-using DraviLin.PosKernel.Events;
 using DraviLin.PosKernel.Printing;
 
 namespace DraviLin.Bridge.Services;
@@ -65,7 +64,7 @@ internal sealed partial class HybridEdgeCommandJournalV2Store :
         journalClock.Mark("single-flight-acquire");
         try
         {
-            return await AppendVerifiedAsync(request, cancellationToken).ConfigureAwait(false);
+            return await AppendOnceAsync(request, cancellationToken).ConfigureAwait(false);
         }
         finally
         {

@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using DraviLin.Edge.Contracts;
 using DraviLin.Edge.Contracts.Transport;
-using HybridSimulator = DraviLin.PosKernel.EdgeAdapter.HybridEdgeOfflineSimulatorAuthorityV1;
 using Microsoft.Data.Sqlite;
 using HybridEdgeTransport = DraviLin.Edge.Contracts.Transport;
 

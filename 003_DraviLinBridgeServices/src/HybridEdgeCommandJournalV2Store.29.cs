@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json;
 using DraviLin.Edge.Contracts.Commands;
-using DraviLin.Edge.Contracts.OfflineAuthority;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.PosKernel.EdgeAdapter;
 using Microsoft.Data.Sqlite;
@@ -29,7 +28,7 @@ internal sealed partial class HybridEdgeCommandJournalV2Store
         var canonicalPayload = request.Command.GetCanonicalPayloadJsonUtf8();
         // This hash is computed from the request envelope before any database access. At line 129
         // it is compared against the stored identity migration.
-        byte[] expectedOperationalEnvelopeSha256 =
+        string expectedOperationalEnvelopeSha256 =
             HybridEdgeOperationalCommandIdentityMigrationV1.ComputeEnvelopeSha256(
                 request.OperationalEnvelope
             );

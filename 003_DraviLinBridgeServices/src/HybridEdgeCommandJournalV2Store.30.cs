@@ -3,8 +3,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using DraviLin.Edge.Contracts.Commands;
 using DraviLin.Edge.Contracts.Transport;
-using DraviLin.Edge.Contracts.V2;
-using DraviLin.PosKernel.Enums;
 using Microsoft.Data.Sqlite;
 
 namespace DraviLin.Bridge.Services;
@@ -75,8 +73,6 @@ internal sealed partial class HybridEdgeCommandJournalV2Store : IHybridEdgeComma
                     operationalEnvelope.OperationId,
                     operationalEnvelope.IdempotencyKey,
                     cancellationToken).ConfigureAwait(false);
-                // writerPreflightOwned: true tells the callee that this method already holds the
-                // writer lease and the transaction.
                 HybridEdgeCommandJournalV2AppendResult replay =
                     await TryResolveOperationalEnvelopeReplayAsync(
                         connection,
@@ -84,7 +80,7 @@ internal sealed partial class HybridEdgeCommandJournalV2Store : IHybridEdgeComma
                         liveBindings,
                         operationalEnvelope,
                         cancellationToken,
-                        writerPreflightOwned: true).ConfigureAwait(false);
+                        requireExactCurrentAuthority: false).ConfigureAwait(false);
                 if (replay is not null)
                 {
                     return replay;

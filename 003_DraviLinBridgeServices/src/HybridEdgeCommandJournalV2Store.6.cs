@@ -7,7 +7,6 @@ using System.Text.Json;
 using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Commands;
 using DraviLin.Edge.Contracts.Operations;
-using DraviLin.Edge.Contracts.Secrets;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.PosKernel;
 using Microsoft.Data.Sqlite;

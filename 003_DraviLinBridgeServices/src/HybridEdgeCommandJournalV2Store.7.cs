@@ -8,8 +8,6 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using DraviLin.Edge.Contracts.Commands;
-using DraviLin.Edge.Contracts.Invariants;
-using DraviLin.Edge.Contracts.Registry;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.Shared;
 using DraviLin.PosKernel;
@@ -268,17 +266,17 @@ DROP TRIGGER IF EXISTS {triggerName};
             // row and let the contract validator authenticate the terminal ACK
             // against the exact captured request.
             var claim = new HybridEdgeLocalCurrentPaymentDispatchClaimV1(
-                operationId: reader.GetString(0), pathId: reader.GetString(1),
-                orderStableSyncId: reader.GetString(7),
-                expectedOrderRevision: reader.GetInt64(8),
-                businessId: businessId, nodeId: nodeId,
-                deviceId: deviceId, userId: userId, roleVersion: roleVersion,
-                sourceOwnerId: reader.GetString(25),
-                sourceOwnerFence: reader.GetInt64(26),
-                sourceProcessorId: reader.GetString(17),
-                canonicalPaymentJsonUtf8: canonicalPaymentJsonUtf8,
-                orderSyncId: string.Empty, branchId: string.Empty,
-                userSyncId: string.Empty, canonicalLocalResultJsonUtf8:
+                reader.GetString(0), reader.GetString(1),
+                reader.GetString(7),
+                reader.GetInt64(8),
+                businessId, nodeId,
+                deviceId, userId, roleVersion,
+                reader.GetString(25),
+                reader.GetInt64(26),
+                reader.GetString(17),
+                canonicalPaymentJsonUtf8,
+                string.Empty, string.Empty,
+                string.Empty,
                     canonicalResultJsonUtf8);
             ValidateLocalCurrentOperationalAck(claim,
                 reader.GetString(11), reader.GetString(23),

@@ -6,10 +6,8 @@ using System.Text;
 using System.Text.Json;
 using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Commands;
-using DraviLin.Edge.Contracts.Tenancy;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.PosKernel;
-using DraviLin.Edge.Contracts.Ordering;
 using CryptographicOperations = System.Security.Cryptography.CryptographicOperations;
 
 namespace DraviLin.Bridge.Services;
@@ -293,26 +291,6 @@ WHERE posted.operation_id=$operationId
         // quarantine that was rolled back.
         PublishCommitted(quarantineStatusEvent);
         return result;
-    }
-
-    internal async Task<HybridEdgeCommandJournalV2AppendResult?>
-        ResolveAcceptedCashShiftLifecycleReplayAsync(
-            HybridEdgeOperationalCommandEnvelope operationalEnvelope,
-            CancellationToken cancellationToken = default)
-    {
-        if (!IsCashShiftLifecycleOperationalEnvelope(operationalEnvelope))
-        {
-            return null;
-        }
-        await using var connection = await OpenWriteConnectionAsync(cancellationToken).ConfigureAwait(false);
-        await EnsureSchemaAsync(connection, cancellationToken).ConfigureAwait(false);
-        await using var transaction = (SqliteTransaction)await connection
-            .BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
-        // An empty binding list is passed, so this returns null without touching the transaction,
-        // which is then disposed.
-        return await TryResolveOperationalEnvelopeReplayAsync(connection, transaction,
-                [], operationalEnvelope, cancellationToken)
-            .ConfigureAwait(false);
     }
 
     private static bool IsPaymentRefundOperationalEnvelope(

@@ -54,7 +54,7 @@ internal sealed partial class HybridEdgeCommandJournalV2Store
                 transaction,
                 nowText,
                 cancellationToken,
-                immediateAttempts: true).ConfigureAwait(false);
+                releaseAll: true).ConfigureAwait(false);
 
             IReadOnlyList<LocalNodeDurableEventWriteResult> paymentEvents =
                 Array.Empty<LocalNodeDurableEventWriteResult>();
@@ -68,7 +68,7 @@ internal sealed partial class HybridEdgeCommandJournalV2Store
                     transaction,
                     nowText,
                     cancellationToken,
-                    immediateAttempts: true).ConfigureAwait(false);
+                    releaseAll: true).ConfigureAwait(false);
             }
 
             // Events are published only after commit, so subscribers never see a release that was
@@ -389,7 +389,7 @@ internal sealed partial class HybridEdgeCommandJournalV2Store
             var envelope = HybridEdgeCommandDispatchEnvelopeV2.Create(
                 attemptId: attemptId,
                 attemptNonce: attemptNonce,
-                receiptId: stored.ReceiptId,
+                localReceiptId: stored.ReceiptId,
                 localSequence: stored.LocalSequence,
                 command: command,
                 commandSha256: stored.CommandSha256,
@@ -402,7 +402,7 @@ internal sealed partial class HybridEdgeCommandJournalV2Store
                 branchAuthority: new HybridEdgeCommandBranchAuthorityBindingV1(
                     stored.BranchAuthorityEpoch,
                     stored.BranchAuthorityDigestSha256),
-                printEvidenceCanonicalJson: printEvidenceJson);
+                operationBoundPrintEvidenceJson: printEvidenceJson);
 
             try
             {

@@ -615,8 +615,8 @@ internal sealed partial class HybridEdgeCommandJournalV2Store
                     connection,
                     transaction,
                     nowText,
-                    excludedOperationId: null,
-                    sourceLocalSequenceFilter: null,
+                    null,
+                    null,
                     cancellationToken)
                 .ConfigureAwait(false);
             // An empty pass still commits, so expired claims are released and their status events

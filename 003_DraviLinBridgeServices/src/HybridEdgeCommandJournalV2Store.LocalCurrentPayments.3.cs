@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Security.Cryptography;
 using DraviLin.PosKernel;
-using DraviLin.PosKernel.EdgeAdapter.State;
 using Microsoft.Data.Sqlite;
 
 namespace DraviLin.Bridge.Services;

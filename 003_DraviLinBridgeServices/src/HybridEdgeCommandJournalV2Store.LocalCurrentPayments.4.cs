@@ -4,7 +4,6 @@ using System.Data;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
-using DraviLin.Edge.Contracts.Actions;
 using DraviLin.Edge.Contracts.Transport;
 
 namespace DraviLin.Bridge.Services;

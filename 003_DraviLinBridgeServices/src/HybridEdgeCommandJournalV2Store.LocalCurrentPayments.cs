@@ -226,7 +226,7 @@ internal sealed partial class HybridEdgeCommandJournalV2Store
                 request.ExpectedOrderRevision,
                 receiptId,
                 localSequence,
-                nested: false);
+                IsExactDuplicate: false);
             // The caller's side effect runs on the same connection and transaction, so a failure
             // here rolls back the journal, status event and fence together.
             await request.TransactionalSideEffect

@@ -6,10 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using App.Protocol;
-using DraviLin.Bridge.Commands;
 using DraviLin.Edge.Contracts.Transport;
-using DraviLin.PosKernel.Protocol;
 using Microsoft.Data.Sqlite;
 
 namespace DraviLin.Bridge.Services;
@@ -71,7 +68,8 @@ internal sealed partial class HybridEdgeCommandJournalV2Store
                         liveRequiredPermissions)
                     : new HybridEdgeCommandJournalV2OperationalIdentityStoredSnapshot(
                         HybridEdgeCommandJournalV2OperationalIdentityResultKind.IdentityConflict,
-                        requiredPermissions: liveRequiredPermissions);
+                        null,
+                        liveRequiredPermissions);
             }
 
             var compactCandidates = await ReadCompactOperationalIdentityCandidatesAsync(
@@ -98,7 +96,8 @@ internal sealed partial class HybridEdgeCommandJournalV2Store
                     requiredPermissions)
                 : new HybridEdgeCommandJournalV2OperationalIdentityStoredSnapshot(
                     HybridEdgeCommandJournalV2OperationalIdentityResultKind.IdentityConflict,
-                    requiredPermissions: requiredPermissions);
+                    null,
+                    requiredPermissions);
         }
         finally
         {
@@ -218,19 +217,19 @@ ORDER BY journal.local_sequence;
             candidates.Add(new OperationalIdentityCandidate(
                 OperationId: reader.GetString(0),
                 IdempotencyKey: reader.GetString(1),
-                OperationalEnvelopeSha256: reader.IsDBNull(2)
+                EnvelopeSha256: reader.IsDBNull(2)
                     ? null
                     : reader.GetString(2),
-                IdentityBusinessId: reader.IsDBNull(3)
+                BoundBusinessId: reader.IsDBNull(3)
                     ? null
                     : reader.GetInt32(3),
-                IdentityNodeId: reader.IsDBNull(4)
+                BoundNodeId: reader.IsDBNull(4)
                     ? null
                     : reader.GetString(4),
-                IdentityReceiptId: reader.IsDBNull(5)
+                BoundReceiptId: reader.IsDBNull(5)
                     ? null
                     : reader.GetString(5),
-                IdentityLocalSequence: reader.IsDBNull(6)
+                BoundLocalSequence: reader.IsDBNull(6)
                     ? null
                     : reader.GetInt64(6),
                 Summary: new HybridEdgeCommandJournalV2OperationalIdentitySummary(
@@ -364,19 +363,19 @@ ORDER BY receipt.local_sequence;
             candidates.Add(new OperationalIdentityCandidate(
                 OperationId: reader.GetString(0),
                 IdempotencyKey: reader.GetString(1),
-                OperationalEnvelopeSha256: reader.IsDBNull(2)
+                EnvelopeSha256: reader.IsDBNull(2)
                     ? null
                     : reader.GetString(2),
-                IdentityBusinessId: reader.IsDBNull(3)
+                BoundBusinessId: reader.IsDBNull(3)
                     ? null
                     : reader.GetInt32(3),
-                IdentityNodeId: reader.IsDBNull(4)
+                BoundNodeId: reader.IsDBNull(4)
                     ? null
                     : reader.GetString(4),
-                IdentityReceiptId: reader.IsDBNull(5)
+                BoundReceiptId: reader.IsDBNull(5)
                     ? null
                     : reader.GetString(5),
-                IdentityLocalSequence: reader.IsDBNull(6)
+                BoundLocalSequence: reader.IsDBNull(6)
                     ? null
                     : reader.GetInt64(6),
                 Summary: new HybridEdgeCommandJournalV2OperationalIdentitySummary(

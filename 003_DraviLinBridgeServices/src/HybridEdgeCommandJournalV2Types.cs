@@ -94,6 +94,6 @@ internal sealed record HybridEdgeCommandJournalV2AppendRequest(
 /// <summary>Durable outcome of one V2 journal append transaction.</summary>
 internal sealed record HybridEdgeCommandJournalV2AppendResult(
     HybridEdgeCommandJournalV2AppendOutcome Outcome,
-    string? ReceiptId,
-    long? LocalSequence,
+    string? ReceiptId = null,
+    long? LocalSequence = null,
     string? DeterministicResultHash = null);

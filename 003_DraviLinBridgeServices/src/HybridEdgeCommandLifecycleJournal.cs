@@ -38,13 +38,6 @@ internal sealed record HybridEdgeCommandJournalV2OperationalIdentitySummary(
     string? CloudReceiptId = null,
     string? ServerWatermark = null);
 
-internal enum HybridEdgeCommandJournalV2OperationalIdentityResultKind
-{
-    Found,
-    NotObserved,
-    IdentityConflict
-}
-
 /// <summary>
 /// Summary is non-null only for Found; both other kinds carry null, so callers check Kind before
 /// reading Summary.

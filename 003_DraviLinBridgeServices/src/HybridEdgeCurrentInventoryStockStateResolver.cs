@@ -140,8 +140,8 @@ internal sealed class HybridEdgeCurrentInventoryStockStateResolver
                 "inventory-item",
                 command.AggregateId,
                 cancellationToken,
-                includeBlockedImpacts: true,
-                includeBlockedProjections: true,
+                includeCanonicalized: true,
+                includeCorrectedStockHistory: true,
                 exactOperationId: command.OperationId)
             .ConfigureAwait(false);
         timing.Mark("exact-replay");
@@ -272,11 +272,11 @@ internal sealed class HybridEdgeCurrentInventoryStockStateResolver
                 evidenceSet.AggregateEntries,
                 "inventory.stock-mutation",
                 command.BusinessId,
-                strictUnknownAggregateSemanticValidation: true,
-                excludedOperationId: command.OperationId,
-                unrelatedAggregateId: baseline.ItemStableSyncId,
+                bindsCloudPreState: true,
+                operationId: command.OperationId,
+                subject: baseline.ItemStableSyncId,
                 simpleTrust: _simpleTrust,
-                quarantine: _quarantine,
+                registry: _quarantine,
                 logger: _logger,
                 cancellationToken: cancellationToken);
             var resolved = BindProjectedStock(baseline, projection.Responses, expectedVersion);

@@ -1107,6 +1107,7 @@ internal sealed class HybridEdgeCurrentKitchenOrderStateResolver
                         nodeId,
                         merge.MergedOrderId,
                         merge.MergedOrderVersion,
+                        verifiedSignedOrderVersion: null,
                         cancellationToken: cancellationToken)
                     .ConfigureAwait(false) ?? [];
                 sourceProofs = await ReadLocalItemProofsAsync(
@@ -1507,7 +1508,7 @@ internal sealed class HybridEdgeCurrentKitchenOrderStateResolver
             command.UserScopeSha256,
             command.RoleVersion,
             command.AggregateId).Order;
-        return new HybridEdgeCurrentOrderStateV1(signed, null);
+        return new HybridEdgeCurrentOrderStateV1(signed, null, false, false, false, false);
     }
 
     private static HybridEdgeCurrentOrderStateV1 CreateVerifiedFloorBase(
@@ -1525,7 +1526,7 @@ internal sealed class HybridEdgeCurrentKitchenOrderStateResolver
         {
             throw Invalid();
         }
-        return new HybridEdgeCurrentOrderStateV1(order, null, false);
+        return new HybridEdgeCurrentOrderStateV1(order, null, false, false, false, false);
     }
 
     private static void RequireKitchenCommandState(

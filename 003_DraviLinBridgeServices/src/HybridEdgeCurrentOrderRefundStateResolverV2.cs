@@ -185,7 +185,7 @@ internal sealed class HybridEdgeCurrentOrderRefundStateResolverV2
         // any other prefix shape is rejected.
         var rootEntries = await _overlayStore.ReadExactCurrentItemMutationLocalOrderPrefixInTransactionAsync(
             connection, transaction, businessId, nodeId, orderStableSyncId,
-            minimumOrderVersion: 1, maximumOrderVersion: null, cancellationToken).ConfigureAwait(false)
+            targetAggregateVersion: 1, verifiedSignedOrderVersion: null, cancellationToken).ConfigureAwait(false)
             ?? Array.Empty<HybridEdgeAggregateOverlayEntryV2>();
         if (rootEntries.Count != 1
             || rootEntries[0].CommandType != "order.created"
@@ -202,8 +202,8 @@ internal sealed class HybridEdgeCurrentOrderRefundStateResolverV2
         // The root is replayed at version 1 exactly, and closed canonical state is not allowed
         // because the order was never in the floor.
         var orderState = await _localKitchenOrderStateResolver.ResolveItemMutationCurrentStateAsync(
-            connection, transaction, businessId, nodeId, orderStableSyncId, expectedVersion: 1,
-            priorState: null, cancellationToken, allowCanonicalClosedOrderState: false).ConfigureAwait(false);
+            connection, transaction, businessId, nodeId, orderStableSyncId, targetVersion: 1,
+            verifiedFloor: null, cancellationToken, cloudOwnsUnprovenLineStock: false).ConfigureAwait(false);
         var order = orderState.Order;
         if (order is null || order.Version != 1 || !string.Equals(order.OrderStableSyncId, orderStableSyncId, StringComparison.Ordinal))
             throw Invalid();
@@ -420,7 +420,7 @@ internal sealed class HybridEdgeCurrentOrderRefundStateResolverV2
                 OrderRequiresCashLedger: state.Snapshot.Tenders.Any(item => item.AffectsCashDrawer) || isCash,
                 FromMinor(transition.Payment.AmountMinor),
                 captured,
-                CollectionOrdinal: 1,
+                PaymentRevision: 1,
                 command.CreatedAtUtc,
                 transition.OrderStatus,
                 FromMinor(transition.OrderFinalAmountMinor),
@@ -1010,7 +1010,7 @@ internal sealed class HybridEdgeCurrentOrderRefundStateResolverV2
     }
 
     private static ReadOnlyMemory<byte> AsMemory(PosOrderRefundRuntimeArtifact artifact)
-        => MemoryMarshal.AsMemory(ImmutableCollectionsMarshal.AsArray(artifact.CanonicalPayloadUtf8)!);
+        => MemoryMarshal.AsMemory<byte>(ImmutableCollectionsMarshal.AsArray(artifact.CanonicalPayloadUtf8)!);
 
     private static decimal CapturedAmount(HybridEdgePosPaymentAggregateTransitionV1 transition)
     {

@@ -352,12 +352,15 @@ internal sealed class HybridEdgeCurrentPaymentOrderStateResolver
         var floorOpenOrder = floorOrders[0]; // Length == 1 is proven above.
         // The snapshot hash is taken from the payment bundle's pin, not the floor bundle's, so the
         // base is tied to the payment generation that was verified.
-        var mappedBase = signedFloorOrder with { SnapshotHash = paymentGeneration.Pin.PayloadSha256 };
         // Payment history counts both a positive paid amount and any completed payment operation,
         // so a zero-amount completed operation still marks the order as paid before.
-        mappedBase.HasPaymentHistory = signedOrder.Financial.AmountPaid > 0m
-            || risk.CompletedPaymentOperationIds.Length > 0;
-        mappedBase.HasRefundHistory = risk.HasRefundHistory;
+        var mappedBase = signedFloorOrder with
+        {
+            SnapshotHash = paymentGeneration.Pin.PayloadSha256,
+            HasPaymentHistory = signedOrder.Financial.AmountPaid > 0m
+                || risk.CompletedPaymentOperationIds.Length > 0,
+            HasRefundHistory = risk.HasRefundHistory
+        };
         var floorBase = mappedBase;
         var settledByCollection =
             PosCustomerCollectionSettlementPlanner.IsOrderSettledByCollection(

@@ -417,7 +417,8 @@ internal sealed class HybridEdgeCurrentTableTransferState(
     return new PosOrderMergeOrderState(
       PosOrderItemNoteRuntimeAdapter.NormalizeCurrentOrder(state.Order) with
         { SnapshotHash = hash },
-      state.HasCanonicalNotes ? state.CanonicalNotes : row?.Notes);
+      state.HasCanonicalNotes ? state.CanonicalNotes : row?.Notes,
+      null);
   }
 
   private static PosFloorPayloadV3 Parse(

@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using DraviLin.Bridge.Security;
 using DraviLin.PosKernel.App.Cqrs;
 using DraviLin.PosKernel.App.Ports;
 using DraviLin.PosKernel.Contracts;

@@ -1,4 +1,3 @@
-using DraviLin.Bridge.Security;
 using DraviLin.Edge.Contracts.Transport;
 using Microsoft.Extensions.Logging;
 

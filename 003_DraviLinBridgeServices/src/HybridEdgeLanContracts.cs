@@ -11,7 +11,7 @@ namespace DraviLin.Bridge.Services
         /// <summary>
         /// When `lanSessionId` is omitted, the result comes from the lease alone.
         /// </summary>
-        HybridEdgeLanPrincipalSessionBindingV1 Resolve(
+        HybridEdgeLanPrincipalSessionBindingV1? Resolve(
             LocalNodeDeviceLeaseValidationResult legacyLease,
             string? lanSessionId = null);
 

@@ -2,15 +2,6 @@ using DraviLin.Edge.Contracts.Transport;
 
 namespace DraviLin.Bridge.Services;
 
-public interface IHybridEdgeLanPrincipalSessionResolver
-{
-    HybridEdgeLanPrincipalSessionBindingV1? Resolve(
-        LocalNodeDeviceLeaseValidationResult legacyLease,
-        string? lanSessionId = null);
-
-    bool IsCurrent(HybridEdgeLanPrincipalSessionBindingV1 binding);
-}
-
 /// <summary>
 /// Refuses every LAN session: no binding resolves and none is current.
 /// </summary>

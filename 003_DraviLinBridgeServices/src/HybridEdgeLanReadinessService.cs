@@ -127,7 +127,8 @@ public sealed class HybridEdgeLanReadinessService
                     return new HybridEdgeOperationAdmissionV1(
                         $"invalid-admission-{index}",
                         false,
-                        "invalid_admission_contract");
+                        "invalid_admission_contract",
+                        null);
                 var normalized = admission with
                 {
                     Operation = admission.Operation.Trim(),
@@ -150,7 +151,8 @@ public sealed class HybridEdgeLanReadinessService
                     : new HybridEdgeOperationAdmissionV1(
                         group.Key,
                         false,
-                        "duplicate_admission_conflict");
+                        "duplicate_admission_conflict",
+                        null);
             })
             .OrderBy(admission => admission.Operation, StringComparer.Ordinal)
             .ToArray();

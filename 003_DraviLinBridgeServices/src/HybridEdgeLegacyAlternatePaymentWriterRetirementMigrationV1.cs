@@ -15,7 +15,7 @@ internal static class HybridEdgeLegacyAlternatePaymentWriterRetirementMigrationV
         SqliteConnection connection,
         SqliteTransaction transaction,
         CancellationToken cancellationToken) =>
-        LegacyRetirementSql.ReadMarkerCountAsync(connection, transaction, MigrationId, cancellationToken);
+        HybridEdgeMigrationCatalogSql.ReadMarkerCountAsync(connection, transaction, MigrationId, cancellationToken);
 
     /// <summary>
     /// Drops the retired writer's objects and records the marker. Rows in the retired tables are
@@ -27,7 +27,7 @@ internal static class HybridEdgeLegacyAlternatePaymentWriterRetirementMigrationV
         CancellationToken cancellationToken)
     {
         await DropRetiredObjectsAsync(connection, transaction, cancellationToken).ConfigureAwait(false);
-        await LegacyRetirementSql.InsertMarkerAsync(connection, transaction, MigrationId, cancellationToken)
+        await HybridEdgeMigrationCatalogSql.InsertMarkerAsync(connection, transaction, MigrationId, cancellationToken)
             .ConfigureAwait(false);
         await ValidateRetiredObjectsAbsentAsync(connection, transaction, cancellationToken).ConfigureAwait(false);
     }
@@ -57,7 +57,7 @@ internal static class HybridEdgeLegacyAlternatePaymentWriterRetirementMigrationV
     {
         foreach (var table in HybridEdgeLegacyAlternatePaymentWriterRetirement.RetiredTableNames)
         {
-            if (await LegacyRetirementSql.HasRowsAsync(connection, transaction, table, cancellationToken)
+            if (await HybridEdgeMigrationCatalogSql.HasRowsAsync(connection, transaction, table, cancellationToken)
                     .ConfigureAwait(false))
             {
                 throw new InvalidDataException(
@@ -78,7 +78,7 @@ internal static class HybridEdgeLegacyAlternatePaymentWriterRetirementMigrationV
     {
         foreach (var name in HybridEdgeLegacyAlternatePaymentWriterRetirement.RetiredSchemaObjectNames)
         {
-            if (await LegacyRetirementSql.ObjectExistsAsync(connection, transaction, name, cancellationToken)
+            if (await HybridEdgeMigrationCatalogSql.ObjectExistsAsync(connection, transaction, name, cancellationToken)
                     .ConfigureAwait(false))
             {
                 throw new InvalidDataException(

@@ -16,7 +16,7 @@ internal static class HybridEdgeLegacyOrderCashTenderRetirementMigrationV1
         SqliteConnection connection,
         SqliteTransaction transaction,
         CancellationToken cancellationToken) =>
-        LegacyRetirementSql.ReadMarkerCountAsync(connection, transaction, MigrationId, cancellationToken);
+        HybridEdgeMigrationCatalogSql.ReadMarkerCountAsync(connection, transaction, MigrationId, cancellationToken);
 
     /// <summary>
     /// Requires the marker exactly once and the retired table absent.
@@ -27,7 +27,7 @@ internal static class HybridEdgeLegacyOrderCashTenderRetirementMigrationV1
         CancellationToken cancellationToken)
     {
         if (await ReadMigrationMarkerCountAsync(connection, transaction, cancellationToken).ConfigureAwait(false) != 1 ||
-            await LegacyRetirementSql.ObjectExistsAsync(connection, transaction, RetiredTableName, cancellationToken)
+            await HybridEdgeMigrationCatalogSql.ObjectExistsAsync(connection, transaction, RetiredTableName, cancellationToken)
                 .ConfigureAwait(false))
         {
             throw new InvalidDataException("The legacy order cash tender retirement is not applied exactly.");

@@ -13,6 +13,7 @@ internal sealed partial class HybridEdgeLocalCurrentCashMovementTransactionalSid
     : IHybridEdgeLocalCurrentCashMovementTransactionalSideEffectFactoryV1,
       IHybridEdgeLocalCurrentCashStateReaderV1
 {
+    private static bool IsUtc(DateTimeOffset value) => value.Offset == TimeSpan.Zero;
     private async Task<PosPaymentLocalCurrentCashState?> ReadCurrentStateAsync(
         LocalNodeDeviceLeaseValidationResult protectedLease,
         CancellationToken cancellationToken)

@@ -35,11 +35,11 @@ internal sealed class HybridEdgeLocalCurrentOrderVerifiedSideEffectDecoratorV1
             CancellationToken cancellationToken)
         => await CreateAsync(new HybridEdgeCommandJournalV2VerifiedSideEffectContext(
                 command, exactGenerations, offlineLeaseBinding, kernelEvidence,
-                    operationBoundPrintAuthority: null,
-                    verifiedFullOfflinePrintAuthority: null,
-                    verifiedFullOfflineRegisterOpenAuthority: null,
-                    commandAllowed: true,
-                    runtimeDenialReason: null),
+                    PrintAuthority: null!,
+                    FullOfflineShiftPrintAuthority: null!,
+                    RegisterOpenAuthority: null!,
+                    IsExisting: false,
+                    LocalOrderRefundCashShiftId: null),
                     cancellationToken).ConfigureAwait(false);
 
     public ValueTask<IHybridEdgeCommandJournalV2TransactionalSideEffect?> CreateAsync(

@@ -2,7 +2,6 @@ using System.Text.Json.Nodes;
 using DraviLin.Edge.Contracts;
 using DraviLin.Edge.Contracts.Commands;
 using DraviLin.Edge.Contracts.Transport;
-using DraviLin.PosKernel.EdgeAdapter.Services;
 
 namespace DraviLin.Bridge.Services;
 
@@ -158,7 +157,7 @@ internal static class HybridEdgeLocalCurrentPaymentAuthorizationV1
            && string.Equals(envelope.Actor.DeviceId, localLease.DeviceId, StringComparison.Ordinal)
            && string.Equals(envelope.Actor.UserId, localLease.UserId, StringComparison.Ordinal);
 
-    private static bool HasUsableLocalPaymentLease(
+    internal static bool HasUsableLocalPaymentLease(
         LocalNodeDeviceLeaseValidationResult localLease,
         DateTimeOffset trustedNowUtc)
         => localLease is { IsValid: true, DenyReason: null }
@@ -181,7 +180,7 @@ internal static class HybridEdgeLocalCurrentPaymentAuthorizationV1
            && Guid.TryParseExact(localLease.UserId, "D", out var userId)
            && userId != Guid.Empty;
 
-    private static bool HasPaymentPermission(LocalNodeDeviceLeaseValidationResult lease)
+    internal static bool HasPaymentPermission(LocalNodeDeviceLeaseValidationResult lease)
     {
         if (!LocalNodeRoleSnapshotIntegrity.TryValidate(
                 lease.RoleSnapshotJson,

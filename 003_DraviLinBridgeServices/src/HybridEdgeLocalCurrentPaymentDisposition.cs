@@ -10,5 +10,13 @@ enum HybridEdgeLocalCurrentPaymentDisposition
     Missing,
     Stale,
     Incomplete,
-    MigrationPending
+    MigrationPending,
+    Conflict,
+    Refused,
+    RequiresOnline,
+    RetryExhausted,
+    RetryableUnavailable,
+    Unavailable,
+    Unsupported,
+    ZeroOutput
 }

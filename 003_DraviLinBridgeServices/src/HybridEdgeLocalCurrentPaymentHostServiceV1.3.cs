@@ -12,12 +12,12 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
     /// kernel and journal append, in that order. Every refusal path returns a result instead of
     /// throwing; only cancellation, argument and unhandled store errors escape.
     /// </summary>
-    private async ValueTask<HybridEdgeLocalCurrentPaymentHostResult> TryHandleCoreAsync(HybridEdgeLocalCurrentPaymentRuntimeOperationRequest request, LocalNodeDeviceLeaseValidationResult? protectedLease, CancellationToken cancellationToken, bool askPolicyRefreshOnTypeCopyRefusal, Func<CancellationToken, Task<bool>>? verifyAssignedCourier = null, bool askPolicyRefreshOnDrawerMismatch = false)
+    private async ValueTask<HybridEdgeLocalCurrentPaymentHostResult> TryHandleCoreAsync(HybridEdgeOperationIntakeRequestV2 request, LocalNodeDeviceLeaseValidationResult? protectedLease, CancellationToken cancellationToken, bool askPolicyRefreshOnTypeCopyRefusal, Func<CancellationToken, Task<bool>>? verifyAssignedCourier = null, bool askPolicyRefreshOnDrawerMismatch = false)
     {
         ArgumentNullException.ThrowIfNull(request);
         cancellationToken.ThrowIfCancellationRequested();
         if (IsPaymentReversalOperation(request))
-            return await TryAcceptReversalAsync(request, protectedLease, cancellationToken, askPolicyRefreshOnTypeCopyRefusal).ConfigureAwait(false);
+            return await TryAcceptReversalAsync(request, protectedLease, askPolicyRefreshOnTypeCopyRefusal, cancellationToken).ConfigureAwait(false);
         if (!IsPaymentOperation(request)) return NotHandled();
         if (!HybridEdgePosPaymentCommandParserV2.TryParse(request, out var command) || command is null)
             return Rejected(request.OperationId, "local-current-payment-body-invalid");
@@ -38,7 +38,7 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
         var started = HybridEdgeReadDiagnostics.Start();
         // Timings are collected only when diagnostics report a non-zero start; otherwise Phase is
         // a no-op and nothing is allocated per phase.
-        List<string>? timings = started == 0L ? null : []; var phase = started;
+        List<string>? timings = started == 0L ? null : []; var phase = 0d;
         void Phase(string name) { if (timings is null) return; var now = HybridEdgeReadDiagnostics.ElapsedMs(started); timings.Add($"{name}:{now - phase}"); phase = now; }
         try
         {
@@ -61,7 +61,7 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
                 if (_localPrint is not null)
                     _ = Task.Run(_localPrint.ResumeAsync);
                 return new(true, HybridEdgeLocalCurrentPaymentDisposition.Accepted, AcceptedReason, replay.OperationId, replay.ReceiptId,
-                    replay.LocalSequence, replay.ResultSha256, JournalAppendResult: replay.AsExactDuplicate(), ResultEvidence: replay.ResultEvidence);
+                    replay.LocalSequence, replay.ResultSha256, AppendResult: replay.AsExactDuplicate(), AcceptedResult: replay.ResultEvidence);
             }
             var policyRead = await _currentOrderStore.ReadPaymentPolicyAsync(actor.BusinessId, actor.NodeId, command.PaymentTypeStableSyncId, cancellationToken: cancellationToken).ConfigureAwait(false);
             Phase("policy");
@@ -140,18 +140,22 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
                 command.PaymentStableSyncId, command.PaymentTypeStableSyncId, command.Amount, command.CurrencyCode, command.PaidItems,
                 command.CourierCollection is not null ? PosPaymentCreateLocalCurrentCommandKind.CourierCollection : command.CommandType == "payment.cash-created" ? PosPaymentCreateLocalCurrentCommandKind.Cash : PosPaymentCreateLocalCurrentCommandKind.Manual,
                 policySnapshot.BusinessPolicy, policy, actor,
-                HasExistingPayments: existingPayments,
-                HasMaterializedGatewayAuthorization: hasGatewayAuthorization,
-                ReceiptRequired: policy.PrintReceipt,
-                CashClaim: localCashClaim,
-                BodyPrintReceipt: command.PrintReceipt,
+                // The local order snapshot carries no revenue center or customer; the kernel
+                // treats null as unrestricted and anonymous.
+                OrderRevenueCenterStableSyncId: null!,
+                CustomerStableSyncId: null,
+                HasCustomerOrOpenAccountLedgerHistory: existingPayments,
+                IsCourierCollection: hasGatewayAuthorization,
+                RequiresReceiptSideEffect: policy.PrintReceipt,
+                CashRegisterClaim: localCashClaim,
+                PrintReceipt: command.PrintReceipt,
                 ValueLedgerKind: PosPaymentValueLedgerKind.None,
-                CashStateOverride: cashState);
+                CashState: cashState);
 
             var preparation = HybridEdgeLocalCurrentPaymentRuntimeAdapter.PrepareFromRead(runtimeRequest, assignedRead, cancellationToken);
             Phase("prepare");
             if (!preparation.IsReady || preparation.KernelInput is null)
-                return new(true, MapPreparationDisposition(preparation.Disposition), preparation.Reason ?? "local-current-payment-not-ready", request.OperationId);
+                return new(true, HybridEdgeLocalCurrentPaymentRuntimeAdapter.MapPreparationDisposition(preparation.Disposition), preparation.Reason ?? "local-current-payment-not-ready", request.OperationId);
             var coreInput = preparation.KernelInput;
             var result = PosPaymentCreateKernel.EvaluateLocalCurrent(coreInput);
             Phase("kernel");
@@ -179,7 +183,7 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
             var resultEvidence = CreateLocalResultEvidence(
                 outcome.KernelResult,
                 outcome.AcceptedWrite.Snapshot);
-            canonicalResultEvidence = CreateCanonicalLocalResultEvidence(resultEvidence);
+            canonicalResultEvidence = CreateCanonicalReversalResultEvidence(resultEvidence);
             var append = await _journal.AppendAcceptedAsync(new(
                 actor.BusinessId, actor.NodeId, actor.DeviceId, actor.UserId, checked((int)actor.RoleVersion), request.OperationId,
                 request.IdempotencyKey, command.CommandType, command.OrderStableSyncId, command.ExpectedOrderVersion,
@@ -199,12 +203,12 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
                     true,
                     HybridEdgeLocalCurrentPaymentDisposition.ZeroOutput,
                     "local-current-payment-journal-conflict",
-                    request.OperationId, KernelResult: outcome.KernelResult, JournalAppendResult: append);
+                    request.OperationId, KernelResult: outcome.KernelResult, AppendResult: append);
             // Best-effort only: never await callbacks/printing before the accepted result is returned.
             if (_localPrint is not null)
                 _ = Task.Run(_localPrint.ResumeAsync);
 
-            return new(true, HybridEdgeLocalCurrentPaymentDisposition.Accepted, AcceptedReason, request.OperationId, append.ReceiptId, append.LocalSequence, append.ResultSha256, KernelResult: outcome.KernelResult, JournalAppendResult: append, ResultEvidence: resultEvidence);
+            return new(true, HybridEdgeLocalCurrentPaymentDisposition.Accepted, AcceptedReason, request.OperationId, append.ReceiptId, append.LocalSequence, append.ResultSha256, KernelResult: outcome.KernelResult, AppendResult: append, AcceptedResult: resultEvidence);
         }
         catch (HybridEdgeLocalCurrentCashRevisionChangedException)
         {
@@ -213,7 +217,7 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
         finally
         {
             if (timings is not null)
-                HybridEdgeReadDiagnostics.TryWrite(() => $"payment phases: {string.Join(", ", timings)}");
+                HybridEdgeReadDiagnostics.TryWrite(() => Serilog.Log.Information("Hybrid local payment phases: {Phases}", string.Join(", ", timings)));
             // Both buffers start empty so these wipes are valid on every exit path, including
             // early returns and exceptions.
             CryptographicOperations.ZeroMemory(operationBody);

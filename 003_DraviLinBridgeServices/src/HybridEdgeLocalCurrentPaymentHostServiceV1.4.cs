@@ -23,10 +23,10 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
     /// ledger and cash together. protectedLease is needed only when the refund affects the cash
     /// drawer.
     /// </summary>
-    public async Task<HybridEdgeLocalCurrentPaymentHostResult> AcceptAsync(
-        HybridEdgePosPaymentRequestV1 request,
-        CancellationToken cancellationToken,
-        HybridEdgeLocalCurrentCashLeaseV1? protectedLease = null)
+    public async Task<HybridEdgeLocalCurrentPaymentHostResult> TryAcceptRefundAsync(
+        HybridEdgeOperationIntakeRequestV2 request,
+        LocalNodeDeviceLeaseValidationResult protectedLease,
+        CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(request);
         if (!HybridEdgePosPaymentRefundCommandParser.TryParse(request, out var refund) ||
@@ -54,7 +54,7 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
                 HybridEdgeLocalCurrentPaymentDisposition.RequiresOnline,
                 "local-current-payment-refund-customer-ledger-online-only",
                 request.OperationId,
-                FailClosed: true);
+                KnownNotCommitted: true);
         }
 
         // Both buffers start empty rather than null so the finally block can always zero them,
@@ -95,15 +95,15 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
                     existing.ReceiptId,
                     existing.LocalSequence,
                     existing.ResultSha256,
-                    RefundResult: existing.AsExactDuplicate(),
-                    RefundResponseResult: refundResponse);
+                    AppendResult: existing.AsExactDuplicate(),
+                    AcceptedResponseResult: refundResponse);
             }
 
             var current = await _currentOrderStore.ReadAsync(
                 reversalActor.BusinessId,
                 reversalActor.NodeId,
                 refund.OrderStableSyncId,
-                ct: cancellationToken).ConfigureAwait(false);
+                cancellationToken: cancellationToken).ConfigureAwait(false);
             // A stale read is a Conflict the client can resolve by refreshing. A missing or
             // unreadable order is only Unavailable.
             if (!current.IsAvailable || current.Current is not { } order)
@@ -125,7 +125,7 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
                     HybridEdgeLocalCurrentPaymentDisposition.Conflict,
                     RefundVersionStaleReason,
                     request.OperationId,
-                    FailClosed: true);
+                    KnownNotCommitted: true);
             }
             // Without a known payment ledger the remaining refundable amount cannot be trusted
             // locally, so the decision moves online.
@@ -138,13 +138,13 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
                         ? incompleteReason
                         : "local-current-facts-incomplete",
                     request.OperationId,
-                    FailClosed: true);
+                    KnownNotCommitted: true);
             }
             var source = await ReadLocalRefundSourceAsync(
                     reversalActor.BusinessId,
                     reversalActor.NodeId,
-                    current,
                     refund.PaymentSourceOperationId,
+                    current,
                     cancellationToken)
                 .ConfigureAwait(false);
             // Every identifying field of the original payment must match the stored source. A
@@ -170,7 +170,7 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
                     HybridEdgeLocalCurrentPaymentDisposition.Conflict,
                     RefundVersionStaleReason,
                     request.OperationId,
-                    FailClosed: true);
+                    KnownNotCommitted: true);
             }
             var refundAmount = refund.RequestedAmount;
             var history = await _currentOrderStore.ReadExactPaymentHistoryAsync(
@@ -234,7 +234,7 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
                     HybridEdgeLocalCurrentPaymentDisposition.RequiresOnline,
                     statusRefusal,
                     request.OperationId,
-                    FailClosed: true);
+                    KnownNotCommitted: true);
             }
             // The revision is raised by exactly one and overflow throws. Both ledger states become
             // Known because this write carries the full refund fact.
@@ -261,7 +261,7 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
                         HybridEdgeLocalCurrentPaymentDisposition.RequiresOnline,
                         "local-current-payment-refund-cash-state-unavailable",
                         request.OperationId,
-                        FailClosed: true);
+                        KnownNotCommitted: true);
                 }
                 // Preparation must come before the read below so that the cash state is read under
                 // the prepared lease.
@@ -287,7 +287,7 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
                         HybridEdgeLocalCurrentPaymentDisposition.RequiresOnline,
                         "local-current-payment-refund-cash-state-unavailable",
                         request.OperationId,
-                        FailClosed: true);
+                        KnownNotCommitted: true);
                 }
                 // The current operation id is passed along with the shift so the check is made
                 // relative to this request.
@@ -309,7 +309,7 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
                         HybridEdgeLocalCurrentPaymentDisposition.RequiresOnline,
                         CloudRejectedCashShiftOnlineOnlyReason,
                         request.OperationId,
-                        FailClosed: true);
+                        KnownNotCommitted: true);
                 }
                 // The open drawer must cover the refund. For example, with 50 expected in the
                 // drawer, a refund of 60 goes online and a refund of 50 is allowed.
@@ -320,7 +320,7 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
                         HybridEdgeLocalCurrentPaymentDisposition.RequiresOnline,
                         RefundCashInsufficientReason,
                         request.OperationId,
-                        FailClosed: true);
+                        KnownNotCommitted: true);
                 }
             }
 
@@ -341,7 +341,7 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
                 refundAmount,
                 refund.PaymentSourceOperationId,
                 cashEvidence,
-                CashShiftStableSyncId: IsCanonicalGuid(cashState?.CashShiftStableSyncId)
+                CashShiftSyncId: IsCanonicalGuid(cashState?.CashShiftStableSyncId)
                     ? cashState!.CashShiftStableSyncId
                     : null);
             // The result hash below covers this canonical evidence. The same value binds the
@@ -444,7 +444,7 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
                         HybridEdgeLocalCurrentPaymentDisposition.RequiresOnline,
                         RefundCashInsufficientReason,
                         request.OperationId,
-                        FailClosed: true);
+                        KnownNotCommitted: true);
                 }
                 if (cashSideEffect is null)
                 {
@@ -453,7 +453,7 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
                         HybridEdgeLocalCurrentPaymentDisposition.RequiresOnline,
                         "local-current-payment-refund-cash-side-effect-unavailable",
                         request.OperationId,
-                        FailClosed: true);
+                        KnownNotCommitted: true);
                 }
                 // The order and cash effects are combined so that one accepted append applies both
                 // or neither.
@@ -491,7 +491,7 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
                     HybridEdgeLocalCurrentPaymentDisposition.Conflict,
                     "local-current-payment-refund-journal-conflict",
                     request.OperationId,
-                    RefundResult: append);
+                    AppendResult: append);
             }
             return new HybridEdgeLocalCurrentPaymentHostResult(
                 true,
@@ -501,8 +501,8 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
                 append.ReceiptId,
                 append.LocalSequence,
                 append.ResultSha256,
-                RefundResult: append,
-                RefundResponseResult: CreateLocalRefundResponseResult(
+                AppendResult: append,
+                AcceptedResponseResult: CreateLocalRefundResponseResult(
                     refundEvidence,
                     changedOrder.ChangeAmount));
         }
@@ -518,7 +518,7 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
                 HybridEdgeLocalCurrentPaymentDisposition.RequiresOnline,
                 "local-current-cash-state-unavailable",
                 request.OperationId,
-                FailClosed: true);
+                KnownNotCommitted: true);
         }
         finally
         {

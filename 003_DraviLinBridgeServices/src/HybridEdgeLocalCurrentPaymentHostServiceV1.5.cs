@@ -7,9 +7,9 @@ namespace DraviLin.Bridge.Services;
 
 internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
 {
-    public async Task<HybridEdgeLocalCurrentPaymentHostResult> ExecuteAsync(
-        HybridEdgeIncomingBusinessRequest request,
-        HybridEdgeProtectedAuthorizationLease? protectedLease,
+    private async Task<HybridEdgeLocalCurrentPaymentHostResult> TryAcceptReversalAsync(
+        HybridEdgeOperationIntakeRequestV2 request,
+        LocalNodeDeviceLeaseValidationResult? protectedLease,
         bool askPolicyRefreshOnTypeCopyRefusal,
         CancellationToken cancellationToken)
     {
@@ -17,7 +17,7 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
         {
             return Rejected(request.OperationId, "local-current-payment-reversal-body-invalid");
         }
-        if (!TryCreateReversalActor(request, protectedLease, out SideEffectLocalActorEvidence actor, out string actorReason))
+        if (!TryCreateReversalActor(request, protectedLease, out PosPaymentReversalLocalCurrentActor actor, out string actorReason))
         {
             return Rejected(request.OperationId, actorReason);
         }
@@ -65,8 +65,8 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
                 journalLookup.ReceiptId,
                 journalLookup.LocalSequence,
                 journalLookup.ResultSha256,
-                JournalResult: journalLookup.AsExactDuplicate(),
-                ResponseResult: acceptedResponseResult);
+                AppendResult: journalLookup.AsExactDuplicate(),
+                AcceptedResponseResult: acceptedResponseResult);
         }
 
         LocalCurrentOrderPaymentPolicyReadResult policyRead = await _currentOrderStore.ReadPaymentPolicyAsync(
@@ -126,16 +126,16 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
                 HybridEdgeLocalCurrentPaymentDisposition.Unsupported,
                 DiscountedOrderReversalOnlineOnlyReason,
                 request.OperationId,
-                CanaryCompletionProven: true);
+                KnownNotCommitted: true);
         }
         if (!HybridEdgeLocalCurrentPaymentRuntimeAdapter.TryProjectLocalCurrentFacts(
                 orderRead,
                 payload.CurrencyCode,
-                out PosPaymentOrderEvidencePayload? orderEvidence,
-                out decimal currentRemainingPaid,
-                out decimal currentRemainingChange,
-                out PosPaymentInvoiceFact? invoiceFact,
-                out List<PosMutationOrderLine>? currentCanonicalLines,
+                out var orderEvidence,
+                out var currentRemainingPaid,
+                out var currentRemainingChange,
+                out var invoiceFact,
+                out var currentCanonicalLines,
                 out string facts) || orderEvidence is null)
         {
             return new HybridEdgeLocalCurrentPaymentHostResult(
@@ -151,7 +151,7 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
                 orderRead,
                 exactPaymentHistory,
                 payload,
-                out LocalCurrentPaymentSourceEvidence? sourceEvidence,
+                out PosPaymentReversalLocalCurrentSourceEvidence? sourceEvidence,
                 out string facts2) || sourceEvidence is null)
         {
             // A historical transport receipt must not be interpreted as if the
@@ -197,7 +197,7 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
                     HybridEdgeLocalCurrentPaymentDisposition.Unsupported,
                     CloudRejectedCashShiftOnlineOnlyReason,
                     request.OperationId,
-                    CanaryCompletionProven: true);
+                    KnownNotCommitted: true);
             }
 
             cashState = await _cashStateReader.ReadAsync(
@@ -319,7 +319,7 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
                     HybridEdgeLocalCurrentPaymentDisposition.Unsupported,
                     "local-current-payment-reversal-cash-side-effect-unavailable",
                     request.OperationId,
-                    CanaryCompletionProven: true);
+                    KnownNotCommitted: true);
             }
             // The cash movement is wrapped with the order write so the journal applies both in one
             // transaction. Without this, the order could change while the drawer movement is lost.
@@ -361,7 +361,7 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
                 HybridEdgeLocalCurrentPaymentDisposition.Stale,
                 "local-current-payment-reversal-journal-conflict",
                 request.OperationId,
-                JournalResult: appendResult)
+                AppendResult: appendResult)
             : new HybridEdgeLocalCurrentPaymentHostResult(
                 true,
                 HybridEdgeLocalCurrentPaymentDisposition.Accepted,
@@ -370,8 +370,8 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
                 appendResult.ReceiptId,
                 appendResult.LocalSequence,
                 appendResult.ResultSha256,
-                JournalResult: appendResult,
-                ResponseResult: acceptedReversalResponseResult);
+                AppendResult: appendResult,
+                AcceptedResponseResult: acceptedReversalResponseResult);
         }
         catch (HybridEdgeLocalCurrentCashRevisionChangedException)
         {
@@ -380,7 +380,7 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
                 HybridEdgeLocalCurrentPaymentDisposition.Unsupported,
                 "local-current-cash-state-unavailable",
                 request.OperationId,
-                CanaryCompletionProven: true);
+                KnownNotCommitted: true);
         }
         finally
         {

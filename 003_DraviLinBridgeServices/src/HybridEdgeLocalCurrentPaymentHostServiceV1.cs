@@ -8,11 +8,363 @@ using System.Collections.Immutable;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Microsoft.Data.Sqlite;
 
 namespace DraviLin.Bridge.Services;
 
 internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
 {
+    private const string AcceptedReason = "edge_pos_payment_command_accepted";
+    private const string CourierCollectionIdempotencyPrefix = "courier-payment:";
+    private const string CourierCollectionUnassignedReason = "local-current-courier-collection-unassigned";
+    private const string PaymentPolicyMissingReason = "local-current-payment-policy-missing";
+    private const string PaymentPolicyDrawerMismatchReason = "local-current-payment-policy-drawer-mismatch";
+    private const string DrawerPolicyMismatchRefusalCode = "payment-type-drawer-mismatch";
+    private const string PaymentTypeCopyRefusalReason = "local-current-payment-type-copy-refresh-required";
+    private const string RefundVersionStaleReason = "local-current-payment-refund-version-stale";
+    private const string RefundCashInsufficientReason = "local-current-payment-refund-cash-insufficient";
+    private const string CloudRejectedCashShiftOnlineOnlyReason = "local-current-cash-shift-cloud-rejected-online-only";
+    private const string DiscountedOrderReversalOnlineOnlyReason = "local-current-payment-reversal-discounted-order-online-only";
+
+    private readonly ILocalCurrentOrderStore _currentOrderStore;
+    private readonly IHybridEdgeLocalCurrentPaymentJournalV1 _journal;
+    private readonly IHybridEdgeLocalCurrentCashStateReaderV1? _cashStateReader;
+    private readonly LocalManualPrintService? _localPrint;
+    private readonly HybridEdgeRefundUnitReleaseCapabilityV1? _refundUnitRelease;
+    private readonly HybridEdgeLocalCurrentPaymentRuntimeAdapter _runtimeAdapter;
+
+    internal HybridEdgeLocalCurrentPaymentHostServiceV1(
+        ILocalCurrentOrderStore currentOrderStore,
+        IHybridEdgeLocalCurrentPaymentJournalV1 journal,
+        IHybridEdgeLocalCurrentCashStateReaderV1? cashStateReader = null,
+        IHybridEdgeLocalCurrentCashMovementTransactionalSideEffectFactoryV1? cashMovementFactory = null,
+        LocalManualPrintService? localPrint = null,
+        HybridEdgeRefundUnitReleaseCapabilityV1? refundUnitRelease = null)
+    {
+        _currentOrderStore = currentOrderStore ?? throw new ArgumentNullException(nameof(currentOrderStore));
+        _journal = journal ?? throw new ArgumentNullException(nameof(journal));
+        _cashStateReader = cashStateReader;
+        CashMovementFactory = cashMovementFactory;
+        _localPrint = localPrint;
+        _refundUnitRelease = refundUnitRelease;
+        _runtimeAdapter = new HybridEdgeLocalCurrentPaymentRuntimeAdapter(currentOrderStore, cashMovementFactory);
+    }
+
+    /// <summary>
+    /// Writes the drawer movement of cash payments, reversals and refunds in the same transaction as
+    /// the order; null means no drawer effect can be recorded locally.
+    /// </summary>
+    private IHybridEdgeLocalCurrentCashMovementTransactionalSideEffectFactoryV1? CashMovementFactory { get; }
+
+    /// <summary>
+    /// The open drawer of the lease's register, or null when no cash reader is configured or no
+    /// current-session shift can be read.
+    /// </summary>
+    public Task<PosPaymentLocalCurrentCashState?> ReadCurrentCashAsync(
+        LocalNodeDeviceLeaseValidationResult protectedLease,
+        CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(protectedLease);
+        return _cashStateReader is null
+            ? Task.FromResult<PosPaymentLocalCurrentCashState?>(null)
+            : _cashStateReader.ReadCurrentAsync(protectedLease, cancellationToken);
+    }
+
+    /// <summary>
+    /// Runs a payment or a reversal once. When nothing reached the kernel and the filler reports
+    /// that it stored the missing payment policy, the command runs one more time without a filler.
+    /// </summary>
+    public async Task<HybridEdgeLocalCurrentPaymentHostResult> TryAcceptAsync(
+        HybridEdgeOperationIntakeRequestV2 request,
+        LocalNodeDeviceLeaseValidationResult protectedLease,
+        CancellationToken cancellationToken,
+        Func<CancellationToken, Task<bool>>? fillMissingPaymentPolicy = null,
+        bool askPolicyRefreshOnTypeCopyRefusal = false,
+        bool askPolicyRefreshOnDrawerMismatch = false)
+    {
+        var result = await TryHandleCoreAsync(
+                request,
+                protectedLease,
+                cancellationToken,
+                askPolicyRefreshOnTypeCopyRefusal,
+                askPolicyRefreshOnDrawerMismatch: askPolicyRefreshOnDrawerMismatch)
+            .ConfigureAwait(false);
+        if (fillMissingPaymentPolicy is not null
+            && result.Handled
+            && !result.IsAccepted
+            && result.KernelResult is null
+            && result.AppendResult is null
+            && await fillMissingPaymentPolicy(cancellationToken).ConfigureAwait(false))
+        {
+            result = await TryHandleCoreAsync(
+                    request,
+                    protectedLease,
+                    cancellationToken,
+                    askPolicyRefreshOnTypeCopyRefusal,
+                    askPolicyRefreshOnDrawerMismatch: askPolicyRefreshOnDrawerMismatch)
+                .ConfigureAwait(false);
+        }
+
+        return result;
+    }
+
+    /// <summary>
+    /// Asks for a policy refresh instead of refusing when only the local payment-type copy stands
+    /// in the way; after one forced refresh the command runs again without asking.
+    /// </summary>
+    public async Task<HybridEdgeLocalCurrentPaymentHostResult> TryAcceptWithPolicyRefreshAsync(
+        HybridEdgeOperationIntakeRequestV2 request,
+        LocalNodeDeviceLeaseValidationResult protectedLease,
+        Func<string, CancellationToken, Task> forcePolicyRefresh,
+        CancellationToken cancellationToken,
+        Func<CancellationToken, Task<bool>>? fillMissingPaymentPolicy = null)
+    {
+        ArgumentNullException.ThrowIfNull(forcePolicyRefresh);
+        var result = await TryAcceptAsync(
+                request, protectedLease, cancellationToken, fillMissingPaymentPolicy, true, true)
+            .ConfigureAwait(false);
+        if (result.Reason is not (PaymentTypeCopyRefusalReason or PaymentPolicyDrawerMismatchReason))
+        {
+            return result;
+        }
+
+        await forcePolicyRefresh(result.Reason, cancellationToken).ConfigureAwait(false);
+        return await TryAcceptAsync(
+                request, protectedLease, cancellationToken, fillMissingPaymentPolicy, false, false)
+            .ConfigureAwait(false);
+    }
+
+    private static HybridEdgeLocalCurrentPaymentHostResult Rejected(string operationId, string reason) =>
+        new(true, HybridEdgeLocalCurrentPaymentDisposition.Refused, reason, operationId, KnownNotCommitted: true);
+
+    private static HybridEdgeLocalCurrentPaymentHostResult NotHandled() =>
+        new(false, HybridEdgeLocalCurrentPaymentDisposition.NotHandled, "local-current-payment-not-handled");
+
+    private static bool IsPaymentOperation(HybridEdgeOperationIntakeRequestV2 request) =>
+        request.EntityType == "order"
+        && request.OperationType is "payment.manual-created" or "payment.cash-created";
+
+    private static bool IsPaymentReversalOperation(HybridEdgeOperationIntakeRequestV2 request) =>
+        request.EntityType == "order" && request.OperationType == "payment.reversed";
+
+    /// <summary>
+    /// A courier collection is a manual payment journaled under the courier idempotency prefix.
+    /// </summary>
+    private static bool IsLocalCourierCollection(LocalCurrentOrderPaymentLedgerFact payment) =>
+        payment.IdempotencyKey?.StartsWith(CourierCollectionIdempotencyPrefix, StringComparison.Ordinal) == true;
+
+    private static bool IsPaymentTypeCopyRefusal(string? rejectionCode) =>
+        rejectionCode is not null && PaymentTypeCopyRefusalCodes.Contains(rejectionCode);
+
+    /// <summary>
+    /// The reversal kernel refuses an unsupported tender; only a local copy that is inactive or no
+    /// longer a plain manual collection explains that refusal by itself.
+    /// </summary>
+    private static bool IsReversalPaymentTypeCopyRefusal(string? rejectionCode, PosPaymentTypePolicySnapshot policy) =>
+        IsPaymentTypeCopyRefusal(rejectionCode)
+        || (rejectionCode == "local-reversal-tender-unsupported"
+            && (!policy.IsActive
+                || policy.CollectionMode != PosPaymentCollectionMode.ManualExternalRecord
+                || policy.RequiredValueLedgerKind != PosPaymentValueLedgerKind.None));
+
+    /// <summary>
+    /// Binds the cashier's lease to the operational envelope the same way as a reversal actor, but
+    /// with the payment permission, or the delivery permission for a courier collection.
+    /// </summary>
+    private static bool TryCreateActor(
+        HybridEdgeOperationIntakeRequestV2 request,
+        LocalNodeDeviceLeaseValidationResult? protectedLease,
+        bool courierCollection,
+        out PosPaymentLocalCurrentActor actor,
+        out string reason)
+    {
+        actor = null!;
+        reason = "local-current-payment-actor-unauthorized";
+        var now = DateTimeOffset.UtcNow;
+        if (protectedLease is null
+            || !(courierCollection
+                ? HybridEdgeLocalCurrentPaymentAuthorizationV1.HasUsableLocalPaymentLease(protectedLease, now)
+                  && HybridEdgeLocalCurrentPaymentAuthorizationV1.HasCourierPermission(protectedLease)
+                : HybridEdgeLocalCurrentPaymentAuthorizationV1.HasUsableLocalPaymentAuthority(protectedLease, now)))
+        {
+            return false;
+        }
+
+        var lease = protectedLease;
+        var operational = request.OperationalEnvelope;
+        if (operational is null
+            || request.CreatedAtUtc is null
+            || !string.Equals(request.DeviceId, lease.DeviceId, StringComparison.Ordinal)
+            || !string.Equals(request.UserId, lease.UserId, StringComparison.Ordinal)
+            || !string.Equals(operational.Actor.DeviceId, lease.DeviceId, StringComparison.Ordinal)
+            || !string.Equals(operational.Actor.UserId, lease.UserId, StringComparison.Ordinal)
+            || operational.Actor.BusinessId != lease.BusinessId
+            || !string.Equals(operational.Actor.NodeId, lease.NodeId, StringComparison.Ordinal)
+            || operational.Actor.RoleVersion != lease.RoleVersion)
+        {
+            return false;
+        }
+
+        var authorityEpoch = operational.Authority.AuthorityEpoch;
+        if (authorityEpoch <= 0 || authorityEpoch == long.MaxValue)
+        {
+            reason = "local-current-payment-authority-invalid";
+            return false;
+        }
+
+        var actorStableSyncId = DeterministicUuidV8.Create(
+            "pos.payment.local-actor.v1",
+            DeterministicPayloadV1.Create(JsonSerializer.Serialize(new
+            {
+                leaseRevisionSha256 = lease.LocalLeaseRevisionSha256,
+                businessId = lease.BusinessId,
+                nodeId = lease.NodeId,
+                deviceId = lease.DeviceId,
+                userId = lease.UserId,
+                roleVersion = lease.RoleVersion
+            })).CanonicalUtf8).ToString("D");
+        actor = new PosPaymentLocalCurrentActor(
+            lease.BusinessId!.Value,
+            lease.NodeId!,
+            lease.DeviceId!,
+            lease.UserId!,
+            actorStableSyncId,
+            authorityEpoch,
+            IsAuthenticated: true,
+            IsPaymentPermissionVerified: true,
+            UserScopeSha256: EdgeUserScopeV1.ComputeSha256(Guid.ParseExact(lease.UserId!, "D")),
+            RoleVersion: lease.RoleVersion!.Value);
+        reason = string.Empty;
+        return true;
+    }
+
+    private static HybridEdgeLocalCurrentPaymentResultEvidenceV1 CreateLocalResultEvidence(
+        PosPaymentCreateResult kernelResult,
+        LocalCurrentOrderSnapshot snapshot)
+    {
+        var cashMovement = kernelResult.CashMovementIntents.IsDefaultOrEmpty
+            ? null
+            : kernelResult.CashMovementIntents[0];
+        return new HybridEdgeLocalCurrentPaymentResultEvidenceV1(
+            snapshot.Status,
+            snapshot.Revision,
+            snapshot.AmountPaid,
+            snapshot.AmountDue,
+            kernelResult.ChangeAmount,
+            snapshot.Items.Select(item => new HybridEdgeLocalCurrentPaymentResultingItemV1(
+                    item.OrderItemStableSyncId,
+                    item.Revision,
+                    item.QuantityPaid,
+                    item.Status))
+                .ToImmutableArray(),
+            kernelResult.CapturedAmount,
+            kernelResult.PaymentIntents.IsDefaultOrEmpty ? null : kernelResult.PaymentIntents[0].Amount,
+            snapshot.FinalAmount,
+            cashMovement is null
+                ? null
+                : new HybridEdgeLocalCurrentCashResultEvidenceV1(
+                    cashMovement.PreviousVersion,
+                    cashMovement.PreviousExpectedClosingAmount,
+                    cashMovement.ResultingExpectedClosingAmount));
+    }
+
+    private static object CreateLocalRefundResponseResult(
+        HybridEdgeLocalCurrentPaymentRefundResultEvidenceV1 evidence,
+        decimal changeAmount)
+    {
+        return new
+        {
+            evidence.Status,
+            evidence.ResultingOrderVersion,
+            evidence.AmountPaid,
+            evidence.AmountDue,
+            ChangeAmount = changeAmount,
+            evidence.FinalAmount,
+            evidence.RefundedAmount,
+            evidence.PaymentSourceOperationId,
+            evidence.CashMovement,
+            evidence.CashShiftSyncId
+        };
+    }
+
+    /// <summary>
+    /// Sums what the order's payments captured and what was already returned from them. Any row
+    /// without both amounts (a held payment, for one) leaves the totals unknown.
+    /// </summary>
+    private static bool TryReadOrderReturnTotals(
+        LocalCurrentExactPaymentHistory history,
+        out decimal capturedTotal,
+        out decimal returnedTotal)
+    {
+        capturedTotal = 0m;
+        returnedTotal = 0m;
+        foreach (var row in history.Payments.OfType<JsonObject>())
+        {
+            if (!TryReadJsonDecimal(row, "capturedAmount", out var captured)
+                || !TryReadJsonDecimal(row, "refundedAmount", out var refunded))
+            {
+                capturedTotal = 0m;
+                returnedTotal = 0m;
+                return false;
+            }
+
+            capturedTotal += captured;
+            returnedTotal += refunded;
+        }
+
+        capturedTotal = Money(capturedTotal);
+        returnedTotal = Money(returnedTotal);
+        return true;
+    }
+
+    /// <summary>
+    /// Gives back the paid units the refunded payment settled, in proportion to the refunded share
+    /// of its capture: refunding 10.00 of a 40.00 payment that paid 2 units of an item frees 0.5.
+    /// Quantities are cut to three decimals and never go below zero.
+    /// </summary>
+    private static ImmutableArray<LocalCurrentOrderItemFact> ReleaseRefundedPaymentUnits(
+        LocalCurrentOrderReadResult current,
+        LocalCurrentOrderRefundLedgerFact refund,
+        string paymentStableSyncId,
+        LocalCurrentOrderSnapshot order)
+    {
+        var payment = current.PaymentLedger.IsDefault
+            ? null
+            : current.PaymentLedger.SingleOrDefault(fact =>
+                string.Equals(fact.PaymentStableSyncId, paymentStableSyncId, StringComparison.Ordinal));
+        var allocations = payment is null
+            ? ImmutableArray<LocalCurrentOrderPaymentItemAllocationFact>.Empty
+            : !payment.ItemAllocations.IsDefault
+                ? payment.ItemAllocations
+                : current.PaymentItemAllocations.IsDefault
+                    ? ImmutableArray<LocalCurrentOrderPaymentItemAllocationFact>.Empty
+                    : current.PaymentItemAllocations
+                        .Where(allocation => string.Equals(
+                            allocation.PaymentStableSyncId, paymentStableSyncId, StringComparison.Ordinal))
+                        .ToImmutableArray();
+        if (payment?.Captured is not { } capturedAmount || capturedAmount <= 0m || allocations.IsEmpty)
+        {
+            return order.Items;
+        }
+
+        var share = Math.Min(1m, refund.Amount / capturedAmount);
+        var released = allocations
+            .Where(allocation => allocation.AllocatedQuantity is > 0m)
+            .GroupBy(allocation => allocation.OrderItemStableSyncId, StringComparer.Ordinal)
+            .ToDictionary(
+                group => group.Key,
+                group => decimal.Round(
+                    group.Sum(allocation => allocation.AllocatedQuantity!.Value) * share,
+                    3,
+                    MidpointRounding.ToZero),
+                StringComparer.Ordinal);
+        return order.Items
+            .Select(item => released.TryGetValue(item.OrderItemStableSyncId, out var units) && units > 0m
+                ? item with { QuantityPaid = Math.Max(0m, item.QuantityPaid - units) }
+                : item)
+            .ToImmutableArray();
+    }
+
     /// <summary>
     /// Rebuilds the response for an already accepted refund from the stored result evidence, so a
     /// replay answers the same as the first acceptance.
@@ -660,6 +1012,169 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
         finally
         {
             CryptographicOperations.ZeroMemory(utf8);
+        }
+    }
+
+    private async Task<LocalRefundSource?> ReadLocalRefundSourceAsync(
+        int businessId,
+        string nodeId,
+        string paymentSourceOperationId,
+        LocalCurrentOrderReadResult currentRead,
+        CancellationToken cancellationToken)
+    {
+        // Takes at most two ledger rows for this source operation, which is enough to tell exactly
+        // one match from several. A default (uninitialised) ledger counts as empty and yields no
+        // source.
+        var payments = currentRead.PaymentLedger.IsDefault
+            ? Array.Empty<LocalCurrentOrderPaymentLedgerFact>()
+            : currentRead.PaymentLedger
+                .Where(payment => payment.SourceOperationId == paymentSourceOperationId
+                    && payment.SourceKind == "local-operation")
+                .Take(2)
+                .ToArray();
+        // A refund source must be the only captured local-operation payment for this id.
+        // Customer-account, customer-credit, credit and courier-collected payments never qualify,
+        // so null is returned for them.
+        if (payments.Length != 1
+            || payments[0].Lifecycle != LocalCurrentOrderPaymentLifecycle.Captured
+            || payments[0].TenderCategory is "CustomerAccount" or "CustomerCredit" or "Credit"
+            || IsLocalCourierCollection(payments[0]))
+        {
+            return null;
+        }
+
+        var history = await _currentOrderStore
+            .ReadExactPaymentHistoryAsync(
+                businessId,
+                nodeId,
+                currentRead.Key.OrderStableSyncId,
+                cancellationToken)
+            .ConfigureAwait(false);
+        // SingleOrDefault throws if the stored history holds two entries with the same
+        // sourceOperationId. A missing history or no matching entry returns null below.
+        var entry = history?.Payments
+            .OfType<JsonObject>()
+            .SingleOrDefault(candidate =>
+                (string?)candidate["sourceOperationId"] == paymentSourceOperationId);
+        // The history must belong to the same order revision as the current read, and the entry
+        // must not already be reversed. Otherwise the refund would be computed against stale or
+        // already-reversed data.
+        if (entry is null
+            || history!.OrderVersion != currentRead.Current?.Revision
+            || (bool?)entry["isReversed"] == true)
+        {
+            return null;
+        }
+
+        var originalReceiptId = (string?)entry["originalPaymentReceiptId"];
+        if (string.IsNullOrEmpty(originalReceiptId))
+        {
+            return null;
+        }
+
+        var originalResultSha256 = (string?)entry["originalPaymentResultSha256"];
+        // Only a 64-character value is accepted, the length of a hex-encoded SHA-256.
+        if (originalResultSha256 is not { Length: 64 })
+        {
+            return null;
+        }
+
+        var paymentTypeStableSyncId = (string?)entry["paymentTypeSyncId"];
+        // Any missing or unparsable field rejects the source rather than defaulting it.
+        if (paymentTypeStableSyncId is null
+            || !TryReadJsonLong(entry, "expectedPaymentRevision", out var expectedPaymentRevision)
+            || !TryReadJsonDecimal(entry, "amount", out var tenderedAmount)
+            || !TryReadJsonDecimal(entry, "capturedAmount", out var capturedAmount)
+            || !TryReadJsonDecimal(entry, "remainingReturnCapacity", out var remainingReturnCapacity))
+        {
+            return null;
+        }
+
+        var affectsCashDrawer = (bool?)entry["affectsCashDrawer"];
+        // The payment must have captured and still have return capacity above zero. The tendered
+        // amount must cover the captured amount. For example, tendered 50 and captured 42 passes;
+        // tendered 40 and captured 42 does not.
+        if (affectsCashDrawer is null
+            || capturedAmount <= 0m
+            || remainingReturnCapacity <= 0m
+            || tenderedAmount < capturedAmount)
+        {
+            return null;
+        }
+
+        // An absent refundedAmount is read as zero, meaning nothing has been refunded yet.
+        var refundedAmount = TryReadJsonDecimal(entry, "refundedAmount", out var refunded)
+            ? refunded
+            : 0m;
+        // Capacity must equal captured minus refunded after rounding. For example, captured 42.00
+        // and refunded 10.00 needs capacity 32.00; any drift rejects the source.
+        if (Money(capturedAmount - refundedAmount) != remainingReturnCapacity)
+        {
+            return null;
+        }
+
+        var policyRead = await _currentOrderStore
+            .ReadPaymentPolicyAsync(
+                businessId,
+                nodeId,
+                paymentTypeStableSyncId,
+                cancellationToken: cancellationToken)
+            .ConfigureAwait(false);
+        // Only immediate-collection payment types can be refunded locally. An unavailable policy
+        // or a missing one also rejects the source.
+        if (!policyRead.IsAvailable
+            || policyRead.Current?.PaymentTypePolicy.CollectionMode != PosPaymentCollectionMode.ManualExternalRecord)
+        {
+            return null;
+        }
+
+        return new LocalRefundSource(
+            payments[0].PaymentStableSyncId,
+            paymentTypeStableSyncId,
+            originalReceiptId,
+            originalResultSha256,
+            expectedPaymentRevision,
+            tenderedAmount,
+            capturedAmount,
+            refundedAmount,
+            remainingReturnCapacity,
+            affectsCashDrawer.Value);
+    }
+
+    private sealed partial record LocalRefundSource
+    {
+        public string OriginalPaymentResultSha256 { get; init; }
+
+        public long ExpectedPaymentRevision { get; init; }
+
+        public decimal TenderedAmount { get; init; }
+
+        public decimal CapturedAmount { get; init; }
+
+        public decimal RefundedAmount { get; init; }
+
+        public decimal RemainingReturnCapacity { get; init; }
+
+        public bool AffectsCashDrawer { get; init; }
+    }
+
+    /// <summary>
+    /// Applies two side effects in order on the same connection and transaction, so both commit or
+    /// roll back together.
+    /// </summary>
+    private sealed class CompositeLocalCurrentSideEffect(
+        IHybridEdgeLocalCurrentOrderTransactionalSideEffectV1 first,
+        IHybridEdgeLocalCurrentOrderTransactionalSideEffectV1 second)
+        : IHybridEdgeLocalCurrentOrderTransactionalSideEffectV1
+    {
+        public async ValueTask ApplyAsync(
+            SqliteConnection connection,
+            SqliteTransaction transaction,
+            HybridEdgeLocalCurrentOrderWriteContextV1 context,
+            CancellationToken cancellationToken)
+        {
+            await first.ApplyAsync(connection, transaction, context, cancellationToken).ConfigureAwait(false);
+            await second.ApplyAsync(connection, transaction, context, cancellationToken).ConfigureAwait(false);
         }
     }
 }

@@ -14,8 +14,8 @@ internal sealed record HybridEdgeLocalCurrentPaymentJournalAppendResultV1(
     /// A duplicate counts as accepted, so a replayed append is treated like the first one.
     /// </summary>
     internal bool IsAccepted =>
-        Outcome is HybridEdgeLocalCurrentPaymentJournalAppendOutcomeV1.Accepted or
-            HybridEdgeLocalCurrentPaymentJournalAppendOutcomeV1.Duplicate;
+        Outcome is HybridEdgeLocalCurrentPaymentJournalAppendOutcomeV1.Inserted or
+            HybridEdgeLocalCurrentPaymentJournalAppendOutcomeV1.ExactDuplicate;
 
     internal static HybridEdgeLocalCurrentPaymentJournalAppendResultV1 Conflict() =>
         new(

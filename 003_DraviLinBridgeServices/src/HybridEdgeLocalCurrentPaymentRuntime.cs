@@ -7,8 +7,8 @@ namespace DraviLin.Bridge.Services;
 internal sealed record HybridEdgeLocalCurrentPaymentPreparation(
     HybridEdgeLocalCurrentPaymentPreparationDisposition Disposition,
     string Reason,
-    PosPaymentCreateLocalCurrentInput? KernelInput,
-    LocalCurrentOrderReadResult? ReadFacts)
+    PosPaymentCreateLocalCurrentInput? KernelInput = null,
+    LocalCurrentOrderReadResult? ReadFacts = null)
 {
     /// <summary>
     /// Ready alone is not enough: both payloads must also be present, so a Ready disposition built
@@ -63,8 +63,8 @@ internal sealed record HybridEdgeLocalCurrentPaymentRuntimeResult(
     HybridEdgeLocalCurrentPaymentDisposition Disposition,
     string Reason,
     PosPaymentCreateResult? KernelResult,
-    LocalCurrentOrderAcceptedWrite? AcceptedWrite,
-    IHybridEdgeLocalCurrentOrderTransactionalSideEffectV1? TransactionalSideEffect)
+    LocalCurrentOrderAcceptedWrite? AcceptedWrite = null,
+    IHybridEdgeLocalCurrentOrderTransactionalSideEffectV1? TransactionalSideEffect = null)
 {
     /// <summary>
     /// Accepted requires the kernel result, the accepted write and the side effect together;

@@ -103,7 +103,7 @@ internal sealed class HybridEdgeLocalCurrentPaymentRuntimeAdapter
             return new HybridEdgeLocalCurrentPaymentPreparation(
                 HybridEdgeLocalCurrentPaymentPreparationDisposition.Incomplete,
                 "local-current-key-mismatch",
-                readFacts: readFacts);
+                ReadFacts: readFacts);
         }
 
         // A pending migration on either the read or the order snapshot blocks payment until the
@@ -113,7 +113,7 @@ internal sealed class HybridEdgeLocalCurrentPaymentRuntimeAdapter
             return new HybridEdgeLocalCurrentPaymentPreparation(
                 HybridEdgeLocalCurrentPaymentPreparationDisposition.MigrationPending,
                 "local-current-migration-pending",
-                readFacts: readFacts);
+                ReadFacts: readFacts);
         }
 
         if (readFacts.Kind == LocalCurrentOrderReadKind.Missing)
@@ -121,7 +121,7 @@ internal sealed class HybridEdgeLocalCurrentPaymentRuntimeAdapter
             return new HybridEdgeLocalCurrentPaymentPreparation(
                 HybridEdgeLocalCurrentPaymentPreparationDisposition.Missing,
                 readFacts.Reason ?? "local-current-order-missing",
-                readFacts: readFacts);
+                ReadFacts: readFacts);
         }
 
         if (readFacts.Kind == LocalCurrentOrderReadKind.Stale)
@@ -129,7 +129,7 @@ internal sealed class HybridEdgeLocalCurrentPaymentRuntimeAdapter
             return new HybridEdgeLocalCurrentPaymentPreparation(
                 HybridEdgeLocalCurrentPaymentPreparationDisposition.Stale,
                 readFacts.Reason ?? "local-current-order-stale",
-                readFacts: readFacts);
+                ReadFacts: readFacts);
         }
 
         if (readFacts.Kind != LocalCurrentOrderReadKind.Found || readFacts.Current is null)
@@ -137,7 +137,7 @@ internal sealed class HybridEdgeLocalCurrentPaymentRuntimeAdapter
             return new HybridEdgeLocalCurrentPaymentPreparation(
                 HybridEdgeLocalCurrentPaymentPreparationDisposition.Incomplete,
                 "local-current-order-facts-incomplete",
-                readFacts: readFacts);
+                ReadFacts: readFacts);
         }
 
         // The store may return a Found order at a different revision. This method enforces the
@@ -147,7 +147,7 @@ internal sealed class HybridEdgeLocalCurrentPaymentRuntimeAdapter
             return new HybridEdgeLocalCurrentPaymentPreparation(
                 HybridEdgeLocalCurrentPaymentPreparationDisposition.Stale,
                 "The local current-order revision does not match the requested revision.",
-                readFacts: readFacts);
+                ReadFacts: readFacts);
         }
 
         // Replay guard. If a payment already carries this payment id, operation id or idempotency
@@ -167,7 +167,7 @@ internal sealed class HybridEdgeLocalCurrentPaymentRuntimeAdapter
             return new HybridEdgeLocalCurrentPaymentPreparation(
                 HybridEdgeLocalCurrentPaymentPreparationDisposition.Stale,
                 "payment-operation-already-materialized",
-                readFacts: readFacts);
+                ReadFacts: readFacts);
         }
 
         // Any failure while lowering the ledgers, items or return proofs yields Incomplete with
@@ -182,13 +182,14 @@ internal sealed class HybridEdgeLocalCurrentPaymentRuntimeAdapter
             return new HybridEdgeLocalCurrentPaymentPreparation(
                 HybridEdgeLocalCurrentPaymentPreparationDisposition.Incomplete,
                 reason,
-                readFacts: readFacts);
+                ReadFacts: readFacts);
         }
 
         return new HybridEdgeLocalCurrentPaymentPreparation(
             HybridEdgeLocalCurrentPaymentPreparationDisposition.Ready,
-            kernelInput: kernelInput,
-            readFacts: readFacts);
+            string.Empty,
+            KernelInput: kernelInput,
+            ReadFacts: readFacts);
     }
 
     internal ValueTask<HybridEdgeLocalCurrentPaymentRuntimeResult> FinalizeAcceptedAsync(
@@ -1342,7 +1343,7 @@ internal sealed class HybridEdgeLocalCurrentPaymentRuntimeAdapter
                 payment.Amount,
                 capturedAmount,
                 allocations,
-                payment.Lifecycle));
+                (DraviLin.PosKernel.LocalCurrentOrderPaymentLifecycle)payment.Lifecycle));
         }
 
         paymentFacts = builder.ToImmutable();
@@ -1780,7 +1781,7 @@ internal sealed class HybridEdgeLocalCurrentPaymentRuntimeAdapter
             currentRevision,
             order,
             result.ResultSha256,
-            Payments: [capturedPayment]);
+            PaymentLedger: [capturedPayment]);
         reason = string.Empty;
         return true;
     }
@@ -2237,7 +2238,7 @@ internal sealed class HybridEdgeLocalCurrentPaymentRuntimeAdapter
             result.ResultSha256)));
     }
 
-    private static HybridEdgeLocalCurrentPaymentDisposition MapPreparationDisposition(
+    internal static HybridEdgeLocalCurrentPaymentDisposition MapPreparationDisposition(
         HybridEdgeLocalCurrentPaymentPreparationDisposition disposition)
     {
         return disposition switch

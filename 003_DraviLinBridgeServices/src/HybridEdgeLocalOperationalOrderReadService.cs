@@ -12,6 +12,8 @@ namespace DraviLin.Bridge.Services;
 
 internal sealed partial class HybridEdgeLocalOperationalOrderReadService
 {
+    private static bool IsBounded(string? value, int maximumLength) => value is { Length: > 0 } && value.Length <= maximumLength && value == value.Trim() && !value.Any(char.IsControl);
+    private static bool IsSha256(string? value) => value is { Length: 64 } && value.All(static c => c is >= '0' and <= '9' or >= 'a' and <= 'f');
     private void WarnCampaignSidecarOnce(string orderStableSyncId, long version, Exception exception)
     {
         // The warn-once set is cleared wholesale past its cap, so after a reset the same order and

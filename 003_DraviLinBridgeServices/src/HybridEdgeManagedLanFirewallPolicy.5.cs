@@ -129,7 +129,7 @@ internal sealed partial class HybridEdgeManagedLanFirewallPolicy
         ArgumentNullException.ThrowIfNull(log);
         // The allow rule is ensured before block rules are touched, so a failure while reading
         // block rules still leaves ruleInPlace reported from this step.
-        var ruleInPlace = TryEnsureExactRule(port, requireModernRule: true);
+        var ruleInPlace = TryEnsureExactRule(port, allowMutation: true);
         var removedBlockRules = 0;
         var keptBlockRules = 0;
         try
@@ -365,7 +365,7 @@ internal sealed partial class HybridEdgeManagedLanFirewallPolicy
             return;
         }
 
-        njd.LogInformation("Managed LAN firewall does not confirm the port; the Bridge's SYSTEM update task repairs it (our rule, our own block rules).");
-        BridgeServiceUpdateApplier.TryStartRepair(njd);
+        _logger.LogInformation("Managed LAN firewall does not confirm the port; the Bridge's SYSTEM update task repairs it (our rule, our own block rules).");
+        BridgeServiceUpdateApplier.TryStartRepair(_logger);
     }
 }

@@ -2,6 +2,32 @@ namespace DraviLin.Bridge.Services;
 
 internal sealed partial class HybridEdgeManagedLanFirewallPolicy
 {
+    /// <summary>
+    /// The verdict on one port: whether inbound traffic reaches it, the diagnosis tag, whether the
+    /// service or the operator can repair it, what still blocks it, and the host's own block
+    /// rules found.
+    /// </summary>
+    internal sealed record FirewallDecision(
+        bool Allowed,
+        string Diagnosis,
+        bool Repairable,
+        IReadOnlyList<string> Blockers,
+        IReadOnlyList<FirewallRuleFields> OwnBlockRules);
+
+    /// <summary>
+    /// Where this machine installs the Bridge and where user profiles live: an executable under
+    /// either is the Bridge's own.
+    /// </summary>
+    internal sealed record OwnRoots(string MachineInstallRoot, string ProfilesDirectory);
+
+    /// <summary>
+    /// What an elevated repair did, as kept in the repair result file.
+    /// </summary>
+    internal sealed record RepairResult(
+        bool RuleInPlace,
+        int RemovedBlockRules,
+        int KeptBlockRules,
+        DateTimeOffset CompletedAtUtc);
 }
 
 internal sealed class ThirdPartyFirewallCache
@@ -33,6 +59,41 @@ internal sealed class ThirdPartyFirewallCache
     }
 
     internal TimeSpan Timeout => _timeout;
+
+    /// <summary>
+    /// The installed third-party firewalls. A fresh list is returned at once; otherwise one query
+    /// runs (callers share it) and is waited for up to the timeout, after which the last known
+    /// list is returned and the query finishes in the background.
+    /// </summary>
+    internal IReadOnlyList<string> Read()
+    {
+        Task<IReadOnlyList<string>> query;
+        lock (_gate)
+        {
+            if (_now() < _validUntil)
+            {
+                return _cached;
+            }
+
+            if (_inFlight is null || _inFlight.IsCompleted)
+            {
+                _inFlight = Task.Run(QuerySafely);
+                _inFlight.ContinueWith(OnQueryCompleted, TaskScheduler.Default);
+            }
+
+            query = _inFlight;
+        }
+
+        if (query.Wait(_timeout) && query.Status == TaskStatus.RanToCompletion)
+        {
+            return query.Result;
+        }
+
+        lock (_gate)
+        {
+            return _cached;
+        }
+    }
 
     private IReadOnlyList<string> QuerySafely()
     {

@@ -1,11 +1,13 @@
 namespace DraviLin.Bridge.Services;
 
 /// <summary>
-/// ListenUnconfirmed sits between Allowed and Closed as a separate verdict.
+/// Between Open and Closed, an unconfirmed port waits either for the service's repair or for the
+/// operator's approval in the tray.
 /// </summary>
 enum HybridEdgeManagedLanFirewallVerdict
 {
-    Allowed,
-    ListenUnconfirmed,
+    Open,
+    AwaitingRepair,
+    AwaitingApproval,
     Closed,
 }

@@ -11,6 +11,9 @@ internal sealed partial class HybridEdgeOfflineReadProjectionV1
     private readonly partial struct StockLifecyclePrefixCoverage
         : IEquatable<StockLifecyclePrefixCoverage>
     {
+        private readonly StockLifecycleSourceHead bfvy;
+        private readonly long bfvz;
+
         /// <summary>
         /// Value type holding a stock lifecycle source head and the local resulting version it
         /// covers; equality is by both members, so two coverages match only when head and version

@@ -138,6 +138,4 @@ internal sealed partial class HybridEdgeOfflineReadProjectionV1
     string Action, long LifecycleVersion, string ResultSha256,
     string? ParentOperationStableSyncId, string CanonicalEffectSha256,
     bool HasNoInventoryComponents);
-  private readonly partial record struct StockLifecyclePrefixCoverage(
-    StockLifecycleSourceHead Head, long ExpectedCount);
 }

@@ -80,7 +80,11 @@ internal static class HybridEdgeOfflineReadBaseMismatchV1
     }
 }
 
-internal sealed record HybridEdgeOfflineReadBaseVersionV1(string AggregateType, string AggregateId, long Version);
+internal sealed record HybridEdgeOfflineReadBaseVersionV1(string AggregateType, string AggregateId, long Version)
+{
+    /// <summary>When the signed base last changed the aggregate, where the base says so.</summary>
+    internal DateTimeOffset? AggregateUpdatedAtUtc { get; init; }
+}
 
 /// <summary>Sanitized release receipt for a lineage-owned customer created while offline.</summary>
 internal sealed record HybridEdgeLocalCustomerCreateReadProvenanceV1(

@@ -8,11 +8,8 @@ using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.Edge.Contracts.Local;
 using DraviLin.Bridge.Contracts;
-using DraviLin.Shared.Contracts;
 using DraviLin.PosKernel;
 using DraviLin.PosKernel.EdgeAdapter;
-using DraviLin.Bridge.Security;
-using DraviLin.Shared.Contracts.Models;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 

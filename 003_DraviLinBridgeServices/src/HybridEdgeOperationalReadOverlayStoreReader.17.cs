@@ -44,16 +44,4 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
         string OriginalPaymentResultSha256,
         string PaymentTypeStableSyncId,
         long ExpectedPaymentRevision);
-
-    private sealed partial record CurrentProtectedFloorGenerationKey(
-        string BundleType,
-        int BusinessId,
-        long? BranchId,
-        string UserScopeSha256,
-        int RoleVersion,
-        string NodeId,
-        string DeviceId,
-        string GenerationId,
-        string SnapshotVersion,
-        string PayloadSha256);
 }

@@ -11,23 +11,24 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
     /// database happens inside a single deferred transaction, so every section reflects the same
     /// committed state.
     /// </summary>
-    public async ValueTask<HybridEdgeOfflineReadOverlaySetV1> ReadAsync(
-        string businessId,
+    private async Task<HybridEdgeOfflineReadOverlaySetV1> ReadOverlaySetOnceAsync(
+        int businessId,
         string nodeId,
-        IReadOnlyCollection<string>? settledExclusion,
-        IReadOnlyCollection<string>? tableReadBaseVersions,
-        IReadOnlyDictionary<string, IReadOnlyList<string>>? tableKnownVersions,
-        IReadOnlyDictionary<string, IReadOnlyList<string>>? canonicalCustomerReadBaseVersions,
         CancellationToken cancellationToken,
-        bool includeInventoryLifecycleEvidence = true,
-        bool includeLocalCash = true,
-        IReadOnlyCollection<string>? floorSignedOrderScope = null,
-        bool includeLocalOrderCustomerBases = false,
-        DateTimeOffset? canonicalInventoryReadBaseUtc = null,
-        IReadOnlyCollection<string>? paymentReadBaseVersions = null,
-        DateTimeOffset? paymentReadCapturedAtUtc = null,
-        string? orderProjectionId = null,
-        IReadOnlyCollection<string>? cashReadBaseVersions = null)
+        IReadOnlyList<HybridEdgeOfflineReadBaseVersionV1>? canonicalCustomerReadBaseVersions,
+        bool includeInventoryLifecycleEvidence,
+        HybridEdgeFloorSignedOrderScopeV1? floorSignedOrderScope,
+        bool includeLocalOrderCustomerBases,
+        bool includeLocalCash,
+        string? orderProjectionId,
+        IReadOnlyList<HybridEdgeOfflineReadBaseVersionV1>? paymentReadBaseVersions,
+        DateTimeOffset? paymentReadCapturedAtUtc,
+        IReadOnlyList<HybridEdgeOfflineReadBaseVersionV1>? cashReadBaseVersions,
+        IReadOnlyList<HybridEdgeOfflineReadBaseVersionV1>? tableReadBaseVersions,
+        IReadOnlyDictionary<string, long>? tableKnownVersions,
+        HybridEdgeSettledExclusionV1? settledExclusion,
+        string? quarantinedProjectionId = null,
+        DateTimeOffset? canonicalInventoryReadBaseUtc = null)
     {
         using HybridEdgeLocalOperationTiming timing = new("overlay-set");
         // A collector list exists only when table read base versions were supplied; its null-ness
@@ -48,7 +49,7 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
             : new Dictionary<string, HybridEdgeLocalCustomerCreateDependencyV1>(StringComparer.Ordinal);
         // Customer read bases combine the canonical versions with the locally read contacts, so
         // local contact changes are visible to the entry read even before they are synced.
-        IReadOnlyDictionary<string, IReadOnlyList<string>>? customerReadBaseVersions =
+        IReadOnlyList<HybridEdgeOfflineReadBaseVersionV1>? customerReadBaseVersions =
             HybridEdgeOperationalReadOverlayStoreReader.MergeCustomerReadBaseVersions(
                 canonicalCustomerReadBaseVersions,
                 contacts);
@@ -201,7 +202,10 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
                                 businessId,
                                 nodeId,
                                 entry.AggregateId,
-                                new HybridEdgeActiveCustomerReadOverlayBaseV1<HybridEdgeAggregateOverlayEntryV2>(entry),
+                                entries.Where(candidate =>
+                                        candidate.AggregateType == "order"
+                                        && candidate.AggregateId == entry.AggregateId)
+                                    .ToArray(),
                                 cancellationToken,
                                 customerCache)
                             .ConfigureAwait(false);

@@ -18,8 +18,6 @@ namespace DraviLin.Bridge.Services;
 internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader
     : IHybridEdgeOperationalReadOverlayReader
 {
-    private readonly HybridEdgeAggregateOverlayStoreV2 _store;
-
     private static IReadOnlyList<HybridEdgeOfflineReadBaseVersionV1>? MergeCustomerReadBaseVersions(
         IReadOnlyList<HybridEdgeOfflineReadBaseVersionV1>? signedBaseVersions,
         IReadOnlyList<HybridEdgeLocalCustomerContactV1> localCustomerContacts)

@@ -64,7 +64,7 @@ internal enum HybridEdgePosPaymentPreparedAuthorityClaimKindV2
     DescriptorSubstitution,
     IntentSubstitution,
     OperationConflict,
-    Missing
+    Missing, Rejected, Unavailable
 }
 
 /// <summary>

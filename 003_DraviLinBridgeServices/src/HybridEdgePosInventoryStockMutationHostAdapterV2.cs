@@ -4,7 +4,6 @@ namespace DraviLin.Bridge.Services;
 
 using DraviLin.Bridge.Persistence;
 using DraviLin.Edge.Contracts.Bundles;
-using DraviLin.Edge.Contracts.Identity;
 using DraviLin.Edge.Contracts.Protection;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.PosKernel;

@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using System.IO;
 using System.Security.Cryptography;
-using DraviLin.Edge.Contracts.Alignment;
 using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Commands;
 using DraviLin.Edge.Contracts.Transitions;
@@ -349,8 +348,8 @@ internal sealed class HybridEdgePosLocalPaymentSourceEvidenceResolverV1
         // 100, so 12550 minor units must match 125.50.
         var exactTransition =
             (entry.CommandType is
-                HybridEdgePosPaymentCommandV2.ManualExternalPaymentType or
-                HybridEdgePosPaymentCommandV2.CashPaymentType) &&
+                HybridEdgePosCommandTypesV2.PaymentManualCreated or
+                HybridEdgePosCommandTypesV2.PaymentCashCreated) &&
             entry.BusinessId == businessId &&
             Fixed(entry.NodeId, nodeId) &&
             entry.AggregateType == HybridEdgeAggregateRefV1.OrderType &&
@@ -675,8 +674,8 @@ internal sealed class HybridEdgePosLocalPaymentSourceEvidenceResolverV1
         }
         if (matches.Length != 1 ||
             (matches[0].entry.CommandType is not
-                HybridEdgePosPaymentCommandV2.ManualExternalPaymentType and
-                not HybridEdgePosPaymentCommandV2.CashPaymentType))
+                HybridEdgePosCommandTypesV2.PaymentManualCreated and
+                not HybridEdgePosCommandTypesV2.PaymentCashCreated))
         {
             throw InvalidEvidence();
         }
@@ -745,7 +744,7 @@ internal sealed class HybridEdgePosLocalPaymentSourceEvidenceResolverV1
         var payment = transition.Payment;
         var cash = string.Equals(
             entry.CommandType,
-            HybridEdgePosPaymentCommandV2.CashPaymentType,
+            HybridEdgePosCommandTypesV2.PaymentCashCreated,
             StringComparison.Ordinal);
         // The source must be a live manual-record payment on an active manual tender, in TRY, with
         // paid > 0 and final − paid = due. An order already refunded or partly refunded cannot
@@ -765,11 +764,11 @@ internal sealed class HybridEdgePosLocalPaymentSourceEvidenceResolverV1
                 StringComparison.Ordinal) ||
             !string.Equals(
                 payment.CollectionMode,
-                PosPaymentCollectionModes.ManualExternalRecord,
+                PosPaymentCollectionModesV1.ManualExternalRecord,
                 StringComparison.Ordinal) ||
             !string.Equals(
                 tender.CollectionMode,
-                PosPaymentCollectionModes.ManualExternalRecord,
+                PosPaymentCollectionModesV1.ManualExternalRecord,
                 StringComparison.Ordinal) ||
             !tender.IsActive ||
             payment.CreatedAtUtc is null ||
@@ -881,7 +880,7 @@ internal sealed class HybridEdgePosLocalPaymentSourceEvidenceResolverV1
         var captured = CapturedAmount(source);
         var cash = string.Equals(
             sourceEntry.CommandType,
-            HybridEdgePosPaymentCommandV2.CashPaymentType,
+            HybridEdgePosCommandTypesV2.PaymentCashCreated,
             StringComparison.Ordinal);
         var ledger = target.LedgerEvidence;
         // The signed target must agree with the local source on amount, captured amount, tender
@@ -993,10 +992,10 @@ internal sealed class HybridEdgePosLocalPaymentSourceEvidenceResolverV1
         HybridEdgePosLocalPaymentSourceEvidenceV1 state,
         PosPaymentReversalTargetV2 signedTarget)
     {
-        if (entry.CommandType == HybridEdgePosPaymentCommandV2.RefundType &&
+        if (entry.CommandType == HybridEdgePosCommandTypesV2.PaymentRefunded &&
             string.Equals(
                 entry.PayloadKind,
-                HybridEdgePosPaymentRefundOverlayV1.PayloadKind,
+                HybridEdgePosPaymentRefundOverlayV1.ProjectionKind,
                 StringComparison.Ordinal))
         {
             var canonical = entry.GetCanonicalPayloadJsonUtf8();
@@ -1020,7 +1019,7 @@ internal sealed class HybridEdgePosLocalPaymentSourceEvidenceResolverV1
                 CryptographicOperations.ZeroMemory(canonical);
             }
         }
-        if (entry.CommandType == HybridEdgePosPaymentCommandV2.ReverseType &&
+        if (entry.CommandType == HybridEdgePosCommandTypesV2.PaymentReversed &&
             string.Equals(
                 entry.PayloadKind,
                 HybridEdgePosPaymentTransitionV1.PayloadKind,
@@ -1095,7 +1094,7 @@ internal sealed class HybridEdgePosLocalPaymentSourceEvidenceResolverV1
             payment.Status !=
                 HybridEdgePosPaymentTransitionV1.ReversedStatus ||
             payment.CollectionMode !=
-                PosPaymentCollectionModes.ManualExternalRecord ||
+                PosPaymentCollectionModesV1.ManualExternalRecord ||
             !Fixed(payment.SourceOperationId, entry.OperationId) ||
             Fixed(payment.SourceOperationId,
                 payment.PaymentSourceStableIdentity) ||
@@ -1169,7 +1168,7 @@ internal sealed class HybridEdgePosLocalPaymentSourceEvidenceResolverV1
         var ledger = target.LedgerEvidence;
         var cash = string.Equals(
             entry.CommandType,
-            HybridEdgePosPaymentCommandV2.CashPaymentType,
+            HybridEdgePosCommandTypesV2.PaymentCashCreated,
             StringComparison.Ordinal);
         return new HybridEdgePosLocalPaymentSourceEvidenceV1(
             transition.AggregateId,
@@ -1272,7 +1271,7 @@ internal sealed class HybridEdgePosLocalPaymentSourceEvidenceResolverV1
         var captured = CapturedAmount(transition);
         var cash = string.Equals(
             entry.CommandType,
-            HybridEdgePosPaymentCommandV2.CashPaymentType,
+            HybridEdgePosCommandTypesV2.PaymentCashCreated,
             StringComparison.Ordinal);
         // Captured and returned before this payment are rebuilt from the base signed ledger plus
         // earlier chain entries, then this payment is added.
@@ -1436,8 +1435,8 @@ internal sealed class HybridEdgePosLocalPaymentSourceEvidenceResolverV1
             PosPaymentPolicyPayloadV1 policy)
     {
         if (entry.CommandType is
-            HybridEdgePosPaymentCommandV2.ManualExternalPaymentType or
-            HybridEdgePosPaymentCommandV2.CashPaymentType)
+            HybridEdgePosCommandTypesV2.PaymentManualCreated or
+            HybridEdgePosCommandTypesV2.PaymentCashCreated)
         {
             var transition = ParsePaymentTransition(entry);
             var amount = RequireSafeEarlierPayment(
@@ -1449,13 +1448,13 @@ internal sealed class HybridEdgePosLocalPaymentSourceEvidenceResolverV1
                 ledger.Returned,
                 ledger.RequiresCashLedger ||
                 entry.CommandType ==
-                    HybridEdgePosPaymentCommandV2.CashPaymentType);
+                    HybridEdgePosCommandTypesV2.PaymentCashCreated);
         }
-        if (entry.CommandType == HybridEdgePosPaymentCommandV2.RefundType)
+        if (entry.CommandType == HybridEdgePosCommandTypesV2.PaymentRefunded)
         {
             return FoldEarlierRefund(entry, ledger);
         }
-        if (entry.CommandType == HybridEdgePosPaymentCommandV2.ReverseType)
+        if (entry.CommandType == HybridEdgePosCommandTypesV2.PaymentReversed)
         {
             return FoldEarlierReversal(entry, ledger, policy);
         }
@@ -1482,9 +1481,9 @@ internal sealed class HybridEdgePosLocalPaymentSourceEvidenceResolverV1
             transition.Payment.Status !=
                 HybridEdgePosPaymentTransitionV1.ReversedStatus ||
             transition.Payment.CollectionMode !=
-                PosPaymentCollectionModes.ManualExternalRecord ||
+                PosPaymentCollectionModesV1.ManualExternalRecord ||
             tender.CollectionMode !=
-                PosPaymentCollectionModes.ManualExternalRecord ||
+                PosPaymentCollectionModesV1.ManualExternalRecord ||
             !tender.IsActive ||
             !HasExactReversalCashMovement(
                 transition,
@@ -1510,7 +1509,7 @@ internal sealed class HybridEdgePosLocalPaymentSourceEvidenceResolverV1
         var payment = transition.Payment;
         var cash = string.Equals(
             entry.CommandType,
-            HybridEdgePosPaymentCommandV2.CashPaymentType,
+            HybridEdgePosCommandTypesV2.PaymentCashCreated,
             StringComparison.Ordinal);
         var captured = CapturedAmount(transition);
         var tender = RequireTender(
@@ -1526,9 +1525,9 @@ internal sealed class HybridEdgePosLocalPaymentSourceEvidenceResolverV1
             payment.Status !=
                 HybridEdgePosPaymentTransitionV1.CreatedStatus ||
             payment.CollectionMode !=
-                PosPaymentCollectionModes.ManualExternalRecord ||
+                PosPaymentCollectionModesV1.ManualExternalRecord ||
             tender.CollectionMode !=
-                PosPaymentCollectionModes.ManualExternalRecord ||
+                PosPaymentCollectionModesV1.ManualExternalRecord ||
             !Fixed(tender.SyncId, payment.PaymentTypeStableSyncId) ||
             !tender.IsActive ||
             transition.CurrencyCode != "TRY" ||
@@ -1547,7 +1546,7 @@ internal sealed class HybridEdgePosLocalPaymentSourceEvidenceResolverV1
     {
         if (!string.Equals(
                 entry.PayloadKind,
-                HybridEdgePosPaymentRefundOverlayV1.PayloadKind,
+                HybridEdgePosPaymentRefundOverlayV1.ProjectionKind,
                 StringComparison.Ordinal))
         {
             throw InvalidEvidence();
@@ -1612,7 +1611,7 @@ internal sealed class HybridEdgePosLocalPaymentSourceEvidenceResolverV1
         {
             throw InvalidEvidence();
         }
-        if (entry.CommandType == HybridEdgePosPaymentCommandV2.RefundType)
+        if (entry.CommandType == HybridEdgePosCommandTypesV2.PaymentRefunded)
         {
             return FoldRefundEntry(entry, state);
         }
@@ -1621,13 +1620,13 @@ internal sealed class HybridEdgePosLocalPaymentSourceEvidenceResolverV1
         {
             return FoldOrderRefundEntry(entry, state);
         }
-        if (entry.CommandType == HybridEdgePosPaymentCommandV2.ReverseType)
+        if (entry.CommandType == HybridEdgePosCommandTypesV2.PaymentReversed)
         {
             return FoldReversalEntry(entry, state, policy);
         }
         if (entry.CommandType is
-            HybridEdgePosPaymentCommandV2.ManualExternalPaymentType or
-            HybridEdgePosPaymentCommandV2.CashPaymentType)
+            HybridEdgePosCommandTypesV2.PaymentManualCreated or
+            HybridEdgePosCommandTypesV2.PaymentCashCreated)
         {
             return FoldPaymentTransition(entry, state, policy);
         }
@@ -1643,7 +1642,7 @@ internal sealed class HybridEdgePosLocalPaymentSourceEvidenceResolverV1
     {
         if (!string.Equals(
                 entry.PayloadKind,
-                HybridEdgePosOrderRefundOverlayV2.PayloadKind,
+                HybridEdgePosOrderRefundOverlayV2.ProjectionKind,
                 StringComparison.Ordinal))
         {
             throw InvalidEvidence();
@@ -1791,7 +1790,7 @@ internal sealed class HybridEdgePosLocalPaymentSourceEvidenceResolverV1
             allocation.PaymentAmount != state.PaymentAmount ||
             allocation.CurrencyCode != "TRY" ||
             state.CollectionMode !=
-                PosPaymentCollectionModes.ManualExternalRecord ||
+                PosPaymentCollectionModesV1.ManualExternalRecord ||
             !CollectionModeMatches(
                 allocation.CollectionMode,
                 state.CollectionMode) ||
@@ -1843,11 +1842,11 @@ internal sealed class HybridEdgePosLocalPaymentSourceEvidenceResolverV1
         return (collectionMode, expectedCollectionMode) switch
         {
             (1,
-                PosPaymentCollectionModes.OnlineOnly) => true,
+                PosPaymentCollectionModesV1.OnlineOnly) => true,
             (2,
-                PosPaymentCollectionModes.ManualExternalRecord) => true,
+                PosPaymentCollectionModesV1.ManualExternalRecord) => true,
             (3,
-                PosPaymentCollectionModes.ProviderIntegrated) => true,
+                PosPaymentCollectionModesV1.ProviderIntegrated) => true,
             _ => false
         };
     }
@@ -1905,14 +1904,14 @@ internal sealed class HybridEdgePosLocalPaymentSourceEvidenceResolverV1
             payment.Status !=
                 HybridEdgePosPaymentTransitionV1.ReversedStatus ||
             payment.CollectionMode !=
-                PosPaymentCollectionModes.ManualExternalRecord ||
+                PosPaymentCollectionModesV1.ManualExternalRecord ||
             payment.SourceOperationId != entry.OperationId ||
             payment.SourceOperationId ==
                 payment.PaymentSourceStableIdentity ||
             payment.CreatedAtUtc is not null ||
             payment.ReversedAtUtc is null ||
             tender.CollectionMode !=
-                PosPaymentCollectionModes.ManualExternalRecord ||
+                PosPaymentCollectionModesV1.ManualExternalRecord ||
             !tender.IsActive ||
             !HasExactReversalCashMovement(
                 transition,
@@ -1963,7 +1962,7 @@ internal sealed class HybridEdgePosLocalPaymentSourceEvidenceResolverV1
     {
         if (!string.Equals(
                 entry.PayloadKind,
-                HybridEdgePosPaymentRefundOverlayV1.PayloadKind,
+                HybridEdgePosPaymentRefundOverlayV1.ProjectionKind,
                 StringComparison.Ordinal))
         {
             throw InvalidEvidence();
@@ -2124,7 +2123,7 @@ internal sealed class HybridEdgePosLocalPaymentSourceEvidenceResolverV1
     {
         var cash = string.Equals(
             entry.CommandType,
-            HybridEdgePosPaymentCommandV2.CashPaymentType,
+            HybridEdgePosCommandTypesV2.PaymentCashCreated,
             StringComparison.Ordinal);
         if (!EntryMatchesTransition(entry, transition) ||
             !Fixed(transition.AggregateId, state.OrderStableSyncId) ||
@@ -2157,15 +2156,15 @@ internal sealed class HybridEdgePosLocalPaymentSourceEvidenceResolverV1
         // change and their paid total must grow by exactly the captured amount.
         if (!created || reversed ||
             created && entry.CommandType is not
-                HybridEdgePosPaymentCommandV2.ManualExternalPaymentType and
-                not HybridEdgePosPaymentCommandV2.CashPaymentType ||
+                HybridEdgePosCommandTypesV2.PaymentManualCreated and
+                not HybridEdgePosCommandTypesV2.PaymentCashCreated ||
             !string.Equals(
                 transition.Payment.CollectionMode,
-                PosPaymentCollectionModes.ManualExternalRecord,
+                PosPaymentCollectionModesV1.ManualExternalRecord,
                 StringComparison.Ordinal) ||
             !string.Equals(
                 tender.CollectionMode,
-                PosPaymentCollectionModes.ManualExternalRecord,
+                PosPaymentCollectionModesV1.ManualExternalRecord,
                 StringComparison.Ordinal) ||
             !tender.IsActive ||
             !HasExactCashMovement(transition, cash) ||

@@ -73,7 +73,7 @@ internal sealed class HybridEdgePosOrderItemCancelCommandIntakeCoreServiceV2
     {
         // The replay check needs both a configuration and an authority binding for the
         // authenticated lease. Without either, the request skips straight to fresh evaluation.
-        if (_configurationService.Configuration is { } replayConfiguration
+        if (_configurationService.GetConfiguration() is { } replayConfiguration
             && HybridEdgeBundleAcquisitionAuthorityBinding.TryCreate(
                 replayConfiguration,
                 authenticatedLease) is { } replayBinding)
@@ -113,8 +113,8 @@ internal sealed class HybridEdgePosOrderItemCancelCommandIntakeCoreServiceV2
         }
 
         // The configuration is read again here, because the replay path's copy may be absent.
-        if (!_configurationService.IsConfigured
-            || _configurationService.Configuration is not { } configuration)
+        if (!_configurationService.HasStoredDeviceSession()
+            || _configurationService.GetConfiguration() is not { } configuration)
         {
             return Reject("edge_pos_order_item_cancel_cloud_config_missing");
         }
@@ -141,7 +141,7 @@ internal sealed class HybridEdgePosOrderItemCancelCommandIntakeCoreServiceV2
         var bundleRequestResult = requestFactory.TryCreate(
             result.Binding.ToRequest(),
             authorityBinding,
-            authenticatedLease.ExpiresAtUtc,
+            authenticatedLease.LeaseExpiresAtUtc,
             out var bundleRequest);
         // The request passed out must be the same instance the accepted result carries. A mismatch
         // is rejected rather than trusting either one.

@@ -181,12 +181,12 @@ namespace DraviLin.Bridge.Services
             var acquisition = authenticatedLease?.ManagedLanSessionBinding is not null
                 ? bindingFactory.CreateManagedLan(
                     authenticatedLease,
-                    businessClockNotBeforeOverrideUtc: null,
-                    localTrustedNowUtc: now)
+                    null,
+                    now)
                 : bindingFactory.Create(
                     authenticatedLease,
-                    businessClockNotBeforeOverrideUtc: null,
-                    localTrustedNowUtc: now);
+                    null,
+                    now);
             if (!acquisition.IsCreated || acquisition.Binding is null)
             {
                 // Only a missing bundle clock counts as a transient condition; every other binding
@@ -248,7 +248,7 @@ namespace DraviLin.Bridge.Services
                 var leaseRequest = new HybridEdgeOfflineCapabilityLeaseAcquisitionRequest(
                     cloudAuthority,
                     expectation,
-                    managedLanExpectation: acquisition.Binding.ManagedLanExpectation);
+                    ManagedLanExpectation: acquisition.Binding.ManagedLanExpectation);
 
                 // With cloud fallback the lease and payment artifacts are acquired first. The
                 // local reads below can then succeed in this same request instead of returning
@@ -652,6 +652,7 @@ namespace DraviLin.Bridge.Services
                 var exactShiftArtifact = await _leaseAcquisition.TryReadExactCachedCashShiftSnapshotAsync(
                     lease,
                     fence,
+                    requireFresh: false,
                     cancellationToken: cancellationToken).ConfigureAwait(false);
                 return exactShiftArtifact is null
                     ? null
@@ -682,7 +683,7 @@ namespace DraviLin.Bridge.Services
             HybridEdgeOfflineCashRegisterFenceStateV2 CashFence)?> ReadActiveCashAuthorityAsync(
                 HybridEdgeOfflineCapabilityLeaseStateIdentityV2 identity,
                 Guid parentPrincipalLeaseId,
-                Security.HybridEdgeManagedLanAuthorizationExpectation? managedLanExpectation,
+                HybridEdgeManagedLanAuthorizationExpectation? managedLanExpectation,
                 CancellationToken cancellationToken)
         {
             var lease = await _leaseStateStore.LoadActiveAsync(
@@ -714,7 +715,7 @@ namespace DraviLin.Bridge.Services
                 HybridEdgeOfflineCapabilityLeaseAcquisitionResultV2 acquired,
                 HybridEdgeOfflineCapabilityLeaseStateIdentityV2 identity,
                 Guid parentPrincipalLeaseId,
-                Security.HybridEdgeManagedLanAuthorizationExpectation? managedLanExpectation)
+                HybridEdgeManagedLanAuthorizationExpectation? managedLanExpectation)
         {
             if (acquired.Kind != HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.Acquired
                 || acquired.State is not { } lease
@@ -961,15 +962,15 @@ namespace DraviLin.Bridge.Services
                 }
                 return HybridEdgePosPaymentCashContextV2.ReadyAt(
                     registerSyncId: parsed.RegisterSyncId,
-                    shiftSyncId: parsed.ShiftSyncId,
+                    cashShiftSyncId: parsed.ShiftSyncId,
                     registerEpoch: parsed.RegisterEpoch,
-                    shiftVersion: shift.Version,
+                    cashShiftVersion: shift.Version,
                     expectedClosingAmount: shift.ExpectedClosingAmount,
                     lease: lease,
-                    notBeforeUtc: fence.NotBeforeUtc,
-                    expiresAtUtc: parsed.ExpiresAtUtc,
-                    fenceEnvelopeSha256: fence.EnvelopeSha256,
-                    readyAtUtc: trustedReadyAtUtc,
+                    fenceNotBeforeUtc: fence.NotBeforeUtc,
+                    fenceExpiresAtUtc: parsed.ExpiresAtUtc,
+                    fenceGenerationId: fence.EnvelopeSha256,
+                    trustedReadyAtUtc: trustedReadyAtUtc,
                 currencyCode: shift.CurrencyCode);
             }
             finally

@@ -1,5 +1,4 @@
 using System.Threading;
-using DraviLin.Bridge.Security;
 using DraviLin.Edge.Contracts.Transport;
 using Microsoft.Extensions.Logging;
 

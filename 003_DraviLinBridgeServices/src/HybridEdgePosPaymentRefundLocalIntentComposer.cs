@@ -45,7 +45,7 @@ internal sealed class HybridEdgePosPaymentRefundLocalIntentComposer
     {
         if (!HasValidRequest(request) || !authenticatedLease.IsValid) return RequiresOnline("local-offline-invalid-request");
         var binding = authenticatedLease.AuthorityBinding;
-        var acquisitionRequest = new HybridEdgeBundleAcquisitionRequest { LocalNodeDeviceLeaseToken = authenticatedLease.Token };
+        var acquisitionRequest = new HybridEdgeBundleAcquisitionRequest { LocalNodeDeviceLeaseToken = authenticatedLease.PrincipalLeaseToken };
         var artifacts = new Dictionary<string, VerifiedArtifact>(StringComparer.Ordinal);
         try
         {
@@ -81,7 +81,7 @@ internal sealed class HybridEdgePosPaymentRefundLocalIntentComposer
             // The targets content expiry is exclusive (>=), while the other deadlines still allow
             // their exact instant. A ledger snapshot issued before the policy bundle also counts
             // as expired, so evidence never predates the policy it is judged by.
-            if (clock > authenticatedLease.ExpiresAtUtc || clock > authenticatedLease.PolicyExpiresAtUtc || clock > authenticatedLease.ManifestExpiresAtUtc || clock > authorityState.ExpiresAtUtc || clock >= targets.ContentExpiresAtUtc || clock > source.LedgerEvidence.MaximumSafeServingTimeUtc || source.LedgerEvidence.SnapshotIssuedAtUtc < policyArtifact.IssuedAtUtc)
+            if (clock > authenticatedLease.LeaseExpiresAtUtc || clock > authenticatedLease.PolicyExpiresAtUtc || clock > authenticatedLease.ManifestExpiresAtUtc || clock > authorityState.ExpiresAtUtc || clock >= targets.ContentExpiresAtUtc || clock > source.LedgerEvidence.MaximumSafeServingTimeUtc || source.LedgerEvidence.SnapshotIssuedAtUtc < policyArtifact.IssuedAtUtc)
                 return RequiresOnline("local-source-authority-expired");
             if (source.SourcePaymentAmount <= decimal.Zero || source.RemainingReturnCapacity <= decimal.Zero || source.CapturedAmount <= source.RefundedAmount) return RequiresOnline("local-source-fully-returned");
 

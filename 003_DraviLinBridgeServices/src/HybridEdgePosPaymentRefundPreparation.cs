@@ -4,7 +4,6 @@ using DraviLin.Edge.Contracts;
 using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.PosKernel;
-using PayloadJsonException = DraviLin.Edge.Contracts.Transport.HybridEdgeJsonException;
 
 namespace DraviLin.Bridge.Services;
 

@@ -74,7 +74,7 @@ internal sealed class HybridEdgePosPaymentReturnAuthorityContextServiceV2
     {
         var refundRequest = new HybridEdgePosPaymentReturnAuthorityContextRequestV2(
             "payment.refunded",
-            affectsCashDrawer: false);
+            AffectsCashDrawer: false);
         var ready = await ReadCoreAsync(
             refundRequest,
             authenticatedLease,
@@ -127,8 +127,8 @@ internal sealed class HybridEdgePosPaymentReturnAuthorityContextServiceV2
         // A lease carrying a managed LAN session binding builds its acquisition binding through
         // the managed LAN path. A null lease takes the plain path.
         var created = authenticatedLease?.ManagedLanSessionBinding is null
-            ? acquisition.Create(authenticatedLease, nowUnixSeconds: null, trustedNowUtc.Value)
-            : acquisition.CreateManagedLan(authenticatedLease, nowUnixSeconds: null, trustedNowUtc.Value);
+            ? acquisition.Create(authenticatedLease, null, trustedNowUtc.Value)
+            : acquisition.CreateManagedLan(authenticatedLease, null, trustedNowUtc.Value);
         if (!created.IsCreated || created.Binding is null)
         {
             // Only a clock failure during binding creation is reported as Unavailable. Every other
@@ -247,7 +247,7 @@ internal sealed class HybridEdgePosPaymentReturnAuthorityContextServiceV2
                     exactCashShiftSnapshot = await _leaseAcquisition.TryReadExactCachedCashShiftSnapshotAsync(
                             cachedLease,
                             cachedFence,
-                            authorityVerified: false,
+                            requireFresh: false,
                             cancellationToken)
                         .ConfigureAwait(false);
                 }

@@ -54,7 +54,7 @@ internal sealed class HybridEdgeRetiredStockExclusionV1
     /// </summary>
     internal long DroppedMaximumLocalSequence { get; set; }
 
-    internal void Split(IReadOnlyList<HybridEdgeRetiredStockMarkerRowV1> markers)
+    internal void Split(IReadOnlyList<HybridEdgeRetiredStockMarkerLinesV1> markers)
     {
         var excluded = new HashSet<string>(StringComparer.Ordinal);
         var presentButRetired = new HashSet<string>(StringComparer.Ordinal);

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
-using DraviLin.PosKernel.EdgeAdapter.Security;
 
 namespace DraviLin.Bridge.Services;
 

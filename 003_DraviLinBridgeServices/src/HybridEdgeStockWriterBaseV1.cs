@@ -3,7 +3,6 @@ using System.Collections.Immutable;
 using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using System.Text;
-using DraviLin.Shared.Contracts;
 using Microsoft.Extensions.Logging;
 
 namespace DraviLin.Bridge.Services;

@@ -12,14 +12,18 @@ internal sealed record HybridEdgeRegisterOpenPermitNonceReservationV2(
     /// to 8.
     /// </summary>
     internal bool IsCurrent(DateTimeOffset trustedNowUtc)
+        => IsValid
+           && CreatedAtUtc <= trustedNowUtc;
+
+    /// <summary>The same checks without the trusted time: a well-formed reservation.</summary>
+    internal bool IsValid
         => IssuanceNonce != Guid.Empty
            && RequestedCount is > 0 and <= 8
            && CreatedAtUtc != default
            && CreatedAtUtc.Offset == TimeSpan.Zero
            && ExpiresAtUtc != default
            && ExpiresAtUtc.Offset == TimeSpan.Zero
-           && CreatedAtUtc < ExpiresAtUtc
-           && CreatedAtUtc <= trustedNowUtc;
+           && CreatedAtUtc < ExpiresAtUtc;
 }
 
 /// <summary>

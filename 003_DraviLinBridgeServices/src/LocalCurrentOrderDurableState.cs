@@ -58,4 +58,10 @@ internal sealed record LocalCurrentOrderAcceptedWrite(
     internal bool HasPaymentLedger => !PaymentLedger.IsDefault;
     internal bool HasRefundLedger => !RefundLedger.IsDefault;
     internal bool HasStockMovementReferences => !StockMovementReferences.IsDefault;
+
+    /// <summary>
+    /// Digest of the command that produced this write, when the code that built the write
+    /// recorded one; null otherwise.
+    /// </summary>
+    internal string? CommandDigestSha256 { get; init; }
 }

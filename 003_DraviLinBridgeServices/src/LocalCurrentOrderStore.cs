@@ -1611,7 +1611,8 @@ ON CONFLICT(key) DO UPDATE SET value = excluded.value,
 
     /// <summary>
     /// Verified materializations that convert into a complete history batch are applied like any
-    /// history; the rest carry no usable state and count as deferred.
+    /// history. One that carries only an identity has nothing to apply and counts as skipped; any
+    /// other that cannot be converted counts as deferred.
     /// </summary>
     public async Task<HybridEdgeLocalCurrentStateApplyResultV1> ApplyVerifiedFactsBatchAsync(
         IReadOnlyList<HybridEdgeLocalCurrentStateMaterializationV1> batch,
@@ -1621,12 +1622,15 @@ ON CONFLICT(key) DO UPDATE SET value = excluded.value,
         ArgumentNullException.ThrowIfNull(batch);
         var entries = new List<LocalCurrentOrderHistoryBatch>(batch.Count);
         var unusable = 0;
+        var identityOnly = 0;
         foreach (var materialization in batch)
         {
             if (materialization?.ApplyMode == applyMode &&
                 TryConvertVerifiedMaterialization(materialization, out var converted) &&
                 converted is not null)
                 entries.Add(converted);
+            else if (materialization is { IsIdentityOnly: true })
+                identityOnly++;
             else
                 unusable++;
         }
@@ -1634,7 +1638,7 @@ ON CONFLICT(key) DO UPDATE SET value = excluded.value,
         return new HybridEdgeLocalCurrentStateApplyResultV1(
             counts[LocalCurrentOrderHistoryApplyOutcome.Applied],
             counts[LocalCurrentOrderHistoryApplyOutcome.Replayed],
-            counts[LocalCurrentOrderHistoryApplyOutcome.SkippedOlder],
+            counts[LocalCurrentOrderHistoryApplyOutcome.SkippedOlder] + identityOnly,
             counts[LocalCurrentOrderHistoryApplyOutcome.Deferred] + unusable,
             counts[LocalCurrentOrderHistoryApplyOutcome.Conflict])
         {

@@ -11,7 +11,6 @@ using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using DraviLin.Bridge.Contracts;
 using DraviLin.Bridge.EscPos;
-using DraviLin.Shared.Contracts;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 

@@ -54,6 +54,14 @@ public enum SignalRConnectionState
     Ready,
     PollingOnly,
     Error,
+    /// <summary>Not started yet.</summary>
+    Idle,
+    /// <summary>Lost and trying again.</summary>
+    Reconnecting,
+    /// <summary>Waiting out a server rate limit before the next attempt.</summary>
+    Throttled,
+    /// <summary>Still connected but the heartbeat stopped answering.</summary>
+    HeartbeatLost,
 }
 
 /// <summary>

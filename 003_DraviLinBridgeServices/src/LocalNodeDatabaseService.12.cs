@@ -2,8 +2,6 @@ using System.Globalization;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text.Json;
-using DraviLin.PosKernel.Persistence;
-using DraviLin.PosKernel.Persistence.LocalNode;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 

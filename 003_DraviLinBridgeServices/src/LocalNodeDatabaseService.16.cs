@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.ExceptionServices;
 using System.Text.RegularExpressions;
-using DraviLin.Edge.Contracts.Sync;
 using DraviLin.PosKernel;
 using DraviLin.PosKernel.EdgeAdapter;
 using Microsoft.Data.Sqlite;

@@ -1,5 +1,3 @@
-using DraviLin.Shared.Contracts.Desktop;
-using DraviLin.Shared.Contracts.Desktop.ForensicRetentionArchive;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 using SQLitePCL;

@@ -255,6 +255,14 @@ public sealed class LocalNodeDeviceLeaseValidationResult
     public string? DenyReason { get; }
     public string? NodeId { get; init; }
     public int? BusinessId { get; init; }
+    /// <summary>
+    /// The tenant a lease is scoped to is its business, in invariant text form.
+    /// </summary>
+    public string? TenantId => this.BusinessId?.ToString(System.Globalization.CultureInfo.InvariantCulture);
+    /// <summary>
+    /// Branch the lease is bound to; null for a business-wide lease.
+    /// </summary>
+    public int? BranchId { get; init; }
     public string? RoleSnapshotJson { get; init; }
     public int? RoleVersion { get; init; }
     /// <summary>

@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using DraviLin.Bridge.Security;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 

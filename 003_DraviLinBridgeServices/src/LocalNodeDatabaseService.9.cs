@@ -1,4 +1,3 @@
-using DraviLin.Shared.EdgeContracts;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 using System.Collections.Immutable;

@@ -4,7 +4,7 @@ namespace DraviLin.Bridge.Services;
 
 internal static partial class LocalNodeEdgeBundleCacheMigration
 {
-    internal static async Task ApplyInventoryLifecycleCatalogBundleMigrationAsync(
+    private static async Task RebuildInventoryLifecycleCatalogBundleCacheAsync(
         SqliteConnection connection,
         CancellationToken cancellationToken)
     {
@@ -21,7 +21,7 @@ internal static partial class LocalNodeEdgeBundleCacheMigration
             ValidateGenerationSchemaObjects(
                 beforeObjects,
                 PaymentRefundCurrentGenerationSchemaObjects,
-                validateSql: true);
+                requireComplete: true);
             await ValidateGenerationRowsAsync(connection, transaction, cancellationToken)
                 .ConfigureAwait(false);
             // Counts are taken before any change so the rebuilt tables can be compared against
@@ -143,7 +143,7 @@ internal static partial class LocalNodeEdgeBundleCacheMigration
             ValidateGenerationSchemaObjects(
                 afterObjects,
                 InventoryLifecycleCatalogGenerationSchemaObjects,
-                validateSql: true);
+                requireComplete: true);
             await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
         }
         catch (Exception)

@@ -5,7 +5,7 @@ namespace DraviLin.Bridge.Services;
 
 internal static partial class LocalNodeEdgeBundleCacheMigration
 {
-    public static async Task UpgradeFromV5ToV6Async(SqliteConnection connection, CancellationToken cancellationToken)
+    private static async Task RebuildPaymentRefundCurrentBundleCacheAsync(SqliteConnection connection, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(connection);
         // Runs before the transaction opens, so every drop below already happens under the
@@ -26,7 +26,7 @@ internal static partial class LocalNodeEdgeBundleCacheMigration
             ValidateGenerationSchemaObjects(
                 previousObjects,
                 PaymentStateReadGenerationSchemaObjects,
-                requireAll: true);
+                requireComplete: true);
 
             // Only after validating the exact immediately preceding v5 schema
             // may an opaque generation cache row pass through this migration
@@ -105,7 +105,7 @@ internal static partial class LocalNodeEdgeBundleCacheMigration
             ValidateGenerationSchemaObjects(
                 currentObjects,
                 PaymentRefundCurrentGenerationSchemaObjects,
-                requireAll: true);
+                requireComplete: true);
 
             // The schema_migrations row and the three-part refund constraint
             // must disappear together. Leaving the row behind would make a

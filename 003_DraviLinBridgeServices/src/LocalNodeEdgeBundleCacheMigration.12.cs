@@ -6,7 +6,7 @@ namespace DraviLin.Bridge.Services;
 
 internal static partial class LocalNodeEdgeBundleCacheMigration
 {
-    public static async Task ApplyAsync(SqliteConnection connection, CancellationToken cancellationToken)
+    private static async Task EnsurePaymentReversalTargetBundleMigrationAsync(SqliteConnection connection, CancellationToken cancellationToken)
     {
         // All steps share one transaction, so any failure leaves the database as it was.
         await using SqliteTransaction transaction = connection.BeginTransaction();
@@ -149,7 +149,7 @@ VALUES ($migrationId, $appliedAtUtc);
             ValidateGenerationSchemaObjects(
                 finalSchemaObjects,
                 PaymentReversalTargetGenerationSchemaObjects,
-                includeIndexesAndTriggers: true);
+                requireComplete: true);
             await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
         }
         catch

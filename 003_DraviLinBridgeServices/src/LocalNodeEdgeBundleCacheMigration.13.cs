@@ -13,7 +13,7 @@ internal static partial class LocalNodeEdgeBundleCacheMigration
     /// </summary>
     /// <param name="connection">Open Edge cache-store connection.</param>
     /// <param name="cancellationToken">Cancellation token for the transaction body.</param>
-    public static async Task ApplyPaymentReversalTargetsV2AfterVersionUpgradeAsync(
+    private static async Task RebuildPaymentReversalTargetsV2BundleCacheAsync(
         SqliteConnection connection,
         CancellationToken cancellationToken)
     {

@@ -12,7 +12,7 @@ namespace DraviLin.Bridge.Services;
 
 internal static partial class LocalNodeEdgeBundleCacheMigration
 {
-    public static async Task ApplyPaymentStateReadMigrationAsync(
+    private static async Task RebuildPaymentStateReadBundleCacheAsync(
         SqliteConnection connection,
         CancellationToken cancellationToken)
     {
@@ -23,7 +23,7 @@ internal static partial class LocalNodeEdgeBundleCacheMigration
         try
         {
             var before = await ReadGenerationSchemaObjectsAsync(connection, transaction, cancellationToken).ConfigureAwait(false);
-            ValidateGenerationSchemaObjects(before, PaymentReversalTargetsV3GenerationSchemaObjects, keysAreValid: true);
+            ValidateGenerationSchemaObjects(before, PaymentReversalTargetsV3GenerationSchemaObjects, requireComplete: true);
             await ValidateGenerationRowsAsync(connection, transaction, cancellationToken).ConfigureAwait(false);
             var sourceRowCounts = await ReadGenerationTableRowCountsAsync(
                 connection,
@@ -109,7 +109,7 @@ internal static partial class LocalNodeEdgeBundleCacheMigration
             }
 
             var after = await ReadGenerationSchemaObjectsAsync(connection, transaction, cancellationToken).ConfigureAwait(false);
-            ValidateGenerationSchemaObjects(after, PaymentStateReadGenerationSchemaObjects, keysAreValid: true);
+            ValidateGenerationSchemaObjects(after, PaymentStateReadGenerationSchemaObjects, requireComplete: true);
             await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
         }
         catch (Exception ex)

@@ -5,7 +5,7 @@ namespace DraviLin.Bridge.Services;
 
 internal static partial class LocalNodeEdgeBundleCacheMigration
 {
-    public static async Task EnsureSchemaAsync(
+    private static async Task RebuildPosFloorV3BundleCacheAsync(
         SqliteConnection connection,
         CancellationToken cancellationToken)
     {

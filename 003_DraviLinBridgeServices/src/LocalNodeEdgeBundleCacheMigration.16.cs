@@ -9,7 +9,7 @@ namespace DraviLin.Bridge.Services;
 /// </summary>
 internal static partial class LocalNodeEdgeBundleCacheMigration
 {
-    internal static async Task ExecuteAsync(
+    private static async Task RebuildPaymentBundleCacheAsync(
         SqliteConnection connection,
         CancellationToken cancellationToken)
     {
@@ -108,7 +108,7 @@ internal static partial class LocalNodeEdgeBundleCacheMigration
                     await ReadGenerationSchemaObjectsAsync(connection, transaction, cancellationToken)
                         .ConfigureAwait(false),
                     PaymentGenerationSchemaObjects,
-                    requireAllSchemaObjects: true);
+                    requireComplete: true);
 
                 await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
             }

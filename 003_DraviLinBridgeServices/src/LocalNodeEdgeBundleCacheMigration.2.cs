@@ -507,7 +507,7 @@ internal static partial class LocalNodeEdgeBundleCacheMigration
                     transaction,
                     cancellationToken).ConfigureAwait(false),
                 expectedSchema,
-                complete: true);
+                requireComplete: true);
 
             await ValidateGenerationRowsAsync(connection, transaction, cancellationToken)
                 .ConfigureAwait(false);
@@ -620,9 +620,9 @@ internal static partial class LocalNodeEdgeBundleCacheMigration
                 connection,
                 transaction,
                 cancellationToken).ConfigureAwait(false);
-            // Compared against the base generation templates only; complete: false lets a partial
+            // Compared against the base generation templates only; requireComplete: false lets a partial
             // set pass.
-            ValidateGenerationSchemaObjects(actual, GenerationSchemaObjects, complete: false);
+            ValidateGenerationSchemaObjects(actual, GenerationSchemaObjects, requireComplete: false);
 
             // Rows in a markerless schema are not trusted. The throw happens before any drop, so
             // the tables and their rows stay as they are.

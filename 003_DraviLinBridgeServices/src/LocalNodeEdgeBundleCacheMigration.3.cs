@@ -368,7 +368,7 @@ VALUES ($migrationId, $appliedAtUtc);
         // are rejected instead of being migrated on this path.
         if (await HasGenerationSchemaArtifactsAsync(
                 connection,
-                expectedSchema: null,
+                transaction: null,
                 cancellationToken).ConfigureAwait(false))
         {
             throw new InvalidDataException(

@@ -19,7 +19,7 @@ internal static partial class LocalNodeEdgeBundleCacheMigration
     /// </summary>
     private static string ExpandPaymentReversalTargetReceiptSchema(string sql)
     {
-        return ReplaceExactlyOnce(
+        return ReplaceTextExactlyOnce(
             ExpandPaymentReversalTargetBundleTypes(sql),
             "(bundle_type =\n                                'pos-payment-open-orders-v1' AND\n                             response_bytes <= 2097152)",
             "(bundle_type =\n                                'pos-payment-open-orders-v1' AND\n                             response_bytes <= 2097152) OR\n                            (bundle_type =\n                                'pos-payment-reversal-targets-v1' AND\n                             response_bytes <= 2097152) OR\n                            (bundle_type =\n                                'pos-discount-ledger-v1' AND\n                             response_bytes <= 2097152)");
@@ -32,7 +32,7 @@ internal static partial class LocalNodeEdgeBundleCacheMigration
     /// </summary>
     private static string ExpandPaymentReversalTargetBundleTypes(string sql)
     {
-        return ReplaceExactlyOnce(
+        return ReplaceTextExactlyOnce(
             sql,
             "'pos-payment-open-orders-v1'))",
             "'pos-payment-open-orders-v1',\n                    'pos-payment-reversal-targets-v1',\n                    'pos-discount-ledger-v1'))");
@@ -44,7 +44,7 @@ internal static partial class LocalNodeEdgeBundleCacheMigration
     /// </summary>
     private static string ConstrainPaymentReversalTargetManifestSchema(string sql)
     {
-        return ReplaceExactlyOnce(
+        return ReplaceTextExactlyOnce(
             sql,
             "bundle_type TEXT NOT NULL,",
             "bundle_type TEXT NOT NULL\n                CHECK (bundle_type IN (\n                    'pos-bootstrap-v1',\n                    'pos-catalog-v1',\n                    'pos-floor-v1',\n                    'pos-floor-v2',\n                    'pos-payment-policy-v1',\n                    'pos-payment-open-orders-v1',\n                    'pos-payment-reversal-targets-v1',\n                    'pos-discount-ledger-v1')),");
@@ -272,7 +272,7 @@ internal static partial class LocalNodeEdgeBundleCacheMigration
     /// </summary>
     private static string ExpandPaymentReversalTargetsV2EntrySchema(string sql)
     {
-        return ReplaceExactlyOnce(
+        return ReplaceTextExactlyOnce(
             ExpandPaymentReversalTargetsV2BundleTypeAllowlist(sql),
             "(bundle_type = 'pos-payment-reversal-targets-v1' AND\n                         length(response_ciphertext) <= 2097152) OR\n                        (bundle_type = 'pos-discount-ledger-v1' AND",
             "(bundle_type = 'pos-payment-reversal-targets-v1' AND\n                         length(response_ciphertext) <= 2097152) OR\n                        (bundle_type = 'pos-payment-reversal-targets-v2' AND\n                         length(response_ciphertext) <= 2097152) OR\n                        (bundle_type = 'pos-cash-shift-lifecycle-snapshot-v1' AND\n                         length(response_ciphertext) <= 196608) OR\n                        (bundle_type = 'pos-discount-ledger-v1' AND");
@@ -284,7 +284,7 @@ internal static partial class LocalNodeEdgeBundleCacheMigration
     /// </summary>
     private static string ExpandPaymentReversalTargetsV2ReceiptSchema(string sql)
     {
-        return ReplaceExactlyOnce(
+        return ReplaceTextExactlyOnce(
             ExpandPaymentReversalTargetsV2BundleTypeAllowlist(sql),
             "(bundle_type =\n                                'pos-payment-reversal-targets-v1' AND\n                             response_bytes <= 2097152) OR\n                            (bundle_type =\n                                'pos-discount-ledger-v1' AND",
             "(bundle_type =\n                                'pos-payment-reversal-targets-v1' AND\n                             response_bytes <= 2097152) OR\n                            (bundle_type =\n                                'pos-payment-reversal-targets-v2' AND\n                             response_bytes <= 2097152) OR\n                            (bundle_type =\n                                'pos-cash-shift-lifecycle-snapshot-v1' AND\n                             response_bytes <= 196608) OR\n                            (bundle_type =\n                                'pos-discount-ledger-v1' AND");
@@ -295,7 +295,7 @@ internal static partial class LocalNodeEdgeBundleCacheMigration
     /// </summary>
     private static string ExpandPaymentReversalTargetsV2BundleTypeAllowlist(string sql)
     {
-        return ReplaceExactlyOnce(
+        return ReplaceTextExactlyOnce(
             sql,
             "'pos-payment-reversal-targets-v1',\n                    'pos-discount-ledger-v1'))",
             "                    'pos-payment-reversal-targets-v1',\n                    'pos-payment-reversal-targets-v2',\n                    'pos-cash-shift-lifecycle-snapshot-v1',\n                    'pos-discount-ledger-v1'))");

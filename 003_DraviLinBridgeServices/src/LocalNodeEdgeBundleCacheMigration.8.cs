@@ -9,7 +9,7 @@ namespace DraviLin.Bridge.Services;
 
 internal static partial class LocalNodeEdgeBundleCacheMigration
 {
-    internal static async Task RunAsync(
+    private static async Task RebuildCanonicalBundleCacheAsync(
         SqliteConnection connection,
         CancellationToken cancellationToken = default)
     {
@@ -86,7 +86,7 @@ internal static partial class LocalNodeEdgeBundleCacheMigration
             var transformedObjects = await ReadGenerationSchemaObjectsAsync(
                 connection, transaction, cancellationToken).ConfigureAwait(false);
             ValidateGenerationSchemaObjects(
-                transformedObjects, CanonicalGenerationSchemaObjects, allowDeletePaymentOnly: true);
+                transformedObjects, CanonicalGenerationSchemaObjects, requireComplete: true);
 
             await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
         }

@@ -10,7 +10,7 @@ internal static partial class LocalNodeEdgeBundleCacheMigration
     /// Runs the whole floor screen-read move in one transaction, so either every step takes effect
     /// or none does.
     /// </summary>
-    private static async Task ApplyFloorScreenReadBundleMigrationAsync(
+    private static async Task RebuildFloorScreenReadBundleCacheAsync(
         SqliteConnection connection,
         CancellationToken cancellationToken)
     {
@@ -99,7 +99,7 @@ internal static partial class LocalNodeEdgeBundleCacheMigration
                     .ConfigureAwait(false);
             // With exactMatch, any extra or differing schema object fails the migration, even
             // after the marker row is written.
-            ValidateGenerationSchemaObjects(actualSchema, FloorScreenReadGenerationSchemaObjects, exactMatch: true);
+            ValidateGenerationSchemaObjects(actualSchema, FloorScreenReadGenerationSchemaObjects, requireComplete: true);
 
             await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
         }

@@ -1386,4 +1386,500 @@ internal static partial class LocalNodeEdgeBundleCacheMigration
 
     private const string PosFloorV3MigrationSuffix =
         "_pos_floor_v3_bundle_0074";
+
+
+    private const string EntriesTable = "edge_cache_entries";
+
+    /// <summary>
+    /// The payment stage: the generation schema with the payment policy and open-orders bundles
+    /// admitted, each capped at 2 MiB. The manifest bundle column stays unconstrained until the
+    /// reversal-target stage.
+    /// </summary>
+    private static GenerationSchemaObject[] PaymentGenerationSchemaObjects =>
+        GenerationSchemaObjects.Select(item => item with
+        {
+            Sql = item.Name switch
+            {
+                "edge_cache_entries" => ReplaceTextExactlyOnce(
+                    AddPaymentBundleTypes(item.Sql),
+                    "length(response_ciphertext) <= 16777216)",
+                    "length(response_ciphertext) <= 16777216) OR\n" +
+                    "                        (bundle_type = 'pos-payment-policy-v1' AND\n" +
+                    "                         length(response_ciphertext) <= 2097152) OR\n" +
+                    "                        (bundle_type = 'pos-payment-open-orders-v1' AND\n" +
+                    "                         length(response_ciphertext) <= 2097152)"),
+                "edge_cache_download_receipts" => ReplaceTextExactlyOnce(
+                    AddPaymentBundleTypes(item.Sql),
+                    "            response_bytes BETWEEN 0 AND 16777216),",
+                    "            (response_bytes BETWEEN 0 AND 16777216 AND (\n" +
+                    "                            bundle_type NOT IN (\n" +
+                    "                                'pos-payment-policy-v1',\n" +
+                    "                                'pos-payment-open-orders-v1') OR\n" +
+                    "                            (bundle_type =\n" +
+                    "                                'pos-payment-policy-v1' AND\n" +
+                    "                             response_bytes <= 2097152) OR\n" +
+                    "                            (bundle_type =\n" +
+                    "                                'pos-payment-open-orders-v1' AND\n" +
+                    "                             response_bytes <= 2097152)))),"),
+                "edge_runtime_state" => AddPaymentBundleTypes(item.Sql),
+                _ => item.Sql
+            }
+        }).ToArray();
+
+    /// <summary>
+    /// The reversal-target stage: the payment stage with the reversal-targets and discount-ledger
+    /// bundles admitted and the manifest bundle column constrained to the full allowlist.
+    /// </summary>
+    private static GenerationSchemaObject[] PaymentReversalTargetGenerationSchemaObjects =>
+        PaymentGenerationSchemaObjects.Select(item => item with
+        {
+            Sql = item.Name switch
+            {
+                "edge_cache_entries" => ReplaceTextExactlyOnce(
+                    ExpandPaymentReversalTargetBundleTypes(item.Sql),
+                    "(bundle_type = 'pos-payment-open-orders-v1' AND\n" +
+                    "                         length(response_ciphertext) <= 2097152)",
+                    "(bundle_type = 'pos-payment-open-orders-v1' AND\n" +
+                    "                         length(response_ciphertext) <= 2097152) OR\n" +
+                    "                        (bundle_type = 'pos-payment-reversal-targets-v1' AND\n" +
+                    "                         length(response_ciphertext) <= 2097152) OR\n" +
+                    "                        (bundle_type = 'pos-discount-ledger-v1' AND\n" +
+                    "                         length(response_ciphertext) <= 2162688)"),
+                "edge_cache_download_receipts" => ExpandPaymentReversalTargetReceiptSchema(item.Sql),
+                "edge_cache_manifests" => ConstrainPaymentReversalTargetManifestSchema(item.Sql),
+                "edge_runtime_state" => ExpandPaymentReversalTargetBundleTypes(item.Sql),
+                _ => item.Sql
+            }
+        }).ToArray();
+
+    /// <summary>
+    /// The refund-current stage: the payment-state read schema with the order refund-intent bundle
+    /// admitted next to the payment-state read bundle, in the same size group.
+    /// </summary>
+    private static GenerationSchemaObject[] PaymentRefundCurrentGenerationSchemaObjects =>
+        PaymentStateReadGenerationSchemaObjects.Select(item => item with
+        {
+            Sql = item.Name is "edge_cache_entries" or "edge_cache_download_receipts"
+                    or "edge_cache_manifests" or "edge_runtime_state"
+                ? AddPaymentRefundCurrentBundleType(item.Sql)
+                : item.Sql
+        }).ToArray();
+
+    private static string AddPaymentBundleTypes(string sql) => ReplaceTextExactlyOnce(
+        sql,
+        "'pos-floor-v2'))",
+        "'pos-floor-v2',\n                    'pos-payment-policy-v1',\n                    'pos-payment-open-orders-v1'))");
+
+    private static string AddPaymentRefundCurrentBundleType(string sql)
+    {
+        if (!sql.Contains(PaymentStateReadBundleType, StringComparison.Ordinal) ||
+            sql.Contains("'pos-order-refund-intent-v1'", StringComparison.Ordinal))
+        {
+            throw new InvalidDataException("The payment refund-current cache predecessor schema drifted.");
+        }
+
+        return sql.Replace(
+            PaymentStateReadBundleType,
+            "'pos-payment-state-read-v1',\n                    'pos-order-refund-intent-v1',",
+            StringComparison.Ordinal);
+    }
+
+    /// <summary>
+    /// Payment bundle migration: rebuilds the generation tables in the payment stage when its
+    /// marker is absent.
+    /// </summary>
+    private static async Task EnsurePaymentBundleMigrationAsync(
+        SqliteConnection connection,
+        CancellationToken cancellationToken)
+    {
+        if (await HasMigrationAsync(connection, PaymentBundleMigrationId, cancellationToken)
+                .ConfigureAwait(false))
+        {
+            return;
+        }
+
+        await WithGenerationRebuildPragmasAsync(
+                connection,
+                () => RebuildPaymentBundleCacheAsync(connection, cancellationToken),
+                cancellationToken)
+            .ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Refund-current bundle migration: rebuilds the generation tables from the payment-state read
+    /// stage when its marker is absent.
+    /// </summary>
+    private static async Task EnsurePaymentRefundCurrentBundleMigrationAsync(
+        SqliteConnection connection,
+        CancellationToken cancellationToken)
+    {
+        if (await HasMigrationAsync(connection, PaymentRefundCurrentBundleMigrationId, cancellationToken)
+                .ConfigureAwait(false))
+        {
+            return;
+        }
+
+        await WithGenerationRebuildPragmasAsync(
+                connection,
+                () => RebuildPaymentRefundCurrentBundleCacheAsync(connection, cancellationToken),
+                cancellationToken)
+            .ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Table rebuilds run with foreign keys off and legacy rename on, so renaming and dropping the
+    /// old tables neither cascades nor rewrites other tables' references. Both flags are set
+    /// outside the rebuild's transaction, where SQLite honours them, and restored afterwards.
+    /// </summary>
+    private static async Task WithGenerationRebuildPragmasAsync(
+        SqliteConnection connection,
+        Func<Task> rebuild,
+        CancellationToken cancellationToken)
+    {
+        var foreignKeysEnabled = await ReadPragmaFlagAsync(connection, "foreign_keys", cancellationToken)
+            .ConfigureAwait(false);
+        var legacyAlterTableEnabled = await ReadPragmaFlagAsync(connection, "legacy_alter_table", cancellationToken)
+            .ConfigureAwait(false);
+        try
+        {
+            await SetPragmaFlagAsync(connection, "foreign_keys", false, cancellationToken).ConfigureAwait(false);
+            await SetPragmaFlagAsync(connection, "legacy_alter_table", true, cancellationToken).ConfigureAwait(false);
+            await rebuild().ConfigureAwait(false);
+        }
+        finally
+        {
+            try
+            {
+                await SetPragmaFlagAsync(connection, "legacy_alter_table", legacyAlterTableEnabled, CancellationToken.None)
+                    .ConfigureAwait(false);
+            }
+            finally
+            {
+                await SetPragmaFlagAsync(connection, "foreign_keys", foreignKeysEnabled, CancellationToken.None)
+                    .ConfigureAwait(false);
+            }
+        }
+    }
+
+    private static async Task ExecuteNonQueryAsync(
+        SqliteConnection connection,
+        SqliteTransaction? transaction,
+        string sql,
+        CancellationToken cancellationToken)
+    {
+        await using var command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = sql;
+        await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// True when the marker is recorded once; a repeated marker is ambiguous and throws. A ledger
+    /// that does not exist yet holds no marker.
+    /// </summary>
+    private static async Task<bool> HasMigrationAsync(
+        SqliteConnection connection,
+        string migrationId,
+        CancellationToken cancellationToken)
+    {
+        await using var command = connection.CreateCommand();
+        command.CommandText =
+            "SELECT EXISTS (SELECT 1 FROM sqlite_schema WHERE type = 'table' AND name = 'schema_migrations');";
+        if (Convert.ToInt64(await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false)) == 0)
+        {
+            return false;
+        }
+
+        command.CommandText = "SELECT COUNT(*) FROM schema_migrations WHERE id = $migrationId;";
+        command.Parameters.AddWithValue("$migrationId", migrationId);
+        return Convert.ToInt64(await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false)) switch
+        {
+            0 => false,
+            1 => true,
+            _ => throw new InvalidDataException("The edge-cache migration marker is ambiguous.")
+        };
+    }
+
+    private static async Task<long> ReadPaymentReversalTargetMarkerCountAsync(
+        SqliteConnection connection,
+        SqliteTransaction? transaction,
+        CancellationToken cancellationToken)
+    {
+        await using var command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = "SELECT COUNT(*) FROM schema_migrations WHERE id = $migrationId;";
+        command.Parameters.AddWithValue("$migrationId", PaymentReversalTargetBundleMigrationId);
+        return Convert.ToInt64(await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false));
+    }
+
+    private static void EnsureUnappliedOrExactlyAppliedMarkerCount(long markerCount)
+    {
+        if (markerCount is not (0 or 1))
+        {
+            throw new InvalidDataException("The edge-cache migration marker count is ambiguous.");
+        }
+    }
+
+    /// <summary>
+    /// The payment stage must be complete and recorded before the reversal-target rebuild.
+    /// </summary>
+    private static async Task ValidatePaymentSchemaAsync(
+        SqliteConnection connection,
+        SqliteTransaction transaction,
+        CancellationToken cancellationToken)
+    {
+        ValidateGenerationSchemaObjects(
+            await ReadGenerationSchemaObjectsAsync(connection, transaction, cancellationToken).ConfigureAwait(false),
+            PaymentGenerationSchemaObjects,
+            requireComplete: true);
+    }
+
+    private static async Task ValidatePaymentReversalTargetSchemaAsync(
+        SqliteConnection connection,
+        SqliteTransaction transaction,
+        CancellationToken cancellationToken)
+    {
+        ValidateGenerationSchemaObjects(
+            await ReadGenerationSchemaObjectsAsync(connection, transaction, cancellationToken).ConfigureAwait(false),
+            PaymentReversalTargetGenerationSchemaObjects,
+            requireComplete: true);
+    }
+
+    private static async Task<IReadOnlyDictionary<string, long>> ReadGenerationTableRowCountsAsync(
+        SqliteConnection connection,
+        SqliteTransaction transaction,
+        IEnumerable<string> tableNames,
+        CancellationToken cancellationToken)
+    {
+        var counts = new Dictionary<string, long>(StringComparer.Ordinal);
+        foreach (var table in tableNames)
+        {
+            await using var command = connection.CreateCommand();
+            command.Transaction = transaction;
+            // The names come from the fixed generation table list.
+            command.CommandText = $"SELECT COUNT(*) FROM {table};";
+            counts[table] = Convert.ToInt64(await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false));
+        }
+
+        return counts;
+    }
+
+    /// <summary>
+    /// A rebuild copies every row: each table must hold exactly as many rows as before.
+    /// </summary>
+    private static async Task EnsurePaymentMigrationRowCountsAsync(
+        SqliteConnection connection,
+        SqliteTransaction transaction,
+        IReadOnlyDictionary<string, long> expectedRowCounts,
+        CancellationToken cancellationToken)
+    {
+        var actual = await ReadGenerationTableRowCountsAsync(
+                connection,
+                transaction,
+                expectedRowCounts.Keys,
+                cancellationToken)
+            .ConfigureAwait(false);
+        if (expectedRowCounts.Any(pair => actual[pair.Key] != pair.Value))
+        {
+            throw new InvalidDataException("The edge-cache rebuild did not copy every generation row.");
+        }
+    }
+
+    /// <summary>
+    /// Drops the indexes and triggers of the generation tables, so they neither move with a
+    /// renamed table nor clash with the rebuilt ones.
+    /// </summary>
+    private static async Task DropHistoricalGenerationSecondaryObjectsAsync(
+        SqliteConnection connection,
+        SqliteTransaction transaction,
+        CancellationToken cancellationToken)
+    {
+        var objects = new List<(string Type, string Name)>();
+        await using (var command = connection.CreateCommand())
+        {
+            command.Transaction = transaction;
+            command.CommandText = $"""
+                SELECT type, name FROM sqlite_schema
+                WHERE type IN ('index', 'trigger') AND sql IS NOT NULL
+                  AND tbl_name IN ({string.Join(", ", GenerationTableNames.Select(static name => $"'{name}'"))})
+                ORDER BY type DESC, name;
+                """;
+            await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
+            while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
+            {
+                objects.Add((reader.GetString(0), reader.GetString(1)));
+            }
+        }
+
+        foreach (var item in objects)
+        {
+            await ExecuteNonQueryAsync(
+                    connection,
+                    transaction,
+                    $"DROP {item.Type.ToUpperInvariant()} \"{item.Name.Replace("\"", "\"\"", StringComparison.Ordinal)}\";",
+                    cancellationToken)
+                .ConfigureAwait(false);
+        }
+    }
+
+    private static async Task RenameHistoricalGenerationTablesAsync(
+        SqliteConnection connection,
+        SqliteTransaction transaction,
+        CancellationToken cancellationToken)
+    {
+        foreach (var table in GenerationTableNames)
+        {
+            await ExecuteNonQueryAsync(
+                    connection,
+                    transaction,
+                    $"ALTER TABLE {table} RENAME TO {table}{PaymentMigrationSuffix};",
+                    cancellationToken)
+                .ConfigureAwait(false);
+        }
+    }
+
+    private static async Task DropHistoricalGenerationTablesAsync(
+        SqliteConnection connection,
+        SqliteTransaction transaction,
+        CancellationToken cancellationToken)
+    {
+        for (var index = GenerationTableNames.Length - 1; index >= 0; index--)
+        {
+            await ExecuteNonQueryAsync(
+                    connection,
+                    transaction,
+                    $"DROP TABLE {GenerationTableNames[index]}{PaymentMigrationSuffix};",
+                    cancellationToken)
+                .ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>
+    /// Turns secure_delete on for the connection and proves it took effect, so freed pages are
+    /// overwritten instead of keeping deleted cache content.
+    /// </summary>
+    private static async Task SetAndVerifySecureDeleteAsync(
+        SqliteConnection connection,
+        CancellationToken cancellationToken)
+    {
+        await using var command = connection.CreateCommand();
+        command.CommandText = "PRAGMA secure_delete = ON;";
+        await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+        command.CommandText = "PRAGMA secure_delete;";
+        if (Convert.ToInt64(await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false)) != 1)
+        {
+            throw new InvalidDataException("SQLite secure_delete could not be enabled for the edge cache.");
+        }
+    }
+
+    /// <summary>
+    /// Runs a truncating WAL checkpoint and requires it to complete: not busy, and no frames left
+    /// in the log (-1 when the database is not in WAL mode).
+    /// </summary>
+    private static async Task VerifyWalCheckpointTruncatedAsync(
+        SqliteConnection connection,
+        CancellationToken cancellationToken)
+    {
+        await using var command = connection.CreateCommand();
+        command.CommandText = "PRAGMA wal_checkpoint(TRUNCATE);";
+        await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
+        if (!await reader.ReadAsync(cancellationToken).ConfigureAwait(false) ||
+            reader.GetInt64(0) != 0 ||
+            reader.GetInt64(1) > 0)
+        {
+            throw new InvalidDataException("The edge-cache WAL checkpoint did not truncate.");
+        }
+    }
+
+    private static async Task<bool> HasColumnAsync(
+        SqliteConnection connection,
+        SqliteTransaction transaction,
+        string columnName,
+        CancellationToken cancellationToken)
+    {
+        await using var command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = "SELECT EXISTS (SELECT 1 FROM pragma_table_info($table) WHERE name = $column);";
+        command.Parameters.AddWithValue("$table", EntriesTable);
+        command.Parameters.AddWithValue("$column", columnName);
+        return Convert.ToInt64(await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false)) == 1;
+    }
+
+    /// <summary>
+    /// The encrypted entry table must carry exactly the expected columns, in order, among those the
+    /// list names.
+    /// </summary>
+    private static async Task ValidateEncryptedSchemaAsync(
+        SqliteConnection connection,
+        IReadOnlyList<string> expectedColumnNames,
+        CancellationToken cancellationToken)
+    {
+        var expected = expectedColumnNames.ToHashSet(StringComparer.Ordinal);
+        var actual = new List<string>();
+        await using var command = connection.CreateCommand();
+        command.CommandText = "SELECT name FROM pragma_table_info($table) ORDER BY cid;";
+        command.Parameters.AddWithValue("$table", EntriesTable);
+        await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
+        while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
+        {
+            var name = reader.GetString(0);
+            if (expected.Contains(name))
+            {
+                actual.Add(name);
+            }
+        }
+
+        if (!actual.SequenceEqual(expectedColumnNames, StringComparer.Ordinal))
+        {
+            throw new InvalidDataException("The encrypted edge-cache schema is not the expected layout.");
+        }
+    }
+
+    /// <summary>
+    /// Rebuilds the encrypted cache with its branch scope. Cached rows are disposable and carry no
+    /// branch, so their ciphertext is zeroed and deleted under secure_delete before the table is
+    /// recreated and the branch-scope marker recorded.
+    /// </summary>
+    private static async Task RebuildAsBranchScopedEncryptedCacheAsync(
+        SqliteConnection connection,
+        CancellationToken cancellationToken)
+    {
+        await SetAndVerifySecureDeleteAsync(connection, cancellationToken).ConfigureAwait(false);
+        await using var transaction = connection.BeginTransaction(deferred: false);
+        try
+        {
+            await ExecuteNonQueryAsync(
+                    connection,
+                    transaction,
+                    """
+                    UPDATE edge_cache_entries
+                    SET response_ciphertext = zeroblob(length(response_ciphertext));
+                    DELETE FROM edge_cache_entries;
+                    DROP INDEX IF EXISTS ix_edge_cache_entries_expiry;
+                    DROP TABLE IF EXISTS edge_cache_entries;
+                    """,
+                    cancellationToken)
+                .ConfigureAwait(false);
+            await ExecuteNonQueryAsync(connection, transaction, CreateBranchScopedEncryptedSchemaSql, cancellationToken)
+                .ConfigureAwait(false);
+            await using (var marker = connection.CreateCommand())
+            {
+                marker.Transaction = transaction;
+                marker.CommandText = """
+                    INSERT INTO schema_migrations (id, applied_at_utc)
+                    VALUES ($migrationId, $appliedAtUtc);
+                    """;
+                marker.Parameters.AddWithValue("$migrationId", BranchScopeMigrationId);
+                marker.Parameters.AddWithValue("$appliedAtUtc", DateTimeOffset.UtcNow.ToString("O"));
+                await marker.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+            }
+
+            await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+        }
+        catch
+        {
+            await transaction.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
+            throw;
+        }
+    }
 }

@@ -54,7 +54,7 @@ internal sealed partial class LocalNodeEdgeBundleCacheStore : IDisposable
                 transaction,
                 scope,
                 runtime.ActiveGenerationId,
-                taskCount: 8,
+                maximumRows: 8,
                 cancellationToken).ConfigureAwait(false);
             try
             {
@@ -383,7 +383,7 @@ internal sealed partial class LocalNodeEdgeBundleCacheStore : IDisposable
                 transaction,
                 scope,
                 runtime.ActiveGenerationId,
-                taskCount: 8,
+                maximumRows: 8,
                 cancellationToken,
                 payloadSha256).ConfigureAwait(false);
             try
@@ -682,7 +682,7 @@ internal sealed partial class LocalNodeEdgeBundleCacheStore : IDisposable
 
     /// <summary>
     /// Returns null when the incoming artifact should be written as new: no current manifest, or
-    /// one that is strictly newer. The same digest with different metadata counts as a tie broken;
+    /// one that is strictly newer. The same digest with different metadata counts as a replacement;
     /// an older issue time is ignored; the same issue time with a different digest counts as a
     /// replacement.
     /// </summary>
@@ -698,8 +698,8 @@ internal sealed partial class LocalNodeEdgeBundleCacheStore : IDisposable
         if (string.Equals(incoming.ResponseSha256, current.GenerationId, StringComparison.Ordinal))
         {
             return ManifestMatchesArtifact(current, incoming)
-                ? LocalNodeEdgeBundleCacheWriteDisposition.Unchanged
-                : LocalNodeEdgeBundleCacheWriteDisposition.TieBroken;
+                ? LocalNodeEdgeBundleCacheWriteDisposition.AlreadyCurrent
+                : LocalNodeEdgeBundleCacheWriteDisposition.Replaced;
         }
 
         if (incoming.IssuedAtUtc < current.IssuedAtUtc)

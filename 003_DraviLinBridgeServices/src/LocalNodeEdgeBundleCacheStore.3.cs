@@ -3,7 +3,6 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text.Json;
 using DraviLin.Edge.Contracts;
-using DraviLin.Shared.Storage;
 using Microsoft.Data.Sqlite;
 
 namespace DraviLin.Bridge.Services;

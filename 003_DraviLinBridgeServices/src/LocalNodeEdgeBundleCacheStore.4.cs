@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using DraviLin.Edge.Contracts.Artifacts;
 using DraviLin.Edge.Contracts.Bundles;
 using Microsoft.Data.Sqlite;
 
@@ -156,7 +155,7 @@ internal sealed partial class LocalNodeEdgeBundleCacheStore : IDisposable
             ThrowIfClosingOrDisposed();
             return await SaveGenerationAsync(
                     artifact,
-                    allowReconciliationMetadataGrace: false,
+                    allowOlderGeneration: false,
                     cancellationToken)
                 .ConfigureAwait(false);
         }
@@ -184,7 +183,7 @@ internal sealed partial class LocalNodeEdgeBundleCacheStore : IDisposable
             ThrowIfClosingOrDisposed();
             return await SaveGenerationAsync(
                     artifact,
-                    allowReconciliationMetadataGrace: true,
+                    allowOlderGeneration: true,
                     cancellationToken)
                 .ConfigureAwait(false);
         }
@@ -662,7 +661,7 @@ internal sealed partial class LocalNodeEdgeBundleCacheStore : IDisposable
         string nodeId,
         IReadOnlySet<string> tableIds,
         CancellationToken cancellationToken)
-        => (await ReadNodeTableLabelsAsync(businessId, nodeId, tableIds, cancellationToken)
+        => (await TryGetCommittedTableDisplayNamesAsync(tableIds, businessId, nodeId, cancellationToken)
                 .ConfigureAwait(false))
             .ToDictionary(static pair => pair.Key, static pair => pair.Value.Name, StringComparer.Ordinal);
 }

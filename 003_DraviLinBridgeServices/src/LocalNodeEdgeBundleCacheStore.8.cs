@@ -4,7 +4,6 @@ using System.Data.Common;
 using System.Security;
 using System.Security.Cryptography;
 using System.Text.Json;
-using DraviLin.Edge.Contracts.Bundle;
 using DraviLin.Edge.Contracts.Transport;
 using Microsoft.Data.Sqlite;
 namespace DraviLin.Bridge.Services;
@@ -16,7 +15,7 @@ internal sealed partial class LocalNodeEdgeBundleCacheStore : IDisposable
     /// missing scope, an empty generation id, a missing manifest or an unverified one all give
     /// null.
     /// </summary>
-    public async Task<DateTimeOffset?> GetActiveGenerationIssuedAtAsync(LocalNodeEdgeBundleCacheKey key, CancellationToken cancellationToken = default)
+    public async Task<DateTimeOffset?> TryReadActiveIssuedAtAsync(LocalNodeEdgeBundleCacheKey key, CancellationToken cancellationToken = default)
     {
         ThrowIfClosingOrDisposed();
         ArgumentNullException.ThrowIfNull(key);

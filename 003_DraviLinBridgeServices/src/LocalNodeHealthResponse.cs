@@ -1,7 +1,6 @@
 using System.Net.NetworkInformation;
 using System.Security.Principal;
 using DraviLin.Bridge.Configuration;
-using DraviLin.Bridge.HybridEdge;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.Shared;
 

@@ -409,4 +409,12 @@ public sealed partial class LocalNodeHostService : IDisposable
 	{
 		return value.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
 	}
+
+	private static string CreateOptionalEdgeBundleValidUntilHeader(DateTimeOffset? validUntilUtc)
+	{
+		// No header at all when the copy carries no validity end.
+		return validUntilUtc is { } validUntil
+			? "X-Edge-Bundle-Valid-Until-Utc: " + validUntil.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'", CultureInfo.InvariantCulture) + "\r\n"
+			: string.Empty;
+	}
 }

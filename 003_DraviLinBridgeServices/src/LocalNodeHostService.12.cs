@@ -26,7 +26,7 @@ public sealed partial class LocalNodeHostService : IDisposable
             // the local cash lane confirms there is no open shift for this business and node; a
             // lease without a business or node id, or a lane that does report a shift, gives the
             // generic "unavailable" reason instead.
-            var reason = current is not null && current.IsOpen
+            var shiftReason = current is not null && current.IsOpen
                 ? null!
                 : UsesLocalCashLane() && authenticatedLease?.BusinessId is { } businessId && authenticatedLease.NodeId is { Length: > 0 } nodeId &&
                   await _localCash.ReadOpenShiftAsync(businessId, nodeId, cancellationToken).ConfigureAwait(false) is null
@@ -47,7 +47,7 @@ public sealed partial class LocalNodeHostService : IDisposable
                         issuedAtUtc = DateTimeOffset.UtcNow,
                         revalidationKind = "local-current"
                     }, JsonOptions)
-                    : JsonSerializer.Serialize(new { Error = reason }, JsonOptions),
+                    : JsonSerializer.Serialize(new { Error = shiftReason }, JsonOptions),
                 cancellationToken,
                 true).ConfigureAwait(false);
             return;
@@ -557,4 +557,89 @@ public sealed partial class LocalNodeHostService : IDisposable
                 cancellationToken).ConfigureAwait(false);
         }
     }
+
+    /// <summary>
+    /// The availability view for the lease's business and node, read at trusted time. The lease
+    /// must be valid for this node and allowed to read inventory.
+    /// </summary>
+    private async Task HandleHybridEdgePosInventoryAvailabilityRequestCoreAsync(
+        Stream stream,
+        LocalNodeHttpRequest request,
+        LocalNodeDeviceLeaseValidationResult? authenticatedLease,
+        CancellationToken cancellationToken)
+    {
+        var composer = _hybridEdgePosInventoryAvailabilityReadComposer;
+        if (composer is null)
+        {
+            await WriteInventoryAvailabilityErrorAsync(
+                stream,
+                (int)HttpStatusCode.ServiceUnavailable,
+                "Service Unavailable",
+                InventoryAvailabilityLocalUnavailableReason,
+                cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
+        if (!HasExactLocalOperationalOrderReadScope(authenticatedLease) ||
+            await ResolveAuthoritativePermissionSnapshotAsync(authenticatedLease!, cancellationToken).ConfigureAwait(false)
+                is not { } snapshot ||
+            !HasAnyExplicitPermission(snapshot, InventoryAvailabilityRealtimePermissionNames.Concat(OrderRealtimePermissionNames)))
+        {
+            await WriteInventoryAvailabilityErrorAsync(
+                stream,
+                (int)HttpStatusCode.Forbidden,
+                "Forbidden",
+                "inventory-availability-forbidden",
+                cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
+        var trustedNow = await TryGetTrustedEdgeBundleUtcNowAsync(cancellationToken).ConfigureAwait(false);
+        if (trustedNow is null)
+        {
+            await WriteInventoryAvailabilityErrorAsync(
+                stream,
+                (int)HttpStatusCode.ServiceUnavailable,
+                "Service Unavailable",
+                "inventory-availability-clock-unavailable",
+                cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
+        var result = composer.Read(authenticatedLease!.BusinessId!.Value, authenticatedLease.NodeId!, trustedNow.Value);
+        if (result.Kind != HybridEdgePosInventoryAvailabilityReadKind.Available || result.View is null)
+        {
+            await WriteInventoryAvailabilityErrorAsync(
+                stream,
+                (int)HttpStatusCode.ServiceUnavailable,
+                "Service Unavailable",
+                result.Reason,
+                cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
+        await WriteResponseAsync(
+            stream,
+            (int)HttpStatusCode.OK,
+            "OK",
+            request.Method.Equals("HEAD", StringComparison.OrdinalIgnoreCase)
+                ? string.Empty
+                : JsonSerializer.Serialize(result.View, JsonOptions),
+            cancellationToken,
+            true).ConfigureAwait(false);
+    }
+
+    private static Task WriteInventoryAvailabilityErrorAsync(
+        Stream stream,
+        int statusCode,
+        string reasonPhrase,
+        string error,
+        CancellationToken cancellationToken)
+        => WriteResponseAsync(
+            stream,
+            statusCode,
+            reasonPhrase,
+            JsonSerializer.Serialize(new { error }, JsonOptions),
+            cancellationToken,
+            true);
 }

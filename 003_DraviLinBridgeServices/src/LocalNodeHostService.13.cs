@@ -517,10 +517,10 @@ public sealed partial class LocalNodeHostService : IDisposable
         // Leases carrying a managed LAN session binding use the managed-LAN factory; all others
         // use the plain factory.
         var factoryResult = authenticatedLease?.ManagedLanSessionBinding is null
-            ? acquisition.Create(authenticatedLease, nowUnixSeconds: null, trustedNow)
+            ? acquisition.Create(authenticatedLease, requestedBranchId: null, trustedNow)
             : acquisition.CreateManagedLan(
                 authenticatedLease,
-                nowUnixSeconds: null,
+                requestedBranchId: null,
                 trustedNow);
         if (!factoryResult.IsCreated ||
             !HasExactHybridEdgeOperationalReadAuthority(
@@ -646,8 +646,8 @@ public sealed partial class LocalNodeHostService : IDisposable
             }
 
             selector = new HybridEdgeLocalOperationalTableReadSelector(
-                tableSyncId: syncId,
-                compatibilityTableId: null);
+                TableStableSyncId: syncId,
+                CanonicalTableId: null);
             return true;
         }
 
@@ -677,8 +677,8 @@ public sealed partial class LocalNodeHostService : IDisposable
         }
 
         selector = new HybridEdgeLocalOperationalTableReadSelector(
-            tableSyncId: null,
-            compatibilityTableId: tableId);
+            TableStableSyncId: null,
+            CanonicalTableId: tableId);
         return true;
     }
 
@@ -735,5 +735,81 @@ public sealed partial class LocalNodeHostService : IDisposable
         // manual print request.
         return request.Path == ManualPrintPath
             && request.Method is "GET" or "POST";
+    }
+
+    /// <summary>
+    /// One log line per device and cause per minute; see NoteLocalOperationalOrderReadScopeFailure.
+    /// </summary>
+    private static readonly ConcurrentDictionary<string, long> ScopeFailureNotedAt = new(StringComparer.Ordinal);
+
+    private static bool HasPlatformExtras(LocalCurrentOrderPlatformFactsV1? facts)
+        => facts is not null &&
+           (facts.PlatformOrderChannel is not null ||
+            facts.PlatformDisplayCode is not null ||
+            facts.PlatformFulfilment is not null ||
+            facts.PlatformCollection is not null ||
+            facts.CourierPaysAmount is not null);
+
+    /// <summary>
+    /// The cloud-behind state of one order in the view's scope, or null when the order carries no
+    /// mark.
+    /// </summary>
+    private static JsonObject? CloudBehindSidecar(
+        HybridEdgeCloudBehindOrderMarksV1 marks,
+        int businessId,
+        string nodeId,
+        string orderStableSyncId)
+    {
+        var view = marks.ReadView(new LocalCurrentOrderKey(businessId, nodeId, orderStableSyncId));
+        return view is null
+            ? null
+            : new JsonObject
+            {
+                ["state"] = view.State,
+                ["targetVersion"] = view.TargetVersion,
+                ["remainingMs"] = view.RemainingMs,
+                ["releaseReason"] = view.ReleaseReason,
+            };
+    }
+
+    /// <summary>
+    /// Only the lowercase hyphenated form of a non-empty Guid is a canonical stable sync id.
+    /// </summary>
+    private static bool TryParseCanonicalStableSyncId(string? value)
+        => Guid.TryParseExact(value, "D", out var parsed) &&
+           parsed != Guid.Empty &&
+           string.Equals(parsed.ToString("D"), value, StringComparison.Ordinal);
+
+    /// <summary>
+    /// The acquisition binding must belong to the same business, node and user as the lease, may
+    /// read the bundle, and the lease's role snapshot must pass the operational read policy.
+    /// </summary>
+    private static bool HasExactHybridEdgeOperationalReadAuthority(
+        HybridEdgeBundleAcquisitionAuthorityBinding? binding,
+        LocalNodeDeviceLeaseValidationResult? lease,
+        string bundleType)
+    {
+        if (binding is null ||
+            lease is not { IsValid: true, BusinessId: > 0 } ||
+            lease.UserId is null ||
+            lease.RoleSnapshotJson is null ||
+            lease.PermissionsHash is null ||
+            binding.BusinessId != lease.BusinessId ||
+            !string.Equals(binding.NodeId, lease.NodeId, StringComparison.Ordinal) ||
+            !string.Equals(binding.UserId, lease.UserId, StringComparison.OrdinalIgnoreCase) ||
+            !binding.AcquisitionRequest.IsValidForBundleType(bundleType))
+        {
+            return false;
+        }
+
+        return LocalNodeRoleSnapshotIntegrity.TryValidate(
+                   lease.RoleSnapshotJson,
+                   lease.PermissionsHash,
+                   lease.BusinessId,
+                   lease.UserId,
+                   lease.RoleVersion,
+                   out var snapshot)
+               && snapshot is not null
+               && CanReadHybridEdgeOperationalRead(snapshot, bundleType);
     }
 }

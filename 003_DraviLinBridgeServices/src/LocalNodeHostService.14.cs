@@ -235,7 +235,7 @@ public sealed partial class LocalNodeHostService : IDisposable
             .TryAcceptAsync(request, protectedLease, cancellationToken)
             .ConfigureAwait(false);
         // Here the status mapping is taken from the adapter instead of being built inline.
-        var status = HybridEdgePosOrderItemFireHostAdapterV2.Status(result);
+        (int StatusCode, string Reason, bool BypassOrchestrator) status = HybridEdgePosOrderItemFireHostAdapterV2.Status(result);
         var responseJson = JsonSerializer.Serialize(
             new
             {
@@ -292,7 +292,7 @@ public sealed partial class LocalNodeHostService : IDisposable
         var result = await _hybridEdgePosOrderItemMoveCommandIntakeServiceV2
             .TryAcceptAsync(request, protectedLease, cancellationToken)
             .ConfigureAwait(false);
-        var status = HybridEdgePosOrderItemMoveHostAdapterV2.Status(result);
+        (int StatusCode, string Reason, bool BypassOrchestrator) status = HybridEdgePosOrderItemMoveHostAdapterV2.Status(result);
         var responseJson = JsonSerializer.Serialize(
             new
             {
@@ -637,4 +637,51 @@ public sealed partial class LocalNodeHostService : IDisposable
         }
     }
 
+    /// <summary>
+    /// The signed bundles campaign apply and reverse read: the menu with its campaigns, the floor
+    /// and the discount ledger.
+    /// </summary>
+    private static readonly string[] OrderCampaignRequiredBundleTypes =
+    [
+        "pos-catalog-v1",
+        "pos-floor-v3",
+        "pos-discount-ledger-v1",
+    ];
+
+    /// <summary>
+    /// Cached campaign bundles are reused only while they outlive the trusted time by this much.
+    /// </summary>
+    private static readonly TimeSpan OrderCampaignPreparationSafetyWindow =
+        HybridEdgePosOrderCreatePrefetchServiceV2.LocalFirstCommandStartSafetyWindow;
+
+    private static Task WriteOrderRefundCapabilityPrefetchResponseAsync(
+        Stream stream,
+        int statusCode,
+        string reason,
+        HybridEdgePosOrderCreatePrefetchResultV2 result,
+        CancellationToken cancellationToken)
+        => WriteResponseAsync(
+            stream,
+            statusCode,
+            reason,
+            JsonSerializer.Serialize(result, JsonOptions),
+            cancellationToken,
+            noStore: true);
+
+    /// <summary>
+    /// Table and item transfers run on the order inputs, so their runtime warmup is the generic
+    /// order warmup.
+    /// </summary>
+    private void QueueTableTransferRuntimeWarmup(
+        HybridEdgeOperationIntakeRequestV2 request,
+        LocalNodeDeviceLeaseValidationResult? lease)
+    {
+        if (lease is not { IsValid: true } validLease)
+        {
+            return;
+        }
+
+        _logger.LogDebug("Queueing order runtime warmup after {OperationType}.", request.OperationType);
+        _hybridEdgePosOrderCreatePrefetchServiceV2?.QueueGenericOrderCreateWarmupAfterResponse(validLease);
+    }
 }

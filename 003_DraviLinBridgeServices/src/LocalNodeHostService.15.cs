@@ -656,7 +656,7 @@ public sealed partial class LocalNodeHostService : IDisposable
             || !HybridEdgePosPurchaseOrderLifecycleHostAdapterV2.Matches(request)) return false;
         var result = await _hybridEdgePosPurchaseOrderLifecycleCommandIntakeServiceV2
             .TryAcceptAsync(request, protectedLease, cancellationToken).ConfigureAwait(false);
-        var mapped = HybridEdgePosPurchaseOrderLifecycleHostAdapterV2.Resolve(result);
+        (int StatusCode, string ReasonPhrase, bool Terminal) mapped = HybridEdgePosPurchaseOrderLifecycleHostAdapterV2.Resolve(result);
         var receiptId = result.ReceiptId;
         await WriteResponseAsync(stream, mapped.StatusCode, mapped.ReasonPhrase,
             JsonSerializer.Serialize(new
@@ -730,7 +730,7 @@ public sealed partial class LocalNodeHostService : IDisposable
             return;
         }
         var reconciliation =
-            await _hybridEdgeBranchAuthorityReconciliationServiceV2!
+            await _hybridEdgeBranchReconciliationService!
                 .ReconcileAsync(
                     future.Request!,
                     protectedLease,
@@ -750,7 +750,7 @@ public sealed partial class LocalNodeHostService : IDisposable
     /// steps give 202. Local state or authority conflicts give 409. Anything unlisted falls to 503.
     /// Keep this list in step with NormalizeReconciliationDisposition.
     /// </summary>
-    private static (int StatusCode, string ReasonPhrase) MapReconciliationStatus(
+    internal static (int StatusCode, string ReasonPhrase) MapReconciliationStatus(
         string disposition)
     {
         return disposition switch
@@ -777,7 +777,7 @@ public sealed partial class LocalNodeHostService : IDisposable
     /// Restricts dispositions to the known set, so unknown values are reported as
     /// "reconciliation_unavailable" and never echoed verbatim.
     /// </summary>
-    private static string NormalizeReconciliationDisposition(string value)
+    internal static string NormalizeReconciliationDisposition(string value)
     {
         return value switch
         {
@@ -900,5 +900,18 @@ public sealed partial class LocalNodeHostService : IDisposable
         // rebuilds the same request, lease and bundle type.
         FailedRefreshRetry.RunOnRead(key, retryPayload);
         ReconnectRefresh.NoteRead(key, retryPayload);
+    }
+
+    /// <summary>
+    /// Settings read before a branch reconciliation are not trusted after it: the cached bootstrap
+    /// modules and the payment policy fill are dropped, so the next read takes them afresh.
+    /// </summary>
+    private Task RegisterRuntimeSettingsInvalidationBarrierAsync(CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        _ownerBootstrapModules.Clear();
+        _nextStalePaymentTypesRefreshTick.Clear();
+        Volatile.Write(ref _paymentPolicyFill, null);
+        return Task.CompletedTask;
     }
 }

@@ -12,7 +12,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using DraviLin.Edge.Contracts;
 using DraviLin.Bridge.Diagnostics;
-using DraviLin.Bridge.Security;
 using DraviLin.PosKernel;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
@@ -417,5 +416,162 @@ public sealed partial class LocalNodeHostService : IDisposable
             // hashing throws.
             CryptographicOperations.ZeroMemory(identity);
         }
+    }
+
+    /// <summary>
+    /// Terminals paired within this window count as active for operator preparation.
+    /// </summary>
+    private static readonly TimeSpan ActiveTerminalWindow = TimeSpan.FromMinutes(15);
+
+    /// <summary>
+    /// A terminal seen within this window is in use; roster preparation leaves it alone.
+    /// </summary>
+    private static readonly TimeSpan RosterBusyTerminalWindow = TimeSpan.FromMinutes(2);
+    private static readonly TimeSpan RosterBusySkipLogInterval = TimeSpan.FromMinutes(10);
+    private static readonly TimeSpan RosterPreparationInterval = TimeSpan.FromMinutes(15);
+    private static readonly TimeSpan RosterPreparationRetryInterval = TimeSpan.FromMinutes(2);
+    private static readonly TimeSpan RosterHeldCopiesLogInterval = TimeSpan.FromMinutes(30);
+
+    /// <summary>
+    /// A request slower than two seconds is logged, at most one line a minute.
+    /// </summary>
+    private static readonly long SlowRequestThresholdTicks = Stopwatch.Frequency * 2;
+    private static readonly long SlowRequestLogIntervalTicks = Stopwatch.Frequency * 60;
+
+    /// <summary>
+    /// The read phases recorded for read requests.
+    /// </summary>
+    private static readonly string[] ReadPhaseSeries =
+    [
+        "evidence.overlay",
+        "evidence.command",
+        "evidence.ack",
+        "projection-entries.bundles",
+        "projection-entries.rows",
+        "inventory.projection-evidence.bundles",
+        "inventory.projection-evidence.rows",
+    ];
+
+    /// <summary>
+    /// The timing series a request belongs to: "read.*" for operational reads, "bundle.*" for edge
+    /// bundles, "command" for operation intake; null for requests that are not timed.
+    /// </summary>
+    private static string? RequestTimingKind(LocalNodeHttpRequest request)
+    {
+        if (EdgeBundleTypesByPath.TryGetValue(request.Path, out var bundleType))
+            return "bundle." + bundleType;
+        if (IsHybridEdgeLocalOperationalTableReadRequest(request))
+            return "read.table";
+        if (IsHybridEdgeLocalOperationalOrderReadRequest(request) ||
+            IsHybridEdgeLocalOperationalTerminalReceiptOrderReadRequest(request))
+            return "read.orders";
+        if (IsHybridEdgeOperationalReadRequest(request))
+            return "read.operational";
+        if (request.Method.Equals("POST", StringComparison.OrdinalIgnoreCase) &&
+            request.Path.Equals("/local-node/operations", StringComparison.OrdinalIgnoreCase))
+            return "command";
+        return null;
+    }
+
+    /// <summary>
+    /// The query's parameter names, sorted, without their values (which may identify people or
+    /// orders).
+    /// </summary>
+    private static string QueryKeys(string? query)
+    {
+        if (string.IsNullOrEmpty(query))
+            return "-";
+        var keys = query.TrimStart('?')
+            .Split('&', StringSplitOptions.RemoveEmptyEntries)
+            .Select(pair => pair.Split('=', 2)[0])
+            .Where(key => key.Length > 0)
+            .Distinct(StringComparer.Ordinal)
+            .Order(StringComparer.Ordinal)
+            .ToArray();
+        return keys.Length == 0 ? "-" : string.Join(',', keys);
+    }
+
+    /// <summary>
+    /// Forgets what roster preparation observed, so every staff member is a candidate again.
+    /// </summary>
+    private void NoteRosterMayHaveChanged()
+    {
+        _rosterPreparedAt.Clear();
+        _rosterAttemptedAt.Clear();
+        Volatile.Write(ref _rosterReadStaffFingerprint, null);
+    }
+
+    /// <summary>
+    /// The read bundles kept warm for every rostered operator, so a staff member switching
+    /// terminals finds the screens readable offline.
+    /// </summary>
+    private static readonly string[] RosterReadBundleTypes =
+    [
+        "pos-floor-screen-read-v1",
+        "pos-cash-read-v1",
+        "pos-customer-read-v1",
+        "pos-payments-read-v1",
+    ];
+
+    /// <summary>
+    /// One read-preparation unit per valid lease in the configured scope. A unit reads each read
+    /// bundle the lease may hold from the verified cache and queues a refresh for the ones
+    /// missing, at most RosterReadMaximumFetchesPerAttempt per attempt.
+    /// </summary>
+    private Task<IReadOnlyList<HybridEdgeOperationalWarmupWork>> ReadRosterReadWarmupWorkAsync(
+        Configuration configuration,
+        IReadOnlyList<LocalNodeDeviceLeaseValidationResult> leases,
+        CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        if (_edgeBundleAcquisition is null)
+            return Task.FromResult<IReadOnlyList<HybridEdgeOperationalWarmupWork>>([]);
+        var work = leases
+            .Where(lease => lease.IsValid &&
+                lease.BusinessId == configuration.BusinessId &&
+                lease.NodeId == configuration.LocalNode?.NodeId)
+            .Select(lease =>
+            {
+                var scope = RosterReadScopePrefix + CreateOperationalWarmupScope(configuration, lease);
+                return new HybridEdgeOperationalWarmupWork(
+                    scope,
+                    token => PrepareRosterReadsAsync(lease, token));
+            })
+            .ToArray();
+        return Task.FromResult<IReadOnlyList<HybridEdgeOperationalWarmupWork>>(work);
+    }
+
+    private async Task<bool> PrepareRosterReadsAsync(
+        LocalNodeDeviceLeaseValidationResult lease,
+        CancellationToken cancellationToken)
+    {
+        var acquisition = _edgeBundleAcquisition;
+        var trustedNow = await TryGetTrustedEdgeBundleUtcNowAsync(cancellationToken).ConfigureAwait(false);
+        if (acquisition is null ||
+            trustedNow is null ||
+            !TryCreateEdgeBundleAcquisitionRequest(lease, trustedNow.Value, out var request, out _) ||
+            request is null)
+        {
+            return false;
+        }
+
+        request = request.WithTrustedRequestUtc(trustedNow.Value);
+        var fetches = 0;
+        var complete = true;
+        foreach (var bundleType in RosterReadBundleTypes)
+        {
+            if (!request.IsValidForBundleType(bundleType))
+                continue;
+            var cached = await acquisition.AcquireCachedAsync(bundleType, request, cancellationToken).ConfigureAwait(false);
+            if (cached.IsAvailable)
+                continue;
+            complete = false;
+            if (fetches++ >= RosterReadMaximumFetchesPerAttempt)
+                break;
+            QueueNormalEdgeBundleCacheMissRefresh(request, bundleType, lease, cached, false);
+        }
+
+        Interlocked.Exchange(ref _rosterReadNoGapsAt, complete ? Stopwatch.GetTimestamp() : 0);
+        return complete;
     }
 }

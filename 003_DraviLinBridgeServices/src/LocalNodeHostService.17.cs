@@ -506,4 +506,114 @@ public sealed partial class LocalNodeHostService : IDisposable
     await writeResponseAsync(cancellationToken).ConfigureAwait(false);
     queueWarmup?.Invoke();
   }
+
+  /// <summary>
+  /// Floor copies held for other staff are revalidated once they are this old.
+  /// </summary>
+  internal static readonly TimeSpan RosterFloorCopyRenewalAge = TimeSpan.FromHours(3);
+
+  internal static readonly IReadOnlyList<string> RosterFloorCopyBundleTypes =
+  [
+    "pos-floor-v3",
+    "pos-floor-screen-read-v1",
+  ];
+
+  /// <summary>
+  /// Under simple trust the node keeps its own cash book, so cash goes through the local lane.
+  /// </summary>
+  private bool UsesLocalCashLane()
+  {
+    if (_localCash is null)
+    {
+      return false;
+    }
+    try
+    {
+      return HybridEdgeSimpleTrustPolicy.IsActiveFor(_configurationService.GetConfiguration());
+    }
+    catch (Exception exception) when (exception is InvalidOperationException or InvalidDataException or IOException)
+    {
+      return false;
+    }
+  }
+
+  private async Task<bool> PrewarmRefundCapabilityAsync(
+    LocalNodeDeviceLeaseValidationResult lease,
+    CancellationToken cancellationToken)
+  {
+    // Without refund intake there is nothing to prepare.
+    if (_hybridEdgePosOrderRefundCommandIntakeServiceV2 is null || _hybridEdgePosOrderCreatePrefetchServiceV2 is null)
+    {
+      return true;
+    }
+    try
+    {
+      var result = await _hybridEdgePosOrderCreatePrefetchServiceV2
+        .PrefetchOrderRefundCapabilityAsync(lease, cancellationToken)
+        .ConfigureAwait(false);
+      return result.Ready;
+    }
+    catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+    {
+      throw;
+    }
+    catch (Exception ex) when (ex is not OutOfMemoryException and not StackOverflowException and not AccessViolationException)
+    {
+      _logger.LogDebug(ex, "Local operator refund capability preparation deferred.");
+      return false;
+    }
+  }
+
+  /// <summary>
+  /// Ready when the payment policy the lease may read is held in the verified cache; a missing
+  /// copy is fetched in the background and reported pending.
+  /// </summary>
+  private async Task<bool> PrewarmPaymentPolicyAsync(
+    LocalNodeDeviceLeaseValidationResult lease,
+    CancellationToken cancellationToken)
+  {
+    const string bundleType = "pos-payment-policy-v1";
+    var acquisition = _edgeBundleAcquisition;
+    if (acquisition is null || !HybridEdgePosOrderCreatePrefetchServiceV2.CanPrepareOrderCreate(lease))
+    {
+      return true;
+    }
+    var trustedNow = await TryGetTrustedEdgeBundleUtcNowAsync(cancellationToken).ConfigureAwait(false);
+    if (trustedNow is null
+      || !TryCreateEdgeBundleAcquisitionRequest(lease, trustedNow.Value, out var request, out _)
+      || request is null)
+    {
+      return false;
+    }
+    if (!request.IsValidForBundleType(bundleType))
+    {
+      return true;
+    }
+    request = request.WithTrustedRequestUtc(trustedNow.Value);
+    var result = await acquisition.AcquireCachedAsync(bundleType, request, cancellationToken).ConfigureAwait(false);
+    if (result.IsAvailable)
+    {
+      return true;
+    }
+    if (string.Equals(result.Reason, "edge_bundle_verified_cache_unavailable", StringComparison.Ordinal))
+    {
+      QueueNormalEdgeBundleCacheMissRefresh(request, bundleType, lease, result, false);
+    }
+    return false;
+  }
+
+  /// <summary>
+  /// A runtime that is ready or not used on this node counts as prepared.
+  /// </summary>
+  private async Task<bool> PrewarmKitchenRuntimeAsync(
+    LocalNodeDeviceLeaseValidationResult lease,
+    CancellationToken cancellationToken)
+    => await PrepareKitchenRuntimeAsync(lease, cancellationToken).ConfigureAwait(false)
+      != HybridEdgePosKitchenItemWorkflowRuntimeWarmupResultV2.Unavailable;
+
+  private async Task<bool> PrewarmDeliveryRuntimeAsync(
+    LocalNodeDeviceLeaseValidationResult lease,
+    CancellationToken cancellationToken)
+    => await PrepareDeliveryRuntimeAsync(lease, cancellationToken).ConfigureAwait(false)
+      != HybridEdgePosDeliveryLifecycleRuntimeWarmupResultV2.Unavailable;
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -116,5 +117,77 @@ public sealed partial class LocalNodeHostService : IDisposable
                 ex.GetType().Name);
             return OrderCampaignReadinessResult.Unavailable;
         }
+    }
+
+    /// <summary>
+    /// No query selects device readiness only. Otherwise the query must name exactly one order by
+    /// its canonical stable sync id (orderSyncId) and a positive version (version).
+    /// </summary>
+    private static bool TryParseOrderCampaignSelector(string? query, out OrderCampaignSelector? selector)
+    {
+        selector = null;
+        if (string.IsNullOrEmpty(query))
+        {
+            return true;
+        }
+
+        var orderSyncId = TryGetQueryValue(query, "orderSyncId");
+        var versionText = TryGetQueryValue(query, "version");
+        if (!TryParseCanonicalStableSyncId(orderSyncId) ||
+            !long.TryParse(versionText, NumberStyles.None, CultureInfo.InvariantCulture, out var version) ||
+            version <= 0)
+        {
+            return false;
+        }
+
+        selector = new OrderCampaignSelector(orderSyncId!, version);
+        return true;
+    }
+
+    private static bool IsReadyCampaignCapability(
+        HybridEdgePosOrderCreatePrefetchResultV2 capability,
+        DateTimeOffset trustedNowUtc)
+        => capability.Ready && capability.ExpiresAtUtc is { } expiresAtUtc && expiresAtUtc > trustedNowUtc;
+
+    /// <summary>
+    /// The campaigns applied to the selected order, read from the node's current copy of it. The
+    /// copy must be at the selected version; anything else (a newer or older copy, no copy) is
+    /// unavailable, never a guess.
+    /// </summary>
+    private async Task<HybridEdgeLocalOperationalAppliedCampaignsV1?> ReadCurrentActorAppliedCampaignsAsync(
+        LocalNodeDeviceLeaseValidationResult lease,
+        HybridEdgeBundleAcquisitionAuthorityBinding binding,
+        OrderCampaignSelector selector,
+        DateTimeOffset trustedNowUtc,
+        CancellationToken cancellationToken)
+    {
+        if (_hybridEdgeLocalOperationalOrderReadService is null ||
+            lease is not { IsValid: true } ||
+            trustedNowUtc == default)
+        {
+            return null;
+        }
+
+        var current = await _hybridEdgeLocalOperationalOrderReadService
+            .OverlayClaimScopedCurrentOrdersAsync(
+                binding.BusinessId,
+                binding.NodeId,
+                new HybridEdgeLocalOperationalOrderList(
+                    binding.BusinessId,
+                    binding.NodeId,
+                    System.Collections.Immutable.ImmutableArray<HybridEdgeLocalOperationalOrderView>.Empty),
+                cancellationToken)
+            .ConfigureAwait(false);
+        var order = current.Orders.FirstOrDefault(candidate =>
+            string.Equals(candidate.OrderStableSyncId, selector.OrderStableSyncId, StringComparison.Ordinal));
+        if (order is null || order.AggregateVersion != selector.Version)
+        {
+            return null;
+        }
+
+        return order.AppliedCampaigns
+            ?? new HybridEdgeLocalOperationalAppliedCampaignsV1(
+                order.AggregateVersion,
+                System.Collections.Immutable.ImmutableArray<HybridEdgeLocalOperationalAppliedCampaignEntryV1>.Empty);
     }
 }

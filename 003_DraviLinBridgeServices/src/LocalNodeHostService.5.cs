@@ -7,6 +7,7 @@ using System.Text;
 using System.Text.Json;
 using DraviLin.Edge.Contracts.Transport;
 using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.Logging;
 
 namespace DraviLin.Bridge.Services;
 
@@ -51,7 +52,7 @@ public sealed partial class LocalNodeHostService : IDisposable
         }
 
         // Unknown or runtime-related reasons fall to 503 so that clients treat them as retryable.
-        var status = result.IsAccepted
+        (int Status, string ReasonPhrase) status = result.IsAccepted
             ? (Status: 202, ReasonPhrase: "Accepted")
             : result.Reason switch
             {
@@ -828,5 +829,127 @@ public sealed partial class LocalNodeHostService : IDisposable
         }
 
         return -1;
+    }
+
+    private static bool IsGetOrHead(LocalNodeHttpRequest request)
+        => request.Method.Equals("GET", StringComparison.OrdinalIgnoreCase) ||
+           request.Method.Equals("HEAD", StringComparison.OrdinalIgnoreCase);
+
+    private static bool IsPost(LocalNodeHttpRequest request)
+        => request.Method.Equals("POST", StringComparison.OrdinalIgnoreCase);
+
+    private static bool IsOrderCampaignReadinessRequest(LocalNodeHttpRequest request)
+        => request.Method.Equals("GET", StringComparison.OrdinalIgnoreCase) &&
+           request.Path.Equals(OrderCampaignReadinessPath, StringComparison.Ordinal);
+
+    private static bool IsHybridEdgeLocalOperationalTerminalReceiptOrderReadRequest(LocalNodeHttpRequest request)
+        => IsGetOrHead(request) &&
+           request.Path.Equals(HybridEdgeLocalOperationalTerminalReceiptOrderPath, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// The operational order reads: the open orders and the order payment, history, closed-order,
+    /// day-summary, unsynced-money and kitchen-staff views.
+    /// </summary>
+    private static bool IsHybridEdgeLocalOperationalOrderReadRequest(LocalNodeHttpRequest request)
+        => IsGetOrHead(request) &&
+           (request.Path.Equals(HybridEdgeLocalOperationalOrdersPath, StringComparison.OrdinalIgnoreCase) ||
+            request.Path.Equals(HybridEdgeLocalOperationalOrderPaymentsPath, StringComparison.OrdinalIgnoreCase) ||
+            request.Path.Equals(LocalPaymentHistoryPagePath, StringComparison.OrdinalIgnoreCase) ||
+            request.Path.Equals(LocalClosedOrdersPath, StringComparison.OrdinalIgnoreCase) ||
+            request.Path.Equals(LocalDayPaymentSummaryPath, StringComparison.OrdinalIgnoreCase) ||
+            request.Path.Equals(LocalUnsyncedMoneyWorkPath, StringComparison.OrdinalIgnoreCase) ||
+            request.Path.Equals(LocalKitchenOrderStaffPath, StringComparison.OrdinalIgnoreCase));
+
+    private static bool IsHybridEdgeOperationalReadRequest(LocalNodeHttpRequest request)
+        => (IsGetOrHead(request) || IsPost(request)) &&
+           request.Path.Equals(HybridEdgeOperationalReadPath, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// The repair queue read, and the resolve or redispatch of one queued repair.
+    /// </summary>
+    private static bool IsHybridEdgeConflictRepairRequest(LocalNodeHttpRequest request)
+        => (IsGetOrHead(request) &&
+            request.Path.Equals(HybridEdgeConflictRepairQueuePath, StringComparison.OrdinalIgnoreCase)) ||
+           (IsPost(request) &&
+            request.Path.StartsWith(HybridEdgeConflictRepairPathPrefix, StringComparison.OrdinalIgnoreCase) &&
+            (request.Path.EndsWith(HybridEdgeConflictRepairResolvePathSuffix, StringComparison.OrdinalIgnoreCase) ||
+             request.Path.EndsWith(HybridEdgeConflictRepairRedispatchPathSuffix, StringComparison.OrdinalIgnoreCase)));
+
+    private static bool IsLocalNodePrinterJobsRequest(LocalNodeHttpRequest request)
+        => (IsGetOrHead(request) &&
+            request.Path.Equals(LocalNodePrinterJobsPath, StringComparison.OrdinalIgnoreCase)) ||
+           (IsPost(request) && TryParseLocalNodePrinterJobDispositionPath(request.Path, out _));
+
+    private static bool IsInventoryCountRequest(LocalNodeHttpRequest request)
+        => request.Path.Equals(InventoryCountPath, StringComparison.OrdinalIgnoreCase) ||
+           request.Path.StartsWith(InventoryCountPath + "/", StringComparison.OrdinalIgnoreCase);
+
+    private static bool IsLocalCashRequest(LocalNodeHttpRequest request)
+        => (IsGetOrHead(request) || IsPost(request)) &&
+           (request.Path.Equals(LocalCashPath, StringComparison.OrdinalIgnoreCase) ||
+            request.Path.StartsWith(LocalCashPath + "/", StringComparison.OrdinalIgnoreCase));
+
+    private static bool IsHybridEdgePosOrderRefundCapabilityPrefetchRequest(LocalNodeHttpRequest request)
+        => IsPost(request) &&
+           request.Path.Equals(HybridEdgePosOrderRefundCapabilityPrefetchPath, StringComparison.Ordinal);
+
+    private static bool IsHybridEdgePosOrderRefundIntentRequest(LocalNodeHttpRequest request)
+        => IsPost(request) &&
+           request.Path.Equals(HybridEdgePosOrderRefundIntentPath, StringComparison.Ordinal);
+
+    private static bool IsHybridEdgePosOrderRefundPreviewRequest(LocalNodeHttpRequest request)
+        => IsPost(request) &&
+           request.Path.Equals(HybridEdgePosOrderRefundPreviewPath, StringComparison.Ordinal);
+
+    private static bool IsHybridEdgePosPaymentRefundIntentRequest(LocalNodeHttpRequest request)
+        => IsPost(request) &&
+           request.Path.Equals(HybridEdgePosPaymentRefundIntentPath, StringComparison.Ordinal);
+
+    private static bool IsEdgeBundleRequest(LocalNodeHttpRequest request)
+        => IsGetOrHead(request) && EdgeBundleTypesByPath.ContainsKey(request.Path);
+
+    /// <summary>
+    /// An authenticated principal whose offline use is suspended is refused here, whatever route it
+    /// asked for. A local current payment checks the payment-specific authorization instead.
+    /// </summary>
+    private async Task<ProtectedLocalNodeAuthorization> EnforceOfflineUserSuspensionAsync(
+        Stream stream,
+        LocalNodeHttpRequest request,
+        LocalNodeDeviceLeaseValidationResult lease,
+        CancellationToken cancellationToken,
+        bool localCurrentPayment = false)
+    {
+        ArgumentNullException.ThrowIfNull(lease);
+        var authentication = _hybridEdgeOfflineUserAuthenticationService;
+        if (authentication is null || !lease.IsValid)
+        {
+            return ProtectedLocalNodeAuthorization.Authorized(lease);
+        }
+
+        var authorization = localCurrentPayment
+            ? await authentication.ResolveLocalCurrentPaymentAuthorizationAsync(lease, cancellationToken)
+                .ConfigureAwait(false)
+            : await authentication.ResolveOperationalAuthorizationAsync(lease, cancellationToken)
+                .ConfigureAwait(false);
+        if (authorization.State != HybridEdgeOfflineUserOperationalAccessStateV1.Suspended)
+        {
+            return ProtectedLocalNodeAuthorization.Authorized(lease);
+        }
+
+        _logger.LogInformation(
+            "Local Node request refused: the offline user is suspended. Path={Path}",
+            request.Path);
+        await WriteResponseAsync(
+                stream,
+                403,
+                "Forbidden",
+                JsonSerializer.Serialize(new
+                {
+                    error = "local_device_lease_required",
+                    denyReason = "offline_user_suspended"
+                }, JsonOptions),
+                cancellationToken)
+            .ConfigureAwait(false);
+        return ProtectedLocalNodeAuthorization.Denied();
     }
 }

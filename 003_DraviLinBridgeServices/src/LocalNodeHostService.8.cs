@@ -268,8 +268,8 @@ public sealed partial class LocalNodeHostService : IDisposable
             // The owned binding is the authority: the sidecar is read as the cashier.
             var sidecarFactory = new HybridEdgeBundleAcquisitionRequestFactory(_configurationService);
             var sidecarResult = authenticatedLease?.ManagedLanSessionBinding is not null
-                ? sidecarFactory.CreateManagedLan(authenticatedLease, trustedUtcNow: trustedUtcNow.Value)
-                : sidecarFactory.Create(authenticatedLease, trustedUtcNow: trustedUtcNow.Value);
+                ? sidecarFactory.CreateManagedLan(authenticatedLease, null, trustedUtcNow.Value)
+                : sidecarFactory.Create(authenticatedLease!, null, trustedUtcNow.Value);
             // The composer needs the cashier id as a Guid, so a binding whose user id is not in
             // "D" form gives up here.
             if (!sidecarResult.IsCreated
@@ -309,7 +309,7 @@ public sealed partial class LocalNodeHostService : IDisposable
             var sidecarRead = await _hybridEdgeOperationalReadComposer.ComposeAsync(
                 result, "pos-customer-read-v1", binding.BusinessId, binding.NodeId, cashierUserId,
                 binding.RoleVersion, budget.Token).ConfigureAwait(false);
-            if (sidecarRead.Kind != HybridEdgeOperationalReadResultKind.Complete
+            if (sidecarRead.Kind != HybridEdgeOperationalReadKind.Available
                 || sidecarRead.View is not { } sidecarView)
             {
                 return null;
@@ -398,4 +398,12 @@ public sealed partial class LocalNodeHostService : IDisposable
 
         return false;
     }
+
+    /// <summary>
+    /// The live settlement read must answer within this budget; a timeout skips the read for the
+    /// backoff, and a result is reused for the cache lifetime.
+    /// </summary>
+    private static readonly TimeSpan CustomerSettlementBudget = TimeSpan.FromMilliseconds(750);
+    private static readonly TimeSpan CustomerSettlementCacheLifetime = TimeSpan.FromSeconds(15);
+    private static readonly TimeSpan CustomerSettlementBackoff = TimeSpan.FromSeconds(30);
 }

@@ -764,4 +764,182 @@ public sealed partial class LocalNodeHostService : IDisposable
                 "Hybrid edge customer command warmup could not be prepared.");
         }
     }
+
+    private static readonly ImmutableArray<string> CustomerReadWarmupBundleTypes = ["pos-customer-read-v1"];
+
+    private static readonly ImmutableArray<string> CustomerCreateWarmupBundleTypes =
+        ["pos-bootstrap-v1", "pos-customer-read-v1"];
+
+    private static readonly ImmutableArray<string> CustomerOperationalWarmupBundleTypes =
+        ["pos-customer-read-v1", "pos-finance-read-v1"];
+
+    private static readonly ImmutableArray<string> OrderCustomerOperationalWarmupBundleTypes =
+        ["pos-customer-read-v1", "pos-floor-v3"];
+
+    /// <summary>
+    /// A missing or blank query searches nothing in particular (valid, no value). A query is
+    /// trimmed; one longer than the search limit or holding control characters is invalid.
+    /// </summary>
+    private static CustomerSearchQuery TryNormalizeCustomerSearchQuery(string? raw)
+    {
+        if (string.IsNullOrWhiteSpace(raw))
+        {
+            return new CustomerSearchQuery(true, null);
+        }
+
+        var value = raw.Trim();
+        return value.Length > MaximumCustomerSearchLength || value.Any(char.IsControl)
+            ? new CustomerSearchQuery(false, null)
+            : new CustomerSearchQuery(true, value);
+    }
+
+    /// <summary>
+    /// Paging is asked for with page, limit or status. page is a positive number (default 1),
+    /// limit runs from 1 to the page-size cap (default the cap), and status is active, passive or
+    /// all (default all).
+    /// </summary>
+    private static CustomerContactPage TryReadCustomerContactPage(string query)
+    {
+        var pageText = TryGetQueryValue(query, "page");
+        var limitText = TryGetQueryValue(query, "limit");
+        var status = TryGetQueryValue(query, "status");
+        if (pageText is null && limitText is null && status is null)
+        {
+            return new CustomerContactPage(true, false, 1, MaximumCustomerContactPageSize, true, true);
+        }
+
+        var page = 1;
+        var limit = MaximumCustomerContactPageSize;
+        var valid =
+            (pageText is null || (int.TryParse(pageText, NumberStyles.None, CultureInfo.InvariantCulture, out page) && page > 0)) &&
+            (limitText is null || (int.TryParse(limitText, NumberStyles.None, CultureInfo.InvariantCulture, out limit) &&
+                                   limit is > 0 and <= MaximumCustomerContactPageSize));
+        var (includeActive, includePassive, statusValid) = status?.Trim().ToLowerInvariant() switch
+        {
+            null or "" or "all" => (true, true, true),
+            "active" => (true, false, true),
+            "passive" => (false, true, true),
+            _ => (false, false, false),
+        };
+        return valid && statusValid
+            ? new CustomerContactPage(true, true, page, limit, includeActive, includePassive)
+            : new CustomerContactPage(false, true, 0, 0, false, false);
+    }
+
+    private static Task WriteCustomerResponseAsync(
+        Stream stream,
+        int statusCode,
+        string reason,
+        object body,
+        CancellationToken cancellationToken)
+        => WriteResponseAsync(
+            stream,
+            statusCode,
+            reason,
+            JsonSerializer.Serialize(body, body.GetType(), JsonOptions),
+            cancellationToken,
+            noStore: true);
+
+    private static Task WriteCustomerUnavailableAsync(Stream stream, CancellationToken cancellationToken)
+        => WriteCustomerResponseAsync(
+            stream,
+            503,
+            "Service Unavailable",
+            new { error = "customer_contacts_unavailable" },
+            cancellationToken);
+
+    /// <summary>
+    /// Contacts of the wanted activity whose name, phone, e-mail or address holds the query (case
+    /// and accents of the invariant culture ignored; phone compared by digits); no query matches
+    /// every contact.
+    /// </summary>
+    private static IEnumerable<PosCustomerContactV1> MatchCustomerContacts(
+        IEnumerable<PosCustomerContactV1> contacts,
+        string? query,
+        bool includeActive,
+        bool includePassive)
+    {
+        var digits = query is null ? string.Empty : new string(query.Where(char.IsDigit).ToArray());
+        return contacts
+            .Where(contact => contact.IsActive ? includeActive : includePassive)
+            .Where(contact => query is null ||
+                Contains(contact.Name, query) ||
+                Contains(contact.Email, query) ||
+                Contains(contact.Address, query) ||
+                Contains(contact.Phone, query) ||
+                (digits.Length > 0 && contact.Phone is not null &&
+                 new string(contact.Phone.Where(char.IsDigit).ToArray()).Contains(digits, StringComparison.Ordinal)))
+            .OrderBy(contact => contact.Name, StringComparer.CurrentCultureIgnoreCase);
+
+        static bool Contains(string? value, string text)
+            => value is not null &&
+               CultureInfo.InvariantCulture.CompareInfo.IndexOf(
+                   value,
+                   text,
+                   CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace) >= 0;
+    }
+
+    /// <summary>
+    /// The unpaged search: active contacts matching the query, at most the result cap.
+    /// </summary>
+    private static PosCustomerContactV1[] FilterCustomerContacts(
+        IEnumerable<PosCustomerContactV1> contacts,
+        string? query)
+        => MatchCustomerContacts(contacts, query, includeActive: true, includePassive: false)
+            .Take(MaximumCustomerSearchResults)
+            .ToArray();
+
+    /// <summary>
+    /// Refreshes the customer bundles in the background, each type the request may read, under
+    /// the host's lifetime.
+    /// </summary>
+    private void QueueDetachedCustomerBundleWarmup(
+        HybridEdgeBundleAcquisitionRequest request,
+        LocalNodeDeviceLeaseValidationResult? lease,
+        ImmutableArray<string> bundleTypes)
+    {
+        var acquisition = _edgeBundleAcquisition;
+        if (acquisition is null || _cts is not { } hostCts || bundleTypes.IsDefaultOrEmpty)
+        {
+            return;
+        }
+
+        var hostToken = hostCts.Token;
+        foreach (var bundleType in bundleTypes)
+        {
+            if (!request.IsValidForBundleType(bundleType) || acquisition.IsCloudRefreshBackingOff(bundleType, request))
+            {
+                continue;
+            }
+
+            _ = ObserveCustomerBundleWarmupAsync(
+                acquisition.RefreshDetachedAsync(bundleType, request, null, hostToken),
+                bundleType,
+                lease);
+        }
+    }
+
+    private async Task ObserveCustomerBundleWarmupAsync(
+        Task<HybridEdgeBundleAcquisitionResult> refresh,
+        string bundleType,
+        LocalNodeDeviceLeaseValidationResult? lease)
+    {
+        try
+        {
+            var result = await refresh.ConfigureAwait(false);
+            if (!result.IsAvailable)
+            {
+                _logger.LogDebug(
+                    "Customer bundle warmup remains pending. BundleType={BundleType}, Reason={Reason}, Leased={Leased}",
+                    bundleType,
+                    result.Reason,
+                    lease is { IsValid: true });
+            }
+        }
+        catch (Exception ex) when (
+            ex is not OutOfMemoryException and not AccessViolationException and not StackOverflowException)
+        {
+            _logger.LogDebug(ex, "Customer bundle warmup failed. BundleType={BundleType}", bundleType);
+        }
+    }
 }

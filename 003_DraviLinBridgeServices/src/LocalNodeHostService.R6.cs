@@ -42,15 +42,9 @@ public sealed partial class LocalNodeHostService
         Func<CancellationToken, Task<bool>> fillMissingPaymentPolicy =
             stepCancellationToken => TryFillMissingPaymentPolicyAsync(
                 result: new HybridEdgeLocalCurrentPaymentHostResult(
-                    false,
-                    string.Empty,
-                    "policy-refresh-pending",
-                    _nodeId,
-                    (int)request.BusinessId,
-                    protectedLease.DeviceId,
-                    protectedLease.DesiredWarehouseId,
-                    null,
-                    Handled: false),
+                    Handled: false,
+                    Disposition: HybridEdgeLocalCurrentPaymentDisposition.NotHandled,
+                    Reason: "policy-refresh-pending"),
                 request: request,
                 protectedLease: protectedLease,
                 cancellationToken: stepCancellationToken);
@@ -192,7 +186,7 @@ public sealed partial class LocalNodeHostService
         return true;
     }
 
-    public async Task TryPublishBundleCacheReadyAsync(
+    internal async Task TryPublishBundleCacheReadyAsync(
         HybridEdgeBundleAcquisitionResult servedAcquisition,
         HybridEdgeBundleAcquisitionResult refreshed,
         string bundleType,
@@ -247,21 +241,20 @@ public sealed partial class LocalNodeHostService
         // generation stores the same values.
         var publishedAt = manifest.IssuedAtUtc;
         var localEvent = new LocalNodeRealtimeEvent(
-            AggregateType: "order",
+            StreamName: "order",
             EntityType: "order",
-            OperationType: bundleType,
-            EntityId: sourceOperationId,
+            EntityId: bundleType,
+            OperationId: sourceOperationId,
             BusinessId: checked((int)request.BusinessId),
-            WarehouseId: null,
+            BranchId: null,
             NodeId: lease.NodeId,
-            OrderSyncId: null,
+            DeviceId: null,
             UserId: request.UserId?.ToString("D"),
-            SourceOperationType: BundleCacheReadyOperationType,
-            CreatedMachine: null,
-            VectorVersion: 0,
-            CreatedAt: publishedAt,
-            ReceivedAt: publishedAt,
-            MirrorVersion: 0);
+            OperationType: BundleCacheReadyOperationType,
+            BaseVersion: null,
+            LocalSequence: 0,
+            CreatedAtUtc: publishedAt,
+            UpdatedAtUtc: publishedAt);
 
         var writerTurn = await _localNodeDatabase.WriterQueue.AcquireBackgroundAsync(
             cancellationToken,
@@ -316,5 +309,94 @@ public sealed partial class LocalNodeHostService
                 ExceptionDispatchInfo.Capture(exception).Throw();
             }
         }
+    }
+
+    /// <summary>
+    /// Accepted payments answer 202. A refusal that provably committed nothing (a kernel rejection
+    /// or a known no-commit) and a missing or stale order answer 409; anything else is a
+    /// retryable 503.
+    /// </summary>
+    private static (int StatusCode, string Reason) ResolveHybridEdgeLocalCurrentPaymentStatus(
+        HybridEdgeLocalCurrentPaymentHostResult result)
+    {
+        if (result.IsAccepted)
+            return (202, "Accepted");
+        if (result.KernelResult?.Disposition == PosPaymentCreateDisposition.Rejected ||
+            result.KnownNotCommitted == true)
+            return (409, "Conflict");
+        return result.Disposition switch
+        {
+            HybridEdgeLocalCurrentPaymentDisposition.Missing or
+                HybridEdgeLocalCurrentPaymentDisposition.Stale => (409, "Conflict"),
+            _ => (503, "Service Unavailable"),
+        };
+    }
+
+    /// <summary>
+    /// Payment operations are keyed by their order, so the order sync id is the entity id.
+    /// </summary>
+    private static string? PaymentOrderSyncId(HybridEdgeOperationIntakeRequestV2 request)
+        => string.Equals(request.EntityType, "order", StringComparison.Ordinal) ? request.EntityId : null;
+
+    private static bool HasSameInventoryRefreshContent(
+        EdgeBundleEnvelopeV1 previous,
+        EdgeBundleEnvelopeV1? refreshed)
+        => refreshed?.Manifest is { } refreshedManifest &&
+           previous.Manifest is { } previousManifest &&
+           string.Equals(previousManifest.PayloadSha256, refreshedManifest.PayloadSha256, StringComparison.Ordinal);
+
+    /// <summary>
+    /// A payment refused for a missing payment policy gets the policy: from the verified cache,
+    /// else refreshed from the cloud. Returns true when a policy is now held, so the payment is
+    /// tried once more. The same lease scope is filled at most once every 30 seconds, so a policy
+    /// the cloud cannot serve does not loop.
+    /// </summary>
+    private async Task<bool> TryFillMissingPaymentPolicyAsync(
+        HybridEdgeLocalCurrentPaymentHostResult result,
+        HybridEdgeOperationIntakeRequestV2 request,
+        LocalNodeDeviceLeaseValidationResult protectedLease,
+        CancellationToken cancellationToken)
+    {
+        const string bundleType = "pos-payment-policy-v1";
+        var acquisition = _edgeBundleAcquisition;
+        if (result.Handled ||
+            !string.Equals(result.Reason, "policy-refresh-pending", StringComparison.Ordinal) ||
+            acquisition is null ||
+            !protectedLease.IsValid)
+        {
+            return false;
+        }
+
+        var scope = string.Join('|', protectedLease.BusinessId, protectedLease.NodeId, protectedLease.DeviceId);
+        var now = Environment.TickCount64;
+        if (Volatile.Read(ref _paymentPolicyFill) is { } previous &&
+            string.Equals(previous.Scope, scope, StringComparison.Ordinal) &&
+            now - previous.StoredAt < 30_000)
+        {
+            return false;
+        }
+
+        var trustedNow = await TryGetTrustedEdgeBundleUtcNowAsync(cancellationToken).ConfigureAwait(false);
+        if (trustedNow is null ||
+            !TryCreateEdgeBundleAcquisitionRequest(protectedLease, trustedNow.Value, out var acquisitionRequest, out _) ||
+            acquisitionRequest is null ||
+            !acquisitionRequest.IsValidForBundleType(bundleType))
+        {
+            return false;
+        }
+
+        acquisitionRequest = acquisitionRequest.WithTrustedRequestUtc(trustedNow.Value);
+        var policy = await acquisition.AcquireCachedAsync(bundleType, acquisitionRequest, cancellationToken).ConfigureAwait(false);
+        if (!policy.IsAvailable)
+        {
+            policy = await acquisition.RefreshAsync(bundleType, acquisitionRequest, cancellationToken).ConfigureAwait(false);
+        }
+
+        Volatile.Write(ref _paymentPolicyFill, new PaymentPolicyFill(scope, now));
+        _logger.LogDebug(
+            "Payment policy fill for {OperationType}: {Outcome}.",
+            request.OperationType,
+            policy.IsAvailable ? "filled" : policy.Reason);
+        return policy.IsAvailable;
     }
 }

@@ -121,7 +121,7 @@ public sealed partial class LocalNodeHostService : IDisposable
         "X-Local-Node-Realtime-Client-Session";
     private Task _startupOperationalWarmupTask;
     private HybridEdgeLocalReadWarmupLog _localReadWarmupLog;
-    private (string Branch, DateTime At, IReadOnlyDictionary<string, HybridEdgeCustomerCollectionSettlementV1> Items)? _customerSettlementCache;
+    private (string Key, DateTime ExpiresAtUtc, IReadOnlyDictionary<string, HybridEdgeCustomerCollectionSettlementV1>? Settlements)? _customerSettlementCache;
     private DateTime _customerSettlementSkipUntilUtc = DateTime.MinValue;
     private const string HybridEdgeLanReadinessPath =
         "/local-node/readiness";

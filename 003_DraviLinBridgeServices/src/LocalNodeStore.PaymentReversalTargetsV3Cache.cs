@@ -9,7 +9,7 @@ namespace DraviLin.Bridge.Services;
 
 internal static partial class LocalNodeEdgeBundleCacheMigration
 {
-    private static async Task CreatePaymentReversalTargetsV3BundleMigrationApplyingAsync(
+    private static async Task RebuildPaymentReversalTargetsV3BundleCacheAsync(
         SqliteConnection connection,
         CancellationToken cancellationToken)
     {

@@ -1166,14 +1166,14 @@ namespace DraviLin.Bridge.Views
                 }
 
                 ShowBridgeWindow();
-                _loggingService.LogInfo("Bridge exit confirmation opened", forceLog: true);
+                _loggingService.LogInfo("Bridge exit confirmation opened");
                 var result = MessageBox.Show(this,
                     "Bridge uygulamasından çıkmak istediğinizden emin misiniz?",
                     "Çıkış",
                     MessageBoxButton.YesNo,
                     MessageBoxImage.Question,
                     MessageBoxResult.No);
-                _loggingService.LogInfo($"Bridge exit confirmation closed: {result}", forceLog: true);
+                _loggingService.LogInfo($"Bridge exit confirmation closed: {result}");
 
                 if (result != MessageBoxResult.Yes)
                 {
