@@ -85,6 +85,17 @@ public sealed class AuthenticationService
         SetState(BridgeAuthenticationState.AuthRequired, message, errorCode);
 
     /// <summary>
+    /// Sends the device token with every request of this client; a blank token sends none.
+    /// </summary>
+    internal static void ApplyDeviceTokenHeader(HttpClient client, string? deviceToken)
+    {
+        ArgumentNullException.ThrowIfNull(client);
+        client.DefaultRequestHeaders.Remove("X-Bridge-Device-Token");
+        if (!string.IsNullOrWhiteSpace(deviceToken))
+            client.DefaultRequestHeaders.TryAddWithoutValidation("X-Bridge-Device-Token", deviceToken);
+    }
+
+    /// <summary>
     /// Whether work done in the device's name must wait now: while a pairing is required, or during
     /// a back-off until its retry time.
     /// </summary>

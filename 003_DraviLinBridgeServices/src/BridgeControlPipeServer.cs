@@ -48,11 +48,11 @@ internal sealed class BridgeControlPipeServer : IAsyncDisposable
         }
 
         var listenerCount = Math.Max(1, _options.ListenerCount);
-        var first = BridgeControlPipeSecurity.CreateServerStream(_options.PipeName, _options.Security, listenerCount, firstInstance: true);
-        _listeners.Add(Task.Run(() => ListenAsync(first, listenerCount)));
+        var first = BridgeControlPipeSecurity.CreateServerStream(_options.PipeName, _options.Security, NamedPipeServerStream.MaxAllowedServerInstances, firstInstance: true);
+        _listeners.Add(Task.Run(() => ListenAsync(first)));
         for (var index = 1; index < listenerCount; index++)
         {
-            _listeners.Add(Task.Run(() => ListenAsync(null, listenerCount)));
+            _listeners.Add(Task.Run(() => ListenAsync(null)));
         }
     }
 
@@ -95,26 +95,39 @@ internal sealed class BridgeControlPipeServer : IAsyncDisposable
         _stopping.Dispose();
     }
 
-    private async Task ListenAsync(NamedPipeServerStream? stream, int listenerCount)
+    /// <summary>
+    /// Keeps one instance waiting for a client; each connection is served on its own task while a
+    /// fresh instance waits for the next.
+    /// </summary>
+    private async Task ListenAsync(NamedPipeServerStream? stream)
     {
         var token = _stopping.Token;
         while (!token.IsCancellationRequested)
         {
-            stream ??= BridgeControlPipeSecurity.CreateServerStream(_options.PipeName, _options.Security, listenerCount, firstInstance: false);
             try
             {
+                stream ??= BridgeControlPipeSecurity.CreateServerStream(_options.PipeName, _options.Security, NamedPipeServerStream.MaxAllowedServerInstances, firstInstance: false);
                 await stream.WaitForConnectionAsync(token).ConfigureAwait(false);
             }
             catch (Exception exception) when (exception is OperationCanceledException or ObjectDisposedException)
             {
-                await stream.DisposeAsync().ConfigureAwait(false);
+                if (stream is not null)
+                {
+                    await stream.DisposeAsync().ConfigureAwait(false);
+                }
+
                 return;
             }
             catch (IOException exception)
             {
                 _logger.LogDebug(exception, "A Bridge control connection failed before it was served.");
-                await stream.DisposeAsync().ConfigureAwait(false);
+                if (stream is not null)
+                {
+                    await stream.DisposeAsync().ConfigureAwait(false);
+                }
+
                 stream = null;
+                await Task.Delay(TimeSpan.FromSeconds(1), token).ContinueWith(static _ => { }, TaskScheduler.Default).ConfigureAwait(false);
                 continue;
             }
 

@@ -73,6 +73,69 @@ internal sealed partial class
     public string KeyId => ProductionKeyId;
 
     /// <summary>
+    /// Seals one authority proof under the current Windows user (DPAPI), with entropy bound to the
+    /// whole authority identity. Outside Windows the file-key stand-in seals instead.
+    /// </summary>
+    public byte[] Protect(
+        HybridEdgeAggregateOverlayAuthorityProofContextV2 context,
+        byte[] plaintext)
+    {
+        ArgumentNullException.ThrowIfNull(plaintext);
+        if (plaintext.Length is 0 or > MaximumPlaintextBytes)
+            throw InvalidProtection();
+        var entropy = Entropy(context);
+        try
+        {
+            var sealedValue = OperatingSystem.IsWindows()
+                ? ProtectedData.Protect(plaintext, entropy, DataProtectionScope.CurrentUser)
+                : BridgeFileKeySecretProtector.Instance.Protect(plaintext, entropy);
+            if (sealedValue.Length is 0 or > MaximumProtectedBytes)
+                throw InvalidProtection();
+            return sealedValue;
+        }
+        catch (CryptographicException exception)
+            when (exception is not HybridEdgeAggregateOverlayAuthorityProofProtectionExceptionV2)
+        {
+            throw InvalidProtection(exception);
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(entropy);
+        }
+    }
+
+    public byte[] Unprotect(
+        HybridEdgeAggregateOverlayAuthorityProofContextV2 context,
+        byte[] protectedPayload)
+    {
+        ArgumentNullException.ThrowIfNull(protectedPayload);
+        if (protectedPayload.Length is 0 or > MaximumProtectedBytes)
+            throw InvalidProtection();
+        var entropy = Entropy(context);
+        try
+        {
+            var plaintext = OperatingSystem.IsWindows()
+                ? ProtectedData.Unprotect(protectedPayload, entropy, DataProtectionScope.CurrentUser)
+                : BridgeFileKeySecretProtector.Instance.Unprotect(protectedPayload, entropy);
+            if (plaintext.Length is 0 or > MaximumPlaintextBytes)
+            {
+                CryptographicOperations.ZeroMemory(plaintext);
+                throw InvalidProtection();
+            }
+            return plaintext;
+        }
+        catch (CryptographicException exception)
+            when (exception is not HybridEdgeAggregateOverlayAuthorityProofProtectionExceptionV2)
+        {
+            throw InvalidProtection(exception);
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(entropy);
+        }
+    }
+
+    /// <summary>
     /// Returns a fixed 32-byte SHA-256 digest, however long the joined fields are.
     /// </summary>
     private static byte[] Entropy(

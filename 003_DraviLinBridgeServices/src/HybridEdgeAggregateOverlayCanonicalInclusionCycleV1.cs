@@ -1,5 +1,4 @@
 namespace DraviLin.Bridge.Services;
-using DraviLin.Edge.Contracts.Bridge;
 using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.PosKernel;

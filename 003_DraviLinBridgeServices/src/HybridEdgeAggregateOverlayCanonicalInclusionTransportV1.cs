@@ -1,9 +1,7 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text.Json;
-using DraviLin.Edge.Contracts.Bridge;
 using DraviLin.Edge.Contracts.Bundles;
-using DraviLin.Edge.Contracts.Json;
 using DraviLin.Edge.Contracts.Transport;
 using Microsoft.Extensions.Logging.Abstractions;
 namespace DraviLin.Bridge.Services;

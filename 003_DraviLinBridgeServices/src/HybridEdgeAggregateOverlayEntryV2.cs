@@ -123,6 +123,15 @@ internal sealed class HybridEdgeAggregateOverlayEntryV2
     internal byte[] GetCanonicalPayloadJsonUtf8()
         => _canonicalPayloadJsonUtf8.ToArray();
 
+    /// <summary>
+    /// The identity a client sees for this change: the operation and the receipt (client
+    /// request) id it was accepted under.
+    /// </summary>
+    internal (string OperationId, string ClientRequestId) Identity => (OperationId, ReceiptId);
+
+    /// <summary>True when the entry carries no readable payload, only its transport identity.</summary>
+    internal bool Opaque => _canonicalPayloadJsonUtf8.Length == 0;
+
     internal HybridEdgeAggregateOverlayEntryV2 WithTerminalAck(
         HybridEdgeAggregateOverlayTerminalAckV2 terminalAck)
     {

@@ -32,6 +32,65 @@ internal sealed class HybridEdgeAggregateOverlayProtectorV2 : IHybridEdgeAggrega
 
     public string KeyId => ProductionKeyId;
 
+    /// <summary>
+    /// Seals one overlay payload under the current Windows user (DPAPI), with entropy bound to
+    /// every field of the context. Outside Windows the file-key stand-in seals instead.
+    /// </summary>
+    public byte[] Protect(ReadOnlySpan<byte> plaintext, HybridEdgeAggregateOverlayProtectionContextV2 context)
+    {
+        ValidateContext(context);
+        if (plaintext.IsEmpty || plaintext.Length > MaximumPayloadBytes)
+            throw CreateException();
+        var entropy = CreateEntropy(context);
+        var buffer = plaintext.ToArray();
+        try
+        {
+            var sealedValue = OperatingSystem.IsWindows()
+                ? ProtectedData.Protect(buffer, entropy, DataProtectionScope.CurrentUser)
+                : BridgeFileKeySecretProtector.Instance.Protect(buffer, entropy);
+            if (sealedValue.Length is 0 or > MaximumProtectedBytes)
+                throw CreateException();
+            return sealedValue;
+        }
+        catch (CryptographicException exception) when (exception is not HybridEdgeAggregateOverlayProtectionExceptionV2)
+        {
+            throw CreateException(exception);
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(buffer);
+            CryptographicOperations.ZeroMemory(entropy);
+        }
+    }
+
+    public byte[] Unprotect(ReadOnlySpan<byte> protectedValue, HybridEdgeAggregateOverlayProtectionContextV2 context)
+    {
+        ValidateContext(context);
+        if (protectedValue.IsEmpty || protectedValue.Length > MaximumProtectedBytes)
+            throw CreateException();
+        var entropy = CreateEntropy(context);
+        try
+        {
+            var plaintext = OperatingSystem.IsWindows()
+                ? ProtectedData.Unprotect(protectedValue.ToArray(), entropy, DataProtectionScope.CurrentUser)
+                : BridgeFileKeySecretProtector.Instance.Unprotect(protectedValue.ToArray(), entropy);
+            if (plaintext.Length is 0 or > MaximumPayloadBytes)
+            {
+                CryptographicOperations.ZeroMemory(plaintext);
+                throw CreateException();
+            }
+            return plaintext;
+        }
+        catch (CryptographicException exception) when (exception is not HybridEdgeAggregateOverlayProtectionExceptionV2)
+        {
+            throw CreateException(exception);
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(entropy);
+        }
+    }
+
     private static byte[] CreateEntropy(HybridEdgeAggregateOverlayProtectionContextV2 context)
     {
         // Every field joins with a unit separator and numbers format with invariant culture, so

@@ -2009,7 +2009,8 @@ ORDER BY cash_shift_stable_sync_id, resulting_cash_shift_version, source_operati
             int businessId,
             string nodeId,
             IReadOnlyList<HybridEdgeAggregateOverlayEntryV2> entries,
-            CancellationToken cancellationToken)
+            CancellationToken cancellationToken,
+            ISet<string>? rootsWithoutNumericRoute = null)
     {
         ArgumentNullException.ThrowIfNull(connection);
         ArgumentNullException.ThrowIfNull(transaction);
@@ -2029,13 +2030,21 @@ ORDER BY cash_shift_stable_sync_id, resulting_cash_shift_version, source_operati
                     connection, transaction, entry.OperationId,
                     _database.TerminalAckResponseVerifierV2, _journalProtector, cancellationToken)
                 .ConfigureAwait(false);
-            if (ack is null)
+            // An acknowledged create without a numeric id is reported to a caller that collects
+            // such roots; without a collector a malformed result still fails the read.
+            var canonicalOrderId = ack is null ? null : TryReadCanonicalOrderId(entry, ack);
+            if (canonicalOrderId is null)
+            {
+                if (rootsWithoutNumericRoute is not null)
+                    rootsWithoutNumericRoute.Add(entry.AggregateId);
+                else if (ack is not null)
+                    throw InvalidOverlay();
                 continue;
-            var canonicalOrderId = RequireExactCanonicalOrderId(entry, ack);
+            }
             // One order may not be bound to two canonical ids.
             if (result.TryGetValue(entry.AggregateId, out var existing) && existing != canonicalOrderId)
                 throw InvalidOverlay();
-            result[entry.AggregateId] = canonicalOrderId;
+            result[entry.AggregateId] = canonicalOrderId.Value;
         }
         return result;
     }
@@ -2078,7 +2087,7 @@ ORDER BY cash_shift_stable_sync_id, resulting_cash_shift_version, source_operati
         return entries;
     }
 
-    private async Task<IReadOnlyList<HybridEdgeAggregateOverlayEntryV2>>
+    internal async Task<IReadOnlyList<HybridEdgeAggregateOverlayEntryV2>>
         ReadActiveChainsByTypeInTransactionAsync(
             SqliteConnection connection,
             SqliteTransaction transaction,

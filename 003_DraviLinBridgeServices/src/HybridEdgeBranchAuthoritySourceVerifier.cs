@@ -4,15 +4,6 @@ using DraviLin.Edge.Contracts.Transport;
 
 namespace DraviLin.Bridge.Services;
 
-internal enum HybridEdgeBranchAuthoritySourceBindingDisposition
-{
-    Invalid,
-    ExactOperational,
-    LegacyChildProjectionTransitionOnly,
-    HistoricalCorrectedParentTransitionOnly,
-    SafeReadThroughOnly
-}
-
 /// <summary>
 /// En iç arşiv kaynağının identity/epoch, lider descriptor ve tam çocuk
 /// yetki zarfı ile aynı çıpaya bağlı olduğunu doğrular.
@@ -349,7 +340,7 @@ internal sealed class HybridEdgeBranchAuthoritySourceVerifier
                         state,
                         verifiedLeader,
                         trustedNowUtc)
-                    ? HybridEdgeBranchAuthoritySourceBindingDisposition.SafeReadThroughOnly
+                    ? HybridEdgeBranchAuthoritySourceBindingDisposition.SameEpochLeaderRenewalReadThrough
                     : HybridEdgeBranchAuthoritySourceBindingDisposition
                         .LegacyChildProjectionTransitionOnly;
             // The historical path needs a corrected source with no parent contract version and no
@@ -472,7 +463,7 @@ internal sealed class HybridEdgeBranchAuthoritySourceVerifier
                         state,
                         verifiedLeader,
                         trustedNowUtc)
-                    ? HybridEdgeBranchAuthoritySourceBindingDisposition.SafeReadThroughOnly
+                    ? HybridEdgeBranchAuthoritySourceBindingDisposition.SameEpochLeaderRenewalReadThrough
                     : HybridEdgeBranchAuthoritySourceBindingDisposition
                         .LegacyChildProjectionTransitionOnly;
             // The historical path for register-open also needs a corrected source with no parent
@@ -853,7 +844,7 @@ internal sealed class HybridEdgeBranchAuthoritySourceVerifier
             return hasCurrentToken &&
                    IsSafeSameEpochLeaderRenewalReadThrough(
                        state, verifiedLeader, trustedNowUtc)
-                ? HybridEdgeBranchAuthoritySourceBindingDisposition.SafeReadThroughOnly
+                ? HybridEdgeBranchAuthoritySourceBindingDisposition.SameEpochLeaderRenewalReadThrough
                 : HybridEdgeBranchAuthoritySourceBindingDisposition.LegacyChildProjectionTransitionOnly;
         }
         catch (Exception ex) when (ex is ArgumentException

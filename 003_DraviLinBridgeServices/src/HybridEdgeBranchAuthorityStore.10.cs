@@ -14,136 +14,6 @@ namespace DraviLin.Bridge.Services;
 internal sealed partial class HybridEdgeBranchAuthorityStore
 {
     /// <summary>
-    /// Reopens domain intake for ownerInstanceId only when the fenced local writer still holds
-    /// pending journal, ack-uncertain or outbox entries for the current authority. Returns false
-    /// without changing anything whenever any precondition fails, so callers can treat false as
-    /// "stay fenced".
-    /// </summary>
-    public async Task<bool> TryFenceDomainIntakeAsync(Guid ownerInstanceId, CancellationToken cancellationToken)
-    {
-        if (ownerInstanceId == Guid.Empty)
-        {
-            return false;
-        }
-        await using var connection = await database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
-        // Non-deferred begin takes the write lock up front, so the supervisor row cannot change
-        // between the reads below and the guarded UPDATE.
-        await using var transaction = connection.BeginTransaction(deferred: false);
-        var trustedNow = await GetTrustedNowAsync(cancellationToken, false).ConfigureAwait(false);
-        var current = await ReadCurrentWithTrustedNowAsync(connection, transaction, trustedNow, cancellationToken).ConfigureAwait(false);
-        // An authority that can accept writes first gets a chance to release a supervisor fence
-        // left from an earlier authority, and the supervisor is then read after that release.
-        if (current?.CanBridgeAcceptDomainWrites(trustedNow) == true)
-        {
-            await TryReleaseSupervisorFenceForNewAuthorityAsync(connection, transaction, current, cancellationToken).ConfigureAwait(false);
-        }
-        var supervisor = await ReadSupervisorSnapshotAsync(connection, transaction, cancellationToken).ConfigureAwait(false);
-        // Intake is already open, so the release above is committed and there is nothing to
-        // reopen. A missing supervisor row falls through and fails the activeCurrentFenced check.
-        if (supervisor is { DomainIntakeFenced: false })
-        {
-            await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
-            return false;
-        }
-        // All of these must hold together: a writable current authority, a fenced supervisor with
-        // at least one non-zero pending count, and a fence that matches this authority.
-        var activeCurrentFenced = current is not null
-            && current.CanBridgeAcceptDomainWrites(trustedNow)
-            && supervisor is not null
-            && supervisor.DomainIntakeFenced
-            && (supervisor.PendingJournalCount != 0 || supervisor.AckUncertainCount != 0 || supervisor.OutboxCount != 0)
-            && MatchesDomainIntakeFence(supervisor, current);
-        if (!activeCurrentFenced)
-        {
-            return false;
-        }
-        var nodeId = supervisor!.NodeId;
-        var currentNodeId = await ReadCurrentNodeIdAsync(connection, transaction, cancellationToken).ConfigureAwait(false);
-        if (nodeId != currentNodeId)
-        {
-            return false;
-        }
-        // A digest mismatch is tolerated only for a fenced renewal within the same epoch. Any
-        // other drift means the fence belongs to a different authority state.
-        if (supervisor.AuthorityStateDigestSha256 != current!.StateDigestSha256)
-        {
-            var renewable = await IsFencedSameEpochRenewalAsync(connection, transaction, supervisor, current, cancellationToken).ConfigureAwait(false);
-            if (!renewable)
-            {
-                return false;
-            }
-        }
-        // The live pending snapshot must still show work, and its journal high-water mark must
-        // equal the one recorded at fence time. This keeps a writer that appended or drained
-        // entries since the fence from reopening intake.
-        var pending = await CapturePendingSnapshotAsync(connection, transaction, current, cancellationToken).ConfigureAwait(false);
-        if (pending.PendingJournalCount == 0
-            && pending.AckUncertainCount == 0
-            && pending.OutboxCount == 0)
-        {
-            return false;
-        }
-        if (pending.JournalHighWater != supervisor.JournalHighWater)
-        {
-            return false;
-        }
-
-        await using (var closedReceipt = connection.CreateCommand())
-        {
-            closedReceipt.Transaction = transaction;
-            // If this epoch already has a fence receipt recording zero pending journal,
-            // ack-uncertain and outbox entries, the fence was closed cleanly and is not reopened
-            // here.
-            closedReceipt.CommandText = """
-SELECT EXISTS (
-    SELECT 1 FROM hybrid_edge_branch_authority_fence_receipts_v1
-    WHERE business_id = $business AND authority_epoch = $epoch
-      AND json_extract(CAST(canonical_receipt AS TEXT), '$.pendingJournalCount') = 0
-      AND json_extract(CAST(canonical_receipt AS TEXT), '$.ackUncertainCount') = 0
-      AND json_extract(CAST(canonical_receipt AS TEXT), '$.outboxCount') = 0);
-""";
-            closedReceipt.Parameters.AddWithValue("$business", current.BusinessId);
-            closedReceipt.Parameters.AddWithValue("$epoch", current.AuthorityEpoch);
-            if (Convert.ToInt64(await closedReceipt.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false)) != 0)
-            {
-                return false;
-            }
-        }
-        // The lease is written inside the same transaction as the supervisor UPDATE, so both
-        // commit together or neither does.
-        await UpsertDomainIntakeLeaseAsync(connection, transaction, ownerInstanceId, current, trustedNow, cancellationToken).ConfigureAwait(false);
-        await using var command = connection.CreateCommand();
-        command.Transaction = transaction;
-        // Every WHERE term repeats a check made above: epoch, fenced digest, fence revision and
-        // non-zero counts. Clearing the counts and adopting the current digest then happens only
-        // against the exact snapshot that was validated.
-        command.CommandText = """
-UPDATE hybrid_edge_branch_authority_supervisor_v1
-SET domain_intake_fenced = 0, pending_snapshot_sha256 = NULL,
-    authority_state_digest_sha256 = $currentDigest,
-    pending_journal_count = 0, ack_uncertain_count = 0, outbox_count = 0,
-    journal_high_water = 0, updated_at_utc = $now
-WHERE singleton_id = 1 AND domain_intake_fenced = 1
-  AND authority_epoch = $epoch AND authority_state_digest_sha256 = $digest
-  AND fence_revision = $revision
-  AND (pending_journal_count > 0 OR ack_uncertain_count > 0 OR outbox_count > 0);
-""";
-        command.Parameters.AddWithValue("$now", FormatUtc(trustedNow));
-        command.Parameters.AddWithValue("$epoch", current.AuthorityEpoch);
-        command.Parameters.AddWithValue("$digest", supervisor.AuthorityStateDigestSha256);
-        command.Parameters.AddWithValue("$currentDigest", current.StateDigestSha256);
-        command.Parameters.AddWithValue("$revision", supervisor.FenceRevision);
-        // Zero rows means the supervisor changed despite the held write lock. This is raised as
-        // data corruption rather than returned as false.
-        if (await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false) != 1)
-        {
-            throw new InvalidDataException("The pending local writer changed during restart.");
-        }
-        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
-        return true;
-    }
-
-    /// <summary>
     /// Records a successor-reconciliation claim only while the predecessor digest, its stored
     /// snapshot columns, and the local domain-intake fence all still match what the caller
     /// observed.
@@ -179,14 +49,14 @@ WHERE singleton_id = 1 AND domain_intake_fenced = 1
         // An earlier attempt may already have committed this exact digest. A proven result is
         // returned as is, before any new write.
         var (result, committed) = await HybridEdgeBranchAuthorityStore.ReadProvenCommittedWriteResultAsync(
-            database, candidate.StateDigestSha256, "The branch authority successor claim write is not proven committed.")
+            _database, candidate.StateDigestSha256, "The branch authority successor claim write is not proven committed.")
             .ConfigureAwait(false);
         if (result is not null)
         {
             return result;
         }
 
-        await using var connection = await database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        await using var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
         await using var transaction = connection.BeginTransaction(isolationLevel: IsolationLevel.ReadCommitted);
         try
         {
@@ -326,7 +196,7 @@ WHERE singleton_id = 1 AND domain_intake_fenced = 1
         catch (Microsoft.Data.Sqlite.SqliteException exception)
             when (exception.SqliteErrorCode == 5 || exception.SqliteExtendedErrorCode == 1555)
         {
-            if (!await HybridEdgeBranchAuthorityStore.IsDifferentLocalWriterAdoptionBoundaryAsync(connection, transaction, database, cancellationToken)
+            if (!await HybridEdgeBranchAuthorityStore.IsDifferentLocalWriterAdoptionBoundaryAsync(connection, transaction, _database, cancellationToken)
                     .ConfigureAwait(false))
             {
                 throw;
@@ -334,7 +204,7 @@ WHERE singleton_id = 1 AND domain_intake_fenced = 1
             // The other writer may already have committed this same candidate digest. That proven
             // result wins over reporting a conflict.
             var (adoptedResult, adoptedCommitted) =
-                await HybridEdgeBranchAuthorityStore.ReadProvenCommittedWriteResultAsync(database,
+                await HybridEdgeBranchAuthorityStore.ReadProvenCommittedWriteResultAsync(_database,
                     candidate.StateDigestSha256,
                     "The branch authority successor claim write is not proven committed.",
                     traceObservedBoundary: true).ConfigureAwait(false);
@@ -344,7 +214,7 @@ WHERE singleton_id = 1 AND domain_intake_fenced = 1
             }
             // A fresh connection with no transaction reads the authority committed after the
             // conflict.
-            await using var current = await database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+            await using var current = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
             var stillCurrent = await ReadCurrentWithTrustedNowAsync(
                     current,
                     null,

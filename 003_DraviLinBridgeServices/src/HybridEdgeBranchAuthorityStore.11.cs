@@ -7,7 +7,7 @@ namespace DraviLin.Bridge.Services;
 internal sealed partial class HybridEdgeBranchAuthorityStore
 {
     public async ValueTask<HybridEdgeBranchAuthorityWriteResult> StoreVerifiedBridgeParentAsync(
-        HybridEdgeBranchAuthorityCandidate candidate,
+        HybridEdgeBranchAuthorityStateV1 candidate,
         string nodeId,
         string sourceKind,
         string? sourceBindingSha256,
@@ -15,8 +15,8 @@ internal sealed partial class HybridEdgeBranchAuthorityStore
         string? expectedCurrentStateDigestSha256,
         DateTimeOffset trustedNowUtc,
         CancellationToken cancellationToken,
-        HybridEdgeBranchReconciliationSourceSnapshot? expectedReconciliationSource = null,
-        HybridEdgeBranchAuthoritySupervisorSnapshot? expectedReconciliationSuccessorLeader = null,
+        HybridEdgeBranchReconciliationSourcePin? expectedReconciliationSource = null,
+        HybridEdgeWriterIdentityV1? expectedReconciliationSuccessorLeader = null,
         bool allowBridgeWriter = false)
     {
         ArgumentNullException.ThrowIfNull(candidate);
@@ -74,7 +74,7 @@ internal sealed partial class HybridEdgeBranchAuthorityStore
 
             await _trustedClock.CheckpointTrustedUtcNowAsync(cancellationToken)
                 .ConfigureAwait(false);
-            await using var connection = await _connectionFactory.OpenConnectionAsync(cancellationToken)
+            await using var connection = await _database.OpenConnectionAsync(cancellationToken)
                 .ConfigureAwait(false);
             // Passing deferred false starts SQLite with BEGIN IMMEDIATE, so the write lock is
             // taken before the current state is read. Nothing can commit between the reads below
@@ -85,7 +85,7 @@ internal sealed partial class HybridEdgeBranchAuthorityStore
             {
                 var writeTrustedNowUtc = await GetTrustedNowAsync(
                         cancellationToken,
-                        writeIntent: false)
+                        refreshSharedClock: false)
                     .ConfigureAwait(false);
                 // Expiry is checked again against the trusted time read inside the transaction.
                 // The first check used the caller's trustedNowUtc, and a state close to its limit
@@ -195,7 +195,7 @@ internal sealed partial class HybridEdgeBranchAuthorityStore
                             supervisorSnapshot,
                             expectedReconciliationSource,
                             expectedReconciliationSuccessorLeader,
-                            requireSourceFenceHeld: true,
+                            requireCurrentSuccessorLeader: true,
                             cancellationToken)
                         .ConfigureAwait(false);
                     if (currentReconciliationSource is null)

@@ -499,9 +499,9 @@ internal sealed partial class HybridEdgeBranchAuthorityStore
             trustedNowUtc,
             current,
             supervisorSnapshot,
-            expectedSource: null,
-            successorLeader: null,
-            allowLocalProgress: false,
+            expected: null,
+            expectedSuccessorLeader: null,
+            requireCurrentSuccessorLeader: false,
             cancellationToken).ConfigureAwait(false) is not null
             ? correctedParent
             : null;

@@ -126,7 +126,7 @@ namespace DraviLin.Bridge.Services
             if (requireCurrentSuccessorLeader)
             {
                 HybridEdgeWriterIdentityV1 successor;
-                if (!kfz.TryResolveExactCurrentSuccessorLeader(
+                if (!_sourceVerifier.TryResolveExactCurrentSuccessorLeader(
                         authority,
                         classified.StoredNodeId,
                         trustedNowUtc,
@@ -135,8 +135,8 @@ namespace DraviLin.Bridge.Services
                     successor.FencingEpoch <= authority.AuthorityEpoch ||
                     (expectedSuccessorLeader != null &&
                      !HasExactLeaderBinding(successor, expectedSuccessorLeader)) ||
-                    kga == null ||
-                    !await HasExactDurableSuccessorLeaderProofAsync(
+                    _durableLeaderEnvelopeVerifier == null ||
+                    !await ProjectWriterSuccessorAsync(
                             connection,
                             transaction,
                             successor,
@@ -213,7 +213,7 @@ namespace DraviLin.Bridge.Services
                 return true;
             }
 
-            return kfz.ClassifyExactVerifiedBinding(
+            return _sourceVerifier.ClassifyExactVerifiedBinding(
                        candidate,
                        nodeId,
                        sourceKind,
@@ -311,7 +311,7 @@ namespace DraviLin.Bridge.Services
         {
             var trustedNow = await GetTrustedNowAsync(
                 cancellationToken,
-                renewLease: false)
+                refreshSharedClock: false)
                 .ConfigureAwait(false);
             var current = await ReadCurrentWithTrustedNowAsync(
                 connection,
@@ -344,7 +344,7 @@ namespace DraviLin.Bridge.Services
                 throw new ArgumentOutOfRangeException(nameof(businessId));
             }
 
-            using var connection = await kfx.OpenConnectionAsync(
+            using var connection = await _database.OpenConnectionAsync(
                 cancellationToken)
                 .ConfigureAwait(false);
             using var transaction = connection.BeginTransaction();
@@ -353,7 +353,7 @@ namespace DraviLin.Bridge.Services
             {
                 var trustedNowUtc = await GetTrustedNowAsync(
                     cancellationToken,
-                    renewLease: false)
+                    refreshSharedClock: false)
                     .ConfigureAwait(false);
                 var classified = await ReadClassifiedCurrentWithTrustedNowAsync(
                     connection,
@@ -507,7 +507,7 @@ WHERE journal.business_id = $businessId
         internal async Task<HybridEdgeBranchAuthoritySupervisorSnapshot> ReadSupervisorSnapshotAsync(
             CancellationToken cancellationToken = default)
         {
-            using var connection = await kfx.OpenConnectionAsync(
+            using var connection = await _database.OpenConnectionAsync(
                 cancellationToken)
                 .ConfigureAwait(false);
             return await ReadSupervisorSnapshotAsync(

@@ -577,7 +577,7 @@ internal sealed partial class HybridEdgeBranchAuthorityStore
             DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
 
     /// <summary>
-    /// A keyless writer depends only on the in-memory state of kgc, not on the database. A keyed
+    /// A keyless writer depends only on the in-memory state of _simpleTrust, not on the database. A keyed
     /// writer needs exactly one active activation row for its business, node and bridge device.
     /// That row's token id, key generation and signing key id must all match the writer.
     /// </summary>
@@ -589,7 +589,7 @@ internal sealed partial class HybridEdgeBranchAuthorityStore
     {
         if (writer.IsKeyless)
         {
-            return kgc?.IsActive == true;
+            return _simpleTrust?.IsActive == true;
         }
         SqliteCommand command = connection.CreateCommand();
         await using (command.ConfigureAwait(false))
@@ -647,10 +647,10 @@ internal sealed partial class HybridEdgeBranchAuthorityStore
                     return false;
                 }
                 // Reaching this point means the stored activation matched the writer's fields. Its
-                // stored state is then validated against kgb, and that validation can throw
+                // stored state is then validated against _writerActivationTrust, and that validation can throw
                 // instead of returning false.
                 HybridEdgeOperationAdmissionActivationRecoveryReaderV3
-                    .ValidateStoredState(activation, kgb);
+                    .ValidateStoredState(activation, _writerActivationTrust);
                 return true;
             }
         }

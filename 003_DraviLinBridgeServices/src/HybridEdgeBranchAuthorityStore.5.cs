@@ -27,15 +27,15 @@ internal sealed partial class HybridEdgeBranchAuthorityStore
             CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(leader);
-        // Refuse unless trust is active. A null kgc counts as inactive, so there is no exception
+        // Refuse unless trust is active. A null _simpleTrust counts as inactive, so there is no exception
         // here.
-        if (kgc?.IsActive != true)
+        if (_simpleTrust?.IsActive != true)
             return HybridEdgeBranchAuthorityWriteResult.Rejected(
                 "writer_grant_parent_requires_simple_trust");
         var trustedNow = await GetTrustedNowAsync(cancellationToken).ConfigureAwait(false);
         // Leadership is checked against trusted time, not the local clock, and that same instant
         // is reused for the write below.
-        if (!kfz.IsCurrentVerifiedLeader(leader, trustedNow))
+        if (!_sourceVerifier.IsCurrentVerifiedLeader(leader, trustedNow))
             return HybridEdgeBranchAuthorityWriteResult.Rejected(
                 "verified_bridge_parent_not_current");
 
@@ -73,7 +73,7 @@ internal sealed partial class HybridEdgeBranchAuthorityStore
                     HybridEdgeWriterGrantParentAuthorityV1.ComputeDescriptorSha256(
                         sourceEnvelope)),
                 sourceEnvelope,
-                currentTrustedStateIsCanonical: true,
+                allowBridgeWriter: true,
                 cancellationToken: cancellationToken).ConfigureAwait(false);
         }
         finally

@@ -60,7 +60,7 @@ internal sealed partial class HybridEdgeBranchAuthorityStore
                 "reconciliation_cloud_snapshot_scope_mismatch");
         }
 
-        await using SqliteConnection connection = await kfx
+        await using SqliteConnection connection = await _database
             .OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
         await using SqliteTransaction? transaction = connection.BeginTransaction();
         try

@@ -8,8 +8,8 @@ namespace DraviLin.Bridge.Services;
 internal sealed partial class HybridEdgeBranchAuthorityStore
 {
     public async Task<HybridEdgeBranchAuthorityFenceResult> TryIssueDomainIntakeFenceAsync(
-        HybridEdgeBranchIdentity identity,
-        HybridEdgeBranchAuthoritySupervisorSigningConfiguration signing,
+        HybridEdgeOperationAdmissionSigningIdentityV3 identity,
+        HybridEdgeOperationAdmissionSigningKeyLeaseV3 signing,
         CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(identity);
@@ -19,7 +19,7 @@ internal sealed partial class HybridEdgeBranchAuthorityStore
         if (signing.KeyGeneration <= 0)
             return HybridEdgeBranchAuthorityFenceResult.Denied("supervisor_trust_unavailable");
 
-        await using var connection = await _connection.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        await using var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
         // Passing deferred: false starts an immediate transaction, so the write lock is taken
         // before the first read. The state checks, the pending snapshot and the fence upsert then
         // all see one consistent database state.

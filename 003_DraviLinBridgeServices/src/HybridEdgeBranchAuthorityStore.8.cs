@@ -21,9 +21,9 @@ namespace DraviLin.Bridge.Services
         {
             ArgumentNullException.ThrowIfNull(connection);
             ArgumentNullException.ThrowIfNull(successor);
-            // An unconfigured _lan, an expired successor, or a non-positive business id or epoch,
+            // An unconfigured _durableLeaderEnvelopeVerifier, an expired successor, or a non-positive business id or epoch,
             // an empty device id or a blank node id refuses before any database read.
-            if (_lan is null || !successor.IsCurrent(trustedNowUtc) || successor.BusinessId <= 0 || successor.BridgeDeviceId == Guid.Empty
+            if (_durableLeaderEnvelopeVerifier is null || !successor.IsCurrent(trustedNowUtc) || successor.BusinessId <= 0 || successor.BridgeDeviceId == Guid.Empty
                 || successor.FencingEpoch <= 0 || string.IsNullOrWhiteSpace(successor.NodeId))
             {
                 return false;
@@ -97,14 +97,14 @@ namespace DraviLin.Bridge.Services
                 {
                     return false;
                 }
-                var verification = _lan!.VerifyAt(
+                var verification = _durableLeaderEnvelopeVerifier!.VerifyAt(
                     envelopeBytes,
                     new HybridEdgeBundleVerificationContext(
                         "hybrid-edge-lan-leader-v1",
                         successor.BusinessId,
-                        ExpectedAppliedVersion: null,
+                        BranchId: null,
                         HybridEdgeLanAuthorityScopeV1.ComputeLeaderScopeSha256(successor.BusinessId),
-                        EnvelopeVersion: 1,
+                        RoleVersion: 1,
                         HybridEdgeLanAuthorityLimitsV1.MaximumLeaderLifetime,
                         HybridEdgeLanAuthorityLimitsV1.MaximumLeaderLifetime),
                     HybridEdgeDurableWriterLifetimeV1.IsDurableEpoch(successor.FencingEpoch) ? successor.IssuedAtUtc : trustedNowUtc);

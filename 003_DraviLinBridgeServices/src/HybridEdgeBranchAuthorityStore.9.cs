@@ -1,6 +1,5 @@
 using System.Data;
 
-using DraviLin.Edge.Contracts.Persistence;
 using DraviLin.Edge.Contracts.Transport;
 using Microsoft.Data.Sqlite;
 
@@ -22,7 +21,7 @@ internal sealed partial class HybridEdgeBranchAuthorityStore
             return null;
         }
 
-        await using var connection = await _persisted.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        await using var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
         HybridEdgeBranchAuthorityFenceReceiptV1 receipt;
 
         // A deferred transaction makes the supervisor row, the pending snapshot and the receipt

@@ -1,5 +1,4 @@
 using System.Linq;
-using DraviLin.Shared.Diagnostics;
 using DraviLin.Shared.HybridEdge;
 using Microsoft.Data.Sqlite;
 

@@ -57,6 +57,7 @@ internal enum HybridEdgeBranchAuthoritySourceBindingDisposition
     LegacyChildProjectionTransitionOnly,
     SameEpochLeaderRenewalReadThrough,
     HistoricalCorrectedParentTransitionOnly,
+    StaleOlder, StaleOlderBenign, StaleCurrentRoundTruncation, StaleDivergent, Poisoned, Unverifiable, ExactNonOperational, LegacyReceiptArchiveAndSupersedeOnly,
 }
 
 internal enum HybridEdgeBranchAuthoritySupervisorPeerDisposition

@@ -1,7 +1,4 @@
 using System;
-using DraviLin.Bridge.Configuration;
-using DraviLin.Bridge.Services.Ipc;
-using DraviLin.Edge.Contracts.Layout;
 using DraviLin.Edge.Contracts.Transport;
 
 namespace DraviLin.Bridge.Services;

@@ -20,6 +20,40 @@ internal interface IHybridEdgeBundleClockHighWater
     ValueTask<DateTimeOffset> CheckpointTrustedUtcNowAsync(
         CancellationToken cancellationToken)
         => GetTrustedUtcNowAsync(cancellationToken);
+
+    ValueTask<DateTimeOffset> GetNowAsync(CancellationToken cancellationToken)
+        => GetTrustedUtcNowAsync(cancellationToken);
+
+    /// <summary>
+    /// The later of the trusted time and an observed instant, so a caller never judges expiry
+    /// against a time behind what it has already seen.
+    /// </summary>
+    async ValueTask<DateTimeOffset> GetObservedUtcAsync(
+        DateTimeOffset? observedUtc,
+        CancellationToken cancellationToken)
+    {
+        var trusted = await GetTrustedUtcNowAsync(cancellationToken).ConfigureAwait(false);
+        return observedUtc is { } observed && observed > trusted ? observed.ToUniversalTime() : trusted;
+    }
+
+    /// <summary>
+    /// Synchronous form of GetObservedUtcAsync: the trusted time counts only when it can be read
+    /// without waiting.
+    /// </summary>
+    DateTimeOffset Observe(DateTimeOffset observedUtc)
+    {
+        var trusted = GetTrustedUtcNowAsync(CancellationToken.None);
+        return trusted.IsCompletedSuccessfully && trusted.Result > observedUtc
+            ? trusted.Result
+            : observedUtc.ToUniversalTime();
+    }
+
+    /// <summary>
+    /// A monotonic stamp for measuring elapsed time; only differences between stamps are
+    /// meaningful.
+    /// </summary>
+    DateTimeOffset GetMonotonicUtcNow()
+        => DateTimeOffset.UnixEpoch + System.Diagnostics.Stopwatch.GetElapsedTime(0);
 }
 
 internal interface IHybridEdgeBundleClockServerAnchor

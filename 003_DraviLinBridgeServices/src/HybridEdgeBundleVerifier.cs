@@ -98,6 +98,135 @@ internal sealed partial class HybridEdgeBundleVerifier
         return VerifyAtCore(responseBody, context, authorizationTimeUtc, cachedVerifiedAtUtc);
     }
 
+    private HybridEdgeBundleVerification VerifyAtCore(
+        HybridEdgeBundleResponseBody responseBody,
+        HybridEdgeBundleVerificationContext context,
+        DateTimeOffset authorizationTimeUtc,
+        DateTimeOffset? cachedVerifiedAtUtc)
+    {
+        ArgumentNullException.ThrowIfNull(responseBody);
+        if (!IsValidContext(context)
+            || (context.RequireCompleteShiftReadAuthorization && context.ShiftReadAuthorization is null))
+        {
+            return HybridEdgeBundleVerification.Invalid("edge_bundle_verification_context_invalid");
+        }
+        if (!HybridEdgeBundleSizeLimits.TryGetMaximumVerificationEnvelopeBytes(context.BundleType, out int maximumBytes)
+            || responseBody.Length == 0
+            || responseBody.Length > maximumBytes)
+        {
+            return HybridEdgeBundleVerification.Invalid("edge_bundle_response_size_invalid");
+        }
+
+        ReadOnlySpan<byte> body = responseBody.Memory.Span;
+        string responseSha = Convert.ToHexString(SHA256.HashData(body)).ToLowerInvariant();
+        if (!TryReadVerifiedEnvelope(responseSha, out EdgeBundleEnvelopeV1? envelope))
+        {
+            // One stripe per response hash keeps two threads from verifying the same body at once.
+            lock (_verificationStripes[(int)(Convert.ToUInt32(responseSha[..8], 16) % (uint)_verificationStripes.Length)])
+            {
+                if (!TryReadVerifiedEnvelope(responseSha, out envelope))
+                {
+                    var rejection = VerifySignedEnvelope(body, out envelope);
+                    if (rejection is not null)
+                    {
+                        return rejection;
+                    }
+                    RememberVerifiedEnvelope(responseSha, envelope!, responseBody.Length);
+                }
+            }
+        }
+
+        EdgeBundleManifestV1 manifest = envelope!.Manifest;
+        if (!MatchesExpectedScope(manifest, context))
+        {
+            return HybridEdgeBundleVerification.Invalid("edge_bundle_scope_mismatch");
+        }
+        DateTimeOffset verifiedAtUtc = authorizationTimeUtc.ToUniversalTime();
+        if (!TryGetFreshness(envelope, context, verifiedAtUtc, cachedVerifiedAtUtc, out var freshness, out var basis))
+        {
+            return HybridEdgeBundleVerification.Invalid("edge_bundle_expired");
+        }
+        return HybridEdgeBundleVerification.Valid(
+            envelope,
+            responseBody,
+            "\"" + responseSha + "\"",
+            verifiedAtUtc,
+            freshness,
+            basis);
+    }
+
+    /// <summary>
+    /// Parses the canonical wire envelope and checks its signature against the trusted key ring.
+    /// Returns null with the envelope set when the bundle is authentic.
+    /// </summary>
+    private HybridEdgeBundleVerification? VerifySignedEnvelope(
+        ReadOnlySpan<byte> body,
+        out EdgeBundleEnvelopeV1? envelope)
+    {
+        envelope = null;
+        EnvelopeWire? wire;
+        try
+        {
+            wire = JsonSerializer.Deserialize<EnvelopeWire>(body, JsonOptions);
+        }
+        catch (JsonException)
+        {
+            return RejectWireResponse(body, "edge_bundle_response_invalid");
+        }
+        if (wire is null || wire.Manifest.ContractVersion != 1)
+        {
+            return RejectWireResponse(body, "edge_bundle_contract_unsupported");
+        }
+
+        EdgeBundleEnvelopeV1 candidate;
+        try
+        {
+            candidate = CreateEnvelope(wire);
+        }
+        catch (Exception exception) when (exception is ArgumentException
+            or InvalidDataException
+            or FormatException)
+        {
+            return RejectWireResponse(body, "edge_bundle_manifest_invalid");
+        }
+        // The served body must be byte for byte its own canonical JSON form.
+        byte[] canonical = [];
+        try
+        {
+            canonical = CanonicalJsonV1.CanonicalizeToUtf8(body);
+            if (!CryptographicOperations.FixedTimeEquals(body, canonical)
+                || !string.Equals(wire.PayloadSha256, candidate.PayloadSha256, StringComparison.Ordinal))
+            {
+                return HybridEdgeBundleVerification.Invalid("edge_bundle_response_not_canonical");
+            }
+        }
+        catch (Exception exception) when (exception is ArgumentException
+            or InvalidOperationException
+            or JsonException
+            or FormatException)
+        {
+            return HybridEdgeBundleVerification.Invalid("edge_bundle_response_invalid");
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(canonical);
+        }
+
+        if (!_keyRing.TryCreateVerificationKey(candidate.Manifest.SigningKeyId, out ECDsa? key) || key is null)
+        {
+            return HybridEdgeBundleVerification.Invalid("edge_bundle_signing_key_untrusted");
+        }
+        using (key)
+        {
+            if (!EdgeBundleSignatureProtocolV1.Verify(key, candidate))
+            {
+                return HybridEdgeBundleVerification.Invalid("edge_bundle_signature_invalid");
+            }
+        }
+        envelope = candidate;
+        return null;
+    }
+
     private static HybridEdgeBundleVerification RejectWireResponse(
         ReadOnlySpan<byte> responseBodyUtf8,
         string reason)

@@ -1,5 +1,3 @@
-using DraviLin.EdgeContracts.Sync;
-using DraviLin.Shared.Protocol;
 using Polly;
 using System.Globalization;
 using System.Security.Cryptography;

@@ -4,8 +4,6 @@ using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
-using DraviLin.PosKernel.Storage;
-using DraviLin.PosKernel.Storage.Sqlite;
 
 namespace DraviLin.Bridge.Services;
 

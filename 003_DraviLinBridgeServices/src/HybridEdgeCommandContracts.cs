@@ -22,6 +22,17 @@ namespace DraviLin.Bridge.Services
         /// wait ended.
         /// </summary>
         Task<bool> WaitAsync(TimeSpan delay, CancellationToken cancellationToken);
+
+        /// <summary>
+        /// Signals for callers on an async path. A cancelled caller does not signal; otherwise it
+        /// is the same latch as Signal.
+        /// </summary>
+        Task SignalAsync(CancellationToken cancellationToken)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            Signal();
+            return Task.CompletedTask;
+        }
     }
 
     /// <summary>

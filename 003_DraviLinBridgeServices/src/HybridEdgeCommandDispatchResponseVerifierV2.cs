@@ -325,6 +325,119 @@ internal sealed partial class HybridEdgeCommandDispatchResponseVerifierV2
     }
 
     /// <summary>
+    /// Verifies a retained status-inquiry answer as a terminal ack: the same body-hash, canonical,
+    /// trusted-key and signature checks as a dispatch response, under the status-inquiry signing
+    /// protocol, and the original attempt, operation and request must match the claims. Only a
+    /// terminal answer (applied, replayed or permanently rejected) is an ack.
+    /// </summary>
+    private HybridEdgeCommandDispatchResponseVerificationV2 VerifyStatusInquiryAck(
+        ReadOnlySpan<byte> responseBodyUtf8,
+        HybridEdgeCommandDispatchResponseExpectedClaimsV2 expectedClaims,
+        HybridEdgeCommandDispatchResponseSignatureEvidenceV2 signatureEvidence)
+    {
+        if (responseBodyUtf8.IsEmpty
+            || responseBodyUtf8.Length > HybridEdgeCommandStatusInquiryResponseV2.MaximumCanonicalResponseBytes
+            || !TryValidateClaims(expectedClaims)
+            || !TryValidateSignatureEvidence(signatureEvidence))
+        {
+            return Invalid("edge_v2_response_invalid");
+        }
+
+        if (!HybridEdgeCommandDispatchGuard.FixedTimeEqualsSha256(
+            HybridEdgeCommandDispatchGuard.ComputeSha256(responseBodyUtf8),
+            signatureEvidence.ResponseSha256))
+        {
+            return Invalid("edge_v2_response_hash_mismatch");
+        }
+
+        var canonicalBytes = Array.Empty<byte>();
+        try
+        {
+            var body = HybridEdgeCommandStatusInquiryResponseV2.Parse(responseBodyUtf8);
+            canonicalBytes = body.GetCanonicalJsonUtf8();
+            if (!CryptographicOperations.FixedTimeEquals(responseBodyUtf8, canonicalBytes))
+            {
+                return Invalid("edge_v2_response_invalid");
+            }
+
+            // The two disposition enums number their members differently, so the mapping is by
+            // name; a non-terminal answer is not an ack.
+            HybridEdgeCommandDispatchResponseDispositionV2? disposition = body.Disposition switch
+            {
+                HybridEdgeCommandStatusInquiryDispositionV2.Applied =>
+                    HybridEdgeCommandDispatchResponseDispositionV2.Applied,
+                HybridEdgeCommandStatusInquiryDispositionV2.Replayed =>
+                    HybridEdgeCommandDispatchResponseDispositionV2.Replayed,
+                HybridEdgeCommandStatusInquiryDispositionV2.PermanentlyRejected =>
+                    HybridEdgeCommandDispatchResponseDispositionV2.PermanentlyRejected,
+                _ => null
+            };
+            if (disposition is null)
+            {
+                return Invalid("edge_v2_response_not_terminal");
+            }
+
+            if (!_trustedKeys.TryCreateVerificationKey(
+                signatureEvidence.SigningKeyId,
+                out var verificationKey) || verificationKey is null)
+            {
+                return Invalid("edge_v2_response_key_untrusted");
+            }
+
+            using (verificationKey)
+            {
+                if (!HybridEdgeCommandStatusInquiryResponseSignatureProtocolV2.Verify(
+                    verificationKey,
+                    responseBodyUtf8,
+                    signatureEvidence.Signature))
+                {
+                    return Invalid("edge_v2_response_signature_invalid");
+                }
+            }
+
+            if (!StatusInquiryClaimsEqual(body, expectedClaims))
+            {
+                return Invalid("edge_v2_response_claim_mismatch");
+            }
+
+            return HybridEdgeCommandDispatchResponseVerificationV2.Valid(
+                HybridEdgeVerifiedCommandDispatchResponseV2.CreateFromVerificationSeal(
+                    new VerificationSeal(
+                        body.OriginalAttemptId,
+                        body.OperationId,
+                        body.OriginalRequestSha256,
+                        disposition.Value,
+                        body.CloudReceiptId,
+                        body.CanonicalResultJson,
+                        body.ResultSha256,
+                        body.ServerWatermark,
+                        body.ResultingAggregateVersion,
+                        body.ReasonCode,
+                        ImmutableArray.CreateRange(responseBodyUtf8.ToArray()),
+                        signatureEvidence.ResponseSha256,
+                        signatureEvidence.SigningKeyId,
+                        signatureEvidence.Signature,
+                        HybridEdgeCommandTerminalAckEvidenceKindV2.StatusInquiry,
+                        SealAuthority)));
+        }
+        catch (Exception exception) when (
+            exception is ArgumentException or
+            CryptographicException or
+            FormatException or
+            InvalidDataException or
+            InvalidOperationException or
+            OverflowException or
+            System.Text.Json.JsonException)
+        {
+            return Invalid("edge_v2_response_invalid");
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(canonicalBytes);
+        }
+    }
+
+    /// <summary>
     /// Private token: only code holding this reference can build a VerificationSeal.
     /// </summary>
     private static readonly object SealAuthority = new();

@@ -275,7 +275,7 @@ internal sealed partial class HybridEdgeCommandJournalV2Store
             if (paymentStarted != 0)
             {
                 HybridEdgeReadDiagnostics.TryWrite(
-                    () => paymentClock.Format("payment", "local-current-payment", paymentStarted));
+                    () => paymentClock.Write("payment", "local-current-payment", paymentStarted));
             }
             // The stored blob holds the raw payment and result bytes, so it is cleared whatever
             // the outcome.
@@ -788,5 +788,100 @@ internal sealed partial class HybridEdgeCommandJournalV2Store
         throw new ArgumentException(
             "A canonical local-current idempotency key is required.",
             nameof(value));
+    }
+
+    /// <summary>
+    /// Reads the journal status of one order command by its receipt id, whichever source wrote
+    /// it. Returns null when no order row carries that receipt or the row has no result hash yet.
+    /// </summary>
+    public async Task<HybridEdgeLocalCurrentPaymentJournalStatusV1?> ReadStatusAsync(
+        string receiptId,
+        CancellationToken cancellationToken = default)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(receiptId);
+        await using SqliteConnection connection = await _database.OpenConnectionAsync(cancellationToken)
+            .ConfigureAwait(false);
+        await using SqliteCommand command = connection.CreateCommand();
+        command.CommandText =
+            """
+            SELECT receipt_id,
+                   operation_id,
+                   idempotency_key,
+                   local_sequence,
+                   transport_state,
+                   updated_at_utc,
+                   deterministic_result_hash,
+                   command_type,
+                   aggregate_id
+            FROM hybrid_edge_command_v2_journal
+            WHERE receipt_id = $receiptId
+              AND aggregate_type = 'order'
+            LIMIT 2;
+            """;
+        AddParameter(command, "$receiptId", receiptId);
+        await using SqliteDataReader reader = await command.ExecuteReaderAsync(cancellationToken)
+            .ConfigureAwait(false);
+        if (!await reader.ReadAsync(cancellationToken).ConfigureAwait(false) || reader.IsDBNull(6))
+        {
+            return null;
+        }
+
+        var status = new HybridEdgeLocalCurrentPaymentJournalStatusV1(
+            reader.GetString(0),
+            reader.GetString(1),
+            reader.GetString(2),
+            reader.GetInt64(3),
+            reader.GetString(4),
+            reader.GetString(5),
+            reader.GetString(6),
+            reader.GetString(7),
+            reader.GetString(8));
+        // A receipt id names one row; a second match means the journal cannot answer exactly.
+        if (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
+        {
+            throw new InvalidDataException("The Hybrid Edge V2 journal receipt is ambiguous.");
+        }
+
+        return status;
+    }
+
+    /// <summary>
+    /// True while any local-current payment row still has cloud work ahead of it: waiting,
+    /// claimed by a dispatcher or sent without a verified answer. A journal without the
+    /// source-aware columns has no local-current rows.
+    /// </summary>
+    public async Task<bool> HasPendingAsync(CancellationToken cancellationToken = default)
+    {
+        await using SqliteConnection connection = await _database.OpenConnectionAsync(cancellationToken)
+            .ConfigureAwait(false);
+        await using SqliteTransaction transaction = connection.BeginTransaction(deferred: true);
+        try
+        {
+            if (!await HasLocalCurrentSourceSchemaAsync(connection, transaction, cancellationToken)
+                    .ConfigureAwait(false))
+            {
+                return false;
+            }
+
+            await using SqliteCommand command = connection.CreateCommand();
+            command.Transaction = transaction;
+            command.CommandText =
+                """
+                SELECT EXISTS (
+                    SELECT 1
+                    FROM hybrid_edge_command_v2_journal
+                    WHERE source_kind = $sourceKind
+                      AND transport_state IN ('pending', 'dispatching', 'ack_uncertain'));
+                """;
+            AddParameter(command, "$sourceKind", "local-current");
+            return Convert.ToInt64(
+                    await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false),
+                    System.Globalization.CultureInfo.InvariantCulture) == 1L;
+        }
+        finally
+        {
+            // The read changes nothing; rolling back only ends the snapshot.
+            await transaction.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
+        }
     }
 }

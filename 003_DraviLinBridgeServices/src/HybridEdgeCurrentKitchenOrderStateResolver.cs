@@ -706,7 +706,7 @@ internal sealed class HybridEdgeCurrentKitchenOrderStateResolver
             nodeId,
             orderStableSyncId,
             targetVersion,
-            projectCanonicalOrderCreateAuthority: true) with
+            allowCanonicalizedDiscountEntries: true) with
         {
             HasActiveLocalOverlay = hasActiveLocalOverlay,
         };

@@ -198,7 +198,7 @@ internal sealed class HybridEdgeCurrentPaymentOrderStateResolver
             command.NodeId,
             command.AggregateId,
             targetVersion,
-            allowTerminalS2c: true);
+            allowCanonicalizedDiscountEntries: true);
 
         // A skewed signed base is accepted only if the composed order is one created on this node;
         // a cloud order missing from one bundle is refused.

@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using DraviLin.PosKernel.App.Cqrs;
 using DraviLin.PosKernel.App.Ports;
-using DraviLin.PosKernel.Contracts;
 using Microsoft.Data.Sqlite;
 
 namespace DraviLin.Bridge.Services;

@@ -2,7 +2,6 @@ using System.Data.Common;
 using System.Diagnostics.CodeAnalysis;
 using DraviLin.Edge.Contracts;
 using DraviLin.Edge.Contracts.Transport;
-using DraviLin.Shared.Configuration.Hosting;
 using Microsoft.Data.Sqlite;
 
 namespace DraviLin.Bridge.Services;

@@ -6,9 +6,7 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text.Json;
 using DraviLin.Edge.Contracts;
-using DraviLin.Edge.Contracts.Queries;
 using DraviLin.Edge.Contracts.Transport;
-using DraviLin.Shared.Configuration.Hosting;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 

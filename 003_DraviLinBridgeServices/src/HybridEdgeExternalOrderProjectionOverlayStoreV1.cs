@@ -170,15 +170,15 @@ internal sealed class HybridEdgeExternalOrderProjectionOverlayStoreV1 {
                 // A duplicate projection_id wins over the version check. A new row counts as out
                 // of order only when a strictly higher version of the same order was stored
                 // earlier. For example, if versions 3 and 5 are stored and 4 arrives, the result
-                // is AcceptedOutOfOrder. An equal version with a different projection_id is
-                // Accepted.
+                // is AppliedOutOfOrder. An equal version with a different projection_id is
+                // Applied.
                 var disposition =
                     !inserted
-                        ? HybridEdgeExternalOrderProjectionApplyDispositionV1.IdempotentDuplicate
+                        ? HybridEdgeExternalOrderProjectionApplyDispositionV1.Replayed
                         : previousMaximumVersion is not null &&
                           previousMaximumVersion.Value > projection.OrderVersion
-                            ? HybridEdgeExternalOrderProjectionApplyDispositionV1.AcceptedOutOfOrder
-                            : HybridEdgeExternalOrderProjectionApplyDispositionV1.Accepted;
+                            ? HybridEdgeExternalOrderProjectionApplyDispositionV1.AppliedOutOfOrder
+                            : HybridEdgeExternalOrderProjectionApplyDispositionV1.Applied;
                 return new HybridEdgeExternalOrderProjectionApplyResultV1(
                     disposition,
                     projection.ProjectionId,

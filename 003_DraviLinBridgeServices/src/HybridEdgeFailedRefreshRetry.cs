@@ -233,6 +233,52 @@ internal sealed partial class HybridEdgeFailedRefreshRetry : IDisposable
         _timer.Change(wait, Timeout.InfiniteTimeSpan);
     }
 
+    /// <summary>
+    /// Timer callback: every job whose due time has come and that is not running is marked running
+    /// and handed to the rerun delegate outside the lock; the timer is then armed for the next due
+    /// job. A rerun that throws is logged and does not stop the others.
+    /// </summary>
+    private void RunDue()
+    {
+        var now = _time.GetUtcNow();
+        List<(string Key, object Payload)> due;
+        lock (_gate)
+        {
+            if (_disposed)
+            {
+                return;
+            }
+
+            PruneLocked(now);
+            due = _entries
+                .Where(pair => pair.Value.DueAt is { } dueAt && dueAt <= now && !pair.Value.IsRunning(now))
+                .Select(pair => (pair.Key, pair.Value.Payload))
+                .ToList();
+            foreach (var (key, _) in due)
+            {
+                var entry = _entries[key];
+                entry.Running = true;
+                entry.RunningSince = now;
+                entry.LastQueuedAt = now;
+                entry.DueAt = null;
+            }
+
+            ArmLocked(now);
+        }
+
+        foreach (var (key, payload) in due)
+        {
+            try
+            {
+                _rerun(key, payload);
+            }
+            catch (Exception exception)
+            {
+                _logger.LogWarning(exception, "A retried bundle refresh could not be started. Key={Key}", key);
+            }
+        }
+    }
+
     public void Dispose()
     {
         lock (_gate)

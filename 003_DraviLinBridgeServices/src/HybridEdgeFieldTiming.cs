@@ -228,7 +228,7 @@ internal static class HybridEdgeFieldTiming
 
         // Window is reported as 60, but the aggregates above span one minute and fifteen minutes.
         return new HybridEdgePhaseTimingHealth(
-            Window: 60,
+            WindowSeconds: 60,
             BucketUpperBoundsMs: BucketUpperBoundsMs,
             Series: series,
             Gauges: gauges,
@@ -244,7 +244,7 @@ internal static class HybridEdgeFieldTiming
 
     private static HybridEdgePhaseTimingGaugeWindowHealth ToGauge(Aggregate value) => new(
         Count: value.Count,
-        Avg: value.Count == 0 ? 0 : Math.Round(value.Sum / value.Count, 1),
+        Average: value.Count == 0 ? 0 : Math.Round(value.Sum / value.Count, 1),
         Max: (long)value.Max);
 
     private static double Percentile(Aggregate value, double quantile)
@@ -560,6 +560,8 @@ internal static class HybridEdgeFieldTiming
 /// </summary>
 internal sealed class HybridEdgePhaseClock
 {
+    internal static HybridEdgePhaseClock Start() => new();
+
     internal HybridEdgePhaseClock()
     {
         // Field initializers run before the constructor body, so _started is already set. The
@@ -600,6 +602,17 @@ internal sealed class HybridEdgePhaseClock
     internal string FormatLegacy() =>
         string.Join(", ", _phases.Select(phase =>
             phase.Name + "=" + phase.Milliseconds.ToString("F1", CultureInfo.InvariantCulture)));
+
+    /// <summary>One diagnostic timing line for a lane, measured from <paramref name="startedAt"/>.</summary>
+    internal string Format(string lane, string commandType, long startedAt) =>
+        string.Create(CultureInfo.InvariantCulture,
+            $"Lane={lane}, CommandType={commandType}, TotalMs={HybridEdgeReadDiagnostics.ElapsedMs(startedAt):F1}, PhasesMs={FormatLegacy()}");
+
+    /// <summary>Writes the command lane's diagnostic timing line.</summary>
+    internal void Write(string commandType, long startedAt) => Write("command", commandType, startedAt);
+
+    internal void Write(string lane, string commandType, long startedAt) =>
+        Log.Information("Hybrid Edge timing. {Timing}", Format(lane, commandType, startedAt));
 
     /// <summary>
     /// Records every phase as <paramref name="prefix"/>.&lt;phase&gt; plus

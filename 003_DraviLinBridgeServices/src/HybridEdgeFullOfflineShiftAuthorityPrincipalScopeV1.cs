@@ -5,7 +5,6 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
-using DraviLin.Edge.Contracts.HybridEdge;
 
 namespace DraviLin.Bridge.Services;
 

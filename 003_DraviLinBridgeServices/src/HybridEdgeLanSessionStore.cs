@@ -85,9 +85,9 @@ internal sealed class HybridEdgeLanSessionStore(
                 untrustedPayload.BusinessId,
                 null,
                 EdgeUserScopeV1.ComputeSha256(untrustedPayload.UserId),
-                minimumPrincipalRoleVersion: untrustedPayload.RoleVersion,
-                maximumFreshness: HybridEdgeLanAuthorityLimitsV1.MaximumSessionLifetime,
-                maximumSkew: HybridEdgeLanAuthorityLimitsV1.MaximumSessionLifetime),
+                RoleVersion: untrustedPayload.RoleVersion,
+                MaximumFreshLifetime: HybridEdgeLanAuthorityLimitsV1.MaximumSessionLifetime,
+                MaximumStaleLifetime: HybridEdgeLanAuthorityLimitsV1.MaximumSessionLifetime),
             envelope!.Manifest.IssuedAtUtc);
         var descriptor = gatewayEvidence.GetSnapshot().Leader;
         var now = timeProvider.GetUtcNow().ToUniversalTime();

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using DraviLin.Edge.Contracts;
-using DraviLin.PosKernel.Hybrid;
 using Microsoft.Data.Sqlite;
 
 namespace DraviLin.Bridge.Services;

@@ -14,6 +14,13 @@ internal sealed partial class HybridEdgeLocalCurrentCashMovementTransactionalSid
       IHybridEdgeLocalCurrentCashStateReaderV1
 {
     private static bool IsUtc(DateTimeOffset value) => value.Offset == TimeSpan.Zero;
+
+    /// <summary>
+    /// True when this node keeps its own cash drawer (simple trust with a local cash store), as
+    /// LocalNodeHostService decides it; then only a locally open shift counts. Set by whoever
+    /// builds the factory.
+    /// </summary>
+    internal bool UsesLocalCashLane { get; init; }
     private async Task<PosPaymentLocalCurrentCashState?> ReadCurrentStateAsync(
         LocalNodeDeviceLeaseValidationResult protectedLease,
         CancellationToken cancellationToken)

@@ -2,6 +2,7 @@ using System.Collections.Immutable;
 using System.IO;
 using System.Text.Json;
 using DraviLin.Determinism;
+using CanonicalJsonV1 = DraviLin.Edge.Contracts.Bundles.CanonicalJsonV1;
 using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.PosKernel;

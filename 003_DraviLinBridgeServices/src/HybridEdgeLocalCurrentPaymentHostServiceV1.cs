@@ -3,6 +3,7 @@ using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Commands;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.Determinism;
+using CanonicalJsonV1 = DraviLin.Edge.Contracts.Bundles.CanonicalJsonV1;
 using DraviLin.Shared.Enums;
 using System.Collections.Immutable;
 using System.Security.Cryptography;
@@ -222,7 +223,7 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
                 deviceId = lease.DeviceId,
                 userId = lease.UserId,
                 roleVersion = lease.RoleVersion
-            })).CanonicalUtf8).ToString("D");
+            })).CanonicalUtf8.AsSpan()).ToString("D");
         actor = new PosPaymentLocalCurrentActor(
             lease.BusinessId!.Value,
             lease.NodeId!,
@@ -565,7 +566,7 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
                 deviceId,
                 userId,
                 roleVersion = lease.RoleVersion
-            })).CanonicalUtf8).ToString("D");
+            })).CanonicalUtf8.AsSpan()).ToString("D");
         actor = new PosPaymentReversalLocalCurrentActor(
             lease.BusinessId!.Value,
             nodeId,
@@ -867,7 +868,7 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
             {
                 sourceOperationId = intent.SourceOperationId,
                 sourcePaymentOperationId = intent.PaymentSourceOperationId
-            })).CanonicalUtf8).ToString("D");
+            })).CanonicalUtf8.AsSpan()).ToString("D");
         var allocation = new LocalCurrentOrderRefundPaymentAllocationFact(
             allocationId,
             intent.SourceOperationId,

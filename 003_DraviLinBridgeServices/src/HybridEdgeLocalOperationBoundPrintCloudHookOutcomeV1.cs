@@ -10,5 +10,8 @@ enum HybridEdgeLocalOperationBoundPrintCloudHookOutcomeV1
     CloudPending,
     Reconciled,
     AlreadyReconciled,
-    Quarantined
+    Quarantined,
+    SourceOperationCancelled,
+    RejectedByCloudPhysical,
+    RejectedRetained
 }

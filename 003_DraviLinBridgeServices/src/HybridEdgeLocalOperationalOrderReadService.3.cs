@@ -2,7 +2,6 @@ using System.Buffers.Binary;
 using System.Collections.Immutable;
 using System.Data;
 using DraviLin.Edge.Contracts.Bundles;
-using DraviLin.Edge.Contracts.Purchasing;
 using DraviLin.PosKernel;
 using Microsoft.Data.Sqlite;
 

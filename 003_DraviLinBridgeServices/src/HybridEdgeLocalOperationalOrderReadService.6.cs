@@ -61,9 +61,8 @@ internal sealed partial class HybridEdgeLocalOperationalOrderReadService
                     order.OrderStableSyncId,
                     out LocalCurrentOrderReadResult? authoritativeRow)
                 ? ReconcileDurableLocalCurrentHead(
-                    order: order,
-                    authoritativeRow: authoritativeRow,
-                    productsOnly: false)
+                    composed: order,
+                    current: authoritativeRow)
                 : order;
             // A changed reference is the only sign that something changed, so
             // ReconcileDurableLocalCurrentHead must return the same instance when it has nothing
@@ -73,8 +72,8 @@ internal sealed partial class HybridEdgeLocalOperationalOrderReadService
         }
 
         var existingCanonicalIds = reconciledOrders
-            .Where(order => order.OrderId is > 0)
-            .Select(order => order.OrderId!.Value)
+            .Where(order => order.CanonicalOrderId is > 0)
+            .Select(order => order.CanonicalOrderId!.Value)
             .ToHashSet();
         foreach (LocalCurrentOrderReadResult retainedRow in authoritativeRows)
         {
@@ -92,14 +91,17 @@ internal sealed partial class HybridEdgeLocalOperationalOrderReadService
             // row already holds it, this order is added with no order id, so two views never share
             // one.
             int? canonicalOrderId = retainedRow.DisplayIdentity?.CanonicalOrderId is > 0 &&
-                existingCanonicalIds.Add(retainedRow.DisplayIdentity.CanonicalOrderId.Value)
-                ? retainedRow.DisplayIdentity.CanonicalOrderId.Value
+                existingCanonicalIds.Add(retainedRow.DisplayIdentity.CanonicalOrderId)
+                ? retainedRow.DisplayIdentity.CanonicalOrderId
                 : null;
             reconciledOrders.Add(new HybridEdgeLocalOperationalOrderView(
                 orderStableSyncId: projection.OrderStableSyncId,
-                orderId: canonicalOrderId,
-                version: projection.Version,
+                canonicalOrderId: canonicalOrderId,
+                aggregateVersion: projection.Version,
                 snapshot: projection,
+                orderNoteDelta: null!,
+                localOperational: null,
+                hasUnprojectedDeltas: false,
                 operationalPredecessor: retainedRow.OperationalPredecessor)
             {
                 OrderNumber = retainedRow.LocalOrderNumber ?? retainedRow.DisplayIdentity?.OrderNumber,

@@ -7,6 +7,7 @@ using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.Globalization;
+using System.Text.Json;
 
 namespace DraviLin.Bridge.Services;
 
@@ -297,7 +298,7 @@ internal sealed partial class HybridEdgeLocalOperationalOrderReadService
                 ? composed.DiscountHistory with { Version = head.Version }
                 : null,
             customerFinancial: null,
-            terminalMetadata: null,
+            canonicalTerminalMetadata: null,
             current.OperationalPredecessor,
             HybridEdgeCurrentOrderItemReturnsV1.TryCreateDurableCurrent(head, current),
             appliedCampaigns: safeCarry && composed.AppliedCampaigns is not null
@@ -553,5 +554,478 @@ internal sealed partial class HybridEdgeLocalOperationalOrderReadService
         return configuration is not null &&
                configuration.BusinessId == businessId &&
                StringComparer.Ordinal.Equals(configuration.NodeId, nodeId);
+    }
+
+    private const int MaximumEntries = 4096;
+    private const int MaximumOrders = 512;
+    private const string OrderNotePayloadKind = HybridEdgePosOrderNoteSnapshotOverlayV1.CurrentPayloadKind;
+
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
+
+    // Exact property sets of the stored order payloads; the parsers reject any other shape.
+    private static readonly string[] RootWithSnapshotProperties =
+    [
+        "aggregateId", "aggregateType", "businessId", "commandSha256", "nodeId", "operationId",
+        "previousAggregateVersion", "projectionKind", "resultSha256", "resultingAggregateVersion",
+        "snapshot",
+    ];
+
+    private static readonly string[] OrderSnapshotProperties =
+    [
+        "amountDue", "amountPaid", "changeAmount", "currencyCode", "deliveryStatus",
+        "discountAmount", "finalAmount", "hasCampaignHistory", "hasPaymentHistory",
+        "hasRefundHistory", "isActuallyDelivered", "isDeliveryWorkflowBypassed", "isPrePaid",
+        "items", "orderStableSyncId", "orderType", "snapshotHash", "status", "tableStableSyncId",
+        "taxAmount", "totalAmount", "version",
+    ];
+
+    private static readonly string[] OrderItemProperties =
+    [
+        "createdAtUtc", "extraChargePerUnit", "isPreparationWorkflowBypassed",
+        "menuChoiceGroupName", "menuInstance", "menuItemInstanceIndex", "menuItemSelectionType",
+        "menuItemSyncId", "menuStableSyncId", "notes", "optionsExtraPerUnit",
+        "orderItemStableSyncId", "preparationStatus", "productName", "productStableSyncId",
+        "quantity", "quantityPaid", "selectedOptions", "status", "totalPrice", "unitPrice",
+        "variantName", "variantStableSyncId", "version",
+    ];
+
+    private static readonly string[] ComplimentaryProperties =
+        ["extraChargePerUnit", "selectedOptions", "totalPrice", "unitPrice"];
+
+    private static readonly string[] SelectedOptionProperties =
+        ["optionGroupName", "optionGroupStableSyncId", "optionName", "optionStableSyncId", "priceDelta"];
+
+    private static readonly string[] OrderNoteProperties = ["notes", "orderStableSyncId", "version"];
+
+    private readonly LocalCurrentOrderStore? _localCurrentOrders;
+    private readonly HybridEdgeOperationalReadOverlayStoreReader _reader;
+    private readonly Func<HybridEdgeLocalOperationalOrderConfiguration?> _configurationProvider;
+    private readonly TimeProvider _timeProvider;
+    private readonly ILogger<HybridEdgeLocalOperationalOrderReadService>? _logger;
+    private readonly ConcurrentDictionary<string, byte> _campaignSidecarWarned = new(StringComparer.Ordinal);
+
+    internal HybridEdgeLocalOperationalOrderReadService(
+        HybridEdgeOperationalReadOverlayStoreReader reader,
+        Func<HybridEdgeLocalOperationalOrderConfiguration?> configurationProvider,
+        LocalCurrentOrderStore? localCurrentOrders = null,
+        TimeProvider? timeProvider = null,
+        ILogger<HybridEdgeLocalOperationalOrderReadService>? logger = null)
+    {
+        _reader = reader ?? throw new ArgumentNullException(nameof(reader));
+        _configurationProvider = configurationProvider
+            ?? throw new ArgumentNullException(nameof(configurationProvider));
+        _localCurrentOrders = localCurrentOrders;
+        _timeProvider = timeProvider ?? TimeProvider.System;
+        _logger = logger;
+    }
+
+    private static InvalidDataException InvalidOverlay() =>
+        new("The local operational order overlay is invalid.");
+
+    private static bool IsCanonicalGuid(string? value) =>
+        Guid.TryParseExact(value, "D", out var parsed) &&
+        parsed != Guid.Empty &&
+        string.Equals(value, parsed.ToString("D"), StringComparison.Ordinal);
+
+    private static bool FixedSha(string? left, string? right) =>
+        IsSha256(left) && IsSha256(right) &&
+        CryptographicOperations.FixedTimeEquals(
+            System.Text.Encoding.ASCII.GetBytes(left!),
+            System.Text.Encoding.ASCII.GetBytes(right!));
+
+    private static int RequiredInt32(JsonElement root, string name) =>
+        root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number &&
+        value.TryGetInt32(out var parsed)
+            ? parsed
+            : throw InvalidOverlay();
+
+    private static long RequiredInt64(JsonElement root, string name) =>
+        root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number &&
+        value.TryGetInt64(out var parsed)
+            ? parsed
+            : throw InvalidOverlay();
+
+    private static bool Matches(JsonElement root, string name, string expected) =>
+        root.TryGetProperty(name, out var value) &&
+        value.ValueKind == JsonValueKind.String &&
+        string.Equals(value.GetString(), expected, StringComparison.Ordinal);
+
+    /// <summary>The element must be an object holding exactly these property names, once each.</summary>
+    private static void RequireExactObject(JsonElement element, IReadOnlyCollection<string> propertyNames)
+    {
+        if (element.ValueKind != JsonValueKind.Object)
+            throw InvalidOverlay();
+        var names = element.EnumerateObject().Select(property => property.Name).ToArray();
+        if (names.Length != propertyNames.Count ||
+            names.Distinct(StringComparer.Ordinal).Count() != names.Length ||
+            names.Any(name => !propertyNames.Contains(name, StringComparer.Ordinal)))
+        {
+            throw InvalidOverlay();
+        }
+    }
+
+    /// <summary>
+    /// Parses one verified order snapshot or order note entry, after checking its payload hash and
+    /// that the envelope repeats the entry's own binding.
+    /// </summary>
+    private static ParsedPayload ParsePayload(HybridEdgeAggregateOverlayEntryV2 entry)
+    {
+        ArgumentNullException.ThrowIfNull(entry);
+        var payload = entry.GetCanonicalPayloadJsonUtf8();
+        try
+        {
+            if (!FixedSha(Convert.ToHexStringLower(SHA256.HashData(payload)), entry.PayloadSha256))
+                throw InvalidOverlay();
+            using var document = JsonDocument.Parse(payload);
+            var root = document.RootElement;
+            RequireRootBinding(root, entry);
+            return entry.PayloadKind switch
+            {
+                "pos-open-order-snapshot-v1" => new ParsedPayload(ParseOrderSnapshot(root, entry), null!),
+                OrderNotePayloadKind => new ParsedPayload(null!, ParseOrderNote(root, entry)),
+                _ => throw InvalidOverlay(),
+            };
+        }
+        catch (JsonException exception)
+        {
+            throw new InvalidDataException("The local operational order overlay is invalid.", exception);
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(payload);
+        }
+    }
+
+    /// <summary>
+    /// Composes the orders one overlay set describes (order entries grouped by order, with their
+    /// discount events), each from the local chain alone.
+    /// </summary>
+    private static HybridEdgeLocalOperationalOrderList Compose(
+        int businessId,
+        string nodeId,
+        HybridEdgeOfflineReadOverlaySetV1 overlays,
+        IReadOnlyList<HybridEdgeExternalOrderProjectionReadOverlayV1> externalProjections,
+        bool includeLocalCurrentActiveWindow)
+    {
+        ArgumentNullException.ThrowIfNull(overlays);
+        ArgumentNullException.ThrowIfNull(externalProjections);
+        // An external projection names an order this node did not compose; it never widens the
+        // local list.
+        _ = includeLocalCurrentActiveWindow;
+        return Compose(businessId, nodeId, new HybridEdgeCurrentLocalOrderOverlayReadV1(
+            overlays,
+            ImmutableDictionary<string, HybridEdgeCurrentOrderStateV1>.Empty));
+    }
+
+    private static HybridEdgeLocalOperationalOrderList Compose(
+        int businessId,
+        string nodeId,
+        HybridEdgeCurrentLocalOrderOverlayReadV1 read)
+    {
+        ArgumentNullException.ThrowIfNull(read);
+        var overlays = read.Overlays;
+        if (overlays.AggregateEntries.Length + overlays.DiscountEntries.Length > MaximumEntries)
+            throw InvalidOverlay();
+        var chains = overlays.AggregateEntries
+            .Where(static entry => entry.AggregateType == "order")
+            .GroupBy(static entry => entry.AggregateId, StringComparer.Ordinal)
+            .ToDictionary(group => group.Key, group => group
+                .OrderBy(static entry => entry.LocalSequence)
+                .ThenBy(static entry => entry.OperationId, StringComparer.Ordinal)
+                .ToArray(), StringComparer.Ordinal);
+        var discounts = overlays.DiscountEntries
+            .GroupBy(static entry => entry.Payload.OrderStableSyncId, StringComparer.Ordinal)
+            .ToDictionary(group => group.Key, group => group
+                .OrderBy(static entry => entry.LocalSequence)
+                .ToArray(), StringComparer.Ordinal);
+        var orderIds = chains.Keys
+            .Concat(discounts.Keys)
+            .Concat(read.SignedBases.Keys)
+            .Distinct(StringComparer.Ordinal)
+            .Order(StringComparer.Ordinal)
+            .ToArray();
+        if (orderIds.Length > MaximumOrders)
+            throw InvalidOverlay();
+        var orders = ImmutableArray.CreateBuilder<HybridEdgeLocalOperationalOrderView>(orderIds.Length);
+        foreach (var orderId in orderIds)
+        {
+            var chain = chains.TryGetValue(orderId, out var entries)
+                ? entries
+                : Array.Empty<HybridEdgeAggregateOverlayEntryV2>();
+            var orderDiscounts = discounts.TryGetValue(orderId, out var discountEntries)
+                ? discountEntries
+                : Array.Empty<HybridEdgePosOrderDiscountStoredOverlayV2>();
+            orders.Add(ComposeOrder(
+                businessId,
+                nodeId,
+                orderId,
+                overlays.CanonicalOrderIds.TryGetValue(orderId, out var canonicalOrderId)
+                    ? canonicalOrderId
+                    : null,
+                chain,
+                orderDiscounts,
+                allowCanonicalizedDiscountEntries: false,
+                read.SignedBases.GetValueOrDefault(orderId),
+                read.LocalCustomerFinancialBases.GetValueOrDefault(orderId),
+                read.RetainedLocalProvenances.GetValueOrDefault(orderId),
+                read.ExactCloudOriginSignedBaseIds.Contains(orderId),
+                read.PaymentReversalItemAllocationEvidence,
+                read.ReceiptInclusions.TryGetValue(orderId, out var inclusions) ? inclusions : null,
+                read.DiscountHistorySources.GetValueOrDefault(orderId),
+                read.CanonicalTerminalMetadata.GetValueOrDefault(orderId),
+                read.RetainedPrefixEntries.TryGetValue(orderId, out var prefix) ? prefix : null,
+                read.RetainedDiscountPrefixEntries.TryGetValue(orderId, out var discountPrefix)
+                    ? discountPrefix
+                    : null,
+                read.OwnLocalCurrentPaymentTransitions
+                    .Where(row => string.Equals(row.OrderStableSyncId, orderId, StringComparison.Ordinal))
+                    .ToArray()));
+        }
+        return new HybridEdgeLocalOperationalOrderList(businessId, nodeId, orders.MoveToImmutable());
+    }
+
+    /// <summary>
+    /// The current view of one order for a verified device lease: composed from its exact local
+    /// chain and, when asked, reconciled with the durable local row.
+    /// </summary>
+    internal async Task<HybridEdgeLocalOperationalOrderReadResult> ReadCurrentByStableIdAsync(
+        LocalNodeDeviceLeaseValidationResult lease,
+        bool includeDurableCommit,
+        string orderStableSyncId,
+        CancellationToken cancellationToken)
+    {
+        if (!TryResolveExactScope(lease, out var businessId, out var nodeId))
+            return HybridEdgeLocalOperationalOrderReadResult.Forbidden();
+        if (!IsCanonicalGuid(orderStableSyncId))
+            return HybridEdgeLocalOperationalOrderReadResult.NotFound();
+        try
+        {
+            var read = await _reader.ReadCurrentLocalOrderOverlaySetForStableIdAsync(
+                businessId,
+                nodeId,
+                orderStableSyncId,
+                CreateVerifiedPrincipalCacheScope(lease),
+                cancellationToken).ConfigureAwait(false);
+            var composed = Compose(businessId, nodeId, read).Orders
+                .SingleOrDefault(order => string.Equals(order.OrderStableSyncId, orderStableSyncId,
+                    StringComparison.Ordinal));
+            HybridEdgeLocalOperationalOrderList list;
+            if (composed is null)
+            {
+                // Without a local chain only a durable current row can still show the order.
+                if (!includeDurableCommit)
+                    return HybridEdgeLocalOperationalOrderReadResult.NotFound();
+                var durable = await OverlayClaimScopedCurrentOrdersAsync(businessId, nodeId,
+                    new HybridEdgeLocalOperationalOrderList(businessId, nodeId,
+                        ImmutableArray<HybridEdgeLocalOperationalOrderView>.Empty),
+                    cancellationToken).ConfigureAwait(false);
+                var row = durable.Orders.SingleOrDefault(order =>
+                    string.Equals(order.OrderStableSyncId, orderStableSyncId, StringComparison.Ordinal));
+                if (row is null)
+                    return HybridEdgeLocalOperationalOrderReadResult.NotFound();
+                list = new HybridEdgeLocalOperationalOrderList(businessId, nodeId, [row]);
+            }
+            else
+            {
+                var order = includeDurableCommit
+                    ? await ReconcileDurableLocalCurrentHeadAsync(composed, businessId, nodeId,
+                        orderStableSyncId, cancellationToken, read).ConfigureAwait(false)
+                    : composed;
+                list = new HybridEdgeLocalOperationalOrderList(businessId, nodeId, [order]);
+            }
+            // The configured scope is checked again after the reads, so a scope change during
+            // the read discards its result.
+            return HasExactConfiguredScope(businessId, nodeId)
+                ? HybridEdgeLocalOperationalOrderReadResult.Available(list)
+                : HybridEdgeLocalOperationalOrderReadResult.Forbidden();
+        }
+        catch (InvalidDataException)
+        {
+            return HybridEdgeLocalOperationalOrderReadResult.Unavailable();
+        }
+    }
+
+    /// <summary>
+    /// The exact receipt-print read of one order at one version, for a scope the caller already
+    /// trusts (a verified bundle acquisition binding).
+    /// </summary>
+    internal Task<HybridEdgeLocalOperationalTerminalReceiptRead?> ReadExactReceiptPrintOrderForTrustedScopeAsync(
+        int businessId,
+        string nodeId,
+        string orderStableSyncId,
+        long targetAggregateVersion,
+        CancellationToken cancellationToken) =>
+        targetAggregateVersion <= 0
+            ? Task.FromResult<HybridEdgeLocalOperationalTerminalReceiptRead?>(null)
+            : ReadExactReceiptPrintOrderCoreAsync(businessId, nodeId, orderStableSyncId,
+                targetAggregateVersion, cancellationToken);
+
+    /// <summary>
+    /// A durable row that moved past the composed head drops the discount history; it is carried
+    /// over only when the local chain's tip still ends at the durable head with a discount-neutral
+    /// step.
+    /// </summary>
+    private async Task<HybridEdgeLocalOperationalOrderView> CarryLocalChainTipDiscountHistoryAsync(
+        HybridEdgeLocalOperationalOrderView reconciled,
+        int businessId,
+        string nodeId,
+        HybridEdgeCurrentLocalOrderOverlayReadV1? localOverlayRead,
+        LocalCurrentOrderReadResult current,
+        CancellationToken cancellationToken)
+    {
+        if (reconciled.DiscountHistory is not null || localOverlayRead is null ||
+            _localCurrentOrders is null)
+        {
+            return reconciled;
+        }
+        var tip = Compose(businessId, nodeId, localOverlayRead).Orders
+            .SingleOrDefault(order => string.Equals(order.OrderStableSyncId,
+                reconciled.OrderStableSyncId, StringComparison.Ordinal));
+        if (tip is null || tip.DiscountHistory is null ||
+            tip.AggregateVersion >= reconciled.AggregateVersion ||
+            !PreservesDiscountBasis(tip, reconciled.Snapshot) ||
+            !await _localCurrentOrders.ProvesDiscountPreservingLocalPaymentSuffixAsync(
+                current, tip.AggregateVersion, cancellationToken).ConfigureAwait(false))
+        {
+            return reconciled;
+        }
+        // The durable head is re-read through the tip, so its history moves to the head only
+        // when the discount basis still holds there.
+        var carried = ReconcileDurableLocalCurrentHead(tip, current, carryDiscountHistory: true);
+        return carried.AggregateVersion == reconciled.AggregateVersion &&
+            carried.DiscountHistory is not null
+                ? carried
+                : reconciled;
+    }
+
+    private static ImmutableArray<HybridEdgeLocalOperationalTerminalReceiptPaymentTransition>
+        CreateTerminalReceiptPaymentTransitions(
+            IReadOnlyList<HybridEdgeAggregateOverlayEntryV2> aggregateEntries,
+            ImmutableDictionary<string, HybridEdgeTrustedReceiptPrefixCommandBindingV1> paymentCommands,
+            ImmutableArray<HybridEdgeLocalOperationalTerminalReceiptTransition> transitions)
+    {
+        ArgumentNullException.ThrowIfNull(aggregateEntries);
+        ArgumentNullException.ThrowIfNull(paymentCommands);
+        var payments = aggregateEntries.Where(IsReceiptPrintPaymentTransition)
+            .OrderBy(static entry => entry.LocalSequence)
+            .ToArray();
+        // Every payment transition needs exactly its own trusted command, and no command may be
+        // left over.
+        if (payments.Length != paymentCommands.Count)
+            throw InvalidOverlay();
+        var result = ImmutableArray.CreateBuilder<HybridEdgeLocalOperationalTerminalReceiptPaymentTransition>(payments.Length);
+        foreach (var entry in payments)
+        {
+            if (!paymentCommands.TryGetValue(entry.OperationId, out var command) ||
+                !MatchesExactTrustedCommand(command, entry))
+            {
+                throw InvalidOverlay();
+            }
+            var payload = entry.GetCanonicalPayloadJsonUtf8();
+            try
+            {
+                if (!FixedSha(Convert.ToHexStringLower(SHA256.HashData(payload)), entry.PayloadSha256))
+                    throw InvalidOverlay();
+                result.Add(new HybridEdgeLocalOperationalTerminalReceiptPaymentTransition(
+                    RequireTerminalReceiptTransition(transitions, entry),
+                    entry.PayloadSha256,
+                    System.Text.Encoding.UTF8.GetString(payload)));
+            }
+            finally
+            {
+                CryptographicOperations.ZeroMemory(payload);
+            }
+        }
+        return result.MoveToImmutable();
+    }
+
+    internal static partial class HybridEdgeLocalOperationalDiscountHistoryComposerV1
+    {
+        /// <summary>
+        /// History at orderVersion from a signed (or stored) ledger order plus the local discount
+        /// events after it. Null when there is no source or the events do not replay exactly.
+        /// </summary>
+        internal static HybridEdgeLocalOperationalDiscountHistoryV1? TryCompose(
+            HybridEdgeLocalDiscountHistorySourceV1? source,
+            long orderVersion,
+            IReadOnlyList<HybridEdgeAggregateOverlayEntryV2> chain)
+        {
+            if (source is null)
+                return null;
+            var signed = source.SignedOrder;
+            return TryCompose(signed.OrderStableSyncId, signed.Version,
+                signed.ManualDiscounts.IsDefault ? [] : signed.ManualDiscounts,
+                source.ExactDiscountEntries.IsDefault ? [] : source.ExactDiscountEntries,
+                orderVersion, chain);
+        }
+
+        /// <summary>
+        /// Replays, from the base manual entries at baseVersion, every local discount intent and
+        /// quantity repricing of this order up to orderVersion, in version order.
+        /// </summary>
+        internal static HybridEdgeLocalOperationalDiscountHistoryV1? TryCompose(
+            string aggregateId,
+            long baseVersion,
+            IReadOnlyList<PosDiscountManualEntryV1> baseManuals,
+            IReadOnlyList<HybridEdgePosOrderDiscountStoredOverlayV2> discounts,
+            long orderVersion,
+            IReadOnlyList<HybridEdgeAggregateOverlayEntryV2> chain)
+        {
+            ArgumentNullException.ThrowIfNull(baseManuals);
+            ArgumentNullException.ThrowIfNull(discounts);
+            ArgumentNullException.ThrowIfNull(chain);
+            if (baseVersion < 0 || orderVersion < baseVersion)
+                return null;
+            try
+            {
+                var state = new RepricingReplayState
+                {
+                    repricings = chain
+                        .Where(entry =>
+                            string.Equals(entry.AggregateId, aggregateId, StringComparison.Ordinal) &&
+                            HybridEdgePosOrderItemQuantityCampaignEvidenceV2.IsRepricingCommandType(entry.CommandType) &&
+                            entry.ResultingAggregateVersion > baseVersion &&
+                            entry.ResultingAggregateVersion <= orderVersion)
+                        .OrderBy(static entry => entry.ResultingAggregateVersion)
+                        .ToArray(),
+                    nextRepricing = 0,
+                    manuals = baseManuals.ToList(),
+                };
+                foreach (var discount in discounts
+                             .Where(entry =>
+                                 string.Equals(entry.Payload.OrderStableSyncId, aggregateId, StringComparison.Ordinal) &&
+                                 entry.Payload.ResultingOrderVersion > baseVersion &&
+                                 entry.Payload.ResultingOrderVersion <= orderVersion)
+                             .OrderBy(static entry => entry.Payload.ResultingOrderVersion))
+                {
+                    ReplayQuantityRepricingsThrough(discount.Payload.PreviousOrderVersion, ref state);
+                    foreach (var intent in discount.Payload.Ledger)
+                        ApplyDiscountHistoryIntent(state.manuals, discount.Payload, intent);
+                }
+                ReplayQuantityRepricingsThrough(orderVersion, ref state);
+                return new HybridEdgeLocalOperationalDiscountHistoryV1(
+                    orderVersion,
+                    state.manuals.Select(static manual =>
+                        new HybridEdgeLocalOperationalDiscountHistoryEntryV1(
+                            manual.SourceOperationId,
+                            manual.Amount,
+                            manual.DiscountType,
+                            manual.PercentValue,
+                            manual.Reason,
+                            manual.AppliedByUserId,
+                            manual.AppliedAtUtc,
+                            manual.IsReversed,
+                            manual.ReversalSourceOperationId)
+                        {
+                            ReversalCommandSha256 = manual.ReversalCommandSha256,
+                            ApplyCommandSha256 = manual.ApplyCommandSha256,
+                        }).ToImmutableArray());
+            }
+            catch (Exception exception) when (
+                exception is InvalidDataException or ArgumentException or InvalidOperationException)
+            {
+                return null;
+            }
+        }
     }
 }

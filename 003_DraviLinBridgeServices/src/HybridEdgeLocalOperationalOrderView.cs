@@ -249,7 +249,7 @@ internal sealed record HybridEdgeLocalOperationalOrderView
         // The local-authoritative path reads courier fields straight from DeliveryState and is not
         // guarded by a catch, so an InvalidDataException from the hash computation propagates to
         // the caller.
-        if (courier.Source == HybridEdgeDeliveryCourierSourceV1.LocalAuthoritative)
+        if (courier.Source == HybridEdgeDeliveryCourierSourceV1.Local)
         {
             return HybridEdgePosDeliveryLifecycleKernelEvidenceEvaluatorV2
                 .ComputeCanonicalOrderSnapshotHash(

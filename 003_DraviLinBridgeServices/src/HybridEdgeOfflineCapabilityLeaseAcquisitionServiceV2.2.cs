@@ -2831,7 +2831,7 @@ internal sealed partial class HybridEdgeOfflineCapabilityLeaseAcquisitionService
                 new HybridEdgeBundleVerificationContext(
                     "pos-cash-shift-lifecycle-snapshot-v1",
                     businessId,
-                    branchId: null,
+                    BranchId: null,
                     EdgeUserScopeV1.ComputeSha256(userId),
                     roleVersion,
                     PosCashShiftLifecycleSnapshotPayloadV1.MaximumLifetime,

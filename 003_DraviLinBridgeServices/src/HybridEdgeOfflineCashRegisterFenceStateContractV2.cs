@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Transport;
 
 namespace DraviLin.Bridge.Services;
@@ -15,6 +16,82 @@ internal static partial class HybridEdgeOfflineCashRegisterFenceStateContractV2
         PropertyNameCaseInsensitive = false,
         UnmappedMemberHandling = JsonUnmappedMemberHandling.Disallow
     };
+
+    /// <summary>
+    /// Checks one fence on its own: ids, epochs, principal binding, a strict UTC window, and an
+    /// envelope that decodes, fits the size cap, matches its hash and parses as a cash-register
+    /// fence bundle.
+    /// </summary>
+    internal static void Validate(HybridEdgeOfflineCashRegisterFenceStateV2 state)
+    {
+        ArgumentNullException.ThrowIfNull(state, nameof(state));
+        if (state.LeaseId == Guid.Empty ||
+            !HybridEdgeOfflineCapabilityLeaseStateContractV2.IsValidMonotonicCounter(state.FencingEpoch) ||
+            !HybridEdgeOfflineCapabilityLeaseStateContractV2.IsLowercaseSha256(state.CapabilityTokenSha256) ||
+            state.ParentPrincipalLeaseId == Guid.Empty ||
+            state.BusinessId <= 0 ||
+            state.BranchId is <= 0 ||
+            !HybridEdgeOfflineCapabilityLeaseStateContractV2.IsBoundedIdentity(state.NodeId) ||
+            !HybridEdgeOfflineCapabilityLeaseStateContractV2.IsBoundedIdentity(state.LocalDeviceId) ||
+            state.CloudBridgeDeviceId == Guid.Empty ||
+            state.BridgeTokenId == Guid.Empty ||
+            state.UserId == Guid.Empty ||
+            !HybridEdgeOfflineCapabilityLeaseStateContractV2.IsLowercaseSha256(state.UserScopeSha256) ||
+            state.RoleVersion <= 0 ||
+            state.CashShiftSyncId == Guid.Empty ||
+            state.RegisterSyncId == Guid.Empty ||
+            !HybridEdgeOfflineCapabilityLeaseStateContractV2.IsValidMonotonicCounter(state.RegisterEpoch) ||
+            !HybridEdgeOfflineCapabilityLeaseStateContractV2.IsStrictUtc(state.NotBeforeUtc) ||
+            !HybridEdgeOfflineCapabilityLeaseStateContractV2.IsStrictUtc(state.ExpiresAtUtc) ||
+            state.ExpiresAtUtc <= state.NotBeforeUtc ||
+            !HybridEdgeOfflineCapabilityLeaseStateContractV2.IsLowercaseSha256(state.EnvelopeSha256) ||
+            string.IsNullOrEmpty(state.CanonicalEnvelopeBase64) ||
+            state.CanonicalEnvelopeBase64.Length > (MaximumEnvelopeBytes + 2) / 3 * 4)
+        {
+            throw InvalidState(nameof(state));
+        }
+
+        byte[] utf8;
+        try
+        {
+            utf8 = Convert.FromBase64String(state.CanonicalEnvelopeBase64);
+        }
+        catch (FormatException exception)
+        {
+            throw InvalidState(nameof(state), exception);
+        }
+
+        try
+        {
+            if (utf8.Length is 0 or > MaximumEnvelopeBytes ||
+                !FixedTimeSha256Equals(state.EnvelopeSha256, CanonicalJsonV1.ComputeSha256Hex(utf8)))
+            {
+                throw InvalidState(nameof(state));
+            }
+
+            EdgeBundleEnvelopeV1? envelope;
+            try
+            {
+                envelope = JsonSerializer.Deserialize<EdgeBundleEnvelopeV1>(utf8, EnvelopeJson);
+            }
+            catch (JsonException exception)
+            {
+                throw InvalidState(nameof(state), exception);
+            }
+
+            if (envelope?.Manifest is null ||
+                !string.Equals(envelope.Manifest.BundleType, "pos-cash-register-fence-v2", StringComparison.Ordinal) ||
+                envelope.Manifest.IssuedAtUtc != state.NotBeforeUtc ||
+                envelope.Manifest.FreshUntilUtc != state.ExpiresAtUtc)
+            {
+                throw InvalidState(nameof(state));
+            }
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(utf8);
+        }
+    }
 
     /// <summary>
     /// Every identity field must equal the lease's, and the fence window must sit inside the lease

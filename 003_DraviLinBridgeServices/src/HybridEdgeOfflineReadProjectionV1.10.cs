@@ -214,7 +214,7 @@ internal sealed partial class HybridEdgeOfflineReadProjectionV1
             // Each entry must belong to this business and node, be applied, carry a payload whose
             // hash matches the stored hash, and advance the order version by exactly one.
             if (entry.BusinessId != _businessId || entry.NodeId != _nodeId
-                || entry.State != HybridEdgeOverlayState.Applied || entry.TransportState
+                || entry.State != HybridEdgePosOrderDiscountOverlayStateV2.Active || entry.TransportState
                 is not ("pending" or "dispatching" or "ack_uncertain" or "acked")
                 || !IsCanonicalGuid(payload.OperationId)
                 || !IsCanonicalGuid(payload.OrderStableSyncId)
@@ -414,8 +414,8 @@ internal sealed partial class HybridEdgeOfflineReadProjectionV1
                 {
                     // Several orders can claim the same item, so each item keeps a set of owners
                     // rather than a single one.
-                    if (!_cloudWorkflowItemOwners.TryGetValue((key, value.ItemId), out var owners))
-                        _cloudWorkflowItemOwners[(key, value.ItemId)] = owners =
+                    if (!_cloudWorkflowItemOwners.TryGetValue((key, value.ItemStableSyncId), out var owners))
+                        _cloudWorkflowItemOwners[(key, value.ItemStableSyncId)] = owners =
                             new HashSet<string>(StringComparer.Ordinal);
                     owners.Add(value.OrderStableSyncId);
                 }
@@ -471,7 +471,7 @@ internal sealed partial class HybridEdgeOfflineReadProjectionV1
                 in rows.OfType<JsonObject>()
                     .Select(row => (Row: row, Owner: TryReadItemOwner(row)))
                     .Where(value => value.Owner.HasValue)
-                    .GroupBy(value => value.Owner!.Value.ItemId, StringComparer.Ordinal)
+                    .GroupBy(value => value.Owner!.Value.ItemStableSyncId, StringComparer.Ordinal)
                     .ToArray())
             {
                 // Owners are deduplicated and sorted ordinally so the holder is chosen from a

@@ -1,6 +1,5 @@
 using DraviLin.Edge.Contracts;
 using DraviLin.Edge.Contracts.Commands;
-using DraviLin.Edge.Contracts.Persistence;
 using DraviLin.PosKernel;
 using System.Collections.Immutable;
 using System.Security.Cryptography;

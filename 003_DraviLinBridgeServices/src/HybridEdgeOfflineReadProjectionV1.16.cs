@@ -552,6 +552,10 @@ internal sealed partial class HybridEdgeOfflineReadProjectionV1
     /// TakeAway orders defer to the takeaway kitchen rule with the signed order source. Other order
     /// types qualify until they are Completed.
     /// </summary>
+    /// <summary>An item line still waiting for work: not cancelled, refunded or returned.</summary>
+    private static bool IsPendingEligibleWorkflowStatus(string? status) =>
+        status is not ("Cancelled" or "Refunded" or "Returned");
+
     private static bool IsWorkflowOrderEligible(
         PosOpenOrderSnapshot order,
         string? signedOrderSource) =>

@@ -355,7 +355,7 @@ internal sealed partial class HybridEdgeOfflineReadProjectionV1
             return;
         }
 
-        var customerOverlay = financialOverlay.Value.Overlay;
+        var customerOverlay = financialOverlay.Value.Payload;
         // The customer credit has to mirror this refund exactly: same amount, no payment method, a
         // reference equal to the operation id, and a settlement transition that reopens the
         // charge.

@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using DraviLin.Edge.Contracts.Bundles;
-using DraviLin.Edge.Contracts.OfflineCommands;
 using DraviLin.PosKernel;
 
 namespace DraviLin.Bridge.Services;

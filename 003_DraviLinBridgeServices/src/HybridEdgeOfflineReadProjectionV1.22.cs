@@ -5,8 +5,6 @@ using System.Windows;
 using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.PosKernel;
 using DraviLin.PosKernel.Inventory;
-using DraviLin.PosKernel.Menu;
-using DraviLin.PosKernel.Preparation;
 using Microsoft.Extensions.Logging;
 
 namespace DraviLin.Bridge.Services;

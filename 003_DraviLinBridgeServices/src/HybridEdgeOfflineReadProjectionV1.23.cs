@@ -8,8 +8,6 @@ using DraviLin.PosKernel;
 using DraviLin.PosKernel.EdgeAdapter;
 using DraviLin.PosKernel.Inventory;
 using DraviLin.PosKernel.Orders;
-using DraviLin.PosKernel.Payments;
-using DraviLin.PosKernel.Sales;
 using Microsoft.Data.Sqlite;
 
 namespace DraviLin.Bridge.Services;
@@ -325,7 +323,11 @@ sealed partial class HybridEdgeOfflineReadProjectionV1
                 {
                     return;
                 }
-                NoteTableMergeOrigin(payload);
+                NoteTableMergeOrigin(
+                    payload.SourceOrderStableSyncId,
+                    payload.TargetOrderStableSyncId,
+                    payload.SourceTableStableSyncId,
+                    FindBoardTable(payload.SourceTableStableSyncId));
             }
         }
         catch (Exception failure) when (IsMovedFromLabelFault(failure)) { }
@@ -587,4 +589,41 @@ sealed partial class HybridEdgeOfflineReadProjectionV1
         return _signedBoardSeats = seats;
     }
 
+    /// <summary>
+    /// Reads a string member of the signed board: a null member reads as null, any other
+    /// non-string value (or a missing member) fails.
+    /// </summary>
+    static bool TryReadSignedString(JsonElement owner, string name, out string? value)
+    {
+        value = null;
+        if (owner.ValueKind != JsonValueKind.Object || !owner.TryGetProperty(name, out var member))
+            return false;
+        switch (member.ValueKind)
+        {
+            case JsonValueKind.Null:
+                return true;
+            case JsonValueKind.String:
+                value = member.GetString();
+                return true;
+            default:
+                return false;
+        }
+    }
+
+    /// <summary>One signed board table: its id, name, occupant and moved-from label.</summary>
+    static bool TryReadSignedTable(JsonElement table, out SignedBoardTable seat)
+    {
+        seat = null!;
+        if (!TryReadSignedString(table, "syncId", out var syncId) || syncId is null ||
+            !TryReadSignedString(table, "name", out var name) ||
+            !TryReadSignedString(table, "occupyingOrderSyncId", out var occupant))
+        {
+            return false;
+        }
+        // The moved-from label is optional on the signed board.
+        if (!TryReadSignedString(table, MovedFromNameField, out var movedFrom))
+            movedFrom = null;
+        seat = new SignedBoardTable(syncId, name!, occupant!, movedFrom!);
+        return true;
+    }
 }

@@ -470,4 +470,213 @@ internal sealed partial class HybridEdgeOfflineReadProjectionV1
                 values.Remove(node);
         }
     }
+
+    /// <summary>
+    /// The occupancy version a table shows after this entry: its resulting version, or a newer
+    /// version the projection already holds for that table.
+    /// </summary>
+    private long ProjectedTableVersion(HybridEdgeAggregateOverlayEntryV2 entry) =>
+        Versions.TryGetValue(new AggregateKey(entry.AggregateType, entry.AggregateId), out var current) &&
+        current > entry.ResultingAggregateVersion
+            ? current
+            : entry.ResultingAggregateVersion;
+
+    /// <summary>
+    /// The three records of one move, split into the order record and the two table records;
+    /// all must share the move's bundle binding.
+    /// </summary>
+    private static (MoveClaim Order, MoveClaim Source, MoveClaim Target) ReadTableMoveClaims(
+        IReadOnlyList<HybridEdgeAggregateOverlayEntryV2> operation)
+    {
+        var claims = operation.Select(ParseTableMoveClaim).ToArray();
+        var orderClaims = claims.Where(static claim => claim.Entry.AggregateType == "order").ToArray();
+        if (claims.Length != 3 || orderClaims.Length != 1)
+            throw InvalidOverlay();
+        var seed = orderClaims[0].Payload;
+        if (claims.Any(claim => !SameMoveBinding(seed, claim.Payload)))
+            throw InvalidOverlay();
+        var source = claims.Where(claim => claim.Entry.AggregateType == "table" &&
+            claim.Entry.AggregateId == seed.SourceTableStableSyncId).ToArray();
+        var target = claims.Where(claim => claim.Entry.AggregateType == "table" &&
+            claim.Entry.AggregateId == seed.TargetTableStableSyncId).ToArray();
+        if (source.Length != 1 || target.Length != 1)
+            throw InvalidOverlay();
+        return (orderClaims[0], source[0], target[0]);
+    }
+
+    /// <summary>
+    /// Like a merge, a move counts as already canonical when every lane shows its acknowledged
+    /// result; a move still at its base is not, and any other mix must be held by durable heads.
+    /// </summary>
+    private bool IsTableMoveAlreadyCanonical(IReadOnlyList<HybridEdgeAggregateOverlayEntryV2> entries)
+    {
+        var (order, source, target) = ReadTableMoveClaims(entries);
+        var atBase = new[] { order, source, target }.All(claim =>
+            Versions.TryGetValue(new AggregateKey(claim.Entry.AggregateType, claim.Entry.AggregateId),
+                out var current) &&
+            current == claim.Entry.PreviousAggregateVersion);
+        if (atBase)
+            return false;
+        if (new[] { order, source, target }.All(static claim => claim.Entry.TransportState == "acked") &&
+            HasExactCanonicalMoveState(order.Payload, order, source, target))
+        {
+            return true;
+        }
+        if (IsTableMoveHeldByDurableHeads(entries, FindBoardTable(order.Payload.TargetTableStableSyncId), target))
+            return false;
+        throw BaseMismatch("state-moved");
+    }
+
+    /// <summary>
+    /// Moves the order to its target table on the board: the order's version and table, both
+    /// tables' occupancy, and the table name on its kitchen and delivery rows.
+    /// </summary>
+    private void ApplyTableMove(IReadOnlyList<HybridEdgeAggregateOverlayEntryV2> operation)
+    {
+        var (orderClaim, sourceClaim, targetClaim) = ReadTableMoveClaims(operation);
+        var seed = orderClaim.Payload;
+        if (!AdvanceVersion("order", seed.OrderStableSyncId,
+                orderClaim.Entry.PreviousAggregateVersion,
+                orderClaim.Entry.ResultingAggregateVersion,
+                orderClaim.Entry.TransportState))
+        {
+            return;
+        }
+        AdvanceVersion("table", sourceClaim.Entry.AggregateId,
+            sourceClaim.Entry.PreviousAggregateVersion, sourceClaim.Entry.ResultingAggregateVersion,
+            sourceClaim.Entry.TransportState, allowMissingBase: true);
+        AdvanceVersion("table", targetClaim.Entry.AggregateId,
+            targetClaim.Entry.PreviousAggregateVersion, targetClaim.Entry.ResultingAggregateVersion,
+            targetClaim.Entry.TransportState, allowMissingBase: true);
+        if (TryObjectBody(TableBoardKey) is not { } board)
+            return;
+        var order = FindBoardOrder(seed.OrderStableSyncId) ?? throw BaseMismatch("base-missing");
+        var source = FindBoardTable(seed.SourceTableStableSyncId) ?? throw BaseMismatch("base-missing");
+        var target = FindBoardTable(seed.TargetTableStableSyncId) ?? throw BaseMismatch("base-missing");
+        if (!IsOrderBaseCovered(order, seed.OrderStableSyncId, orderClaim.Entry.PreviousAggregateVersion) ||
+            !TableHeldAsClaimed(source, sourceClaim) || !TableHeldAsClaimed(target, targetClaim))
+        {
+            throw BaseMismatch("state-moved");
+        }
+        order["version"] = orderClaim.Entry.ResultingAggregateVersion;
+        order["tableSyncId"] = seed.TargetTableStableSyncId;
+        if (ReadNullableInt32(target, "id") is { } targetTableId)
+            order["tableId"] = targetTableId;
+        order["localOperational"] = BuildLocalOperationalBinding(orderClaim.Entry);
+        ApplyTableTransition(source, sourceClaim);
+        ApplyTableTransition(target, targetClaim);
+        var targetName = ReadNullableString(target, "name") ?? string.Empty;
+        foreach (var key in new[] { KitchenKey, DeliveryKey })
+        {
+            if (TryArrayBody(key) is not { } rows)
+                continue;
+            foreach (var row in rows.OfType<JsonObject>()
+                         .Where(row => StringValue(row, "orderSyncId") == seed.OrderStableSyncId))
+            {
+                row["orderVersion"] = orderClaim.Entry.ResultingAggregateVersion;
+                row["tableName"] = targetName;
+            }
+        }
+        RefreshAllTables(board);
+    }
+
+    /// <summary>
+    /// Folds the source order into the target on the board: the target order takes its resulting
+    /// state, the source order leaves the board, and both tables take their occupancy results.
+    /// </summary>
+    private void ApplyTableMerge(IReadOnlyList<HybridEdgeAggregateOverlayEntryV2> operation)
+    {
+        var claims = operation.Select(ParseTableMergeClaim).ToArray();
+        if (claims.Length != 4)
+            throw InvalidOverlay();
+        var seed = claims[0].Payload;
+        if (claims.Any(claim => !SameMergeBinding(seed, claim.Payload)))
+            throw InvalidOverlay();
+        MergeClaim Single(string aggregateType, string aggregateId) =>
+            claims.Where(claim => claim.Entry.AggregateType == aggregateType &&
+                    claim.Entry.AggregateId == aggregateId)
+                .DefaultIfEmpty()
+                .Single() ?? throw InvalidOverlay();
+        var sourceOrder = Single("order", seed.SourceOrderStableSyncId);
+        var targetOrder = Single("order", seed.TargetOrderStableSyncId);
+        var sourceTable = Single("table", seed.SourceTableStableSyncId);
+        var targetTable = Single("table", seed.TargetTableStableSyncId);
+        var targetState = targetOrder.Payload.ResultingOrderState ?? throw InvalidOverlay();
+        if (!AdvanceVersion("order", seed.TargetOrderStableSyncId,
+                targetOrder.Entry.PreviousAggregateVersion,
+                targetOrder.Entry.ResultingAggregateVersion,
+                targetOrder.Entry.TransportState))
+        {
+            return;
+        }
+        AdvanceVersion("order", seed.SourceOrderStableSyncId,
+            sourceOrder.Entry.PreviousAggregateVersion, sourceOrder.Entry.ResultingAggregateVersion,
+            sourceOrder.Entry.TransportState, allowMissingBase: true);
+        AdvanceVersion("table", seed.SourceTableStableSyncId,
+            sourceTable.Entry.PreviousAggregateVersion, sourceTable.Entry.ResultingAggregateVersion,
+            sourceTable.Entry.TransportState, allowMissingBase: true);
+        AdvanceVersion("table", seed.TargetTableStableSyncId,
+            targetTable.Entry.PreviousAggregateVersion, targetTable.Entry.ResultingAggregateVersion,
+            targetTable.Entry.TransportState, allowMissingBase: true);
+        if (TryObjectBody(TableBoardKey) is not { } board)
+            return;
+        var sourceBoardTable = FindBoardTable(seed.SourceTableStableSyncId) ?? throw BaseMismatch("base-missing");
+        var targetBoardTable = FindBoardTable(seed.TargetTableStableSyncId) ?? throw BaseMismatch("base-missing");
+        if (!TableHeldAsClaimed(sourceBoardTable, sourceTable) ||
+            !TableHeldAsClaimed(targetBoardTable, targetTable))
+        {
+            throw BaseMismatch("state-moved");
+        }
+        ProjectSnapshot(targetState.Order, targetOrder.Entry, targetState.Notes);
+        RemoveBoardOrder(seed.SourceOrderStableSyncId);
+        foreach (var key in new[] { KitchenKey, DeliveryKey })
+        {
+            if (TryArrayBody(key) is not { } rows)
+                continue;
+            foreach (var stale in rows.OfType<JsonObject>()
+                         .Where(row => StringValue(row, "orderSyncId") == seed.SourceOrderStableSyncId)
+                         .ToArray())
+            {
+                rows.Remove(stale);
+            }
+        }
+        ApplyTableTransition(sourceBoardTable, sourceTable);
+        ApplyTableTransition(targetBoardTable, targetTable);
+        RefreshAllTables(board);
+    }
+
+    /// <summary>
+    /// A table's own operational state change (reserve, release, close) on the board.
+    /// </summary>
+    private void ApplyTableOperationalState(
+        HybridEdgeAggregateOverlayEntryV2 entry,
+        HybridEdgePosTableOperationalStateOverlayPayloadV2 payload)
+    {
+        if (entry.AggregateType != "table" ||
+            entry.CommandType != "table.operational-state-changed" ||
+            !string.Equals(payload.OperationId, entry.OperationId, StringComparison.Ordinal) ||
+            !string.Equals(payload.TableStableSyncId, entry.AggregateId, StringComparison.Ordinal) ||
+            payload.PreviousTableVersion != entry.PreviousAggregateVersion ||
+            payload.ResultingTableVersion != entry.ResultingAggregateVersion ||
+            !FixedSha(payload.CommandSha256, entry.CommandSha256) ||
+            !FixedSha(payload.KernelResultSha256, entry.ResultSha256))
+        {
+            throw InvalidOverlay();
+        }
+        if (!AdvanceVersion("table", entry.AggregateId, entry.PreviousAggregateVersion,
+                entry.ResultingAggregateVersion, entry.TransportState))
+        {
+            return;
+        }
+        if (TryObjectBody(TableBoardKey) is not { } board)
+            return;
+        var table = FindBoardTable(entry.AggregateId) ?? throw BaseMismatch("base-missing");
+        table["occupancyVersion"] = ProjectedTableVersion(entry);
+        table["status"] = payload.ResultingStatus;
+        table["isClosed"] = payload.ResultingIsClosed;
+        table["isOccupied"] = payload.ResultingIsOccupied;
+        table["occupyingOrderSyncId"] = payload.ResultingOccupyingOrderStableSyncId;
+        table["localOperational"] = BuildLocalOperationalBinding(entry);
+        RefreshAllTables(board);
+    }
 }

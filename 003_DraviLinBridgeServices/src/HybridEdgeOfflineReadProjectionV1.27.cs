@@ -3,7 +3,6 @@ using System.Collections.Immutable;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
-using DraviLin.Shared.Pos;
 
 namespace DraviLin.Bridge.Services;
 
@@ -16,15 +15,7 @@ internal sealed partial class HybridEdgeOfflineReadProjectionV1 : IHybridEdgeOff
     private readonly record struct AggregateKey(string AggregateType, string AggregateId);
     private readonly record struct OperationBinding(string ReceiptId, long LocalSequence, string CommandType, string CommandSha256, string ResultSha256, string TransportState);
 
-    private sealed partial record ProjectionState(
-        ImmutableSortedDictionary<string, ResponseState> Responses,
-        ImmutableDictionary<AggregateKey, long> Versions,
-        ImmutableDictionary<string, long> WorkflowItemVersions,
-        ImmutableDictionary<string, JsonObject> WorkflowItemTemplates,
-        ImmutableDictionary<string, string> WorkflowItemScreens,
-        ImmutableArray<HybridEdgeOfflineReadTombstoneV1> Tombstones);
-
-    private sealed record FoldEvent(long LocalSequence, string OperationId, string ReceiptId, IReadOnlyList<HybridEdgeAggregateOverlayEntryV2> AggregateOperation, HybridEdgePosOrderDiscountStoredOverlayV2 Discount);
+    private sealed record FoldEvent(long LocalSequence, string OperationId, string ReceiptId, IReadOnlyList<HybridEdgeAggregateOverlayEntryV2>? AggregateOperation = null, HybridEdgePosOrderDiscountStoredOverlayV2? Discount = null);
 
     /// <summary>
     /// Reason defaults to empty when none is given. Entries sits outside the positional parameters,

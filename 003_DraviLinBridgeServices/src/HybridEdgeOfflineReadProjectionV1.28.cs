@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using DraviLin.Edge.Contracts;
 using DraviLin.PosKernel;
-using DraviLin.PosKernel.Budget;
 using DraviLin.Shared;
 
 namespace DraviLin.Bridge.Services;

@@ -139,8 +139,11 @@ internal sealed partial class HybridEdgeOfflineReadProjectionV1
     /// Counted responses start with x-total-count "0", so IncrementCashMovementTotalCount can later
     /// require an exact count on them.
     /// </summary>
-    private void AddResponse(string requestKey, JsonNode body, bool counted)
+    private void AddResponse(string requestKey, JsonNode body, bool counted = false, bool replace = true)
     {
+        // Without replace an already cached response is kept as it is.
+        if (!replace && Responses.ContainsKey(requestKey))
+            return;
         JsonObject headers = counted
             ? new() { ["x-total-count"] = "0" }
             : new();

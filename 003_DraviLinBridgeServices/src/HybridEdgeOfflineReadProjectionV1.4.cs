@@ -22,7 +22,7 @@ internal sealed partial class HybridEdgeOfflineReadProjectionV1
         // AcknowledgedOnly counts as not isolating faults.
         HybridEdgeReadFaultIsolationV1 normalizedIsolation = isolation ?? (isolateFaults
             ? HybridEdgeReadFaultIsolationV1.All
-            : HybridEdgeReadFaultIsolationV1.Off);
+            : HybridEdgeReadFaultIsolationV1.None);
         isolateFaults = normalizedIsolation == HybridEdgeReadFaultIsolationV1.All;
         cancellationToken.ThrowIfCancellationRequested();
         if (entries is null || discountEntries is null)
@@ -186,12 +186,12 @@ internal sealed partial class HybridEdgeOfflineReadProjectionV1
                 operation[0].LocalSequence,
                 operation[0].OperationId,
                 operation[0].ReceiptId,
-                aggregateOperation: operation))
+                AggregateOperation: operation))
             .Concat(discountEntries.Select(discount => new FoldEvent(
                 discount.LocalSequence,
                 discount.Payload.OperationId,
                 discount.ReceiptId,
-                discount: discount)))
+                Discount: discount)))
             .OrderBy(value => value.LocalSequence)
             .ThenBy(value => value.OperationId, StringComparer.Ordinal)
             .ToArray();
@@ -467,8 +467,7 @@ internal sealed partial class HybridEdgeOfflineReadProjectionV1
                 "shared-table",
                 value.Key.ToString(CultureInfo.InvariantCulture),
                 value.Value)));
-        result.Isolated = ImmutableCollectionsMarshal.AsImmutableArray(isolated.ToArray());
-        return result;
+        return result with { Isolated = ImmutableCollectionsMarshal.AsImmutableArray(isolated.ToArray()) };
     }
 
     private static OrderIsolationRestart IsolateOrder(string kind, string orderStableSyncId, Exception failure) =>

@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using DraviLin.PosKernel.EdgeAdapter.V1;
 
 namespace DraviLin.Bridge.Services;
 
@@ -11,7 +10,7 @@ internal sealed partial class HybridEdgeOfflineReadProjectionV1
     private void Quarantine(
         QuarantineCandidate candidate,
         string reason,
-        string? blockedByOperationId)
+        string? blockedByOperationId = null)
     {
         foreach (var aggregate in candidate.Aggregates)
         {

@@ -506,7 +506,9 @@ internal sealed partial class HybridEdgeOfflineReadProjectionV1
         long resulting,
         string transportState,
         bool allowMissingBase = false,
-        long? terminalAckResultingVersion = null)
+        long? terminalAckResultingVersion = null,
+        bool seedOnly = false,
+        bool restoreSupersededCurrent = false)
     {
         if (terminalAckResultingVersion is long terminalVersion)
         {
@@ -519,6 +521,14 @@ internal sealed partial class HybridEdgeOfflineReadProjectionV1
             }
         }
         AggregateKey key = new(aggregateType, aggregateId);
+        // A seeding entry only records its resulting version (never lowering a newer one) and
+        // never asks its caller to write.
+        if (seedOnly)
+        {
+            if (!Versions.TryGetValue(key, out long seeded) || seeded < resulting)
+                _state = _state with { Versions = Versions.SetItem(key, resulting) };
+            return false;
+        }
         // Only floor bundles consult the durable local floor heads, and only for order aggregates.
         // A head counts as covering when its version is at least the resulting (or previous)
         // version of this entry.
@@ -558,6 +568,13 @@ internal sealed partial class HybridEdgeOfflineReadProjectionV1
             // A lower current version is tolerated only when the durable floor head already covers
             // this order at the previous or resulting version; any other difference from the
             // expected base throws revision-moved.
+            // A caller restoring a superseded current version takes this entry's result back
+            // as the current version instead of failing on the newer cache.
+            if (restoreSupersededCurrent && current > previous)
+            {
+                _state = _state with { Versions = Versions.SetItem(key, resulting) };
+                return true;
+            }
             if (current != previous && !(current < previous && (durablyCoveredHead || durablyCoveredPrevious)))
             {
                 throw BaseMismatch(

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.Net.Http;
 using System.Security.Cryptography;
-using DraviLin.Shared.Pos;
 
 namespace DraviLin.Bridge.Services;
 

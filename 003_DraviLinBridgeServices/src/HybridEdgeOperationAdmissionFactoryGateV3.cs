@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using DraviLin.Edge.Contracts.Contracts;
 using DraviLin.Edge.Contracts.Transport;
 using Microsoft.Data.Sqlite;
 

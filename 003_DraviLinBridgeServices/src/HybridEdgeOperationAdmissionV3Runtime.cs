@@ -1,4 +1,3 @@
-using DraviLin.Shared.Provisioning;
 
 namespace DraviLin.Bridge.Services;
 

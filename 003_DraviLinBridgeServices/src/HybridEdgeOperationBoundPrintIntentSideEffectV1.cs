@@ -636,6 +636,54 @@ namespace DraviLin.Bridge.Services
                 throw new InvalidDataException("The print evidence conflicts with its source operation.");
         }
 
+        /// <summary>
+        /// A stored operation either has no print proof, or a proof of a print command bound to
+        /// its exact scope and lease device with evidence whose hash matches its stored JSON.
+        /// </summary>
+        internal static async Task<bool> HasValidStoredProofEvidenceAsync(
+            SqliteConnection connection,
+            SqliteTransaction transaction,
+            HybridEdgeTypedPosCommandV2 command,
+            HybridEdgeOfflineCapabilityLeaseBinding lease,
+            CancellationToken cancellationToken)
+        {
+            ArgumentNullException.ThrowIfNull(connection);
+            ArgumentNullException.ThrowIfNull(command);
+            ArgumentNullException.ThrowIfNull(lease);
+            if (!await HasProofAsync(connection, transaction, command.OperationId, cancellationToken).ConfigureAwait(false))
+                return true;
+            if (!ProofCommandTypes.Contains(command.CommandType)) return false;
+            await using var query = connection.CreateCommand();
+            query.Transaction = transaction;
+            query.CommandText =
+                """
+                SELECT evidence.evidence_json, evidence.evidence_sha256
+                FROM hybrid_edge_operation_bound_print_authority_proof_v1 proof
+                JOIN hybrid_edge_operation_bound_print_evidence_v1 evidence
+                    ON evidence.operation_id = proof.operation_id
+                WHERE proof.operation_id = $operationId
+                  AND proof.business_id = $businessId AND evidence.business_id = $businessId
+                  AND proof.node_id = $nodeId AND evidence.node_id = $nodeId
+                  AND proof.local_device_id = $localDeviceId AND evidence.local_device_id = $localDeviceId
+                  AND proof.cloud_bridge_device_id = $cloudBridgeDeviceId
+                  AND evidence.cloud_bridge_device_id = $cloudBridgeDeviceId
+                  AND proof.user_id = $userId
+                  AND proof.user_scope_sha256 = $userScopeSha256
+                  AND proof.role_version = $roleVersion;
+                """;
+            Add(query, "$operationId", command.OperationId);
+            Add(query, "$businessId", command.BusinessId);
+            Add(query, "$nodeId", command.NodeId);
+            Add(query, "$localDeviceId", command.DeviceId);
+            Add(query, "$cloudBridgeDeviceId", lease.CloudBridgeDeviceId.ToString("D"));
+            Add(query, "$userId", command.UserId);
+            Add(query, "$userScopeSha256", command.UserScopeSha256);
+            Add(query, "$roleVersion", command.RoleVersion);
+            await using var reader = await query.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
+            if (!await reader.ReadAsync(cancellationToken).ConfigureAwait(false)) return false;
+            return FixedSha(reader.GetString(1), PosOperationBoundPrintIntentPlannerV1.ComputeSha256(reader.GetString(0)));
+        }
+
         private static async Task<bool> HasProofAsync(
             SqliteConnection connection,
             SqliteTransaction transaction,

@@ -91,11 +91,11 @@ internal sealed partial class HybridEdgeOperationalReadComposer
         IReadOnlyDictionary<string, long>? known = null;
         // The admission floors are read only when there are board tables and the reader exists;
         // otherwise known stays null.
-        if (!boardTables.IsDefaultOrEmpty && oix != null)
+        if (!boardTables.IsDefaultOrEmpty && bundleCache != null)
         {
             try
             {
-                known = await oix.ReadNodeTableAdmissionVersionsAsync(businessId, nodeId, boardTables.Select(value => value.AggregateId).ToHashSet(StringComparer.Ordinal), cancellationToken).ConfigureAwait(false);
+                known = await bundleCache.ReadNodeTableAdmissionVersionsAsync(businessId, nodeId, boardTables.Select(value => value.AggregateId).ToHashSet(StringComparer.Ordinal), cancellationToken).ConfigureAwait(false);
             }
             catch (Exception exception) when (exception is not OperationCanceledException)
             {
@@ -243,7 +243,7 @@ internal sealed partial class HybridEdgeOperationalReadComposer
                 || _verifiedSourceBytes + byteCount > MaximumVerifiedSourceBytes)
             {
                 var oldest = _verifiedSourceOrder.Dequeue();
-                _verifiedSourceBytes -= _verifiedSources[oldest].Bytes;
+                _verifiedSourceBytes -= _verifiedSources[oldest].Footprint;
                 _verifiedSources.Remove(oldest);
             }
             _verifiedSources.Add(source.GenerationId, (source, byteCount));

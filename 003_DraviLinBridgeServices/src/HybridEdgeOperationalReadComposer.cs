@@ -260,9 +260,9 @@ internal sealed partial class HybridEdgeOperationalReadComposer
             // exactly. An empty match still produces a 200 response with an empty array.
             var rows = response.Body.EnumerateArray()
                 .Where(row =>
-                    RowHasString(row, "orderSyncId", orderId)
-                    || RowHasString(row, "syncId", orderId)
-                    || RowHasString(row, "localOrderId", orderId))
+                    TextEquals(row, "orderSyncId", orderId)
+                    || TextEquals(row, "syncId", orderId)
+                    || TextEquals(row, "localOrderId", orderId))
                 .ToArray();
             selected.Add(new HybridEdgeOperationalReadResponse(
                 response.RequestKey,

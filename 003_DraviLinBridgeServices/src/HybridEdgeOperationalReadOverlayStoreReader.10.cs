@@ -6,8 +6,6 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Transport;
-using DraviLin.Edge.Contracts.Local;
-using DraviLin.Bridge.Contracts;
 using DraviLin.PosKernel;
 using DraviLin.PosKernel.EdgeAdapter;
 using System.Text.Json;
@@ -162,15 +160,15 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
             var candidate = new VerifiedCurrentProtectedFloorBase(
                 new HybridEdgeCurrentOrderStateV1(
                     snapshot,
-                    PaymentMethod: null,
-                    MethodFound: false,
-                    IsDelivery: string.Equals(snapshot.OrderType, "Delivery", StringComparison.Ordinal)
+                    RevenueCenterStableSyncId: null,
+                    HasCustomerOrOpenAccountLedgerHistory: false,
+                    IsCourierCollection: string.Equals(snapshot.OrderType, "Delivery", StringComparison.Ordinal)
                         && snapshot.AmountDue > decimal.Zero,
-                    HasRefundHistory: snapshot.HasRefundHistory,
-                    HasCardPreAuthorization: false,
-                    HasCustomerAccountPreAuthorization: false,
-                    PaymentStatus: null,
-                    HasActiveCustomerAccountCharge: false,
+                    HasUnsupportedPaymentHistory: snapshot.HasRefundHistory,
+                    IsLocallyCreated: false,
+                    HasActiveLocalOverlay: false,
+                    CanonicalNotes: null,
+                    HasCanonicalNotes: false,
                     cachedSnapshot.CustomerFinancialBase,
                     cachedSnapshot.ItemReturnsBase),
                 source.LocalSequence,

@@ -33,13 +33,13 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader
 
             return selected is null
                 ? null
-                : BindCurrentOperationalPredecessor(selected, predecessor: null);
+                : BindCurrentOperationalPredecessor(selected, currentPaymentPredecessor: null);
         }
 
         if (selected is null)
         {
             RequireCurrentOrderCustomerFinancialBaseCoherence(candidate);
-            return BindCurrentOperationalPredecessor(candidate, predecessor: null);
+            return BindCurrentOperationalPredecessor(candidate, currentPaymentPredecessor: null);
         }
 
         RequireCurrentOrderCustomerFinancialBaseCoherence(selected);
@@ -49,12 +49,12 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader
         // are dropped and the predecessor is cleared.
         if (candidate.Order.Version > selected.Order.Version)
         {
-            return BindCurrentOperationalPredecessor(candidate, predecessor: null);
+            return BindCurrentOperationalPredecessor(candidate, currentPaymentPredecessor: null);
         }
 
         if (candidate.Order.Version < selected.Order.Version)
         {
-            return BindCurrentOperationalPredecessor(selected, predecessor: null);
+            return BindCurrentOperationalPredecessor(selected, currentPaymentPredecessor: null);
         }
 
         // When two fragments share a version they must describe the same order state. Any
@@ -304,7 +304,7 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader
             businessId,
             nodeId,
             orderStableSyncId,
-            expectedOperationType: "order.table-move-requested",
+            expectedCommandType: "order.table-move-requested",
             expectedPayloadKind: "pos-order-table-move-order-v2",
             out HybridEdgeCommandDispatchBundlePinV2 bootstrapPin,
             out HybridEdgeCommandDispatchBundlePinV2 floorPin);
@@ -506,7 +506,7 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader
             businessId,
             nodeId,
             overlay.SourceOrderStableSyncId,
-            expectedOperationType: "order.table-merge-requested",
+            expectedCommandType: "order.table-merge-requested",
             expectedPayloadKind: "pos-order-table-merge-order-v2",
             out HybridEdgeCommandDispatchBundlePinV2 bootstrapPin,
             out HybridEdgeCommandDispatchBundlePinV2 floorPin);

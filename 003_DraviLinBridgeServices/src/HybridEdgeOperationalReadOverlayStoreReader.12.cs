@@ -1,4 +1,4 @@
-using System;using System.Collections.Generic;using System.Data;using System.Globalization;using System.IO;using System.Linq;using System.Runtime.CompilerServices;using System.Security.Cryptography;using System.Text;using System.Threading;using System.Threading.Tasks;using DraviLin.Edge.Contracts;using DraviLin.Edge.Contracts.Bundles;using DraviLin.Edge.Contracts.Manifest;using DraviLin.Edge.Contracts.Payloads;using DraviLin.Edge.Contracts.Transport;using DraviLin.PosKernel;using Microsoft.Data.Sqlite;
+using System;using System.Collections.Generic;using System.Data;using System.Globalization;using System.IO;using System.Linq;using System.Runtime.CompilerServices;using System.Security.Cryptography;using System.Text;using System.Threading;using System.Threading.Tasks;using DraviLin.Edge.Contracts;using DraviLin.Edge.Contracts.Bundles;using DraviLin.Edge.Contracts.Transport;using DraviLin.PosKernel;using Microsoft.Data.Sqlite;
 namespace DraviLin.Bridge.Services;
 internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader:
 IHybridEdgeOperationalReadOverlayReader {

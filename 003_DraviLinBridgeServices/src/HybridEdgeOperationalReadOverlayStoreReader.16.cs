@@ -94,7 +94,7 @@ WHERE operation_id = $operation AND business_id = $business
                     // display name on the financial base.
                     var localContact = contacts.FirstOrDefault(value =>
                         value.Contact.CustomerStableSyncId == customerId)?.Contact ??
-                        (customerId is null ? null : await ReadCreatedOrderCustomerContactAsync(
+                        (customerId is null ? null : await ReadCustomerContactAsync(
                             connection, transaction, command, customerId, signedContacts, cancellationToken)
                             .ConfigureAwait(false));
                     customerName = localContact?.Name ?? exactBase.CustomerFinancialBase.CustomerDisplayName;
@@ -125,7 +125,7 @@ WHERE operation_id = $operation AND business_id = $business
                             boundContact = bound.CustomerContact;
                             var localContact = contacts.FirstOrDefault(value => value.Contact.CustomerStableSyncId ==
                                 bound.CustomerStableSyncId)?.Contact ??
-                                await ReadCreatedOrderCustomerContactAsync(
+                                await ReadCustomerContactAsync(
                                     connection, transaction, command, bound.CustomerStableSyncId,
                                     signedContacts, cancellationToken).ConfigureAwait(false);
                             // The name keeps the create-time value when no local contact is found.
@@ -230,7 +230,7 @@ WHERE operation_id = $operation AND business_id = $business
         {
             var chain = await _store.ReadExactCurrentItemMutationLocalOrderPrefixInTransactionAsync(
                 connection, transaction, businessId, nodeId, orderStableSyncId, targetVersion,
-                floorCutoffAdoptionSequenceExclusive: null, cancellationToken).ConfigureAwait(false)
+                verifiedSignedOrderVersion: null, cancellationToken).ConfigureAwait(false)
                 ?? [];
             // Commit happens before the in-memory filtering, since nothing more is read. Any
             // failure rolls back with a non-cancellable token so cleanup still runs after
@@ -266,7 +266,7 @@ WHERE operation_id = $operation AND business_id = $business
         RequireVerifiedCurrentOrderCustomerFloorPins(command, binding, businessId,
             nodeId, orderStableSyncId, out _, out _, out _);
         // A fresh cache is used here, so nothing is shared with other calls.
-        return await ReadCreatedOrderCustomerContactAsync(connection, transaction, command,
+        return await ReadCustomerContactAsync(connection, transaction, command,
             customerId, new Dictionary<string, PosCustomerContactPayloadV1>(StringComparer.Ordinal),
             cancellationToken).ConfigureAwait(false);
     }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using DraviLin.Bridge.Diagnostics;
 using DraviLin.Edge.Contracts.Transport;
 using Microsoft.Data.Sqlite;
 

@@ -2,8 +2,6 @@ using System.Collections.Immutable;
 using System.Security.Cryptography;
 using DraviLin.Edge.Contracts.Commands;
 using DraviLin.Edge.Contracts.Transport;
-using DraviLin.Bridge.Services.Identity;
-using DraviLin.PosKernel.EdgeAdapter.State;
 
 namespace DraviLin.Bridge.Services;
 
@@ -97,4 +95,21 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
         ImmutableArray<HybridEdgeRetainedWorkflowEvidenceV1> WorkflowEvidence = default,
         HybridEdgeLocalOperationalCanonicalTerminalMetadataV1? CanonicalTerminalMetadata = null,
         DateTimeOffset? CanonicalHeadCapturedAtUtc = null);
+
+    /// <summary>
+    /// The verified order state an acknowledged terminal delivery left behind, with the canonical
+    /// order id the cloud answered and the floor scope of the delivery command.
+    /// </summary>
+    private sealed record VerifiedTerminalDeliveryFloorBase(
+        HybridEdgeCurrentOrderStateV1 State,
+        int CanonicalOrderId,
+        CurrentFloorScope Scope);
+
+    /// <summary>One step of an order's receipt timeline, from its chain or payment history.</summary>
+    private sealed record CurrentReceiptTransition(
+        string OperationId,
+        long LocalSequence,
+        long PreviousVersion,
+        long ResultingVersion,
+        string ResultSha256);
 }

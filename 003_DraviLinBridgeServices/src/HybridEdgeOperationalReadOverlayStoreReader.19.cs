@@ -205,6 +205,6 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
 
         // SingleOrDefault throws if the payload lists the same customer id twice.
         return payload?.Contacts.SingleOrDefault(
-            contact => contact.Id == customerId);
+            contact => contact.CustomerStableSyncId == customerId);
     }
 }

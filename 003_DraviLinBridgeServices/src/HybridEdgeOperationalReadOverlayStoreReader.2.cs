@@ -5,13 +5,11 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Transport;
-using DraviLin.Bridge.Services.Pairing;
 using DraviLin.PosKernel;
 using DraviLin.PosKernel.EdgeAdapter;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Hosting;
 using Serilog;
-using static DraviLin.Bridge.Services.LocalNodeEdgeDatabase;
 
 namespace DraviLin.Bridge.Services;
 

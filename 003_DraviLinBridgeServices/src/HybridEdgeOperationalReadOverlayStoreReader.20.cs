@@ -67,7 +67,7 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
                 createdEntry,
                 cancellationToken).ConfigureAwait(false);
             CurrentFloorScope floor = CreateCurrentFloorScope(retainedCommand, businessId, nodeId, orderStableSyncId);
-            canonicalHead = await ReadVerifiedCanonicalOrderHeadBaseAsync(
+            canonicalHead = await ReadCurrentVerifiedCanonicalOrderHeadAsync(
                 connection,
                 transaction,
                 businessId,
@@ -161,12 +161,12 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
                 ? Array.Empty<HybridEdgeLocalCustomerContactV1>()
                 : await _customerContacts.ReadAsync(businessId, cancellationToken).ConfigureAwait(false);
             PosCustomerContactV1? localContact = localContacts.FirstOrDefault(row =>
-                    string.Equals(row.CustomerStableSyncId, customerId, StringComparison.Ordinal))
+                    string.Equals(row.Contact.CustomerStableSyncId, customerId, StringComparison.Ordinal))
                 ?.Contact;
             PosCustomerContactV1? boundContact = localContact;
             if (boundContact is null && retainedCommand is not null)
             {
-                boundContact = await ReadCreatedOrderCustomerContactAsync(
+                boundContact = await ReadCustomerContactAsync(
                     connection,
                     transaction,
                     retainedCommand,

@@ -37,15 +37,11 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
         await using var tx = connection.BeginTransaction(deferred: true);
 
         var key = new LocalCurrentOrderKey(businessId, nodeId, orderStableSyncId);
-        // The test hooks are passed as null, so this coordinator is used only for reads, without
-        // injected callbacks.
+        // This coordinator is used only for reads.
         var coordinator = new LocalCurrentOrderStore(
             database,
             _store,
-            _discounts,
-            beforeObligationUpdateForTesting: null,
-            afterObligationUpdateForTesting: null,
-            afterJournalCommitForTesting: null);
+            _discounts);
         var current = await coordinator.ReadAsync(
             connection,
             tx,
@@ -208,7 +204,7 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
         // operation, the count stays at zero and the read returns nothing.
         if (paymentRowCount == 0 ||
             current.RefundLedger.Any(row =>
-                !operations.TryGetValue(row.OperationId, out var transition) ||
+                !operations.TryGetValue(row.SourceOperationId, out var transition) ||
                 transition.ResultSha256 != row.ResultSha256) ||
             !HybridEdgeOperationalReadOverlayStoreReader.HasCompleteCurrentReceiptTimeline(
                 currentReceiptTransitions,

@@ -6,7 +6,7 @@ namespace DraviLin.Bridge.Services;
 internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHybridEdgeOperationalReadOverlayReader
 {
     public async ValueTask<HybridEdgeExactTerminalOrderOverlayReadV1?> TryReadExactTerminalAsync(
-        string businessId,
+        int businessId,
         string nodeId,
         string orderStableSyncId,
         CancellationToken cancellationToken)
@@ -51,7 +51,7 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
                 if (cloudHead == null && materializedScope != null
                     && entryIds.TryGetValue(orderStableSyncId, out var scopedOrderId))
                 {
-                    var source = await ReadVerifiedCanonicalOrderHeadBaseAsync(connection, tx, businessId, nodeId,
+                    var source = await ReadCurrentVerifiedCanonicalOrderHeadAsync(connection, tx, businessId, nodeId,
                         orderStableSyncId, scopedOrderId, materializedScope, cancellationToken).ConfigureAwait(false);
                     cloudHead = source;
                 }
@@ -85,7 +85,7 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
                         || cloudOrderId != source.CanonicalOrderId)
                         throw InvalidTerminalOverlay();
                 }
-                PosOrderStateArtifactStored? signedBase = cloudHead?.State;
+                HybridEdgeCurrentOrderStateV1? signedBase = cloudHead?.State;
                 if (tombstone != null)
                 {
                     var source = tombstone;
@@ -125,7 +125,7 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
                     {
                         var payload = await ReadCachedDiscountLedgerAsync(businessId, nodeId,
                             materializedScope, cancellationToken).ConfigureAwait(false);
-                        var exact = payload?.Orders.Where(order => order.StableSyncId == orderStableSyncId).Take(2).ToArray();
+                        var exact = payload?.Orders.Where(order => order.OrderStableSyncId == orderStableSyncId).Take(2).ToArray();
                         // The cached ledger entry is accepted only when exactly one order matches,
                         // its version is at least the signed base version and at most the highest
                         // version seen in the base, the chain or the discounts. Ledgers with more

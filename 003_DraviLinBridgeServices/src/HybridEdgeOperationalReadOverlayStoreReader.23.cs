@@ -133,6 +133,15 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
                         settledExclusion,
                         retiredStockExclusion)
                     .ConfigureAwait(false);
+            // A quarantined terminal order is left out of this one request only.
+            if (quarantinedProjectionId is not null)
+            {
+                entries = entries
+                    .Where(entry => !(entry.AggregateType == "order"
+                        && string.Equals(entry.AggregateId, quarantinedProjectionId,
+                            StringComparison.Ordinal)))
+                    .ToArray();
+            }
             // Payment operations are completed against canonical payment versions only when both
             // the versions and their capture time are known; having just one of them leaves
             // entries unchanged.
@@ -264,7 +273,7 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
                 ReplayedCanonicalTableOperationIds = (replayedCanonicalTableOperationIds ?? [])
                     .ToImmutableHashSet(StringComparer.Ordinal),
                 RetiredStockRowsDroppedOperationIds = (retiredStockExclusion?.ExcludedOperationIds
-                        ?? Array.Empty<string>())
+                        ?? (IEnumerable<string>)Array.Empty<string>())
                     .ToImmutableHashSet(StringComparer.Ordinal),
             };
         }

@@ -166,14 +166,14 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
                     var state = new HybridEdgeCurrentOrderStateV1(
                         snapshot,
                         null,
-                        FulfilledByPosFloor: false,
-                        PaymentAllowed: string.Equals(snapshot.OrderType, "Delivery", StringComparison.Ordinal) &&
+                        HasCustomerOrOpenAccountLedgerHistory: false,
+                        IsCourierCollection: string.Equals(snapshot.OrderType, "Delivery", StringComparison.Ordinal) &&
                             snapshot.AmountDue > 0m,
-                        HasRefundHistory: snapshot.HasRefundHistory,
+                        HasUnsupportedPaymentHistory: snapshot.HasRefundHistory,
                         false,
                         false,
-                        Notes: head.Order.Notes,
-                        NotesPresent: true,
+                        CanonicalNotes: head.Order.Notes,
+                        HasCanonicalNotes: true,
                         CustomerFinancialBase: customerFinancialBase,
                         ItemReturns: HybridEdgeCurrentOrderItemReturnsV1
                             .TryCreateVerifiedFloor(snapshot, head.Order),

@@ -279,33 +279,6 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
         return comparison < 0 ? second : first;
     }
 
-    private async Task<ImmutableDictionary<string, HybridEdgeLocalDiscountHistorySourceV1>> ReadCachedDiscountHistorySourcesAsync(
-        int businessId,
-        string nodeId,
-        IReadOnlyList<CurrentLocalOrderCandidate> candidates,
-        CancellationToken cancellationToken)
-    {
-        ArgumentNullException.ThrowIfNull(candidates);
-        if (businessId <= 0) throw new InvalidDataException("Local discount read identity is invalid.");
-        var sources = new Dictionary<string, HybridEdgeLocalDiscountHistorySourceV1>(StringComparer.Ordinal);
-        // Only candidates with a cloud order are read; a null source is simply omitted from the
-        // result.
-        foreach (var candidate in candidates.Where(static value => value.HasCloudOrder))
-        {
-            cancellationToken.ThrowIfCancellationRequested();
-            var source = await ReadCurrentDiscountHistorySourceAsync(
-                businessId,
-                nodeId,
-                candidate.OrderStableSyncId,
-                LocalOnlyAuthorityContext.Unset,
-                cancellationToken).ConfigureAwait(false);
-            // Add throws if two candidates share a stable sync id.
-            if (source is not null) sources.Add(candidate.OrderStableSyncId, source);
-        }
-
-        return sources.ToImmutableDictionary(StringComparer.Ordinal);
-    }
-
     /// <summary>
     /// The higher order version wins; on equal versions the signed order wins only when its capture
     /// time is strictly later than the slice's, otherwise the slice wins, including when the signed

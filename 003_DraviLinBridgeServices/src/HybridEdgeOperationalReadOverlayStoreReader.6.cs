@@ -1,4 +1,3 @@
-using DraviLin.Edge.Contracts.Aggregates;
 using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Transport;
 using Microsoft.Data.Sqlite;
@@ -10,8 +9,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using static DraviLin.Bridge.Services.HybridEdgeCurrentCustomerBaseAuthority;
-using HybridEdgeMoveCanonicalLineDescriptor = DraviLin.Bridge.Services.HybridEdgeCanonicalOrderEvidenceComparerV2.HybridEdgeMoveCanonicalLineDescriptor;
 
 namespace DraviLin.Bridge.Services;
 
@@ -137,13 +134,13 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
                     binding => binding.Key,
                     binding => binding.Value,
                     StringComparer.Ordinal),
-            CustomerContacts: null,
-            CustomerOperationalProvenance: null,
-            CurrentOrderCustomerDependencies: null,
-            ActiveTableInventory: null,
-            FloorOutOfScopeFinancialEvidence: null,
-            ClosedOrderSubmissionCustomerBases: null,
-            LiveCashProjections: null);
+            localCustomerContacts: null,
+            localCustomerCreateProvenances: null,
+            localCustomerCreateDependencies: null,
+            inventoryLifecycleEvidence: null,
+            floorOutOfScopeFinancialEvidence: null,
+            localOrderCustomerBases: null,
+            localCashProjections: null);
 
     private async Task<HybridEdgeExactProtectedLocalOrderCustomerBaseV1?> ReadExactProtectedLocalOrderCustomerBaseAsync(
         SqliteConnection connection,
@@ -186,7 +183,7 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
         if (financial?.CustomerStableSyncId is string customerId &&
             financial.CustomerDisplayName is null)
         {
-            PosCustomerContactV1? contact = await ReadCreatedOrderCustomerContactAsync(
+            PosCustomerContactV1? contact = await ReadCustomerContactAsync(
                 connection,
                 transaction,
                 command,
@@ -370,7 +367,7 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
                 primaryOrderStableSyncId);
             // The head is still looked up under the requested order id. Only the scope comes from
             // the primary command.
-            VerifiedCanonicalOrderHeadBase? read = await ReadVerifiedCanonicalOrderHeadBaseAsync(
+            VerifiedCanonicalOrderHeadBase? read = await ReadCurrentVerifiedCanonicalOrderHeadAsync(
                 connection,
                 transaction,
                 businessId,

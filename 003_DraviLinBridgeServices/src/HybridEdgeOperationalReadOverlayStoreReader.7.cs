@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
-using DraviLin.Edge.Contracts.Observability;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.Edge.Contracts.Transitions;
 using DraviLin.PosKernel;
@@ -376,7 +375,7 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
             return false;
         }
 
-        HybridEdgeAggregateOverlayStoreV2.ProtectedDeliveryEvidenceV2 sourceEvidence =
+        HybridEdgeExactTerminalAckedProtectedCommandV1 sourceEvidence =
             await _store.ReadExactCurrentTerminalAckedProtectedCommandInTransactionAsync(
                     connection,
                     transaction,

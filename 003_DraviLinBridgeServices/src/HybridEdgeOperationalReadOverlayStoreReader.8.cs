@@ -1,11 +1,6 @@
-using DraviLin.Bridge.Services.Http;
-using DraviLin.Bridge.Services.PosSql;
 using DraviLin.Edge.Contracts.Bundles;
-using DraviLin.Edge.Contracts.Local;
-using DraviLin.Edge.Contracts.LocalCore;
 using DraviLin.PosKernel;
 using DraviLin.PosKernel.EdgeAdapter;
-using DraviLin.PosKernel.OperationalState;
 using Microsoft.Data.Sqlite;
 using System.Collections.Immutable;
 using System.Data;
@@ -237,7 +232,7 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
                 readableDiscountEntries,
                 exactDiscountEntries,
                 currentFloorBase,
-                CustomerBase: null,
+                LocalCustomerFinancialBase: null,
                 floorScope,
                 canonicalOrderId,
                 retainedLocalProvenance,
@@ -290,9 +285,10 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
                 new LocalNodeEdgeBundleCacheKey(
                     "pos-floor-v3",
                     businessId,
-                    UserScopeSha256: scope.UserScopeSha256,
-                    RoleVersion: scope.RoleVersion,
-                    DeviceId: scope.DeviceId),
+                    branchId: null,
+                    userScopeSha256: scope.UserScopeSha256,
+                    roleVersion: scope.RoleVersion,
+                    deviceId: scope.DeviceId),
                 cancellationToken).ConfigureAwait(false);
             timing.Mark("load");
             // The cached key is checked field by field against the requested scope, and it must
@@ -320,8 +316,11 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
                 new HybridEdgeBundleVerificationContext(
                     "pos-floor-v3",
                     businessId,
+                    BranchId: null,
                     UserScopeSha256: scope.UserScopeSha256,
-                    RoleVersion: scope.RoleVersion));
+                    RoleVersion: scope.RoleVersion,
+                    MaximumFreshLifetime: TimeSpan.FromSeconds(60),
+                    MaximumStaleLifetime: TimeSpan.FromHours(24)));
             timing.Mark("verify");
             // The verified manifest must agree with the cached artifact's snapshot version and
             // payload hash, which ties the signed envelope to this cache entry.
@@ -449,24 +448,24 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
 
                 return new HybridEdgeCurrentOrderStateV1(
                     snapshot,
-                    WorkflowState: null,
-                    RequiresTableTracking: false,
-                    RequiresCourierAssignment: string.Equals(
+                    RevenueCenterStableSyncId: null,
+                    HasCustomerOrOpenAccountLedgerHistory: false,
+                    IsCourierCollection: string.Equals(
                             snapshot.OrderType,
                             "Delivery",
                             StringComparison.Ordinal)
                         && snapshot.AmountDue > 0m,
-                    HasRefundHistory: snapshot.HasRefundHistory,
-                    HasPendingCancellationRequest: false,
-                    HasCompletedCancellation: false,
-                    AcknowledgedAt: order.Notes,
-                    IsAcknowledged: true,
-                    CustomerFinancialState: customerFinancialBase,
+                    HasUnsupportedPaymentHistory: snapshot.HasRefundHistory,
+                    IsLocallyCreated: false,
+                    HasActiveLocalOverlay: false,
+                    CanonicalNotes: order.Notes,
+                    HasCanonicalNotes: true,
+                    CustomerFinancialBase: customerFinancialBase,
                     ItemReturns: HybridEdgeCurrentOrderItemReturnsV1.TryCreateVerifiedFloor(
                         snapshot,
                         order),
-                    HasPayment: false,
-                    HasGiftDefinition: false,
+                    HasQualifiedItemReturnCollection: false,
+                    HasItemReturnCollectionDisqualifier: false,
                     OperationalPredecessor: predecessor);
             }
             finally
@@ -543,9 +542,10 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
                 new LocalNodeEdgeBundleCacheKey(
                     "pos-payment-open-orders-v1",
                     businessId,
-                    UserScopeSha256: userScopeSha256!,
-                    RoleVersion: roleVersion,
-                    DeviceId: deviceId),
+                    branchId: null,
+                    userScopeSha256: userScopeSha256!,
+                    roleVersion: roleVersion,
+                    deviceId: deviceId),
                 cancellationToken).ConfigureAwait(false);
             timing.Mark("load");
             if (artifact?.ContractVersion != 1
@@ -570,8 +570,11 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
                 new HybridEdgeBundleVerificationContext(
                     "pos-payment-open-orders-v1",
                     businessId,
+                    BranchId: null,
                     UserScopeSha256: userScopeSha256!,
-                    RoleVersion: roleVersion));
+                    RoleVersion: roleVersion,
+                    MaximumFreshLifetime: TimeSpan.FromSeconds(60),
+                    MaximumStaleLifetime: TimeSpan.FromHours(24)));
             timing.Mark("verify");
             if (!verification.IsValid
                 || verification.Envelope is not { } envelope

@@ -114,29 +114,29 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
                     var customerFinancial = TryCreateVerifiedCurrentOrderCustomerFinancialBase(
                         snapshot, order, floor.CustomerContacts);
                     var baseState = new HybridEdgeCurrentOrderStateV1(
-                        OverlaySnapshot: snapshot,
-                        DeliveryDispatchFactOverlay: null,
-                        KitchenPrintDispatchOverlay: false,
-                        CustomerPrintDispatchOverlay: string.Equals(
+                        Order: snapshot,
+                        RevenueCenterStableSyncId: null,
+                        HasCustomerOrOpenAccountLedgerHistory: false,
+                        IsCourierCollection: string.Equals(
                             snapshot.OrderType, "Delivery", StringComparison.Ordinal)
                             && snapshot.AmountDue > 0m,
-                        KnownRefundHistoryOverlay: snapshot.HasRefundHistory,
-                        ReceiptTrackingOverlay: false,
-                        PaymentRecoveryOverlay: false,
-                        CustomerNote: order.Notes,
-                        CustomerNoteAuthoritative: true,
+                        HasUnsupportedPaymentHistory: snapshot.HasRefundHistory,
+                        IsLocallyCreated: false,
+                        HasActiveLocalOverlay: false,
+                        CanonicalNotes: order.Notes,
+                        HasCanonicalNotes: true,
                         CustomerFinancialBase: customerFinancial,
                         ItemReturns: HybridEdgeCurrentOrderItemReturnsV1.TryCreateVerifiedFloor(
                             snapshot, order),
-                        OldPosFinalizePending: false,
-                        OldPosFinalizeLocallyAcknowledged: false,
-                        LocalOperationalPredecessor: null,
-                        DeliverySnapshotVersion: null,
-                        DeliverySnapshot: null,
-                        DeliverySnapshotSha256: order.DeliverySnapshotSha256,
-                        ExpectedLocalOrderVersion: order.Version,
-                        LocalOrderItems: default(ImmutableArray<PosOpenOrderItemSnapshot>),
-                        DeliveryFacts: string.Equals(snapshot.OrderType, "Delivery", StringComparison.Ordinal)
+                        HasQualifiedItemReturnCollection: false,
+                        HasItemReturnCollectionDisqualifier: false,
+                        OperationalPredecessor: null,
+                        OperationalPredecessorAmbiguityVersion: null,
+                        DeliveryState: null,
+                        CanonicalDeliverySnapshotSha256: order.DeliverySnapshotSha256,
+                        CanonicalDeliverySnapshotVersion: order.Version,
+                        CancellationTombstones: default(ImmutableArray<PosOpenOrderItemSnapshot>),
+                        CanonicalDeliveryCourier: string.Equals(snapshot.OrderType, "Delivery", StringComparison.Ordinal)
                             ? HybridEdgeDeliveryCourierFactV1.FromFloor(floor, order) : null,
                         CloudDeliveryFacts: null);
                     // A duplicate sync id among the open orders makes the payload ambiguous, so

@@ -645,4 +645,378 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
               StringComparison.Ordinal) &&
           string.Equals(entry.PayloadKind, "pos-order-refund-v1",
               StringComparison.Ordinal)));
+
+    private readonly record struct UnreadableOrderKey(string NodeId, string ProjectionId);
+
+    private sealed record RememberedUnreadableOrder(
+        int Attempts,
+        DateTimeOffset LastSeenAtUtc,
+        bool CancelledByCaller);
+
+    // Exception.Data markers the verifying readers set; the retry loop reads them, never the
+    // message text.
+    internal const string UnreadableCloudTerminalProjectionKey =
+        "DraviLin.HybridEdge.UnreadableCloudTerminalProjection";
+    internal const string OrderProjectionResolutionFaultKey =
+        "DraviLin.HybridEdge.OrderProjectionResolutionFault";
+    internal const string TerminalNubOrderProjectionIdKey =
+        "DraviLin.HybridEdge.TerminalNubOrderProjectionId";
+
+    private static bool IsTransientUnreadableCloudTerminalProjection(InvalidDataException exception) =>
+        exception.Data[UnreadableCloudTerminalProjectionKey] is true;
+
+    private static bool IsCurrentOrderProjectionResolutionFault(InvalidDataException exception) =>
+        exception.Data[OrderProjectionResolutionFaultKey] is true;
+
+    /// <summary>
+    /// The order a terminal projection fault names, when it names exactly one canonical id.
+    /// </summary>
+    private static bool TryReadTerminalNubOrderProjectionId(
+        InvalidDataException exception,
+        out string orderProjectionId)
+    {
+        orderProjectionId = exception.Data[TerminalNubOrderProjectionIdKey] as string ?? string.Empty;
+        return Guid.TryParseExact(orderProjectionId, "D", out var parsed) &&
+            parsed != Guid.Empty &&
+            string.Equals(parsed.ToString("D"), orderProjectionId, StringComparison.Ordinal);
+    }
+
+    /// <summary>
+    /// Only a read that targets one exact order may quarantine that order; a broad page read
+    /// must fail instead of silently leaving an order out.
+    /// </summary>
+    private static bool IsMarkedOrderReadContract(
+        string? orderProjectionId,
+        IReadOnlyList<HybridEdgeOfflineReadBaseVersionV1>? paymentReadBaseVersions,
+        bool includeLocalOrderCustomerBases,
+        HybridEdgeFloorSignedOrderScopeV1? floorSignedOrderScope)
+    {
+        if (orderProjectionId is null || !Guid.TryParseExact(orderProjectionId, "D", out _))
+            return false;
+        // A payment read is order-targeted only when every signed base it carries is that order.
+        if (paymentReadBaseVersions is not null &&
+            paymentReadBaseVersions.Any(value =>
+                value.AggregateType == "order" &&
+                !string.Equals(value.AggregateId, orderProjectionId, StringComparison.Ordinal)))
+        {
+            return false;
+        }
+        return !includeLocalOrderCustomerBases || floorSignedOrderScope is not null;
+    }
+
+    /// <summary>
+    /// Remembers (bounded) that one order's cloud projection needed a fresh snapshot, and traces
+    /// each distinct attempt once.
+    /// </summary>
+    private void ReportRecoveredUnreadableProjection(
+        string nodeId,
+        string? orderProjectionId,
+        int attempt,
+        bool cancelledByCaller)
+    {
+        var key = new UnreadableOrderKey(nodeId, orderProjectionId ?? string.Empty);
+        if (_unreadableOrders.Count >= MaximumRememberedUnreadableOrders &&
+            !_unreadableOrders.ContainsKey(key))
+        {
+            _unreadableOrders.Clear();
+        }
+        var remembered = _unreadableOrders.AddOrUpdate(
+            key,
+            _ => new RememberedUnreadableOrder(1, DateTimeOffset.UtcNow, cancelledByCaller),
+            (_, previous) => previous with
+            {
+                Attempts = previous.Attempts + 1,
+                LastSeenAtUtc = DateTimeOffset.UtcNow,
+                CancelledByCaller = cancelledByCaller,
+            });
+        if (_loggedUnreadableOrders.Count >= MaximumLoggedUnreadableOrders)
+            _loggedUnreadableOrders.Clear();
+        var fingerprint = attempt.ToString(System.Globalization.CultureInfo.InvariantCulture) +
+            (cancelledByCaller ? ":cancelled" : string.Empty);
+        if (_loggedUnreadableOrders.TryAdd((key, fingerprint), 0))
+        {
+            System.Diagnostics.Trace.TraceWarning(
+                "Local order read re-cut its snapshot after an unreadable cloud terminal projection " +
+                "(attempt {0}, remembered {1}).",
+                attempt,
+                remembered.Attempts);
+        }
+    }
+
+    /// <summary>
+    /// Reads the current local overlay of printable orders (or of one exact order) in one
+    /// snapshot: each order's exact terminal chain, its discount events, its verified canonical
+    /// id and signed base where one exists, and the evidence the composer needs.
+    /// </summary>
+    private async Task<HybridEdgeCurrentLocalOrderOverlayReadV1> ReadCurrentLocalOrderOverlaySetCoreAsync(
+        int businessId,
+        string nodeId,
+        string? requiredOrderStableSyncId,
+        HybridEdgeOperationalReadPrincipalCacheScopeV1? verifiedPrincipalCacheScope,
+        CancellationToken cancellationToken,
+        IReadOnlySet<int>? retainedCanonicalOrderIds,
+        bool includeRetainedOrderCreateCandidates = false,
+        DateTimeOffset? retainedOrderCreateMinimumHeadCapturedAtUtc = null,
+        IReadOnlyDictionary<int, long>? retainedOrderCreateSourceCanonicalOrderMinimumVersions = null,
+        Func<IReadOnlyList<string>, Task<IReadOnlySet<string>>>? resolveCurrentOrderIds = null,
+        bool retainPayloadCustody = false)
+    {
+        if (_database is null || _discounts is null || businessId <= 0 ||
+            string.IsNullOrWhiteSpace(nodeId))
+        {
+            throw InvalidCurrentLocalOverlay();
+        }
+        // The payload custody flag is honoured by the entries themselves: they always carry their
+        // own verified payload copy, so nothing more is retained here.
+        _ = retainPayloadCustody;
+        using var timing = new HybridEdgeLocalOperationTiming("orders.current-local-overlay");
+        var aggregateEntries = new List<HybridEdgeAggregateOverlayEntryV2>();
+        var discountEntries = new List<HybridEdgePosOrderDiscountStoredOverlayV2>();
+        var canonicalOrderIds = new Dictionary<string, int>(StringComparer.Ordinal);
+        var signedBases = new Dictionary<string, HybridEdgeCurrentOrderStateV1>(StringComparer.Ordinal);
+        var retainedProvenances = new Dictionary<string, HybridEdgeRetainedLocalOrderProvenanceV1>(StringComparer.Ordinal);
+        var reversalEvidence = new Dictionary<string, HybridEdgePaymentReversalItemAllocationEvidenceV1>(StringComparer.Ordinal);
+        var receiptInclusions = new Dictionary<string, ImmutableArray<HybridEdgeLocalOperationalOrderReceiptInclusion>>(StringComparer.Ordinal);
+        var cloudOriginIds = new HashSet<string>(StringComparer.Ordinal);
+        var customerBases = new Dictionary<string, HybridEdgeExactProtectedLocalOrderCustomerBaseV1>(StringComparer.Ordinal);
+        var prefixEntries = new Dictionary<string, ImmutableArray<HybridEdgeAggregateOverlayEntryV2>>(StringComparer.Ordinal);
+        var discountPrefixEntries = new Dictionary<string, ImmutableArray<HybridEdgePosOrderDiscountStoredOverlayV2>>(StringComparer.Ordinal);
+        var workflowEvidence = new Dictionary<string, ImmutableArray<HybridEdgeRetainedWorkflowEvidenceV1>>(StringComparer.Ordinal);
+        var headCapturedAt = new Dictionary<string, DateTimeOffset>(StringComparer.Ordinal);
+        var terminalMetadata = new Dictionary<string, HybridEdgeLocalOperationalCanonicalTerminalMetadataV1>(StringComparer.Ordinal);
+        var candidates = new List<CurrentLocalOrderCandidate>();
+        var contactCache = new Dictionary<string, PosCustomerContactPayloadV1>(StringComparer.Ordinal);
+        await using var connection = await _database.OpenConnectionAsync(cancellationToken)
+            .ConfigureAwait(false);
+        await using var transaction = connection.BeginTransaction(deferred: true);
+        try
+        {
+            var orderIds = new SortedSet<string>(StringComparer.Ordinal);
+            var retainedBindings = new Dictionary<string, int>(StringComparer.Ordinal);
+            if (requiredOrderStableSyncId is not null)
+            {
+                orderIds.Add(requiredOrderStableSyncId);
+            }
+            else
+            {
+                foreach (var entry in await _store.ReadActiveChainsByTypeInTransactionAsync(
+                             connection, transaction, businessId, nodeId, "order", cancellationToken)
+                         .ConfigureAwait(false))
+                {
+                    orderIds.Add(entry.AggregateId);
+                }
+                if (retainedCanonicalOrderIds is { Count: > 0 })
+                {
+                    var coverage = includeRetainedOrderCreateCandidates &&
+                        retainedOrderCreateMinimumHeadCapturedAtUtc is not null;
+                    var bound = await _store
+                        .ReadRetainedCanonicalHeadAggregateIdsForCanonicalOrderIdsInTransactionAsync(
+                            connection, transaction, businessId, nodeId, retainedCanonicalOrderIds,
+                            cancellationToken,
+                            coverage ? retainedOrderCreateMinimumHeadCapturedAtUtc : null,
+                            coverage ? retainedCanonicalOrderIds : null,
+                            coverage ? retainedOrderCreateSourceCanonicalOrderMinimumVersions : null)
+                        .ConfigureAwait(false);
+                    foreach (var binding in bound)
+                    {
+                        orderIds.Add(binding.Key);
+                        retainedBindings[binding.Key] = binding.Value;
+                    }
+                }
+                if (includeRetainedOrderCreateCandidates)
+                {
+                    foreach (var created in await _store
+                                 .ReadRetainedOrderCreateCanonicalCandidatesInTransactionAsync(
+                                     connection, transaction, businessId, nodeId, cancellationToken,
+                                     retainedOrderCreateMinimumHeadCapturedAtUtc)
+                                 .ConfigureAwait(false))
+                    {
+                        orderIds.Add(created.AggregateId);
+                    }
+                }
+                // Orders the caller already holds as current are not read again.
+                if (resolveCurrentOrderIds is not null && orderIds.Count > 0)
+                {
+                    orderIds.ExceptWith(await resolveCurrentOrderIds(orderIds.ToArray())
+                        .ConfigureAwait(false));
+                }
+            }
+            timing.Mark("order-ids");
+            foreach (var orderId in orderIds)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                var exact = await _store.ReadExactCurrentTerminalLocalOrderChainInTransactionAsync(
+                        connection, transaction, businessId, nodeId, orderId, cancellationToken)
+                    .ConfigureAwait(false);
+                if (exact is null || exact.Count == 0)
+                    continue;
+                var exactDiscounts = await _discounts
+                    .ReadExactCurrentTerminalProjectionEntriesInTransactionAsync(
+                        connection, transaction, businessId, nodeId, orderId, cancellationToken)
+                    .ConfigureAwait(false) ?? throw InvalidCurrentLocalOverlay();
+                int? canonicalOrderId = null;
+                CurrentFloorScope? scope = null;
+                HybridEdgeCurrentOrderStateV1? signedBase = null;
+                if (HasLocalOrderCreateHead(exact))
+                {
+                    var verified = await _store.ReadVerifiedOrderCreateCanonicalIdsInTransactionAsync(
+                            connection, transaction, businessId, nodeId, exact, cancellationToken)
+                        .ConfigureAwait(false);
+                    if (verified.TryGetValue(orderId, out var createdId))
+                        canonicalOrderId = createdId;
+                    scope = await ReadCurrentFloorScopeAsync(connection, transaction, businessId,
+                        nodeId, orderId, exact, cancellationToken).ConfigureAwait(false);
+                }
+                else
+                {
+                    // A cloud-created order needs a verified signed base to build on.
+                    var floor = await ReadVerifiedCurrentProtectedFloorBaseAsync(connection,
+                        transaction, businessId, nodeId, orderId, exact, exactDiscounts,
+                        cancellationToken).ConfigureAwait(false);
+                    if (floor is { } protectedFloor)
+                    {
+                        signedBase = protectedFloor.State;
+                        scope = protectedFloor.Scope;
+                    }
+                    var cloudHead = await ReadVerifiedExactCloudCanonicalOrderHeadAsync(connection,
+                        transaction, businessId, nodeId, orderId, exact,
+                        retainedBindings.TryGetValue(orderId, out var boundId) ? boundId : null,
+                        cancellationToken).ConfigureAwait(false);
+                    if (cloudHead is not null)
+                    {
+                        canonicalOrderId = cloudHead.Head.CanonicalOrderId;
+                        scope ??= cloudHead.Scope;
+                        signedBase = SelectCurrentSignedBase(signedBase, cloudHead.Head.State);
+                        headCapturedAt[orderId] = cloudHead.Head.CapturedAtUtc;
+                        terminalMetadata[orderId] = cloudHead.Head.CanonicalTerminalMetadata;
+                    }
+                    if (signedBase is null)
+                        continue;
+                    cloudOriginIds.Add(orderId);
+                }
+                canonicalOrderId ??= retainedBindings.TryGetValue(orderId, out var retainedId)
+                    ? retainedId
+                    : null;
+                var signedVersion = signedBase?.Order.Version ?? 0L;
+                var readable = exact.Where(entry => entry.ResultingAggregateVersion > signedVersion)
+                    .ToArray();
+                var readableDiscounts = exactDiscounts
+                    .Where(entry => entry.Payload.ResultingOrderVersion > signedVersion)
+                    .ToArray();
+                var retainedProvenance = signedBase is null
+                    ? null
+                    : CreateRetainedAcknowledgedPrefixProvenance(exact, exactDiscounts, signedVersion);
+                var evidence = await ReadPaymentReversalItemAllocationEvidenceAsync(connection,
+                    transaction, businessId, nodeId, orderId, exact, readable, cancellationToken)
+                    .ConfigureAwait(false);
+                var inclusions = CreateReceiptInclusions(orderId, exact, exactDiscounts);
+                var workflow = await ReadRetainedWorkflowEvidenceAsync(connection, transaction,
+                    businessId, nodeId, orderId, exact, cancellationToken).ConfigureAwait(false);
+                var customerBase = await ReadExactProtectedLocalOrderCustomerBaseAsync(connection,
+                    transaction, businessId, nodeId, orderId, exact, cancellationToken, contactCache)
+                    .ConfigureAwait(false);
+                var targetVersion = new[] { signedVersion }
+                    .Concat(readable.Select(static entry => entry.ResultingAggregateVersion))
+                    .Concat(readableDiscounts.Select(static entry => entry.Payload.ResultingOrderVersion))
+                    .Max();
+                aggregateEntries.AddRange(readable);
+                discountEntries.AddRange(readableDiscounts);
+                if (canonicalOrderId is { } resolvedId)
+                    canonicalOrderIds[orderId] = resolvedId;
+                if (signedBase is not null)
+                    signedBases[orderId] = signedBase;
+                if (retainedProvenance is not null)
+                    retainedProvenances[orderId] = retainedProvenance;
+                foreach (var pair in evidence)
+                    reversalEvidence[pair.Key] = pair.Value;
+                receiptInclusions[orderId] = inclusions;
+                if (customerBase is not null)
+                    customerBases[orderId] = customerBase;
+                prefixEntries[orderId] = exact.ToImmutableArray();
+                discountPrefixEntries[orderId] = exactDiscounts.ToImmutableArray();
+                if (!workflow.IsDefaultOrEmpty)
+                    workflowEvidence[orderId] = workflow;
+                candidates.Add(new CurrentLocalOrderCandidate(
+                    orderId,
+                    readable,
+                    readableDiscounts,
+                    exactDiscounts,
+                    signedBase!,
+                    customerBase!,
+                    scope!,
+                    canonicalOrderId,
+                    retainedProvenance!,
+                    evidence,
+                    inclusions,
+                    targetVersion,
+                    AllowsUnmappedCanonicalOrderId: !HasLocalOrderCreateHead(exact),
+                    exact.ToImmutableArray(),
+                    workflow));
+            }
+            await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+        }
+        catch
+        {
+            await transaction.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
+            throw;
+        }
+        timing.Mark("orders");
+        var discountSources = await ReadLocalDiscountSourcesAsync(businessId, nodeId, candidates,
+            cancellationToken).ConfigureAwait(false);
+        timing.Mark("discount-sources");
+        _ = verifiedPrincipalCacheScope;
+        return new HybridEdgeCurrentLocalOrderOverlayReadV1(
+            new HybridEdgeOfflineReadOverlaySetV1(aggregateEntries, discountEntries, canonicalOrderIds),
+            signedBases,
+            retainedProvenances,
+            reversalEvidence,
+            receiptInclusions,
+            cloudOriginIds,
+            discountSources,
+            customerBases,
+            prefixEntries,
+            workflowEvidence,
+            headCapturedAt,
+            terminalMetadata,
+            discountPrefixEntries);
+    }
+
+    /// <summary>The members of a canonical delivery result, in canonical (ordinal) order.</summary>
+    private static readonly string[] DeliveryCanonicalResultProperties =
+        ["orderId", "orderSyncId", "status", "version"];
+
+    /// <summary>
+    /// A signed omission root for the entry's own payment or refund proves the mixed prefix when
+    /// it sits at exactly the version the entry was built on. Null when no such root applies, so
+    /// the type-specific proofs decide.
+    /// </summary>
+    private async Task<bool?> HasExactMixedFloorFinancialProofAsync(
+        SqliteConnection connection,
+        SqliteTransaction transaction,
+        int businessId,
+        string nodeId,
+        HybridEdgeAggregateOverlayEntryV2 entry,
+        CancellationToken cancellationToken)
+    {
+        if (_cacheStore is null || _bundleVerifier is null ||
+            !CanSupplyFloorOmissionFinancialRoot(entry))
+        {
+            return null;
+        }
+        var command = await _store.ReadExactReceiptPrintProtectedCommandInTransactionAsync(
+            connection, transaction, entry, cancellationToken).ConfigureAwait(false);
+        var root = await TryReadFloorOmissionFinancialSignedRootAsync(connection, transaction,
+            businessId, nodeId, entry, command, _cacheStore, _bundleVerifier, cancellationToken)
+            .ConfigureAwait(false);
+        if (root is null)
+            return null;
+        return string.Equals(root.Order.OrderStableSyncId, entry.AggregateId, StringComparison.Ordinal)
+            && root.Order.Version == entry.PreviousAggregateVersion;
+    }
+
+    /// <summary>A local row the customer floor base already folded in.</summary>
+    private static bool IsAlreadyIncludedInCustomerFloorBase(
+        HybridEdgeAggregateOverlayEntryV2 entry,
+        HybridEdgeCurrentOrderCustomerFinancialStateV1 customer) =>
+        entry.ResultingAggregateVersion <= customer.AggregateVersion;
 }

@@ -90,8 +90,8 @@ internal sealed class HybridEdgePosAggregateTransitionSideEffectFactoryV2(
                 offlineLeaseBinding,
                 kernelEvidence,
                 PrintAuthority: null,
-                OfflineShiftAuthority: null,
-                OfflineRegisterOpenAuthority: null,
+                FullOfflineShiftPrintAuthority: null,
+                RegisterOpenAuthority: null,
                 IsExisting: true),
             cancellationToken).ConfigureAwait(false);
     }

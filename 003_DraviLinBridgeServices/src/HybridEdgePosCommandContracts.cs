@@ -119,14 +119,6 @@ namespace DraviLin.Bridge.Services
             CancellationToken cancellationToken);
     }
 
-    internal interface IHybridEdgePosOrderTableMoveFloorSourceV3
-    {
-        Task<HybridEdgePosOrderTableMoveFloorEvidenceV3> AcquireAsync(
-            HybridEdgeBundleAcquisitionRequest request,
-            PosOrderTableMoveCommand command,
-            CancellationToken cancellationToken);
-    }
-
     internal interface IHybridEdgePosPaymentCommandIntakePath
     {
         /// <summary>

@@ -57,6 +57,348 @@ internal sealed partial class HybridEdgePosCommandIntakeCoreV2 : IHybridEdgePosC
     }
 
     /// <summary>
+    /// The shared intake path: binds the request to the authenticated lease, lets the strategy
+    /// evaluate it (or takes the stored plan of an already accepted exact replay), holds a current
+    /// capability lease under a shared retention reservation, and journals the command with its
+    /// side effects and print intents. Dispatch is woken only for a newly inserted command.
+    /// </summary>
+    private async Task<HybridEdgePosCommandIntakeCoreResultV2> TryAcceptCoreAsync(
+        HybridEdgeOperationIntakeRequestV2 request,
+        LocalNodeDeviceLeaseValidationResult authenticatedLease,
+        IHybridEdgePosCommandAdmissionStrategyV2 strategy,
+        long acceptanceStartedTimestamp,
+        CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        double sessionCoordinatorWaitMs = ElapsedMilliseconds(acceptanceStartedTimestamp);
+        long preparationStarted = Stopwatch.GetTimestamp();
+        HybridEdgePosCommandDescriptorV2 descriptor = strategy.Descriptor;
+        Configuration configuration = _configurationService.GetConfiguration();
+        if (!descriptor.OfflineAdmissionEnabled ||
+            !configuration.HybridEdge.IsOfflineWriteCommandTypeAllowed(descriptor.CommandType))
+            return Rejected("offline_writes_disabled");
+        if (request.CreatedAtUtc is not { } createdAtUtc || createdAtUtc == default || createdAtUtc.Offset != TimeSpan.Zero)
+            return Rejected("body_invalid");
+        if (await TryGetStrictTrustedUtcNowAsync(cancellationToken).ConfigureAwait(false) is not { } trustedNowUtc)
+            return Rejected("runtime_unavailable");
+        HybridEdgeBundleAcquisitionRequestFactoryResult bindingResult =
+            new HybridEdgeBundleAcquisitionRequestFactory(_configurationService)
+                .Create(authenticatedLease, request.BranchId, trustedNowUtc);
+        if (!bindingResult.IsCreated || bindingResult.Binding is not { } binding)
+            return Rejected("acquisition_binding_rejected");
+        Action? capabilityWarmup = _capabilityPrefetch is null || authenticatedLease is null
+            ? null
+            : () => _capabilityPrefetch.QueueCapabilityWarmupAfterResponse(authenticatedLease, descriptor);
+
+        try
+        {
+            // An operation the journal already accepted is answered from its stored command, so a
+            // retried request never evaluates or appends a second time.
+            HybridEdgeCommandJournalV2AcceptedReplayCandidate? replay = null;
+            if (request.OperationalEnvelope is { } envelope)
+            {
+                HybridEdgeCommandJournalV2AcceptedReplayCandidate candidate = await _journalStore
+                    .TryReadAcceptedOperationalReplayCandidateAsync(envelope, cancellationToken)
+                    .ConfigureAwait(false);
+                if (candidate.Kind != HybridEdgeCommandJournalV2AcceptedReplayCandidateKind.Absent)
+                {
+                    if (candidate.Kind != HybridEdgeCommandJournalV2AcceptedReplayCandidateKind.Found ||
+                        candidate.Command is null ||
+                        !HasExactReplayRequestBinding(request, binding, descriptor, candidate.Command))
+                        return Rejected("journal_conflict");
+                    replay = candidate;
+                }
+            }
+
+            double preEvaluationPreparationMs = ElapsedMilliseconds(preparationStarted);
+            long evaluationStarted = Stopwatch.GetTimestamp();
+            HybridEdgePosCommandRuntimePlanV2 plan;
+            Action? afterResponse = null;
+            if (replay is not null)
+            {
+                plan = CreateAcceptedReplayPlan(replay);
+            }
+            else
+            {
+                HybridEdgePosCommandAdmissionEvaluationV2 evaluation = await strategy
+                    .EvaluateAsync(request, binding, cancellationToken)
+                    .ConfigureAwait(false);
+                afterResponse = evaluation.AfterResponse;
+                if (evaluation.Kind == HybridEdgePosCommandAdmissionKindV2.RequiresOnline)
+                    return new(HybridEdgePosCommandAdmissionKindV2.RequiresOnline, evaluation.Reason, null, null, null, afterResponse);
+                if (evaluation.Kind != HybridEdgePosCommandAdmissionKindV2.Accepted || evaluation.Plan is null)
+                    return Rejected(evaluation.Reason, afterResponse);
+                plan = evaluation.Plan;
+            }
+            double strategyEvaluationMs = ElapsedMilliseconds(evaluationStarted);
+
+            HybridEdgeOfflineCapabilityLeaseRetentionGateKey retentionKey;
+            try
+            {
+                retentionKey = HybridEdgeOfflineCapabilityLeaseRetentionGateKey.Create(plan.BusinessId, plan.NodeId, plan.DeviceId);
+            }
+            catch (ArgumentException)
+            {
+                return Rejected("capability_lease_unavailable", afterResponse);
+            }
+
+            long retentionStarted = Stopwatch.GetTimestamp();
+            await using IHybridEdgeOfflineCapabilityLeaseRetentionReservation reservation = await _leaseRetentionGate
+                .ReserveSharedAsync(retentionKey, cancellationToken)
+                .ConfigureAwait(false);
+            using IDisposable activation = reservation.Activate();
+            double retentionWaitMs = ElapsedMilliseconds(retentionStarted);
+
+            if (!TryCreateLeaseRequest(binding, configuration, request.OperationId, descriptor, plan,
+                    out HybridEdgeOfflineCapabilityLeaseAcquisitionRequest? leaseRequest) || leaseRequest is null)
+                return Rejected("capability_lease_unavailable", afterResponse ?? capabilityWarmup);
+
+            long leaseStarted = Stopwatch.GetTimestamp();
+            HybridEdgeOfflineCapabilityLeaseAcquisitionResultV2 lease = await TryAcquireLocalLeaseAsync(
+                    leaseRequest, descriptor, plan, cancellationToken)
+                .ConfigureAwait(false);
+            if (lease.Kind != HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.Acquired && replay is null)
+            {
+                lease = await TryAcquireRemoteLeaseAsync(leaseRequest, descriptor, plan, cancellationToken)
+                    .ConfigureAwait(false);
+            }
+            double leaseAcquisitionMs = ElapsedMilliseconds(leaseStarted);
+            if (lease.Kind != HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.Acquired)
+            {
+                return lease.Kind is HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.AuthorizationDenied
+                    or HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.Rejected
+                    ? Rejected("capability_lease_rejected", afterResponse)
+                    : Rejected("capability_lease_unavailable", afterResponse ?? capabilityWarmup);
+            }
+
+            long activationStarted = Stopwatch.GetTimestamp();
+            if (await TryGetStrictTrustedUtcNowAsync(cancellationToken).ConfigureAwait(false) is not { } acceptedAtUtc)
+                return Rejected("runtime_unavailable", afterResponse);
+            if (!HasExactLeaseBinding(lease.State, plan, descriptor, out string mismatchReason) ||
+                !HybridEdgeOfflineCapabilityLeaseStateContractV2.IsActiveAt(lease.State!, acceptedAtUtc) ||
+                (replay is not null && !HasCurrentReplayPermissions(
+                    authenticatedLease!, lease.State!.RequiredUserPermissions, descriptor.CommandType)))
+            {
+                _logger.LogInformation(
+                    "Hybrid Edge POS command lease did not bind. CommandType={CommandType}, Reason={Reason}",
+                    descriptor.CommandType,
+                    mismatchReason);
+                return Rejected("capability_lease_unavailable", afterResponse ?? capabilityWarmup);
+            }
+            HybridEdgeOfflineCapabilityLeaseStateV2 acceptedLease = lease.State!;
+            double activationValidationMs = ElapsedMilliseconds(activationStarted);
+
+            long printStarted = Stopwatch.GetTimestamp();
+            HybridEdgeCommandJournalV2AppendResult? appendResult;
+            if (replay is not null)
+            {
+                appendResult = await _journalStore
+                    .ResolveAcceptedOperationalReplayAsync(replay.Command!, request.OperationalEnvelope!, cancellationToken)
+                    .ConfigureAwait(false);
+            }
+            else
+            {
+                HybridEdgeTypedPosCommandV2 command = HybridEdgeTypedPosCommandV2.Create(
+                    descriptor,
+                    request.OperationId,
+                    request.IdempotencyKey,
+                    plan.BusinessId,
+                    null,
+                    plan.NodeId,
+                    plan.DeviceId,
+                    plan.UserId,
+                    plan.UserScopeSha256,
+                    plan.RoleVersion,
+                    acceptedLease.LeaseId.ToString("D"),
+                    acceptedLease.FencingEpoch,
+                    createdAtUtc,
+                    plan.AggregateId,
+                    plan.ExpectedAggregateVersion,
+                    plan.CanonicalPayload,
+                    plan.Pins);
+                HybridEdgeOfflineCapabilityLeaseBinding leaseBinding =
+                    HybridEdgeOfflineCapabilityLeaseBinding.FromState(acceptedLease);
+                var appendRequest = new HybridEdgeCommandJournalV2AppendRequest(
+                    command,
+                    new HybridEdgeCommandKernelEvidenceV2(plan.KernelInputSha256, plan.DeterministicResultHash),
+                    leaseBinding,
+                    request.OperationalEnvelope!,
+                    plan.TransactionalSideEffect);
+                if (AttachesPrintSideEffect(plan, descriptor.CommandType))
+                {
+                    appendRequest = await AttachPrintAsync(
+                            appendRequest, plan, binding, configuration, authenticatedLease,
+                            acceptedLease, acceptedAtUtc, cancellationToken)
+                        .ConfigureAwait(false);
+                }
+                double printDuplicateAuthorityMsInner = ElapsedMilliseconds(printStarted);
+                long appendStarted = Stopwatch.GetTimestamp();
+                appendResult = await _journalStore.AppendAsync(appendRequest, cancellationToken).ConfigureAwait(false);
+                return Complete(appendResult, plan, descriptor, afterResponse, lease.Reason,
+                    sessionCoordinatorWaitMs, preEvaluationPreparationMs, strategyEvaluationMs, retentionWaitMs,
+                    leaseAcquisitionMs, activationValidationMs, printDuplicateAuthorityMsInner,
+                    ElapsedMilliseconds(appendStarted), acceptanceStartedTimestamp);
+            }
+
+            return Complete(appendResult, plan, descriptor, afterResponse, lease.Reason,
+                sessionCoordinatorWaitMs, preEvaluationPreparationMs, strategyEvaluationMs, retentionWaitMs,
+                leaseAcquisitionMs, activationValidationMs, ElapsedMilliseconds(printStarted), 0,
+                acceptanceStartedTimestamp);
+        }
+        catch (OperationCanceledException)
+        {
+            throw;
+        }
+        catch (HybridEdgeOfflineCapabilityLeaseRetentionUnavailableException)
+        {
+            return Rejected("capability_lease_unavailable", capabilityWarmup);
+        }
+        catch (Exception exception) when (
+            exception is ArgumentException or InvalidDataException or InvalidOperationException or
+                CryptographicException or JsonException or OverflowException or IOException or
+                Microsoft.Data.Sqlite.SqliteException)
+        {
+            _logger.LogWarning(
+                "Hybrid Edge POS command admission failed before commit. CommandType={CommandType}, FailureType={FailureType}",
+                descriptor.CommandType,
+                exception.GetType().Name);
+            return Rejected("journal_unavailable");
+        }
+    }
+
+    /// <summary>
+    /// Maps the journal outcome: a new or exactly duplicated entry with a receipt and a positive
+    /// sequence is accepted; a conflict is reported as such; anything else as unavailable.
+    /// </summary>
+    private HybridEdgePosCommandIntakeCoreResultV2 Complete(
+        HybridEdgeCommandJournalV2AppendResult? appendResult,
+        HybridEdgePosCommandRuntimePlanV2 plan,
+        HybridEdgePosCommandDescriptorV2 descriptor,
+        Action? afterResponse,
+        string? leaseReason,
+        double sessionCoordinatorWaitMs,
+        double preEvaluationPreparationMs,
+        double strategyEvaluationMs,
+        double retentionWaitMs,
+        double leaseAcquisitionMs,
+        double activationValidationMs,
+        double printDuplicateAuthorityMs,
+        double journalAppendMs,
+        long acceptanceStartedTimestamp)
+    {
+        if (appendResult is not
+            {
+                Outcome: HybridEdgeCommandJournalV2AppendOutcome.Inserted or HybridEdgeCommandJournalV2AppendOutcome.ExactDuplicate,
+                ReceiptId: { Length: > 0 } receiptId,
+                LocalSequence: > 0 and var localSequence
+            })
+        {
+            return appendResult?.Outcome == HybridEdgeCommandJournalV2AppendOutcome.Conflict
+                ? Rejected("journal_conflict", afterResponse)
+                : Rejected("journal_unavailable", afterResponse);
+        }
+
+        bool inserted = appendResult.Outcome == HybridEdgeCommandJournalV2AppendOutcome.Inserted;
+        if (inserted) _dispatchWakeSignal.Signal();
+        LogAcceptedTiming(descriptor, localSequence, leaseReason, sessionCoordinatorWaitMs,
+            preEvaluationPreparationMs, strategyEvaluationMs, retentionWaitMs, leaseAcquisitionMs,
+            activationValidationMs, printDuplicateAuthorityMs, journalAppendMs,
+            appendResult.Outcome.ToString(), inserted, acceptanceStartedTimestamp);
+        return new(HybridEdgePosCommandAdmissionKindV2.Accepted, "accepted", receiptId, localSequence,
+            appendResult.DeterministicResultHash ?? plan.DeterministicResultHash, afterResponse);
+    }
+
+    /// <summary>
+    /// Binds the plan's print intents to print authority read from the cached bundles (and, for a
+    /// full-offline shift, to the shift's print authority). Required intents without authority
+    /// fail the append; optional ones commit with a "not prepared" notice instead. An exact
+    /// duplicate keeps its stored side effects.
+    /// </summary>
+    private async Task<HybridEdgeCommandJournalV2AppendRequest> AttachPrintAsync(
+        HybridEdgeCommandJournalV2AppendRequest appendRequest,
+        HybridEdgePosCommandRuntimePlanV2 plan,
+        HybridEdgeBundleAcquisitionAuthorityBinding binding,
+        Configuration configuration,
+        LocalNodeDeviceLeaseValidationResult authenticatedLease,
+        HybridEdgeOfflineCapabilityLeaseStateV2 lease,
+        DateTimeOffset trustedNowUtc,
+        CancellationToken cancellationToken)
+    {
+        HybridEdgeCommandJournalV2AppendResult probe = await _journalStore
+            .ResolveAcceptedAsync(appendRequest, cancellationToken)
+            .ConfigureAwait(false);
+        if (probe.Outcome == HybridEdgeCommandJournalV2AppendOutcome.ExactDuplicate)
+            return appendRequest;
+
+        HybridEdgeOperationBoundPrintAuthorityAcquisitionResultV1? authority = _printAuthorityAcquisition is null
+            ? null
+            : await _printAuthorityAcquisition.AcquireCachedAsync(
+                    binding.AcquisitionRequest, binding.NodeId, binding.UserId, lease.CloudBridgeDeviceId,
+                    cancellationToken)
+                .ConfigureAwait(false);
+        if (authority is not { IsAvailable: true, PrintAuthority: { } printAuthority })
+        {
+            if (!plan.PrintIntentsOptional)
+                throw new InvalidOperationException(PrintPreparationUnavailableMessage);
+            return appendRequest with
+            {
+                TransactionalSideEffect = HybridEdgePosOrderSnapshotOverlayV1.Compose(
+                    appendRequest.TransactionalSideEffect,
+                    HybridEdgePrintNotPreparedNoticeSideEffectV1.KitchenTicket)
+            };
+        }
+
+        HybridEdgeVerifiedFullOfflineShiftPrintAuthorityV1? shiftAuthority =
+            _fullOfflineShiftPrintAuthorityResolver is null || authenticatedLease is null
+                ? null
+                : await _fullOfflineShiftPrintAuthorityResolver.ResolveAsync(
+                        configuration, authenticatedLease, appendRequest.Command,
+                        appendRequest.OfflineLeaseBinding, trustedNowUtc, cancellationToken)
+                    .ConfigureAwait(false);
+        return appendRequest with
+        {
+            TransactionalSideEffect = HybridEdgePosOrderSnapshotOverlayV1.Compose(
+                appendRequest.TransactionalSideEffect,
+                new HybridEdgeOperationBoundPrintIntentSideEffectV1(
+                    plan.PrintIntents,
+                    printAuthority,
+                    shiftAuthority,
+                    _logger,
+                    plan.KitchenLineIds.IsDefaultOrEmpty ? null : plan.KitchenLineIds)),
+            PrintAuthority = printAuthority,
+            FullOfflineShiftPrintAuthority = shiftAuthority
+        };
+    }
+
+    /// <summary>
+    /// Acquires a lease from the cloud when no local one is active; like the local path,
+    /// inventory-lifecycle and low-stock leases are acquired per payload action.
+    /// </summary>
+    private Task<HybridEdgeOfflineCapabilityLeaseAcquisitionResultV2> TryAcquireRemoteLeaseAsync(
+        HybridEdgeOfflineCapabilityLeaseAcquisitionRequest request, HybridEdgePosCommandDescriptorV2 descriptor,
+        HybridEdgePosCommandRuntimePlanV2 plan, CancellationToken cancellationToken)
+    {
+        try
+        {
+            return descriptor.CommandType switch
+            {
+                "low-stock.acknowledgement" => _leaseAcquisition.AcquireLowStockAcknowledgementAsync(
+                    request, HybridEdgePosLowStockAcknowledgementPayloadV1.Parse(plan.CanonicalPayload).Action,
+                    cancellationToken),
+                "inventory.order-stock-lifecycle" => _leaseAcquisition.AcquireInventoryOrderLifecycleAsync(
+                    request, HybridEdgePosInventoryOrderLifecyclePayloadV2.Parse(plan.CanonicalPayload).Action,
+                    cancellationToken),
+                _ => _leaseAcquisition.AcquireAsync(request, descriptor, cancellationToken),
+            };
+        }
+        catch (InvalidDataException)
+        {
+            return Task.FromResult(HybridEdgeOfflineCapabilityLeaseAcquisitionResultV2.Rejected(
+                "offline_capability_lease_v2_request_invalid"));
+        }
+    }
+
+    /// <summary>
     /// Print intents attach only when the plan has some. Optional intents attach only for command
     /// types listed in ProofCommandTypes.
     /// </summary>

@@ -395,7 +395,7 @@ internal sealed class HybridEdgePosCommandKernelEvidenceEvaluatorV2
                 exactGenerations,
                 offlineLeaseBinding,
                 cancellationToken,
-                currentPayload: true)
+                isExisting: true)
             : ValueTask.FromResult(expectedEvidence);
     }
 
@@ -426,7 +426,7 @@ internal sealed class HybridEdgePosCommandKernelEvidenceEvaluatorV2
                 cancellationToken,
                 connection,
                 transaction,
-                currentPayload: true)
+                isExisting: true)
             : EvaluateExistingAsync(command, exactGenerations, offlineLeaseBinding,
                 expectedEvidence, cancellationToken);
     }

@@ -65,6 +65,177 @@ internal sealed partial class HybridEdgePosDeliveryLifecycleCommandIntakeService
             cancellationToken);
     }
 
+    /// <summary>
+    /// Binds the command to the authenticated lease and its signed artifacts, holds a current
+    /// delivery capability lease and journals the command without caller evidence, so the journal
+    /// evaluates it against current local state in its writer transaction.
+    /// </summary>
+    private async Task<HybridEdgePosDeliveryLifecycleIntakeResultV2> TryAcceptCoreAsync(
+        HybridEdgeOperationIntakeRequestV2 request,
+        LocalNodeDeviceLeaseValidationResult? authenticatedLease,
+        CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        if (!IsSupported(request))
+        {
+            return HybridEdgePosDeliveryLifecycleIntakeResultV2.Rejected(
+                HybridEdgePosDeliveryLifecycleIntakeResultV2.UnsupportedReason);
+        }
+        if (!HybridEdgePosDeliveryLifecycleCommandParserV2.TryParse(request, out var payload) || payload is null)
+        {
+            return HybridEdgePosDeliveryLifecycleIntakeResultV2.Rejected(
+                HybridEdgePosDeliveryLifecycleIntakeResultV2.BodyInvalidReason);
+        }
+
+        var configuration = configurationService.GetConfiguration();
+        if (!configuration.HybridEdge.IsOfflineWriteCommandTypeAllowed("delivery.lifecycle"))
+        {
+            return HybridEdgePosDeliveryLifecycleIntakeResultV2.Rejected(
+                HybridEdgePosDeliveryLifecycleIntakeResultV2.DisabledReason);
+        }
+
+        var descriptor = Descriptor();
+        var courier = HybridEdgePosOrderCreatePrefetchServiceV2.UsesDeliveryCourierLease(authenticatedLease);
+        var stage = "trusted_clock";
+        var canonicalPayload = Array.Empty<byte>();
+        try
+        {
+            var now = await clock!.GetTrustedUtcNowAsync(cancellationToken).ConfigureAwait(false);
+            stage = "acquisition_binding";
+            var factory = new HybridEdgeBundleAcquisitionRequestFactory(configurationService);
+            var acquisition = authenticatedLease?.ManagedLanSessionBinding is null
+                ? factory.Create(authenticatedLease!, null, now)
+                : factory.CreateManagedLan(authenticatedLease, null, now);
+            if (!acquisition.IsCreated || acquisition.Binding is not { } binding)
+            {
+                return HybridEdgePosDeliveryLifecycleIntakeResultV2.Rejected(acquisition.Reason);
+            }
+
+            stage = "signed_artifacts";
+            var artifacts = await artifactAcquisition!
+                .AcquireAsync(binding.AcquisitionRequest, binding.NodeId, binding.UserId, descriptor, cancellationToken)
+                .ConfigureAwait(false);
+            if (!artifacts.IsAvailable)
+            {
+                return RequiresOnline(stage);
+            }
+
+            stage = "retention_scope";
+            var retentionKey = HybridEdgeOfflineCapabilityLeaseRetentionGateKey.Create(
+                binding.BusinessId,
+                binding.NodeId,
+                binding.DeviceId);
+            await using var reservation = await leaseRetentionGate!
+                .ReserveSharedAsync(retentionKey, cancellationToken)
+                .ConfigureAwait(false);
+            using var activation = reservation.Activate();
+
+            stage = "lease_request";
+            if (!TryCreateLeaseRequest(binding, configuration, courier, out var leaseRequest) || leaseRequest is null)
+            {
+                return RequiresOnline(stage);
+            }
+
+            stage = "lease_acquisition";
+            var lease = await leaseAcquisition!
+                .TryAcquireActiveAsync(leaseRequest, descriptor, cancellationToken)
+                .ConfigureAwait(false);
+            if (lease.Kind != HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.Acquired)
+            {
+                lease = await leaseAcquisition.AcquireAsync(leaseRequest, descriptor, cancellationToken)
+                    .ConfigureAwait(false);
+            }
+            if (lease.Kind != HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.Acquired)
+            {
+                return RequiresOnline(stage, leaseKind: lease.Kind);
+            }
+
+            stage = "lease_binding";
+            var trustedNow = await clock.GetTrustedUtcNowAsync(cancellationToken).ConfigureAwait(false);
+            if (!HasExactLeaseBinding(lease.State, binding, descriptor, trustedNow, courier))
+            {
+                return RequiresOnline(stage);
+            }
+
+            stage = "journal_append";
+            var state = lease.State!;
+            canonicalPayload = HybridEdgePosDeliveryLifecycleCommandParserV2.CreateCanonicalPayload(payload);
+            var command = HybridEdgeTypedPosCommandV2.Create(
+                descriptor,
+                request.OperationId,
+                request.IdempotencyKey,
+                binding.BusinessId,
+                null,
+                binding.NodeId,
+                binding.DeviceId,
+                binding.UserId,
+                binding.UserScopeSha256,
+                binding.RoleVersion,
+                state.LeaseId.ToString("D"),
+                state.FencingEpoch,
+                request.CreatedAtUtc!.Value,
+                payload.OrderSyncId,
+                payload.ExpectedOrderVersion,
+                canonicalPayload,
+                artifacts.BundlePins);
+            // No caller evidence: the journal evaluates the command against current local state
+            // inside its writer transaction.
+            var appendResult = await journalStore!
+                .AppendAsync(
+                    new HybridEdgeCommandJournalV2AppendRequest(
+                        command,
+                        null!,
+                        HybridEdgeOfflineCapabilityLeaseBinding.FromState(state),
+                        request.OperationalEnvelope!),
+                    cancellationToken)
+                .ConfigureAwait(false);
+            if (appendResult is
+                {
+                    Outcome: HybridEdgeCommandJournalV2AppendOutcome.Inserted or HybridEdgeCommandJournalV2AppendOutcome.ExactDuplicate,
+                    ReceiptId: { Length: > 0 } receiptId,
+                    LocalSequence: > 0 and var localSequence,
+                    DeterministicResultHash: { Length: 64 } resultSha256
+                })
+            {
+                if (appendResult.Outcome == HybridEdgeCommandJournalV2AppendOutcome.Inserted)
+                {
+                    dispatchWakeSignal!.Signal();
+                }
+                return HybridEdgePosDeliveryLifecycleIntakeResultV2.Accepted(receiptId, localSequence, resultSha256);
+            }
+
+            return appendResult.Outcome == HybridEdgeCommandJournalV2AppendOutcome.Conflict
+                ? HybridEdgePosDeliveryLifecycleIntakeResultV2.Rejected(
+                    HybridEdgePosDeliveryLifecycleIntakeResultV2.JournalConflictReason)
+                : RequiresOnline(stage);
+        }
+        catch (OperationCanceledException)
+        {
+            throw;
+        }
+        catch (HybridEdgeCurrentCommandRejectedException rejected)
+        {
+            return rejected.RequiresOnline
+                ? RequiresOnline(stage, rejected, kernelReason: rejected.Reason)
+                : HybridEdgePosDeliveryLifecycleIntakeResultV2.Rejected(rejected.Reason);
+        }
+        catch (HybridEdgeOfflineCapabilityLeaseRetentionUnavailableException exception)
+        {
+            return RequiresOnline(stage, exception);
+        }
+        catch (Exception exception) when (exception is ArgumentException or
+            InvalidDataException or InvalidOperationException or
+            CryptographicException or JsonException or OverflowException or
+            Microsoft.Data.Sqlite.SqliteException)
+        {
+            return RequiresOnline(stage, exception);
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(canonicalPayload);
+        }
+    }
+
     internal Task<HybridEdgePosDeliveryLifecycleRuntimeWarmupResultV2> TryWarmRuntimeAsync(
         LocalNodeDeviceLeaseValidationResult? authenticatedLease,
         CancellationToken cancellationToken)

@@ -489,6 +489,33 @@ internal sealed partial class HybridEdgePosDeliveryLifecycleKernelEvidenceEvalua
             binding.CourierPresent);
     }
 
+    /// <summary>
+    /// Both registered contract versions are evaluated. The command must carry the registry's own
+    /// descriptor instance for its version, target the "order" aggregate and carry no branch.
+    /// </summary>
+    private static HybridEdgePosCommandDescriptorV2 RequireDescriptor(
+        HybridEdgeTypedPosCommandV2 command)
+    {
+        if (command.CommandType != "delivery.lifecycle" ||
+            command.CommandContractVersion is not (1 or 2))
+        {
+            throw InvalidEvidence();
+        }
+
+        HybridEdgePosCommandDescriptorV2 descriptor = HybridEdgePosCommandRegistryV2.Require(
+            "delivery.lifecycle",
+            command.CommandContractVersion,
+            "pos-delivery-lifecycle-kernel-v1");
+        if (!ReferenceEquals(command.Descriptor, descriptor) ||
+            command.AggregateType != "order" ||
+            command.BranchId.HasValue)
+        {
+            throw InvalidEvidence();
+        }
+
+        return descriptor;
+    }
+
     private static HybridEdgeCommandJournalV2ExactGeneration RequireGeneration(
         HybridEdgeTypedPosCommandV2 command,
         HybridEdgeCommandJournalV2ExactGenerationSet generations,

@@ -220,6 +220,7 @@ internal sealed class HybridEdgePosDiscountArtifactAcquisitionServiceV2 : IHybri
 
             var artifactResult = HybridEdgePosDiscountArtifactValidationV2.ValidateBundle(
                 result,
+                effectiveRequest,
                 bundleType,
                 nodeId,
                 descriptor);

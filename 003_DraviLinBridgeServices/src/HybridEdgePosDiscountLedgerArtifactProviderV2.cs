@@ -2,6 +2,7 @@ using System.Buffers;
 using System.Security.Cryptography;
 using System.Text.Json;
 using DraviLin.Edge.Contracts.Bundles;
+using DraviLin.Edge.Contracts.Transport;
 
 namespace DraviLin.Bridge.Services;
 
@@ -276,6 +277,178 @@ internal static class HybridEdgePosDiscountArtifactValidationV2
         {
             // The canonical payload buffer is zeroed on every exit path, including after a
             // successful parse. Nothing may keep a reference to it past this method.
+            CryptographicOperations.ZeroMemory(canonicalPayload);
+        }
+    }
+
+    /// <summary>
+    /// Validates one acquired bundle of a discount command: a bundle type the descriptor requires,
+    /// a Fresh or Stale result whose verified envelope matches the request scope, and, for the
+    /// ledger, a ledger valid for the request's principal.
+    /// </summary>
+    internal static HybridEdgePosDiscountArtifactBundleResultV2 ValidateBundle(
+        HybridEdgeBundleAcquisitionResult acquired,
+        HybridEdgeBundleAcquisitionRequest request,
+        string bundleType,
+        string nodeId,
+        HybridEdgePosCommandDescriptorV2 descriptor)
+    {
+        ArgumentNullException.ThrowIfNull(acquired);
+        ArgumentNullException.ThrowIfNull(request);
+        ArgumentNullException.ThrowIfNull(descriptor);
+        if (!descriptor.RequiredBundleTypes.Contains(bundleType, StringComparer.Ordinal))
+        {
+            return HybridEdgePosDiscountArtifactBundleResultV2.Unavailable(
+                HybridEdgePosDiscountArtifactAcquisitionResultV2.InvalidRequestReason);
+        }
+        if (!acquired.IsAvailable)
+        {
+            return HybridEdgePosDiscountArtifactBundleResultV2.Unavailable(
+                HybridEdgePosDiscountArtifactAcquisitionResultV2.ArtifactUnavailableReason);
+        }
+
+        if (string.Equals(bundleType, "pos-discount-ledger-v1", StringComparison.Ordinal))
+        {
+            var currentUserId = request.UserId?.ToString("D") ?? string.Empty;
+            return TryValidateLedger(acquired, request, currentUserId, out var ledgerEnvelope, out _)
+                   && ledgerEnvelope is not null
+                ? new(true,
+                    HybridEdgePosDiscountArtifactAcquisitionResultV2.AvailableReason,
+                    new(bundleType, ledgerEnvelope, nodeId, request.LocalDeviceId),
+                    ledgerEnvelope.PayloadSha256)
+                : HybridEdgePosDiscountArtifactBundleResultV2.Unavailable(
+                    HybridEdgePosDiscountArtifactAcquisitionResultV2.ArtifactIntegrityInvalidReason);
+        }
+
+        byte[]? canonicalPayload = null;
+        try
+        {
+            if (acquired.Freshness is not (HybridEdgeBundleFreshness.Fresh or HybridEdgeBundleFreshness.Stale)
+                || !HybridEdgePosPaymentBundleValidation.TryExtractCanonicalPayload(
+                    acquired,
+                    request,
+                    bundleType,
+                    out var envelope,
+                    out canonicalPayload)
+                || envelope is null)
+            {
+                return HybridEdgePosDiscountArtifactBundleResultV2.Unavailable(
+                    HybridEdgePosDiscountArtifactAcquisitionResultV2.ArtifactIntegrityInvalidReason);
+            }
+
+            return new(true,
+                HybridEdgePosDiscountArtifactAcquisitionResultV2.AvailableReason,
+                new(bundleType, envelope, nodeId, request.LocalDeviceId),
+                envelope.PayloadSha256);
+        }
+        finally
+        {
+            if (canonicalPayload is not null)
+            {
+                CryptographicOperations.ZeroMemory(canonicalPayload);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The dispatch pin of a validated bundle: the envelope's scope and snapshot, the acquisition's
+    /// generation id, and the node and device the bundle was acquired for. A Stale bundle is pinned
+    /// as it is: the signed windows are judged when the command is evaluated, where Simple Trust
+    /// applies, so the policy is not consulted here.
+    /// </summary>
+    internal static HybridEdgeCommandDispatchBundlePinV2 CreatePin(
+        string bundleType,
+        HybridEdgePosDiscountArtifactBundleV2 bundle,
+        HybridEdgeBundleAcquisitionResult acquired,
+        string payloadSha256,
+        HybridEdgeSimpleTrustPolicy? simpleTrust)
+    {
+        ArgumentNullException.ThrowIfNull(bundle);
+        ArgumentNullException.ThrowIfNull(acquired);
+        var manifest = bundle.Envelope.Manifest;
+        if (!string.Equals(bundle.BundleType, bundleType, StringComparison.Ordinal)
+            || !string.Equals(manifest.BundleType, bundleType, StringComparison.Ordinal)
+            || !FixedTimeSha256Equals(payloadSha256, bundle.Envelope.PayloadSha256)
+            || acquired.GenerationId is not { } generationId
+            || acquired.Freshness is not (HybridEdgeBundleFreshness.Fresh or HybridEdgeBundleFreshness.Stale))
+        {
+            throw new InvalidDataException("The discount bundle cannot be pinned.");
+        }
+
+        return new HybridEdgeCommandDispatchBundlePinV2(
+            bundleType,
+            checked((int)manifest.BusinessId),
+            manifest.BranchId,
+            manifest.UserScopeSha256 ?? string.Empty,
+            manifest.RoleVersion,
+            bundle.NodeId,
+            bundle.DeviceId,
+            generationId,
+            manifest.SnapshotVersion,
+            payloadSha256);
+    }
+
+    /// <summary>
+    /// Checks a ledger the local bundle verifier accepted against a command scope: a valid
+    /// verification of the discount ledger, whose payload parses for the scope's business, user,
+    /// user scope and role version within the signed manifest window.
+    /// </summary>
+    internal static bool TryValidateVerifiedLedger(
+        HybridEdgeBundleVerification verified,
+        HybridEdgePosOrderDiscountCanonicalizationScopeV2 scope,
+        out PosDiscountLedgerPayloadV1 projected)
+    {
+        projected = null!;
+        if (verified is not { IsValid: true, Envelope: { } envelope }
+            || scope is null
+            || verified.Freshness is not (HybridEdgeBundleFreshness.Fresh or HybridEdgeBundleFreshness.Stale)
+            || !string.Equals(envelope.Manifest.BundleType, "pos-discount-ledger-v1", StringComparison.Ordinal)
+            || envelope.Manifest.BusinessId != scope.BusinessId
+            || envelope.Manifest.BranchId is not null
+            || !string.Equals(envelope.Manifest.UserScopeSha256, scope.UserScopeSha256, StringComparison.Ordinal)
+            || envelope.Manifest.RoleVersion != scope.RoleVersion
+            || !HybridEdgePosPaymentBundleValidation.TryDecodeCanonicalPayload(envelope, out var canonicalPayload))
+        {
+            return false;
+        }
+
+        try
+        {
+            if (!TryReadCapturedAt(canonicalPayload, out DateTimeOffset capturedAtUtc))
+            {
+                return false;
+            }
+            var ledger = PosDiscountLedgerPayloadV1Validator.ParseAndValidate(
+                canonicalPayload,
+                scope.BusinessId,
+                scope.UserId,
+                scope.UserScopeSha256,
+                scope.RoleVersion,
+                capturedAtUtc);
+            EdgeBundleManifestV1 manifest = envelope.Manifest;
+            if (ledger.CapturedAtUtc != manifest.IssuedAtUtc
+                || ledger.ExpiresAtUtc != manifest.StaleUntilUtc
+                || manifest.FreshUntilUtc <= manifest.IssuedAtUtc
+                || manifest.FreshUntilUtc > ledger.ExpiresAtUtc
+                || ledger.ExpiresAtUtc - ledger.CapturedAtUtc > PosDiscountLedgerPayloadV1.MaximumLifetime)
+            {
+                return false;
+            }
+            projected = ledger;
+            return true;
+        }
+        catch (Exception exception) when (
+            exception is ArgumentException or
+            InvalidOperationException or
+            JsonException or
+            NotSupportedException or
+            OverflowException or
+            FormatException)
+        {
+            return false;
+        }
+        finally
+        {
             CryptographicOperations.ZeroMemory(canonicalPayload);
         }
     }

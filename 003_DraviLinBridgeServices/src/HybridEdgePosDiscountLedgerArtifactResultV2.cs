@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.Text.Json.Serialization;
 using DraviLin.Edge.Contracts;
 using DraviLin.Edge.Contracts.Bundles;
-using DraviLin.Edge.Contracts.Canonical;
 using DraviLin.Edge.Contracts.Transport;
 using Microsoft.Extensions.Logging;
 using static System.Runtime.InteropServices.ImmutableCollectionsMarshal;

@@ -109,7 +109,7 @@ internal sealed class HybridEdgePosKitchenItemWorkflowKernelEvidenceEvaluatorV2
         if (IsUnchanged(evaluation))
         {
             throw new HybridEdgeCurrentCommandRejectedException(
-                isNoOp: false,
+                requiresOnline: false,
                 UnchangedReason);
         }
 
@@ -543,7 +543,7 @@ internal sealed class HybridEdgePosKitchenItemWorkflowKernelEvidenceEvaluatorV2
             permissions = HybridEdgeRequiredUserPermissionsV2.RequireExact(
                 descriptor,
                 lease.RequiredUserPermissions,
-                allowCourierSettlementFinalAmountWrite: false);
+                allowDescriptorDefault: false);
         }
         catch (Exception exception)
             when (exception is ArgumentException or InvalidDataException or InvalidOperationException)
@@ -760,10 +760,7 @@ internal sealed class HybridEdgePosKitchenItemWorkflowKernelEvidenceEvaluatorV2
                     IsActuallyDelivered = resulting.IsActuallyDelivered,
                     Items = items
                 },
-                businessId,
-                orderStableSyncIdOverride: null,
-                clientNodeInstanceId: null,
-                clientNodeIdentitySignature: null);
+                businessId);
     }
 
     private static PosKitchenItemWorkflowCommand MapCommand(

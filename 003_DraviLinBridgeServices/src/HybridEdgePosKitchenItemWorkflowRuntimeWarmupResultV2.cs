@@ -1,11 +1,12 @@
 namespace DraviLin.Bridge.Services;
 
 /// <summary>
-/// Same three outcomes as the delivery lifecycle warmup result.
+/// The delivery lifecycle warmup outcomes, plus AuthorizationDenied for a refused capability lease.
 /// </summary>
 enum HybridEdgePosKitchenItemWorkflowRuntimeWarmupResultV2
 {
     Ready,
     NotApplicable,
-    Unavailable
+    Unavailable,
+    AuthorizationDenied
 }

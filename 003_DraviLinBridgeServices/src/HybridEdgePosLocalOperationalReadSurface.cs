@@ -1,7 +1,5 @@
 using System.Collections.Immutable;
 using DraviLin.Shared.DTOs.Tables.Responses;
-using DraviLin.Shared.Enums.Orders;
-using DraviLin.Shared.Enums.Operations;
 
 namespace DraviLin.Bridge.Services;
 
@@ -96,6 +94,15 @@ internal readonly record struct HybridEdgeLocalOperationalTableReadSelector(
             && string.Equals(tableSyncId.ToString("D"), stableId, StringComparison.Ordinal);
     }
 
+    /// <summary>
+    /// Exactly one of the two ids is set: a lowercase "D" form non-empty GUID or a positive table id.
+    /// </summary>
+    internal bool IsCanonical => TableStableSyncId is { } stableId
+        ? CanonicalTableId is null
+            && Guid.TryParseExact(stableId, "D", out var parsed)
+            && parsed != Guid.Empty
+            && string.Equals(parsed.ToString("D"), stableId, StringComparison.Ordinal)
+        : CanonicalTableId is > 0;
 }
 
 internal sealed record HybridEdgeLocalOperationalTableReadView(

@@ -1616,7 +1616,7 @@ internal sealed class HybridEdgePosLocalPaymentSourceEvidenceResolverV1
             return FoldRefundEntry(entry, state);
         }
         if (entry.CommandType ==
-            HybridEdgePosDaySalesControlCommandClassifierV2.OrderRefundType)
+            HybridEdgePosCommandTypesV2.OrderRefunded)
         {
             return FoldOrderRefundEntry(entry, state);
         }
@@ -1664,7 +1664,7 @@ internal sealed class HybridEdgePosLocalPaymentSourceEvidenceResolverV1
                 entry.ResultingAggregateVersion != overlay.ResultingVersion ||
                 !Fixed(overlay.OrderStableSyncId, state.OrderStableSyncId) ||
                 overlay.SelectionKind ==
-                    PosOrderRefundSelectionKind.CancellationExcess ||
+                    "cancellation-excess" ||
                 overlay.CurrencyCode != "TRY" ||
                 overlay.ResultingOrderStatus != "PartiallyRefunded" ||
                 overlay.ResultingAmountDue != state.OrderAmountDue ||

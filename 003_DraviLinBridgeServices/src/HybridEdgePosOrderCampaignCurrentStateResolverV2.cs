@@ -749,7 +749,7 @@ internal sealed class HybridEdgePosOrderCampaignCurrentStateResolverV2
             throw Invalid();
         }
 
-        return new HybridEdgeCurrentOrderStateV1(verifiedFloor);
+        return new HybridEdgeCurrentOrderStateV1(verifiedFloor, null!, false, false, false, false);
     }
 
     /// <summary>

@@ -262,14 +262,14 @@ internal sealed class HybridEdgePosOrderCreateAdmissionStrategyV2 : IHybridEdgeP
                 runtime.KernelResult!.CanonicalPayloadHash,
                 runtime.KernelResult.DeterministicResultHash,
                 CreatePins(runtime, mapped.Body),
-                DeferredSideEffect: null,
+                TransactionalSideEffect: null,
                 PrintIntents: CreateAcceptedPrintIntents(
                     runtime.PrintPolicy!,
                     mapped.Body,
                     runtime.KernelResult,
                     request.OperationId,
                     request.CreatedAtUtc.Value),
-                ReportsTerminalMutationFacts: false,
+                PrintIntentsOptional: false,
                 ImmutableArray.Create<string>(
                     PosOrderCreateOperationBoundPrintPayloadV1.KitchenLineIds(runtime.KernelResult)
                         .ToArray())));

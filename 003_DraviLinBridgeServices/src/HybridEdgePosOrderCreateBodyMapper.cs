@@ -102,8 +102,7 @@ internal static class HybridEdgePosOrderCreateBodyMapper
                     item.MenuItemInstanceIndex,
                     item.MenuItemSelectionType,
                     item.MenuChoiceGroupName,
-                    item.ExtraCharge,
-                    offlinePriced: false);
+                    item.ExtraCharge);
             }).ToImmutableArray();
             var body = HybridEdgePosOrderCreateBodyV1.Create(
                 command.OrderType,

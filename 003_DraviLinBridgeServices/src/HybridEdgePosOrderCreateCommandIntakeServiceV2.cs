@@ -73,7 +73,7 @@ internal sealed class HybridEdgePosOrderCreateCommandIntakeServiceV2 : IHybridEd
         // Acceptance is reported only when the core says Accepted and also returns a non-empty
         // receipt, a sequence above zero and a 64-character hash. An Accepted kind with any of
         // these missing falls through to a mapped refusal.
-        return result.Kind == HybridEdgePosCommandIntakeCoreResultKindV2.Accepted &&
+        return result.Kind == HybridEdgePosCommandAdmissionKindV2.Accepted &&
             result.ReceiptId is { Length: > 0 } receiptId &&
             result.LocalSequence is > 0 and var localSequence &&
             result.ResultSha256 is { Length: 64 } resultSha256

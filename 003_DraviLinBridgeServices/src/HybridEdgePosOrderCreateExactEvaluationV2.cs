@@ -190,9 +190,9 @@ internal sealed class HybridEdgePosOrderCreateKernelEvidenceEvaluatorV2 :
                     BootstrapSnapshotVersion: bootstrap.Pin.SnapshotVersion,
                     CatalogSnapshotVersion: catalog.Pin.SnapshotVersion,
                     OperationId: command.OperationId,
-                    OperationKey: command.IdempotencyKey,
-                    CommandCreatedAt: command.CreatedAtUtc,
-                    CommandEnvelope: ToKernelCommand(payload.Order)),
+                    IdempotencyKey: command.IdempotencyKey,
+                    CreatedAtUtc: command.CreatedAtUtc,
+                    Command: ToKernelCommand(payload.Order)),
                 snapshot,
                 catalogSnapshot);
             // Acceptance also requires both hashes to be 64 lowercase hex characters, because they

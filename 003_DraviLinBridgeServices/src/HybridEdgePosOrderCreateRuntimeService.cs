@@ -604,6 +604,69 @@ internal sealed partial class HybridEdgePosOrderCreateRuntimeService
         return true;
     }
 
+    /// <summary>
+    /// Reads the kitchen auto-print flag from a verified identity-settings bundle scoped to the
+    /// request. The bundle must match the request scope and carry the plain settings response
+    /// first, with the flag as a JSON boolean; anything else yields false.
+    /// </summary>
+    private static bool TryGetIdentitySettingsPrintPolicy(
+        HybridEdgeBundleAcquisitionResult result,
+        HybridEdgeBundleAcquisitionRequest request,
+        out HybridEdgePosOrderCreatePrintPolicy printPolicy,
+        out HybridEdgePosOrderCreateBundleEvidence evidence)
+    {
+        printPolicy = null;
+        evidence = null;
+        byte[] payload = Array.Empty<byte>();
+        try
+        {
+            if (result.Source is not { } source
+                || result.Freshness is not { } freshness
+                || result.ETag is not { Length: > 0 } etag
+                || result.GenerationId is not { } generationId
+                || !IsLowercaseSha256(generationId)
+                || !HybridEdgePosPaymentBundleValidation.TryExtractCanonicalPayload(
+                    result,
+                    request,
+                    "pos-identity-settings-read-v1",
+                    out var envelope,
+                    out payload)
+                || envelope?.Manifest is not { } manifest
+                || !MatchesIdentitySettingsScope(manifest, request))
+                return false;
+            var readModel = JsonSerializer.Deserialize<PosOperationalReadModelPayloadV1>(
+                payload,
+                new JsonSerializerOptions(JsonSerializerDefaults.Web));
+            var responses = readModel?.Resources
+                .Where(resource => string.Equals(resource.Name, "responses", StringComparison.Ordinal))
+                .ToArray();
+            if (responses is not { Length: 1 }
+                || !responses[0].Data.TryGetProperty("responses", out var entries)
+                || entries.ValueKind != JsonValueKind.Array
+                || entries.GetArrayLength() == 0
+                || !entries[0].TryGetProperty("body", out var body)
+                || !body.TryGetProperty("autoPrintKitchenOrders", out var autoPrint)
+                || autoPrint.ValueKind is not (JsonValueKind.True or JsonValueKind.False))
+                return false;
+            printPolicy = new HybridEdgePosOrderCreatePrintPolicy(autoPrint.GetBoolean(), manifest.PayloadSha256);
+            evidence = new HybridEdgePosOrderCreateBundleEvidence(
+                source, freshness, etag, generationId,
+                manifest.SnapshotVersion, manifest.PayloadSha256);
+            return true;
+        }
+        catch (Exception exception) when (exception is JsonException or InvalidOperationException
+            or ArgumentException or NotSupportedException)
+        {
+            printPolicy = null;
+            evidence = null;
+            return false;
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(payload);
+        }
+    }
+
     private static bool MatchesIdentitySettingsScope(
         EdgeBundleManifestV1 manifest,
         HybridEdgeBundleAcquisitionRequest request)

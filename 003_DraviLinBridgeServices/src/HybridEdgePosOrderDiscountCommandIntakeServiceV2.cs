@@ -1,6 +1,7 @@
 using System.Collections.Immutable;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.PosKernel;
+using Microsoft.Extensions.Logging;
 
 namespace DraviLin.Bridge.Services;
 
@@ -94,6 +95,252 @@ internal sealed partial class HybridEdgePosOrderDiscountCommandIntakeServiceV2
     }
 
     /// <summary>
+    /// Parses the command, binds it to the authenticated lease, pins the discount bundles, holds a
+    /// current capability lease, evaluates it with its prior discounts and journals it together
+    /// with its protected overlay.
+    /// </summary>
+    private async Task<HybridEdgePosOrderDiscountCommandIntakeResultV2> TryAcceptCoreAsync(
+        HybridEdgeOperationIntakeRequestV2 request,
+        LocalNodeDeviceLeaseValidationResult? authenticatedLease,
+        CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        if (!IsSupported(request))
+        {
+            return Reject(UnsupportedOperationReason);
+        }
+        if (!HybridEdgePosOrderDiscountCommandParserV2.TryParse(request, out var draft)
+            || draft is null
+            || !TryResolveSupportedDescriptor(request, out var descriptor)
+            || descriptor is null)
+        {
+            return Reject(BodyInvalidReason);
+        }
+
+        var configuration = _configurationService.GetConfiguration();
+        if (!descriptor.OfflineAdmissionEnabled
+            || !configuration.HybridEdge.IsOfflineWriteCommandTypeAllowed(descriptor.CommandType))
+        {
+            return Reject(DisabledReason);
+        }
+
+        DateTimeOffset trustedNowUtc;
+        try
+        {
+            trustedNowUtc = await _clock.GetTrustedUtcNowAsync(cancellationToken).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            throw;
+        }
+        catch (Exception)
+        {
+            return Reject(RuntimeUnavailableReason);
+        }
+
+        var bindingResult = new HybridEdgeBundleAcquisitionRequestFactory(_configurationService)
+            .Create(authenticatedLease!, null, trustedNowUtc);
+        if (!bindingResult.IsCreated || bindingResult.Binding is not { } binding)
+        {
+            return Reject(AcquisitionBindingRejectedReason);
+        }
+
+        // A locally held order that has not reached the cloud ledger is captured as the command's
+        // current order; a newer local version is a version conflict.
+        if (_currentOrderReader is not null && authenticatedLease is not null)
+        {
+            var capture = await HybridEdgePosOrderDiscountCurrentStateV1.CaptureAsync(
+                    _currentOrderReader,
+                    authenticatedLease,
+                    draft,
+                    cancellationToken)
+                .ConfigureAwait(false);
+            switch (capture.Kind)
+            {
+                case HybridEdgePosOrderDiscountCaptureKindV1.Captured:
+                    draft = draft with { CurrentOrder = capture.Order };
+                    break;
+                case HybridEdgePosOrderDiscountCaptureKindV1.HeldNewer:
+                    return Reject(OrderVersionConflictReason);
+                case HybridEdgePosOrderDiscountCaptureKindV1.HeldOtherwise:
+                    return HybridEdgePosOrderDiscountCommandIntakeResultV2.RequiresOnline(KernelRequiresOnlineReason);
+            }
+        }
+
+        var artifacts = await _artifactAcquisition.AcquireAsync(
+                binding.AcquisitionRequest,
+                binding.NodeId,
+                binding.UserId,
+                descriptor,
+                cancellationToken)
+            .ConfigureAwait(false);
+        Action warmup = () => _artifactAcquisition.QueueDetachedWarmup(
+            binding.AcquisitionRequest,
+            binding.NodeId,
+            binding.UserId,
+            descriptor);
+        if (!artifacts.IsAvailable)
+        {
+            return Reject(ArtifactUnavailableReason, warmup);
+        }
+        if (artifacts.PrincipalLeaseRotation is { } rotation)
+        {
+            binding = binding with
+            {
+                AcquisitionRequest = binding.AcquisitionRequest.WithPrincipalLease(rotation.Token),
+                PrincipalLeaseExpiresAtUtc = rotation.ExpiresAtUtc,
+            };
+        }
+
+        HybridEdgeOfflineCapabilityLeaseRetentionGateKey retentionKey;
+        try
+        {
+            retentionKey = HybridEdgeOfflineCapabilityLeaseRetentionGateKey.Create(
+                binding.BusinessId,
+                binding.NodeId,
+                binding.DeviceId);
+        }
+        catch (ArgumentException)
+        {
+            return Reject(CapabilityLeaseUnavailableReason);
+        }
+
+        byte[] provisionalPayload = Array.Empty<byte>();
+        try
+        {
+            await using var retentionReservation = await _leaseRetentionGate
+                .ReserveSharedAsync(retentionKey, cancellationToken)
+                .ConfigureAwait(false);
+            using var retentionActivation = retentionReservation.Activate();
+            if (!TryCreateLeaseRequest(binding, configuration, out var leaseRequest))
+            {
+                return Reject(CapabilityLeaseUnavailableReason);
+            }
+
+            var leaseResult = await _leaseAcquisition.TryAcquireActiveAsync(
+                    leaseRequest,
+                    descriptor,
+                    cancellationToken)
+                .ConfigureAwait(false);
+            if (leaseResult.Kind != HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.Acquired)
+            {
+                leaseResult = await _leaseAcquisition.AcquireAsync(leaseRequest, descriptor, cancellationToken)
+                    .ConfigureAwait(false);
+            }
+            if (leaseResult.Kind != HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.Acquired)
+            {
+                return leaseResult.Kind is HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.AuthorizationDenied
+                    or HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.Rejected
+                    ? Reject(CapabilityLeaseRejectedReason)
+                    : Reject(CapabilityLeaseUnavailableReason, warmup);
+            }
+
+            var acceptedAtUtc = await _clock.GetTrustedUtcNowAsync(cancellationToken).ConfigureAwait(false);
+            if (!HasExactLeaseBinding(leaseResult.State, binding, descriptor, acceptedAtUtc))
+            {
+                return Reject(CapabilityLeaseUnavailableReason, warmup);
+            }
+
+            var lease = leaseResult.State!;
+            var leaseBinding = HybridEdgeOfflineCapabilityLeaseBinding.FromState(lease);
+            provisionalPayload = HybridEdgePosOrderDiscountCommandParserV2.CreateCanonicalPayload(draft);
+            var provisional = HybridEdgeTypedPosCommandV2.Create(
+                descriptor,
+                request.OperationId,
+                request.IdempotencyKey,
+                binding.BusinessId,
+                null,
+                binding.NodeId,
+                binding.DeviceId,
+                binding.UserId,
+                binding.UserScopeSha256,
+                binding.RoleVersion,
+                lease.LeaseId.ToString("D"),
+                lease.FencingEpoch,
+                request.CreatedAtUtc!.Value,
+                draft.OrderStableSyncId,
+                draft.ExpectedOrderVersion,
+                provisionalPayload,
+                artifacts.BundlePins);
+
+            HybridEdgePosOrderDiscountComposedRuntimeEvaluationV2 composed;
+            try
+            {
+                var priorArtifacts = await _overlayStore.ReadActivePriorEvidenceAsync(
+                        binding.BusinessId,
+                        binding.NodeId,
+                        draft.OrderStableSyncId,
+                        request.OperationId,
+                        cancellationToken)
+                    .ConfigureAwait(false);
+                composed = await _evidenceBuilder.EvaluateNewAsync(
+                        provisional,
+                        leaseBinding,
+                        priorArtifacts,
+                        cancellationToken)
+                    .ConfigureAwait(false);
+            }
+            catch (HybridEdgePosOrderDiscountKernelDecisionExceptionV2 decision)
+            {
+                HybridEdgeOperationRefusalCode.Record(decision.RejectionCode);
+                return decision.Disposition == PosOrderDiscountDisposition.RequiresOnlineEvaluation
+                    ? HybridEdgePosOrderDiscountCommandIntakeResultV2.RequiresOnline(KernelRequiresOnlineReason, warmup)
+                    : Reject(KernelRejectedReason);
+            }
+
+            var kernelResult = composed.RuntimeEvaluation.KernelResult;
+            var appendResult = await _journalStore.AppendAsync(
+                    new HybridEdgeCommandJournalV2AppendRequest(
+                        composed.Command,
+                        HybridEdgePosOrderDiscountCommandEvidenceBuilderV2.CreateEvidence(composed.RuntimeEvaluation),
+                        leaseBinding,
+                        request.OperationalEnvelope!,
+                        _overlayStore.CreateTransactionalSideEffect(kernelResult)),
+                    cancellationToken)
+                .ConfigureAwait(false);
+            return appendResult.Outcome is HybridEdgeCommandJournalV2AppendOutcome.Inserted
+                       or HybridEdgeCommandJournalV2AppendOutcome.ExactDuplicate
+                   && !string.IsNullOrEmpty(appendResult.ReceiptId)
+                   && appendResult.LocalSequence is > 0
+                ? AcceptAndWake(
+                    appendResult.ReceiptId!,
+                    appendResult.LocalSequence!.Value,
+                    kernelResult.ResultSha256,
+                    appendResult.Outcome)
+                : appendResult.Outcome == HybridEdgeCommandJournalV2AppendOutcome.Conflict
+                    ? Reject(JournalConflictReason)
+                    : Reject(JournalUnavailableReason);
+        }
+        catch (OperationCanceledException)
+        {
+            throw;
+        }
+        catch (HybridEdgeOfflineCapabilityLeaseRetentionUnavailableException)
+        {
+            return Reject(CapabilityLeaseUnavailableReason);
+        }
+        catch (Exception exception) when (
+            exception is ArgumentException
+                or InvalidDataException
+                or InvalidOperationException
+                or System.Security.Cryptography.CryptographicException
+                or System.Text.Json.JsonException
+                or OverflowException
+                or Microsoft.Data.Sqlite.SqliteException)
+        {
+            _logger?.LogWarning(
+                exception,
+                "Hybrid Edge discount admission failed before commit. CommandType={CommandType}",
+                descriptor.CommandType);
+            return Reject(JournalUnavailableReason);
+        }
+        finally
+        {
+            System.Security.Cryptography.CryptographicOperations.ZeroMemory(provisionalPayload);
+        }
+    }
+
+    /// <summary>
     /// The shape gate is stricter than the adapter's Matches. Schema version must be 1, no branch
     /// may be given, and CreatedAtUtc must be present, non-default and at offset zero. For example,
     /// a timestamp at +02:00 is unsupported even when it names the same instant.
@@ -116,7 +363,7 @@ internal sealed partial class HybridEdgePosOrderDiscountCommandIntakeServiceV2
     {
         // The dispatcher is woken only for a fresh journal append. Other outcomes still report
         // acceptance with the same receipt but do not signal.
-        if (outcome == HybridEdgeCommandJournalV2AppendOutcome.Accepted)
+        if (outcome == HybridEdgeCommandJournalV2AppendOutcome.Inserted)
         {
             _dispatchWakeSignal.Signal();
         }

@@ -18,6 +18,77 @@ internal sealed class HybridEdgePosOrderDiscountOverlayProtectorV2
 
     public string KeyId => ProductionKeyId;
 
+    /// <summary>
+    /// Protects at most 64 KiB under the current user's key, with entropy bound to the context.
+    /// </summary>
+    public byte[] Protect(
+        ReadOnlySpan<byte> plaintext,
+        HybridEdgePosOrderDiscountOverlayProtectionContextV2 context)
+    {
+        if (plaintext.IsEmpty || plaintext.Length > MaximumPayloadBytes)
+        {
+            throw CreateException();
+        }
+
+        byte[] entropy = CreateEntropy(context);
+        byte[] copy = plaintext.ToArray();
+        try
+        {
+            byte[] protectedValue = BridgeSecretProtection.Current.Protect(copy, entropy);
+            if (protectedValue.Length is 0 or > MaximumProtectedBytes)
+            {
+                throw CreateException();
+            }
+            return protectedValue;
+        }
+        catch (Exception exception) when (
+            exception is CryptographicException or PlatformNotSupportedException or InvalidOperationException
+            && exception is not HybridEdgePosOrderDiscountOverlayProtectionExceptionV2)
+        {
+            throw CreateException(exception);
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(copy);
+            CryptographicOperations.ZeroMemory(entropy);
+        }
+    }
+
+    /// <summary>
+    /// Reverses Protect for the same context; any other context, key or tampered value fails.
+    /// </summary>
+    public byte[] Unprotect(
+        ReadOnlySpan<byte> protectedValue,
+        HybridEdgePosOrderDiscountOverlayProtectionContextV2 context)
+    {
+        if (protectedValue.IsEmpty || protectedValue.Length > MaximumProtectedBytes)
+        {
+            throw CreateException();
+        }
+
+        byte[] entropy = CreateEntropy(context);
+        try
+        {
+            byte[] plaintext = HybridEdgeProtectedReadCache.Unprotect(protectedValue, entropy);
+            if (plaintext.Length is 0 or > MaximumPayloadBytes)
+            {
+                CryptographicOperations.ZeroMemory(plaintext);
+                throw CreateException();
+            }
+            return plaintext;
+        }
+        catch (Exception exception) when (
+            exception is CryptographicException or PlatformNotSupportedException or InvalidOperationException
+            && exception is not HybridEdgePosOrderDiscountOverlayProtectionExceptionV2)
+        {
+            throw CreateException(exception);
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(entropy);
+        }
+    }
+
     private static byte[] CreateEntropy(
         HybridEdgePosOrderDiscountOverlayProtectionContextV2 context)
     {

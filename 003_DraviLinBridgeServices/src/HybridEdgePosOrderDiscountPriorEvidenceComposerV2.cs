@@ -116,7 +116,7 @@ internal sealed class HybridEdgePosOrderDiscountPriorEvidenceComposerV2
             // version.
             if (artifact is null
                 || artifact.TransportState is not ("pending" or "dispatching" or "ack_uncertain" or "acked")
-                || !(artifact.OverlayState == HybridEdgePosOrderDiscountOverlayStateV2.PendingRemote
+                || !(artifact.OverlayState == HybridEdgePosOrderDiscountOverlayStateV2.Active
                     || (artifact.OverlayState == HybridEdgePosOrderDiscountOverlayStateV2.Canonicalized
                         && artifact.TransportState == "acked"))
                 || artifact.LocalSequence <= lastSequence
@@ -628,7 +628,7 @@ internal sealed class HybridEdgePosOrderDiscountPriorEvidenceComposerV2
             AmountDue = snapshot.AmountDue,
             ChangeAmount = snapshot.ChangeAmount,
             ManualDiscounts = before.ManualDiscounts.Select(discount => discount.IsReversed
-                ? discount : discount with { Amount = repricing!.ManualDiscountAmount }).ToImmutableArray(),
+                ? discount : discount with { Amount = repricing!.ManualDiscountAmount ?? discount.Amount }).ToImmutableArray(),
             CampaignDiscounts = before.CampaignDiscounts.Select(discount => discount.IsReversed ? discount
                 : discount with
                 {

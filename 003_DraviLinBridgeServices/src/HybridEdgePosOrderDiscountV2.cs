@@ -28,7 +28,11 @@ internal sealed record HybridEdgePosOrderDiscountStoredOverlayV2(
     HybridEdgePosOrderDiscountOverlayStateV2 State,
     string TransportState,
     string PayloadSha256,
-    HybridEdgePosOrderDiscountOverlayPayloadV2 Payload);
+    HybridEdgePosOrderDiscountOverlayPayloadV2 Payload)
+{
+    /// <summary>True when the protected payload could not be read back.</summary>
+    internal bool Opaque => Payload is null;
+}
 
 /// <summary>
 /// Exact-replay recovery result. NotFound and Conflict are shared instances; Exact carries

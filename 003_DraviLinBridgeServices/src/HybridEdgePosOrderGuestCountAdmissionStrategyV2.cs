@@ -18,9 +18,9 @@ internal sealed class HybridEdgePosOrderGuestCountAdmissionStrategyV2(
     /// contract must match a registered descriptor or construction fails.
     /// </summary>
     public HybridEdgePosCommandDescriptorV2 Descriptor { get; } = HybridEdgePosCommandRegistryV2.Require(
-        operationKind: "order.guest-count-set",
-        operationSemanticSchemaVersion: 1,
-        effectContractName: "pos-order-guest-count-kernel-v1");
+        commandType: "order.guest-count-set",
+        commandContractVersion: 1,
+        engineVersion: "pos-order-guest-count-kernel-v1");
 
     private static readonly Guid FakeCloudDeviceId = Guid.Parse("00000000-0000-0000-0000-000000000031");
     private static readonly Guid FakeBridgeTokenId = Guid.Parse("00000000-0000-0000-0000-000000000032");
@@ -70,7 +70,7 @@ internal sealed class HybridEdgePosOrderGuestCountAdmissionStrategyV2(
             var tokenAuthority = HybridEdgeOfflineCapabilityLeaseBinding.FromSinglePermission(
                 Descriptor.RequiredPermission,
                 FakeLeaseId,
-                CommandEpoch: 1,
+                FencingEpoch: 1,
                 FakeTokenSha,
                 FakeCloudDeviceId,
                 FakeBridgeTokenId,

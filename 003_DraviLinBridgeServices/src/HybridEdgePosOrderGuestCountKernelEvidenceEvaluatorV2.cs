@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using DraviLin.Edge.Contracts.Commands;
-using DraviLin.Edge.Contracts.Persistence;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.PosKernel;
 using DraviLin.PosKernel.EdgeAdapter;
@@ -136,7 +135,7 @@ internal sealed class HybridEdgePosOrderGuestCountKernelEvidenceEvaluatorV2 :
         try
         {
             var exact = HybridEdgeRequiredUserPermissionsV2.RequireExact(command.Descriptor,
-                lease.RequiredUserPermissions, projectionResetAuthority: false);
+                lease.RequiredUserPermissions, allowDescriptorDefault: false);
             // The lease must name the same lease id and fencing epoch as the command, list the
             // exact required permissions in the same order (ordinal compare), and carry their
             // matching hash.

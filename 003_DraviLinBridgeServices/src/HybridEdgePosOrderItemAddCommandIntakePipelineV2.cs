@@ -289,7 +289,7 @@ internal sealed partial class HybridEdgePosOrderItemAddCommandIntakePipelineV2
                 request.OperationId,
                 request.IdempotencyKey,
                 binding.BusinessId,
-                sourceBranchId: null,
+                branchId: null,
                 binding.NodeId,
                 binding.DeviceId,
                 binding.UserId,
@@ -391,9 +391,7 @@ internal sealed partial class HybridEdgePosOrderItemAddCommandIntakePipelineV2
                             new HybridEdgeOperationBoundPrintIntentSideEffectV1(
                                 pendingPrintIntents,
                                 printAuthority,
-                                OfflineShiftPrintAuthorityV1: null,
-                                RegisterOpenPrintAuthorityV1: null,
-                                OfflineRegisterClosePrintAuthorityV1: null)),
+                                shiftAuthority: null)),
                         PrintAuthority = printAuthority
                     };
                 }
@@ -584,7 +582,7 @@ internal sealed partial class HybridEdgePosOrderItemAddCommandIntakePipelineV2
                     userId,
                     binding.RoleVersion,
                     binding.PrincipalLeaseExpiresAtUtc),
-                commandEvidence: null,
+                CommandEvidence: null,
                 binding.ManagedLanExpectation);
             return true;
         }
@@ -722,7 +720,7 @@ internal sealed partial class HybridEdgePosOrderItemAddCommandIntakePipelineV2
     {
         // Dispatch is only woken for a newly appended command. Duplicates were already signalled
         // when they were first appended.
-        if (outcome == HybridEdgeCommandJournalV2AppendOutcome.Appended)
+        if (outcome == HybridEdgeCommandJournalV2AppendOutcome.Inserted)
         {
             _dispatchWakeSignal.Signal();
         }

@@ -64,6 +64,45 @@ internal static class HybridEdgePosOrderItemAddCommandParserV2
         }
     }
 
+    /// <summary>
+    /// Reads the request body: exactly the root properties, a canonical order id bound to the
+    /// request entity, a positive expected version equal to the request base version, and 1 to 128
+    /// distinct item lines.
+    /// </summary>
+    internal static bool TryParse(
+        HybridEdgeOperationIntakeRequestV2 request,
+        out PosOrderItemAddCommand? command)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        command = null;
+        var root = request.Payload;
+        if (!HasExactShape(root, RootProperties)
+            || !TryReadCanonicalStableId(root, "orderSyncId", out var orderSyncId)
+            || !HasExactEntityBinding(request.EntityId, orderSyncId)
+            || !TryReadPositiveInt64(root, "expectedOrderVersion", out var expectedOrderVersion)
+            || !HasExactBaseVersion(request.BaseVersion, expectedOrderVersion)
+            || !root.TryGetProperty("items", out var items)
+            || items.ValueKind != JsonValueKind.Array
+            || items.GetArrayLength() is 0 or > MaximumItems)
+        {
+            return false;
+        }
+
+        var itemIds = new HashSet<string>(StringComparer.Ordinal);
+        var lines = System.Collections.Immutable.ImmutableArray.CreateBuilder<PosOrderItemAddLineCommand>(items.GetArrayLength());
+        foreach (var item in items.EnumerateArray())
+        {
+            if (!TryParseItem(item, itemIds, out var line) || line is null)
+            {
+                return false;
+            }
+            lines.Add(line);
+        }
+
+        command = new PosOrderItemAddCommand(orderSyncId, expectedOrderVersion, lines.MoveToImmutable());
+        return true;
+    }
+
     private static bool TryParseItem(
         JsonElement item,
         ISet<string> itemIds,

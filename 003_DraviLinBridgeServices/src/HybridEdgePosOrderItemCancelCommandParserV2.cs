@@ -1,6 +1,5 @@
 using DraviLin.Edge.Contracts;
 using DraviLin.Edge.Contracts.Bundles;
-using DraviLin.Edge.Contracts.Envelope;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.PosKernel;
 using DraviLin.PosKernel.EdgeAdapter;
@@ -76,6 +75,52 @@ internal static class HybridEdgePosOrderItemCancelCommandParserV2
         {
             CryptographicOperations.ZeroMemory(rawPayload);
         }
+    }
+
+    /// <summary>
+    /// Reads the request body. A full-order cancellation carries fullOrderCancellation as literal
+    /// true; a partial one has no such property. Order id, expected version and 1 to 100 distinct
+    /// item lines are read as for any cancellation.
+    /// </summary>
+    internal static bool TryParse(
+        HybridEdgeOperationIntakeRequestV2 request,
+        out PosOrderItemCancelCommand? command)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        command = null;
+        var root = request.Payload;
+        var isFullOrderCancellation = HasExactShape(root, FullOrderRootProperties);
+        if (!isFullOrderCancellation && !HasExactShape(root, RootProperties)
+            || isFullOrderCancellation
+                && root.GetProperty("fullOrderCancellation").ValueKind != JsonValueKind.True
+            || !TryReadCanonicalStableId(root, "orderSyncId", out var orderSyncId)
+            || !HasExactEntityBinding(request.EntityId, orderSyncId)
+            || !TryReadPositiveInt64(root, "expectedOrderVersion", out var expectedOrderVersion)
+            || !HasExactBaseVersion(request.BaseVersion, expectedOrderVersion)
+            || !root.TryGetProperty("items", out var items)
+            || items.ValueKind != JsonValueKind.Array
+            || items.GetArrayLength() is 0 or > MaximumItems)
+        {
+            return false;
+        }
+
+        var itemIds = new HashSet<string>(StringComparer.Ordinal);
+        var lines = ImmutableArray.CreateBuilder<PosOrderItemCancelLineCommand>(items.GetArrayLength());
+        foreach (var item in items.EnumerateArray())
+        {
+            if (!TryParseItem(item, itemIds, out var line) || line is null)
+            {
+                return false;
+            }
+            lines.Add(line);
+        }
+
+        command = new PosOrderItemCancelCommand(
+            orderSyncId,
+            expectedOrderVersion,
+            lines.MoveToImmutable(),
+            isFullOrderCancellation);
+        return true;
     }
 
     private static bool TryParseItem(

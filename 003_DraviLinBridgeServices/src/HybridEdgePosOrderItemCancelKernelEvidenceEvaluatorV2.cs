@@ -192,12 +192,12 @@ internal sealed class HybridEdgePosOrderItemCancelKernelEvidenceEvaluatorV2 :
             var inventoryCatalog = HybridEdgeInventoryCatalogCache.ParseAndValidate(
                 inventory.CanonicalPayloadUtf8,
                 command.BusinessId,
-                expectedBusinessPartition: null,
-                expectedPosTerminalId: command.NodeId,
-                expectedDeviceId: PosInventoryOrderLifecycleDeviceIdentityV2.Normalize(
+                expectedBranchId: null,
+                expectedNodeId: command.NodeId,
+                expectedDeviceStableSyncId: PosInventoryOrderLifecycleDeviceIdentityV2.Normalize(
                     command.NodeId,
                     command.DeviceId),
-                expectedUserId: command.UserId,
+                expectedUserStableSyncId: command.UserId,
                 expectedUserScopeSha256: command.UserScopeSha256,
                 expectedRoleVersion: command.RoleVersion);
             // Checked before the current state is read, so a floor order newer than the expected
@@ -231,7 +231,7 @@ internal sealed class HybridEdgePosOrderItemCancelKernelEvidenceEvaluatorV2 :
                     kernelCommand.ExpectedOrderVersion,
                     floorSnapshot,
                     cancellationToken,
-                    fullRefreshRetry: false,
+                    cloudOwnsUnprovenLineStock: false,
                     orderStableSyncId => TryResolveSignedFloorSnapshot(
                         command,
                         floor,

@@ -100,6 +100,163 @@ internal sealed partial class HybridEdgePosOrderItemComplimentaryKernelEvidenceE
             cancellationToken);
 
     /// <summary>
+    /// Shared path of both entry points: checks descriptor, pins and lease, refuses external orders
+    /// and users without the complimentary right, resolves the current order (the local current
+    /// state, else the signed floor order) and lets the shared kernel decide. A kernel refusal is
+    /// raised through HybridEdgePosOrderItemComplimentaryRefusal; any other fault as invalid
+    /// evidence.
+    /// </summary>
+    async ValueTask<HybridEdgePosOrderItemComplimentaryExactEvaluationV2> EvaluateExactCoreAsync(
+        SqliteConnection? connection,
+        SqliteTransaction? transaction,
+        HybridEdgeTypedPosCommandV2 command,
+        HybridEdgeCommandJournalV2ExactGenerationSet exactGenerations,
+        HybridEdgeOfflineCapabilityLeaseBinding offlineLeaseBinding,
+        CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(command);
+        ArgumentNullException.ThrowIfNull(exactGenerations);
+        ArgumentNullException.ThrowIfNull(offlineLeaseBinding);
+        cancellationToken.ThrowIfCancellationRequested();
+        if (connection is null != transaction is null ||
+            (connection is not null && !ReferenceEquals(transaction!.Connection, connection)))
+        {
+            throw Invalid();
+        }
+
+        var payloadBytes = Array.Empty<byte>();
+        try
+        {
+            var descriptor = RequireDescriptor(command);
+            RequireLease(command, offlineLeaseBinding);
+            var bootstrapGeneration = RequireGeneration(command, exactGenerations, descriptor.RequiredBundleTypes[0], 0);
+            RequireGeneration(command, exactGenerations, descriptor.RequiredBundleTypes[1], 1);
+            var floorGeneration = RequireGeneration(command, exactGenerations, descriptor.RequiredBundleTypes[2], 2);
+            var inventoryGeneration = RequireGeneration(command, exactGenerations, descriptor.RequiredBundleTypes[3], 3);
+            payloadBytes = command.GetCanonicalPayloadJsonUtf8();
+            using var document = JsonDocument.Parse(payloadBytes);
+            if (!HybridEdgePosOrderItemComplimentaryCommandV1.TryParse(document.RootElement, out var wire) ||
+                wire is null ||
+                wire.OrderStableSyncId != command.AggregateId ||
+                wire.ExpectedOrderVersion != command.ExpectedAggregateVersion)
+            {
+                throw Invalid();
+            }
+
+            if (_externalOrderProjections is not null &&
+                await _externalOrderProjections.HasProjectionAsync(
+                        connection,
+                        transaction,
+                        command.BusinessId,
+                        command.NodeId,
+                        Guid.ParseExact(wire.OrderStableSyncId, "D"),
+                        cancellationToken)
+                    .ConfigureAwait(false))
+            {
+                throw HybridEdgePosOrderItemComplimentaryRefusal.Create(ExternalOrderCode, requiresOnline: false);
+            }
+
+            var bootstrap = PosBootstrapKernelSnapshotMapper.MapCanonicalPayloadWithTrustedDigest(
+                bootstrapGeneration.CanonicalPayloadUtf8,
+                bootstrapGeneration.Pin.PayloadSha256,
+                command.BusinessId,
+                command.UserScopeSha256,
+                command.RoleVersion);
+            if (!HasComplimentaryPermission(bootstrap))
+            {
+                throw HybridEdgePosOrderItemComplimentaryRefusal.Create(PermissionRequiredCode, requiresOnline: false);
+            }
+
+            // The inventory catalog is not used by the rule, but one that fails validation for this
+            // terminal, device, user or role still refuses the command.
+            HybridEdgeInventoryCatalogCache.ParseAndValidate(
+                inventoryGeneration.CanonicalPayloadUtf8,
+                command.BusinessId,
+                null,
+                command.NodeId,
+                PosInventoryOrderLifecycleDeviceIdentityV2.Normalize(command.NodeId, command.DeviceId),
+                command.UserId,
+                command.UserScopeSha256,
+                command.RoleVersion);
+            var resolved = _currentOrderStateResolver is null
+                ? null
+                : connection is null
+                    ? await _currentOrderStateResolver
+                        .ResolveAsync(command, exactGenerations, cancellationToken)
+                        .ConfigureAwait(false)
+                    : await _currentOrderStateResolver
+                        .ResolveAsync(connection, transaction!, command, exactGenerations, cancellationToken)
+                        .ConfigureAwait(false);
+            var currentOrder = resolved ??
+                PosFloorOpenOrderSnapshotMapper
+                    .MapCanonicalPayloadWithTrustedDigestForItemCancel(
+                        floorGeneration.CanonicalPayloadUtf8,
+                        floorGeneration.Pin.PayloadSha256,
+                        command.BusinessId,
+                        command.UserScopeSha256,
+                        command.RoleVersion,
+                        wire.OrderStableSyncId)
+                    .Order;
+            var result = PosOrderItemComplimentaryKernel.Evaluate(
+                new PosKernelExecutionContext(
+                    command.BusinessId,
+                    null,
+                    command.NodeId,
+                    command.DeviceId,
+                    command.UserId,
+                    PosOrderItemComplimentaryKernel.EngineVersion,
+                    PosOrderItemComplimentaryKernel.ContractVersion,
+                    SnapshotVersion(command.BundlePins),
+                    command.OperationId,
+                    command.IdempotencyKey,
+                    command.CreatedAtUtc,
+                    bootstrap.Policy,
+                    command.UserScopeSha256,
+                    command.RoleVersion),
+                ToKernelCommand(wire),
+                currentOrder);
+            if (result.Disposition != PosOrderItemComplimentaryDisposition.Accepted)
+            {
+                throw HybridEdgePosOrderItemComplimentaryRefusal.Create(
+                    result.RejectionCode ?? "order-item-complimentary-rejected",
+                    requiresOnline: result.Disposition == PosOrderItemComplimentaryDisposition.RequiresOnlineEvaluation);
+            }
+            if (result.ResultingOrder is null ||
+                result.KernelInputSha256 is not { Length: 64 } ||
+                result.ResultSha256 is not { Length: 64 })
+            {
+                throw Invalid();
+            }
+
+            return new HybridEdgePosOrderItemComplimentaryExactEvaluationV2(
+                new HybridEdgeCommandKernelEvidenceV2(result.KernelInputSha256, result.ResultSha256),
+                result,
+                currentOrder);
+        }
+        catch (OperationCanceledException)
+        {
+            throw;
+        }
+        catch (InvalidDataException)
+        {
+            throw;
+        }
+        catch (Exception failure)
+            when (failure is ArgumentException or InvalidOperationException or
+                      OverflowException or JsonException or FormatException or
+                      KeyNotFoundException or
+                      PosBootstrapKernelSnapshotMappingException or
+                      PosFloorOpenOrderSnapshotMappingException)
+        {
+            throw Invalid(failure);
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(payloadBytes);
+        }
+    }
+
+    /// <summary>
     /// Copies the wire fields into the kernel command one to one, in the same order. Nothing is
     /// normalised here, so the kernel sees exactly what was sent.
     /// </summary>
@@ -184,7 +341,7 @@ internal sealed partial class HybridEdgePosOrderItemComplimentaryKernelEvidenceE
             var permissions = HybridEdgeRequiredUserPermissionsV2.RequireExact(
                 command.Descriptor,
                 lease.RequiredUserPermissions,
-                requireOrderCreate: false);
+                allowDescriptorDefault: false);
             // The lease must match the command's lease id and fencing epoch. Its permission list
             // must equal the derived list element for element and in order, and the hash of that
             // list must match the one the lease stores.

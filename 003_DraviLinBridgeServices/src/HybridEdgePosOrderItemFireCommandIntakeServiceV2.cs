@@ -253,16 +253,16 @@ internal sealed class HybridEdgePosOrderItemFireAdmissionStrategyV2 : IHybridEdg
             BusinessId: binding.BusinessId,
             NodeId: binding.NodeId,
             DeviceId: binding.DeviceId,
-            AuthorityUserId: binding.UserId,
+            UserId: binding.UserId,
             UserScopeSha256: binding.UserScopeSha256,
             RoleVersion: binding.RoleVersion,
             AggregateId: effective.OrderStableSyncId,
             ExpectedAggregateVersion: effective.ExpectedOrderVersion,
-            CommandPayloadCanonical: payload,
-            PreStateSha256: result.PreStateSha256,
-            ResultSha256: result.ResultSha256,
-            InputBundlePins: pins,
-            SideEffect: HybridEdgePosOrderItemFireVerifiedSideEffectFactoryV2.Create(
+            CanonicalPayload: payload,
+            KernelInputSha256: result.PreStateSha256,
+            DeterministicResultHash: result.ResultSha256,
+            Pins: pins,
+            TransactionalSideEffect: HybridEdgePosOrderItemFireVerifiedSideEffectFactoryV2.Create(
                 overlayStore, result),
             PosOrderItemFirePrintIntents.CreateForFire(
                 request.OperationId, result, request.CreatedAtUtc.Value),

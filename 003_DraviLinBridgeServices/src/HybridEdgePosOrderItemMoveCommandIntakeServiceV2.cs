@@ -84,7 +84,7 @@ internal sealed class HybridEdgePosOrderItemMoveCommandIntakeServiceV2
             cancellationToken).ConfigureAwait(false);
         // A durable commit is reported as accepted only when it has a receipt id and a positive
         // local sequence; otherwise it falls through to the rejection mapping.
-        if (result.Kind == HybridEdgePosCommandAdmissionKindV2.DurableCommitted &&
+        if (result.Kind == HybridEdgePosCommandAdmissionKindV2.Accepted &&
             !string.IsNullOrEmpty(result.ReceiptId) &&
             result.LocalSequence is > 0)
         {

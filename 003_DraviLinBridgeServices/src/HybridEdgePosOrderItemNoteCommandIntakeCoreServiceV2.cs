@@ -245,7 +245,7 @@ internal sealed class HybridEdgePosOrderItemNoteCommandIntakeCoreServiceV2
             // reported as journal unavailable.
             return appendResult.Outcome is
                     HybridEdgeCommandJournalV2AppendOutcome.Inserted
-                        or HybridEdgeCommandJournalV2AppendOutcome.Duplicate
+                        or HybridEdgeCommandJournalV2AppendOutcome.ExactDuplicate
                 && !string.IsNullOrEmpty(appendResult.ReceiptId)
                 && appendResult.LocalSequence is > 0
                     ? AcceptAndWake(
@@ -337,6 +337,7 @@ internal sealed class HybridEdgePosOrderItemNoteCommandIntakeCoreServiceV2
                     request.CreatedAtUtc!.Value),
                 authorityBinding,
                 lease.CloudBridgeDeviceId,
+                logger: null,
                 cancellationToken: cancellationToken).ConfigureAwait(false);
         }
         finally

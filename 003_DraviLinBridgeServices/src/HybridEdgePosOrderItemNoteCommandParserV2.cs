@@ -49,6 +49,44 @@ internal static class HybridEdgePosOrderItemNoteCommandParserV2
         }
     }
 
+    /// <summary>
+    /// Reads the request body: exactly the root properties, a canonical order id, a positive
+    /// expected version equal to the request base version, and 1 to 100 distinct item lines.
+    /// </summary>
+    internal static bool TryParse(
+        HybridEdgeOperationIntakeRequestV2 request,
+        out PosOrderItemNoteCommand? command)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        command = null;
+        var root = request.Payload;
+        if (!HasExactShape(root, RootProperties)
+            || !TryReadCanonicalStableId(root, "orderSyncId", out var orderSyncId)
+            || !string.Equals(request.EntityId, orderSyncId, StringComparison.Ordinal)
+            || !TryReadPositiveInt64(root, "expectedOrderVersion", out var expectedOrderVersion)
+            || !HasExactBaseVersion(request.BaseVersion, expectedOrderVersion)
+            || !root.TryGetProperty("items", out var items)
+            || items.ValueKind != JsonValueKind.Array
+            || items.GetArrayLength() is 0 or > MaximumItems)
+        {
+            return false;
+        }
+
+        var itemIds = new HashSet<string>(StringComparer.Ordinal);
+        var lines = ImmutableArray.CreateBuilder<PosOrderItemNoteLineCommand>(items.GetArrayLength());
+        foreach (var item in items.EnumerateArray())
+        {
+            if (!TryParseItem(item, itemIds, out var line))
+            {
+                return false;
+            }
+            lines.Add(line);
+        }
+
+        command = new PosOrderItemNoteCommand(orderSyncId, expectedOrderVersion, lines.MoveToImmutable());
+        return true;
+    }
+
     private static bool TryParseItem(
         JsonElement item,
         ISet<string> itemIds,

@@ -9,7 +9,6 @@ using DraviLin.PosKernel;
 using DraviLin.PosKernel.EdgeAdapter;
 using DraviLin.PosKernel.EdgeAdapter.Inventory;
 using DraviLin.PosKernel.Inventory;
-using DraviLin.Shared.Results;
 using Microsoft.Data.Sqlite;
 namespace DraviLin.Bridge.Services;
 internal sealed class HybridEdgePosOrderItemOptionsKernelEvidenceEvaluatorV2 : IHybridEdgeCommandJournalV2KernelEvidenceEvaluator, IHybridEdgeCommandJournalV2TransactionalKernelEvidenceEvaluator { private HybridEdgeCurrentKitchenOrderStateResolver? _currentOrderStateResolver; private readonly HybridEdgePosInventoryOrderLifecycleOverlayStoreV2 _inventoryOverlayStore; private readonly HybridEdgePosInventoryLocalAvailabilityMaterializerV2 _availabilityMaterializer;

@@ -167,5 +167,48 @@ internal static partial class HybridEdgePosOrderItemQuantityCampaignEvidenceV2
             .ToImmutableArray();
     }
 
+    /// <summary>
+    /// A repricing result belongs to the order at the version before the change: its previous
+    /// ledger names that order and version, and it reprices each live campaign of that ledger
+    /// exactly once, from the amount the ledger held, to a non-negative amount. Throws otherwise.
+    /// </summary>
+    internal static void ValidateResult(
+        PosOrderItemQuantityCampaignRepricingResult result,
+        PosOpenOrderSnapshot order,
+        long expectedPreviousVersion)
+    {
+        ArgumentNullException.ThrowIfNull(order);
+        if (result?.PreviousLedger is not { } ledger
+            || ledger.Campaigns.IsDefault
+            || result.Entries.IsDefault
+            || !string.Equals(ledger.OrderStableSyncId, order.OrderStableSyncId, StringComparison.Ordinal)
+            || ledger.Version != expectedPreviousVersion
+            || result.ManualDiscountAmount is < 0m)
+        {
+            throw Invalid();
+        }
+
+        var live = ledger.Campaigns
+            .Where(entry => !entry.IsReversed)
+            .ToDictionary(entry => (entry.CampaignStableSyncId, entry.SourceOperationId));
+        if (result.Entries.Length != live.Count)
+        {
+            throw Invalid();
+        }
+        var seen = new HashSet<(string, string)>();
+        foreach (var entry in result.Entries)
+        {
+            var key = (entry.CampaignStableSyncId, entry.SourceOperationId);
+            if (entry.Materialization is null
+                || !seen.Add(key)
+                || !live.TryGetValue(key, out var previous)
+                || previous.DiscountAmount != entry.PreviousDiscountAmount
+                || entry.Materialization.DiscountAmount < 0m)
+            {
+                throw Invalid();
+            }
+        }
+    }
+
     private static InvalidDataException Invalid() => new("The protected quantity campaign repricing result is invalid.");
 }

@@ -128,7 +128,7 @@ internal sealed class HybridEdgePosOrderItemQuantityKernelEvidenceEvaluatorV2
                     // change was made.
                     if (command.CreatedAtUtc < generation.IssuedAtUtc || (!simpleWindow && command.CreatedAtUtc >= generation.StaleUntilUtc))
                     {
-                        throw HybridEdgeArtifactTemporalException.Create(command.CreatedAtUtc, generation, catalogGeneration, ledgerGeneration);
+                        throw HybridEdgeArtifactTemporalException.Create(command.CreatedAtUtc, generation, [catalogGeneration, ledgerGeneration]);
                     }
                 }
             }
@@ -221,7 +221,7 @@ internal sealed class HybridEdgePosOrderItemQuantityKernelEvidenceEvaluatorV2
                     kernelCommand.ExpectedOrderVersion,
                     floorSnapshot,
                     cancellationToken,
-                    allowSameSnapshotTombstoneProjection: false,
+                    cloudOwnsUnprovenLineStock: false,
                     targetOrderStableSyncId => TryResolveSignedFloorSnapshot(command, floor, targetOrderStableSyncId))
                     .ConfigureAwait(false);
 
@@ -280,7 +280,7 @@ internal sealed class HybridEdgePosOrderItemQuantityKernelEvidenceEvaluatorV2
             cancellationToken.ThrowIfCancellationRequested();
             var result = PosOrderItemQuantityRuntimeAdapter.Execute(new PosOrderItemQuantityRuntimeRequest(
                 command.BusinessId,
-                branchId: null,
+                BranchId: null,
                 command.NodeId,
                 command.DeviceId,
                 command.UserId,

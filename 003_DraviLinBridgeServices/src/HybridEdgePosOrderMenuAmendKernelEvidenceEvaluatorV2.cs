@@ -164,7 +164,7 @@ internal sealed class HybridEdgePosOrderMenuAmendKernelEvidenceEvaluatorV2
             {
                 throw HybridEdgePosOrderMenuAmendRefusal.Create(
                     "menu-cancel-permission-required",
-                    retry: false);
+                    requiresOnline: false);
             }
             var currentMenu =
                 PosCatalogSnapshotMapper.MapCanonicalPayloadWithTrustedDigest(
@@ -203,14 +203,14 @@ internal sealed class HybridEdgePosOrderMenuAmendKernelEvidenceEvaluatorV2
             var inventoryReadModel = HybridEdgeInventoryCatalogCache.ParseAndValidate(
                 inventory.CanonicalPayloadUtf8,
                 command.BusinessId,
-                sourceSequence: null,
-                nodeId: command.NodeId,
-                deviceId: PosInventoryOrderLifecycleDeviceIdentityV2.Normalize(
+                expectedBranchId: null,
+                expectedNodeId: command.NodeId,
+                expectedDeviceStableSyncId: PosInventoryOrderLifecycleDeviceIdentityV2.Normalize(
                     command.NodeId,
                     command.DeviceId),
-                userId: command.UserId,
-                userScopeSha256: command.UserScopeSha256,
-                roleVersion: command.RoleVersion);
+                expectedUserStableSyncId: command.UserId,
+                expectedUserScopeSha256: command.UserScopeSha256,
+                expectedRoleVersion: command.RoleVersion);
             var result = PosOrderMenuAmendKernel.Amend(
                 new PosKernelExecutionContext(
                     command.BusinessId,
@@ -237,7 +237,7 @@ internal sealed class HybridEdgePosOrderMenuAmendKernelEvidenceEvaluatorV2
             {
                 throw HybridEdgePosOrderMenuAmendRefusal.Create(
                     result.RejectionCode ?? "menu-change-rejected",
-                    retry: result.Disposition ==
+                    requiresOnline: result.Disposition ==
                         PosOrderMenuAmendDisposition.RequiresOnlineEvaluation);
             }
             // An Applied result must carry both hashes and the resulting order, because the
@@ -390,7 +390,7 @@ internal sealed class HybridEdgePosOrderMenuAmendKernelEvidenceEvaluatorV2
             var permissions = HybridEdgeRequiredUserPermissionsV2.RequireExact(
                 command.Descriptor,
                 lease.RequiredUserPermissions,
-                includeKeyId: false);
+                allowDescriptorDefault: false);
             // The lease must match the command's lease id and fencing epoch. Its permission list
             // must equal the exact required list in the same order, and its stored hash must match
             // the recomputed one.

@@ -116,8 +116,7 @@ internal sealed class HybridEdgePosOrderMenuAmendVerifiedSideEffectFactoryV2
                 HybridEdgePosOrderSnapshotOverlayV1.CreateWrite(
                     command,
                     exact.Result.ResultingOrder,
-                    exact.Result.ResultSha256,
-                    previousResultSha256ForBusinessId: null)
+                    exact.Result.ResultSha256)
             };
 
         foreach (HybridEdgePosInventoryOrderLifecycleOverlayV2 overlay in exact.InventoryOverlays)

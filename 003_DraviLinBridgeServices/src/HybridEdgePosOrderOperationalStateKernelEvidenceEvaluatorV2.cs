@@ -120,7 +120,7 @@ internal sealed class HybridEdgePosOrderOperationalStateKernelEvidenceEvaluatorV
                 ? HybridEdgeInventoryCatalogCache.ParseAndValidate(
                     RequireGeneration(command, exactGenerations, "pos-inventory-order-lifecycle-catalog-v2", 2).CanonicalPayloadUtf8,
                     command.BusinessId,
-                    branchId: null,
+                    null,
                     command.NodeId,
                     PosInventoryOrderLifecycleDeviceIdentityV2.Normalize(command.NodeId, command.DeviceId),
                     command.UserId,
@@ -263,7 +263,7 @@ internal sealed class HybridEdgePosOrderOperationalStateKernelEvidenceEvaluatorV
         var requiredPermissions = HybridEdgeRequiredUserPermissionsV2.RequireExact(
             command.Descriptor,
             lease.RequiredUserPermissions,
-            allowApprovalOverride: false);
+            allowDescriptorDefault: false);
         // A lease from another id or fencing epoch is rejected, so a stale or superseded lease
         // cannot authorize the command.
         if (lease.LeaseId != command.PermissionLeaseId

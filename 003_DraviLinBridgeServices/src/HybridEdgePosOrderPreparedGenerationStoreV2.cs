@@ -184,13 +184,13 @@ internal sealed class HybridEdgePosOrderPreparedGenerationStoreV2
                 cancellationToken)
             .ConfigureAwait(false);
         // An Unavailable activation stays Unavailable. Every other non-active outcome is reported
-        // as Invalid.
+        // as Rejected.
         if (activation.Kind != HybridEdgePreparedContextActivationWaitKindV2.Active)
         {
             return HybridEdgePosOrderPreparedGenerationClaimResultV2.Rejected(
                 activation.Kind == HybridEdgePreparedContextActivationWaitKindV2.Unavailable
                     ? HybridEdgePosOrderPreparedGenerationClaimKindV2.Unavailable
-                    : HybridEdgePosOrderPreparedGenerationClaimKindV2.Invalid);
+                    : HybridEdgePosOrderPreparedGenerationClaimKindV2.Rejected);
         }
 
         // The time returned by the activation replaces the earlier reading, because the wait may

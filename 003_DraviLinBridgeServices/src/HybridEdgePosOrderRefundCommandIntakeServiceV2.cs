@@ -4,8 +4,6 @@ using System.IO;
 using System.Security.Cryptography;
 using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Commands;
-using DraviLin.Edge.Contracts.Json;
-using DraviLin.Edge.Contracts.Manifests;
 using DraviLin.Edge.Contracts.Transport;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
@@ -75,6 +73,148 @@ internal sealed partial class
     }
 
     /// <summary>
+    /// Accepts an order refund offline: parse, refuse an older screen version, bind the cashier,
+    /// pin the exact cached refund artifacts, take the active lease, evaluate the kernel evidence
+    /// and append the typed command. What cannot be proven locally goes online.
+    /// </summary>
+    private async Task<HybridEdgePosOrderRefundIntakeResultV2> TryAcceptCoreAsync(
+        HybridEdgeOperationIntakeRequestV2 request,
+        LocalNodeDeviceLeaseValidationResult? authenticatedLease,
+        IntakeTiming timing,
+        CancellationToken cancellationToken)
+    {
+        timing.TransitionWaitMs = ElapsedMilliseconds(timing.StartedTimestamp);
+        try
+        {
+            if (!HybridEdgePosOrderRefundCommandParserV2.TryParse(request, out var payload) || payload is null)
+            {
+                return HybridEdgePosOrderRefundIntakeResultV2.Rejected(
+                    HybridEdgePosOrderRefundIntakeResultV2.BodyInvalidReason);
+            }
+
+            var configuration = configurationService.GetConfiguration();
+            await RefuseOlderScreenVersionAsync(configuration, request, payload, cancellationToken)
+                .ConfigureAwait(false);
+            var descriptor = Descriptor();
+            var clockStarted = Stopwatch.GetTimestamp();
+            var trustedNow = await clock!.GetTrustedUtcNowAsync(cancellationToken).ConfigureAwait(false);
+            timing.TrustedClockMs = ElapsedMilliseconds(clockStarted);
+            var factory = new HybridEdgeBundleAcquisitionRequestFactory(configurationService);
+            var created = authenticatedLease?.ManagedLanSessionBinding is null
+                ? factory.Create(authenticatedLease!, null, trustedNow)
+                : factory.CreateManagedLan(authenticatedLease, null, trustedNow);
+            if (!created.IsCreated
+                || created.Binding is not { } binding
+                || !TryCreateLeaseRequest(binding, configuration, out var leaseRequest))
+            {
+                return RequiresOnline();
+            }
+
+            var artifactsStarted = Stopwatch.GetTimestamp();
+            var artifacts = await artifactAcquisition!.AcquireCachedAsync(
+                    binding.AcquisitionRequest, binding.NodeId, binding.UserId, descriptor, cancellationToken)
+                .ConfigureAwait(false);
+            timing.ArtifactAcquisitionMs = ElapsedMilliseconds(artifactsStarted);
+            if (!artifacts.IsAvailable
+                || !artifacts.BundlePins.Select(static pin => pin.BundleType)
+                    .SequenceEqual(descriptor.RequiredBundleTypes, StringComparer.Ordinal))
+            {
+                return RequiresOnline();
+            }
+
+            var leaseStarted = Stopwatch.GetTimestamp();
+            var leaseResult = await leaseAcquisition!.TryAcquireActiveAsync(leaseRequest, descriptor, cancellationToken)
+                .ConfigureAwait(false);
+            timing.ActiveLeaseMs = ElapsedMilliseconds(leaseStarted);
+            if (leaseResult.Kind != HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.Acquired
+                || leaseResult.State is not { } lease
+                || !HasExactLeaseBinding(lease, binding, descriptor, trustedNow))
+            {
+                return RequiresOnline();
+            }
+
+            var command = HybridEdgeTypedPosCommandV2.Create(
+                descriptor,
+                request.OperationId,
+                request.IdempotencyKey,
+                binding.BusinessId,
+                null,
+                binding.NodeId,
+                binding.DeviceId,
+                binding.UserId,
+                binding.UserScopeSha256,
+                binding.RoleVersion,
+                lease.LeaseId.ToString("D"),
+                lease.FencingEpoch,
+                request.CreatedAtUtc!.Value,
+                payload.OrderStableSyncId,
+                payload.ExpectedOrderVersion,
+                HybridEdgePosOrderRefundCommandParserV2.CreateCanonicalPayload(payload),
+                artifacts.BundlePins);
+            var leaseBinding = HybridEdgeOfflineCapabilityLeaseBinding.FromState(lease);
+            var evidenceStarted = Stopwatch.GetTimestamp();
+            HybridEdgePosOrderRefundExactEvaluationV2 evaluation;
+            try
+            {
+                evaluation = await evidenceBuilder!.EvaluateAsync(command, leaseBinding, cancellationToken)
+                    .ConfigureAwait(false);
+            }
+            catch (HybridEdgePosOrderRefundKernelRequiresOnlineExceptionV2)
+            {
+                return RequiresOnline();
+            }
+            catch (InvalidDataException exception)
+            {
+                _logger?.LogWarning(exception, "Order refund evidence was rejected.");
+                return HybridEdgePosOrderRefundIntakeResultV2.Rejected("edge_pos_order_refund_kernel_rejected");
+            }
+            finally
+            {
+                timing.EvidenceMs = ElapsedMilliseconds(evidenceStarted);
+            }
+
+            var appendStarted = Stopwatch.GetTimestamp();
+            var appended = await journalStore!.AppendAsync(
+                    new HybridEdgeCommandJournalV2AppendRequest(
+                        command,
+                        evaluation.Evidence,
+                        leaseBinding,
+                        request.OperationalEnvelope!),
+                    cancellationToken)
+                .ConfigureAwait(false);
+            timing.JournalAppendMs = ElapsedMilliseconds(appendStarted);
+            if (appended.Outcome is HybridEdgeCommandJournalV2AppendOutcome.Inserted
+                    or HybridEdgeCommandJournalV2AppendOutcome.ExactDuplicate
+                && appended.ReceiptId is [_, ..] receiptId
+                && appended.LocalSequence is > 0)
+            {
+                // Only a new acceptance wakes the dispatcher; a duplicate already did.
+                if (appended.Outcome == HybridEdgeCommandJournalV2AppendOutcome.Inserted)
+                {
+                    dispatchWakeSignal!.Signal();
+                }
+
+                return HybridEdgePosOrderRefundIntakeResultV2.Accepted(
+                    receiptId, appended.LocalSequence.Value, appended.DeterministicResultHash);
+            }
+
+            return appended.Outcome == HybridEdgeCommandJournalV2AppendOutcome.Conflict
+                ? HybridEdgePosOrderRefundIntakeResultV2.Rejected(
+                    HybridEdgePosOrderRefundIntakeResultV2.JournalConflictReason)
+                : RequiresOnline();
+        }
+        catch (Exception exception) when (exception is HybridEdgeOfflineCapabilityLeaseStateUnavailableExceptionV2
+            or InvalidOperationException)
+        {
+            return RequiresOnline();
+        }
+        finally
+        {
+            LogSlowTiming(timing);
+        }
+    }
+
+    /// <summary>
     /// Throws a revision conflict when the locally held order is newer than the version the screen
     /// sent. Every case where that cannot be shown returns quietly and lets the intake continue.
     /// </summary>
@@ -100,7 +240,7 @@ internal sealed partial class
                 configuration.BusinessId.Value,
                 nodeId,
                 payload.OrderStableSyncId,
-                expectedVersionExclusive: null,
+                requiredRevision: null,
                 cancellationToken).ConfigureAwait(false);
         }
         catch (Exception ex) when (

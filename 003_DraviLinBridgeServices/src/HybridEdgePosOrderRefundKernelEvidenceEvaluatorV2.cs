@@ -193,7 +193,7 @@ internal sealed class HybridEdgePosOrderRefundKernelEvidenceEvaluatorV2
         try
         {
             leasePermissions = HybridEdgeRequiredUserPermissionsV2.RequireExact(
-                descriptor, binding.RequiredUserPermissions, forPairing: false);
+                descriptor, binding.RequiredUserPermissions, allowDescriptorDefault: false);
         }
         catch (Exception exception) when (exception is ArgumentException
             or InvalidDataException or InvalidOperationException)

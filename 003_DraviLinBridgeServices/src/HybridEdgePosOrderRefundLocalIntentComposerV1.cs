@@ -56,8 +56,8 @@ internal sealed class HybridEdgePosOrderRefundLocalIntentComposerV1(
         // lease, including a null lease, goes through the plain factory.
         HybridEdgeBundleAcquisitionRequestFactoryResult acquisition =
             authenticatedLease?.ManagedLanSessionBinding is not null
-                ? factory.CreateManagedLan(authenticatedLease, trustedNow: trustedNow)
-                : factory.Create(authenticatedLease, trustedNow: trustedNow);
+                ? factory.CreateManagedLan(authenticatedLease, null, trustedNow)
+                : factory.Create(authenticatedLease, null, trustedNow);
         if (!acquisition.IsCreated || acquisition.Binding is null)
         {
             timing.Stage = "principal_binding";
@@ -165,7 +165,7 @@ internal sealed class HybridEdgePosOrderRefundLocalIntentComposerV1(
                 runtime.ReasonCode, refundIntent),
             PosOrderRefundIntentRuntimeDisposition.Rejected => new(
                 HybridEdgePosOrderRefundLocalIntentResultKindV1.Rejected,
-                runtime.ReasonCode, refundIntent: null),
+                runtime.ReasonCode, RefundIntent: null),
             _ => HybridEdgePosOrderRefundLocalIntentResultV1.Unavailable(runtime.ReasonCode)
         };
         // The stage is set after the switch, so a completed composition is always logged as
@@ -343,8 +343,8 @@ internal sealed class HybridEdgePosOrderRefundLocalIntentComposerV1(
         HybridEdgeBundleAcquisitionRequestFactory factory = new(configurationService);
         HybridEdgeBundleAcquisitionRequestFactoryResult acquisition =
             authenticatedLease?.ManagedLanSessionBinding is not null
-                ? factory.CreateManagedLan(authenticatedLease, trustedNow: trustedNow)
-                : factory.Create(authenticatedLease, trustedNow: trustedNow);
+                ? factory.CreateManagedLan(authenticatedLease, null, trustedNow)
+                : factory.Create(authenticatedLease, null, trustedNow);
         if (!acquisition.IsCreated || acquisition.Binding is null) return (null, "principal");
         HybridEdgePosCommandDescriptorV2 descriptor = HybridEdgePosCommandRegistryV2.Require(
             "order.refunded", 1, "pos-order-refund-kernel-v1");
@@ -387,12 +387,13 @@ internal sealed class HybridEdgePosOrderRefundLocalIntentComposerV1(
             catalog = HybridEdgeInventoryCatalogCache.ParseAndValidate(
                 catalogArtifact.CanonicalPayloadUtf8.AsMemory(),
                 binding.BusinessId,
-                nodeId: binding.NodeId,
-                deviceId: PosInventoryOrderLifecycleDeviceIdentityV2.Normalize(
+                null!,
+                binding.NodeId,
+                PosInventoryOrderLifecycleDeviceIdentityV2.Normalize(
                     binding.NodeId, binding.DeviceId),
-                userId: binding.UserId,
-                userScopeSha256: binding.UserScopeSha256,
-                roleVersion: binding.RoleVersion);
+                binding.UserId,
+                binding.UserScopeSha256,
+                binding.RoleVersion);
         }
         catch (Exception ex) when (ex is ArgumentException or InvalidDataException
             or InvalidOperationException or FormatException or JsonException) { return defaults; }
@@ -461,7 +462,7 @@ internal sealed class HybridEdgePosOrderRefundLocalIntentComposerV1(
             AuthorizedWaste: null);
         PosInventoryCatalogRevisionSnapshotV2 snapshot =
             PosKernel.EdgeAdapter.Inventory.PosInventoryOrderLifecycleRuntimeAdapterV2
-                .SelectCatalogSnapshot(catalog, command);
+                .SelectCatalogSnapshot(catalog, command, persistedCatalog: null);
         // Only stock-tracked components count toward the return-to-stock decision.
         return snapshot.Components.Where(component => component.StockTrackingEnabled)
             .Select(component => component.InventoryItemKind).ToArray();

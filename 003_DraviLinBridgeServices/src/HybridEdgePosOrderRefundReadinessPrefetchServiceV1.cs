@@ -158,12 +158,12 @@ internal sealed class HybridEdgePosOrderRefundReadinessPrefetchServiceV1
         var authority = authenticatedLease?.ManagedLanSessionBinding is not null
             ? factory.CreateManagedLan(
                 authenticatedLease,
-                expectedAccountEpoch: null,
-                trustedUtcNow: trustedNow)
+                null,
+                trustedNow)
             : factory.Create(
                 authenticatedLease,
-                expectedAccountEpoch: null,
-                trustedUtcNow: trustedNow);
+                null,
+                trustedNow);
         if (!authority.IsCreated || authority.Binding is null)
             return HybridEdgePosOrderRefundReadinessPrefetchResultV1.NotReady(
                 "order_refund_readiness_principal_unavailable");
@@ -227,8 +227,8 @@ internal sealed class HybridEdgePosOrderRefundReadinessPrefetchServiceV1
         }
         var factory = new HybridEdgeBundleAcquisitionRequestFactory(_configurationService);
         var authorityResult = lease.ManagedLanSessionBinding is not null
-            ? factory.CreateManagedLan(lease, expectedAccountEpoch: null, trustedUtcNow: trustedNow)
-            : factory.Create(lease, expectedAccountEpoch: null, trustedUtcNow: trustedNow);
+            ? factory.CreateManagedLan(lease, null, trustedNow)
+            : factory.Create(lease, null, trustedNow);
         // The pattern binds the non-null binding to authority, so a created result without a
         // binding counts as a failure.
         if (!authorityResult.IsCreated || authorityResult.Binding is not { } authority)

@@ -215,8 +215,8 @@ internal sealed class HybridEdgePosOrderTableMergeRuntimeServiceV2
 internal sealed record HybridEdgePosOrderTableMoveIntakeResultV2(
     HybridEdgePosOrderTableMoveIntakeKindV2 Kind,
     string Reason,
-    string? ReceiptId,
-    long? LocalSequence,
+    string? ReceiptId = null,
+    long? LocalSequence = null,
     string? ResultSha256 = null,
     Action? AfterResponse = null)
 {

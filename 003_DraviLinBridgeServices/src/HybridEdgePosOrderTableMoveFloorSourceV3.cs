@@ -95,7 +95,7 @@ internal sealed class HybridEdgePosOrderTableMoveFloorSourceV3 : IHybridEdgePosO
                     envelope.Manifest.SnapshotVersion,
                     envelope.PayloadSha256,
                     acquired.PrincipalLeaseRotation,
-                    CurrentDriverVerified: _currentState is not null,
+                    UsesLocalCurrentState: _currentState is not null,
                     HybridEdgePosOrderTableQrAccessFactsV3.Read(
                         canonicalPayload,
                         request,

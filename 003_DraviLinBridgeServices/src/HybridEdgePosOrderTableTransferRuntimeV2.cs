@@ -1,8 +1,6 @@
 using System.Collections.Immutable;
 using System.Text.Json;
 using System.Security.Cryptography;
-using DraviLin.Edge.Contracts.Audit;
-using DraviLin.Edge.Contracts.BusinessOverlay;
 using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Commands;
 using DraviLin.Edge.Contracts.Transport;

@@ -394,7 +394,7 @@ internal sealed class HybridEdgePosPaymentAggregateTransitionVerifiedSideEffectF
             command.CommandType,
             result!,
             orderJson,
-            receiptPrintingAvailable: printAuthority?.Policy is
+            autoPrintReceipts: printAuthority?.Policy is
                 {
                     PrinterModuleEnabled: true,
                     AutoPrintReceipts: true,
@@ -407,7 +407,7 @@ internal sealed class HybridEdgePosPaymentAggregateTransitionVerifiedSideEffectF
                 printIntents,
                 printAuthority ?? throw new InvalidDataException(
                     "Exact print authority is required for a payment receipt."),
-                fullOfflineShiftPrintAuthority: fullOfflineShiftPrintAuthority,
+                shiftAuthority: fullOfflineShiftPrintAuthority,
                 logger: logger);
     }
 

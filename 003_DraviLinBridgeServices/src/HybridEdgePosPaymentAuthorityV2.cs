@@ -48,6 +48,110 @@ internal sealed record HybridEdgePosPaymentManualAuthorityContextRequestV2(
         ["cacheOnly", .. ExactRequestProperties];
 
     /// <summary>
+    /// A GET without body or query asks for the cashier's manual-payment authority in general; a
+    /// POST names the exact manual payment to prepare it for. The POST body holds exactly the
+    /// operation id, idempotency key, operation type and payment payload, plus an optional
+    /// cacheOnly flag. Anything else fails.
+    /// </summary>
+    internal static bool TryParse(
+        string method,
+        string query,
+        byte[] body,
+        out HybridEdgePosPaymentManualAuthorityContextRequestV2? request)
+    {
+        request = null;
+        if (string.Equals(method, "GET", StringComparison.OrdinalIgnoreCase))
+        {
+            if (body is { Length: > 0 } || !string.IsNullOrEmpty(query) && query != "?")
+            {
+                return false;
+            }
+
+            request = new HybridEdgePosPaymentManualAuthorityContextRequestV2(
+                null!, string.Empty, string.Empty, string.Empty, false);
+            return true;
+        }
+
+        if (!string.Equals(method, "POST", StringComparison.OrdinalIgnoreCase)
+            || body is not { Length: > 0 and <= LocalNodeHttpRequest.MaximumBodyBytes })
+        {
+            return false;
+        }
+
+        try
+        {
+            using var document = JsonDocument.Parse(body);
+            var root = document.RootElement;
+            if (root.ValueKind != JsonValueKind.Object)
+            {
+                return false;
+            }
+
+            var names = root.EnumerateObject().Select(static property => property.Name)
+                .Order(StringComparer.Ordinal).ToArray();
+            var cacheOnly = false;
+            if (names.SequenceEqual(CacheOnlyExactRequestProperties.Order(StringComparer.Ordinal), StringComparer.Ordinal))
+            {
+                var flag = root.GetProperty("cacheOnly");
+                if (flag.ValueKind is not (JsonValueKind.True or JsonValueKind.False))
+                {
+                    return false;
+                }
+
+                cacheOnly = flag.GetBoolean();
+            }
+            else if (!names.SequenceEqual(ExactRequestProperties, StringComparer.Ordinal))
+            {
+                return false;
+            }
+
+            if (!TryRequiredString(root, "operationId", out var operationId)
+                || !Guid.TryParseExact(operationId, "D", out var parsedOperationId)
+                || parsedOperationId == Guid.Empty
+                || !TryRequiredString(root, "idempotencyKey", out var idempotencyKey)
+                || !TryRequiredString(root, "operationType", out var operationType)
+                || operationType != "payment.manual-created")
+            {
+                return false;
+            }
+
+            // The payment is read by the same parser the command intake uses, bound to the
+            // operation as its own entity.
+            var intake = new HybridEdgeOperationIntakeRequestV2(
+                operationId,
+                null,
+                string.Empty,
+                string.Empty,
+                "payment",
+                operationId,
+                operationType,
+                "0",
+                root.GetProperty("payload").Clone(),
+                idempotencyKey,
+                1,
+                null);
+            if (!HybridEdgePosPaymentCommandParserV2.TryParse(intake, out var draft)
+                || draft is null
+                || draft.CourierCollection is not null)
+            {
+                return false;
+            }
+
+            request = new HybridEdgePosPaymentManualAuthorityContextRequestV2(
+                draft.PaymentTypeStableSyncId,
+                operationId,
+                idempotencyKey,
+                HybridEdgePosPaymentPreparedIntentV2.ComputeSha256(draft),
+                cacheOnly);
+            return true;
+        }
+        catch (JsonException)
+        {
+            return false;
+        }
+    }
+
+    /// <summary>
     /// PaymentTypeStableSyncId is declared non-nullable, but this check relies on null meaning a
     /// non-exact request.
     /// </summary>

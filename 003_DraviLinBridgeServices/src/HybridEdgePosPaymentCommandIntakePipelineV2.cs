@@ -632,9 +632,9 @@ internal sealed class HybridEdgePosPaymentCommandIntakePipelineV2 : IHybridEdgeP
                         leaseBinding,
                         request.OperationalEnvelope,
                         transactionalSideEffect,
-                        printAuthoritySnapshot: null,
-                        fullOfflineShiftAuthority: null,
-                        fullOfflineRegisterOpenAuthority: null);
+                        PrintAuthority: null,
+                        FullOfflineShiftPrintAuthority: null,
+                        RegisterOpenAuthority: null);
                 // When print authority is needed, the journal is first asked whether this request
                 // was already accepted. An exact duplicate returns its original receipt, and print
                 // authority is only acquired for a request that will actually be appended.
@@ -730,7 +730,7 @@ internal sealed class HybridEdgePosPaymentCommandIntakePipelineV2 : IHybridEdgeP
             // receipt, a positive local sequence and a canonical SHA-256 result hash are all
             // present. A Conflict maps to its own reason. Any other outcome is reported as
             // journal-unavailable.
-            if ((durableResult.Outcome is HybridEdgeCommandJournalV2AppendOutcome.NewAccepted
+            if ((durableResult.Outcome is HybridEdgeCommandJournalV2AppendOutcome.Inserted
                     or HybridEdgeCommandJournalV2AppendOutcome.ExactDuplicate)
                 && durableResult.ReceiptId is [_, ..] receiptId
                 && durableResult.LocalSequence is > 0
@@ -1084,10 +1084,17 @@ internal sealed class HybridEdgePosPaymentCommandIntakePipelineV2 : IHybridEdgeP
     {
         try
         {
-            var lookup = HybridEdgeCommandJournalV2OperationalIdentityLookup.Create(
+            // Without the operational envelope no identity can be observed, so the answer stays
+            // unknown.
+            if (request.OperationalEnvelope is null)
+            {
+                return null;
+            }
+
+            var lookup = new HybridEdgeCommandJournalV2OperationalIdentityLookup(
                 request.OperationId,
                 request.IdempotencyKey,
-                authority.UserId);
+                request.OperationalEnvelope.ComputeCanonicalSha256());
             var existingReceiptStartedTimestamp = Stopwatch.GetTimestamp();
             var identityStatus = await _journalStore
                 .ReadOperationalIdentityStatusAsync(
@@ -1103,8 +1110,8 @@ internal sealed class HybridEdgePosPaymentCommandIntakePipelineV2 : IHybridEdgeP
                 existingReceiptStartedTimestamp);
             // True only when the journal has no operator row for this identity. Any other observed
             // status returns false.
-            return identityStatus.ObservationStatus
-                == HybridEdgeCommandJournalV2OperationalIdentityObservationStatus.NoOperatorRow;
+            return identityStatus?.Kind
+                == HybridEdgeCommandJournalV2OperationalIdentityResultKind.NotObserved;
         }
         catch (OperationCanceledException)
         {
@@ -1166,7 +1173,7 @@ internal sealed class HybridEdgePosPaymentCommandIntakePipelineV2 : IHybridEdgeP
     private static string MapLeaseFailure(
         HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind kind)
         => kind is HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.Unavailable
-            or HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.Busy
+            or HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.RateLimited
             ? "edge_pos_payment_capability_lease_unavailable"
             : "edge_pos_payment_capability_lease_rejected";
 
@@ -1310,7 +1317,7 @@ internal sealed class HybridEdgePosPaymentCommandIntakePipelineV2 : IHybridEdgeP
     {
         // Only a newly accepted command wakes the dispatcher. A replayed duplicate was already
         // signalled when it was first written.
-        if (outcome == HybridEdgeCommandJournalV2AppendOutcome.NewAccepted)
+        if (outcome == HybridEdgeCommandJournalV2AppendOutcome.Inserted)
         {
             _dispatchWakeSignal.Signal();
         }

@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
-using DraviLin.Bridge.Diagnostics;
 using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Transport;
 using Microsoft.Extensions.Logging;
@@ -81,6 +80,245 @@ internal sealed partial class HybridEdgePosPaymentRefundCommandIntakeService
             TryAcceptCoreAsync(request, authenticatedLease, token),
             cancellationToken);
     }
+    /// <summary>
+    /// Accepts a payment refund or reversal offline: parse, bind the cashier, take the active
+    /// lease, pin the exact cached artifacts with the lease's cash shift snapshot and fence,
+    /// evaluate the kernel evidence and append the typed command. Anything the node cannot prove
+    /// locally goes online, with a warm-up queued for after the response.
+    /// </summary>
+    private async Task<HybridEdgePosPaymentRefundIntakeResult> TryAcceptCoreAsync(
+        HybridEdgeOperationIntakeRequestV2 request,
+        LocalNodeDeviceLeaseValidationResult authenticatedLease,
+        CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        var descriptor = Descriptor(request.OperationType);
+        var reversal = request.OperationType == "payment.reversed";
+        HybridEdgePosPaymentRefundPayloadV1? refundPayload = null;
+        HybridEdgePosPaymentReversalPayloadV1? reversalPayload = null;
+        if (reversal
+                ? !HybridEdgePosPaymentReversalCommandParser.TryParse(request, out reversalPayload) || reversalPayload is null
+                : !HybridEdgePosPaymentRefundCommandParser.TryParse(request, out refundPayload) || refundPayload is null)
+        {
+            return HybridEdgePosPaymentRefundIntakeResult.Rejected(HybridEdgePosPaymentRefundIntakeResult.BodyInvalidReason);
+        }
+
+        // The pinned artifact set carries no customer read, so customer ledger changes go online.
+        if ((reversalPayload?.CustomerFinancialMutation ?? refundPayload?.CustomerFinancialMutation) is not null)
+        {
+            return RequiresOnline();
+        }
+
+        DateTimeOffset trustedNow;
+        try
+        {
+            trustedNow = await trustedClock!.GetTrustedUtcNowAsync(cancellationToken).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            throw;
+        }
+        catch (Exception exception) when (exception is not OutOfMemoryException
+            and not StackOverflowException and not AccessViolationException)
+        {
+            return RequiresOnline();
+        }
+
+        var factory = new HybridEdgeBundleAcquisitionRequestFactory(configurationService);
+        var created = authenticatedLease?.ManagedLanSessionBinding is null
+            ? factory.Create(authenticatedLease!, null, trustedNow)
+            : factory.CreateManagedLan(authenticatedLease, null, trustedNow);
+        var configuration = configurationService.GetConfiguration();
+        if (!created.IsCreated
+            || created.Binding is not { } binding
+            || !TryCreateLeaseRequest(binding, null, configuration, out var leaseRequest)
+            || leaseRequest is null
+            || !Guid.TryParseExact(binding.UserId, "D", out var userId))
+        {
+            return RequiresOnline();
+        }
+
+        var locator = HybridEdgePrincipalLeaseLocatorParser.TryLocate(
+            binding.AcquisitionRequest.PrincipalLease,
+            leaseRequest.PrincipalExpectation);
+        if (!locator.IsLocated || locator.Locator is null)
+        {
+            return RequiresOnline();
+        }
+
+        var identity = HybridEdgeOfflineCapabilityLeaseStateIdentityV2.FromDescriptor(
+            descriptor,
+            binding.BusinessId,
+            branchId: null,
+            binding.NodeId,
+            binding.DeviceId,
+            locator.Locator.CloudBridgeDeviceId,
+            locator.Locator.BridgeTokenId,
+            userId,
+            binding.UserScopeSha256,
+            binding.RoleVersion);
+        var retentionKey = HybridEdgeOfflineCapabilityLeaseRetentionGateKey.From(identity);
+        var canonicalPayload = reversal
+            ? reversalPayload!.CreateCanonicalPayload()
+            : refundPayload!.CreateCanonicalPayload();
+        try
+        {
+            await using var reservation = await leaseRetentionGate!
+                .ReserveSharedAsync(retentionKey, cancellationToken)
+                .ConfigureAwait(false);
+            using (reservation.Activate())
+            {
+                var leaseResult = await leaseAcquisitionService!
+                    .TryAcquireActiveAsync(leaseRequest, descriptor, cancellationToken)
+                    .ConfigureAwait(false);
+                if (leaseResult.Kind != HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.Acquired
+                    || leaseResult.State is not { } lease
+                    || leaseResult.CashRegisterFence is not { } fence)
+                {
+                    return RequiresOnline(CreateAfterResponseWarmup(
+                        leaseRequest, binding, descriptor, retentionKey, canonicalPayload, acquireLease: true));
+                }
+
+                var snapshot = await leaseAcquisitionService
+                    .TryReadExactCachedCashShiftSnapshotAsync(lease, fence, requireFresh: false, cancellationToken)
+                    .ConfigureAwait(false);
+                var artifacts = snapshot is null
+                    ? HybridEdgePosPaymentRefundArtifactAcquisitionResult.Unavailable
+                    : await artifactAcquisitionService!.AcquireCachedWithExactCashShiftSnapshotAsync(
+                            binding.AcquisitionRequest,
+                            binding.NodeId,
+                            binding.UserId,
+                            descriptor,
+                            snapshot,
+                            cancellationToken)
+                        .ConfigureAwait(false);
+                if (!artifacts.IsAvailable
+                    || trustedNow < artifacts.ReversalTargetsCapturedAtUtc
+                    || trustedNow >= artifacts.ReversalTargetsExpiresAtUtc)
+                {
+                    return RequiresOnline(CreateAfterResponseWarmup(
+                        leaseRequest, binding, descriptor, retentionKey, canonicalPayload, acquireLease: false));
+                }
+
+                if (!HasExactLeaseBinding(lease, binding, descriptor, trustedNow, locator.Locator))
+                {
+                    return RequiresOnline();
+                }
+
+                HybridEdgeCommandDispatchBundlePinV2? fencePin;
+                var fenceBound = reversal
+                    ? TryCreateCashFencePin(reversalPayload!, lease, fence, trustedNow, out fencePin)
+                    : TryCreateCashFencePin(refundPayload!, lease, fence, trustedNow, out fencePin);
+                if (!fenceBound || fencePin is null)
+                {
+                    return HybridEdgePosPaymentRefundIntakeResult.RequiresOnline(
+                        HybridEdgePosPaymentRefundIntakeResult.CashAuthorityRequiredReason);
+                }
+
+                if (reversal && reversalPayload!.CashClaim is { } reversalClaim
+                    && await HasCloudRejectedCashMovementAsync(binding, reversalClaim.CashShiftSyncId, request.OperationId, cancellationToken).ConfigureAwait(false)
+                    || !reversal && refundPayload!.CashClaim is { } refundClaim
+                    && await HasCloudRejectedCashMovementAsync(binding, refundClaim.CashShiftSyncId, request.OperationId, cancellationToken).ConfigureAwait(false))
+                {
+                    return HybridEdgePosPaymentRefundIntakeResult.RequiresOnline(
+                        HybridEdgePosPaymentRefundIntakeResult.CloudRejectedCashShiftOnlineOnlyReason);
+                }
+
+                var command = HybridEdgeTypedPosCommandV2.Create(
+                    descriptor,
+                    request.OperationId,
+                    request.IdempotencyKey,
+                    binding.BusinessId,
+                    null,
+                    binding.NodeId,
+                    binding.DeviceId,
+                    binding.UserId,
+                    binding.UserScopeSha256,
+                    binding.RoleVersion,
+                    lease.LeaseId.ToString("D"),
+                    lease.FencingEpoch,
+                    request.CreatedAtUtc!.Value,
+                    reversal ? reversalPayload!.OrderStableSyncId : refundPayload!.OrderStableSyncId,
+                    reversal ? reversalPayload!.ExpectedOrderVersion : refundPayload!.ExpectedOrderVersion,
+                    canonicalPayload,
+                    artifacts.BundlePins.Add(fencePin));
+                var leaseBinding = HybridEdgeOfflineCapabilityLeaseBinding.FromState(lease);
+                HybridEdgeCommandKernelEvidenceV2 evidence;
+                try
+                {
+                    evidence = await evidenceBuilder!.EvaluateAsync(command, leaseBinding, cancellationToken)
+                        .ConfigureAwait(false);
+                }
+                catch (Exception exception) when (exception is HybridEdgePosPaymentRefundRequiresCloudException
+                    or HybridEdgePosPaymentReversalRequiresCloudException
+                    or HybridEdgePosPaymentRefundCashConflictException)
+                {
+                    return RequiresOnline();
+                }
+                catch (InvalidDataException exception)
+                {
+                    logger?.LogWarning(
+                        exception,
+                        "Payment return evidence was rejected. CommandType={CommandType}",
+                        descriptor.CommandType);
+                    return HybridEdgePosPaymentRefundIntakeResult.Rejected("edge_pos_payment_refund_kernel_rejected");
+                }
+
+                var appended = await commandJournalStore!.AppendAsync(
+                        new HybridEdgeCommandJournalV2AppendRequest(
+                            command,
+                            evidence,
+                            leaseBinding,
+                            request.OperationalEnvelope!),
+                        cancellationToken)
+                    .ConfigureAwait(false);
+                if (appended.Outcome is HybridEdgeCommandJournalV2AppendOutcome.Inserted
+                        or HybridEdgeCommandJournalV2AppendOutcome.ExactDuplicate
+                    && appended.ReceiptId is [_, ..] receiptId
+                    && appended.LocalSequence is > 0
+                    && IsCanonicalSha256(appended.DeterministicResultHash))
+                {
+                    return await AcceptAndWakeAsync(
+                            command.OperationId,
+                            receiptId,
+                            appended.LocalSequence.Value,
+                            appended.DeterministicResultHash!,
+                            appended.Outcome,
+                            command,
+                            cancellationToken)
+                        .ConfigureAwait(false);
+                }
+
+                return appended.Outcome == HybridEdgeCommandJournalV2AppendOutcome.Conflict
+                    ? HybridEdgePosPaymentRefundIntakeResult.Rejected(HybridEdgePosPaymentRefundIntakeResult.JournalConflictReason)
+                    : RequiresOnline();
+            }
+        }
+        catch (Exception exception) when (exception is HybridEdgeOfflineCapabilityLeaseRetentionUnavailableException
+            or HybridEdgeOfflineCapabilityLeaseStateUnavailableExceptionV2
+            or HybridEdgeOfflineCashRegisterFenceStateUnavailableExceptionV2)
+        {
+            return RequiresOnline();
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(canonicalPayload);
+        }
+    }
+
+    /// <summary>
+    /// A shift whose earlier drawer movement the cloud rejected is settled online only.
+    /// </summary>
+    private async Task<bool> HasCloudRejectedCashMovementAsync(
+        HybridEdgeBundleAcquisitionAuthorityBinding binding,
+        string cashShiftStableSyncId,
+        string operationId,
+        CancellationToken cancellationToken)
+        => commandJournalStore is IHybridEdgeLocalCurrentPaymentJournalV1 journal
+           && await journal.HasCloudRejectedCashMovementAsync(
+                   binding.BusinessId, binding.NodeId, cashShiftStableSyncId, cancellationToken, operationId)
+               .ConfigureAwait(false);
+
     /// <summary>
     /// Only order payment refunds and reversals qualify, and only at schema version 1 with no
     /// branch. The creation time must be present, non-default and exactly UTC; a non-zero offset is
@@ -285,7 +523,7 @@ internal sealed partial class HybridEdgePosPaymentRefundCommandIntakeService
     {
         // Only a fresh commit wakes the dispatcher. A duplicate append was already signalled when
         // it was first committed.
-        if (outcome == HybridEdgeCommandJournalV2AppendOutcome.Committed) dispatchWakeSignal!.Signal();
+        if (outcome == HybridEdgeCommandJournalV2AppendOutcome.Inserted) dispatchWakeSignal!.Signal();
         HybridEdgePosPaymentAcceptedResultV2? result = command.CommandType == "payment.reversed"
             ? await HybridEdgePosPaymentAcceptedResultProjectionV2.TryReadExactAsync(
                 aggregateOverlayStore!,

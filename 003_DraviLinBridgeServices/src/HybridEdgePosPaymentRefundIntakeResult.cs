@@ -1,5 +1,4 @@
 using System.Text.Json;
-using DraviLin.Shared.Edge;
 
 namespace DraviLin.Bridge.Services;
 #nullable enable

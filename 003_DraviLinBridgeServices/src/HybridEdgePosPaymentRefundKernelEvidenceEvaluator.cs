@@ -194,6 +194,149 @@ internal sealed partial class HybridEdgePosPaymentRefundKernelEvidenceEvaluator(
     }
 
     /// <summary>
+    /// Derives the refund kernel input from the exact pinned generations: bootstrap, payment
+    /// policy and signed reversal targets, the refunded payment's source and, for a drawer refund,
+    /// the cash state. A new command is checked against the live shift; an existing one rebuilds
+    /// the cash state from its claim. A cloud-only outcome is reported apart from bad evidence.
+    /// </summary>
+    private async ValueTask<HybridEdgePosPaymentRefundExactEvaluation> EvaluateExactCoreAsync(
+        HybridEdgeTypedPosCommandV2 command,
+        HybridEdgeCommandJournalV2ExactGenerationSet exactGenerations,
+        HybridEdgeOfflineCapabilityLeaseBinding offlineLeaseBinding,
+        SqliteConnection? connection,
+        SqliteTransaction? transaction,
+        bool isExisting,
+        CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(command);
+        ArgumentNullException.ThrowIfNull(exactGenerations);
+        ArgumentNullException.ThrowIfNull(offlineLeaseBinding);
+        if ((connection is null) != (transaction is null)) throw InvalidEvidence();
+        cancellationToken.ThrowIfCancellationRequested();
+        HybridEdgePosCommandDescriptorV2 descriptor = RequireDescriptor(command);
+        RequireLeaseBinding(command, offlineLeaseBinding, descriptor);
+        byte[] payloadBytes = [];
+        try
+        {
+            payloadBytes = command.GetCanonicalPayloadJsonUtf8();
+            ImmutableArray<string> requiredBundleTypes =
+                HybridEdgeTypedPosCommandV2.ResolveRequiredBundleTypes(descriptor, payloadBytes);
+            ImmutableArray<HybridEdgeCommandJournalV2ExactGeneration> requiredGenerations =
+                RequireExactGenerations(command, exactGenerations, requiredBundleTypes);
+            HybridEdgePosPaymentRefundPayloadV1 payload = HybridEdgePosPaymentRefundPayloadV1.Parse(payloadBytes);
+            RequireAggregateBinding(command, payload);
+            HybridEdgeCommandJournalV2ExactGeneration bootstrapGeneration =
+                RequireGeneration(requiredGenerations, "pos-bootstrap-v1");
+            PosBootstrapKernelSnapshot bootstrap =
+                PosBootstrapKernelSnapshotMapper.MapCanonicalPayloadWithTrustedDigest(
+                    bootstrapGeneration.CanonicalPayloadUtf8,
+                    bootstrapGeneration.Pin.PayloadSha256,
+                    command.BusinessId,
+                    command.UserScopeSha256,
+                    command.RoleVersion);
+            HybridEdgeCommandJournalV2ExactGeneration policyGeneration =
+                RequireGeneration(requiredGenerations, "pos-payment-policy-v1");
+            PosPaymentPolicyPayloadV1 policy = PosPaymentPolicyPayloadV1Validator.ParseAndValidate(
+                policyGeneration.CanonicalPayloadUtf8,
+                command.BusinessId,
+                command.UserScopeSha256,
+                command.RoleVersion);
+            HybridEdgeCommandJournalV2ExactGeneration targetsGeneration =
+                RequireGeneration(requiredGenerations, "pos-payment-reversal-targets-v2");
+            PosPaymentReversalTargetsPayloadV2 targets =
+                PosPaymentReversalTargetsPayloadV2Validator.ParseAndValidate(
+                    targetsGeneration.CanonicalPayloadUtf8,
+                    command.BusinessId,
+                    command.UserScopeSha256,
+                    command.RoleVersion,
+                    targetsGeneration.IssuedAtUtc);
+            RequireGenerationValidity(command, policy, targets, policyGeneration.Pin, targetsGeneration);
+            PosPaymentReversalTargetV2 source = await ResolveSourceTargetAsync(
+                    command, payload, policy, targets, connection, transaction, cancellationToken)
+                .ConfigureAwait(false);
+            // The tender may have left the policy since the payment; the signed source still
+            // names its collection mode.
+            PosPaymentPolicyTenderV1? tender = policy.PaymentTypes
+                .Where(candidate => Fixed(candidate.SyncId, payload.PaymentTypeStableSyncId))
+                .Take(2)
+                .ToArray() switch
+            {
+                [] => null,
+                [var single] => single,
+                _ => throw InvalidEvidence()
+            };
+            RequireExactSourceEvidence(payload, bootstrap, tender!, source, descriptor);
+            PosCashRegisterClaim? claim = payload.CashClaim is null
+                ? null
+                : new PosCashRegisterClaim(
+                    payload.CashClaim.RegisterSyncId,
+                    payload.CashClaim.CashShiftSyncId,
+                    payload.CashClaim.RegisterEpoch,
+                    payload.CashClaim.CashShiftVersion,
+                    payload.CashClaim.ExpectedClosingAmount);
+            PosPaymentRefundCashStateSnapshot? cashState = isExisting
+                ? CreateExistingCashState(source, claim)
+                : await ResolveCurrentCashStateAsync(
+                        command,
+                        exactGenerations,
+                        offlineLeaseBinding,
+                        source,
+                        claim,
+                        connection,
+                        transaction,
+                        cancellationToken)
+                    .ConfigureAwait(false);
+            PosPaymentRefundCommand kernelCommand = new(
+                command.OperationId,
+                command.IdempotencyKey,
+                payload.OrderStableSyncId,
+                payload.ExpectedOrderVersion,
+                payload.PaymentSourceOperationId,
+                payload.ExpectedPaymentRevision,
+                payload.PaymentTypeStableSyncId,
+                payload.RequestedAmount,
+                payload.CurrencyCode,
+                payload.Reason,
+                payload.OriginalPaymentReceiptId,
+                payload.OriginalPaymentResultSha256,
+                payload.AuthorizationProofSha256,
+                command.CreatedAtUtc,
+                claim);
+            PosPaymentRefundSnapshot snapshot = new(
+                source.OrderStableSyncId,
+                source.OrderVersion,
+                source.SourcePaymentOperationId,
+                source.PaymentRevision,
+                source.PaymentTypeStableSyncId,
+                source.Currency,
+                source.OriginalPaymentReceiptId,
+                source.OriginalPaymentResultSha256,
+                payload.AuthorizationProofSha256,
+                MapReversalCollectionMode(source.CollectionMode),
+                source.CapturedAmount,
+                source.RefundedAmount,
+                RoundMoney(source.CapturedAmount - source.RefundedAmount),
+                RoundMoney(source.Amount - source.CapturedAmount),
+                source.AffectsCashDrawer,
+                cashState);
+            PosPaymentRefundResult result = PosPaymentRefundKernel.Evaluate(kernelCommand, snapshot);
+            if (result.Disposition == PosPaymentRefundDisposition.RequiresCloud)
+                throw new HybridEdgePosPaymentRefundRequiresCloudException(result.ReasonCode);
+            if (!result.IsAccepted || result.CommandSha256 is null || result.ResultSha256 is null)
+                throw InvalidEvidence();
+            return new HybridEdgePosPaymentRefundExactEvaluation(
+                new HybridEdgeCommandKernelEvidenceV2(result.CommandSha256, result.ResultSha256),
+                result,
+                payload,
+                source);
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(payloadBytes);
+        }
+    }
+
+    /// <summary>
     /// For the existing-command path, the cash state is rebuilt from the claim alone, without
     /// reading the live shift. The claim must be present exactly when the source affects the cash
     /// drawer.

@@ -6,7 +6,6 @@ using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Transport;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
-using DraviLin.Shared.Json;
 
 namespace DraviLin.Bridge.Services;
 
@@ -75,13 +74,13 @@ internal sealed class HybridEdgePosPaymentRefundLocalIntentComposer
             // The lease's acceptance counter must match both the targets manifest counter and the
             // policy counter. If either bundle was issued under a different acceptance, the result
             // is stale rather than usable.
-            if (authorityState is null || authorityState.ActiveDeviceId != binding.DeviceId || !authorityState.LeaseAcceptanceCounters.TryGetValue(authenticatedLease.LeaseId, out var acceptanceCounter) || acceptanceCounter != targets.ManifestIssueCounter || acceptanceCounter != policy.AuthorityAcceptanceCounter)
+            if (authorityState is null || authorityState.ActiveDeviceId != binding.DeviceId || !authorityState.LeaseAcceptanceCounters.TryGetValue(authenticatedLease.LeaseId, out var acceptanceCounter) || acceptanceCounter != targets.SnapshotVersion || acceptanceCounter != policy.SnapshotVersion)
                 return RequiresOnline("local-source-authority-stale");
             var clock = _clock is null ? DateTimeOffset.UtcNow : await _clock.GetObservedUtcAsync(null, cancellationToken).ConfigureAwait(false);
             // The targets content expiry is exclusive (>=), while the other deadlines still allow
             // their exact instant. A ledger snapshot issued before the policy bundle also counts
             // as expired, so evidence never predates the policy it is judged by.
-            if (clock > authenticatedLease.LeaseExpiresAtUtc || clock > authenticatedLease.PolicyExpiresAtUtc || clock > authenticatedLease.ManifestExpiresAtUtc || clock > authorityState.ExpiresAtUtc || clock >= targets.ContentExpiresAtUtc || clock > source.LedgerEvidence.MaximumSafeServingTimeUtc || source.LedgerEvidence.SnapshotIssuedAtUtc < policyArtifact.IssuedAtUtc)
+            if (clock > authenticatedLease.LeaseExpiresAtUtc || clock > authenticatedLease.PolicyExpiresAtUtc || clock > authenticatedLease.ManifestExpiresAtUtc || clock > authorityState.ExpiresAtUtc || clock >= targets.ExpiresAtUtc || clock > source.LedgerEvidence.CapturedAtUtc + PosPaymentReversalTargetsPayloadV2.MaximumLifetime || source.LedgerEvidence.CapturedAtUtc < policyArtifact.IssuedAtUtc)
                 return RequiresOnline("local-source-authority-expired");
             if (source.SourcePaymentAmount <= decimal.Zero || source.RemainingReturnCapacity <= decimal.Zero || source.CapturedAmount <= source.RefundedAmount) return RequiresOnline("local-source-fully-returned");
 
@@ -93,8 +92,9 @@ internal sealed class HybridEdgePosPaymentRefundLocalIntentComposer
 
             // A duplicate tender SyncId in the policy throws here and ends up as unavailable
             // through the catch.
-            var policyTender = policy.Tenders.SingleOrDefault(tender => tender.SyncId == effectiveSource.PaymentTypeStableSyncId);
-            if (policyTender?.AllowsCustomerImmediateRefund != true || policyTender.RefundSemantics != "paymentType-compatible-return" || policyTender.RefundUsagePolicy != "unrestricted") return RequiresOnline("local-source-authority-unavailable");
+            var policyTender = policy.PaymentTypes.SingleOrDefault(tender => tender.SyncId == effectiveSource.PaymentTypeStableSyncId);
+            // Only an active tender whose payments are recorded by hand may be refunded here.
+            if (policyTender?.IsActive != true || policyTender.CollectionMode != PosPaymentCollectionModesV1.ManualExternalRecord) return RequiresOnline("local-source-authority-unavailable");
             if (!TryCreatePayload(request, effectiveSource, out var payload) || payload is null) return RequiresOnline("local-source-authority-unavailable");
             return HybridEdgePosPaymentRefundLocalIntentResult.Composed(payload);
         }
@@ -124,7 +124,7 @@ internal sealed class HybridEdgePosPaymentRefundLocalIntentComposer
     private static async Task<PosPaymentReversalTargetV2?> ResolveLocalSourceAsync(HybridEdgePosPaymentRefundLocalIntentRequest request, HybridEdgeBundleAcquisitionAuthorityBinding binding, PosPaymentPolicyPayloadV1 policy, PosPaymentReversalTargetsPayloadV2 targets, HybridEdgePosLocalPaymentSourceEvidenceResolverV1? resolver, CancellationToken cancellationToken)
     {
         if (resolver is null) return null;
-        var evidence = await resolver.ResolveAsync(binding.BusinessId, binding.NodeId, request.OrderStableSyncId, request.PaymentSourceOperationId, request.ExpectedOrderVersion, policy, authorityDigest: null, targets, cancellationToken, includeActiveFallbackAttempts: true).ConfigureAwait(false);
+        var evidence = await resolver.ResolveAsync(binding.BusinessId, binding.NodeId, request.OrderStableSyncId, request.PaymentSourceOperationId, request.ExpectedOrderVersion, policy, expectedPaymentTypeStableSyncId: null, targets, cancellationToken, requireLatestActiveVersion: false).ConfigureAwait(false);
         // Reversed or exhausted local evidence falls back to the cached target rather than
         // blocking the refund outright.
         if (evidence is null || evidence.IsReversed || evidence.RemainingReturnCapacity <= decimal.Zero) return null;

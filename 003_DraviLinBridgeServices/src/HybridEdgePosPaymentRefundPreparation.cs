@@ -56,4 +56,13 @@ internal sealed record HybridEdgePosPaymentRefundLocalIntentResult(
 
     internal static HybridEdgePosPaymentRefundLocalIntentResult RequiresOnline(string reason) =>
         new(HybridEdgePosPaymentRefundLocalIntentResultKind.RequiresOnline, reason, null);
+
+    /// <summary>
+    /// A composed intent is accepted and carries the canonical refund payload to submit.
+    /// </summary>
+    internal static HybridEdgePosPaymentRefundLocalIntentResult Composed(HybridEdgePosPaymentRefundPayloadV1 refundIntent)
+    {
+        ArgumentNullException.ThrowIfNull(refundIntent);
+        return new(HybridEdgePosPaymentRefundLocalIntentResultKind.Accepted, "local-refund-intent-composed", refundIntent);
+    }
 }

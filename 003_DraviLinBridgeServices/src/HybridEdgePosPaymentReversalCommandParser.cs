@@ -49,6 +49,37 @@ internal static class HybridEdgePosPaymentReversalCommandParser
     }
 
     /// <summary>
+    /// Reads a journaled reversal command back; its order and expected version must be the
+    /// command's aggregate and version.
+    /// </summary>
+    internal static bool TryParseProtectedCommand(HybridEdgeTypedPosCommandV2 command, out HybridEdgePosPaymentReversalPayloadV1? payload)
+    {
+        ArgumentNullException.ThrowIfNull(command);
+        payload = null;
+        if (command.CommandType != "payment.reversed" || command.AggregateType != "order")
+            return false;
+        byte[] canonical = [];
+        try
+        {
+            canonical = command.GetCanonicalPayloadJsonUtf8();
+            var parsed = HybridEdgePosPaymentReversalPayloadV1.Parse(canonical);
+            if (!string.Equals(command.AggregateId, parsed.OrderStableSyncId, StringComparison.Ordinal)
+                || command.ExpectedAggregateVersion != parsed.ExpectedOrderVersion)
+                return false;
+            payload = parsed;
+            return true;
+        }
+        catch (Exception exception) when (exception is ArgumentException or InvalidDataException or InvalidOperationException or FormatException or OverflowException or JsonException)
+        {
+            return false;
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(canonical);
+        }
+    }
+
+    /// <summary>
     /// Requires the envelope to name exactly one dependency: the original payment, matched by
     /// operation id, receipt id and result hash.
     /// </summary>

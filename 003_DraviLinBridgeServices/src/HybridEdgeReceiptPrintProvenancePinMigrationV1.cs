@@ -255,7 +255,7 @@ DROP TRIGGER IF EXISTS trg_hybrid_edge_command_v2_pins_validate;
                     .CurrentFenceDescriptors,
                 HybridEdgeOrderKernelEngineFenceMigrationV1
                     .TerminalLegacyFenceDescriptors,
-                allowPriorUpcastMarkers: true,
+                allowReceiptV2HistoricalGenericPinProvenance: true,
                 cancellationToken)
             .ConfigureAwait(false);
     }

@@ -648,7 +648,7 @@ internal static class HybridEdgeReceiptPrintVersionSlotReleaseMigrationV1
                 HybridEdgeReceiptPrintContractV2FenceMigrationV1
                     .CurrentFenceDescriptors,
                 cancellationToken,
-                replaceCandidateSet: false)
+                allowLocalCurrentSource: false)
             .ConfigureAwait(false);
         // Validation runs inside the same transaction, so a failure throws before commit and the
         // caller's rollback discards the whole upgrade.

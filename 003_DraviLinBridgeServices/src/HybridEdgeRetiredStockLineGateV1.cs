@@ -26,7 +26,6 @@ using Microsoft.Data.Sqlite;
 using System.Windows.Controls;
 using DraviLin.PosKernel.EdgeAdapter;
 using DraviLin.PosKernel.EdgeAdapter.Ledger;
-using DraviLin.PosKernel.Events;
 using DraviLin.Edge.Contracts;
 using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.PosKernel;

@@ -127,7 +127,7 @@ internal static class HybridEdgeRuntimeStartupGate
 
         // Fence presence is the safety-critical signal. A stale or broken
         // lease cache must not permit an ordinary authority to start writers.
-        if (preparation == HybridEdgeBranchAuthorityDomainIntakeLeasePreparationResult.Unavailable)
+        if (preparation == HybridEdgeBranchAuthorityDomainIntakeLeasePreparationResult.Blocked)
         {
             throw new InvalidOperationException(
                 "Supervisor activation is blocked because the current operational authority has no committed domain-intake lease.");

@@ -73,6 +73,7 @@ internal sealed class HybridEdgeS2LiveFaultControl : IDisposable
     private readonly S2LiveFaultControlEndpoint? _endpoint;
     private readonly object _gate = new();
     private ArmedControl? _armed;
+    private string _lastReceiptPath = string.Empty;
 
     private HybridEdgeS2LiveFaultControl(
         TimeProvider timeProvider,
@@ -495,19 +496,21 @@ internal sealed class HybridEdgeS2LiveFaultControl : IDisposable
                 return S2LiveFaultControlStatus.DisabledOrIdle(
                     IsEnabled,
                     _processIdentity,
-                    _endpoint?.Endpoint.ToString());
+                    _endpoint?.Endpoint.ToString()!,
+                    _lastReceiptPath);
             }
 
             return new S2LiveFaultControlStatus(
-                TestingEnabled: IsEnabled,
+                Enabled: IsEnabled,
                 State: "armed",
-                ProcessIdentity: _processIdentity,
-                EndpointUri: _endpoint?.Endpoint.ToString(),
+                Process: _processIdentity,
+                Endpoint: _endpoint?.Endpoint.ToString()!,
                 OperationIdempotencyFingerprintSha256:
                     _armed.OperationIdempotencyFingerprintSha256,
                 Stage: _armed.Stage,
                 ArmedAtUtc: _armed.ArmedAtUtc,
-                ExpiresAtUtc: _armed.ExpiresAtUtc);
+                ExpiresAtUtc: _armed.ExpiresAtUtc,
+                LastReceiptPath: _lastReceiptPath);
         }
     }
 
@@ -665,6 +668,10 @@ internal sealed class HybridEdgeS2LiveFaultControl : IDisposable
             // overwrite: false makes a second receipt for the same request and attempt fail
             // instead of replacing the first.
             File.Move(temporaryPath, path, overwrite: false);
+            lock (_gate)
+            {
+                _lastReceiptPath = path;
+            }
         }
         catch
         {

@@ -190,4 +190,21 @@ internal sealed partial class HybridEdgeShiftAuthorityRefreshCadenceV1
     }
 
     internal void SignalCloudAnswersAgain() => SignalShiftOpened("cloud_answers_again");
+
+    /// <summary>
+    /// A shift was opened, or Cloud answers again: the short recheck and any refusal backoff end,
+    /// and the loop is asked to refresh at once.
+    /// </summary>
+    internal void SignalShiftOpened(string reason)
+    {
+        lock (_gate)
+        {
+            _lastAnswerWasNoActiveShift = false;
+            _consecutiveRefusals = 0;
+            _waitUntilUtc = null;
+        }
+
+        logger.LogDebug("Shift authority refresh requested. Reason={Reason}", reason);
+        AskNow?.Invoke();
+    }
 }

@@ -12,12 +12,9 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using DraviLin.Bridge.Services.EdgeNodeEvents;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.Edge.Contracts.Bundles;
-using DraviLin.Edge.Contracts.Integrations.Cashier;
 using DraviLin.PosKernel.EdgeAdapter;
-using DraviLin.Shared.Operations;
 using Microsoft.Win32.SafeHandles;
 namespace DraviLin.Bridge.Services
 {

@@ -203,4 +203,70 @@ internal sealed class HybridEdgeWriterAuthorityVerifier
     /// </summary>
     internal const int MaximumEnvelopeBytes = 256 * 1024;
     public HybridEdgeWriterAuthorityVerifier(HybridEdgeBundleVerifier verifier) => _verifier = verifier;
+
+    /// <summary>
+    /// Verifies a signed writer grant for this business, node and device at atUtc. With
+    /// temporallyExcluded the grant is judged at its own signed issue time, so an expired grant
+    /// still reads back for ordering. Returns null for anything that does not verify exactly.
+    /// </summary>
+    internal HybridEdgeVerifiedWriterAuthority? VerifyAt(
+        ReadOnlySpan<byte> envelope,
+        int businessId,
+        string nodeId,
+        Guid bridgeDeviceId,
+        DateTimeOffset atUtc,
+        bool temporallyExcluded)
+    {
+        if (envelope.IsEmpty || envelope.Length > MaximumEnvelopeBytes || businessId <= 0
+            || string.IsNullOrEmpty(nodeId) || bridgeDeviceId == Guid.Empty)
+            return null;
+        byte[] payloadBytes = [];
+        try
+        {
+            var verifiedAtUtc = atUtc;
+            if (temporallyExcluded)
+            {
+                using var document = JsonDocument.Parse(envelope.ToArray());
+                verifiedAtUtc = document.RootElement.GetProperty("manifest")
+                    .GetProperty("issuedAtUtc").GetDateTimeOffset();
+            }
+            var verification = _verifier.VerifyAt(
+                envelope,
+                new HybridEdgeBundleVerificationContext(
+                    EdgeBundleTypes.HybridEdgeWriterAuthorityV1,
+                    businessId,
+                    null,
+                    HybridEdgeWriterAuthorityProtocolV1.ComputeScopeSha256(businessId),
+                    HybridEdgeWriterAuthorityProtocolV1.ContractVersion,
+                    HybridEdgeLanAuthorityLimitsV1.MaximumLeaderLifetime,
+                    HybridEdgeLanAuthorityLimitsV1.MaximumLeaderLifetime),
+                verifiedAtUtc);
+            if (!verification.IsValid || verification.Envelope is not { } verifiedEnvelope)
+                return null;
+            payloadBytes = verifiedEnvelope.DecodeCanonicalPayloadUtf8();
+            var payload = JsonSerializer.Deserialize<HybridEdgeWriterAuthorityPayloadV1>(payloadBytes, JsonOptions);
+            var manifest = verifiedEnvelope.Manifest;
+            // The grant must name exactly this writer, and the signed manifest window must be the
+            // payload's own window, with no stale grace.
+            if (payload is null
+                || payload.BusinessId != businessId
+                || payload.BridgeDeviceId != bridgeDeviceId
+                || !string.Equals(payload.NodeId, nodeId, StringComparison.Ordinal)
+                || manifest.IssuedAtUtc != payload.IssuedAtUtc
+                || manifest.FreshUntilUtc != payload.ExpiresAtUtc
+                || manifest.StaleUntilUtc != payload.ExpiresAtUtc
+                || (!temporallyExcluded && (atUtc < payload.IssuedAtUtc || atUtc >= payload.ExpiresAtUtc)))
+                return null;
+            return new HybridEdgeVerifiedWriterAuthority(payload, verifiedEnvelope);
+        }
+        catch (Exception exception) when (exception is ArgumentException or InvalidDataException
+            or JsonException or FormatException or InvalidOperationException or KeyNotFoundException)
+        {
+            return null;
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(payloadBytes);
+        }
+    }
 }

@@ -1,4 +1,3 @@
-using DraviLin.Edge.Contracts.Node;
 
 namespace DraviLin.Bridge.Services;
 

@@ -51,21 +51,15 @@ internal interface IHybridEdgePosOrderCreatePrefetchServiceV2
         LocalNodeDeviceLeaseValidationResult authenticatedLease,
         CancellationToken cancellationToken)
         => Task.FromResult(new HybridEdgePosOrderCreatePrefetchResultV2(
-            Succeeded: false,
-            FailureCategory: "cash_capability_prefetch_unavailable",
-            FreshUntilUtc: null,
-            NegativeUntilUtc: null,
-            WarmupFingerprint: null));
+            Ready: false,
+            Reason: "cash_capability_prefetch_unavailable"));
 
     Task<HybridEdgePosOrderCreatePrefetchResultV2> PrefetchOperationalCapabilitiesAsync(
         LocalNodeDeviceLeaseValidationResult authenticatedLease,
         CancellationToken cancellationToken)
         => Task.FromResult(new HybridEdgePosOrderCreatePrefetchResultV2(
-            Succeeded: false,
-            FailureCategory: "operational_capability_prefetch_unavailable",
-            FreshUntilUtc: null,
-            NegativeUntilUtc: null,
-            WarmupFingerprint: null));
+            Ready: false,
+            Reason: "operational_capability_prefetch_unavailable"));
 
     /// <summary>
     /// The Queue...AfterResponse members are fire-and-forget hooks with no task or token, so
@@ -86,11 +80,8 @@ internal interface IHybridEdgePosOrderCreatePrefetchServiceV2
         LocalNodeDeviceLeaseValidationResult authenticatedLease,
         CancellationToken cancellationToken)
         => Task.FromResult(new HybridEdgePosOrderCreatePrefetchResultV2(
-            Succeeded: false,
-            FailureCategory: "inventory_stock_capability_prefetch_unavailable",
-            FreshUntilUtc: null,
-            NegativeUntilUtc: null,
-            WarmupFingerprint: null));
+            Ready: false,
+            Reason: "inventory_stock_capability_prefetch_unavailable"));
 
     void QueueInventoryStockCapabilityWarmupAfterResponse(
         LocalNodeDeviceLeaseValidationResult authenticatedLease)
@@ -101,21 +92,15 @@ internal interface IHybridEdgePosOrderCreatePrefetchServiceV2
         LocalNodeDeviceLeaseValidationResult authenticatedLease,
         CancellationToken cancellationToken)
         => Task.FromResult(new HybridEdgePosOrderCreatePrefetchResultV2(
-            Succeeded: false,
-            FailureCategory: "order_create_background_prefetch_unavailable",
-            FreshUntilUtc: null,
-            NegativeUntilUtc: null,
-            WarmupFingerprint: null));
+            Ready: false,
+            Reason: "order_create_background_prefetch_unavailable"));
 
     Task<HybridEdgePosOrderCreatePrefetchResultV2> ReadGenericOrderCreateReadinessAsync(
         LocalNodeDeviceLeaseValidationResult authenticatedLease,
         CancellationToken cancellationToken)
         => Task.FromResult(new HybridEdgePosOrderCreatePrefetchResultV2(
-            Succeeded: false,
-            FailureCategory: "order_created_v2_generic_readiness_unavailable",
-            FreshUntilUtc: null,
-            NegativeUntilUtc: null,
-            WarmupFingerprint: null));
+            Ready: false,
+            Reason: "order_created_v2_generic_readiness_unavailable"));
 
     void QueueGenericOrderCreateWarmupAfterResponse(
         LocalNodeDeviceLeaseValidationResult authenticatedLease)
@@ -126,21 +111,15 @@ internal interface IHybridEdgePosOrderCreatePrefetchServiceV2
         LocalNodeDeviceLeaseValidationResult authenticatedLease,
         CancellationToken cancellationToken)
         => Task.FromResult(new HybridEdgePosOrderCreatePrefetchResultV2(
-            Succeeded: false,
-            FailureCategory: "purchase_order_capability_prefetch_unavailable",
-            FreshUntilUtc: null,
-            NegativeUntilUtc: null,
-            WarmupFingerprint: null));
+            Ready: false,
+            Reason: "purchase_order_capability_prefetch_unavailable"));
 
     Task<HybridEdgePosOrderCreatePrefetchResultV2> PrefetchPurchaseDocumentCapabilityAsync(
         LocalNodeDeviceLeaseValidationResult authenticatedLease,
         CancellationToken cancellationToken)
         => Task.FromResult(new HybridEdgePosOrderCreatePrefetchResultV2(
-            Succeeded: false,
-            FailureCategory: "purchase_document_capability_prefetch_unavailable",
-            FreshUntilUtc: null,
-            NegativeUntilUtc: null,
-            WarmupFingerprint: null));
+            Ready: false,
+            Reason: "purchase_document_capability_prefetch_unavailable"));
 
     /// <summary>
     /// Unlike its neighbours this returns a bundle acquisition result rather than a prefetch
@@ -157,21 +136,15 @@ internal interface IHybridEdgePosOrderCreatePrefetchServiceV2
         LocalNodeDeviceLeaseValidationResult authenticatedLease,
         CancellationToken cancellationToken)
         => Task.FromResult(new HybridEdgePosOrderCreatePrefetchResultV2(
-            Succeeded: false,
-            FailureCategory: "cash_movement_context_unavailable",
-            FreshUntilUtc: null,
-            NegativeUntilUtc: null,
-            WarmupFingerprint: null));
+            Ready: false,
+            Reason: "cash_movement_context_unavailable"));
 
     Task<HybridEdgePosOrderCreatePrefetchResultV2> PrefetchCustomerCapabilitiesAsync(
         LocalNodeDeviceLeaseValidationResult authenticatedLease,
         CancellationToken cancellationToken)
         => Task.FromResult(new HybridEdgePosOrderCreatePrefetchResultV2(
-            Succeeded: false,
-            FailureCategory: "customer_capability_prefetch_unavailable",
-            FreshUntilUtc: null,
-            NegativeUntilUtc: null,
-            WarmupFingerprint: null));
+            Ready: false,
+            Reason: "customer_capability_prefetch_unavailable"));
 
     /// <summary>
     /// The default ignores allowCloudFallback. Only implementations that override this member give
@@ -182,41 +155,29 @@ internal interface IHybridEdgePosOrderCreatePrefetchServiceV2
         CancellationToken cancellationToken,
         bool allowCloudFallback = true)
         => Task.FromResult(new HybridEdgePosOrderCreatePrefetchResultV2(
-            Succeeded: false,
-            FailureCategory: "order_refund_capability_prefetch_unavailable",
-            FreshUntilUtc: null,
-            NegativeUntilUtc: null,
-            WarmupFingerprint: null));
+            Ready: false,
+            Reason: "order_refund_capability_prefetch_unavailable"));
 
     Task<HybridEdgePosOrderCreatePrefetchResultV2> PrefetchOrderCampaignApplyCapabilityAsync(
         LocalNodeDeviceLeaseValidationResult authenticatedLease,
         CancellationToken cancellationToken)
         => Task.FromResult(new HybridEdgePosOrderCreatePrefetchResultV2(
-            Succeeded: false,
-            FailureCategory: "order_campaign_apply_capability_prefetch_unavailable",
-            FreshUntilUtc: null,
-            NegativeUntilUtc: null,
-            WarmupFingerprint: null));
+            Ready: false,
+            Reason: "order_campaign_apply_capability_prefetch_unavailable"));
 
     Task<HybridEdgePosOrderCreatePrefetchResultV2> PrefetchOrderCampaignReverseCapabilityAsync(
         LocalNodeDeviceLeaseValidationResult authenticatedLease,
         CancellationToken cancellationToken)
         => Task.FromResult(new HybridEdgePosOrderCreatePrefetchResultV2(
-            Succeeded: false,
-            FailureCategory: "order_campaign_reverse_capability_prefetch_unavailable",
-            FreshUntilUtc: null,
-            NegativeUntilUtc: null,
-            WarmupFingerprint: null));
+            Ready: false,
+            Reason: "order_campaign_reverse_capability_prefetch_unavailable"));
 
     Task<HybridEdgePosOrderCreatePrefetchResultV2> ReadOrderItemNoteCapabilityAsync(
         LocalNodeDeviceLeaseValidationResult authenticatedLease,
         CancellationToken cancellationToken)
         => Task.FromResult(new HybridEdgePosOrderCreatePrefetchResultV2(
-            Succeeded: false,
-            FailureCategory: "order_item_note_readiness_unavailable",
-            FreshUntilUtc: null,
-            NegativeUntilUtc: null,
-            WarmupFingerprint: null));
+            Ready: false,
+            Reason: "order_item_note_readiness_unavailable"));
 
     /// <summary>
     /// Refund warmup takes only the intent, while order-create warmup below also takes the lease;
@@ -256,11 +217,8 @@ internal interface IHybridEdgePosOrderCreatePrefetchServiceV2
         LocalNodeDeviceLeaseValidationResult authenticatedLease,
         CancellationToken cancellationToken)
         => Task.FromResult(new HybridEdgePosOrderCreatePrefetchResultV2(
-            Succeeded: false,
-            FailureCategory: "staff_command_capability_prefetch_unavailable",
-            FreshUntilUtc: null,
-            NegativeUntilUtc: null,
-            WarmupFingerprint: null));
+            Ready: false,
+            Reason: "staff_command_capability_prefetch_unavailable"));
 
     /// <summary>
     /// The descriptor is passed so an implementation can scope the note prefetch to one command;

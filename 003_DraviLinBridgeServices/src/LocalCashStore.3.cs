@@ -317,7 +317,7 @@ ORDER BY id LIMIT 500
             // The row is marked done before any notices are written, all within one transaction,
             // so a notice never exists for a command left pending.
             await SetStateAsync(connection, transaction, item, Done, response.ReasonCode, null,
-                cloudAnswered: true, ct).ConfigureAwait(false);
+                countAttempt: true, ct).ConfigureAwait(false);
             LocalNodeDurableEventWriteResult? notification = null;
             string? lifecycle = item.CommandType == "cash-shift.lifecycle"
                 ? ReadShiftOperation(item) : null;
@@ -391,7 +391,7 @@ ORDER BY id LIMIT 500
                 // A given-up row keeps a next time of now, so ReadDueReportsAsync picks it up for
                 // a report straight away.
                 await SetStateAsync(connection, transaction, item, Abandoned, reason, Now(),
-                    cloudAnswered: true, ct).ConfigureAwait(false);
+                    countAttempt: true, ct).ConfigureAwait(false);
                 await WriteNoticeAsync(connection, transaction, item, CashNotSyncedOutcome,
                     requiresAction: true, ct).ConfigureAwait(false);
             }
@@ -421,7 +421,7 @@ ORDER BY id LIMIT 500
             await using SqliteTransaction transaction = connection.BeginTransaction();
             // A rejected row gets a report time of now, the same as an abandoned one.
             await SetStateAsync(connection, transaction, item, Rejected, reason, Now(),
-                cloudAnswered: true, ct).ConfigureAwait(false);
+                countAttempt: true, ct).ConfigureAwait(false);
             await WriteNoticeAsync(connection, transaction, item, CashNotSyncedOutcome,
                 requiresAction: true, ct).ConfigureAwait(false);
             await transaction.CommitAsync(ct).ConfigureAwait(false);

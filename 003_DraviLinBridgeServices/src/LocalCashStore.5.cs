@@ -103,21 +103,20 @@ internal sealed partial class LocalCashStore
             "SELECT COALESCE(MAX(local_sequence),0) FROM hybrid_edge_command_v2_journal WHERE business_id=$b AND node_id=$n");
         var sequence = Convert.ToInt64(await sequenceQuery.ExecuteScalarAsync(ct).ConfigureAwait(false), CultureInfo.InvariantCulture);
         var evt = new LocalNodeRealtimeEvent(
-            EventType: "operation",
+            StreamName: "operation",
             EntityType: entityType,
             EntityId: entityId,
-            Revision: $"{operationId}:{operationType}",
+            OperationId: $"{operationId}:{operationType}",
             BusinessId: businessId,
-            DeviceId: null,
+            BranchId: null,
             NodeId: nodeId,
-            ActionType: null,
-            RoutePath: null,
+            DeviceId: null,
+            UserId: null,
             OperationType: operationType,
-            Summary: null,
-            Sequence: sequence,
-            OccurredAtUtc: now,
-            CommittedAtUtc: now,
-            ServerSequence: 0);
+            BaseVersion: null,
+            LocalSequence: sequence,
+            CreatedAtUtc: now,
+            UpdatedAtUtc: now);
 
         // The digest hashes only the operation's identity, so appending the same entity, operation
         // and type again yields the same digest.
@@ -128,12 +127,12 @@ internal sealed partial class LocalCashStore
     private void Publish(LocalNodeDurableEventWriteResult? notification)
     {
         if (notification?.ShouldPublish == true)
-            rqb.Publish(notification.Event);
+            _events.Publish(notification.Event);
     }
 
     private async Task<SqliteConnection> OpenAsync(CancellationToken ct)
     {
-        var connection = await rqa.OpenConnectionAsync(ct).ConfigureAwait(false);
+        var connection = await _database.OpenConnectionAsync(ct).ConfigureAwait(false);
         // Ensures the schema once per instance, on the first connection. The flag is set without a
         // lock, so concurrent first calls may each run EnsureAsync.
         if (!_initialized)
@@ -157,7 +156,7 @@ internal sealed partial class LocalCashStore
     /// <summary>
     /// Normalizes to UTC so values passed to Format and the prune cutoff share one offset.
     /// </summary>
-    private DateTimeOffset Now() => rqc.GetUtcNow().ToUniversalTime();
+    private DateTimeOffset Now() => _timeProvider.GetUtcNow().ToUniversalTime();
 
     private static void RequireIdentity(int businessId, string nodeId)
     {
@@ -245,7 +244,7 @@ internal sealed partial class LocalCashStore
                 var delta = decimal.Parse(reader.GetString(1), NumberStyles.Number, CultureInfo.InvariantCulture)
                             - decimal.Parse(reader.GetString(0), NumberStyles.Number, CultureInfo.InvariantCulture);
                 if (delta == 0m) continue;
-                var movement = rqd(delta, Parse(reader.GetString(2)));
+                var movement = ToDayMovement(delta, Parse(reader.GetString(2)));
                 all.Add(movement);
                 var acked = reader.GetString(3) == "acked" && !reader.IsDBNull(4) ? Parse(reader.GetString(4)) : (DateTimeOffset?)null;
                 // A payment counts as pending unless it was acked at or before the anchor; with no
@@ -271,7 +270,7 @@ internal sealed partial class LocalCashStore
                 var magnitude = decimal.Parse(reader.GetString(1), NumberStyles.Number, CultureInfo.InvariantCulture);
                 // Stored amounts are magnitudes; the movement type alone gives the sign.
                 var delta = HybridEdgePosCashMovementTypesV1.IsIncrease(reader.GetString(0)) ? magnitude : -magnitude;
-                var movement = rqd(delta, Parse(reader.GetString(2)));
+                var movement = ToDayMovement(delta, Parse(reader.GetString(2)));
                 all.Add(movement);
                 // Manual movements with no outbox row go into All but never into Pending.
                 if (!reader.IsDBNull(3))

@@ -34,6 +34,12 @@ internal sealed partial class LocalCashStore
 
     internal const int MaximumCloudAnswers = 48;
 
+    /// <summary>
+    /// The name shown for a user in cash records; a blank or unknown name reads as "Personel".
+    /// </summary>
+    internal static string UserDisplayName(string? name) =>
+        string.IsNullOrWhiteSpace(name) ? "Personel" : name.Trim();
+
     // Courier cash: the stored list is a snapshot of what each courier holds. Payouts recorded
     // after it was stored are subtracted per courier when it is read, and cash collections the
     // list does not yet count are added.

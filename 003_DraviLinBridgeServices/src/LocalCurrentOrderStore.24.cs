@@ -150,10 +150,10 @@ internal sealed partial class LocalCurrentOrderStore
                     cancellationToken).ConfigureAwait(false);
             activeDiscounts = discounts
                 .Where(discount =>
-                    string.Equals(discount.Payload.SourceOperationId,
+                    string.Equals(discount.Payload.OperationId,
                         context.Command.OperationId,
                         StringComparison.Ordinal) &&
-                    discount.Payload.ResultOrderRevision == checked(expectedRevision + 1))
+                    discount.Payload.ResultingOrderVersion == checked(expectedRevision + 1))
                 .ToArray();
         }
         // Exactly one change, either an aggregate entry or a discount, must back this revision.

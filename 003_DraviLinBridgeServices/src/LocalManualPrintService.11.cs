@@ -8,25 +8,10 @@ using System.Text.Json.Nodes;
 using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
 using DraviLin.Bridge.EscPos;
-using DraviLin.Bridge.OperationJournal;
-using DraviLin.Bridge.PrefinalBill; using DraviLin.Bridge.Presentation;
-using DraviLin.Bridge.Presentation.Localization;
-using DraviLin.Bridge.ClickApi;
-using DraviLin.Bridge.Shell;
-using DraviLin.Bridge.Sessions;
 using Microsoft.Extensions.Logging;
-using DraviLin.Bridge.Configuration;
-using DraviLin.Bridge.Diagnostics;
-using DraviLin.Bridge.Runtime;
-using DraviLin.Bridge.Startup;
 using DraviLin.Edge.Contracts;
 using DraviLin.Edge.Contracts.Bundles;
-using DraviLin.Edge.Contracts.Cloud;
-using DraviLin.Edge.Contracts.Jobs;
-using DraviLin.Edge.Contracts.Operations;
 using DraviLin.Edge.Contracts.Transport;
-using DraviLin.Edge.EnterpriseClient.Transport;
-using DraviLin.Edge.LocalStorage;
 using DraviLin.PosKernel;
 using DraviLin.PosKernel.EdgeAdapter;
 
@@ -62,11 +47,11 @@ internal sealed partial class LocalManualPrintService
         // Routing is read only when settings exist, so a null routes resource here means no stored
         // print settings.
         var routesResource = settings is null ? null : await RoutingAsync(lease, ct);
-        var read = await sms.ReadAsync(businessId, nodeId, command.AggregateId, cancellationToken: ct);
+        var read = await orders.ReadAsync(businessId, nodeId, command.AggregateId, cancellationToken: ct);
         var kernel = evaluation.Runtime.KernelResult;
         if (routesResource is null)
         {
-            smx.LogWarning(
+            logger.LogWarning(
                 "Local refund receipt not printed: this Bridge holds no print settings yet. OperationId={OperationId}", command.OperationId);
             return new RefundReceiptNoticeSideEffect(await CreateReceiptNoticeAsync(
                 businessId, nodeId, command.OperationId, "order.refunded", read, kernel.RefundAmount, ct));
@@ -76,7 +61,7 @@ internal sealed partial class LocalManualPrintService
         var tenderRows = new JsonArray();
         foreach (var group in kernel.TenderAllocations.GroupBy(tender => tender.PaymentTypeStableSyncId))
         {
-            var paymentPolicy = await sms.ReadPaymentPolicyAsync(
+            var paymentPolicy = await orders.ReadPaymentPolicyAsync(
                 businessId, nodeId, group.Key, cancellationToken: ct);
             tenderRows.Add(new JsonObject
             {
@@ -120,13 +105,13 @@ internal sealed partial class LocalManualPrintService
                 snapshots.AddRange(prepared);
         }
         // A null result means no print side effect, for example when every route lacked a printer.
-        return snapshots.Count == 0 ? null : new RefundPrintSideEffect(command, snapshots, smx);
+        return snapshots.Count == 0 ? null : new RefundPrintSideEffect(command, snapshots, logger);
     }
 
     private async Task<ReceiptCurrentRead?> ReadCurrentReceiptAsync(
         LocalNodeDeviceLeaseValidationResult lease, LocalCurrentOrderReadResult current, CancellationToken ct)
     {
-        if (this.smy is not { } reader) return null;
+        if (operationalOrders is not { } reader) return null;
         var result = await reader.ReadCurrentByStableIdAsync(
             lease, ownerPrincipal: true, current.Key.OrderStableSyncId, ct);
         var view = result.View?.Orders.FirstOrDefault();
@@ -136,7 +121,7 @@ internal sealed partial class LocalManualPrintService
         var snapshot = view.Snapshot;
         var refunded = view.CanonicalTerminalMetadata?.Refunds
             .Where(row => row.Status == "Completed").Sum(row => row.Amount) ?? 0m;
-        if (this.smz is { } overlayReader && snapshot.HasRefundHistory)
+        if (overlayReader is not null && snapshot.HasRefundHistory)
         {
             var principal = new HybridEdgeOperationalReadPrincipalCacheScopeV1(
                 EdgeUserScopeV1.ComputeSha256(Guid.Parse(lease.UserId)),
@@ -195,7 +180,7 @@ internal sealed partial class LocalManualPrintService
             },
             LocalOrderNumber = view.OrderNumber ?? view.CanonicalTerminalMetadata?.OrderNumber ?? current.LocalOrderNumber
         };
-        smx.LogInformation("Local receipt current read. OrderSyncId={OrderSyncId}, Version={Version}, Refunded={Refunded}, NetPaid={NetPaid}",
+        logger.LogInformation("Local receipt current read. OrderSyncId={OrderSyncId}, Version={Version}, Refunded={Refunded}, NetPaid={NetPaid}",
             snapshot.OrderStableSyncId, snapshot.Version, refunded, Math.Max(0m, netPaid - refunded));
         // The net paid figure is floored at zero so an over-refund never prints a negative amount.
         return new ReceiptCurrentRead(adjusted, refunded, Math.Max(0m, netPaid - refunded));

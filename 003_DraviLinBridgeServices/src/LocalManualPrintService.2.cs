@@ -21,7 +21,7 @@ namespace DraviLin.Bridge.Services
             // configured device id in "D" format; a missing isActive counts as inactive.
             return Objects(root, "routes").Where(route =>
                 (route["isActive"]?.GetValue<bool>() ?? false)
-                && Text(route, "deviceId") == smu.GetConfiguration().DeviceId?.ToString("D"));
+                && Text(route, "deviceId") == configuration.GetConfiguration().DeviceId?.ToString("D"));
         }
 
         private static string Text(JsonObject root, string key)
@@ -58,7 +58,7 @@ namespace DraviLin.Bridge.Services
             {
                 try
                 {
-                    JsonObject settings = await HybridEdgePrinterTemplateV1.ReadNewestSettingsAsync(smt, type, business, node, ct);
+                    JsonObject settings = await HybridEdgePrinterTemplateV1.ReadNewestSettingsAsync(bundles, type, business, node, ct);
                     if (settings != null)
                     {
                         return settings;
@@ -66,11 +66,11 @@ namespace DraviLin.Bridge.Services
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
-                    smx.LogWarning(ex, "The node's newest print settings could not be read; a manual ticket uses the user's own copy.");
+                    logger.LogWarning(ex, "The node's newest print settings could not be read; a manual ticket uses the user's own copy.");
                 }
             }
 
-            LocalNodeEdgeBundleCacheArtifact artifact = await smt.TryGetAsync(
+            LocalNodeEdgeBundleCacheArtifact artifact = await bundles.TryGetAsync(
                 new LocalNodeEdgeBundleCacheKey(
                     type,
                     business,
@@ -81,7 +81,7 @@ namespace DraviLin.Bridge.Services
                 ct);
             // A cached copy that is no longer usable is discarded so the node-wide fallback below
             // can apply.
-            if (artifact != null && !smt.IsRawCopyUsableNow(artifact))
+            if (artifact != null && !bundles.IsRawCopyUsableNow(artifact))
             {
                 artifact = null;
             }
@@ -90,10 +90,10 @@ namespace DraviLin.Bridge.Services
             // types return null when the user has no usable copy.
             if (artifact == null && type is "pos-identity-settings-read-v1" or "pos-printer-settings-read-v1")
             {
-                artifact = await smt.TryGetNodePrintSettingsAsync(type, business, node, ct);
+                artifact = await bundles.TryGetNodePrintSettingsAsync(type, business, node, ct);
                 if (artifact != null)
                 {
-                    smx.LogInformation("Local print uses this node's newest {BundleType} for a user or terminal without its own copy.", type);
+                    logger.LogInformation("Local print uses this node's newest {BundleType} for a user or terminal without its own copy.", type);
                 }
             }
 
@@ -129,8 +129,8 @@ namespace DraviLin.Bridge.Services
             if (!lease.IsValid
                 || lease.BusinessId is not > 0
                 || string.IsNullOrWhiteSpace(lease.NodeId)
-                || lease.BusinessId != smu.GetConfiguration().BusinessId
-                || lease.NodeId != smu.GetConfiguration().LocalNode.NodeId)
+                || lease.BusinessId != configuration.GetConfiguration().BusinessId
+                || lease.NodeId != configuration.GetConfiguration().LocalNode.NodeId)
             {
                 throw new UnauthorizedAccessException();
             }
@@ -213,12 +213,12 @@ namespace DraviLin.Bridge.Services
             {
                 // CancellationToken.None keeps the clearing pass from being abandoned by a
                 // caller's cancellation.
-                await using SqliteConnection connection = await smr.OpenConnectionAsync(CancellationToken.None);
+                await using SqliteConnection connection = await database.OpenConnectionAsync(CancellationToken.None);
                 await BlankStoredDocumentsAsync(connection, business, node, DateTimeOffset.UtcNow, CancellationToken.None);
             }
             catch (Exception ex) when (ex is SqliteException || ex is InvalidOperationException)
             {
-                smx.LogWarning("Stored manual print bytes could not be cleared; the next pass retries. FailureType={FailureType}", ex.GetType().Name);
+                logger.LogWarning("Stored manual print bytes could not be cleared; the next pass retries. FailureType={FailureType}", ex.GetType().Name);
             }
         }
 
@@ -249,7 +249,7 @@ namespace DraviLin.Bridge.Services
             string lower = orderSyncId.ToLowerInvariant();
             try
             {
-                await using SqliteConnection connection = await smr.OpenConnectionAsync(ct);
+                await using SqliteConnection connection = await database.OpenConnectionAsync(ct);
 
                 var ops = new List<KitchenJournalOp>();
                 await using (SqliteCommand command = connection.CreateCommand())
@@ -423,7 +423,7 @@ namespace DraviLin.Bridge.Services
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                smx.LogWarning(ex, "The kitchen tickets of an order could not be read; a manual kitchen ticket prints as KOPYA (prepare only what was not prepared).");
+                logger.LogWarning(ex, "The kitchen tickets of an order could not be read; a manual kitchen ticket prints as KOPYA (prepare only what was not prepared).");
                 return KitchenOrderHistory.Unknown;
             }
         }

@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using DraviLin.PosKernel.Contracts;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 
@@ -52,7 +51,7 @@ internal sealed partial class LocalManualPrintService
         {
             // With several receipt printers and no single default, the first one by printer id is used;
             // the warning makes that choice diagnosable when the paper does not show up where expected.
-            smx.LogWarning("An automatic receipt printed on a fallback receipt printer. Kind={Kind}, Reason={Reason}, Subject={Subject}, PrinterId={PrinterId}, ReceiptPrinters={ReceiptPrinters}, OperationId={OperationId}", kind,
+            logger.LogWarning("An automatic receipt printed on a fallback receipt printer. Kind={Kind}, Reason={Reason}, Subject={Subject}, PrinterId={PrinterId}, ReceiptPrinters={ReceiptPrinters}, OperationId={OperationId}", kind,
                 preferred.Length == 0 ? "no-default-receipt-printer" : "several-default-receipt-printers", businessId.ToString(CultureInfo.InvariantCulture), PrinterId(route), byPriority.Length, operationId);
         }
 
@@ -108,7 +107,7 @@ internal sealed partial class LocalManualPrintService
             string? method = null;
             if (group.Key.PaymentTypeStableSyncId is { } pt)
             {
-                method = (await sms.ReadPaymentPolicyAsync(
+                method = (await orders.ReadPaymentPolicyAsync(
                     current.Key.BusinessId, current.Key.NodeId, pt, null, ct)).Current?.PaymentTypePolicy.PaymentTypeName;
             }
 
@@ -184,7 +183,7 @@ internal sealed partial class LocalManualPrintService
         // counts as off.
         if (settings["printerModuleEnabled"]?.GetValue<bool>() != true || settings["autoPrintReceipts"]?.GetValue<bool>() != true)
         {
-            smx.LogDebug("Local payment receipt disabled. OperationId={OperationId}", operationId);
+            logger.LogDebug("Local payment receipt disabled. OperationId={OperationId}", operationId);
             return payment;
         }
 
@@ -205,11 +204,11 @@ internal sealed partial class LocalManualPrintService
             // a line per payment does not drown the log.
             if (Interlocked.Exchange(ref _noReceiptPrinterLogged, 1) == 0)
             {
-                smx.LogInformation("Automatic payment receipts are off on this Bridge until a receipt printer is added; the bill prints with Adisyon. OperationId={OperationId}", operationId);
+                logger.LogInformation("Automatic payment receipts are off on this Bridge until a receipt printer is added; the bill prints with Adisyon. OperationId={OperationId}", operationId);
             }
             else
             {
-                smx.LogDebug("Local automatic receipt has no receipt printer. OperationId={OperationId}", operationId);
+                logger.LogDebug("Local automatic receipt has no receipt printer. OperationId={OperationId}", operationId);
             }
 
             return payment;
@@ -244,7 +243,7 @@ internal sealed partial class LocalManualPrintService
         var fingerprint = Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(request, Json)));
         // Each copy repeats the whole plan in order. Example: a two-entry plan with three copies
         // gives six entries.
-        return new PaymentReceiptSideEffect(payment, scope.BusinessId, scope.NodeId, request, fingerprint, [.. Enumerable.Range(0, copies).SelectMany(_ => plan)], smx);
+        return new PaymentReceiptSideEffect(payment, scope.BusinessId, scope.NodeId, request, fingerprint, [.. Enumerable.Range(0, copies).SelectMany(_ => plan)], logger);
     }
 
     // No print settings or routing on this Bridge: the payment carries a receipt
@@ -253,7 +252,7 @@ internal sealed partial class LocalManualPrintService
         (int BusinessId, string NodeId) scope, string operationId, LocalCurrentOrderReadResult resultingOrder,
         IHybridEdgeLocalCurrentOrderTransactionalSideEffectV1 payment, CancellationToken ct, string? paymentCommandType = null)
     {
-        smx.LogWarning("Local payment receipt not printed: this Bridge holds no print settings yet. OperationId={OperationId}", operationId);
+        logger.LogWarning("Local payment receipt not printed: this Bridge holds no print settings yet. OperationId={OperationId}", operationId);
         var ledgerFact = resultingOrder.PaymentLedger.IsDefault ? null : resultingOrder.PaymentLedger.LastOrDefault(p => p.SourceOperationId == operationId);
         // An explicit cash or manual command type is used when given; otherwise the last ledger
         // entry from this operation decides, and a non-cash or missing entry counts as manual.
@@ -273,12 +272,12 @@ internal sealed partial class LocalManualPrintService
             // propagates.
             try
             {
-                (await smt.ReadNodeTableNamesAsync(businessId, nodeId, new HashSet<string>(StringComparer.Ordinal) { tableId }, ct))
+                (await bundles.ReadNodeTableNamesAsync(businessId, nodeId, new HashSet<string>(StringComparer.Ordinal) { tableId }, ct))
                     .TryGetValue(tableId, out tableName);
             }
             catch (Exception error) when (error is not OperationCanceledException)
             {
-                smx.LogDebug(error, "Receipt notice table name unavailable. OperationId={OperationId}", operationId);
+                logger.LogDebug(error, "Receipt notice table name unavailable. OperationId={OperationId}", operationId);
             }
         }
 
@@ -317,12 +316,12 @@ internal sealed partial class LocalManualPrintService
 
         // Without the print-job store there is nothing to settle; drop the watch
         // instead of retrying forever.
-        if (snc is null) { _settlements.TryRemove(operation, out _); return; }
+        if (printJobs is null) { _settlements.TryRemove(operation, out _); return; }
         try
         {
             // CancellationToken.None lets the settlement finish even when the caller has gone
             // away.
-            await using var connection = await smr.OpenConnectionAsync(CancellationToken.None);
+            await using var connection = await database.OpenConnectionAsync(CancellationToken.None);
             await using var read = connection.CreateCommand();
             read.CommandText = "SELECT state FROM local_manual_print_jobs WHERE business_id=$b AND node_id=$n AND operation_id=$o";
             read.Parameters.AddWithValue("$b", business);
@@ -354,16 +353,16 @@ internal sealed partial class LocalManualPrintService
             foreach (var jobId in settlement.JobIds)
             {
                 // A null result means that job was not settled, and it is not logged.
-                if (await snc.TrySettleNeverSubmittedByManualCopyAsync(jobId, business, node, DateTimeOffset.UtcNow, CancellationToken.None) is not null)
+                if (await printJobs.TrySettleNeverSubmittedByManualCopyAsync(jobId, business, node, DateTimeOffset.UtcNow, CancellationToken.None) is not null)
                 {
-                    smx.LogInformation("A kitchen ticket that never reached the printer was closed: a manual kitchen ticket showing it reached the spooler. LocalJobId={LocalJobId}, OrderSyncId={OrderSyncId}, ManualOperationId={OperationId}",
+                    logger.LogInformation("A kitchen ticket that never reached the printer was closed: a manual kitchen ticket showing it reached the spooler. LocalJobId={LocalJobId}, OrderSyncId={OrderSyncId}, ManualOperationId={OperationId}",
                         jobId, settlement.OrderSyncId, operation);
                 }
             }
         }
         catch (Exception error) when (error is not OperationCanceledException)
         {
-            smx.LogWarning(error, "The kitchen tickets a manual kitchen ticket showed could not be closed. ManualOperationId={OperationId}", operation);
+            logger.LogWarning(error, "The kitchen tickets a manual kitchen ticket showed could not be closed. ManualOperationId={OperationId}", operation);
         }
     }
 
@@ -396,6 +395,6 @@ internal sealed partial class LocalManualPrintService
 
     // Logs who asked for which paper, for which order, through which route and with what outcome.
     private void LogManualPrintRequest(string kind, LocalNodeDeviceLeaseValidationResult lease, LocalManualPrintRequest request, string route, string? orderNumber, string outcome)
-        => smx.LogInformation("Manual print requested. Kind={Kind}, OrderNumber={OrderNumber}, OrderSyncId={OrderSyncId}, UserId={UserId}, DeviceId={DeviceId}, Route={Route}, OperationId={OperationId}, Outcome={Outcome}",
+        => logger.LogInformation("Manual print requested. Kind={Kind}, OrderNumber={OrderNumber}, OrderSyncId={OrderSyncId}, UserId={UserId}, DeviceId={DeviceId}, Route={Route}, OperationId={OperationId}, Outcome={Outcome}",
             kind, orderNumber ?? "-", request.OrderSyncId, lease.UserId ?? "-", lease.DeviceId ?? "-", route ?? "-", request.OperationId, outcome);
 }

@@ -12,7 +12,7 @@ internal sealed partial class LocalManualPrintService
     public async Task<IReadOnlyList<LocalPrintHistoryItem>> ListAsync(LocalNodeDeviceLeaseValidationResult lease, int limit, CancellationToken cancellationToken)
     {
         var (business, node) = Scope(lease);
-        await using var connection = await _database.OpenConnectionAsync(cancellationToken);
+        await using var connection = await database.OpenConnectionAsync(cancellationToken);
         await using var probe = connection.CreateCommand();
         // Each history source is included only if its table exists on this node, so a node missing
         // either schema still returns the other source's rows instead of failing.
@@ -102,13 +102,13 @@ FROM local_manual_print_jobs j WHERE j.id=$id;
             await transaction.CommitAsync();
             // Publishing happens only after commit, so live listeners never see an event that was
             // rolled back.
-            if (durable.ShouldPublish) _realtimePublisher?.Publish(durable.Event!);
+            if (durable.ShouldPublish) events?.Publish(durable.Event!);
         }
         catch (Exception exception)
         {
             // Failures here are logged and swallowed, so the spool result already written is never
             // undone by a notification error.
-            _logger!.LogWarning(exception, "Local print history notification failed; persisted spool result is unchanged. JobId={JobId}", jobId);
+            logger.LogWarning(exception, "Local print history notification failed; persisted spool result is unchanged. JobId={JobId}", jobId);
         }
     }
 }

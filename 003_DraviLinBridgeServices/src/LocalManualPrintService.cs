@@ -9,7 +9,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
-using DraviLin.Bridge.Contracts;
 using DraviLin.Bridge.EscPos;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
@@ -141,7 +140,7 @@ internal sealed partial class LocalManualPrintService(LocalNodeDatabaseService d
                     await using (var rows = await close.ExecuteReaderAsync(ct))
                         while (await rows.ReadAsync(ct)) cancelled.Add(rows.GetInt64(0));
                     foreach (var job in cancelled)
-                        await NotifyHistoryChangedAsync(connection, job, "cancelled");
+                        await PublishLifecycleAsync(connection, job, "cancelled");
                     // The result is read back after the change, so a close with every job
                     // submitted still reports submitted.
                     return await ResultAsync(scope.Business, scope.Node, request.OperationId);
@@ -314,7 +313,7 @@ UPDATE local_manual_print_jobs SET state='uncertain',error='restart_during_submi
         command.Parameters.AddWithValue("$e", error ?? (object)DBNull.Value);
         command.Parameters.AddWithValue("$id", id);
         await command.ExecuteNonQueryAsync();
-        await NotifyHistoryChangedAsync(connection, id, state);
+        await PublishLifecycleAsync(connection, id, state);
     }
     private async Task<LocalManualPrintResult> ResultAsync(int business, string node, string operation)
     {

@@ -4,7 +4,6 @@ using System.Buffers.Binary;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text.Json;
-using DraviLin.Bridge.Runtime;
 using DraviLin.Edge.Contracts;
 using DraviLin.PosKernel;
 using DraviLin.PosKernel.EdgeAdapter;

@@ -1,6 +1,5 @@
 using System.Net.NetworkInformation;
 using System.Security.Principal;
-using DraviLin.Bridge.Configuration;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.Shared;
 

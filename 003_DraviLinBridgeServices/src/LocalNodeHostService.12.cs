@@ -68,8 +68,8 @@ public sealed partial class LocalNodeHostService : IDisposable
         var result = await _hybridEdgePosPaymentCashContextServiceV2.ReadAsync(
             authenticatedLease,
             cancellationToken,
-            includeHybridEdgeAfterAttemptGuard: false,
-            exportThisNodeAfterLocalFallbackFailure: false).ConfigureAwait(false);
+            allowCloudFallback: false,
+            allowSanitizedManagedLanLocalCurrentDispatch: false).ConfigureAwait(false);
         var (statusCode, reason) = result.Kind switch
         {
             HybridEdgePosPaymentCashContextReadKindV2.Available => ((int)HttpStatusCode.OK, "OK"),

@@ -14,8 +14,6 @@ using Microsoft.Extensions.DependencyInjection;
 using DraviLin.Bridge.Services;
 using DraviLin.Edge.Contracts;
 using DraviLin.Edge.Contracts.Transport;
-using DraviLin.Domain.Orders;
-using DraviLin.Domain.Kitchen;
 using DraviLin.PosKernel;
 using DraviLin.PosKernel.EdgeAdapter;
 using System.Net.Http;

@@ -59,6 +59,7 @@ public sealed partial class LocalNodeHostService
             protectedLease,
             (reason, stepCancellationToken) => TryPublishLocalPaymentRuntimeForcedRefreshAsync(
                 reason,
+                protectedLease,
                 stepCancellationToken),
             cancellationToken,
             fillMissingPaymentPolicy).ConfigureAwait(false);
@@ -398,5 +399,53 @@ public sealed partial class LocalNodeHostService
             request.OperationType,
             policy.IsAvailable ? "filled" : policy.Reason);
         return policy.IsAvailable;
+    }
+
+    /// <summary>
+    /// Forces a refresh of the payment policy copy after the local payment refused on a stale
+    /// payment type or drawer policy, and tells the terminals when a new generation arrived. A
+    /// drawer mismatch refresh runs at most once in 30 seconds.
+    /// </summary>
+    private async Task TryPublishLocalPaymentRuntimeForcedRefreshAsync(
+        string reason,
+        LocalNodeDeviceLeaseValidationResult protectedLease,
+        CancellationToken cancellationToken)
+    {
+        const string bundleType = "pos-payment-policy-v1";
+        var acquisition = _edgeBundleAcquisition;
+        if (acquisition is null || !protectedLease.IsValid)
+        {
+            return;
+        }
+
+        if (string.Equals(reason, "local-current-payment-policy-drawer-mismatch", StringComparison.Ordinal))
+        {
+            var now = Environment.TickCount64;
+            var previous = Interlocked.Read(ref _drawerMismatchPolicyRefreshedAt);
+            if ((previous != 0 && now - previous < 30_000) ||
+                Interlocked.CompareExchange(ref _drawerMismatchPolicyRefreshedAt, now, previous) != previous)
+            {
+                return;
+            }
+        }
+
+        var trustedNow = await TryGetTrustedEdgeBundleUtcNowAsync(cancellationToken).ConfigureAwait(false);
+        if (trustedNow is null ||
+            !TryCreateEdgeBundleAcquisitionRequest(protectedLease, trustedNow.Value, out var acquisitionRequest, out _) ||
+            acquisitionRequest is null ||
+            !acquisitionRequest.IsValidForBundleType(bundleType))
+        {
+            return;
+        }
+
+        acquisitionRequest = acquisitionRequest.WithTrustedRequestUtc(trustedNow.Value);
+        var served = await acquisition.AcquireCachedAsync(bundleType, acquisitionRequest, cancellationToken).ConfigureAwait(false);
+        var refreshed = await acquisition.RefreshAsync(bundleType, acquisitionRequest, cancellationToken).ConfigureAwait(false);
+        _logger.LogInformation(
+            "Payment policy forced refresh after {Reason}: {Outcome}.",
+            reason,
+            refreshed.IsAvailable ? "refreshed" : refreshed.Reason);
+        await TryPublishBundleCacheReadyAsync(served, refreshed, bundleType, acquisitionRequest, protectedLease, cancellationToken)
+            .ConfigureAwait(false);
     }
 }

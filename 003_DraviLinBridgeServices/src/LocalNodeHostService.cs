@@ -9,6 +9,8 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Threading.Channels;
 using DraviLin.Bridge.Helpers;
+using DraviLin.Edge.Contracts.Commands;
+using DraviLin.Edge.Contracts.Transport;
 using Microsoft.Extensions.Logging;
 
 namespace DraviLin.Bridge.Services;
@@ -1092,4 +1094,856 @@ public sealed partial class LocalNodeHostService : IDisposable
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         return values.Keys.Any(key => !seen.Add(key));
     }
+
+    /// <summary>
+    /// Sends one parsed request to its handler: recovery-only routing first, then health and
+    /// CORS preflight, then the lease check for protected routes, then the route itself. Each
+    /// handler writes its own response; an unknown route gets 404.
+    /// </summary>
+    private async Task RouteRequestAsync(
+        Stream stream,
+        LocalNodeHttpRequest request,
+        CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(stream);
+        ArgumentNullException.ThrowIfNull(request);
+        if (await TryRejectAmbiguousSecurityHeadersAsync(stream, request, cancellationToken).ConfigureAwait(false))
+        {
+            return;
+        }
+
+        if (request.Method.Equals("OPTIONS", StringComparison.OrdinalIgnoreCase))
+        {
+            await WriteResponseAsync(stream, 204, "No Content", string.Empty, cancellationToken, keepAlive: true)
+                .ConfigureAwait(false);
+            return;
+        }
+
+        if (request.BodyTooLarge)
+        {
+            await WriteRouteErrorAsync(stream, 413, "Payload Too Large", "request_body_too_large", cancellationToken)
+                .ConfigureAwait(false);
+            return;
+        }
+
+        var recoveryRoute = HybridEdgePreActivationDiscardHttpContract.Classify(
+            _hybridEdgePreActivationRecoveryState?.IsRecoveryOnly == true,
+            request.Method,
+            request.Path);
+        if (recoveryRoute == HybridEdgePreActivationRecoveryRoute.Reject)
+        {
+            await WriteRouteErrorAsync(stream, 503, "Service Unavailable", "hybrid_edge_pre_activation_recovery_only", cancellationToken)
+                .ConfigureAwait(false);
+            return;
+        }
+
+        if (IsGetOrHead(request) &&
+            (request.Path.Equals("/local-node/health", StringComparison.OrdinalIgnoreCase) ||
+             request.Path.Equals("/healthz", StringComparison.OrdinalIgnoreCase)))
+        {
+            await WriteHealthAsync(stream, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
+        if (_updateQuietTime?.RefusesWhileDraining(request.Method, request.Path) == true)
+        {
+            await WriteRouteErrorAsync(stream, 503, "Service Unavailable", "bridge_update_draining", cancellationToken)
+                .ConfigureAwait(false);
+            return;
+        }
+
+        using var quietTimeActivity = _updateQuietTime?.TrackRequest(request.Method, request.Path);
+        LocalNodeDeviceLeaseValidationResult? lease = null;
+        if (RequiresProtectedLocalNodeRoute(request))
+        {
+            var authorization = await AuthorizeProtectedLocalNodeRequestAsync(stream, request, cancellationToken)
+                .ConfigureAwait(false);
+            if (!authorization.IsAuthorized)
+            {
+                return;
+            }
+
+            lease = authorization.Lease;
+        }
+
+        using var foreground = IsCapabilityLeaseForegroundRequest(request) ? EnterForegroundOperation() : null;
+        if (recoveryRoute is HybridEdgePreActivationRecoveryRoute.IssueDiscardChallenge or HybridEdgePreActivationRecoveryRoute.AcceptDiscard)
+        {
+            await HandlePreActivationDiscardAsync(stream, request, lease, recoveryRoute, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
+        if (IsHybridEdgeCommandStatusRequest(request))
+        {
+            if (lease is null)
+            {
+                await WriteLeaseRequiredAsync(stream, cancellationToken).ConfigureAwait(false);
+            }
+            else if (IsHybridEdgeOperationalIdentityStatusRequest(request))
+            {
+                await HandleHybridEdgeOperationalIdentityStatusAsync(stream, request, lease, cancellationToken).ConfigureAwait(false);
+            }
+            else if (TryMapHybridEdgeCommandStatusRequest(request.Path, out var receiptId))
+            {
+                await HandleHybridEdgeCommandStatusAsync(
+                        stream,
+                        receiptId,
+                        lease,
+                        cancellationToken,
+                        request.Path.EndsWith(PurchaseOrderRecoveryPathSuffix, StringComparison.OrdinalIgnoreCase))
+                    .ConfigureAwait(false);
+            }
+            else
+            {
+                await WriteRouteErrorAsync(stream, 404, "Not Found", "command_status_receipt_invalid", cancellationToken)
+                    .ConfigureAwait(false);
+            }
+
+            return;
+        }
+
+        if (request.Method.Equals("GET", StringComparison.OrdinalIgnoreCase) &&
+            request.Path.Equals(LocalNodeRealtimeEventsPath, StringComparison.OrdinalIgnoreCase))
+        {
+            await RouteRealtimeEventsAsync(stream, request, lease, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
+        if (IsEdgeBundleRequest(request))
+        {
+            if (lease is null)
+            {
+                await WriteLeaseRequiredAsync(stream, cancellationToken).ConfigureAwait(false);
+                return;
+            }
+
+            await HandleEdgeBundleAsync(stream, request, lease, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
+        if (IsLocalCashRequest(request))
+        {
+            await HandleLocalCashAsync(stream, request, lease, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
+        if (IsGuestServiceRequest(request))
+        {
+            await RouteGuestServiceAsync(stream, request, lease, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
+        if (request.Method.Equals("GET", StringComparison.OrdinalIgnoreCase) &&
+            request.Path.Equals(HybridEdgePosPaymentCashContextPath, StringComparison.OrdinalIgnoreCase))
+        {
+            await HandleHybridEdgePosPaymentCashContextAsync(stream, request, lease, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
+        if (request.Path.Equals(HybridEdgePosPaymentManualAuthorityContextPath, StringComparison.OrdinalIgnoreCase) &&
+            (IsGetOrHead(request) || IsPost(request)))
+        {
+            await HandleHybridEdgePosPaymentManualAuthorityContextAsync(stream, request, lease, cancellationToken)
+                .ConfigureAwait(false);
+            return;
+        }
+
+        if (IsHybridEdgePosPaymentReturnAuthorityContextRequest(request))
+        {
+            await HandleHybridEdgePosPaymentReturnAuthorityContextAsync(stream, request, lease, cancellationToken)
+                .ConfigureAwait(false);
+            return;
+        }
+
+        if (IsHybridEdgePosInventoryAvailabilityRequest(request))
+        {
+            await HandleHybridEdgePosInventoryAvailabilityRequestAsync(stream, request, lease, cancellationToken)
+                .ConfigureAwait(false);
+            return;
+        }
+
+        if (IsHybridEdgeLocalOperationalTableReadRequest(request))
+        {
+            await _operationalReadAdmission.WaitAsync(cancellationToken).ConfigureAwait(false);
+            using (new OperationalReadAdmissionLease(_operationalReadAdmission))
+            {
+                await HandleHybridEdgeLocalOperationalTableReadRequestAsync(stream, request, lease, cancellationToken)
+                    .ConfigureAwait(false);
+            }
+
+            return;
+        }
+
+        if (IsHybridEdgeCustomerContactRequest(request))
+        {
+            await HandleHybridEdgeCustomerContactsAsync(stream, request, lease, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
+        if (IsBridgeUpdateApplyRequest(request))
+        {
+            await HandleBridgeUpdateApplyAsync(stream, lease, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
+        if (IsOrderItemNoteReadinessRequest(request))
+        {
+            await HandleOrderItemNoteReadinessAsync(stream, request.Body, lease, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
+        if (IsHybridEdgeBranchReconciliationRequest(request) ||
+            IsHybridEdgeCashShiftSecondApprovalRequest(request) ||
+            IsPurchaseDocumentPreviewRequest(request) ||
+            IsOrderCampaignReadinessRequest(request) ||
+            IsHybridEdgePosOrderRefundCapabilityPrefetchRequest(request) ||
+            IsPrefetchRequest(request) ||
+            (request.Method.Equals("GET", StringComparison.OrdinalIgnoreCase) &&
+             (request.Path.Equals(HybridEdgePosCashMovementContextPath, StringComparison.OrdinalIgnoreCase) ||
+              request.Path.Equals("/local-node/support/export", StringComparison.OrdinalIgnoreCase))))
+        {
+            if (lease is null)
+            {
+                await WriteLeaseRequiredAsync(stream, cancellationToken).ConfigureAwait(false);
+                return;
+            }
+
+            await RouteLeasedRequestAsync(stream, request, lease, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
+        if (request.Method.Equals("GET", StringComparison.OrdinalIgnoreCase) &&
+            request.Path.Equals(HybridEdgeLanReadinessPath, StringComparison.OrdinalIgnoreCase))
+        {
+            await WriteLanReadinessAsync(stream, request, lease, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
+        if (IsPost(request) && request.Path.Equals("/local-node/operations", StringComparison.OrdinalIgnoreCase))
+        {
+            await HandleOperationIntakeAsync(stream, request, lease, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
+        await WriteRouteErrorAsync(stream, 404, "Not Found", "local_node_route_not_found", cancellationToken)
+            .ConfigureAwait(false);
+    }
+
+    private static bool IsPrefetchRequest(LocalNodeHttpRequest request)
+        => IsPost(request) &&
+           (request.Path.Equals(HybridEdgePosOrderCreatePrefetchPath, StringComparison.OrdinalIgnoreCase) ||
+            request.Path.Equals(HybridEdgePosCashShiftPrefetchPath, StringComparison.OrdinalIgnoreCase) ||
+            request.Path.Equals(HybridEdgePosCashMovementPrefetchPath, StringComparison.OrdinalIgnoreCase) ||
+            request.Path.Equals(HybridEdgeCustomerCapabilityPrefetchPath, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>
+    /// Routes that cannot run without an authenticated device lease.
+    /// </summary>
+    private async Task RouteLeasedRequestAsync(
+        Stream stream,
+        LocalNodeHttpRequest request,
+        LocalNodeDeviceLeaseValidationResult lease,
+        CancellationToken cancellationToken)
+    {
+        if (IsHybridEdgeBranchReconciliationRequest(request))
+        {
+            await HandleHybridEdgeBranchReconciliationAsync(stream, request, lease, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
+        if (IsHybridEdgeCashShiftSecondApprovalRequest(request))
+        {
+            await HandleHybridEdgeCashShiftSecondApprovalAsync(stream, request, lease, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
+        if (IsPurchaseDocumentPreviewRequest(request))
+        {
+            await HandlePurchaseDocumentPreviewAsync(stream, request, lease, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
+        if (IsOrderCampaignReadinessRequest(request))
+        {
+            var readiness = await ReadOrderCampaignReadinessAsync(request, lease, cancellationToken).ConfigureAwait(false);
+            await WriteResponseAsync(
+                    stream,
+                    200,
+                    "OK",
+                    JsonSerializer.Serialize(readiness, JsonOptions),
+                    cancellationToken,
+                    noStore: true)
+                .ConfigureAwait(false);
+            return;
+        }
+
+        if (request.Path.Equals("/local-node/support/export", StringComparison.OrdinalIgnoreCase))
+        {
+            await HandleSupportExportAsync(stream, request, lease, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
+        var prefetch = _hybridEdgePosOrderCreatePrefetchServiceV2;
+        if (prefetch is null)
+        {
+            await WriteRouteErrorAsync(stream, 503, "Service Unavailable", "capability_prefetch_unavailable", cancellationToken)
+                .ConfigureAwait(false);
+            return;
+        }
+
+        HybridEdgePosOrderCreatePrefetchResultV2 result;
+        if (IsHybridEdgePosOrderRefundCapabilityPrefetchRequest(request))
+        {
+            result = await prefetch.PrefetchOrderRefundCapabilityAsync(lease, cancellationToken).ConfigureAwait(false);
+        }
+        else if (request.Path.Equals(HybridEdgePosCashMovementContextPath, StringComparison.OrdinalIgnoreCase))
+        {
+            result = await prefetch.ReadCashMovementContextAsync(lease, cancellationToken).ConfigureAwait(false);
+        }
+        else if (request.Path.Equals(HybridEdgePosCashShiftPrefetchPath, StringComparison.OrdinalIgnoreCase))
+        {
+            result = await prefetch.PrefetchCashShiftLifecycleAsync(lease, cancellationToken).ConfigureAwait(false);
+        }
+        else if (request.Path.Equals(HybridEdgePosCashMovementPrefetchPath, StringComparison.OrdinalIgnoreCase))
+        {
+            result = await prefetch.PrefetchCashMovementAsync(lease, cancellationToken).ConfigureAwait(false);
+        }
+        else if (request.Path.Equals(HybridEdgeCustomerCapabilityPrefetchPath, StringComparison.OrdinalIgnoreCase))
+        {
+            result = await prefetch.PrefetchCustomerCapabilitiesAsync(lease, cancellationToken).ConfigureAwait(false);
+        }
+        else
+        {
+            result = await prefetch.PrefetchAsync(lease, cancellationToken).ConfigureAwait(false);
+        }
+
+        await WriteOrderRefundCapabilityPrefetchResponseAsync(stream, 200, "OK", result, cancellationToken).ConfigureAwait(false);
+    }
+
+    private async Task WriteHealthAsync(Stream stream, CancellationToken cancellationToken)
+    {
+        var baseUri = BaseUri;
+        var health = _statusProvider.GetHealth(
+            baseUri?.Host ?? BindAddress?.ToString() ?? "127.0.0.1",
+            baseUri?.Port ?? 0,
+            IsRunning);
+        health = health with { BridgeUpdate = ReadBridgeUpdateForHealth() };
+        await WriteResponseAsync(
+                stream,
+                200,
+                "OK",
+                JsonSerializer.Serialize(health, JsonOptions),
+                cancellationToken,
+                noStore: true,
+                keepAlive: true)
+            .ConfigureAwait(false);
+    }
+
+    private async Task WriteLanReadinessAsync(
+        Stream stream,
+        LocalNodeHttpRequest request,
+        LocalNodeDeviceLeaseValidationResult? lease,
+        CancellationToken cancellationToken)
+    {
+        var availability = await GetRuntimeAvailabilityAsync(cancellationToken, authorizeLease: false)
+            .ConfigureAwait(false);
+        var readiness = _statusProvider.GetReadiness(
+            lease?.ManagedLanSessionBinding,
+            Array.Empty<HybridEdgeOperationAdmissionV1>(),
+            0,
+            null,
+            null,
+            availability,
+            TryGetQueryValue(request.Query, "operation"));
+        await WriteResponseAsync(
+                stream,
+                200,
+                "OK",
+                JsonSerializer.Serialize(readiness, JsonOptions),
+                cancellationToken,
+                noStore: true,
+                keepAlive: true)
+            .ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// The support export needs explicit consent in a header and an owner, administrator or
+    /// business-settings permission.
+    /// </summary>
+    private async Task HandleSupportExportAsync(
+        Stream stream,
+        LocalNodeHttpRequest request,
+        LocalNodeDeviceLeaseValidationResult lease,
+        CancellationToken cancellationToken)
+    {
+        if (_supportExportService is null)
+        {
+            await WriteRouteErrorAsync(stream, 503, "Service Unavailable", "support_export_unavailable", cancellationToken)
+                .ConfigureAwait(false);
+            return;
+        }
+
+        if (!HasExplicitSupportExportConsent(request.Headers))
+        {
+            await WriteRouteErrorAsync(stream, 428, "Precondition Required", "support_export_consent_required", cancellationToken)
+                .ConfigureAwait(false);
+            return;
+        }
+
+        var snapshot = await ResolveAuthoritativePermissionSnapshotAsync(lease, cancellationToken).ConfigureAwait(false);
+        if (snapshot is null || !CanCreateSupportExport(snapshot))
+        {
+            await WriteRouteErrorAsync(stream, 403, "Forbidden", "support_export_permission_required", cancellationToken)
+                .ConfigureAwait(false);
+            return;
+        }
+
+        var export = await _supportExportService.CreateExportAsync(cancellationToken).ConfigureAwait(false);
+        await WriteBinaryResponseAsync(stream, 200, "OK", export.Content, export.ContentType, export.FileName, cancellationToken)
+            .ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// One realtime stream holds a realtime slot and a database reader lease; the handler lets
+    /// the lease go once its first cursor is written.
+    /// </summary>
+    private async Task RouteRealtimeEventsAsync(
+        Stream stream,
+        LocalNodeHttpRequest request,
+        LocalNodeDeviceLeaseValidationResult? lease,
+        CancellationToken cancellationToken)
+    {
+        if (!_realtimeClientAdmission.Wait(0))
+        {
+            await WriteRouteErrorAsync(stream, 503, "Service Unavailable", "local_realtime_capacity_reached", cancellationToken)
+                .ConfigureAwait(false);
+            return;
+        }
+
+        try
+        {
+            var databaseAccessLease = await _databaseAccessGate.AcquireReaderAsync(cancellationToken).ConfigureAwait(false);
+            await using (databaseAccessLease.ConfigureAwait(false))
+            {
+                await HandleLocalNodeRealtimeEventsAsync(
+                        stream,
+                        request,
+                        lease ?? LocalNodeDeviceLeaseValidationResult.Invalid("device_lease_not_presented"),
+                        databaseAccessLease,
+                        cancellationToken)
+                    .ConfigureAwait(false);
+            }
+        }
+        finally
+        {
+            _realtimeClientAdmission.Release();
+        }
+    }
+
+    /// <summary>
+    /// Floor reservations, seating and the customer card read the node's own guest-service copy
+    /// for the lease's business and node.
+    /// </summary>
+    private async Task RouteGuestServiceAsync(
+        Stream stream,
+        LocalNodeHttpRequest request,
+        LocalNodeDeviceLeaseValidationResult? lease,
+        CancellationToken cancellationToken)
+    {
+        if (_guestServiceStore is null || _guestServiceFollower is null)
+        {
+            await WriteGuestServiceErrorAsync(stream, 503, "Service Unavailable", "guest_service_unavailable", null, cancellationToken)
+                .ConfigureAwait(false);
+            return;
+        }
+
+        if (lease is not { IsValid: true, BusinessId: > 0 } || string.IsNullOrWhiteSpace(lease.NodeId))
+        {
+            await WriteGuestServiceErrorAsync(stream, 401, "Unauthorized", "guest_service_session_required", null, cancellationToken)
+                .ConfigureAwait(false);
+            return;
+        }
+
+        if (!HasExactLocalOperationalOrderReadScope(lease))
+        {
+            await WriteGuestServiceErrorAsync(stream, 403, "Forbidden", "guest_service_scope_mismatch", null, cancellationToken)
+                .ConfigureAwait(false);
+            return;
+        }
+
+        var snapshot = await ResolveAuthoritativePermissionSnapshotAsync(lease, cancellationToken).ConfigureAwait(false);
+        var roleOverride = snapshot is not null && HasExplicitPermission(snapshot, LocalNodeRoleOverridePermission);
+        if (snapshot is null ||
+            (!roleOverride && !HasAnyExplicitPermission(snapshot, OrderRealtimePermissionNames)))
+        {
+            await WriteGuestServiceErrorAsync(stream, 403, "Forbidden", "guest_service_permission_required", null, cancellationToken)
+                .ConfigureAwait(false);
+            return;
+        }
+
+        var businessId = lease.BusinessId!.Value;
+        var nodeId = lease.NodeId!;
+        if (IsPost(request))
+        {
+            TryReadFloorReservationSeatId(request.Path, out var reservationId);
+            await HandleFloorReservationSeatAsync(stream, businessId, nodeId, reservationId, lease.UserId, cancellationToken)
+                .ConfigureAwait(false);
+        }
+        else if (request.Path.Equals(FloorReservationsPath, StringComparison.Ordinal))
+        {
+            await HandleFloorReservationsAsync(stream, businessId, nodeId, cancellationToken).ConfigureAwait(false);
+        }
+        else if (request.Path.Equals(CustomerCardPath, StringComparison.Ordinal))
+        {
+            var includeCard = roleOverride || HasExplicitPermission(snapshot, "CanViewCustomerAccounts");
+            await HandleCustomerCardAsync(stream, request, businessId, nodeId, includeCard, cancellationToken)
+                .ConfigureAwait(false);
+        }
+        else
+        {
+            await WriteGuestServiceErrorAsync(stream, 404, "Not Found", "guest_service_route_unavailable", null, cancellationToken)
+                .ConfigureAwait(false);
+        }
+    }
+
+    private async Task HandlePreActivationDiscardAsync(
+        Stream stream,
+        LocalNodeHttpRequest request,
+        LocalNodeDeviceLeaseValidationResult? lease,
+        HybridEdgePreActivationRecoveryRoute route,
+        CancellationToken cancellationToken)
+    {
+        var discard = _hybridEdgeLegacyOperationDiscardService;
+        if (discard is null)
+        {
+            await WriteRouteErrorAsync(stream, 503, "Service Unavailable", "hybrid_edge_pre_activation_discard_unavailable", cancellationToken)
+                .ConfigureAwait(false);
+            return;
+        }
+
+        if (lease is null)
+        {
+            await WriteLeaseRequiredAsync(stream, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
+        if (route == HybridEdgePreActivationRecoveryRoute.IssueDiscardChallenge)
+        {
+            var challenge = await discard.IssueChallengeAsync(lease, cancellationToken).ConfigureAwait(false);
+            await WriteResponseAsync(
+                    stream,
+                    challenge.IsAuthorized ? 200 : 403,
+                    challenge.IsAuthorized ? "OK" : "Forbidden",
+                    JsonSerializer.Serialize(challenge, JsonOptions),
+                    cancellationToken,
+                    noStore: true)
+                .ConfigureAwait(false);
+            return;
+        }
+
+        if (!HybridEdgePreActivationDiscardHttpContract.TryParseRequest(request.Body, out var discardRequest) ||
+            discardRequest is null)
+        {
+            await WriteRouteErrorAsync(stream, 400, "Bad Request", "hybrid_edge_pre_activation_discard_request_invalid", cancellationToken)
+                .ConfigureAwait(false);
+            return;
+        }
+
+        var result = await discard.DiscardAsync(discardRequest, lease, cancellationToken).ConfigureAwait(false);
+        await WriteResponseAsync(
+                stream,
+                result.Accepted ? 200 : 409,
+                result.Accepted ? "OK" : "Conflict",
+                JsonSerializer.Serialize(result, JsonOptions),
+                cancellationToken,
+                noStore: true)
+            .ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// POST /local-node/operations: one operation per request. A repeat of an operation that is
+    /// still running waits for it and gets the same answer; the same operation id with another
+    /// body is refused. Operations on one entity run one at a time.
+    /// </summary>
+    private async Task HandleOperationIntakeAsync(
+        Stream stream,
+        LocalNodeHttpRequest httpRequest,
+        LocalNodeDeviceLeaseValidationResult? lease,
+        CancellationToken cancellationToken)
+    {
+        var adaptation = AdaptOperationIntakeBody(httpRequest.Body, lease);
+        if (adaptation.Request is not { } parsed)
+        {
+            await WriteRouteErrorAsync(
+                    stream,
+                    adaptation.Recognized ? adaptation.StatusCode : 400,
+                    adaptation.StatusCode switch
+                    {
+                        403 => "Forbidden",
+                        409 => "Conflict",
+                        422 => "Unprocessable Entity",
+                        _ => "Bad Request",
+                    },
+                    adaptation.Recognized ? adaptation.Reason : "operation_request_invalid",
+                    cancellationToken)
+                .ConfigureAwait(false);
+            return;
+        }
+
+        var request = StampProtectedLeaseIdentity(parsed, lease);
+        var key = new OperationCompletionKey(
+            lease?.BusinessId ?? 0,
+            lease?.NodeId ?? string.Empty,
+            request.DeviceId ?? string.Empty,
+            request.UserId ?? string.Empty,
+            lease?.RoleVersion ?? 0,
+            request.OperationId);
+        var envelopeSha256 = Convert.ToHexString(SHA256.HashData(httpRequest.Body));
+        OperationCompletion? running;
+        var own = new OperationCompletion(envelopeSha256);
+        lock (_operationCompletionGate)
+        {
+            if (!_operationCompletions.TryGetValue(key, out running))
+            {
+                _operationCompletions[key] = own;
+            }
+        }
+
+        if (running is not null)
+        {
+            if (!string.Equals(running.EnvelopeSha256, envelopeSha256, StringComparison.Ordinal))
+            {
+                await WriteRouteErrorAsync(stream, 409, "Conflict", "operation_id_reused_with_other_body", cancellationToken)
+                    .ConfigureAwait(false);
+                return;
+            }
+
+            OperationalResponseStream replay;
+            try
+            {
+                replay = await running.Completion.Task.WaitAsync(cancellationToken).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+            {
+                // The first copy was cut off by shutdown; its outcome is unknown here.
+                await WriteRouteErrorAsync(stream, 503, "Service Unavailable", "operation_interrupted", cancellationToken)
+                    .ConfigureAwait(false);
+                return;
+            }
+
+            await WriteCapturedOperationResponseAsync(stream, replay, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
+        var captured = new OperationalResponseStream();
+        try
+        {
+            var gate = _commandGates[(int)((uint)StringComparer.Ordinal.GetHashCode(request.EntityType + "\n" + request.EntityId) % (uint)_commandGates.Length)];
+            await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+            try
+            {
+                await DispatchOperationAsync(captured, httpRequest, request, lease, cancellationToken).ConfigureAwait(false);
+            }
+            finally
+            {
+                gate.Release();
+            }
+        }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        {
+            own.Completion.TrySetCanceled(cancellationToken);
+            throw;
+        }
+        catch (Exception exception) when (exception is not OutOfMemoryException)
+        {
+            _logger.LogError(exception, "Hybrid edge operation {OperationType} failed.", request.OperationType);
+            captured.Capture(
+                500,
+                "Internal Server Error",
+                JsonSerializer.Serialize(new { error = "operation_intake_failed" }, JsonOptions));
+        }
+        finally
+        {
+            lock (_operationCompletionGate)
+            {
+                if (_operationCompletions.TryGetValue(key, out var current) && ReferenceEquals(current, own))
+                {
+                    _operationCompletions.Remove(key);
+                }
+            }
+        }
+
+        own.Completion.TrySetResult(captured);
+        try
+        {
+            await WriteCapturedOperationResponseAsync(stream, captured, cancellationToken).ConfigureAwait(false);
+        }
+        finally
+        {
+            // The operation ran whether or not the reply reached the client, so its follow-up
+            // work runs either way.
+            captured.RunAfterResponse(RunAfterResponseCallback);
+        }
+    }
+
+    private static Task WriteCapturedOperationResponseAsync(
+        Stream stream,
+        OperationalResponseStream captured,
+        CancellationToken cancellationToken)
+    {
+        var (statusCode, reason) = captured.KnownNotCommitted && captured.StatusAfterNoCommitProof is { } afterProof
+            ? afterProof
+            : (captured.StatusCode, captured.Reason);
+        return statusCode == 0
+            ? WriteRouteErrorAsync(stream, 500, "Internal Server Error", "operation_response_missing", cancellationToken)
+            : WriteResponseAsync(stream, statusCode, reason, captured.Body, cancellationToken, noStore: true);
+    }
+
+    /// <summary>
+    /// The body is either a canonical operational envelope, whose actor must be the lease's, or
+    /// a plain intake request.
+    /// </summary>
+    private static OperationalEnvelopeAdaptation AdaptOperationIntakeBody(
+        byte[] body,
+        LocalNodeDeviceLeaseValidationResult? lease)
+    {
+        HybridEdgeOperationalCommandEnvelope? envelope = null;
+        try
+        {
+            envelope = HybridEdgeOperationalCommandEnvelope.Parse(body);
+        }
+        catch (InvalidDataException)
+        {
+        }
+
+        if (envelope is not null)
+        {
+            if (lease is { IsValid: true } &&
+                (envelope.Actor.BusinessId != lease.BusinessId ||
+                 !string.Equals(envelope.Actor.NodeId, lease.NodeId, StringComparison.Ordinal) ||
+                 !string.Equals(envelope.Actor.DeviceId, lease.DeviceId, StringComparison.Ordinal) ||
+                 !string.Equals(envelope.Actor.UserId, lease.UserId, StringComparison.Ordinal)))
+            {
+                return OperationalEnvelopeAdaptation.Rejected(403, "operational_actor_mismatch");
+            }
+
+            return OperationalEnvelopeAdaptation.Accepted(new HybridEdgeOperationIntakeRequestV2(
+                envelope.OperationId,
+                envelope.Actor.BranchId,
+                envelope.Actor.DeviceId,
+                envelope.Actor.UserId,
+                envelope.AggregateType,
+                envelope.AggregateId,
+                envelope.CommandType,
+                envelope.ExpectedAggregateVersion.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                envelope.Payload,
+                envelope.IdempotencyKey,
+                envelope.PayloadSchemaVersion,
+                envelope.CreatedAtUtc)
+            {
+                OperationalEnvelope = envelope
+            });
+        }
+
+        try
+        {
+            var request = JsonSerializer.Deserialize<HybridEdgeOperationIntakeRequestV2>(body, JsonOptions);
+            return request is null ||
+                   string.IsNullOrWhiteSpace(request.OperationId) ||
+                   string.IsNullOrWhiteSpace(request.EntityType) ||
+                   string.IsNullOrWhiteSpace(request.OperationType)
+                ? OperationalEnvelopeAdaptation.Rejected(400, "operation_request_invalid")
+                : OperationalEnvelopeAdaptation.Accepted(request);
+        }
+        catch (JsonException)
+        {
+            return OperationalEnvelopeAdaptation.NotRecognized;
+        }
+    }
+
+    /// <summary>
+    /// Offers the operation to each intake in turn; the first that recognises it answers.
+    /// Intakes that need a device lease are skipped without one.
+    /// </summary>
+    private async Task DispatchOperationAsync(
+        Stream stream,
+        LocalNodeHttpRequest httpRequest,
+        HybridEdgeOperationIntakeRequestV2 request,
+        LocalNodeDeviceLeaseValidationResult? lease,
+        CancellationToken cancellationToken)
+    {
+        if (await TryRefuseNewOrderWorkAfterSubscriptionEndAsync(stream, request, cancellationToken).ConfigureAwait(false) ||
+            await TryHandleHybridEdgePosOrderCreateAsync(
+                    stream,
+                    request,
+                    lease,
+                    httpRequest.GetHeader("X-Hybrid-Edge-Order-Prepared-Generation"),
+                    cancellationToken)
+                .ConfigureAwait(false) ||
+            await TryHandleHybridEdgePosDeliveryLifecycleAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+            await TryHandleHybridEdgePosCashMovementAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+            await TryHandleHybridEdgePosLowStockAcknowledgementAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+            await TryHandleHybridEdgePosOrderGuestCountAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+            await TryHandleHybridEdgePosOrderItemComplimentaryAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+            await TryHandleHybridEdgePosOrderItemFireAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+            await TryHandleHybridEdgePosOrderItemMoveAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+            await TryHandleHybridEdgeCustomerCreateAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+            await TryHandleHybridEdgeCustomerOperationalAsync(stream, request, lease, cancellationToken).ConfigureAwait(false))
+        {
+            return;
+        }
+
+        if (lease is not null &&
+            (await TryStepLocalCurrentPaymentHostAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+             await TryHandleHybridEdgePosPaymentAsync(
+                     stream,
+                     request,
+                     lease,
+                     httpRequest.GetHeader("X-Hybrid-Edge-Payment-Prepared-Authority"),
+                     cancellationToken)
+                 .ConfigureAwait(false) ||
+             await TryHandleHybridEdgePosOrderNoteAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+             await TryHandleHybridEdgePosOrderDiscountAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+             await TryHandleHybridEdgePosOrderTableMoveAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+             await TryHandleHybridEdgePosOrderTableMergeAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+             await TryHandleHybridEdgePosTableOperationalStateAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+             await TryHandleHybridEdgePosOrderItemNoteAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+             await TryHandleHybridEdgePosOrderItemCancelAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+             await TryHandleHybridEdgePosOrderItemAddAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+             await TryHandleHybridEdgePosCashShiftLifecycleAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+             await TryHandleHybridEdgePosKitchenItemWorkflowAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+             await TryHandleHybridEdgePosProductSoldOutAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+             await TryHandlePurchaseDocumentAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+             await TryHandleHybridEdgePosPurchaseOrderLifecycleAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+             await TryHandleHybridEdgePosReceiptPrintAsync(stream, request, lease, cancellationToken).ConfigureAwait(false)))
+        {
+            return;
+        }
+
+        if (lease is null)
+        {
+            await WriteLeaseRequiredAsync(stream, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
+        await WriteRouteErrorAsync(stream, 422, "Unprocessable Entity", "operation_type_not_supported", cancellationToken)
+            .ConfigureAwait(false);
+    }
+
+    private static Task WriteLeaseRequiredAsync(Stream stream, CancellationToken cancellationToken)
+        => WriteRouteErrorAsync(stream, 401, "Unauthorized", "device_lease_required", cancellationToken);
+
+    private static Task WriteRouteErrorAsync(
+        Stream stream,
+        int statusCode,
+        string reason,
+        string error,
+        CancellationToken cancellationToken)
+        => WriteResponseAsync(
+            stream,
+            statusCode,
+            reason,
+            JsonSerializer.Serialize(new { error }, JsonOptions),
+            cancellationToken,
+            noStore: true);
 }

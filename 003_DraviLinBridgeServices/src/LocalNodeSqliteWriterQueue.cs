@@ -226,8 +226,8 @@ internal sealed class LocalNodeSqliteWriterQueue
         }
         HybridEdgeFieldTiming.OfferSlow(
             interactive
-                ? HybridEdgeFieldTiming.SlowKind.WriterInteractive
-                : HybridEdgeFieldTiming.SlowKind.WriterBackground,
+                ? HybridEdgeFieldTiming.SlowKind.ForegroundWriterTurn
+                : HybridEdgeFieldTiming.SlowKind.BackgroundWriterTurn,
             heldMs,
             () => string.Create(CultureInfo.InvariantCulture,
                 $"Lane={turn.Lane}, Owner={turn.Owner}, HeldMs={Math.Round(heldMs)}, WaitMs={Math.Round(turn.WaitMs)}, " +

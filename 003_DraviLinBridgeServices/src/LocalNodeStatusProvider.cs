@@ -132,12 +132,12 @@ public sealed class LocalNodeStatusProvider
          Host: host,
          Port: port,
          LanAccessEnabled: managedGateway.LanAccessEnabled,
-         LoopbackFallbackEnabled: true,
+         ProtectedRoutesRequireLease: true,
          BusinessId: configuration.BusinessId,
          BusinessName: configuration.BusinessName,
          Version: _version,
          StartedAtUtc: _startedAtUtc,
-         TimestampUtc: DateTimeOffset.UtcNow,
+         CheckedAtUtc: DateTimeOffset.UtcNow,
          PendingSyncCount: effectivePendingSyncCount,
          SyncStatusCounts: NormalizeCounts(syncStatusCounts, new Dictionary<string, int>
          {
@@ -148,30 +148,30 @@ public sealed class LocalNodeStatusProvider
          RuntimeInstanceFingerprint: _runtimeDescriptor.RuntimeInstanceFingerprint,
          RuntimeStorageFingerprint: _runtimeDescriptor.RuntimeStorageFingerprint,
          FilePrintSinkEnabled: _runtimeDescriptor.FilePrintSinkEnabled,
-         Projection: new LocalNodeProjectionReconciliationHealth(
+         ProjectionReconciliation: new LocalNodeProjectionReconciliationHealth(
             projectionAvailability?.IsReconciling ?? false,
             projectionAvailability?.Status,
             projectionAvailability?.EpochId),
-         CacheMaintenance: CreateCacheMaintenanceHealth(),
+         EdgeBundleCacheMaintenance: CreateCacheMaintenanceHealth(),
            CommandDispatch: CreateCommandDispatchHealth(),
            ManagedLanGateway: CreateManagedGatewayHealth(managedGateway),
-           LanReadiness: readiness,
+           Readiness: readiness,
            BranchAuthority: projectionAvailability?.BranchAuthority,
            ExternalChannelIngress: _externalChannelIngress?.GetHealth(),
            BranchAuthorityRenewal: CreateBranchAuthorityRenewalHealth(),
            PrincipalLeaseRejectedDeviceIds: _principalLeaseRejections?.ReadRejectedDeviceIds(),
            ReadProjectionQuarantine: _readProjectionQuarantine?.GetHealth(),
-           OperationTypedAcks: null,
-           WaitingUpdate: null,
-           EdgeIntegritySnapshot: null,
-           CloudBundleTrustRefresh: null,
+           SyncOutcomes: null,
+           BridgeUpdate: null,
+           Capabilities: null,
+           CloudBundleRefresh: null,
            StalledSync: null,
            InventoryAvailability: _inventoryAvailability?.GetHealth(),
-           CloudResidualFrozenAtUtc: _cloudClock?.TryGetCloudUtcNow() is { } frozenCloudNow
+           CloudUtc: _cloudClock?.TryGetCloudUtcNow() is { } frozenCloudNow
               ? BridgeCloudClock.FormatUtc(frozenCloudNow)
               : null,
-           CloudTime: _cloudClock?.GetHealth(),
-           OperationCounters: null);
+           Clock: _cloudClock?.GetHealth(),
+           PhaseTiming: null);
    }
 
    /// <summary>
@@ -238,7 +238,7 @@ public sealed class LocalNodeStatusProvider
          lastCloudSyncUtc,
          projectionAvailability?.IsReconciling ?? false,
          managedGateway.QuarantineReason,
-         ReconciliationAuthorityAvailable: managedGateway.State != "WaitingForRuntimeIntegrity",
+         VersionCompatible: managedGateway.State != "WaitingForRuntimeIntegrity",
          requestedOperation,
          OperationalAuthorityFailureReason: projectionAvailability?.OperationalAuthorityFailureReason));
    }

@@ -11,11 +11,7 @@ using System.Threading.Tasks;
 using System.Timers;
 using DraviLin.Bridge.EscPos;
 using DraviLin.Shared;
-using DraviLin.Shared.Kitchen;
 using Microsoft.Extensions.Logging;
-using PrintProgress = DraviLin.Bridge.EscPos.PrintProgress;
-using PrintReceipt = DraviLin.Bridge.EscPos.PrintReceipt;
-using PrintStation = DraviLin.Bridge.EscPos.PrintStation;
 
 namespace DraviLin.Bridge.Services;
 

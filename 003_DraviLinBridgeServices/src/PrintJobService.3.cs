@@ -6,13 +6,11 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using DraviLin.Bridge.EscPos;
-using DraviLin.EdgeContracts;
 using DraviLin.PosKernel;
 using DraviLin.Shared;
 using Microsoft.Extensions.Logging;
 using Polly;
 using Polly.Retry;
-using DraviLin.Bridge.Printers;
 
 namespace DraviLin.Bridge.Services;
 
@@ -159,7 +157,7 @@ public partial class PrintJobService : IDisposable
         {
             // A timeout is recorded as unreachable, but it does not flip the online flag or raise
             // ConnectivityChanged.
-            _pullOutage.Unreachable();
+            _pullOutage.UnreachableBecause("cloud_request_timeout");
             // Request timeout or cancellation - silent
         }
         catch (HttpRequestException httpEx)
@@ -229,13 +227,13 @@ public partial class PrintJobService : IDisposable
             }
 
             // Every outcome other than SuppressedUntilLocalTerminal releases any earlier hold,
-            // including Continue.
+            // including NotLocal.
             ReleaseLocalTerminalHold(job, cloudHookOutcome.ToString());
 
             if (cloudHookOutcome !=
-                HybridEdgeLocalOperationBoundPrintCloudHookOutcomeV1.Continue)
+                HybridEdgeLocalOperationBoundPrintCloudHookOutcomeV1.NotLocal)
             {
-                // Every non-Continue outcome ends here without printing. Only the two rejected
+                // Every outcome but NotLocal ends here without printing. Only the two rejected
                 // outcomes raise JobCompleted.
                 ClearProcessedJob(job);
 
@@ -395,7 +393,7 @@ public partial class PrintJobService : IDisposable
             // Require the distinct physical receipt from the Kernel driver.
             // SpoolerAccepted, CommandWrittenUnacknowledged,
             // PhysicalDeliveryUnproven and every unknown value remain uncertain.
-            if (execution.Outcome == PrintPhysicalExecutionOutcome.Printed)
+            if (execution.Outcome == PrintPhysicalExecutionOutcome.Acknowledged)
             {
                 // The printed state is persisted before any network call. A crash after this point
                 // leads to a result replay, never a reprint.
@@ -908,8 +906,11 @@ public partial class PrintJobService : IDisposable
                 "not-submitted-retry-pending",
                 entry.ExecutionAttemptId,
                 entry.ExecutionStartedAtUtc,
+                printedAtUtc: null,
                 lastErrorCode:
-                    $"{DefinitelyNotSubmittedRetryErrorPrefix}{retryOrdinal.ToString(CultureInfo.InvariantCulture)}");
+                    $"{DefinitelyNotSubmittedRetryErrorPrefix}{retryOrdinal.ToString(CultureInfo.InvariantCulture)}",
+                manualDispositionReason: null,
+                terminalDisposition: null);
             retryPending.UpdatedAtUtc = now;
             _printJournal[job.Id] = retryPending;
             try

@@ -580,7 +580,7 @@ public partial class PrintJobService : IDisposable
             string endpointName,
             Func<HttpResponseMessage, Task<bool>>? handleRejectedResponse = null)
         {
-            TimeSpan? pauseDelay;
+            TimeSpan pauseDelay;
             string pauseReason;
             // When the auth service asks for a pause, the post is skipped and reported as not
             // done, so callers keep the work pending.

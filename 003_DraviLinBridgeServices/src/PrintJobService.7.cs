@@ -5,17 +5,9 @@ using Microsoft.Extensions.Logging;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
-using DraviLin.Edge.Services;
 using DraviLin.Bridge.Utils;
-using DraviLin.Bridge.Sync;
-using DraviLin.Bridge.PrintQueue;
 using DraviLin.Bridge.EscPos;
-using DraviLin.Bridge.TicketLayout;
-using DraviLin.PrintBridge;
-using DraviLin.Shared.Edge;
 using DraviLin.Shared.Printing.Tickets;
-using PrintTemplate = DraviLin.Bridge.Models.PrintTemplate;
-using PrintJob = DraviLin.Bridge.Models.PrintJob;
 
 namespace DraviLin.Bridge.Services;
 
@@ -540,7 +532,7 @@ public partial class PrintJobService : IDisposable
             return string.Equals(local.LastErrorCode, "operator_cancelled", StringComparison.Ordinal) &&
                 await ReportLocalOperationBoundCloudResultAsync(
                         binding,
-                        isSuccess: false,
+                        success: false,
                         errorMessage: "operator_cancelled",
                         cancellationToken)
                     .ConfigureAwait(false)
@@ -604,10 +596,10 @@ public partial class PrintJobService : IDisposable
                 GetLocalPrintUtcNow(),
                 cancellationToken)
             .ConfigureAwait(false);
-        // A source operation already handled by another lineage counts as not local, so the cloud
-        // job prints normally; a conflict is quarantined.
-        if (claim is HybridEdgeLocalOperationBoundPrintCloudClaimOutcomeV1.NotLocal or
-            HybridEdgeLocalOperationBoundPrintCloudClaimOutcomeV1.HandledByOtherLineage)
+        // A source operation the cloud claimed, now or by this same claim before, counts as not
+        // local, so the cloud job prints normally; a conflict is quarantined.
+        if (claim is HybridEdgeLocalOperationBoundPrintCloudClaimOutcomeV1.Claimed or
+            HybridEdgeLocalOperationBoundPrintCloudClaimOutcomeV1.AlreadyClaimedExact)
         {
             return HybridEdgeLocalOperationBoundPrintCloudHookOutcomeV1.NotLocal;
         }
@@ -741,8 +733,8 @@ public partial class PrintJobService : IDisposable
         };
         return GeneratePrintData(
             job,
-            templateOverride: null,
-            layoutModeOverride: layoutMode,
-            isReprint: reprint);
+            displayPayloadJson: null,
+            layoutMode: layoutMode,
+            reprint: reprint);
     }
 }

@@ -11,13 +11,9 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using Polly;
-using DraviLin.Bridge.Configuration;
 using DraviLin.Bridge.EscPos;
-using DraviLin.Shared.Printing.Logos;
 using DraviLin.Shared.Printing.Tickets;
-using DraviLin.Bridge.Helpers;
 using DraviLin.PosKernel;
-using DraviLin.Shared.SignalR;
 using DraviLin.PosKernel.EdgeAdapter;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
@@ -51,7 +47,7 @@ namespace DraviLin.Bridge.Services
                 discount,
                 vat,
                 final,
-                lines.Select(line => new PosOrderTaxLine(line.Net, line.Tax)).ToArray());
+                lines.Select(line => new PosOrderTaxLine(line.Gross, line.Qty)).ToArray());
             return computed?.Select(line => new TicketVatLineV1(line.Rate, line.Amount)).ToArray();
         };
 

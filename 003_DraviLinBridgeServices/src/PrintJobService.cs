@@ -10,8 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using DraviLin.Bridge.EscPos;
-using DraviLin.Bridge.Http;
-using DraviLin.PosKernel.Edge;
 using Microsoft.AspNetCore.SignalR.Client;
 using System.Text.Json.Nodes;
 using System.Security.Cryptography;
@@ -347,7 +345,7 @@ public partial class PrintJobService : IDisposable
         // Every outcome other than a physical acknowledgement returns the job to
         // print_ack_uncertain, so the operator can settle it again. DefinitelyNotSubmitted differs
         // only in the receipt outcome and the error code it records.
-        if (execution.Outcome != PrintPhysicalExecutionOutcome.PhysicallyAcknowledged)
+        if (execution.Outcome != PrintPhysicalExecutionOutcome.Acknowledged)
         {
             var completedAt = _timeProvider.GetUtcNow();
             var notSubmitted = execution.Outcome == PrintPhysicalExecutionOutcome.DefinitelyNotSubmitted;
@@ -726,5 +724,40 @@ public partial class PrintJobService : IDisposable
         return entry.ManualOperatorReceiptReasonCaptured
             ? entry.ManualOperatorReceiptReason
             : entry.ManualDispositionReason;
+    }
+
+    /// <summary>
+    /// The Cloud binding a pulled job stands for, or null unless every part of it is present and
+    /// well formed; the payload hash is that of the job's canonical payload.
+    /// </summary>
+    private static HybridEdgeLocalOperationBoundPrintCloudBindingV1? TryCreateStrictCloudBinding(PrintJob job)
+    {
+        if (job.TargetPrinterId is not > 0 || string.IsNullOrEmpty(job.PayloadJson))
+        {
+            return null;
+        }
+
+        try
+        {
+            var canonical = DraviLin.Edge.Contracts.Bundles.CanonicalJsonV1.CanonicalizeToUtf8(job.PayloadJson);
+            var binding = new HybridEdgeLocalOperationBoundPrintCloudBindingV1(
+                job.Id,
+                job.ExecutionAttemptId,
+                job.LineageReceiptId,
+                job.BusinessId,
+                job.NodeId,
+                job.BridgeDeviceId,
+                job.SourceOperationId,
+                job.JobType,
+                job.TargetPrinterId.Value,
+                job.TargetPrinterName,
+                DraviLin.Edge.Contracts.Bundles.CanonicalJsonV1.ComputeSha256Hex(canonical));
+            HybridEdgeLocalOperationBoundPrintJobStoreV1.ValidateCloudBinding(binding);
+            return binding;
+        }
+        catch (Exception exception) when (exception is ArgumentException or JsonException or InvalidDataException)
+        {
+            return null;
+        }
     }
 }

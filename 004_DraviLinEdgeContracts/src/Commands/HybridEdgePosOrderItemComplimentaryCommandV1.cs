@@ -39,6 +39,38 @@ public sealed record HybridEdgePosOrderItemComplimentaryCommandV1(
         value == value.Trim() &&
         !value.Any(char.IsControl);
 
+    /// <summary>
+    /// Reads a payload with exactly the five root keys: canonical order and item ids, a positive
+    /// expected version, "apply" or "undo", and a valid reason. Apply needs a reason; undo may
+    /// carry null.
+    /// </summary>
+    public static bool TryParse(JsonElement payload, out HybridEdgePosOrderItemComplimentaryCommandV1? command)
+    {
+        command = null;
+        if (payload.ValueKind != JsonValueKind.Object)
+            return false;
+        string[] names = payload.EnumerateObject().Select(property => property.Name).ToArray();
+        if (names.Length != RootKeys.Length ||
+            names.Distinct(StringComparer.Ordinal).Count() != names.Length ||
+            !names.All(name => RootKeys.Contains(name, StringComparer.Ordinal)) ||
+            !TryGuid(payload, "orderSyncId", out string order) ||
+            !TryGuid(payload, "orderItemSyncId", out string item) ||
+            payload.GetProperty("expectedOrderVersion") is not { ValueKind: JsonValueKind.Number } versionElement ||
+            !versionElement.TryGetInt64(out long version) || version <= 0 || version == long.MaxValue ||
+            payload.GetProperty("action") is not { ValueKind: JsonValueKind.String } actionElement)
+            return false;
+        string? action = actionElement.GetString();
+        JsonElement reasonElement = payload.GetProperty("reason");
+        string? reason = reasonElement.ValueKind == JsonValueKind.String ? reasonElement.GetString() : null;
+        bool validReason = reasonElement.ValueKind == JsonValueKind.String
+            ? IsValidReason(reason)
+            : reasonElement.ValueKind == JsonValueKind.Null && action == UndoAction;
+        if (action is not (ApplyAction or UndoAction) || !validReason)
+            return false;
+        command = new(order, version, item, action, reason!);
+        return true;
+    }
+
     public byte[] CreateCanonicalPayload()
     {
         var value = new
