@@ -132,6 +132,25 @@ internal sealed class HybridEdgeAggregateOverlayEntryV2
     /// <summary>True when the entry carries no readable payload, only its transport identity.</summary>
     internal bool Opaque => _canonicalPayloadJsonUtf8.Length == 0;
 
+    /// <summary>Transport state of a change not yet handed to Cloud.</summary>
+    internal const string PendingStatus = "pending";
+
+    /// <summary>The entry's transport state.</summary>
+    internal string Status => TransportState;
+
+    /// <summary>The command type that produced this change.</summary>
+    internal string OperationKind => CommandType;
+
+    /// <summary>The aggregate version this change produces.</summary>
+    internal long AggregateVersion => ResultingAggregateVersion;
+
+    /// <summary>The order this change belongs to; null for other aggregates.</summary>
+    internal string? OrderStableSyncId => AggregateType == "order" ? AggregateId : null;
+
+    /// <summary>The journal row view: source operation and the revision it results in.</summary>
+    internal (string SourceOperationId, long ResultAggregateRevision) Row =>
+        (OperationId, ResultingAggregateVersion);
+
     internal HybridEdgeAggregateOverlayEntryV2 WithTerminalAck(
         HybridEdgeAggregateOverlayTerminalAckV2 terminalAck)
     {

@@ -489,7 +489,7 @@ internal sealed class HybridEdgeAggregateOverlayReadBaseCoverageV1
     var catalog = HybridEdgeInventoryCatalogCache.ParseAndValidate(
         inventoryPayload,
         scope.BusinessId,
-        branchId: null,
+        expectedBranchId: null,
         scope.NodeId,
         PosInventoryOrderLifecycleDeviceIdentityV2.Normalize(scope.NodeId, catalogDeviceId),
         scope.UserId,
@@ -1213,7 +1213,7 @@ internal sealed class HybridEdgeAggregateOverlayReadBaseCoverageV1
     var catalog = HybridEdgeInventoryCatalogCache.ParseAndValidate(
         payload,
         scope.BusinessId,
-        branchId: null,
+        expectedBranchId: null,
         scope.NodeId,
         PosInventoryOrderLifecycleDeviceIdentityV2.Normalize(scope.NodeId, readBaseDeviceId),
         scope.UserId,

@@ -346,8 +346,8 @@ GROUP BY o.aggregate_id
             string nodeId,
             string orderStableSyncId,
             long targetAggregateVersion,
-            long? verifiedSignedOrderVersion,
-            CancellationToken cancellationToken)
+            long? verifiedSignedOrderVersion = null,
+            CancellationToken cancellationToken = default)
     {
         // The signed version cannot be above the target, because everything at or below it is
         // excluded from the prefix; with a signed version of 4 and a target of 6, only the local

@@ -2278,23 +2278,25 @@ ORDER BY cash_shift_stable_sync_id, resulting_cash_shift_version, source_operati
     }
 
     /// <summary>
-    /// Hash of the sorted claim vector of one canonicalization, as canonical JSON.
+    /// Hash of the claim vector of one canonicalization, in the form Cloud's inclusion contract
+    /// uses: claims sorted by type then id, each as aggregateId, aggregateType,
+    /// canonicalAckSha256, kernelResultSha256 and resultingAggregateVersion, as canonical JSON.
     /// </summary>
     internal static string ComputeClaimVectorSha256(
         IReadOnlyList<HybridEdgeAggregateOverlayCanonicalizationClaimV2> claims)
     {
         ArgumentNullException.ThrowIfNull(claims);
-        var json = JsonSerializer.SerializeToUtf8Bytes(claims.Select(claim => new
-        {
-            aggregateType = claim.AggregateType,
-            aggregateId = claim.AggregateId,
-            kernelResultSha256 = claim.KernelResultSha256,
-            canonicalAckSha256 = claim.CanonicalAckSha256,
-            resultingAggregateVersion = claim.ResultingAggregateVersion,
-            previousAggregateVersion = claim.PreviousAggregateVersion,
-            claimOrdinal = claim.ClaimOrdinal,
-            bundleSize = claim.BundleSize,
-        }).ToArray());
+        var json = JsonSerializer.SerializeToUtf8Bytes(claims
+            .OrderBy(static claim => claim.AggregateType, StringComparer.Ordinal)
+            .ThenBy(static claim => claim.AggregateId, StringComparer.Ordinal)
+            .Select(static claim => new
+            {
+                aggregateId = claim.AggregateId,
+                aggregateType = claim.AggregateType,
+                canonicalAckSha256 = claim.CanonicalAckSha256,
+                kernelResultSha256 = claim.KernelResultSha256,
+                resultingAggregateVersion = claim.ResultingAggregateVersion,
+            }).ToArray());
         return Sha(DraviLin.Edge.Contracts.Bundles.CanonicalJsonV1.CanonicalizeToUtf8(json));
     }
 

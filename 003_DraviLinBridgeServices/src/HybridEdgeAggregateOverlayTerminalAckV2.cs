@@ -270,6 +270,46 @@ internal sealed partial class HybridEdgeAggregateOverlayTerminalAckV2
         }
     }
 
+    /// <summary>
+    /// The applied result must be canonical JSON whose SHA-256 is the stated fingerprint, holding
+    /// exactly orderId, status and version, with version equal to the response version.
+    /// </summary>
+    private static void RequireAppliedResult(string resultJson, string resultSha256, long responseVersion)
+    {
+        byte[] canonical;
+        try
+        {
+            canonical = DraviLin.Edge.Contracts.Bundles.CanonicalJsonV1.CanonicalizeToUtf8(resultJson);
+        }
+        catch (Exception exception) when (exception is JsonException or ArgumentException or FormatException
+            or InvalidDataException)
+        {
+            throw Invalid(exception);
+        }
+
+        try
+        {
+            if (!string.Equals(System.Text.Encoding.UTF8.GetString(canonical), resultJson, StringComparison.Ordinal)
+                || !FixedSha(Convert.ToHexStringLower(SHA256.HashData(canonical)), resultSha256))
+            {
+                throw Invalid();
+            }
+            using var document = JsonDocument.Parse(canonical);
+            var root = document.RootElement;
+            RequireExactObject(root, AppliedResultProperties);
+            if (root.GetProperty("version").ValueKind != JsonValueKind.Number
+                || !root.GetProperty("version").TryGetInt64(out var version)
+                || version != responseVersion)
+            {
+                throw Invalid();
+            }
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(canonical);
+        }
+    }
+
     // This parser accepts only null or already-normalized strings.
     private static string? ReadCanonicalNote(JsonElement value)
     {

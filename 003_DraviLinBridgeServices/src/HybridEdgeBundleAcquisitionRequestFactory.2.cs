@@ -166,14 +166,15 @@ internal sealed class HybridEdgeBundleAcquisitionRequestFactory
         var acquisitionRequest = new HybridEdgeBundleAcquisitionRequest(
             businessId: leaseAuthority.BusinessId,
             branchId: null,
-            userScopeHash: userScopeHash,
+            userScopeSha256: userScopeHash,
             roleVersion: leaseAuthority.RoleVersion,
-            deviceId: leaseAuthority.DeviceId,
+            localDeviceId: leaseAuthority.DeviceId,
             deviceToken: configuration.DeviceToken,
             principalLease: leaseAuthority.PrincipalLease,
             allowedBundleTypes: expandedBundleTypes,
             nodeId: leaseAuthority.NodeId,
-            userId: leaseAuthority.UserId);
+            userId: leaseAuthority.UserId,
+            shiftReadAuthorization: null);
         // Every pairing request must at least cover bootstrap and catalog. Without these two kinds
         // the till cannot run offline, so the lease is refused even if it parsed.
         if (!acquisitionRequest.IsValidForBundleType("pos-bootstrap-v1")
@@ -188,7 +189,7 @@ internal sealed class HybridEdgeBundleAcquisitionRequestFactory
             NodeId: leaseAuthority.NodeId,
             DeviceId: leaseAuthority.DeviceId,
             UserId: leaseAuthority.UserId.ToString("D"),
-            UserScopeHash: userScopeHash,
+            UserScopeSha256: userScopeHash,
             RoleVersion: leaseAuthority.RoleVersion,
             PrincipalLeaseExpiresAtUtc: leaseAuthority.PrincipalLeaseExpiresAtUtc,
             AcquisitionRequest: acquisitionRequest,
@@ -211,7 +212,8 @@ internal sealed class HybridEdgeBundleAcquisitionRequestFactory
         // reported as a missing principal lease.
         if (authenticatedLease is not { IsValid: true,
             ManagedLanSessionBinding: { } managedLanBinding,
-            ManagedLanSessionId: { } managedSessionId and not Guid.Empty })
+            ManagedLanSessionId: { } managedSessionId }
+            || managedSessionId == Guid.Empty)
         {
             return Reject(PrincipalLeaseRequiredReason);
         }
@@ -299,7 +301,8 @@ internal sealed class HybridEdgeBundleAcquisitionRequestFactory
             managedSessionId,
             ManagedLanBundleTypes,
             managedLanBinding.NodeId,
-            managedLanBinding.UserId);
+            managedLanBinding.UserId,
+            null);
         // A managed LAN request always asks for the full fixed allowlist, so every listed kind
         // must pass validation.
         if (!ManagedLanBundleTypes.All(acquisitionRequest.IsValidForBundleType))
@@ -326,7 +329,7 @@ internal sealed class HybridEdgeBundleAcquisitionRequestFactory
                 NodeId: managedLanBinding.NodeId,
                 DeviceId: managedDeviceId,
                 UserId: userId,
-                UserScopeHash: userScopeHash,
+                UserScopeSha256: userScopeHash,
                 RoleVersion: managedLanBinding.RoleVersion,
                 PrincipalLeaseExpiresAtUtc: principalLeaseExpiresAtUtc,
                 AcquisitionRequest: acquisitionRequest,
@@ -336,7 +339,7 @@ internal sealed class HybridEdgeBundleAcquisitionRequestFactory
                 OfflineWriteCommandTypes: ImmutableArray.CreateRange(
                     configuration.HybridEdge.OfflineWriteCommandTypes
                     ?? Array.Empty<string>()),
-                ManagedLanAuthorization: managedExpectation));
+                ManagedLanExpectation: managedExpectation));
     }
 
     /// <summary>

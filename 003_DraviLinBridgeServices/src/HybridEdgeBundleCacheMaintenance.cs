@@ -179,6 +179,35 @@ internal sealed class HybridEdgeBundleCacheMaintenance : IDisposable
         return cacheStore.TrimRetainedAsync;
     }
 
+    /// <summary>
+    /// Runtime form: cleans the given cache store at the default cadence and batch bounds. With a
+    /// current staff reader, expired copies that current staff still read are kept.
+    /// </summary>
+    internal HybridEdgeBundleCacheMaintenance(
+        LocalNodeEdgeBundleCacheStore cacheStore,
+        IHybridEdgeBundleClockHighWater clockHighWater,
+        HybridEdgeBundleCacheMaintenanceStatus status,
+        ILogger<HybridEdgeBundleCacheMaintenance> logger,
+        TimeProvider delayTimeProvider,
+        Func<CancellationToken, Task<HybridEdgeCurrentStaffSnapshot>>? currentStaffSnapshotReader = null)
+        : this(
+            CreateCleanupDelegate(cacheStore),
+            CreateTrimDelegate(cacheStore),
+            clockHighWater,
+            status,
+            logger,
+            delayTimeProvider,
+            DefaultInterval,
+            64,
+            DefaultMaximumBatchesPerRun)
+    {
+        if (currentStaffSnapshotReader is not null)
+        {
+            _readCurrentStaffScopes = currentStaffSnapshotReader;
+            _cleanupKeepingCurrentStaffAsync = cacheStore.CleanupExpiredAsync;
+        }
+    }
+
     internal HybridEdgeBundleCacheMaintenance(
         Func<DateTimeOffset, int, CancellationToken, Task<int>> cleanupExpiredAsync,
         Func<int, CancellationToken, Task<int>>? trimRetainedAsync,
@@ -269,7 +298,7 @@ internal sealed class HybridEdgeBundleCacheMaintenance : IDisposable
     }
 
     internal async Task DrainAsync(
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         Retire();
         // The loop completes only after the cancellation request reaches the

@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Commands;
-using DraviLin.Edge.Contracts.Operations;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.PosKernel;
 using Microsoft.Data.Sqlite;

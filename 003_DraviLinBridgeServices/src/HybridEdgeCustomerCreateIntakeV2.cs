@@ -1,7 +1,6 @@
 using DraviLin.Edge.Contracts.Commands;
 using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Transport;
-using DraviLin.PosKernel.Authority;
 using DraviLin.PosKernel.Customers;
 using DraviLin.PosKernel.EdgeAdapter;
 using DraviLin.PosKernel.EdgeAdapter.Customers;
@@ -59,7 +58,7 @@ internal sealed class HybridEdgeCustomerCreateCommandIntakeServiceV2
         // An accept from the core counts only when it carries a receipt, a positive sequence and a
         // 64-character hash; otherwise the core's reason is reported as a rejection. AfterResponse
         // is passed on in both cases.
-        return result.Kind == HybridEdgePosCommandIntakeCoreResultKindV2.Accepted
+        return result.Kind == HybridEdgePosCommandAdmissionKindV2.Accepted
             && result.ReceiptId is { Length: > 0 }
             && result.LocalSequence > 0
             && result.ResultSha256 is { Length: 64 }

@@ -1,8 +1,10 @@
 using System.Collections.Immutable;
-using DraviLin.Bridge.Authentication;
 using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Commands;
 using DraviLin.Edge.Contracts.Transport;
+using DraviLin.PosKernel.EdgeAdapter;
+using Microsoft.Extensions.Logging;
+using System.Text.Json;
 
 namespace DraviLin.Bridge.Services;
 
@@ -282,6 +284,163 @@ internal sealed partial class HybridEdgeCustomerOperationalAdmissionStrategyV2 :
             command,
             cancellationToken).ConfigureAwait(false);
     }
+
+    /// <summary>
+    /// Shared admission path: acquires the command's signed bundles, checks the extra grant and the
+    /// cash shift a cash collection needs, recomputes the kernel evidence and hands the overlay
+    /// writes to the journal with the plan.
+    /// </summary>
+    private async Task<HybridEdgePosCommandAdmissionEvaluationV2> EvaluateWithArtifactsAsync(
+        HybridEdgeOperationIntakeRequestV2 request,
+        HybridEdgeBundleAcquisitionAuthorityBinding binding,
+        string aggregateId,
+        long expectedAggregateVersion,
+        byte[] canonicalPayload,
+        object parsedCommand,
+        CancellationToken cancellationToken)
+    {
+        try
+        {
+            HybridEdgeCustomerOperationalArtifactsV1 artifacts;
+            try
+            {
+                artifacts = await _artifactAcquisition.AcquireAsync(
+                    binding.AcquisitionRequest,
+                    Descriptor,
+                    binding.NodeId,
+                    cancellationToken).ConfigureAwait(false);
+            }
+            catch (InvalidOperationException)
+            {
+                return HybridEdgePosCommandAdmissionEvaluationV2.RequiresOnline(
+                    HybridEdgeCustomerOperationalCommandIntakeResultV2.SnapshotUnavailableReason);
+            }
+
+            using (artifacts)
+            {
+                if (!HasAdditionalCustomerGrant(artifacts.Generations, binding, parsedCommand))
+                {
+                    return HybridEdgePosCommandAdmissionEvaluationV2.Rejected(
+                        HybridEdgeCustomerOperationalCommandIntakeResultV2.BalancePermissionReason);
+                }
+
+                // A cash collection taken into the local till needs that till's shift open.
+                if (parsedCommand is HybridEdgePosCustomerBalanceAdjustmentCommandV1
+                    {
+                        AdjustmentType: HybridEdgePosCustomerBalanceAdjustmentCommandV1.Debit,
+                        PaymentMethod: DraviLin.PosKernel.Customers.PosCustomerCollection.CashPaymentMethod,
+                    }
+                    && UsesLocalCashLane()
+                    && !await _localCash!.HasOpenShiftForCollectionAsync(
+                        binding.BusinessId, binding.NodeId, null, cancellationToken).ConfigureAwait(false))
+                {
+                    return HybridEdgePosCommandAdmissionEvaluationV2.Rejected(
+                        "customer_collection_cash_shift_required");
+                }
+
+                var lease = HybridEdgeOfflineCapabilityLeaseBinding.FromSinglePermission(
+                    Descriptor.RequiredPermission,
+                    FakeLeaseId,
+                    1L,
+                    FakeTokenSha,
+                    FakeCloudDeviceId,
+                    FakeBridgeTokenId,
+                    FakeParentLeaseId);
+                var typed = HybridEdgeTypedPosCommandV2.Create(
+                    Descriptor,
+                    request.OperationId,
+                    request.IdempotencyKey,
+                    binding.BusinessId,
+                    null,
+                    binding.NodeId,
+                    binding.DeviceId,
+                    binding.UserId,
+                    binding.UserScopeSha256,
+                    binding.RoleVersion,
+                    lease.LeaseId,
+                    lease.FencingEpoch,
+                    request.CreatedAtUtc!.Value,
+                    aggregateId,
+                    expectedAggregateVersion,
+                    canonicalPayload,
+                    artifacts.Pins);
+                var evidence = await _evaluator.EvaluateAsync(
+                    typed,
+                    artifacts.Generations,
+                    lease,
+                    cancellationToken).ConfigureAwait(false);
+                return HybridEdgePosCommandAdmissionEvaluationV2.Accepted(
+                    new HybridEdgePosCommandRuntimePlanV2(
+                        binding.BusinessId,
+                        binding.NodeId,
+                        binding.DeviceId,
+                        binding.UserId,
+                        binding.UserScopeSha256,
+                        binding.RoleVersion,
+                        aggregateId,
+                        expectedAggregateVersion,
+                        canonicalPayload,
+                        evidence.KernelCanonicalInputHash,
+                        evidence.DeterministicResultHash,
+                        artifacts.Pins,
+                        CreateOverlaySideEffect(
+                            binding,
+                            request,
+                            parsedCommand,
+                            evidence.DeterministicResultHash)));
+            }
+        }
+        catch (OperationCanceledException)
+        {
+            throw;
+        }
+        catch (HybridEdgeCustomerOperationalNoOpException)
+        {
+            return HybridEdgePosCommandAdmissionEvaluationV2.Rejected(
+                HybridEdgeCustomerOperationalCommandIntakeResultV2.NoChangeReason);
+        }
+        catch (InvalidDataException exception)
+        {
+            _logger.LogWarning(
+                "Hybrid Edge customer operational evidence refused. Command={Command}, Cause={Cause}",
+                Descriptor.CommandType,
+                exception.Message);
+            return HybridEdgePosCommandAdmissionEvaluationV2.Rejected(MapRefusal(exception.Message));
+        }
+        catch (Exception exception) when (exception is ArgumentException or JsonException
+            or NotSupportedException or OverflowException or KeyNotFoundException
+            or PosBootstrapKernelSnapshotMappingException)
+        {
+            _logger.LogWarning(
+                "Hybrid Edge customer operational admission failed closed. Command={Command}, FailureType={FailureType}",
+                Descriptor.CommandType,
+                exception.GetType().Name);
+            return Reject();
+        }
+    }
+
+    /// <summary>
+    /// The evaluator's named refusals keep their own reasons; any other refusal is the generic
+    /// kernel rejection.
+    /// </summary>
+    private static string MapRefusal(string message) => message switch
+    {
+        HybridEdgeCustomerOperationalKernelEvidenceEvaluatorV2.ActiveCustomerAccountChargeMessage =>
+            HybridEdgeCustomerOperationalCommandIntakeResultV2.AccountChargeLockedReason,
+        HybridEdgeCustomerOperationalKernelEvidenceEvaluatorV2.DeliveryCourierStageMessage =>
+            HybridEdgeCustomerOperationalCommandIntakeResultV2.DeliveryCourierStageReason,
+        HybridEdgeCustomerOperationalKernelEvidenceEvaluatorV2.DebtLimitExceededMessage =>
+            HybridEdgeCustomerOperationalCommandIntakeResultV2.DebtLimitExceededReason,
+        HybridEdgeCustomerOperationalKernelEvidenceEvaluatorV2.AccountLedgerNotCoveredMessage =>
+            HybridEdgeCustomerOperationalCommandIntakeResultV2.SnapshotUnavailableReason,
+        HybridEdgeCustomerOperationalKernelEvidenceEvaluatorV2.LedgerReversalAlreadyReversedMessage =>
+            HybridEdgeCustomerOperationalCommandIntakeResultV2.LedgerReversalAlreadyReversedReason,
+        HybridEdgeCustomerOperationalKernelEvidenceEvaluatorV2.LedgerReversalNotReversibleMessage =>
+            HybridEdgeCustomerOperationalCommandIntakeResultV2.LedgerReversalNotReversibleReason,
+        HybridEdgeCustomerOperationalKernelEvidenceEvaluatorV2.LedgerReversalNotCoveredMessage =>
+            HybridEdgeCustomerOperationalCommandIntakeResultV2.SnapshotUnavailableReason,
+        _ => HybridEdgeCustomerOperationalCommandIntakeResultV2.RejectedReason,
+    };
 
     /// <summary>
     /// Returns true when the signed-in principal may run this command offline under its extra

@@ -85,21 +85,15 @@ internal sealed class HybridEdgeCustomerOperationalArtifactAcquisitionV1(ILocalN
         List<HybridEdgeCommandJournalV2ExactGeneration> generations = [];
         foreach (var bundleType in descriptor.RequiredBundleTypes)
         {
-            var scopedRequest = request with
-            {
-                BundleType = bundleType,
-                ETag = request.ETag,
-                NodeId = nodeId,
-                IfNoneMatch = null,
-            };
-            var acquired = await _acquisition.AcquireAsync(scopedRequest).ConfigureAwait(false);
+            var scopedRequest = request;
+            var acquired = await _acquisition.AcquireAsync(bundleType, scopedRequest, cancellationToken).ConfigureAwait(false);
             // For non-floor bundles in a targeted read, the auxiliary snapshot is classified as if
             // it were a floor bundle. It must not contain the targeted order; any disposition
             // other than Absent, including Invalid, rejects the whole acquisition.
-            if (targetedRead && !string.Equals(bundleType, "pos_floor_v1", StringComparison.Ordinal)
+            if (targetedRead && !string.Equals(bundleType, "pos-floor-v3", StringComparison.Ordinal)
                 && ClassifyExactSignedTargetedFloorOrder(
                     acquired,
-                    "pos_floor_v1",
+                    "pos-floor-v3",
                     scopedRequest,
                     targetedFloorOrder!,
                     requireTargetedRead: false) != TargetedFloorOrderDisposition.Absent)
@@ -113,7 +107,7 @@ internal sealed class HybridEdgeCustomerOperationalArtifactAcquisitionV1(ILocalN
                 envelope = verifiedEnvelope;
             }
             else if (allowProtectedLocalOrderCreateFallback
-                && string.Equals(bundleType, "pos_floor_v1", StringComparison.Ordinal)
+                && string.Equals(bundleType, "pos-floor-v3", StringComparison.Ordinal)
                 && !targetedRead
                 && acquired.RefreshnessState == HybridEdgeLocalCacheRefreshnessState.StaleRetained
                 && HybridEdgePosFloorV3ProductionProviderV1.TryCreateFloor(
@@ -135,14 +129,14 @@ internal sealed class HybridEdgeCustomerOperationalArtifactAcquisitionV1(ILocalN
             // response body must still equal the envelope's canonical projection, and a source
             // import job and manifest hash must be present.
             if (!IsExactSignedAcquisition(acquired, envelope, bundleType, scopedRequest, out var generationId)
-                || envelope.Manifest.SourceImportJobId is null
-                || acquired.ManifestSha256 is null)
+                || envelope.Manifest.SnapshotVersion is null
+                || envelope.PayloadSha256 is null)
             {
                 throw new InvalidOperationException("The signed Edge bundle did not match the exact node manifest and body.");
             }
             // The floor bundle of a targeted read must carry a targeted-read marker for the same
             // order and expected version, and the order must be classified Exact.
-            if (targetedRead && string.Equals(bundleType, "pos_floor_v1", StringComparison.Ordinal)
+            if (targetedRead && string.Equals(bundleType, "pos-floor-v3", StringComparison.Ordinal)
                 && ClassifyExactSignedTargetedFloorOrder(
                     acquired,
                     bundleType,
@@ -154,27 +148,39 @@ internal sealed class HybridEdgeCustomerOperationalArtifactAcquisitionV1(ILocalN
             }
             // The cast is checked, so a business id beyond Int32 range throws OverflowException
             // here and no pin is truncated.
-            pins.Add(new HybridEdgeCommandDispatchBundlePinV2(
+            var pin = new HybridEdgeCommandDispatchBundlePinV2(
                 envelope.Manifest.BundleType,
                 checked((int)envelope.Manifest.BusinessId),
                 envelope.Manifest.BranchId,
-                envelope.Manifest.UserScopeSha256,
+                envelope.Manifest.UserScopeSha256!,
                 envelope.Manifest.RoleVersion,
+                nodeId,
+                request.LocalDeviceId,
                 generationId,
-                envelope.Manifest.SourceImportJobId.Value,
-                acquired.ManifestSha256));
-            generations.Add(
-                new HybridEdgeCommandJournalV2ExactGeneration(
-                    envelope.Manifest.BundleType,
-                    envelope.Manifest.RoleVersion,
-                    envelope.Manifest.SourceImportJobId.Value,
-                    generationId,
-                    acquired.ManifestSha256));
+                envelope.Manifest.SnapshotVersion,
+                envelope.PayloadSha256);
+            pins.Add(pin);
+            var payload = envelope.DecodeCanonicalPayloadUtf8();
+            try
+            {
+                generations.Add(
+                    new HybridEdgeCommandJournalV2ExactGeneration(
+                        pin,
+                        payload,
+                        envelope.Manifest.IssuedAtUtc,
+                        envelope.Manifest.FreshUntilUtc,
+                        envelope.Manifest.StaleUntilUtc,
+                        isEnvelopeSignatureVerified: true));
+            }
+            finally
+            {
+                System.Security.Cryptography.CryptographicOperations.ZeroMemory(payload);
+            }
         }
         // The builder's initial capacity of 2 is only a hint. One pin and one generation are added
         // per required bundle type, in descriptor order. An empty descriptor list makes the
         // artifacts constructor throw.
-        return new HybridEdgeCustomerOperationalArtifactsV1(pins.ToImmutable(), new(generations));
+        return new HybridEdgeCustomerOperationalArtifactsV1(pins.ToImmutable(), new([.. generations]));
     }
 
     private enum TargetedFloorOrderDisposition { Invalid, Absent, Exact }

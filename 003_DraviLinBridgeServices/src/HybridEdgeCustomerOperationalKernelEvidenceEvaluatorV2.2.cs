@@ -9,7 +9,6 @@ using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Commands;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.PosKernel;
-using DraviLin.PosKernel.Checkout;
 using DraviLin.PosKernel.Customers;
 using DraviLin.PosKernel.EdgeAdapter;
 using Microsoft.Data.Sqlite;
@@ -64,7 +63,7 @@ internal sealed partial class HybridEdgeCustomerOperationalKernelEvidenceEvaluat
                 false,
                 true,
                 false,
-                customerFinancialBase: customerBase.CustomerFinancialBase),
+                CustomerFinancialBase: customerBase.CustomerFinancialBase),
             customerBase.CustomerFinancialBase.CustomerStableSyncId,
             ordered.Where(entry => !string.Equals(entry.OperationId, customerBase.SourceOperationId, StringComparison.Ordinal)).ToArray());
     }
@@ -129,7 +128,7 @@ internal sealed partial class HybridEdgeCustomerOperationalKernelEvidenceEvaluat
             customerStableSyncId,
             false,
             ImmutableHashSet<string>.Empty.WithComparer(StringComparer.Ordinal),
-            takeawayDisplayName: payload.Order.TakeAwayDisplayName);
+            CustomerDisplayName: payload.Order.TakeAwayDisplayName);
         return new HybridEdgeExactProtectedLocalOrderCustomerBaseV1(
             root.OperationId,
             order,
@@ -156,8 +155,6 @@ internal sealed partial class HybridEdgeCustomerOperationalKernelEvidenceEvaluat
             && entry.PreviousAggregateVersion == 0L
             && entry.ResultingAggregateVersion == 1L;
     }
-
-    private sealed record OrderCustomerSignedBaseResolutionV2(OrderCustomerBaseV2? Base, bool RequiresProtectedLocalBase);
 
     /// <summary>
     /// The targeted read counts only when it names this command's order and expects the same

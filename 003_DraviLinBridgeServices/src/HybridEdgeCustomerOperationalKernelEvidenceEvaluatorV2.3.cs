@@ -4,12 +4,8 @@ using DraviLin.Edge.Contracts.Commands;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.PosKernel;
 using DraviLin.PosKernel.Customers;
-using DraviLin.PosKernel.Customers.Canonical;
 using DraviLin.PosKernel.EdgeAdapter;
 using DraviLin.PosKernel.EdgeAdapter.Customers;
-using DraviLin.PosKernel.EdgeAdapter.OverlayReplay;
-using DraviLin.PosKernel.EdgeAdapter.OverlayReplay.Customers;
-using DraviLin.PosKernel.Orders.Activation;
 
 namespace DraviLin.Bridge.Services;
 

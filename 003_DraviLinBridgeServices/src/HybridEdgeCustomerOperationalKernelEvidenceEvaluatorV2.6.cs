@@ -17,7 +17,7 @@ internal sealed partial class HybridEdgeCustomerOperationalKernelEvidenceEvaluat
     /// branch-scoped, expects a positive aggregate version and carries exactly the listed bundle
     /// pins in that order.
     /// </summary>
-    private static void RequireDescriptor(HybridEdgeTypedPosCommandV2 typed, string commandType, int contractVersion, string engineVersion, string aggregateType, int pinCount, IReadOnlyList<string> pinTypes)
+    private static void RequireDescriptor(HybridEdgeTypedPosCommandV2 typed, string commandType, int contractVersion, string engineVersion, string aggregateType, int pinCount, params IReadOnlyList<string> pinTypes)
     {
         var descriptor = HybridEdgePosCommandRegistryV2.Require(commandType, contractVersion, engineVersion);
         if (!ReferenceEquals(typed.Descriptor, descriptor) || typed.BranchId is not null || typed.BundlePins.Length != pinCount ||

@@ -2,8 +2,6 @@ using System.Collections.Immutable;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using DraviLin.PosKernel.App.Cqrs;
-using DraviLin.PosKernel.App.Ports;
 using Microsoft.Data.Sqlite;
 
 namespace DraviLin.Bridge.Services;
@@ -76,6 +74,6 @@ internal sealed partial class HybridEdgeCustomerOperationalKernelEvidenceEvaluat
         ImmutableHashSet<string> CustomerAccountSettlementPaymentSourceOperationIds);
 
     private sealed partial record OrderCustomerSignedBaseResolutionV2(
-        OrderCustomerBaseV2 Base,
+        OrderCustomerBaseV2? Base,
         bool HasExactTargetedRead);
 }

@@ -703,7 +703,7 @@ internal sealed partial class HybridEdgeCustomerOperationalKernelEvidenceEvaluat
                 connection,
                 transaction,
                 key,
-                expectedTargetStateVersion: null,
+                requiredRevision: null,
                 cancellationToken)
             .ConfigureAwait(false);
         // A durable row counts only if it is the same key, projects to an order of this aggregate,

@@ -8,7 +8,7 @@ namespace DraviLin.Bridge.Services
     /// </summary>
     internal interface IHybridEdgeFullOfflineCurrentCashShiftV1
     {
-        Task<HybridEdgeFullOfflineCurrentCashShiftV1> ReadAsync(
+        Task<HybridEdgeFullOfflineCurrentCashShiftV1?> ReadAsync(
             LocalNodeDeviceLeaseValidationResult authenticatedLease,
             CancellationToken cancellationToken);
     }

@@ -113,13 +113,13 @@ internal sealed class HybridEdgeFullOfflineCurrentCashShiftV1Reader : IHybridEdg
 
         if (!shiftSyncId.HasValue)
         {
-            // The context read is made without a relayed credential and without tolerating a
-            // missing authenticated primary.
+            // The context read is made without a cloud fallback and without a sanitized managed-LAN
+            // dispatch.
             var cashContext = await _cashContext.ReadAsync(
                 authenticatedLease,
                 cancellationToken,
-                credentialRelayEstablished: false,
-                allowMissingAuthenticatedPrimary: false).ConfigureAwait(false);
+                allowCloudFallback: false,
+                allowSanitizedManagedLanLocalCurrentDispatch: false).ConfigureAwait(false);
 
             if (cashContext is { Kind: HybridEdgePosPaymentCashContextReadKindV2.Available, Context: { } available }
                 && Guid.TryParseExact(available.CashShiftSyncId, "D", out var contextCashShiftSyncId)
@@ -222,7 +222,7 @@ internal sealed class HybridEdgeFullOfflineCurrentCashShiftV1Reader : IHybridEdg
             }
 
             var requestFactory = new HybridEdgeBundleAcquisitionRequestFactory(_configurationService);
-            var authority = requestFactory.Create(authenticatedLease, trustedUtcNow: trustedUtcNow);
+            var authority = requestFactory.Create(authenticatedLease, null, trustedUtcNow);
             // Only a business-wide binding (BranchId null) for the configured business, device,
             // node and a non-empty user is allowed to look up an activation.
             if (!authority.IsCreated
@@ -315,7 +315,7 @@ internal sealed class HybridEdgeFullOfflineCurrentCashShiftV1Reader : IHybridEdg
             }
 
             var binding = new HybridEdgeBundleAcquisitionRequestFactory(_configurationService)
-                .Create(authenticatedLease, trustedUtcNow: trustedUtcNow);
+                .Create(authenticatedLease, null, trustedUtcNow);
             if (!binding.IsCreated
                 || binding.Binding is not { BranchId: null } exactBinding
                 || exactBinding.BusinessId != configuration.BusinessId)

@@ -290,6 +290,26 @@ internal sealed partial class HybridEdgeFullOfflineRegisterOpenAuthorityCloudCli
         long BytesRead,
         bool Truncated);
 
+    /// <summary>
+    /// Reads a known reason code from a JSON object body, under "reasonCode" or "code". A body
+    /// that is not a JSON object gives null.
+    /// </summary>
+    private static string? TryReadWhitelistedReasonCode(byte[] body)
+    {
+        try
+        {
+            using var document = System.Text.Json.JsonDocument.Parse(body);
+            return document.RootElement.ValueKind != System.Text.Json.JsonValueKind.Object
+                ? null
+                : TryReadWhitelistedReasonCode(document.RootElement, "reasonCode")
+                    ?? TryReadWhitelistedReasonCode(document.RootElement, "code");
+        }
+        catch (System.Text.Json.JsonException)
+        {
+            return null;
+        }
+    }
+
     private static string? TryReadWhitelistedReasonCode(
         System.Text.Json.JsonElement root,
         string propertyName)

@@ -268,8 +268,8 @@ internal sealed class HybridEdgeFullOfflineRegisterOpenAuthorityRuntimeV1 : IHyb
         var requestFactory = new HybridEdgeBundleAcquisitionRequestFactory(_configurationService);
         HybridEdgeBundleAcquisitionRequestFactoryResult requestResult =
             authenticatedLease.ManagedLanSessionBinding is null
-                ? requestFactory.Create(authenticatedLease, nowUtc: trustedNowUtc)
-                : requestFactory.CreateManagedLan(authenticatedLease, nowUtc: trustedNowUtc);
+                ? requestFactory.Create(authenticatedLease, null, trustedNowUtc)
+                : requestFactory.CreateManagedLan(authenticatedLease, null, trustedNowUtc);
         // Only business-wide bindings, meaning those with a null BranchId, are accepted.
         if (!requestResult.IsCreated
             || requestResult.Binding is not { BranchId: null } binding
@@ -620,7 +620,7 @@ internal sealed class HybridEdgeFullOfflineRegisterOpenAuthorityRuntimeV1 : IHyb
                 && HybridEdgeFullOfflineRegisterOpenPermitServiceV2.CreateExpectation(
                         authority.Scope,
                         currentAuthority,
-                        serverIssued: false) is { } conditionalScope
+                        includeStateDigest: false) is { } conditionalScope
                 && conditionalScope.MatchesCurrentStableBranch(
                     currentAuthority,
                     trustedNowUtc,
@@ -633,15 +633,15 @@ internal sealed class HybridEdgeFullOfflineRegisterOpenAuthorityRuntimeV1 : IHyb
         return (await _branchAuthorityStore.TryWriteFromVerifiedRegisterOpenAuthorityAsync(
                 authority,
                 leader,
-                activationActiveRegisterCount: null,
+                branchId: null,
                 requireExpectedBranchState
                     ? expectedBranchStateDigest
                     : currentAuthority?.StateDigestSha256,
-                activePendingDurableCommandCount: 0,
-                unacknowledgedDurabilityEvidenceCount: 0,
-                productionReason: "bridge_register_open_authority_active",
+                pendingJournalCount: 0,
+                ackUncertainCount: 0,
+                reason: "bridge_register_open_authority_active",
                 cancellationToken: cancellationToken,
-                requireExpectedStateDigest: requireExpectedBranchState)
+                preserveExpectedMissingState: requireExpectedBranchState)
             .ConfigureAwait(false)).Succeeded;
     }
 
@@ -670,7 +670,7 @@ internal sealed class HybridEdgeFullOfflineRegisterOpenAuthorityRuntimeV1 : IHyb
             : HybridEdgeFullOfflineRegisterOpenPermitServiceV2.CreateExpectation(
                 expectation.ToScope(),
                 stableBranch,
-                serverIssued: false);
+                includeStateDigest: false);
         // Permits are attempted only when a stable branch exists and its expectation matches at
         // the current trusted time.
         if (conditionalScope is null
@@ -867,7 +867,7 @@ internal sealed class HybridEdgeFullOfflineRegisterOpenAuthorityRuntimeV1 : IHyb
                 userId,
                 binding.RoleVersion,
                 binding.PrincipalLeaseExpiresAtUtc),
-            managedLan: binding.ManagedLanExpectation);
+            ManagedLanExpectation: binding.ManagedLanExpectation);
         return true;
     }
 
@@ -973,7 +973,7 @@ internal sealed class HybridEdgeFullOfflineRegisterOpenAuthorityRuntimeV1 : IHyb
             ImmutableArray<string> permissions = HybridEdgeRequiredUserPermissionsV2.RequireExact(
                 Descriptor,
                 lease.RequiredUserPermissions,
-                allowAllPermissions: false);
+                allowDescriptorDefault: false);
             bool digestMatches = string.Equals(
                 lease.RequiredUserPermissionsSha256,
                 HybridEdgeRequiredUserPermissionsV2.ComputeSha256(permissions),

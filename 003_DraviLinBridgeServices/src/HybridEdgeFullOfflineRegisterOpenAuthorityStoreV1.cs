@@ -173,7 +173,7 @@ internal sealed class HybridEdgeFullOfflineRegisterOpenAuthorityStoreV1
             // A file that decrypts is still passed to the verifier against the caller's
             // expectation and trusted time, so saved permits are checked again every time they are
             // read.
-            return _verifier.Verify(envelope, expectation, trustedNowUtc);
+            return _verifier.Verify(envelope, expectation, trustedNowUtc) is { IsValid: true } verification ? verification.Authority : null;
         }
         finally
         {

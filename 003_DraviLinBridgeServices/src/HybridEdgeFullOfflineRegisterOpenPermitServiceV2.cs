@@ -85,7 +85,7 @@ internal sealed class HybridEdgeFullOfflineRegisterOpenPermitServiceV2 :
         {
             return Report(
                 scopeKey,
-                HybridEdgeFullOfflineRegisterOpenPermitPrepareResultV2.Prepared(cached));
+                HybridEdgeFullOfflineRegisterOpenPermitPrepareResultV2.Prepared(cached, null));
         }
 
         // While backoff withholds a request, whatever is cached still counts as success, but only
@@ -93,7 +93,7 @@ internal sealed class HybridEdgeFullOfflineRegisterOpenPermitServiceV2 :
         // early return skips Report, so backed-off outcomes are never logged.
         if (_backoff is not null && !_backoff.ShouldRequest(scopeKey))
             return negotiated && !cached.IsDefaultOrEmpty
-                ? HybridEdgeFullOfflineRegisterOpenPermitPrepareResultV2.Prepared(cached)
+                ? HybridEdgeFullOfflineRegisterOpenPermitPrepareResultV2.Prepared(cached, null)
                 : HybridEdgeFullOfflineRegisterOpenPermitPrepareResultV2.Rejected(
                     "register_open_permit_v2_cloud_unavailable");
 

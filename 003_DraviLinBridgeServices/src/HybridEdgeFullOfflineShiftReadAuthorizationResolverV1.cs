@@ -135,7 +135,7 @@ internal sealed class HybridEdgeFullOfflineShiftReadAuthorizationResolverV1
 
             var bindingResult = new HybridEdgeBundleAcquisitionRequestFactory(
                     _configurationService)
-                .Create(pairedLease, expectedRuntimePolicyRevision: null, trustedNowUtc);
+                .Create(pairedLease, requestedBranchId: null, trustedNowUtc);
             // All of these must hold before the principal lease can be located: the binding is
             // created, it is valid for this bundle type, the local device and user ids parse as
             // non-empty GUIDs, and a positive runtime policy revision is set.

@@ -9,4 +9,4 @@ public sealed record HybridEdgeInventoryAvailabilityHealth(
     int IsolatedCount,
     DateTimeOffset? OldestAtUtc,
     IReadOnlyList<HybridEdgeInventoryAvailabilityIsolatedLineHealth> Lifecycles,
-    HybridEdgeInventoryAvailabilityFailureHealth LastFailure);
+    HybridEdgeInventoryAvailabilityFailureHealth? LastFailure);

@@ -2,28 +2,6 @@ using System.Collections.Concurrent;
 
 namespace DraviLin.Bridge.Services;
 
-internal sealed record HybridEdgeInventoryAvailabilityIsolatedLineHealth(
-    string ParentOperationId,
-    string LifecycleOperationId,
-    long LocalSequence,
-    string CommandType,
-    string Reason,
-    DateTimeOffset FirstObservedAtUtc);
-
-internal sealed record HybridEdgeInventoryAvailabilityFailureHealth(
-    string FailureType,
-    string Reason,
-    bool Active,
-    DateTimeOffset FirstObservedAtUtc,
-    DateTimeOffset LastObservedAtUtc);
-
-internal sealed record HybridEdgeInventoryAvailabilityHealth(
-    string State,
-    int IsolatedLineCount,
-    DateTimeOffset? OldestIsolationAtUtc,
-    IReadOnlyList<HybridEdgeInventoryAvailabilityIsolatedLineHealth> Lines,
-    HybridEdgeInventoryAvailabilityFailureHealth? LastFoldOrSchemaFailure);
-
 /// <summary>
 /// Observation-time projection of signed lifecycle isolations. A new snapshot may
 /// repair the projection; a transient evidence failure never erases the last usable

@@ -26,4 +26,4 @@ internal sealed record HybridEdgeLocalCurrentCashMovementProjectionV1(
     string ResultSha256,
     string ReceiptId,
     long LocalSequence,
-    string OccurredAtUtc);
+    string OccurredAtUtc, string? SourceKind = null, long SourceSessionId = 0);

@@ -301,7 +301,7 @@ internal sealed partial class HybridEdgeLocalCurrentCashMovementTransactionalSid
                     connection,
                     transaction,
                     _binding,
-                    expectOpen: true,
+                    allowAdvancedExisting: true,
                     cancellationToken)
                 .ConfigureAwait(false);
         }
@@ -382,7 +382,7 @@ internal sealed partial class HybridEdgeLocalCurrentCashMovementTransactionalSid
                     transaction,
                     _currentCashShiftResolver!,
                     _binding,
-                    expectOpen: true,
+                    allowSeedFromPosKernel: true,
                     cancellationToken)
                 .ConfigureAwait(false);
             await InsertMovementAsync(

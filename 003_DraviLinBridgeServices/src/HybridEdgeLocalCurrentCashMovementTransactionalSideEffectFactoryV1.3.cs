@@ -1,4 +1,3 @@
-using DraviLin.Bridge.Domain;
 using DraviLin.Edge.Contracts.Commands;
 using Microsoft.Data.Sqlite;
 
@@ -279,7 +278,7 @@ internal sealed partial class HybridEdgeLocalCurrentCashMovementTransactionalSid
                 await PreparePriorBalanceAsync(
                         connection,
                         transaction,
-                        ayey,
+                        _currentCashShiftResolver,
                         _binding,
                         allowSeedFromPosKernel: false,
                         cancellationToken)

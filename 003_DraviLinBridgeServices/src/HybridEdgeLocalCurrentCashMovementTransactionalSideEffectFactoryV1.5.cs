@@ -9,7 +9,7 @@ internal sealed partial class HybridEdgeLocalCurrentCashMovementTransactionalSid
     IHybridEdgeLocalCurrentCashMovementTransactionalSideEffectFactoryV1,
     IHybridEdgeLocalCurrentCashStateReaderV1
 {
-    public async Task<CashBalanceRow?> ReadAsync(
+    private static async Task<CashBalanceRow?> TryReadBalanceAsync(
         SqliteConnection connection,
         SqliteTransaction transaction,
         int businessId,

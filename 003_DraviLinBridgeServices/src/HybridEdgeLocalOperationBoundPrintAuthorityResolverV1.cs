@@ -223,7 +223,7 @@ internal sealed class HybridEdgeLocalOperationBoundPrintAuthorityResolverV1 :
         int cashShiftId,
         long cashShiftVersion)
     {
-        // cashShiftIsOpen is fixed at true, so only an authority for an open shift can meet this
+        // CashShiftIsOpen is fixed at true, so only an authority for an open shift can meet this
         // expectation. The ! on RuntimePolicyRevision depends on HasExactRuntimeScope having
         // already required it to be positive.
         return new HybridEdgeFullOfflineShiftAuthorityExpectationV1(
@@ -238,7 +238,7 @@ internal sealed class HybridEdgeLocalOperationBoundPrintAuthorityResolverV1 :
             cashShiftId,
             cashShiftSyncId,
             cashShiftVersion,
-            cashShiftIsOpen: true,
+            CashShiftIsOpen: true,
             configuration.DeviceSessionRevision,
             configuration.HybridEdge.RuntimePolicyRevision!.Value,
             "HybridEdgePosBranchOperationsCurrent",

@@ -597,7 +597,7 @@ internal sealed partial class HybridEdgeLocalOperationalOrderReadService
 
     private static readonly string[] OrderNoteProperties = ["notes", "orderStableSyncId", "version"];
 
-    private readonly LocalCurrentOrderStore? _localCurrentOrders;
+    private readonly ILocalCurrentOrderStore? _localCurrentOrders;
     private readonly HybridEdgeOperationalReadOverlayStoreReader _reader;
     private readonly Func<HybridEdgeLocalOperationalOrderConfiguration?> _configurationProvider;
     private readonly TimeProvider _timeProvider;
@@ -607,7 +607,7 @@ internal sealed partial class HybridEdgeLocalOperationalOrderReadService
     internal HybridEdgeLocalOperationalOrderReadService(
         HybridEdgeOperationalReadOverlayStoreReader reader,
         Func<HybridEdgeLocalOperationalOrderConfiguration?> configurationProvider,
-        LocalCurrentOrderStore? localCurrentOrders = null,
+        ILocalCurrentOrderStore? localCurrentOrders = null,
         TimeProvider? timeProvider = null,
         ILogger<HybridEdgeLocalOperationalOrderReadService>? logger = null)
     {

@@ -324,7 +324,7 @@ internal sealed partial class HybridEdgeOfflineCapabilityLeaseAcquisitionService
         {
             throw;
         }
-        catch (Exception exception) when (!exception.IsFatalRuntimeFailure())
+        catch (Exception exception) when (!BridgeTrayFaults.IsFatal(exception))
         {
             return null;
         }
@@ -1197,7 +1197,7 @@ internal sealed partial class HybridEdgeOfflineCapabilityLeaseAcquisitionService
                 readback,
                 "offline_capability_lease_v2_acquired",
                 cashFence,
-                AcquiredCashShiftState: null);
+                acquiredCashShift: null);
         }
         catch (OperationCanceledException)
         {
@@ -1864,7 +1864,7 @@ internal sealed partial class HybridEdgeOfflineCapabilityLeaseAcquisitionService
                 readback,
                 "offline_capability_lease_v2_acquired",
                 cashFence,
-                AcquiredCashShiftState: null);
+                acquiredCashShift: null);
         }
         catch (OperationCanceledException)
         {
@@ -2041,7 +2041,7 @@ internal sealed partial class HybridEdgeOfflineCapabilityLeaseAcquisitionService
                 active,
                 "offline_capability_lease_v2_active_renewal_deferred",
                 cashFence,
-                AcquiredCashShiftState: null);
+                acquiredCashShift: null);
         }
         catch (OperationCanceledException)
         {
@@ -2123,7 +2123,7 @@ internal sealed partial class HybridEdgeOfflineCapabilityLeaseAcquisitionService
                 active,
                 "offline_capability_lease_v2_active_renewal_deferred",
                 cashFence,
-                AcquiredCashShiftState: null);
+                acquiredCashShift: null);
         }
         catch (OperationCanceledException)
         {
@@ -2187,7 +2187,7 @@ internal sealed partial class HybridEdgeOfflineCapabilityLeaseAcquisitionService
         {
             return System.IO.File.Exists(_stateStore.GetStatePath(identity));
         }
-        catch (Exception exception) when (!exception.IsFatalRuntimeFailure())
+        catch (Exception exception) when (!BridgeTrayFaults.IsFatal(exception))
         {
             return false;
         }
@@ -2634,6 +2634,35 @@ internal sealed partial class HybridEdgeOfflineCapabilityLeaseAcquisitionService
             "low-stock.acknowledgement",
             StringComparison.Ordinal);
 
+    /// <summary>
+    /// Resolves the registry's own descriptor for the caller's contract. Only an offline-admitted
+    /// descriptor with a lease scope is supported; an unknown contract gives false.
+    /// </summary>
+    private static bool TryRequireSupportedDescriptor(
+        HybridEdgePosCommandDescriptorV2? descriptor,
+        out HybridEdgePosCommandDescriptorV2 registered)
+    {
+        registered = null!;
+        if (descriptor is null)
+        {
+            return false;
+        }
+        try
+        {
+            registered = HybridEdgePosCommandRegistryV2.Require(
+                descriptor.CommandType,
+                descriptor.CommandContractVersion,
+                descriptor.EngineVersion);
+        }
+        catch (Exception exception) when (exception is ArgumentException or InvalidDataException)
+        {
+            return false;
+        }
+        return registered.OfflineAdmissionEnabled
+            && !string.IsNullOrEmpty(registered.OfflineLeaseScopeKey)
+            && registered == descriptor;
+    }
+
     private static bool IsCashShiftDescriptor(HybridEdgePosCommandDescriptorV2 descriptor) =>
         descriptor.CommandType is "cash-shift.lifecycle" or
             "cash-movement.created";
@@ -2890,7 +2919,7 @@ internal sealed partial class HybridEdgeOfflineCapabilityLeaseAcquisitionService
         {
             throw;
         }
-        catch (Exception exception) when (!exception.IsFatalRuntimeFailure())
+        catch (Exception exception) when (!BridgeTrayFaults.IsFatal(exception))
         {
             _logger?.LogWarning(
                 exception,
@@ -2918,6 +2947,111 @@ internal sealed partial class HybridEdgeOfflineCapabilityLeaseAcquisitionService
                 requireFresh,
                 cancellationToken)
             .ConfigureAwait(false) is not null;
+    }
+
+    /// <summary>
+    /// Reads the retained cash-shift lifecycle snapshot of the lease's scope back from the bundle
+    /// cache, verifies it again at trusted time and checks it names the lease (and, when given, the
+    /// fenced register). Any miss or mismatch gives null.
+    /// </summary>
+    private async Task<HybridEdgeExactCashShiftSnapshotArtifactV2?> TryReadExactCashShiftSnapshotArtifactAsync(
+        HybridEdgeOfflineCapabilityLeaseStateV2 lease,
+        HybridEdgeOfflineCashRegisterFenceStateV2? cashFence,
+        DateTimeOffset trustedNowUtc,
+        bool requireFresh,
+        CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(lease);
+        if (_bundleCache is null
+            || !HybridEdgeOfflineCapabilityLeaseStateContractV2.IsStrictUtc(trustedNowUtc))
+        {
+            return null;
+        }
+        const string bundleType = "pos-cash-shift-lifecycle-snapshot-v1";
+        var responseBody = Array.Empty<byte>();
+        var payloadBytes = Array.Empty<byte>();
+        try
+        {
+            var artifact = await _bundleCache.TryGetAsync(
+                    new LocalNodeEdgeBundleCacheKey(
+                        bundleType,
+                        lease.BusinessId,
+                        branchId: null,
+                        lease.UserScopeSha256,
+                        lease.RoleVersion,
+                        lease.LocalDeviceId),
+                    cancellationToken)
+                .ConfigureAwait(false);
+            if (artifact is null)
+            {
+                return null;
+            }
+            responseBody = artifact.CopyResponseBodyUtf8();
+            var verification = _bundleVerifier.VerifyCachedAt(
+                HybridEdgeBundleResponseBody.CopyFrom(responseBody),
+                new HybridEdgeBundleVerificationContext(
+                    bundleType,
+                    lease.BusinessId,
+                    BranchId: null,
+                    lease.UserScopeSha256,
+                    lease.RoleVersion,
+                    PosCashShiftLifecycleSnapshotPayloadV1.MaximumLifetime,
+                    PosCashShiftLifecycleSnapshotPayloadV1.MaximumLifetime),
+                trustedNowUtc,
+                artifact.VerifiedAtUtc);
+            if (!verification.IsValid
+                || verification.Envelope is not { } envelope
+                || (requireFresh && verification.Freshness != HybridEdgeBundleFreshness.Fresh))
+            {
+                return null;
+            }
+            var parent = RequireExactCashShiftParent(envelope, lease);
+            if (cashFence is not null
+                && (parent.RegisterSyncId != cashFence.RegisterSyncId
+                    || parent.RegisterEpoch != cashFence.RegisterEpoch))
+            {
+                return null;
+            }
+            payloadBytes = envelope.DecodeCanonicalPayloadUtf8();
+            var snapshot = PosCashShiftLifecycleSnapshotPayloadV1Validator.ParseAndValidate(
+                payloadBytes,
+                lease.BusinessId,
+                lease.UserScopeSha256,
+                lease.RoleVersion);
+            if (!SnapshotVersionMatches(envelope, snapshot))
+            {
+                return null;
+            }
+            return new HybridEdgeExactCashShiftSnapshotArtifactV2(
+                snapshot,
+                new HybridEdgeCommandDispatchBundlePinV2(
+                    bundleType,
+                    lease.BusinessId,
+                    null,
+                    lease.UserScopeSha256,
+                    lease.RoleVersion,
+                    lease.NodeId,
+                    lease.LocalDeviceId,
+                    artifact.ResponseSha256,
+                    envelope.Manifest.SnapshotVersion,
+                    envelope.Manifest.PayloadSha256));
+        }
+        catch (OperationCanceledException)
+        {
+            throw;
+        }
+        catch (Exception exception) when (
+            exception is ArgumentException or InvalidDataException or
+                InvalidOperationException or CryptographicException or JsonException or
+                IOException or UnauthorizedAccessException or HybridEdgeBundleCacheUnavailableException)
+        {
+            return null;
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(responseBody);
+            CryptographicOperations.ZeroMemory(payloadBytes);
+        }
     }
 
     private async Task<PosCashShiftLifecycleSnapshotPayloadV1?> TryReadExactCashShiftSnapshotAsync(
@@ -2968,7 +3102,7 @@ internal sealed partial class HybridEdgeOfflineCapabilityLeaseAcquisitionService
         {
             throw;
         }
-        catch (Exception exception) when (!exception.IsFatalRuntimeFailure())
+        catch (Exception exception) when (!BridgeTrayFaults.IsFatal(exception))
         {
             _logger.LogInformation(
                 "Protected cash aggregate composition failed. ErrorType={ErrorType}",
@@ -2994,7 +3128,7 @@ internal sealed partial class HybridEdgeOfflineCapabilityLeaseAcquisitionService
         {
             throw;
         }
-        catch (Exception exception) when (!exception.IsFatalRuntimeFailure())
+        catch (Exception exception) when (!BridgeTrayFaults.IsFatal(exception))
         {
             // A failed durable-local composition fails closed; only cancellation
             // and fatal runtime failures propagate.
@@ -3127,7 +3261,7 @@ internal sealed partial class HybridEdgeOfflineCapabilityLeaseAcquisitionService
         {
             throw;
         }
-        catch (Exception exception) when (!exception.IsFatalRuntimeFailure())
+        catch (Exception exception) when (!BridgeTrayFaults.IsFatal(exception))
         {
             return SignedCashReadBaseCheckV1.Accepted(current);
         }
@@ -3392,7 +3526,7 @@ internal sealed partial class HybridEdgeOfflineCapabilityLeaseAcquisitionService
                     {
                         _principalRefused?.Invoke(locator.ParentPrincipalLeaseId);
                     }
-                    catch (Exception exception) when (!exception.IsFatalRuntimeFailure())
+                    catch (Exception exception) when (!BridgeTrayFaults.IsFatal(exception))
                     {
                         _logger.LogDebug(
                             exception,

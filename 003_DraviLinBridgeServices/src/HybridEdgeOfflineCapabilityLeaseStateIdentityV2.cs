@@ -46,7 +46,7 @@ internal sealed record HybridEdgeOfflineCapabilityLeaseStateIdentityV2(
         ImmutableArray<string> requiredUserPermissions = HybridEdgeRequiredUserPermissionsV2.RequireExact(
             descriptor,
             default,
-            allowEphemeralOrderItemQuantity: true);
+            allowDescriptorDefault: true);
 
         HybridEdgeOfflineCapabilityLeaseStateIdentityV2 identity = new(
             descriptor.OfflineLeaseScopeKey,
@@ -130,7 +130,7 @@ internal sealed record HybridEdgeOfflineCapabilityLeaseStateIdentityV2(
         ImmutableArray<string> exactPermissions = HybridEdgeRequiredUserPermissionsV2.RequireExact(
             descriptor,
             requiredUserPermissions,
-            allowEphemeralOrderItemQuantity: false);
+            allowDescriptorDefault: false);
         // The hash is computed from the checked list rather than the caller's input, so the stored
         // list and its hash always describe the same permissions.
         HybridEdgeOfflineCapabilityLeaseStateIdentityV2 identity = new(

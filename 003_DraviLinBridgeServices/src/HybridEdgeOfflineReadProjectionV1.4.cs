@@ -15,12 +15,13 @@ internal sealed partial class HybridEdgeOfflineReadProjectionV1
         IReadOnlyList<HybridEdgeAggregateOverlayEntryV2> entries,
         IReadOnlyList<HybridEdgePosOrderDiscountStoredOverlayV2> discountEntries,
         CancellationToken cancellationToken = default,
-        bool isolateFaults = false,
-        HybridEdgeReadFaultIsolationV1? isolation = null)
+        bool simpleTrust = false,
+        HybridEdgeReadFaultIsolationV1? isolationMode = null)
     {
-        // An explicit isolation mode overrides the flag. The flag is then recomputed, so
-        // AcknowledgedOnly counts as not isolating faults.
-        HybridEdgeReadFaultIsolationV1 normalizedIsolation = isolation ?? (isolateFaults
+        // Simple trust isolates every fault. An explicit isolation mode overrides the flag. The
+        // flag is then recomputed, so AcknowledgedOnly counts as not isolating faults.
+        bool isolateFaults = simpleTrust;
+        HybridEdgeReadFaultIsolationV1 normalizedIsolation = isolationMode ?? (isolateFaults
             ? HybridEdgeReadFaultIsolationV1.All
             : HybridEdgeReadFaultIsolationV1.None);
         isolateFaults = normalizedIsolation == HybridEdgeReadFaultIsolationV1.All;

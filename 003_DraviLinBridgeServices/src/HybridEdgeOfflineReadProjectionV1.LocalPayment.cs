@@ -3,7 +3,6 @@ using System.Collections.Immutable;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
-using DraviLin.Shared.Pos;
 
 namespace DraviLin.Bridge.Services;
 

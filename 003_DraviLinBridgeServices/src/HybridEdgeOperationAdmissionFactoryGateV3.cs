@@ -57,4 +57,4 @@ internal sealed class HybridEdgeOperationAdmissionRuntimeGateActivatorV3 : IHybr
 /// The receipt array is kept by reference, so changing it after construction also changes this
 /// record and its equality.
 /// </summary>
-internal sealed record HybridEdgeOperationAdmissionKeyStateV3(string KeyName,string KeyId,long KeyGeneration,byte[] ActivationReceiptCanonicalJsonUtf8);
+internal sealed record HybridEdgeOperationAdmissionKeyStateV3(string KeyName,string KeyId,long KeyGeneration,byte[]? ActivationReceiptCanonicalJsonUtf8 = null);

@@ -1,4 +1,3 @@
-
 namespace DraviLin.Bridge.Services;
 
 /// <summary>

@@ -1,5 +1,6 @@
 using System.Collections.Immutable;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using DraviLin.Edge.Contracts;
 using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.PosKernel;
@@ -568,4 +569,469 @@ internal sealed partial class HybridEdgeOperationalReadComposer
                         "GET /api/v1/delivery/ready-items?includeOnboardingTestOrders=false"
                         or
                         "GET /api/v1/delivery"));
+    private const string FloorReadBundleType = "pos-floor-screen-read-v1";
+    private const string CashReadBundleType = "pos-cash-read-v1";
+    private const string PaymentStateReadBundleType = "pos-payment-state-read-v1";
+    private const string StockReadBundleType = "pos-stock-recipe-read-v1";
+    private const string CustomerReadBundleType = "pos-customer-read-v1";
+    private const double SlowComposeMilliseconds = 1000d;
+
+    /// <summary>
+    /// Verifies the acquired source, reads the local overlays its bundle type needs, folds them
+    /// over the signed responses and returns the local operational view. A source or overlay that
+    /// cannot be verified or folded gives Unavailable; nothing is written.
+    /// </summary>
+    private async Task<HybridEdgeOperationalReadResult> ComposeCoreAsync(
+        HybridEdgeBundleAcquisitionResult source,
+        string bundleType,
+        int businessId,
+        string nodeId,
+        Guid userId,
+        int roleVersion,
+        CancellationToken cancellationToken,
+        string? orderStableSyncId,
+        HybridEdgeLocalOperationalTableReadSelector? selector,
+        Func<HybridEdgeOfflineReadProjectionV1.KitchenEvidenceState, CancellationToken, Task<string>>? bridgeKitchenSnapshot)
+    {
+        var started = System.Diagnostics.Stopwatch.GetTimestamp();
+        try
+        {
+            var verified = RequireVerifiedSource(source, bundleType, businessId, nodeId, userId, roleVersion);
+            var index = verified.ResponseIndex;
+            var isFloor = bundleType == FloorReadBundleType;
+            if (orderStableSyncId is not null && (!isFloor || !StableId(orderStableSyncId)))
+            {
+                throw InvalidSource();
+            }
+
+            HybridEdgeFloorSignedOrderScopeV1? floorScope = null;
+            HybridEdgeSettledExclusionV1? settled = null;
+            HybridEdgeOfflineReadOverlaySetV1 overlays;
+            IReadOnlySet<string>? selectedOrderIds = null;
+            switch (bundleType)
+            {
+                case FloorReadBundleType:
+                    // The floor corpus must be well formed; a partial one is not folded.
+                    floorScope = HybridEdgeOfflineReadProjectionV1.TryCreateFloorSignedOrderScope(index)
+                        ?? throw InvalidSource();
+                    if (orderStableSyncId is not null)
+                    {
+                        overlays = SelectOneOrder(
+                            await _reader.ReadOrderWorkflowOverlaySetAsync(
+                                    businessId, nodeId, orderStableSyncId, floorScope, cancellationToken)
+                                .ConfigureAwait(false),
+                            orderStableSyncId,
+                            out selectedOrderIds);
+                    }
+                    else
+                    {
+                        settled = CreateFloorSettledExclusion(verified.CapturedAtUtc);
+                        overlays = await ReadFloorOverlaySetAsync(
+                                businessId,
+                                nodeId,
+                                ReadServedBoardTableVersions(index),
+                                floorScope,
+                                cancellationToken,
+                                settled)
+                            .ConfigureAwait(false);
+                    }
+                    break;
+                case CashReadBundleType:
+                    overlays = await _reader.ReadCashOverlaySetAsync(
+                            businessId, nodeId, verified.BaseVersions, cancellationToken)
+                        .ConfigureAwait(false);
+                    break;
+                case PaymentStateReadBundleType:
+                    overlays = await _reader.ReadPaymentOverlaySetAsync(
+                            businessId, nodeId, verified.BaseVersions, verified.CapturedAtUtc, cancellationToken)
+                        .ConfigureAwait(false);
+                    break;
+                case StockReadBundleType:
+                    overlays = await _reader.ReadStockOverlaySetAsync(
+                            businessId, nodeId, verified.CapturedAtUtc, cancellationToken)
+                        .ConfigureAwait(false);
+                    break;
+                case CustomerReadBundleType:
+                    overlays = await _reader.ReadActiveOverlaySetAsync(
+                            businessId, nodeId, cancellationToken, verified.BaseVersions)
+                        .ConfigureAwait(false);
+                    break;
+                default:
+                    overlays = await _reader.ReadActiveOverlaySetAsync(businessId, nodeId, cancellationToken)
+                        .ConfigureAwait(false);
+                    break;
+            }
+
+            // Membership counts active overlay entries and the settled ones the floor read left
+            // out, so a settled order still belongs to the floor.
+            var activeEntries = overlays.AggregateEntries.Select(MembershipEntry.From)
+                .Concat((settled?.Membership ?? []).Select(MembershipEntry.From))
+                .ToArray();
+            var activeOperationIds = activeEntries.Select(static entry => entry.OperationId)
+                .ToHashSet(StringComparer.Ordinal);
+
+            IReadOnlyList<HybridEdgeRetainedCurrentOperationalOrderV1> retainedOrders = [];
+            DurableFloorHeads? heads = null;
+            IReadOnlyList<HybridEdgeLocalOperationalOrderNoteSnapshot> missingNotes = [];
+            IReadOnlyList<HybridEdgeAggregateOverlayEntryV2>? tableMoveHistory = null;
+            IReadOnlyDictionary<string, string>? tableNames = null;
+            if (isFloor)
+            {
+                if (orderStableSyncId is null && selector is { } tableSelector)
+                {
+                    // A table read that cannot name its orders falls back to the whole floor.
+                    selectedOrderIds = await SelectTableOrdersAsync(
+                            index, tableSelector, activeEntries, businessId, nodeId, cancellationToken)
+                        .ConfigureAwait(false);
+                }
+                var floorReads = _localCurrentOrders is null
+                    ? null
+                    : new FloorReadSession(
+                        _localCurrentOrders,
+                        businessId,
+                        nodeId,
+                        cancellationToken,
+                        selectedOrderIds is null ? null : new HashSet<string>(selectedOrderIds, StringComparer.Ordinal));
+                if (floorReads is not null && selector is not null)
+                {
+                    await floorReads.AddCurrentOrderIdsAsync(index).ConfigureAwait(false);
+                }
+                var canonicalOrderIds = HybridEdgeOfflineReadProjectionV1.ReadFloorOperationalCanonicalOrderIds(
+                    index, out var minimumVersions);
+                var unreadable = new HashSet<string>(StringComparer.Ordinal);
+                retainedOrders = await _reader.ReadRetainedCurrentOperationalOrdersForFloorSourceAsync(
+                        businessId,
+                        nodeId,
+                        canonicalOrderIds,
+                        minimumVersions,
+                        verified.CapturedAtUtc,
+                        activeOperationIds,
+                        cancellationToken,
+                        floorReads is null ? null : floorReads.ResolveCurrentOrderIdsAsync,
+                        selectedOrderIds,
+                        unreadable)
+                    .ConfigureAwait(false);
+                if (unreadable.Count > 0)
+                {
+                    _logger.LogDebug(
+                        "The floor read left out local order chains it could not read. BusinessId={BusinessId}, Orders={Orders}",
+                        businessId,
+                        unreadable.Count);
+                }
+
+                // Durable local heads join only when local membership is proven; otherwise the
+                // signed floor is served as it is.
+                var membership = floorReads is not null
+                    && await floorReads.HasCurrentMembershipAsync(index, activeEntries).ConfigureAwait(false);
+                if (membership)
+                {
+                    retainedOrders = await IncludeDurableLocalMembershipAsync(
+                            index, activeEntries, retainedOrders, activeOperationIds,
+                            businessId, nodeId, floorReads!, cancellationToken)
+                        .ConfigureAwait(false);
+                }
+                heads = await ReadDurableLocalCurrentFloorHeadsAsync(
+                        index, activeEntries, retainedOrders, businessId, nodeId,
+                        verified.CapturedAtUtc, membership ? floorReads! : null!, cancellationToken)
+                    .ConfigureAwait(false);
+                missingNotes = await ReadMissingOrderNotesAsync(
+                        index, overlays, heads.Heads, businessId, nodeId, cancellationToken, settled?.Membership)
+                    .ConfigureAwait(false);
+                var history = await _reader.ReadCanonicalizedTableMoveHistoryAsync(
+                        businessId, nodeId, floorScope!.OrderVersions, cancellationToken)
+                    .ConfigureAwait(false);
+                ReportTableMoveHistoryLeftOut(businessId, history);
+                tableMoveHistory = history.Entries;
+                tableNames = await ReadLocalTableNamesAsync(
+                        overlays, heads.Heads, businessId, nodeId, cancellationToken)
+                    .ConfigureAwait(false);
+            }
+
+            var paymentHistory = isFloor || bundleType == PaymentStateReadBundleType
+                ? await ReadLocalPaymentHistoryAsync(
+                        verified.BaseVersions, overlays.AggregateEntries, businessId, nodeId, cancellationToken)
+                    .ConfigureAwait(false)
+                : [];
+            var acknowledgedWithoutEffect = (await _reader
+                    .ReadAcknowledgedWithoutCanonicalEffectAsync(overlays.AggregateEntries, cancellationToken)
+                    .ConfigureAwait(false))
+                .Concat(await _reader
+                    .ReadAcknowledgedDiscountsWithoutCanonicalEffectAsync(overlays.DiscountEntries, cancellationToken)
+                    .ConfigureAwait(false))
+                .ToHashSet(StringComparer.Ordinal);
+            string? kitchenSnapshotSha256 = null;
+            if (isFloor && bridgeKitchenSnapshot is not null)
+            {
+                var kitchenState = HybridEdgeOfflineReadProjectionV1.ReadKitchenEvidenceState(index);
+                if (kitchenState != HybridEdgeOfflineReadProjectionV1.KitchenEvidenceState.Cloud)
+                {
+                    kitchenSnapshotSha256 = await bridgeKitchenSnapshot(kitchenState, cancellationToken)
+                        .ConfigureAwait(false);
+                }
+            }
+
+            var simpleTrust = IsSimpleTrustActive();
+            var projection = new HybridEdgeOfflineReadProjectionV1(
+                bundleType,
+                index,
+                businessId,
+                nodeId,
+                baseVersions: bundleType == PaymentStateReadBundleType ? verified.BaseVersions : null,
+                localCustomerContacts: overlays.LocalCustomerContacts,
+                localCustomerCreateProvenances: overlays.LocalCustomerCreateProvenances,
+                localCustomerCreateDependencies: overlays.LocalCustomerCreateDependencies,
+                retainedCurrentOperationalOrders: retainedOrders,
+                inventoryLifecycleEvidence: overlays.InventoryLifecycleEvidence,
+                floorOutOfScopeFinancialEvidence: overlays.FloorOutOfScopeFinancialEvidence,
+                durableLocalCurrentFloorHeads: heads?.Heads,
+                localOrderCustomerBases: overlays.LocalOrderCustomerBases,
+                localCashProjections: overlays.LocalCashProjections,
+                localPaymentHistory: paymentHistory,
+                durableOrderDisplayIdentities: heads?.Identities,
+                durableLocalOrderNumbers: heads?.Numbers,
+                durableItemReturns: heads?.ItemReturns,
+                localCourierAssignments: heads?.CourierAssignments,
+                courierUserId: userId.ToString("D"),
+                missingOrderNotes: missingNotes,
+                localTableNames: tableNames,
+                customerAccountTransferredOrders: heads?.CustomerAccountTransferredOrders,
+                cloudReconcilesCash: CloudReconcilesCash(),
+                bridgeKitchenSnapshotSha256: kitchenSnapshotSha256,
+                acknowledgedWithoutCanonicalEffect: acknowledgedWithoutEffect,
+                tableMoveHistory: tableMoveHistory,
+                simpleTrustTableSteps: simpleTrust,
+                replayedCanonicalTableSteps: overlays.ReplayedCanonicalTableOperationIds,
+                retiredStockOperations: overlays.RetiredStockPresentOperationIds,
+                retiredStockRowsDropped: overlays.RetiredStockRowsDroppedOperationIds,
+                inventoryStockCloudVersions: overlays.InventoryStockCloudVersions);
+            var result = projection.Apply(
+                overlays.AggregateEntries,
+                overlays.DiscountEntries,
+                cancellationToken,
+                simpleTrust: simpleTrust);
+            var quarantined = result.Quarantined.IsDefault ? [] : result.Quarantined;
+            var isolated = result.Isolated.IsDefault ? [] : result.Isolated;
+            ReportQuarantine(bundleType, businessId, orderStableSyncId is null && selector is null, quarantined);
+            ReportIsolated(bundleType, businessId, isolated);
+            if (result.CloudOwnsAcknowledged)
+            {
+                ReportCloudOwnedAcknowledged(bundleType, businessId, quarantined);
+            }
+
+            var responses = result.Responses;
+            if (bundleType == CashReadBundleType)
+            {
+                responses = await ApplyLocalCashAsync(responses, businessId, nodeId, cancellationToken)
+                    .ConfigureAwait(false);
+            }
+            responses = await ApplyLocalLoyaltySpendAsync(responses, businessId, cancellationToken)
+                .ConfigureAwait(false);
+            if (orderStableSyncId is not null)
+            {
+                responses = SelectOrderWorkflowResponses(responses, orderStableSyncId);
+            }
+            responses = await ApplyDailyNumbersAsync(responses, businessId, nodeId, cancellationToken)
+                .ConfigureAwait(false);
+
+            var lineage = result.Lineage.IsDefault ? [] : result.Lineage;
+            var view = new HybridEdgeOperationalReadView(
+                bundleType,
+                verified.GenerationId,
+                verified.PayloadSha256,
+                new HybridEdgeOperationalReadScope(
+                    businessId, nodeId, userId.ToString("D"), verified.UserScopeSha256, roleVersion),
+                lineage.Any(static value => value.ProjectionDisposition == "applied"),
+                quarantined.Length > 0
+                    || isolated.Length > 0
+                    || lineage.Any(static value => value.ProjectionDisposition != "applied"),
+                responses,
+                lineage,
+                result.Tombstones.IsDefault ? [] : result.Tombstones)
+            {
+                OrderStableSyncId = orderStableSyncId
+            };
+            return HybridEdgeOperationalReadResult.Available(view.WithBoundedHistory());
+        }
+        catch (Exception exception) when (exception is InvalidDataException or JsonException or FormatException
+            or OverflowException or InvalidOperationException or Microsoft.Data.Sqlite.SqliteException)
+        {
+            _logger.LogDebug(
+                "The local operational read is unavailable. BundleType={BundleType}, BusinessId={BusinessId}, FailureType={FailureType}",
+                bundleType,
+                businessId,
+                exception.GetType().Name);
+            return HybridEdgeOperationalReadResult.Unavailable();
+        }
+        finally
+        {
+            var elapsed = System.Diagnostics.Stopwatch.GetElapsedTime(started).TotalMilliseconds;
+            LocalNodeRequestPhases.Current?.Add("compose." + bundleType, elapsed);
+            ReportSlowCompose(bundleType, businessId, elapsed);
+        }
+    }
+
+    /// <summary>
+    /// Logs a slow compose at most once a minute across all instances.
+    /// </summary>
+    private void ReportSlowCompose(string bundleType, int businessId, double elapsedMilliseconds)
+    {
+        if (elapsedMilliseconds < SlowComposeMilliseconds)
+        {
+            return;
+        }
+        var now = Environment.TickCount64;
+        var readAt = Volatile.Read(in _timingNextLogAt);
+        if (now < readAt
+            || Interlocked.CompareExchange(
+                ref _timingNextLogAt,
+                now + (long)TimeSpan.FromMinutes(1).TotalMilliseconds,
+                readAt) != readAt)
+        {
+            return;
+        }
+        _logger.LogInformation(
+            "The local operational read took long. BundleType={BundleType}, BusinessId={BusinessId}, ElapsedMs={ElapsedMs}",
+            bundleType,
+            businessId,
+            Math.Round(elapsedMilliseconds, 1));
+    }
+
+    /// <summary>
+    /// Reads the committed display names of the tables local work touches; empty when the bundle
+    /// cache is absent or cannot be read.
+    /// </summary>
+    private async Task<IReadOnlyDictionary<string, string>?> ReadLocalTableNamesAsync(
+        HybridEdgeOfflineReadOverlaySetV1 overlays,
+        IReadOnlyList<PosOpenOrderSnapshot> heads,
+        int businessId,
+        string nodeId,
+        CancellationToken cancellationToken)
+    {
+        if (bundleCache is null)
+        {
+            return null;
+        }
+        var tableIds = overlays.AggregateEntries
+            .Where(static entry => entry.AggregateType == "table")
+            .Select(static entry => entry.AggregateId)
+            .Concat(heads.Select(static head => head.TableStableSyncId).OfType<string>())
+            .Where(StableId)
+            .ToHashSet(StringComparer.Ordinal);
+        if (tableIds.Count == 0)
+        {
+            return null;
+        }
+        try
+        {
+            return await bundleCache.ReadNodeTableNamesAsync(businessId, nodeId, tableIds, cancellationToken)
+                .ConfigureAwait(false);
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            _logger.LogDebug(
+                "Local table names are not shown in this read. FailureType={FailureType}",
+                exception.GetType().Name);
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Writes this node's local daily order numbers onto served order rows that lack one. A number
+    /// already shown for an order elsewhere in the read is carried to its other rows first; the
+    /// database is read only for the rest. Read faults leave the responses as they are.
+    /// </summary>
+    private async Task<ImmutableArray<HybridEdgeOperationalReadResponse>> ApplyDailyNumbersAsync(
+        ImmutableArray<HybridEdgeOperationalReadResponse> responses,
+        int businessId,
+        string nodeId,
+        CancellationToken cancellationToken)
+    {
+        if (_localNodeDatabase is null || responses.IsDefaultOrEmpty)
+        {
+            return responses;
+        }
+        var parsed = new JsonNode?[responses.Length];
+        var pending = new List<(JsonObject Order, string OrderStableSyncId)>();
+        var carried = new Dictionary<string, HybridEdgeLocalDailyOrderNumberV1.DisplayDaily>(StringComparer.Ordinal);
+        for (var position = 0; position < responses.Length; position++)
+        {
+            var response = responses[position];
+            if (response.Status != StatusCodes.Status200OK
+                || response.Body.ValueKind is not (JsonValueKind.Object or JsonValueKind.Array))
+            {
+                continue;
+            }
+            parsed[position] = JsonNode.Parse(response.Body.GetRawText());
+            CollectDailyTargets(parsed[position], pending, carried);
+        }
+        if (pending.Count == 0)
+        {
+            return responses;
+        }
+
+        try
+        {
+            var resolved = new Dictionary<string, HybridEdgeLocalDailyOrderNumberV1.DisplayDaily?>(StringComparer.Ordinal);
+            await using (var connection = await _localNodeDatabase.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
+            {
+                foreach (var batch in pending
+                             .Select(static target => target.OrderStableSyncId)
+                             .Where(id => !carried.ContainsKey(id))
+                             .Distinct(StringComparer.Ordinal)
+                             .Chunk(DailyLookupBatch))
+                {
+                    cancellationToken.ThrowIfCancellationRequested();
+                    foreach (var id in batch)
+                    {
+                        resolved[id] = await HybridEdgeLocalDailyOrderNumberV1
+                            .ReadOrderDisplayAsync(connection, null, businessId, nodeId, id, cancellationToken)
+                            .ConfigureAwait(false);
+                    }
+                }
+            }
+            var applied = new HashSet<JsonObject>(ReferenceEqualityComparer.Instance);
+            foreach (var (order, id) in pending)
+            {
+                var daily = carried.GetValueOrDefault(id) ?? resolved.GetValueOrDefault(id);
+                if (daily is null)
+                {
+                    continue;
+                }
+                HybridEdgeLocalDailyOrderNumberV1.SetOn(order, daily);
+                applied.Add(order);
+            }
+            _lastDailyNumbersFault = null;
+            if (applied.Count == 0)
+            {
+                return responses;
+            }
+            var builder = ImmutableArray.CreateBuilder<HybridEdgeOperationalReadResponse>(responses.Length);
+            for (var position = 0; position < responses.Length; position++)
+            {
+                var response = responses[position];
+                builder.Add(parsed[position] is { } node && ContainsAny(node, applied)
+                    ? new HybridEdgeOperationalReadResponse(
+                        response.RequestKey,
+                        response.Status,
+                        response.Headers,
+                        ToElement(node))
+                    : response);
+            }
+            return builder.MoveToImmutable();
+        }
+        catch (Exception exception) when (exception is InvalidDataException or InvalidOperationException
+            or JsonException or FormatException or Microsoft.Data.Sqlite.SqliteException)
+        {
+            // The same fault is logged once until a read succeeds again.
+            var fault = exception.GetType().Name + ":" + exception.Message;
+            if (!string.Equals(_lastDailyNumbersFault, fault, StringComparison.Ordinal))
+            {
+                _lastDailyNumbersFault = fault;
+                _logger.LogWarning(
+                    "Local daily order numbers are not shown in this read. FailureType={FailureType}",
+                    exception.GetType().Name);
+            }
+            return responses;
+        }
+    }
 }

@@ -45,8 +45,7 @@ internal sealed class HybridEdgePosCashMovementCommandEvidenceBuilderV2
                     command,
                     leaseBinding,
                     cancellationToken).ConfigureAwait(false);
-            // allowPendingElisionPublication is false, which keeps this evaluation from publishing
-            // pending elisions.
+            // A fresh intake is evaluated, never the replay of an already journaled command.
             HybridEdgePosCashMovementExactEvaluationV2 evaluation =
                 await _evaluator.EvaluateExactAsync(
                     command,
@@ -55,7 +54,7 @@ internal sealed class HybridEdgePosCashMovementCommandEvidenceBuilderV2
                     cancellationToken,
                     connection,
                     transaction,
-                    allowPendingElisionPublication: false).ConfigureAwait(false);
+                    isExisting: false).ConfigureAwait(false);
             // The commit comes after evaluation. If evaluation throws, nothing done in this
             // transaction persists.
             await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);

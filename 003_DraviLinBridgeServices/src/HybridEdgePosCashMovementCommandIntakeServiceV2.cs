@@ -2,7 +2,6 @@ using System.Buffers;
 using System.Collections.Immutable;
 using System.Globalization;
 using System.Security.Cryptography;
-using DraviLin.Bridge.Pos;
 using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Commands;
 using DraviLin.Edge.Contracts.Transport;
@@ -29,7 +28,7 @@ internal sealed partial class HybridEdgePosCashMovementCommandIntakeServiceV2(
         logger ?? Microsoft.Extensions.Logging.Abstractions.NullLogger<HybridEdgePosCashMovementCommandIntakeServiceV2>.Instance;
     internal Task<HybridEdgePosCashMovementIntakeResultV2> TryAcceptAsync(
         HybridEdgeOperationIntakeRequestV2 request,
-        LocalNodeDeviceLeaseValidationResult authenticatedLease,
+        LocalNodeDeviceLeaseValidationResult? authenticatedLease,
         CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(request);
@@ -58,11 +57,12 @@ internal sealed partial class HybridEdgePosCashMovementCommandIntakeServiceV2(
     }
     private async Task<HybridEdgePosCashMovementIntakeResultV2> TryAcceptCoreAsync(
         HybridEdgeOperationIntakeRequestV2 request,
-        LocalNodeDeviceLeaseValidationResult authenticatedLease,
+        LocalNodeDeviceLeaseValidationResult? authenticatedLease,
         CancellationToken cancellationToken)
     {
         var payloadBytes = Array.Empty<byte>();
         var canonicalPayloadBytes = Array.Empty<byte>();
+        var commandPayloadBytes = Array.Empty<byte>();
         try
         {
             payloadBytes = System.Text.Encoding.UTF8.GetBytes(request.Payload.GetRawText());
@@ -81,227 +81,142 @@ internal sealed partial class HybridEdgePosCashMovementCommandIntakeServiceV2(
                 return Reject("edge_pos_cash_movement_body_invalid");
             }
             var configuration = configurationService.GetConfiguration();
-            if (configuration.ActivationState is not BridgeActivationState.Active)
-            {
-                return Reject("edge_pos_cash_movement_device_session_stale");
-            }
-            var binding = HybridEdgeBundleAcquisitionAuthorityResolver.Resolve(configuration);
-            // Every field the later lease request, artifact request and journal records depend on
-            // must be present. Hash fields must be exactly SHA-256 length and the user id exactly
-            // 36 characters, the length of a "D"-format GUID.
-            if (!binding.IsResolved || binding.Status != HybridEdgeBundleAcquisitionAuthorityStatus.Resolved ||
-                binding.ExpectedManagedLanSessionId == Guid.Empty || binding.BindingHash.Length != SHA256.HashSizeInBytes ||
-                binding.RoleVersion <= 0 || string.IsNullOrWhiteSpace(binding.AcquisitionRequest.DeviceToken) ||
-                binding.BusinessId == Guid.Empty || binding.NodeId == Guid.Empty ||
-                binding.DeviceId == Guid.Empty || binding.UserId.Length != 36 ||
-                binding.UserScopeSha256.Length != SHA256.HashSizeInBytes)
-            {
-                return Reject("edge_pos_cash_movement_acquisition_binding_unavailable");
-            }
-            // One trusted time is read and used for both the device-lease expiry check and the
-            // stored capability-lease activity check, so both are judged at the same instant.
-            var trustedStart = await clock.GetNowAsync(cancellationToken).ConfigureAwait(false);
-            // The device lease must be valid, unexpired at the trusted time (expiry equal to now
-            // counts as expired), and bound to the same fields as the resolved acquisition
-            // request.
-            if (authenticatedLease.Decision != LocalNodeDeviceLeaseDecision.Valid || trustedStart >=
-                authenticatedLease.Locator!.ExpiresAtUtc ||
-                !LocalNodeDeviceLeaseLocateDecisions.SameBindingFields(new(authenticatedLease.Locator), binding.AcquisitionRequest))
+            var descriptor = Descriptor();
+            // One trusted time is read and used for the device-lease expiry check, the acquisition
+            // binding and the capability-lease activity check, so all are judged at one instant.
+            var trustedStart = await clock.GetTrustedUtcNowAsync(cancellationToken).ConfigureAwait(false);
+            // The device lease must be valid and unexpired at the trusted time (expiry equal to
+            // now counts as expired).
+            if (authenticatedLease is not { IsValid: true, LeaseExpiresAtUtc: { } leaseExpiresAtUtc } ||
+                trustedStart >= leaseExpiresAtUtc)
             {
                 return Reject("edge_pos_cash_movement_admission_unavailable");
             }
-            var descriptor = Descriptor();
-            var capabilityRead = await journalStore.ReadActiveCapabilityLeaseByScopeAsync(
-                binding.BusinessId, binding.NodeId, binding.DeviceId, descriptor.OfflineLeaseScopeKey,
-                descriptor.RequiredCapability, cancellationToken).ConfigureAwait(false);
-            // Missing and present leases are both allowed here. A stored lease must still match
-            // the binding and descriptor exactly and be active at the trusted time, and a lease
-            // request must be constructible before any remote acquisition is attempted.
-            if (capabilityRead.Status is not (HybridEdgeOfflineCapabilityLeaseStoreReadResultStatusV2.Found or
-                    HybridEdgeOfflineCapabilityLeaseStoreReadResultStatusV2.Empty) ||
-                (capabilityRead.State is not null &&
-                 !HasExactLeaseBinding(capabilityRead.State, binding, descriptor, trustedStart)) ||
-                !TryCreateLeaseRequest(binding, configuration, out var leaseRequest))
+            // The acquisition request is built from the authenticated lease itself, so its binding
+            // fields are the lease's.
+            var factory = new HybridEdgeBundleAcquisitionRequestFactory(configurationService);
+            var created = authenticatedLease.ManagedLanSessionBinding is null
+                ? factory.Create(authenticatedLease, null, trustedStart)
+                : factory.CreateManagedLan(authenticatedLease, null, trustedStart);
+            if (!created.IsCreated || created.Binding is not { } binding)
+            {
+                return Reject(HybridEdgePosCashMovementIntakeResultV2.BindingRejectedReason);
+            }
+            if (!TryCreateLeaseRequest(binding, configuration, out var leaseRequest) || leaseRequest is null)
             {
                 return Reject("edge_pos_cash_movement_admission_unavailable");
             }
             var artifactResult = await artifactAcquisition
-                .ExecuteExactCashShiftAsync(
-                    new(request.BusinessId, request.BranchId, request.NodeId, request.SourceDeviceId,
-                        request.UserId, request.RoleVersion, request.SchemaVersion, request.OperationId,
-                        request.EntityType, request.EntityId, request.BaseVersion, request.CreatedAtUtc!.Value,
-                        request.CreatedAtUtc.Value.Offset, request.BodySha256.ToArray(),
-                        binding.AcquisitionRequest.ManagedLanSessionId, binding.ExpectedManagedLanSessionId,
-                        binding.AcquisitionRequest.PrincipalLease, binding.BindingHash.ToArray()), cancellationToken)
+                .AcquireAsync(binding.AcquisitionRequest, binding.NodeId, binding.UserId, descriptor, cancellationToken)
                 .ConfigureAwait(false);
-            if (artifactResult.Outcome is not HybridEdgePosCashShiftArtifactAcquisitionOutcomeV2.Acquired ||
-                artifactResult.Artifact is null)
+            if (!artifactResult.IsAvailable ||
+                !artifactResult.BundlePins.Select(static pin => pin.BundleType)
+                    .SequenceEqual(descriptor.RequiredBundleTypes, StringComparer.Ordinal))
             {
-                // Only a RequiresOnline acquisition outcome is reported as artifact unavailable;
-                // every other failure, including an Acquired outcome with no artifact, counts as
-                // rejected.
-                return artifactResult.Outcome == HybridEdgePosCashShiftArtifactAcquisitionOutcomeV2.RequiresOnline
-                    ? Reject("edge_pos_cash_movement_artifact_unavailable")
+                // A missing artifact is reported as unavailable; one that failed its integrity
+                // or request checks counts as rejected.
+                return artifactResult.Reason == HybridEdgePosCashShiftArtifactAcquisitionResultV2.ArtifactUnavailableReason
+                    ? Reject(HybridEdgePosCashMovementIntakeResultV2.ArtifactUnavailableReason)
                     : Reject("edge_pos_cash_movement_artifact_rejected");
             }
-            var leaseResult = await leaseAcquisition.AcquireAsync(leaseRequest, cancellationToken).ConfigureAwait(false);
-            if (leaseResult.Outcome != HybridEdgeOfflineCapabilityLeaseAcquisitionOutcomeV2.Acquired ||
-                leaseResult.State is null)
-            {
-                return Reject("edge_pos_cash_movement_capability_lease_rejected");
-            }
-            // Retention is taken only after both the shift snapshot and the capability lease were
-            // acquired. It is held across kernel evaluation and the journal write, and always
-            // released in the finally below.
+            // Retention is held across lease acquisition, kernel evaluation and the journal write,
+            // and released when this scope ends.
             IHybridEdgeOfflineCapabilityLeaseRetentionReservation retention;
             try
             {
-                retention = await leaseRetentionGate.AcquireAsync(
-                    leaseResult.State.BusinessId, leaseResult.State.Audience,
-                    leaseResult.State.CapabilityLeaseId, cancellationToken).ConfigureAwait(false);
+                retention = await leaseRetentionGate.ReserveSharedAsync(
+                    HybridEdgeOfflineCapabilityLeaseRetentionGateKey.Create(
+                        binding.BusinessId, binding.NodeId, binding.DeviceId),
+                    cancellationToken).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
             {
                 throw;
             }
-            catch (Exception)
+            catch (HybridEdgeOfflineCapabilityLeaseRetentionUnavailableException)
             {
-                return HybridEdgePosCashMovementIntakeResultV2.RequiresOnline(
-                    "edge_pos_cash_movement_requires_online_retention_busy");
+                return Reject(HybridEdgePosCashMovementIntakeResultV2.RequiresOnlineReason);
             }
-            try
+            await using (retention)
             {
-                var evaluation = HybridEdgePosCashMovementExactEvaluationV2.Evaluate(
-                    payload, artifactResult.Artifact, leaseResult.State,
-                    configuration.ActivationState
-                        is not BridgeActivationState.Active);
-                // The typed kernel output and the evidence that gets journalled must agree on the
-                // disposition; if they differ, nothing is written.
-                if (evaluation.KernelResult.Disposition != evaluation.Evidence.Disposition)
-                {
-                    return Reject("edge_pos_cash_movement_kernel_binding_mismatch");
-                }
-                if (MapKernelDisposition(evaluation.Evidence.Disposition)
-                     is { } preflightReason)
-                {
-                    return HybridEdgePosCashMovementIntakeResultV2.Rejected(preflightReason);
-                }
-                var descriptorReference = descriptor.CreateReference(CodeVersion);
-                var bodyHash = request.BodySha256.ToArray();
-                var envelope = new HybridEdgeTransportEnvelopeV2(request.OperationId, request.EntityId,
-                    request.BaseVersion, request.CreatedAtUtc!.Value, bodyHash);
-                var correlation = HybridEdgePosCommandRegistryV2.CorrelationKey(
-                    HybridEdgePosCommandRegistryV2.DirectCommandEnvelopeKind, binding.BusinessId, descriptor.CommandType,
-                    descriptorReference.CommandContractVersion, descriptorReference.EngineVersion,
-                    envelope, binding.BindingHash);
-                var commandRecord = new HybridEdgeCommandJournalV2CommandRecord(binding.BusinessId, descriptor.CommandType,
-                    descriptorReference.CommandContractVersion, descriptorReference.EngineVersion, descriptor.PayloadSchemaVersion,
-                    request.OperationId, request.EntityId, request.BaseVersion, request.CreatedAtUtc!.Value,
-                    bodyHash, correlation, HybridEdgeAuthorityBindingV2.Bundle, binding.BindingHash);
-                if (!HybridEdgePosCommandRegistryV2.TryCreateAdmission(descriptor, SchemaVersion, envelope,
-                        bodyHash, binding.BindingHash, evaluation.Evidence, out var admission))
-                {
-                    return Reject("edge_pos_cash_movement_kernel_rejected");
-                }
-                // Only a RequiresOnline outcome gets a connectivity authority. It is what lets a
-                // receipt be built for a non-accepted outcome and what the journal needs to record
-                // the connectivity-required transaction.
-                var connectivityAuthority = evaluation.Evidence.Disposition is PosCashMovementDisposition.RequiresOnline
-                    ? HybridEdgeLocalEducationalTransactionConnectivityAuthorityV1.Bind(true)
-                    : null;
-                var receiptPayload = connectivityAuthority is not null ||
-                    evaluation.Evidence.Disposition == PosCashMovementDisposition.Accepted
-                    ? HybridEdgePosCommandRegistryV2.CreateReceiptPayload(
-                        evaluation.Evidence, leaseResult.State, request.CreatedAtUtc.Value,
-                        configuration.ActivationState is not BridgeActivationState.Active,
-                        connectivityAuthority)
-                    : null;
-                // Any outcome that is neither accepted nor backed by both a connectivity authority
-                // and a receipt stops here. Past this point, a non-accepted disposition always has
-                // a connectivity authority, so the cast and null-forgiving use below hold.
-                if (evaluation.Evidence.Disposition != PosCashMovementDisposition.Accepted &&
-                    (connectivityAuthority is null || receiptPayload is null))
-                {
-                    return Reject("edge_pos_cash_movement_kernel_rejected");
-                }
-                var rejectionAuthority = evaluation.Evidence.Disposition == PosCashMovementDisposition.Accepted
-                    ? null
-                    : ((IHybridEdgeCommandRejectionAuthority)connectivityAuthority!).Bind(
-                        descriptor.CommandType, descriptorReference.CommandContractVersion);
-                HybridEdgeCommandJournalV2TransactionResult append;
-                // RequiresOnline outcomes are recorded without an outbox entry. Only accepted
-                // outcomes reach the outbox branch, because the earlier preflight mapping returns
-                // for every other disposition.
-                if (evaluation.Evidence.Disposition == PosCashMovementDisposition.RequiresOnline)
-                {
-                    append = await journalStore.RecordConnectivityRequiredTransactionalAsync(
-                        commandRecord, admission, rejectionAuthority!, cancellationToken).ConfigureAwait(false);
-                }
-                else
-                {
-                    var outbox = new HybridEdgeOutboxV2Record(binding.BusinessId, binding.NodeId, binding.DeviceId,
-                        binding.DeviceId, "bundle-generation-cas-v2",
-                        descriptor.CommandType, descriptorReference.CommandContractVersion,
-                        descriptorReference.EngineVersion, SchemaVersion, request.OperationId, request.EntityId,
-                        request.BaseVersion, request.CreatedAtUtc!.Value, evaluation.Evidence.Disposition
-                            is PosCashMovementDisposition.Accepted ? "accepted" : "rejected", DateTimeOffset.UtcNow,
-                        HybridEdgeOutboxV2ContractSha256.CreateDomainHash(
-                            "pos-command-receipt-canonical-payload", receiptPayload!),
-                        HybridEdgeOutboxV2ContractSha256.CreateDomainHash(
-                            "pos-command-receipt-idempotency", envelope,
-                            receiptPayload!, descriptor.CommandType,
-                            descriptorReference.CommandContractVersion, descriptorReference.EngineVersion,
-                            SchemaVersion, SchemaVersion),
-                        receiptPayload, null, HybridEdgeAuthorityBindingV2.Bundle, binding.BindingHash,
-                        PayloadClassification.OperationalSyncMetadataOnly);
-                    append = await journalStore.AppendTransactionalAsync(commandRecord, admission, outbox,
-                        cancellationToken).ConfigureAwait(false);
-                }
-                // Replay counts as success alongside Accepted, so a resubmitted operation still
-                // reads back its stored identity and receipt.
-                if (append.Status == HybridEdgeCommandJournalV2AppendStatus.Conflict) return Reject("edge_pos_cash_movement_journal_conflict");
-                if (append.Status != HybridEdgeCommandJournalV2AppendStatus.Accepted && append.Status != HybridEdgeCommandJournalV2AppendStatus.Replay)
-                {
-                    return Reject("edge_pos_cash_movement_journal_failed");
-                }
-                // The receipt returned to the caller comes from the journal's stored identity
-                // rather than from this request. A replay therefore answers with what was first
-                // recorded.
-                var identityRead = await journalStore.ReadOperationalIdentityAsync(binding.BusinessId,
-                        binding.NodeId, binding.DeviceId, request.UserId, request.OperationId, cancellationToken)
+                using var activation = retention.Activate();
+                var leaseResult = await leaseAcquisition
+                    .TryAcquireActiveAsync(leaseRequest, descriptor, cancellationToken)
                     .ConfigureAwait(false);
-                if (identityRead.Snapshot is null) return Reject("edge_pos_cash_movement_identity_unavailable");
-                const HybridEdgeCommandJournalV2OperationalIdentityResultKindV2 fullIdentity =
-                    HybridEdgeCommandJournalV2OperationalIdentityResultKindV2.FullOperationalIdentity;
-                var stored = new HybridEdgePosCashMovementStoredResultV1(
-                    evaluation.Evidence.Disposition is PosCashMovementDisposition.RequiresOnline
-                        ? HybridEdgePosCashMovementStoredKindV1.RequiresOnline
-                        : evaluation.Evidence.Disposition is PosCashMovementDisposition.Accepted
-                            ? HybridEdgePosCashMovementStoredKindV1.Accepted
-                            : HybridEdgePosCashMovementStoredKindV1.Rejected,
-                    evaluation.Evidence.Disposition.ToString(),
-                    evaluation.Evidence.StableKernelReasonCode,
-                    evaluation.Evidence.AcceptedCashMovementId,
-                    identityRead.Snapshot.Kind == fullIdentity
-                        ? identityRead.Snapshot.ReceiptBytes.ToArray()
-                        : null);
-                _logger.LogInformation(
-                    "HYBRID_EDGE_POS_COMMAND_ADMITTED surface=cash-movement owner={Owner} kernel={Kernel} bodyEvaluated={BodyEvaluated} kind={Kind} reason={Reason}",
-                    descriptor.OwnerDomain, descriptor.KernelDescriptorId, stored.BodyEvaluated,
-                    stored.Kind, stored.ReasonCode);
-                return stored.Kind switch
+                if (leaseResult.Kind != HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.Acquired)
                 {
-                    HybridEdgePosCashMovementStoredKindV1.Accepted => HybridEdgePosCashMovementIntakeResultV2.Accepted(stored),
-                    HybridEdgePosCashMovementStoredKindV1.RequiresOnline => HybridEdgePosCashMovementIntakeResultV2.RequiresOnline(stored),
-                    _ => HybridEdgePosCashMovementIntakeResultV2.Rejected(stored),
-                };
-            }
-            finally
-            {
-                // The reservation is released with CancellationToken.None so that a cancelled
-                // request still gives back its retention hold on the capability lease rather than
-                // leaving it held.
-                await retention.DisposeAsync(CancellationToken.None).ConfigureAwait(false);
+                    leaseResult = await leaseAcquisition.AcquireAsync(leaseRequest, descriptor, cancellationToken)
+                        .ConfigureAwait(false);
+                }
+                // A lease must match the binding and descriptor exactly and be active at the
+                // trusted time.
+                var trustedNow = await clock.GetTrustedUtcNowAsync(cancellationToken).ConfigureAwait(false);
+                if (leaseResult.Kind != HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.Acquired ||
+                    leaseResult.State is not { } lease ||
+                    !HasExactLeaseBinding(lease, binding, descriptor, trustedNow))
+                {
+                    return Reject(HybridEdgePosCashMovementIntakeResultV2.LeaseRejectedReason);
+                }
+                commandPayloadBytes = HybridEdgePosCashMovementCommandParserV1.CreateCanonicalPayload(payload);
+                var command = HybridEdgeTypedPosCommandV2.Create(
+                    descriptor,
+                    request.OperationId,
+                    request.IdempotencyKey,
+                    binding.BusinessId,
+                    null,
+                    binding.NodeId,
+                    binding.DeviceId,
+                    binding.UserId,
+                    binding.UserScopeSha256,
+                    binding.RoleVersion,
+                    lease.LeaseId.ToString("D"),
+                    lease.FencingEpoch,
+                    request.CreatedAtUtc!.Value,
+                    payload.CashShiftStableSyncId,
+                    payload.ExpectedCashShiftVersion,
+                    commandPayloadBytes,
+                    artifactResult.BundlePins);
+                // No caller evidence: the journal evaluates the movement against the current cash
+                // state inside its writer transaction; a kernel refusal arrives as
+                // HybridEdgeCurrentCommandRejectedException.
+                HybridEdgeCommandJournalV2AppendResult append;
+                try
+                {
+                    append = await journalStore.AppendAsync(
+                            new HybridEdgeCommandJournalV2AppendRequest(
+                                command,
+                                null!,
+                                HybridEdgeOfflineCapabilityLeaseBinding.FromState(lease),
+                                request.OperationalEnvelope!),
+                            cancellationToken)
+                        .ConfigureAwait(false);
+                }
+                catch (HybridEdgeCurrentCommandRejectedException rejected)
+                {
+                    return Reject(rejected.Reason ?? HybridEdgePosCashMovementIntakeResultV2.KernelRejectedReason);
+                }
+                _logger.LogInformation(
+                    "HYBRID_EDGE_POS_COMMAND_ADMITTED surface=cash-movement command={Command} outcome={Outcome}",
+                    descriptor.CommandType, append.Outcome);
+                // Replay counts as success alongside an insert, so a resubmitted operation reads
+                // back its stored receipt.
+                if (append is
+                    {
+                        Outcome: HybridEdgeCommandJournalV2AppendOutcome.Inserted or HybridEdgeCommandJournalV2AppendOutcome.ExactDuplicate,
+                        ReceiptId: { Length: > 0 } receiptId,
+                        LocalSequence: > 0 and var localSequence
+                    })
+                {
+                    if (append.Outcome == HybridEdgeCommandJournalV2AppendOutcome.Inserted)
+                    {
+                        dispatchWakeSignal.Signal();
+                    }
+                    return HybridEdgePosCashMovementIntakeResultV2.Accepted(
+                        receiptId, localSequence, append.DeterministicResultHash);
+                }
+                return append.Outcome == HybridEdgeCommandJournalV2AppendOutcome.Conflict
+                    ? Reject(HybridEdgePosCashMovementIntakeResultV2.JournalConflictReason)
+                    : Reject("edge_pos_cash_movement_journal_failed");
             }
         }
         catch (Exception) when (!cancellationToken.IsCancellationRequested)
@@ -315,6 +230,7 @@ internal sealed partial class HybridEdgePosCashMovementCommandIntakeServiceV2(
             // canonicalizing never ran.
             CryptographicOperations.ZeroMemory(payloadBytes);
             CryptographicOperations.ZeroMemory(canonicalPayloadBytes);
+            CryptographicOperations.ZeroMemory(commandPayloadBytes);
         }
     }
     /// <summary>

@@ -66,7 +66,7 @@ internal sealed partial class HybridEdgePosCashShiftLifecycleCommandIntakeServic
 
     internal Task<HybridEdgePosCashShiftLifecycleIntakeResultV2> TryAcceptAsync(
         HybridEdgeOperationIntakeRequestV2 request,
-        LocalNodeDeviceLeaseValidationResult authenticatedLease,
+        LocalNodeDeviceLeaseValidationResult? authenticatedLease,
         CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(request);
@@ -89,6 +89,216 @@ internal sealed partial class HybridEdgePosCashShiftLifecycleCommandIntakeServic
         return _transitionCoordinator.RunCommandAcceptanceAsync(
             token => TryAcceptCoreAsync(request, authenticatedLease, token),
             cancellationToken);
+    }
+
+    /// <summary>
+    /// Binds the command to the authenticated lease, stamps a verified register-open permit onto a
+    /// full-offline Open, pins the signed cash-shift artifacts, holds a current capability lease,
+    /// evaluates the kernel evidence and journals the command. What cannot be proven locally goes
+    /// online.
+    /// </summary>
+    private async Task<HybridEdgePosCashShiftLifecycleIntakeResultV2> TryAcceptCoreAsync(
+        HybridEdgeOperationIntakeRequestV2 request,
+        LocalNodeDeviceLeaseValidationResult? authenticatedLease,
+        CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        if (!IsSupported(request))
+        {
+            return Reject(HybridEdgePosCashShiftLifecycleIntakeResultV2.UnsupportedReason);
+        }
+
+        if (!HybridEdgePosCashShiftLifecycleCommandParserV2.TryParse(request, out var parsed) ||
+            parsed is not { } payload)
+        {
+            return Reject(HybridEdgePosCashShiftLifecycleIntakeResultV2.BodyInvalidReason);
+        }
+
+        var configuration = _configurationService.GetConfiguration();
+        if (!configuration.HybridEdge.IsOfflineWriteCommandTypeAllowed("cash-shift.lifecycle"))
+        {
+            return Reject(HybridEdgePosCashShiftLifecycleIntakeResultV2.DisabledReason);
+        }
+
+        var descriptor = Descriptor(request.SchemaVersion);
+        var commandPayload = Array.Empty<byte>();
+        try
+        {
+            var trustedNow = await _clock.GetTrustedUtcNowAsync(cancellationToken).ConfigureAwait(false);
+            var factory = new HybridEdgeBundleAcquisitionRequestFactory(_configurationService);
+            var created = authenticatedLease?.ManagedLanSessionBinding is null
+                ? factory.Create(authenticatedLease!, null, trustedNow)
+                : factory.CreateManagedLan(authenticatedLease, null, trustedNow);
+            if (!created.IsCreated || created.Binding is not { } binding)
+            {
+                return Reject(HybridEdgePosCashShiftLifecycleIntakeResultV2.BindingRejectedReason);
+            }
+
+            // A full-offline register Open needs a verified register-open authority; its permit id
+            // is stamped onto the payload by this writer, never by the caller.
+            HybridEdgeVerifiedFullOfflineRegisterOpenAuthorityV1? registerOpenAuthority = null;
+            if (HybridEdgeFullOfflineAuthorityClassifierV1.Classify(configuration, request) ==
+                HybridEdgeFullOfflineAuthorityRequirementV1.RegisterOpen)
+            {
+                if (_registerOpenAuthorityAdmission is null)
+                {
+                    return Reject(HybridEdgePosCashShiftLifecycleIntakeResultV2.RuntimeUnavailableReason);
+                }
+
+                registerOpenAuthority = await _registerOpenAuthorityAdmission
+                    .ResolveAsync(configuration, request, authenticatedLease!, cancellationToken)
+                    .ConfigureAwait(false);
+                if (registerOpenAuthority is null)
+                {
+                    return Reject(HybridEdgePosCashShiftLifecycleIntakeResultV2.RegisterOpenPermitPreparingReason);
+                }
+
+                (request, payload) = BindRegisterOpenPermit(request, payload, registerOpenAuthority);
+            }
+
+            var artifacts = await _artifactAcquisition
+                .AcquireAsync(binding.AcquisitionRequest, binding.NodeId, binding.UserId, descriptor, cancellationToken)
+                .ConfigureAwait(false);
+            if (!artifacts.IsAvailable ||
+                !artifacts.BundlePins.Select(static pin => pin.BundleType)
+                    .SequenceEqual(descriptor.RequiredBundleTypes, StringComparer.Ordinal))
+            {
+                return Reject(HybridEdgePosCashShiftLifecycleIntakeResultV2.ArtifactUnavailableReason);
+            }
+
+            if (!TryCreateLeaseRequest(binding, configuration, out var leaseRequest))
+            {
+                return Reject(HybridEdgePosCashShiftLifecycleIntakeResultV2.LeaseUnavailableReason);
+            }
+
+            // The shared retention reservation is held across lease acquisition, evaluation and
+            // the journal write.
+            await using var reservation = await _leaseRetentionGate
+                .ReserveSharedAsync(
+                    HybridEdgeOfflineCapabilityLeaseRetentionGateKey.Create(
+                        binding.BusinessId, binding.NodeId, binding.DeviceId),
+                    cancellationToken)
+                .ConfigureAwait(false);
+            using var activation = reservation.Activate();
+            var leaseResult = await _leaseAcquisition
+                .TryAcquireActiveAsync(leaseRequest, descriptor, cancellationToken)
+                .ConfigureAwait(false);
+            if (leaseResult.Kind != HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.Acquired)
+            {
+                leaseResult = await _leaseAcquisition.AcquireAsync(leaseRequest, descriptor, cancellationToken)
+                    .ConfigureAwait(false);
+            }
+
+            var leaseCheckedAt = await _clock.GetTrustedUtcNowAsync(cancellationToken).ConfigureAwait(false);
+            if (leaseResult.Kind != HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.Acquired ||
+                leaseResult.State is not { } lease ||
+                !HasExactLeaseBinding(lease, binding, descriptor, leaseCheckedAt))
+            {
+                return Reject(HybridEdgePosCashShiftLifecycleIntakeResultV2.LeaseRejectedReason);
+            }
+
+            commandPayload = HybridEdgePosCashShiftLifecycleCommandParserV2.CreateCanonicalPayload(payload);
+            var command = HybridEdgeTypedPosCommandV2.Create(
+                descriptor,
+                request.OperationId,
+                request.IdempotencyKey,
+                binding.BusinessId,
+                null,
+                binding.NodeId,
+                binding.DeviceId,
+                binding.UserId,
+                binding.UserScopeSha256,
+                binding.RoleVersion,
+                lease.LeaseId.ToString("D"),
+                lease.FencingEpoch,
+                request.CreatedAtUtc!.Value,
+                payload.CashShiftStableSyncId,
+                payload.ExpectedCashShiftVersion,
+                commandPayload,
+                artifacts.BundlePins);
+            // A caller without an envelope, or whose payload was just bound to a permit, gets the
+            // paired local operational envelope built from the exact request.
+            var envelope = registerOpenAuthority is null && request.OperationalEnvelope is { } supplied
+                ? supplied
+                : await TryCreateBranchAuthorityBootstrapEnvelopeAsync(request, command, cancellationToken)
+                    .ConfigureAwait(false);
+            if (envelope is null)
+            {
+                return Reject(HybridEdgePosCashShiftLifecycleIntakeResultV2.BodyInvalidReason);
+            }
+
+            var leaseBinding = HybridEdgeOfflineCapabilityLeaseBinding.FromState(lease);
+            HybridEdgePosCashShiftLifecycleExactEvaluationV2 evaluation;
+            try
+            {
+                evaluation = await _evidenceBuilder.EvaluateAsync(command, leaseBinding, cancellationToken)
+                    .ConfigureAwait(false);
+            }
+            catch (InvalidDataException exception)
+            {
+                _logger.LogWarning(exception, "Cash-shift lifecycle evidence was rejected.");
+                return Reject(HybridEdgePosCashShiftLifecycleIntakeResultV2.KernelRejectedReason);
+            }
+
+            if (MapKernelDisposition(evaluation.KernelResult.Disposition) is { } kernelReason)
+            {
+                return Reject(kernelReason);
+            }
+
+            var appended = await _journalStore.AppendAsync(
+                    new HybridEdgeCommandJournalV2AppendRequest(
+                        command,
+                        evaluation.Evidence,
+                        leaseBinding,
+                        envelope,
+                        RegisterOpenAuthority: registerOpenAuthority),
+                    cancellationToken)
+                .ConfigureAwait(false);
+            if (appended is
+                {
+                    Outcome: HybridEdgeCommandJournalV2AppendOutcome.Inserted or HybridEdgeCommandJournalV2AppendOutcome.ExactDuplicate,
+                    ReceiptId: { Length: > 0 } receiptId,
+                    LocalSequence: > 0 and var localSequence
+                })
+            {
+                // Only a new acceptance wakes the dispatcher; a duplicate already did.
+                if (appended.Outcome == HybridEdgeCommandJournalV2AppendOutcome.Inserted)
+                {
+                    _dispatchWakeSignal.Signal();
+                }
+
+                return HybridEdgePosCashShiftLifecycleIntakeResultV2.Accepted(
+                    receiptId, localSequence, appended.DeterministicResultHash);
+            }
+
+            return appended.Outcome == HybridEdgeCommandJournalV2AppendOutcome.Conflict
+                ? Reject(HybridEdgePosCashShiftLifecycleIntakeResultV2.JournalConflictReason)
+                : Reject(HybridEdgePosCashShiftLifecycleIntakeResultV2.RequiresOnlineReason);
+        }
+        catch (OperationCanceledException)
+        {
+            throw;
+        }
+        catch (HybridEdgeCurrentCommandRejectedException rejected)
+        {
+            return Reject(rejected.Reason ?? HybridEdgePosCashShiftLifecycleIntakeResultV2.KernelRejectedReason);
+        }
+        catch (HybridEdgeOfflineCapabilityLeaseRetentionUnavailableException)
+        {
+            return Reject(HybridEdgePosCashShiftLifecycleIntakeResultV2.RequiresOnlineReason);
+        }
+        catch (Exception exception) when (exception is ArgumentException or
+            InvalidDataException or InvalidOperationException or
+            CryptographicException or JsonException or OverflowException or
+            Microsoft.Data.Sqlite.SqliteException)
+        {
+            _logger.LogWarning(exception, "Cash-shift lifecycle intake could not be completed offline.");
+            return Reject(HybridEdgePosCashShiftLifecycleIntakeResultV2.RequiresOnlineReason);
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(commandPayload);
+        }
     }
 
     /// <summary>
@@ -258,7 +468,7 @@ internal sealed partial class HybridEdgePosCashShiftLifecycleCommandIntakeServic
                 userId,
                 binding.RoleVersion,
                 binding.PrincipalLeaseExpiresAtUtc),
-            capabilityLeaseCommandEvidence: null,
+            CommandEvidence: null,
             binding.ManagedLanExpectation);
         return true;
     }
@@ -363,7 +573,7 @@ internal sealed partial class HybridEdgePosCashShiftLifecycleCommandIntakeServic
                     command.RoleVersion),
                 HybridEdgePairedLocalOperationalAuthorityCompatibilityV1
                     .CreateBinding(),
-                dependencyReceipts: null,
+                dependencies: null!,
                 command.CreatedAtUtc,
                 request.Payload));
         }

@@ -402,7 +402,7 @@ internal sealed class HybridEdgePosCashShiftLifecycleKernelEvidenceEvaluatorV2 :
             var exact = HybridEdgeRequiredUserPermissionsV2.RequireExact(
                 descriptor,
                 lease.RequiredUserPermissions,
-                requireSupplied: false);
+                allowDescriptorDefault: true);
             // The lease's permission list must equal the required list in the same order and its
             // hash must match; any validation failure counts as a mismatch rather than an error.
             return exact.SequenceEqual(

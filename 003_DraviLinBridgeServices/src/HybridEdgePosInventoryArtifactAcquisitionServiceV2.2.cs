@@ -62,6 +62,152 @@ internal sealed partial class HybridEdgePosInventoryArtifactAcquisitionServiceV2
             cancellationToken,
             expectedInventoryPayloadSha256);
 
+    /// <summary>
+    /// Acquires the bootstrap and inventory-authority bundles in descriptor order, each under the
+    /// latest rotated principal lease, and pins them to this node and device. A verified authority
+    /// carrying replay evidence is handed to the observer so matching local stock operations turn
+    /// final.
+    /// </summary>
+    private async Task<HybridEdgePosInventoryArtifactAcquisitionResultV2> AcquireCoreAsync(
+        HybridEdgeBundleAcquisitionRequest request,
+        string nodeId,
+        string currentUserId,
+        HybridEdgePosCommandDescriptorV2 descriptor,
+        bool cacheOnly,
+        CancellationToken cancellationToken,
+        string? expectedInventoryPayloadSha256)
+    {
+        if (request is null || descriptor is null ||
+            !IsSupportedDescriptor(descriptor) ||
+            !IsCanonical(nodeId, 128) ||
+            !IsCanonical(currentUserId, 128) ||
+            request.BranchId is not null ||
+            descriptor.RequiredBundleTypes.Any(type => !request.IsValidForBundleType(type)))
+        {
+            return Unavailable(HybridEdgePosInventoryArtifactAcquisitionResultV2.InvalidRequestReason);
+        }
+
+        var pins = ImmutableArray.CreateBuilder<HybridEdgeCommandDispatchBundlePinV2>(RequiredBundleTypes.Length);
+        var effectiveRequest = request;
+        HybridEdgePrincipalLeaseRotation? rotation = null;
+        try
+        {
+            foreach (var bundleType in RequiredBundleTypes)
+            {
+                var acquired = cacheOnly
+                    ? await _acquisition.AcquireCachedAsync(bundleType, effectiveRequest, cancellationToken)
+                        .ConfigureAwait(false)
+                    : await _acquisition.AcquireAsync(bundleType, effectiveRequest, cancellationToken)
+                        .ConfigureAwait(false);
+                if (!acquired.IsAvailable)
+                {
+                    return Unavailable(HybridEdgePosInventoryArtifactAcquisitionResultV2.ArtifactUnavailableReason);
+                }
+
+                var payload = Array.Empty<byte>();
+                try
+                {
+                    if (!HybridEdgePosPaymentBundleValidation.TryExtractCanonicalPayload(
+                            acquired,
+                            effectiveRequest,
+                            bundleType,
+                            out var envelope,
+                            out payload)
+                        || envelope is null
+                        || acquired.GenerationId is not { } generationId
+                        || acquired.Freshness is not { } freshness)
+                    {
+                        return Unavailable(HybridEdgePosInventoryArtifactAcquisitionResultV2.ArtifactIntegrityInvalidReason);
+                    }
+
+                    if (bundleType == "pos-inventory-authority-v1")
+                    {
+                        // A pinned replay accepts only the exact inventory payload it was decided on.
+                        if (expectedInventoryPayloadSha256 is not null &&
+                            !string.Equals(envelope.PayloadSha256, expectedInventoryPayloadSha256, StringComparison.Ordinal))
+                        {
+                            return Unavailable(HybridEdgePosInventoryArtifactAcquisitionResultV2.ArtifactUnavailableReason);
+                        }
+
+                        using var candidate = new InventoryAuthorityCandidate(
+                            ParseExactInventoryAuthority(payload, effectiveRequest, nodeId, currentUserId),
+                            acquired.CopyCanonicalResponseBodyUtf8(),
+                            generationId,
+                            acquired.ETag,
+                            freshness);
+                        if (candidate.HasReplayEvidence && _authorityObserver is not null)
+                        {
+                            var outcome = await _authorityObserver.ObserveAsync(
+                                candidate.Authority,
+                                candidate.CanonicalResponseBodyUtf8,
+                                new HybridEdgePosInventoryAuthorityObservationContextV2(
+                                    checked((int)effectiveRequest.BusinessId),
+                                    effectiveRequest.BranchId,
+                                    nodeId,
+                                    effectiveRequest.LocalDeviceId,
+                                    currentUserId,
+                                    effectiveRequest.UserScopeSha256,
+                                    effectiveRequest.RoleVersion,
+                                    candidate.GenerationId!,
+                                    candidate.ETag!,
+                                    candidate.Freshness,
+                                    _timeProvider.GetUtcNow()),
+                                cancellationToken).ConfigureAwait(false);
+                            logger?.LogDebug(
+                                "Hybrid Edge inventory authority observed. Outcome={Outcome}",
+                                outcome);
+                        }
+                    }
+
+                    pins.Add(new HybridEdgeCommandDispatchBundlePinV2(
+                        bundleType,
+                        checked((int)effectiveRequest.BusinessId),
+                        null,
+                        effectiveRequest.UserScopeSha256,
+                        effectiveRequest.RoleVersion,
+                        nodeId,
+                        effectiveRequest.LocalDeviceId,
+                        generationId,
+                        envelope.Manifest.SnapshotVersion,
+                        envelope.PayloadSha256));
+                }
+                finally
+                {
+                    CryptographicOperations.ZeroMemory(payload);
+                }
+
+                // A rotated lease from one bundle applies to the next fetch and is handed back.
+                if (acquired.PrincipalLeaseRotation is { } rotated)
+                {
+                    rotation = rotated;
+                    effectiveRequest = effectiveRequest.WithPrincipalLease(rotated.Token);
+                }
+            }
+
+            return new HybridEdgePosInventoryArtifactAcquisitionResultV2(
+                true,
+                HybridEdgePosInventoryArtifactAcquisitionResultV2.AvailableReason,
+                pins.MoveToImmutable(),
+                rotation);
+        }
+        catch (OperationCanceledException)
+        {
+            throw;
+        }
+        catch (Exception exception) when (
+            exception is ArgumentException
+            or InvalidDataException
+            or InvalidOperationException
+            or OverflowException
+            or System.Text.Json.JsonException)
+        {
+            logger?.LogWarning(
+                "Hybrid Edge inventory artifacts failed closed. FailureType={FailureType}",
+                exception.GetType().Name);
+            return Unavailable(HybridEdgePosInventoryArtifactAcquisitionResultV2.ArtifactIntegrityInvalidReason);
+        }
+    }
+
     private static PosInventoryAuthorityPayloadV1 ParseExactInventoryAuthority(
         ReadOnlyMemory<byte> payload,
         HybridEdgeBundleAcquisitionRequest request,
@@ -73,7 +219,7 @@ internal sealed partial class HybridEdgePosInventoryArtifactAcquisitionServiceV2
         var parsed = HybridEdgeInventoryAuthorityCache.ParseAndValidate(
             payload,
             checked((int)request.BusinessId),
-            expectedManifestBusinessId: null,
+            expectedBranchId: null,
             nodeId,
             request.LocalDeviceId,
             currentUserId,

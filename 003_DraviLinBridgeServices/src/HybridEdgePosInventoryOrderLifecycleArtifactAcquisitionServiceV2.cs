@@ -152,7 +152,7 @@ internal sealed class HybridEdgePosInventoryOrderLifecycleArtifactAcquisitionSer
                         envelope.Manifest.IssuedAtUtc,
                         envelope.Manifest.FreshUntilUtc,
                         envelope.Manifest.StaleUntilUtc,
-                        isCurrentAuthority: true));
+                        isEnvelopeSignatureVerified: true));
                 }
                 finally
                 {

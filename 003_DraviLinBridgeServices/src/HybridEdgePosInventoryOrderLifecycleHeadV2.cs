@@ -6,8 +6,6 @@ using System.Text.Json.Serialization;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
 
-using DraviLin.Bridge.Protocol;
-using DraviLin.Bridge.Properties;
 using DraviLin.PosKernel;
 using DraviLin.PosKernel.EdgeAdapter;
 

@@ -334,8 +334,8 @@ internal sealed class HybridEdgePosInventoryOrderLifecycleOverlayStoreV2
                     overlay.OccurredAtUtc,
                     overlay.OccurredAtUtc,
                     0),
-                mirrorLegacyFeed: true,
-                payloadFingerprint: payloadSha,
+                publish: true,
+                payloadCanonicalHash: payloadSha,
                 cancellationToken: cancellationToken)
                 .ConfigureAwait(false);
         }

@@ -3,8 +3,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using DraviLin.Edge.Contracts.Abstractions;
-using DraviLin.Edge.Contracts.Common;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.PosKernel;
 using DraviLin.PosKernel.EdgeAdapter;
@@ -108,6 +106,210 @@ internal sealed partial class HybridEdgePosInventoryStockMutationCommandIntakeSe
         finally
         {
             gate.Release();
+        }
+    }
+
+    /// <summary>
+    /// Parses and binds the mutation, acquires the signed artifacts and an exact capability lease,
+    /// then appends the command; the journal evaluates it against current stock inside its writer
+    /// transaction.
+    /// </summary>
+    private async Task<HybridEdgePosInventoryStockMutationIntakeResultV2> TryAcceptCoreAsync(
+        HybridEdgeOperationIntakeRequestV2 request,
+        LocalNodeDeviceLeaseValidationResult lease,
+        CancellationToken cancellationToken,
+        HybridEdgeLocalOperationTiming timing)
+    {
+        var descriptor = Descriptor();
+        var configuration = _configurationService.GetConfiguration();
+        if (!descriptor.OfflineAdmissionEnabled ||
+            !configuration.HybridEdge.IsOfflineWriteCommandTypeAllowed(descriptor.CommandType))
+        {
+            return Reject(HybridEdgePosInventoryStockMutationIntakeResultV2.DisabledReason, knownNotCommitted: true);
+        }
+
+        if (!IsSupported(request) ||
+            !HybridEdgePosInventoryStockMutationCommandParserV2.TryParse(request, out var payload) ||
+            payload is null)
+        {
+            return Reject(HybridEdgePosInventoryStockMutationIntakeResultV2.BodyInvalidReason, knownNotCommitted: true);
+        }
+
+        // A payload the current-stock rule cannot re-base is refused before any artifact is read.
+        if (currentStock?.RefusesNewStockAdmission(payload) == true)
+        {
+            return Reject(HybridEdgePosInventoryStockMutationIntakeResultV2.RequiresOnlineReason, knownNotCommitted: true);
+        }
+
+        var commandPayloadBytes = Array.Empty<byte>();
+        try
+        {
+            var trustedStart = await _clock.GetTrustedUtcNowAsync(cancellationToken).ConfigureAwait(false);
+            if (lease is not { IsValid: true, LeaseExpiresAtUtc: { } leaseExpiresAtUtc } ||
+                trustedStart >= leaseExpiresAtUtc)
+            {
+                return Reject(HybridEdgePosInventoryStockMutationIntakeResultV2.BindingRejectedReason, knownNotCommitted: true);
+            }
+
+            var factory = new HybridEdgeBundleAcquisitionRequestFactory(_configurationService);
+            var created = lease.ManagedLanSessionBinding is null
+                ? factory.Create(lease, null, trustedStart)
+                : factory.CreateManagedLan(lease, null, trustedStart);
+            if (!created.IsCreated || created.Binding is not { } binding)
+            {
+                return Reject(HybridEdgePosInventoryStockMutationIntakeResultV2.BindingRejectedReason, knownNotCommitted: true);
+            }
+
+            if (!TryCreateLeaseRequest(binding, configuration, out var leaseRequest) || leaseRequest is null)
+            {
+                return Reject(HybridEdgePosInventoryStockMutationIntakeResultV2.LeaseUnavailableReason, knownNotCommitted: true);
+            }
+
+            var artifacts = await _artifactAcquisition
+                .AcquireAsync(binding.AcquisitionRequest, binding.NodeId, binding.UserId, descriptor, cancellationToken)
+                .ConfigureAwait(false);
+            timing.Mark("artifacts");
+            if (!artifacts.IsAvailable ||
+                !artifacts.BundlePins.Select(static pin => pin.BundleType)
+                    .SequenceEqual(descriptor.RequiredBundleTypes, StringComparer.Ordinal))
+            {
+                return Reject(HybridEdgePosInventoryStockMutationIntakeResultV2.RuntimeUnavailableReason, knownNotCommitted: true);
+            }
+
+            IHybridEdgeOfflineCapabilityLeaseRetentionReservation retention;
+            try
+            {
+                retention = await _leaseRetentionGate.ReserveSharedAsync(
+                    HybridEdgeOfflineCapabilityLeaseRetentionGateKey.Create(
+                        binding.BusinessId, binding.NodeId, binding.DeviceId),
+                    cancellationToken).ConfigureAwait(false);
+            }
+            catch (HybridEdgeOfflineCapabilityLeaseRetentionUnavailableException)
+            {
+                return Reject(HybridEdgePosInventoryStockMutationIntakeResultV2.LeaseUnavailableReason, knownNotCommitted: true);
+            }
+
+            await using (retention)
+            {
+                using var activation = retention.Activate();
+                var leaseResult = await _leaseAcquisition
+                    .TryAcquireActiveAsync(leaseRequest, descriptor, cancellationToken)
+                    .ConfigureAwait(false);
+                if (leaseResult.Kind != HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.Acquired)
+                {
+                    leaseResult = await _leaseAcquisition.AcquireAsync(leaseRequest, descriptor, cancellationToken)
+                        .ConfigureAwait(false);
+                }
+
+                timing.Mark("capability-lease");
+                var trustedNow = await _clock.GetTrustedUtcNowAsync(cancellationToken).ConfigureAwait(false);
+                if (leaseResult.Kind != HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.Acquired ||
+                    leaseResult.State is not { } capabilityLease)
+                {
+                    return Reject(HybridEdgePosInventoryStockMutationIntakeResultV2.LeaseUnavailableReason, knownNotCommitted: true);
+                }
+
+                if (!HasExactLeaseBinding(capabilityLease, binding, descriptor, trustedNow))
+                {
+                    return Reject(HybridEdgePosInventoryStockMutationIntakeResultV2.LeaseRejectedReason, knownNotCommitted: true);
+                }
+
+                commandPayloadBytes = HybridEdgePosInventoryStockMutationPayloadV1.CreateCanonicalPayload(
+                    payload.Action,
+                    payload.ExpectedInventorySnapshotSha256,
+                    payload.ExpectedItemVersion,
+                    payload.ItemKind,
+                    payload.ItemStableSyncId,
+                    payload.NegativeStockPolicy,
+                    payload.Note,
+                    payload.ParentProductStableSyncId,
+                    payload.QuantityDelta,
+                    payload.Reason);
+                var command = HybridEdgeTypedPosCommandV2.Create(
+                    descriptor,
+                    request.OperationId,
+                    request.IdempotencyKey,
+                    binding.BusinessId,
+                    null,
+                    binding.NodeId,
+                    binding.DeviceId,
+                    binding.UserId,
+                    binding.UserScopeSha256,
+                    binding.RoleVersion,
+                    capabilityLease.LeaseId.ToString("D"),
+                    capabilityLease.FencingEpoch,
+                    request.CreatedAtUtc!.Value,
+                    payload.ItemStableSyncId,
+                    payload.ExpectedItemVersion,
+                    commandPayloadBytes,
+                    artifacts.BundlePins);
+                // The verified stock base is read outside the writer transaction so the journal
+                // only has to bind it.
+                if (currentStock is not null)
+                {
+                    await currentStock.PrepareImmutableStockBaseAsync(command, cancellationToken).ConfigureAwait(false);
+                    timing.Mark("stock-base");
+                }
+
+                HybridEdgeCommandJournalV2AppendResult append;
+                try
+                {
+                    append = await _journalStore.AppendAsync(
+                            new HybridEdgeCommandJournalV2AppendRequest(
+                                command,
+                                null!,
+                                HybridEdgeOfflineCapabilityLeaseBinding.FromState(capabilityLease),
+                                request.OperationalEnvelope!),
+                            cancellationToken)
+                        .ConfigureAwait(false);
+                }
+                catch (HybridEdgeCurrentCommandRejectedException rejected)
+                {
+                    return Reject(
+                        rejected.RequiresOnline
+                            ? HybridEdgePosInventoryStockMutationIntakeResultV2.RequiresOnlineReason
+                            : rejected.Reason ?? HybridEdgePosInventoryStockMutationIntakeResultV2.KernelRejectedReason,
+                        knownNotCommitted: true);
+                }
+                catch (HybridEdgeCurrentStockBaseUnavailableException unavailable)
+                {
+                    // Without a usable stock base the item can continue online only when Edge holds
+                    // no unsent entry or compact receipt for it; otherwise the refusal is no proof
+                    // that nothing was committed.
+                    var continues = unavailable.Evidence.AllowsCloudContinuation;
+                    return Reject(
+                        HybridEdgePosInventoryStockMutationIntakeResultV2.RequiresOnlineReason,
+                        knownNotCommitted: continues,
+                        withholdsNoCommitProof: !continues);
+                }
+
+                timing.Mark("journal");
+                logger?.LogInformation(
+                    "HYBRID_EDGE_POS_COMMAND_ADMITTED surface=inventory-stock-mutation command={Command} outcome={Outcome}",
+                    descriptor.CommandType,
+                    append.Outcome);
+                var result = ResolveAppend(append, out var shouldWake);
+                if (shouldWake)
+                {
+                    _dispatchWakeSignal.Signal();
+                }
+
+                return result;
+            }
+        }
+        catch (Exception exception) when (!cancellationToken.IsCancellationRequested &&
+            exception is ArgumentException or InvalidDataException or InvalidOperationException or
+                System.Text.Json.JsonException or OverflowException or IOException or
+                Microsoft.Data.Sqlite.SqliteException)
+        {
+            logger?.LogWarning(
+                "Hybrid Edge inventory stock mutation admission failed closed. FailureType={FailureType}",
+                exception.GetType().Name);
+            return Reject(HybridEdgePosInventoryStockMutationIntakeResultV2.RuntimeUnavailableReason);
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(commandPayloadBytes);
         }
     }
 

@@ -2,9 +2,7 @@ using System.IO;
 
 namespace DraviLin.Bridge.Services;
 
-using DraviLin.Bridge.Persistence;
 using DraviLin.Edge.Contracts.Bundles;
-using DraviLin.Edge.Contracts.Protection;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.PosKernel;
 using System.Security.Cryptography;

@@ -45,15 +45,15 @@ internal sealed class HybridEdgePosInventoryVerifiedAuthorityObserverV2
             _bundleVerifier.VerifyAt(
                 canonicalResponseBodyUtf8.Span,
                 new HybridEdgeBundleVerificationContext(
-                    expectedBundleType:
+                    BundleType:
                         "pos-inventory-authority-v1",
-                    expectedBusinessId: context.BusinessId,
-                    expectedBranchId: context.BranchId,
-                    expectedUserScopeSha256: context.UserScopeSha256,
-                    expectedRoleVersion: context.RoleVersion,
-                    maximumFreshness:
+                    BusinessId: context.BusinessId,
+                    BranchId: context.BranchId,
+                    UserScopeSha256: context.UserScopeSha256,
+                    RoleVersion: context.RoleVersion,
+                    MaximumFreshLifetime:
                         PosInventoryAuthorityPayloadV1.MaximumLifetime,
-                    maximumStale:
+                    MaximumStaleLifetime:
                         PosInventoryAuthorityPayloadV1.MaximumLifetime),
                 context.AuthorizationTimeUtc);
         EdgeBundleEnvelopeV1? envelope = verification.Envelope;
@@ -104,7 +104,7 @@ internal sealed class HybridEdgePosInventoryVerifiedAuthorityObserverV2
             HybridEdgeInventoryAuthorityCache.ParseAndValidate(
                 decodedPayload,
                 context.BusinessId,
-                branchId: null,
+                expectedBranchId: null,
                 context.NodeId,
                 context.DeviceId,
                 context.UserStableSyncId,
@@ -255,7 +255,7 @@ internal sealed class HybridEdgePosInventoryVerifiedAuthorityObserverV2
                                 AggregateId: match.AggregateId,
                                 KernelResultSha256: replay.KernelResultSha256,
                                 CanonicalAckSha256: replay.CanonicalAckSha256,
-                                CanonicalAckVersion:
+                                ResultingAggregateVersion:
                                     replay.CanonicalAckVersion.Value)),
                         envelope.Manifest.BundleType,
                         context.GenerationId,

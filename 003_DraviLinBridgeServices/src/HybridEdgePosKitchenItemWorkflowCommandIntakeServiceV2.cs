@@ -1,7 +1,6 @@
 using System.IO;
 using System.Text.Json;
 using DraviLin.Edge.Contracts.Bundles;
-using DraviLin.Edge.Contracts.Operations;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.PosKernel;
 using Microsoft.Extensions.Logging;
@@ -158,6 +157,7 @@ internal sealed class HybridEdgePosKitchenItemWorkflowCommandIntakeServiceV2
                     acquisition.Binding.NodeId,
                     acquisition.Binding.UserId,
                     descriptor,
+                    expectedKitchenSnapshotSha256: null!,
                     cancellationToken: cancellationToken).ConfigureAwait(false);
             if (!artifact.IsAvailable)
             {
@@ -244,28 +244,29 @@ internal sealed class HybridEdgePosKitchenItemWorkflowCommandIntakeServiceV2
     /// <summary>
     /// Runs under the transition coordinator. Any failure before the journal append is reported as
     /// a rejection with pre_append_unavailable, and failures after it as RequiresOnline. Callers
-    /// can use that difference to tell whether a journal record may exist.
+    /// can use that difference to tell whether a journal record may exist. The command is appended
+    /// without caller evidence, so the journal evaluates it against current local state inside its
+    /// writer transaction.
     /// </summary>
     private async Task<HybridEdgePosKitchenItemWorkflowIntakeResultV2> TryAcceptCoreAsync(
         HybridEdgeOperationIntakeRequestV2 request,
         LocalNodeDeviceLeaseValidationResult? authenticatedLease,
         CancellationToken cancellationToken)
     {
-        // Both monotonic stamps are taken before parsing, so the timing covers validation and the
-        // trusted-clock wait as well.
-        DateTimeOffset operationStarted = _clock!.GetMonotonicUtcNow();
-        DateTimeOffset preAppendStarted = _clock.GetMonotonicUtcNow();
         if (!IsSupported(request)
             || !HybridEdgePosKitchenItemWorkflowCommandParserV2.TryParse(
                 request,
                 out HybridEdgePosKitchenItemWorkflowPayloadV1? payload)
             || payload is null)
         {
-            return new HybridEdgePosKitchenItemWorkflowIntakeResultV2(
-                HybridEdgeOperationIntakeResultKind.Rejected,
-                null,
-                0,
-                "edge_pos_kitchen_item_workflow_request_invalid");
+            return HybridEdgePosKitchenItemWorkflowIntakeResultV2.Rejected(
+                HybridEdgePosKitchenItemWorkflowIntakeResultV2.BodyInvalidReason);
+        }
+        if (!_configurationService.GetConfiguration().HybridEdge.IsOfflineWriteCommandTypeAllowed(
+                "kitchen.item-workflow"))
+        {
+            return HybridEdgePosKitchenItemWorkflowIntakeResultV2.Rejected(
+                HybridEdgePosKitchenItemWorkflowIntakeResultV2.DisabledReason);
         }
 
         HybridEdgePosCommandDescriptorV2 descriptor = Descriptor();
@@ -273,57 +274,50 @@ internal sealed class HybridEdgePosKitchenItemWorkflowCommandIntakeServiceV2
         // request bytes. Equivalent JSON therefore produces identical payload bytes.
         byte[] payloadBytes = HybridEdgePosKitchenItemWorkflowCommandParserV2
             .CreateCanonicalPayload(payload);
-        // Stays null until the trusted clock answers. The catch blocks treat a null timing as
-        // pre-append.
-        HybridEdgeLocalOperationTiming? timing = null;
+        bool preAppend = true;
         try
         {
-            DateTimeOffset now = await _clock.GetTrustedUtcNowAsync(cancellationToken)
+            DateTimeOffset now = await _clock!.GetTrustedUtcNowAsync(cancellationToken)
                 .ConfigureAwait(false);
-            timing = HybridEdgeLocalOperationTiming.Start(
-                operationStarted,
-                preAppendStarted,
-                now,
-                _clock.GetMonotonicUtcNow());
             HybridEdgeBundleAcquisitionRequestFactory acquisitionFactory = new(
                 _configurationService);
             HybridEdgeBundleAcquisitionRequestFactoryResult acquisition = authenticatedLease is not null
                 && authenticatedLease.ManagedLanSessionBinding is not null
                 ? acquisitionFactory.CreateManagedLan(authenticatedLease, null, now)
-                : acquisitionFactory.Create(authenticatedLease, null, now);
-            if (!acquisition.IsCreated || acquisition.Binding is null)
+                : acquisitionFactory.Create(authenticatedLease!, null, now);
+            if (!acquisition.IsCreated || acquisition.Binding is not { } binding)
             {
-                return new HybridEdgePosKitchenItemWorkflowIntakeResultV2(
-                    HybridEdgeOperationIntakeResultKind.RequiresOnline,
-                    null,
-                    0,
-                    "edge_pos_kitchen_item_workflow_active_authority_unavailable",
-                    MissingRuntime: true);
+                return HybridEdgePosKitchenItemWorkflowIntakeResultV2.RequiresOnline(
+                    "edge_pos_kitchen_item_workflow_active_authority_unavailable") with
+                {
+                    MissingRuntime = true,
+                };
             }
 
             HybridEdgePosKitchenItemWorkflowArtifactAcquisitionResultV2 artifact =
                 await _artifactAcquisition!.AcquireAsync(
-                    acquisition.Binding.AcquisitionRequest,
-                    acquisition.Binding.NodeId,
-                    acquisition.Binding.UserId,
+                    binding.AcquisitionRequest,
+                    binding.NodeId,
+                    binding.UserId,
                     descriptor,
-                    cancellationToken: cancellationToken).ConfigureAwait(false);
+                    payload.ExpectedKitchenSnapshotSha256,
+                    cancellationToken).ConfigureAwait(false);
             if (!artifact.IsAvailable)
             {
                 return RequiresOnline("artifact", preAppend: true, missingRuntime: true);
             }
 
             // The reservation is held for the rest of intake, through lease acquisition and the
-            // journal append, and is released by the using block on every return path.
+            // journal append, and is released on every return path.
             IHybridEdgeOfflineCapabilityLeaseRetentionReservation leaseReservation;
             try
             {
                 HybridEdgeOfflineCapabilityLeaseRetentionGateKey leaseRetentionKey =
                     HybridEdgeOfflineCapabilityLeaseRetentionGateKey.Create(
-                        acquisition.Binding.BusinessId,
-                        acquisition.Binding.NodeId,
-                        acquisition.Binding.DeviceId);
-                leaseReservation = await _leaseRetentionGate!.ReserveIntakeAsync(
+                        binding.BusinessId,
+                        binding.NodeId,
+                        binding.DeviceId);
+                leaseReservation = await _leaseRetentionGate!.ReserveSharedAsync(
                         leaseRetentionKey,
                         cancellationToken)
                     .ConfigureAwait(false);
@@ -337,10 +331,11 @@ internal sealed class HybridEdgePosKitchenItemWorkflowCommandIntakeServiceV2
                 return RequiresOnline("lease_retention", preAppend: true);
             }
 
-            using (leaseReservation)
+            await using (leaseReservation)
+            using (leaseReservation.Activate())
             {
                 if (!TryCreateLeaseRequest(
-                        acquisition.Binding,
+                        binding,
                         _configurationService.GetConfiguration(),
                         out HybridEdgeOfflineCapabilityLeaseAcquisitionRequest? leaseRequest)
                     || leaseRequest is null)
@@ -349,15 +344,21 @@ internal sealed class HybridEdgePosKitchenItemWorkflowCommandIntakeServiceV2
                 }
 
                 HybridEdgeOfflineCapabilityLeaseAcquisitionResultV2 leaseResult =
-                    await _leaseAcquisition!.AcquireForIntakeAsync(
+                    await _leaseAcquisition!.TryAcquireActiveAsync(
                         leaseRequest,
                         descriptor,
                         cancellationToken).ConfigureAwait(false);
+                if (leaseResult.Kind != HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.Acquired)
+                {
+                    leaseResult = await _leaseAcquisition.AcquireAsync(
+                        leaseRequest,
+                        descriptor,
+                        cancellationToken).ConfigureAwait(false);
+                }
                 // A denial is a definite rejection and passes the lease service's reason through,
                 // with a fixed fallback when that reason is blank. Any other non-acquired kind is
                 // reported as RequiresOnline with that kind as the log stage.
-                if (leaseResult.Kind == (
-                        HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.AuthorizationDenied))
+                if (leaseResult.Kind == HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.AuthorizationDenied)
                 {
                     return HybridEdgePosKitchenItemWorkflowIntakeResultV2.Rejected(
                         string.IsNullOrWhiteSpace(leaseResult.Reason)
@@ -373,133 +374,91 @@ internal sealed class HybridEdgePosKitchenItemWorkflowCommandIntakeServiceV2
                         missingRuntime: true);
                 }
 
-                HybridEdgeCommandJournalV2AppendResult append =
-                    await _journalStore!.AppendIntentAsync(
-                        request,
-                        artifact.State!,
-                        leaseResult.State!,
-                        authenticatedLease,
-                        new DraviLin.Edge.Contracts.Transport.HybridEdgePosCommandRequestV2(
-                            request.BusinessId,
-                            acquisition.Binding.NodeId,
-                            acquisition.Binding.DeviceId,
-                            authenticatedLease?.UserId.ToString("D") ?? acquisition.Binding.UserId,
-                            authenticatedLease?.LocusHide.Hidden,
-                            Convert.ToBase64String(artifact.State!.OriginalBytes),
-                            leaseResult.State!.LeaseBytes,
-                            new DraviLin.Edge.Contracts.Transport.HybridEdgePosCommandArtifactExpectationV2(
-                                artifact.State.ChainHeadHashSha256,
-                                artifact.State.ChainHeadSequenceNo,
-                                artifact.State.BundleSerial,
-                                artifact.State.SchemaVersion,
-                                artifact.State.DataSha256,
-                                artifact.State.InventoryDomainArtifacts),
-                            new DraviLin.Edge.Contracts.Transport.HybridEdgePosCommandLeaseExpectationV2(
-                                leaseResult.State.RecordId,
-                                leaseResult.State.BusinessId,
-                                leaseResult.State.NodeId,
-                                leaseResult.State.LocalDeviceId,
-                                leaseResult.State.UserId,
-                                leaseResult.State.UserScopeSha256,
-                                leaseResult.State.RoleVersion,
-                                leaseResult.State.Capability,
-                                leaseResult.State.Permission,
-                                leaseResult.State.CommandType,
-                                leaseResult.State.CommandContractVersion,
-                                leaseResult.State.EngineVersion,
-                                leaseResult.State.ScopeKey,
-                                leaseResult.State.CommandEvidenceSha256,
-                                leaseResult.State.DecisionMonotonicUtc,
-                                leaseResult.State.DecisionSequenceNo,
-                                leaseResult.State.BlindPrecondition,
-                                leaseResult.State.ScopeRights),
-                            descriptor.CommandType,
-                            descriptor.CommandContractVersion,
-                            descriptor.EngineVersion,
-                            payloadBytes),
-                        descriptor,
-                        operationStarted,
-                        cancellationToken).ConfigureAwait(false);
-                // The checks run in this order: preflight rejection, then append unavailability,
-                // then missing state. Conflict and accepted results are only read once a state is
-                // known to exist.
-                if (append.Kind == HybridEdgeCommandJournalV2AppendKind.PreflightRejected)
+                DateTimeOffset trustedNow = await _clock.GetTrustedUtcNowAsync(cancellationToken)
+                    .ConfigureAwait(false);
+                if (!HasExactLeaseBinding(leaseResult.State, binding, descriptor, trustedNow))
                 {
-                    return HybridEdgePosKitchenItemWorkflowIntakeResultV2.Rejected(
-                        append.ErrorCode!);
+                    return RequiresOnline("lease_binding", preAppend: true);
                 }
 
-                if (append.Kind == HybridEdgeCommandJournalV2AppendKind.AppendUnavailable)
-                {
-                    return RequiresOnline("append_unavailable", preAppend: false);
-                }
-
-                if (append.State is null)
-                {
-                    return new HybridEdgePosKitchenItemWorkflowIntakeResultV2(
-                        HybridEdgeOperationIntakeResultKind.Failed,
-                        null,
-                        0,
-                        "edge_pos_kitchen_item_workflow_append_state_missing");
-                }
-
-                if (append.Kind == HybridEdgeCommandJournalV2AppendKind.Conflict)
-                {
-                    // A submission-key conflict reports the outcome already recorded for that
-                    // command id. An earlier rejection stays a rejection, and anything else is
-                    // reported as a conflict carrying the earlier acceptance token.
-                    HybridEdgeCommandInitialApplyResult conflictOutcome =
-                        await HybridEdgePosDeliveryInventoryLinkedCommitClosureV2
-                            .RequireOutcomeAsync(
-                                journalStore: _journalStore!,
-                                outcomes: null,
-                                businessId: request.BusinessId,
-                                commandId: append.State.CommandId,
-                                cancellationToken).ConfigureAwait(false);
-                    return new HybridEdgePosKitchenItemWorkflowIntakeResultV2(
-                        conflictOutcome.Status == HybridEdgeCommandResultStatus.Rejected
-                            ? HybridEdgeOperationIntakeResultKind.Rejected
-                            : HybridEdgeOperationIntakeResultKind.Conflict,
-                        append.State.RecordId,
-                        append.State.LedgerSequenceNo,
-                        "edge_pos_kitchen_item_workflow_submission_key_conflict",
-                        conflictOutcome.AcceptanceToken);
-                }
-
-                // The dispatcher is woken only after a new record is appended; a conflict never
-                // signals.
-                await _dispatchWakeSignal!.SignalAsync(cancellationToken);
-                return new HybridEdgePosKitchenItemWorkflowIntakeResultV2(
-                    HybridEdgeOperationIntakeResultKind.Accepted,
-                    append.State.RecordId,
-                    append.State.LedgerSequenceNo,
+                HybridEdgeOfflineCapabilityLeaseStateV2 lease = leaseResult.State!;
+                HybridEdgeTypedPosCommandV2 command = HybridEdgeTypedPosCommandV2.Create(
+                    descriptor,
+                    request.OperationId,
+                    request.IdempotencyKey,
+                    binding.BusinessId,
                     null,
-                    append.AcceptanceToken);
+                    binding.NodeId,
+                    binding.DeviceId,
+                    binding.UserId,
+                    binding.UserScopeSha256,
+                    binding.RoleVersion,
+                    lease.LeaseId.ToString("D"),
+                    lease.FencingEpoch,
+                    request.CreatedAtUtc!.Value,
+                    payload.OrderSyncId,
+                    payload.ExpectedOrderVersion,
+                    payloadBytes,
+                    artifact.BundlePins);
+                preAppend = false;
+                HybridEdgeCommandJournalV2AppendResult append = await _journalStore!.AppendAsync(
+                        new HybridEdgeCommandJournalV2AppendRequest(
+                            command,
+                            null!,
+                            HybridEdgeOfflineCapabilityLeaseBinding.FromState(lease),
+                            request.OperationalEnvelope!),
+                        cancellationToken)
+                    .ConfigureAwait(false);
+                if (append is
+                    {
+                        Outcome: HybridEdgeCommandJournalV2AppendOutcome.Inserted
+                            or HybridEdgeCommandJournalV2AppendOutcome.ExactDuplicate,
+                        ReceiptId: { Length: > 0 } receiptId,
+                        LocalSequence: > 0 and var localSequence
+                    })
+                {
+                    // The dispatcher is woken only after a new record is appended; a replayed
+                    // duplicate was signalled when it was first appended.
+                    if (append.Outcome == HybridEdgeCommandJournalV2AppendOutcome.Inserted)
+                    {
+                        _dispatchWakeSignal!.Signal();
+                    }
+                    return HybridEdgePosKitchenItemWorkflowIntakeResultV2.Accepted(
+                        receiptId,
+                        localSequence,
+                        append.DeterministicResultHash);
+                }
+
+                return append.Outcome == HybridEdgeCommandJournalV2AppendOutcome.Conflict
+                    ? HybridEdgePosKitchenItemWorkflowIntakeResultV2.Rejected(
+                        HybridEdgePosKitchenItemWorkflowIntakeResultV2.JournalConflictReason)
+                    : RequiresOnline("append_unavailable", preAppend: false);
             }
         }
         catch (OperationCanceledException)
         {
             throw;
         }
-        catch (InvalidDataException exception)
+        catch (HybridEdgeCurrentCommandRejectedException rejected)
         {
-            // A failure is treated as pre-append unless timing exists and reports otherwise.
-            return RequiresOnline(
-                "runtime",
-                exception,
-                preAppend: timing?.IsPreAppend != false);
+            return rejected.RequiresOnline
+                ? RequiresOnline("current_state", rejected, preAppend: false)
+                : HybridEdgePosKitchenItemWorkflowIntakeResultV2.Rejected(rejected.Reason);
         }
         catch (Exception exception) when (
             exception is ArgumentException
+            or InvalidDataException
             or InvalidOperationException
             or System.Security.Cryptography.CryptographicException
             or JsonException
-            or OverflowException)
+            or OverflowException
+            or Microsoft.Data.Sqlite.SqliteException)
         {
-            return RequiresOnline(
-                "runtime",
-                exception,
-                preAppend: timing?.IsPreAppend != false);
+            return RequiresOnline("runtime", exception, preAppend);
+        }
+        finally
+        {
+            System.Security.Cryptography.CryptographicOperations.ZeroMemory(payloadBytes);
         }
     }
 
@@ -586,10 +545,7 @@ internal sealed class HybridEdgePosKitchenItemWorkflowCommandIntakeServiceV2
             lease.CommandType,
             descriptor.CommandType,
             StringComparison.Ordinal)
-        && string.Equals(
-            lease.CommandContractVersion,
-            descriptor.CommandContractVersion,
-            StringComparison.Ordinal)
+        && lease.CommandContractVersion == descriptor.CommandContractVersion
         && string.Equals(
             lease.EngineVersion,
             descriptor.EngineVersion,

@@ -141,10 +141,10 @@ internal sealed class HybridEdgePosKitchenLinkedInventoryLifecycleMaterializerV2
             // Inventory commands canonicalize an absent branch to normalized NodeId.
             // Kitchen commands may carry a branch; their Inventory child must not.
             expectedNodeId: parentCommand.NodeId,
-            expectedDeviceId: PosInventoryOrderLifecycleDeviceIdentityV2.Normalize(parentCommand.NodeId, parentCommand.DeviceId),
-            expectedActorUserId: parentCommand.UserId,
-            expectedActorUserScopeSha256: parentCommand.UserScopeSha256,
-            expectedActorRoleVersion: parentCommand.RoleVersion);
+            expectedDeviceStableSyncId: PosInventoryOrderLifecycleDeviceIdentityV2.Normalize(parentCommand.NodeId, parentCommand.DeviceId),
+            expectedUserStableSyncId: parentCommand.UserId,
+            expectedUserScopeSha256: parentCommand.UserScopeSha256,
+            expectedRoleVersion: parentCommand.RoleVersion);
 
         // UndoReady links no consumption and yields no overlays.
         if (kitchenPayload.Action == "UndoReady")
@@ -323,10 +323,10 @@ internal sealed class HybridEdgePosKitchenLinkedInventoryLifecycleMaterializerV2
             expectedBusinessId: parentCommand.BusinessId,
             expectedBranchId: null,
             expectedNodeId: parentCommand.NodeId,
-            expectedDeviceId: PosInventoryOrderLifecycleDeviceIdentityV2.Normalize(parentCommand.NodeId, parentCommand.DeviceId),
-            expectedActorUserId: parentCommand.UserId,
-            expectedActorUserScopeSha256: parentCommand.UserScopeSha256,
-            expectedActorRoleVersion: parentCommand.RoleVersion);
+            expectedDeviceStableSyncId: PosInventoryOrderLifecycleDeviceIdentityV2.Normalize(parentCommand.NodeId, parentCommand.DeviceId),
+            expectedUserStableSyncId: parentCommand.UserId,
+            expectedUserScopeSha256: parentCommand.UserScopeSha256,
+            expectedRoleVersion: parentCommand.RoleVersion);
         var availability = connection is null
             ? await _availabilityMaterializer.MaterializeAsync(catalog, cancellationToken).ConfigureAwait(false)
             : await _availabilityMaterializer.MaterializeAsync(connection, transaction!, catalog, cancellationToken).ConfigureAwait(false);
@@ -524,13 +524,13 @@ internal sealed class HybridEdgePosKitchenLinkedInventoryLifecycleMaterializerV2
             Action: childAction,
             AuthorizedWaste: null,
             DesiredOrderItemQuantity: item.Quantity,
-            CatalogRevisionSha256: catalog.CatalogRevisionSha256,
-            ExpectedLifecycleVersion: localHead.Overlay.ResultingLifecycleVersion,
+            ExpectedCatalogRevisionSha256: catalog.CatalogRevisionSha256,
+            ExpectedOrderItemLifecycleVersion: localHead.Overlay.ResultingLifecycleVersion,
             OrderItemStableSyncId: item.OrderItemStableSyncId,
             OrderStableSyncId: evaluation.InputOrder.OrderStableSyncId,
             ProductStableSyncId: item.ProductStableSyncId,
             SelectedOptionStableSyncIds: optionIds,
-            ConsumedQuantity: item.Quantity,
+            TransitionOrderItemQuantity: item.Quantity,
             VariantStableSyncId: item.VariantStableSyncId);
         var runtimeRequest = new PosInventoryOrderLifecycleRuntimeRequestV2(
             bootstrapGeneration.Pin.SnapshotVersion,
@@ -540,8 +540,10 @@ internal sealed class HybridEdgePosKitchenLinkedInventoryLifecycleMaterializerV2
             parentCommand.CreatedAtUtc,
             inventoryPayload,
             localHead.Overlay.Reservation,
-            CatalogAvailability: availability,
-            ComponentCatalog: localHead.Overlay.Catalog);
+            null,
+            null,
+            EffectiveAvailability: availability,
+            PersistedCatalog: localHead.Overlay.Catalog);
         // The resulting order is required to be present, but it is not passed on. The bootstrap
         // payload is mapped again against its pinned digest and the command's actor scope.
         var baseline = evaluation.Result.ResultingOrder is null
@@ -550,8 +552,8 @@ internal sealed class HybridEdgePosKitchenLinkedInventoryLifecycleMaterializerV2
                 bootstrapGeneration.CanonicalPayloadUtf8,
                 bootstrapGeneration.Pin.PayloadSha256,
                 expectedBusinessId: parentCommand.BusinessId,
-                expectedActorUserScopeSha256: parentCommand.UserScopeSha256,
-                expectedActorRoleVersion: parentCommand.RoleVersion);
+                expectedUserScopeSha256: parentCommand.UserScopeSha256,
+                expectedRoleVersion: parentCommand.RoleVersion);
         var result = PosInventoryOrderLifecycleRuntimeAdapterV2.Execute(runtimeRequest, baseline, evaluation.InventoryCatalog);
         // The child must create a new reservation exactly one version above the head. The checked
         // addition throws OverflowException at long.MaxValue, which BindOrSkipAsync does not
@@ -653,13 +655,13 @@ internal sealed class HybridEdgePosKitchenLinkedInventoryLifecycleMaterializerV2
             Action: "Consume",
             AuthorizedWaste: null,
             DesiredOrderItemQuantity: item.Quantity,
-            CatalogRevisionSha256: catalogSha256,
-            ExpectedLifecycleVersion: baseline?.ResultingLifecycleVersion ?? 0,
+            ExpectedCatalogRevisionSha256: catalogSha256,
+            ExpectedOrderItemLifecycleVersion: baseline?.ResultingLifecycleVersion ?? 0,
             OrderItemStableSyncId: item.OrderItemStableSyncId,
             OrderStableSyncId: order.OrderStableSyncId,
             ProductStableSyncId: item.ProductStableSyncId,
             SelectedOptionStableSyncIds: optionIds,
-            ConsumedQuantity: item.Quantity,
+            TransitionOrderItemQuantity: item.Quantity,
             VariantStableSyncId: item.VariantStableSyncId);
         // Building the canonical payload is expected to throw if the payload cannot be
         // canonicalized. The bytes themselves are not needed, so they are wiped right away.
@@ -673,8 +675,10 @@ internal sealed class HybridEdgePosKitchenLinkedInventoryLifecycleMaterializerV2
             parentCommand.CreatedAtUtc,
             inventoryPayload,
             baseline?.Reservation,
-            CatalogAvailability: availability,
-            ComponentCatalog: baseline?.Catalog);
+            null,
+            null,
+            EffectiveAvailability: availability,
+            PersistedCatalog: baseline?.Catalog);
         // Unlike the operational path, this one executes against the bootstrap snapshot the caller
         // supplied.
         var result = PosInventoryOrderLifecycleRuntimeAdapterV2.Execute(runtimeRequest, bootstrap, catalog);

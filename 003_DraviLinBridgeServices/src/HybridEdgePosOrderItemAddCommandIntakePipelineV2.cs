@@ -69,6 +69,192 @@ internal sealed partial class HybridEdgePosOrderItemAddCommandIntakePipelineV2
     }
 
     /// <summary>
+    /// Parses and binds the command, answers an accepted replay from the journal, evaluates the
+    /// item add against the pinned bundles, retains its campaign ledger, holds a current item-add
+    /// capability lease and journals the command. A retained ledger is forgotten again when the
+    /// command is not journaled.
+    /// </summary>
+    private async Task<HybridEdgePosOrderItemAddCommandIntakeResultV2> TryAcceptCoreAsync(
+        HybridEdgeOperationIntakeRequestV2 request,
+        LocalNodeDeviceLeaseValidationResult authenticatedLease,
+        CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        if (!TryParseForAdmission(request, out PosOrderItemAddCommand? parsedCommand, out string? rejectionReason))
+        {
+            return Reject(rejectionReason!);
+        }
+
+        Configuration configuration = _configurationService.GetConfiguration();
+        if (!configuration.HybridEdge.IsOfflineWriteCommandTypeAllowed("order.item-added"))
+        {
+            return Reject(HybridEdgePosOrderItemAddCommandIntakeResultV2.DisabledReason);
+        }
+
+        DateTimeOffset trustedNowUtc;
+        try
+        {
+            trustedNowUtc = await _clock.GetTrustedUtcNowAsync(cancellationToken).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            throw;
+        }
+        catch (Exception)
+        {
+            return Reject(HybridEdgePosOrderItemAddCommandIntakeResultV2.RuntimeUnavailableReason);
+        }
+
+        HybridEdgeBundleAcquisitionRequestFactoryResult bindingResult =
+            new HybridEdgeBundleAcquisitionRequestFactory(_configurationService)
+                .Create(authenticatedLease, null, trustedNowUtc);
+        if (!bindingResult.IsCreated || bindingResult.Binding is not { } binding)
+        {
+            return Reject(HybridEdgePosOrderItemAddCommandIntakeResultV2.AcquisitionBindingRejectedReason);
+        }
+
+        HybridEdgePosOrderItemAddCommandIntakeResultV2? replay = await TryResolveAcceptedReplayAsync(
+                request,
+                authenticatedLease,
+                binding,
+                configuration,
+                cancellationToken)
+            .ConfigureAwait(false);
+        if (replay is not null)
+        {
+            return replay;
+        }
+
+        HybridEdgePosOrderItemAddRuntimeResult runtimeResult = await _runtime.ExecuteAsync(
+                new HybridEdgePosOrderItemAddRuntimeRequest(
+                    binding.AcquisitionRequest,
+                    binding.NodeId,
+                    binding.UserId,
+                    request.OperationId,
+                    request.IdempotencyKey,
+                    request.CreatedAtUtc!.Value,
+                    parsedCommand!),
+                cancellationToken)
+            .ConfigureAwait(false);
+        if (!HasCompleteRuntimeResult(runtimeResult))
+        {
+            return Reject(HybridEdgePosOrderItemAddCommandIntakeResultV2.RuntimeUnavailableReason);
+        }
+
+        PosOrderItemAddResult kernelResult = runtimeResult.KernelResult!;
+        if (kernelResult.Disposition == PosOrderItemAddDisposition.RequiresOnlineEvaluation)
+        {
+            HybridEdgeOperationRefusalCode.Record(ToBoundedRejectionCode(kernelResult.RejectionCode));
+            return Reject(HybridEdgePosOrderItemAddCommandIntakeResultV2.RequiresOnlineReason);
+        }
+        if (kernelResult.Disposition != PosOrderItemAddDisposition.Accepted
+            || kernelResult.ResultingOrder is null
+            || !HybridEdgeOfflineCapabilityLeaseStateContractV2.IsLowercaseSha256(kernelResult.KernelInputSha256)
+            || !HybridEdgeOfflineCapabilityLeaseStateContractV2.IsLowercaseSha256(kernelResult.KernelResultSha256))
+        {
+            HybridEdgeOperationRefusalCode.Record(ToBoundedRejectionCode(kernelResult.RejectionCode));
+            return Reject(HybridEdgePosOrderItemAddCommandIntakeResultV2.KernelRejectedReason);
+        }
+
+        var retainedLedger = false;
+        var journaled = false;
+        try
+        {
+            if (_campaignLedgers is not null && runtimeResult.CampaignLedger is { } campaignLedger)
+            {
+                retainedLedger = await _campaignLedgers.RetainAsync(
+                        runtimeResult.Binding!.BusinessId,
+                        runtimeResult.Binding.NodeId,
+                        request.OperationId,
+                        campaignLedger,
+                        cancellationToken)
+                    .ConfigureAwait(false);
+            }
+
+            HybridEdgeOfflineCapabilityLeaseRetentionGateKey retentionKey = HybridEdgeOfflineCapabilityLeaseRetentionGateKey.Create(
+                runtimeResult.Binding!.BusinessId,
+                runtimeResult.Binding.NodeId,
+                runtimeResult.Binding.DeviceId);
+            await using IHybridEdgeOfflineCapabilityLeaseRetentionReservation reservation = await _leaseRetentionGate
+                .ReserveSharedAsync(retentionKey, cancellationToken)
+                .ConfigureAwait(false);
+            using IDisposable activation = reservation.Activate();
+            if (!TryCreateLeaseRequest(binding, configuration, out HybridEdgeOfflineCapabilityLeaseAcquisitionRequest leaseRequest))
+            {
+                return Reject(HybridEdgePosOrderItemAddCommandIntakeResultV2.CapabilityLeaseUnavailableReason);
+            }
+
+            HybridEdgeOfflineCapabilityLeaseAcquisitionResultV2 lease = await _leaseAcquisition
+                .AcquireOrderItemAddAsync(leaseRequest, cancellationToken)
+                .ConfigureAwait(false);
+            if (lease.Kind != HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.Acquired)
+            {
+                return Reject(MapLeaseFailure(lease.Kind));
+            }
+
+            DateTimeOffset acceptedAtUtc = await _clock.GetTrustedUtcNowAsync(cancellationToken).ConfigureAwait(false);
+            if (!HasExactLeaseBinding(lease.State, runtimeResult.Binding, acceptedAtUtc))
+            {
+                return Reject(HybridEdgePosOrderItemAddCommandIntakeResultV2.CapabilityLeaseUnavailableReason);
+            }
+
+            HybridEdgeCommandJournalV2AppendResult appendResult = await AppendAsync(
+                    request,
+                    parsedCommand!,
+                    runtimeResult,
+                    lease.State!,
+                    binding,
+                    configuration,
+                    authenticatedLease,
+                    acceptedAtUtc,
+                    cancellationToken)
+                .ConfigureAwait(false);
+            if (appendResult.Outcome is HybridEdgeCommandJournalV2AppendOutcome.Inserted
+                    or HybridEdgeCommandJournalV2AppendOutcome.ExactDuplicate
+                && appendResult.ReceiptId is { Length: > 0 } receiptId
+                && appendResult.LocalSequence is > 0 and var localSequence)
+            {
+                journaled = true;
+                return AcceptAndWake(receiptId, localSequence, appendResult.Outcome, kernelResult.KernelResultSha256);
+            }
+
+            return Reject(appendResult.Outcome == HybridEdgeCommandJournalV2AppendOutcome.Conflict
+                ? HybridEdgePosOrderItemAddCommandIntakeResultV2.JournalConflictReason
+                : HybridEdgePosOrderItemAddCommandIntakeResultV2.JournalUnavailableReason);
+        }
+        catch (OperationCanceledException)
+        {
+            throw;
+        }
+        catch (HybridEdgeOfflineCapabilityLeaseRetentionUnavailableException)
+        {
+            return Reject(HybridEdgePosOrderItemAddCommandIntakeResultV2.CapabilityLeaseUnavailableReason);
+        }
+        catch (Exception exception) when (exception is
+            ArgumentException
+            or InvalidDataException
+            or InvalidOperationException
+            or CryptographicException
+            or JsonException
+            or OverflowException
+            or SqliteException
+            or IOException)
+        {
+            _logger?.LogWarning(
+                "Hybrid Edge item-add journal admission failed before commit. FailureType={FailureType}",
+                exception.GetType().Name);
+            return Reject(HybridEdgePosOrderItemAddCommandIntakeResultV2.JournalUnavailableReason);
+        }
+        finally
+        {
+            if (retainedLedger && !journaled)
+            {
+                await ForgetLedgerAsync(runtimeResult, request.OperationId).ConfigureAwait(false);
+            }
+        }
+    }
+
+    /// <summary>
     /// Campaign-ledger removal failures are logged and swallowed so they do not change the intake
     /// result. This must only be called when _campaignLedgers is set.
     /// </summary>
@@ -704,8 +890,8 @@ internal sealed partial class HybridEdgePosOrderItemAddCommandIntakePipelineV2
     /// including Acquired, maps to rejected.
     /// </summary>
     private static string MapLeaseFailure(HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind kind) => kind is
-        HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.CloudUnavailable or
-        HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.LocalUnavailable
+        HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.Unavailable or
+        HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.RateLimited
         ? "edge_pos_order_item_add_capability_lease_unavailable"
         : "edge_pos_order_item_add_capability_lease_rejected";
 

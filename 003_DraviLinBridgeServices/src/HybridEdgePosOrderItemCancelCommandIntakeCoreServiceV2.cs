@@ -71,12 +71,26 @@ internal sealed class HybridEdgePosOrderItemCancelCommandIntakeCoreServiceV2
         LocalNodeDeviceLeaseValidationResult authenticatedLease,
         CancellationToken cancellationToken)
     {
-        // The replay check needs both a configuration and an authority binding for the
-        // authenticated lease. Without either, the request skips straight to fresh evaluation.
-        if (_configurationService.GetConfiguration() is { } replayConfiguration
-            && HybridEdgeBundleAcquisitionAuthorityBinding.TryCreate(
-                replayConfiguration,
-                authenticatedLease) is { } replayBinding)
+        // The replay check needs a configuration and an authority binding for the authenticated
+        // lease. Without either, the request goes straight to fresh evaluation.
+        var configuration = _configurationService.GetConfiguration();
+        DateTimeOffset trustedNowUtc;
+        try
+        {
+            trustedNowUtc = await _clock.GetTrustedUtcNowAsync(cancellationToken).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            throw;
+        }
+        catch (Exception)
+        {
+            return Reject("edge_pos_order_item_cancel_runtime_unavailable");
+        }
+
+        var bindingResult = new HybridEdgeBundleAcquisitionRequestFactory(_configurationService)
+            .Create(authenticatedLease, null, trustedNowUtc);
+        if (configuration is not null && bindingResult is { IsCreated: true, Binding: { } replayBinding })
         {
             // A stored retry is checked before the request is parsed or evaluated, so a retry the
             // journal already accepted gets its original receipt back even if the order has
@@ -85,22 +99,36 @@ internal sealed class HybridEdgePosOrderItemCancelCommandIntakeCoreServiceV2
                     request,
                     authenticatedLease,
                     replayBinding,
-                    replayConfiguration,
-                    _clock.Observe(DateTimeOffset.UtcNow),
+                    configuration,
+                    trustedNowUtc,
                     cancellationToken)
                 .ConfigureAwait(false);
             if (replay is not null)
                 return replay;
         }
 
-        if (!TryParseForAdmission(request, out var parsedCommand, out _))
-            return null!;
+        if (!TryParseForAdmission(request, out var parsedCommand, out var rejectionReason))
+            return Reject(rejectionReason!);
+        if (configuration is null
+            || !configuration.HybridEdge.IsOfflineWriteCommandTypeAllowed("order.item-cancelled"))
+            return Reject("edge_pos_order_item_cancel_offline_writes_disabled");
+        if (!bindingResult.IsCreated || bindingResult.Binding is not { } authorityBinding)
+            return Reject("edge_pos_order_item_cancel_acquisition_binding_rejected");
 
         HybridEdgePosOrderItemCancelRuntimeResult result;
         try
         {
             result = await _runtime
-                .TryEvaluateKitchenVisibleCloudOrderCancellationAsync(parsedCommand, cancellationToken)
+                .ExecuteAsync(
+                    new HybridEdgePosOrderItemCancelRuntimeRequest(
+                        authorityBinding.AcquisitionRequest,
+                        authorityBinding.NodeId,
+                        authorityBinding.UserId,
+                        request.OperationId,
+                        request.IdempotencyKey,
+                        request.CreatedAtUtc!.Value,
+                        parsedCommand),
+                    cancellationToken)
                 .ConfigureAwait(false);
             // Evaluation can return a result with a missing part. Such a partial result is
             // rejected before anything reads its binding, evidence or kernel result.
@@ -110,45 +138,6 @@ internal sealed class HybridEdgePosOrderItemCancelCommandIntakeCoreServiceV2
         catch (Exception ex) when (IsStockUnbound(ex))
         {
             return Reject("edge_pos_order_item_cancel_stock_unbound");
-        }
-
-        // The configuration is read again here, because the replay path's copy may be absent.
-        if (!_configurationService.HasStoredDeviceSession()
-            || _configurationService.GetConfiguration() is not { } configuration)
-        {
-            return Reject("edge_pos_order_item_cancel_cloud_config_missing");
-        }
-
-        var bundleAcquisition = _runtime.EdgeBundleAcquisition;
-        if (bundleAcquisition is null)
-        {
-            return Reject("edge_pos_order_item_cancel_bundle_authority_missing");
-        }
-
-        var authorityBinding = HybridEdgeBundleAcquisitionAuthorityBinding.TryCreate(
-            configuration,
-            authenticatedLease);
-        // The binding must offer at least one bundle type and carry exactly the authority the
-        // runtime evaluated under. A binding created now for a different node or user must not
-        // reuse that evaluation.
-        if (authorityBinding is not { AvailableBundleTypes.Length: > 0 }
-            || !result.Binding.HasExactAuthority(authorityBinding))
-        {
-            return Reject("edge_pos_order_item_cancel_bundle_authority_unavailable");
-        }
-
-        var requestFactory = new HybridEdgeBundleAcquisitionRequestFactoryV2(bundleAcquisition);
-        var bundleRequestResult = requestFactory.TryCreate(
-            result.Binding.ToRequest(),
-            authorityBinding,
-            authenticatedLease.LeaseExpiresAtUtc,
-            out var bundleRequest);
-        // The request passed out must be the same instance the accepted result carries. A mismatch
-        // is rejected rather than trusting either one.
-        if (bundleRequestResult is not { IsAccepted: true, Request: { } readyBundleRequest }
-            || !ReferenceEquals(bundleRequest, readyBundleRequest))
-        {
-            return Reject("edge_pos_order_item_cancel_bundle_request_invalid");
         }
 
         if (!TryCreateLeaseRequest(authorityBinding, configuration, out var leaseRequest))
@@ -169,26 +158,15 @@ internal sealed class HybridEdgePosOrderItemCancelCommandIntakeCoreServiceV2
         var acquisition = await _leaseAcquisition
             .TryAcquireActiveAsync(leaseRequest, cancellationToken)
             .ConfigureAwait(false);
+        var acceptedAtUtc = await _clock.GetTrustedUtcNowAsync(cancellationToken).ConfigureAwait(false);
         // Acquisition alone is not enough. The returned lease must be bound to exactly this
-        // business, node, device, user, role version and user scope, and be active at the observed
-        // clock time. Otherwise a lease for another scope could admit the command.
+        // business, node, device, user, role version and user scope, and be active at the trusted
+        // time. Otherwise a lease for another scope could admit the command.
         if (acquisition.Kind != HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.Acquired
             || acquisition.State is not { } lease
-            || !HasExactLeaseBinding(lease, result.Binding, _clock.Observe(DateTimeOffset.UtcNow)))
+            || !HasExactLeaseBinding(lease, result.Binding, acceptedAtUtc))
         {
             return Reject(MapLeaseFailure(acquisition.Kind));
-        }
-
-        // Bind the operational username to the command's user scope. A number or an
-        // unknown username is a miss (fail closed), never admitted as another user.
-        if (lease.StaffNumber is not { } staffNumber
-            || !_configurationService.TryResolveKnownOperationalUser(
-                staffNumber,
-                out _,
-                out var resolvedUserId)
-            || resolvedUserId != lease.UserId)
-        {
-            return Reject("edge_pos_order_item_cancel_operational_username_invalid");
         }
 
         // Only an append with a non-empty receipt id and a positive local sequence counts as
@@ -201,7 +179,7 @@ internal sealed class HybridEdgePosOrderItemCancelCommandIntakeCoreServiceV2
                 authorityBinding,
                 configuration,
                 authenticatedLease,
-                _clock.Observe(DateTimeOffset.UtcNow),
+                acceptedAtUtc,
                 cancellationToken)
             .ConfigureAwait(false)
             is { ReceiptId: { Length: > 0 } receiptId, LocalSequence: > 0 } durable
@@ -246,8 +224,8 @@ internal sealed class HybridEdgePosOrderItemCancelCommandIntakeCoreServiceV2
         // the lease permission checks and replay matching diverge.
         var descriptor = HybridEdgePosCommandRegistryV2.Require(
             "order.item-cancelled",
-            schemaVersion: 1,
-            rulePackVersion: "pos-kernel-v7");
+            1,
+            "pos-kernel-v7");
         var canonicalPayload = HybridEdgePosOrderItemCancelCommandParserV2.CreateCanonicalPayload(
             parsedCommand);
         try
@@ -264,12 +242,12 @@ internal sealed class HybridEdgePosOrderItemCancelCommandIntakeCoreServiceV2
                 userId: binding.UserId,
                 userScopeSha256: binding.UserScopeSha256,
                 roleVersion: binding.RoleVersion,
-                leaseId: lease.LeaseId.ToString("D"),
-                leaseEpoch: lease.FencingEpoch,
-                occurredAt: request.CreatedAtUtc!.Value,
-                orderStableSyncId: parsedCommand.OrderStableSyncId,
-                expectedOrderVersion: parsedCommand.ExpectedOrderVersion,
-                canonicalPayload: canonicalPayload,
+                permissionLeaseId: lease.LeaseId.ToString("D"),
+                fencingEpoch: lease.FencingEpoch,
+                createdAtUtc: request.CreatedAtUtc!.Value,
+                aggregateId: parsedCommand.OrderStableSyncId,
+                expectedAggregateVersion: parsedCommand.ExpectedOrderVersion,
+                canonicalPayloadJsonUtf8: canonicalPayload,
                 bundlePins: CreatePins(runtimeResult));
             var kernelEvidence = new HybridEdgeCommandKernelEvidenceV2(
                 runtimeResult.KernelResult.PreStateSha256,
@@ -444,8 +422,8 @@ internal sealed class HybridEdgePosOrderItemCancelCommandIntakeCoreServiceV2
                    lease,
                    HybridEdgePosCommandRegistryV2.Require(
                        "order.item-cancelled",
-                       schemaVersion: 1,
-                       rulePackVersion: "pos-kernel-v7"),
+                       1,
+                       "pos-kernel-v7"),
                    default)
                && HybridEdgeOfflineCapabilityLeaseStateContractV2.IsActiveAt(
                    lease,
@@ -656,7 +634,7 @@ internal sealed class HybridEdgePosOrderItemCancelCommandIntakeCoreServiceV2
         HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind kind)
     {
         return kind is HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.Rejected
-            or HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.ClockUntrusted
+            or HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.Unavailable
             ? "edge_pos_order_item_cancel_capability_lease_unavailable"
             : "edge_pos_order_item_cancel_capability_lease_rejected";
     }

@@ -3,6 +3,7 @@ using System.Collections.Immutable;
 using System.Text;
 using System.Security.Cryptography;
 using System.Text.Json;
+using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Commands;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.PosKernel;

@@ -532,7 +532,7 @@ internal sealed class HybridEdgePosOrderItemNoteCommandIntakeCoreServiceV2
     private static string MapLeaseFailure(
         HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind kind) =>
         kind is HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.Unavailable
-            or HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.TransientFailure
+            or HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.RateLimited
                 ? "edge_pos_order_item_note_capability_lease_unavailable"
                 : "edge_pos_order_item_note_capability_lease_rejected";
 

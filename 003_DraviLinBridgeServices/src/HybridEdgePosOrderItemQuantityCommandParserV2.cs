@@ -38,6 +38,46 @@ internal static class HybridEdgePosOrderItemQuantityCommandParserV2
     }
     private static readonly string[] ItemProperties = ["orderItemSyncId", "quantity"];
     private static readonly string[] RootProperties = ["expectedOrderVersion", "items", "orderSyncId"];
+    /// <summary>
+    /// Reads the request body: exactly the root properties, a canonical order id bound to the
+    /// request entity, a positive expected version equal to the request base version, and 1 to 100
+    /// distinct item lines.
+    /// </summary>
+    internal static bool TryParse(
+        HybridEdgeOperationIntakeRequestV2 request,
+        out PosOrderItemQuantityCommand? command)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        command = null;
+        var root = request.Payload;
+        if (!HasExactShape(root, RootProperties)
+            || !TryReadCanonicalStableId(root, "orderSyncId", out var orderSyncId)
+            || !HasExactEntityBinding(request.EntityId, orderSyncId)
+            || !TryReadPositiveInt64(root, "expectedOrderVersion", out var expectedOrderVersion)
+            || !HasExactBaseVersion(request.BaseVersion, expectedOrderVersion)
+            || !root.TryGetProperty("items", out var items)
+            || items.ValueKind != JsonValueKind.Array
+            || items.GetArrayLength() is 0 or > MaximumItems)
+        {
+            return false;
+        }
+
+        var itemIds = new HashSet<string>(StringComparer.Ordinal);
+        var lines = System.Collections.Immutable.ImmutableArray.CreateBuilder<PosOrderItemQuantityLineCommand>(
+            items.GetArrayLength());
+        foreach (var item in items.EnumerateArray())
+        {
+            if (!TryParseItem(item, itemIds, out var line))
+            {
+                return false;
+            }
+            lines.Add(line);
+        }
+
+        command = new PosOrderItemQuantityCommand(orderSyncId, expectedOrderVersion, lines.MoveToImmutable());
+        return true;
+    }
+
     private static bool TryParseItem(JsonElement item, ISet<string> itemIds, out PosOrderItemQuantityLineCommand command)
     {
         command = null!;

@@ -172,122 +172,114 @@ internal sealed class HybridEdgePosOrderMenuAmendAdmissionStrategyV2 :
         CancellationToken cancellationToken)
     {
         // The UTC offset is checked again here because this method only gets the request and does
-        // not depend on Matches having run. A payload that decodes but has a blank authority
-        // terminal id is treated as an invalid body.
-        if (request.CreatedAtUtc?.Offset != TimeSpan.Zero ||
-            !HybridEdgePosLocalCommandPayloadCodecV1.TryDeserializeOrderMenuAmend(
-                request.PayloadJson,
-                out DraviLin.Edge.Contracts.Commands.HybridEdgePosOrderMenuAmendCommandV1? payload) ||
-            payload is null ||
-            string.IsNullOrWhiteSpace(payload.Authority.TerminalId))
-        {
-            return Rejected("edge_pos_order_menu_amend_body_invalid");
-        }
-
-        HybridEdgePosOrderItemOptionsArtifactsV1 artifacts;
+        // not depend on Matches having run. The body must parse and name the request's order at
+        // the request's base version.
+        var payloadBytes = Array.Empty<byte>();
+        var canonical = Array.Empty<byte>();
         try
         {
-            artifacts = await _artifactAcquisition.AcquireAsync(
-                    binding.AcquisitionRequest,
-                    binding,
-                    Descriptor)
+            payloadBytes = System.Text.Encoding.UTF8.GetBytes(request.Payload.GetRawText());
+            using var document = JsonDocument.Parse(payloadBytes);
+            if (request.CreatedAtUtc is not { Offset.Ticks: 0 } createdAtUtc ||
+                !DraviLin.Edge.Contracts.Commands.HybridEdgePosOrderMenuAmendCommandV1.TryParse(
+                    document.RootElement,
+                    out var payload) ||
+                payload is null ||
+                payload.OrderStableSyncId != request.EntityId ||
+                request.BaseVersion != payload.ExpectedOrderVersion.ToString(System.Globalization.CultureInfo.InvariantCulture))
+            {
+                return Rejected("edge_pos_order_menu_amend_body_invalid");
+            }
+            canonical = payload.CreateCanonicalPayload();
+
+            using var artifacts = await _artifactAcquisition
+                .AcquireCachedAsync(binding.AcquisitionRequest, binding, Descriptor, cancellationToken)
                 .ConfigureAwait(false);
+            if (artifacts is null)
+            {
+                _logger?.LogWarning("Menu amendment artifacts were cleanly unavailable.");
+                return HybridEdgePosCommandAdmissionEvaluationV2.RequiresOnline(
+                    HybridEdgePosOrderMenuAmendCommandIntakeResultV2.RequiresOnlineReason,
+                    () => _artifactAcquisition.QueueDetachedWarmup(binding.AcquisitionRequest, binding, Descriptor));
+            }
+
+            var tokenAuthority = HybridEdgeOfflineCapabilityLeaseBinding.FromSinglePermission(
+                Descriptor.RequiredPermission,
+                FakeLeaseId,
+                FencingEpoch: 1,
+                FakeTokenSha,
+                FakeCloudDeviceId,
+                FakeBridgeTokenId,
+                FakeParentLeaseId);
+            var typedCommand = HybridEdgeTypedPosCommandV2.Create(
+                Descriptor,
+                request.OperationId,
+                request.IdempotencyKey,
+                binding.BusinessId,
+                null,
+                binding.NodeId,
+                binding.DeviceId,
+                binding.UserId,
+                binding.UserScopeSha256,
+                binding.RoleVersion,
+                tokenAuthority.LeaseId,
+                tokenAuthority.FencingEpoch,
+                createdAtUtc,
+                payload.OrderStableSyncId,
+                payload.ExpectedOrderVersion,
+                canonical,
+                artifacts.Pins);
+            var exact = await _evaluator
+                .EvaluateExactAsync(typedCommand, artifacts.Generations, tokenAuthority, cancellationToken)
+                .ConfigureAwait(false);
+            var output = canonical;
+            canonical = Array.Empty<byte>();
+            return HybridEdgePosCommandAdmissionEvaluationV2.Accepted(new HybridEdgePosCommandRuntimePlanV2(
+                binding.BusinessId,
+                binding.NodeId,
+                binding.DeviceId,
+                binding.UserId,
+                binding.UserScopeSha256,
+                binding.RoleVersion,
+                payload.OrderStableSyncId,
+                payload.ExpectedOrderVersion,
+                output,
+                exact.Evidence.KernelCanonicalInputHash,
+                exact.Evidence.DeterministicResultHash,
+                artifacts.Pins)) with
+            {
+                AfterResponse = () => _artifactAcquisition.QueueDetachedWarmup(binding.AcquisitionRequest, binding, Descriptor),
+            };
+        }
+        catch (OperationCanceledException)
+        {
+            throw;
+        }
+        catch (InvalidDataException exception)
+            when (HybridEdgePosOrderMenuAmendRefusal.TryRead(exception, out var code, out var requiresOnline))
+        {
+            // A kernel refusal keeps its code; one that needs the cloud asks for online handling.
+            _logger?.LogWarning(
+                "Menu amendment kernel rejected the exact payload. Code={MenuChangeErrorCode}",
+                code);
+            return requiresOnline
+                ? HybridEdgePosCommandAdmissionEvaluationV2.RequiresOnline(
+                    HybridEdgePosOrderMenuAmendCommandIntakeResultV2.RequiresOnlineReason)
+                : Rejected(HybridEdgePosOrderMenuAmendCommandIntakeResultV2.RejectedCodePrefix + code);
         }
         catch (Exception exception) when (
-            exception is HttpRequestException or TimeoutException or InvalidDataException or
-                ArgumentException or InvalidOperationException or DraviLin.PosKernel.PosDomainException)
+            exception is ArgumentException or InvalidDataException or InvalidOperationException or
+                OverflowException or JsonException or KeyNotFoundException)
         {
             _logger?.LogWarning(
-                exception,
-                "Menu amendment artifacts were cleanly unavailable. Type={ExceptionType} Correlation={CorrelationId}",
-                exception.GetType().FullName,
-                binding.AcquisitionRequest.CorrelationId);
-            return Rejected("edge_pos_order_menu_amend_artifacts_unavailable");
-        }
-
-        HybridEdgeCommandKernelEvidenceV2? evidence;
-        DraviLin.PosKernel.PosOrderMenuAmendResult kernelResult;
-        try
-        {
-            // Envelope validation runs against the artifact intent before the kernel evaluates the
-            // payload. Only a PosDomainException from either step is converted below.
-            HybridEdgePosOrderMenuAmendEnvelopeValidatorV1.ValidateAgainst(
-                payload,
-                request,
-                artifacts.Intent);
-            var exact = await _evaluator.EvaluateExactAsync(
-                    payload,
-                    request,
-                    artifacts,
-                    cancellationToken)
-                .ConfigureAwait(false);
-            evidence = exact.Evidence;
-            kernelResult = exact.Result;
-        }
-        catch (DraviLin.PosKernel.PosDomainException exception)
-        {
-            _logger?.LogWarning(
-                exception,
-                "Menu amendment kernel rejected the exact payload. Code={MenuChangeErrorCode}",
-                exception.ErrorCode);
-            // The domain error is rethrown as an InvalidDataException carrying the code and the
-            // online flag in Data. It is not turned into a rejected evaluation here.
-            // HybridEdgePosOrderMenuAmendRefusal.TryRead recovers the code and flag.
-            throw HybridEdgePosOrderMenuAmendRefusal.Create(
-                exception.ErrorCode,
-                exception.RequiresOnlinePosKernel);
-        }
-        if (evidence is null)
-        {
-            return Rejected("edge_pos_order_menu_amend_evidence_unavailable");
-        }
-
-        // Both byte buffers are zeroed in the finally block, whether serialization, payload
-        // creation or validation succeeds or throws.
-        byte[]? resultBytes = null;
-        byte[]? resultPayload = null;
-        JsonDocument? resultDocument = null;
-        try
-        {
-            resultBytes = HybridEdgePosLocalCommandPayloadCodecV1.SerializeOrderMenuAmendResult(
-                kernelResult,
-                request.LocalChangeId);
-            resultPayload = HybridEdgeLocalCommandResultPayloadV1.Create(resultBytes);
-            resultDocument = JsonDocument.Parse(HybridEdgeCommandReceiptContractV2.ValidateResultPayload(
-                HybridEdgeLocalCommandResultPayloadV1.Algorithm,
-                resultPayload));
+                "Menu amendment evidence failed closed. Type={ExceptionType}",
+                (exception.InnerException ?? exception).GetType().Name);
+            return Rejected(HybridEdgePosOrderMenuAmendCommandIntakeResultV2.RejectedReason);
         }
         finally
         {
-            if (resultBytes is not null)
-            {
-                Array.Clear(resultBytes);
-            }
-            if (resultPayload is not null)
-            {
-                Array.Clear(resultPayload);
-            }
-        }
-
-        // Both documents are disposed when this block exits. The evaluation is built from their
-        // root properties inside the block.
-        using (resultDocument)
-        using (var evidenceDocument = evidence.CreateDocument())
-        {
-            return HybridEdgePosCommandAdmissionEvaluationV2.Accepted(
-                Descriptor,
-                payload.LocalChangeId,
-                HybridEdgePosLocalCommandPayloadCodecV1.CanonicallyEquivalent(
-                    request.PayloadJson,
-                    payload),
-                evidenceDocument.RootElement.EnumerateObject().ToArray(),
-                resultDocument.RootElement.EnumerateObject().ToArray(),
-                [],
-                [],
-                afterResponse: () => _artifactAcquisition.QueueDetachedWarmup(
-                    binding.AcquisitionRequest,
-                    binding,
-                    Descriptor));
+            System.Security.Cryptography.CryptographicOperations.ZeroMemory(payloadBytes);
+            System.Security.Cryptography.CryptographicOperations.ZeroMemory(canonical);
         }
     }
 

@@ -238,11 +238,11 @@ internal sealed partial class HybridEdgePosReceiptPrintArtifactProviderV2
                     prepaymentSha,
                     tailUtf8,
                     tail.Sha256,
-                    businessId: binding.BusinessId,
-                    userScopeSha256: source.Command.UserScopeSha256,
-                    roleVersion: source.Command.RoleVersion,
-                    orderStableSyncId: orderStableSyncId,
-                    expectedOrderVersion: expectedOrderVersion);
+                    expectedBusinessId: binding.BusinessId,
+                    expectedUserScopeSha256: source.Command.UserScopeSha256,
+                    expectedRoleVersion: source.Command.RoleVersion,
+                    targetOrderStableSyncId: orderStableSyncId,
+                    expectedResultingOrderVersion: expectedOrderVersion);
             // The mapped receipt must still match the current order exactly: the same version,
             // totals and currency, and the same set of items with matching quantities and prices.
             // Paid and due amounts are compared with the payment transition's minor-unit figures.
@@ -595,6 +595,36 @@ internal sealed partial class HybridEdgePosReceiptPrintArtifactProviderV2
                Exact(pin.UserScopeSha256, command.UserScopeSha256) &&
                Exact(pin.NodeId, command.NodeId) &&
                Exact(pin.DeviceId, command.DeviceId);
+    }
+
+    /// <summary>
+    /// The historical payment must be exactly the one the request names: the overlay entry, its
+    /// source command and its transition agree on scope, order, operation and versions, and the
+    /// command's payload matches the transition. The first mismatch names the failure.
+    /// </summary>
+    private static bool HasExactSourceBinding(
+        HybridEdgeHistoricalPaymentOverlaySourceV2 source,
+        HybridEdgePosPaymentAggregateTransitionV1 transition,
+        byte[] normalizedSourceUtf8,
+        HybridEdgeBundleAcquisitionAuthorityBinding binding,
+        string orderStableSyncId,
+        long receiptTargetVersion,
+        out string failure)
+    {
+        var entry = source.Entry;
+        var command = source.Command;
+        return !(FailIf(entry.BusinessId != binding.BusinessId || command.BusinessId != binding.BusinessId ||
+                        command.BranchId.HasValue || !Exact(entry.NodeId, binding.NodeId) ||
+                        !Exact(command.NodeId, binding.NodeId), "scope", out failure) ||
+                 FailIf(!Exact(entry.AggregateType, "order") || !Exact(entry.AggregateId, orderStableSyncId) ||
+                        !Exact(command.AggregateId, orderStableSyncId) ||
+                        !Exact(transition.AggregateId, orderStableSyncId), "order", out failure) ||
+                 FailIf(!Exact(entry.OperationId, command.OperationId) || !Exact(transition.OperationId, entry.OperationId) ||
+                        !Exact(entry.CommandType, command.CommandType), "operation", out failure) ||
+                 FailIf(transition.PreviousAggregateVersion != entry.PreviousAggregateVersion ||
+                        transition.ResultingAggregateVersion != receiptTargetVersion, "version", out failure) ||
+                 FailIf(!TryValidateSourcePayload(normalizedSourceUtf8, transition, orderStableSyncId,
+                        entry.PreviousAggregateVersion), "payload", out failure));
     }
 
     /// <summary>

@@ -237,9 +237,9 @@ internal static class HybridEdgePrincipalLeaseAuthorityRotationV1
                     BusinessId: lease.BusinessId.Value,
                     UserId: lease.UserId,
                     RoleVersion: lease.RoleVersion.Value,
-                    TransitionLeaseToken: lease.PrincipalLeaseToken,
-                    ReplacementLeaseToken: rotation.Token,
-                    ReplacementExpiresAtUtc: rotation.ExpiresAtUtc,
+                    ExpectedCurrentPrincipalLeaseToken: lease.PrincipalLeaseToken,
+                    PrincipalLeaseToken: rotation.Token,
+                    PrincipalLeaseExpiresAtUtc: rotation.ExpiresAtUtc,
                     TrustedNowUtc: rotation.TrustedNowUtc),
                 cancellationToken)
             .ConfigureAwait(false);

@@ -546,9 +546,9 @@ internal sealed class HybridEdgeReceiptAdmissionQuarantineStartupRecoveryV1
         HybridEdgeReceiptAdmissionRecoveryResultV1 recovery =
             await _commandStore.TryRecoverSingleReceiptAdmissionQuarantineAsync(
                 cancellationToken).ConfigureAwait(false);
-        // NotFound is the only state that ends quietly. Any other state must carry an operation
-        // id, since the acknowledgement check below is keyed by it.
-        if (recovery.State == HybridEdgeReceiptAdmissionRecoveryStateV1.NotFound)
+        // None (nothing to recover) is the only state that ends quietly. Any other state must
+        // carry an operation id, since the acknowledgement check below is keyed by it.
+        if (recovery.State == HybridEdgeReceiptAdmissionRecoveryStateV1.None)
             return false;
         string operationId = recovery.OperationId
             ?? throw new InvalidDataException(

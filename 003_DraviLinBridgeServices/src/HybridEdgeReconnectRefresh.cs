@@ -124,6 +124,43 @@ internal sealed partial class HybridEdgeReconnectRefresh : IDisposable
         _timer.Change(wait, Timeout.InfiniteTimeSpan);
     }
 
+    /// <summary>
+    /// Timer callback: every entry now due is cleared, stamped as refreshed and handed to the
+    /// refresh delegate outside the lock; the timer is then armed for the next due entry. A
+    /// refresh that throws is logged and does not stop the others.
+    /// </summary>
+    private void RunDue()
+    {
+        var now = _time.GetUtcNow();
+        List<(string Key, object? Payload)> due;
+        lock (_gate)
+        {
+            if (_disposed) return;
+            due = _entries
+                .Where(pair => pair.Value.DueAt is { } dueAt && dueAt <= now)
+                .Select(pair => (pair.Key, pair.Value.Payload))
+                .ToList();
+            foreach (var (key, _) in due)
+            {
+                var entry = _entries[key];
+                entry.DueAt = null;
+                entry.LastRefreshAt = now;
+            }
+            ArmLocked(now);
+        }
+        foreach (var (key, payload) in due)
+        {
+            try
+            {
+                _refresh(key, payload);
+            }
+            catch (Exception exception)
+            {
+                _logger.LogWarning(exception, "A reconnect refresh could not be started. Key={Key}", key);
+            }
+        }
+    }
+
     public void Dispose()
     {
         lock (_gate)

@@ -137,7 +137,7 @@ internal sealed class HybridEdgeRetainedArtifactRecovery(LocalNodeDatabaseServic
                     cancellationToken: budget.Token)
                 .ConfigureAwait(false);
             // Orders that are unreadable or have no current state are skipped silently.
-            if (result.Kind != LocalCurrentOrderReadResultKind.Readable || result.Current is not { } current)
+            if (result.Kind != LocalCurrentOrderReadKind.Available || result.Current is not { } current)
                 return;
             var body = new HybridEdgeBridgeOrderPricedResultV1(
                     1,

@@ -17,8 +17,6 @@ using System.Security.Principal;
 using System.Text.Json;
 using System.Threading.Channels;
 using DraviLin.PosKernel.EdgeAdapter;
-using DraviLin.PosKernel.EdgeAdapter.Ledger;
-using DraviLin.Shared.Diagnostics.Evidence;
 using Microsoft.Extensions.Logging;
 using ContractModels = DraviLin.Shared.Models;
 

@@ -25,17 +25,11 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using ContractConstants = DraviLin.Shared.Constants;
-using ContractConnectionStates = DraviLin.Shared.Constants.ConnectionStates;
 using ContractModels = DraviLin.Shared.Models;
 using DraviLin.PosKernel.EdgeAdapter;
-using DraviLin.PosKernel.EdgeAdapter.Ledger;
 using DraviLin.Edge.Contracts;
 using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.PosKernel;
-using DraviLin.Shared.Diagnostics;
-using DraviLin.Shared.Diagnostics.Evidence;
-using DraviLin.Shared.Compatibility;
-using static DraviLin.Shared.Helpers.ConnectionHelper;
 using Serilog;
 
 namespace DraviLin.Bridge.Services;

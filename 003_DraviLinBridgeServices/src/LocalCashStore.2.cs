@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using DraviLin.Edge.Contracts.Transport;
-using DraviLin.PosKernel.Domain;
 
 namespace DraviLin.Bridge.Services;
 
@@ -139,6 +138,25 @@ internal sealed partial class LocalCashStore
         var views = new List<LocalCashShiftView>(rows.Count);
         foreach (var row in rows) views.Add(await ViewAsync(connection, null, businessId, nodeId, row, ct).ConfigureAwait(false));
         return views;
+    }
+
+    /// <summary>
+    /// The ids of every closed shift of this node, both the local id and the cloud id it was
+    /// matched to.
+    /// </summary>
+    internal async Task<IReadOnlySet<string>> ReadClosedShiftIdsAsync(int businessId, string nodeId, CancellationToken ct)
+    {
+        await using var connection = await OpenAsync(ct).ConfigureAwait(false);
+        await using var command = Command(connection, null, businessId, nodeId,
+            "SELECT shift_sync_id, cloud_shift_sync_id FROM local_cash_shifts WHERE business_id=$b AND node_id=$n AND closed_at_utc IS NOT NULL");
+        var closed = new HashSet<string>(StringComparer.Ordinal);
+        await using var reader = await command.ExecuteReaderAsync(ct).ConfigureAwait(false);
+        while (await reader.ReadAsync(ct).ConfigureAwait(false))
+        {
+            closed.Add(reader.GetString(0));
+            if (!reader.IsDBNull(1)) closed.Add(reader.GetString(1));
+        }
+        return closed;
     }
 
     internal async Task<int> CountPendingAsync(int businessId, string nodeId, CancellationToken ct)

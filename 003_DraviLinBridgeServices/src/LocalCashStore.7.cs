@@ -4,7 +4,6 @@ using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using DraviLin.PosKernel.Reporting;
 using DraviLin.Shared;
-using DraviLin.Shared.Cash;
 
 namespace DraviLin.Bridge.Services;
 

@@ -113,7 +113,7 @@ internal sealed partial class LocalManualPrintService
     {
         if (operationalOrders is not { } reader) return null;
         var result = await reader.ReadCurrentByStableIdAsync(
-            lease, ownerPrincipal: true, current.Key.OrderStableSyncId, ct);
+            lease, includeDurableCommit: true, current.Key.OrderStableSyncId, ct);
         var view = result.View?.Orders.FirstOrDefault();
         // A view older than the local revision is stale, so the caller gets null instead of
         // outdated totals.

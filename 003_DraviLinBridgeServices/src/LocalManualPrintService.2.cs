@@ -161,9 +161,9 @@ namespace DraviLin.Bridge.Services
             if (report == null
                 || !DateOnly.TryParseExact(report.BusinessDate, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _)
                 || !string.Equals(request.OrderSyncId, DayReportOrderSyncId(report.BusinessDate), StringComparison.Ordinal)
-                || !IsValidField(report.Title, 64, true)
-                || !IsValidLines(report.Subtitle, 4)
-                || !IsValidLines(report.Footer, 4)
+                || !IsSafeText(report.Title, 64, true)
+                || !AreDayReportLinesValid(report.Subtitle, 4)
+                || !AreDayReportLinesValid(report.Footer, 4)
                 || report.Sections == null
                 || report.Sections.Count < 1
                 || report.Sections.Count > MaximumDayReportSections)
@@ -174,7 +174,7 @@ namespace DraviLin.Bridge.Services
             int rowCount = 0;
             foreach (LocalDayReportPrintSection section in report.Sections)
             {
-                if (section == null || section.Rows == null || !IsValidField(section.Title, 64, false) || !IsValidLines(section.Notes, 6))
+                if (section == null || section.Rows == null || !IsSafeText(section.Title, 64, false) || !AreDayReportLinesValid(section.Notes, 6))
                 {
                     return false;
                 }
@@ -183,7 +183,7 @@ namespace DraviLin.Bridge.Services
                 // report, not to each section.
                 rowCount += section.Rows.Count;
                 if (rowCount > MaximumDayReportRows
-                    || section.Rows.Any(row => row == null || !IsValidField(row.Label, 64, true) || !IsValidField(row.Value, 64, false)))
+                    || section.Rows.Any(row => row == null || !IsSafeText(row.Label, 64, true) || !IsSafeText(row.Value, 64, false)))
                 {
                     return false;
                 }

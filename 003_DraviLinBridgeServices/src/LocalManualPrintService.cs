@@ -156,7 +156,7 @@ internal sealed partial class LocalManualPrintService(LocalNodeDatabaseService d
                     }
                     else
                     {
-                        var read = await orders.ReadAsync(scope.Business, scope.Node, request.OrderSyncId, ct: ct);
+                        var read = await orders.ReadAsync(scope.Business, scope.Node, request.OrderSyncId, cancellationToken: ct);
                         if (!read.IsAvailable || read.Current is null) throw new InvalidOperationException("manual_print_order_unavailable");
                         KitchenPaperTitle? kitchenTitle = null;
                         IReadOnlyList<long> settles = Array.Empty<long>();
@@ -375,4 +375,242 @@ UPDATE local_manual_print_jobs SET state='uncertain',error='restart_during_submi
 
     private static IEnumerable<JsonObject> Objects(JsonObject? root, string key) =>
         (root?[key] as JsonArray)?.OfType<JsonObject>() ?? Array.Empty<JsonObject>();
+
+    /// <summary>Refunded lines are gone from every paper; cancelled ones still show, marked.</summary>
+    private static bool IsActive(string? status) => !string.Equals(status, "Refunded", StringComparison.Ordinal);
+
+    /// <summary>A JSON integer id, or null when absent or not an integer.</summary>
+    private static int? Nullable(JsonObject? root, string key)
+        => root?[key] is JsonValue value && value.TryGetValue(out int number) ? number : null;
+
+    private static long? NullableLong(JsonObject? root, string key)
+        => root?[key] is JsonValue value && value.TryGetValue(out long number) ? number : null;
+
+    /// <summary>
+    /// A day report as one receipt paper: the named printer, else the default or only receipt
+    /// route, else the only installed printer.
+    /// </summary>
+    private async Task<List<(string Printer, byte[] Document)>> PrepareDayReportAsync(
+        LocalNodeDeviceLeaseValidationResult lease, LocalManualPrintRequest request, CancellationToken ct)
+    {
+        var report = request.DayReport ?? throw new ArgumentException("manual_print_invalid");
+        var routes = Routes(await RoutingAsync(lease, ct)).Where(r => Text(r, "type") == "RECEIPT").ToArray();
+        var installed = Installed();
+        var route = routes.FirstOrDefault(r => r["isDefault"]?.GetValue<bool>() ?? false) ?? (routes.Length == 1 ? routes[0] : null);
+        var printer = request.PrinterName ?? Text(route, "targetPrinterName") ?? (installed.Length == 1 ? installed[0] : null);
+        if (printer == null) throw new InvalidOperationException("manual_print_select_printer");
+        if (!installed.Contains(printer)) throw new InvalidOperationException("manual_print_printer_unavailable");
+        var template = routes.FirstOrDefault(r => Text(r, "printerName")?.Equals(printer, StringComparison.OrdinalIgnoreCase) == true)
+                       ?? route;
+        var payload = new JsonObject
+        {
+            ["report"] = new JsonObject
+            {
+                ["header"] = configuration.GetConfiguration().BusinessName,
+                ["title"] = report.Title,
+                ["subtitle"] = ToJsonLines(report.Subtitle),
+                ["sections"] = new JsonArray(report.Sections.Select(section => (JsonNode)new JsonObject
+                {
+                    ["title"] = section.Title,
+                    ["rows"] = new JsonArray(section.Rows.Select(row => (JsonNode)new JsonObject
+                    {
+                        ["label"] = row.Label, ["value"] = row.Value, ["strong"] = row.Strong
+                    }).ToArray()),
+                    ["notes"] = ToJsonLines(section.Notes)
+                }).ToArray()),
+                ["footer"] = ToJsonLines(report.Footer)
+            },
+            ["template"] = template?["template"]?.DeepClone()
+        };
+        var document = renderer.RenderManualDocument(DayReportKind, payload.ToJsonString());
+        if (document.Length is < 1 or > 1024 * 1024 * 4) throw new InvalidOperationException("manual_print_render_failed");
+        return [(printer, document)];
+    }
+
+    /// <summary>
+    /// Sends an operation's papers that still hold a document, in order: a render_pending paper is
+    /// rendered first. A paper the spooler took is submitted, one it refused not_submitted and one
+    /// it may have taken uncertain. The printers that took a paper get their waiting automatic
+    /// receipts retried.
+    /// </summary>
+    private async Task SubmitAsync(int business, string node, string operation)
+    {
+        var jobs = new List<(long Id, string Printer, byte[] Document, string State, string Kind)>();
+        await using (var connection = await database.OpenConnectionAsync(CancellationToken.None))
+        {
+            await using var read = connection.CreateCommand();
+            read.CommandText = """
+SELECT j.id,j.printer_name,j.document,j.state,r.kind FROM local_manual_print_jobs j
+JOIN local_manual_print_requests r ON r.business_id=j.business_id AND r.node_id=j.node_id AND r.operation_id=j.operation_id
+WHERE j.business_id=$b AND j.node_id=$n AND j.operation_id=$o AND j.state IN ('queued','render_pending','not_submitted')
+  AND length(j.document) > 0 ORDER BY j.id
+""";
+            read.Parameters.AddWithValue("$b", business);
+            read.Parameters.AddWithValue("$n", node);
+            read.Parameters.AddWithValue("$o", operation);
+            await using var rows = await read.ExecuteReaderAsync();
+            while (await rows.ReadAsync())
+                jobs.Add((rows.GetInt64(0), rows.GetString(1), (byte[])rows.GetValue(2), rows.GetString(3), rows.GetString(4)));
+        }
+
+        var worked = new List<string>();
+        foreach (var job in jobs)
+        {
+            var document = job.Document;
+            if (job.State == "render_pending")
+            {
+                try
+                {
+                    var payload = await CompleteStagedReceiptAsync(business, node, Encoding.UTF8.GetString(job.Document));
+                    // A refund stages both papers; its kitchen paper is the cancellation slip.
+                    var kind = job.Kind == "REFUND"
+                        ? JsonNode.Parse(payload)?["isCancellation"]?.GetValue<bool>() == true ? "KITCHEN" : "RECEIPT"
+                        : job.Kind;
+                    document = renderer.RenderManualDocument(kind, payload);
+                    if (document.Length is < 1 or > 1024 * 1024 * 4) throw new InvalidOperationException("manual_print_render_failed");
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    logger.LogWarning(ex, "A staged paper could not be rendered. OperationId={OperationId}, JobId={JobId}", operation, job.Id);
+                    await SetStateAsync(job.Id, "render_failed", null, "manual_print_render_failed");
+                    continue;
+                }
+            }
+
+            await SetStateAsync(job.Id, "submitting", null, null);
+            string state;
+            int? spool = null;
+            string? error = null;
+            try
+            {
+                var receipt = await Task.Run(() => transport.PrintRaw(job.Printer, document, $"{job.Kind} {operation}"));
+                (state, spool) = ("submitted", receipt.SpoolJobId);
+                worked.Add(job.Printer);
+            }
+            catch (RawPrintNotSubmittedException ex)
+            {
+                (state, error) = ("not_submitted", ex.ReasonCode);
+            }
+            catch (RawPrintAckUncertainException ex)
+            {
+                (state, error) = ("uncertain", ex.ReasonCode);
+            }
+            catch (Exception ex) when (ex is not OutOfMemoryException)
+            {
+                logger.LogError(ex, "Unclassified local print transport failure. OperationId={OperationId}, JobId={JobId}", operation, job.Id);
+                (state, error) = ("uncertain", "unclassified_transport_failure");
+            }
+
+            await SetStateAsync(job.Id, state, spool, error);
+            var audit = _spoolAudit.TryRemove((operation, job.Printer), out var found) ? found : null;
+            logger.LogInformation("Manual print spooled. Kind={Kind}, OrderNumber={OrderNumber}, OrderSyncId={OrderSyncId}, DeviceId={DeviceId}, UserId={UserId}, JobId={JobId}, State={State}, SpoolJobId={SpoolJobId}, Error={Error}",
+                audit?.Kind ?? job.Kind, audit?.OrderNumber, audit?.OrderSyncId, audit?.DeviceId, audit?.UserId, job.Id, state, spool, error);
+        }
+
+        await RetryAutoReceiptsAfterSuccessAsync(business, node, operation, worked.Distinct(StringComparer.OrdinalIgnoreCase).ToArray());
+    }
+
+    /// <summary>
+    /// Judges each paper line against the order's kitchen history. A line printed by its creating
+    /// ticket is Printed; one whose ticket never reached a printer is NeverPrinted and names that
+    /// job; a quantity raised after printing counts its printed raises; a line with no ticket is
+    /// NeverPrinted only when its operation is known not printed, or this Bridge owns kitchen
+    /// printing; anything else is Unknown. Earlier manual papers then speak, and the jobs this copy
+    /// fully covers are settled.
+    /// </summary>
+    private static KitchenCopyDecision DecideKitchenCopy(
+        IReadOnlyList<LocalCurrentOrderItemFact> lines, KitchenOrderHistory history, bool ownsKitchenPrinting,
+        Func<LocalCurrentOrderItemFact, string> paperOf)
+    {
+        var verdicts = new Dictionary<LocalCurrentOrderItemFact, KitchenLineVerdict>(ReferenceEqualityComparer.Instance);
+        if (!history.Known)
+        {
+            foreach (var line in lines) verdicts[line] = new KitchenLineVerdict(KitchenLineHistory.Unknown, null, null);
+            return new KitchenCopyDecision(verdicts, true, Array.Empty<long>());
+        }
+
+        var created = new List<TicketEntry>();
+        var raises = new Dictionary<string, List<(KitchenTicketRow Row, decimal Quantity)>>(StringComparer.OrdinalIgnoreCase);
+        var raiseRowLines = new Dictionary<long, List<string>>();
+        var entriesPerJob = new Dictionary<long, int>();
+        foreach (var row in history.Rows)
+        {
+            JsonArray? items;
+            try { items = JsonNode.Parse(row.PayloadJson)?["items"] as JsonArray; }
+            catch (JsonException) { items = null; }
+            foreach (var item in items?.OfType<JsonObject>() ?? [])
+            {
+                var quantity = item["qty"] is JsonValue qty && qty.TryGetValue<decimal>(out var value) ? value : 0m;
+                if (LineCreatingCommands.Contains(row.CommandType))
+                {
+                    if (PrintedItemKey(item) is not { } key) continue;
+                    created.Add(new TicketEntry(row, key, string.Empty, PrintedLooseKey(item), quantity));
+                    entriesPerJob[row.LocalJobId] = entriesPerJob.GetValueOrDefault(row.LocalJobId) + 1;
+                }
+                else if (row.CommandType == "order.item-quantity-updated" && quantity > 0 &&
+                         lines.FirstOrDefault(line => LineLooseKeys(line).Contains(PrintedLooseKey(item))) is { } raised)
+                {
+                    if (!raises.TryGetValue(raised.OrderItemStableSyncId, out var list))
+                        raises[raised.OrderItemStableSyncId] = list = [];
+                    list.Add((row, quantity));
+                    if (!raiseRowLines.TryGetValue(row.LocalJobId, out var rowLines))
+                        raiseRowLines[row.LocalJobId] = rowLines = [];
+                    rowLines.Add(raised.OrderItemStableSyncId);
+                }
+            }
+        }
+
+        var neverConsumed = new Dictionary<long, int>();
+        foreach (var line in lines)
+        {
+            var verdict = LineVerdict(line);
+            if (verdict.NeverSubmittedJobId is { } job) neverConsumed[job] = neverConsumed.GetValueOrDefault(job) + 1;
+            verdicts[line] = ApplyEarlierManualPapers(line, verdict, history.Copies);
+        }
+
+        var settles = SettleStuckRaises(lines, verdicts, raises, raiseRowLines, paperOf, neverConsumed);
+        // A never-submitted ticket is settled only when every one of its lines is on this copy.
+        settles.AddRange(neverConsumed.Where(pair => pair.Value > 0 && pair.Value == entriesPerJob.GetValueOrDefault(pair.Key))
+            .Select(pair => pair.Key));
+        var orderHadTicket = history.Rows.Count > 0 || history.RetiredPrintOperations.Count > 0 ||
+                             history.Copies.Any(copy => copy.JobStates.Count > 0);
+        return new KitchenCopyDecision(verdicts, orderHadTicket, settles.Distinct().ToList());
+
+        KitchenLineVerdict LineVerdict(LocalCurrentOrderItemFact line)
+        {
+            var keys = LineKeys(line);
+            if (created.FirstOrDefault(entry => !entry.Consumed && keys.Contains(entry.Key)) is { } exact)
+            {
+                exact.Consumed = true;
+                return PrintedKitchenStates.Contains(exact.Row.State)
+                    ? new KitchenLineVerdict(KitchenLineHistory.Printed, null, null)
+                    : NeverSubmitted(exact.Row)
+                        ? new KitchenLineVerdict(KitchenLineHistory.NeverPrinted, exact.Row.LocalJobId, null)
+                        : new KitchenLineVerdict(KitchenLineHistory.Unknown, null, null);
+            }
+
+            var looseKeys = LineLooseKeys(line);
+            if (created.FirstOrDefault(entry => !entry.Consumed && entry.LooseKey is { } loose && looseKeys.Contains(loose)) is { } earlier)
+            {
+                earlier.Consumed = true;
+                if (PrintedKitchenStates.Contains(earlier.Row.State))
+                    return RaisedQuantityVerdict(line, earlier.Quantity, raises, ownsKitchenPrinting);
+                return NeverSubmitted(earlier.Row)
+                    ? new KitchenLineVerdict(KitchenLineHistory.NeverPrinted, earlier.Row.LocalJobId, null)
+                    : new KitchenLineVerdict(KitchenLineHistory.Unknown, null, null);
+            }
+
+            // No ticket holds the line: its creating operation, found by its creation millisecond,
+            // tells what became of it.
+            var operation = line.CreatedAtUtc is { } createdAt
+                ? history.Ops.FirstOrDefault(op => LineCreatingCommands.Contains(op.CommandType) &&
+                                                    op.CreatedAtUtc is { } at && KitchenMillisecond(at) == KitchenMillisecond(createdAt))
+                : null;
+            if (operation is not null && history.RetiredPrintOperations.Contains(operation.OperationId))
+                return new KitchenLineVerdict(KitchenLineHistory.Printed, null, null);
+            return operation is not null && history.NotPrintedOperations?.Contains(operation.OperationId) == true || ownsKitchenPrinting
+                ? new KitchenLineVerdict(KitchenLineHistory.NeverPrinted, null, null)
+                : new KitchenLineVerdict(KitchenLineHistory.Unknown, null, null);
+        }
+    }
 }

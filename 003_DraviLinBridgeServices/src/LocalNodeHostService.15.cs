@@ -16,7 +16,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.Shared;
-using DraviLin.Shared.Edge;
 using DraviLin.Shared.Models;
 using DraviLin.Shared.Printing;
 

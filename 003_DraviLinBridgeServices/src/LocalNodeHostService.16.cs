@@ -11,7 +11,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using DraviLin.Edge.Contracts;
-using DraviLin.Bridge.Diagnostics;
 using DraviLin.PosKernel;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;

@@ -418,8 +418,8 @@ public sealed partial class LocalNodeHostService : IDisposable
         // Only cash-shift lifecycle operations classified as cloud-authoritative or
         // full-offline-required may bootstrap a branch authority envelope.
         return requirement is
-            HybridEdgeFullOfflineAuthorityRequirementV1.CloudAuthoritativeOnly
-            or HybridEdgeFullOfflineAuthorityRequirementV1.RequiredFullOffline;
+            HybridEdgeFullOfflineAuthorityRequirementV1.ActiveShift
+            or HybridEdgeFullOfflineAuthorityRequirementV1.RegisterOpen;
     }
 
     private static bool IsBridgeUpdateApplyRequest(LocalNodeHttpRequest request)

@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
-using DraviLin.Bridge.Contracts;
 using DraviLin.Edge.Contracts;
 using DraviLin.PosKernel.EdgeAdapter;
 using DraviLin.Shared;

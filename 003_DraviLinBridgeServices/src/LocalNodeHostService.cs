@@ -8,7 +8,6 @@ using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Threading.Channels;
-using DraviLin.Bridge.Helpers;
 using DraviLin.Edge.Contracts.Commands;
 using DraviLin.Edge.Contracts.Transport;
 using Microsoft.Extensions.Logging;
@@ -1167,6 +1166,7 @@ public sealed partial class LocalNodeHostService : IDisposable
         }
 
         using var foreground = IsCapabilityLeaseForegroundRequest(request) ? EnterForegroundOperation() : null;
+        using var capabilityLeaseForeground = foreground is null ? null : HybridEdgeCapabilityLeaseForeground.Begin();
         if (recoveryRoute is HybridEdgePreActivationRecoveryRoute.IssueDiscardChallenge or HybridEdgePreActivationRecoveryRoute.AcceptDiscard)
         {
             await HandlePreActivationDiscardAsync(stream, request, lease, recoveryRoute, cancellationToken).ConfigureAwait(false);
