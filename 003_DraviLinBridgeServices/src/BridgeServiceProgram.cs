@@ -32,6 +32,7 @@ internal static class BridgeServiceProgram
             ["--machine-uninstall"] = BridgeHostRoute.MachineUninstall,
             [UpdateTaskArgument] = BridgeHostRoute.ServiceUpdate,
             ["--machine-setup-done"] = BridgeHostRoute.MachineSetupDone,
+            [HybridEdgeBranchAuthoritySupervisorProcess.Argument] = BridgeHostRoute.AuthoritySupervisor,
         };
 
     internal static int Main(string[] args) => Route(args) switch
@@ -39,6 +40,7 @@ internal static class BridgeServiceProgram
         BridgeHostRoute.WindowsService => RunWindowsService(args),
         BridgeHostRoute.WindowsServiceConsole => RunConsole(args),
         BridgeHostRoute.ServiceUpdate => RunUpdateTask(),
+        BridgeHostRoute.AuthoritySupervisor => HybridEdgeBranchAuthoritySupervisorProcess.RunSupervisor(),
         var route => Refuse(route),
     };
 
@@ -133,6 +135,7 @@ internal static class BridgeServiceProgram
         services.AddSingleton<UpdateService>();
         services.AddSingleton<BridgeServiceBootUpdate>();
         services.AddSingleton<LocalNodeIdentityDatabaseService>();
+        services.AddSingleton<LocalNodeDeviceLeaseService>();
         services.AddSingleton<PrePairingStartupHealthService>();
         services.AddSingleton<HybridEdgePreActivationRecoveryState>();
         services.AddSingleton<BridgeIdentityBoundRuntimeState>();

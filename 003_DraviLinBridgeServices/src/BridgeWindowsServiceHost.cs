@@ -52,6 +52,7 @@ internal enum BridgeHostRoute
     ServiceUpdate,
     MachineSetupDone,
     SwitchToService,
+    AuthoritySupervisor,
     Refused,
 }
 

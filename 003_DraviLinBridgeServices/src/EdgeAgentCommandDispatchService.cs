@@ -44,4 +44,27 @@ internal sealed record HybridEdgeTableMoveHistoryReadV1(
 
 internal sealed record HybridEdgeHistoricalPaymentOverlaySourceV2(
     HybridEdgeAggregateOverlayEntryV2 Entry,
-    HybridEdgeTypedPosCommandV2 Command);
+    HybridEdgeTypedPosCommandV2 Command)
+{
+    /// <summary>
+    /// Bound on an order's visible overlay chain read for one payment: 1,024 entries, exclusive.
+    /// </summary>
+    internal const int MaximumConfiguredOverlayReadDepthExclusive = 1025;
+
+    /// <summary>The payment transition the entry's pos-order-payment-state-v1 payload holds.</summary>
+    internal DraviLin.Edge.Contracts.Transitions.HybridEdgePosPaymentAggregateTransitionV1 Transition
+    {
+        get
+        {
+            var payload = Entry.GetCanonicalPayloadJsonUtf8();
+            try
+            {
+                return DraviLin.Edge.Contracts.Transitions.HybridEdgePosPaymentAggregateTransitionV1.Parse(payload);
+            }
+            finally
+            {
+                System.Security.Cryptography.CryptographicOperations.ZeroMemory(payload);
+            }
+        }
+    }
+}

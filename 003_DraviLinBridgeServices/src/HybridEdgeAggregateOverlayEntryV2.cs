@@ -147,6 +147,34 @@ internal sealed class HybridEdgeAggregateOverlayEntryV2
     /// <summary>The order this change belongs to; null for other aggregates.</summary>
     internal string? OrderStableSyncId => AggregateType == "order" ? AggregateId : null;
 
+    /// <summary>Order paid amount after a payment-state change, in minor units.</summary>
+    internal long ResultingPaidMinor => ReadPaymentState().OrderPaidAmountMinor;
+
+    /// <summary>Order due amount after a payment-state change, in minor units.</summary>
+    internal long ResultingDueMinor => ReadPaymentState().OrderDueAmountMinor;
+
+    /// <summary>Change given after a payment-state change, in minor units.</summary>
+    internal long ResultingChangeMinor => ReadPaymentState().OrderChangeAmountMinor;
+
+    /// <summary>
+    /// The payment transition a pos-order-payment-state-v1 payload holds; any other payload is
+    /// invalid here.
+    /// </summary>
+    private Edge.Contracts.Transitions.HybridEdgePosPaymentAggregateTransitionV1 ReadPaymentState()
+    {
+        if (!string.Equals(PayloadKind, "pos-order-payment-state-v1", StringComparison.Ordinal) || Opaque)
+            throw new InvalidDataException("The overlay entry carries no payment state.");
+        var payload = GetCanonicalPayloadJsonUtf8();
+        try
+        {
+            return Edge.Contracts.Transitions.HybridEdgePosPaymentAggregateTransitionV1.Parse(payload);
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(payload);
+        }
+    }
+
     /// <summary>The journal row view: source operation and the revision it results in.</summary>
     internal (string SourceOperationId, long ResultAggregateRevision) Row =>
         (OperationId, ResultingAggregateVersion);

@@ -726,6 +726,98 @@ internal sealed partial class HybridEdgeAggregateOverlayStoreV2
         return prefix;
     }
 
+    /// <summary>
+    /// The payment-state entry and protected command filed under one receipt and local sequence,
+    /// when its order's visible chain is shorter than the read depth bound; null when there is no
+    /// single such entry, the chain is too deep, or its evidence does not verify.
+    /// </summary>
+    internal async Task<HybridEdgeHistoricalPaymentOverlaySourceV2?> TryReadExactLimitedAsync(
+        string receiptId,
+        long localSequence,
+        int exclusiveMaximumReadDepth,
+        CancellationToken cancellationToken)
+    {
+        if (!IsBounded(receiptId, MaximumActiveInventoryCanonicalizationOperations)
+            || localSequence <= 0
+            || exclusiveMaximumReadDepth <= 1)
+            return null;
+        await using var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        await using var transaction = connection.BeginTransaction(deferred: true);
+        try
+        {
+            (int BusinessId, string NodeId, string OrderStableSyncId, string OperationId)? scope = null;
+            await using (var command = connection.CreateCommand())
+            {
+                command.Transaction = transaction;
+                command.CommandText = """
+                    SELECT business_id, node_id, aggregate_id, operation_id
+                    FROM hybrid_edge_aggregate_overlays
+                    WHERE receipt_id = $receiptId
+                      AND local_sequence = $localSequence
+                      AND aggregate_type = 'order'
+                      AND payload_kind = 'pos-order-payment-state-v1'
+                      AND state IN ('active', 'canonicalized')
+                    LIMIT 2;
+                    """;
+                AddParameter(command, "$receiptId", receiptId);
+                AddParameter(command, "$localSequence", localSequence);
+                await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
+                if (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
+                {
+                    scope = (reader.GetInt32(0), reader.GetString(1), reader.GetString(2), reader.GetString(3));
+                    if (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
+                        scope = null;
+                }
+            }
+            if (scope is not { } found)
+            {
+                await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+                return null;
+            }
+            await using (var depth = connection.CreateCommand())
+            {
+                depth.Transaction = transaction;
+                depth.CommandText = """
+                    SELECT COUNT(*)
+                    FROM hybrid_edge_aggregate_overlays
+                    WHERE business_id = $businessId
+                      AND node_id = $nodeId
+                      AND aggregate_type = 'order'
+                      AND aggregate_id = $orderStableSyncId
+                      AND state IN ('active', 'canonicalized');
+                    """;
+                AddParameter(depth, "$businessId", found.BusinessId);
+                AddParameter(depth, "$nodeId", found.NodeId);
+                AddParameter(depth, "$orderStableSyncId", found.OrderStableSyncId);
+                if (Convert.ToInt64(await depth.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false),
+                        System.Globalization.CultureInfo.InvariantCulture) >= exclusiveMaximumReadDepth)
+                {
+                    await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+                    return null;
+                }
+            }
+            var entry = (await ReadProjectionScopeAsync(connection, transaction, found.BusinessId, found.NodeId,
+                    "order", found.OrderStableSyncId, cancellationToken,
+                    includeCanonicalized: true,
+                    exactOperationId: found.OperationId).ConfigureAwait(false))
+                .SingleOrDefault(row => row.ReceiptId == receiptId && row.LocalSequence == localSequence);
+            if (entry is null)
+            {
+                await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+                return null;
+            }
+            var protectedCommand = await ReadExactProtectedCommandAsync(connection, transaction, entry, cancellationToken)
+                .ConfigureAwait(false);
+            await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+            return new HybridEdgeHistoricalPaymentOverlaySourceV2(entry, protectedCommand);
+        }
+        catch (Exception exception) when (exception is InvalidDataException or CryptographicException)
+        {
+            await transaction.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
+            return null;
+        }
+    }
+
     private const string CanonicalInclusionBundleType = "pos-aggregate-overlay-canonical-inclusion-v1";
 
     /// <summary>

@@ -182,11 +182,11 @@ internal sealed class HybridEdgeBranchReconciliationCloudSnapshotClient
         EntityTagHeaderValue? responseEntityTag = response.Headers.ETag;
         if (!HasAcceptablePinnedBundleEntityTag(responseEntityTag, expected.GenerationId))
             return PinnedDenied("reconciliation_pinned_bundle_response_invalid");
-        // The bundle body is bounded by the codec's maximum bundle size rather than the snapshot
-        // response cap.
-        byte[] body = await ReadBoundedExactAsync(response.Content, EdgeManagedBundleCodec.MaximumBundleBytes, timeout.Token).ConfigureAwait(false);
+        // The bundle body is bounded by the largest bundle envelope ceiling rather than the
+        // snapshot response cap; the per-kind ceiling is applied when it is verified.
+        byte[] body = await ReadBoundedExactAsync(response.Content, HybridEdgeBundleSizeLimits.MaximumContractEnvelopeBytes, timeout.Token).ConfigureAwait(false);
         return HybridEdgeBranchReconciliationPinnedBundleFetchResult.Ready(
-            ImmutableArray.CreateRange(body), body.LongLength, expected);
+            HybridEdgeBundleResponseBody.TakeOwnership(body, body.Length));
     }
 
     /// <summary>

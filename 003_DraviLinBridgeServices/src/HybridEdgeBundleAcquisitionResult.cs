@@ -75,6 +75,7 @@ internal sealed class HybridEdgeBundleAcquisitionResult
     /// </summary>
     internal EdgeBundleEnvelopeV1? VerifiedEnvelope => _verifiedEnvelope;
     internal HybridEdgeBundleCacheHydrationOutcome CacheHydrationOutcome { get; }
+    internal HybridEdgeLocalCacheRefreshnessState RefreshnessState => !IsAvailable ? HybridEdgeLocalCacheRefreshnessState.Missing : Freshness == HybridEdgeBundleFreshness.Stale ? HybridEdgeLocalCacheRefreshnessState.Stale : HybridEdgeLocalCacheRefreshnessState.Fresh;
     /// <summary>
     /// True only for an unavailable result built by CleanCacheHydrationMiss, which separates an
     /// empty cache from a cache read that failed closed.

@@ -26,7 +26,7 @@ internal sealed partial class HybridEdgeCommandJournalV2Store
     /// TransportState, RetryCount and LastErrorCode describe the last dispatch attempt of a local
     /// cash payment that may still be recovered.
     /// </summary>
-    private sealed record RecoverableLocalCurrentCashCandidate(
+    internal sealed record RecoverableLocalCurrentCashCandidate(
         string OperationId,
         string ReceiptId,
         int BusinessId,

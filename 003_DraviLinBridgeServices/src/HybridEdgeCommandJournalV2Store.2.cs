@@ -313,7 +313,7 @@ internal sealed partial class HybridEdgeCommandJournalV2Store : IHybridEdgeComma
                     // order decides which path admits a command. The later branches depend on
                     // these flags being mutually exclusive.
                     bool hasReceiptContinuation = !hasContiguousFence
-                        && await HasVerifiedReceiptContinuationAsync(connection, transaction, request.Command, fence, cancellationToken).ConfigureAwait(false);
+                        && await HasVerifiedReceiptContinuationAsync(connection, transaction, request.Command, request.KernelEvidence, fence, cancellationToken).ConfigureAwait(false);
 
                     bool hasUnchangedAckContinuation = !hasContiguousFence
                         && !hasReceiptContinuation

@@ -330,7 +330,7 @@ DROP TRIGGER IF EXISTS {triggerName};
                 HybridEdgeLocalCurrentPaymentIngestResponseV1.Parse(ack);
             transport = ValidateAckedLocalCurrentResponse(claim,
                 new HybridEdgeLocalCurrentPaymentDispatchCompletionV1(
-                    HybridEdgeLocalCurrentPaymentDispatchCompletionKindV1.Acknowledged,
+                    HybridEdgeLocalCurrentPaymentDispatchCompletionKindV1.Acked,
                     response.ReasonCode, null, response));
         }
         catch (Exception exception)

@@ -158,6 +158,140 @@ internal sealed partial class HybridEdgeCommandJournalV2Store : IHybridEdgeComma
     }
 
     /// <summary>
+    /// Re-queues the only quarantined local-current manual or cash payment whose Cloud result did
+    /// not match, within the journal high-water mark of a fenced supervisor snapshot. Null when no
+    /// single such payment exists. The temporary transition triggers admit exactly the cash
+    /// recovery move and are restored before commit.
+    /// </summary>
+    internal async Task<RecoverableLocalCurrentCashCandidate?> TryRequeueSingleFencedResultMismatchPaymentAsync(
+        int businessId,
+        string nodeId,
+        long journalHighWater,
+        CancellationToken cancellationToken = default)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(nodeId);
+        if (businessId <= 0 || journalHighWater <= 0)
+        {
+            return null;
+        }
+
+        using var writerTurn = await _database.WriterQueue.AcquireBackgroundAsync(cancellationToken)
+            .ConfigureAwait(false);
+        await using var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        await using var transaction = connection.BeginTransaction(deferred: false);
+        var committed = false;
+        try
+        {
+            var candidates = new List<RecoverableLocalCurrentCashCandidate>(2);
+            await using (var select = connection.CreateCommand())
+            {
+                select.Transaction = transaction;
+                // The retry bounds are the ones the temporary triggers accept.
+                select.CommandText = """
+                    SELECT operation_id, receipt_id, business_id, node_id, local_sequence,
+                           retry_count, transport_state, last_error_code
+                    FROM hybrid_edge_command_v2_journal
+                    WHERE business_id = $business AND node_id = $node
+                      AND source_kind = 'local-current'
+                      AND command_type IN ('payment.manual-created', 'payment.cash-created')
+                      AND transport_state = 'quarantined'
+                      AND last_error_code = $reason
+                      AND local_sequence <= $highWater
+                      AND (retry_count = 1 OR (command_type = 'payment.cash-created' AND retry_count BETWEEN 1 AND 3))
+                      AND cloud_receipt_id IS NULL AND server_watermark IS NULL AND acked_at_utc IS NULL
+                    ORDER BY local_sequence
+                    LIMIT 2;
+                    """;
+                AddParameter(select, "$business", businessId);
+                AddParameter(select, "$node", nodeId);
+                AddParameter(select, "$reason", RecoverablePaymentResultMismatchReason);
+                AddParameter(select, "$highWater", journalHighWater);
+                await using var reader = await select.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
+                while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
+                {
+                    candidates.Add(new RecoverableLocalCurrentCashCandidate(
+                        reader.GetString(0), reader.GetString(1), reader.GetInt32(2), reader.GetString(3),
+                        reader.GetInt64(4), reader.GetInt64(5), reader.GetString(6), reader.GetString(7)));
+                }
+            }
+            if (candidates.Count != 1)
+            {
+                await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
+                return null;
+            }
+
+            var candidate = candidates[0];
+            var originalTransportTrigger = await ReadTransportTransitionTriggerAsync(
+                connection, transaction, cancellationToken).ConfigureAwait(false);
+            var originalQuarantineTrigger = await ReadTransitionTriggerAsync(
+                connection, transaction, QuarantineTransitionGuardTriggerName, cancellationToken).ConfigureAwait(false);
+            await ReplaceTransportTransitionTriggerAsync(
+                connection, transaction, TransportTransitionTriggerName,
+                CreateTemporaryCashRecoveryTransitionTrigger(originalTransportTrigger), cancellationToken)
+                .ConfigureAwait(false);
+            await ReplaceTransportTransitionTriggerAsync(
+                connection, transaction, QuarantineTransitionGuardTriggerName,
+                CreateTemporaryQuarantinedPaymentRecoveryGuard(originalQuarantineTrigger), cancellationToken)
+                .ConfigureAwait(false);
+            var nowText = HybridEdgeCommandJournalV2Fingerprint.FormatTimestamp(
+                RequireStrictUtcNow("fenced local-current payment recovery"));
+            var statusEvent = await LocalNodeDurableEventStore.AppendHybridEdgeCommandV2StatusAsync(
+                connection, transaction, candidate.ReceiptId, candidate.BusinessId, candidate.NodeId,
+                "pending", nowText, cancellationToken).ConfigureAwait(false);
+            await using (var update = connection.CreateCommand())
+            {
+                update.Transaction = transaction;
+                update.CommandText = """
+                    UPDATE hybrid_edge_command_v2_journal
+                    SET transport_state = 'pending', retry_count = retry_count + 1,
+                        next_attempt_at_utc = NULL, last_error_code = $requeued,
+                        source_dispatch_attempt_id = NULL, source_dispatch_claim_token_sha256 = NULL,
+                        source_dispatcher_id = NULL, source_dispatch_expires_at_utc = NULL,
+                        source_ack_response_blob = NULL, updated_at_utc = $now
+                    WHERE operation_id = $operation AND receipt_id = $receipt AND local_sequence = $sequence
+                      AND source_kind = 'local-current' AND transport_state = 'quarantined'
+                      AND retry_count = $priorRetry AND last_error_code = $prior
+                      AND cloud_receipt_id IS NULL AND server_watermark IS NULL AND acked_at_utc IS NULL;
+                    """;
+                AddParameter(update, "$requeued", CashRecoveryRequeuedReason);
+                AddParameter(update, "$now", nowText);
+                AddParameter(update, "$operation", candidate.OperationId);
+                AddParameter(update, "$receipt", candidate.ReceiptId);
+                AddParameter(update, "$sequence", candidate.LocalSequence);
+                AddParameter(update, "$priorRetry", candidate.RetryCount);
+                AddParameter(update, "$prior", candidate.LastErrorCode);
+                if (await update.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false) != 1)
+                {
+                    throw new InvalidDataException("The fenced payment recovery candidate changed.");
+                }
+            }
+            await ReplaceTransportTransitionTriggerAsync(
+                connection, transaction, QuarantineTransitionGuardTriggerName, originalQuarantineTrigger,
+                cancellationToken).ConfigureAwait(false);
+            await ReplaceTransportTransitionTriggerAsync(
+                connection, transaction, TransportTransitionTriggerName, originalTransportTrigger,
+                cancellationToken).ConfigureAwait(false);
+            await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+            committed = true;
+            PublishCommitted(statusEvent);
+            return candidate with
+            {
+                TransportState = "pending",
+                RetryCount = candidate.RetryCount + 1,
+                LastErrorCode = CashRecoveryRequeuedReason
+            };
+        }
+        catch
+        {
+            if (!committed)
+            {
+                await transaction.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
+            }
+            throw;
+        }
+    }
+
+    /// <summary>
     /// Returns the lowest-sequence eligible candidate for the business and node, or null. The last
     /// column is the requeue count stored in metadata, which defaults to 0 when no key exists.
     /// </summary>

@@ -94,6 +94,246 @@ VALUES (
         new("The receipt admission quarantine recovery evidence is invalid.");
 
     /// <summary>
+    /// Moves the single quarantined receipt command whose V3 admission failed back to pending,
+    /// under an immutable recovery authorization that proves its stored evidence. An authorized
+    /// recovery that is not acknowledged yet is reported again, so a restart resumes it. None
+    /// when nothing or more than one command qualifies.
+    /// </summary>
+    internal async Task<HybridEdgeReceiptAdmissionRecoveryResultV1>
+        TryRecoverSingleReceiptAdmissionQuarantineAsync(CancellationToken cancellationToken = default)
+    {
+        var now = RequireStrictUtcNow("receipt admission quarantine recovery");
+        using var writerTurn = await _database.WriterQueue.AcquireBackgroundAsync(cancellationToken)
+            .ConfigureAwait(false);
+        await using var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        await using var transaction = connection.BeginTransaction(deferred: false);
+        StoredBinding? bound = null;
+        try
+        {
+            var resumed = new List<(string OperationId, string TransportState)>(2);
+            await using (var command = connection.CreateCommand())
+            {
+                command.Transaction = transaction;
+                command.CommandText = """
+SELECT journal.operation_id, journal.transport_state
+FROM hybrid_edge_receipt_admission_quarantine_recoveries_v1 AS recovery
+JOIN hybrid_edge_command_v2_journal AS journal
+  ON journal.operation_id = recovery.operation_id
+ AND journal.receipt_id = recovery.receipt_id
+ AND journal.local_sequence = recovery.local_sequence
+WHERE journal.transport_state IN ('pending', 'dispatching', 'ack_uncertain')
+ORDER BY journal.local_sequence
+LIMIT 2;
+""";
+                await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
+                while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
+                    resumed.Add((reader.GetString(0), reader.GetString(1)));
+            }
+            if (resumed.Count > 1)
+                throw new InvalidDataException("The receipt admission quarantine recovery is ambiguous.");
+            if (resumed.Count == 1)
+            {
+                await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+                return new HybridEdgeReceiptAdmissionRecoveryResultV1(
+                    resumed[0].TransportState == "ack_uncertain"
+                        ? HybridEdgeReceiptAdmissionRecoveryStateV1.AckUncertain
+                        : HybridEdgeReceiptAdmissionRecoveryStateV1.ReadyToDispatch,
+                    resumed[0].OperationId);
+            }
+
+            var candidates = new List<string>(2);
+            await using (var command = connection.CreateCommand())
+            {
+                command.Transaction = transaction;
+                command.CommandText = """
+SELECT journal.operation_id
+FROM hybrid_edge_command_v2_journal AS journal
+WHERE journal.command_type = 'receipt.print-requested'
+  AND journal.command_contract_version = 2
+  AND journal.engine_version = 'pos-receipt-print-kernel-v1'
+  AND journal.transport_state = 'quarantined'
+  AND journal.last_error_code = $quarantineCode
+  AND journal.operation_admission_state = 'admitted_v3'
+  AND journal.retry_count > 0
+  AND NOT EXISTS (
+      SELECT 1 FROM hybrid_edge_receipt_admission_quarantine_recoveries_v1 AS recovery
+      WHERE recovery.operation_id = journal.operation_id)
+  AND NOT EXISTS (
+      SELECT 1 FROM hybrid_edge_command_v2_dispatch_attempts AS attempt
+      WHERE attempt.operation_id = journal.operation_id)
+  AND NOT EXISTS (
+      SELECT 1 FROM hybrid_edge_command_v2_dispatch_claims AS claim
+      WHERE claim.operation_id = journal.operation_id)
+ORDER BY journal.local_sequence
+LIMIT 2;
+""";
+                AddParameter(command, "$quarantineCode",
+                    HybridEdgeReceiptAdmissionQuarantineRecoveryMigrationV1.QuarantineLastErrorCode);
+                await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
+                while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
+                    candidates.Add(reader.GetString(0));
+            }
+            // Only a single candidate is recovered; several wait for an operator.
+            if (candidates.Count != 1)
+            {
+                await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+                return new HybridEdgeReceiptAdmissionRecoveryResultV1(
+                    HybridEdgeReceiptAdmissionRecoveryStateV1.None, null);
+            }
+
+            var stored = await ReadRequiredDispatchBindingAsync(
+                connection, transaction, candidates[0], cancellationToken).ConfigureAwait(false);
+            bound = stored;
+            if (!await IsStoredEvidenceValidAsync(connection, transaction, stored, cancellationToken)
+                    .ConfigureAwait(false))
+                throw InvalidReceiptAdmissionRecovery();
+            var typedCommand = UnprotectAndVerifyCommand(stored);
+            if (!IsCurrentReceipt(typedCommand))
+                throw InvalidReceiptAdmissionRecovery();
+            var operationalEnvelope = await ReadAndVerifyOperationalEnvelopeAsync(
+                connection, transaction, stored, typedCommand, cancellationToken).ConfigureAwait(false);
+            // The admission proof must still verify against exactly this stored command.
+            var dispatchEnvelope = HybridEdgeCommandDispatchEnvelopeV2.Create(
+                Guid.NewGuid().ToString("D"),
+                CreateBase64UrlSecret(),
+                stored.ReceiptId,
+                stored.LocalSequence,
+                typedCommand,
+                stored.CommandSha256,
+                new HybridEdgeCommandKernelEvidenceV2(
+                    stored.KernelCanonicalInputHash,
+                    stored.DeterministicResultHash),
+                new HybridEdgeCommandDispatchLeaseBindingV2(
+                    stored.PermissionLeaseId,
+                    stored.FencingEpoch,
+                    stored.CapabilityTokenSha256,
+                    stored.RequiredUserPermissionsSha256),
+                new HybridEdgeCommandBranchAuthorityBindingV1(
+                    stored.BranchAuthorityEpoch,
+                    stored.BranchAuthorityDigestSha256));
+            var admission = await HybridEdgeOperationAdmissionV3DispatchEvidence.ReadVerifiedAsync(
+                    connection, transaction, stored.OperationId, stored.LocalSequence,
+                    dispatchEnvelope, operationalEnvelope, cancellationToken)
+                .ConfigureAwait(false);
+            string printEvidenceSha256;
+            await using (var command = connection.CreateCommand())
+            {
+                command.Transaction = transaction;
+                command.CommandText = """
+SELECT evidence_sha256
+FROM hybrid_edge_operation_bound_print_evidence_v1
+WHERE operation_id = $operationId;
+""";
+                AddParameter(command, "$operationId", stored.OperationId);
+                printEvidenceSha256 = await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false) as string
+                    ?? throw InvalidReceiptAdmissionRecovery();
+            }
+            var operationalEnvelopeSha256 = operationalEnvelope.ComputeCanonicalSha256();
+            var authorizedAtUtc = HybridEdgeCommandJournalV2Fingerprint.FormatTimestamp(now);
+            await InsertReceiptAdmissionRecoveryAuthorizationAsync(
+                    connection, transaction, stored, admission, operationalEnvelopeSha256,
+                    printEvidenceSha256, authorizedAtUtc,
+                    ComputeReceiptAdmissionRecoveryAuthorizationSha256(
+                        stored, admission, operationalEnvelopeSha256, printEvidenceSha256, authorizedAtUtc),
+                    cancellationToken)
+                .ConfigureAwait(false);
+            var written = await LocalNodeDurableEventStore.AppendHybridEdgeCommandV2StatusAsync(
+                    connection, transaction, stored.ReceiptId, stored.BusinessId, stored.NodeId,
+                    "pending", authorizedAtUtc, cancellationToken)
+                .ConfigureAwait(false);
+            await using (var command = connection.CreateCommand())
+            {
+                command.Transaction = transaction;
+                // The recovery triggers admit exactly this move, stamped with the authorization
+                // time; any other row change is refused.
+                command.CommandText = """
+UPDATE hybrid_edge_command_v2_journal
+SET transport_state = 'pending',
+    last_error_code = $recoveredCode,
+    next_attempt_at_utc = NULL,
+    updated_at_utc = $authorizedAtUtc
+WHERE operation_id = $operationId
+  AND receipt_id = $receiptId
+  AND local_sequence = $localSequence
+  AND transport_state = 'quarantined'
+  AND last_error_code = $quarantineCode;
+""";
+                AddParameter(command, "$recoveredCode",
+                    HybridEdgeReceiptAdmissionQuarantineRecoveryMigrationV1.RecoveryLastErrorCode);
+                AddParameter(command, "$authorizedAtUtc", authorizedAtUtc);
+                AddParameter(command, "$operationId", stored.OperationId);
+                AddParameter(command, "$receiptId", stored.ReceiptId);
+                AddParameter(command, "$localSequence", stored.LocalSequence);
+                AddParameter(command, "$quarantineCode",
+                    HybridEdgeReceiptAdmissionQuarantineRecoveryMigrationV1.QuarantineLastErrorCode);
+                if (await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false) != 1)
+                    throw InvalidReceiptAdmissionRecovery();
+            }
+            await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+            PublishCommitted(written);
+            return new HybridEdgeReceiptAdmissionRecoveryResultV1(
+                HybridEdgeReceiptAdmissionRecoveryStateV1.ReadyToDispatch, stored.OperationId);
+        }
+        catch
+        {
+            // A completed transaction has no connection left to roll back.
+            if (transaction.Connection is not null)
+                await transaction.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
+            throw;
+        }
+        finally
+        {
+            if (bound is not null)
+                Zero(bound.ProtectedCommandBlob);
+        }
+    }
+
+    /// <summary>
+    /// True only when the recovered receipt command is acked with a signed Cloud response whose
+    /// latest dispatch attempt is the terminal acknowledgement that agrees with the journal field
+    /// by field.
+    /// </summary>
+    internal async Task<bool> HasExactRecoveredAppliedAckAsync(
+        string operationId,
+        CancellationToken cancellationToken = default)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(operationId);
+        await using var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        await using var command = connection.CreateCommand();
+        command.CommandText = """
+SELECT EXISTS (
+    SELECT 1
+    FROM hybrid_edge_receipt_admission_quarantine_recoveries_v1 AS recovery
+    JOIN hybrid_edge_command_v2_journal AS journal
+      ON journal.operation_id = recovery.operation_id
+     AND journal.receipt_id = recovery.receipt_id
+     AND journal.local_sequence = recovery.local_sequence
+     AND journal.command_sha256 = recovery.command_sha256
+    JOIN hybrid_edge_command_v2_dispatch_attempts AS attempt
+      ON attempt.operation_id = journal.operation_id
+    WHERE recovery.operation_id = $operationId
+      AND journal.transport_state = 'acked'
+      AND journal.response_sha256 IS NOT NULL
+      AND journal.response_signing_key_id IS NOT NULL
+      AND journal.response_signature IS NOT NULL
+      AND journal.cloud_receipt_id IS NOT NULL
+      AND journal.acked_at_utc IS NOT NULL
+      AND attempt.attempt_state = 'terminal'
+      AND attempt.response_disposition = 'acked'
+      AND attempt.response_sha256 IS journal.response_sha256
+      AND attempt.response_signing_key_id IS journal.response_signing_key_id
+      AND attempt.response_signature IS journal.response_signature
+      AND attempt.cloud_receipt_id IS journal.cloud_receipt_id
+      AND attempt.attempt_number = (
+          SELECT MAX(latest.attempt_number)
+          FROM hybrid_edge_command_v2_dispatch_attempts AS latest
+          WHERE latest.operation_id = journal.operation_id));
+""";
+        AddParameter(command, "$operationId", operationId);
+        return Convert.ToInt64(await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false)) == 1L;
+    }
+
+    /// <summary>
     /// A receipt continuation counts as verified only when payment-posted is emitted,
     /// payment-failed and receipt-materialized are pending or emitted, and the stored print request
     /// matches the incoming command field by field. Any missing or malformed evidence yields false
@@ -102,6 +342,7 @@ VALUES (
     private async Task<bool> HasVerifiedReceiptContinuationAsync(SqliteConnection connection,
         SqliteTransaction transaction,
         HybridEdgeTypedPosCommandV2 command,
+        HybridEdgeCommandKernelEvidenceV2? kernelEvidence,
         AggregateFence fence,
         CancellationToken cancellationToken)
     {
@@ -200,8 +441,8 @@ WHERE posted.operation_id=$operationId
             commandCanonicalPayload = CanonicalJsonV1.CanonicalizeToUtf8(commandPayload);
             var request = HybridEdgePosReceiptPrintRequestV1.Parse(commandCanonicalPayload);
             // The order version is compared with the command's expected aggregate version, and the
-            // kernel input hash is compared ordinally. PosKernelExecutionEvidence is assumed
-            // present here.
+            // kernel input hash is compared ordinally with the command's own kernel evidence,
+            // which is assumed present here.
             return request is not null &&
                 request.BranchId == command.BranchId &&
                 request.OrderId == command.AggregateId &&
@@ -209,7 +450,7 @@ WHERE posted.operation_id=$operationId
                 request.ReceiptId == requested.ReceiptId &&
                 request.PaymentFence.Equals(requested.Fence) &&
                 request.KernelCanonicalInputHash.Equals(
-                    command.PosKernelExecutionEvidence!.KernelCanonicalInputHash,
+                    kernelEvidence!.KernelCanonicalInputHash,
                     StringComparison.Ordinal);
         }
         catch (Exception exception) when (exception is ArgumentException or
@@ -347,12 +588,17 @@ WHERE posted.operation_id=$operationId
         {
             return Conflict(nameof(ResolveAcceptedOperationalReplayAsync), 62);
         }
+        using var writerTurn = await _database.WriterQueue.AcquireForegroundAsync(cancellationToken)
+            .ConfigureAwait(false);
         await using var connection = await OpenWriteConnectionAsync(cancellationToken).ConfigureAwait(false);
         await EnsureSchemaAsync(connection, cancellationToken).ConfigureAwait(false);
-        await using var transaction = (SqliteTransaction)await connection
-            .BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
+        await using var transaction = connection.BeginTransaction(deferred: false);
+        // The stored rows of both identities are what the replay is resolved against.
+        var existing = await ReadByIdentityAsync(connection, transaction, operationalEnvelope.OperationId,
+                operationalEnvelope.IdempotencyKey, cancellationToken)
+            .ConfigureAwait(false);
         return await TryResolveOperationalEnvelopeReplayAsync(connection, transaction,
-                [], operationalEnvelope, cancellationToken)
+                existing, operationalEnvelope, cancellationToken)
             .ConfigureAwait(false);
     }
 

@@ -126,8 +126,8 @@ internal sealed class HybridEdgeCustomerOperationalArtifactAcquisitionV1(ILocalN
                 throw new InvalidOperationException("The signed Edge bundle was not available for the OPEN command.");
             }
             // The fallback envelope goes through the same exact-match check as a verified one. The
-            // response body must still equal the envelope's canonical projection, and a source
-            // import job and manifest hash must be present.
+            // response body must still equal the envelope's canonical projection, and a
+            // snapshot version and payload hash must be present.
             if (!IsExactSignedAcquisition(acquired, envelope, bundleType, scopedRequest, out var generationId)
                 || envelope.Manifest.SnapshotVersion is null
                 || envelope.PayloadSha256 is null)

@@ -1,9 +1,12 @@
 using System.Collections.Immutable;
 using System.Data;
+using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
 using DraviLin.Edge.Contracts;
+using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Transport;
 using DraviLin.PosKernel;
+using DraviLin.PosKernel.Customers;
 
 namespace DraviLin.Bridge.Services;
 
@@ -724,4 +727,373 @@ internal sealed partial class HybridEdgeCustomerOperationalKernelEvidenceEvaluat
             ? order
             : null;
     }
+
+    /// <summary>
+    /// Folds the customer overlays of one customer above its signed balance snapshot, stopping at
+    /// this command's own operation. Contact rows move only the revision; balance rows move the
+    /// revision and the balance. Every row must take exactly one revision step.
+    /// </summary>
+    private static PosCustomerBalanceAdjustmentSnapshot FoldCustomerBalance(
+        PosCustomerBalanceAdjustmentSnapshot signed,
+        IReadOnlyList<HybridEdgeAggregateOverlayEntryV2> entries,
+        string operationId)
+    {
+        ArgumentNullException.ThrowIfNull(signed);
+        ArgumentNullException.ThrowIfNull(entries);
+        var current = signed;
+        foreach (var entry in entries)
+        {
+            if (string.Equals(entry.OperationId, operationId, StringComparison.Ordinal)) break;
+            if (!string.Equals(entry.AggregateType, "customer", StringComparison.Ordinal) ||
+                !string.Equals(entry.AggregateId, signed.CustomerStableSyncId, StringComparison.Ordinal) ||
+                entry.PreviousAggregateVersion != current.CustomerRevision ||
+                entry.ResultingAggregateVersion != current.CustomerRevision + 1)
+                throw new InvalidDataException("The customer balance overlay chain contains an unsupported entry.");
+            var balance = current.CurrentBalance;
+            if (entry.PayloadKind == "pos-customer-contact-overlay-v1")
+            {
+                var payload = HybridEdgeCustomerUpdateOverlayPayloadV1.Parse(
+                    entry.GetCanonicalPayloadJsonUtf8().AsSpan());
+                if (!string.Equals(payload.OperationId, entry.OperationId, StringComparison.Ordinal) ||
+                    !string.Equals(payload.CustomerStableSyncId, current.CustomerStableSyncId, StringComparison.Ordinal) ||
+                    payload.PreviousCustomerRevision != current.CustomerRevision ||
+                    payload.ResultingCustomerRevision != entry.ResultingAggregateVersion ||
+                    !FixedSha(payload.ResultSha256, entry.ResultSha256) ||
+                    !FixedSha(payload.CommandSha256, entry.CommandSha256))
+                    throw new InvalidDataException("The customer balance overlay chain is not revision-contiguous.");
+            }
+            else if (entry.PayloadKind == "pos-customer-balance-overlay-v1")
+            {
+                var payload = HybridEdgeCustomerBalanceOverlayPayloadV1.Parse(
+                    entry.GetCanonicalPayloadJsonUtf8().AsSpan());
+                if (!IsValidCustomerBalanceOverlay(payload, entry, current.CustomerStableSyncId, current.CustomerRevision))
+                    throw new InvalidDataException("The customer balance overlay chain is invalid.");
+                balance = current.CurrentBalance + payload.BalanceDelta;
+                // Only an open account may go below zero, as the balance kernel decides.
+                if (!IsCustomerMoney(balance) || balance < 0m && !current.IsOpenAccount)
+                    throw new InvalidDataException("The customer balance overlay chain leaves an invalid balance.");
+            }
+            else throw new InvalidDataException("The customer balance overlay chain contains an unsupported entry.");
+
+            // The snapshot hash follows every folded row, so a folded pre-state never hashes like
+            // the signed one it started from.
+            current = current with
+            {
+                CustomerRevision = entry.ResultingAggregateVersion,
+                CurrentBalance = balance,
+                SnapshotHash = HashCanonical(new
+                {
+                    PreviousSnapshotHash = current.SnapshotHash,
+                    entry.OperationId,
+                    entry.PayloadSha256,
+                    entry.ResultingAggregateVersion,
+                }),
+            };
+        }
+
+        return current;
+    }
+
+    /// <summary>
+    /// A balance row is valid above a state when it repeats its entry's operation, customer,
+    /// revisions and hashes, and starts at that state's revision.
+    /// </summary>
+    private static bool IsValidCustomerBalanceOverlay(
+        HybridEdgeCustomerBalanceOverlayPayloadV1 payload,
+        HybridEdgeAggregateOverlayEntryV2 entry,
+        string customerStableSyncId,
+        long currentRevision) =>
+        string.Equals(entry.AggregateType, "customer", StringComparison.Ordinal) &&
+        string.Equals(payload.OperationId, entry.OperationId, StringComparison.Ordinal) &&
+        string.Equals(payload.CustomerStableSyncId, customerStableSyncId, StringComparison.Ordinal) &&
+        string.Equals(entry.AggregateId, customerStableSyncId, StringComparison.Ordinal) &&
+        payload.PreviousCustomerRevision == currentRevision &&
+        entry.PreviousAggregateVersion == currentRevision &&
+        payload.ResultingCustomerRevision == entry.ResultingAggregateVersion &&
+        FixedSha(payload.ResultSha256, entry.ResultSha256) &&
+        FixedSha(payload.CommandSha256, entry.CommandSha256);
+
+    /// <summary>
+    /// A reversal must name a movement of the signed ledger page or one of this Bridge's own
+    /// balance rows, that movement must be a plain credit of the same amount, and nothing may have
+    /// reversed it yet.
+    /// </summary>
+    private static void ValidateLedgerReversalTarget(
+        PosCustomerContactPayloadV1 contacts,
+        PosCustomerBalanceAdjustmentSnapshot preState,
+        IReadOnlyList<HybridEdgeAggregateOverlayEntryV2> entries,
+        string operationId,
+        decimal amount,
+        DraviLin.Edge.Contracts.Commands.HybridEdgePosCustomerBalanceReversalV1 target)
+    {
+        ArgumentNullException.ThrowIfNull(contacts);
+        ArgumentNullException.ThrowIfNull(preState);
+        ArgumentNullException.ThrowIfNull(entries);
+        ArgumentNullException.ThrowIfNull(target);
+        HybridEdgeCustomerBalanceOverlayPayloadV1? localTarget = null;
+        foreach (var entry in entries)
+        {
+            if (string.Equals(entry.OperationId, operationId, StringComparison.Ordinal)) break;
+            if (entry.PayloadKind != "pos-customer-balance-overlay-v1") continue;
+            var payload = HybridEdgeCustomerBalanceOverlayPayloadV1.Parse(
+                entry.GetCanonicalPayloadJsonUtf8().AsSpan());
+            if (payload.Reverses(target.LedgerTransactionId, target.SourceOperationId))
+                throw new InvalidDataException(LedgerReversalAlreadyReversedMessage);
+            if (target.SourceOperationId is { } sourceOperationId &&
+                string.Equals(payload.OperationId, sourceOperationId, StringComparison.Ordinal))
+                localTarget = payload;
+        }
+
+        if (localTarget is not null)
+        {
+            if (localTarget.Reversal is not null ||
+                localTarget.AdjustmentType != "Credit" ||
+                localTarget.Amount != amount)
+                throw new InvalidDataException(LedgerReversalNotReversibleMessage);
+            return;
+        }
+
+        var signed = preState.CustomerId is { } customerId
+            ? ReadSignedLedgerPage(contacts, customerId)
+            : [];
+        var row = signed.FirstOrDefault(candidate =>
+            target.LedgerTransactionId is { } transactionId && candidate.Id == transactionId ||
+            target.SourceOperationId is { } source &&
+            string.Equals(candidate.SourceOperationId, source, StringComparison.Ordinal));
+        if (row is null)
+            throw new InvalidDataException(LedgerReversalNotCoveredMessage);
+        if (row.IsReversed)
+            throw new InvalidDataException(LedgerReversalAlreadyReversedMessage);
+        if (!string.Equals(row.Type, "ManualAdjustment", StringComparison.Ordinal) || row.Amount != amount)
+            throw new InvalidDataException(LedgerReversalNotReversibleMessage);
+    }
+
+    /// <summary>
+    /// The newest ledger rows the signed customer read carries for one customer; none when the
+    /// read holds no ledger response for it.
+    /// </summary>
+    private static Shared.DTOs.CustomerTransactionDto[] ReadSignedLedgerPage(
+        PosCustomerContactPayloadV1 contacts,
+        int customerId)
+    {
+        var key = PosCustomerOperationalReadPayloadV1.CustomerTransactionsRequestKey(customerId);
+        var response = contacts.OperationalRead?.Responses.Responses
+            .SingleOrDefault(candidate => string.Equals(candidate.RequestKey, key, StringComparison.Ordinal));
+        if (response is null || response.Body.ValueKind != System.Text.Json.JsonValueKind.Array)
+            return [];
+        try
+        {
+            return System.Text.Json.JsonSerializer.Deserialize<Shared.DTOs.CustomerTransactionDto[]>(response.Body, Json)
+                ?? [];
+        }
+        catch (System.Text.Json.JsonException error)
+        {
+            throw new InvalidDataException("The signed customer ledger page is invalid.", error);
+        }
+    }
+
+    /// <summary>
+    /// An emptied settlement set keeps the set's ordinal comparer.
+    /// </summary>
+    private static ImmutableHashSet<string> ResetSettlementPaymentSourceOperationIds(
+        ImmutableHashSet<string>? current) =>
+        (current ?? ImmutableHashSet<string>.Empty).Clear().WithComparer(StringComparer.Ordinal);
+
+    /// <summary>
+    /// A transfer onto the account opens a fresh charge: no settlement is counted against it yet.
+    /// </summary>
+    internal static CustomerAccountChargeStateV2 ApplyCustomerAccountTransfer(
+        CustomerAccountChargeStateV2 current)
+    {
+        ArgumentNullException.ThrowIfNull(current);
+        return current with
+        {
+            HasActiveCustomerAccountCharge = true,
+            CustomerAccountSettlementPaymentSourceOperationIds =
+                ResetSettlementPaymentSourceOperationIds(current.CustomerAccountSettlementPaymentSourceOperationIds),
+            HasLocalChargeSettlementCandidate = false,
+        };
+    }
+
+    /// <summary>
+    /// A created settlement joins the set and, when it pays the order off, ends the charge; a
+    /// reversed one leaves the set and reopens the charge. A payment already applied by this
+    /// node's own settlement clears the local candidate.
+    /// </summary>
+    internal static CustomerAccountChargeStateV2 ApplyCustomerAccountSettlementTransition(
+        CustomerAccountChargeStateV2 current,
+        CustomerAccountSettlementPaymentTransitionV2 transition,
+        bool paymentApplied)
+    {
+        ArgumentNullException.ThrowIfNull(current);
+        ArgumentNullException.ThrowIfNull(transition);
+        var ids = (current.CustomerAccountSettlementPaymentSourceOperationIds ?? ImmutableHashSet<string>.Empty)
+            .WithComparer(StringComparer.Ordinal);
+        if (transition.IsCreated)
+        {
+            return current with
+            {
+                HasActiveCustomerAccountCharge = transition.SettlesCharge ? false : current.HasActiveCustomerAccountCharge,
+                CustomerAccountSettlementPaymentSourceOperationIds = ids.Add(transition.PaymentSourceOperationId),
+                HasLocalChargeSettlementCandidate = !paymentApplied && current.HasLocalChargeSettlementCandidate,
+            };
+        }
+
+        return transition.ReopensCharge
+            ? current with
+            {
+                HasActiveCustomerAccountCharge = true,
+                CustomerAccountSettlementPaymentSourceOperationIds = ids.Remove(transition.PaymentSourceOperationId),
+            }
+            : current;
+    }
+
+    /// <summary>
+    /// Reads whether a payment row of this order creates or reverses a customer-account
+    /// settlement. Rows without a customer financial effect, or of another order, give false.
+    /// </summary>
+    internal static bool TryReadCustomerAccountSettlementPaymentTransition(
+        HybridEdgeAggregateOverlayEntryV2 entry,
+        string orderStableSyncId,
+        out CustomerAccountSettlementPaymentTransitionV2 transition)
+    {
+        ArgumentNullException.ThrowIfNull(entry);
+        transition = null!;
+        if (!string.Equals(entry.AggregateType, "order", StringComparison.Ordinal) ||
+            !string.Equals(entry.AggregateId, orderStableSyncId, StringComparison.Ordinal))
+            return false;
+        var payload = entry.GetCanonicalPayloadJsonUtf8();
+        try
+        {
+            if (entry.PayloadKind == DraviLin.Edge.Contracts.Transitions.HybridEdgePosPaymentAggregateTransitionV1.CurrentProjectionKind)
+            {
+                var payment = DraviLin.Edge.Contracts.Transitions.HybridEdgePosPaymentAggregateTransitionV1.Parse(payload);
+                if (payment.CustomerFinancialMutation is not { } mutation || payment.Payment is null)
+                    return false;
+                if (mutation.TransactionType is "Payment" or "OrderPayment")
+                {
+                    transition = new CustomerAccountSettlementPaymentTransitionV2(
+                        payment.Payment.SourceOperationId, true, false, payment.OrderDueAmountMinor == 0);
+                    return true;
+                }
+
+                if (mutation.TransactionType == "PaymentReversal")
+                {
+                    transition = new CustomerAccountSettlementPaymentTransitionV2(
+                        payment.Payment.SourceOperationId, false, true, false);
+                    return true;
+                }
+
+                return false;
+            }
+
+            if (entry.PayloadKind == HybridEdgePosPaymentRefundOverlayV1.ProjectionKind)
+            {
+                var refund = HybridEdgePosPaymentRefundOverlayV1.Parse(payload);
+                transition = new CustomerAccountSettlementPaymentTransitionV2(
+                    refund.PaymentSourceOperationId, false, true, false);
+                return true;
+            }
+
+            return false;
+        }
+        catch (Exception exception) when (exception is InvalidDataException or ArgumentException
+            or System.Text.Json.JsonException or FormatException)
+        {
+            return false;
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(payload);
+        }
+    }
+
+    /// <summary>
+    /// Folds the order's customer binding, account transfers, their reversals and settlement
+    /// payments above its signed customer base, up to the target order version. Every order row
+    /// must take one version step; with a durable current row, a gap at or below its version is
+    /// bridged by that row.
+    /// </summary>
+    internal static HybridEdgeCurrentOrderCustomerFinancialStateV1 FoldCurrentOrderCustomerFinancialState(
+        HybridEdgeCurrentOrderCustomerFinancialStateV1 signedCustomer,
+        IReadOnlyList<HybridEdgeAggregateOverlayEntryV2> aggregateEntries,
+        IReadOnlyList<HybridEdgePosOrderDiscountStoredOverlayV2> discounts,
+        long targetVersion,
+        long? durableVersion = null)
+    {
+        ArgumentNullException.ThrowIfNull(signedCustomer);
+        ArgumentNullException.ThrowIfNull(aggregateEntries);
+        ArgumentNullException.ThrowIfNull(discounts);
+        var orderId = signedCustomer.OrderStableSyncId;
+        var events = aggregateEntries
+            .Where(entry => string.Equals(entry.AggregateType, "order", StringComparison.Ordinal) &&
+                string.Equals(entry.AggregateId, orderId, StringComparison.Ordinal))
+            .Select(OrderCustomerFoldEventV2.ForAggregate)
+            .Concat(discounts
+                .Where(entry => string.Equals(entry.Payload.OrderStableSyncId, orderId, StringComparison.Ordinal))
+                .Select(OrderCustomerFoldEventV2.ForDiscount))
+            .OrderBy(static value => value.ResultingVersion)
+            .ThenBy(static value => value.LocalSequence)
+            .ToArray();
+        var current = signedCustomer;
+        foreach (var value in events)
+        {
+            if (value.ResultingVersion <= current.AggregateVersion) continue;
+            if (value.ResultingVersion > targetVersion) break;
+            if (value.ResultingVersion != value.PreviousVersion + 1 ||
+                value.PreviousVersion != current.AggregateVersion &&
+                !(durableVersion is { } durable && value.PreviousVersion <= durable &&
+                    value.PreviousVersion > current.AggregateVersion))
+                throw new InvalidDataException("The customer-order fold is not version-contiguous.");
+            current = ApplyOrderCustomerFoldEvent(current, value) with { AggregateVersion = value.ResultingVersion };
+        }
+
+        return current;
+    }
+
+    private static HybridEdgeCurrentOrderCustomerFinancialStateV1 ApplyOrderCustomerFoldEvent(
+        HybridEdgeCurrentOrderCustomerFinancialStateV1 current,
+        OrderCustomerFoldEventV2 value)
+    {
+        if (value.AggregateEntry is not { } entry) return current;
+        var charge = new CustomerAccountChargeStateV2(
+            current.HasActiveCustomerAccountCharge,
+            current.CustomerAccountSettlementPaymentSourceOperationIds,
+            current.HasLocalChargeSettlementCandidate);
+        switch (entry.PayloadKind)
+        {
+            case HybridEdgeOrderCustomerBindingOverlayPayloadV1.PayloadKind:
+            {
+                var binding = HybridEdgeOrderCustomerBindingOverlayPayloadV1.Parse(entry.GetCanonicalPayloadJsonUtf8());
+                return string.Equals(binding.CustomerStableSyncId, current.CustomerStableSyncId, StringComparison.Ordinal)
+                    ? current
+                    : current with { CustomerStableSyncId = binding.CustomerStableSyncId!, CustomerDisplayName = null };
+            }
+            case HybridEdgeOrderCustomerAccountTransferOverlayPayloadV1.PayloadKind:
+            {
+                var transfer = HybridEdgeOrderCustomerAccountTransferOverlayPayloadV1.Parse(entry.GetCanonicalPayloadJsonUtf8());
+                var moved = string.Equals(transfer.CustomerStableSyncId, current.CustomerStableSyncId, StringComparison.Ordinal)
+                    ? current
+                    : current with { CustomerStableSyncId = transfer.CustomerStableSyncId, CustomerDisplayName = null };
+                return WithCharge(moved, ApplyCustomerAccountTransfer(charge));
+            }
+            case HybridEdgeOrderCustomerAccountTransferReversalOverlayPayloadV1.PayloadKind:
+                HybridEdgeOrderCustomerAccountTransferReversalOverlayPayloadV1.Parse(entry.GetCanonicalPayloadJsonUtf8());
+                return WithCharge(current, ApplyCustomerAccountTransferReversal(charge));
+            default:
+                return TryReadCustomerAccountSettlementPaymentTransition(entry, current.OrderStableSyncId, out var settlement)
+                    ? WithCharge(current, ApplyCustomerAccountSettlementTransition(charge, settlement, false))
+                    : current;
+        }
+    }
+
+    private static HybridEdgeCurrentOrderCustomerFinancialStateV1 WithCharge(
+        HybridEdgeCurrentOrderCustomerFinancialStateV1 current,
+        CustomerAccountChargeStateV2 charge) =>
+        current with
+        {
+            HasActiveCustomerAccountCharge = charge.HasActiveCustomerAccountCharge,
+            CustomerAccountSettlementPaymentSourceOperationIds = charge.CustomerAccountSettlementPaymentSourceOperationIds,
+            HasLocalChargeSettlementCandidate = charge.HasLocalChargeSettlementCandidate,
+        };
 }

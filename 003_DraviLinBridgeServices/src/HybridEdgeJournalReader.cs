@@ -51,5 +51,5 @@ internal sealed record HybridEdgeLocalCurrentEndedReturnV1(
 
 internal sealed record HybridEdgeReceiptAdmissionRecoveryResultV1(
     HybridEdgeReceiptAdmissionRecoveryStateV1 State,
-    string OperationId
+    string? OperationId
 );

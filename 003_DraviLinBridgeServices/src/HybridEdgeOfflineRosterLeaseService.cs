@@ -405,7 +405,7 @@ internal sealed class HybridEdgeOfflineRosterLeaseService
             request = new HttpRequestMessage(HttpMethod.Post, HybridEdgeBusinessListClient.OfflineRosterLeaseUri())
             {
                 Content = new StringContent(
-                    JsonSerializer.Serialize(new HybridEdgeOfflineRosterLeasePostRequestV1(deviceIds), JsonOptions),
+                    JsonSerializer.Serialize(new HybridEdgeOfflineRosterLeaseRequestV1(deviceIds), JsonOptions),
                     Encoding.UTF8,
                     "application/json"),
             };

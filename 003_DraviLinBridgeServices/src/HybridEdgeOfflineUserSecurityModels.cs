@@ -321,7 +321,7 @@ internal static class HybridEdgeOfflineUserAuthenticationBinding
 
 internal sealed record HybridEdgeOfflineUserOperationalAuthorizationV1(
     HybridEdgeOfflineUserOperationalAccessStateV1 State,
-    LocalNodeDeviceLeaseValidationResult EffectiveLease);
+    LocalNodeDeviceLeaseValidationResult? EffectiveLease = null);
 
 internal sealed record HybridEdgeOfflineUserSecondApprovalCredentialV1(
     HybridEdgeOfflineUserPrincipalDeviceKeyV1 ActorKey,

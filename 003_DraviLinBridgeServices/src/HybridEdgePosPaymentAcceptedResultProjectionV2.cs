@@ -66,7 +66,7 @@ internal static class HybridEdgePosPaymentAcceptedResultProjectionV2
         var transition = source.Transition;
         return new HybridEdgePosPaymentAcceptedResultV2(
             transition.OrderStatus,
-            transition.OrderVersion,
+            transition.ResultingAggregateVersion,
             FromMinorUnits(entry.ResultingPaidMinor),
             FromMinorUnits(entry.ResultingDueMinor),
             FromMinorUnits(entry.ResultingChangeMinor),

@@ -43,11 +43,16 @@ internal sealed class HybridEdgePosPaymentRefundLocalIntentComposer
         CancellationToken cancellationToken)
     {
         if (!HasValidRequest(request) || !authenticatedLease.IsValid) return RequiresOnline("local-offline-invalid-request");
-        var binding = authenticatedLease.AuthorityBinding;
-        var acquisitionRequest = new HybridEdgeBundleAcquisitionRequest { LocalNodeDeviceLeaseToken = authenticatedLease.PrincipalLeaseToken };
         var artifacts = new Dictionary<string, VerifiedArtifact>(StringComparer.Ordinal);
         try
         {
+            // The authority binding and its acquisition request come from the lease through the
+            // request factory, as for the order refund; a lease without a usable principal has none.
+            var trustedNow = _clock is null ? DateTimeOffset.UtcNow : (await _clock.GetObservedUtcAsync(null, cancellationToken).ConfigureAwait(false)).ToUniversalTime();
+            var acquisition = new HybridEdgeBundleAcquisitionRequestFactory(_configurationService).Create(authenticatedLease, null, trustedNow);
+            if (!acquisition.IsCreated || acquisition.Binding is null) return RequiresOnline("local-source-authority-unavailable");
+            var binding = acquisition.Binding;
+            var acquisitionRequest = binding.AcquisitionRequest.WithTrustedRequestUtc(trustedNow);
             foreach (var bundleType in RequiredBundleTypes)
             {
                 var artifact = await AcquireCachedAsync(bundleType, acquisitionRequest, cancellationToken).ConfigureAwait(false);
@@ -68,19 +73,20 @@ internal sealed class HybridEdgePosPaymentRefundLocalIntentComposer
             var source = targets.Targets.SingleOrDefault(target => target.SourcePaymentOperationId == request.PaymentSourceOperationId && target.OrderStableSyncId == request.OrderStableSyncId && target.OrderVersion == request.ExpectedOrderVersion);
             if (source is null || source.OrderVersion != request.ExpectedOrderVersion || source.OrderStableSyncId != request.OrderStableSyncId) return RequiresOnline("local-source-authority-unavailable");
 
+            // The lease and device are bound by the request factory above, as for the order refund;
+            // the Bridge must still hold the branch's writer authority for this business, and the
+            // targets and policy bundles must come from the same snapshot. Otherwise the result is
+            // stale rather than usable.
             var authorityState = _authorityStore is null
                 ? null
-                : await _authorityStore.GetAsync(binding.BusinessId, binding.NodeId, cancellationToken).ConfigureAwait(false);
-            // The lease's acceptance counter must match both the targets manifest counter and the
-            // policy counter. If either bundle was issued under a different acceptance, the result
-            // is stale rather than usable.
-            if (authorityState is null || authorityState.ActiveDeviceId != binding.DeviceId || !authorityState.LeaseAcceptanceCounters.TryGetValue(authenticatedLease.LeaseId, out var acceptanceCounter) || acceptanceCounter != targets.SnapshotVersion || acceptanceCounter != policy.SnapshotVersion)
+                : (await _authorityStore.ReadDomainIntakeRuntimeSnapshotAsync(cancellationToken).ConfigureAwait(false)).Authority;
+            if (authorityState is null || authorityState.BusinessId != binding.BusinessId || !authorityState.BridgeWriterSelected || targets.SnapshotVersion != policy.SnapshotVersion)
                 return RequiresOnline("local-source-authority-stale");
             var clock = _clock is null ? DateTimeOffset.UtcNow : await _clock.GetObservedUtcAsync(null, cancellationToken).ConfigureAwait(false);
             // The targets content expiry is exclusive (>=), while the other deadlines still allow
             // their exact instant. A ledger snapshot issued before the policy bundle also counts
             // as expired, so evidence never predates the policy it is judged by.
-            if (clock > authenticatedLease.LeaseExpiresAtUtc || clock > authenticatedLease.PolicyExpiresAtUtc || clock > authenticatedLease.ManifestExpiresAtUtc || clock > authorityState.ExpiresAtUtc || clock >= targets.ExpiresAtUtc || clock > source.LedgerEvidence.CapturedAtUtc + PosPaymentReversalTargetsPayloadV2.MaximumLifetime || source.LedgerEvidence.CapturedAtUtc < policyArtifact.IssuedAtUtc)
+            if (clock > authenticatedLease.LeaseExpiresAtUtc || clock > policyArtifact.ExpiresAtUtc || clock > authorityArtifact.ExpiresAtUtc || clock > authorityState.AuthorityExpiresAtUtc || clock >= targets.ExpiresAtUtc || clock > source.LedgerEvidence.CapturedAtUtc + PosPaymentReversalTargetsPayloadV2.MaximumLifetime || source.LedgerEvidence.CapturedAtUtc < policyArtifact.IssuedAtUtc)
                 return RequiresOnline("local-source-authority-expired");
             if (source.SourcePaymentAmount <= decimal.Zero || source.RemainingReturnCapacity <= decimal.Zero || source.CapturedAmount <= source.RefundedAmount) return RequiresOnline("local-source-fully-returned");
 
@@ -117,7 +123,7 @@ internal sealed class HybridEdgePosPaymentRefundLocalIntentComposer
         var payload = Array.Empty<byte>();
         // Partially extracted payload bytes are zeroed before a rejected bundle is dropped.
         if (!result.IsAvailable || !HybridEdgePosPaymentBundleValidation.TryExtractCanonicalPayload(result, request, bundleType, out var envelope, out payload) || envelope is null) { CryptographicOperations.ZeroMemory(payload); return null; }
-        return new VerifiedArtifact(payload, envelope.PayloadSha256, envelope.Manifest.IssuedAtUtc, result.PrincipalLeaseRotation);
+        return new VerifiedArtifact(payload, envelope.PayloadSha256, envelope.Manifest.IssuedAtUtc, envelope.Manifest.StaleUntilUtc, result.PrincipalLeaseRotation);
     }
 
     /// <summary>Try the node's local append-only ledger first; return null so the caller falls back to cached targets.</summary>
@@ -200,10 +206,12 @@ internal sealed class HybridEdgePosPaymentRefundLocalIntentComposer
     /// </summary>
     private sealed class VerifiedArtifact : IDisposable
     {
-        public VerifiedArtifact(byte[] canonicalPayload, string payloadSha256, DateTimeOffset issuedAtUtc, HybridEdgePrincipalLeaseRotation? principalLeaseRotation) { CanonicalPayload = canonicalPayload; PayloadSha256 = payloadSha256; IssuedAtUtc = issuedAtUtc; PrincipalLeaseRotation = principalLeaseRotation; }
+        public VerifiedArtifact(byte[] canonicalPayload, string payloadSha256, DateTimeOffset issuedAtUtc, DateTimeOffset expiresAtUtc, HybridEdgePrincipalLeaseRotation? principalLeaseRotation) { CanonicalPayload = canonicalPayload; PayloadSha256 = payloadSha256; IssuedAtUtc = issuedAtUtc; ExpiresAtUtc = expiresAtUtc; PrincipalLeaseRotation = principalLeaseRotation; }
         internal byte[] CanonicalPayload { get; }
         internal string PayloadSha256 { get; }
         internal DateTimeOffset IssuedAtUtc { get; }
+        /// <summary>The signed manifest's stale-until: the last instant the bundle may be served.</summary>
+        internal DateTimeOffset ExpiresAtUtc { get; }
         internal HybridEdgePrincipalLeaseRotation? PrincipalLeaseRotation { get; }
         public void Dispose() => CryptographicOperations.ZeroMemory(CanonicalPayload);
     }

@@ -136,6 +136,36 @@ internal sealed record HybridEdgePurchaseDocumentPostingOverlayV1(
         }
     }
 
+    /// <summary>
+    /// Reads a stored posting back: only the canonical bytes GetCanonicalJsonUtf8 writes are
+    /// accepted, and the posting is validated again as Create validated it.
+    /// </summary>
+    internal static HybridEdgePurchaseDocumentPostingOverlayV1 Parse(ReadOnlySpan<byte> canonicalUtf8)
+    {
+        byte[] raw = canonicalUtf8.ToArray();
+        byte[] canonical = Array.Empty<byte>();
+        try
+        {
+            canonical = CanonicalJsonV1.CanonicalizeToUtf8(raw);
+            if (!System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(raw, canonical))
+            {
+                throw Invalid();
+            }
+
+            return Validate(JsonSerializer.Deserialize<HybridEdgePurchaseDocumentPostingOverlayV1>(raw)
+                ?? throw Invalid());
+        }
+        catch (Exception exception) when (exception is JsonException or ArgumentException or NotSupportedException)
+        {
+            throw Invalid(exception);
+        }
+        finally
+        {
+            System.Security.Cryptography.CryptographicOperations.ZeroMemory(raw);
+            System.Security.Cryptography.CryptographicOperations.ZeroMemory(canonical);
+        }
+    }
+
     private static HybridEdgePurchaseDocumentPostingOverlayV1 Validate(HybridEdgePurchaseDocumentPostingOverlayV1 value)
     {
         var calculation = value.Calculation;

@@ -70,7 +70,8 @@ internal sealed class HybridEdgeRuntimeAvailabilityService(
     HybridEdgeBranchAuthorityStore store,
     IHybridEdgeBundleClockHighWater trustedClock,
     HybridEdgeBranchAuthorityRenewalState? branchAuthorityRenewalState = null,
-    HybridEdgeSimpleTrustPolicy? simpleTrust = null) : IHybridEdgeRuntimeAvailability
+    HybridEdgeSimpleTrustPolicy? simpleTrust = null,
+    HybridEdgeCommandJournalV2Store? commandJournal = null) : IHybridEdgeRuntimeAvailability
 {
     private static readonly HybridEdgeRuntimeAvailability Unbound = new(
         false,
@@ -187,6 +188,23 @@ internal sealed class HybridEdgeRuntimeAvailabilityService(
     /// Besides the dedicated exception, an InvalidOperationException counts only when its message
     /// matches exactly; any other exception propagates to the caller.
     /// </summary>
+    /// <summary>Without a command journal no command status is known.</summary>
+    Task<HybridEdgeRuntimeCommandStatus?> IHybridEdgeRuntimeAvailability.QueryCommandStatusAsync(
+        string receiptId,
+        string? tenantId,
+        int? branchId) =>
+        commandJournal is null
+            ? Task.FromResult<HybridEdgeRuntimeCommandStatus?>(null)
+            : commandJournal.ReadRuntimeCommandStatusAsync(receiptId, tenantId, branchId);
+
+    Task<HybridEdgeRuntimeCommandStatus?> IHybridEdgeRuntimeAvailability.QueryCommandStatusByOperationalIdentityAsync(
+        HybridEdgeOperationalCommandStatusIdentityV6 identity,
+        string tenantId,
+        int? branchId) =>
+        commandJournal is null
+            ? Task.FromResult<HybridEdgeRuntimeCommandStatus?>(null)
+            : commandJournal.ReadRuntimeCommandStatusByOperationalIdentityAsync(identity, tenantId, branchId);
+
     private static bool IsTrustedClockUnavailable(Exception exception)
         => exception is HybridEdgeBundleClockUnavailableException
            || exception is InvalidOperationException invalid

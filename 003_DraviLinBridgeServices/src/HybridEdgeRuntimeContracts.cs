@@ -12,6 +12,22 @@ namespace DraviLin.Bridge.Services
         Task<HybridEdgeRuntimeAvailability> GetAsync(
             CancellationToken cancellationToken = default,
             bool publicationFenceAlreadyHeld = false);
+
+        /// <summary>
+        /// The journaled command under this receipt id in the tenant and branch; null when none.
+        /// </summary>
+        internal Task<HybridEdgeRuntimeCommandStatus?> QueryCommandStatusAsync(
+            string receiptId,
+            string? tenantId,
+            int? branchId);
+
+        /// <summary>
+        /// The journaled command under this exact operational identity in the tenant and branch.
+        /// </summary>
+        internal Task<HybridEdgeRuntimeCommandStatus?> QueryCommandStatusByOperationalIdentityAsync(
+            HybridEdgeOperationalCommandStatusIdentityV6 identity,
+            string tenantId,
+            int? branchId);
     }
 
     /// <summary>

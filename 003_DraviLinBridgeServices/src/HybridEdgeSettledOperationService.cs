@@ -11,6 +11,7 @@ internal sealed class HybridEdgeSettledExclusionV1
     internal string SettledJson { get; }
     internal bool InventoryOnly { get; }
     internal string CommandCreatedBeforeUtc { get; }
+    internal HybridEdgeSettledExclusionV1(string settledJson, bool inventoryOnly, string? commandCreatedBeforeUtc) { SettledJson = settledJson ?? throw new ArgumentNullException(nameof(settledJson)); InventoryOnly = inventoryOnly; CommandCreatedBeforeUtc = commandCreatedBeforeUtc!; }
 
     /// <summary>
     /// The set compares operation IDs ordinally, so IDs differing only in case count as distinct

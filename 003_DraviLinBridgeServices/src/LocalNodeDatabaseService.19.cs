@@ -281,6 +281,12 @@ public sealed class LocalNodeDeviceLeaseValidationResult
     internal string? PrincipalLeaseDenyReason { get; init; }
     [System.Text.Json.Serialization.JsonIgnore]
     internal string? LocalLeaseRevisionSha256 { get; init; }
+    /// <summary>
+    /// Id of the stored paired lease this result was read from; null for roster and offline
+    /// authentication results.
+    /// </summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    internal string? LeaseId { get; init; }
     [System.Text.Json.Serialization.JsonIgnore]
     internal HybridEdgeLanPrincipalSessionBindingV1? ManagedLanSessionBinding { get; init; }
     [System.Text.Json.Serialization.JsonIgnore]
@@ -378,6 +384,7 @@ public sealed class LocalNodeDeviceLeaseValidationResult
             LeaseIssuedAtUtc = binding.IssuedAtUtc,
             PrincipalLeaseDenyReason = null,
             LocalLeaseRevisionSha256 = pairedLease.LocalLeaseRevisionSha256,
+            LeaseId = pairedLease.LeaseId,
             ManagedLanSessionBinding = binding,
             ManagedLanSessionId = sessionId,
         };
@@ -422,6 +429,7 @@ public sealed class LocalNodeDeviceLeaseValidationResult
             LeaseIssuedAtUtc = source.LeaseIssuedAtUtc,
             PrincipalLeaseDenyReason = null,
             LocalLeaseRevisionSha256 = source.LocalLeaseRevisionSha256,
+            LeaseId = source.LeaseId,
             ManagedLanSessionBinding = source.ManagedLanSessionBinding,
             ManagedLanSessionId = source.ManagedLanSessionId,
             OfflineAuthenticationTransportLease = source.OfflineAuthenticationTransportLease,

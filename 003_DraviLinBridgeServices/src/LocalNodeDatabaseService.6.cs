@@ -7,7 +7,6 @@ using System.Text.Json;
 using DraviLin.Edge.Contracts;
 using DraviLin.PosKernel;
 using DraviLin.PosKernel.EdgeAdapter;
-using DraviLin.Shared.Diagnostics;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 

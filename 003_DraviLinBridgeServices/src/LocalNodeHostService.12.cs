@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using DraviLin.Shared.Diagnostics;
 using DraviLin.PosKernel;
 using DraviLin.Edge.Contracts.Transport;
 using Microsoft.Extensions.Logging;

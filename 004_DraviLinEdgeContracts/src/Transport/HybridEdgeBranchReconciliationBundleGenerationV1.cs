@@ -35,6 +35,10 @@ public sealed record HybridEdgeBranchReconciliationBundleGenerationV1
     public string SigningKeyId => signingKeyId; public string? UserScopeSha256 => userScopeSha256; public int RoleVersion => roleVersion;
     public DateTimeOffset IssuedAtUtc => issuedAtUtc; public DateTimeOffset FreshUntilUtc => freshUntilUtc; public DateTimeOffset StaleUntilUtc => staleUntilUtc;
     /// <summary>
+    /// The module version named by the kind's trailing "-vN", e.g. 3 for pos-floor-v3; 0 when the kind carries none.
+    /// </summary>
+    public int BundleModuleVersion => bundleType.LastIndexOf("-v", StringComparison.Ordinal) is var index and >= 0 && int.TryParse(bundleType.AsSpan(index + 2), System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var version) ? version : 0;
+    /// <summary>
     /// Members are written in ordinal name order, the same order as BundleProperties, so one
     /// generation always serializes to the same bytes. A null user scope is written as an explicit
     /// null rather than omitted, which keeps the exact-shape check in Parse satisfied.

@@ -42,8 +42,8 @@ public sealed record HybridEdgeOfflineUserSessionV1(
 public sealed record HybridEdgeOfflineUserAuthenticationResponseV1(
     bool Success,
     string Reason,
-    HybridEdgeOfflineUserSessionV1? Session,
-    DateTimeOffset? ValidUntilUtc,
+    HybridEdgeOfflineUserSessionV1? Session = null,
+    DateTimeOffset? ValidUntilUtc = null,
     int? RetryAfterSeconds = null);
 
 public sealed record HybridEdgeOfflineRosterPrincipalLeaseV1(
