@@ -132,7 +132,13 @@ internal static class BridgeServiceProgram
         services.AddSingleton<LoggingService>();
         services.AddSingleton<IBridgeUpdateQuiescenceService>(provider =>
             new BridgeUpdateQuiescenceService(new BridgeUpdateQuiescenceService.ServiceProviderAdapter(provider), RequestProcessShutdown));
-        services.AddSingleton<UpdateService>();
+        services.AddSingleton(provider => new UpdateService(
+            provider.GetRequiredService<ILogger<UpdateService>>(),
+            provider.GetRequiredService<ConfigurationService>(),
+            provider.GetRequiredService<IBridgeUpdateQuiescenceService>(),
+            BridgeStartupUpdateReleasePolicy.Production,
+            provider.GetRequiredService<BridgeUpdateQuietTime>(),
+            timeProvider: provider.GetRequiredService<TimeProvider>()));
         services.AddSingleton<BridgeServiceBootUpdate>();
         services.AddSingleton<LocalNodeIdentityDatabaseService>();
         services.AddSingleton<LocalNodeDeviceLeaseService>();
@@ -147,6 +153,7 @@ internal static class BridgeServiceProgram
             provider.GetRequiredService<AuthenticationService>(),
             provider.GetRequiredService<ILogger<BridgeStartupSessionService>>(),
             () => provider.GetService<IHybridEdgeOperationAdmissionBootstrapperV3>()!));
+        BridgeRuntimeServiceRegistration.AddTo(services);
     }
 
     /// <summary>The process ends after an update could not be applied once the Bridge was quiesced.</summary>

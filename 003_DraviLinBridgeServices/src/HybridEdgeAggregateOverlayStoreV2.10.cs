@@ -883,7 +883,7 @@ internal sealed partial class HybridEdgeAggregateOverlayStoreV2
                 await StoreAuthorityProofAsync(connection, transaction, proof, cancellationToken)
                     .ConfigureAwait(false);
                 await AttachCanonicalOrderHeadAsync(
-                        connection, transaction, proof, operation.PrimaryAggregateId, head.CanonicalOrderId,
+                        connection, transaction, proof, operation.PrimaryAggregateId, head.CanonicalOrderId, head.Order.Version,
                         cancellationToken)
                     .ConfigureAwait(false);
             }
@@ -938,7 +938,7 @@ internal sealed partial class HybridEdgeAggregateOverlayStoreV2
             await StoreAuthorityProofAsync(connection, transaction, proof, cancellationToken)
                 .ConfigureAwait(false);
             var attached = await AttachCanonicalOrderHeadAsync(
-                    connection, transaction, proof, operation.PrimaryAggregateId, head.CanonicalOrderId,
+                    connection, transaction, proof, operation.PrimaryAggregateId, head.CanonicalOrderId, head.Order.Version,
                     cancellationToken)
                 .ConfigureAwait(false);
             await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
@@ -1428,6 +1428,7 @@ internal sealed partial class HybridEdgeAggregateOverlayStoreV2
         HybridEdgeAggregateOverlayVerifiedOperationV2 proof,
         string orderStableSyncId,
         int canonicalOrderId,
+        long orderVersion,
         CancellationToken cancellationToken)
     {
         await using var insert = connection.CreateCommand();
@@ -1435,10 +1436,10 @@ internal sealed partial class HybridEdgeAggregateOverlayStoreV2
         insert.CommandText = """
             INSERT INTO hybrid_edge_canonical_order_head_attachments (
                 business_id, node_id, order_stable_sync_id, canonical_order_id,
-                operation_id, authority_generation_id, attached_at_utc)
+                operation_id, authority_generation_id, order_version, attached_at_utc)
             VALUES (
                 $businessId, $nodeId, $orderStableSyncId, $canonicalOrderId,
-                $operationId, $generationId, $now)
+                $operationId, $generationId, $orderVersion, $now)
             ON CONFLICT (business_id, node_id, order_stable_sync_id, canonical_order_id, operation_id)
             DO NOTHING;
             """;
@@ -1446,6 +1447,7 @@ internal sealed partial class HybridEdgeAggregateOverlayStoreV2
         AddParameter(insert, "$nodeId", proof.NodeId);
         AddParameter(insert, "$orderStableSyncId", orderStableSyncId);
         AddParameter(insert, "$canonicalOrderId", canonicalOrderId);
+        AddParameter(insert, "$orderVersion", orderVersion);
         AddParameter(insert, "$operationId", proof.OperationId);
         AddParameter(insert, "$generationId", proof.AuthorityGenerationId);
         AddParameter(insert, "$now", FormatNow(_timeProvider.GetUtcNow()));

@@ -142,6 +142,16 @@ BEGIN
         'branch authority receipt cannot be deleted outside tenant reset');
 END;
 
+CREATE TABLE IF NOT EXISTS hybrid_edge_managed_lan_leader_continuity (
+    business_id INTEGER NOT NULL PRIMARY KEY CHECK (business_id > 0),
+    node_id TEXT NOT NULL,
+    bridge_device_id TEXT NOT NULL,
+    fencing_epoch INTEGER NOT NULL,
+    expires_at_utc TEXT NOT NULL,
+    canonical_envelope BLOB NOT NULL,
+    envelope_sha256 TEXT NOT NULL
+) STRICT;
+
 CREATE TABLE IF NOT EXISTS hybrid_edge_branch_authority_supervisor_v1 (
     singleton_id INTEGER NOT NULL PRIMARY KEY
         CHECK (singleton_id = 1),

@@ -422,7 +422,6 @@ internal sealed partial class HybridEdgeCommandJournalV2Store
                 NULL,
                 NULL,
                 NULL,
-                NULL,
                 $updatedAtUtc)
             RETURNING local_sequence;
             """;

@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using DraviLin.Edge.Contracts.Commands;
 using Microsoft.Data.Sqlite;
+using DraviLin.PosKernel;
 
 namespace DraviLin.Bridge.Services;
 

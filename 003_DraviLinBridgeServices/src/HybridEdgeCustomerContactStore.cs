@@ -503,7 +503,7 @@ internal sealed class HybridEdgeCustomerContactStore
     /// when one is given. STRICT rejects values of the wrong storage type. The state CHECK allows
     /// only 'active', so removal has to delete rows rather than mark them.
     /// </summary>
-    private static async Task EnsureSchemaAsync(
+    internal static async Task EnsureSchemaAsync(
         SqliteConnection connection,
         SqliteTransaction? transaction,
         CancellationToken cancellationToken)

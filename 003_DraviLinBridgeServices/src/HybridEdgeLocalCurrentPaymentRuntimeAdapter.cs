@@ -1343,7 +1343,7 @@ internal sealed class HybridEdgeLocalCurrentPaymentRuntimeAdapter
                 payment.Amount,
                 capturedAmount,
                 allocations,
-                (DraviLin.PosKernel.LocalCurrentOrderPaymentLifecycle)payment.Lifecycle));
+                payment.Lifecycle));
         }
 
         paymentFacts = builder.ToImmutable();

@@ -152,7 +152,7 @@ internal sealed partial class HybridEdgeOfflineReadProjectionV1
         // ReadyForDelivery items. Delivered, cancelled, cancellation-requested and fully returned
         // items are skipped, for example quantity 2 with 2 returned.
         foreach (var item in snapshot.Items.Where(candidate =>
-                        candidate.OrderStableSyncId == snapshot.OrderStableSyncId &&
+                        (candidate.OrderStableSyncId ?? snapshot.OrderStableSyncId) == snapshot.OrderStableSyncId &&
                         (kitchen
                             ? candidate.PreparationStatus is "Pending" or "InPreparation"
                             : candidate.PreparationStatus is "Ready" or "ReadyForDelivery") &&

@@ -533,7 +533,7 @@ internal sealed class HybridEdgeOfflineRosterLeaseService
             userId = entry.UserId,
             roleVersion = entry.RoleVersion,
             isBusinessOwner = entry.IsBusinessOwner,
-            grantedPermissions = entry.GrantedPermissions,
+            permissions = entry.GrantedPermissions,
         });
 
         return new LocalNodeDeviceLeaseValidationResult(

@@ -110,15 +110,15 @@ internal static class HybridEdgePosOrderNoteSnapshotOverlayV1
             commandSha256,
             nodeId = command.NodeId,
             operationId = command.OperationId,
-            previousOrderVersion = result.PreviousOrderVersion,
-            payloadKind = CurrentPayloadKind,
-            resultingResultSha256 = result.ResultSha256,
-            resultingOrderVersion = result.ResultingOrderVersion,
-            value = new
+            previousAggregateVersion = result.PreviousOrderVersion,
+            projectionKind = CurrentPayloadKind,
+            resultSha256 = result.ResultSha256,
+            resultingAggregateVersion = result.ResultingOrderVersion,
+            snapshot = new
             {
                 notes = result.Notes,
                 orderStableSyncId = result.OrderStableSyncId,
-                orderVersion = result.ResultingOrderVersion,
+                version = result.ResultingOrderVersion,
             },
         });
         try

@@ -171,9 +171,9 @@ internal static class HybridEdgePosOrderSnapshotOverlayV1
             operationId = command.OperationId,
             previousAggregateVersion =
                 previousAggregateVersion ?? command.ExpectedAggregateVersion,
-            schema = CurrentPayloadKind,
+            projectionKind = CurrentPayloadKind,
             resultSha256,
-            resultAggregateVersion = order.Version,
+            resultingAggregateVersion = order.Version,
             snapshot = new
             {
                 amountDue = order.AmountDue,

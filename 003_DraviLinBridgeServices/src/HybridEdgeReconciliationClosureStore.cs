@@ -188,7 +188,7 @@ internal static class HybridEdgeReconciliationClosureStore
         }
     }
 
-    private static async Task EnsureSchemaAsync(
+    internal static async Task EnsureSchemaAsync(
         SqliteConnection connection,
         SqliteTransaction transaction,
         CancellationToken cancellationToken)

@@ -35,20 +35,6 @@ namespace DraviLin.Bridge.Services
     }
 
     /// <summary>
-    /// `Unknown` is 0, so a default value means the lifecycle is unknown.
-    /// </summary>
-    internal enum LocalCurrentOrderPaymentLifecycle
-    {
-        Unknown = 0,
-        Tendered = 1,
-        Captured = 2,
-        Settled = 3,
-        Reversed = 4,
-        Recorded = 5,
-        Completed = 6,
-    }
-
-    /// <summary>
     /// `Stale` is kept apart from `Available`, so callers can tell old data from current data.
     /// </summary>
     internal enum LocalCurrentOrderPolicyReadKind

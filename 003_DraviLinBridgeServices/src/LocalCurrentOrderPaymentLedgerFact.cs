@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using DraviLin.PosKernel;
 
 namespace DraviLin.Bridge.Services;
 

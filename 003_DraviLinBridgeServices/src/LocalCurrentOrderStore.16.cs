@@ -10,6 +10,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Transport;
+using DraviLin.PosKernel;
 
 namespace DraviLin.Bridge.Services;
 

@@ -2,6 +2,7 @@ using System.Collections.Immutable;
 using System.Globalization;
 using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
+using DraviLin.PosKernel;
 
 namespace DraviLin.Bridge.Services;
 

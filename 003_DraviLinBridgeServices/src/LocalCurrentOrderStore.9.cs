@@ -8,6 +8,7 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using DraviLin.Edge.Contracts.Transport;
 using Microsoft.Data.Sqlite;
+using DraviLin.PosKernel;
 
 namespace DraviLin.Bridge.Services;
 

@@ -488,11 +488,11 @@ public sealed class LocalNodeDeviceLeaseValidationResult
         // serialized string, so both must come from the same value.
         var snapshot = JsonSerializer.Serialize(new
         {
-            BusinessId = verifier.Key.BusinessId,
-            UserId = userId,
-            RoleVersion = principal.RoleVersion,
-            IsBusinessOwner = principal.IsBusinessOwner,
-            GrantedPermissions = principal.GrantedPermissions,
+            businessId = verifier.Key.BusinessId,
+            userId,
+            roleVersion = principal.RoleVersion,
+            isBusinessOwner = principal.IsBusinessOwner,
+            permissions = principal.GrantedPermissions,
         });
         // The result expires at validUntil, not at the transport or principal expiry. It has no
         // local lease revision and no managed-LAN session.

@@ -407,7 +407,7 @@ public sealed partial class LocalNodeHostService : IDisposable
             try
             {
                 var refreshed = await acquisition
-                    .RefreshDetachedAsync(bundleType, request, null, hostToken)
+                    .RefreshDetachedAsync(bundleType, request, static _ => { }, hostToken)
                     .ConfigureAwait(false);
                 var key = ForcedRefreshRetryKey(request, bundleType);
                 if (!refreshed.IsAvailable)

@@ -913,7 +913,7 @@ public sealed partial class LocalNodeHostService : IDisposable
             }
 
             _ = ObserveCustomerBundleWarmupAsync(
-                acquisition.RefreshDetachedAsync(bundleType, request, null, hostToken),
+                acquisition.RefreshDetachedAsync(bundleType, request, static _ => { }, hostToken),
                 bundleType,
                 lease);
         }

@@ -351,7 +351,7 @@ public sealed class CloudLocalNodePairingIdentityVerifier : ILocalNodePairingIde
                 UserId = identity.UserId.ToString("D"),
                 RoleVersion = identity.RoleVersion,
                 IsBusinessOwner = identity.IsBusinessOwner,
-                GrantedPermissions = permissions
+                Permissions = permissions
             },
             JsonOptions);
         return true;

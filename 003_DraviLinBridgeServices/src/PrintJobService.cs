@@ -36,6 +36,7 @@ public partial class PrintJobService : IDisposable
     private readonly BridgeCloudOutageLog _pullOutage;
     private readonly HybridEdgeLocalOperationBoundPrintJobStoreV1 _localOperationBoundPrintStore;
     private readonly HybridEdgeLocalOperationBoundPrintCloudReconcilerV1 _localOperationBoundCloudReconciler;
+    internal HybridEdgeLocalOperationBoundPrintCloudReconcilerV1 LocalOperationBoundCloudReconciler => _localOperationBoundCloudReconciler;
     private readonly TimeProvider _timeProvider;
     private readonly HybridEdgeLocalPrintDisplayContextV1 _printDisplayContext;
     private readonly Func<PrintJob, Task<bool>> _printJobExecutorOverride;

@@ -56,17 +56,16 @@ public sealed record HybridEdgePosCustomerCreateCommandV1(
 
     public byte[] CreateCanonicalPayload()
     {
-        // The anonymous type is serialized in PascalCase, unlike the camelCase names in
-        // ExactPropertyNames; the canonicalizer receives the output as it is.
+        // The names are the camelCase ExactPropertyNames that TryParse reads back.
         var bytes = JsonSerializer.SerializeToUtf8Bytes(
             new
             {
-                Address,
-                CustomerStableSyncId,
-                Email,
-                IsActive,
-                Name,
-                Phone,
+                address = Address,
+                customerStableSyncId = CustomerStableSyncId,
+                email = Email,
+                isActive = IsActive,
+                name = Name,
+                phone = Phone,
             });
         try
         {
