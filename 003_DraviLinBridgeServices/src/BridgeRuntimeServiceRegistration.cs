@@ -1,6 +1,7 @@
 using System.Net.Http;
 using DraviLin.Bridge.EscPos;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Logging;
 
 namespace DraviLin.Bridge.Services;
@@ -90,6 +91,10 @@ internal static class BridgeRuntimeServiceRegistration
         });
         services.AddSingleton<IHybridEdgeBundleClockHighWater>(p => p.GetRequiredService<HybridEdgeLocalOperationalClock>());
         services.AddSingleton<IHybridEdgeBundleClockVerifiedTimeObserver>(p => p.GetRequiredService<HybridEdgeLocalOperationalClock>());
+        services.AddKeyedSingleton(DurableClockKey, (p, _) => new HybridEdgeDurableBundleClockHighWater(
+            p.GetRequiredService<LocalNodeDatabaseService>(), p.GetRequiredService<TimeProvider>()));
+        services.AddKeyedSingleton<IHybridEdgeBundleClockHighWater>(DurableClockKey, (p, k) => p.GetRequiredKeyedService<HybridEdgeDurableBundleClockHighWater>(k));
+        services.AddKeyedSingleton<IHybridEdgeBundleClockVerifiedTimeObserver>(DurableClockKey, (p, k) => p.GetRequiredKeyedService<HybridEdgeDurableBundleClockHighWater>(k));
 
         // The operation database and the file stores beside it in the local-node folder.
         services.AddSingleton(p => new LocalNodeDatabaseService(
@@ -308,6 +313,7 @@ internal static class BridgeRuntimeServiceRegistration
         services.AddSingleton<IHybridEdgeCommandJournalV2ExactGenerationReader>(p => p.GetRequiredService<HybridEdgeCommandJournalV2ExactGenerationReader>());
         services.AddSingleton<HybridEdgeCommandJournalV2UnresolvedLeaseReader>();
         services.AddSingleton<IHybridEdgeOfflineCapabilityLeaseUnresolvedCommandReaderV2>(p => p.GetRequiredService<HybridEdgeCommandJournalV2UnresolvedLeaseReader>());
+        services.AddSingleton<IHybridEdgeCommandJournalV2RuntimePolicyAdmission, HybridEdgeCommandJournalV2RuntimePolicyAdmission>();
         services.AddSingleton(p => new HybridEdgeCommandJournalV2Store(
             p.GetRequiredService<LocalNodeDatabaseService>(),
             p.GetRequiredService<IHybridEdgeCommandJournalV2Protector>(),
@@ -326,12 +332,16 @@ internal static class BridgeRuntimeServiceRegistration
             p.GetRequiredService<IHybridEdgeCommandJournalV2VerifiedSideEffectFactory>(),
             timeProvider: p.GetRequiredService<TimeProvider>()));
         services.AddSingleton<IHybridEdgeCommandDispatchStoreV2>(p => p.GetRequiredService<HybridEdgeCommandJournalV2Store>());
+        services.AddSingleton<IHybridEdgeCommandDispatchAuthorityResolverV2, HybridEdgeCommandDispatchAuthorityResolverV2>();
         services.AddSingleton<IHybridEdgeLocalCurrentPaymentJournalV1>(p => p.GetRequiredService<HybridEdgeCommandJournalV2Store>());
         services.AddSingleton<HybridEdgeCommandJournalV2CommandStatusService>();
         services.AddSingleton(p => new HybridEdgeDeviceSessionTransitionCoordinator(p.GetRequiredService<HybridEdgeCommandJournalV2Store>()));
         services.AddSingleton(p => new HybridEdgeCommandStatusInquiryCloudClientV2(
             p.GetRequiredService<IHttpClientFactory>(), p.GetRequiredService<HybridEdgeBundleTrustKeyRing>()));
         services.AddSingleton<IHybridEdgeCommandStatusInquiryCloudClientV2>(p => p.GetRequiredService<HybridEdgeCommandStatusInquiryCloudClientV2>());
+        services.AddSingleton<IHybridEdgeCommandCloudSenderV2>(p => new HybridEdgeCommandCloudSenderV2(
+            p.GetRequiredService<IHttpClientFactory>(), p.GetRequiredService<HybridEdgeCommandDispatchResponseVerifierV2>()));
+        services.AddSingleton<IHybridEdgeLocalCurrentPaymentCloudSenderV1>(p => new HybridEdgeLocalCurrentPaymentCloudSenderV1(p.GetRequiredService<IHttpClientFactory>()));
         services.AddSingleton<HybridEdgeAggregateOverlayCanonicalInclusionWakeSignalV1>();
         services.AddSingleton<IHybridEdgeAggregateOverlayCanonicalInclusionWakeSignalV1>(p => p.GetRequiredService<HybridEdgeAggregateOverlayCanonicalInclusionWakeSignalV1>());
         services.AddSingleton(p => new HybridEdgeCommandDispatcherV2(
@@ -368,6 +378,7 @@ internal static class BridgeRuntimeServiceRegistration
         services.AddSingleton<IHybridEdgeOfflineCapabilityLeaseRetentionServiceV2>(p => p.GetRequiredService<HybridEdgeOfflineCapabilityLeaseRetentionServiceV2>());
         services.AddSingleton<HybridEdgeOfflineCapabilityCurrentParentAuthorityReader>();
         services.AddSingleton<IHybridEdgeOfflineCapabilityCurrentParentAuthorityReader>(p => p.GetRequiredService<HybridEdgeOfflineCapabilityCurrentParentAuthorityReader>());
+        services.AddSingleton<IHybridEdgeOfflineCapabilityLeaseCloudClientV2>(p => new HybridEdgeOfflineCapabilityLeaseCloudClientV2(p.GetRequiredService<IHttpClientFactory>()));
         services.AddSingleton(p => new HybridEdgeCapabilityLeaseCallGovernor(moduleFlags: p.GetRequiredService<HybridEdgeBootstrapModuleFlags>()));
         services.AddSingleton(p =>
         {
@@ -684,6 +695,7 @@ internal static class BridgeRuntimeServiceRegistration
                 eventBroadcastService: p.GetRequiredService<LocalNodeEventBroadcastService>(),
                 runtimeAvailabilityService: p.GetRequiredService<IHybridEdgeRuntimeAvailability>(),
                 realtimePublicationFence: p.GetRequiredService<LocalNodeRealtimePublicationFence>(),
+                hybridEdgeBranchReconciliationService: p.GetRequiredService<HybridEdgeBranchReconciliationService>(),
                 databaseAccessGate: p.GetRequiredService<LocalNodeDatabaseAccessGate>(),
                 localNodeDatabase: p.GetRequiredService<LocalNodeDatabaseService>(),
                 edgeBundleAcquisition: p.GetRequiredService<ILocalNodeEdgeBundleAcquisition>(),
@@ -766,7 +778,8 @@ internal static class BridgeRuntimeServiceRegistration
                 hybridEdgePosOrderItemFireCommandIntakeServiceV2: p.GetRequiredService<HybridEdgePosOrderItemFireCommandIntakeServiceV2>(),
                 bootstrapSnapshotProvider: p.GetRequiredService<HybridEdgePosBootstrapKernelSnapshotProvider>(),
                 cloudBehindMarks: p.GetRequiredService<HybridEdgeCloudBehindOrderMarksV1>(),
-                cloudBehindTraceStore: p.GetRequiredService<HybridEdgeCommandJournalV2Store>());
+                cloudBehindTraceStore: p.GetRequiredService<HybridEdgeCommandJournalV2Store>(),
+                orderHeadPoller: p.GetRequiredService<HybridEdgeCloudOrderHeadPollerV1>());
         });
     }
 
@@ -825,6 +838,168 @@ internal static class BridgeRuntimeServiceRegistration
             p.GetRequiredService<ILogger<HybridEdgeLocalOperationBoundPrintWorkerV1>>()));
         services.AddSingleton<HybridEdgeBridgeOperationMaintenanceService>();
         services.AddSingleton<HybridEdgeLocalOrderNumberService>();
+        // Canonical inclusion: acked overlays are confirmed by Cloud and moved into the read base.
+        services.AddSingleton(p => new HybridEdgeAggregateOverlayCanonicalInclusionRunnerV1(
+            new HybridEdgeAggregateOverlayCanonicalInclusionCandidateStoreV1(
+                p.GetRequiredService<LocalNodeDatabaseService>(), p.GetRequiredService<IHybridEdgeCommandJournalV2Protector>()),
+            new HybridEdgeAggregateOverlayCanonicalInclusionCloudClientV1(
+                p.GetRequiredService<ConfigurationService>(), p.GetRequiredService<IHttpClientFactory>()),
+            new HybridEdgeAggregateOverlayCanonicalInclusionCanonicalizerV1(p.GetRequiredService<HybridEdgeAggregateOverlayStoreV2>()),
+            new HybridEdgeAggregateOverlayReadBaseCoverageV1(
+                p.GetRequiredService<IHybridEdgeBundleCacheAccess>(), p.GetRequiredService<HybridEdgeBundleVerifier>(), p.GetRequiredService<TimeProvider>()),
+            p.GetRequiredService<IHybridEdgeAggregateOverlayCanonicalInclusionWakeSignalV1>(),
+            p.GetRequiredService<HybridEdgeBundleVerifier>()));
+        services.AddSingleton(p => new HybridEdgeAggregateOverlayCanonicalInclusionWorkerV1(
+            async cancellationToken => (await p.GetRequiredService<HybridEdgeAggregateOverlayCanonicalInclusionRunnerV1>()
+                .RunOnceAsync(cancellationToken).ConfigureAwait(false)).DidWork,
+            p.GetRequiredService<ILogger<HybridEdgeAggregateOverlayCanonicalInclusionWorkerV1>>()));
+        // Local cash: its lane's cycle sends the local cash outbox to the cloud.
+        services.AddSingleton<LocalCashDispatcher>(p => new(
+            p.GetRequiredService<LocalCashStore>(),
+            p.GetRequiredService<ConfigurationService>(),
+            p.GetRequiredService<IHttpClientFactory>(),
+            p.GetRequiredService<HybridEdgeCloudConnectivityState>(),
+            p.GetRequiredService<ILogger<LocalCashDispatcher>>()));
+        services.AddSingleton(p => new LocalCashDispatchWorker(
+            p.GetRequiredService<LocalCashDispatcher>().DispatchOnceAsync,
+            p.GetRequiredKeyedService<IHybridEdgeCommandDispatchWakeSignal>(LocalCashLane),
+            p.GetRequiredService<IHybridEdgeCommandDispatchDelay>(),
+            p.GetRequiredService<ILogger<HybridEdgeCommandDispatchWorker>>(),
+            p.GetRequiredService<TimeProvider>(),
+            p.GetRequiredService<IHybridEdgeCommandDispatchJitterSource>(),
+            p.GetRequiredService<HybridEdgeCommandDispatchWorkerOptions>(),
+            p.GetRequiredService<BridgeCloudRecoverySignal>(),
+            p.GetRequiredService<BridgeSyncLaneWake>()));
+        services.AddSingleton(p => new HybridEdgeSettledStockRetirementServiceV1(
+            async cancellationToken =>
+            {
+                var configuration = p.GetRequiredService<ConfigurationService>().GetConfiguration();
+                if (configuration.BusinessId is > 0 && configuration.LocalNode?.NodeId is { Length: > 0 } nodeId)
+                {
+                    await p.GetRequiredService<HybridEdgeAggregateOverlayStoreV2>()
+                        .RetireSettledStockLinesAsync(configuration.BusinessId.Value, nodeId, cancellationToken).ConfigureAwait(false);
+                }
+
+                return false;
+            },
+            p.GetRequiredService<ILogger<HybridEdgeSettledStockRetirementServiceV1>>()));
+        services.AddSingleton(p => new HybridEdgeOfflineUserNodeVerifierSyncService(
+            p.GetRequiredService<ConfigurationService>(),
+            p.GetRequiredService<IHttpClientFactory>(),
+            p.GetRequiredService<HybridEdgeOfflineUserVerifierStore>(),
+            p.GetRequiredService<HybridEdgeBundleVerifier>(),
+            p.GetRequiredService<TimeProvider>(),
+            p.GetRequiredService<ILogger<HybridEdgeOfflineUserNodeVerifierSyncService>>()));
+        services.AddSingleton(p => new HybridEdgeOfflineUserNodeVerifierSyncWorker(
+            async cancellationToken =>
+            {
+                await p.GetRequiredService<HybridEdgeOfflineUserNodeVerifierSyncService>().SyncOnceAsync(cancellationToken).ConfigureAwait(false);
+                return false;
+            },
+            p.GetRequiredService<ILogger<HybridEdgeOfflineUserNodeVerifierSyncWorker>>()));
+        // Local-current state: the cloud history feeds the bootstrapper; the order-head poller
+        // asks it for a refresh and hands changed heads to the observer.
+        services.AddSingleton(p => new HybridEdgeLocalCurrentOrderHistoryCloudClientV1(
+            p.GetRequiredService<ConfigurationService>(),
+            p.GetRequiredService<IHttpClientFactory>(),
+            p.GetRequiredService<ILocalCurrentOrderStore>(),
+            p.GetRequiredService<ILogger<HybridEdgeLocalCurrentOrderHistoryCloudClientV1>>()));
+        services.AddSingleton(p => new HybridEdgeLocalCurrentOrderHistoryFeedV1(
+            p.GetRequiredService<ConfigurationService>(),
+            p.GetRequiredService<HybridEdgeLocalCurrentOrderHistoryCloudClientV1>(),
+            p.GetRequiredService<LocalCurrentOrderStore>(),
+            p.GetRequiredService<TimeProvider>()));
+        services.AddSingleton(p => new HybridEdgeLocalCurrentStateBootstrapWorkerV1(
+            p.GetRequiredService<HybridEdgeLocalCurrentOrderHistoryFeedV1>().CreateBootstrapper(),
+            p.GetRequiredService<ILogger<HybridEdgeLocalCurrentStateBootstrapWorkerV1>>()));
+        services.AddSingleton(p => new HybridEdgeCloudOrderHeadObserverV1(
+            p.GetRequiredService<HybridEdgeCloudBehindOrderMarksV1>(),
+            p.GetRequiredService<LocalCurrentOrderStore>(),
+            p.GetRequiredService<ConfigurationService>(),
+            p.GetRequiredService<HybridEdgeLocalCurrentOrderHistoryCloudClientV1>(),
+            p.GetRequiredService<ILogger<HybridEdgeCloudOrderHeadObserverV1>>()));
+        services.AddSingleton(p => new HybridEdgeCloudOrderHeadPollerV1(
+            p.GetRequiredService<ConfigurationService>(),
+            p.GetRequiredService<IHttpClientFactory>(),
+            p.GetRequiredService<HybridEdgeCloudOrderHeadObserverV1>(),
+            p.GetRequiredService<HybridEdgeCloudBehindOrderMarksV1>(),
+            p.GetRequiredService<HybridEdgeLocalCurrentStateBootstrapWorkerV1>(),
+            p.GetRequiredService<BridgeCloudRecoverySignal>(),
+            p.GetRequiredService<TimeProvider>(),
+            p.GetRequiredService<ILogger<HybridEdgeCloudOrderHeadPollerV1>>()));
+        AddBranchAuthorityWorkers(services);
+    }
+
+    /// <summary>
+    /// The branch authority: the writer grant and its renewal, the managed LAN leader and gateway,
+    /// the domain-intake lease of this process and the branch reconciliation. The signing identity
+    /// the writer grant binds to is added only where nothing registered it before.
+    /// </summary>
+    private static void AddBranchAuthorityWorkers(IServiceCollection services)
+    {
+        services.TryAddSingleton<IHybridEdgeOperationAdmissionActivationRecoveryReaderV3>(p => new HybridEdgeOperationAdmissionActivationRecoveryReaderV3(
+            p.GetRequiredService<LocalNodeDatabaseService>(), p.GetRequiredService<IHybridEdgeOperationAdmissionServerTrustV3>()));
+        services.TryAddSingleton(p => new HybridEdgeOperationAdmissionDedicatedKeyProviderV3(
+            new HybridEdgeOperationAdmissionKeyStateFileStoreV3(LocalNodePath(p)), p.GetRequiredService<IHybridEdgeOperationAdmissionServerTrustV3>()));
+        services.TryAddSingleton<IHybridEdgeOperationAdmissionSigningKeyProviderV3>(p => p.GetRequiredService<HybridEdgeOperationAdmissionDedicatedKeyProviderV3>());
+        services.AddSingleton(p => new HybridEdgeWriterAuthorityVerifier(p.GetRequiredService<HybridEdgeBundleVerifier>()));
+        services.AddSingleton(p => new HybridEdgeWriterAuthorityIdentityVerifier(
+            p.GetRequiredService<IHybridEdgeOperationAdmissionActivationRecoveryReaderV3>(),
+            p.GetRequiredService<IHybridEdgeOperationAdmissionSigningKeyProviderV3>(),
+            p.GetRequiredService<HybridEdgeSimpleTrustPolicy>()));
+        services.AddSingleton(p => new HybridEdgeWriterAuthorityContinuityStore(
+            p.GetRequiredService<LocalNodeDatabaseService>(), p.GetRequiredService<HybridEdgeWriterAuthorityVerifier>(), p.GetRequiredService<TimeProvider>()));
+        services.AddSingleton<IHybridEdgeWriterAuthorityCloudClient>(p => new HybridEdgeWriterAuthorityCloudClient(
+            p.GetRequiredService<IHttpClientFactory>(),
+            p.GetRequiredService<IHybridEdgeOperationAdmissionActivationRecoveryReaderV3>(),
+            p.GetRequiredService<IHybridEdgeOperationAdmissionSigningKeyProviderV3>(),
+            p.GetRequiredService<HybridEdgeWriterAuthorityVerifier>(),
+            p.GetRequiredService<IHybridEdgeBundleClockHighWater>(),
+            p.GetRequiredService<HybridEdgeSimpleTrustPolicy>()));
+        services.AddSingleton<HybridEdgeBranchAuthorityRenewalService>();
+        services.AddSingleton(p =>
+        {
+            var configuration = p.GetRequiredService<ConfigurationService>();
+            var renewal = p.GetRequiredService<HybridEdgeBranchAuthorityRenewalService>();
+            return new HybridEdgeWriterAuthorityWorker(
+                token => renewal.RenewWhenDueAsync(configuration.GetConfiguration(), token),
+                token => renewal.RestoreContinuityAsync(configuration.GetConfiguration(), token),
+                token => renewal.AcquireForFencedReconciliationAsync(configuration.GetConfiguration(), token),
+                p.GetRequiredService<ILogger<HybridEdgeWriterAuthorityWorker>>());
+        });
+        services.AddSingleton(p =>
+        {
+            Task<bool> PublishKeptLeaderAsync(CancellationToken token) => HybridEdgeManagedLanLeaderWorker.PublishKeptLeaderAsync(
+                p.GetRequiredService<ConfigurationService>(),
+                p.GetRequiredService<HybridEdgeBranchAuthorityStore>(),
+                p.GetRequiredService<HybridEdgeManagedLanGatewayEvidenceStore>(),
+                token);
+            return new HybridEdgeManagedLanLeaderWorker(
+                PublishKeptLeaderAsync, PublishKeptLeaderAsync, p.GetRequiredService<ILogger<HybridEdgeManagedLanLeaderWorker>>());
+        });
+        services.AddSingleton(p => new HybridEdgeManagedLanGatewayHost(
+            p.GetRequiredService<HybridEdgeManagedLanGatewayStatusProvider>().GetDecision,
+            p.GetRequiredService<ILogger<HybridEdgeManagedLanGatewayHost>>()));
+        // One lease owner per process: a restart takes the lease as a new owner.
+        services.AddSingleton(p =>
+        {
+            var store = p.GetRequiredService<HybridEdgeBranchAuthorityStore>();
+            var owner = Guid.NewGuid();
+            return new HybridEdgeBranchAuthorityDomainIntakeLeaseService(
+                token => store.TryFenceDomainIntakeAsync(owner, token),
+                token => store.TryAcquireDomainIntakeLeaseAsync(owner, token),
+                token => store.ReleaseDomainIntakeLeaseAsync(owner, token),
+                p.GetRequiredService<ILogger<HybridEdgeBranchAuthorityDomainIntakeLeaseService>>());
+        });
+        services.AddSingleton(p => new HybridEdgeBranchReconciliationWorker(
+            (sourcePin, token) => HybridEdgeBranchReconciliationWorker.RunFromStoredSourceAsync(
+                p.GetRequiredService<ConfigurationService>(), p.GetRequiredService<HybridEdgeBranchAuthorityStore>(), sourcePin, token),
+            static _ => false,
+            p.GetRequiredService<ILogger<HybridEdgeBranchReconciliationWorker>>()));
+        services.AddSingleton(p => new HybridEdgeBranchReconciliationService(
+            token => HybridEdgeBranchReconciliationWorker.RunFromStoredSourceAsync(
+                p.GetRequiredService<ConfigurationService>(), p.GetRequiredService<HybridEdgeBranchAuthorityStore>(), null, token),
+            p.GetRequiredService<ConfigurationService>()));
     }
 
     private static string LocalNodePath(IServiceProvider provider) =>

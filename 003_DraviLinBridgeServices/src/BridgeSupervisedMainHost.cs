@@ -38,13 +38,15 @@ internal sealed class BridgeSupervisedMainHost : IBridgeSupervisedMainHost
         try
         {
             var startTicks = process.StartTime.ToUniversalTime().Ticks;
-            if (process.HasExited || (startTimeUtcTicks is { } expected && expected != startTicks))
+            // Linux reads a start time with a few milliseconds of jitter from process to process;
+            // a reused id starts far later.
+            if (process.HasExited || (startTimeUtcTicks is { } expected && Math.Abs(expected - startTicks) >= TimeSpan.TicksPerSecond))
             {
                 process.Dispose();
                 return null;
             }
 
-            return new MainProcess(process, new BridgeMainProcessIdentity(processId, startTicks), restartAttempt ?? 0);
+            return new MainProcess(process, new BridgeMainProcessIdentity(processId, startTimeUtcTicks ?? startTicks), restartAttempt ?? 0);
         }
         catch (Exception exception) when (exception is InvalidOperationException or Win32Exception)
         {

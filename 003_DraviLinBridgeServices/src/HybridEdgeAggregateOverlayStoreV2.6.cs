@@ -481,4 +481,94 @@ internal sealed partial class HybridEdgeAggregateOverlayStoreV2
         AddParameter(command, "$limit", limit);
         return await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
     }
+    /// <summary>An acked stock operation is settled this long after Cloud acknowledged it.</summary>
+    internal static readonly TimeSpan StockRetirementSettleAge = TimeSpan.FromMinutes(10);
+
+    private const int StockRetirementPageSize = 32;
+    private const int StockRetirementMaximumPages = 16;
+
+    /// <summary>
+    /// One retirement run over this node's settled stock operations, while settled stock line
+    /// retirement is on: an operation acked with a verifiable response, not canonicalized and
+    /// with no later unsent claim on its aggregates gets a retired marker naming that response;
+    /// its lines leave stock walks whose Cloud source was captured after the acknowledgement.
+    /// Markers whose operation left the journal are dropped. Returns the number retired.
+    /// </summary>
+    internal async Task<int> RetireSettledStockLinesAsync(
+        int businessId,
+        string nodeId,
+        CancellationToken cancellationToken)
+    {
+        if (!_database.RetiredStockLines.IsActive)
+        {
+            return 0;
+        }
+
+        await using var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        await using var transaction = connection.BeginTransaction(deferred: false);
+        try
+        {
+            var now = _timeProvider.GetUtcNow();
+            var retired = 0;
+            IReadOnlyList<HybridEdgeActiveStockRowV1>? activeRows = null;
+            long? belowSequence = null;
+            for (var page = 0; page < StockRetirementMaximumPages; page++)
+            {
+                var candidates = await ReadStockRetirementCandidatesAsync(connection, transaction, businessId, nodeId,
+                    now - StockRetirementSettleAge, belowSequence, StockRetirementPageSize, cancellationToken).ConfigureAwait(false);
+                foreach (var candidate in candidates)
+                {
+                    if (await TryReadVerifiedStockAckAsync(connection, transaction, candidate.OperationId, cancellationToken)
+                            .ConfigureAwait(false) is null
+                        || await HasUnsentStockClaimAfterAsync(connection, transaction, businessId, nodeId,
+                            candidate.OperationId, candidate.LocalSequence, cancellationToken).ConfigureAwait(false)
+                        || !await RecheckStockRetirementAsync(connection, transaction, businessId, nodeId,
+                            candidate.OperationId, candidate.ResponseSha256, cancellationToken).ConfigureAwait(false))
+                    {
+                        continue;
+                    }
+
+                    activeRows ??= await ReadActiveStockRowsAsync(connection, transaction, businessId, nodeId, cancellationToken)
+                        .ConfigureAwait(false);
+                    var marker = System.Text.Json.JsonSerializer.Serialize(new
+                    {
+                        responseSha256 = candidate.ResponseSha256,
+                        sourceGenerationId = candidate.ResponseSha256,
+                        sourceCapturedAtUtc = candidate.AckedAtUtc,
+                        lines = activeRows
+                            .Where(row => string.Equals(row.OperationId, candidate.OperationId, StringComparison.Ordinal))
+                            .Select(row => new
+                            {
+                                aggregateType = row.AggregateType,
+                                aggregateId = row.AggregateId,
+                                resultingAggregateVersion = row.ResultingAggregateVersion,
+                            })
+                            .ToArray(),
+                    });
+                    if (await WriteRetiredStockMarkerAsync(connection, transaction, candidate.OperationId, marker, now,
+                            cancellationToken).ConfigureAwait(false))
+                    {
+                        retired++;
+                    }
+                }
+
+                if (candidates.Count < StockRetirementPageSize)
+                {
+                    break;
+                }
+
+                belowSequence = candidates[^1].LocalSequence;
+            }
+
+            await DeleteOrphanRetiredStockMarkersAsync(connection, transaction, StockRetirementPageSize, cancellationToken)
+                .ConfigureAwait(false);
+            await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+            return retired;
+        }
+        catch
+        {
+            await transaction.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
+            throw;
+        }
+    }
 }

@@ -32,4 +32,32 @@ internal sealed class HybridEdgeBranchReconciliationWorker : HybridEdgeBackgroun
 
     protected override async Task<bool> RunCycleAsync(CancellationToken cancellationToken) =>
         _hasMoreWork(await _runOnceAsync(null, cancellationToken).ConfigureAwait(false));
+
+    /// <summary>
+    /// One run from the stored source: the exact fenced Bridge authority of this node, or the
+    /// pinned one, which must still be fenced with the same digests and no lower revision.
+    /// Without such a source nothing is reconciled. The cloud snapshot of a source is prepared
+    /// under a user's principal lease; the Bridge's own run holds none, so it stops there.
+    /// </summary>
+    internal static async Task<HybridEdgeBranchReconciliationWorkerCycleResult> RunFromStoredSourceAsync(
+        ConfigurationService configurationService,
+        HybridEdgeBranchAuthorityStore store,
+        HybridEdgeBranchReconciliationSourcePin? sourcePin,
+        CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(configurationService);
+        ArgumentNullException.ThrowIfNull(store);
+        var configuration = configurationService.GetConfiguration();
+        var snapshot = await store.ReadStartupReconciliationRuntimeSnapshotAsync(cancellationToken).ConfigureAwait(false);
+        if (!HybridEdgeBranchReconciliationWorkerAttemptSource.IsExactFencedSource(
+                configuration, snapshot.Authority, snapshot.Supervisor, out var currentPin)
+            || (sourcePin is not null
+                && (snapshot.Supervisor.FenceRevision < sourcePin.MinimumFenceRevision
+                    || currentPin! with { MinimumFenceRevision = sourcePin.MinimumFenceRevision } != sourcePin)))
+        {
+            return HybridEdgeBranchReconciliationWorkerCycleResult.Stopped("reconciliation_fenced_source_unavailable");
+        }
+
+        return HybridEdgeBranchReconciliationWorkerCycleResult.Stopped("reconciliation_snapshot_principal_invalid");
+    }
 }

@@ -321,7 +321,7 @@ internal sealed class HybridEdgeCommandStatusInquiryCloudClientV2 : IHybridEdgeC
     private static HybridEdgeCommandStatusInquiryCloudResultV2 Uncertain(string reason) =>
         HybridEdgeCommandStatusInquiryCloudResultV2.Uncertain(reason);
 
-    private static bool TryResolveApiBaseUri(string? value, out Uri baseUri)
+    internal static bool TryResolveApiBaseUri(string? value, out Uri baseUri)
     {
         baseUri = null!;
         if (!Uri.TryCreate(value?.Trim(), UriKind.Absolute, out Uri? parsed)
@@ -345,7 +345,7 @@ internal sealed class HybridEdgeCommandStatusInquiryCloudClientV2 : IHybridEdgeC
     /// A response whose request URI differs from the one sent, such as after a redirect, is
     /// refused.
     /// </summary>
-    private static bool IsExpectedResponseUri(HttpResponseMessage response, Uri expected)
+    internal static bool IsExpectedResponseUri(HttpResponseMessage response, Uri expected)
     {
         Uri? actual = response.RequestMessage?.RequestUri;
         return actual is not null
@@ -353,13 +353,13 @@ internal sealed class HybridEdgeCommandStatusInquiryCloudClientV2 : IHybridEdgeC
                 StringComparison.Ordinal) == 0;
     }
 
-    private static bool HasJsonContentType(MediaTypeHeaderValue? value) =>
+    internal static bool HasJsonContentType(MediaTypeHeaderValue? value) =>
         value is not null
         && string.Equals(value.MediaType, "application/json", StringComparison.OrdinalIgnoreCase)
         && (string.IsNullOrEmpty(value.CharSet)
             || string.Equals(value.CharSet.Trim('"'), "utf-8", StringComparison.OrdinalIgnoreCase));
 
-    private static bool TryReadSingleHeader(HttpResponseMessage response, string name, out string value)
+    internal static bool TryReadSingleHeader(HttpResponseMessage response, string name, out string value)
     {
         value = string.Empty;
         if (!response.Headers.TryGetValues(name, out IEnumerable<string>? values))
@@ -380,7 +380,7 @@ internal sealed class HybridEdgeCommandStatusInquiryCloudClientV2 : IHybridEdgeC
     /// <summary>
     /// Reads at most <paramref name="maximumBytes"/>; a declared or actual length above it throws.
     /// </summary>
-    private static async Task<byte[]> ReadBoundedAsync(
+    internal static async Task<byte[]> ReadBoundedAsync(
         HttpContent content,
         int maximumBytes,
         CancellationToken cancellationToken)

@@ -5,7 +5,8 @@ namespace DraviLin.Bridge.Services;
 /// <summary>
 /// Holds the managed LAN leader lease of this node: renews it on its cycle and restores it from
 /// its continuity record when the supervisor activates. The lease operations are handed in by the
-/// runtime's composition.
+/// runtime's composition. No cloud client that acquires a new LAN leader lease is in this tree:
+/// both hand on to <see cref="PublishKeptLeaderAsync"/>, which publishes the kept, verified leader.
 /// </summary>
 internal sealed class HybridEdgeManagedLanLeaderWorker : HybridEdgeBackgroundCycleWorker
 {
@@ -26,4 +27,32 @@ internal sealed class HybridEdgeManagedLanLeaderWorker : HybridEdgeBackgroundCyc
         _restoreContinuityAsync(cancellationToken);
 
     protected override Task<bool> RunCycleAsync(CancellationToken cancellationToken) => _renewCycleAsync(cancellationToken);
+
+    /// <summary>
+    /// Publishes the LAN leader kept for this business as the gateway's evidence: verified and
+    /// current, or none, and whether the cloud's runtime policy allows managed LAN at all. A
+    /// leader past its window is thereby withdrawn. Never asks for an immediate rerun.
+    /// </summary>
+    internal static async Task<bool> PublishKeptLeaderAsync(
+        ConfigurationService configurationService,
+        HybridEdgeBranchAuthorityStore store,
+        HybridEdgeManagedLanGatewayEvidenceStore evidence,
+        CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(configurationService);
+        ArgumentNullException.ThrowIfNull(store);
+        ArgumentNullException.ThrowIfNull(evidence);
+        var configuration = configurationService.GetConfiguration();
+        var leader = configuration.BusinessId is > 0 and var businessId
+            ? await store.ReadCurrentManagedLanLeaderAsync(businessId, cancellationToken).ConfigureAwait(false)
+            : null;
+        if (leader is not null
+            && (configuration.DeviceId != leader.BridgeDeviceId
+                || !string.Equals(configuration.LocalNode?.NodeId, leader.NodeId, StringComparison.Ordinal)))
+        {
+            leader = null;
+        }
+        evidence.Publish(configuration.HybridEdge?.ManagedLanEnabled == true, leader is not null, leader);
+        return false;
+    }
 }

@@ -2663,7 +2663,7 @@ internal sealed partial class HybridEdgeOfflineCapabilityLeaseAcquisitionService
             && registered == descriptor;
     }
 
-    private static bool IsCashShiftDescriptor(HybridEdgePosCommandDescriptorV2 descriptor) =>
+    internal static bool IsCashShiftDescriptor(HybridEdgePosCommandDescriptorV2 descriptor) =>
         descriptor.CommandType is "cash-shift.lifecycle" or
             "cash-movement.created";
 
@@ -2671,7 +2671,7 @@ internal sealed partial class HybridEdgeOfflineCapabilityLeaseAcquisitionService
     /// The descriptor qualifies only when it is one of the three cash payment commands and also
     /// requires the cash register fence bundle.
     /// </summary>
-    private static bool RequiresCashRegisterFence(
+    internal static bool RequiresCashRegisterFence(
         HybridEdgePosCommandDescriptorV2 descriptor) =>
         descriptor.CommandType is
             "payment.cash-created" or

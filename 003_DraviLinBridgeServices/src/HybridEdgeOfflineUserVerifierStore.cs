@@ -1,6 +1,7 @@
 using System.Collections.Immutable;
 using System.IO;
 using System.Text.Json;
+using DraviLin.Edge.Contracts.Transport;
 
 namespace DraviLin.Bridge.Services;
 
@@ -299,6 +300,57 @@ internal sealed class HybridEdgeOfflineUserVerifierStore
         {
             RosterLeases = [.. state.RosterLeases.Where(lease => lease.BusinessId != businessId || lease.NodeId != nodeId), .. leases],
         }, true), cancellationToken);
+
+    /// <summary>
+    /// What this node holds for the cloud's verifier sync: one verifier a user, in the order sign-in
+    /// prefers them, and the revision of the last sync.
+    /// </summary>
+    internal Task<HybridEdgeOfflineUserNodeVerifierSyncStateV1> ReadNodeVerifierSyncStateAsync(
+        int businessId, string nodeId, CancellationToken cancellationToken) =>
+        ReadAsync(state => new HybridEdgeOfflineUserNodeVerifierSyncStateV1(
+            [.. NodeVerifiers(state, businessId, nodeId)
+                .DistinctBy(node => node.UserId, StringComparer.Ordinal)
+                .Select(node => new HybridEdgeOfflineUserHeldVerifierV1(node.UserId, node.VerifierId, node.RoleVersion))],
+            state.NodeVerifierSyncRevision ?? string.Empty), cancellationToken);
+
+    /// <summary>
+    /// Applies one verifier sync of the node: a delivered verifier replaces the user's earlier one,
+    /// a revoked verifier is removed, and the revision is kept. Roster verifiers are touched only
+    /// when the cloud sent them. Returns the verifiers accepted and revoked.
+    /// </summary>
+    internal Task<HybridEdgeOfflineUserNodeVerifierSyncResultV1> ApplyNodeVerifierSyncAsync(
+        int businessId,
+        string nodeId,
+        string revision,
+        ImmutableArray<HybridEdgeOfflineUserNodeVerifierEntryV1> verifiers,
+        ImmutableArray<HybridEdgeOfflineUserNodeVerifierEntryV1>? rosterVerifiers,
+        IReadOnlyCollection<(string UserId, string VerifierId)> revoked,
+        CancellationToken cancellationToken) =>
+        UpdateAsync(state =>
+        {
+            var revokedCount = 0;
+            ImmutableArray<HybridEdgeOfflineUserNodeVerifierEntryV1> Merge(
+                ImmutableArray<HybridEdgeOfflineUserNodeVerifierEntryV1> current,
+                ImmutableArray<HybridEdgeOfflineUserNodeVerifierEntryV1> delivered)
+            {
+                var users = delivered.Select(node => node.UserId).ToHashSet(StringComparer.Ordinal);
+                var kept = current.Where(node => node.BusinessId != businessId || node.NodeId != nodeId
+                    || !users.Contains(node.UserId)).ToArray();
+                var remaining = kept.Where(node => node.BusinessId != businessId || node.NodeId != nodeId
+                    || !revoked.Contains((node.UserId, node.VerifierId))).ToArray();
+                revokedCount += kept.Length - remaining.Length;
+                return [.. remaining, .. delivered];
+            }
+
+            var next = state with
+            {
+                NodeVerifiers = Merge(state.NodeVerifiers, verifiers),
+                RosterVerifiers = Merge(state.RosterVerifiers, rosterVerifiers ?? []),
+                NodeVerifierSyncRevision = revision,
+            };
+            return (next, new HybridEdgeOfflineUserNodeVerifierSyncResultV1(
+                verifiers.Length + (rosterVerifiers?.Length ?? 0), revokedCount, 0));
+        }, cancellationToken);
 
     /// <summary>Node verifiers first, then roster verifiers; PBKDF2 before bcrypt, newest first.</summary>
     private static IEnumerable<HybridEdgeOfflineUserNodeVerifierEntryV1> NodeVerifiers(

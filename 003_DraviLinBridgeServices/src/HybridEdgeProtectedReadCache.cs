@@ -19,8 +19,9 @@ internal static class HybridEdgeProtectedReadCache
 
     internal static byte[] Unprotect(ReadOnlySpan<byte> ciphertext, ReadOnlySpan<byte> entropy)
     {
-        using var identity = WindowsIdentity.GetCurrent();
-        var sid = identity.User?.Value ?? throw new CryptographicException("Windows identity is unavailable.");
+        // Off Windows no SID exists; the process user's name keys the cache, as the file-key
+        // protector seals per user.
+        var sid = OperatingSystem.IsWindows() ? CurrentUserSid() : Environment.UserName;
         // Hashes form the key, so neither ciphertext nor entropy is kept in memory as is.
         var key = new Key(sid, Convert.ToHexString(SHA256.HashData(ciphertext)), Convert.ToHexString(SHA256.HashData(entropy)));
         var now = Environment.TickCount64;
@@ -49,6 +50,13 @@ internal static class HybridEdgeProtectedReadCache
             }
         }
         return plaintext;
+    }
+
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+    private static string CurrentUserSid()
+    {
+        using var identity = WindowsIdentity.GetCurrent();
+        return identity.User?.Value ?? throw new CryptographicException("Windows identity is unavailable.");
     }
 
     /// <summary>
