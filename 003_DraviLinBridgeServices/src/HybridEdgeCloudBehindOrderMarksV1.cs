@@ -14,7 +14,7 @@ internal sealed class HybridEdgeCloudBehindOrderMarksV1
     internal const string TableName = "hybrid_edge_cloud_behind_marks_v1";
     internal static readonly TimeSpan MaximumHold = TimeSpan.FromMinutes(2);
 
-    private const string CreateTableSql = """
+    internal const string CreateTableSql = """
         CREATE TABLE IF NOT EXISTS hybrid_edge_cloud_behind_marks_v1 (
             business_id INTEGER NOT NULL CHECK (business_id > 0),
             node_id TEXT NOT NULL CHECK (length(node_id) BETWEEN 1 AND 128),
@@ -43,7 +43,7 @@ internal sealed class HybridEdgeCloudBehindOrderMarksV1
     internal long PhantomLowered => Interlocked.Read(ref _phantomLowered);
 
     /// <summary>
-    /// Reads the durable marks into memory (creating their table on first use).
+    /// Reads the durable marks into memory (their table is part of the current schema).
     /// </summary>
     internal async Task LoadAsync(CancellationToken cancellationToken)
     {
