@@ -178,6 +178,7 @@ internal static class BridgeRuntimeServiceRegistration
             p.GetRequiredService<ILocalNodeEdgeBundleAcquisition>()));
         services.AddSingleton<HybridEdgePosPaymentPreparedAuthorityStoreV2>();
         services.AddSingleton<HybridEdgePosOrderPreparedGenerationStoreV2>();
+        services.AddSingleton<IHybridEdgePosOrderCreatePrefetchServiceV2, HybridEdgePosOrderCreatePrefetchServiceV2>();
         services.AddSingleton<HybridEdgeFullOfflineRegisterOpenActivationStoreV1>();
         services.AddSingleton<HybridEdgeLanProofReplayStore>();
         services.AddSingleton<HybridEdgeLanSessionStore>();
@@ -700,6 +701,7 @@ internal static class BridgeRuntimeServiceRegistration
                 localNodeDatabase: p.GetRequiredService<LocalNodeDatabaseService>(),
                 edgeBundleAcquisition: p.GetRequiredService<ILocalNodeEdgeBundleAcquisition>(),
                 edgeBundleClock: p.GetRequiredService<IHybridEdgeBundleClockHighWater>(),
+                hybridEdgePosOrderCreatePrefetchServiceV2: p.GetRequiredService<IHybridEdgePosOrderCreatePrefetchServiceV2>(),
                 hybridEdgePosOrderCreateCommandIntakeService: p.GetRequiredService<IHybridEdgePosOrderCreateCommandIntakeService>(),
                 hybridEdgePosOrderItemAddCommandIntakeServiceV2: p.GetRequiredService<HybridEdgePosOrderItemAddCommandIntakeServiceV2>(),
                 hybridEdgePosOrderItemCancelCommandIntakeServiceV2: p.GetRequiredService<HybridEdgePosOrderItemCancelCommandIntakeServiceV2>(),

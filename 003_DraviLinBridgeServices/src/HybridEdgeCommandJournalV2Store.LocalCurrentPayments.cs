@@ -461,7 +461,7 @@ internal sealed partial class HybridEdgeCommandJournalV2Store
     {
         // A reversal or refund must add no payment entries and exactly one refund entry. That
         // entry has one allocation, which points back at the original payment and covers the full
-        // refund amount. A refund must be Ordinary; a reversal must be TenderOnlyCorrection.
+        // refund amount. A refund must be Ordinary; a reversal must be Reversal.
         var entry = request.AcceptedWrite.RefundLedger.IsDefaultOrEmpty
             ? null
             : request.AcceptedWrite.RefundLedger[0];
@@ -482,7 +482,7 @@ internal sealed partial class HybridEdgeCommandJournalV2Store
             && string.Equals(entry.SourceKind, "local-operation", StringComparison.Ordinal)
             && entry.RefundKind == (request.CommandType == "payment.refunded"
                 ? LocalCurrentOrderRefundKind.Ordinary
-                : LocalCurrentOrderRefundKind.TenderOnlyCorrection)
+                : LocalCurrentOrderRefundKind.Reversal)
             && entry.PaymentAllocations.IsDefaultOrEmpty is false
             && entry.PaymentAllocations.Length == 1
             && string.Equals(

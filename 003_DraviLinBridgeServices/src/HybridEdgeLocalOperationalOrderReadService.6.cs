@@ -94,21 +94,7 @@ internal sealed partial class HybridEdgeLocalOperationalOrderReadService
                 existingCanonicalIds.Add(retainedRow.DisplayIdentity.CanonicalOrderId)
                 ? retainedRow.DisplayIdentity.CanonicalOrderId
                 : null;
-            reconciledOrders.Add(new HybridEdgeLocalOperationalOrderView(
-                orderStableSyncId: projection.OrderStableSyncId,
-                canonicalOrderId: canonicalOrderId,
-                aggregateVersion: projection.Version,
-                snapshot: projection,
-                orderNoteDelta: null!,
-                localOperational: null,
-                hasUnprojectedDeltas: false,
-                operationalPredecessor: retainedRow.OperationalPredecessor)
-            {
-                OrderNumber = retainedRow.LocalOrderNumber ?? retainedRow.DisplayIdentity?.OrderNumber,
-                Daily = retainedRow.Daily,
-                Platform = retainedRow.DisplayIdentity?.Platform,
-                CreatedAtUtc = retainedRow.DisplayIdentity?.CreatedAtUtc,
-            });
+            reconciledOrders.Add(RetainedRowView(retainedRow, projection, canonicalOrderId));
             changed = true;
         }
         // When nothing was reconciled or added, the caller gets back the very same list instance.
@@ -119,6 +105,27 @@ internal sealed partial class HybridEdgeLocalOperationalOrderReadService
                 reconciledOrders.ToImmutable())
             : composed;
     }
+
+    /// <summary>The view of a stored current row that no local chain composed.</summary>
+    private static HybridEdgeLocalOperationalOrderView RetainedRowView(
+        LocalCurrentOrderReadResult retainedRow,
+        PosOpenOrderSnapshot projection,
+        int? canonicalOrderId) =>
+        new(
+            orderStableSyncId: projection.OrderStableSyncId,
+            canonicalOrderId: canonicalOrderId,
+            aggregateVersion: projection.Version,
+            snapshot: projection,
+            orderNoteDelta: null!,
+            localOperational: null,
+            hasUnprojectedDeltas: false,
+            operationalPredecessor: retainedRow.OperationalPredecessor)
+        {
+            OrderNumber = retainedRow.LocalOrderNumber ?? retainedRow.DisplayIdentity?.OrderNumber,
+            Daily = retainedRow.Daily,
+            Platform = retainedRow.DisplayIdentity?.Platform,
+            CreatedAtUtc = retainedRow.DisplayIdentity?.CreatedAtUtc,
+        };
 
     /// <summary>
     /// Returns the voucher payment type ids whose current policy requires a prepaid voucher value

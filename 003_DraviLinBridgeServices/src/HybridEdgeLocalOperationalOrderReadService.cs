@@ -488,6 +488,125 @@ internal sealed partial class HybridEdgeLocalOperationalOrderReadService
         return HasExactConfiguredScope(businessId, nodeId) ? summary : null;
     }
 
+    /// <summary>
+    /// The node's closed orders created in [createdFromUtc, createdBeforeUtc), each shown from its
+    /// stored current row; orders the node cannot show are counted as unverified.
+    /// </summary>
+    internal async Task<HybridEdgeLocalClosedOrdersReadResult> ReadClosedAsync(
+        LocalNodeDeviceLeaseValidationResult lease,
+        DateTimeOffset createdFromUtc,
+        DateTimeOffset createdBeforeUtc,
+        CancellationToken cancellationToken)
+    {
+        if (_localCurrentOrders is null)
+        {
+            return HybridEdgeLocalClosedOrdersReadResult.Of(HybridEdgeLocalClosedOrdersReadKind.Unavailable);
+        }
+
+        if (!TryResolveExactScope(lease, out var businessId, out var nodeId))
+        {
+            return HybridEdgeLocalClosedOrdersReadResult.Of(HybridEdgeLocalClosedOrdersReadKind.Forbidden);
+        }
+
+        var keys = await _localCurrentOrders.ReadClosedOrderKeysAsync(
+            businessId, nodeId, createdFromUtc, createdBeforeUtc, cancellationToken).ConfigureAwait(false);
+        if (keys is null)
+        {
+            return HybridEdgeLocalClosedOrdersReadResult.Of(HybridEdgeLocalClosedOrdersReadKind.Unavailable);
+        }
+
+        if (keys.IsTruncated || keys.OrderStableSyncIds.Count > MaximumOrders)
+        {
+            return HybridEdgeLocalClosedOrdersReadResult.Of(HybridEdgeLocalClosedOrdersReadKind.TooMany);
+        }
+
+        // Closed orders have no open chain: each is shown from its stored current row.
+        var rows = await _localCurrentOrders.ReadManyAsync(businessId, nodeId, keys.OrderStableSyncIds, cancellationToken)
+            .ConfigureAwait(false);
+        var orders = ImmutableArray.CreateBuilder<HybridEdgeLocalOperationalOrderView>(rows.Count);
+        var unverified = keys.UnverifiedCount;
+        foreach (var row in rows)
+        {
+            if (LocalCurrentOrderStore.TryCreateOperationalReadProjection(row, out var projection) && projection is not null)
+            {
+                orders.Add(RetainedRowView(row, projection, row.DisplayIdentity?.CanonicalOrderId is > 0 ? row.DisplayIdentity.CanonicalOrderId : null));
+            }
+            else
+            {
+                unverified++;
+            }
+        }
+
+        return HasExactConfiguredScope(businessId, nodeId)
+            ? new HybridEdgeLocalClosedOrdersReadResult(
+                HybridEdgeLocalClosedOrdersReadKind.Available,
+                new HybridEdgeLocalOperationalOrderList(businessId, nodeId, orders.ToImmutable()),
+                unverified)
+            : HybridEdgeLocalClosedOrdersReadResult.Of(HybridEdgeLocalClosedOrdersReadKind.Forbidden);
+    }
+
+    /// <summary>
+    /// The receipt read of one order at its current local head, named by its stable sync id or
+    /// by the cloud's canonical order id; null when the node cannot show it exactly.
+    /// </summary>
+    internal async Task<HybridEdgeLocalOperationalTerminalReceiptRead?> ReadTerminalReceiptOrderAsync(
+        LocalNodeDeviceLeaseValidationResult lease,
+        string? orderStableSyncId,
+        int? canonicalOrderId,
+        CancellationToken cancellationToken)
+    {
+        if (!TryResolveExactScope(lease, out var businessId, out var nodeId))
+        {
+            return null;
+        }
+
+        orderStableSyncId ??= canonicalOrderId is { } canonicalId
+            ? await _reader.ReadExactTerminalOrderStableSyncIdByCanonicalIdAsync(
+                businessId, nodeId, canonicalId, cancellationToken).ConfigureAwait(false)
+            : null;
+        if (orderStableSyncId is null)
+        {
+            return null;
+        }
+
+        var current = await ReadCurrentByStableIdAsync(lease, includeDurableCommit: false, orderStableSyncId, cancellationToken)
+            .ConfigureAwait(false);
+        if (current.Kind != HybridEdgeLocalOperationalOrderReadKind.Available)
+        {
+            return null;
+        }
+
+        try
+        {
+            return await ReadExactReceiptPrintOrderCoreAsync(
+                businessId, nodeId, orderStableSyncId, current.View.Orders[0].AggregateVersion, cancellationToken)
+                .ConfigureAwait(false);
+        }
+        catch (InvalidDataException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Whether the order holds money facts its accepted cloud base does not yet carry; null when
+    /// the store cannot prove either.
+    /// </summary>
+    internal async Task<bool?> ReadHasUnsyncedMoneyWorkAsync(
+        LocalNodeDeviceLeaseValidationResult lease,
+        string orderStableSyncId,
+        CancellationToken ct)
+    {
+        if (_localCurrentOrders is null || !TryResolveExactScope(lease, out var businessId, out var nodeId))
+        {
+            return null;
+        }
+
+        var hasUnsyncedMoneyWork = await _localCurrentOrders.ReadHasUnsyncedMoneyWorkAsync(
+            businessId, nodeId, orderStableSyncId, ct).ConfigureAwait(false);
+        return HasExactConfiguredScope(businessId, nodeId) ? hasUnsyncedMoneyWork : null;
+    }
+
     private bool TryResolveExactScope(
         LocalNodeDeviceLeaseValidationResult? lease,
         out int businessId,

@@ -747,7 +747,9 @@ internal sealed partial class HybridEdgeOperationalReadComposer
                     .ConfigureAwait(false);
             }
 
-            var paymentHistory = isFloor || bundleType == PaymentStateReadBundleType
+            // Only the payment-state read folds local payment history; the projection refuses it
+            // for every other bundle (the floor shows a payment through the order's own chain).
+            var paymentHistory = bundleType == PaymentStateReadBundleType
                 ? await ReadLocalPaymentHistoryAsync(
                         verified.BaseVersions, overlays.AggregateEntries, businessId, nodeId, cancellationToken)
                     .ConfigureAwait(false)

@@ -139,11 +139,22 @@ internal sealed class HybridEdgePosLowStockAcknowledgementAdmissionStrategyV2
             }
 
             canonicalPayload = payload.CreateCanonicalPayload();
-            using var artifacts = await _artifactAcquisition.AcquireAsync(
-                binding.AcquisitionRequest,
-                Descriptor,
-                binding.NodeId,
-                cancellationToken).ConfigureAwait(false);
+            HybridEdgeCustomerOperationalArtifactsV1? artifacts;
+            try
+            {
+                artifacts = await _artifactAcquisition.AcquireAsync(
+                    binding.AcquisitionRequest,
+                    Descriptor,
+                    binding.NodeId,
+                    cancellationToken).ConfigureAwait(false);
+            }
+            catch (InvalidOperationException)
+            {
+                // The acquisition throws when a signed bundle is not held locally.
+                artifacts = null;
+            }
+
+            using var ownedArtifacts = artifacts;
             // A null result means no signed snapshot could be obtained locally, so the command
             // needs the online path rather than a rejection.
             if (artifacts is null)

@@ -48,6 +48,9 @@ internal sealed class HybridEdgePosOrderCreateCommandIntakeResult
     internal long? LocalSequence { get; }
     internal string? ResultSha256 { get; }
 
+    /// <summary>Work the intake asks to run once the response is written (a capability warmup).</summary>
+    internal Action? AfterResponse { get; private init; }
+
     internal static HybridEdgePosOrderCreateCommandIntakeResult Accepted(
         string receiptId,
         long localSequence,
@@ -74,14 +77,14 @@ internal sealed class HybridEdgePosOrderCreateCommandIntakeResult
     /// Rejects unknown reasons and AcceptedReason with an exception, so a refusal can never carry
     /// the accepted code or a free-form string.
     /// </summary>
-    internal static HybridEdgePosOrderCreateCommandIntakeResult Rejected(string reason)
+    internal static HybridEdgePosOrderCreateCommandIntakeResult Rejected(string reason, Action? afterResponse = null)
     {
         if (!IsAllowlistedReason(reason) || reason == AcceptedReason)
         {
             throw new ArgumentOutOfRangeException(nameof(reason), "The hybrid edge order intake reason is not allowlisted.");
         }
 
-        return new HybridEdgePosOrderCreateCommandIntakeResult(false, reason, null, null, null);
+        return new HybridEdgePosOrderCreateCommandIntakeResult(false, reason, null, null, null) { AfterResponse = afterResponse };
     }
 
     /// <summary>

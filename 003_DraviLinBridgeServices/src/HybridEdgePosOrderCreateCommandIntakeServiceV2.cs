@@ -78,7 +78,7 @@ internal sealed class HybridEdgePosOrderCreateCommandIntakeServiceV2 : IHybridEd
             result.LocalSequence is > 0 and var localSequence &&
             result.ResultSha256 is { Length: 64 } resultSha256
                 ? HybridEdgePosOrderCreateCommandIntakeResult.Accepted(receiptId, localSequence, resultSha256)
-                : HybridEdgePosOrderCreateCommandIntakeResult.Rejected(MapReason(result.Reason));
+                : HybridEdgePosOrderCreateCommandIntakeResult.Rejected(MapReason(result.Reason), result.AfterResponse);
     }
 
     /// <summary>

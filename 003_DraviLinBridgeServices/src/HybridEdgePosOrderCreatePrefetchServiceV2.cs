@@ -1,13 +1,390 @@
+using System.Collections.Immutable;
 using System.Text.Json.Nodes;
+using DraviLin.Edge.Contracts.Transport;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace DraviLin.Bridge.Services;
 
 /// <summary>
-/// Rules the order-create preparation shares with the host: which leases can prepare, which signed
-/// bundles an order needs, and how long prepared inputs stay usable.
+/// Prepares register commands against an authenticated device lease: acquires the signed bundles a
+/// command is evaluated from through the bundle acquisition service and, for an exact order
+/// creation, registers the pinned generation the order must be created from. The static members
+/// are the rules the host shares: which leases can prepare, which signed bundles an order needs,
+/// and how long prepared inputs stay usable.
 /// </summary>
-internal static class HybridEdgePosOrderCreatePrefetchServiceV2
+internal sealed class HybridEdgePosOrderCreatePrefetchServiceV2 : IHybridEdgePosOrderCreatePrefetchServiceV2, IDisposable
 {
+    private static readonly HybridEdgePosCommandDescriptorV2 OrderCreateDescriptor =
+        HybridEdgePosCommandRegistryV2.Require("order.created", 2, "pos-kernel-v12");
+
+    private static readonly HybridEdgePosCommandDescriptorV2 CashShiftLifecycleDescriptor =
+        HybridEdgePosCommandRegistryV2.Require("cash-shift.lifecycle", 2, "pos-cash-shift-lifecycle-kernel-v1");
+
+    private static readonly HybridEdgePosCommandDescriptorV2 CashMovementDescriptor =
+        HybridEdgePosCommandRegistryV2.Require("cash-movement.created", 1, "pos-cash-movement-kernel-v1");
+
+    private readonly ConfigurationService _configurationService;
+    private readonly IHybridEdgeBundleClockHighWater _trustedClock;
+    private readonly ILocalNodeEdgeBundleAcquisition _acquisition;
+    private readonly HybridEdgePosOrderPreparedGenerationStoreV2 _preparedGenerations;
+    private readonly IHybridEdgeOfflineCapabilityLeaseAcquisitionServiceV2? _leaseAcquisition;
+    private readonly IHybridEdgeOfflineCapabilityLeaseRetentionGate? _retentionGate;
+    private readonly HybridEdgeCapabilityWarmupQueue _warmups = new();
+    private readonly ILogger<HybridEdgePosOrderCreatePrefetchServiceV2> _logger;
+
+    public HybridEdgePosOrderCreatePrefetchServiceV2(
+        ConfigurationService configurationService,
+        IHybridEdgeBundleClockHighWater trustedClock,
+        ILocalNodeEdgeBundleAcquisition acquisition,
+        HybridEdgePosOrderPreparedGenerationStoreV2 preparedGenerations,
+        ILogger<HybridEdgePosOrderCreatePrefetchServiceV2>? logger = null,
+        IHybridEdgeOfflineCapabilityLeaseAcquisitionServiceV2? leaseAcquisition = null,
+        IHybridEdgeOfflineCapabilityLeaseRetentionGate? retentionGate = null)
+    {
+        _leaseAcquisition = leaseAcquisition;
+        _retentionGate = retentionGate;
+        _configurationService = configurationService ?? throw new ArgumentNullException(nameof(configurationService));
+        _trustedClock = trustedClock ?? throw new ArgumentNullException(nameof(trustedClock));
+        _acquisition = acquisition ?? throw new ArgumentNullException(nameof(acquisition));
+        _preparedGenerations = preparedGenerations ?? throw new ArgumentNullException(nameof(preparedGenerations));
+        _logger = logger ?? NullLogger<HybridEdgePosOrderCreatePrefetchServiceV2>.Instance;
+    }
+
+    public Task<HybridEdgePosOrderCreatePrefetchResultV2> PrefetchAsync(
+        LocalNodeDeviceLeaseValidationResult authenticatedLease,
+        CancellationToken cancellationToken)
+        => PrepareBundlesAsync(authenticatedLease, OrderCreateDescriptor, "order_create", cancellationToken);
+
+    public Task<HybridEdgePosOrderCreatePrefetchResultV2> PrefetchCashShiftLifecycleAsync(
+        LocalNodeDeviceLeaseValidationResult authenticatedLease,
+        CancellationToken cancellationToken)
+        => PrepareBundlesAsync(authenticatedLease, CashShiftLifecycleDescriptor, "cash_shift", cancellationToken);
+
+    public Task<HybridEdgePosOrderCreatePrefetchResultV2> PrefetchCashMovementAsync(
+        LocalNodeDeviceLeaseValidationResult authenticatedLease,
+        CancellationToken cancellationToken)
+        => PrepareBundlesAsync(authenticatedLease, CashMovementDescriptor, "cash_movement", cancellationToken);
+
+    /// <summary>
+    /// Every customer command is evaluated from the same two signed bundles as a customer create.
+    /// </summary>
+    public Task<HybridEdgePosOrderCreatePrefetchResultV2> PrefetchCustomerCapabilitiesAsync(
+        LocalNodeDeviceLeaseValidationResult authenticatedLease,
+        CancellationToken cancellationToken)
+        => PrepareBundlesAsync(
+            authenticatedLease,
+            HybridEdgePosCommandRegistryV2.Require("customer.created", 1, "pos-customer-create-kernel-v1"),
+            "customer",
+            cancellationToken);
+
+    /// <summary>
+    /// Pins the bundles this exact order is evaluated from and registers them as a prepared
+    /// generation bound to the operation, its idempotency key, its canonical payload and the lease's
+    /// authority. The generation's id is what the terminal sends back with the command.
+    /// </summary>
+    public async Task<HybridEdgePosOrderCreatePrefetchResultV2> PrefetchExactAsync(
+        HybridEdgeOperationIntakeRequestV2 request,
+        LocalNodeDeviceLeaseValidationResult authenticatedLease,
+        CancellationToken cancellationToken,
+        HybridEdgePosOrderCreateCatalogSnapshotPinV1? catalogSnapshotPin = null,
+        bool preferLocalCache = false,
+        bool allowCloudFallback = true)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        if (!HybridEdgePosOrderCreateAdmissionStrategyV2.IsSupportedRequest(request))
+        {
+            return NotReady("order_create_prefetch_request_unsupported");
+        }
+
+        if (LeaseRefusal(authenticatedLease, OrderCreateDescriptor, "order_create") is { } refused)
+        {
+            return refused;
+        }
+
+        var parsed = HybridEdgePosOrderCreateCommandParser.Parse(request.Payload, request.OperationId);
+        if (catalogSnapshotPin is { IsCanonical: false } ||
+            parsed.Command is not { } command ||
+            !HybridEdgePosOrderCreateAdmissionStrategyV2.TryComputeCanonicalPayloadSha256(request, out var payloadSha256))
+        {
+            return NotReady("order_create_prefetch_body_invalid");
+        }
+
+        if (await TryCreateBindingAsync(authenticatedLease, cancellationToken).ConfigureAwait(false) is not
+            { } prepared)
+        {
+            return NotReady("order_create_prefetch_binding_unavailable");
+        }
+
+        var (binding, trustedNowUtc) = prepared;
+        var bundleTypes = OrderCreateDescriptor.RequiredBundleTypes.ToList();
+        if (command.CustomerStableSyncId is not null)
+        {
+            bundleTypes.Add("pos-customer-read-v1");
+        }
+
+        if (string.Equals(command.OrderType, "DineIn", StringComparison.Ordinal))
+        {
+            bundleTypes.Add("pos-floor-v3");
+        }
+
+        var results = new HybridEdgeBundleAcquisitionResult[bundleTypes.Count];
+        for (var index = 0; index < bundleTypes.Count; index++)
+        {
+            results[index] = catalogSnapshotPin is not null &&
+                             string.Equals(bundleTypes[index], "pos-catalog-v1", StringComparison.Ordinal)
+                ? await _acquisition.AcquireCatalogSnapshotAsync(
+                    catalogSnapshotPin.GenerationId,
+                    catalogSnapshotPin.PayloadSha256,
+                    binding.AcquisitionRequest,
+                    cancellationToken).ConfigureAwait(false)
+                : await AcquireAsync(bundleTypes[index], binding.AcquisitionRequest, preferLocalCache, allowCloudFallback,
+                    cancellationToken).ConfigureAwait(false);
+        }
+
+        if (!TryResolveOfflineReadyBundleExpiry(bundleTypes, results, binding.AcquisitionRequest, out var staleUntilUtc))
+        {
+            return NotReady(FirstUnavailableReason(results, "order_create_prefetch_bundles_unavailable"));
+        }
+
+        if (catalogSnapshotPin is not null &&
+            !string.Equals(
+                results[bundleTypes.IndexOf("pos-catalog-v1")].VerifiedEnvelope!.Manifest.SnapshotVersion,
+                catalogSnapshotPin.SnapshotVersion,
+                StringComparison.Ordinal))
+        {
+            return NotReady("order_create_prefetch_catalog_snapshot_changed");
+        }
+
+        var pins = ImmutableArray.CreateBuilder<HybridEdgeCommandDispatchBundlePinV2>(bundleTypes.Count);
+        for (var index = 0; index < bundleTypes.Count; index++)
+        {
+            var manifest = results[index].VerifiedEnvelope!.Manifest;
+            pins.Add(new HybridEdgeCommandDispatchBundlePinV2(
+                bundleType: bundleTypes[index],
+                businessId: binding.BusinessId,
+                branchId: binding.BranchId,
+                userScopeSha256: binding.UserScopeSha256,
+                roleVersion: binding.RoleVersion,
+                nodeId: binding.NodeId,
+                deviceId: binding.DeviceId,
+                generationId: results[index].GenerationId!,
+                snapshotVersion: manifest.SnapshotVersion,
+                payloadSha256: manifest.PayloadSha256));
+        }
+
+        // The command may be created from the earlier of its own creation time and now; it must be
+        // claimed before its inputs, the principal lease or a managed LAN session end.
+        var createdAtUtc = request.CreatedAtUtc!.Value;
+        var notBeforeUtc = createdAtUtc < trustedNowUtc ? createdAtUtc : trustedNowUtc;
+        var expiresAtUtc = Earliest(staleUntilUtc, binding.PrincipalLeaseExpiresAtUtc, binding.ManagedLanExpectation?.ExpiresAtUtc);
+        if (expiresAtUtc <= trustedNowUtc ||
+            !_preparedGenerations.TryPrepare(
+                new HybridEdgePosOrderPreparedGenerationRegistrationV2(
+                    request.OperationId,
+                    request.IdempotencyKey,
+                    payloadSha256,
+                    OrderCreateDescriptor,
+                    binding,
+                    pins.MoveToImmutable(),
+                    notBeforeUtc,
+                    expiresAtUtc),
+                out var preparedGenerationContextId,
+                out var preparedExpiresAtUtc) ||
+            preparedExpiresAtUtc <= trustedNowUtc)
+        {
+            return NotReady("order_create_prefetch_generation_unavailable");
+        }
+
+        return new HybridEdgePosOrderCreatePrefetchResultV2(
+            true,
+            "order_create_prefetch_ready",
+            preparedExpiresAtUtc,
+            notBeforeUtc,
+            preparedGenerationContextId,
+            OrderCreateWarmupIntent: catalogSnapshotPin is null
+                ? null
+                : new HybridEdgePosOrderCreateWarmupIntentV2(request, catalogSnapshotPin));
+    }
+
+    /// <summary>
+    /// After a command found no current capability lease, acquires one from the cloud in the
+    /// background under the retention gate, so the terminal's retry finds it held.
+    /// </summary>
+    public void QueueCapabilityWarmupAfterResponse(
+        LocalNodeDeviceLeaseValidationResult authenticatedLease,
+        HybridEdgePosCommandDescriptorV2 descriptor)
+    {
+        if (_leaseAcquisition is null || _retentionGate is null || descriptor?.OfflineLeaseScopeKey is null ||
+            HybridEdgeOfflineCapabilityLeaseOrderTableEvidenceV2.IsOrderTableDescriptor(descriptor) ||
+            !CanPrepareOrderCreate(authenticatedLease))
+        {
+            return;
+        }
+
+        _warmups.Queue(
+            string.Join('\n', descriptor.CommandType, authenticatedLease.DeviceId, authenticatedLease.UserId),
+            cancellationToken => WarmCapabilityLeaseAsync(authenticatedLease, descriptor, cancellationToken),
+            exception => _logger.LogDebug(exception, "Capability lease warmup for {CommandType} failed.", descriptor.CommandType));
+    }
+
+    private async Task WarmCapabilityLeaseAsync(
+        LocalNodeDeviceLeaseValidationResult lease,
+        HybridEdgePosCommandDescriptorV2 descriptor,
+        CancellationToken cancellationToken)
+    {
+        var configuration = _configurationService.GetConfiguration();
+        if (await TryCreateBindingAsync(lease, cancellationToken).ConfigureAwait(false) is not { } prepared ||
+            configuration.DeviceId is not { } cloudDeviceId || cloudDeviceId == Guid.Empty ||
+            string.IsNullOrWhiteSpace(configuration.ApiUrl) ||
+            !Guid.TryParseExact(prepared.Binding.UserId, "D", out var userId))
+        {
+            return;
+        }
+
+        var binding = prepared.Binding;
+        var result = await _leaseAcquisition!.AcquireForWarmupAsync(
+                new HybridEdgeOfflineCapabilityLeaseAcquisitionRequest(
+                    new HybridEdgeOfflineCapabilityLeaseCloudAuthority(
+                        configuration.ApiUrl, binding.AcquisitionRequest.DeviceToken, binding.DeviceId,
+                        binding.AcquisitionRequest.PrincipalLease, binding.AcquisitionRequest.ManagedLanSessionId),
+                    new HybridEdgePrincipalLeaseLocatorExpectation(
+                        cloudDeviceId, binding.BusinessId, binding.NodeId, binding.DeviceId, userId,
+                        binding.RoleVersion, binding.PrincipalLeaseExpiresAtUtc),
+                    null,
+                    binding.ManagedLanExpectation),
+                descriptor,
+                _retentionGate,
+                cancellationToken)
+            .ConfigureAwait(false);
+        if (result.Kind != HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.Acquired)
+        {
+            _logger.LogDebug(
+                "Capability lease warmup for {CommandType} ended without a lease. Reason={Reason}",
+                descriptor.CommandType,
+                result.Reason);
+        }
+    }
+
+    /// <summary>
+    /// Readiness of a command kind: every bundle its descriptor requires is held (or fetched) and
+    /// verified for this lease; the result expires with the earliest of them or the lease.
+    /// </summary>
+    private async Task<HybridEdgePosOrderCreatePrefetchResultV2> PrepareBundlesAsync(
+        LocalNodeDeviceLeaseValidationResult authenticatedLease,
+        HybridEdgePosCommandDescriptorV2 descriptor,
+        string scope,
+        CancellationToken cancellationToken)
+    {
+        if (LeaseRefusal(authenticatedLease, descriptor, scope) is { } refused)
+        {
+            return refused;
+        }
+
+        if (await TryCreateBindingAsync(authenticatedLease, cancellationToken).ConfigureAwait(false) is not
+            { } prepared)
+        {
+            return NotReady(scope + "_prefetch_binding_unavailable");
+        }
+
+        var (binding, trustedNowUtc) = prepared;
+        var results = await Task.WhenAll(descriptor.RequiredBundleTypes.Select(bundleType =>
+            AcquireAsync(bundleType, binding.AcquisitionRequest, false, true, cancellationToken))).ConfigureAwait(false);
+        if (!TryResolveOfflineReadyBundleExpiry(descriptor.RequiredBundleTypes, results, binding.AcquisitionRequest,
+                out var staleUntilUtc))
+        {
+            return NotReady(FirstUnavailableReason(results, scope + "_prefetch_bundles_unavailable"));
+        }
+
+        var expiresAtUtc = Earliest(staleUntilUtc, binding.PrincipalLeaseExpiresAtUtc, binding.ManagedLanExpectation?.ExpiresAtUtc);
+        if (expiresAtUtc <= trustedNowUtc)
+        {
+            return NotReady(scope + "_prefetch_window_expired");
+        }
+
+        var snapshotIndex = descriptor.RequiredBundleTypes.IndexOf("pos-cash-shift-lifecycle-snapshot-v1");
+        return new HybridEdgePosOrderCreatePrefetchResultV2(
+            true,
+            scope + "_prefetch_ready",
+            expiresAtUtc,
+            trustedNowUtc,
+            CashShiftSnapshot: snapshotIndex < 0 ? null : results[snapshotIndex]);
+    }
+
+    private static HybridEdgePosOrderCreatePrefetchResultV2? LeaseRefusal(
+        LocalNodeDeviceLeaseValidationResult? lease,
+        HybridEdgePosCommandDescriptorV2 descriptor,
+        string scope)
+    {
+        if (!CanPrepareOrderCreate(lease))
+        {
+            return NotReady(scope + "_prefetch_lease_invalid");
+        }
+
+        return HasRolePermission(lease!, descriptor.RequiredPermission)
+            ? null
+            : NotReady(scope + "_prefetch_permission_denied");
+    }
+
+    private async Task<(HybridEdgeBundleAcquisitionAuthorityBinding Binding, DateTimeOffset TrustedNowUtc)?>
+        TryCreateBindingAsync(LocalNodeDeviceLeaseValidationResult lease, CancellationToken cancellationToken)
+    {
+        DateTimeOffset trustedNowUtc;
+        try
+        {
+            trustedNowUtc = await _trustedClock.GetTrustedUtcNowAsync(cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException and not OutOfMemoryException)
+        {
+            _logger.LogDebug(exception, "The trusted bundle clock is unavailable for command preparation.");
+            return null;
+        }
+
+        if (!HybridEdgeOfflineCapabilityLeaseStateContractV2.IsStrictUtc(trustedNowUtc))
+        {
+            return null;
+        }
+
+        var created = new HybridEdgeBundleAcquisitionRequestFactory(_configurationService)
+            .Create(lease, null, trustedNowUtc);
+        return created is { IsCreated: true, Binding: { } binding }
+            ? (binding with { AcquisitionRequest = binding.AcquisitionRequest.WithTrustedRequestUtc(trustedNowUtc) },
+                trustedNowUtc)
+            : null;
+    }
+
+    private async Task<HybridEdgeBundleAcquisitionResult> AcquireAsync(
+        string bundleType,
+        HybridEdgeBundleAcquisitionRequest request,
+        bool preferLocalCache,
+        bool allowCloudFallback,
+        CancellationToken cancellationToken)
+    {
+        if (preferLocalCache || !allowCloudFallback)
+        {
+            var cached = await _acquisition.AcquireCachedAsync(bundleType, request, cancellationToken).ConfigureAwait(false);
+            if (cached.IsAvailable || !allowCloudFallback)
+            {
+                return cached;
+            }
+        }
+
+        return await _acquisition.AcquireAsync(bundleType, request, cancellationToken).ConfigureAwait(false);
+    }
+
+    private static string FirstUnavailableReason(IEnumerable<HybridEdgeBundleAcquisitionResult> results, string fallback)
+        => results.FirstOrDefault(result => !result.IsAvailable)?.Reason ?? fallback;
+
+    private static DateTimeOffset Earliest(DateTimeOffset first, DateTimeOffset second, DateTimeOffset? third)
+    {
+        var earliest = first < second ? first : second;
+        return third is { } value && value < earliest ? value : earliest;
+    }
+
+    private static HybridEdgePosOrderCreatePrefetchResultV2 NotReady(string reason) => new(false, reason);
+
+    public void Dispose() => _warmups.Dispose();
+
     /// <summary>
     /// A local-first command must still have this much capability time left when it starts.
     /// </summary>

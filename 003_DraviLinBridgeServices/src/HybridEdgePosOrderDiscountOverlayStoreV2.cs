@@ -223,7 +223,7 @@ internal sealed class HybridEdgePosOrderDiscountOverlayStoreV2 : IHybridEdgePosO
             cancellationToken);
 
     /// <summary>
-    /// The retained chain of one order: active and canonicalized overlays in sequence order; null
+    /// The retained chain of one order: active and canonicalized overlays in sequence order; empty
     /// when the order has none.
     /// </summary>
     internal async Task<IReadOnlyList<HybridEdgePosOrderDiscountStoredOverlayV2>?> ReadExactCurrentTerminalProjectionEntriesInTransactionAsync(
@@ -244,12 +244,12 @@ internal sealed class HybridEdgePosOrderDiscountOverlayStoreV2 : IHybridEdgePosO
                 maximumResultingVersion: null,
                 cancellationToken)
             .ConfigureAwait(false);
-        return entries.Count == 0 ? null : entries;
+        return entries;
     }
 
     /// <summary>
     /// The retained chain of one order up to a resulting version, as a receipt printed at that
-    /// version shows it; null when there is none.
+    /// version shows it; empty when there is none.
     /// </summary>
     internal async Task<IReadOnlyList<HybridEdgePosOrderDiscountStoredOverlayV2>?> ReadExactReceiptPrintProjectionEntriesInTransactionAsync(
         SqliteConnection connection,
@@ -275,7 +275,7 @@ internal sealed class HybridEdgePosOrderDiscountOverlayStoreV2 : IHybridEdgePosO
                 maximumResultingVersion,
                 cancellationToken)
             .ConfigureAwait(false);
-        return entries.Count == 0 ? null : entries;
+        return entries;
     }
 
     /// <summary>

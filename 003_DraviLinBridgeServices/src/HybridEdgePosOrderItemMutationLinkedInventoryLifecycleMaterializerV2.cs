@@ -622,7 +622,7 @@ internal sealed class HybridEdgePosOrderItemMutationLinkedInventoryLifecycleMate
         // Requires either both a connection and a transaction or neither, and the transaction must
         // belong to that connection. The command must target this order, and there must be between
         // 1 and 31 lines.
-        if (((connection is null) == (transaction is null)) ||
+        if (((connection is null) != (transaction is null)) ||
             (connection is not null &&
                 !ReferenceEquals(transaction!.Connection, connection)) ||
             !string.Equals(

@@ -53,11 +53,22 @@ internal sealed class HybridEdgePosProductSoldOutAdmissionStrategyV2 : IHybridEd
 
             var expectedVersion = long.Parse(request.BaseVersion, NumberStyles.None, CultureInfo.InvariantCulture);
             canonicalPayload = payload.CreateCanonicalPayload();
-            using var artifacts = await _artifactAcquisition.AcquireAsync(
-                binding.AcquisitionRequest,
-                Descriptor,
-                binding.NodeId,
-                cancellationToken).ConfigureAwait(false);
+            HybridEdgeCustomerOperationalArtifactsV1? artifacts;
+            try
+            {
+                artifacts = await _artifactAcquisition.AcquireAsync(
+                    binding.AcquisitionRequest,
+                    Descriptor,
+                    binding.NodeId,
+                    cancellationToken).ConfigureAwait(false);
+            }
+            catch (InvalidOperationException)
+            {
+                // The acquisition throws when a signed bundle is not held locally.
+                artifacts = null;
+            }
+
+            using var ownedArtifacts = artifacts;
             if (artifacts is null)
             {
                 return HybridEdgePosCommandAdmissionEvaluationV2.RequiresOnline(

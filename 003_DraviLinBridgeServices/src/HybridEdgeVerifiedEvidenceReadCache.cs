@@ -46,9 +46,19 @@ internal sealed class HybridEdgeVerifiedEvidenceReadCache<T>
     internal static Scope CreateScope(int businessId, string nodeId, string aggregateType, string aggregateId)
     {
         // The cache key carries the current Windows user SID, so evidence cached for one user
-        // never serves another user on the same business and node.
-        using var identity = WindowsIdentity.GetCurrent();
-        var sid = identity.User?.Value;
+        // never serves another user on the same business and node. Off Windows the process's own
+        // user account plays the SID's part.
+        string? sid;
+        if (OperatingSystem.IsWindows())
+        {
+            using var identity = WindowsIdentity.GetCurrent();
+            sid = identity.User?.Value;
+        }
+        else
+        {
+            sid = Environment.UserName is { Length: > 0 } user ? "user:" + user : null;
+        }
+
         // Interactive Windows is the production evidence owner. Hosts without a user SID must not substitute an empty
         // user key.
         return sid is not null

@@ -509,7 +509,7 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
     /// ordinal comparison. There must also be no foreign-key violations. A missing key, an empty or
     /// whitespace value, or any drift means the store is not attested.
     /// </summary>
-    private static async Task RequireAttestedCurrentSchemaFingerprintAsync(
+    internal static async Task RequireAttestedCurrentSchemaFingerprintAsync(
         SqliteConnection connection,
         SqliteTransaction transaction,
         CancellationToken cancellationToken)

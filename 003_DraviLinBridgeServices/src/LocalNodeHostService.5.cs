@@ -193,6 +193,7 @@ public sealed partial class LocalNodeHostService : IDisposable
                 json,
                 cancellationToken)
             .ConfigureAwait(false);
+        RunAfterOperationResponse(stream, result.AfterResponse);
         if (catalogStillBehind)
         {
             QueueInventoryCatalogCatchUp(protectedLease);

@@ -761,6 +761,7 @@ public sealed partial class LocalNodeHostService : IDisposable
                     baseline,
                     publicationContext.AuthorizedLease?.LeaseExpiresAtUtc,
                     cancellationToken,
+                    allowZero: true,
                     includeInitialProjectionServingManifest: true)
                 .ConfigureAwait(false);
             return baseline;

@@ -172,6 +172,57 @@ public sealed partial class LocalNodeHostService : IDisposable
             .ConfigureAwait(false);
     }
 
+    /// <summary>
+    /// A customer's recent orders from the copy the guest-service follower keeps, newest first,
+    /// paged by "skip" and "take".
+    /// </summary>
+    private async Task HandleCustomerOrderHistoryAsync(
+        Stream stream, LocalNodeHttpRequest request, int businessId, string nodeId, CancellationToken cancellationToken)
+    {
+        var customerSyncId = TryGetQueryValue(request.Query, "customerSyncId");
+        var skipText = TryGetQueryValue(request.Query, "skip");
+        var takeText = TryGetQueryValue(request.Query, "take");
+        var skip = 0;
+        var take = MaximumCustomerOrderHistoryTake;
+        if (customerSyncId is null || !TryParseCanonicalStableSyncId(customerSyncId)
+            || skipText is not null && (!int.TryParse(skipText, NumberStyles.None, CultureInfo.InvariantCulture, out skip)
+                || skip > MaximumCustomerOrderHistorySkip)
+            || takeText is not null && (!int.TryParse(takeText, NumberStyles.None, CultureInfo.InvariantCulture, out take)
+                || take is < 1 or > MaximumCustomerOrderHistoryTake))
+        {
+            await WriteGuestServiceErrorAsync(stream, 400, "Bad Request", "customer_order_history_query_invalid", null,
+                cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
+        var stored = await _guestServiceStore.ReadHistoryAsync(businessId, nodeId, cancellationToken).ConfigureAwait(false);
+        var customer = stored.Value?.Customers.FirstOrDefault(candidate =>
+            string.Equals(candidate.CustomerStableSyncId, customerSyncId, StringComparison.Ordinal));
+        // As with the card, a customer missing from an incomplete copy is unknown, not orderless.
+        if (stored.Unavailable || stored.Value is null || customer is null && !stored.Value.IsComplete)
+        {
+            await WriteGuestServiceErrorAsync(stream, 503, "Service Unavailable",
+                stored.Unavailable ? "customer_order_history_not_enabled" : "customer_order_history_unavailable", null,
+                cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
+        var orders = customer?.Orders ?? Array.Empty<HybridEdgeLocalCurrentCustomerOrderHistoryOrderV1>();
+        var response = new JsonObject
+        {
+            ["customerStableSyncId"] = customerSyncId,
+            ["customerId"] = customer?.CustomerId,
+            ["source"] = "bridge",
+            ["capturedAtUtc"] = FormatUtc(stored.Value.CapturedAtUtc),
+            ["sinceUtc"] = FormatUtc(stored.Value.SinceUtc),
+            ["orderCount"] = customer?.OrderCount ?? 0,
+            ["orders"] = new JsonArray(orders.OrderByDescending(order => order.CreatedAtUtc)
+                .Skip(skip).Take(take).Select(order => (JsonNode)ToHistoryJson(order)).ToArray()),
+        };
+        await WriteResponseAsync(stream, 200, "OK", response.ToJsonString(JsonOptions), cancellationToken, true)
+            .ConfigureAwait(false);
+    }
+
     private static JsonObject CloudCardJson(HybridEdgeLocalCurrentCustomerCardV1? card) => new()
     {
         ["birthDay"] = card?.BirthDay,

@@ -347,10 +347,10 @@ public sealed partial class LocalNodeHostService
            string.Equals(previousManifest.PayloadSha256, refreshedManifest.PayloadSha256, StringComparison.Ordinal);
 
     /// <summary>
-    /// A payment refused for a missing payment policy gets the policy: from the verified cache,
-    /// else refreshed from the cloud. Returns true when a policy is now held, so the payment is
-    /// tried once more. The same lease scope is filled at most once every 30 seconds, so a policy
-    /// the cloud cannot serve does not loop.
+    /// A payment refused for a missing payment policy gets the policy: the payment artifacts
+    /// (cache, else cloud) write the verified policy into the node's local copy. Returns true when
+    /// a policy is now held, so the payment is tried once more. The same lease scope is filled at
+    /// most once every 30 seconds, so a policy the cloud cannot serve does not loop.
     /// </summary>
     private async Task<bool> TryFillMissingPaymentPolicyAsync(
         HybridEdgeLocalCurrentPaymentHostResult result,
@@ -359,11 +359,12 @@ public sealed partial class LocalNodeHostService
         CancellationToken cancellationToken)
     {
         const string bundleType = "pos-payment-policy-v1";
-        var acquisition = _edgeBundleAcquisition;
+        var acquisition = _hybridEdgePosPaymentArtifactAcquisitionServiceV2;
         if (result.Handled ||
             !string.Equals(result.Reason, "policy-refresh-pending", StringComparison.Ordinal) ||
             acquisition is null ||
-            !protectedLease.IsValid)
+            !protectedLease.IsValid ||
+            protectedLease.NodeId is not { Length: > 0 } nodeId)
         {
             return false;
         }
@@ -387,12 +388,11 @@ public sealed partial class LocalNodeHostService
         }
 
         acquisitionRequest = acquisitionRequest.WithTrustedRequestUtc(trustedNow.Value);
-        var policy = await acquisition.AcquireCachedAsync(bundleType, acquisitionRequest, cancellationToken).ConfigureAwait(false);
-        if (!policy.IsAvailable)
-        {
-            policy = await acquisition.RefreshAsync(bundleType, acquisitionRequest, cancellationToken).ConfigureAwait(false);
-        }
-
+        var policy = await acquisition.WarmPaymentPolicyAsync(
+            acquisitionRequest,
+            nodeId,
+            HybridEdgePosCommandRegistryV2.Require("payment.manual-created", 1, "pos-payment-create-kernel-v2"),
+            cancellationToken).ConfigureAwait(false);
         Volatile.Write(ref _paymentPolicyFill, new PaymentPolicyFill(scope, now));
         _logger.LogDebug(
             "Payment policy fill for {OperationType}: {Outcome}.",
@@ -441,6 +441,16 @@ public sealed partial class LocalNodeHostService
         acquisitionRequest = acquisitionRequest.WithTrustedRequestUtc(trustedNow.Value);
         var served = await acquisition.AcquireCachedAsync(bundleType, acquisitionRequest, cancellationToken).ConfigureAwait(false);
         var refreshed = await acquisition.RefreshAsync(bundleType, acquisitionRequest, cancellationToken).ConfigureAwait(false);
+        // The refreshed copy replaces the node's local policy that the payment is judged by.
+        if (refreshed.IsAvailable && _hybridEdgePosPaymentArtifactAcquisitionServiceV2 is { } paymentArtifacts &&
+            protectedLease.NodeId is { Length: > 0 } nodeId)
+        {
+            await paymentArtifacts.WarmCachedAsync(
+                acquisitionRequest,
+                nodeId,
+                HybridEdgePosCommandRegistryV2.Require("payment.manual-created", 1, "pos-payment-create-kernel-v2"),
+                cancellationToken).ConfigureAwait(false);
+        }
         _logger.LogInformation(
             "Payment policy forced refresh after {Reason}: {Outcome}.",
             reason,

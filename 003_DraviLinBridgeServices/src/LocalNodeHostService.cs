@@ -1221,9 +1221,21 @@ public sealed partial class LocalNodeHostService : IDisposable
             return;
         }
 
+        if (IsInventoryCountRequest(request))
+        {
+            await HandleInventoryCountAsync(stream, request, lease, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
         if (IsLocalCashRequest(request))
         {
             await HandleLocalCashAsync(stream, request, lease, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
+        if (IsManualPrintRequest(request))
+        {
+            await HandleManualPrintAsync(stream, request, lease, cancellationToken).ConfigureAwait(false);
             return;
         }
 
@@ -1248,6 +1260,14 @@ public sealed partial class LocalNodeHostService : IDisposable
             return;
         }
 
+        if (IsHybridEdgePosPaymentRefundIntentRequest(request) ||
+            IsHybridEdgePosOrderRefundIntentRequest(request) ||
+            IsHybridEdgePosOrderRefundPreviewRequest(request))
+        {
+            await HandleHybridEdgePosRefundIntentAsync(stream, request, lease, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
         if (IsHybridEdgePosPaymentReturnAuthorityContextRequest(request))
         {
             await HandleHybridEdgePosPaymentReturnAuthorityContextAsync(stream, request, lease, cancellationToken)
@@ -1268,6 +1288,32 @@ public sealed partial class LocalNodeHostService : IDisposable
             using (new OperationalReadAdmissionLease(_operationalReadAdmission))
             {
                 await HandleHybridEdgeLocalOperationalTableReadRequestAsync(stream, request, lease, cancellationToken)
+                    .ConfigureAwait(false);
+            }
+
+            return;
+        }
+
+        if ((IsHybridEdgeLocalOperationalOrderReadRequest(request) ||
+             IsHybridEdgeLocalOperationalTerminalReceiptOrderReadRequest(request)) &&
+            !request.Path.Equals(LocalKitchenOrderStaffPath, StringComparison.OrdinalIgnoreCase))
+        {
+            await _operationalReadAdmission.WaitAsync(cancellationToken).ConfigureAwait(false);
+            using (new OperationalReadAdmissionLease(_operationalReadAdmission))
+            {
+                await HandleHybridEdgeLocalOperationalOrderReadRequestAsync(stream, request, lease, cancellationToken)
+                    .ConfigureAwait(false);
+            }
+
+            return;
+        }
+
+        if (IsHybridEdgeOperationalReadRequest(request))
+        {
+            await _operationalReadAdmission.WaitAsync(cancellationToken).ConfigureAwait(false);
+            using (new OperationalReadAdmissionLease(_operationalReadAdmission))
+            {
+                await HandleHybridEdgeOperationalReadRequestAsync(stream, request, lease, cancellationToken)
                     .ConfigureAwait(false);
             }
 
@@ -1309,6 +1355,19 @@ public sealed partial class LocalNodeHostService : IDisposable
             }
 
             await RouteLeasedRequestAsync(stream, request, lease, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
+        if (request.Method.Equals("GET", StringComparison.OrdinalIgnoreCase) && IsCloudBehindRequest(request))
+        {
+            await HandleCloudBehindReadAsync(stream, request, lease, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
+        if (request.Method.Equals("GET", StringComparison.OrdinalIgnoreCase) &&
+            request.Path.Equals(HybridEdgeOperationalAuthorityPath, StringComparison.OrdinalIgnoreCase))
+        {
+            await HandleHybridEdgeOperationalAuthorityCurrentAsync(stream, lease, cancellationToken).ConfigureAwait(false);
             return;
         }
 
@@ -1412,12 +1471,48 @@ public sealed partial class LocalNodeHostService : IDisposable
         {
             result = await prefetch.PrefetchCustomerCapabilitiesAsync(lease, cancellationToken).ConfigureAwait(false);
         }
+        else if (request.Body.Length > 0 &&
+                 TryReadOrderCreateExactPrefetchRequest(request.Body) is { } exact)
+        {
+            result = exact.Operation is null
+                ? await prefetch.PrefetchAsync(lease, cancellationToken).ConfigureAwait(false)
+                : await prefetch.PrefetchExactAsync(
+                        exact.Operation,
+                        lease,
+                        cancellationToken,
+                        exact.CatalogSnapshotPin,
+                        exact.PreferLocalCache,
+                        exact.AllowCloudFallback ?? true)
+                    .ConfigureAwait(false);
+        }
+        else if (request.Body.Length > 0)
+        {
+            await WriteRouteErrorAsync(stream, 400, "Bad Request", "order_create_prefetch_body_invalid", cancellationToken)
+                .ConfigureAwait(false);
+            return;
+        }
         else
         {
             result = await prefetch.PrefetchAsync(lease, cancellationToken).ConfigureAwait(false);
         }
 
         await WriteOrderRefundCapabilityPrefetchResponseAsync(stream, 200, "OK", result, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// The order-create prefetch body: the operation the terminal is about to send, with an
+    /// optional catalog snapshot pin; an empty object asks for readiness alone.
+    /// </summary>
+    private static HybridEdgePosOrderCreateExactPrefetchRequestV2? TryReadOrderCreateExactPrefetchRequest(byte[] body)
+    {
+        try
+        {
+            return JsonSerializer.Deserialize<HybridEdgePosOrderCreateExactPrefetchRequestV2>(body, JsonOptions);
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
     }
 
     private async Task WriteHealthAsync(Stream stream, CancellationToken cancellationToken)
@@ -1598,6 +1693,10 @@ public sealed partial class LocalNodeHostService : IDisposable
             var includeCard = roleOverride || HasExplicitPermission(snapshot, "CanViewCustomerAccounts");
             await HandleCustomerCardAsync(stream, request, businessId, nodeId, includeCard, cancellationToken)
                 .ConfigureAwait(false);
+        }
+        else if (request.Path.Equals(CustomerOrderHistoryPath, StringComparison.Ordinal))
+        {
+            await HandleCustomerOrderHistoryAsync(stream, request, businessId, nodeId, cancellationToken).ConfigureAwait(false);
         }
         else
         {
@@ -1902,6 +2001,8 @@ public sealed partial class LocalNodeHostService : IDisposable
                      httpRequest.GetHeader("X-Hybrid-Edge-Payment-Prepared-Authority"),
                      cancellationToken)
                  .ConfigureAwait(false) ||
+             await TryHandleHybridEdgePosPaymentRefundAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+             await TryHandleHybridEdgePosOrderRefundAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
              await TryHandleHybridEdgePosOrderNoteAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
              await TryHandleHybridEdgePosOrderDiscountAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
              await TryHandleHybridEdgePosOrderTableMoveAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
@@ -1913,6 +2014,7 @@ public sealed partial class LocalNodeHostService : IDisposable
              await TryHandleHybridEdgePosCashShiftLifecycleAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
              await TryHandleHybridEdgePosKitchenItemWorkflowAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
              await TryHandleHybridEdgePosProductSoldOutAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+             await TryHandleHybridEdgePosInventoryStockMutationAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
              await TryHandlePurchaseDocumentAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
              await TryHandleHybridEdgePosPurchaseOrderLifecycleAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
              await TryHandleHybridEdgePosReceiptPrintAsync(stream, request, lease, cancellationToken).ConfigureAwait(false)))

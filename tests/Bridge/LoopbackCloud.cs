@@ -67,7 +67,10 @@ internal sealed class LoopbackCloud : IAsyncDisposable
                 context.Request.HttpMethod,
                 context.Request.Url!.AbsolutePath,
                 context.Request.Headers["X-Bridge-Device-Token"],
-                string.IsNullOrWhiteSpace(text) ? default : JsonDocument.Parse(text).RootElement.Clone());
+                string.IsNullOrWhiteSpace(text) ? default : JsonDocument.Parse(text).RootElement.Clone())
+            {
+                LocalDeviceId = context.Request.Headers["X-RenbeVex-Edge-Local-Device-Id"],
+            };
             Requests.Enqueue(request);
             var (status, body) = _answer(request);
             // Raw bytes (a signed body) go out exactly as given.
@@ -88,4 +91,8 @@ internal sealed class LoopbackCloud : IAsyncDisposable
 }
 
 /// <summary>A request as the cloud saw it; DeviceToken is the X-Bridge-Device-Token header.</summary>
-internal sealed record LoopbackCloudRequest(string Method, string Path, string? DeviceToken, JsonElement Body);
+internal sealed record LoopbackCloudRequest(string Method, string Path, string? DeviceToken, JsonElement Body)
+{
+    /// <summary>The terminal a Bridge asks for, when it names one.</summary>
+    internal string? LocalDeviceId { get; init; }
+}

@@ -237,7 +237,7 @@ public sealed record HybridEdgePosCashMovementPayloadV1(
             ((value.SupplierPaymentStableSyncId is not null ||
                 value.StaffAdvanceUserStableSyncId is not null ||
                 value.StoreCreditTopUpCustomerStableSyncId is not null) &&
-                (new object?[]
+                ((new object?[]
                 {
                     value.CourierStableSyncId,
                     value.CourierPayoutStableSyncId,
@@ -248,7 +248,7 @@ public sealed record HybridEdgePosCashMovementPayloadV1(
                 }).Count(static identity => identity is not null) != 1 ||
                     value.PaymentMethod != "Cash" || value.TransactionCategoryId is not null ||
                     value.MovementType != (value.StoreCreditTopUpCustomerStableSyncId is null
-                        ? "CashOut" : "CashIn")))
+                        ? "CashOut" : "CashIn"))))
             throw Invalid();
 
         // Ids are checked after the rule checks, so a null optional id skips ExactId.

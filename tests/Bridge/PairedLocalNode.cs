@@ -1,0 +1,363 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json;
+using DraviLin.Bridge.Services;
+using DraviLin.Edge.Contracts.Bundles;
+using DraviLin.Edge.Contracts.Transport;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace DraviLin.Tests.Bridge;
+
+/// <summary>
+/// A paired Bridge whose local-node host serves POS terminals on a free loopback port: the device
+/// session is stored as pairing and the cloud registration store it (against a
+/// <see cref="LoopbackCloud"/>), the databases are created as the identity-bound start creates
+/// them, and the host is started. The loopback cloud serves the signed bundles a test hands to
+/// <see cref="Serve"/> on the path the bundle fetcher calls, and answers the rest with the test's
+/// own answer, or 404.
+/// </summary>
+internal sealed class PairedLocalNode : IAsyncDisposable
+{
+    internal const int BusinessId = 42;
+    internal const int RoleVersion = 3;
+    internal static readonly Guid CloudDeviceId = Guid.Parse("6f1c7d3e-2a4b-4c5d-8e9f-0a1b2c3d4e5f");
+
+    /// <summary>The kinds a terminal's principal lease allows in these tests.</summary>
+    private static readonly string[] AllowedBundleTypes =
+    [
+        "pos-bootstrap-v1", "pos-catalog-v1", "pos-floor-v3", "pos-inventory-authority-v1", "pos-payment-policy-v1",
+        "pos-identity-settings-read-v1", "pos-inventory-order-lifecycle-catalog-v2", "pos-customer-read-v1",
+        "pos-cash-shift-lifecycle-snapshot-v1", "pos-discount-ledger-v1", "pos-payment-open-orders-v1",
+    ];
+
+    internal const long PolicyRevision = 1;
+    internal const long WriterFencingEpoch = 1;
+    internal const string WriterChallengePath = "/api/hybrid-edge/writer/challenge";
+    internal const string WriterAcquirePath = "/api/hybrid-edge/writer/acquire";
+    internal static readonly Guid WriterBridgeTokenId = Guid.Parse("0c9d8e7f-6a5b-4c3d-9e2f-1a0b9c8d7e6f");
+
+    private readonly ConcurrentDictionary<string, byte[]> _bundles = new(StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, PrincipalLease> _principalLeases = new(StringComparer.Ordinal);
+    private readonly Func<LoopbackCloudRequest, (HttpStatusCode Status, object? Body)?>? _answer;
+    private HybridEdgeWriterAuthorityPayloadV1? _writerGrant;
+
+    private PairedLocalNode(Func<LoopbackCloudRequest, (HttpStatusCode Status, object? Body)?>? answer)
+    {
+        _answer = answer;
+        Cloud = LoopbackCloud.Start(Answer);
+    }
+
+    internal LoopbackCloud Cloud { get; }
+
+    internal BridgeTestHost Host { get; private set; } = null!;
+
+    internal IServiceProvider Services => Host.Services;
+
+    internal HttpClient Http { get; private set; } = null!;
+
+    internal string NodeId => Host.Configuration.GetConfiguration().LocalNode.NodeId!;
+
+    internal static async Task<PairedLocalNode> StartAsync(
+        Func<LoopbackCloudRequest, (HttpStatusCode Status, object? Body)?>? answer = null)
+    {
+        var node = new PairedLocalNode(answer);
+        try
+        {
+            node.Host = BridgeTestHost.Start();
+            var configuration = node.Host.Configuration;
+            node.Host.Pair(node.Cloud.BaseUrl, businessId: BusinessId);
+            Assert.True(configuration.TryBindCloudDeviceIdIfSessionMatches(
+                BridgeDeviceSessionEvidence.Capture(configuration.GetConfiguration()), CloudDeviceId));
+            configuration.UpdateConfiguration(current => current.LocalNode.Port = 0);
+            node.ApplyCloudPolicy();
+            await node.Services.GetRequiredService<LocalNodeIdentityDatabaseService>().InitializeAsync();
+            await node.Services.GetRequiredService<LocalNodeDatabaseService>().InitializeAsync();
+            var localHost = node.Services.GetRequiredService<LocalNodeHostService>();
+            await localHost.StartAsync();
+            node.Http = new HttpClient { BaseAddress = localHost.BaseUri, Timeout = TimeSpan.FromSeconds(30) };
+            return node;
+        }
+        catch
+        {
+            await node.DisposeAsync();
+            throw;
+        }
+    }
+
+    /// <summary>
+    /// Applies the runtime policy the cloud's heartbeat gives a paired Bridge, as the heartbeat
+    /// applies it: edge cache reads on and offline writes of the full-offline release.
+    /// </summary>
+    private void ApplyCloudPolicy()
+    {
+        var configuration = Host.Configuration;
+        var current = configuration.GetConfiguration();
+        var policy = DraviLin.Shared.HybridEdge.HybridEdgeRuntimePolicyV1.Create(
+            PolicyRevision,
+            DateTimeOffset.UtcNow,
+            BusinessId,
+            CloudDeviceId,
+            current.LocalNode.NodeId,
+            current.DeviceSessionRevision,
+            edgeCacheReadsEnabled: true,
+            offlineWritesEnabled: true,
+            DraviLin.Edge.Contracts.Transport.HybridEdgePosFullOfflineReleaseAdmissionV1.OfflineWriteCommandTypes,
+            syncPushEnabled: false,
+            printerDispatchEnabled: false,
+            managedLanEnabled: false);
+        Assert.True(configuration.TryApplyHybridEdgeRuntimePolicy(
+            BridgeDeviceSessionEvidence.Capture(current),
+            new DraviLin.Shared.HybridEdge.BridgeHeartbeatResponseV1("ok", policy),
+            out _));
+    }
+
+    /// <summary>
+    /// Issues a terminal's device lease on this node, with the principal lease the cloud gave its
+    /// user (a cloud-signed token the Bridge reads but cannot verify).
+    /// </summary>
+    internal async Task<LocalNodeTerminal> LeaseAsync(
+        string deviceId = "pos-terminal-1",
+        TimeSpan? duration = null,
+        params string[] permissions)
+    {
+        var userId = Guid.NewGuid();
+        var nodeId = Host.Configuration.GetConfiguration().LocalNode.NodeId!;
+        var roleSnapshot = JsonSerializer.Serialize(new
+        {
+            businessId = BusinessId,
+            userId = userId.ToString("D"),
+            roleVersion = RoleVersion,
+            permissions = permissions.Order(StringComparer.Ordinal).ToArray(),
+            isBusinessOwner = permissions.Length == 0,
+        });
+        var issuedAt = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+        var expiresAt = issuedAt.AddHours(8);
+        var principal = _principalLeases[deviceId] = new PrincipalLease(userId, Guid.NewGuid(), Guid.NewGuid(), issuedAt, expiresAt);
+        var principalLease = string.Join('.',
+            Base64Url(JsonSerializer.SerializeToUtf8Bytes(new { alg = "HS256", typ = "JWT" })),
+            Base64Url(JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, object>
+            {
+                ["sub"] = userId.ToString("D"),
+                ["BusinessId"] = BusinessId,
+                ["RoleVersion"] = RoleVersion,
+                ["bridge_token_id"] = principal.BridgeTokenId.ToString("D"),
+                ["bridge_device_id"] = CloudDeviceId.ToString("D"),
+                ["node_id"] = nodeId,
+                ["local_device_id"] = deviceId,
+                ["token_type"] = "hybrid_edge_principal_lease_v1",
+                ["lease_domain"] = "DraviLin.HybridEdge.PrincipalLease.v1",
+                ["allowed_bundle_types"] = JsonSerializer.Serialize(AllowedBundleTypes),
+                ["jti"] = principal.LeaseId.ToString("N"),
+                ["iat"] = issuedAt.ToUnixTimeSeconds(),
+                ["nbf"] = issuedAt.ToUnixTimeSeconds(),
+                ["exp"] = expiresAt.ToUnixTimeSeconds(),
+                ["iss"] = "DraviLin.HybridEdge.PrincipalLease",
+                ["aud"] = "DraviLin.HybridEdge.PrincipalLease",
+            })),
+            Base64Url(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)));
+        var issued = await Services.GetRequiredService<LocalNodeDeviceLeaseService>().IssueAsync(
+            new LocalNodeDeviceLeaseIssueRequest(
+                deviceId, "Kasa 1", userId.ToString("D"), roleSnapshot, duration, RoleVersion, principalLease, expiresAt),
+            CancellationToken.None);
+        return new LocalNodeTerminal(issued.DeviceId, userId, issued.AccessToken);
+    }
+
+    /// <summary>
+    /// Signs <paramref name="payload"/> as the cloud signs a bundle of <paramref name="bundleType"/>
+    /// for the terminal's user, issued <paramref name="age"/> ago (5 s by default), and serves it
+    /// from then on.
+    /// </summary>
+    internal byte[] Serve(
+        string bundleType, object payload, LocalNodeTerminal terminal, string snapshotVersion = "1", TimeSpan? age = null)
+    {
+        Assert.True(EdgeBundleRouteSegments.TryGetCurrentRouteSegment(bundleType, out var segment));
+        var issuedAt = DateTimeOffset.UtcNow - (age ?? TimeSpan.FromSeconds(5));
+        var envelope = EdgeBundleEnvelopeV1.CreateSigned(
+            bundleType,
+            BusinessId,
+            null,
+            EdgeUserScopeV1.ComputeSha256(terminal.UserId),
+            RoleVersion,
+            snapshotVersion,
+            issuedAt,
+            issuedAt.AddMinutes(10),
+            issuedAt.AddHours(1),
+            Host.TrustKey,
+            JsonSerializer.SerializeToUtf8Bytes(payload));
+        return _bundles[HybridEdgeBundleCloudFetcher.BundlePathPrefix + segment] = envelope.GetCanonicalResponseJsonUtf8();
+    }
+
+    /// <summary>
+    /// Makes this Bridge the branch writer as a cloud that announces simple trust does: the policy
+    /// turns simple trust on for the device session, and the writer authority cycle acquires the
+    /// writer grant the loopback cloud issues.
+    /// </summary>
+    internal async Task HoldWriterAuthorityAsync()
+    {
+        var configuration = Host.Configuration;
+        Assert.True(configuration.TryApplySimpleTrust(
+            BridgeDeviceSessionEvidence.Capture(configuration.GetConfiguration()), simpleTrust: true));
+        await Services.GetRequiredService<HybridEdgeBranchAuthorityRenewalService>()
+            .RenewWhenDueAsync(configuration.GetConfiguration(), CancellationToken.None);
+    }
+
+    /// <summary>Sends a request as a terminal does; the answer's status and JSON body (default when empty).</summary>
+    internal async Task<(HttpStatusCode Status, JsonElement Body)> SendAsync(
+        HttpMethod method,
+        string path,
+        LocalNodeTerminal? terminal,
+        object? body = null,
+        params (string Name, string Value)[] headers)
+    {
+        using var request = new HttpRequestMessage(method, path);
+        if (terminal is not null)
+        {
+            request.Headers.Add("X-Local-Node-Access-Token", terminal.AccessToken);
+        }
+
+        foreach (var (name, value) in headers)
+        {
+            request.Headers.Add(name, value);
+        }
+
+        if (body is not null)
+        {
+            request.Content = new StringContent(
+                body as string ?? JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
+        }
+
+        using var response = await Http.SendAsync(request);
+        var text = await response.Content.ReadAsStringAsync();
+        return (response.StatusCode, text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone());
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        Http?.Dispose();
+        if (Host is not null)
+        {
+            await Host.Services.GetRequiredService<LocalNodeHostService>().StopAsync();
+            await Host.DisposeAsync();
+        }
+
+        await Cloud.DisposeAsync();
+    }
+
+    private (HttpStatusCode Status, object? Body) Answer(LoopbackCloudRequest request)
+    {
+        if (_bundles.TryGetValue(request.Path, out var signed))
+        {
+            return (HttpStatusCode.OK, signed);
+        }
+
+        if (_answer?.Invoke(request) is { } own)
+        {
+            return own;
+        }
+
+        if (request.Path == WriterChallengePath)
+        {
+            var issuedAt = DateTimeOffset.UtcNow;
+            return (HttpStatusCode.OK, new HybridEdgeWriterChallengeV1(
+                Guid.NewGuid(), BusinessId, CloudDeviceId, WriterBridgeTokenId, NodeId, null, 0,
+                Base64Url(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)), issuedAt,
+                issuedAt.AddSeconds(HybridEdgeWriterAuthorityProtocolV1.ChallengeLifetimeSeconds)));
+        }
+
+        if (request.Path == WriterAcquirePath)
+        {
+            return (HttpStatusCode.OK, IssueWriterGrant());
+        }
+
+        return request.Path == HybridEdgeOfflineCapabilityLeaseCloudClientV2.LeasePath &&
+               request.LocalDeviceId is { } deviceId &&
+               _principalLeases.TryGetValue(deviceId, out var principal)
+            ? (HttpStatusCode.OK, IssueCapabilityLease(request.Body, deviceId, principal))
+            : (HttpStatusCode.NotFound, null);
+    }
+
+    /// <summary>
+    /// Issues the keyless writer grant the cloud gives this Bridge under simple trust: epoch
+    /// <see cref="WriterFencingEpoch"/>, for eight hours, signed with the trusted key unless the test
+    /// names another.
+    /// </summary>
+    internal byte[] IssueWriterGrant(System.Security.Cryptography.ECDsa? signingKey = null)
+    {
+        var issuedAt = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+        var grant = new HybridEdgeWriterAuthorityPayloadV1(
+            BusinessId, CloudDeviceId, NodeId, WriterFencingEpoch, issuedAt, issuedAt.AddHours(8), WriterBridgeTokenId, null, 0);
+        _writerGrant = grant;
+        return EdgeBundleEnvelopeV1.CreateSigned(
+            EdgeBundleTypes.HybridEdgeWriterAuthorityV1, BusinessId, null,
+            HybridEdgeWriterAuthorityProtocolV1.ComputeScopeSha256(BusinessId), HybridEdgeWriterAuthorityProtocolV1.ContractVersion,
+            "1", issuedAt, grant.ExpiresAtUtc, grant.ExpiresAtUtc, signingKey ?? Host.TrustKey,
+            JsonSerializer.SerializeToUtf8Bytes(grant, JsonSerializerOptions.Web)).GetCanonicalResponseJsonUtf8();
+    }
+
+    /// <summary>
+    /// Issues the offline capability lease the cloud grants a terminal's user for one command
+    /// (unless the test's own answer refuses it): a token signed with the trusted key over the
+    /// lease's scope, inside the principal lease's window.
+    /// </summary>
+    private object IssueCapabilityLease(JsonElement body, string deviceId, PrincipalLease principal)
+    {
+        var descriptor = HybridEdgePosCommandRegistryV2.Require(
+            body.GetProperty("commandType").GetString()!,
+            body.GetProperty("commandContractVersion").GetInt32(),
+            body.GetProperty("engineVersion").GetString()!);
+        var issuedAt = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+        var expiresAt = issuedAt + descriptor.MaximumLeaseLifetime < principal.ExpiresAtUtc
+            ? issuedAt + descriptor.MaximumLeaseLifetime
+            : principal.ExpiresAtUtc;
+        var scope = new HybridEdgeOfflineCapabilityLeaseScopeV2(
+            descriptor.OfflineLeaseScopeKey!, descriptor.RequiredCapability, descriptor.RequiredLeasePermission,
+            descriptor.CommandType, descriptor.CommandContractVersion, Guid.NewGuid(), 1, BusinessId, null,
+            Host.Configuration.GetConfiguration().LocalNode.NodeId!, deviceId, CloudDeviceId, principal.BridgeTokenId,
+            principal.UserId, EdgeUserScopeV1.ComputeSha256(principal.UserId), RoleVersion, descriptor.EngineVersion,
+            principal.LeaseId,
+            ParentAuthority(principal),
+            issuedAt, issuedAt, expiresAt);
+        var header = CanonicalJsonV1.CanonicalizeToUtf8(JsonSerializer.Serialize(new
+        {
+            alg = "ES256",
+            kid = EdgeBundleSignatureProtocolV1.ComputeKeyId(Host.TrustKey),
+            typ = "hybrid-edge-offline-capability-lease+v2",
+        }));
+        var signingInput = Base64Url(header) + "." + Base64Url(HybridEdgeOfflineCapabilityLeaseTokenVerifierV2.CreateClaims(scope));
+        var signature = P256LowSSignature.Normalize(Host.TrustKey.SignData(
+            Encoding.ASCII.GetBytes(signingInput),
+            System.Security.Cryptography.HashAlgorithmName.SHA256,
+            System.Security.Cryptography.DSASignatureFormat.IeeeP1363FixedFieldConcatenation));
+        return JsonSerializer.SerializeToElement(
+            new HybridEdgeOfflineCapabilityLeaseResponseV2(2, signingInput + "." + Base64Url(signature), scope),
+            JsonSerializerOptions.Web);
+    }
+
+    /// <summary>
+    /// The parent authority a lease names: the writer grant this cloud issued, as the Bridge's
+    /// branch authority derives it, or (before any grant) one the Bridge does not hold.
+    /// </summary>
+    private HybridEdgeOfflineCapabilityParentAuthorityBindingV2 ParentAuthority(PrincipalLease principal)
+    {
+        if (_writerGrant is not { } grant)
+        {
+            return new(BusinessId, null, Guid.NewGuid(), 1, new string('d', 64), 2, principal.ExpiresAtUtc);
+        }
+
+        var descriptor = HybridEdgeWriterGrantParentAuthorityV1.CreateDescriptor(
+            grant.ToWriterIdentity(), grant.BridgeTokenId, PolicyRevision);
+        return new(BusinessId, null, CloudDeviceId, grant.FencingEpoch,
+            HybridEdgeWriterGrantParentAuthorityV1.ComputeAuthorityDigestSha256(descriptor), 2, grant.ExpiresAtUtc);
+    }
+
+    private static string Base64Url(byte[] bytes) =>
+        Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+}
+
+/// <summary>What the cloud knows of the principal lease it gave a terminal's user.</summary>
+internal sealed record PrincipalLease(Guid UserId, Guid LeaseId, Guid BridgeTokenId, DateTimeOffset IssuedAtUtc, DateTimeOffset ExpiresAtUtc);
+
+/// <summary>A terminal with its device lease: its user and the access token it presents.</summary>
+internal sealed record LocalNodeTerminal(string DeviceId, Guid UserId, string AccessToken);

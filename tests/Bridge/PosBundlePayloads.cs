@@ -1,0 +1,116 @@
+using System.Collections.Immutable;
+using System.Text.Json;
+using DraviLin.Edge.Contracts.Bundles;
+
+namespace DraviLin.Tests.Bridge;
+
+/// <summary>
+/// Payloads of the signed bundles the cloud serves a terminal's user, built from the bundle
+/// contracts and written as the cloud writes them (web JSON), for <see cref="PairedLocalNode.Serve"/>.
+/// </summary>
+internal static class PosBundlePayloads
+{
+    /// <summary>The one category and product of the test menu.</summary>
+    internal const string CategoryId = "c0ffee00-0000-4000-8000-000000000001";
+    internal const string ProductId = "c0ffee00-0000-4000-8000-000000000002";
+    internal const decimal ProductPrice = 85m;
+
+    /// <summary>
+    /// The bootstrap of a restaurant with takeaway and dine-in, for the terminal's user; with
+    /// <paramref name="stockModule"/> its orders move stock through the inventory lifecycle.
+    /// </summary>
+    internal static JsonElement Bootstrap(
+        LocalNodeTerminal terminal, bool owner = true, bool stockModule = false, params string[] permissions)
+    {
+        var scope = EdgeUserScopeV1.ComputeSha256(terminal.UserId);
+        var capturedAt = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+        var users = ImmutableArray.Create(new PosOfflineUserPrincipalV1(
+            scope, PairedLocalNode.RoleVersion, owner, "Kasiyer", false, [new string('a', 64)], [.. permissions]));
+        return Write(new PosBootstrapPayloadV1(
+            new PosBootstrapScopeV1(PairedLocalNode.BusinessId, null, scope, PairedLocalNode.RoleVersion),
+            new PosBootstrapBusinessSnapshotV1(
+                PairedLocalNode.BusinessId, "Lokanta", null, 0,
+                posModuleEnabled: true, kitchenModuleEnabled: false, deliveryModuleEnabled: false,
+                stockModuleEnabled: stockModule, qrMenuModuleEnabled: false, printerModuleEnabled: false,
+                getirProductMappingEnabled: false, allowDineIn: true, allowTakeaway: true, allowDelivery: false,
+                customerManagementEnabled: false, stockTrackingEnabled: false, recipeManagementEnabled: false,
+                selectedProduct: 1, defaultTaxPercentage: 10m, taxIncludedInPrices: true, defaultCurrency: "TRY",
+                timeZone: "Europe/Istanbul", locale: "tr-TR", showProductImagesInPos: false,
+                enableBarcodeScanner: false, allowMultiCurrency: false, orderSoundEnabled: false,
+                productAddSoundEnabled: false, paymentSoundEnabled: false, qrMenuOrderSoundEnabled: false,
+                new PosBootstrapBusinessCapabilitiesV1(true, true, true, true, false, false)),
+            new PosBootstrapPrincipalSnapshotV1(scope, PairedLocalNode.RoleVersion, owner, "Kasiyer", permissions),
+            new PosOfflineUserSetV1(
+                PairedLocalNode.BusinessId, PairedLocalNode.BusinessId, capturedAt, capturedAt.AddHours(8),
+                PosOfflineUserSetV1.ComputeRosterVersionSha256(PairedLocalNode.BusinessId, PairedLocalNode.BusinessId, users),
+                users)));
+    }
+
+    /// <summary>The menu: one active product, untracked stock, no variants, options or campaigns.</summary>
+    internal static JsonElement Catalog(LocalNodeTerminal terminal) => Write(new PosCatalogPayloadV1(
+        new PosCatalogScopeV1(
+            PairedLocalNode.BusinessId, null, EdgeUserScopeV1.ComputeSha256(terminal.UserId), PairedLocalNode.RoleVersion),
+        PosBundleSectionV1<PosCatalogDataV1>.Available(new PosCatalogDataV1(
+            [new PosCatalogCategoryV1(CategoryId, "Ana yemek", null, null, null, null, null, 1, true)],
+            [new PosCatalogProductV1(
+                ProductId, CategoryId, "Adana kebap", "", ProductPrice, 10m, 1, true, false, null, null,
+                ProductPrice, ProductPrice, null, false, false, false, false, "adet", false, false)],
+            [], [], [], [])),
+        PosBundleSectionV1<PosCatalogPaymentTypesDataV1>.Available(new PosCatalogPaymentTypesDataV1([]))));
+
+    /// <summary>The business settings read: kitchen tickets are not printed automatically.</summary>
+    internal static JsonElement IdentitySettings(LocalNodeTerminal terminal)
+    {
+        object Response(string key) => new
+        {
+            requestKey = key, status = 200, headers = new { }, body = new { autoPrintKitchenOrders = false },
+        };
+        return JsonSerializer.SerializeToElement(new
+        {
+            contractVersion = 1,
+            bundleType = "pos-identity-settings-read-v1",
+            scope = Scope(terminal),
+            capturedAtUtc = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'", System.Globalization.CultureInfo.InvariantCulture),
+            resources = new[]
+            {
+                new
+                {
+                    name = "responses",
+                    data = new
+                    {
+                        contractVersion = 1,
+                        responses = new[]
+                        {
+                            Response("GET /api/v1/business/settings"),
+                            Response("GET /api/v1/business/settings/dto"),
+                            Response("GET /api/v1/business/settings/wrapped"),
+                        },
+                    },
+                },
+            },
+        });
+    }
+
+    /// <summary>The inventory lifecycle catalog of the menu: its product sellable, with no recipe, for eight hours.</summary>
+    internal static JsonElement InventoryCatalog(PairedLocalNode node, LocalNodeTerminal terminal)
+    {
+        var issuedAt = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+        return Write(new PosInventoryOrderLifecycleCatalogPayloadV2(
+            new PosInventoryOrderLifecycleCatalogScopeV2(
+                PairedLocalNode.BusinessId, null, node.NodeId, PosInventoryOrderLifecycleDeviceIdentityV2.Normalize(node.NodeId, terminal.DeviceId),
+                terminal.UserId.ToString("D"), EdgeUserScopeV1.ComputeSha256(terminal.UserId), PairedLocalNode.RoleVersion, true),
+            issuedAt, issuedAt.AddHours(8),
+            [new PosInventoryCatalogEntityRevisionPayloadV2("Product", ProductId, null, 1, new string('e', 64), true, false, false)],
+            [], []));
+    }
+
+    private static object Scope(LocalNodeTerminal terminal) => new
+    {
+        businessId = PairedLocalNode.BusinessId,
+        branchId = (int?)null,
+        userScopeSha256 = EdgeUserScopeV1.ComputeSha256(terminal.UserId),
+        roleVersion = PairedLocalNode.RoleVersion,
+    };
+
+    private static JsonElement Write<T>(T payload) => JsonSerializer.SerializeToElement(payload, JsonSerializerOptions.Web);
+}
