@@ -228,6 +228,38 @@ internal sealed class HybridEdgePosOrderCreatePrefetchServiceV2 : IHybridEdgePos
             exception => _logger.LogDebug(exception, "Capability lease warmup for {CommandType} failed.", descriptor.CommandType));
     }
 
+    /// <summary>
+    /// After an order item or note command found its runtime inputs missing, fetches the order
+    /// inputs and the open-order floor view those commands read from the cache, in the
+    /// background, so the terminal's retry finds them held.
+    /// </summary>
+    public void QueueGenericOrderCreateWarmupAfterResponse(LocalNodeDeviceLeaseValidationResult authenticatedLease)
+    {
+        if (!CanPrepareOrderCreate(authenticatedLease))
+        {
+            return;
+        }
+
+        _warmups.Queue(
+            string.Join('\n', "order-inputs", authenticatedLease.DeviceId, authenticatedLease.UserId),
+            cancellationToken => WarmOrderInputsAsync(authenticatedLease, cancellationToken),
+            exception => _logger.LogDebug(exception, "Order input warmup failed."));
+    }
+
+    private async Task WarmOrderInputsAsync(LocalNodeDeviceLeaseValidationResult lease, CancellationToken cancellationToken)
+    {
+        if (await TryCreateBindingAsync(lease, cancellationToken).ConfigureAwait(false) is not { } prepared)
+        {
+            return;
+        }
+
+        foreach (var bundleType in OrderCreateDescriptor.RequiredBundleTypes.Append("pos-floor-v1"))
+        {
+            await _acquisition.AcquireDetachedAsync(bundleType, prepared.Binding.AcquisitionRequest, static _ => { }, cancellationToken)
+                .ConfigureAwait(false);
+        }
+    }
+
     private async Task WarmCapabilityLeaseAsync(
         LocalNodeDeviceLeaseValidationResult lease,
         HybridEdgePosCommandDescriptorV2 descriptor,
