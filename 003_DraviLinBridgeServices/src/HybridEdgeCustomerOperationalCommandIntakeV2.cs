@@ -72,6 +72,26 @@ internal sealed class HybridEdgeCustomerOperationalArtifactAcquisitionV1(ILocalN
     private readonly ILocalNodeEdgeBundleAcquisition _acquisition = acquisition
         ?? throw new ArgumentNullException(nameof(acquisition));
 
+    /// <summary>
+    /// The artifacts, or null when a signed bundle the command needs is not held locally (the
+    /// acquisition below throws then), so the caller can send the command the online way.
+    /// </summary>
+    internal async Task<HybridEdgeCustomerOperationalArtifactsV1?> AcquireOrNullAsync(
+        HybridEdgeBundleAcquisitionRequest request,
+        HybridEdgePosCommandDescriptorV2 descriptor,
+        string nodeId,
+        CancellationToken cancellationToken)
+    {
+        try
+        {
+            return await AcquireAsync(request, descriptor, nodeId, cancellationToken).ConfigureAwait(false);
+        }
+        catch (InvalidOperationException)
+        {
+            return null;
+        }
+    }
+
     internal async Task<HybridEdgeCustomerOperationalArtifactsV1> AcquireAsync(
         HybridEdgeBundleAcquisitionRequest request,
         HybridEdgePosCommandDescriptorV2 descriptor,

@@ -139,22 +139,11 @@ internal sealed class HybridEdgePosLowStockAcknowledgementAdmissionStrategyV2
             }
 
             canonicalPayload = payload.CreateCanonicalPayload();
-            HybridEdgeCustomerOperationalArtifactsV1? artifacts;
-            try
-            {
-                artifacts = await _artifactAcquisition.AcquireAsync(
-                    binding.AcquisitionRequest,
-                    Descriptor,
-                    binding.NodeId,
-                    cancellationToken).ConfigureAwait(false);
-            }
-            catch (InvalidOperationException)
-            {
-                // The acquisition throws when a signed bundle is not held locally.
-                artifacts = null;
-            }
-
-            using var ownedArtifacts = artifacts;
+            using var artifacts = await _artifactAcquisition.AcquireOrNullAsync(
+                binding.AcquisitionRequest,
+                Descriptor,
+                binding.NodeId,
+                cancellationToken).ConfigureAwait(false);
             // A null result means no signed snapshot could be obtained locally, so the command
             // needs the online path rather than a rejection.
             if (artifacts is null)

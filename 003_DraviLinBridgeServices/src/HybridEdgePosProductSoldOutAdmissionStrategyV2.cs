@@ -53,22 +53,11 @@ internal sealed class HybridEdgePosProductSoldOutAdmissionStrategyV2 : IHybridEd
 
             var expectedVersion = long.Parse(request.BaseVersion, NumberStyles.None, CultureInfo.InvariantCulture);
             canonicalPayload = payload.CreateCanonicalPayload();
-            HybridEdgeCustomerOperationalArtifactsV1? artifacts;
-            try
-            {
-                artifacts = await _artifactAcquisition.AcquireAsync(
-                    binding.AcquisitionRequest,
-                    Descriptor,
-                    binding.NodeId,
-                    cancellationToken).ConfigureAwait(false);
-            }
-            catch (InvalidOperationException)
-            {
-                // The acquisition throws when a signed bundle is not held locally.
-                artifacts = null;
-            }
-
-            using var ownedArtifacts = artifacts;
+            using var artifacts = await _artifactAcquisition.AcquireOrNullAsync(
+                binding.AcquisitionRequest,
+                Descriptor,
+                binding.NodeId,
+                cancellationToken).ConfigureAwait(false);
             if (artifacts is null)
             {
                 return HybridEdgePosCommandAdmissionEvaluationV2.RequiresOnline(

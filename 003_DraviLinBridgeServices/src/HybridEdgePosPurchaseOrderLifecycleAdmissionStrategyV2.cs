@@ -49,22 +49,11 @@ internal sealed class HybridEdgePosPurchaseOrderLifecycleAdmissionStrategyV2 : I
             // the finally block.
             rawBytes = System.Text.Encoding.UTF8.GetBytes(request.Payload.GetRawText());
             canonicalPayloadBytes = payload.CreateCanonicalPayload();
-            HybridEdgeCustomerOperationalArtifactsV1? artifacts;
-            try
-            {
-                artifacts = await _artifactAcquisition.AcquireAsync(
-                    binding.AcquisitionRequest,
-                    Descriptor,
-                    binding.NodeId,
-                    cancellationToken).ConfigureAwait(false);
-            }
-            catch (InvalidOperationException)
-            {
-                // The acquisition throws when a signed bundle is not held locally.
-                artifacts = null;
-            }
-
-            using var ownedArtifacts = artifacts;
+            using var artifacts = await _artifactAcquisition.AcquireOrNullAsync(
+                binding.AcquisitionRequest,
+                Descriptor,
+                binding.NodeId,
+                cancellationToken).ConfigureAwait(false);
             // A null result means no signed snapshot is available locally, which is not a fault in
             // the request.
             if (artifacts is null)

@@ -104,6 +104,45 @@ internal static class PosBundlePayloads
             [], []));
     }
 
+    /// <summary>
+    /// The floor screen copy the cloud signs for the terminal's user: its table board answer with
+    /// these tables and orders.
+    /// </summary>
+    internal static object FloorScreen(LocalNodeTerminal terminal, object[] tables, object[] orders) => new
+    {
+        contractVersion = 1,
+        bundleType = "pos-floor-screen-read-v1",
+        scope = new
+        {
+            businessId = PairedLocalNode.BusinessId,
+            branchId = (int?)null,
+            roleVersion = PairedLocalNode.RoleVersion,
+            userScopeSha256 = EdgeUserScopeV1.ComputeSha256(terminal.UserId),
+        },
+        capturedAtUtc = DateTimeOffset.UtcNow.AddSeconds(-10).UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'"),
+        resources = new object[]
+        {
+            new
+            {
+                name = "responses",
+                data = new
+                {
+                    contractVersion = 1,
+                    responses = new object[]
+                    {
+                        new
+                        {
+                            requestKey = "GET /api/v1/tables/board",
+                            status = 200,
+                            headers = new { },
+                            body = new { generatedAt = "2026-01-01T10:00:00Z", tables, orders },
+                        },
+                    },
+                },
+            },
+        },
+    };
+
     private static object Scope(LocalNodeTerminal terminal) => new
     {
         businessId = PairedLocalNode.BusinessId,

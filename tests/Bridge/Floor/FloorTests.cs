@@ -227,69 +227,35 @@ public sealed class FloorTests
     }
 
     /// <summary>The floor screen copy the cloud signs: its table board, table 7 free and table 8 with an order.</summary>
-    private static object FloorScreenPayload(LocalNodeTerminal terminal) => new
-    {
-        contractVersion = 1,
-        bundleType = "pos-floor-screen-read-v1",
-        scope = new
-        {
-            businessId = PairedLocalNode.BusinessId,
-            branchId = (int?)null,
-            roleVersion = PairedLocalNode.RoleVersion,
-            userScopeSha256 = DraviLin.Edge.Contracts.Bundles.EdgeUserScopeV1.ComputeSha256(terminal.UserId),
-        },
-        capturedAtUtc = DateTimeOffset.UtcNow.AddSeconds(-10).UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'"),
-        resources = new object[]
-        {
-            new
+    private static object FloorScreenPayload(LocalNodeTerminal terminal) =>
+        PosBundlePayloads.FloorScreen(
+            terminal,
+            new object[]
             {
-                name = "responses",
-                data = new
+                new
                 {
-                    contractVersion = 1,
-                    responses = new object[]
-                    {
-                        new
-                        {
-                            requestKey = "GET /api/v1/tables/board",
-                            status = 200,
-                            headers = new { },
-                            body = new
-                            {
-                                generatedAt = "2026-01-01T10:00:00Z",
-                                tables = new object[]
-                                {
-                                    new
-                                    {
-                                        id = 7, syncId = TableSyncId, name = "Masa 7", capacity = 4, isActive = true,
-                                        status = "Available", businessId = PairedLocalNode.BusinessId, position = 1,
-                                        createdAt = "2026-01-01T09:00:00Z",
-                                    },
-                                    new
-                                    {
-                                        id = 8, syncId = BusyTableSyncId, occupyingOrderSyncId = OrderSyncId, name = "Masa 8",
-                                        capacity = 2, isOccupied = true, isActive = true, status = "Occupied",
-                                        businessId = PairedLocalNode.BusinessId, position = 2, createdAt = "2026-01-01T09:00:00Z",
-                                        hasActiveOrder = true, activeOrderId = 501, currentOrderId = 501,
-                                        orderTotalAmount = 150m, amountDue = 150m, hasUnpaidAmount = true,
-                                    },
-                                },
-                                orders = new object[]
-                                {
-                                    new
-                                    {
-                                        id = 501, syncId = OrderSyncId, orderNumber = "12", businessId = PairedLocalNode.BusinessId,
-                                        tableId = 8, tableSyncId = BusyTableSyncId, tableName = "Masa 8", orderType = "DineIn",
-                                        status = "Preparing", totalAmount = 150m, finalAmount = 150m, amountDue = 150m, version = 3,
-                                    },
-                                },
-                            },
-                        },
-                    },
+                    id = 7, syncId = TableSyncId, name = "Masa 7", capacity = 4, isActive = true,
+                    status = "Available", businessId = PairedLocalNode.BusinessId, position = 1,
+                    createdAt = "2026-01-01T09:00:00Z",
+                },
+                new
+                {
+                    id = 8, syncId = BusyTableSyncId, occupyingOrderSyncId = OrderSyncId, name = "Masa 8",
+                    capacity = 2, isOccupied = true, isActive = true, status = "Occupied",
+                    businessId = PairedLocalNode.BusinessId, position = 2, createdAt = "2026-01-01T09:00:00Z",
+                    hasActiveOrder = true, activeOrderId = 501, currentOrderId = 501,
+                    orderTotalAmount = 150m, amountDue = 150m, hasUnpaidAmount = true,
                 },
             },
-        },
-    };
+            new object[]
+            {
+                new
+                {
+                    id = 501, syncId = OrderSyncId, orderNumber = "12", businessId = PairedLocalNode.BusinessId,
+                    tableId = 8, tableSyncId = BusyTableSyncId, tableName = "Masa 8", orderType = "DineIn",
+                    status = "Preparing", totalAmount = 150m, finalAmount = 150m, amountDue = 150m, version = 3,
+                },
+            });
 
     /// <summary>The cloud's reservation list: one begun long ago, one now, one later.</summary>
     private static byte[] Reservations(DateTimeOffset now)

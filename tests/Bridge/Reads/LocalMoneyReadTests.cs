@@ -87,53 +87,19 @@ public sealed class LocalMoneyReadTests
     }
 
     /// <summary>The floor screen copy the cloud signs: the board with the order unpaid at version 1.</summary>
-    private static object FloorScreenPayload(LocalNodeTerminal terminal, string orderId) => new
-    {
-        contractVersion = 1,
-        bundleType = "pos-floor-screen-read-v1",
-        scope = new
-        {
-            businessId = PairedLocalNode.BusinessId,
-            branchId = (int?)null,
-            roleVersion = PairedLocalNode.RoleVersion,
-            userScopeSha256 = DraviLin.Edge.Contracts.Bundles.EdgeUserScopeV1.ComputeSha256(terminal.UserId),
-        },
-        capturedAtUtc = DateTimeOffset.UtcNow.AddSeconds(-10).UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'"),
-        resources = new object[]
-        {
-            new
+    private static object FloorScreenPayload(LocalNodeTerminal terminal, string orderId) =>
+        PosBundlePayloads.FloorScreen(
+            terminal,
+            Array.Empty<object>(),
+            new object[]
             {
-                name = "responses",
-                data = new
+                new
                 {
-                    contractVersion = 1,
-                    responses = new object[]
-                    {
-                        new
-                        {
-                            requestKey = "GET /api/v1/tables/board",
-                            status = 200,
-                            headers = new { },
-                            body = new
-                            {
-                                generatedAt = "2026-01-01T10:00:00Z",
-                                tables = Array.Empty<object>(),
-                                orders = new object[]
-                                {
-                                    new
-                                    {
-                                        id = 501, syncId = orderId, orderNumber = "12", businessId = PairedLocalNode.BusinessId,
-                                        orderType = "TakeAway", status = "Pending", totalAmount = OrderTotal, finalAmount = OrderTotal,
-                                        amountDue = OrderTotal, version = 1,
-                                    },
-                                },
-                            },
-                        },
-                    },
+                    id = 501, syncId = orderId, orderNumber = "12", businessId = PairedLocalNode.BusinessId,
+                    orderType = "TakeAway", status = "Pending", totalAmount = OrderTotal, finalAmount = OrderTotal,
+                    amountDue = OrderTotal, version = 1,
                 },
-            },
-        },
-    };
+            });
 
     /// <summary>
     /// An unpaid takeaway order of two of the test product that the node holds as verified, as it
