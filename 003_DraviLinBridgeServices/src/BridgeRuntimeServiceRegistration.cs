@@ -944,6 +944,40 @@ internal static class BridgeRuntimeServiceRegistration
         services.TryAddSingleton(p => new HybridEdgeOperationAdmissionDedicatedKeyProviderV3(
             new HybridEdgeOperationAdmissionKeyStateFileStoreV3(LocalNodePath(p)), p.GetRequiredService<IHybridEdgeOperationAdmissionServerTrustV3>()));
         services.TryAddSingleton<IHybridEdgeOperationAdmissionSigningKeyProviderV3>(p => p.GetRequiredService<HybridEdgeOperationAdmissionDedicatedKeyProviderV3>());
+        // Operation admission V3 activation: the dedicated key is registered with the cloud through
+        // the registration saga, and its verified activation opens the runtime gate.
+        services.AddSingleton<HybridEdgeOperationAdmissionStartupReadinessV3>();
+        services.AddSingleton(p => new HybridEdgeOperationAdmissionKeyRegistrationCloudClientV3(p.GetRequiredService<IHttpClientFactory>()));
+        services.AddSingleton<IHybridEdgeOperationAdmissionBootstrapperV3>(p =>
+        {
+            var simpleTrust = p.GetRequiredService<HybridEdgeSimpleTrustPolicy>();
+            return new HybridEdgeOperationAdmissionBootstrapperV3(
+                p.GetRequiredService<ConfigurationService>(),
+                p.GetRequiredService<HybridEdgeOperationAdmissionStartupReadinessV3>(),
+                p.GetRequiredService<IHybridEdgeOperationAdmissionActivationRecoveryReaderV3>(),
+                new HybridEdgeOperationAdmissionDeviceSessionBindingStoreV3(p.GetRequiredService<ConfigurationService>()),
+                new HybridEdgeOperationAdmissionDedicatedRegistrationKeyProviderV3(p.GetRequiredService<HybridEdgeOperationAdmissionDedicatedKeyProviderV3>()),
+                p.GetRequiredService<IHybridEdgeOperationAdmissionSigningKeyProviderV3>(),
+                new HybridEdgeOperationAdmissionActivationStoreAdapterV3(new HybridEdgeOperationAdmissionActivationStoreV3(
+                    p.GetRequiredService<LocalNodeDatabaseService>(), p.GetRequiredService<IHybridEdgeOperationAdmissionServerTrustV3>(),
+                    p.GetRequiredService<TimeProvider>())),
+                new HybridEdgeOperationAdmissionRuntimeGateActivatorV3(
+                    p.GetRequiredService<HybridEdgeOperationAdmissionV3FactoryGate>(),
+                    p.GetRequiredService<HybridEdgeOfflineCapabilityLeaseStateStoreV2>(),
+                    p.GetRequiredService<IHybridEdgeBundleClockHighWater>(),
+                    p.GetRequiredService<IHybridEdgeOperationAdmissionSigningKeyProviderV3>(),
+                    p.GetRequiredService<IHybridEdgeOperationAdmissionServerTrustV3>(),
+                    () => simpleTrust.IsActive),
+                new HybridEdgeOperationAdmissionRegistrationSagaStoreV3(
+                    p.GetRequiredService<LocalNodeDatabaseService>(), new HybridEdgeOperationAdmissionRegistrationSagaProtectorV3()),
+                p.GetRequiredService<HybridEdgeOperationAdmissionKeyRegistrationCloudClientV3>(),
+                p.GetRequiredService<ILogger<HybridEdgeOperationAdmissionBootstrapperV3>>());
+        });
+        services.AddSingleton(p => new HybridEdgeWriterKeyBootstrapRecovery(
+            p.GetRequiredService<ConfigurationService>(),
+            p.GetRequiredService<IHybridEdgeOperationAdmissionBootstrapperV3>(),
+            p.GetRequiredService<HybridEdgeOperationAdmissionStartupReadinessV3>(),
+            p.GetRequiredService<TimeProvider>()));
         services.AddSingleton(p => new HybridEdgeWriterAuthorityVerifier(p.GetRequiredService<HybridEdgeBundleVerifier>()));
         services.AddSingleton(p => new HybridEdgeWriterAuthorityIdentityVerifier(
             p.GetRequiredService<IHybridEdgeOperationAdmissionActivationRecoveryReaderV3>(),

@@ -24,6 +24,7 @@ internal sealed class HybridEdgeBranchAuthorityRenewalService
     private readonly HybridEdgeRenewalDrainEpisodeLog _drainLog;
     private readonly ILogger<HybridEdgeBranchAuthorityRenewalService> _logger;
     private readonly SemaphoreSlim _gate = new(1, 1);
+    private readonly HybridEdgeWriterKeyBootstrapRecovery? _keyBootstrapRecovery;
     private string? _lastMissReason;
 
     public HybridEdgeBranchAuthorityRenewalService(
@@ -36,8 +37,10 @@ internal sealed class HybridEdgeBranchAuthorityRenewalService
         HybridEdgeBranchAuthorityRenewalState state,
         IHybridEdgeBundleClockHighWater clock,
         HybridEdgeSimpleTrustPolicy simpleTrust,
-        ILogger<HybridEdgeBranchAuthorityRenewalService> logger)
+        ILogger<HybridEdgeBranchAuthorityRenewalService> logger,
+        HybridEdgeWriterKeyBootstrapRecovery? keyBootstrapRecovery = null)
     {
+        _keyBootstrapRecovery = keyBootstrapRecovery;
         _cloud = cloud ?? throw new ArgumentNullException(nameof(cloud));
         _verifier = verifier ?? throw new ArgumentNullException(nameof(verifier));
         _identityVerifier = identityVerifier ?? throw new ArgumentNullException(nameof(identityVerifier));
@@ -233,11 +236,19 @@ internal sealed class HybridEdgeBranchAuthorityRenewalService
     /// One cloud acquisition carried through verification, continuity, evidence and (under simple
     /// trust) the branch authority state; returns the renewal reason.
     /// </summary>
-    private async Task<string> AcquireCoreAsync(Configuration configuration, CancellationToken cancellationToken)
+    private async Task<string> AcquireCoreAsync(Configuration configuration, CancellationToken cancellationToken, bool keyRecovered = false)
     {
         var acquisition = await _cloud.AcquireAsync(configuration, cancellationToken).ConfigureAwait(false);
         if (acquisition.Authority is not { } authority || acquisition.CanonicalEnvelope is not { } envelope)
         {
+            // A grant that waits for the admission key retries the key's bootstrap (with its own
+            // backoff) and, once it is active, asks again.
+            if (!keyRecovered && _keyBootstrapRecovery is not null
+                && await _keyBootstrapRecovery.TryRecoverAsync(configuration, acquisition, cancellationToken).ConfigureAwait(false))
+            {
+                return await AcquireCoreAsync(configuration, cancellationToken, keyRecovered: true).ConfigureAwait(false);
+            }
+
             if (acquisition.DefinitiveRejection)
             {
                 _evidence.RejectCoreAuthority();

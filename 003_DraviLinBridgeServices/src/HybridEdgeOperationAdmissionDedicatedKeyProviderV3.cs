@@ -42,7 +42,7 @@ internal sealed class HybridEdgeOperationAdmissionDedicatedKeyProviderV3 :
             CancellationToken cancellationToken)
     {
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
-        ECDsaCng? created = null;
+        ECDsa? created = null;
         var persisted = false;
         try
         {
@@ -68,7 +68,7 @@ internal sealed class HybridEdgeOperationAdmissionDedicatedKeyProviderV3 :
             await _stateStore.ReplaceAsync(
                 identity,
                 new HybridEdgeOperationAdmissionKeyStateV3(
-                    created.Key.KeyName
+                    KeyNameOf(created)
                     ?? throw Unavailable("created_key_name_missing"),
                     keyId,
                     challenge.KeyGeneration),
@@ -94,7 +94,7 @@ internal sealed class HybridEdgeOperationAdmissionDedicatedKeyProviderV3 :
             {
                 // The flag is set only after the state write returns, so a key whose record never
                 // landed is deleted rather than left behind in the key store.
-                if (!persisted) TryDelete(created.Key);
+                if (!persisted) TryDelete(created);
                 created.Dispose();
             }
             _gate.Release();
@@ -125,7 +125,7 @@ internal sealed class HybridEdgeOperationAdmissionDedicatedKeyProviderV3 :
         }
     }
 
-    private static ECDsaCng? TryOpenReusableRegistrationKey(
+    private static ECDsa? TryOpenReusableRegistrationKey(
         HybridEdgeOperationAdmissionKeyStateV3 state,
         HybridEdgeOperationAdmissionKeyRegistrationChallengeV3 challenge)
     {
@@ -298,7 +298,7 @@ internal sealed class HybridEdgeOperationAdmissionDedicatedKeyProviderV3 :
             CancellationToken cancellationToken)
     {
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
-        ECDsaCng? created = null;
+        ECDsa? created = null;
         HybridEdgeOperationAdmissionKeyStateV3? staged = null;
         var persisted = false;
         var returnedStaged = false;
@@ -352,7 +352,7 @@ internal sealed class HybridEdgeOperationAdmissionDedicatedKeyProviderV3 :
             var keyId = EdgeBundleSignatureProtocolV1.ComputeKeyId(created);
             var proof = CreateProof(challenge, created);
             var state = new HybridEdgeOperationAdmissionKeyStateV3(
-                created.Key.KeyName
+                KeyNameOf(created)
                     ?? throw Unavailable("successor_key_name_missing"),
                 keyId,
                 challenge.KeyGeneration);
@@ -379,7 +379,7 @@ internal sealed class HybridEdgeOperationAdmissionDedicatedKeyProviderV3 :
         {
             if (created is not null)
             {
-                if (!persisted) TryDelete(created.Key);
+                if (!persisted) TryDelete(created);
                 created.Dispose();
             }
             if (!returnedStaged)
@@ -702,13 +702,15 @@ internal sealed class HybridEdgeOperationAdmissionDedicatedKeyProviderV3 :
         }
     }
 
-    private static ECDsaCng CreateDedicatedKey(long generation)
+    private static ECDsa CreateDedicatedKey(long generation)
     {
         if (generation <= 0)
             throw Unavailable("key_generation_invalid");
         // 生成代表身份声明进容器名；即使进程读不到 marker，也能从 exact 名称恢复 old/new 归属。
         var name = $"{KeyNamePrefix}g{generation:D20}." +
             Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(24));
+        if (!OperatingSystem.IsWindows())
+            return HybridEdgeNamedSigningKeyFileStore.Create(name);
         var key = new ECDsaCng(CngKey.Create(
             CngAlgorithm.ECDsaP256,
             name,
@@ -737,8 +739,10 @@ internal sealed class HybridEdgeOperationAdmissionDedicatedKeyProviderV3 :
         }
     }
 
-    private static ECDsaCng OpenAndValidateKey(HybridEdgeOperationAdmissionKeyStateV3 state)
+    private static ECDsa OpenAndValidateKey(HybridEdgeOperationAdmissionKeyStateV3 state)
     {
+        if (!OperatingSystem.IsWindows())
+            return OpenStandInKey(state);
         // An absent key yields its own detail instead of a provider exception from Open.
         if (!CngKey.Exists(state.KeyName, Provider, CngKeyOpenOptions.None))
             throw Unavailable("cng_key_missing");
@@ -813,6 +817,37 @@ internal sealed class HybridEdgeOperationAdmissionDedicatedKeyProviderV3 :
         {
             return false;
         }
+    }
+
+    /// <summary>
+    /// Outside Windows the key lives in the named key file stand-in; its name and key id are
+    /// checked as the CNG policy checks them.
+    /// </summary>
+    private static ECDsa OpenStandInKey(HybridEdgeOperationAdmissionKeyStateV3 state)
+    {
+        if (!HybridEdgeNamedSigningKeyFileStore.Exists(state.KeyName))
+            throw Unavailable("cng_key_missing");
+        if (!state.KeyName.StartsWith($"{KeyNamePrefix}g{state.KeyGeneration:D20}.", StringComparison.Ordinal))
+            throw Unavailable("cng_key_policy_mismatch");
+        var key = HybridEdgeNamedSigningKeyFileStore.Open(state.KeyName);
+        if (FixedTimeSha256Equals(EdgeBundleSignatureProtocolV1.ComputeKeyId(key), state.KeyId))
+            return key;
+        key.Dispose();
+        throw Unavailable("cng_key_id_mismatch");
+    }
+
+    private static string? KeyNameOf(ECDsa key) =>
+        key is ECDsaCng cng ? cng.Key.KeyName : HybridEdgeNamedSigningKeyFileStore.NameOf(key);
+
+    private static void TryDelete(ECDsa key)
+    {
+        if (key is ECDsaCng cng)
+        {
+            TryDelete(cng.Key);
+            return;
+        }
+        try { HybridEdgeNamedSigningKeyFileStore.Delete(key); }
+        catch (IOException) { }
     }
 
     private static void TryDelete(CngKey key)
