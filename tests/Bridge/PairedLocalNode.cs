@@ -42,6 +42,9 @@ internal sealed class PairedLocalNode : IAsyncDisposable
     private readonly ConcurrentDictionary<string, PrincipalLease> _principalLeases = new(StringComparer.Ordinal);
     private readonly Func<LoopbackCloudRequest, (HttpStatusCode Status, object? Body)?>? _answer;
     private HybridEdgeWriterAuthorityPayloadV1? _writerGrant;
+    private readonly ConcurrentDictionary<Guid, HybridEdgeWriterChallengeV1> _keyedWriterChallenges = new();
+    private bool _answersAdmissionKeyRegistration;
+    private HybridEdgeOperationAdmissionActivationStateV3? _admission;
 
     private PairedLocalNode(Func<LoopbackCloudRequest, (HttpStatusCode Status, object? Body)?>? answer)
     {
@@ -134,7 +137,10 @@ internal sealed class PairedLocalNode : IAsyncDisposable
         });
         var issuedAt = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
         var expiresAt = issuedAt.AddHours(8);
-        var principal = _principalLeases[deviceId] = new PrincipalLease(userId, Guid.NewGuid(), Guid.NewGuid(), issuedAt, expiresAt);
+        // Once the cloud registered this Bridge's admission key, its leases carry the bridge token
+        // that activation names.
+        var principal = _principalLeases[deviceId] = new PrincipalLease(
+            userId, Guid.NewGuid(), _admission is null ? Guid.NewGuid() : WriterBridgeTokenId, issuedAt, expiresAt);
         var principalLease = string.Join('.',
             Base64Url(JsonSerializer.SerializeToUtf8Bytes(new { alg = "HS256", typ = "JWT" })),
             Base64Url(JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, object>
@@ -203,6 +209,27 @@ internal sealed class PairedLocalNode : IAsyncDisposable
             .RenewWhenDueAsync(configuration.GetConfiguration(), CancellationToken.None);
     }
 
+    /// <summary>
+    /// Makes this Bridge hold the writer grant without simple trust, as the paired start does: the
+    /// start activates operation admission (the cloud registers the Bridge's dedicated key), and the
+    /// writer authority cycle acquires the grant bound to that key by proving it holds the key.
+    /// With <paramref name="simpleTrust"/> the policy turns simple trust on first, so the grant also
+    /// becomes the branch authority. Terminals leased afterwards carry the activation's bridge token.
+    /// </summary>
+    internal async Task HoldWriterAuthorityWithAdmissionKeyAsync(bool simpleTrust = false)
+    {
+        var configuration = Host.Configuration;
+        Assert.True(!simpleTrust || configuration.TryApplySimpleTrust(
+            BridgeDeviceSessionEvidence.Capture(configuration.GetConfiguration()), simpleTrust: true));
+        _answersAdmissionKeyRegistration = true;
+        await Services.GetRequiredService<BridgeStartupSessionService>().ResolveAsync();
+        _admission = await Services.GetRequiredService<IHybridEdgeOperationAdmissionActivationRecoveryReaderV3>()
+            .ReadActiveAsync(configuration.GetConfiguration(), CancellationToken.None);
+        Assert.NotNull(_admission);
+        await Services.GetRequiredService<HybridEdgeBranchAuthorityRenewalService>()
+            .RenewWhenDueAsync(configuration.GetConfiguration(), CancellationToken.None);
+    }
+
     /// <summary>Sends a request as a terminal does; the answer's status and JSON body (default when empty).</summary>
     internal async Task<(HttpStatusCode Status, JsonElement Body)> SendAsync(
         HttpMethod method,
@@ -257,6 +284,35 @@ internal sealed class PairedLocalNode : IAsyncDisposable
             return own;
         }
 
+        if (_answersAdmissionKeyRegistration && Admission.AdmissionCloud.Answer(this, request) is { } registration)
+        {
+            return registration;
+        }
+
+        if (request.Path == WriterChallengePath && _admission is { } keyed)
+        {
+            var issuedAt = DateTimeOffset.UtcNow;
+            var challenge = new HybridEdgeWriterChallengeV1(
+                Guid.NewGuid(), BusinessId, CloudDeviceId, WriterBridgeTokenId, NodeId, keyed.SigningKeyId, keyed.KeyGeneration,
+                Base64Url(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)), issuedAt,
+                issuedAt.AddSeconds(HybridEdgeWriterAuthorityProtocolV1.ChallengeLifetimeSeconds));
+            _keyedWriterChallenges[challenge.ChallengeId] = challenge;
+            return (HttpStatusCode.OK, challenge);
+        }
+
+        if (request.Path == WriterAcquirePath && _admission is { } holder)
+        {
+            // The grant goes only to the holder of the registered key: the proof must verify
+            // against the key the activation names.
+            using var registered = System.Security.Cryptography.ECDsa.Create();
+            registered.ImportSubjectPublicKeyInfo(holder.SigningPublicKeySpki.AsSpan(), out _);
+            return _keyedWriterChallenges.TryRemove(request.Body.GetProperty("challengeId").GetGuid(), out var answered)
+                && HybridEdgeWriterAuthorityProtocolV1.VerifyPossession(
+                    registered, answered, request.Body.GetProperty("proofBase64Url").GetString()!)
+                ? (HttpStatusCode.OK, IssueWriterGrant())
+                : (HttpStatusCode.Forbidden, null);
+        }
+
         if (request.Path == WriterChallengePath)
         {
             var issuedAt = DateTimeOffset.UtcNow;
@@ -279,15 +335,16 @@ internal sealed class PairedLocalNode : IAsyncDisposable
     }
 
     /// <summary>
-    /// Issues the keyless writer grant the cloud gives this Bridge under simple trust: epoch
-    /// <see cref="WriterFencingEpoch"/>, for eight hours, signed with the trusted key unless the test
-    /// names another.
+    /// Issues the writer grant the cloud gives this Bridge: keyless under simple trust, bound to the
+    /// registered admission key once there is one; epoch <see cref="WriterFencingEpoch"/>, for eight
+    /// hours, signed with the trusted key unless the test names another.
     /// </summary>
     internal byte[] IssueWriterGrant(System.Security.Cryptography.ECDsa? signingKey = null)
     {
         var issuedAt = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
         var grant = new HybridEdgeWriterAuthorityPayloadV1(
-            BusinessId, CloudDeviceId, NodeId, WriterFencingEpoch, issuedAt, issuedAt.AddHours(8), WriterBridgeTokenId, null, 0);
+            BusinessId, CloudDeviceId, NodeId, WriterFencingEpoch, issuedAt, issuedAt.AddHours(8), WriterBridgeTokenId,
+            _admission?.SigningKeyId, _admission?.KeyGeneration ?? 0);
         _writerGrant = grant;
         return EdgeBundleEnvelopeV1.CreateSigned(
             EdgeBundleTypes.HybridEdgeWriterAuthorityV1, BusinessId, null,
