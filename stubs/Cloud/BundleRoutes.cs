@@ -1,0 +1,198 @@
+// Stand-in for the DraviLin cloud backend's signed bundles and offline capability leases. A bundle
+// is its type's payload file from the bundle folder, filled in for the asking user and signed for
+// that user's scope; a lease is signed for the command the Bridge names, under the user's
+// principal lease and the writer grant the Bridge holds.
+using System.Collections.Immutable;
+using System.Globalization;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using DraviLin.Edge.Contracts.Bundles;
+using DraviLin.Edge.Contracts.Transport;
+
+namespace DraviLin.Cloud.StandIn;
+
+internal static class BundleRoutes
+{
+    internal const string BundlePathPrefix = "/api/bridge/hybrid-edge/bundles/";
+    internal const string CapabilityLeasePath = "/api/bridge/hybrid-edge/offline-capability-leases";
+    private static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
+
+    internal static void MapBundleRoutes(this WebApplication app, CloudState cloud)
+    {
+        app.MapGet(BundlePathPrefix + "{segment}", (HttpRequest http, string segment) =>
+        {
+            if (FindLease(cloud, http) is not { } found)
+            {
+                return Results.Unauthorized();
+            }
+
+            if (!EdgeBundleRouteSegments.TryResolveCurrentBundleType(segment, out var bundleType)
+                || PayloadFile(cloud, bundleType) is not { } file)
+            {
+                return Results.NotFound();
+            }
+
+            var (device, lease) = found;
+            var issuedAt = DateTimeOffset.UtcNow.AddSeconds(-5);
+            var payload = Seal(Fill(JsonNode.Parse(File.ReadAllText(file)), cloud, device, lease, issuedAt));
+            var snapshotVersion = File.GetLastWriteTimeUtc(file).Ticks.ToString(CultureInfo.InvariantCulture);
+            return Results.Bytes(
+                CloudSigning.SignBundle(
+                    cloud.SigningKey, bundleType, cloud.BusinessId, lease.User.UserScopeSha256, lease.User.RoleVersion,
+                    snapshotVersion, issuedAt, JsonSerializer.SerializeToUtf8Bytes(payload)),
+                "application/json");
+        });
+
+        app.MapPost(CapabilityLeasePath, (HttpRequest http, CapabilityLeaseRequest request) =>
+        {
+            if (FindLease(cloud, http) is not { } found)
+            {
+                return Results.Unauthorized();
+            }
+
+            var (device, lease) = found;
+            HybridEdgePosCommandDescriptorV2 descriptor;
+            try
+            {
+                descriptor = HybridEdgePosCommandRegistryV2.Require(
+                    request.CommandType ?? string.Empty, request.CommandContractVersion, request.EngineVersion ?? string.Empty);
+            }
+            catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or KeyNotFoundException)
+            {
+                return Results.NotFound();
+            }
+
+            if (descriptor.OfflineLeaseScopeKey is null)
+            {
+                return Results.NotFound();
+            }
+
+            if (!lease.User.IsBusinessOwner && !lease.User.Permissions.Contains(descriptor.RequiredLeasePermission, StringComparer.Ordinal))
+            {
+                return Results.StatusCode(StatusCodes.Status403Forbidden);
+            }
+
+            if (device.WriterGrant is not { } grant || grant.ExpiresAtUtc <= DateTimeOffset.UtcNow)
+            {
+                return Results.Conflict(new { error = "writer_grant_required" });
+            }
+
+            var scope = CloudSigning.CreateCapabilityLeaseScope(
+                descriptor, cloud.BusinessId, lease.NodeId, lease.LocalDeviceId, lease.CloudDeviceId, lease.BridgeTokenId,
+                lease.User.UserId, lease.User.RoleVersion, lease.LeaseId, lease.ExpiresAtUtc,
+                CloudSigning.ParentAuthority(grant, device.PolicyRevision),
+                DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
+            return Results.Json(CloudSigning.SignCapabilityLease(cloud.SigningKey, scope), Web);
+        });
+    }
+
+    /// <summary>The bundle types the payload folder holds: what a principal lease may read.</summary>
+    internal static IReadOnlyList<string> ServedBundleTypes(CloudState cloud) =>
+        cloud.BundleFolder is { } folder && Directory.Exists(folder)
+            ? Directory.GetFiles(folder, "*.json").Select(Path.GetFileNameWithoutExtension).OfType<string>().Order(StringComparer.Ordinal).ToArray()
+            : [];
+
+    /// <summary>The device and principal lease a terminal's request carries, both issued by this cloud.</summary>
+    internal static (CloudDevice Device, CloudPrincipalLease Lease)? FindLease(CloudState cloud, HttpRequest http) =>
+        cloud.FindDevice(http.Headers[HybridEdgeTransportHeaders.BridgeDeviceToken]) is { } device
+        && cloud.FindPrincipalLease(
+            device, http.Headers[HybridEdgeTransportHeaders.PrincipalLease], http.Headers[HybridEdgeTransportHeaders.LocalDeviceId]) is { } lease
+            ? (device, lease)
+            : null;
+
+    private static string? PayloadFile(CloudState cloud, string bundleType)
+    {
+        var file = cloud.BundleFolder is null ? null : Path.Combine(cloud.BundleFolder, bundleType + ".json");
+        return file is not null && File.Exists(file) ? file : null;
+    }
+
+    /// <summary>
+    /// Fills a payload for its user: each string value naming a field (<c>$businessId</c>,
+    /// <c>$userId</c>, <c>$userScopeSha256</c>, <c>$roleVersion</c>, <c>$isBusinessOwner</c>,
+    /// <c>$permissions</c>, <c>$nodeId</c>, <c>$localDeviceId</c>, <c>$inventoryDeviceIdentity</c>,
+    /// <c>$capturedAtUtc</c>, <c>$validUntilUtc</c>, <c>$paymentSnapshotId</c>, <c>$offlineUsers</c>)
+    /// becomes that value.
+    /// </summary>
+    private static JsonNode? Fill(JsonNode? node, CloudState cloud, CloudDevice device, CloudPrincipalLease lease, DateTimeOffset issuedAt)
+    {
+        switch (node)
+        {
+            case JsonObject item:
+                foreach (var (name, child) in item.ToArray())
+                {
+                    item[name] = Fill(child?.DeepClone(), cloud, device, lease, issuedAt);
+                }
+
+                return item;
+            case JsonArray list:
+                return new JsonArray(list.Select(child => Fill(child?.DeepClone(), cloud, device, lease, issuedAt)).ToArray());
+            case JsonValue value when value.TryGetValue<string>(out var text) && text.StartsWith('$'):
+                return Value(text, cloud, device, lease, issuedAt) ?? value;
+            default:
+                return node;
+        }
+    }
+
+    private static JsonNode? Value(string name, CloudState cloud, CloudDevice device, CloudPrincipalLease lease, DateTimeOffset issuedAt)
+    {
+        var user = lease.User;
+        var capturedAt = DateTimeOffset.FromUnixTimeSeconds(issuedAt.ToUnixTimeSeconds());
+        return name switch
+        {
+            "$businessId" => cloud.BusinessId,
+            "$userId" => user.UserId.ToString("D"),
+            "$userScopeSha256" => user.UserScopeSha256,
+            "$roleVersion" => user.RoleVersion,
+            "$isBusinessOwner" => user.IsBusinessOwner,
+            "$permissions" => new JsonArray(user.Permissions.Order(StringComparer.Ordinal).Select(permission => (JsonNode?)permission).ToArray()),
+            "$nodeId" => device.NodeId,
+            "$localDeviceId" => lease.LocalDeviceId,
+            "$inventoryDeviceIdentity" => PosInventoryOrderLifecycleDeviceIdentityV2.Normalize(lease.NodeId, lease.LocalDeviceId),
+            "$capturedAtUtc" => Timestamp(capturedAt),
+            "$validUntilUtc" => Timestamp(capturedAt.AddHours(8)),
+            "$paymentSnapshotId" => cloud.PaymentSnapshotId.ToString("D"),
+            "$offlineUsers" => JsonSerializer.SerializeToNode(OfflineUsers(cloud, capturedAt), Web),
+            _ => null,
+        };
+    }
+
+    /// <summary>The business's users as the offline user set of a bootstrap, valid eight hours.</summary>
+    private static PosOfflineUserSetV1 OfflineUsers(CloudState cloud, DateTimeOffset capturedAt)
+    {
+        var users = cloud.Users
+            .Select(user => new PosOfflineUserPrincipalV1(
+                user.UserScopeSha256, user.RoleVersion, user.IsBusinessOwner, user.IsBusinessOwner ? "Owner" : "Staff", false,
+                [Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(user.ProofToken)))],
+                [.. user.Permissions.Order(StringComparer.Ordinal)]))
+            .OrderBy(user => user.UserScopeSha256, StringComparer.Ordinal)
+            .ToImmutableArray();
+        return new PosOfflineUserSetV1(
+            cloud.BusinessId, cloud.BusinessId, capturedAt, capturedAt.AddHours(8),
+            PosOfflineUserSetV1.ComputeRosterVersionSha256(cloud.BusinessId, cloud.BusinessId, users), users);
+    }
+
+    /// <summary>
+    /// Sets the digest a payload carries over its own content (<c>"generationSha256":
+    /// "$generationSha256"</c> of an inventory lifecycle catalog) once the rest is filled.
+    /// </summary>
+    private static JsonNode? Seal(JsonNode? payload)
+    {
+        if (payload is JsonObject item && item["generationSha256"]?.GetValue<string>() == "$generationSha256")
+        {
+            item["generationSha256"] = PosInventoryOrderLifecycleCatalogPayloadV2.ComputeGenerationSha256(
+                item["scope"].Deserialize<PosInventoryOrderLifecycleCatalogScopeV2>(Web)!,
+                item["issuedAtUtc"]!.GetValue<DateTimeOffset>(),
+                item["expiresAtUtc"]!.GetValue<DateTimeOffset>(),
+                item["entities"].Deserialize<ImmutableArray<PosInventoryCatalogEntityRevisionPayloadV2>>(Web),
+                item["components"].Deserialize<ImmutableArray<PosInventoryCatalogComponentRevisionPayloadV2>>(Web),
+                item["canonicalOperations"].Deserialize<ImmutableArray<PosInventoryCanonicalOperationLineagePayloadV2>>(Web));
+        }
+
+        return payload;
+    }
+
+    private static string Timestamp(DateTimeOffset value) =>
+        value.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'", CultureInfo.InvariantCulture);
+
+    private sealed record CapabilityLeaseRequest(int ContractVersion, string? CommandType, int CommandContractVersion, string? EngineVersion);
+}
