@@ -181,8 +181,8 @@ internal static class BundleRoutes
         {
             item["generationSha256"] = PosInventoryOrderLifecycleCatalogPayloadV2.ComputeGenerationSha256(
                 item["scope"].Deserialize<PosInventoryOrderLifecycleCatalogScopeV2>(Web)!,
-                item["issuedAtUtc"]!.GetValue<DateTimeOffset>(),
-                item["expiresAtUtc"]!.GetValue<DateTimeOffset>(),
+                item["issuedAtUtc"].Deserialize<DateTimeOffset>(Web),
+                item["expiresAtUtc"].Deserialize<DateTimeOffset>(Web),
                 item["entities"].Deserialize<ImmutableArray<PosInventoryCatalogEntityRevisionPayloadV2>>(Web),
                 item["components"].Deserialize<ImmutableArray<PosInventoryCatalogComponentRevisionPayloadV2>>(Web),
                 item["canonicalOperations"].Deserialize<ImmutableArray<PosInventoryCanonicalOperationLineagePayloadV2>>(Web));
