@@ -123,8 +123,11 @@ internal static class BridgeRoutes
                 return Results.Unauthorized();
             }
 
-            // This cloud holds no device signing keys, so it grants only keyless (simple trust) writers.
-            if (!request.IsKeyless)
+            // A keyed writer must name the admission key this device registered (AdmissionRoutes);
+            // otherwise only keyless (simple trust) writers are granted.
+            var registered = AdmissionRoutes.Keys.GetValueOrDefault(device.DeviceToken);
+            if (!request.IsKeyless
+                && (registered is null || registered.KeyId != request.SigningKeyId || registered.KeyGeneration != request.KeyGeneration))
             {
                 return Results.Conflict(new { error = "writer_key_unknown" });
             }
@@ -136,7 +139,8 @@ internal static class BridgeRoutes
 
             var issuedAt = DateTimeOffset.UtcNow;
             var challenge = new HybridEdgeWriterChallengeV1(
-                Guid.NewGuid(), cloud.BusinessId, device.DeviceId, device.BridgeTokenId, request.NodeId, null, 0,
+                Guid.NewGuid(), cloud.BusinessId, device.DeviceId, device.BridgeTokenId, request.NodeId,
+                request.IsKeyless ? null : request.SigningKeyId, request.IsKeyless ? 0 : request.KeyGeneration,
                 CloudSigning.Base64Url(RandomNumberGenerator.GetBytes(32)), issuedAt,
                 issuedAt.AddSeconds(HybridEdgeWriterAuthorityProtocolV1.ChallengeLifetimeSeconds));
             device.WriterChallenges[challenge.ChallengeId] = challenge;
@@ -152,7 +156,7 @@ internal static class BridgeRoutes
 
             if (!device.WriterChallenges.TryRemove(request.ChallengeId, out var challenge)
                 || challenge.ExpiresAtUtc <= DateTimeOffset.UtcNow
-                || request.ProofBase64Url is not null)
+                || (challenge.SigningKeyId is null ? request.ProofBase64Url is not null : !ProvesAdmissionKey(device, challenge, request.ProofBase64Url)))
             {
                 return Results.Conflict(new { error = "writer_challenge_invalid" });
             }
@@ -166,11 +170,24 @@ internal static class BridgeRoutes
                 var epoch = previous is null ? 1 : previous.NodeId == challenge.NodeId ? previous.FencingEpoch : previous.FencingEpoch + 1;
                 grant = device.WriterGrant = new HybridEdgeWriterAuthorityPayloadV1(
                     cloud.BusinessId, device.DeviceId, challenge.NodeId, epoch, issuedAt, issuedAt.AddHours(8),
-                    device.BridgeTokenId, null, 0);
+                    device.BridgeTokenId, challenge.SigningKeyId, challenge.KeyGeneration);
             }
 
             return Results.Bytes(CloudSigning.SignWriterGrant(cloud.SigningKey, grant), "application/json");
         });
+    }
+
+    /// <summary>A keyed writer's proof that it holds the admission key the device registered.</summary>
+    private static bool ProvesAdmissionKey(CloudDevice device, HybridEdgeWriterChallengeV1 challenge, string? proof)
+    {
+        if (proof is null || AdmissionRoutes.Keys.GetValueOrDefault(device.DeviceToken) is not { } registered)
+        {
+            return false;
+        }
+
+        using var key = ECDsa.Create();
+        key.ImportSubjectPublicKeyInfo(registered.SubjectPublicKeyInfo, out _);
+        return HybridEdgeWriterAuthorityProtocolV1.VerifyPossession(key, challenge, proof);
     }
 
     /// <summary>Issues and remembers a principal lease for a user on one terminal of the device's node.</summary>
