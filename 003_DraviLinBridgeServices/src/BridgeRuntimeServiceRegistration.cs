@@ -677,6 +677,12 @@ internal static class BridgeRuntimeServiceRegistration
             p.GetRequiredService<BridgeCloudClock>()));
         services.AddSingleton<LocalNodeSupportExportService>();
         services.AddSingleton<LocalNodePairingSessionService>();
+        services.AddSingleton<ILocalNodePairingIdentityVerifier>(p => new CloudLocalNodePairingIdentityVerifier(
+            p.GetRequiredService<IHttpClientFactory>(),
+            p.GetRequiredService<ConfigurationService>(),
+            p.GetRequiredService<ILogger<CloudLocalNodePairingIdentityVerifier>>(),
+            p.GetRequiredService<HybridEdgeCloudConnectivityState>(),
+            p.GetRequiredService<HybridEdgeLocalOperationalClock>()));
     }
 
     /// <summary>The local-node host with every route service the node offers.</summary>

@@ -1378,6 +1378,12 @@ public sealed partial class LocalNodeHostService : IDisposable
             return;
         }
 
+        if (IsLocalNodePairingRequest(request))
+        {
+            await HandleLocalNodePairingAsync(stream, request, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
         if (IsPost(request) && request.Path.Equals("/local-node/operations", StringComparison.OrdinalIgnoreCase))
         {
             await HandleOperationIntakeAsync(stream, request, lease, cancellationToken).ConfigureAwait(false);

@@ -5,7 +5,8 @@ namespace DraviLin.Bridge.Services;
 
 /// <summary>
 /// The identity database beside the operations database: it outlives an operations store that is
-/// discarded, so it holds the append-only audit of legacy operation discards.
+/// discarded, so it holds the append-only audit of legacy operation discards, and the pairing
+/// sessions of the POS terminals.
 /// </summary>
 public sealed class LocalNodeIdentityDatabaseService : IDisposable
 {
@@ -74,6 +75,16 @@ public sealed class LocalNodeIdentityDatabaseService : IDisposable
                     expires_at_utc TEXT NULL);
                 CREATE INDEX IF NOT EXISTS ix_{HybridEdgeLegacyOperationDiscardAuditStore.TableName}_parent
                     ON {HybridEdgeLegacyOperationDiscardAuditStore.TableName}(parent_receipt_id);
+                CREATE TABLE IF NOT EXISTS {LocalNodePairingSessionService.TableName} (
+                    pairing_id TEXT NOT NULL PRIMARY KEY,
+                    business_id INTEGER NOT NULL CHECK (business_id > 0),
+                    node_id TEXT NOT NULL,
+                    code_sha256 TEXT NOT NULL CHECK (length(code_sha256) = 64),
+                    created_at_utc TEXT NOT NULL,
+                    expires_at_utc TEXT NOT NULL,
+                    consumed_at_utc TEXT NULL);
+                CREATE INDEX IF NOT EXISTS ix_{LocalNodePairingSessionService.TableName}_code
+                    ON {LocalNodePairingSessionService.TableName}(business_id, node_id, code_sha256);
                 """;
             await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
             _initialized = true;

@@ -34,12 +34,15 @@ internal sealed class PairedLocalNode : IAsyncDisposable
 
     internal const long PolicyRevision = 1;
     internal const long WriterFencingEpoch = 1;
+    internal const string PairingProofValidatePath = "/api/bridge/local-node/pairing-proof/validate";
     internal const string WriterChallengePath = "/api/hybrid-edge/writer/challenge";
     internal const string WriterAcquirePath = "/api/hybrid-edge/writer/acquire";
     internal static readonly Guid WriterBridgeTokenId = Guid.Parse("0c9d8e7f-6a5b-4c3d-9e2f-1a0b9c8d7e6f");
 
     private readonly ConcurrentDictionary<string, byte[]> _bundles = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, PrincipalLease> _principalLeases = new(StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, (string DeviceId, PrincipalLease Principal, string Token, string[] Permissions)> _pairingProofs =
+        new(StringComparer.Ordinal);
     private readonly Func<LoopbackCloudRequest, (HttpStatusCode Status, object? Body)?>? _answer;
     private HybridEdgeWriterAuthorityPayloadV1? _writerGrant;
 
@@ -114,27 +117,44 @@ internal sealed class PairedLocalNode : IAsyncDisposable
     }
 
     /// <summary>
-    /// Issues a terminal's device lease on this node, with the principal lease the cloud gave its
-    /// user (a cloud-signed token the Bridge reads but cannot verify).
+    /// Pairs a terminal with this node as a terminal does: it opens a pairing session and completes
+    /// it with the session's code and an identity proof this cloud vouches for, naming the user's
+    /// permissions and the principal lease the cloud gave the user (a cloud-signed token the Bridge
+    /// reads but cannot verify). The pairing routes issue the node's default lease duration; no
+    /// caller asks for another.
     /// </summary>
     internal async Task<LocalNodeTerminal> LeaseAsync(
         string deviceId = "pos-terminal-1",
         TimeSpan? duration = null,
         params string[] permissions)
     {
+        Assert.Null(duration);
+        var (proof, userId) = IssuePairingProof(deviceId, permissions);
+        var (_, session) = await SendAsync(HttpMethod.Post, "/local-node/pairing/sessions", null);
+        var (status, paired) = await SendAsync(
+            HttpMethod.Post,
+            "/local-node/pairing/complete",
+            null,
+            new { pairingCode = session.GetProperty("displayCode").GetString(), deviceId, displayName = "Kasa 1" },
+            ("X-Local-Node-Pairing-Proof", proof));
+        Assert.Equal(HttpStatusCode.OK, status);
+        return new LocalNodeTerminal(
+            paired.GetProperty("deviceId").GetString()!,
+            userId,
+            paired.GetProperty("accessToken").GetString()!);
+    }
+
+    /// <summary>
+    /// The identity proof the cloud gives a new user of <paramref name="deviceId"/> with these
+    /// permissions (none: the business owner), with the principal lease it issues that user; the
+    /// cloud validates it once, for this node and device.
+    /// </summary>
+    internal (string Proof, Guid UserId) IssuePairingProof(string deviceId, params string[] permissions)
+    {
         var userId = Guid.NewGuid();
-        var nodeId = Host.Configuration.GetConfiguration().LocalNode.NodeId!;
-        var roleSnapshot = JsonSerializer.Serialize(new
-        {
-            businessId = BusinessId,
-            userId = userId.ToString("D"),
-            roleVersion = RoleVersion,
-            permissions = permissions.Order(StringComparer.Ordinal).ToArray(),
-            isBusinessOwner = permissions.Length == 0,
-        });
         var issuedAt = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
         var expiresAt = issuedAt.AddHours(8);
-        var principal = _principalLeases[deviceId] = new PrincipalLease(userId, Guid.NewGuid(), Guid.NewGuid(), issuedAt, expiresAt);
+        var principal = new PrincipalLease(userId, Guid.NewGuid(), Guid.NewGuid(), issuedAt, expiresAt);
         var principalLease = string.Join('.',
             Base64Url(JsonSerializer.SerializeToUtf8Bytes(new { alg = "HS256", typ = "JWT" })),
             Base64Url(JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, object>
@@ -144,7 +164,7 @@ internal sealed class PairedLocalNode : IAsyncDisposable
                 ["RoleVersion"] = RoleVersion,
                 ["bridge_token_id"] = principal.BridgeTokenId.ToString("D"),
                 ["bridge_device_id"] = CloudDeviceId.ToString("D"),
-                ["node_id"] = nodeId,
+                ["node_id"] = NodeId,
                 ["local_device_id"] = deviceId,
                 ["token_type"] = "hybrid_edge_principal_lease_v1",
                 ["lease_domain"] = "DraviLin.HybridEdge.PrincipalLease.v1",
@@ -157,11 +177,38 @@ internal sealed class PairedLocalNode : IAsyncDisposable
                 ["aud"] = "DraviLin.HybridEdge.PrincipalLease",
             })),
             Base64Url(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)));
-        var issued = await Services.GetRequiredService<LocalNodeDeviceLeaseService>().IssueAsync(
-            new LocalNodeDeviceLeaseIssueRequest(
-                deviceId, "Kasa 1", userId.ToString("D"), roleSnapshot, duration, RoleVersion, principalLease, expiresAt),
-            CancellationToken.None);
-        return new LocalNodeTerminal(issued.DeviceId, userId, issued.AccessToken);
+        var proof = Base64Url(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
+        _pairingProofs[proof] = (deviceId, principal, principalLease, permissions.Order(StringComparer.Ordinal).ToArray());
+        return (proof, userId);
+    }
+
+    /// <summary>
+    /// The cloud's answer to a proof the Bridge asks it to validate: the user's identity, role and
+    /// principal lease for a proof it issued to this node and device, used once; 403 otherwise.
+    /// </summary>
+    private (HttpStatusCode Status, object? Body) ValidatePairingProof(JsonElement body)
+    {
+        if (body.GetProperty("proofToken").GetString() is not { } proof ||
+            !_pairingProofs.TryGetValue(proof, out var issued) ||
+            body.GetProperty("nodeId").GetString() != NodeId ||
+            body.GetProperty("deviceId").GetString() != issued.DeviceId ||
+            string.IsNullOrEmpty(body.GetProperty("pairingId").GetString()) ||
+            !_pairingProofs.TryRemove(proof, out _))
+        {
+            return (HttpStatusCode.Forbidden, null);
+        }
+
+        _principalLeases[issued.DeviceId] = issued.Principal;
+        return (HttpStatusCode.OK, new
+        {
+            userId = issued.Principal.UserId,
+            businessId = BusinessId,
+            roleVersion = RoleVersion,
+            isBusinessOwner = issued.Permissions.Length == 0,
+            grantedPermissions = issued.Permissions,
+            principalLeaseToken = issued.Token,
+            principalLeaseExpiresAtUtc = issued.Principal.ExpiresAtUtc,
+        });
     }
 
     /// <summary>
@@ -250,6 +297,11 @@ internal sealed class PairedLocalNode : IAsyncDisposable
         if (_bundles.TryGetValue(request.Path, out var signed))
         {
             return (HttpStatusCode.OK, signed);
+        }
+
+        if (request.Path == PairingProofValidatePath)
+        {
+            return ValidatePairingProof(request.Body);
         }
 
         if (_answer?.Invoke(request) is { } own)
