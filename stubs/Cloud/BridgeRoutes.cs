@@ -74,7 +74,7 @@ internal static class BridgeRoutes
                 edgeCacheReadsEnabled: true,
                 offlineWritesEnabled: true,
                 HybridEdgePosFullOfflineReleaseAdmissionV1.OfflineWriteCommandTypes,
-                syncPushEnabled: false,
+                syncPushEnabled: true,
                 printerDispatchEnabled: false,
                 managedLanEnabled: false);
             return Results.Json(new BridgeHeartbeatResponseV1(

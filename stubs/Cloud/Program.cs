@@ -44,6 +44,8 @@ namespace DraviLin.Cloud.StandIn
             // Area routes: one line each.
             app.MapBridgeRoutes(cloud);
             app.MapBundleRoutes(cloud);
+            app.MapUploadRoutes(cloud);
+            app.MapPrintRoutes(cloud);
             return app;
         }
     }
