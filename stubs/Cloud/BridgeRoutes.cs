@@ -69,6 +69,7 @@ internal static class BridgeRoutes
             }
 
             var now = DateTimeOffset.UtcNow;
+            device.LastHeartbeatUtc = now;
             var policy = HybridEdgeRuntimePolicyV1.Create(
                 device.PolicyRevision, now, cloud.BusinessId, device.DeviceId, device.NodeId, device.SessionRevision,
                 edgeCacheReadsEnabled: true,

@@ -137,6 +137,9 @@ internal sealed class CloudDevice(string deviceToken, Guid bridgeTokenId)
 
     internal long PolicyRevision { get; set; } = 1;
 
+    /// <summary>When the device last sent a heartbeat: the cloud shows it online.</summary>
+    internal DateTimeOffset? LastHeartbeatUtc { get; set; }
+
     /// <summary>The last writer grant this device acquired.</summary>
     internal HybridEdgeWriterAuthorityPayloadV1? WriterGrant { get; set; }
 

@@ -4,8 +4,10 @@
 // senders upload. Its subscription standing answers unpaid (a billing stand-in).
 //
 //   dotnet run --project stubs/Cloud -- --port 12201 --pairing-code CODE \
-//     --users stubs/Cloud/samples/users.json --bundles stubs/Cloud/samples/bundles \
+//     --users samples/users.json --bundles samples/bundles \
 //     --public-key-out /abs/path/cloud-public-key.pem
+//
+// (dotnet run starts it in stubs/Cloud, so relative paths are read from there.)
 using System.Net;
 using System.Security.Cryptography;
 using DraviLin.Cloud.StandIn;

@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using DraviLin.Bridge.Services;
+using DraviLin.Cloud.StandIn;
 using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Transport;
 using Microsoft.Extensions.DependencyInjection;
@@ -135,28 +136,9 @@ internal sealed class PairedLocalNode : IAsyncDisposable
         var issuedAt = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
         var expiresAt = issuedAt.AddHours(8);
         var principal = _principalLeases[deviceId] = new PrincipalLease(userId, Guid.NewGuid(), Guid.NewGuid(), issuedAt, expiresAt);
-        var principalLease = string.Join('.',
-            Base64Url(JsonSerializer.SerializeToUtf8Bytes(new { alg = "HS256", typ = "JWT" })),
-            Base64Url(JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, object>
-            {
-                ["sub"] = userId.ToString("D"),
-                ["BusinessId"] = BusinessId,
-                ["RoleVersion"] = RoleVersion,
-                ["bridge_token_id"] = principal.BridgeTokenId.ToString("D"),
-                ["bridge_device_id"] = CloudDeviceId.ToString("D"),
-                ["node_id"] = nodeId,
-                ["local_device_id"] = deviceId,
-                ["token_type"] = "hybrid_edge_principal_lease_v1",
-                ["lease_domain"] = "DraviLin.HybridEdge.PrincipalLease.v1",
-                ["allowed_bundle_types"] = JsonSerializer.Serialize(AllowedBundleTypes),
-                ["jti"] = principal.LeaseId.ToString("N"),
-                ["iat"] = issuedAt.ToUnixTimeSeconds(),
-                ["nbf"] = issuedAt.ToUnixTimeSeconds(),
-                ["exp"] = expiresAt.ToUnixTimeSeconds(),
-                ["iss"] = "DraviLin.HybridEdge.PrincipalLease",
-                ["aud"] = "DraviLin.HybridEdge.PrincipalLease",
-            })),
-            Base64Url(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)));
+        var principalLease = CloudSigning.CreatePrincipalLeaseToken(
+            System.Security.Cryptography.RandomNumberGenerator.GetBytes(32), BusinessId, userId, RoleVersion, principal.LeaseId,
+            principal.BridgeTokenId, CloudDeviceId, nodeId, deviceId, AllowedBundleTypes, issuedAt, expiresAt);
         var issued = await Services.GetRequiredService<LocalNodeDeviceLeaseService>().IssueAsync(
             new LocalNodeDeviceLeaseIssueRequest(
                 deviceId, "Kasa 1", userId.ToString("D"), roleSnapshot, duration, RoleVersion, principalLease, expiresAt),
@@ -174,19 +156,9 @@ internal sealed class PairedLocalNode : IAsyncDisposable
     {
         Assert.True(EdgeBundleRouteSegments.TryGetCurrentRouteSegment(bundleType, out var segment));
         var issuedAt = DateTimeOffset.UtcNow - (age ?? TimeSpan.FromSeconds(5));
-        var envelope = EdgeBundleEnvelopeV1.CreateSigned(
-            bundleType,
-            BusinessId,
-            null,
-            EdgeUserScopeV1.ComputeSha256(terminal.UserId),
-            RoleVersion,
-            snapshotVersion,
-            issuedAt,
-            issuedAt.AddMinutes(10),
-            issuedAt.AddHours(1),
-            Host.TrustKey,
-            JsonSerializer.SerializeToUtf8Bytes(payload));
-        return _bundles[HybridEdgeBundleCloudFetcher.BundlePathPrefix + segment] = envelope.GetCanonicalResponseJsonUtf8();
+        return _bundles[HybridEdgeBundleCloudFetcher.BundlePathPrefix + segment] = CloudSigning.SignBundle(
+            Host.TrustKey, bundleType, BusinessId, EdgeUserScopeV1.ComputeSha256(terminal.UserId), RoleVersion, snapshotVersion,
+            issuedAt, JsonSerializer.SerializeToUtf8Bytes(payload));
     }
 
     /// <summary>
@@ -289,11 +261,7 @@ internal sealed class PairedLocalNode : IAsyncDisposable
         var grant = new HybridEdgeWriterAuthorityPayloadV1(
             BusinessId, CloudDeviceId, NodeId, WriterFencingEpoch, issuedAt, issuedAt.AddHours(8), WriterBridgeTokenId, null, 0);
         _writerGrant = grant;
-        return EdgeBundleEnvelopeV1.CreateSigned(
-            EdgeBundleTypes.HybridEdgeWriterAuthorityV1, BusinessId, null,
-            HybridEdgeWriterAuthorityProtocolV1.ComputeScopeSha256(BusinessId), HybridEdgeWriterAuthorityProtocolV1.ContractVersion,
-            "1", issuedAt, grant.ExpiresAtUtc, grant.ExpiresAtUtc, signingKey ?? Host.TrustKey,
-            JsonSerializer.SerializeToUtf8Bytes(grant, JsonSerializerOptions.Web)).GetCanonicalResponseJsonUtf8();
+        return CloudSigning.SignWriterGrant(signingKey ?? Host.TrustKey, grant);
     }
 
     /// <summary>
@@ -307,32 +275,11 @@ internal sealed class PairedLocalNode : IAsyncDisposable
             body.GetProperty("commandType").GetString()!,
             body.GetProperty("commandContractVersion").GetInt32(),
             body.GetProperty("engineVersion").GetString()!);
-        var issuedAt = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
-        var expiresAt = issuedAt + descriptor.MaximumLeaseLifetime < principal.ExpiresAtUtc
-            ? issuedAt + descriptor.MaximumLeaseLifetime
-            : principal.ExpiresAtUtc;
-        var scope = new HybridEdgeOfflineCapabilityLeaseScopeV2(
-            descriptor.OfflineLeaseScopeKey!, descriptor.RequiredCapability, descriptor.RequiredLeasePermission,
-            descriptor.CommandType, descriptor.CommandContractVersion, Guid.NewGuid(), 1, BusinessId, null,
-            Host.Configuration.GetConfiguration().LocalNode.NodeId!, deviceId, CloudDeviceId, principal.BridgeTokenId,
-            principal.UserId, EdgeUserScopeV1.ComputeSha256(principal.UserId), RoleVersion, descriptor.EngineVersion,
-            principal.LeaseId,
-            ParentAuthority(principal),
-            issuedAt, issuedAt, expiresAt);
-        var header = CanonicalJsonV1.CanonicalizeToUtf8(JsonSerializer.Serialize(new
-        {
-            alg = "ES256",
-            kid = EdgeBundleSignatureProtocolV1.ComputeKeyId(Host.TrustKey),
-            typ = "hybrid-edge-offline-capability-lease+v2",
-        }));
-        var signingInput = Base64Url(header) + "." + Base64Url(HybridEdgeOfflineCapabilityLeaseTokenVerifierV2.CreateClaims(scope));
-        var signature = P256LowSSignature.Normalize(Host.TrustKey.SignData(
-            Encoding.ASCII.GetBytes(signingInput),
-            System.Security.Cryptography.HashAlgorithmName.SHA256,
-            System.Security.Cryptography.DSASignatureFormat.IeeeP1363FixedFieldConcatenation));
-        return JsonSerializer.SerializeToElement(
-            new HybridEdgeOfflineCapabilityLeaseResponseV2(2, signingInput + "." + Base64Url(signature), scope),
-            JsonSerializerOptions.Web);
+        var scope = CloudSigning.CreateCapabilityLeaseScope(
+            descriptor, BusinessId, Host.Configuration.GetConfiguration().LocalNode.NodeId!, deviceId, CloudDeviceId,
+            principal.BridgeTokenId, principal.UserId, RoleVersion, principal.LeaseId, principal.ExpiresAtUtc,
+            ParentAuthority(principal), DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
+        return JsonSerializer.SerializeToElement(CloudSigning.SignCapabilityLease(Host.TrustKey, scope), JsonSerializerOptions.Web);
     }
 
     /// <summary>
@@ -346,10 +293,7 @@ internal sealed class PairedLocalNode : IAsyncDisposable
             return new(BusinessId, null, Guid.NewGuid(), 1, new string('d', 64), 2, principal.ExpiresAtUtc);
         }
 
-        var descriptor = HybridEdgeWriterGrantParentAuthorityV1.CreateDescriptor(
-            grant.ToWriterIdentity(), grant.BridgeTokenId, PolicyRevision);
-        return new(BusinessId, null, CloudDeviceId, grant.FencingEpoch,
-            HybridEdgeWriterGrantParentAuthorityV1.ComputeAuthorityDigestSha256(descriptor), 2, grant.ExpiresAtUtc);
+        return CloudSigning.ParentAuthority(grant, PolicyRevision);
     }
 
     private static string Base64Url(byte[] bytes) =>
