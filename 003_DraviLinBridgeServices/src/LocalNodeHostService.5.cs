@@ -911,7 +911,8 @@ public sealed partial class LocalNodeHostService : IDisposable
 
     /// <summary>
     /// An authenticated principal whose offline use is suspended is refused here, whatever route it
-    /// asked for. A local current payment checks the payment-specific authorization instead.
+    /// asked for, but offline sign-in and renewal, which lift the suspension. A local current payment
+    /// checks the payment-specific authorization instead.
     /// </summary>
     private async Task<ProtectedLocalNodeAuthorization> EnforceOfflineUserSuspensionAsync(
         Stream stream,
@@ -922,7 +923,8 @@ public sealed partial class LocalNodeHostService : IDisposable
     {
         ArgumentNullException.ThrowIfNull(lease);
         var authentication = _hybridEdgeOfflineUserAuthenticationService;
-        if (authentication is null || !lease.IsValid)
+        // Offline sign-in and renewal lift a suspension, so the gate lets them through.
+        if (authentication is null || !lease.IsValid || IsOfflineUserSuspensionLiftRequest(request))
         {
             return ProtectedLocalNodeAuthorization.Authorized(lease);
         }
@@ -932,9 +934,10 @@ public sealed partial class LocalNodeHostService : IDisposable
                 .ConfigureAwait(false)
             : await authentication.ResolveOperationalAuthorizationAsync(lease, cancellationToken)
                 .ConfigureAwait(false);
+        // The user signed in offline on this device acts under the lease built for them.
         if (authorization.State != HybridEdgeOfflineUserOperationalAccessStateV1.Suspended)
         {
-            return ProtectedLocalNodeAuthorization.Authorized(lease);
+            return ProtectedLocalNodeAuthorization.Authorized(authorization.EffectiveLease ?? lease);
         }
 
         _logger.LogInformation(

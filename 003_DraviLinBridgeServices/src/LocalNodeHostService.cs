@@ -1384,6 +1384,12 @@ public sealed partial class LocalNodeHostService : IDisposable
             return;
         }
 
+        if (IsHybridEdgeOfflineUserAuthenticationRequest(request))
+        {
+            await HandleHybridEdgeOfflineUserAuthenticationAsync(stream, request, lease, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
         if (IsPost(request) && request.Path.Equals("/local-node/operations", StringComparison.OrdinalIgnoreCase))
         {
             await HandleOperationIntakeAsync(stream, request, lease, cancellationToken).ConfigureAwait(false);

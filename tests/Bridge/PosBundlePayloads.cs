@@ -21,11 +21,24 @@ internal static class PosBundlePayloads
     /// </summary>
     internal static JsonElement Bootstrap(
         LocalNodeTerminal terminal, bool owner = true, bool stockModule = false, params string[] permissions)
+        => Bootstrap(terminal, null, owner, stockModule, permissions);
+
+    /// <summary>
+    /// The bootstrap whose offline user set lists the terminal's user with a password credential
+    /// under the SHA-256 of the identifier the user signs in with offline (none when null).
+    /// </summary>
+    internal static JsonElement Bootstrap(
+        LocalNodeTerminal terminal, string? offlineIdentifierSha256, bool owner, bool stockModule, string[] permissions)
     {
         var scope = EdgeUserScopeV1.ComputeSha256(terminal.UserId);
         var capturedAt = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+        // A user who signs in offline is listed under the offline user scope of the user id.
         var users = ImmutableArray.Create(new PosOfflineUserPrincipalV1(
-            scope, PairedLocalNode.RoleVersion, owner, "Kasiyer", false, [new string('a', 64)], [.. permissions]));
+            offlineIdentifierSha256 is null
+                ? scope
+                : DraviLin.Edge.Contracts.Transport.HybridEdgeOfflineUserVerifierKdfV1.ComputeUserScopeSha256(terminal.UserId.ToString("D")),
+            PairedLocalNode.RoleVersion, owner, "Kasiyer", offlineIdentifierSha256 is not null,
+            [offlineIdentifierSha256 ?? new string('a', 64)], [.. permissions]));
         return Write(new PosBootstrapPayloadV1(
             new PosBootstrapScopeV1(PairedLocalNode.BusinessId, null, scope, PairedLocalNode.RoleVersion),
             new PosBootstrapBusinessSnapshotV1(

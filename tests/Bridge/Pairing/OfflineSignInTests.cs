@@ -1,0 +1,127 @@
+using System.Net;
+using System.Net.Http;
+using System.Security.Cryptography;
+using DraviLin.Edge.Contracts.Bundles;
+using DraviLin.Edge.Contracts.Transport;
+
+namespace DraviLin.Tests.Bridge.Pairing;
+
+/// <summary>
+/// Staff sign-in on a paired terminal while the cloud is away: a cloud-signed credential is
+/// provisioned onto the device, the staff member signs in with it, and a suspended session keeps
+/// every route shut but the ones that let the staff member back in.
+/// </summary>
+[Collection(BridgeProcessEnvironmentCollection.Name)]
+public sealed class OfflineSignInTests
+{
+    private const string Identifier = "ayse";
+    private const string Password = "kasa-sifresi-1";
+
+    [Fact]
+    public async Task AStaffMemberProvisionedOnTheTerminalSignsInOfflineWithTheirPassword()
+    {
+        await using var node = await PairedLocalNode.StartAsync();
+        var terminal = await node.LeaseAsync();
+        node.Serve("pos-bootstrap-v1", Bootstrap(terminal), terminal);
+        var proof = ProvisionProof(node, terminal);
+
+        var provisioned = await Provision(node, terminal, proof);
+        var replayed = await Provision(node, terminal, proof);
+        var wrongPassword = await Login(node, terminal, "yanlis-sifre");
+        var signedIn = await Login(node, terminal, Password);
+
+        Assert.Equal(HttpStatusCode.OK, provisioned.Status);
+        Assert.Equal((HttpStatusCode.Forbidden, "offline_provision_proof_replayed"), (replayed.Status, Reason(replayed)));
+        Assert.Equal((HttpStatusCode.Forbidden, "offline_password_invalid"), (wrongPassword.Status, Reason(wrongPassword)));
+        Assert.Equal(HttpStatusCode.OK, signedIn.Status);
+        Assert.Equal(Identifier, signedIn.Body.GetProperty("session").GetProperty("username").GetString());
+        Assert.Equal(terminal.UserId.ToString("D"), signedIn.Body.GetProperty("session").GetProperty("userId").GetString());
+    }
+
+    [Fact]
+    public async Task ASuspendedSessionShutsTheTerminalUntilTheStaffMemberSignsInAgain()
+    {
+        await using var node = await PairedLocalNode.StartAsync();
+        var terminal = await node.LeaseAsync();
+        node.Serve("pos-bootstrap-v1", Bootstrap(terminal), terminal);
+        Assert.Equal(HttpStatusCode.OK, (await Provision(node, terminal, ProvisionProof(node, terminal))).Status);
+        Assert.Equal(HttpStatusCode.OK, (await Login(node, terminal, Password)).Status);
+
+        var suspended = await node.SendAsync(HttpMethod.Post, HybridEdgeOfflineUserAuthenticationV1.SuspendPath, terminal);
+        var shut = await node.SendAsync(HttpMethod.Get, "/local-node/bundles/pos-bootstrap", terminal);
+        var signedInAgain = await Login(node, terminal, Password);
+        var open = await node.SendAsync(HttpMethod.Get, "/local-node/bundles/pos-bootstrap", terminal);
+
+        Assert.Equal(HttpStatusCode.OK, suspended.Status);
+        Assert.Equal((HttpStatusCode.Forbidden, "offline_user_suspended"), (shut.Status, Reason(shut)));
+        Assert.Equal(HttpStatusCode.OK, signedInAgain.Status);
+        Assert.Equal(HttpStatusCode.OK, open.Status);
+    }
+
+    private static System.Text.Json.JsonElement Bootstrap(LocalNodeTerminal terminal)
+        => PosBundlePayloads.Bootstrap(
+            terminal, HybridEdgeOfflineUserVerifierKdfV1.ComputeIdentifierSha256(Identifier), true, false, []);
+
+    /// <summary>
+    /// The short-lived proof the cloud signs to put the user's password verifier onto this device.
+    /// </summary>
+    private static string ProvisionProof(PairedLocalNode node, LocalNodeTerminal terminal)
+    {
+        var issuedAt = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 5);
+        var salt = RandomNumberGenerator.GetBytes(32);
+        var userId = terminal.UserId.ToString("D");
+        var proof = new HybridEdgeOfflineUserProvisionProofV1(
+            HybridEdgeOfflineUserProvisionProofV1.CurrentContractVersion,
+            HybridEdgeOfflineUserProvisionProofV1.PasswordAuthMethod,
+            PairedLocalNode.BusinessId,
+            terminal.DeviceId,
+            issuedAt.AddMinutes(2),
+            "Ayşe Kaya",
+            [HybridEdgeOfflineUserVerifierKdfV1.ComputeIdentifierSha256(Identifier)],
+            issuedAt,
+            node.NodeId,
+            Guid.NewGuid().ToString("N"),
+            310_000,
+            "Kasiyer",
+            PairedLocalNode.RoleVersion,
+            Convert.ToBase64String(salt),
+            userId,
+            Identifier,
+            Convert.ToBase64String(HybridEdgeOfflineUserVerifierKdfV1.DeriveVerifier(
+                Password, salt, PairedLocalNode.BusinessId, node.NodeId, terminal.DeviceId, userId, PairedLocalNode.RoleVersion)));
+        var envelope = EdgeBundleEnvelopeV1.CreateSigned(
+            EdgeBundleTypes.HybridEdgeOfflineUserProvisionProofV1,
+            PairedLocalNode.BusinessId,
+            null,
+            EdgeUserScopeV1.ComputeSha256(terminal.UserId),
+            PairedLocalNode.RoleVersion,
+            "1",
+            issuedAt,
+            proof.ExpiresAtUtc,
+            proof.ExpiresAtUtc,
+            node.Host.TrustKey,
+            proof.GetCanonicalPayloadUtf8());
+        return Convert.ToBase64String(envelope.GetCanonicalResponseJsonUtf8());
+    }
+
+    private static Task<(HttpStatusCode Status, System.Text.Json.JsonElement Body)> Provision(
+        PairedLocalNode node, LocalNodeTerminal terminal, string proof)
+        => node.SendAsync(
+            HttpMethod.Post,
+            HybridEdgeOfflineUserAuthenticationV1.ProvisionPath,
+            terminal,
+            new { proof = new { canonicalEnvelopeBase64 = proof } });
+
+    private static Task<(HttpStatusCode Status, System.Text.Json.JsonElement Body)> Login(
+        PairedLocalNode node, LocalNodeTerminal terminal, string password)
+        => node.SendAsync(
+            HttpMethod.Post,
+            HybridEdgeOfflineUserAuthenticationV1.LoginPath,
+            terminal,
+            new { identifier = Identifier, password });
+
+    private static string? Reason((HttpStatusCode Status, System.Text.Json.JsonElement Body) answer)
+        => answer.Body.TryGetProperty("denyReason", out var denyReason)
+            ? denyReason.GetString()
+            : answer.Body.GetProperty("reason").GetString();
+}
