@@ -279,6 +279,22 @@ public sealed partial class LocalNodeHostService : IDisposable
         var result = forceRefresh
             ? await acquisition.RefreshAsync(bundleType, binding.Request, cancellationToken).ConfigureAwait(false)
             : await acquisition.AcquireAsync(bundleType, binding.Request, cancellationToken).ConfigureAwait(false);
+        // The cloud may renew the user's principal lease with its answer; the paired lease keeps
+        // the renewed one when it still holds the one this request presented.
+        if (result.PrincipalLeaseRotation is { } rotation &&
+            _deviceLeaseService is not null &&
+            _hybridEdgeFullOfflineShiftAuthorityAdmissionV1 is not null)
+        {
+            await HybridEdgePrincipalLeaseAuthorityRotationV1.TryPersistAsync(
+                    _configurationService,
+                    _hybridEdgeFullOfflineShiftAuthorityAdmissionV1,
+                    _deviceLeaseService,
+                    lease,
+                    rotation,
+                    cancellationToken)
+                .ConfigureAwait(false);
+        }
+
         if (!result.IsAvailable && forceRefresh)
         {
             // A failed forced refresh still serves the verified copy the node holds.

@@ -30,6 +30,9 @@ internal sealed class LoopbackCloud : IAsyncDisposable
 
     internal ConcurrentQueue<LoopbackCloudRequest> Requests { get; } = new();
 
+    /// <summary>Headers the cloud adds to every answer on a path.</summary>
+    internal ConcurrentDictionary<string, (string Name, string Value)[]> ResponseHeaders { get; } = new(StringComparer.Ordinal);
+
     internal static LoopbackCloud Start(Func<LoopbackCloudRequest, (HttpStatusCode Status, object? Body)> answer)
         => new(answer);
 
@@ -76,6 +79,11 @@ internal sealed class LoopbackCloud : IAsyncDisposable
             // Raw bytes (a signed body) go out exactly as given.
             var bytes = body switch { null => [], byte[] raw => raw, _ => JsonSerializer.SerializeToUtf8Bytes(body) };
             context.Response.StatusCode = (int)status;
+            foreach (var (name, value) in ResponseHeaders.GetValueOrDefault(request.Path) ?? [])
+            {
+                context.Response.AddHeader(name, value);
+            }
+
             context.Response.ContentType = "application/json";
             context.Response.ContentLength64 = bytes.Length;
             await context.Response.OutputStream.WriteAsync(bytes);
