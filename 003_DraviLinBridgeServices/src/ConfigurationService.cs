@@ -894,6 +894,12 @@ public class ConfigurationService
         {
             configuration.ApiUrl = apiUrlOverride;
         }
+
+        // So may the local-node API's port, so runs side by side on one machine do not collide.
+        if (BridgeRuntimeEnvironment.ResolveDevelopmentLocalNodePortOverrideFromEnvironment() is { } localNodePort)
+        {
+            configuration.LocalNode.Port = localNodePort;
+        }
     }
 
     private void PersistConfigurationLocked(Configuration config)

@@ -160,7 +160,7 @@ internal static class BundleRoutes
     private static PosOfflineUserSetV1 OfflineUsers(CloudState cloud, DateTimeOffset capturedAt)
     {
         var users = cloud.Users
-            .Select(user => new PosOfflineUserPrincipalV1(
+            .Select(user => OfflineAuthRoutes.ProvisionedPrincipal(user) ?? new PosOfflineUserPrincipalV1(
                 user.UserScopeSha256, user.RoleVersion, user.IsBusinessOwner, user.IsBusinessOwner ? "Owner" : "Staff", false,
                 [Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(user.ProofToken)))],
                 [.. user.Permissions.Order(StringComparer.Ordinal)]))
