@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using DraviLin.Bridge.Services;
+using DraviLin.Cloud.StandIn;
 using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Transport;
 using Microsoft.Extensions.DependencyInjection;
@@ -34,12 +35,15 @@ internal sealed class PairedLocalNode : IAsyncDisposable
 
     internal const long PolicyRevision = 1;
     internal const long WriterFencingEpoch = 1;
+    internal const string PairingProofValidatePath = "/api/bridge/local-node/pairing-proof/validate";
     internal const string WriterChallengePath = "/api/hybrid-edge/writer/challenge";
     internal const string WriterAcquirePath = "/api/hybrid-edge/writer/acquire";
     internal static readonly Guid WriterBridgeTokenId = Guid.Parse("0c9d8e7f-6a5b-4c3d-9e2f-1a0b9c8d7e6f");
 
     private readonly ConcurrentDictionary<string, byte[]> _bundles = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, PrincipalLease> _principalLeases = new(StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, (string DeviceId, PrincipalLease Principal, string Token, string[] Permissions)> _pairingProofs =
+        new(StringComparer.Ordinal);
     private readonly Func<LoopbackCloudRequest, (HttpStatusCode Status, object? Body)?>? _answer;
     private HybridEdgeWriterAuthorityPayloadV1? _writerGrant;
     private readonly ConcurrentDictionary<Guid, HybridEdgeWriterChallengeV1> _keyedWriterChallenges = new();
@@ -117,57 +121,82 @@ internal sealed class PairedLocalNode : IAsyncDisposable
     }
 
     /// <summary>
-    /// Issues a terminal's device lease on this node, with the principal lease the cloud gave its
-    /// user (a cloud-signed token the Bridge reads but cannot verify).
+    /// Pairs a terminal with this node as a terminal does: it opens a pairing session and completes
+    /// it with the session's code and an identity proof this cloud vouches for, naming the user's
+    /// permissions and the principal lease the cloud gave the user (a cloud-signed token the Bridge
+    /// reads but cannot verify). The pairing routes issue the node's default lease duration; no
+    /// caller asks for another.
     /// </summary>
     internal async Task<LocalNodeTerminal> LeaseAsync(
         string deviceId = "pos-terminal-1",
         TimeSpan? duration = null,
         params string[] permissions)
     {
+        Assert.Null(duration);
+        var (proof, userId) = IssuePairingProof(deviceId, permissions);
+        var (_, session) = await SendAsync(HttpMethod.Post, "/local-node/pairing/sessions", null);
+        var (status, paired) = await SendAsync(
+            HttpMethod.Post,
+            "/local-node/pairing/complete",
+            null,
+            new { pairingCode = session.GetProperty("displayCode").GetString(), deviceId, displayName = "Kasa 1" },
+            ("X-Local-Node-Pairing-Proof", proof));
+        Assert.Equal(HttpStatusCode.OK, status);
+        return new LocalNodeTerminal(
+            paired.GetProperty("deviceId").GetString()!,
+            userId,
+            paired.GetProperty("accessToken").GetString()!);
+    }
+
+    /// <summary>
+    /// The identity proof the cloud gives a new user of <paramref name="deviceId"/> with these
+    /// permissions (none: the business owner), with the principal lease it issues that user; the
+    /// cloud validates it once, for this node and device.
+    /// </summary>
+    internal (string Proof, Guid UserId) IssuePairingProof(string deviceId, params string[] permissions)
+    {
         var userId = Guid.NewGuid();
-        var nodeId = Host.Configuration.GetConfiguration().LocalNode.NodeId!;
-        var roleSnapshot = JsonSerializer.Serialize(new
-        {
-            businessId = BusinessId,
-            userId = userId.ToString("D"),
-            roleVersion = RoleVersion,
-            permissions = permissions.Order(StringComparer.Ordinal).ToArray(),
-            isBusinessOwner = permissions.Length == 0,
-        });
         var issuedAt = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
         var expiresAt = issuedAt.AddHours(8);
         // Once the cloud registered this Bridge's admission key, its leases carry the bridge token
         // that activation names.
-        var principal = _principalLeases[deviceId] = new PrincipalLease(
+        var principal = new PrincipalLease(
             userId, Guid.NewGuid(), _admission is null ? Guid.NewGuid() : WriterBridgeTokenId, issuedAt, expiresAt);
-        var principalLease = string.Join('.',
-            Base64Url(JsonSerializer.SerializeToUtf8Bytes(new { alg = "HS256", typ = "JWT" })),
-            Base64Url(JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, object>
-            {
-                ["sub"] = userId.ToString("D"),
-                ["BusinessId"] = BusinessId,
-                ["RoleVersion"] = RoleVersion,
-                ["bridge_token_id"] = principal.BridgeTokenId.ToString("D"),
-                ["bridge_device_id"] = CloudDeviceId.ToString("D"),
-                ["node_id"] = nodeId,
-                ["local_device_id"] = deviceId,
-                ["token_type"] = "hybrid_edge_principal_lease_v1",
-                ["lease_domain"] = "DraviLin.HybridEdge.PrincipalLease.v1",
-                ["allowed_bundle_types"] = JsonSerializer.Serialize(AllowedBundleTypes),
-                ["jti"] = principal.LeaseId.ToString("N"),
-                ["iat"] = issuedAt.ToUnixTimeSeconds(),
-                ["nbf"] = issuedAt.ToUnixTimeSeconds(),
-                ["exp"] = expiresAt.ToUnixTimeSeconds(),
-                ["iss"] = "DraviLin.HybridEdge.PrincipalLease",
-                ["aud"] = "DraviLin.HybridEdge.PrincipalLease",
-            })),
-            Base64Url(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)));
-        var issued = await Services.GetRequiredService<LocalNodeDeviceLeaseService>().IssueAsync(
-            new LocalNodeDeviceLeaseIssueRequest(
-                deviceId, "Kasa 1", userId.ToString("D"), roleSnapshot, duration, RoleVersion, principalLease, expiresAt),
-            CancellationToken.None);
-        return new LocalNodeTerminal(issued.DeviceId, userId, issued.AccessToken);
+        var principalLease = CloudSigning.CreatePrincipalLeaseToken(
+            System.Security.Cryptography.RandomNumberGenerator.GetBytes(32), BusinessId, userId, RoleVersion, principal.LeaseId,
+            principal.BridgeTokenId, CloudDeviceId, NodeId, deviceId, AllowedBundleTypes, issuedAt, expiresAt);
+        var proof = Base64Url(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
+        _pairingProofs[proof] = (deviceId, principal, principalLease, permissions.Order(StringComparer.Ordinal).ToArray());
+        return (proof, userId);
+    }
+
+    /// <summary>
+    /// The cloud's answer to a proof the Bridge asks it to validate: the user's identity, role and
+    /// principal lease for a proof it issued to this node and device, used once; 403 otherwise.
+    /// </summary>
+    private (HttpStatusCode Status, object? Body) ValidatePairingProof(JsonElement body)
+    {
+        if (body.GetProperty("proofToken").GetString() is not { } proof ||
+            !_pairingProofs.TryGetValue(proof, out var issued) ||
+            body.GetProperty("nodeId").GetString() != NodeId ||
+            body.GetProperty("deviceId").GetString() != issued.DeviceId ||
+            string.IsNullOrEmpty(body.GetProperty("pairingId").GetString()) ||
+            !_pairingProofs.TryRemove(proof, out _))
+        {
+            return (HttpStatusCode.Forbidden, null);
+        }
+
+        _principalLeases[issued.DeviceId] = issued.Principal;
+        return (HttpStatusCode.OK, new
+        {
+            userId = issued.Principal.UserId,
+            businessId = BusinessId,
+            roleVersion = RoleVersion,
+            isBusinessOwner = issued.Permissions.Length == 0,
+            grantedPermissions = issued.Permissions,
+            principalLeaseToken = issued.Token,
+            principalLeaseExpiresAtUtc = issued.Principal.ExpiresAtUtc,
+        });
     }
 
     /// <summary>
@@ -180,19 +209,9 @@ internal sealed class PairedLocalNode : IAsyncDisposable
     {
         Assert.True(EdgeBundleRouteSegments.TryGetCurrentRouteSegment(bundleType, out var segment));
         var issuedAt = DateTimeOffset.UtcNow - (age ?? TimeSpan.FromSeconds(5));
-        var envelope = EdgeBundleEnvelopeV1.CreateSigned(
-            bundleType,
-            BusinessId,
-            null,
-            EdgeUserScopeV1.ComputeSha256(terminal.UserId),
-            RoleVersion,
-            snapshotVersion,
-            issuedAt,
-            issuedAt.AddMinutes(10),
-            issuedAt.AddHours(1),
-            Host.TrustKey,
-            JsonSerializer.SerializeToUtf8Bytes(payload));
-        return _bundles[HybridEdgeBundleCloudFetcher.BundlePathPrefix + segment] = envelope.GetCanonicalResponseJsonUtf8();
+        return _bundles[HybridEdgeBundleCloudFetcher.BundlePathPrefix + segment] = CloudSigning.SignBundle(
+            Host.TrustKey, bundleType, BusinessId, EdgeUserScopeV1.ComputeSha256(terminal.UserId), RoleVersion, snapshotVersion,
+            issuedAt, JsonSerializer.SerializeToUtf8Bytes(payload));
     }
 
     /// <summary>
@@ -279,6 +298,11 @@ internal sealed class PairedLocalNode : IAsyncDisposable
             return (HttpStatusCode.OK, signed);
         }
 
+        if (request.Path == PairingProofValidatePath)
+        {
+            return ValidatePairingProof(request.Body);
+        }
+
         if (_answer?.Invoke(request) is { } own)
         {
             return own;
@@ -346,11 +370,7 @@ internal sealed class PairedLocalNode : IAsyncDisposable
             BusinessId, CloudDeviceId, NodeId, WriterFencingEpoch, issuedAt, issuedAt.AddHours(8), WriterBridgeTokenId,
             _admission?.SigningKeyId, _admission?.KeyGeneration ?? 0);
         _writerGrant = grant;
-        return EdgeBundleEnvelopeV1.CreateSigned(
-            EdgeBundleTypes.HybridEdgeWriterAuthorityV1, BusinessId, null,
-            HybridEdgeWriterAuthorityProtocolV1.ComputeScopeSha256(BusinessId), HybridEdgeWriterAuthorityProtocolV1.ContractVersion,
-            "1", issuedAt, grant.ExpiresAtUtc, grant.ExpiresAtUtc, signingKey ?? Host.TrustKey,
-            JsonSerializer.SerializeToUtf8Bytes(grant, JsonSerializerOptions.Web)).GetCanonicalResponseJsonUtf8();
+        return CloudSigning.SignWriterGrant(signingKey ?? Host.TrustKey, grant);
     }
 
     /// <summary>
@@ -364,32 +384,11 @@ internal sealed class PairedLocalNode : IAsyncDisposable
             body.GetProperty("commandType").GetString()!,
             body.GetProperty("commandContractVersion").GetInt32(),
             body.GetProperty("engineVersion").GetString()!);
-        var issuedAt = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
-        var expiresAt = issuedAt + descriptor.MaximumLeaseLifetime < principal.ExpiresAtUtc
-            ? issuedAt + descriptor.MaximumLeaseLifetime
-            : principal.ExpiresAtUtc;
-        var scope = new HybridEdgeOfflineCapabilityLeaseScopeV2(
-            descriptor.OfflineLeaseScopeKey!, descriptor.RequiredCapability, descriptor.RequiredLeasePermission,
-            descriptor.CommandType, descriptor.CommandContractVersion, Guid.NewGuid(), 1, BusinessId, null,
-            Host.Configuration.GetConfiguration().LocalNode.NodeId!, deviceId, CloudDeviceId, principal.BridgeTokenId,
-            principal.UserId, EdgeUserScopeV1.ComputeSha256(principal.UserId), RoleVersion, descriptor.EngineVersion,
-            principal.LeaseId,
-            ParentAuthority(principal),
-            issuedAt, issuedAt, expiresAt);
-        var header = CanonicalJsonV1.CanonicalizeToUtf8(JsonSerializer.Serialize(new
-        {
-            alg = "ES256",
-            kid = EdgeBundleSignatureProtocolV1.ComputeKeyId(Host.TrustKey),
-            typ = "hybrid-edge-offline-capability-lease+v2",
-        }));
-        var signingInput = Base64Url(header) + "." + Base64Url(HybridEdgeOfflineCapabilityLeaseTokenVerifierV2.CreateClaims(scope));
-        var signature = P256LowSSignature.Normalize(Host.TrustKey.SignData(
-            Encoding.ASCII.GetBytes(signingInput),
-            System.Security.Cryptography.HashAlgorithmName.SHA256,
-            System.Security.Cryptography.DSASignatureFormat.IeeeP1363FixedFieldConcatenation));
-        return JsonSerializer.SerializeToElement(
-            new HybridEdgeOfflineCapabilityLeaseResponseV2(2, signingInput + "." + Base64Url(signature), scope),
-            JsonSerializerOptions.Web);
+        var scope = CloudSigning.CreateCapabilityLeaseScope(
+            descriptor, BusinessId, Host.Configuration.GetConfiguration().LocalNode.NodeId!, deviceId, CloudDeviceId,
+            principal.BridgeTokenId, principal.UserId, RoleVersion, principal.LeaseId, principal.ExpiresAtUtc,
+            ParentAuthority(principal), DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
+        return JsonSerializer.SerializeToElement(CloudSigning.SignCapabilityLease(Host.TrustKey, scope), JsonSerializerOptions.Web);
     }
 
     /// <summary>
@@ -403,10 +402,7 @@ internal sealed class PairedLocalNode : IAsyncDisposable
             return new(BusinessId, null, Guid.NewGuid(), 1, new string('d', 64), 2, principal.ExpiresAtUtc);
         }
 
-        var descriptor = HybridEdgeWriterGrantParentAuthorityV1.CreateDescriptor(
-            grant.ToWriterIdentity(), grant.BridgeTokenId, PolicyRevision);
-        return new(BusinessId, null, CloudDeviceId, grant.FencingEpoch,
-            HybridEdgeWriterGrantParentAuthorityV1.ComputeAuthorityDigestSha256(descriptor), 2, grant.ExpiresAtUtc);
+        return CloudSigning.ParentAuthority(grant, PolicyRevision);
     }
 
     private static string Base64Url(byte[] bytes) =>

@@ -1,7 +1,7 @@
 using System.Net;
-using System.Security.Cryptography;
 using System.Text;
 using DraviLin.Bridge.Services;
+using DraviLin.Cloud.StandIn;
 using DraviLin.Edge.Contracts.Transport;
 
 namespace DraviLin.Tests.Bridge.Admission;
@@ -9,7 +9,8 @@ namespace DraviLin.Tests.Bridge.Admission;
 /// <summary>
 /// The cloud's side of the operation admission key registration, as a test's own answer to a
 /// <see cref="PairedLocalNode"/>: a challenge signed with the trusted key for the paired device and
-/// the cloud's bridge token, and an activation receipt signed over the exact key proof request.
+/// the cloud's bridge token, and an activation receipt signed over the exact key proof request,
+/// with the stand-in's signing code.
 /// </summary>
 internal static class AdmissionCloud
 {
@@ -21,25 +22,10 @@ internal static class AdmissionCloud
             _ => null,
         };
 
-    private static byte[] IssueChallenge(PairedLocalNode node)
-    {
-        var issuedAt = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
-        return HybridEdgeOperationAdmissionKeyRegistrationChallengeV3.Issue(
-            PairedLocalNode.BusinessId, node.NodeId, PairedLocalNode.CloudDeviceId, PairedLocalNode.WriterBridgeTokenId, 1,
-            Guid.NewGuid(), Guid.NewGuid(), Base64Url(RandomNumberGenerator.GetBytes(32)),
-            issuedAt, issuedAt, issuedAt.AddMinutes(5), node.Host.TrustKey).GetCanonicalJsonUtf8();
-    }
+    private static byte[] IssueChallenge(PairedLocalNode node) => AdmissionRoutes.IssueChallenge(
+        node.Host.TrustKey, PairedLocalNode.BusinessId, node.NodeId, PairedLocalNode.CloudDeviceId, PairedLocalNode.WriterBridgeTokenId, 1);
 
-    private static byte[] IssueReceipt(PairedLocalNode node, LoopbackCloudRequest request)
-    {
-        var proof = HybridEdgeOperationAdmissionKeyProofRequestV3.ParseAndVerify(
-            Encoding.UTF8.GetBytes(request.Body.GetRawText()), node.Host.TrustKey);
-        var floor = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
-        return HybridEdgeOperationAdmissionKeyActivationReceiptV3.Issue(
-            proof, Guid.NewGuid().ToString("D"), Base64Url(RandomNumberGenerator.GetBytes(32)),
-            floor, floor, floor.AddDays(7), node.Host.TrustKey).GetCanonicalJsonUtf8();
-    }
-
-    private static string Base64Url(byte[] bytes) =>
-        Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    private static byte[] IssueReceipt(PairedLocalNode node, LoopbackCloudRequest request) => AdmissionRoutes.IssueReceipt(
+        node.Host.TrustKey,
+        HybridEdgeOperationAdmissionKeyProofRequestV3.ParseAndVerify(Encoding.UTF8.GetBytes(request.Body.GetRawText()), node.Host.TrustKey));
 }
