@@ -31,46 +31,59 @@ internal static class OfflineAuthRoutes
                 return Results.Json(new { message = "The identity proof is not valid." }, statusCode: StatusCodes.Status403Forbidden);
             }
 
-            HybridEdgeOfflineUserProvisionProofV1 proof;
+            string proof;
             try
             {
-                var issuedAt = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
-                var salt = RandomNumberGenerator.GetBytes(32);
-                var userId = user.UserId.ToString("D");
-                proof = new HybridEdgeOfflineUserProvisionProofV1(
-                    HybridEdgeOfflineUserProvisionProofV1.CurrentContractVersion,
-                    HybridEdgeOfflineUserProvisionProofV1.PasswordAuthMethod,
-                    cloud.BusinessId,
-                    request.DeviceId ?? string.Empty,
-                    issuedAt + HybridEdgeOfflineUserProvisionProofV1.MaximumLifetime,
-                    request.FullName,
-                    [HybridEdgeOfflineUserVerifierKdfV1.ComputeIdentifierSha256(request.Identifier ?? string.Empty)],
-                    issuedAt,
-                    nodeId,
-                    Guid.NewGuid().ToString("N"),
-                    310_000,
-                    user.IsBusinessOwner ? "Owner" : "Staff",
-                    user.RoleVersion,
-                    Convert.ToBase64String(salt),
-                    userId,
-                    request.Identifier ?? string.Empty,
-                    Convert.ToBase64String(HybridEdgeOfflineUserVerifierKdfV1.DeriveVerifier(
-                        request.Password ?? string.Empty, salt, cloud.BusinessId, nodeId, request.DeviceId ?? string.Empty,
-                        userId, user.RoleVersion)));
+                proof = SignProvisionProof(
+                    cloud.SigningKey, cloud.BusinessId, nodeId, request.DeviceId ?? string.Empty, user.UserId, user.RoleVersion,
+                    user.IsBusinessOwner ? "Owner" : "Staff", request.Identifier ?? string.Empty, request.Password ?? string.Empty,
+                    request.FullName);
             }
             catch (ArgumentException)
             {
                 return Results.BadRequest(new { message = "The node, device, identifier or password is not valid." });
             }
 
-            IdentifierSha256s[user.UserId] = proof.IdentifierSha256s[0];
-            var envelope = EdgeBundleEnvelopeV1.CreateSigned(
-                EdgeBundleTypes.HybridEdgeOfflineUserProvisionProofV1, cloud.BusinessId, null, user.UserScopeSha256,
-                user.RoleVersion, "1", proof.IssuedAtUtc, proof.ExpiresAtUtc, proof.ExpiresAtUtc, cloud.SigningKey,
-                proof.GetCanonicalPayloadUtf8());
+            IdentifierSha256s[user.UserId] = HybridEdgeOfflineUserVerifierKdfV1.ComputeIdentifierSha256(request.Identifier!);
             // Shaped as the body of the local node's provision route, so a terminal hands it on.
-            return Results.Ok(new { proof = new { canonicalEnvelopeBase64 = Convert.ToBase64String(envelope.GetCanonicalResponseJsonUtf8()) } });
+            return Results.Ok(new { proof = new { canonicalEnvelopeBase64 = proof } });
         });
+    }
+
+    /// <summary>
+    /// The provision proof of a user's password on one node and device, signed for two minutes:
+    /// the base64 of its canonical envelope. Throws ArgumentException on an invalid part.
+    /// </summary>
+    internal static string SignProvisionProof(
+        ECDsa key, int businessId, string nodeId, string deviceId, Guid userId, int roleVersion, string? position,
+        string identifier, string password, string? fullName)
+    {
+        var issuedAt = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+        var salt = RandomNumberGenerator.GetBytes(32);
+        var user = userId.ToString("D");
+        var proof = new HybridEdgeOfflineUserProvisionProofV1(
+            HybridEdgeOfflineUserProvisionProofV1.CurrentContractVersion,
+            HybridEdgeOfflineUserProvisionProofV1.PasswordAuthMethod,
+            businessId,
+            deviceId,
+            issuedAt + HybridEdgeOfflineUserProvisionProofV1.MaximumLifetime,
+            fullName,
+            [HybridEdgeOfflineUserVerifierKdfV1.ComputeIdentifierSha256(identifier)],
+            issuedAt,
+            nodeId,
+            Guid.NewGuid().ToString("N"),
+            310_000,
+            position,
+            roleVersion,
+            Convert.ToBase64String(salt),
+            user,
+            identifier,
+            Convert.ToBase64String(HybridEdgeOfflineUserVerifierKdfV1.DeriveVerifier(
+                password, salt, businessId, nodeId, deviceId, user, roleVersion)));
+        var envelope = EdgeBundleEnvelopeV1.CreateSigned(
+            EdgeBundleTypes.HybridEdgeOfflineUserProvisionProofV1, businessId, null, EdgeUserScopeV1.ComputeSha256(userId),
+            roleVersion, "1", proof.IssuedAtUtc, proof.ExpiresAtUtc, proof.ExpiresAtUtc, key, proof.GetCanonicalPayloadUtf8());
+        return Convert.ToBase64String(envelope.GetCanonicalResponseJsonUtf8());
     }
 
     /// <summary>

@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Http;
-using System.Security.Cryptography;
-using DraviLin.Edge.Contracts.Bundles;
+using DraviLin.Cloud.StandIn;
 using DraviLin.Edge.Contracts.Transport;
 
 namespace DraviLin.Tests.Bridge.Pairing;
@@ -66,43 +65,9 @@ public sealed class OfflineSignInTests
     /// The short-lived proof the cloud signs to put the user's password verifier onto this device.
     /// </summary>
     private static string ProvisionProof(PairedLocalNode node, LocalNodeTerminal terminal)
-    {
-        var issuedAt = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 5);
-        var salt = RandomNumberGenerator.GetBytes(32);
-        var userId = terminal.UserId.ToString("D");
-        var proof = new HybridEdgeOfflineUserProvisionProofV1(
-            HybridEdgeOfflineUserProvisionProofV1.CurrentContractVersion,
-            HybridEdgeOfflineUserProvisionProofV1.PasswordAuthMethod,
-            PairedLocalNode.BusinessId,
-            terminal.DeviceId,
-            issuedAt.AddMinutes(2),
-            "Ayşe Kaya",
-            [HybridEdgeOfflineUserVerifierKdfV1.ComputeIdentifierSha256(Identifier)],
-            issuedAt,
-            node.NodeId,
-            Guid.NewGuid().ToString("N"),
-            310_000,
-            "Kasiyer",
-            PairedLocalNode.RoleVersion,
-            Convert.ToBase64String(salt),
-            userId,
-            Identifier,
-            Convert.ToBase64String(HybridEdgeOfflineUserVerifierKdfV1.DeriveVerifier(
-                Password, salt, PairedLocalNode.BusinessId, node.NodeId, terminal.DeviceId, userId, PairedLocalNode.RoleVersion)));
-        var envelope = EdgeBundleEnvelopeV1.CreateSigned(
-            EdgeBundleTypes.HybridEdgeOfflineUserProvisionProofV1,
-            PairedLocalNode.BusinessId,
-            null,
-            EdgeUserScopeV1.ComputeSha256(terminal.UserId),
-            PairedLocalNode.RoleVersion,
-            "1",
-            issuedAt,
-            proof.ExpiresAtUtc,
-            proof.ExpiresAtUtc,
-            node.Host.TrustKey,
-            proof.GetCanonicalPayloadUtf8());
-        return Convert.ToBase64String(envelope.GetCanonicalResponseJsonUtf8());
-    }
+        => OfflineAuthRoutes.SignProvisionProof(
+            node.Host.TrustKey, PairedLocalNode.BusinessId, node.NodeId, terminal.DeviceId, terminal.UserId,
+            PairedLocalNode.RoleVersion, "Kasiyer", Identifier, Password, "Ayşe Kaya");
 
     private static Task<(HttpStatusCode Status, System.Text.Json.JsonElement Body)> Provision(
         PairedLocalNode node, LocalNodeTerminal terminal, string proof)
