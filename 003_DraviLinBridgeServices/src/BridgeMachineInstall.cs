@@ -47,6 +47,30 @@ internal static class BridgeMachineInstall
         key.SetValue(StageValueName, CommittedValue);
     }
 
+    /// <summary>Writes the record a machine install leaves: its stage and the chosen receipt printer.</summary>
+    internal static void WriteRecord(string stageValue, string? receiptPrinter)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(stageValue);
+        using var hive = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+        using var key = hive.CreateSubKey(RecordKeyPath, writable: true);
+        key.SetValue(StageValueName, stageValue);
+        if (string.IsNullOrWhiteSpace(receiptPrinter))
+        {
+            key.DeleteValue(ReceiptPrinterValueName, throwOnMissingValue: false);
+        }
+        else
+        {
+            key.SetValue(ReceiptPrinterValueName, receiptPrinter.Trim());
+        }
+    }
+
+    /// <summary>Removes the record, so the machine reads as having no install stage.</summary>
+    internal static void DeleteRecord()
+    {
+        using var hive = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+        hive.DeleteSubKeyTree(RecordKeyPath, throwOnMissingSubKey: false);
+    }
+
     private static string? ReadValue(string name)
     {
         try

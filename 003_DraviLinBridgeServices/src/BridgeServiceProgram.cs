@@ -35,14 +35,20 @@ internal static class BridgeServiceProgram
             [HybridEdgeBranchAuthoritySupervisorProcess.Argument] = BridgeHostRoute.AuthoritySupervisor,
         };
 
-    internal static int Main(string[] args) => Route(args) switch
+    internal static int Main(string[] args)
     {
-        BridgeHostRoute.WindowsService => RunWindowsService(args),
-        BridgeHostRoute.WindowsServiceConsole => RunConsole(args),
-        BridgeHostRoute.ServiceUpdate => RunUpdateTask(),
-        BridgeHostRoute.AuthoritySupervisor => HybridEdgeBranchAuthoritySupervisorProcess.RunSupervisor(),
-        var route => Refuse(route),
-    };
+        BridgeVelopackStartup.Run(args);
+        return Route(args) switch
+        {
+            BridgeHostRoute.WindowsService => RunWindowsService(args),
+            BridgeHostRoute.WindowsServiceConsole => RunConsole(args),
+            BridgeHostRoute.ServiceUpdate => RunUpdateTask(),
+            BridgeHostRoute.AuthoritySupervisor => HybridEdgeBranchAuthoritySupervisorProcess.RunSupervisor(),
+            (BridgeHostRoute.MachineInstall or BridgeHostRoute.MachineSetupDone or BridgeHostRoute.MachineUninstall) and var route
+                => BridgeMachineInstallRunner.Run(route, args, (message, _) => Console.Error.WriteLine(message)),
+            var route => Refuse(route),
+        };
+    }
 
     /// <summary>The route of a whole command line: no verb is the desktop Bridge, two verbs are refused.</summary>
     internal static BridgeHostRoute Route(IReadOnlyList<string> arguments)

@@ -22,15 +22,24 @@ public partial class App
     internal static IServiceProvider? ServiceProvider { get; private set; }
 
     [STAThread]
-    public static int Main(string[] args) => BridgeServiceProgram.Route(args) switch
+    public static int Main(string[] args)
     {
-        BridgeHostRoute.Tray => BridgeTrayProgram.RunTray(args),
-        BridgeHostRoute.ServiceManage => BridgeTrayProgram.RunManage(args),
-        BridgeHostRoute.ServiceStart => BridgeTrayProgram.RunServiceStart(),
-        BridgeHostRoute.SwitchToService => BridgeServiceSwitchCommand.Run(args),
-        BridgeHostRoute.Desktop => new App().RunDesktop(args),
-        _ => BridgeServiceProgram.Main(args),
-    };
+        BridgeVelopackStartup.Run(args);
+        return BridgeServiceProgram.Route(args) switch
+        {
+            BridgeHostRoute.Tray => BridgeTrayProgram.RunTray(args),
+            BridgeHostRoute.ServiceManage => BridgeTrayProgram.RunManage(args),
+            BridgeHostRoute.ServiceStart => BridgeTrayProgram.RunServiceStart(),
+            BridgeHostRoute.SwitchToService => BridgeServiceSwitchCommand.Run(args),
+            (BridgeHostRoute.MachineInstall or BridgeHostRoute.MachineSetupDone or BridgeHostRoute.MachineUninstall) and var route
+                => BridgeMachineInstallRunner.Run(route, args, ShowMachineOutcome),
+            BridgeHostRoute.Desktop => new App().RunDesktop(args),
+            _ => BridgeServiceProgram.Main(args),
+        };
+    }
+
+    private static void ShowMachineOutcome(string message, bool failed) =>
+        MessageBox.Show(message, "DraviLin Bridge", MessageBoxButton.OK, failed ? MessageBoxImage.Error : MessageBoxImage.Information);
 
     public void ServicesCreated(ServiceProvider services) => ServiceProvider = services;
 
