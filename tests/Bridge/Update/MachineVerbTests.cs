@@ -17,6 +17,12 @@ public sealed class MachineVerbTests
     [InlineData("--machine-setup-done", "--silent")]
     public void MachineVerbsReachTheirRunner(string verb, string option)
     {
+        // On Windows the verb would really change the machine.
+        if (OperatingSystem.IsWindows())
+        {
+            return;
+        }
+
         var previous = Console.Error;
         using var error = new StringWriter();
         Console.SetError(error);
@@ -30,12 +36,8 @@ public sealed class MachineVerbTests
             Console.SetError(previous);
         }
 
-        if (!OperatingSystem.IsWindows())
-        {
-            Assert.Equal(BridgeMachineInstallRunner.FailedExitCode, exitCode);
-            Assert.Contains(verb + " runs only on Windows", error.ToString());
-        }
-
+        Assert.Equal(BridgeMachineInstallRunner.FailedExitCode, exitCode);
+        Assert.Contains(verb + " runs only on Windows", error.ToString());
         Assert.DoesNotContain("belongs to DraviLin.Bridge.exe", error.ToString());
     }
 

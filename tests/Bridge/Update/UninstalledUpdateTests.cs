@@ -16,8 +16,8 @@ public sealed class UninstalledUpdateTests
     [Fact]
     public async Task UninstalledRunAnswersNoUpdateInsteadOfThrowing()
     {
-        // Off Windows the update task refuses, after Main's start.
-        Assert.Equal(BridgeServiceUpdateTask.FailedExitCode, BridgeServiceProgram.Main([BridgeServiceProgram.UpdateTaskArgument]));
+        // Main runs the app builder before it routes, even a verb it refuses.
+        Assert.Equal(2, BridgeServiceProgram.Main(["--tray"]));
         await using var node = await PairedLocalNode.StartAsync();
 
         await node.Services.GetRequiredService<UpdateService>().InitializeAsync();
