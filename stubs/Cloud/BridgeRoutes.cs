@@ -69,12 +69,13 @@ internal static class BridgeRoutes
             }
 
             var now = DateTimeOffset.UtcNow;
+            device.LastHeartbeatUtc = now;
             var policy = HybridEdgeRuntimePolicyV1.Create(
                 device.PolicyRevision, now, cloud.BusinessId, device.DeviceId, device.NodeId, device.SessionRevision,
                 edgeCacheReadsEnabled: true,
                 offlineWritesEnabled: true,
                 HybridEdgePosFullOfflineReleaseAdmissionV1.OfflineWriteCommandTypes,
-                syncPushEnabled: false,
+                syncPushEnabled: true,
                 printerDispatchEnabled: false,
                 managedLanEnabled: false);
             return Results.Json(new BridgeHeartbeatResponseV1(
