@@ -221,6 +221,7 @@ internal sealed class BridgeCoreRuntime : IBridgeServiceRuntime
                     .StopAsync();
                 await _serviceProvider.GetRequiredService<LocalNodeHostService>()
                     .StartAsync(CancellationToken.None);
+                _ui.ShowMain(_serviceProvider, _arguments.Contains("--minimized"));
                 return;
             }
 

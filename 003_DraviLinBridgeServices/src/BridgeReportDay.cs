@@ -45,4 +45,30 @@ internal sealed record BridgeReportDay(
             ? new BridgeReportDay(stored.BusinessDayCutoffMinutes, stored.Days ?? [])
             : null;
     }
+
+    /// <summary>
+    /// Keeps the report day the cloud's heartbeat carried, replacing the one held before; the
+    /// reader above judges it when it is read.
+    /// </summary>
+    internal static async Task StoreAsync(
+        LocalNodeDatabaseService database,
+        BridgeReportDayV1 reportDay,
+        DateTimeOffset now,
+        CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(database);
+        ArgumentNullException.ThrowIfNull(reportDay);
+        await using var connection = await database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        await using var command = connection.CreateCommand();
+        command.CommandText = """
+            INSERT INTO local_node_metadata (key, value, updated_at_utc)
+            VALUES ($key, $value, $now)
+            ON CONFLICT(key) DO UPDATE SET value = excluded.value,
+                updated_at_utc = excluded.updated_at_utc;
+            """;
+        command.Parameters.AddWithValue("$key", MetadataKey);
+        command.Parameters.AddWithValue("$value", JsonSerializer.Serialize(reportDay, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
+        command.Parameters.AddWithValue("$now", HybridEdgeCommandJournalV2Fingerprint.FormatTimestamp(now));
+        await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+    }
 }

@@ -761,6 +761,8 @@ internal static class BridgeRuntimeServiceRegistration
                 hybridEdgeLocalCurrentPaymentHostServiceV1: p.GetRequiredService<HybridEdgeLocalCurrentPaymentHostServiceV1>(),
                 orderItemNoteReadinessRuntime: p.GetRequiredService<HybridEdgePosOrderItemNoteRuntimeService>(),
                 hybridEdgeLocalOperationalTableReadService: p.GetRequiredService<HybridEdgeLocalOperationalTableReadService>(),
+                requestLocalCurrentHistoryRefresh: () => p.GetRequiredService<HybridEdgeLocalCurrentStateBootstrapWorkerV1>().RequestRefresh(),
+                requestLocalCurrentOrderRefresh: _ => p.GetRequiredService<HybridEdgeCloudOrderHeadPollerV1>().RequestFeedRefresh(),
                 manualPrint: p.GetRequiredService<LocalManualPrintService>(),
                 inventoryCounts: p.GetRequiredService<LocalInventoryCountStore>(),
                 updateQuietTime: p.GetRequiredService<BridgeUpdateQuietTime>(),

@@ -146,7 +146,18 @@ internal static class BridgeServiceProgram
         services.AddSingleton<HybridEdgePreActivationRecoveryState>();
         services.AddSingleton<BridgeIdentityBoundRuntimeState>();
         services.AddSingleton<AuthenticationService>();
-        services.AddSingleton<DeviceMonitorService>();
+        services.AddSingleton(provider => new DeviceMonitorService(
+            provider.GetRequiredService<ConfigurationService>(),
+            provider.GetRequiredService<AuthenticationService>(),
+            provider.GetRequiredService<System.Net.Http.IHttpClientFactory>(),
+            provider.GetRequiredService<ILogger<DeviceMonitorService>>(),
+            provider.GetRequiredService<BridgeCloudClock>(),
+            provider.GetRequiredService<HybridEdgeCloudConnectivityState>(),
+            provider.GetRequiredService<HybridEdgeLocalOperationalClock>,
+            provider.GetRequiredService<LocalNodeDatabaseService>,
+            provider.GetRequiredService<HybridEdgeBridgeMonitoringReader>,
+            provider.GetRequiredService<HybridEdgeOfflineUserVerifierStore>,
+            provider.GetRequiredService<HybridEdgeOfflineUserNodeVerifierSyncWorker>));
         services.AddSingleton<BridgeProcessRestartService>();
         services.AddSingleton(provider => new BridgeStartupSessionService(
             provider.GetRequiredService<ConfigurationService>(),

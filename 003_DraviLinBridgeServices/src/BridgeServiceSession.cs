@@ -90,6 +90,13 @@ internal sealed class BridgeServiceSession : IBridgeServiceRuntime, IBridgeRunti
     {
         var recoveryOnly = services.GetService<HybridEdgePreActivationRecoveryState>()?.IsRecoveryOnly == true;
         _control.SetState(recoveryOnly ? BridgeControlServiceStates.RecoveryOnly : BridgeControlServiceStates.Starting);
+        if (recoveryOnly)
+        {
+            // Only the local-node host runs; the workers would report the runtime running.
+            _logger.LogWarning("The Bridge service runs recovery-only: the local-node host serves the pending recovery alone.");
+            return;
+        }
+
         _control.StartRuntimeWork(services);
         _logger.LogInformation("The Bridge service runtime is up.");
     }

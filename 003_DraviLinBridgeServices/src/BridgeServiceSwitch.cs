@@ -328,7 +328,7 @@ internal sealed partial class BridgeServiceSwitch
         // The checks run in a fixed order, and the first one that holds is the only reason
         // reported. Uncertain acknowledgements come before retries, retries before pending sync,
         // and sync before printing.
-        var ackUncertain = Count(snapshot.CommandStatusCounts, "ack-uncertain");
+        var ackUncertain = Count(snapshot.CommandStatusCounts, "ack_uncertain");
         if (ackUncertain > 0)
         {
             return BridgeSwitchGate.Blocked(

@@ -92,7 +92,24 @@ internal sealed class BridgeSupervisedMainHost : IBridgeSupervisedMainHost
 
         public int RestartAttempt { get; } = restartAttempt;
 
-        public int? ExitCode => process.HasExited ? process.ExitCode : null;
+        /// <summary>
+        /// Null while Main runs, and when Main was attached rather than started here: off Windows
+        /// the exit code of a process this one did not start cannot be read.
+        /// </summary>
+        public int? ExitCode
+        {
+            get
+            {
+                try
+                {
+                    return process.HasExited ? process.ExitCode : null;
+                }
+                catch (InvalidOperationException)
+                {
+                    return null;
+                }
+            }
+        }
 
         public Task WaitForExitAsync(CancellationToken cancellationToken) => process.WaitForExitAsync(cancellationToken);
 

@@ -71,6 +71,34 @@ public sealed class HybridEdgeCloudConnectivityState
         while (Interlocked.CompareExchange(ref _answersAgain, combined, current) != current);
     }
 
+    /// <summary>
+    /// The cloud answered. A node that was not reachable before raises the answers-again callback
+    /// (after the lock is released) and returns true; a node already reachable returns false.
+    /// </summary>
+    public bool MarkSuccess(DateTimeOffset observedAtUtc)
+    {
+        long observedTimestamp = _timeProvider.GetTimestamp();
+        bool answersAgain;
+        lock (_sync)
+        {
+            if (!TryAdvance(observedTimestamp))
+            {
+                return false;
+            }
+
+            answersAgain = !_current.IsReachable;
+            _outageSinceUtc = null;
+            _current = new HybridEdgeCloudConnectivitySnapshot(true, observedAtUtc, observedAtUtc, "cloud_reachable");
+        }
+
+        if (answersAgain)
+        {
+            Volatile.Read(ref _answersAgain)?.Invoke();
+        }
+
+        return answersAgain;
+    }
+
     public void MarkFailure(DateTimeOffset observedAtUtc, string reason, bool cloudOutage = false)
     {
         string normalizedReason = string.IsNullOrWhiteSpace(reason) ? "cloud_unreachable" : reason.Trim();

@@ -1518,11 +1518,23 @@ public sealed partial class LocalNodeHostService : IDisposable
     private async Task WriteHealthAsync(Stream stream, CancellationToken cancellationToken)
     {
         var baseUri = BaseUri;
+        var operational = await ReadOperationalHealthAsync(cancellationToken).ConfigureAwait(false);
+        var availability = await GetRuntimeAvailabilityAsync(cancellationToken, authorizeLease: false)
+            .ConfigureAwait(false);
         var health = _statusProvider.GetHealth(
             baseUri?.Host ?? BindAddress?.ToString() ?? "127.0.0.1",
             baseUri?.Port ?? 0,
-            IsRunning);
-        health = health with { BridgeUpdate = ReadBridgeUpdateForHealth() };
+            IsRunning,
+            operational?.PendingCommandCount ?? 0,
+            operational?.CommandStatusCounts,
+            operational?.PrintJobStatusCounts,
+            availability);
+        health = health with
+        {
+            BridgeUpdate = ReadBridgeUpdateForHealth(),
+            SyncOutcomes = operational?.SyncOutcomes,
+            StalledSync = operational?.StalledSync,
+        };
         await WriteResponseAsync(
                 stream,
                 200,
@@ -1534,6 +1546,10 @@ public sealed partial class LocalNodeHostService : IDisposable
             .ConfigureAwait(false);
     }
 
+    /// <summary>
+    /// Readiness answers 503 while the branch authority is lost or the LAN cannot serve, with the
+    /// body saying why.
+    /// </summary>
     private async Task WriteLanReadinessAsync(
         Stream stream,
         LocalNodeHttpRequest request,
@@ -1542,23 +1558,44 @@ public sealed partial class LocalNodeHostService : IDisposable
     {
         var availability = await GetRuntimeAvailabilityAsync(cancellationToken, authorizeLease: false)
             .ConfigureAwait(false);
+        var operational = await ReadOperationalHealthAsync(cancellationToken).ConfigureAwait(false);
         var readiness = _statusProvider.GetReadiness(
             lease?.ManagedLanSessionBinding,
             Array.Empty<HybridEdgeOperationAdmissionV1>(),
-            0,
-            null,
+            operational?.PendingCommandCount ?? 0,
+            operational?.CommandStatusCounts,
             null,
             availability,
             TryGetQueryValue(request.Query, "operation"));
+        var state = HybridEdgeLocalNodeReadinessStateService.Resolve(readiness, availability);
         await WriteResponseAsync(
                 stream,
-                200,
-                "OK",
-                JsonSerializer.Serialize(readiness, JsonOptions),
+                state.StatusCode,
+                state.ReasonPhrase,
+                JsonSerializer.Serialize(state.Readiness, JsonOptions),
                 cancellationToken,
                 noStore: true,
                 keepAlive: true)
             .ConfigureAwait(false);
+    }
+
+    /// <summary>The journal's and print jobs' counts; null while the node database cannot be read.</summary>
+    private async Task<HybridEdgeOperationalHealthSnapshot?> ReadOperationalHealthAsync(CancellationToken cancellationToken)
+    {
+        if (_operationalHealthSnapshotReader is null)
+        {
+            return null;
+        }
+
+        try
+        {
+            return await _operationalHealthSnapshotReader.ReadAsync(cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception exception) when (exception is Microsoft.Data.Sqlite.SqliteException or InvalidOperationException)
+        {
+            _logger.LogDebug(exception, "The local node's pending sync counts could not be read for health.");
+            return null;
+        }
     }
 
     /// <summary>

@@ -52,6 +52,13 @@ public sealed class LocalNodeStatusProvider
     /// </summary>
     private const string DispatchHealthInvalidReason = "edge_command_dispatch_health_invalid";
 
+    /// <summary>
+    /// What this build serves to terminals, which turn features on by them; the ones not yet
+    /// announced stay out.
+    /// </summary>
+    private static readonly IReadOnlyList<string> ServedCapabilities =
+       HybridEdgeBridgeCapabilitiesV1.All.Except(HybridEdgeBridgeCapabilitiesV1.NotYetAnnounced, StringComparer.Ordinal).ToArray();
+
    /// <summary>
    /// Public entry point leaves every optional component unregistered, so health reports a
    /// fail-closed gateway and null for those sections.
@@ -163,7 +170,7 @@ public sealed class LocalNodeStatusProvider
            ReadProjectionQuarantine: _readProjectionQuarantine?.GetHealth(),
            SyncOutcomes: null,
            BridgeUpdate: null,
-           Capabilities: null,
+           Capabilities: ServedCapabilities,
            CloudBundleRefresh: null,
            StalledSync: null,
            InventoryAvailability: _inventoryAvailability?.GetHealth(),
@@ -218,13 +225,13 @@ public sealed class LocalNodeStatusProvider
          return null;
       }
 
-      // Sums every key matching "ack-uncertain" case-insensitively, since the input dictionary may
-      // hold differently cased duplicates; negative values count as 0, e.g.
-      // {"ack-uncertain":2,"ACK-UNCERTAIN":-1} gives 2.
+      // Sums every key matching the journal's "ack_uncertain" case-insensitively, since the input
+      // dictionary may hold differently cased duplicates; negative values count as 0, e.g.
+      // {"ack_uncertain":2,"ACK_UNCERTAIN":-1} gives 2.
       var unconfirmedAcks = syncStatusCounts is null
          ? 0
          : syncStatusCounts
-            .Where(pair => pair.Key.Equals("ack-uncertain", StringComparison.OrdinalIgnoreCase))
+            .Where(pair => pair.Key.Equals("ack_uncertain", StringComparison.OrdinalIgnoreCase))
             .Sum(pair => Math.Max(0, pair.Value));
 
       return _readinessService.Evaluate(new HybridEdgeLanReadinessContext(
@@ -256,7 +263,7 @@ public sealed class LocalNodeStatusProvider
       var unconfirmedAcks = syncStatusCounts is null
          ? 0
          : syncStatusCounts
-            .Where(pair => pair.Key.Equals("ack-uncertain", StringComparison.OrdinalIgnoreCase))
+            .Where(pair => pair.Key.Equals("ack_uncertain", StringComparison.OrdinalIgnoreCase))
             .Sum(pair => Math.Max(0, pair.Value));
 
       return new HybridEdgeLanReadinessV1(

@@ -70,7 +70,7 @@ public sealed class OperationalReadTests
 
         Assert.Equal(HttpStatusCode.ServiceUnavailable, current.Status);
         Assert.Equal("branch_authority_not_bound", current.Body.GetProperty("error").GetString());
-        Assert.Equal(HttpStatusCode.OK, readiness.Status);
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, readiness.Status);
         Assert.Equal("LanUnavailable", readiness.Body.GetProperty("state").GetString());
         Assert.Equal("branch_authority_not_bound", readiness.Body.GetProperty("reason").GetString());
     }
