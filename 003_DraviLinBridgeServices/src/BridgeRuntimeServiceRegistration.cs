@@ -353,7 +353,9 @@ internal static class BridgeRuntimeServiceRegistration
             p.GetRequiredService<IHybridEdgeAggregateOverlayCanonicalInclusionWakeSignalV1>(),
             paymentValueLedgerStore: p.GetRequiredService<HybridEdgePosPaymentValueLedgerStoreV1>(),
             dispatchWorkerOptions: p.GetRequiredService<HybridEdgeCommandDispatchWorkerOptions>(),
-            logger: p.GetRequiredService<ILogger<HybridEdgeCommandDispatcherV2>>()));
+            logger: p.GetRequiredService<ILogger<HybridEdgeCommandDispatcherV2>>(),
+            // A command the cloud took moved its copy on: the node's current state is fed again.
+            acknowledged: () => p.GetRequiredService<HybridEdgeCloudOrderHeadPollerV1>().RequestFeedRefresh()));
         services.AddSingleton(p => new HybridEdgeLocalCurrentPaymentDispatcherV1(
             p.GetRequiredService<IHybridEdgeLocalCurrentPaymentJournalV1>(),
             p.GetRequiredService<IHybridEdgeLocalCurrentPaymentCloudSenderV1>(),
