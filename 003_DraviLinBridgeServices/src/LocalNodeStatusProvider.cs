@@ -178,7 +178,7 @@ public sealed class LocalNodeStatusProvider
               ? BridgeCloudClock.FormatUtc(frozenCloudNow)
               : null,
            Clock: _cloudClock?.GetHealth(),
-           PhaseTiming: null);
+           PhaseTiming: HybridEdgeFieldTiming.Snapshot());
    }
 
    /// <summary>
