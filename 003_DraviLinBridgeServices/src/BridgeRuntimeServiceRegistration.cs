@@ -353,7 +353,9 @@ internal static class BridgeRuntimeServiceRegistration
             p.GetRequiredService<IHybridEdgeAggregateOverlayCanonicalInclusionWakeSignalV1>(),
             paymentValueLedgerStore: p.GetRequiredService<HybridEdgePosPaymentValueLedgerStoreV1>(),
             dispatchWorkerOptions: p.GetRequiredService<HybridEdgeCommandDispatchWorkerOptions>(),
-            logger: p.GetRequiredService<ILogger<HybridEdgeCommandDispatcherV2>>()));
+            logger: p.GetRequiredService<ILogger<HybridEdgeCommandDispatcherV2>>(),
+            // A command the cloud took moved its copy on: the node's current state is fed again.
+            acknowledged: () => p.GetRequiredService<HybridEdgeCloudOrderHeadPollerV1>().RequestFeedRefresh()));
         services.AddSingleton(p => new HybridEdgeLocalCurrentPaymentDispatcherV1(
             p.GetRequiredService<IHybridEdgeLocalCurrentPaymentJournalV1>(),
             p.GetRequiredService<IHybridEdgeLocalCurrentPaymentCloudSenderV1>(),
@@ -767,6 +769,8 @@ internal static class BridgeRuntimeServiceRegistration
                 hybridEdgeLocalCurrentPaymentHostServiceV1: p.GetRequiredService<HybridEdgeLocalCurrentPaymentHostServiceV1>(),
                 orderItemNoteReadinessRuntime: p.GetRequiredService<HybridEdgePosOrderItemNoteRuntimeService>(),
                 hybridEdgeLocalOperationalTableReadService: p.GetRequiredService<HybridEdgeLocalOperationalTableReadService>(),
+                requestLocalCurrentHistoryRefresh: () => p.GetRequiredService<HybridEdgeLocalCurrentStateBootstrapWorkerV1>().RequestRefresh(),
+                requestLocalCurrentOrderRefresh: _ => p.GetRequiredService<HybridEdgeCloudOrderHeadPollerV1>().RequestFeedRefresh(),
                 manualPrint: p.GetRequiredService<LocalManualPrintService>(),
                 inventoryCounts: p.GetRequiredService<LocalInventoryCountStore>(),
                 updateQuietTime: p.GetRequiredService<BridgeUpdateQuietTime>(),
