@@ -462,6 +462,7 @@ internal static class BridgeRuntimeServiceRegistration
         services.AddSingleton<HybridEdgePosOrderItemFireAdmissionStrategyV2>();
         services.AddSingleton<HybridEdgePosOrderItemMoveAdmissionStrategyV2>();
         services.AddSingleton<HybridEdgePosOrderMenuAmendAdmissionStrategyV2>();
+        services.AddSingleton<HybridEdgePosOrderItemOptionsAdmissionStrategyV2>();
         services.AddSingleton<HybridEdgePosOrderTableMergeAdmissionStrategyV2>();
         services.AddSingleton<HybridEdgePosOrderTableMoveAdmissionStrategyV2>();
         services.AddSingleton<HybridEdgePosTableOperationalStateAdmissionStrategyV2>();

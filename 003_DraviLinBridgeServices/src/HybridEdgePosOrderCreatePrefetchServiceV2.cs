@@ -13,7 +13,7 @@ namespace DraviLin.Bridge.Services;
 /// are the rules the host shares: which leases can prepare, which signed bundles an order needs,
 /// and how long prepared inputs stay usable.
 /// </summary>
-internal sealed class HybridEdgePosOrderCreatePrefetchServiceV2 : IHybridEdgePosOrderCreatePrefetchServiceV2, IDisposable
+internal sealed partial class HybridEdgePosOrderCreatePrefetchServiceV2 : IHybridEdgePosOrderCreatePrefetchServiceV2, IDisposable
 {
     private static readonly HybridEdgePosCommandDescriptorV2 OrderCreateDescriptor =
         HybridEdgePosCommandRegistryV2.Require("order.created", 2, "pos-kernel-v12");
@@ -215,8 +215,20 @@ internal sealed class HybridEdgePosOrderCreatePrefetchServiceV2 : IHybridEdgePos
         LocalNodeDeviceLeaseValidationResult authenticatedLease,
         HybridEdgePosCommandDescriptorV2 descriptor)
     {
+        if (descriptor is not null &&
+            HybridEdgeOfflineCapabilityLeaseOrderTableEvidenceV2.IsOrderTableDescriptor(descriptor) &&
+            CanPrepareOrderCreate(authenticatedLease))
+        {
+            // A table command's lease is bound to the command's own evidence, which its intake
+            // acquires; what can be prepared ahead is the signed inputs it reads.
+            _warmups.Queue(
+                string.Join('\n', descriptor.CommandType, "inputs", authenticatedLease.DeviceId, authenticatedLease.UserId),
+                cancellationToken => WarmBundlesAsync(authenticatedLease, descriptor.RequiredBundleTypes, cancellationToken),
+                exception => _logger.LogDebug(exception, "Input warmup for {CommandType} failed.", descriptor.CommandType));
+            return;
+        }
+
         if (_leaseAcquisition is null || _retentionGate is null || descriptor?.OfflineLeaseScopeKey is null ||
-            HybridEdgeOfflineCapabilityLeaseOrderTableEvidenceV2.IsOrderTableDescriptor(descriptor) ||
             !CanPrepareOrderCreate(authenticatedLease))
         {
             return;
@@ -246,23 +258,300 @@ internal sealed class HybridEdgePosOrderCreatePrefetchServiceV2 : IHybridEdgePos
             exception => _logger.LogDebug(exception, "Order input warmup failed."));
     }
 
-    private async Task WarmOrderInputsAsync(LocalNodeDeviceLeaseValidationResult lease, CancellationToken cancellationToken)
+    /// <summary>The background preparation of order creation: the same signed inputs as a terminal's prefetch.</summary>
+    public Task<HybridEdgePosOrderCreatePrefetchResultV2> PrefetchOrderCreateForWarmupAsync(
+        LocalNodeDeviceLeaseValidationResult authenticatedLease,
+        CancellationToken cancellationToken)
+        => PrefetchAsync(authenticatedLease, cancellationToken);
+
+    /// <summary>Whether order creation's signed inputs are held (or fetched) for this lease.</summary>
+    public Task<HybridEdgePosOrderCreatePrefetchResultV2> ReadGenericOrderCreateReadinessAsync(
+        LocalNodeDeviceLeaseValidationResult authenticatedLease,
+        CancellationToken cancellationToken)
+        => PrefetchAsync(authenticatedLease, cancellationToken);
+
+    /// <summary>
+    /// After an order creation was prepared from a pinned menu snapshot, prepares the same
+    /// operation again in the background so the pinned inputs stay held until it is sent.
+    /// </summary>
+    public void QueueOrderCreateWarmupAfterResponse(
+        HybridEdgePosOrderCreateWarmupIntentV2 warmupIntent,
+        LocalNodeDeviceLeaseValidationResult authenticatedLease)
+    {
+        if (warmupIntent?.Operation is not { } request || !CanPrepareOrderCreate(authenticatedLease))
+        {
+            return;
+        }
+
+        _warmups.Queue(
+            string.Join('\n', "order-create", request.OperationId, authenticatedLease.DeviceId),
+            cancellationToken => PrefetchExactAsync(request, authenticatedLease, cancellationToken, warmupIntent.CatalogSnapshotPin),
+            exception => _logger.LogDebug(exception, "Order create warmup failed."));
+    }
+
+    /// <summary>
+    /// Every operational command the user's role allows (manifest): its capability lease, or for a
+    /// table command the signed inputs it reads. Ready once every lease is held.
+    /// </summary>
+    public async Task<HybridEdgePosOrderCreatePrefetchResultV2> PrefetchOperationalCapabilitiesAsync(
+        LocalNodeDeviceLeaseValidationResult authenticatedLease,
+        CancellationToken cancellationToken)
+    {
+        if (!CanPrepareOrderCreate(authenticatedLease))
+        {
+            return NotReady("operational_capability_prefetch_lease_invalid");
+        }
+
+        var ready = true;
+        foreach (var descriptor in HybridEdgeCapabilityPreparationManifestV1.OperationalDescriptors)
+        {
+            if (descriptor.OfflineLeaseScopeKey is null || !HasRolePermission(authenticatedLease, descriptor.RequiredPermission))
+            {
+                continue;
+            }
+
+            if (HybridEdgeOfflineCapabilityLeaseOrderTableEvidenceV2.IsOrderTableDescriptor(descriptor))
+            {
+                await WarmBundlesAsync(authenticatedLease, descriptor.RequiredBundleTypes, cancellationToken).ConfigureAwait(false);
+                continue;
+            }
+
+            ready &= await WarmCapabilityLeaseAsync(authenticatedLease, descriptor, cancellationToken).ConfigureAwait(false);
+        }
+
+        return ready
+            ? new HybridEdgePosOrderCreatePrefetchResultV2(true, "operational_capability_prefetch_ready")
+            : NotReady("operational_capability_prefetch_pending");
+    }
+
+    public Task<HybridEdgePosOrderCreatePrefetchResultV2> PrefetchOrderCampaignApplyCapabilityAsync(
+        LocalNodeDeviceLeaseValidationResult authenticatedLease,
+        CancellationToken cancellationToken)
+        => PrepareCapabilityAsync(authenticatedLease, CampaignApplyDescriptor, "order_campaign_apply", cancellationToken);
+
+    public Task<HybridEdgePosOrderCreatePrefetchResultV2> PrefetchOrderCampaignReverseCapabilityAsync(
+        LocalNodeDeviceLeaseValidationResult authenticatedLease,
+        CancellationToken cancellationToken)
+        => PrepareCapabilityAsync(authenticatedLease, CampaignReverseDescriptor, "order_campaign_reverse", cancellationToken);
+
+    /// <summary>Whether the item-note command's signed inputs and capability lease are held.</summary>
+    public Task<HybridEdgePosOrderCreatePrefetchResultV2> ReadOrderItemNoteCapabilityAsync(
+        LocalNodeDeviceLeaseValidationResult authenticatedLease,
+        CancellationToken cancellationToken)
+        => PrepareCapabilityAsync(authenticatedLease, OrderItemNoteDescriptor, "order_item_note", cancellationToken);
+
+    public Task PrefetchOrderItemNoteCapabilityAsync(
+        LocalNodeDeviceLeaseValidationResult authenticatedLease,
+        HybridEdgePosCommandDescriptorV2 descriptor,
+        CancellationToken cancellationToken)
+        => CanPrepareOrderCreate(authenticatedLease)
+            ? WarmCapabilityLeaseAsync(authenticatedLease, descriptor, cancellationToken)
+            : Task.CompletedTask;
+
+    public Task PrefetchOrderItemAddCapabilityAsync(
+        LocalNodeDeviceLeaseValidationResult authenticatedLease,
+        CancellationToken cancellationToken)
+        => CanPrepareOrderCreate(authenticatedLease)
+            ? WarmCapabilityLeaseAsync(authenticatedLease, OrderItemAddDescriptor, cancellationToken)
+            : Task.CompletedTask;
+
+    public Task PrefetchOrderItemCancelCapabilityAsync(
+        LocalNodeDeviceLeaseValidationResult authenticatedLease,
+        CancellationToken cancellationToken)
+        => CanPrepareOrderCreate(authenticatedLease)
+            ? WarmCapabilityLeaseAsync(authenticatedLease, OrderItemCancelDescriptor, cancellationToken)
+            : Task.CompletedTask;
+
+    /// <summary>
+    /// The quantity lease comes in directions (more, fewer, both), each granted on its own
+    /// permission; every direction the user's role allows is acquired.
+    /// </summary>
+    public async Task PrefetchOrderItemQuantityCapabilitiesAsync(
+        LocalNodeDeviceLeaseValidationResult authenticatedLease,
+        CancellationToken cancellationToken)
+    {
+        if (_leaseAcquisition is null || _retentionGate is null || !CanPrepareOrderCreate(authenticatedLease) ||
+            await TryCreateLeaseRequestAsync(authenticatedLease, cancellationToken).ConfigureAwait(false) is not { } request)
+        {
+            return;
+        }
+
+        var increase = HasRolePermission(authenticatedLease, OrderItemQuantityDescriptor.IncreaseRequiredPermission!);
+        var decrease = HasRolePermission(authenticatedLease, OrderItemQuantityDescriptor.DecreaseRequiredPermission!);
+        foreach (var (direction, allowed) in new[]
+                 {
+                     (HybridEdgeOrderItemQuantityLeaseDirectionV2.Increase, increase),
+                     (HybridEdgeOrderItemQuantityLeaseDirectionV2.Decrease, decrease),
+                     (HybridEdgeOrderItemQuantityLeaseDirectionV2.Mixed, increase && decrease),
+                 })
+        {
+            if (allowed)
+            {
+                Acquired(
+                    await _leaseAcquisition.AcquireOrderItemQuantityAsync(request, direction, cancellationToken, _retentionGate)
+                        .ConfigureAwait(false),
+                    OrderItemQuantityDescriptor.CommandType);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The commands an operator runs on someone's order (item cancel, campaigns): each one's
+    /// capability lease; ready once all the role allows are held.
+    /// </summary>
+    public async Task<HybridEdgePosOrderCreatePrefetchResultV2> PrefetchStaffCommandCapabilitiesAsync(
+        LocalNodeDeviceLeaseValidationResult authenticatedLease,
+        CancellationToken cancellationToken)
+    {
+        if (!CanPrepareOrderCreate(authenticatedLease))
+        {
+            return NotReady("staff_command_capability_prefetch_lease_invalid");
+        }
+
+        var ready = true;
+        foreach (var descriptor in new[] { OrderItemCancelDescriptor, CampaignApplyDescriptor, CampaignReverseDescriptor }
+                     .Where(descriptor => HasRolePermission(authenticatedLease, descriptor.RequiredPermission)))
+        {
+            ready &= await WarmCapabilityLeaseAsync(authenticatedLease, descriptor, cancellationToken).ConfigureAwait(false);
+        }
+
+        return ready
+            ? new HybridEdgePosOrderCreatePrefetchResultV2(true, "staff_command_capability_prefetch_ready")
+            : NotReady("staff_command_capability_prefetch_pending");
+    }
+
+    /// <summary>Editing a saved order adds, changes, cancels and annotates its items.</summary>
+    public async Task PrefetchSavedOrderEditCapabilitiesAsync(
+        LocalNodeDeviceLeaseValidationResult authenticatedLease,
+        CancellationToken cancellationToken)
+    {
+        await PrefetchOrderItemAddCapabilityAsync(authenticatedLease, cancellationToken).ConfigureAwait(false);
+        await PrefetchOrderItemQuantityCapabilitiesAsync(authenticatedLease, cancellationToken).ConfigureAwait(false);
+        await PrefetchOrderItemCancelCapabilityAsync(authenticatedLease, cancellationToken).ConfigureAwait(false);
+        await PrefetchOrderItemNoteCapabilityAsync(authenticatedLease, OrderItemNoteDescriptor, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// A command kind's signed inputs (as <see cref="PrepareBundlesAsync"/>) and its capability
+    /// lease; ready until the earlier of the inputs' and the lease's end.
+    /// </summary>
+    private async Task<HybridEdgePosOrderCreatePrefetchResultV2> PrepareCapabilityAsync(
+        LocalNodeDeviceLeaseValidationResult authenticatedLease,
+        HybridEdgePosCommandDescriptorV2 descriptor,
+        string scope,
+        CancellationToken cancellationToken)
+    {
+        var bundles = await PrepareBundlesAsync(authenticatedLease, descriptor, scope, cancellationToken).ConfigureAwait(false);
+        if (!bundles.Ready)
+        {
+            return bundles;
+        }
+
+        if (_leaseAcquisition is null || _retentionGate is null ||
+            await TryCreateLeaseRequestAsync(authenticatedLease, cancellationToken).ConfigureAwait(false) is not { } request)
+        {
+            return NotReady(scope + "_prefetch_capability_lease_unavailable");
+        }
+
+        var lease = await _leaseAcquisition.AcquireForWarmupAsync(request, descriptor, _retentionGate, cancellationToken)
+            .ConfigureAwait(false);
+        return Acquired(lease, descriptor.CommandType) && lease.State is { } state
+            ? bundles with { ExpiresAtUtc = state.ExpiresAtUtc < bundles.ExpiresAtUtc ? state.ExpiresAtUtc : bundles.ExpiresAtUtc }
+            : NotReady(scope + "_prefetch_capability_lease_unavailable");
+    }
+
+    private static readonly HybridEdgePosCommandDescriptorV2 OrderItemAddDescriptor =
+        HybridEdgePosCommandRegistryV2.Require("order.item-added", 1, "pos-kernel-v13");
+
+    private static readonly HybridEdgePosCommandDescriptorV2 OrderItemCancelDescriptor =
+        HybridEdgePosCommandRegistryV2.Require("order.item-cancelled", 1, "pos-kernel-v7");
+
+    private static readonly HybridEdgePosCommandDescriptorV2 OrderItemNoteDescriptor =
+        HybridEdgePosCommandRegistryV2.Require("order.item-note-updated", 1, "pos-kernel-v9");
+
+    private static readonly HybridEdgePosCommandDescriptorV2 OrderItemQuantityDescriptor =
+        HybridEdgePosCommandRegistryV2.Require("order.item-quantity-updated", 1, "pos-kernel-v8");
+
+    private static readonly HybridEdgePosCommandDescriptorV2 CampaignApplyDescriptor =
+        HybridEdgePosCommandRegistryV2.Require("order.campaign-applied", 1, "pos-order-campaign-kernel-v3");
+
+    private static readonly HybridEdgePosCommandDescriptorV2 CampaignReverseDescriptor =
+        HybridEdgePosCommandRegistryV2.Require("order.campaign-reversed", 1, "pos-order-campaign-kernel-v3");
+
+    /// <summary>
+    /// The inputs of the order commands that queue this warmup (order note, item note, item cancel,
+    /// table move and merge): every bundle their descriptors require, each once.
+    /// </summary>
+    private static readonly string[] OrderCommandInputBundleTypes =
+        new[]
+        {
+            OrderCreateDescriptor,
+            OrderItemNoteDescriptor,
+            OrderItemCancelDescriptor,
+            HybridEdgePosCommandRegistryV2.Require("order.note-updated", 1, "pos-kernel-v10"),
+            HybridEdgePosCommandRegistryV2.Require("order.table-move-requested", 1, "pos-order-table-move-kernel-v1"),
+            HybridEdgePosCommandRegistryV2.Require("order.table-merge-requested", 1, "pos-order-merge-kernel-v1"),
+        }
+        .SelectMany(descriptor => descriptor.RequiredBundleTypes)
+        .Distinct(StringComparer.Ordinal)
+        .ToArray();
+
+    private Task WarmOrderInputsAsync(LocalNodeDeviceLeaseValidationResult lease, CancellationToken cancellationToken)
+        => WarmBundlesAsync(lease, OrderCommandInputBundleTypes, cancellationToken);
+
+    private async Task WarmBundlesAsync(
+        LocalNodeDeviceLeaseValidationResult lease,
+        IEnumerable<string> bundleTypes,
+        CancellationToken cancellationToken)
     {
         if (await TryCreateBindingAsync(lease, cancellationToken).ConfigureAwait(false) is not { } prepared)
         {
             return;
         }
 
-        foreach (var bundleType in OrderCreateDescriptor.RequiredBundleTypes.Append("pos-floor-v1"))
+        foreach (var bundleType in bundleTypes.Where(prepared.Binding.AcquisitionRequest.IsValidForBundleType))
         {
             await _acquisition.AcquireDetachedAsync(bundleType, prepared.Binding.AcquisitionRequest, static _ => { }, cancellationToken)
                 .ConfigureAwait(false);
         }
     }
 
-    private async Task WarmCapabilityLeaseAsync(
+    private async Task<bool> WarmCapabilityLeaseAsync(
         LocalNodeDeviceLeaseValidationResult lease,
         HybridEdgePosCommandDescriptorV2 descriptor,
+        CancellationToken cancellationToken)
+    {
+        if (_leaseAcquisition is null || _retentionGate is null ||
+            await TryCreateLeaseRequestAsync(lease, cancellationToken).ConfigureAwait(false) is not { } request)
+        {
+            return false;
+        }
+
+        var result = await _leaseAcquisition.AcquireForWarmupAsync(request, descriptor, _retentionGate, cancellationToken)
+            .ConfigureAwait(false);
+        return Acquired(result, descriptor.CommandType);
+    }
+
+    private bool Acquired(HybridEdgeOfflineCapabilityLeaseAcquisitionResultV2 result, string commandType)
+    {
+        if (result.Kind == HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.Acquired)
+        {
+            return true;
+        }
+
+        _logger.LogDebug(
+            "Capability lease warmup for {CommandType} ended without a lease. Reason={Reason}",
+            commandType,
+            result.Reason);
+        return false;
+    }
+
+    /// <summary>
+    /// The cloud lease request of a terminal's user under this Bridge's pairing; null without a
+    /// cloud device, an API address, a trusted time or a canonical user id.
+    /// </summary>
+    private async Task<HybridEdgeOfflineCapabilityLeaseAcquisitionRequest?> TryCreateLeaseRequestAsync(
+        LocalNodeDeviceLeaseValidationResult lease,
         CancellationToken cancellationToken)
     {
         var configuration = _configurationService.GetConfiguration();
@@ -271,31 +560,19 @@ internal sealed class HybridEdgePosOrderCreatePrefetchServiceV2 : IHybridEdgePos
             string.IsNullOrWhiteSpace(configuration.ApiUrl) ||
             !Guid.TryParseExact(prepared.Binding.UserId, "D", out var userId))
         {
-            return;
+            return null;
         }
 
         var binding = prepared.Binding;
-        var result = await _leaseAcquisition!.AcquireForWarmupAsync(
-                new HybridEdgeOfflineCapabilityLeaseAcquisitionRequest(
-                    new HybridEdgeOfflineCapabilityLeaseCloudAuthority(
-                        configuration.ApiUrl, binding.AcquisitionRequest.DeviceToken, binding.DeviceId,
-                        binding.AcquisitionRequest.PrincipalLease, binding.AcquisitionRequest.ManagedLanSessionId),
-                    new HybridEdgePrincipalLeaseLocatorExpectation(
-                        cloudDeviceId, binding.BusinessId, binding.NodeId, binding.DeviceId, userId,
-                        binding.RoleVersion, binding.PrincipalLeaseExpiresAtUtc),
-                    null,
-                    binding.ManagedLanExpectation),
-                descriptor,
-                _retentionGate,
-                cancellationToken)
-            .ConfigureAwait(false);
-        if (result.Kind != HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.Acquired)
-        {
-            _logger.LogDebug(
-                "Capability lease warmup for {CommandType} ended without a lease. Reason={Reason}",
-                descriptor.CommandType,
-                result.Reason);
-        }
+        return new HybridEdgeOfflineCapabilityLeaseAcquisitionRequest(
+            new HybridEdgeOfflineCapabilityLeaseCloudAuthority(
+                configuration.ApiUrl, binding.AcquisitionRequest.DeviceToken, binding.DeviceId,
+                binding.AcquisitionRequest.PrincipalLease, binding.AcquisitionRequest.ManagedLanSessionId),
+            new HybridEdgePrincipalLeaseLocatorExpectation(
+                cloudDeviceId, binding.BusinessId, binding.NodeId, binding.DeviceId, userId,
+                binding.RoleVersion, binding.PrincipalLeaseExpiresAtUtc),
+            null,
+            binding.ManagedLanExpectation);
     }
 
     /// <summary>

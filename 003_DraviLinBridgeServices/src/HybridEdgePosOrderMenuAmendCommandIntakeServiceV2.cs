@@ -203,14 +203,7 @@ internal sealed class HybridEdgePosOrderMenuAmendAdmissionStrategyV2 :
                     () => _artifactAcquisition.QueueDetachedWarmup(binding.AcquisitionRequest, binding, Descriptor));
             }
 
-            var tokenAuthority = HybridEdgeOfflineCapabilityLeaseBinding.FromSinglePermission(
-                Descriptor.RequiredPermission,
-                FakeLeaseId,
-                FencingEpoch: 1,
-                FakeTokenSha,
-                FakeCloudDeviceId,
-                FakeBridgeTokenId,
-                FakeParentLeaseId);
+            var tokenAuthority = CreatePreviewLeaseBinding(Descriptor);
             var typedCommand = HybridEdgeTypedPosCommandV2.Create(
                 Descriptor,
                 request.OperationId,
@@ -287,6 +280,21 @@ internal sealed class HybridEdgePosOrderMenuAmendAdmissionStrategyV2 :
     {
         return HybridEdgePosCommandAdmissionEvaluationV2.Rejected(reason);
     }
+
+    /// <summary>
+    /// The stand-in lease an admission evaluates its kernel under before the core binds the real
+    /// capability lease; the item-options admission evaluates the same way.
+    /// </summary>
+    internal static HybridEdgeOfflineCapabilityLeaseBinding CreatePreviewLeaseBinding(
+        DraviLin.Edge.Contracts.Transport.HybridEdgePosCommandDescriptorV2 descriptor) =>
+        HybridEdgeOfflineCapabilityLeaseBinding.FromSinglePermission(
+            descriptor.RequiredPermission,
+            FakeLeaseId,
+            FencingEpoch: 1,
+            FakeTokenSha,
+            FakeCloudDeviceId,
+            FakeBridgeTokenId,
+            FakeParentLeaseId);
 }
 
 internal sealed record HybridEdgePosOrderMenuAmendExactEvaluationV2(

@@ -638,15 +638,11 @@ public sealed partial class LocalNodeHostService : IDisposable
     }
 
     /// <summary>
-    /// The signed bundles campaign apply and reverse read: the menu with its campaigns, the floor
-    /// and the discount ledger.
+    /// The signed bundles campaign apply and reverse read, as the command pins them: the bootstrap,
+    /// the menu with its campaigns, the floor and the discount ledger.
     /// </summary>
-    private static readonly string[] OrderCampaignRequiredBundleTypes =
-    [
-        "pos-catalog-v1",
-        "pos-floor-v3",
-        "pos-discount-ledger-v1",
-    ];
+    private static readonly IReadOnlyList<string> OrderCampaignRequiredBundleTypes =
+        HybridEdgePosCommandRegistryV2.Require("order.campaign-applied", 1, "pos-order-campaign-kernel-v3").RequiredBundleTypes;
 
     /// <summary>
     /// Cached campaign bundles are reused only while they outlive the trusted time by this much.

@@ -2011,6 +2011,12 @@ public sealed partial class LocalNodeHostService : IDisposable
              await TryHandleHybridEdgePosOrderItemNoteAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
              await TryHandleHybridEdgePosOrderItemCancelAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
              await TryHandleHybridEdgePosOrderItemAddAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+             await TryHandleHybridEdgePosOrderItemQuantityAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+             await TryHandleHybridEdgePosOrderMenuAmendAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+             await TryHandleHybridEdgePosOrderItemOptionsAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+             await TryHandleHybridEdgePosOrderCampaignAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+             await TryHandleHybridEdgePosOrderOperationalStateAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+             await TryHandleHybridEdgePosInventoryOrderLifecycleAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
              await TryHandleHybridEdgePosCashShiftLifecycleAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
              await TryHandleHybridEdgePosKitchenItemWorkflowAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
              await TryHandleHybridEdgePosProductSoldOutAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||

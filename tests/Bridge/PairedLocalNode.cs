@@ -27,7 +27,7 @@ internal sealed class PairedLocalNode : IAsyncDisposable
     /// <summary>The kinds a terminal's principal lease allows in these tests.</summary>
     private static readonly string[] AllowedBundleTypes =
     [
-        "pos-bootstrap-v1", "pos-catalog-v1", "pos-floor-v3", "pos-inventory-authority-v1", "pos-payment-policy-v1",
+        "pos-bootstrap-v1", "pos-catalog-v1", "pos-floor-v1", "pos-floor-v2", "pos-floor-v3", "pos-inventory-authority-v1", "pos-payment-policy-v1",
         "pos-identity-settings-read-v1", "pos-inventory-order-lifecycle-catalog-v2", "pos-customer-read-v1",
         "pos-cash-shift-lifecycle-snapshot-v1", "pos-discount-ledger-v1", "pos-payment-open-orders-v1",
     ];
