@@ -130,10 +130,11 @@ internal sealed class HybridEdgePosOrderItemCancelCommandIntakeCoreServiceV2
                         parsedCommand),
                     cancellationToken)
                 .ConfigureAwait(false);
-            // Evaluation can return a result with a missing part. Such a partial result is
-            // rejected before anything reads its binding, evidence or kernel result.
+            // Evaluation can return a result with a missing part (its inputs are not all held).
+            // Such a partial result is refused as a missing runtime before anything reads its
+            // binding, evidence or kernel result, so the host fetches the inputs.
             if (!HasCompleteRuntimeResult(result))
-                return Reject("edge_pos_order_item_cancel_evaluation_incomplete");
+                return Reject(HybridEdgePosOrderItemCancelCommandIntakeResultV2.RuntimeUnavailableReason);
         }
         catch (Exception ex) when (IsStockUnbound(ex))
         {
