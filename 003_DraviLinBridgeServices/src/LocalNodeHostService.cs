@@ -1173,6 +1173,12 @@ public sealed partial class LocalNodeHostService : IDisposable
             return;
         }
 
+        if (IsHybridEdgeTechnicalConflictRedispatchRequest(request))
+        {
+            await HandleHybridEdgeTechnicalConflictRedispatchAsync(stream, request, lease, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
         if (IsHybridEdgeCommandStatusRequest(request))
         {
             if (lease is null)
@@ -1289,6 +1295,17 @@ public sealed partial class LocalNodeHostService : IDisposable
             {
                 await HandleHybridEdgeLocalOperationalTableReadRequestAsync(stream, request, lease, cancellationToken)
                     .ConfigureAwait(false);
+            }
+
+            return;
+        }
+
+        if (IsLocalKitchenOrderStaffRequest(request))
+        {
+            await _operationalReadAdmission.WaitAsync(cancellationToken).ConfigureAwait(false);
+            using (new OperationalReadAdmissionLease(_operationalReadAdmission))
+            {
+                await HandleLocalKitchenOrderStaffReadAsync(stream, request, lease, cancellationToken).ConfigureAwait(false);
             }
 
             return;

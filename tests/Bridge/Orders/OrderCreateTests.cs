@@ -144,7 +144,7 @@ public sealed class OrderCreateTests
     }
 
     /// <summary>Serves the four signed inputs of an order, as the cloud signs them for the user.</summary>
-    private static void ServeOrderInputs(PairedLocalNode node, LocalNodeTerminal terminal)
+    internal static void ServeOrderInputs(PairedLocalNode node, LocalNodeTerminal terminal)
     {
         // The cloud versions a snapshot by its bundle type and generation.
         node.Serve("pos-bootstrap-v1", PosBundlePayloads.Bootstrap(terminal, stockModule: true), terminal, "pos-bootstrap-v1-1");
@@ -158,7 +158,7 @@ public sealed class OrderCreateTests
     /// A takeaway order as a terminal sends it: the plain operation for the prefetch and its
     /// canonical operational envelope for the intake, under one idempotency key.
     /// </summary>
-    private sealed record TerminalOrder(string IdempotencyKey, DateTimeOffset CreatedAtUtc, object Operation, string Envelope)
+    internal sealed record TerminalOrder(string IdempotencyKey, DateTimeOffset CreatedAtUtc, object Operation, string Envelope)
     {
         internal static TerminalOrder Create(
             PairedLocalNode node,
