@@ -2,7 +2,9 @@ using System.Net;
 using System.Net.Http;
 using System.Text.Json;
 using DraviLin.Bridge.Services;
+using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Commands;
+using DraviLin.Edge.Contracts.Transport;
 using DraviLin.Tests.Bridge.Orders;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -59,6 +61,87 @@ public sealed class OrderReadAndRepairTests
         Assert.Equal("conflict_repair_permission_denied", notSupervisor.Body.GetProperty("error").GetString());
         Assert.Equal(HttpStatusCode.BadRequest, otherReason.Status);
         Assert.Equal(HttpStatusCode.Unauthorized, unleased.Status);
+    }
+
+    [Fact]
+    public async Task CommandsOnAnOrderAreTakenIntoTheJournalOnceTheirLeaseIsHeld_OrRefusedByTheKernelsRules()
+    {
+        await using var node = await PairedLocalNode.StartAsync();
+        var terminal = await node.LeaseAsync();
+        var order = await CreateOrderAsync(node, terminal);
+        ServeEmptyFloors(node, terminal);
+        var read = await node.SendAsync(HttpMethod.Get, "/local-node/hybrid-edge/operational-read/orders?orderSyncId=" + order, terminal);
+        var item = read.Body.GetProperty("orders")[0].GetProperty("snapshot").GetProperty("items")[0]
+            .GetProperty("orderItemStableSyncId").GetString();
+
+        // The first sends find the floor or the capability lease not yet held and have the Bridge
+        // fetch them; the terminal sends again until the command is answered (bounded).
+        var guests = await SendUntilLeaseHeldAsync(node, terminal, "order.guest-count-set", order,
+            new { expectedOrderVersion = 1, guestCount = 2, orderSyncId = order });
+        var fired = await SendUntilLeaseHeldAsync(node, terminal, "order.items-fired", order,
+            new { expectedOrderVersion = 2, lines = new[] { new { orderItemSyncId = item } }, orderSyncId = order });
+        var stale = await SendUntilLeaseHeldAsync(node, terminal, "order.status-changed", order, new
+        {
+            action = "SetStatus", expectedOrderItemVersion = (long?)null, expectedOrderVersion = 1,
+            orderItemSyncId = (string?)null, orderSyncId = order, targetStatus = "Preparing",
+        });
+
+        Assert.True(guests.Status == HttpStatusCode.Accepted, guests.Body.ToString());
+        Assert.True(guests.Body.GetProperty("localSequence").GetInt64() > 0);
+        // A takeaway order's items go to the kitchen at once: none waits to be fired.
+        Assert.Equal(HttpStatusCode.Conflict, fired.Status);
+        Assert.Equal("edge_pos_order_item_fire_rejected:item-fire-nothing-waiting", fired.Body.GetProperty("reason").GetString());
+        // The guest count moved the order to version 2: a command on version 1 conflicts.
+        Assert.Equal(HttpStatusCode.Conflict, stale.Status);
+        Assert.Equal("edge_pos_order_state_journal_conflict", stale.Body.GetProperty("reason").GetString());
+    }
+
+    /// <summary>Serves the three floor copies, with no table or open order of the cloud's.</summary>
+    private static void ServeEmptyFloors(PairedLocalNode node, LocalNodeTerminal terminal)
+    {
+        var scope = new PosFloorScopeV1(PairedLocalNode.BusinessId, null, EdgeUserScopeV1.ComputeSha256(terminal.UserId), PairedLocalNode.RoleVersion);
+        var board = PosBundleSectionV1<PosFloorBoardV1>.Available(new PosFloorBoardV1([], [], []));
+        var contacts = PosBundleSectionV1<PosFloorCustomerContactsV1>.Available(new PosFloorCustomerContactsV1([]));
+        var couriers = PosBundleSectionV1<PosFloorCourierRosterV1>.Available(new PosFloorCourierRosterV1([]));
+        var details = PosBundleSectionV1<PosFloorOrderDetailsV2>.Available(new PosFloorOrderDetailsV2([]));
+        node.Serve("pos-floor-v1", JsonSerializer.SerializeToElement(new PosFloorPayloadV1(scope, board,
+            PosBundleSectionV1<PosFloorOrderDetailsV1>.Available(new PosFloorOrderDetailsV1([])), contacts), JsonSerializerOptions.Web), terminal);
+        node.Serve("pos-floor-v2", JsonSerializer.SerializeToElement(
+            new PosFloorPayloadV2(scope, board, details, contacts, couriers), JsonSerializerOptions.Web), terminal);
+        node.Serve("pos-floor-v3", JsonSerializer.SerializeToElement(new PosFloorPayloadV3(scope,
+            PosBundleSectionV1<PosFloorBoardV3>.Available(new PosFloorBoardV3([], [], [])), details, contacts, couriers),
+            JsonSerializerOptions.Web), terminal);
+    }
+
+    /// <summary>
+    /// Sends an order command as a terminal does (its canonical operational envelope) until it is
+    /// answered other than for a missing lease or signed input, which the Bridge fetches after
+    /// answering.
+    /// </summary>
+    private static async Task<(HttpStatusCode Status, JsonElement Body)> SendUntilLeaseHeldAsync(
+        PairedLocalNode node, LocalNodeTerminal terminal, string type, string order, object payload)
+    {
+        var descriptor = HybridEdgePosCommandRegistryV2.SourceOfflineDescriptors.Last(current => current.CommandType == type);
+        using var canonical = JsonDocument.Parse(CanonicalJsonV1.CanonicalizeToUtf8(JsonSerializer.SerializeToUtf8Bytes(payload)));
+        var envelope = HybridEdgeOperationalCommandEnvelope.Create(
+            type, descriptor.CommandContractVersion, descriptor.PayloadSchemaVersion, descriptor.EngineVersion,
+            Guid.NewGuid().ToString("D"), Guid.NewGuid().ToString("D"), "order", order,
+            canonical.RootElement.GetProperty("expectedOrderVersion").GetInt64(),
+            new HybridEdgeOperationalActorBinding(PairedLocalNode.BusinessId, null, node.NodeId, terminal.DeviceId,
+                terminal.UserId.ToString("D"), PairedLocalNode.RoleVersion),
+            HybridEdgePairedLocalOperationalAuthorityCompatibilityV1.CreateBinding(), [],
+            DateTimeOffset.FromUnixTimeMilliseconds(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()), canonical.RootElement);
+        var body = System.Text.Encoding.UTF8.GetString(envelope.GetCanonicalJsonUtf8());
+        var answer = await node.SendAsync(HttpMethod.Post, "/local-node/operations", terminal, body);
+        for (var attempt = 0;
+             attempt < 50 && answer.Status is HttpStatusCode.ServiceUnavailable or HttpStatusCode.UnprocessableEntity;
+             attempt++)
+        {
+            await Task.Delay(100);
+            answer = await node.SendAsync(HttpMethod.Post, "/local-node/operations", terminal, body);
+        }
+
+        return answer;
     }
 
     /// <summary>
