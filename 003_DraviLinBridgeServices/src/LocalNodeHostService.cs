@@ -1173,6 +1173,12 @@ public sealed partial class LocalNodeHostService : IDisposable
             return;
         }
 
+        if (IsHybridEdgeTechnicalConflictRedispatchRequest(request))
+        {
+            await HandleHybridEdgeTechnicalConflictRedispatchAsync(stream, request, lease, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
         if (IsHybridEdgeCommandStatusRequest(request))
         {
             if (lease is null)
@@ -1289,6 +1295,17 @@ public sealed partial class LocalNodeHostService : IDisposable
             {
                 await HandleHybridEdgeLocalOperationalTableReadRequestAsync(stream, request, lease, cancellationToken)
                     .ConfigureAwait(false);
+            }
+
+            return;
+        }
+
+        if (IsLocalKitchenOrderStaffRequest(request))
+        {
+            await _operationalReadAdmission.WaitAsync(cancellationToken).ConfigureAwait(false);
+            using (new OperationalReadAdmissionLease(_operationalReadAdmission))
+            {
+                await HandleLocalKitchenOrderStaffReadAsync(stream, request, lease, cancellationToken).ConfigureAwait(false);
             }
 
             return;
@@ -2060,6 +2077,12 @@ public sealed partial class LocalNodeHostService : IDisposable
              await TryHandleHybridEdgePosOrderItemNoteAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
              await TryHandleHybridEdgePosOrderItemCancelAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
              await TryHandleHybridEdgePosOrderItemAddAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+             await TryHandleHybridEdgePosOrderItemQuantityAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+             await TryHandleHybridEdgePosOrderMenuAmendAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+             await TryHandleHybridEdgePosOrderItemOptionsAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+             await TryHandleHybridEdgePosOrderCampaignAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+             await TryHandleHybridEdgePosOrderOperationalStateAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
+             await TryHandleHybridEdgePosInventoryOrderLifecycleAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
              await TryHandleHybridEdgePosCashShiftLifecycleAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
              await TryHandleHybridEdgePosKitchenItemWorkflowAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
              await TryHandleHybridEdgePosProductSoldOutAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
