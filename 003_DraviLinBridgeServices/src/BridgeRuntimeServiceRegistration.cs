@@ -415,6 +415,12 @@ internal static class BridgeRuntimeServiceRegistration
         services.AddSingleton<HybridEdgeFullOfflineRegisterOpenAuthorityCloudClientV1>();
         services.AddSingleton<IHybridEdgeFullOfflineRegisterOpenAuthorityCloudClientV1>(p => p.GetRequiredService<HybridEdgeFullOfflineRegisterOpenAuthorityCloudClientV1>());
         services.AddSingleton<HybridEdgeFullOfflineRegisterOpenPermitBackoffV2>();
+        services.AddSingleton<IHybridEdgeFullOfflineRegisterOpenPermitCloudClientV2, HybridEdgeFullOfflineRegisterOpenPermitCloudClientV2>();
+        services.AddSingleton(p => new HybridEdgeFullOfflineRegisterOpenPermitPoolV2(
+            LocalNodePath(p),
+            new HybridEdgeFullOfflineRegisterOpenPermitVerifierV2(p.GetRequiredService<HybridEdgeBundleTrustProvider>()),
+            () => p.GetRequiredService<HybridEdgeSimpleTrustPolicy>().IsActive));
+        services.AddSingleton<IHybridEdgeFullOfflineRegisterOpenPermitServiceV2, HybridEdgeFullOfflineRegisterOpenPermitServiceV2>();
         services.AddSingleton<HybridEdgeFullOfflineRegisterOpenAuthorityRuntimeV1>();
         services.AddSingleton<IHybridEdgeFullOfflineRegisterOpenAuthorityRuntimeV1>(p => p.GetRequiredService<HybridEdgeFullOfflineRegisterOpenAuthorityRuntimeV1>());
         services.AddSingleton<HybridEdgeFullOfflineRegisterOpenAuthorityAdmissionV1>();

@@ -13,7 +13,7 @@ namespace DraviLin.Bridge.Services;
 /// are the rules the host shares: which leases can prepare, which signed bundles an order needs,
 /// and how long prepared inputs stay usable.
 /// </summary>
-internal sealed class HybridEdgePosOrderCreatePrefetchServiceV2 : IHybridEdgePosOrderCreatePrefetchServiceV2, IDisposable
+internal sealed partial class HybridEdgePosOrderCreatePrefetchServiceV2 : IHybridEdgePosOrderCreatePrefetchServiceV2, IDisposable
 {
     private static readonly HybridEdgePosCommandDescriptorV2 OrderCreateDescriptor =
         HybridEdgePosCommandRegistryV2.Require("order.created", 2, "pos-kernel-v12");
