@@ -176,6 +176,16 @@ internal sealed partial class HybridEdgePosCashMovementCommandIntakeServiceV2(
                     payload.ExpectedCashShiftVersion,
                     commandPayloadBytes,
                     artifactResult.BundlePins);
+                // A caller without an envelope gets the paired local operational envelope built
+                // from the exact request, as a cash-shift command does.
+                var envelope = request.OperationalEnvelope ?? await HybridEdgePosCashShiftLifecycleCommandIntakeServiceV2
+                    .TryCreateBranchAuthorityBootstrapEnvelopeAsync(request, command, cancellationToken)
+                    .ConfigureAwait(false);
+                if (envelope is null)
+                {
+                    return Reject(HybridEdgePosCashMovementIntakeResultV2.BodyInvalidReason);
+                }
+
                 // No caller evidence: the journal evaluates the movement against the current cash
                 // state inside its writer transaction; a kernel refusal arrives as
                 // HybridEdgeCurrentCommandRejectedException.
@@ -187,7 +197,7 @@ internal sealed partial class HybridEdgePosCashMovementCommandIntakeServiceV2(
                                 command,
                                 null!,
                                 HybridEdgeOfflineCapabilityLeaseBinding.FromState(lease),
-                                request.OperationalEnvelope!),
+                                envelope),
                             cancellationToken)
                         .ConfigureAwait(false);
                 }

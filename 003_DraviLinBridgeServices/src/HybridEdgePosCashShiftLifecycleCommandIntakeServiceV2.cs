@@ -543,7 +543,7 @@ internal sealed partial class HybridEdgePosCashShiftLifecycleCommandIntakeServic
     /// Builds the envelope synchronously. Range or data errors from normalizing or creating the
     /// envelope yield null, and cancellation is rethrown.
     /// </summary>
-    private Task<HybridEdgeOperationalCommandEnvelope?>
+    internal static Task<HybridEdgeOperationalCommandEnvelope?>
         TryCreateBranchAuthorityBootstrapEnvelopeAsync(
         HybridEdgeOperationIntakeRequestV2 request,
         HybridEdgeTypedPosCommandV2 command,

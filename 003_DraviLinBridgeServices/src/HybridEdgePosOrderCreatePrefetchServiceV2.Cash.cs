@@ -1,3 +1,4 @@
+using DraviLin.Edge.Contracts.Transport;
 using Microsoft.Extensions.Logging;
 
 namespace DraviLin.Bridge.Services;
@@ -9,7 +10,11 @@ namespace DraviLin.Bridge.Services;
 /// </summary>
 internal sealed partial class HybridEdgePosOrderCreatePrefetchServiceV2
 {
+    private static readonly HybridEdgePosCommandDescriptorV2 OrderRefundDescriptor =
+        HybridEdgePosCommandRegistryV2.Require("order.refunded", 1, "pos-order-refund-kernel-v1");
+
     private readonly IHybridEdgeFullOfflineRegisterOpenAuthorityRuntimeV1? _registerOpenAuthority;
+    private readonly HybridEdgePosPaymentCashContextServiceV2? _cashContext;
 
     public HybridEdgePosOrderCreatePrefetchServiceV2(
         ConfigurationService configurationService,
@@ -17,12 +22,78 @@ internal sealed partial class HybridEdgePosOrderCreatePrefetchServiceV2
         ILocalNodeEdgeBundleAcquisition acquisition,
         HybridEdgePosOrderPreparedGenerationStoreV2 preparedGenerations,
         IHybridEdgeFullOfflineRegisterOpenAuthorityRuntimeV1? registerOpenAuthority,
+        HybridEdgePosPaymentCashContextServiceV2? cashContext,
         ILogger<HybridEdgePosOrderCreatePrefetchServiceV2>? logger = null,
         IHybridEdgeOfflineCapabilityLeaseAcquisitionServiceV2? leaseAcquisition = null,
         IHybridEdgeOfflineCapabilityLeaseRetentionGate? retentionGate = null)
         : this(configurationService, trustedClock, acquisition, preparedGenerations, logger, leaseAcquisition, retentionGate)
     {
         _registerOpenAuthority = registerOpenAuthority;
+        _cashContext = cashContext;
+    }
+
+    /// <summary>
+    /// The context a terminal builds a cash movement from: the movement's signed inputs are held
+    /// for this lease, and the register's current shift (id, version, expected amount) is folded
+    /// from the signed shift snapshot and the local work on it.
+    /// </summary>
+    public async Task<HybridEdgePosOrderCreatePrefetchResultV2> ReadCashMovementContextAsync(
+        LocalNodeDeviceLeaseValidationResult authenticatedLease,
+        CancellationToken cancellationToken)
+    {
+        var prepared = await PrefetchCashMovementAsync(authenticatedLease, cancellationToken).ConfigureAwait(false);
+        if (!prepared.Ready || _cashContext is null)
+        {
+            return prepared.Ready ? NotReady("cash_movement_context_unavailable") : prepared;
+        }
+
+        var current = await _cashContext.ReadLocalCurrentSeedAsync(authenticatedLease, cancellationToken).ConfigureAwait(false);
+        return current is null
+            ? NotReady("cash_movement_context_shift_unavailable")
+            : prepared with { Reason = "cash_movement_context_ready", CurrentCashShift = current };
+    }
+
+    /// <summary>
+    /// The refund lane of the operator's preparation and the refund capability prefetch: every
+    /// signed input an order refund is evaluated from is held for this lease; without a cloud
+    /// fallback only the verified cache answers.
+    /// </summary>
+    public Task<HybridEdgePosOrderCreatePrefetchResultV2> PrefetchOrderRefundCapabilityAsync(
+        LocalNodeDeviceLeaseValidationResult authenticatedLease,
+        CancellationToken cancellationToken,
+        bool allowCloudFallback = true)
+        => allowCloudFallback
+            ? PrepareBundlesAsync(authenticatedLease, OrderRefundDescriptor, "order_refund", cancellationToken)
+            : ReadCachedBundlesAsync(authenticatedLease, OrderRefundDescriptor, "order_refund", cancellationToken);
+
+    private async Task<HybridEdgePosOrderCreatePrefetchResultV2> ReadCachedBundlesAsync(
+        LocalNodeDeviceLeaseValidationResult authenticatedLease,
+        HybridEdgePosCommandDescriptorV2 descriptor,
+        string scope,
+        CancellationToken cancellationToken)
+    {
+        if (LeaseRefusal(authenticatedLease, descriptor, scope) is { } refused)
+        {
+            return refused;
+        }
+
+        if (await TryCreateBindingAsync(authenticatedLease, cancellationToken).ConfigureAwait(false) is not { } prepared)
+        {
+            return NotReady(scope + "_prefetch_binding_unavailable");
+        }
+
+        var results = await Task.WhenAll(descriptor.RequiredBundleTypes.Select(bundleType =>
+            AcquireAsync(bundleType, prepared.Binding.AcquisitionRequest, true, false, cancellationToken))).ConfigureAwait(false);
+        if (!TryResolveOfflineReadyBundleExpiry(descriptor.RequiredBundleTypes, results, prepared.Binding.AcquisitionRequest,
+                out var staleUntilUtc))
+        {
+            return NotReady(FirstUnavailableReason(results, scope + "_prefetch_bundles_unavailable"));
+        }
+
+        var expiresAtUtc = Earliest(staleUntilUtc, prepared.Binding.PrincipalLeaseExpiresAtUtc, prepared.Binding.ManagedLanExpectation?.ExpiresAtUtc);
+        return expiresAtUtc <= prepared.TrustedNowUtc
+            ? NotReady(scope + "_prefetch_window_expired")
+            : new HybridEdgePosOrderCreatePrefetchResultV2(true, scope + "_prefetch_ready", expiresAtUtc, prepared.TrustedNowUtc);
     }
 
     /// <summary>
