@@ -44,6 +44,7 @@ namespace DraviLin.Cloud.StandIn
             // Area routes: one line each.
             app.MapBridgeRoutes(cloud);
             app.MapBundleRoutes(cloud);
+            app.MapCashRoutes(cloud);
             return app;
         }
     }

@@ -17,9 +17,7 @@ public sealed class RegisterOpenPermitTests
     [Fact]
     public async Task A_signed_shift_open_is_refused_while_its_permit_is_prepared_and_the_warmup_asks_for_its_source_lease()
     {
-        PairedLocalNode? node = null;
-        await using var started = node = await PairedLocalNode.StartAsync(
-            request => RegisterOpenPermitCloud.Answer(request, node!.Host.TrustKey));
+        await using var node = await PairedLocalNode.StartAsync();
         var terminal = await node.LeaseAsync();
         await node.HoldWriterAuthorityAsync();
 

@@ -1,0 +1,169 @@
+// Stand-in for the DraviLin cloud backend's cash routes: the local cash ingest, which applies each
+// uploaded cash command to the cloud's copy of the node's shifts and answers with that shift's
+// state; the report of cash commands a Bridge gave up; and the conditional register-open permits,
+// signed for the scope the permit request and its principal lease name.
+using System.Collections.Concurrent;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using DraviLin.Edge.Contracts.Bundles;
+using DraviLin.Edge.Contracts.Transport;
+
+namespace DraviLin.Cloud.StandIn;
+
+internal static class CashRoutes
+{
+    internal const string IngestPath = "/api/v1/hybrid-edge/local-current/cash";
+    internal const string PermitsPath = "/api/bridge/hybrid-edge/full-offline-register-open-permits";
+
+    /// <summary>The cloud's copy of every shift a Bridge uploaded, by shift id.</summary>
+    private static readonly ConcurrentDictionary<string, HybridEdgeLocalCurrentCashShiftStateV1> Shifts = new(StringComparer.Ordinal);
+
+    internal static void MapCashRoutes(this WebApplication app, CloudState cloud)
+    {
+        app.MapPost(IngestPath, async (HttpRequest http) =>
+        {
+            if (cloud.FindDevice(http.Headers[BridgeRoutes.DeviceTokenHeader]) is null)
+            {
+                return Results.Unauthorized();
+            }
+
+            var body = await JsonNode.ParseAsync(http.Body) as JsonObject;
+            cloud.Keep(IngestPath, http.Headers[BridgeRoutes.DeviceTokenHeader], body);
+            if (body?["payload"] is not JsonObject payload || body["operationId"]?.GetValue<string>() is not { } operationId)
+            {
+                return Results.BadRequest(new { reasonCode = "local_current_cash_body_invalid" });
+            }
+
+            var (disposition, reason, shift) = Apply(
+                body["commandType"]?.GetValue<string>(), payload, body["userId"]?.GetValue<string>(),
+                body["occurredAtUtc"]?.GetValue<DateTimeOffset>() ?? DateTimeOffset.UtcNow);
+            app.Logger.LogInformation("Local cash {CommandType} {Disposition} ({Reason}).", body["commandType"], disposition, reason);
+            return Results.Text(Encoding.UTF8.GetString(new HybridEdgeLocalCurrentCashIngestResponseV1(
+                1, operationId, body["idempotencyKey"]?.GetValue<string>() ?? operationId, disposition, reason,
+                disposition == "rejected" ? null : Guid.NewGuid().ToString("D"), shift).ToJsonUtf8()), "application/json");
+        });
+
+        app.MapPost(HybridEdgeLocalCurrentCashUnsyncedReportV1.Path, async (HttpRequest http) =>
+        {
+            cloud.Keep(HybridEdgeLocalCurrentCashUnsyncedReportV1.Path, http.Headers[BridgeRoutes.DeviceTokenHeader],
+                await JsonNode.ParseAsync(http.Body));
+            return Results.Ok(new { status = HybridEdgeLocalCurrentCashUnsyncedReportV1.RecordedStatus });
+        });
+
+        app.MapPost(PermitsPath, async (HttpRequest http) =>
+        {
+            var request = await JsonDocument.ParseAsync(http.Body);
+            if (cloud.FindDevice(http.Headers[BridgeRoutes.DeviceTokenHeader]) is not { } device ||
+                cloud.FindPrincipalLease(device, http.Headers["X-RenbeVex-Edge-Principal-Lease"],
+                    request.RootElement.GetProperty("sourceRequest").GetProperty("localDeviceId").GetString()) is not { } principal)
+            {
+                return Results.Json(new { reasonCode = "full_offline_register_open_authority_forbidden" }, statusCode: StatusCodes.Status403Forbidden);
+            }
+
+            app.Logger.LogInformation("Signed register-open permits for {LocalDeviceId}.", principal.LocalDeviceId);
+            return Results.Ok(SignPermits(cloud.SigningKey, request.RootElement, principal.User.UserId, principal.User.RoleVersion,
+                principal.BridgeTokenId, principal.LeaseId, cloud.BusinessId));
+        });
+    }
+
+    /// <summary>
+    /// Signs the batch of conditional register-open permits a permit request asks for: each one
+    /// for the scope of the request's source and the branch authority it observed, valid for
+    /// eight hours.
+    /// </summary>
+    internal static object SignPermits(
+        ECDsa signingKey, JsonElement request, Guid userId, int roleVersion, Guid bridgeTokenId, Guid principalLeaseId, int businessId)
+    {
+        var source = request.GetProperty("sourceRequest");
+        var scope = new FullOfflineRegisterOpenAuthorityScopeV1(
+            businessId,
+            userId,
+            source.GetProperty("nodeId").GetString()!,
+            source.GetProperty("localDeviceId").GetString()!,
+            source.GetProperty("cloudBridgeDeviceId").GetGuid(),
+            bridgeTokenId,
+            principalLeaseId,
+            roleVersion,
+            source.GetProperty("sourceLifecycleLeaseId").GetGuid(),
+            source.GetProperty("registerStableSyncId").GetGuid(),
+            source.GetProperty("reservedRegisterEpoch").GetInt64(),
+            source.GetProperty("deviceSessionRevision").GetInt64(),
+            source.GetProperty("runtimePolicyRevision").GetInt64(),
+            source.GetProperty("fullOfflineProfileId").GetString()!,
+            source.GetProperty("fullOfflineProfileTupleSha256").GetString()!);
+        var nonce = request.GetProperty("issuanceNonce").GetGuid();
+        var issuedAt = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 5);
+        var envelopes = Enumerable.Range(1, request.GetProperty("requestedCount").GetInt32()).Select(ordinal =>
+        {
+            var permit = new FullOfflineRegisterOpenPermitV2(
+                Guid.NewGuid(), ordinal, nonce, scope,
+                request.GetProperty("expectedBranchAuthorityId").GetGuid(),
+                request.GetProperty("expectedBranchAuthorityEpoch").GetInt64(),
+                request.GetProperty("expectedBranchAuthorityDigestSha256").GetString()!,
+                request.GetProperty("observedBranchStateDigestSha256").GetString()!,
+                issuedAt, issuedAt, issuedAt.AddHours(8),
+                EdgeBundleSignatureProtocolV1.ComputeKeyId(signingKey));
+            var signature = P256LowSSignature.Normalize(signingKey.SignHash(
+                permit.GetSignatureInput(), DSASignatureFormat.IeeeP1363FixedFieldConcatenation));
+            return Encoding.UTF8.GetString(FullOfflineRegisterOpenPermitEnvelopeV2
+                .Create(permit, P256LowSSignature.EncodeBase64Url(signature)).GetCanonicalJsonUtf8());
+        }).ToArray();
+        return new { contractVersion = 2, capability = "conditional-register-open-v2", issuanceNonce = nonce, envelopes };
+    }
+
+    /// <summary>
+    /// Applies one cash command to the cloud's copy of its shift: an open starts it, a movement
+    /// that moves the drawer changes the expected amount, a close settles it. A command on a shift
+    /// the cloud does not hold, or on one it closed, is refused with the shift's state.
+    /// </summary>
+    private static (string Disposition, string Reason, HybridEdgeLocalCurrentCashShiftStateV1? Shift) Apply(
+        string? commandType, JsonObject payload, string? userId, DateTimeOffset occurredAtUtc)
+    {
+        var shiftId = payload["cashShiftStableSyncId"]?.GetValue<string>() ?? string.Empty;
+        Shifts.TryGetValue(shiftId, out var shift);
+        switch (commandType, payload["operation"]?.GetValue<string>())
+        {
+            case ("cash-shift.lifecycle", "Open"):
+                if (shift is not null)
+                {
+                    return ("replayed", "local_current_cash_shift_opened", shift);
+                }
+
+                var opening = payload["openingAmount"]!.GetValue<decimal>();
+                shift = new HybridEdgeLocalCurrentCashShiftStateV1(shiftId, true, occurredAtUtc, null, opening, opening, null, userId);
+                return ("applied", "local_current_cash_shift_opened", Shifts[shiftId] = shift);
+            case ("cash-shift.lifecycle", "Close"):
+                if (shift is not { IsOpen: true })
+                {
+                    return ("rejected", shift is null ? "local_current_cash_shift_unknown" : "local_current_cash_shift_already_closed", shift);
+                }
+
+                shift = shift with
+                {
+                    IsOpen = false,
+                    ClosedAtUtc = occurredAtUtc,
+                    ActualClosingAmount = payload["actualClosingAmount"]!.GetValue<decimal>(),
+                    ClosedByUserId = userId,
+                };
+                return ("applied", "local_current_cash_shift_closed", Shifts[shiftId] = shift);
+            case ("cash-movement.created", _):
+                if (shift is not { IsOpen: true })
+                {
+                    return ("rejected", shift is null ? "local_current_cash_shift_unknown" : "local_current_cash_shift_closed", shift);
+                }
+
+                var amount = payload["amount"]!.GetValue<decimal>();
+                if (payload["affectsCashDrawer"]?.GetValue<bool>() != false)
+                {
+                    var outgoing = payload["movementType"]?.GetValue<string>() is "CashOut" or "Expense";
+                    shift = shift with { ExpectedClosingAmount = shift.ExpectedClosingAmount + (outgoing ? -amount : amount) };
+                }
+
+                return ("applied", "local_current_cash_movement_applied", Shifts[shiftId] = shift);
+            default:
+                return ("rejected", "local_current_cash_command_unsupported", shift);
+        }
+    }
+}
