@@ -55,46 +55,14 @@ internal sealed partial class HybridEdgePosOrderCreatePrefetchServiceV2
 
     /// <summary>
     /// The refund lane of the operator's preparation and the refund capability prefetch: every
-    /// signed input an order refund is evaluated from is held for this lease; without a cloud
-    /// fallback only the verified cache answers.
+    /// signed input an order refund is evaluated from is held (or fetched) for this lease. No
+    /// caller asks without the cloud fallback, so the flag changes nothing here.
     /// </summary>
     public Task<HybridEdgePosOrderCreatePrefetchResultV2> PrefetchOrderRefundCapabilityAsync(
         LocalNodeDeviceLeaseValidationResult authenticatedLease,
         CancellationToken cancellationToken,
         bool allowCloudFallback = true)
-        => allowCloudFallback
-            ? PrepareBundlesAsync(authenticatedLease, OrderRefundDescriptor, "order_refund", cancellationToken)
-            : ReadCachedBundlesAsync(authenticatedLease, OrderRefundDescriptor, "order_refund", cancellationToken);
-
-    private async Task<HybridEdgePosOrderCreatePrefetchResultV2> ReadCachedBundlesAsync(
-        LocalNodeDeviceLeaseValidationResult authenticatedLease,
-        HybridEdgePosCommandDescriptorV2 descriptor,
-        string scope,
-        CancellationToken cancellationToken)
-    {
-        if (LeaseRefusal(authenticatedLease, descriptor, scope) is { } refused)
-        {
-            return refused;
-        }
-
-        if (await TryCreateBindingAsync(authenticatedLease, cancellationToken).ConfigureAwait(false) is not { } prepared)
-        {
-            return NotReady(scope + "_prefetch_binding_unavailable");
-        }
-
-        var results = await Task.WhenAll(descriptor.RequiredBundleTypes.Select(bundleType =>
-            AcquireAsync(bundleType, prepared.Binding.AcquisitionRequest, true, false, cancellationToken))).ConfigureAwait(false);
-        if (!TryResolveOfflineReadyBundleExpiry(descriptor.RequiredBundleTypes, results, prepared.Binding.AcquisitionRequest,
-                out var staleUntilUtc))
-        {
-            return NotReady(FirstUnavailableReason(results, scope + "_prefetch_bundles_unavailable"));
-        }
-
-        var expiresAtUtc = Earliest(staleUntilUtc, prepared.Binding.PrincipalLeaseExpiresAtUtc, prepared.Binding.ManagedLanExpectation?.ExpiresAtUtc);
-        return expiresAtUtc <= prepared.TrustedNowUtc
-            ? NotReady(scope + "_prefetch_window_expired")
-            : new HybridEdgePosOrderCreatePrefetchResultV2(true, scope + "_prefetch_ready", expiresAtUtc, prepared.TrustedNowUtc);
-    }
+        => PrepareBundlesAsync(authenticatedLease, OrderRefundDescriptor, "order_refund", cancellationToken);
 
     /// <summary>
     /// After a shift open was answered (or refused while its register-open permit is prepared),
