@@ -353,6 +353,9 @@ internal sealed class PairedLocalNode : IAsyncDisposable
     /// (unless the test's own answer refuses it): a token signed with the trusted key over the
     /// lease's scope, inside the principal lease's window.
     /// </summary>
+    internal object IssueCapabilityLease(LoopbackCloudRequest request) =>
+        IssueCapabilityLease(request.Body, request.LocalDeviceId!, _principalLeases[request.LocalDeviceId!]);
+
     private object IssueCapabilityLease(JsonElement body, string deviceId, PrincipalLease principal)
     {
         var descriptor = HybridEdgePosCommandRegistryV2.Require(
