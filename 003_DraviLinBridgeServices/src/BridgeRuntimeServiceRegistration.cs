@@ -171,7 +171,14 @@ internal static class BridgeRuntimeServiceRegistration
             p.GetRequiredService<ILoggerFactory>().CreateLogger<HybridEdgeCloudBehindFloorObserverV1>()));
         services.AddSingleton<HybridEdgePosOrderItemAddCampaignLedgerStoreV1>();
         services.AddSingleton(p => new HybridEdgeLocalOperationBoundPrintJobStoreV1(p.GetRequiredService<LocalNodeDatabaseService>()));
-        services.AddSingleton<HybridEdgeLocalOperationBoundPrintDispatcherV1>();
+        services.AddSingleton<HybridEdgeLocalOperationBoundPrintDispatcherV1>(p => new(
+            p.GetRequiredService<LocalNodeDatabaseService>(),
+            p.GetRequiredService<HybridEdgeLocalOperationBoundPrintJobStoreV1>(),
+            new HybridEdgeLocalOperationBoundPrintDispatchAdmissionV1(
+                p.GetRequiredService<ConfigurationService>(),
+                new HybridEdgeLocalOperationBoundPrintShiftAuthorityProofSourceV1(p.GetRequiredService<HybridEdgeFullOfflineShiftAuthorityStoreV1>())),
+            new HybridEdgeLocalOperationBoundPrintExecutorV1(p.GetRequiredService<PrintJobService>(), p.GetRequiredService<IRawPrintTransport>()),
+            p.GetRequiredService<TimeProvider>()));
         services.AddSingleton(p => new HybridEdgePosPaymentValueLedgerStoreV1(
             p.GetRequiredService<LocalNodeDatabaseService>(),
             p.GetRequiredService<TimeProvider>(),
@@ -834,8 +841,10 @@ internal static class BridgeRuntimeServiceRegistration
         services.AddSingleton(p => new HybridEdgePosOrderDiscountCanonicalizationWorkerV2(
             p.GetRequiredService<HybridEdgePosOrderDiscountOverlayStoreV2>().RunCanonicalizationCycleAsync,
             p.GetRequiredService<ILogger<HybridEdgePosOrderDiscountCanonicalizationWorkerV2>>()));
-        // The print worker retries the claims of the print service's own reconciler.
+        // The print worker prints the pending local jobs and retries the claims of the print
+        // service's own reconciler.
         services.AddSingleton(p => new HybridEdgeLocalOperationBoundPrintWorkerV1(
+            p.GetRequiredService<HybridEdgeLocalOperationBoundPrintDispatcherV1>(),
             p.GetRequiredService<PrintJobService>().LocalOperationBoundCloudReconciler,
             p.GetRequiredService<ILogger<HybridEdgeLocalOperationBoundPrintWorkerV1>>()));
         services.AddSingleton<HybridEdgeBridgeOperationMaintenanceService>();

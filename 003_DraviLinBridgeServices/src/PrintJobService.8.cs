@@ -16,8 +16,26 @@ namespace DraviLin.Bridge.Services
     /// Bridge print agent.
     /// Prints ESC/POS receipts and kitchen tickets and keeps their print results.
     /// </summary>
-    public partial class PrintJobService : IDisposable
+    public partial class PrintJobService : IDisposable, IHybridEdgeLocalOperationBoundPrintDocumentRendererV1
     {
+        byte[] IHybridEdgeLocalOperationBoundPrintDocumentRendererV1.Render(HybridEdgeLocalOperationBoundPrintJobV1 job)
+            => RenderLocalOperationBound(job);
+
+        /// <summary>
+        /// The operation-bound paper as the terminal sees it: the display payload the local print
+        /// context prepares (daily order number, opener, layout) rendered over the exact job.
+        /// </summary>
+        async ValueTask<byte[]> IHybridEdgeLocalOperationBoundPrintDocumentRendererV1.RenderAsync(
+            HybridEdgeLocalOperationBoundPrintJobV1 job, bool reprint, CancellationToken cancellationToken)
+        {
+            if (_printDisplayContext is null) return RenderLocalOperationBound(job, reprint: reprint);
+            var display = await _printDisplayContext.PrepareAsync(job, reprint, cancellationToken).ConfigureAwait(false);
+            return RenderLocalOperationBound(job, display.PayloadJson, display.Mode, reprint);
+        }
+
+        int IHybridEdgeLocalOperationBoundPrintDocumentRendererV1.GetCopyCount(HybridEdgeLocalOperationBoundPrintJobV1 job)
+            => GetLocalOperationBoundCopyCount(job);
+
         internal int GetLocalOperationBoundCopyCount(HybridEdgeLocalOperationBoundPrintJobV1 local)
         {
             ArgumentNullException.ThrowIfNull(local);
