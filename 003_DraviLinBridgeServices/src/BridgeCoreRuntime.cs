@@ -373,7 +373,19 @@ internal sealed class BridgeCoreRuntime : IBridgeServiceRuntime
                         await _serviceProvider
                             .GetRequiredService<HybridEdgeBranchAuthorityDomainIntakeLeaseService>()
                             .StartAsync(cancellationToken);
-                        _serviceProvider.GetRequiredService<PrintJobService>().Initialize();
+                        var printJobs = _serviceProvider.GetRequiredService<PrintJobService>();
+                        var cloudRecovery = _serviceProvider.GetRequiredService<BridgeCloudRecoverySignal>();
+                        // Tickets take the cloud-anchored operational clock, and the print pull and
+                        // the update feed tell the Bridge when the cloud answers again.
+                        var operationalClock = _serviceProvider.GetRequiredService<HybridEdgeLocalOperationalClock>();
+                        var simpleTrust = _serviceProvider.GetRequiredService<HybridEdgeSimpleTrustPolicy>();
+                        printJobs.AttachTicketClock(() => new HybridEdgeCommandJournalClock(
+                            _serviceProvider.GetRequiredService<TimeProvider>(), operationalClock.TryReadAnchoredUtcNow, () => simpleTrust.IsActive));
+                        printJobs.AttachCloudAnswersAgain(cloudRecovery.Raise);
+                        _serviceProvider.GetRequiredService<UpdateService>().CloudAnswersAgain = cloudRecovery.Raise;
+                        printJobs.Initialize();
+                        // Manual prints a previous run left queued are sent now, not at the next payment.
+                        _ = Task.Run(_serviceProvider.GetRequiredService<LocalManualPrintService>().ResumeAsync);
                         var localHost = _serviceProvider.GetRequiredService<LocalNodeHostService>();
                         await localHost.StartAsync(cancellationToken);
                         // The cloud recovery signal is subscribed only after the local host has

@@ -55,7 +55,7 @@ internal sealed class HybridEdgePurchaseDocumentIntake :
     {
         // A missing artifact set is an error here, unlike EvaluateAsync, which returns
         // RequiresOnline for the same case.
-        HybridEdgeCustomerOperationalArtifactsV1 artifacts = await acquisition.AcquireAsync(
+        HybridEdgeCustomerOperationalArtifactsV1 artifacts = await acquisition.AcquireOrNullAsync(
                 binding.AcquisitionRequest, Descriptor, binding.NodeId, cancellationToken)
             ?? throw new InvalidDataException(
                 "Alış belgesi kaynakları okunamadı.");
@@ -112,7 +112,7 @@ internal sealed class HybridEdgePurchaseDocumentIntake :
                     request.OperationId)
                 return Reject(BodyInvalidReason);
             using HybridEdgeCustomerOperationalArtifactsV1? artifacts =
-                await acquisition.AcquireAsync(
+                await acquisition.AcquireOrNullAsync(
                     binding.AcquisitionRequest, Descriptor, binding.NodeId,
                     cancellationToken);
             // Missing local artifacts mean the catalog cannot be checked offline, so the command

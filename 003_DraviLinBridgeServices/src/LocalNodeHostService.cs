@@ -1239,6 +1239,12 @@ public sealed partial class LocalNodeHostService : IDisposable
             return;
         }
 
+        if (IsLocalNodePrinterJobsRequest(request))
+        {
+            await HandlePrinterJobsAsync(stream, request, lease, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
         if (IsGuestServiceRequest(request))
         {
             await RouteGuestServiceAsync(stream, request, lease, cancellationToken).ConfigureAwait(false);
