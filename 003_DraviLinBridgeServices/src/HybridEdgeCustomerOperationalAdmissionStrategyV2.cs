@@ -600,6 +600,35 @@ internal sealed partial class HybridEdgeCustomerOperationalAdmissionStrategyV2 :
                                         "The customer operational overlay has no command payload."),
                     },
                 });
+        // A customer edit carrying a card or address changes keeps them pending beside the overlay,
+        // so the card read shows them until the cloud's customer read includes them.
+        if (parsedCommand is HybridEdgePosCustomerUpdateCommandV1 { Card: not null } cardUpdate)
+        {
+            orderTableTransferSideEffect = BridgeGuestServiceStore.CreatePendingCardSideEffect(
+                orderTableTransferSideEffect, binding.BusinessId, binding.NodeId, request.OperationId,
+                cardUpdate, request.CreatedAtUtc!.Value);
+        }
+
+        if (parsedCommand is HybridEdgePosCustomerUpdateCommandV1 { Addresses.Count: > 0 } addressUpdate)
+        {
+            orderTableTransferSideEffect = BridgeGuestServiceStore.CreatePendingAddressesSideEffect(
+                orderTableTransferSideEffect, binding.BusinessId, binding.NodeId, request.OperationId,
+                addressUpdate, request.CreatedAtUtc!.Value);
+        }
+
+        // Cash taken on a customer account goes into the local till as its cash movement.
+        if (parsedCommand is HybridEdgePosCustomerBalanceAdjustmentCommandV1
+            {
+                AdjustmentType: HybridEdgePosCustomerBalanceAdjustmentCommandV1.Debit,
+                PaymentMethod: DraviLin.PosKernel.Customers.PosCustomerCollection.CashPaymentMethod,
+            } collection
+            && UsesLocalCashLane())
+        {
+            orderTableTransferSideEffect = _localCash!.CreateCustomerCollectionCashSideEffect(
+                orderTableTransferSideEffect, binding.BusinessId, binding.NodeId, binding.UserId,
+                request.OperationId, collection.Amount, collection.Description);
+        }
+
         // With no local current-order store, only the overlay writes are staged.
         if (_localCurrentStore is null)
         {
