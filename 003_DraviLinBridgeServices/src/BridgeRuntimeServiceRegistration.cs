@@ -639,6 +639,7 @@ internal static class BridgeRuntimeServiceRegistration
             p.GetRequiredService<HybridEdgeCurrentOrderRefundStateResolverV2>()));
         services.AddSingleton<IHybridEdgeOperationalReadOverlayReader>(p => p.GetRequiredService<HybridEdgeOperationalReadOverlayStoreReader>());
         services.AddSingleton<HybridEdgeOperationalReadComposer>();
+        services.AddSingleton<HybridEdgePosInventoryAvailabilityProjector>();
         services.AddSingleton<HybridEdgePosInventoryAvailabilityReadComposer>();
         services.AddSingleton<HybridEdgeLocalOperationalTableReadService>();
         services.AddSingleton(p =>

@@ -12,6 +12,26 @@ internal sealed class HybridEdgePosInventoryAvailabilityReadComposer
     private const string UnavailableReason = "inventory-availability-local-unavailable";
     private const string ExpiredReason = "inventory-availability-expired";
     private readonly ConcurrentDictionary<(int BusinessId, string NodeId), HybridEdgePosInventoryAvailabilityView> _views = new();
+    private readonly HybridEdgePosInventoryAvailabilityProjector? _projector;
+
+    public HybridEdgePosInventoryAvailabilityReadComposer(HybridEdgePosInventoryAvailabilityProjector? projector = null)
+    {
+        _projector = projector;
+    }
+
+    /// <summary>
+    /// Projects the view again from the catalog the lease's user holds and the local stock state,
+    /// and publishes it; nothing is published when no valid catalog is held.
+    /// </summary>
+    internal async Task RefreshAsync(
+        LocalNodeDeviceLeaseValidationResult lease, DateTimeOffset trustedNowUtc, CancellationToken cancellationToken)
+    {
+        if (_projector is not null &&
+            await _projector.ProjectAsync(lease, trustedNowUtc, cancellationToken).ConfigureAwait(false) is { } view)
+        {
+            Publish(lease.BusinessId!.Value, lease.NodeId!, view);
+        }
+    }
 
     /// <summary>
     /// Keeps the newest view of a business and node; an older projection never replaces a newer

@@ -605,6 +605,7 @@ public sealed partial class LocalNodeHostService : IDisposable
             return;
         }
 
+        await composer.RefreshAsync(authenticatedLease!, trustedNow.Value, cancellationToken).ConfigureAwait(false);
         var result = composer.Read(authenticatedLease!.BusinessId!.Value, authenticatedLease.NodeId!, trustedNow.Value);
         if (result.Kind != HybridEdgePosInventoryAvailabilityReadKind.Available || result.View is null)
         {
