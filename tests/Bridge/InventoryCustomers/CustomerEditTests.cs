@@ -11,7 +11,7 @@ namespace DraviLin.Tests.Bridge.InventoryCustomers;
 
 /// <summary>
 /// Customer commands a terminal sends to /local-node/operations, and what the node shows of them
-/// before the cloud has them: the card edit on the card read.
+/// before the cloud has them: the card edit on the card read, and cash taken on an account in the till.
 /// </summary>
 [Collection(BridgeProcessEnvironmentCollection.Name)]
 public sealed class CustomerEditTests
@@ -50,7 +50,37 @@ public sealed class CustomerEditTests
         Assert.Equal(9, card.Body.GetProperty("card").GetProperty("birthMonth").GetInt32());
     }
 
-    internal static void ServeCustomerInputs(PairedLocalNode node, LocalNodeTerminal terminal)
+    [Fact]
+    public async Task CashTakenOnACustomerAccountIsRecordedInTheOpenTill()
+    {
+        await using var node = await PairedLocalNode.StartAsync();
+        var terminal = await node.LeaseAsync();
+        ServeCustomerInputs(node, terminal, accountLedger: true);
+        await node.HoldWriterAuthorityAsync();
+        var opened = await node.SendAsync(HttpMethod.Post, "/local-node/cash/shift/open", terminal,
+            new { operationId = Guid.NewGuid().ToString("D"), openingAmount = 100m });
+        using var payload = JsonDocument.Parse(JsonSerializer.Serialize(new
+        {
+            adjustmentType = "Debit", amount = 40m, customerStableSyncId = Ayse, description = "Veresiye",
+            expectedCustomerRevision = 2, paymentMethod = "Cash", reference = (string?)null,
+        }));
+        var collection = Envelope(node, terminal, "customer.balance-adjusted", "pos-customer-balance-adjustment-kernel-v1", 2, payload.RootElement);
+
+        var collected = await node.SendAsync(HttpMethod.Post, "/local-node/operations", terminal, collection);
+        for (var attempt = 0; attempt < 50 && collected.Status != HttpStatusCode.Accepted; attempt++)
+        {
+            await Task.Delay(100);
+            collected = await node.SendAsync(HttpMethod.Post, "/local-node/operations", terminal, collection);
+        }
+
+        var till = await node.SendAsync(HttpMethod.Get, "/local-node/cash/state", terminal);
+        Assert.Equal(HttpStatusCode.OK, opened.Status);
+        Assert.True(collected.Status == HttpStatusCode.Accepted, collected.Body.ToString());
+        // The drawer expects the opening float and the 40 taken in.
+        Assert.Equal(140m, till.Body.GetProperty("openShift").GetProperty("expectedClosingAmount").GetDecimal());
+    }
+
+    internal static void ServeCustomerInputs(PairedLocalNode node, LocalNodeTerminal terminal, bool accountLedger = false)
     {
         var bootstrap = PosBundlePayloads.Bootstrap(terminal).GetRawText()
             .Replace("\"customerManagementEnabled\":false", "\"customerManagementEnabled\":true", StringComparison.Ordinal);
@@ -85,6 +115,7 @@ public sealed class CustomerEditTests
                                 createdAtUtc = Canonical(DateTimeOffset.UtcNow.AddDays(-3)), updatedAtUtc = (string?)null, hybridEdgeRevision = 2L,
                             },
                         },
+                        operationalRead = accountLedger ? AccountLedger() : null,
                     },
                 },
             },
@@ -105,6 +136,47 @@ public sealed class CustomerEditTests
             DateTimeOffset.FromUnixTimeMilliseconds(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()),
             payload);
         return System.Text.Encoding.UTF8.GetString(envelope.GetCanonicalJsonUtf8());
+    }
+
+    /// <summary>Ayşe's open account as the cloud read it: 100 owed, no transactions on the page.</summary>
+    private static object AccountLedger()
+    {
+        object Response(string key, object body) => new { requestKey = key, status = 200, headers = new { }, body };
+        return new
+        {
+            contractVersion = 1,
+            businessId = PairedLocalNode.BusinessId,
+            capturedAtUtc = Canonical(DateTimeOffset.UtcNow.AddSeconds(-5)),
+            customers = new[]
+            {
+                new
+                {
+                    customerId = 11, customerStableSyncId = Ayse, customerRevision = 2L, accountTransactionCount = 0,
+                    latestAccountTransactionId = (long?)null, latestAccountTransactionAtUtc = (string?)null, accountLedgerIncluded = true,
+                    loyaltyTransactionCount = 0, latestLoyaltyTransactionId = (long?)null, latestLoyaltyTransactionAtUtc = (string?)null,
+                    loyaltyLedgerIncluded = false, storeCreditLedgerIncluded = false,
+                },
+            },
+            giftCardReadIncluded = false,
+            giftCards = Array.Empty<object>(),
+            loyaltyReadIncluded = false,
+            storeCreditReadIncluded = false,
+            storeCredit = (object?)null,
+            responses = new
+            {
+                contractVersion = 1,
+                responses = new[]
+                {
+                    Response(PosCustomerOperationalReadPayloadV1.CustomerDetailRequestKey(11), new
+                    {
+                        id = 11, syncId = Ayse, businessId = PairedLocalNode.BusinessId, balance = 100m, isOpenAccount = true,
+                        maxDebtLimit = 500m, hybridEdgeRevision = 2L,
+                    }),
+                    Response(PosCustomerOperationalReadPayloadV1.CustomerTransactionsRequestKey(11), Array.Empty<object>()),
+                    Response(PosCustomerOperationalReadPayloadV1.CustomerListRequestKey, Array.Empty<object>()),
+                },
+            },
+        };
     }
 
     private static string Canonical(DateTimeOffset value) =>
