@@ -1245,6 +1245,12 @@ public sealed partial class LocalNodeHostService : IDisposable
             return;
         }
 
+        if (IsLocalNodePrinterJobsRequest(request))
+        {
+            await HandlePrinterJobsAsync(stream, request, lease, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
         if (IsGuestServiceRequest(request))
         {
             await RouteGuestServiceAsync(stream, request, lease, cancellationToken).ConfigureAwait(false);
