@@ -117,6 +117,29 @@ internal static class BridgeRoutes
             });
         });
 
+        // The roster of offline staff leases: a principal lease for every user on each terminal asked for.
+        app.MapPost(HybridEdgeOfflineRosterLeaseV1.Path, (HttpRequest http, HybridEdgeOfflineRosterLeaseRequestV1 request) =>
+        {
+            if (cloud.FindDevice(http.Headers[DeviceTokenHeader]) is not { } device || device.DeviceId == Guid.Empty)
+            {
+                return Results.Unauthorized();
+            }
+
+            if (!HybridEdgeOfflineRosterLeaseRequestV1.IsValid(request))
+            {
+                return Results.BadRequest();
+            }
+
+            return Results.Ok(new HybridEdgeOfflineRosterLeaseResponseV1([.. request.LocalDeviceIds.SelectMany(localDeviceId =>
+                cloud.Users.Select(user =>
+                {
+                    var lease = IssuePrincipalLease(cloud, device, user, localDeviceId, out var token);
+                    return new HybridEdgeOfflineRosterPrincipalLeaseV1(
+                        user.UserId.ToString("D"), user.RoleVersion, user.IsBusinessOwner, user.Position,
+                        [.. user.Permissions.Order(StringComparer.Ordinal)], localDeviceId, token, lease.ExpiresAtUtc);
+                }))]));
+        });
+
         app.MapPost("/api/hybrid-edge/writer/challenge", (HttpRequest http, HybridEdgeWriterChallengeRequestV1 request) =>
         {
             if (cloud.FindDevice(http.Headers[DeviceTokenHeader]) is not { } device || device.DeviceId == Guid.Empty)

@@ -161,7 +161,7 @@ internal static class BundleRoutes
     {
         var users = cloud.Users
             .Select(user => new PosOfflineUserPrincipalV1(
-                user.UserScopeSha256, user.RoleVersion, user.IsBusinessOwner, user.IsBusinessOwner ? "Owner" : "Staff", false,
+                user.UserScopeSha256, user.RoleVersion, user.IsBusinessOwner, user.Position, false,
                 [Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(user.ProofToken)))],
                 [.. user.Permissions.Order(StringComparer.Ordinal)]))
             .OrderBy(user => user.UserScopeSha256, StringComparer.Ordinal)
