@@ -48,6 +48,7 @@ namespace DraviLin.Cloud.StandIn
             app.MapBundleRoutes(cloud);
             app.MapUploadRoutes(cloud);
             app.MapPrintRoutes(cloud);
+            app.MapOfflineAuthRoutes(cloud);
             return app;
         }
     }
