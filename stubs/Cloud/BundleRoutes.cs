@@ -45,12 +45,6 @@ internal static class BundleRoutes
 
         app.MapPost(CapabilityLeasePath, (HttpRequest http, CapabilityLeaseRequest request) =>
         {
-            if (FindLease(cloud, http) is not { } found)
-            {
-                return Results.Unauthorized();
-            }
-
-            var (device, lease) = found;
             HybridEdgePosCommandDescriptorV2 descriptor;
             try
             {
@@ -62,28 +56,61 @@ internal static class BundleRoutes
                 return Results.NotFound();
             }
 
-            if (descriptor.OfflineLeaseScopeKey is null)
-            {
-                return Results.NotFound();
-            }
-
-            if (!lease.User.IsBusinessOwner && !lease.User.Permissions.Contains(descriptor.RequiredLeasePermission, StringComparer.Ordinal))
-            {
-                return Results.StatusCode(StatusCodes.Status403Forbidden);
-            }
-
-            if (device.WriterGrant is not { } grant || grant.ExpiresAtUtc <= DateTimeOffset.UtcNow)
-            {
-                return Results.Conflict(new { error = "writer_grant_required" });
-            }
-
-            var scope = CloudSigning.CreateCapabilityLeaseScope(
-                descriptor, cloud.BusinessId, lease.NodeId, lease.LocalDeviceId, lease.CloudDeviceId, lease.BridgeTokenId,
-                lease.User.UserId, lease.User.RoleVersion, lease.LeaseId, lease.ExpiresAtUtc,
-                CloudSigning.ParentAuthority(grant, device.PolicyRevision),
-                DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
-            return Results.Json(CloudSigning.SignCapabilityLease(cloud.SigningKey, scope), Web);
+            return IssueLease(cloud, http, descriptor, default);
         });
+
+        // The typed leases: each names its command by its route, and the permissions it needs by its body.
+        app.MapPost(CapabilityLeasePath + "/order-item-quantity", (HttpRequest http, HybridEdgeOrderItemQuantityLeaseRequestV2 request) =>
+            IssueLease(cloud, http, HybridEdgePosCommandRegistryV2.Require("order.item-quantity-updated", 1, "pos-kernel-v8"),
+                HybridEdgeOrderItemQuantityLeaseBindingV2.Require(request.Direction).RequiredUserPermissions));
+        app.MapPost(CapabilityLeasePath + "/inventory-order-lifecycle", (HttpRequest http, ActionLeaseRequest request) =>
+            IssueLease(cloud, http,
+                HybridEdgePosCommandRegistryV2.Require("inventory.order-stock-lifecycle", 2, "pos-inventory-order-lifecycle-kernel-v2"),
+                HybridEdgePosInventoryOrderLifecycleLeaseBindingV2.Require(request.Action ?? string.Empty).RequiredUserPermissions));
+        app.MapPost(CapabilityLeasePath + "/low-stock-acknowledgement", (HttpRequest http, ActionLeaseRequest request) =>
+            IssueLease(cloud, http,
+                HybridEdgePosCommandRegistryV2.Require("low-stock.acknowledgement", 1, "low-stock-acknowledgement-kernel-v1"),
+                HybridEdgePosLowStockAcknowledgementLeaseBindingV1.Require(request.Action ?? string.Empty).RequiredUserPermissions));
+        app.MapPost(CapabilityLeasePath + "/delivery-courier", (HttpRequest http) =>
+            IssueLease(cloud, http, HybridEdgePosCommandRegistryV2.Require("delivery.lifecycle", 2, "pos-delivery-lifecycle-kernel-v1"),
+                HybridEdgePosDeliveryCourierLeaseV1.RequiredUserPermissions));
+    }
+
+    /// <summary>
+    /// A lease for one command under the terminal's principal lease and the writer grant its
+    /// Bridge holds, when the user holds the permissions it needs (an owner holds all).
+    /// </summary>
+    private static IResult IssueLease(
+        CloudState cloud, HttpRequest http, HybridEdgePosCommandDescriptorV2 descriptor, ImmutableArray<string> requiredUserPermissions)
+    {
+        if (FindLease(cloud, http) is not { } found)
+        {
+            return Results.Unauthorized();
+        }
+
+        var (device, lease) = found;
+        if (descriptor.OfflineLeaseScopeKey is null)
+        {
+            return Results.NotFound();
+        }
+
+        var needed = requiredUserPermissions.IsDefault ? [descriptor.RequiredLeasePermission] : requiredUserPermissions;
+        if (!lease.User.IsBusinessOwner && !needed.All(permission => lease.User.Permissions.Contains(permission, StringComparer.Ordinal)))
+        {
+            return Results.StatusCode(StatusCodes.Status403Forbidden);
+        }
+
+        if (device.WriterGrant is not { } grant || grant.ExpiresAtUtc <= DateTimeOffset.UtcNow)
+        {
+            return Results.Conflict(new { error = "writer_grant_required" });
+        }
+
+        var scope = CloudSigning.CreateCapabilityLeaseScope(
+            descriptor, cloud.BusinessId, lease.NodeId, lease.LocalDeviceId, lease.CloudDeviceId, lease.BridgeTokenId,
+            lease.User.UserId, lease.User.RoleVersion, lease.LeaseId, lease.ExpiresAtUtc,
+            CloudSigning.ParentAuthority(grant, device.PolicyRevision),
+            DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds()), requiredUserPermissions);
+        return Results.Json(CloudSigning.SignCapabilityLease(cloud.SigningKey, scope), Web);
     }
 
     /// <summary>The bundle types the payload folder holds: what a principal lease may read.</summary>
@@ -173,21 +200,26 @@ internal static class BundleRoutes
 
     /// <summary>
     /// Sets the digest a payload carries over its own content (<c>"generationSha256":
-    /// "$generationSha256"</c> of an inventory lifecycle catalog) once the rest is filled.
+    /// "$generationSha256"</c> of an inventory authority or lifecycle catalog) once the rest is filled.
     /// </summary>
     private static JsonNode? Seal(JsonNode? payload)
     {
-        if (payload is JsonObject item && item["generationSha256"]?.GetValue<string>() == "$generationSha256")
+        if (payload is not JsonObject item || item["generationSha256"]?.GetValue<string>() != "$generationSha256")
         {
-            item["generationSha256"] = PosInventoryOrderLifecycleCatalogPayloadV2.ComputeGenerationSha256(
-                item["scope"].Deserialize<PosInventoryOrderLifecycleCatalogScopeV2>(Web)!,
-                item["issuedAtUtc"].Deserialize<DateTimeOffset>(Web),
-                item["expiresAtUtc"].Deserialize<DateTimeOffset>(Web),
+            return payload;
+        }
+
+        var issuedAt = item["issuedAtUtc"].Deserialize<DateTimeOffset>(Web);
+        var expiresAt = item["expiresAtUtc"].Deserialize<DateTimeOffset>(Web);
+        item["generationSha256"] = item["bundleType"]?.GetValue<string>() == "pos-inventory-authority-v1"
+            ? PosInventoryAuthorityPayloadV1.ComputeGenerationSha256(
+                item["scope"].Deserialize<PosInventoryAuthorityScopeV1>(Web)!, issuedAt, expiresAt,
+                item["items"].Deserialize<ImmutableArray<PosInventoryAuthorityItemV1>>(Web))
+            : PosInventoryOrderLifecycleCatalogPayloadV2.ComputeGenerationSha256(
+                item["scope"].Deserialize<PosInventoryOrderLifecycleCatalogScopeV2>(Web)!, issuedAt, expiresAt,
                 item["entities"].Deserialize<ImmutableArray<PosInventoryCatalogEntityRevisionPayloadV2>>(Web),
                 item["components"].Deserialize<ImmutableArray<PosInventoryCatalogComponentRevisionPayloadV2>>(Web),
                 item["canonicalOperations"].Deserialize<ImmutableArray<PosInventoryCanonicalOperationLineagePayloadV2>>(Web));
-        }
-
         return payload;
     }
 
@@ -195,4 +227,6 @@ internal static class BundleRoutes
         value.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'", CultureInfo.InvariantCulture);
 
     private sealed record CapabilityLeaseRequest(int ContractVersion, string? CommandType, int CommandContractVersion, string? EngineVersion);
+
+    private sealed record ActionLeaseRequest(int ContractVersion, string? Action);
 }

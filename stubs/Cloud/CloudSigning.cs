@@ -102,7 +102,8 @@ internal static class CloudSigning
         Guid principalLeaseId,
         DateTimeOffset principalExpiresAtUtc,
         HybridEdgeOfflineCapabilityParentAuthorityBindingV2 parent,
-        DateTimeOffset issuedAtUtc)
+        DateTimeOffset issuedAtUtc,
+        System.Collections.Immutable.ImmutableArray<string> requiredUserPermissions = default)
     {
         var expiresAt = issuedAtUtc + descriptor.MaximumLeaseLifetime < principalExpiresAtUtc
             ? issuedAtUtc + descriptor.MaximumLeaseLifetime
@@ -111,7 +112,7 @@ internal static class CloudSigning
             descriptor.OfflineLeaseScopeKey!, descriptor.RequiredCapability, descriptor.RequiredLeasePermission,
             descriptor.CommandType, descriptor.CommandContractVersion, Guid.NewGuid(), parent.AuthorityEpoch, businessId, null,
             nodeId, localDeviceId, cloudDeviceId, bridgeTokenId, userId, EdgeUserScopeV1.ComputeSha256(userId), roleVersion,
-            descriptor.EngineVersion, principalLeaseId, parent, issuedAtUtc, issuedAtUtc, expiresAt);
+            descriptor.EngineVersion, principalLeaseId, parent, issuedAtUtc, issuedAtUtc, expiresAt, requiredUserPermissions);
     }
 
     /// <summary>The lease token (ES256 over the scope's canonical claims) with its scope.</summary>
