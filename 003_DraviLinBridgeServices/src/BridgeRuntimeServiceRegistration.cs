@@ -353,7 +353,9 @@ internal static class BridgeRuntimeServiceRegistration
             p.GetRequiredService<IHybridEdgeAggregateOverlayCanonicalInclusionWakeSignalV1>(),
             paymentValueLedgerStore: p.GetRequiredService<HybridEdgePosPaymentValueLedgerStoreV1>(),
             dispatchWorkerOptions: p.GetRequiredService<HybridEdgeCommandDispatchWorkerOptions>(),
-            logger: p.GetRequiredService<ILogger<HybridEdgeCommandDispatcherV2>>()));
+            logger: p.GetRequiredService<ILogger<HybridEdgeCommandDispatcherV2>>(),
+            // A command the cloud took moved its copy on: the node's current state is fed again.
+            acknowledged: () => p.GetRequiredService<HybridEdgeCloudOrderHeadPollerV1>().RequestFeedRefresh()));
         services.AddSingleton(p => new HybridEdgeLocalCurrentPaymentDispatcherV1(
             p.GetRequiredService<IHybridEdgeLocalCurrentPaymentJournalV1>(),
             p.GetRequiredService<IHybridEdgeLocalCurrentPaymentCloudSenderV1>(),
@@ -767,6 +769,8 @@ internal static class BridgeRuntimeServiceRegistration
                 hybridEdgeLocalCurrentPaymentHostServiceV1: p.GetRequiredService<HybridEdgeLocalCurrentPaymentHostServiceV1>(),
                 orderItemNoteReadinessRuntime: p.GetRequiredService<HybridEdgePosOrderItemNoteRuntimeService>(),
                 hybridEdgeLocalOperationalTableReadService: p.GetRequiredService<HybridEdgeLocalOperationalTableReadService>(),
+                requestLocalCurrentHistoryRefresh: () => p.GetRequiredService<HybridEdgeLocalCurrentStateBootstrapWorkerV1>().RequestRefresh(),
+                requestLocalCurrentOrderRefresh: _ => p.GetRequiredService<HybridEdgeCloudOrderHeadPollerV1>().RequestFeedRefresh(),
                 manualPrint: p.GetRequiredService<LocalManualPrintService>(),
                 inventoryCounts: p.GetRequiredService<LocalInventoryCountStore>(),
                 updateQuietTime: p.GetRequiredService<BridgeUpdateQuietTime>(),
@@ -950,6 +954,40 @@ internal static class BridgeRuntimeServiceRegistration
         services.TryAddSingleton(p => new HybridEdgeOperationAdmissionDedicatedKeyProviderV3(
             new HybridEdgeOperationAdmissionKeyStateFileStoreV3(LocalNodePath(p)), p.GetRequiredService<IHybridEdgeOperationAdmissionServerTrustV3>()));
         services.TryAddSingleton<IHybridEdgeOperationAdmissionSigningKeyProviderV3>(p => p.GetRequiredService<HybridEdgeOperationAdmissionDedicatedKeyProviderV3>());
+        // Operation admission V3 activation: the dedicated key is registered with the cloud through
+        // the registration saga, and its verified activation opens the runtime gate.
+        services.AddSingleton<HybridEdgeOperationAdmissionStartupReadinessV3>();
+        services.AddSingleton(p => new HybridEdgeOperationAdmissionKeyRegistrationCloudClientV3(p.GetRequiredService<IHttpClientFactory>()));
+        services.AddSingleton<IHybridEdgeOperationAdmissionBootstrapperV3>(p =>
+        {
+            var simpleTrust = p.GetRequiredService<HybridEdgeSimpleTrustPolicy>();
+            return new HybridEdgeOperationAdmissionBootstrapperV3(
+                p.GetRequiredService<ConfigurationService>(),
+                p.GetRequiredService<HybridEdgeOperationAdmissionStartupReadinessV3>(),
+                p.GetRequiredService<IHybridEdgeOperationAdmissionActivationRecoveryReaderV3>(),
+                new HybridEdgeOperationAdmissionDeviceSessionBindingStoreV3(p.GetRequiredService<ConfigurationService>()),
+                new HybridEdgeOperationAdmissionDedicatedRegistrationKeyProviderV3(p.GetRequiredService<HybridEdgeOperationAdmissionDedicatedKeyProviderV3>()),
+                p.GetRequiredService<IHybridEdgeOperationAdmissionSigningKeyProviderV3>(),
+                new HybridEdgeOperationAdmissionActivationStoreAdapterV3(new HybridEdgeOperationAdmissionActivationStoreV3(
+                    p.GetRequiredService<LocalNodeDatabaseService>(), p.GetRequiredService<IHybridEdgeOperationAdmissionServerTrustV3>(),
+                    p.GetRequiredService<TimeProvider>())),
+                new HybridEdgeOperationAdmissionRuntimeGateActivatorV3(
+                    p.GetRequiredService<HybridEdgeOperationAdmissionV3FactoryGate>(),
+                    p.GetRequiredService<HybridEdgeOfflineCapabilityLeaseStateStoreV2>(),
+                    p.GetRequiredService<IHybridEdgeBundleClockHighWater>(),
+                    p.GetRequiredService<IHybridEdgeOperationAdmissionSigningKeyProviderV3>(),
+                    p.GetRequiredService<IHybridEdgeOperationAdmissionServerTrustV3>(),
+                    () => simpleTrust.IsActive),
+                new HybridEdgeOperationAdmissionRegistrationSagaStoreV3(
+                    p.GetRequiredService<LocalNodeDatabaseService>(), new HybridEdgeOperationAdmissionRegistrationSagaProtectorV3()),
+                p.GetRequiredService<HybridEdgeOperationAdmissionKeyRegistrationCloudClientV3>(),
+                p.GetRequiredService<ILogger<HybridEdgeOperationAdmissionBootstrapperV3>>());
+        });
+        services.AddSingleton(p => new HybridEdgeWriterKeyBootstrapRecovery(
+            p.GetRequiredService<ConfigurationService>(),
+            p.GetRequiredService<IHybridEdgeOperationAdmissionBootstrapperV3>(),
+            p.GetRequiredService<HybridEdgeOperationAdmissionStartupReadinessV3>(),
+            p.GetRequiredService<TimeProvider>()));
         services.AddSingleton(p => new HybridEdgeWriterAuthorityVerifier(p.GetRequiredService<HybridEdgeBundleVerifier>()));
         services.AddSingleton(p => new HybridEdgeWriterAuthorityIdentityVerifier(
             p.GetRequiredService<IHybridEdgeOperationAdmissionActivationRecoveryReaderV3>(),

@@ -46,6 +46,7 @@ namespace DraviLin.Cloud.StandIn
             // Area routes: one line each.
             app.MapBridgeRoutes(cloud);
             app.MapBundleRoutes(cloud);
+            app.MapAdmissionRoutes(cloud);
             app.MapUploadRoutes(cloud);
             app.MapPrintRoutes(cloud);
             app.MapOfflineAuthRoutes(cloud);
