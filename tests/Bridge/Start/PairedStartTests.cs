@@ -153,13 +153,21 @@ public sealed class PairedStartTests
         }
         finally
         {
+            // The authority supervisor the Bridge launched outlives it: it is stopped with it.
+            var tasks = $"/proc/{bridge.Id}/task";
+            var children = Directory.Exists(tasks)
+                ? Directory.GetDirectories(tasks)
+                    .Select(task => Path.Combine(task, "children"))
+                    .SelectMany(file => File.Exists(file) ? File.ReadAllText(file).Split(' ', StringSplitOptions.RemoveEmptyEntries) : [])
+                    .Select(int.Parse).ToArray()
+                : [];
             if (!OperatingSystem.IsWindows())
             {
                 using var stop = Process.Start("kill", ["-TERM", bridge.Id.ToString(System.Globalization.CultureInfo.InvariantCulture)]);
                 await stop.WaitForExitAsync();
             }
 
-            using var stopped = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+            using var stopped = new CancellationTokenSource(TimeSpan.FromSeconds(15));
             try
             {
                 await bridge.WaitForExitAsync(stopped.Token);
@@ -169,6 +177,17 @@ public sealed class PairedStartTests
             }
 
             bridge.Kill(entireProcessTree: true);
+            foreach (var child in children)
+            {
+                try
+                {
+                    using var running = Process.GetProcessById(child);
+                    running.Kill(entireProcessTree: true);
+                }
+                catch (ArgumentException)
+                {
+                }
+            }
         }
     }
 
