@@ -117,6 +117,9 @@ internal sealed record CloudUser(
     IReadOnlyList<string> Permissions)
 {
     internal string UserScopeSha256 => EdgeUserScopeV1.ComputeSha256(UserId);
+
+    /// <summary>The user's position on the staff roster.</summary>
+    internal string Position => IsBusinessOwner ? "Owner" : "Staff";
 }
 
 /// <summary>
