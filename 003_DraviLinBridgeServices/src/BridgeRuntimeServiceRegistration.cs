@@ -158,7 +158,13 @@ internal static class BridgeRuntimeServiceRegistration
             p.GetRequiredService<HybridEdgeBundleVerifier>()));
         services.AddSingleton<IHybridEdgePosOrderDiscountCanonicalizationObserverV2>(p => p.GetRequiredService<HybridEdgePosOrderDiscountOverlayStoreV2>());
         services.AddSingleton<HybridEdgePosInventoryOrderLifecycleOverlayStoreV2>();
-        services.AddSingleton<LocalCurrentOrderStore>();
+        // Orders applied from cloud history release their cloud-behind marks and reach the stream.
+        services.AddSingleton(p =>
+        {
+            var store = ActivatorUtilities.CreateInstance<LocalCurrentOrderStore>(p);
+            store.BindHistoryApplied(p.GetRequiredService<HybridEdgeCloudBehindOrderMarksV1>());
+            return store;
+        });
         services.AddSingleton<ILocalCurrentOrderStore>(p => p.GetRequiredService<LocalCurrentOrderStore>());
         services.AddSingleton<LocalCashStore>();
         services.AddSingleton<LocalInventoryCountStore>();
@@ -919,7 +925,13 @@ internal static class BridgeRuntimeServiceRegistration
             p.GetRequiredService<TimeProvider>()));
         services.AddSingleton(p => new HybridEdgeLocalCurrentStateBootstrapWorkerV1(
             p.GetRequiredService<HybridEdgeLocalCurrentOrderHistoryFeedV1>().CreateBootstrapper(),
-            p.GetRequiredService<ILogger<HybridEdgeLocalCurrentStateBootstrapWorkerV1>>()));
+            p.GetRequiredService<ILogger<HybridEdgeLocalCurrentStateBootstrapWorkerV1>>(),
+            p.GetRequiredService<HybridEdgePaymentHistoryCloudClientV1>()));
+        services.AddSingleton(p => new HybridEdgePaymentHistoryCloudClientV1(
+            p.GetRequiredService<ConfigurationService>(),
+            p.GetRequiredService<IHttpClientFactory>(),
+            p.GetRequiredService<LocalCurrentOrderStore>(),
+            p.GetRequiredService<ILogger<HybridEdgePaymentHistoryCloudClientV1>>()));
         services.AddSingleton(p => new HybridEdgeCloudOrderHeadObserverV1(
             p.GetRequiredService<HybridEdgeCloudBehindOrderMarksV1>(),
             p.GetRequiredService<LocalCurrentOrderStore>(),

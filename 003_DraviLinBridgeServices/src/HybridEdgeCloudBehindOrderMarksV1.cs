@@ -13,6 +13,8 @@ internal sealed class HybridEdgeCloudBehindOrderMarksV1
 {
     internal const string TableName = "hybrid_edge_cloud_behind_marks_v1";
     internal static readonly TimeSpan MaximumHold = TimeSpan.FromMinutes(2);
+    internal const string AppliedReleaseReason = "cloud_copy_applied";
+    internal const string PhantomReleaseReason = "hold_expired";
 
     internal const string CreateTableSql = """
         CREATE TABLE IF NOT EXISTS hybrid_edge_cloud_behind_marks_v1 (
@@ -28,6 +30,7 @@ internal sealed class HybridEdgeCloudBehindOrderMarksV1
     private readonly LocalNodeDatabaseService _database;
     private readonly TimeProvider _time;
     private readonly ConcurrentDictionary<LocalCurrentOrderKey, Mark> _marks = new();
+    private readonly ConcurrentDictionary<LocalCurrentOrderKey, Release> _released = new();
     private long _phantomLowered;
 
     public HybridEdgeCloudBehindOrderMarksV1(LocalNodeDatabaseService database, TimeProvider? time = null)
@@ -83,7 +86,8 @@ internal sealed class HybridEdgeCloudBehindOrderMarksV1
     /// <summary>
     /// A cloud bundle shows the order at bundleVersion, ahead of the local copy. The order is
     /// marked (or its mark raised to the newer version); a version not above the current mark is
-    /// ignored.
+    /// ignored. A version its released mark already reached is not marked again: cleared when the
+    /// applied copy reached it, dropped when the mark was lowered as a phantom.
     /// </summary>
     internal async Task<HybridEdgeCloudBehindFloorOutcomeV1> SignalFloorCandidateAsync(
         LocalCurrentOrderKey key,
@@ -100,6 +104,13 @@ internal sealed class HybridEdgeCloudBehindOrderMarksV1
         if (existing is not null && existing.TargetVersion >= bundleVersion)
         {
             return HybridEdgeCloudBehindFloorOutcomeV1.Ignored;
+        }
+
+        if (existing is null && _released.TryGetValue(key, out var released) && released.TargetVersion >= bundleVersion)
+        {
+            return released.Reason == AppliedReleaseReason
+                ? HybridEdgeCloudBehindFloorOutcomeV1.Cleared
+                : HybridEdgeCloudBehindFloorOutcomeV1.Dropped;
         }
 
         var mark = new Mark(bundleVersion, now);
@@ -121,6 +132,7 @@ internal sealed class HybridEdgeCloudBehindOrderMarksV1
         }
 
         _marks[key] = mark;
+        _released.TryRemove(key, out _);
         return existing is null ? HybridEdgeCloudBehindFloorOutcomeV1.Marked : HybridEdgeCloudBehindFloorOutcomeV1.Updated;
     }
 
@@ -138,19 +150,61 @@ internal sealed class HybridEdgeCloudBehindOrderMarksV1
     }
 
     /// <summary>
-    /// The order's current cloud-behind state, or null when it carries no live mark.
+    /// The local copy now holds the cloud's copy at appliedVersion: a mark it reached is released
+    /// (its durable row deleted) with the applied reason. True when a mark was released.
+    /// </summary>
+    internal async Task<bool> ReleaseAppliedAsync(
+        LocalCurrentOrderKey key,
+        long appliedVersion,
+        CancellationToken cancellationToken)
+    {
+        if (ReadLiveMark(key, _time.GetUtcNow()) is not { } mark || appliedVersion < mark.TargetVersion)
+        {
+            return false;
+        }
+
+        await using (var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
+        await using (var delete = connection.CreateCommand())
+        {
+            delete.CommandText =
+                "DELETE FROM " + TableName + " WHERE business_id = $businessId AND node_id = $nodeId " +
+                "AND order_stable_sync_id = $orderId AND target_version <= $appliedVersion;";
+            delete.Parameters.AddWithValue("$businessId", key.BusinessId);
+            delete.Parameters.AddWithValue("$nodeId", key.NodeId);
+            delete.Parameters.AddWithValue("$orderId", key.OrderStableSyncId);
+            delete.Parameters.AddWithValue("$appliedVersion", appliedVersion);
+            await delete.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+        }
+
+        if (!_marks.TryRemove(new KeyValuePair<LocalCurrentOrderKey, Mark>(key, mark)))
+        {
+            return false;
+        }
+
+        _released[key] = new Release(mark.TargetVersion, AppliedReleaseReason);
+        return true;
+    }
+
+    /// <summary>
+    /// The order's current cloud-behind state: "behind" while it carries a live mark, "released"
+    /// with the reason once its last mark was released, or null when it was never marked.
     /// </summary>
     internal HybridEdgeCloudBehindViewV1? ReadView(LocalCurrentOrderKey key)
     {
         var now = _time.GetUtcNow();
         var mark = ReadLiveMark(key, now);
-        return mark is null
-            ? null
-            : new HybridEdgeCloudBehindViewV1(
-                "behind",
-                mark.TargetVersion,
-                (long)Math.Max(0, (mark.HeldSinceUtc + MaximumHold - now).TotalMilliseconds),
-                null);
+        if (mark is null)
+        {
+            return _released.TryGetValue(key, out var released)
+                ? new HybridEdgeCloudBehindViewV1("released", released.TargetVersion, null, released.Reason)
+                : null;
+        }
+
+        return new HybridEdgeCloudBehindViewV1(
+            "behind",
+            mark.TargetVersion,
+            (long)Math.Max(0, (mark.HeldSinceUtc + MaximumHold - now).TotalMilliseconds),
+            null);
     }
 
     private Mark? ReadLiveMark(LocalCurrentOrderKey key, DateTimeOffset now)
@@ -170,6 +224,7 @@ internal sealed class HybridEdgeCloudBehindOrderMarksV1
         if (_marks.TryRemove(new KeyValuePair<LocalCurrentOrderKey, Mark>(key, mark)))
         {
             Interlocked.Increment(ref _phantomLowered);
+            _released[key] = new Release(mark.TargetVersion, PhantomReleaseReason);
         }
 
         return null;
@@ -179,4 +234,6 @@ internal sealed class HybridEdgeCloudBehindOrderMarksV1
         => value.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'", CultureInfo.InvariantCulture);
 
     private sealed record Mark(long TargetVersion, DateTimeOffset HeldSinceUtc);
+
+    private sealed record Release(long TargetVersion, string Reason);
 }

@@ -848,7 +848,8 @@ public sealed partial class LocalNodeHostService : IDisposable
            request.Path.Equals(HybridEdgeLocalOperationalTerminalReceiptOrderPath, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
-    /// The operational order reads: the open orders and the order payment, history, closed-order,
+    /// The operational order reads: one current order by its orderSyncId (the read service reads
+    /// an order by its stable sync id only) and the order payment, history, closed-order,
     /// day-summary, unsynced-money and kitchen-staff views.
     /// </summary>
     private static bool IsHybridEdgeLocalOperationalOrderReadRequest(LocalNodeHttpRequest request)

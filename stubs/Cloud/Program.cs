@@ -50,6 +50,7 @@ namespace DraviLin.Cloud.StandIn
             app.MapUploadRoutes(cloud);
             app.MapPrintRoutes(cloud);
             app.MapOfflineAuthRoutes(cloud);
+            app.MapPaymentHistoryRoutes(cloud);
             return app;
         }
     }
