@@ -57,6 +57,9 @@ internal sealed class CloudState
     /// <summary>Everything the Bridge's senders uploaded, in the order it came.</summary>
     internal ConcurrentQueue<CloudUpload> Uploads { get; } = new();
 
+    /// <summary>Every order state recorded in the cloud's history, in the order it was recorded.</summary>
+    internal ConcurrentQueue<HybridEdgeLocalCurrentOrderHistoryOrderV1> OrderHistory { get; } = new();
+
     /// <summary>The payment snapshot the payment bundles of this run share.</summary>
     internal Guid PaymentSnapshotId { get; } = Guid.NewGuid();
 

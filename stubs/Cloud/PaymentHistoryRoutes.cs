@@ -2,7 +2,9 @@
 // the business's orders (taken elsewhere, e.g. at another branch device), as pages after a cursor.
 // A terminal user, known by the identity-proof token of the users file, records an order's
 // payments; the cloud scopes every payment row to its business and the order's id, revision and
-// sync id, and the Bridge follows the history page by page from the cursor it stored.
+// sync id, and the Bridge follows the history page by page from the cursor it stored. The same
+// user records an order's state in the cloud's order history (POST /api/bridge/order-history),
+// which the order history and order heads of UploadRoutes.cs then serve.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Security.Cryptography;
@@ -16,6 +18,7 @@ namespace DraviLin.Cloud.StandIn;
 internal static class PaymentHistoryRoutes
 {
     internal const string PaymentHistoryPath = "/api/bridge/payment-history";
+    internal const string OrderHistoryPath = "/api/bridge/order-history";
     internal const int PageSize = 50;
     private const string CursorPrefix = "position:";
 
@@ -23,12 +26,27 @@ internal static class PaymentHistoryRoutes
     {
         // Every recorded order payment state, in the order it was recorded; a later one supersedes.
         var recorded = new ConcurrentQueue<HybridEdgePaymentHistoryOrderV1>();
+        app.MapPost(OrderHistoryPath, (OrderRecordRequest request) =>
+        {
+            if (!IsKnownUser(cloud, request.ProofToken))
+            {
+                return Refused();
+            }
+
+            if (request.Order is not { CanonicalLogicalOrderRevision: > 0 } order || !Guid.TryParse(order.OrderStableSyncId, out _))
+            {
+                return Results.BadRequest(new { message = "An order with its sync id and revision is needed." });
+            }
+
+            cloud.OrderHistory.Enqueue(order);
+            return Results.Json(new { recorded = cloud.OrderHistory.Count });
+        });
+
         app.MapPost(PaymentHistoryPath, (PaymentRecordRequest request) =>
         {
-            if (!cloud.Users.Any(user => CryptographicOperations.FixedTimeEquals(
-                    Encoding.UTF8.GetBytes(user.ProofToken), Encoding.UTF8.GetBytes(request.ProofToken ?? string.Empty))))
+            if (!IsKnownUser(cloud, request.ProofToken))
             {
-                return Results.Json(new { message = "The identity proof is not valid." }, statusCode: StatusCodes.Status403Forbidden);
+                return Refused();
             }
 
             if (request.CanonicalOrderId <= 0 || request.OrderRevision < 0 || request.Payments is null)
@@ -77,6 +95,15 @@ internal static class PaymentHistoryRoutes
                 next < all.Length, orders));
         });
     }
+
+    private static bool IsKnownUser(CloudState cloud, string? proofToken) =>
+        cloud.Users.Any(user => CryptographicOperations.FixedTimeEquals(
+            Encoding.UTF8.GetBytes(user.ProofToken), Encoding.UTF8.GetBytes(proofToken ?? string.Empty)));
+
+    private static IResult Refused() =>
+        Results.Json(new { message = "The identity proof is not valid." }, statusCode: StatusCodes.Status403Forbidden);
+
+    private sealed record OrderRecordRequest(string? ProofToken, HybridEdgeLocalCurrentOrderHistoryOrderV1? Order);
 
     private sealed record PaymentRecordRequest(
         string? ProofToken,

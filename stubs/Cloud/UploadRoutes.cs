@@ -2,7 +2,8 @@
 // inquiry, payment, cash command and verifier sync the Bridge's senders upload, and answers each
 // in the shape its sender reads. It applies no POS rule, so commands and payments are answered
 // deferred (kept, not applied), cash is recorded, and the cloud's own lists (reservations, cards,
-// customer history, order history and heads) are the ones it holds: empty.
+// customer history) are the ones it holds: empty; the order history and heads are the order states
+// recorded through stubs/Cloud/PaymentHistoryRoutes.cs.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Security.Cryptography;
@@ -166,12 +167,23 @@ internal static class UploadRoutes
                 1, cloud.BusinessId, Now(), true, sealKey, []).ToJsonUtf8());
         });
 
-        app.MapGet("/api/bridge/order-history", (HttpRequest http) =>
-            cloud.FindDevice(http.Headers[HybridEdgeTransportHeaders.BridgeDeviceToken]) is not { } device
-                ? Results.Unauthorized()
-                : Results.Json(new HybridEdgeLocalCurrentOrderHistoryBatchV1(
-                    "hybrid-edge-local-current-order-history-v1", 1, "historical-api-v1", cloud.BusinessId, device.NodeId!,
-                    OrderHeadGeneration, "0", Now(), null!, false, [])));
+        // The recorded order states after the cursor (a position), or the latest of one order.
+        app.MapGet("/api/bridge/order-history", (HttpRequest http, string? cursor, string? orderStableSyncId) =>
+        {
+            if (cloud.FindDevice(http.Headers[HybridEdgeTransportHeaders.BridgeDeviceToken]) is not { } device)
+            {
+                return Results.Unauthorized();
+            }
+
+            var all = cloud.OrderHistory.Select(order => order with { SourceGenerationId = OrderHeadGeneration }).ToArray();
+            var orders = orderStableSyncId is null
+                ? all.Skip(int.TryParse(cursor, NumberStyles.None, CultureInfo.InvariantCulture, out var after) ? after : 0).ToArray()
+                : all.Where(order => order.OrderStableSyncId == orderStableSyncId).TakeLast(1).ToArray();
+            return Results.Json(new HybridEdgeLocalCurrentOrderHistoryBatchV1(
+                "hybrid-edge-local-current-order-history-v1", 1, "historical-api-v1", cloud.BusinessId, device.NodeId!,
+                OrderHeadGeneration, all.Length.ToString(CultureInfo.InvariantCulture), Now(),
+                all.Length.ToString(CultureInfo.InvariantCulture), false, orders));
+        });
 
         // A long poll: with no new head the answer comes when the wait the Bridge asked for ends.
         app.MapGet("/api/bridge/order-heads", async (HttpRequest http, string? after, int? waitMs) =>
@@ -181,10 +193,11 @@ internal static class UploadRoutes
                 return Results.Unauthorized();
             }
 
+            var seq = 0L;
             var resync = after is not null
-                && (!HybridEdgeBridgeOrderHeadsContractV1.TryParseCursor(after, out var generation, out _)
+                && (!HybridEdgeBridgeOrderHeadsContractV1.TryParseCursor(after, out var generation, out seq)
                     || !string.Equals(generation, OrderHeadGeneration, StringComparison.Ordinal));
-            if (!resync)
+            if (!resync && cloud.OrderHistory.Count <= seq)
             {
                 try
                 {
@@ -196,8 +209,12 @@ internal static class UploadRoutes
                 }
             }
 
+            // The heads of the order states recorded after the cursor's position.
+            var recorded = cloud.OrderHistory.ToArray();
             return Results.Json(new HybridEdgeBridgeOrderHeadsResponseV1(
-                1, OrderHeadGeneration, HybridEdgeBridgeOrderHeadsContractV1.FormatCursor(OrderHeadGeneration, 0), resync, []));
+                1, OrderHeadGeneration, HybridEdgeBridgeOrderHeadsContractV1.FormatCursor(OrderHeadGeneration, recorded.Length), resync,
+                [.. recorded.Skip(resync ? 0 : (int)Math.Min(seq, recorded.Length))
+                    .Select(order => new HybridEdgeBridgeOrderHeadV1(order.OrderStableSyncId, order.CanonicalLogicalOrderRevision))]));
         });
 
         // The cloud holds no password verifiers for its users; a held verifier of a user it does
