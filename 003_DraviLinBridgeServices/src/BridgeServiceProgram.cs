@@ -35,14 +35,20 @@ internal static class BridgeServiceProgram
             [HybridEdgeBranchAuthoritySupervisorProcess.Argument] = BridgeHostRoute.AuthoritySupervisor,
         };
 
-    internal static int Main(string[] args) => Route(args) switch
+    internal static int Main(string[] args)
     {
-        BridgeHostRoute.WindowsService => RunWindowsService(args),
-        BridgeHostRoute.WindowsServiceConsole => RunConsole(args),
-        BridgeHostRoute.ServiceUpdate => RunUpdateTask(),
-        BridgeHostRoute.AuthoritySupervisor => HybridEdgeBranchAuthoritySupervisorProcess.RunSupervisor(),
-        var route => Refuse(route),
-    };
+        BridgeVelopackStartup.Run(args);
+        return Route(args) switch
+        {
+            BridgeHostRoute.WindowsService => RunWindowsService(args),
+            BridgeHostRoute.WindowsServiceConsole => RunConsole(args),
+            BridgeHostRoute.ServiceUpdate => RunUpdateTask(),
+            BridgeHostRoute.AuthoritySupervisor => HybridEdgeBranchAuthoritySupervisorProcess.RunSupervisor(),
+            (BridgeHostRoute.MachineInstall or BridgeHostRoute.MachineSetupDone or BridgeHostRoute.MachineUninstall) and var route
+                => BridgeMachineInstallRunner.Run(route, args, (message, _) => Console.Error.WriteLine(message)),
+            var route => Refuse(route),
+        };
+    }
 
     /// <summary>The route of a whole command line: no verb is the desktop Bridge, two verbs are refused.</summary>
     internal static BridgeHostRoute Route(IReadOnlyList<string> arguments)
@@ -146,7 +152,18 @@ internal static class BridgeServiceProgram
         services.AddSingleton<HybridEdgePreActivationRecoveryState>();
         services.AddSingleton<BridgeIdentityBoundRuntimeState>();
         services.AddSingleton<AuthenticationService>();
-        services.AddSingleton<DeviceMonitorService>();
+        services.AddSingleton(provider => new DeviceMonitorService(
+            provider.GetRequiredService<ConfigurationService>(),
+            provider.GetRequiredService<AuthenticationService>(),
+            provider.GetRequiredService<System.Net.Http.IHttpClientFactory>(),
+            provider.GetRequiredService<ILogger<DeviceMonitorService>>(),
+            provider.GetRequiredService<BridgeCloudClock>(),
+            provider.GetRequiredService<HybridEdgeCloudConnectivityState>(),
+            provider.GetRequiredService<HybridEdgeLocalOperationalClock>,
+            provider.GetRequiredService<LocalNodeDatabaseService>,
+            provider.GetRequiredService<HybridEdgeBridgeMonitoringReader>,
+            provider.GetRequiredService<HybridEdgeOfflineUserVerifierStore>,
+            provider.GetRequiredService<HybridEdgeOfflineUserNodeVerifierSyncWorker>));
         services.AddSingleton<BridgeProcessRestartService>();
         services.AddSingleton(provider => new BridgeStartupSessionService(
             provider.GetRequiredService<ConfigurationService>(),
