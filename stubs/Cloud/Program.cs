@@ -51,6 +51,7 @@ namespace DraviLin.Cloud.StandIn
             app.MapPrintRoutes(cloud);
             app.MapOfflineAuthRoutes(cloud);
             app.MapCashRoutes(cloud);
+            app.MapPaymentHistoryRoutes(cloud);
             return app;
         }
     }
