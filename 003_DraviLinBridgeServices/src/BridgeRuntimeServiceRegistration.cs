@@ -185,7 +185,10 @@ internal static class BridgeRuntimeServiceRegistration
         services.AddSingleton<IHybridEdgeLanPrincipalSessionResolver>(p => p.GetRequiredService<HybridEdgeLanSessionStore>());
         services.AddSingleton<HybridEdgeManagedLanGatewayEvidenceStore>();
         services.AddSingleton<HybridEdgeManagedLanGatewaySecret>();
-        services.AddSingleton<HybridEdgeManagedLanGatewayStatusProvider>();
+        services.AddSingleton(p => new HybridEdgeManagedLanGatewayStatusProvider(
+            p.GetRequiredService<ConfigurationService>(),
+            p.GetRequiredService<HybridEdgeManagedLanGatewayEvidenceStore>(),
+            p.GetRequiredService<TimeProvider>()));
         services.AddSingleton<HybridEdgeWriterAuthorityEvidenceStore>();
         services.AddSingleton<HybridEdgeVerifiedLeaderResolver>();
         services.AddSingleton<HybridEdgeBranchAuthoritySourceVerifier>();
@@ -1016,11 +1019,27 @@ internal static class BridgeRuntimeServiceRegistration
                 p.GetRequiredService<HybridEdgeBranchAuthorityStore>(),
                 p.GetRequiredService<HybridEdgeManagedLanGatewayEvidenceStore>(),
                 token);
+            async Task<bool> AcquireAndPublishAsync(CancellationToken token)
+            {
+                await p.GetRequiredService<HybridEdgeManagedLanLeaderCloudClient>().AcquireWhenDueAsync(token);
+                return await PublishKeptLeaderAsync(token);
+            }
             return new HybridEdgeManagedLanLeaderWorker(
-                PublishKeptLeaderAsync, PublishKeptLeaderAsync, p.GetRequiredService<ILogger<HybridEdgeManagedLanLeaderWorker>>());
+                AcquireAndPublishAsync, PublishKeptLeaderAsync, p.GetRequiredService<ILogger<HybridEdgeManagedLanLeaderWorker>>());
         });
+        services.AddSingleton(p => new HybridEdgeManagedLanGatewayEnvironment(
+            p.GetRequiredService<ConfigurationService>(),
+            new HybridEdgeManagedLanFirewallPolicy(p.GetRequiredService<ILogger<HybridEdgeManagedLanFirewallPolicy>>()),
+            () => p.GetRequiredService<LocalNodeHostService>().BaseUri));
+        services.AddSingleton<HybridEdgeManagedLanLeaderCloudClient>();
+        services.AddSingleton(p => new HybridEdgeManagedLanGatewayListener(
+            p.GetRequiredService<HybridEdgeManagedLanGatewayEnvironment>(),
+            p.GetRequiredService<HybridEdgeLanSessionStore>(),
+            p.GetRequiredService<HybridEdgeManagedLanGatewaySecret>(),
+            p.GetRequiredService<ILogger<HybridEdgeManagedLanGatewayListener>>()));
         services.AddSingleton(p => new HybridEdgeManagedLanGatewayHost(
             p.GetRequiredService<HybridEdgeManagedLanGatewayStatusProvider>().GetDecision,
+            p.GetRequiredService<HybridEdgeManagedLanGatewayListener>().ApplyAsync,
             p.GetRequiredService<ILogger<HybridEdgeManagedLanGatewayHost>>()));
         // One lease owner per process: a restart takes the lease as a new owner.
         services.AddSingleton(p =>

@@ -1416,7 +1416,9 @@ public class ConfigurationService
                 Port = config.LocalNode.Port,
                 NodeId = config.LocalNode.NodeId,
                 AllowLanAccess = config.LocalNode.AllowLanAccess,
-                AllowLanAccessPreferenceSet = config.LocalNode.AllowLanAccessPreferenceSet
+                AllowLanAccessPreferenceSet = config.LocalNode.AllowLanAccessPreferenceSet,
+                LanAddress = config.LocalNode.LanAddress,
+                LanPort = config.LocalNode.LanPort
             },
             HybridEdge = new HybridEdgeConfiguration
             {

@@ -5,8 +5,9 @@ namespace DraviLin.Bridge.Services;
 /// <summary>
 /// Holds the managed LAN leader lease of this node: renews it on its cycle and restores it from
 /// its continuity record when the supervisor activates. The lease operations are handed in by the
-/// runtime's composition. No cloud client that acquires a new LAN leader lease is in this tree:
-/// both hand on to <see cref="PublishKeptLeaderAsync"/>, which publishes the kept, verified leader.
+/// runtime's composition: the renewal takes a new lease from the cloud when one is due
+/// (<see cref="HybridEdgeManagedLanLeaderCloudClient"/>), and both hand on to
+/// <see cref="PublishKeptLeaderAsync"/>, which publishes the kept, verified leader.
 /// </summary>
 internal sealed class HybridEdgeManagedLanLeaderWorker : HybridEdgeBackgroundCycleWorker
 {

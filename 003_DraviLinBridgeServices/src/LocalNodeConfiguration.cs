@@ -9,6 +9,12 @@ public sealed class LocalNodeConfiguration
     public bool AllowLanAccess { get; set; }
     public bool AllowLanAccessPreferenceSet { get; set; }
 
+    /// <summary>The branch LAN address the managed LAN gateway binds while its decision allows it.</summary>
+    public string? LanAddress { get; set; }
+
+    /// <summary>The managed LAN gateway's HTTPS port, named in the leader lease's endpoint.</summary>
+    public int LanPort { get; set; } = 17443;
+
     /// <summary>
     /// Ağ katmanı tamamlanana kadar LAN erişimi fail-closed tutulur; varsayılan davranışta
     /// yalnızca yerel erişim açıktır.

@@ -1378,6 +1378,12 @@ public sealed partial class LocalNodeHostService : IDisposable
             return;
         }
 
+        if (IsLocalNodeLanSessionRequest(request))
+        {
+            await HandleLocalNodeLanSessionAsync(stream, request, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
         if (IsLocalNodePairingRequest(request))
         {
             await HandleLocalNodePairingAsync(stream, request, cancellationToken).ConfigureAwait(false);

@@ -77,7 +77,7 @@ internal static class BridgeRoutes
                 HybridEdgePosFullOfflineReleaseAdmissionV1.OfflineWriteCommandTypes,
                 syncPushEnabled: true,
                 printerDispatchEnabled: false,
-                managedLanEnabled: false);
+                managedLanEnabled: LanRoutes.ManagedLanEnabled);
             return Results.Json(new BridgeHeartbeatResponseV1(
                 "ok",
                 policy,

@@ -13,6 +13,7 @@ using System.Security.Cryptography;
 using DraviLin.Cloud.StandIn;
 
 var options = CloudStandInOptions.Parse(args);
+LanRoutes.ManagedLanEnabled = string.Join(" ", args).Contains("--managed-lan on", StringComparison.Ordinal);
 var signingKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
 if (options.PublicKeyOut is { } publicKeyOut)
 {
@@ -50,6 +51,7 @@ namespace DraviLin.Cloud.StandIn
             app.MapUploadRoutes(cloud);
             app.MapPrintRoutes(cloud);
             app.MapOfflineAuthRoutes(cloud);
+            app.MapLanRoutes(cloud);
             return app;
         }
     }
