@@ -17,6 +17,8 @@ internal sealed class HybridEdgeManagedLanGatewayEnvironment(
 {
     /// <summary>A LAN bind address override, honoured only in Development and E2E runs.</summary>
     internal const string LanAddressOverrideVariableName = "RENBEVEX_BRIDGE_LAN_ADDRESS";
+    /// <summary>A LAN port override, honoured only in Development and E2E runs.</summary>
+    internal const string LanPortOverrideVariableName = "RENBEVEX_BRIDGE_LAN_PORT";
     private readonly Lazy<X509Certificate2> _certificate = new(CreateCertificate);
 
     public Configuration GetConfiguration() => configurationService.GetConfiguration();
@@ -30,6 +32,13 @@ internal sealed class HybridEdgeManagedLanGatewayEnvironment(
         Environment.GetEnvironmentVariable(LanAddressOverrideVariableName) is { Length: > 0 } value
             ? value.Trim()
             : GetConfiguration().LocalNode?.LanAddress;
+
+    /// <summary>The gateway's HTTPS port: the setting, or the Development or E2E override.</summary>
+    internal int LanPort =>
+        BridgeRuntimeEnvironment.GetEnvironmentName() is "Development" or "E2E" &&
+        int.TryParse(Environment.GetEnvironmentVariable(LanPortOverrideVariableName), out var port) && port is > 0 and <= 65535
+            ? port
+            : GetConfiguration().LocalNode?.LanPort ?? 17443;
 
     /// <summary>
     /// The HTTPS endpoint terminals reach for <paramref name="address"/>: the address itself, or

@@ -66,9 +66,12 @@ internal static class LanRoutes
 
             try
             {
-                return Results.Bytes(
-                    IssueLeader(cloud.SigningKey, cloud.BusinessId, device.DeviceId, asked.Challenge, asked.Request, request.CertificateProofBase64Url),
-                    "application/json");
+                var leader = IssueLeader(
+                    cloud.SigningKey, cloud.BusinessId, device.DeviceId, asked.Challenge, asked.Request, request.CertificateProofBase64Url);
+                app.Logger.LogInformation(
+                    "Signed the managed LAN leader: Bridge device {DeviceId}, node {NodeId}, fencing epoch {Epoch}.",
+                    device.DeviceId, asked.Request.NodeId, Leaders[cloud.BusinessId].FencingEpoch);
+                return Results.Bytes(leader, "application/json");
             }
             catch (Exception exception) when (exception is ArgumentException or CryptographicException or FormatException)
             {
