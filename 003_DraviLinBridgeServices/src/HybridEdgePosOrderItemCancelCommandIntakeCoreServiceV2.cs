@@ -138,7 +138,19 @@ internal sealed class HybridEdgePosOrderItemCancelCommandIntakeCoreServiceV2
         }
         catch (Exception ex) when (IsStockUnbound(ex))
         {
-            return Reject("edge_pos_order_item_cancel_stock_unbound");
+            return HybridEdgePosOrderItemCancelCommandIntakeResultV2.RequiresOnline(
+                HybridEdgePosOrderItemCancelCommandIntakeResultV2.StockUnboundReason);
+        }
+
+        // Only a cancel the kernel accepted is journaled; its refusal answers the terminal.
+        if (result.KernelResult!.Disposition != PosOrderItemCancelDisposition.Accepted)
+        {
+            HybridEdgeOperationRefusalCode.Record(result.KernelResult.RejectionCode);
+            return result.KernelResult.Disposition == PosOrderItemCancelDisposition.RequiresOnline
+                ? HybridEdgePosOrderItemCancelCommandIntakeResultV2.RequiresOnline()
+                : Reject(result.KernelResult.RejectionCode == PosOrderItemCancelKernel.BelowCollectedPaymentRejectionCode
+                    ? HybridEdgePosOrderItemCancelCommandIntakeResultV2.BelowCollectedPaymentReason
+                    : HybridEdgePosOrderItemCancelCommandIntakeResultV2.KernelRejectedReason);
         }
 
         if (!TryCreateLeaseRequest(authorityBinding, configuration, out var leaseRequest))

@@ -85,6 +85,14 @@ public sealed class OrderReadAndRepairTests
             action = "SetStatus", expectedOrderItemVersion = (long?)null, expectedOrderVersion = 1,
             orderItemSyncId = (string?)null, orderSyncId = order, targetStatus = "Preparing",
         });
+        object Cancel(decimal quantity) => new
+        {
+            expectedOrderVersion = 2,
+            items = new[] { new { cancelledQuantity = quantity, notes = (string?)null, orderItemSyncId = item, reason = "Müşteri" } },
+            orderSyncId = order,
+        };
+        var tooMany = await SendUntilLeaseHeldAsync(node, terminal, "order.item-cancelled", order, Cancel(3m));
+        var cancelled = await SendUntilLeaseHeldAsync(node, terminal, "order.item-cancelled", order, Cancel(1m));
 
         Assert.True(guests.Status == HttpStatusCode.Accepted, guests.Body.ToString());
         Assert.True(guests.Body.GetProperty("localSequence").GetInt64() > 0);
@@ -94,7 +102,14 @@ public sealed class OrderReadAndRepairTests
         // The guest count moved the order to version 2: a command on version 1 conflicts.
         Assert.Equal(HttpStatusCode.Conflict, stale.Status);
         Assert.Equal("edge_pos_order_state_journal_conflict", stale.Body.GetProperty("reason").GetString());
+        // Three portions of a line of two cannot be cancelled; one of the two can.
+        Assert.Equal(HttpStatusCode.Conflict, tooMany.Status);
+        Assert.Equal("edge_pos_order_item_cancel_kernel_rejected", tooMany.Body.GetProperty("reason").GetString());
+        Assert.True(cancelled.Status == HttpStatusCode.Accepted, cancelled.Body.ToString());
     }
+
+    /// <summary>A snapshot version in the cloud's form: the bundle type and a 32-hex generation.</summary>
+    internal static string Generation(string bundleType) => bundleType + "-" + Guid.NewGuid().ToString("N");
 
     /// <summary>Serves the three floor copies, with no table or open order of the cloud's.</summary>
     private static void ServeEmptyFloors(PairedLocalNode node, LocalNodeTerminal terminal)
@@ -105,12 +120,13 @@ public sealed class OrderReadAndRepairTests
         var couriers = PosBundleSectionV1<PosFloorCourierRosterV1>.Available(new PosFloorCourierRosterV1([]));
         var details = PosBundleSectionV1<PosFloorOrderDetailsV2>.Available(new PosFloorOrderDetailsV2([]));
         node.Serve("pos-floor-v1", JsonSerializer.SerializeToElement(new PosFloorPayloadV1(scope, board,
-            PosBundleSectionV1<PosFloorOrderDetailsV1>.Available(new PosFloorOrderDetailsV1([])), contacts), JsonSerializerOptions.Web), terminal);
+            PosBundleSectionV1<PosFloorOrderDetailsV1>.Available(new PosFloorOrderDetailsV1([])), contacts), JsonSerializerOptions.Web), terminal, Generation("pos-floor-v1"));
         node.Serve("pos-floor-v2", JsonSerializer.SerializeToElement(
-            new PosFloorPayloadV2(scope, board, details, contacts, couriers), JsonSerializerOptions.Web), terminal);
+            new PosFloorPayloadV2(scope, board, details, contacts, couriers), JsonSerializerOptions.Web), terminal,
+            Generation("pos-floor-v2"));
         node.Serve("pos-floor-v3", JsonSerializer.SerializeToElement(new PosFloorPayloadV3(scope,
             PosBundleSectionV1<PosFloorBoardV3>.Available(new PosFloorBoardV3([], [], [])), details, contacts, couriers),
-            JsonSerializerOptions.Web), terminal);
+            JsonSerializerOptions.Web), terminal, Generation("pos-floor-v3"));
     }
 
     /// <summary>
@@ -151,6 +167,7 @@ public sealed class OrderReadAndRepairTests
     internal static async Task<string> CreateOrderAsync(PairedLocalNode node, LocalNodeTerminal terminal)
     {
         OrderCreateTests.ServeOrderInputs(node, terminal);
+        node.Serve("pos-bootstrap-v1", PosBundlePayloads.Bootstrap(terminal, stockModule: true), terminal, Generation("pos-bootstrap-v1"));
         node.Services.GetRequiredService<BridgeSubscriptionStanding>().SetPaidForTest();
         await node.HoldWriterAuthorityAsync();
         var order = OrderCreateTests.TerminalOrder.Create(node, terminal, quantity: 2m);
