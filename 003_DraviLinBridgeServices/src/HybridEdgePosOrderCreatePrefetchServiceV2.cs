@@ -479,13 +479,15 @@ internal sealed partial class HybridEdgePosOrderCreatePrefetchServiceV2 : IHybri
         HybridEdgePosCommandRegistryV2.Require("order.campaign-reversed", 1, "pos-order-campaign-kernel-v3");
 
     /// <summary>
-    /// The inputs of the order commands that queue this warmup (order note, item note, item cancel,
-    /// table move and merge): every bundle their descriptors require, each once.
+    /// The inputs of the order commands that queue this warmup (order note, item add, quantity,
+    /// note and cancel, table move and merge): every bundle their descriptors require, each once.
     /// </summary>
     private static readonly string[] OrderCommandInputBundleTypes =
         new[]
         {
             OrderCreateDescriptor,
+            OrderItemAddDescriptor,
+            OrderItemQuantityDescriptor,
             OrderItemNoteDescriptor,
             OrderItemCancelDescriptor,
             HybridEdgePosCommandRegistryV2.Require("order.note-updated", 1, "pos-kernel-v10"),

@@ -93,6 +93,19 @@ public sealed class OrderReadAndRepairTests
         };
         var tooMany = await SendUntilLeaseHeldAsync(node, terminal, "order.item-cancelled", order, Cancel(3m));
         var cancelled = await SendUntilLeaseHeldAsync(node, terminal, "order.item-cancelled", order, Cancel(1m));
+        var added = await SendUntilLeaseHeldAsync(node, terminal, "order.item-added", order, new
+        {
+            expectedOrderVersion = 3,
+            items = new[]
+            {
+                new
+                {
+                    notes = (string?)null, optionStableSyncIds = Array.Empty<string>(), orderItemSyncId = Guid.NewGuid().ToString("D"),
+                    productStableSyncId = PosBundlePayloads.ProductId, quantity = 1m, variantStableSyncId = (string?)null,
+                },
+            },
+            orderSyncId = order,
+        });
 
         Assert.True(guests.Status == HttpStatusCode.Accepted, guests.Body.ToString());
         Assert.True(guests.Body.GetProperty("localSequence").GetInt64() > 0);
@@ -106,6 +119,7 @@ public sealed class OrderReadAndRepairTests
         Assert.Equal(HttpStatusCode.Conflict, tooMany.Status);
         Assert.Equal("edge_pos_order_item_cancel_kernel_rejected", tooMany.Body.GetProperty("reason").GetString());
         Assert.True(cancelled.Status == HttpStatusCode.Accepted, cancelled.Body.ToString());
+        Assert.True(added.Status == HttpStatusCode.Accepted, added.Body.ToString());
     }
 
     /// <summary>A snapshot version in the cloud's form: the bundle type and a 32-hex generation.</summary>
