@@ -35,7 +35,9 @@ internal static class BundleRoutes
             var (device, lease) = found;
             var issuedAt = DateTimeOffset.UtcNow.AddSeconds(-5);
             var payload = Seal(Fill(JsonNode.Parse(File.ReadAllText(file)), cloud, device, lease, issuedAt));
-            var snapshotVersion = File.GetLastWriteTimeUtc(file).Ticks.ToString(CultureInfo.InvariantCulture);
+            // The cloud's form of a snapshot version: the bundle type and a 32-hex generation of the payload file.
+            var snapshotVersion = bundleType + "-" + Convert.ToHexStringLower(
+                System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(file)))[..32];
             return Results.Bytes(
                 CloudSigning.SignBundle(
                     cloud.SigningKey, bundleType, cloud.BusinessId, lease.User.UserScopeSha256, lease.User.RoleVersion,
