@@ -59,16 +59,13 @@ internal sealed record BridgeReportDay(
         ArgumentNullException.ThrowIfNull(database);
         ArgumentNullException.ThrowIfNull(reportDay);
         await using var connection = await database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
-        await using var command = connection.CreateCommand();
-        command.CommandText = """
-            INSERT INTO local_node_metadata (key, value, updated_at_utc)
-            VALUES ($key, $value, $now)
-            ON CONFLICT(key) DO UPDATE SET value = excluded.value,
-                updated_at_utc = excluded.updated_at_utc;
-            """;
-        command.Parameters.AddWithValue("$key", MetadataKey);
-        command.Parameters.AddWithValue("$value", JsonSerializer.Serialize(reportDay, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
-        command.Parameters.AddWithValue("$now", HybridEdgeCommandJournalV2Fingerprint.FormatTimestamp(now));
-        await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+        await BridgeUpdateDowntime.UpsertAsync(
+                connection,
+                null,
+                MetadataKey,
+                JsonSerializer.Serialize(reportDay, new JsonSerializerOptions(JsonSerializerDefaults.Web)),
+                now,
+                cancellationToken)
+            .ConfigureAwait(false);
     }
 }

@@ -153,7 +153,7 @@ internal sealed class BridgeUpdateDowntime
         return await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false) as string;
     }
 
-    private static async Task UpsertAsync(
+    internal static async Task UpsertAsync(
         SqliteConnection connection,
         SqliteTransaction? transaction,
         string key,
