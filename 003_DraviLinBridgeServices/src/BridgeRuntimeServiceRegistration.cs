@@ -605,7 +605,9 @@ internal static class BridgeRuntimeServiceRegistration
             p.GetRequiredService<IHybridEdgeLocalCurrentCashStateReaderV1>(),
             p.GetRequiredService<IHybridEdgeLocalCurrentCashMovementTransactionalSideEffectFactoryV1>(),
             p.GetRequiredService<LocalManualPrintService>(),
-            new HybridEdgeRefundUnitReleaseCapabilityV1(p.GetRequiredService<TimeProvider>())));
+            new HybridEdgeRefundUnitReleaseCapabilityV1(p.GetRequiredService<TimeProvider>()),
+            p.GetRequiredService<HybridEdgeOperationalReadOverlayStoreReader>(),
+            p.GetRequiredService<LocalCashStore>()));
         services.AddSingleton(p => new HybridEdgeOfflineUserAuthenticationService(
             p.GetRequiredService<ConfigurationService>(),
             p.GetRequiredService<IHybridEdgeBundleClockHighWater>(),

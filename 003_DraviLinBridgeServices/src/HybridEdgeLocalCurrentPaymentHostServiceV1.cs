@@ -33,6 +33,8 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
     private readonly LocalManualPrintService? _localPrint;
     private readonly HybridEdgeRefundUnitReleaseCapabilityV1? _refundUnitRelease;
     private readonly HybridEdgeLocalCurrentPaymentRuntimeAdapter _runtimeAdapter;
+    private readonly HybridEdgeOperationalReadOverlayStoreReader? _deliveryReader;
+    private readonly LocalCashStore? _localCash;
 
     internal HybridEdgeLocalCurrentPaymentHostServiceV1(
         ILocalCurrentOrderStore currentOrderStore,
@@ -40,8 +42,12 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
         IHybridEdgeLocalCurrentCashStateReaderV1? cashStateReader = null,
         IHybridEdgeLocalCurrentCashMovementTransactionalSideEffectFactoryV1? cashMovementFactory = null,
         LocalManualPrintService? localPrint = null,
-        HybridEdgeRefundUnitReleaseCapabilityV1? refundUnitRelease = null)
+        HybridEdgeRefundUnitReleaseCapabilityV1? refundUnitRelease = null,
+        HybridEdgeOperationalReadOverlayStoreReader? deliveryReader = null,
+        LocalCashStore? localCash = null)
     {
+        _deliveryReader = deliveryReader;
+        _localCash = localCash;
         _currentOrderStore = currentOrderStore ?? throw new ArgumentNullException(nameof(currentOrderStore));
         _journal = journal ?? throw new ArgumentNullException(nameof(journal));
         _cashStateReader = cashStateReader;
@@ -83,11 +89,27 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
         bool askPolicyRefreshOnTypeCopyRefusal = false,
         bool askPolicyRefreshOnDrawerMismatch = false)
     {
+        // The courier check: the order's latest local delivery state names the lease's user as its
+        // courier. The courier found joins the courier cash list once the collection is accepted.
+        PosDeliveryOrderSnapshot? courier = null;
+        async Task<bool> VerifyAssignedCourierAsync(CancellationToken ct)
+        {
+            if (_deliveryReader is null || protectedLease.BusinessId is not { } businessId || protectedLease.NodeId is not { } nodeId
+                || !HybridEdgePosPaymentCommandParserV2.TryParse(request, out var command) || command is null)
+                return false;
+            var order = await _currentOrderStore.ReadAsync(businessId, nodeId, command.OrderStableSyncId, cancellationToken: ct).ConfigureAwait(false);
+            if (!order.IsAvailable || order.Current is null) return false;
+            courier = await _deliveryReader.ReadLatestOwnDeliveryStateAsync(
+                businessId, nodeId, command.OrderStableSyncId, order.Current.Revision, ct).ConfigureAwait(false);
+            return courier is not null && string.Equals(courier.CourierUserStableSyncId, protectedLease.UserId, StringComparison.OrdinalIgnoreCase);
+        }
+
         var result = await TryHandleCoreAsync(
                 request,
                 protectedLease,
                 cancellationToken,
                 askPolicyRefreshOnTypeCopyRefusal,
+                VerifyAssignedCourierAsync,
                 askPolicyRefreshOnDrawerMismatch: askPolicyRefreshOnDrawerMismatch)
             .ConfigureAwait(false);
         if (fillMissingPaymentPolicy is not null
@@ -102,10 +124,16 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
                     protectedLease,
                     cancellationToken,
                     askPolicyRefreshOnTypeCopyRefusal,
+                    VerifyAssignedCourierAsync,
                     askPolicyRefreshOnDrawerMismatch: askPolicyRefreshOnDrawerMismatch)
                 .ConfigureAwait(false);
         }
 
+        if (result.IsAccepted && courier is not null && _localCash is not null
+            && HybridEdgeLocalCurrentCashContractV1.IsUuid(courier.CourierStableSyncId))
+            await _localCash.RememberCollectingCourierAsync(protectedLease.BusinessId!.Value, protectedLease.NodeId!,
+                new HybridEdgeLocalCurrentCourierCashV1(courier.CourierStableSyncId, courier.CourierName ?? string.Empty, true, 0m, 0,
+                    protectedLease.UserId), cancellationToken).ConfigureAwait(false);
         return result;
     }
 

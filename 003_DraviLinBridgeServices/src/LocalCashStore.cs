@@ -47,7 +47,8 @@ internal sealed partial class LocalCashStore
         int businessId,
         string nodeId,
         HybridEdgeLocalCurrentCourierCashResponseV1 list,
-        CancellationToken ct)
+        CancellationToken ct,
+        DateTimeOffset? storedAt = null)
     {
         // The list replaces any earlier list for this business and node; one key holds one
         // snapshot.
@@ -61,8 +62,57 @@ internal sealed partial class LocalCashStore
         command.Parameters.AddWithValue("$value", System.Text.Encoding.UTF8.GetString(list.ToJsonUtf8()));
         // This timestamp becomes storedAt when the list is read, which is the cut-off for payouts
         // and collections already counted.
-        command.Parameters.AddWithValue("$now", Format(Now()));
+        command.Parameters.AddWithValue("$now", Format(storedAt ?? Now()));
         await command.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// A courier whose cash collection was accepted here joins the stored courier cash list when
+    /// the list lacks it, holding nothing of its own: its collections are added when the list is
+    /// read. The list keeps the time it was stored, the cut-off of what it already counts (a new
+    /// list counts nothing yet), so no collection or payout is counted twice or dropped.
+    /// </summary>
+    internal async Task RememberCollectingCourierAsync(
+        int businessId,
+        string nodeId,
+        HybridEdgeLocalCurrentCourierCashV1 courier,
+        CancellationToken ct)
+    {
+        await _gate.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            HybridEdgeLocalCurrentCourierCashResponseV1? list = null;
+            var storedAt = DateTimeOffset.UnixEpoch;
+            using (var connection = await OpenAsync(ct).ConfigureAwait(false))
+            {
+                await using var read = connection.CreateCommand();
+                read.CommandText = "SELECT value, updated_at_utc FROM local_node_metadata WHERE key = $key";
+                read.Parameters.AddWithValue("$key", CourierCashKey(businessId, nodeId));
+                await using var reader = await read.ExecuteReaderAsync(ct).ConfigureAwait(false);
+                if (await reader.ReadAsync(ct).ConfigureAwait(false))
+                    try
+                    {
+                        list = HybridEdgeLocalCurrentCourierCashResponseV1.Parse(
+                            System.Text.Encoding.UTF8.GetBytes(reader.GetString(0)));
+                        storedAt = Parse(reader.GetString(1));
+                    }
+                    catch (Exception exception) when (exception is InvalidDataException or FormatException)
+                    {
+                        list = null;
+                    }
+            }
+
+            if (list?.Couriers.Any(listed => string.Equals(
+                    listed.CourierStableSyncId, courier.CourierStableSyncId, StringComparison.Ordinal)) == true)
+                return;
+            await RememberCourierCashAsync(businessId, nodeId, new HybridEdgeLocalCurrentCourierCashResponseV1(
+                    list?.ReadAtUtc ?? Now(), [.. list?.Couriers ?? [], courier]), ct, storedAt)
+                .ConfigureAwait(false);
+        }
+        finally
+        {
+            _gate.Release();
+        }
     }
 
     internal async Task<CourierCashView> ReadCourierCashAsync(

@@ -204,7 +204,7 @@ public sealed class PaymentTests
         Assert.Equal(HttpStatusCode.Unauthorized, unleased.Status);
     }
 
-    private static async Task<LocalNodeTerminal> ReadyTerminalAsync(PairedLocalNode node, params string[] permissions)
+    internal static async Task<LocalNodeTerminal> ReadyTerminalAsync(PairedLocalNode node, params string[] permissions)
     {
         var terminal = await node.LeaseAsync(permissions: permissions);
         node.Services.GetRequiredService<BridgeSubscriptionStanding>().SetPaidForTest();
@@ -216,7 +216,7 @@ public sealed class PaymentTests
     /// An unpaid takeaway order of two of the test product that the node holds as verified, as
     /// its operational order read seeds an order it learned from the cloud; version 1.
     /// </summary>
-    private static async Task<(string OrderId, long Version)> OpenOrderAsync(PairedLocalNode node)
+    internal static async Task<(string OrderId, long Version)> OpenOrderAsync(PairedLocalNode node)
     {
         var orderId = Guid.NewGuid().ToString("D");
         var snapshot = new PosOpenOrderSnapshot(
