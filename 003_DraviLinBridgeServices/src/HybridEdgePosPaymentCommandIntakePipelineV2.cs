@@ -43,6 +43,7 @@ internal sealed class HybridEdgePosPaymentCommandIntakePipelineV2 : IHybridEdgeP
     private readonly HybridEdgeFullOfflineShiftAuthorityAdmissionV1?
         _fullOfflineShiftAuthorityAdmission;
     private readonly HybridEdgePosPaymentValueLedgerStoreV1? _valueLedgerStore;
+    private readonly HybridEdgePosPaymentPreparedAuthorityStoreV2 _preparedAuthorityStore;
     private readonly ILogger<HybridEdgePosPaymentCommandIntakePipelineV2>? _logger;
 
     internal HybridEdgePosPaymentCommandIntakePipelineV2(
@@ -80,7 +81,8 @@ internal sealed class HybridEdgePosPaymentCommandIntakePipelineV2 : IHybridEdgeP
             ?? throw new ArgumentNullException(nameof(dispatchWakeSignal));
         _leaseRetentionGate = leaseRetentionGate
             ?? throw new ArgumentNullException(nameof(leaseRetentionGate));
-        ArgumentNullException.ThrowIfNull(preparedAuthorityStore);
+        _preparedAuthorityStore = preparedAuthorityStore
+            ?? throw new ArgumentNullException(nameof(preparedAuthorityStore));
         // Print authority acquisition exists only when a bundle acquisition is supplied. Without
         // it, an append needing print authority fails closed.
         _printAuthorityAcquisition = printAuthorityBundleAcquisition is null
@@ -250,7 +252,8 @@ internal sealed class HybridEdgePosPaymentCommandIntakePipelineV2 : IHybridEdgeP
                 authenticatedLease,
                 trustedNowUtc,
                 timing,
-                cancellationToken).ConfigureAwait(false);
+                cancellationToken,
+                preparedAuthorityContextId).ConfigureAwait(false);
             journalStage = "retention_release";
             LogSlowAcceptance(timing);
             return result;
@@ -303,7 +306,8 @@ internal sealed class HybridEdgePosPaymentCommandIntakePipelineV2 : IHybridEdgeP
         LocalNodeDeviceLeaseValidationResult? authenticatedLease,
         DateTimeOffset trustedNowUtc,
         PaymentIntakeTiming timing,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        string? preparedAuthorityContextId = null)
     {
         // The principal locator must be resolvable before any lease is consumed. The same locator
         // is later used to check that the acquired lease continues this principal.
@@ -318,10 +322,43 @@ internal sealed class HybridEdgePosPaymentCommandIntakePipelineV2 : IHybridEdgeP
         var principalLocator = principalLocatorResult.Locator;
 
         var leaseStartedTimestamp = Stopwatch.GetTimestamp();
-        var leaseResult = await _leaseAcquisition.TryAcquireActiveCreateAsync(
-            leaseRequest,
-            descriptor,
-            cancellationToken).ConfigureAwait(false);
+        HybridEdgeOfflineCapabilityLeaseAcquisitionResultV2 leaseResult;
+        if (preparedAuthorityContextId is not null)
+        {
+            // A command naming a prepared authority claims it: the lease the manual authority
+            // context held for this exact payment, bound now to this command's envelope.
+            var claim = await _preparedAuthorityStore.TryClaimAsync(
+                new HybridEdgePosPaymentPreparedAuthorityClaimRequestV2(
+                    preparedAuthorityContextId, request.OperationId, request.IdempotencyKey, draft.PaymentTypeStableSyncId,
+                    HybridEdgePosPaymentPreparedIntentV2.ComputeSha256(draft), request.CreatedAtUtc!.Value,
+                    request.OperationalEnvelope is { } envelope
+                        ? Convert.ToHexStringLower(SHA256.HashData(envelope.GetCanonicalJsonUtf8()))
+                        : string.Empty,
+                    descriptor, authority, principalLocator.ParentPrincipalLeaseId, authority.ManagedLanExpectation,
+                    authenticatedLease?.LocalLeaseRevisionSha256 ?? string.Empty,
+                    authenticatedLease?.LeaseIssuedAtUtc ?? default, authenticatedLease?.LeaseExpiresAtUtc ?? default),
+                cancellationToken).ConfigureAwait(false);
+            if (claim.Kind != HybridEdgePosPaymentPreparedAuthorityClaimKindV2.Acquired || claim.Authority is null)
+            {
+                return Reject(claim.Kind switch
+                {
+                    HybridEdgePosPaymentPreparedAuthorityClaimKindV2.Missing =>
+                        HybridEdgePosPaymentCommandIntakeResultV2.PreparedAuthorityRequiredReason,
+                    HybridEdgePosPaymentPreparedAuthorityClaimKindV2.Unavailable =>
+                        HybridEdgePosPaymentCommandIntakeResultV2.PreparedAuthorityUnavailableReason,
+                    _ => HybridEdgePosPaymentCommandIntakeResultV2.PreparedAuthorityRejectedReason,
+                });
+            }
+
+            leaseResult = HybridEdgeOfflineCapabilityLeaseAcquisitionResultV2.Acquired(claim.Authority.Lease);
+        }
+        else
+        {
+            leaseResult = await _leaseAcquisition.TryAcquireActiveCreateAsync(
+                leaseRequest,
+                descriptor,
+                cancellationToken).ConfigureAwait(false);
+        }
         if (leaseResult.Kind != HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.Acquired)
         {
             return Reject(MapLeaseFailure(leaseResult.Kind));
