@@ -1090,10 +1090,20 @@ internal static class BridgeRuntimeServiceRegistration
                 p.GetRequiredService<ConfigurationService>(), p.GetRequiredService<HybridEdgeBranchAuthorityStore>(), sourcePin, token),
             static _ => false,
             p.GetRequiredService<ILogger<HybridEdgeBranchReconciliationWorker>>()));
+        services.AddSingleton<HybridEdgeBranchReconciliationCloudSnapshotClient>();
+        services.AddSingleton<IHybridEdgeBranchReconciliationReceiptPublisher, HybridEdgeBranchReconciliationReceiptPublisher>();
+        services.AddSingleton(p => new HybridEdgeBranchReconciliationCloudRun(
+            p.GetRequiredService<HybridEdgeBranchReconciliationCloudSnapshotClient>(),
+            p.GetRequiredService<IHybridEdgeOperationAdmissionActivationRecoveryReaderV3>(),
+            p.GetRequiredService<IHybridEdgeOperationAdmissionSigningKeyProviderV3>(),
+            p.GetRequiredService<IHybridEdgeBranchReconciliationReceiptPublisher>(),
+            p.GetRequiredService<TimeProvider>()));
         services.AddSingleton(p => new HybridEdgeBranchReconciliationService(
-            token => HybridEdgeBranchReconciliationWorker.RunFromStoredSourceAsync(
-                p.GetRequiredService<ConfigurationService>(), p.GetRequiredService<HybridEdgeBranchAuthorityStore>(), null, token),
-            p.GetRequiredService<ConfigurationService>()));
+            (binding, token) => HybridEdgeBranchReconciliationWorker.RunFromStoredSourceAsync(
+                p.GetRequiredService<ConfigurationService>(), p.GetRequiredService<HybridEdgeBranchAuthorityStore>(), null, token,
+                binding, p.GetRequiredService<HybridEdgeBranchReconciliationCloudRun>()),
+            p.GetRequiredService<ConfigurationService>(),
+            p.GetRequiredService<HybridEdgeBundleAcquisitionRequestFactory>()));
     }
 
     private static string LocalNodePath(IServiceProvider provider) =>

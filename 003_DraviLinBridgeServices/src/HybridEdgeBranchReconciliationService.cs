@@ -2,21 +2,25 @@ namespace DraviLin.Bridge.Services;
 
 /// <summary>
 /// Runs one branch reconciliation on request from the latest cloud source. The reconciliation
-/// run is the one the branch reconciliation worker uses, handed in by the runtime's composition.
-/// One request runs at a time; a second one waits for it.
+/// run is the one the branch reconciliation worker uses, handed in by the runtime's composition,
+/// here under the principal lease of the terminal user who asks. One request runs at a time; a
+/// second one waits for it.
 /// </summary>
 internal sealed class HybridEdgeBranchReconciliationService
 {
-    private readonly Func<CancellationToken, Task<HybridEdgeBranchReconciliationWorkerCycleResult>> _runOnceAsync;
+    private readonly Func<HybridEdgeBundleAcquisitionAuthorityBinding?, CancellationToken, Task<HybridEdgeBranchReconciliationWorkerCycleResult>> _runOnceAsync;
     private readonly ConfigurationService _configurationService;
+    private readonly HybridEdgeBundleAcquisitionRequestFactory _acquisitionRequests;
     private readonly SemaphoreSlim _gate = new(1, 1);
 
     internal HybridEdgeBranchReconciliationService(
-        Func<CancellationToken, Task<HybridEdgeBranchReconciliationWorkerCycleResult>> runOnceAsync,
-        ConfigurationService configurationService)
+        Func<HybridEdgeBundleAcquisitionAuthorityBinding?, CancellationToken, Task<HybridEdgeBranchReconciliationWorkerCycleResult>> runOnceAsync,
+        ConfigurationService configurationService,
+        HybridEdgeBundleAcquisitionRequestFactory acquisitionRequests)
     {
         _runOnceAsync = runOnceAsync ?? throw new ArgumentNullException(nameof(runOnceAsync));
         _configurationService = configurationService ?? throw new ArgumentNullException(nameof(configurationService));
+        _acquisitionRequests = acquisitionRequests ?? throw new ArgumentNullException(nameof(acquisitionRequests));
     }
 
     internal async Task<HybridEdgeBranchReconciliationOutcome> ReconcileAsync(
@@ -39,7 +43,10 @@ internal sealed class HybridEdgeBranchReconciliationService
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            var cycle = await _runOnceAsync(cancellationToken).ConfigureAwait(false);
+            // The cloud prepares the snapshot under the asking user's principal lease.
+            var acquisition = _acquisitionRequests.Create(lease, null, request.RequestedAtUtc);
+            var cycle = await _runOnceAsync(acquisition.IsCreated ? acquisition.Binding : null, cancellationToken)
+                .ConfigureAwait(false);
             return HybridEdgeBranchReconciliationOutcome.FromDisposition(cycle.Disposition);
         }
         finally

@@ -37,13 +37,17 @@ internal sealed class HybridEdgeBranchReconciliationWorker : HybridEdgeBackgroun
     /// One run from the stored source: the exact fenced Bridge authority of this node, or the
     /// pinned one, which must still be fenced with the same digests and no lower revision.
     /// Without such a source nothing is reconciled. The cloud snapshot of a source is prepared
-    /// under a user's principal lease; the Bridge's own run holds none, so it stops there.
+    /// under a user's principal lease (the binding); the Bridge's own run holds none, so it stops
+    /// there. With one, the snapshot is prepared, applied against the pinned source, and a
+    /// receipt signed with the admission key is recorded and published.
     /// </summary>
     internal static async Task<HybridEdgeBranchReconciliationWorkerCycleResult> RunFromStoredSourceAsync(
         ConfigurationService configurationService,
         HybridEdgeBranchAuthorityStore store,
         HybridEdgeBranchReconciliationSourcePin? sourcePin,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        HybridEdgeBundleAcquisitionAuthorityBinding? binding = null,
+        HybridEdgeBranchReconciliationCloudRun? cloud = null)
     {
         ArgumentNullException.ThrowIfNull(configurationService);
         ArgumentNullException.ThrowIfNull(store);
@@ -58,6 +62,11 @@ internal sealed class HybridEdgeBranchReconciliationWorker : HybridEdgeBackgroun
             return HybridEdgeBranchReconciliationWorkerCycleResult.Stopped("reconciliation_fenced_source_unavailable");
         }
 
-        return HybridEdgeBranchReconciliationWorkerCycleResult.Stopped("reconciliation_snapshot_principal_invalid");
+        if (cloud is null || !HybridEdgeBranchReconciliationAuthorizationBinding.IsExact(binding))
+        {
+            return HybridEdgeBranchReconciliationWorkerCycleResult.Stopped("reconciliation_snapshot_principal_invalid");
+        }
+
+        return await cloud.RunAsync(configuration, store, snapshot, currentPin!, binding!, cancellationToken).ConfigureAwait(false);
     }
 }

@@ -54,6 +54,7 @@ namespace DraviLin.Cloud.StandIn
             app.MapCashRoutes(cloud);
             app.MapPaymentHistoryRoutes(cloud);
             app.MapLanRoutes(cloud);
+            app.MapReconciliationRoutes(cloud);
             return app;
         }
     }
