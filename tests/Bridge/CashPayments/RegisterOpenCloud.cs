@@ -10,7 +10,8 @@ namespace DraviLin.Tests.Bridge.CashPayments;
 
 /// <summary>
 /// The cloud's side of a full-offline register open: the cash-shift lifecycle lease comes with
-/// the signed snapshot of the register (no shift open), and the conditional register-open permits
+/// the signed snapshot of the register, captured when the lease is issued (with the shift the
+/// caller names open on it, or none), and the conditional register-open permits
 /// are signed, as the cloud stand-in signs them, for the scope the permit request names.
 /// </summary>
 internal static class RegisterOpenCloud
@@ -19,7 +20,8 @@ internal static class RegisterOpenCloud
     private static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
     private static long _snapshotVersion;
 
-    internal static (HttpStatusCode Status, object? Body)? Answer(PairedLocalNode node, LoopbackCloudRequest request)
+    internal static (HttpStatusCode Status, object? Body)? Answer(
+        PairedLocalNode node, LoopbackCloudRequest request, PosCashShiftLifecycleStateV1? activeShift = null)
     {
         if (request.Path == HybridEdgeOfflineCapabilityLeaseCloudClientV2.LeasePath &&
             request.Body.GetProperty("commandType").GetString() == "cash-shift.lifecycle")
@@ -30,14 +32,15 @@ internal static class RegisterOpenCloud
             {
                 contractVersion = 2,
                 lease,
-                cashShiftLifecycleSnapshot = Snapshot(node, lease.Scope),
+                cashShiftLifecycleSnapshot = Snapshot(node, lease.Scope, activeShift),
             });
         }
 
         return request.Path == PermitsPath ? (HttpStatusCode.OK, Permits(node, request.Body)) : null;
     }
 
-    private static EdgeBundleEnvelopeV1 Snapshot(PairedLocalNode node, HybridEdgeOfflineCapabilityLeaseScopeV2 lease)
+    private static EdgeBundleEnvelopeV1 Snapshot(
+        PairedLocalNode node, HybridEdgeOfflineCapabilityLeaseScopeV2 lease, PosCashShiftLifecycleStateV1? activeShift)
     {
         // Each lease brings a newer snapshot of the register.
         var version = Interlocked.Increment(ref _snapshotVersion);
@@ -52,11 +55,11 @@ internal static class RegisterOpenCloud
             new PosCashShiftLifecycleAuthorityV1(new string('a', 64), lease.LeaseId.ToString("D"), lease.RequiredUserPermissions[0],
                 lease.Capability, lease.CommandType, lease.EngineVersion, false, lease.FencingEpoch, lease.FencingEpoch,
                 lease.IssuedAtUtc, lease.NotBeforeUtc, lease.ExpiresAtUtc),
-            null, false, false, 0m, ImmutableArray<PosCashShiftSecondApprovalCandidateV1>.Empty);
+            activeShift, false, false, 0m, ImmutableArray<PosCashShiftSecondApprovalCandidateV1>.Empty);
         return EdgeBundleEnvelopeV1.CreateSigned(
             "pos-cash-shift-lifecycle-snapshot-v1", PairedLocalNode.BusinessId, null, lease.UserScopeSha256, lease.RoleVersion,
             version.ToString(System.Globalization.CultureInfo.InvariantCulture),
-            DateTimeOffset.UtcNow, lease.ExpiresAtUtc, lease.ExpiresAtUtc, node.Host.TrustKey,
+            lease.IssuedAtUtc, lease.ExpiresAtUtc, lease.ExpiresAtUtc, node.Host.TrustKey,
             JsonSerializer.SerializeToUtf8Bytes(payload, Web));
     }
 
