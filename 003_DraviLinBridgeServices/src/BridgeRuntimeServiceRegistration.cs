@@ -430,6 +430,10 @@ internal static class BridgeRuntimeServiceRegistration
         services.AddSingleton<IHybridEdgeLocalOperationBoundPrintAuthorityResolverV1>(p => p.GetRequiredService<HybridEdgeLocalOperationBoundPrintAuthorityResolverV1>());
         services.AddSingleton<HybridEdgeFullOfflineShiftPrintAuthorityAdapterV1>();
         services.AddSingleton<HybridEdgeFullOfflineShiftAuthorityAdmissionV1>();
+        services.AddSingleton<HybridEdgeShiftAuthorityRefreshCadenceV1>();
+        services.AddSingleton<IHybridEdgeFullOfflineShiftAuthorityCloudClientV1, HybridEdgeFullOfflineShiftAuthorityCloudClientV1>();
+        services.AddSingleton<HybridEdgeFullOfflineShiftAuthorityRuntimeV1>();
+        services.AddSingleton<IHybridEdgeFullOfflineShiftAuthorityRuntimeV1>(p => p.GetRequiredService<HybridEdgeFullOfflineShiftAuthorityRuntimeV1>());
         services.AddSingleton<HybridEdgeFullOfflineRegisterOpenAuthorityCloudClientV1>();
         services.AddSingleton<IHybridEdgeFullOfflineRegisterOpenAuthorityCloudClientV1>(p => p.GetRequiredService<HybridEdgeFullOfflineRegisterOpenAuthorityCloudClientV1>());
         services.AddSingleton<HybridEdgeFullOfflineRegisterOpenPermitBackoffV2>();

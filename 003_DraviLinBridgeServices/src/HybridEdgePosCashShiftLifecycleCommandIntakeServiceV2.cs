@@ -28,6 +28,7 @@ internal sealed partial class HybridEdgePosCashShiftLifecycleCommandIntakeServic
     private readonly HybridEdgeFullOfflineRegisterOpenAuthorityAdmissionV1? _registerOpenAuthorityAdmission;
     private readonly HybridEdgeFullOfflineAuthorityLeaseResolver? _authorityLeaseResolver;
     private readonly ILogger<HybridEdgePosCashShiftLifecycleCommandIntakeServiceV2> _logger;
+    private readonly HybridEdgeShiftAuthorityRefreshCadenceV1? _shiftAuthorityRefreshCadence;
 
     /// <summary>
     /// The last three dependencies are optional: the two authority collaborators stay null when not
@@ -47,7 +48,8 @@ internal sealed partial class HybridEdgePosCashShiftLifecycleCommandIntakeServic
         IHybridEdgeOfflineCapabilityLeaseRetentionGate leaseRetentionGate,
         HybridEdgeFullOfflineRegisterOpenAuthorityAdmissionV1? registerOpenAuthorityAdmission = null,
         HybridEdgeFullOfflineAuthorityLeaseResolver? authorityLeaseResolver = null,
-        ILogger<HybridEdgePosCashShiftLifecycleCommandIntakeServiceV2>? logger = null)
+        ILogger<HybridEdgePosCashShiftLifecycleCommandIntakeServiceV2>? logger = null,
+        HybridEdgeShiftAuthorityRefreshCadenceV1? shiftAuthorityRefreshCadence = null)
     {
         _configurationService = configurationService ?? throw new ArgumentNullException(nameof(configurationService));
         _clock = clock ?? throw new ArgumentNullException(nameof(clock));
@@ -62,6 +64,7 @@ internal sealed partial class HybridEdgePosCashShiftLifecycleCommandIntakeServic
         _registerOpenAuthorityAdmission = registerOpenAuthorityAdmission;
         _authorityLeaseResolver = authorityLeaseResolver;
         _logger = logger ?? NullLogger<HybridEdgePosCashShiftLifecycleCommandIntakeServiceV2>.Instance;
+        _shiftAuthorityRefreshCadence = shiftAuthorityRefreshCadence;
     }
 
     internal Task<HybridEdgePosCashShiftLifecycleIntakeResultV2> TryAcceptAsync(
@@ -261,10 +264,15 @@ internal sealed partial class HybridEdgePosCashShiftLifecycleCommandIntakeServic
                     LocalSequence: > 0 and var localSequence
                 })
             {
-                // Only a new acceptance wakes the dispatcher; a duplicate already did.
+                // Only a new acceptance wakes the dispatcher; a duplicate already did. A new shift
+                // asks for its full-offline shift authority now.
                 if (appended.Outcome == HybridEdgeCommandJournalV2AppendOutcome.Inserted)
                 {
                     _dispatchWakeSignal.Signal();
+                    if (payload.Operation == "Open")
+                    {
+                        _shiftAuthorityRefreshCadence?.SignalShiftOpened("cash_shift_opened");
+                    }
                 }
 
                 return HybridEdgePosCashShiftLifecycleIntakeResultV2.Accepted(

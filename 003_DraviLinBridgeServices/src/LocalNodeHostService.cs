@@ -2050,6 +2050,7 @@ public sealed partial class LocalNodeHostService : IDisposable
         CancellationToken cancellationToken)
     {
         if (await TryRefuseNewOrderWorkAfterSubscriptionEndAsync(stream, request, cancellationToken).ConfigureAwait(false) ||
+            await TryRefuseUnadmittedFullOfflineOperationAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
             await TryHandleHybridEdgePosOrderCreateAsync(
                     stream,
                     request,

@@ -69,6 +69,16 @@ internal static class CashRoutes
     }
 
     /// <summary>
+    /// The shift the cloud holds open, with the number the cloud gives it (drawn from its sync id),
+    /// at version 1; null when none is open.
+    /// </summary>
+    internal static (int CashShiftId, Guid CashShiftSyncId, long Version)? FindOpenShift() =>
+        Shifts.Values.Where(static shift => shift.IsOpen).OrderByDescending(static shift => shift.OpenedAtUtc)
+            .Select(static shift => Guid.Parse(shift.CashShiftSyncId))
+            .Select(static id => ((BitConverter.ToInt32(id.ToByteArray()) & 0x3FFFFFFF) + 1, id, 1L))
+            .Cast<(int, Guid, long)?>().FirstOrDefault();
+
+    /// <summary>
     /// Applies one cash command to the cloud's copy of its shift: an open starts it, a movement
     /// that moves the drawer changes the expected amount, a close settles it. A command on a shift
     /// the cloud does not hold, or on one it closed, is refused with the shift's state.

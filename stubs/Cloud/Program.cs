@@ -52,6 +52,7 @@ namespace DraviLin.Cloud.StandIn
             app.MapPrintRoutes(cloud);
             app.MapOfflineAuthRoutes(cloud);
             app.MapCashRoutes(cloud);
+            app.MapShiftAuthorityRoutes(cloud);
             app.MapPaymentHistoryRoutes(cloud);
             app.MapLanRoutes(cloud);
             return app;

@@ -73,7 +73,7 @@ internal static class RegisterOpenCloud
             PairedLocalNode.BusinessId);
     }
 
-    private static byte[] Base64UrlDecode(string value)
+    internal static byte[] Base64UrlDecode(string value)
     {
         var padded = value.Replace('-', '+').Replace('_', '/');
         return Convert.FromBase64String(padded.PadRight(padded.Length + (4 - padded.Length % 4) % 4, '='));
