@@ -1,7 +1,8 @@
 // Stand-in for the DraviLin cloud backend's cash routes: the local cash ingest, which applies each
 // uploaded cash command to the cloud's copy of the node's shifts and answers with that shift's
-// state; the report of cash commands a Bridge gave up; and the conditional register-open permits,
-// signed for the scope the permit request and its principal lease name.
+// state (the report of cash commands a Bridge gave up is kept by UploadRoutes.cs); and the
+// conditional register-open permits, signed for the scope the permit request and its principal
+// lease name.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
@@ -43,13 +44,6 @@ internal static class CashRoutes
             return Results.Text(Encoding.UTF8.GetString(new HybridEdgeLocalCurrentCashIngestResponseV1(
                 1, operationId, body["idempotencyKey"]?.GetValue<string>() ?? operationId, disposition, reason,
                 disposition == "rejected" ? null : Guid.NewGuid().ToString("D"), shift).ToJsonUtf8()), "application/json");
-        });
-
-        app.MapPost(HybridEdgeLocalCurrentCashUnsyncedReportV1.Path, async (HttpRequest http) =>
-        {
-            cloud.Keep(HybridEdgeLocalCurrentCashUnsyncedReportV1.Path, http.Headers[BridgeRoutes.DeviceTokenHeader],
-                await JsonNode.ParseAsync(http.Body));
-            return Results.Ok(new { status = HybridEdgeLocalCurrentCashUnsyncedReportV1.RecordedStatus });
         });
 
         app.MapPost(PermitsPath, async (HttpRequest http) =>

@@ -1,7 +1,7 @@
 // Stand-in for the DraviLin cloud backend's sync routes: it keeps every command, batch, status
 // inquiry, payment, cash command and verifier sync the Bridge's senders upload, and answers each
 // in the shape its sender reads. It applies no POS rule, so commands and payments are answered
-// deferred (kept, not applied), cash is recorded, and the cloud's own lists (reservations, cards,
+// deferred (kept, not applied), cash goes to stubs/Cloud/CashRoutes.cs, and the cloud's own lists (reservations, cards,
 // customer history) are the ones it holds: empty; the order history and heads are the order states
 // recorded through stubs/Cloud/PaymentHistoryRoutes.cs.
 using System.Collections.Concurrent;
@@ -97,26 +97,6 @@ internal static class UploadRoutes
                 HybridEdgeLocalCurrentPaymentIngestResponseV1.Create(
                     payment.OperationId, payment.IdempotencyKey, payment.LocalReceiptId, payment.LocalSequence,
                     payment.ExpectedOrderRevision, payment.ResultSha256, "deferred", DeferredReason).GetCanonicalJsonUtf8(),
-                "application/json");
-        });
-
-        // Cash is recorded on the cloud's books once; a repeat replays the first receipt.
-        var cashReceipts = new ConcurrentDictionary<string, string>(StringComparer.Ordinal);
-        app.MapPost("/api/v1/hybrid-edge/local-current/cash", async (HttpRequest http) =>
-        {
-            if (await ReadAsync(cloud, http) is not { } body)
-            {
-                return Results.Unauthorized();
-            }
-
-            using var document = JsonDocument.Parse(body);
-            var operationId = document.RootElement.GetProperty("operationId").GetString()!;
-            var idempotencyKey = document.RootElement.GetProperty("idempotencyKey").GetString()!;
-            var receipt = Guid.NewGuid().ToString("D");
-            var first = cashReceipts.GetOrAdd(operationId, receipt) == receipt;
-            return Results.Bytes(
-                new HybridEdgeLocalCurrentCashIngestResponseV1(
-                    1, operationId, idempotencyKey, first ? "applied" : "replayed", "cash_recorded", cashReceipts[operationId], null).ToJsonUtf8(),
                 "application/json");
         });
 
