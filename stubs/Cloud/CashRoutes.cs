@@ -1,7 +1,8 @@
 // Stand-in for the DraviLin cloud backend's cash routes: the local cash ingest, which applies each
 // uploaded cash command to the cloud's copy of the node's shifts and answers with that shift's
-// state; the report of cash commands a Bridge gave up; and the conditional register-open permits,
-// signed for the scope the permit request and its principal lease name.
+// state (the report of cash commands a Bridge gave up is kept by UploadRoutes.cs); and the
+// conditional register-open permits, signed for the scope the permit request and its principal
+// lease name.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
@@ -45,13 +46,6 @@ internal static class CashRoutes
                 disposition == "rejected" ? null : Guid.NewGuid().ToString("D"), shift).ToJsonUtf8()), "application/json");
         });
 
-        app.MapPost(HybridEdgeLocalCurrentCashUnsyncedReportV1.Path, async (HttpRequest http) =>
-        {
-            cloud.Keep(HybridEdgeLocalCurrentCashUnsyncedReportV1.Path, http.Headers[BridgeRoutes.DeviceTokenHeader],
-                await JsonNode.ParseAsync(http.Body));
-            return Results.Ok(new { status = HybridEdgeLocalCurrentCashUnsyncedReportV1.RecordedStatus });
-        });
-
         app.MapPost(PermitsPath, async (HttpRequest http) =>
         {
             var request = await JsonDocument.ParseAsync(http.Body);
@@ -67,6 +61,16 @@ internal static class CashRoutes
                 principal.BridgeTokenId, principal.LeaseId, cloud.BusinessId));
         });
     }
+
+    /// <summary>
+    /// The shift the cloud holds open, with the number the cloud gives it (drawn from its sync id),
+    /// at version 1; null when none is open.
+    /// </summary>
+    internal static (int CashShiftId, Guid CashShiftSyncId, long Version)? FindOpenShift() =>
+        Shifts.Values.Where(static shift => shift.IsOpen).OrderByDescending(static shift => shift.OpenedAtUtc)
+            .Select(static shift => Guid.Parse(shift.CashShiftSyncId))
+            .Select(static id => ((BitConverter.ToInt32(id.ToByteArray()) & 0x3FFFFFFF) + 1, id, 1L))
+            .Cast<(int, Guid, long)?>().FirstOrDefault();
 
     /// <summary>
     /// Applies one cash command to the cloud's copy of its shift: an open starts it, a movement
