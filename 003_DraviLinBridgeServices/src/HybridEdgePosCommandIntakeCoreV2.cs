@@ -151,7 +151,7 @@ internal sealed partial class HybridEdgePosCommandIntakeCoreV2 : IHybridEdgePosC
 
             if (!TryCreateLeaseRequest(binding, configuration, request.OperationId, descriptor, plan,
                     out HybridEdgeOfflineCapabilityLeaseAcquisitionRequest? leaseRequest) || leaseRequest is null)
-                return Rejected("capability_lease_unavailable", afterResponse ?? capabilityWarmup);
+                return Rejected("capability_lease_unavailable", afterResponse + capabilityWarmup);
 
             long leaseStarted = Stopwatch.GetTimestamp();
             HybridEdgeOfflineCapabilityLeaseAcquisitionResultV2 lease = await TryAcquireLocalLeaseAsync(
@@ -168,7 +168,7 @@ internal sealed partial class HybridEdgePosCommandIntakeCoreV2 : IHybridEdgePosC
                 return lease.Kind is HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.AuthorizationDenied
                     or HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.Rejected
                     ? Rejected("capability_lease_rejected", afterResponse)
-                    : Rejected("capability_lease_unavailable", afterResponse ?? capabilityWarmup);
+                    : Rejected("capability_lease_unavailable", afterResponse + capabilityWarmup);
             }
 
             long activationStarted = Stopwatch.GetTimestamp();
@@ -183,7 +183,7 @@ internal sealed partial class HybridEdgePosCommandIntakeCoreV2 : IHybridEdgePosC
                     "Hybrid Edge POS command lease did not bind. CommandType={CommandType}, Reason={Reason}",
                     descriptor.CommandType,
                     mismatchReason);
-                return Rejected("capability_lease_unavailable", afterResponse ?? capabilityWarmup);
+                return Rejected("capability_lease_unavailable", afterResponse + capabilityWarmup);
             }
             HybridEdgeOfflineCapabilityLeaseStateV2 acceptedLease = lease.State!;
             double activationValidationMs = ElapsedMilliseconds(activationStarted);

@@ -351,6 +351,20 @@ internal sealed class PairedLocalNode : IAsyncDisposable
             return (HttpStatusCode.OK, IssueWriterGrant());
         }
 
+        // The quantity lease names its direction, and so the permissions it needs, by its body.
+        if (request.Path == HybridEdgeOfflineCapabilityLeaseCloudClientV2.LeasePath + "/order-item-quantity" &&
+            request.LocalDeviceId is { } quantityDevice && _principalLeases.TryGetValue(quantityDevice, out var quantityPrincipal))
+        {
+            var direction = Enum.Parse<HybridEdgeOrderItemQuantityLeaseDirectionV2>(request.Body.GetProperty("direction").ToString(), true);
+            var scope = CloudSigning.CreateCapabilityLeaseScope(
+                HybridEdgePosCommandRegistryV2.Require("order.item-quantity-updated", 1, "pos-kernel-v8"), BusinessId, NodeId,
+                quantityDevice, CloudDeviceId, quantityPrincipal.BridgeTokenId, quantityPrincipal.UserId, RoleVersion,
+                quantityPrincipal.LeaseId, quantityPrincipal.ExpiresAtUtc, ParentAuthority(quantityPrincipal),
+                DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds()),
+                HybridEdgeOrderItemQuantityLeaseBindingV2.Require(direction).RequiredUserPermissions);
+            return (HttpStatusCode.OK, JsonSerializer.SerializeToElement(CloudSigning.SignCapabilityLease(Host.TrustKey, scope), JsonSerializerOptions.Web));
+        }
+
         return request.Path == HybridEdgeOfflineCapabilityLeaseCloudClientV2.LeasePath &&
                request.LocalDeviceId is { } deviceId &&
                _principalLeases.TryGetValue(deviceId, out var principal)
