@@ -154,7 +154,7 @@ internal sealed class HybridEdgePosOrderItemCancelCommandIntakeCoreServiceV2
         }
 
         if (!TryCreateLeaseRequest(authorityBinding, configuration, out var leaseRequest))
-            return Reject("edge_pos_order_item_cancel_capability_lease_request_invalid");
+            return Reject(HybridEdgePosOrderItemCancelCommandIntakeResultV2.CapabilityLeaseUnavailableReason);
 
         // The retention key is business, node and device, taken from the runtime binding rather
         // than the request, so it matches the scope the lease must carry.
@@ -183,7 +183,8 @@ internal sealed class HybridEdgePosOrderItemCancelCommandIntakeCoreServiceV2
         }
 
         // Only an append with a non-empty receipt id and a positive local sequence counts as
-        // durable. Anything else, including a null sequence, is reported as a failed append.
+        // durable. A conflicting append is answered as a journal conflict; anything else, including
+        // a null sequence, as the journal unavailable.
         return await AppendAsync(
                 request,
                 parsedCommand,
@@ -194,14 +195,17 @@ internal sealed class HybridEdgePosOrderItemCancelCommandIntakeCoreServiceV2
                 authenticatedLease,
                 acceptedAtUtc,
                 cancellationToken)
-            .ConfigureAwait(false)
-            is { ReceiptId: { Length: > 0 } receiptId, LocalSequence: > 0 } durable
-            ? AcceptAndWake(
-                receiptId,
-                durable.LocalSequence.Value,
-                durable.Outcome,
-                durable.DeterministicResultHash)
-            : Reject("edge_pos_order_item_cancel_durable_append_failed");
+            .ConfigureAwait(false) switch
+            {
+                { ReceiptId: { Length: > 0 } receiptId, LocalSequence: > 0 } durable => AcceptAndWake(
+                    receiptId,
+                    durable.LocalSequence.Value,
+                    durable.Outcome,
+                    durable.DeterministicResultHash),
+                { Outcome: HybridEdgeCommandJournalV2AppendOutcome.Conflict } =>
+                    Reject(HybridEdgePosOrderItemCancelCommandIntakeResultV2.JournalConflictReason),
+                _ => Reject(HybridEdgePosOrderItemCancelCommandIntakeResultV2.JournalUnavailableReason),
+            };
     }
 
     /// <summary>
