@@ -33,7 +33,7 @@ internal static class BundleRoutes
             }
 
             var (device, lease) = found;
-            var issuedAt = DateTimeOffset.UtcNow.AddSeconds(-5);
+            var issuedAt = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 5);
             var payload = Seal(Fill(JsonNode.Parse(File.ReadAllText(file)), cloud, device, lease, issuedAt));
             // The cloud's form of a snapshot version: the bundle type and a 32-hex generation of the payload file.
             var snapshotVersion = bundleType + "-" + Convert.ToHexStringLower(
@@ -139,7 +139,7 @@ internal static class BundleRoutes
     /// Fills a payload for its user: each string value naming a field (<c>$businessId</c>,
     /// <c>$userId</c>, <c>$userScopeSha256</c>, <c>$roleVersion</c>, <c>$isBusinessOwner</c>,
     /// <c>$permissions</c>, <c>$nodeId</c>, <c>$localDeviceId</c>, <c>$inventoryDeviceIdentity</c>,
-    /// <c>$capturedAtUtc</c>, <c>$validUntilUtc</c>, <c>$paymentSnapshotId</c>, <c>$offlineUsers</c>)
+    /// <c>$capturedAtUtc</c>, <c>$validUntilUtc</c>, <c>$staleUntilUtc</c>, <c>$paymentSnapshotId</c>, <c>$offlineUsers</c>)
     /// becomes that value.
     /// </summary>
     private static JsonNode? Fill(JsonNode? node, CloudState cloud, CloudDevice device, CloudPrincipalLease lease, DateTimeOffset issuedAt)
@@ -179,6 +179,7 @@ internal static class BundleRoutes
             "$inventoryDeviceIdentity" => PosInventoryOrderLifecycleDeviceIdentityV2.Normalize(lease.NodeId, lease.LocalDeviceId),
             "$capturedAtUtc" => Timestamp(capturedAt),
             "$validUntilUtc" => Timestamp(capturedAt.AddHours(8)),
+            "$staleUntilUtc" => Timestamp(capturedAt + CloudSigning.BundleStaleAfter),
             "$paymentSnapshotId" => cloud.PaymentSnapshotId.ToString("D"),
             "$offlineUsers" => JsonSerializer.SerializeToNode(OfflineUsers(cloud, capturedAt), Web),
             _ => null,
