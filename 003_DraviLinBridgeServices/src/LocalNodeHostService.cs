@@ -1179,6 +1179,12 @@ public sealed partial class LocalNodeHostService : IDisposable
             return;
         }
 
+        if (IsHybridEdgeConflictRepairRequest(request))
+        {
+            await HandleHybridEdgeConflictRepairAsync(stream, request, lease, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
         if (IsHybridEdgeCommandStatusRequest(request))
         {
             if (lease is null)
