@@ -152,6 +152,11 @@ internal sealed partial class HybridEdgePosCommandIntakeCoreV2 : IHybridEdgePosC
             if (!TryCreateLeaseRequest(binding, configuration, request.OperationId, descriptor, plan,
                     out HybridEdgeOfflineCapabilityLeaseAcquisitionRequest? leaseRequest) || leaseRequest is null)
                 return Rejected("capability_lease_unavailable", afterResponse ?? capabilityWarmup);
+            // A table command's lease is bound to the command's own evidence: after the answer it is
+            // asked for with that evidence, holding the retention key to itself.
+            if (HybridEdgeOfflineCapabilityLeaseOrderTableEvidenceV2.IsOrderTableDescriptor(descriptor))
+                capabilityWarmup = () => _ = _leaseAcquisition.AcquireForWarmupAsync(
+                    leaseRequest, descriptor, _leaseRetentionGate, CancellationToken.None);
 
             long leaseStarted = Stopwatch.GetTimestamp();
             HybridEdgeOfflineCapabilityLeaseAcquisitionResultV2 lease = await TryAcquireLocalLeaseAsync(

@@ -76,6 +76,12 @@ internal static class BundleRoutes
         app.MapPost(CapabilityLeasePath + "/delivery-courier", (HttpRequest http) =>
             IssueLease(cloud, http, HybridEdgePosCommandRegistryV2.Require("delivery.lifecycle", 2, "pos-delivery-lifecycle-kernel-v1"),
                 HybridEdgePosDeliveryCourierLeaseV1.RequiredUserPermissions));
+        // A table move, merge or table state names its command in its body, beside the tables it binds.
+        app.MapPost(CapabilityLeasePath + "/order-table", (HttpRequest http, CapabilityLeaseRequest request) =>
+            request.CommandType is "order.table-move-requested" or "order.table-merge-requested" or "table.operational-state-changed"
+                ? IssueLease(cloud, http, HybridEdgePosCommandRegistryV2.Require(
+                    request.CommandType, request.CommandContractVersion, request.EngineVersion ?? string.Empty), default)
+                : Results.NotFound());
     }
 
     /// <summary>
