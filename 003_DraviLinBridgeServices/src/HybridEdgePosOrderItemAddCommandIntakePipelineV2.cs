@@ -678,7 +678,7 @@ internal sealed partial class HybridEdgePosOrderItemAddCommandIntakePipelineV2
                 unitPrice = line.UnitPrice,
                 totalPrice = line.TotalPrice,
                 notes = line.Notes,
-                productUuid = line.ProductStableSyncId,
+                productStableSyncId = line.ProductStableSyncId,
                 options = line.SelectedOptions.IsDefault
                     ? Array.Empty<Dictionary<string, string>>()
                     : line.SelectedOptions.Select(option => new Dictionary<string, string>
@@ -695,7 +695,7 @@ internal sealed partial class HybridEdgePosOrderItemAddCommandIntakePipelineV2
             unitPrice = line.UnitPrice,
             totalPrice = line.TotalPrice,
             notes = line.Notes,
-            productUuid = line.ProductStableSyncId,
+            productStableSyncId = line.ProductStableSyncId,
             options = line.SelectedOptions.IsDefault
                 ? Array.Empty<Dictionary<string, string>>()
                 : line.SelectedOptions.Select(option => new Dictionary<string, string>

@@ -126,7 +126,7 @@ public sealed class OrderReadAndRepairTests
     internal static string Generation(string bundleType) => bundleType + "-" + Guid.NewGuid().ToString("N");
 
     /// <summary>Serves the three floor copies, with no table or open order of the cloud's.</summary>
-    private static void ServeEmptyFloors(PairedLocalNode node, LocalNodeTerminal terminal)
+    internal static void ServeEmptyFloors(PairedLocalNode node, LocalNodeTerminal terminal)
     {
         var scope = new PosFloorScopeV1(PairedLocalNode.BusinessId, null, EdgeUserScopeV1.ComputeSha256(terminal.UserId), PairedLocalNode.RoleVersion);
         var board = PosBundleSectionV1<PosFloorBoardV1>.Available(new PosFloorBoardV1([], [], []));
@@ -148,7 +148,7 @@ public sealed class OrderReadAndRepairTests
     /// answered other than for a missing lease or signed input, which the Bridge fetches after
     /// answering.
     /// </summary>
-    private static async Task<(HttpStatusCode Status, JsonElement Body)> SendUntilLeaseHeldAsync(
+    internal static async Task<(HttpStatusCode Status, JsonElement Body)> SendUntilLeaseHeldAsync(
         PairedLocalNode node, LocalNodeTerminal terminal, string type, string order, object payload)
     {
         var descriptor = HybridEdgePosCommandRegistryV2.SourceOfflineDescriptors.Last(current => current.CommandType == type);
