@@ -76,7 +76,7 @@ internal static class BridgeRoutes
                 offlineWritesEnabled: true,
                 HybridEdgePosFullOfflineReleaseAdmissionV1.OfflineWriteCommandTypes,
                 syncPushEnabled: true,
-                printerDispatchEnabled: false,
+                printerDispatchEnabled: PrintRoutes.PrinterDispatchEnabled,
                 managedLanEnabled: LanRoutes.ManagedLanEnabled);
             return Results.Json(new BridgeHeartbeatResponseV1(
                 "ok",

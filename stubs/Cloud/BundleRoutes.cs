@@ -138,7 +138,7 @@ internal static class BundleRoutes
     /// <summary>
     /// Fills a payload for its user: each string value naming a field (<c>$businessId</c>,
     /// <c>$userId</c>, <c>$userScopeSha256</c>, <c>$roleVersion</c>, <c>$isBusinessOwner</c>,
-    /// <c>$permissions</c>, <c>$nodeId</c>, <c>$localDeviceId</c>, <c>$inventoryDeviceIdentity</c>,
+    /// <c>$permissions</c>, <c>$nodeId</c>, <c>$bridgeDeviceId</c>, <c>$localDeviceId</c>, <c>$inventoryDeviceIdentity</c>,
     /// <c>$capturedAtUtc</c>, <c>$validUntilUtc</c>, <c>$paymentSnapshotId</c>, <c>$offlineUsers</c>)
     /// becomes that value.
     /// </summary>
@@ -175,6 +175,7 @@ internal static class BundleRoutes
             "$isBusinessOwner" => user.IsBusinessOwner,
             "$permissions" => new JsonArray(user.Permissions.Order(StringComparer.Ordinal).Select(permission => (JsonNode?)permission).ToArray()),
             "$nodeId" => device.NodeId,
+            "$bridgeDeviceId" => device.DeviceId.ToString("D"),
             "$localDeviceId" => lease.LocalDeviceId,
             "$inventoryDeviceIdentity" => PosInventoryOrderLifecycleDeviceIdentityV2.Normalize(lease.NodeId, lease.LocalDeviceId),
             "$capturedAtUtc" => Timestamp(capturedAt),

@@ -1,12 +1,16 @@
 // Stand-in for the DraviLin cloud backend's printing side: the order hub (/hubs/order) a Bridge
 // joins for its business's print notices, and the print job acknowledgements and results a
-// Bridge reports, which it keeps.
+// Bridge reports, which it keeps. Started with `--printer-dispatch on`, its heartbeat policy turns
+// printer dispatch on, so the Bridge's print worker prints the tickets of accepted commands.
 using Microsoft.AspNetCore.SignalR;
 
 namespace DraviLin.Cloud.StandIn;
 
 internal static class PrintRoutes
 {
+    /// <summary>Whether the heartbeat's runtime policy has printer dispatch on (<c>--printer-dispatch on</c>).</summary>
+    internal static bool PrinterDispatchEnabled { get; set; }
+
     internal static void MapPrintRoutes(this WebApplication app, CloudState cloud)
     {
         app.MapHub<OrderHub>("/hubs/order");
