@@ -112,7 +112,18 @@ internal static class BundleRoutes
             lease.User.UserId, lease.User.RoleVersion, lease.LeaseId, lease.ExpiresAtUtc,
             CloudSigning.ParentAuthority(grant, device.PolicyRevision),
             DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds()), requiredUserPermissions);
-        return Results.Json(CloudSigning.SignCapabilityLease(cloud.SigningKey, scope), Web);
+        var signed = CloudSigning.SignCapabilityLease(cloud.SigningKey, scope);
+        // A cash-shift lifecycle lease comes with the signed snapshot of its register.
+        return descriptor.CommandType != "cash-shift.lifecycle"
+            ? Results.Json(signed, Web)
+            : Results.Json(new
+            {
+                contractVersion = 2,
+                lease = signed,
+                cashShiftLifecycleSnapshot = CashRoutes.SignLifecycleSnapshot(
+                    cloud.SigningKey, cloud.BusinessId, signed.Scope, grant.FencingEpoch,
+                    CashRoutes.FindOpenLifecycleShift(lease.CloudDeviceId.ToString("D"), lease.User.UserId.ToString("D"))),
+            }, Web);
     }
 
     /// <summary>The bundle types the payload folder holds: what a principal lease may read.</summary>

@@ -4,6 +4,7 @@
 // conditional register-open permits, signed for the scope the permit request and its principal
 // lease name.
 using System.Collections.Concurrent;
+using System.Collections.Immutable;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -20,6 +21,7 @@ internal static class CashRoutes
 
     /// <summary>The cloud's copy of every shift a Bridge uploaded, by shift id.</summary>
     private static readonly ConcurrentDictionary<string, HybridEdgeLocalCurrentCashShiftStateV1> Shifts = new(StringComparer.Ordinal);
+    private static long _lifecycleSnapshotVersion;
 
     internal static void MapCashRoutes(this WebApplication app, CloudState cloud)
     {
@@ -61,6 +63,47 @@ internal static class CashRoutes
                 principal.BridgeTokenId, principal.LeaseId, cloud.BusinessId));
         });
     }
+
+    /// <summary>
+    /// The signed snapshot of the register a cash-shift lifecycle lease comes with: the register
+    /// (the lease's Bridge, at the writer's fencing epoch), the lease's authority, and the shift
+    /// the cloud holds open on it, if any, captured when the lease is issued. Each snapshot is
+    /// newer than the last.
+    /// </summary>
+    internal static EdgeBundleEnvelopeV1 SignLifecycleSnapshot(
+        ECDsa signingKey, int businessId, HybridEdgeOfflineCapabilityLeaseScopeV2 lease, long registerEpoch,
+        PosCashShiftLifecycleStateV1? activeShift)
+    {
+        var version = Interlocked.Increment(ref _lifecycleSnapshotVersion);
+        var register = new PosCashShiftLifecycleRegisterV1(
+            lease.CloudBridgeDeviceId.ToString("D"), "TRY", true, registerEpoch, lease.IssuedAtUtc, lease.ExpiresAtUtc);
+        var payload = new PosCashShiftLifecycleSnapshotPayloadV1(
+            new PosCashRegisterFenceScopeV2(businessId, null, lease.NodeId, lease.LocalDeviceId,
+                lease.CloudBridgeDeviceId.ToString("D"), lease.BridgeTokenId.ToString("D"), lease.UserId.ToString("D"),
+                lease.UserScopeSha256, lease.RoleVersion),
+            Guid.NewGuid().ToString("D"), version, lease.IssuedAtUtc, lease.ExpiresAtUtc, register,
+            new PosCashShiftLifecycleAuthorityV1(new string('a', 64), lease.LeaseId.ToString("D"), lease.RequiredUserPermissions[0],
+                lease.Capability, lease.CommandType, lease.EngineVersion, false, lease.FencingEpoch, lease.FencingEpoch,
+                lease.IssuedAtUtc, lease.NotBeforeUtc, lease.ExpiresAtUtc),
+            activeShift, false, false, 0m, ImmutableArray<PosCashShiftSecondApprovalCandidateV1>.Empty);
+        return EdgeBundleEnvelopeV1.CreateSigned(
+            "pos-cash-shift-lifecycle-snapshot-v1", businessId, null, lease.UserScopeSha256, lease.RoleVersion,
+            version.ToString(System.Globalization.CultureInfo.InvariantCulture),
+            lease.IssuedAtUtc, lease.ExpiresAtUtc, lease.ExpiresAtUtc, signingKey,
+            JsonSerializer.SerializeToUtf8Bytes(payload, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
+    }
+
+    /// <summary>
+    /// The shift the cloud holds open, as the register's lifecycle snapshot names it (opened by
+    /// <paramref name="userId"/> unless the upload named who opened it); null when none is open.
+    /// </summary>
+    internal static PosCashShiftLifecycleStateV1? FindOpenLifecycleShift(string registerStableSyncId, string userId) =>
+        Shifts.Values.Where(static shift => shift.IsOpen).OrderByDescending(static shift => shift.OpenedAtUtc)
+            .Select(shift => new PosCashShiftLifecycleStateV1(
+                shift.CashShiftSyncId, registerStableSyncId, 1, shift.OpenedByUserId ?? userId, "TRY", true,
+                shift.OpeningAmount, shift.ExpectedClosingAmount, 0m,
+                DateTimeOffset.FromUnixTimeSeconds(shift.OpenedAtUtc.ToUnixTimeSeconds()), null))
+            .FirstOrDefault();
 
     /// <summary>
     /// The shift the cloud holds open, with the number the cloud gives it (drawn from its sync id),
