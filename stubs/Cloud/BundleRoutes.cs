@@ -33,7 +33,7 @@ internal static class BundleRoutes
             }
 
             var (device, lease) = found;
-            var issuedAt = DateTimeOffset.UtcNow.AddSeconds(-5);
+            var issuedAt = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 5);
             var payload = Seal(Fill(JsonNode.Parse(File.ReadAllText(file)), cloud, device, lease, issuedAt));
             // The cloud's form of a snapshot version: the bundle type and a 32-hex generation of the payload file.
             var snapshotVersion = bundleType + "-" + Convert.ToHexStringLower(
@@ -76,6 +76,12 @@ internal static class BundleRoutes
         app.MapPost(CapabilityLeasePath + "/delivery-courier", (HttpRequest http) =>
             IssueLease(cloud, http, HybridEdgePosCommandRegistryV2.Require("delivery.lifecycle", 2, "pos-delivery-lifecycle-kernel-v1"),
                 HybridEdgePosDeliveryCourierLeaseV1.RequiredUserPermissions));
+        // A table move, merge or table state names its command in its body, beside the tables it binds.
+        app.MapPost(CapabilityLeasePath + "/order-table", (HttpRequest http, CapabilityLeaseRequest request) =>
+            request.CommandType is "order.table-move-requested" or "order.table-merge-requested" or "table.operational-state-changed"
+                ? IssueLease(cloud, http, HybridEdgePosCommandRegistryV2.Require(
+                    request.CommandType, request.CommandContractVersion, request.EngineVersion ?? string.Empty), default)
+                : Results.NotFound());
     }
 
     /// <summary>
@@ -150,7 +156,7 @@ internal static class BundleRoutes
     /// Fills a payload for its user: each string value naming a field (<c>$businessId</c>,
     /// <c>$userId</c>, <c>$userScopeSha256</c>, <c>$roleVersion</c>, <c>$isBusinessOwner</c>,
     /// <c>$permissions</c>, <c>$nodeId</c>, <c>$localDeviceId</c>, <c>$inventoryDeviceIdentity</c>,
-    /// <c>$capturedAtUtc</c>, <c>$validUntilUtc</c>, <c>$paymentSnapshotId</c>, <c>$offlineUsers</c>)
+    /// <c>$capturedAtUtc</c>, <c>$validUntilUtc</c>, <c>$staleUntilUtc</c>, <c>$paymentSnapshotId</c>, <c>$offlineUsers</c>)
     /// becomes that value.
     /// </summary>
     private static JsonNode? Fill(JsonNode? node, CloudState cloud, CloudDevice device, CloudPrincipalLease lease, DateTimeOffset issuedAt)
@@ -190,6 +196,7 @@ internal static class BundleRoutes
             "$inventoryDeviceIdentity" => PosInventoryOrderLifecycleDeviceIdentityV2.Normalize(lease.NodeId, lease.LocalDeviceId),
             "$capturedAtUtc" => Timestamp(capturedAt),
             "$validUntilUtc" => Timestamp(capturedAt.AddHours(8)),
+            "$staleUntilUtc" => Timestamp(capturedAt + CloudSigning.BundleStaleAfter),
             "$paymentSnapshotId" => cloud.PaymentSnapshotId.ToString("D"),
             "$offlineUsers" => JsonSerializer.SerializeToNode(OfflineUsers(cloud, capturedAt), Web),
             _ => null,

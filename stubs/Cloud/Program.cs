@@ -55,6 +55,7 @@ namespace DraviLin.Cloud.StandIn
             app.MapShiftAuthorityRoutes(cloud);
             app.MapPaymentHistoryRoutes(cloud);
             app.MapLanRoutes(cloud);
+            app.MapReconciliationRoutes(cloud);
             return app;
         }
     }
