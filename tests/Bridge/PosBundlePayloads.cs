@@ -59,8 +59,12 @@ internal static class PosBundlePayloads
                 users)));
     }
 
-    /// <summary>The menu: one active product, untracked stock, no variants, options or campaigns.</summary>
-    internal static JsonElement Catalog(LocalNodeTerminal terminal) => Write(new PosCatalogPayloadV1(
+    /// <summary>
+    /// The menu: one active product, untracked stock, no variants or options; set menus and
+    /// campaigns only those given.
+    /// </summary>
+    internal static JsonElement Catalog(
+        LocalNodeTerminal terminal, PosCatalogMenuV1[]? menus = null, PosCatalogCampaignV1[]? campaigns = null) => Write(new PosCatalogPayloadV1(
         new PosCatalogScopeV1(
             PairedLocalNode.BusinessId, null, EdgeUserScopeV1.ComputeSha256(terminal.UserId), PairedLocalNode.RoleVersion),
         PosBundleSectionV1<PosCatalogDataV1>.Available(new PosCatalogDataV1(
@@ -68,7 +72,7 @@ internal static class PosBundlePayloads
             [new PosCatalogProductV1(
                 ProductId, CategoryId, "Adana kebap", "", ProductPrice, 10m, 1, true, false, null, null,
                 ProductPrice, ProductPrice, null, false, false, false, false, "adet", false, false)],
-            [], [], [], [])),
+            [], [], [.. menus ?? []], [.. campaigns ?? []])),
         PosBundleSectionV1<PosCatalogPaymentTypesDataV1>.Available(new PosCatalogPaymentTypesDataV1([]))));
 
     /// <summary>The business settings read: kitchen tickets are not printed automatically.</summary>

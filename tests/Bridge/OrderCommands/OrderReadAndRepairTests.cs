@@ -176,11 +176,16 @@ public sealed class OrderReadAndRepairTests
 
     /// <summary>
     /// Creates a takeaway order as the order creation tests do: prepared, then sent until the
-    /// journal takes it in; its stable sync id.
+    /// journal takes it in, with the signed catalog given (the test menu by default); its stable sync id.
     /// </summary>
-    internal static async Task<string> CreateOrderAsync(PairedLocalNode node, LocalNodeTerminal terminal)
+    internal static async Task<string> CreateOrderAsync(PairedLocalNode node, LocalNodeTerminal terminal, JsonElement? catalog = null)
     {
         OrderCreateTests.ServeOrderInputs(node, terminal);
+        if (catalog is { } served)
+        {
+            node.Serve("pos-catalog-v1", served, terminal);
+        }
+
         node.Serve("pos-bootstrap-v1", PosBundlePayloads.Bootstrap(terminal, stockModule: true), terminal, Generation("pos-bootstrap-v1"));
         node.Services.GetRequiredService<BridgeSubscriptionStanding>().SetPaidForTest();
         await node.HoldWriterAuthorityAsync();
