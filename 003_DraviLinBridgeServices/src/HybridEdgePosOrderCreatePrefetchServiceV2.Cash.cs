@@ -41,6 +41,9 @@ internal sealed partial class HybridEdgePosOrderCreatePrefetchServiceV2
         LocalNodeDeviceLeaseValidationResult authenticatedLease,
         CancellationToken cancellationToken)
     {
+        // The movement's capability lease comes with the register's signed shift snapshot, so it
+        // is held before the movement's inputs are read.
+        await WarmCapabilityLeaseAsync(authenticatedLease, CashMovementDescriptor, cancellationToken).ConfigureAwait(false);
         var prepared = await PrefetchCashMovementAsync(authenticatedLease, cancellationToken).ConfigureAwait(false);
         if (!prepared.Ready || _cashContext is null)
         {

@@ -1,0 +1,114 @@
+using System.Collections.Immutable;
+using System.Net;
+using System.Net.Http;
+using System.Text.Json;
+using DraviLin.Bridge.Services;
+using DraviLin.Edge.Contracts.Bundles;
+using DraviLin.Edge.Contracts.Transport;
+
+namespace DraviLin.Tests.Bridge.CashPayments;
+
+/// <summary>
+/// A cash movement a terminal sends to the local-node operations route as a plain intake request
+/// (no operational envelope of its own), after reading the cash-movement context of its register.
+/// </summary>
+[Collection(BridgeProcessEnvironmentCollection.Name)]
+public sealed class CashMovementTests
+{
+    private static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
+
+    [Fact]
+    public async Task A_cash_movement_sent_as_a_plain_body_is_taken_into_the_journal_on_the_open_shift()
+    {
+        PairedLocalNode? node = null;
+        var cloud = new CashCloud(Guid.NewGuid().ToString("D"));
+        await using var started = node = await PairedLocalNode.StartAsync(request => cloud.Answer(node!, request));
+        var terminal = await node.LeaseAsync();
+        await node.HoldWriterAuthorityAsync();
+        node.Serve("pos-bootstrap-v1", PosBundlePayloads.Bootstrap(terminal), terminal);
+        // The terminal reads its register's cash-movement context first: the movement's lease,
+        // with the cloud's signed snapshot of the open shift, and its signed inputs are held.
+        var context = await node.SendAsync(HttpMethod.Get, "/local-node/operations/cash-movement/context", terminal);
+        var operationId = Guid.NewGuid().ToString("D");
+        var movement = new
+        {
+            operationId,
+            deviceId = terminal.DeviceId,
+            userId = terminal.UserId.ToString("D"),
+            entityType = "cash-shift",
+            entityId = cloud.ShiftId,
+            operationType = "cash-movement.created",
+            baseVersion = "1",
+            payload = new
+            {
+                affectsCashDrawer = true, amount = 25m, cashShiftStableSyncId = cloud.ShiftId, currencyCode = "TRY",
+                description = "Kasa", expectedCashShiftVersion = 1, movementType = "CashIn", paymentMethod = "Cash",
+                registerEpoch = PairedLocalNode.WriterFencingEpoch,
+                registerStableSyncId = PairedLocalNode.CloudDeviceId.ToString("D"), sourceOperationId = operationId,
+            },
+            idempotencyKey = operationId,
+            schemaVersion = 1,
+            createdAtUtc = DateTimeOffset.FromUnixTimeMilliseconds(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()),
+        };
+
+        var (status, body) = await node.SendAsync(HttpMethod.Post, "/local-node/operations", terminal, movement);
+
+        Assert.True(context.Status == HttpStatusCode.OK, context.Body.ToString());
+        Assert.Equal(cloud.ShiftId, context.Body.GetProperty("currentCashShift").GetProperty("cashShiftStableSyncId").GetString());
+        // The plain body gets the paired local envelope, and the journal takes the movement in.
+        Assert.True(status == HttpStatusCode.Accepted, body.ToString());
+        Assert.Equal("edge_pos_cash_movement_command_accepted", body.GetProperty("reason").GetString());
+        Assert.True(body.GetProperty("localSequence").GetInt64() > 0);
+    }
+
+    /// <summary>
+    /// The cloud's side of a register with an open shift: the cash-movement lease, and the signed
+    /// shift snapshot of the latest lease (with the shift open) as the lease answer and bundle.
+    /// </summary>
+    private sealed class CashCloud(string shiftId)
+    {
+        private HybridEdgeOfflineCapabilityLeaseScopeV2? _lease;
+        private long _version;
+
+        internal string ShiftId { get; } = shiftId;
+
+        internal (HttpStatusCode Status, object? Body)? Answer(PairedLocalNode node, LoopbackCloudRequest request)
+        {
+            if (request.Path == HybridEdgeOfflineCapabilityLeaseCloudClientV2.LeasePath &&
+                request.Body.GetProperty("commandType").GetString() == "cash-movement.created")
+            {
+                var lease = JsonSerializer.Deserialize<HybridEdgeOfflineCapabilityLeaseResponseV2>(
+                    JsonSerializer.SerializeToElement(node.IssueCapabilityLease(request), Web), Web)!;
+                _lease = lease.Scope;
+                return (HttpStatusCode.OK, new { contractVersion = 2, lease, cashShiftLifecycleSnapshot = Snapshot(node) });
+            }
+
+            return request.Path.EndsWith("/bundles/pos-cash-shift-lifecycle-snapshot", StringComparison.Ordinal) && _lease is not null
+                ? (HttpStatusCode.OK, JsonSerializer.Deserialize<JsonElement>(Snapshot(node).GetCanonicalResponseJsonUtf8()))
+                : RegisterOpenCloud.Answer(node, request);
+        }
+
+        private EdgeBundleEnvelopeV1 Snapshot(PairedLocalNode node)
+        {
+            var lease = _lease!;
+            var register = PairedLocalNode.CloudDeviceId.ToString("D");
+            var payload = new PosCashShiftLifecycleSnapshotPayloadV1(
+                new PosCashRegisterFenceScopeV2(PairedLocalNode.BusinessId, null, lease.NodeId, lease.LocalDeviceId,
+                    lease.CloudBridgeDeviceId.ToString("D"), lease.BridgeTokenId.ToString("D"), lease.UserId.ToString("D"),
+                    lease.UserScopeSha256, lease.RoleVersion),
+                Guid.NewGuid().ToString("D"), Interlocked.Increment(ref _version), lease.IssuedAtUtc, lease.ExpiresAtUtc,
+                new PosCashShiftLifecycleRegisterV1(register, "TRY", true, PairedLocalNode.WriterFencingEpoch, lease.IssuedAtUtc, lease.ExpiresAtUtc),
+                new PosCashShiftLifecycleAuthorityV1(new string('a', 64), lease.LeaseId.ToString("D"), lease.RequiredUserPermissions[0],
+                    lease.Capability, lease.CommandType, lease.EngineVersion, false, lease.FencingEpoch, lease.FencingEpoch,
+                    lease.IssuedAtUtc, lease.NotBeforeUtc, lease.ExpiresAtUtc),
+                new PosCashShiftLifecycleStateV1(ShiftId, register, 1, lease.UserId.ToString("D"), "TRY", true, 100m, 100m, 0m,
+                    lease.IssuedAtUtc, null),
+                false, false, 0m, ImmutableArray<PosCashShiftSecondApprovalCandidateV1>.Empty);
+            return EdgeBundleEnvelopeV1.CreateSigned(
+                "pos-cash-shift-lifecycle-snapshot-v1", PairedLocalNode.BusinessId, null, lease.UserScopeSha256, lease.RoleVersion,
+                _version.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                lease.IssuedAtUtc, lease.ExpiresAtUtc, lease.ExpiresAtUtc, node.Host.TrustKey,
+                JsonSerializer.SerializeToUtf8Bytes(payload, Web));
+        }
+    }
+}
