@@ -1179,6 +1179,12 @@ public sealed partial class LocalNodeHostService : IDisposable
             return;
         }
 
+        if (IsHybridEdgeConflictRepairRequest(request))
+        {
+            await HandleHybridEdgeConflictRepairAsync(stream, request, lease, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+
         if (IsHybridEdgeCommandStatusRequest(request))
         {
             if (lease is null)
@@ -2050,6 +2056,7 @@ public sealed partial class LocalNodeHostService : IDisposable
         CancellationToken cancellationToken)
     {
         if (await TryRefuseNewOrderWorkAfterSubscriptionEndAsync(stream, request, cancellationToken).ConfigureAwait(false) ||
+            await TryRefuseUnadmittedFullOfflineOperationAsync(stream, request, lease, cancellationToken).ConfigureAwait(false) ||
             await TryHandleHybridEdgePosOrderCreateAsync(
                     stream,
                     request,

@@ -33,7 +33,7 @@ internal static class BundleRoutes
             }
 
             var (device, lease) = found;
-            var issuedAt = DateTimeOffset.UtcNow.AddSeconds(-5);
+            var issuedAt = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 5);
             var payload = Seal(Fill(JsonNode.Parse(File.ReadAllText(file)), cloud, device, lease, issuedAt));
             // The cloud's form of a snapshot version: the bundle type and a 32-hex generation of the payload file.
             var snapshotVersion = bundleType + "-" + Convert.ToHexStringLower(
@@ -76,6 +76,12 @@ internal static class BundleRoutes
         app.MapPost(CapabilityLeasePath + "/delivery-courier", (HttpRequest http) =>
             IssueLease(cloud, http, HybridEdgePosCommandRegistryV2.Require("delivery.lifecycle", 2, "pos-delivery-lifecycle-kernel-v1"),
                 HybridEdgePosDeliveryCourierLeaseV1.RequiredUserPermissions));
+        // A table move, merge or table state names its command in its body, beside the tables it binds.
+        app.MapPost(CapabilityLeasePath + "/order-table", (HttpRequest http, CapabilityLeaseRequest request) =>
+            request.CommandType is "order.table-move-requested" or "order.table-merge-requested" or "table.operational-state-changed"
+                ? IssueLease(cloud, http, HybridEdgePosCommandRegistryV2.Require(
+                    request.CommandType, request.CommandContractVersion, request.EngineVersion ?? string.Empty), default)
+                : Results.NotFound());
     }
 
     /// <summary>
@@ -112,7 +118,18 @@ internal static class BundleRoutes
             lease.User.UserId, lease.User.RoleVersion, lease.LeaseId, lease.ExpiresAtUtc,
             CloudSigning.ParentAuthority(grant, device.PolicyRevision),
             DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds()), requiredUserPermissions);
-        return Results.Json(CloudSigning.SignCapabilityLease(cloud.SigningKey, scope), Web);
+        var signed = CloudSigning.SignCapabilityLease(cloud.SigningKey, scope);
+        // A cash-shift lifecycle lease comes with the signed snapshot of its register.
+        return descriptor.CommandType != "cash-shift.lifecycle"
+            ? Results.Json(signed, Web)
+            : Results.Json(new
+            {
+                contractVersion = 2,
+                lease = signed,
+                cashShiftLifecycleSnapshot = CashRoutes.SignLifecycleSnapshot(
+                    cloud.SigningKey, cloud.BusinessId, signed.Scope, grant.FencingEpoch,
+                    CashRoutes.FindOpenLifecycleShift(lease.CloudDeviceId.ToString("D"), lease.User.UserId.ToString("D"))),
+            }, Web);
     }
 
     /// <summary>The bundle types the payload folder holds: what a principal lease may read.</summary>
@@ -138,8 +155,8 @@ internal static class BundleRoutes
     /// <summary>
     /// Fills a payload for its user: each string value naming a field (<c>$businessId</c>,
     /// <c>$userId</c>, <c>$userScopeSha256</c>, <c>$roleVersion</c>, <c>$isBusinessOwner</c>,
-    /// <c>$permissions</c>, <c>$nodeId</c>, <c>$localDeviceId</c>, <c>$inventoryDeviceIdentity</c>,
-    /// <c>$capturedAtUtc</c>, <c>$validUntilUtc</c>, <c>$paymentSnapshotId</c>, <c>$offlineUsers</c>)
+    /// <c>$permissions</c>, <c>$nodeId</c>, <c>$bridgeDeviceId</c>, <c>$localDeviceId</c>, <c>$inventoryDeviceIdentity</c>,
+    /// <c>$capturedAtUtc</c>, <c>$validUntilUtc</c>, <c>$staleUntilUtc</c>, <c>$paymentSnapshotId</c>, <c>$offlineUsers</c>)
     /// becomes that value.
     /// </summary>
     private static JsonNode? Fill(JsonNode? node, CloudState cloud, CloudDevice device, CloudPrincipalLease lease, DateTimeOffset issuedAt)
@@ -175,10 +192,12 @@ internal static class BundleRoutes
             "$isBusinessOwner" => user.IsBusinessOwner,
             "$permissions" => new JsonArray(user.Permissions.Order(StringComparer.Ordinal).Select(permission => (JsonNode?)permission).ToArray()),
             "$nodeId" => device.NodeId,
+            "$bridgeDeviceId" => device.DeviceId.ToString("D"),
             "$localDeviceId" => lease.LocalDeviceId,
             "$inventoryDeviceIdentity" => PosInventoryOrderLifecycleDeviceIdentityV2.Normalize(lease.NodeId, lease.LocalDeviceId),
             "$capturedAtUtc" => Timestamp(capturedAt),
             "$validUntilUtc" => Timestamp(capturedAt.AddHours(8)),
+            "$staleUntilUtc" => Timestamp(capturedAt + CloudSigning.BundleStaleAfter),
             "$paymentSnapshotId" => cloud.PaymentSnapshotId.ToString("D"),
             "$offlineUsers" => JsonSerializer.SerializeToNode(OfflineUsers(cloud, capturedAt), Web),
             _ => null,
