@@ -232,7 +232,13 @@ internal sealed partial class HybridEdgePosOrderDiscountCommandIntakeServiceV2
                 return leaseResult.Kind is HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.AuthorizationDenied
                     or HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.Rejected
                     ? Reject(CapabilityLeaseRejectedReason)
-                    : Reject(CapabilityLeaseUnavailableReason, warmup);
+                    : Reject(CapabilityLeaseUnavailableReason, () =>
+                    {
+                        // The lease is kept only by a holder of the retention key to itself: it is
+                        // asked for after the answer, beside the signed inputs.
+                        warmup();
+                        _ = _leaseAcquisition.AcquireForWarmupAsync(leaseRequest, descriptor, _leaseRetentionGate, CancellationToken.None);
+                    });
             }
 
             var acceptedAtUtc = await _clock.GetTrustedUtcNowAsync(cancellationToken).ConfigureAwait(false);
@@ -243,7 +249,10 @@ internal sealed partial class HybridEdgePosOrderDiscountCommandIntakeServiceV2
 
             var lease = leaseResult.State!;
             var leaseBinding = HybridEdgeOfflineCapabilityLeaseBinding.FromState(lease);
-            provisionalPayload = HybridEdgePosOrderDiscountCommandParserV2.CreateCanonicalPayload(draft);
+            // A captured current order is the command's whole discount authority: no prior claims.
+            provisionalPayload = draft.CurrentOrder is null
+                ? HybridEdgePosOrderDiscountCommandParserV2.CreateCanonicalPayload(draft)
+                : HybridEdgePosOrderDiscountCommandParserV2.CreateCanonicalPayload(draft, []);
             var provisional = HybridEdgeTypedPosCommandV2.Create(
                 descriptor,
                 request.OperationId,

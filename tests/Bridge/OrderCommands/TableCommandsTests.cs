@@ -78,7 +78,8 @@ public sealed class TableCommandsTests
 
 /// <summary>
 /// Sends a command as a terminal does (its canonical operational envelope) until it is answered
-/// other than for a missing lease or signed input, which the Bridge fetches after answering.
+/// other than for a missing lease or signed input, which the Bridge fetches after answering; each
+/// send is a new operation made at that moment, so it comes after the lease it waited for.
 /// </summary>
 internal static class TerminalCommands
 {
@@ -88,21 +89,25 @@ internal static class TerminalCommands
     {
         var descriptor = HybridEdgePosCommandRegistryV2.SourceOfflineDescriptors.Last(current => current.CommandType == type);
         using var canonical = JsonDocument.Parse(CanonicalJsonV1.CanonicalizeToUtf8(JsonSerializer.SerializeToUtf8Bytes(payload)));
-        var envelope = HybridEdgeOperationalCommandEnvelope.Create(
-            type, descriptor.CommandContractVersion, descriptor.PayloadSchemaVersion, descriptor.EngineVersion,
-            Guid.NewGuid().ToString("D"), Guid.NewGuid().ToString("D"), aggregateType, aggregateId, expectedVersion,
-            new HybridEdgeOperationalActorBinding(PairedLocalNode.BusinessId, null, node.NodeId, terminal.DeviceId,
-                terminal.UserId.ToString("D"), PairedLocalNode.RoleVersion),
-            HybridEdgePairedLocalOperationalAuthorityCompatibilityV1.CreateBinding(), [],
-            DateTimeOffset.FromUnixTimeMilliseconds(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()), canonical.RootElement);
-        var body = System.Text.Encoding.UTF8.GetString(envelope.GetCanonicalJsonUtf8());
-        var answer = await node.SendAsync(HttpMethod.Post, "/local-node/operations", terminal, body);
+        var answer = default((HttpStatusCode Status, JsonElement Body));
         for (var attempt = 0;
-             attempt < 50 && answer.Status is HttpStatusCode.ServiceUnavailable or HttpStatusCode.UnprocessableEntity;
+             attempt == 0 || (attempt < 50 && answer.Status is HttpStatusCode.ServiceUnavailable or HttpStatusCode.UnprocessableEntity);
              attempt++)
         {
-            await Task.Delay(100);
-            answer = await node.SendAsync(HttpMethod.Post, "/local-node/operations", terminal, body);
+            if (attempt > 0)
+            {
+                await Task.Delay(100);
+            }
+
+            var envelope = HybridEdgeOperationalCommandEnvelope.Create(
+                type, descriptor.CommandContractVersion, descriptor.PayloadSchemaVersion, descriptor.EngineVersion,
+                Guid.NewGuid().ToString("D"), Guid.NewGuid().ToString("D"), aggregateType, aggregateId, expectedVersion,
+                new HybridEdgeOperationalActorBinding(PairedLocalNode.BusinessId, null, node.NodeId, terminal.DeviceId,
+                    terminal.UserId.ToString("D"), PairedLocalNode.RoleVersion),
+                HybridEdgePairedLocalOperationalAuthorityCompatibilityV1.CreateBinding(), [],
+                DateTimeOffset.FromUnixTimeMilliseconds(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()), canonical.RootElement);
+            answer = await node.SendAsync(HttpMethod.Post, "/local-node/operations", terminal,
+                System.Text.Encoding.UTF8.GetString(envelope.GetCanonicalJsonUtf8()));
         }
 
         return answer;
