@@ -78,6 +78,16 @@ internal sealed partial class HybridEdgePosOrderCreatePrefetchServiceV2 : IHybri
             "customer",
             cancellationToken);
 
+    /// <summary>After a valid purchase-document preview: the posting's signed inputs and its capability lease.</summary>
+    public Task<HybridEdgePosOrderCreatePrefetchResultV2> PrefetchPurchaseDocumentCapabilityAsync(
+        LocalNodeDeviceLeaseValidationResult authenticatedLease,
+        CancellationToken cancellationToken)
+        => PrepareCapabilityAsync(
+            authenticatedLease,
+            HybridEdgePosCommandRegistryV2.Require("purchase-document.post", 1, "purchase-document-posting-v1"),
+            "purchase_document",
+            cancellationToken);
+
     /// <summary>
     /// Pins the bundles this exact order is evaluated from and registers them as a prepared
     /// generation bound to the operation, its idempotency key, its canonical payload and the lease's

@@ -642,6 +642,7 @@ public sealed partial class LocalNodeHostService : IDisposable
                         + HybridEdgeCommandStatusPathSuffix,
             }, JsonOptions),
             cancellationToken);
+        RunAfterOperationResponse(stream, result?.AfterResponse);
         return true;
     }
 
