@@ -13,7 +13,8 @@ internal sealed record HybridEdgePosProductSoldOutIntakeResultV2(
     string Reason,
     string? ReceiptId,
     long? LocalSequence,
-    string? ResultSha256)
+    string? ResultSha256,
+    Action? AfterResponse = null)
 {
     internal const string AcceptedReason = "edge_product_sold_out_accepted";
     internal const string InvalidReason = "edge_product_sold_out_body_invalid";
@@ -120,7 +121,7 @@ internal sealed class HybridEdgePosProductSoldOutCommandIntakeServiceV2
         return HybridEdgePosProductSoldOutIntakeResultV2.Rejected(
             result.Kind == HybridEdgePosCommandAdmissionKindV2.RequiresOnline
                 ? HybridEdgePosProductSoldOutIntakeResultV2.RequiresOnlineReason
-                : result.Reason);
+                : result.Reason) with { AfterResponse = result.AfterResponse };
     }
 
 }

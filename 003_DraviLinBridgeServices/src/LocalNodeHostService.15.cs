@@ -405,6 +405,7 @@ public sealed partial class LocalNodeHostService : IDisposable
                     ? HybridEdgeCommandStatusPathPrefix + Uri.EscapeDataString(receiptId) + HybridEdgeCommandStatusPathSuffix
                     : null,
             }, JsonOptions), cancellationToken).ConfigureAwait(false);
+        RunAfterOperationResponse(stream, result.AfterResponse);
         return true;
     }
 

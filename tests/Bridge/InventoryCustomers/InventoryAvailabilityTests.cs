@@ -31,7 +31,7 @@ public sealed class InventoryAvailabilityTests
         Assert.Equal(3m, product.GetProperty("availableOrderQuantity").GetDecimal());
     }
 
-    private static JsonElement Catalog(PairedLocalNode node, LocalNodeTerminal terminal)
+    internal static JsonElement Catalog(PairedLocalNode node, LocalNodeTerminal terminal)
     {
         var issuedAt = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
         const string unit = "c0ffee00-0000-4000-8000-0000000000aa";

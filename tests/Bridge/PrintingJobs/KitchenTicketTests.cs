@@ -42,8 +42,8 @@ public sealed class KitchenTicketTests
                 OrderReadAndRepairTests.Generation("pos-printer-settings-read-v1"));
             EnablePrinterDispatch(node);
 
-            // The first add finds the print settings not held: it is taken without a ticket, and the
-            // Bridge fetches them for the next one.
+            // The first add may find the print settings not held: it is then taken without a ticket,
+            // and the Bridge fetches them for the next one.
             var first = await AddItemAsync(node, terminal, order, expectedOrderVersion: 1);
             await Task.Delay(1000);
             var second = await AddItemAsync(node, terminal, order, expectedOrderVersion: 2);
@@ -61,7 +61,8 @@ public sealed class KitchenTicketTests
             {
                 await Task.Delay(100);
                 var jobs = await node.SendAsync(HttpMethod.Get, "/local-node/printer-jobs?sourceOperationIds=" + operation, terminal);
-                job = jobs.Body.GetProperty("jobs").EnumerateArray().SingleOrDefault();
+                job = jobs.Body.GetProperty("jobs").EnumerateArray()
+                    .SingleOrDefault(current => current.GetProperty("sourceOperationId").GetString() == operation);
                 state = job.ValueKind == JsonValueKind.Object ? job.GetProperty("state").GetString() : null;
             }
 
