@@ -405,6 +405,7 @@ public sealed partial class LocalNodeHostService : IDisposable
                     ? HybridEdgeCommandStatusPathPrefix + Uri.EscapeDataString(receiptId) + HybridEdgeCommandStatusPathSuffix
                     : null,
             }, JsonOptions), cancellationToken).ConfigureAwait(false);
+        RunAfterOperationResponse(stream, result.AfterResponse);
         return true;
     }
 
@@ -642,6 +643,7 @@ public sealed partial class LocalNodeHostService : IDisposable
                         + HybridEdgeCommandStatusPathSuffix,
             }, JsonOptions),
             cancellationToken);
+        RunAfterOperationResponse(stream, result?.AfterResponse);
         return true;
     }
 
