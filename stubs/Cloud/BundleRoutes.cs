@@ -26,6 +26,12 @@ internal static class BundleRoutes
                 return Results.Unauthorized();
             }
 
+            // The register snapshot is served as the last lease brought it.
+            if (segment == "pos-cash-shift-lifecycle-snapshot" && CashRoutes.LastLifecycleSnapshot is { } snapshot)
+            {
+                return Results.Bytes(snapshot.GetCanonicalResponseJsonUtf8(), "application/json");
+            }
+
             if (!EdgeBundleRouteSegments.TryResolveCurrentBundleType(segment, out var bundleType)
                 || PayloadFile(cloud, bundleType) is not { } file)
             {
@@ -119,8 +125,8 @@ internal static class BundleRoutes
             CloudSigning.ParentAuthority(grant, device.PolicyRevision),
             DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds()), requiredUserPermissions);
         var signed = CloudSigning.SignCapabilityLease(cloud.SigningKey, scope);
-        // A cash-shift lifecycle lease comes with the signed snapshot of its register.
-        return descriptor.CommandType != "cash-shift.lifecycle"
+        // A cash-shift lifecycle or cash movement lease comes with the signed snapshot of its register.
+        return descriptor.CommandType is not ("cash-shift.lifecycle" or "cash-movement.created")
             ? Results.Json(signed, Web)
             : Results.Json(new
             {

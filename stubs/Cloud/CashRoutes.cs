@@ -23,6 +23,9 @@ internal static class CashRoutes
     private static readonly ConcurrentDictionary<string, HybridEdgeLocalCurrentCashShiftStateV1> Shifts = new(StringComparer.Ordinal);
     private static long _lifecycleSnapshotVersion;
 
+    /// <summary>The register snapshot the last cash lease came with, served as its bundle.</summary>
+    internal static EdgeBundleEnvelopeV1? LastLifecycleSnapshot { get; private set; }
+
     internal static void MapCashRoutes(this WebApplication app, CloudState cloud)
     {
         app.MapPost(IngestPath, async (HttpRequest http) =>
@@ -86,7 +89,7 @@ internal static class CashRoutes
                 lease.Capability, lease.CommandType, lease.EngineVersion, false, lease.FencingEpoch, lease.FencingEpoch,
                 lease.IssuedAtUtc, lease.NotBeforeUtc, lease.ExpiresAtUtc),
             activeShift, false, false, 0m, ImmutableArray<PosCashShiftSecondApprovalCandidateV1>.Empty);
-        return EdgeBundleEnvelopeV1.CreateSigned(
+        return LastLifecycleSnapshot = EdgeBundleEnvelopeV1.CreateSigned(
             "pos-cash-shift-lifecycle-snapshot-v1", businessId, null, lease.UserScopeSha256, lease.RoleVersion,
             version.ToString(System.Globalization.CultureInfo.InvariantCulture),
             lease.IssuedAtUtc, lease.ExpiresAtUtc, lease.ExpiresAtUtc, signingKey,
