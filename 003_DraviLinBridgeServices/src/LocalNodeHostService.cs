@@ -1498,7 +1498,12 @@ public sealed partial class LocalNodeHostService : IDisposable
         }
 
         HybridEdgePosOrderCreatePrefetchResultV2 result;
-        if (IsHybridEdgePosOrderRefundCapabilityPrefetchRequest(request))
+        if (IsHybridEdgePosOrderRefundCapabilityPrefetchRequest(request) && request.Body.Length > 0)
+        {
+            await HandleOrderRefundReadinessPrefetchAsync(stream, request.Body, lease, prefetch, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+        else if (IsHybridEdgePosOrderRefundCapabilityPrefetchRequest(request))
         {
             result = await prefetch.PrefetchOrderRefundCapabilityAsync(lease, cancellationToken).ConfigureAwait(false);
         }

@@ -29,4 +29,22 @@ public sealed class RefundCapabilityPrefetchTests
         Assert.Contains(node.Cloud.Requests, request => request.Path.StartsWith("/api/bridge/hybrid-edge/bundles/", StringComparison.Ordinal));
         Assert.Equal("order_refund_prefetch_permission_denied", refused.Body.GetProperty("reason").GetString());
     }
+
+    [Fact]
+    public async Task A_refund_prefetch_naming_an_order_is_ready_only_when_its_inputs_resolve_to_that_order()
+    {
+        await using var node = await PairedLocalNode.StartAsync();
+        var owner = await node.LeaseAsync();
+
+        var named = await node.SendAsync(HttpMethod.Post, PrefetchPath, owner,
+            new { orderStableSyncId = Guid.NewGuid().ToString("D"), expectedOrderVersion = 1 });
+        var malformed = await node.SendAsync(HttpMethod.Post, PrefetchPath, owner,
+            new { orderStableSyncId = Guid.NewGuid().ToString("D"), expectedOrderVersion = 0 });
+
+        Assert.Equal(HttpStatusCode.OK, named.Status);
+        Assert.False(named.Body.GetProperty("ready").GetBoolean());
+        Assert.Equal("order_refund_readiness_artifacts_unavailable", named.Body.GetProperty("reason").GetString());
+        Assert.Equal((HttpStatusCode.BadRequest, "order_refund_readiness_request_invalid"),
+            (malformed.Status, malformed.Body.GetProperty("reason").GetString()));
+    }
 }
