@@ -1,0 +1,63 @@
+using System.Net;
+using DraviLin.Bridge.Services;
+using DraviLin.Edge.Contracts.Bundles;
+using System.Text.Json;
+using DraviLin.Edge.Contracts.Commands;
+
+namespace DraviLin.Tests.Bridge.OrderCommands;
+
+/// <summary>
+/// A dine-in order that sits on a table of the signed floor (pos-floor-v3 names it as the table's
+/// occupant) is moved to a free table through POST /local-node/operations.
+/// </summary>
+[Collection(BridgeProcessEnvironmentCollection.Name)]
+public sealed class TableMoveMergeTests
+{
+    private readonly string _source = Guid.NewGuid().ToString("D");
+    private readonly string _target = Guid.NewGuid().ToString("D");
+    private readonly string _order = Guid.NewGuid().ToString("D");
+
+    [Fact]
+    public async Task AnOrderOnATableIsMovedToAFreeTable()
+    {
+        await using var node = await TableCommandsTests.StartAsync();
+        var terminal = await node.LeaseAsync();
+        node.Serve("pos-bootstrap-v1", PosBundlePayloads.Bootstrap(terminal), terminal, OrderReadAndRepairTests.Generation("pos-bootstrap-v1"));
+        var floor = ServeFloor(node, terminal, [(_order, _source)],
+            new PosFloorTableV3(_source, null, "Masa 1", 4, 1, true, false, "Occupied", 1, _order, 1),
+            new PosFloorTableV3(_target, null, "Masa 2", 4, 2, true, false, "Free", 1, null, null));
+        await node.HoldWriterAuthorityAsync();
+
+        var moved = await TerminalCommands.SendUntilAnsweredAsync(node, terminal, "order.table-move-requested", "order", _order, 1, new
+        {
+            expectedFloorSha256 = floor, expectedOrderVersion = 1, expectedSourceTableOccupancyVersion = 1,
+            expectedTargetTableOccupancyVersion = 1, orderSyncId = _order, sourceTableSyncId = _source, targetTableSyncId = _target,
+        });
+
+        Assert.True(moved.Status == HttpStatusCode.Accepted, moved.Body.ToString());
+    }
+
+    /// <summary>
+    /// Serves the table floor (pos-floor-v3) with these tables and an open dine-in order of nothing
+    /// yet on each seated table, its summary on the board and its details; the floor's SHA-256.
+    /// </summary>
+    private static string ServeFloor(
+        PairedLocalNode node, LocalNodeTerminal terminal, (string Order, string Table)[] seated, params PosFloorTableV3[] tables)
+    {
+        var opened = new DateTimeOffset(2026, 12, 13, 12, 0, 0, TimeSpan.Zero);
+        var scope = new PosFloorScopeV1(PairedLocalNode.BusinessId, null, EdgeUserScopeV1.ComputeSha256(terminal.UserId), PairedLocalNode.RoleVersion);
+        var summaries = seated.Select(seat => new PosFloorOpenOrderSummaryV1(
+            seat.Order, seat.Table, "1", "DineIn", "Pending", 0m, 0m, 0m, 0m, 0m, 0m, 0m, 0m, 1, opened, null, false, false, false));
+        var details = seated.Select(seat => new PosFloorOpenOrderV2(
+            seat.Order, seat.Table, "1", "DineIn", "Pending", "TRY", 0m, 0m, 0m, 0m, 0m, 0m, 0m, 0m, false, 1, new string('d', 64), "",
+            opened, null, false, false, 0m, 0m, [], [], [], [],
+            new PosFloorDeliveryOperationalV1(null!, null!, null!, false, false, null!)));
+        var floor = JsonSerializer.SerializeToElement(new PosFloorPayloadV3(scope,
+            PosBundleSectionV1<PosFloorBoardV3>.Available(new PosFloorBoardV3([], [.. tables], [.. summaries])),
+            PosBundleSectionV1<PosFloorOrderDetailsV2>.Available(new PosFloorOrderDetailsV2([.. details])),
+            PosBundleSectionV1<PosFloorCustomerContactsV1>.Available(new PosFloorCustomerContactsV1([])),
+            PosBundleSectionV1<PosFloorCourierRosterV1>.Available(new PosFloorCourierRosterV1([]))), JsonSerializerOptions.Web);
+        node.Serve("pos-floor-v3", floor, terminal, OrderReadAndRepairTests.Generation("pos-floor-v3"));
+        return CanonicalJsonV1.ComputeSha256Hex(CanonicalJsonV1.CanonicalizeToUtf8(JsonSerializer.SerializeToUtf8Bytes(floor)));
+    }
+}
