@@ -1,14 +1,15 @@
 using System.Net;
+using System.Text.Json;
 using DraviLin.Bridge.Services;
 using DraviLin.Edge.Contracts.Bundles;
-using System.Text.Json;
 using DraviLin.Edge.Contracts.Commands;
 
 namespace DraviLin.Tests.Bridge.OrderCommands;
 
 /// <summary>
 /// A dine-in order that sits on a table of the signed floor (pos-floor-v3 names it as the table's
-/// occupant) is moved to a free table through POST /local-node/operations.
+/// occupant) is moved to a free table, or merged into the order on another table, through
+/// POST /local-node/operations.
 /// </summary>
 [Collection(BridgeProcessEnvironmentCollection.Name)]
 public sealed class TableMoveMergeTests
@@ -37,20 +38,46 @@ public sealed class TableMoveMergeTests
         Assert.True(moved.Status == HttpStatusCode.Accepted, moved.Body.ToString());
     }
 
+    [Fact]
+    public async Task AnOrderIsMergedIntoTheOrderOnAnotherTable()
+    {
+        var second = Guid.NewGuid().ToString("D");
+        await using var node = await TableCommandsTests.StartAsync();
+        var terminal = await node.LeaseAsync();
+        node.Serve("pos-bootstrap-v1", PosBundlePayloads.Bootstrap(terminal), terminal, OrderReadAndRepairTests.Generation("pos-bootstrap-v1"));
+        var floor = ServeFloor(node, terminal, [(_order, _source), (second, _target)],
+            new PosFloorTableV3(_source, null, "Masa 1", 4, 1, true, false, "Occupied", 1, _order, 1),
+            new PosFloorTableV3(_target, null, "Masa 2", 4, 2, true, false, "Occupied", 1, second, 1));
+        await node.HoldWriterAuthorityAsync();
+
+        var merged = await TerminalCommands.SendUntilAnsweredAsync(node, terminal, "order.table-merge-requested", "order", _order, 1, new
+        {
+            expectedFloorSha256 = floor, expectedSourceOrderVersion = 1, expectedSourceTableOccupancyVersion = 1,
+            expectedTargetOrderVersion = 1, expectedTargetTableOccupancyVersion = 1, sourceOrderSyncId = _order,
+            sourceTableSyncId = _source, targetOrderSyncId = second, targetTableSyncId = _target,
+        });
+
+        Assert.True(merged.Status == HttpStatusCode.Accepted, merged.Body.ToString());
+    }
+
     /// <summary>
-    /// Serves the table floor (pos-floor-v3) with these tables and an open dine-in order of nothing
-    /// yet on each seated table, its summary on the board and its details; the floor's SHA-256.
+    /// Serves the table floor (pos-floor-v3) with these tables and an open dine-in order of one
+    /// test product on each seated table (its summary on the board and its details), new while the
+    /// signed policy has no kitchen; the floor's SHA-256, which a table command names.
     /// </summary>
     private static string ServeFloor(
         PairedLocalNode node, LocalNodeTerminal terminal, (string Order, string Table)[] seated, params PosFloorTableV3[] tables)
     {
+        const decimal price = PosBundlePayloads.ProductPrice;
         var opened = new DateTimeOffset(2026, 12, 13, 12, 0, 0, TimeSpan.Zero);
         var scope = new PosFloorScopeV1(PairedLocalNode.BusinessId, null, EdgeUserScopeV1.ComputeSha256(terminal.UserId), PairedLocalNode.RoleVersion);
         var summaries = seated.Select(seat => new PosFloorOpenOrderSummaryV1(
-            seat.Order, seat.Table, "1", "DineIn", "Pending", 0m, 0m, 0m, 0m, 0m, 0m, 0m, 0m, 1, opened, null, false, false, false));
+            seat.Order, seat.Table, "1", "DineIn", "New", price, 0m, 0m, price, 0m, price, 0m, 0m, 1, opened, null, false, false, false));
         var details = seated.Select(seat => new PosFloorOpenOrderV2(
-            seat.Order, seat.Table, "1", "DineIn", "Pending", "TRY", 0m, 0m, 0m, 0m, 0m, 0m, 0m, 0m, false, 1, new string('d', 64), "",
-            opened, null, false, false, 0m, 0m, [], [], [], [],
+            seat.Order, seat.Table, "1", "DineIn", "New", "TRY", price, 0m, 0m, price, 0m, price, 0m, 0m, false, 1, new string('d', 64), "",
+            opened, null, false, false, 0m, 0m,
+            [new PosFloorOrderItemV2(Guid.NewGuid().ToString("D"), PosBundlePayloads.ProductId, null!, null!, "Adana kebap", price, 1m, 0m, 0m,
+                price, 0m, "Pending", "Pending", false, 1, "", opened, [], new PosFloorStockReversalProofV1("none", []))], [], [], [],
             new PosFloorDeliveryOperationalV1(null!, null!, null!, false, false, null!)));
         var floor = JsonSerializer.SerializeToElement(new PosFloorPayloadV3(scope,
             PosBundleSectionV1<PosFloorBoardV3>.Available(new PosFloorBoardV3([], [.. tables], [.. summaries])),
