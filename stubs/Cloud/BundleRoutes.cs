@@ -35,13 +35,13 @@ internal static class BundleRoutes
             var (device, lease) = found;
             var issuedAt = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 5);
             var payload = Seal(Fill(JsonNode.Parse(File.ReadAllText(file)), cloud, device, lease, issuedAt));
-            // The cloud's form of a snapshot version: the bundle type and a 32-hex generation of the payload file.
-            var snapshotVersion = bundleType + "-" + Convert.ToHexStringLower(
-                System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(file)))[..32];
+            var json = JsonSerializer.SerializeToUtf8Bytes(payload);
+            // The cloud's form of a snapshot version: the bundle type and the first 32 hex of the filled payload's canonical SHA-256.
+            var snapshotVersion = bundleType + "-" + CanonicalJsonV1.ComputeSha256Hex(CanonicalJsonV1.CanonicalizeToUtf8(json))[..32];
             return Results.Bytes(
                 CloudSigning.SignBundle(
                     cloud.SigningKey, bundleType, cloud.BusinessId, lease.User.UserScopeSha256, lease.User.RoleVersion,
-                    snapshotVersion, issuedAt, JsonSerializer.SerializeToUtf8Bytes(payload)),
+                    snapshotVersion, issuedAt, json),
                 "application/json");
         });
 
@@ -156,7 +156,7 @@ internal static class BundleRoutes
     /// Fills a payload for its user: each string value naming a field (<c>$businessId</c>,
     /// <c>$userId</c>, <c>$userScopeSha256</c>, <c>$roleVersion</c>, <c>$isBusinessOwner</c>,
     /// <c>$permissions</c>, <c>$nodeId</c>, <c>$bridgeDeviceId</c>, <c>$localDeviceId</c>, <c>$inventoryDeviceIdentity</c>,
-    /// <c>$capturedAtUtc</c>, <c>$validUntilUtc</c>, <c>$staleUntilUtc</c>, <c>$paymentSnapshotId</c>, <c>$offlineUsers</c>)
+    /// <c>$capturedAtUtc</c>, <c>$capturedAtTicks</c>, <c>$validUntilUtc</c>, <c>$staleUntilUtc</c>, <c>$paymentSnapshotId</c>, <c>$offlineUsers</c>)
     /// becomes that value.
     /// </summary>
     private static JsonNode? Fill(JsonNode? node, CloudState cloud, CloudDevice device, CloudPrincipalLease lease, DateTimeOffset issuedAt)
@@ -198,6 +198,7 @@ internal static class BundleRoutes
             "$capturedAtUtc" => Timestamp(capturedAt),
             "$validUntilUtc" => Timestamp(capturedAt.AddHours(8)),
             "$staleUntilUtc" => Timestamp(capturedAt + CloudSigning.BundleStaleAfter),
+            "$capturedAtTicks" => capturedAt.Ticks,
             "$paymentSnapshotId" => cloud.PaymentSnapshotId.ToString("D"),
             "$offlineUsers" => JsonSerializer.SerializeToNode(OfflineUsers(cloud, capturedAt), Web),
             _ => null,

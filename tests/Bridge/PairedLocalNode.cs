@@ -202,16 +202,17 @@ internal sealed class PairedLocalNode : IAsyncDisposable
     /// <summary>
     /// Signs <paramref name="payload"/> as the cloud signs a bundle of <paramref name="bundleType"/>
     /// for the terminal's user, issued <paramref name="age"/> ago (5 s by default), and serves it
-    /// from then on.
+    /// from then on. A null <paramref name="snapshotVersion"/> is the cloud's form of the payload's.
     /// </summary>
     internal byte[] Serve(
-        string bundleType, object payload, LocalNodeTerminal terminal, string snapshotVersion = "1", TimeSpan? age = null)
+        string bundleType, object payload, LocalNodeTerminal terminal, string? snapshotVersion = "1", TimeSpan? age = null)
     {
         Assert.True(EdgeBundleRouteSegments.TryGetCurrentRouteSegment(bundleType, out var segment));
         var issuedAt = DateTimeOffset.UtcNow - (age ?? TimeSpan.FromSeconds(5));
+        var json = JsonSerializer.SerializeToUtf8Bytes(payload);
         return _bundles[HybridEdgeBundleCloudFetcher.BundlePathPrefix + segment] = CloudSigning.SignBundle(
-            Host.TrustKey, bundleType, BusinessId, EdgeUserScopeV1.ComputeSha256(terminal.UserId), RoleVersion, snapshotVersion,
-            issuedAt, JsonSerializer.SerializeToUtf8Bytes(payload));
+            Host.TrustKey, bundleType, BusinessId, EdgeUserScopeV1.ComputeSha256(terminal.UserId), RoleVersion,
+            snapshotVersion ?? OrderCommands.OrderReadAndRepairTests.Generation(bundleType, json), issuedAt, json);
     }
 
     /// <summary>

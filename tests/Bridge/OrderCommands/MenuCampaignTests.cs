@@ -114,16 +114,17 @@ public sealed class MenuCampaignTests
                 now.AddDays(-1), now.AddDays(1), [], null, null, null, 0, null, false, [])]);
     }
 
-    private static byte[] DiscountLedger(PairedLocalNode node, LocalNodeTerminal terminal)
+    internal static byte[] DiscountLedger(PairedLocalNode node, LocalNodeTerminal terminal)
     {
         var issuedAt = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 5);
         var ledger = new PosDiscountLedgerPayloadV1(
             new PosDiscountLedgerScopeV1(PairedLocalNode.BusinessId, null, terminal.UserId.ToString("D"),
                 EdgeUserScopeV1.ComputeSha256(terminal.UserId), PairedLocalNode.RoleVersion),
-            Guid.NewGuid().ToString("D"), 1, issuedAt, issuedAt + CloudSigning.BundleStaleAfter, []);
+            Guid.NewGuid().ToString("D"), issuedAt.Ticks, issuedAt, issuedAt + CloudSigning.BundleStaleAfter, []);
+        var json = JsonSerializer.SerializeToUtf8Bytes(ledger, JsonSerializerOptions.Web);
         return CloudSigning.SignBundle(node.Host.TrustKey, "pos-discount-ledger-v1", PairedLocalNode.BusinessId,
-            EdgeUserScopeV1.ComputeSha256(terminal.UserId), PairedLocalNode.RoleVersion, Generation("pos-discount-ledger-v1"),
-            issuedAt, JsonSerializer.SerializeToUtf8Bytes(ledger, JsonSerializerOptions.Web));
+            EdgeUserScopeV1.ComputeSha256(terminal.UserId), PairedLocalNode.RoleVersion, Generation("pos-discount-ledger-v1", json),
+            issuedAt, json);
     }
 
     private static async Task<string> FirstItemAsync(PairedLocalNode node, LocalNodeTerminal terminal, string order)

@@ -122,8 +122,12 @@ public sealed class OrderReadAndRepairTests
         Assert.True(added.Status == HttpStatusCode.Accepted, added.Body.ToString());
     }
 
-    /// <summary>A snapshot version in the cloud's form: the bundle type and a 32-hex generation.</summary>
-    internal static string Generation(string bundleType) => bundleType + "-" + Guid.NewGuid().ToString("N");
+    /// <summary>
+    /// A snapshot version in the cloud's form: the bundle type and the first 32 hex of the
+    /// payload's canonical SHA-256.
+    /// </summary>
+    internal static string Generation(string bundleType, ReadOnlySpan<byte> payloadJson) =>
+        bundleType + "-" + CanonicalJsonV1.ComputeSha256Hex(CanonicalJsonV1.CanonicalizeToUtf8(payloadJson))[..32];
 
     /// <summary>Serves the three floor copies, with no table or open order of the cloud's.</summary>
     internal static void ServeEmptyFloors(PairedLocalNode node, LocalNodeTerminal terminal)
@@ -134,13 +138,13 @@ public sealed class OrderReadAndRepairTests
         var couriers = PosBundleSectionV1<PosFloorCourierRosterV1>.Available(new PosFloorCourierRosterV1([]));
         var details = PosBundleSectionV1<PosFloorOrderDetailsV2>.Available(new PosFloorOrderDetailsV2([]));
         node.Serve("pos-floor-v1", JsonSerializer.SerializeToElement(new PosFloorPayloadV1(scope, board,
-            PosBundleSectionV1<PosFloorOrderDetailsV1>.Available(new PosFloorOrderDetailsV1([])), contacts), JsonSerializerOptions.Web), terminal, Generation("pos-floor-v1"));
+            PosBundleSectionV1<PosFloorOrderDetailsV1>.Available(new PosFloorOrderDetailsV1([])), contacts), JsonSerializerOptions.Web), terminal, null);
         node.Serve("pos-floor-v2", JsonSerializer.SerializeToElement(
             new PosFloorPayloadV2(scope, board, details, contacts, couriers), JsonSerializerOptions.Web), terminal,
-            Generation("pos-floor-v2"));
+            null);
         node.Serve("pos-floor-v3", JsonSerializer.SerializeToElement(new PosFloorPayloadV3(scope,
             PosBundleSectionV1<PosFloorBoardV3>.Available(new PosFloorBoardV3([], [], [])), details, contacts, couriers),
-            JsonSerializerOptions.Web), terminal, Generation("pos-floor-v3"));
+            JsonSerializerOptions.Web), terminal, null);
     }
 
     /// <summary>
@@ -178,7 +182,8 @@ public sealed class OrderReadAndRepairTests
     /// Creates a takeaway order as the order creation tests do: prepared, then sent until the
     /// journal takes it in, with the signed catalog given (the test menu by default); its stable sync id.
     /// </summary>
-    internal static async Task<string> CreateOrderAsync(PairedLocalNode node, LocalNodeTerminal terminal, JsonElement? catalog = null)
+    internal static async Task<string> CreateOrderAsync(
+        PairedLocalNode node, LocalNodeTerminal terminal, JsonElement? catalog = null, JsonElement? bootstrap = null, bool delivery = false)
     {
         OrderCreateTests.ServeOrderInputs(node, terminal);
         if (catalog is { } served)
@@ -186,10 +191,10 @@ public sealed class OrderReadAndRepairTests
             node.Serve("pos-catalog-v1", served, terminal);
         }
 
-        node.Serve("pos-bootstrap-v1", PosBundlePayloads.Bootstrap(terminal, stockModule: true), terminal, Generation("pos-bootstrap-v1"));
+        node.Serve("pos-bootstrap-v1", bootstrap ?? PosBundlePayloads.Bootstrap(terminal, stockModule: true), terminal, null);
         node.Services.GetRequiredService<BridgeSubscriptionStanding>().SetPaidForTest();
         await node.HoldWriterAuthorityAsync();
-        var order = OrderCreateTests.TerminalOrder.Create(node, terminal, quantity: 2m);
+        var order = OrderCreateTests.TerminalOrder.Create(node, terminal, quantity: 2m, delivery: delivery);
         var prefetch = await node.SendAsync(HttpMethod.Post, "/local-node/operations/order-created/prefetch", terminal,
             new { operation = order.Operation });
         var generation = prefetch.Body.GetProperty("preparedGenerationContextId").GetString()!;

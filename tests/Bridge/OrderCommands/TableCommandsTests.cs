@@ -22,7 +22,7 @@ public sealed class TableCommandsTests
     {
         await using var node = await StartAsync();
         var terminal = await node.LeaseAsync();
-        node.Serve("pos-bootstrap-v1", PosBundlePayloads.Bootstrap(terminal), terminal, OrderReadAndRepairTests.Generation("pos-bootstrap-v1"));
+        node.Serve("pos-bootstrap-v1", PosBundlePayloads.Bootstrap(terminal), terminal, null);
         var floor = ServeFloor(node, terminal, new PosFloorTableV3(_table, null, "Masa 1", 4, 1, true, false, "Free", 1, null, null));
         await node.HoldWriterAuthorityAsync();
         object State(string target) => new
@@ -64,14 +64,14 @@ public sealed class TableCommandsTests
         var details = PosBundleSectionV1<PosFloorOrderDetailsV2>.Available(new PosFloorOrderDetailsV2([]));
         node.Serve("pos-floor-v1", JsonSerializer.SerializeToElement(new PosFloorPayloadV1(scope, board,
             PosBundleSectionV1<PosFloorOrderDetailsV1>.Available(new PosFloorOrderDetailsV1([])), contacts), JsonSerializerOptions.Web),
-            terminal, OrderReadAndRepairTests.Generation("pos-floor-v1"));
+            terminal, null);
         node.Serve("pos-floor-v2", JsonSerializer.SerializeToElement(
             new PosFloorPayloadV2(scope, board, details, contacts, couriers), JsonSerializerOptions.Web), terminal,
-            OrderReadAndRepairTests.Generation("pos-floor-v2"));
+            null);
         var floor = JsonSerializer.SerializeToElement(new PosFloorPayloadV3(scope,
             PosBundleSectionV1<PosFloorBoardV3>.Available(new PosFloorBoardV3([], [.. tables], [])), details, contacts, couriers),
             JsonSerializerOptions.Web);
-        node.Serve("pos-floor-v3", floor, terminal, OrderReadAndRepairTests.Generation("pos-floor-v3"));
+        node.Serve("pos-floor-v3", floor, terminal, null);
         return CanonicalJsonV1.ComputeSha256Hex(CanonicalJsonV1.CanonicalizeToUtf8(JsonSerializer.SerializeToUtf8Bytes(floor)));
     }
 }

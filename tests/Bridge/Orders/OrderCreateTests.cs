@@ -165,16 +165,18 @@ public sealed class OrderCreateTests
             LocalNodeTerminal terminal,
             decimal quantity,
             string? idempotencyKey = null,
-            DateTimeOffset? createdAtUtc = null)
+            DateTimeOffset? createdAtUtc = null,
+            bool delivery = false)
         {
             var key = idempotencyKey ?? "order-" + Guid.NewGuid().ToString("N");
             var createdAt = createdAtUtc ?? DateTimeOffset.FromUnixTimeMilliseconds(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
             var orderId = HybridEdgePosOrderCreateOperationIdentityV1.Derive(PairedLocalNode.BusinessId, key).ToString("D");
             var body = HybridEdgePosOrderCreateBodyV1.Create(
-                "TakeAway", null, null, [],
+                delivery ? "Delivery" : "TakeAway", null, null, [],
                 [HybridEdgePosOrderCreateItemV1.Create(PosBundlePayloads.ProductId, null, [], quantity, null)],
                 null,
-                "Paket 1");
+                delivery ? null : "Paket 1",
+                delivery ? HybridEdgePosOrderDeliveryContextV1.Create("Atatürk Cd. 1", null, null, null, null, null, null, null) : null);
             using var payload = JsonDocument.Parse(HybridEdgePosOrderCreatePayloadV2.CreateCanonicalPayload(orderId, body));
             var envelope = HybridEdgeOperationalCommandEnvelope.Create(
                 "order.created", 2, 2, "pos-kernel-v12", orderId, key, "order", orderId, 0,

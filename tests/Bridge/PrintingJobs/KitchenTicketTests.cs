@@ -33,13 +33,10 @@ public sealed class KitchenTicketTests
             // in a business that prints kitchen orders automatically on its kitchen printer here.
             var terminal = await node.LeaseAsync("pos-terminal-2");
             Orders.OrderCreateTests.ServeOrderInputs(node, terminal);
-            node.Serve("pos-bootstrap-v1", PosBundlePayloads.Bootstrap(terminal, stockModule: true), terminal,
-                OrderReadAndRepairTests.Generation("pos-bootstrap-v1"));
+            node.Serve("pos-bootstrap-v1", PosBundlePayloads.Bootstrap(terminal, stockModule: true), terminal, null);
             OrderReadAndRepairTests.ServeEmptyFloors(node, terminal);
-            node.Serve("pos-identity-settings-read-v1", PrintingSettings(terminal), terminal,
-                OrderReadAndRepairTests.Generation("pos-identity-settings-read-v1"));
-            node.Serve("pos-printer-settings-read-v1", PrinterSettings(terminal), terminal,
-                OrderReadAndRepairTests.Generation("pos-printer-settings-read-v1"));
+            node.Serve("pos-identity-settings-read-v1", PrintingSettings(terminal), terminal, null);
+            node.Serve("pos-printer-settings-read-v1", PrinterSettings(terminal), terminal, null);
             EnablePrinterDispatch(node);
 
             // The first add may find the print settings not held: it is then taken without a ticket,
