@@ -140,14 +140,11 @@ internal sealed partial class HybridEdgePosDeliveryLifecycleCommandIntakeService
             var lease = await leaseAcquisition!
                 .TryAcquireActiveAsync(leaseRequest, descriptor, cancellationToken)
                 .ConfigureAwait(false);
+            // The lease is kept only by a holder of the retention key to itself: a missing one is
+            // asked for by the runtime preparation after this answer, and the command retried.
             if (lease.Kind != HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.Acquired)
             {
-                lease = await leaseAcquisition.AcquireAsync(leaseRequest, descriptor, cancellationToken)
-                    .ConfigureAwait(false);
-            }
-            if (lease.Kind != HybridEdgeOfflineCapabilityLeaseAcquisitionResultKind.Acquired)
-            {
-                return RequiresOnline(stage, leaseKind: lease.Kind);
+                return RequiresOnline(stage, leaseKind: lease.Kind, missingRuntime: true);
             }
 
             stage = "lease_binding";

@@ -1,12 +1,18 @@
 using System.Net;
+using System.Net.Http;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using DraviLin.Bridge.Services;
+using DraviLin.Edge.Contracts.Bundles;
+using DraviLin.PosKernel;
 using static DraviLin.Tests.Bridge.OrderCommands.OrderReadAndRepairTests;
 
 namespace DraviLin.Tests.Bridge.OrderCommands;
 
 /// <summary>
 /// A discount on an order this node created, taken into the journal once the Bridge holds the
-/// signed bundles it pins (each in the cloud's snapshot version form) and its capability lease.
+/// signed bundles it pins (each in the cloud's snapshot version form) and its capability lease; a
+/// courier of the signed roster assigned to a delivery order this node created.
 /// </summary>
 [Collection(BridgeProcessEnvironmentCollection.Name)]
 public sealed class DiscountDeliveryTests
@@ -32,5 +38,40 @@ public sealed class DiscountDeliveryTests
         });
 
         Assert.True(discount.Status == HttpStatusCode.Accepted, discount.Body.ToString());
+    }
+
+    [Fact]
+    public async Task ACourierOfTheSignedRosterIsAssignedToACreatedDeliveryOrder()
+    {
+        await using var node = await PairedLocalNode.StartAsync();
+        var terminal = await node.LeaseAsync();
+        var courier = await node.LeaseAsync("pos-courier-1", null, "CanViewDelivery");
+        var bootstrap = JsonNode.Parse(PosBundlePayloads.Bootstrap(terminal, stockModule: true).GetRawText())!;
+        bootstrap["business"]!["deliveryModuleEnabled"] = true;
+        bootstrap["business"]!["allowDelivery"] = true;
+        var order = await CreateOrderAsync(node, terminal, bootstrap: JsonSerializer.SerializeToElement(bootstrap), delivery: true);
+        ServeEmptyFloors(node, terminal);
+        var courierId = Guid.NewGuid().ToString("D");
+        node.Serve("pos-floor-v2", JsonSerializer.SerializeToElement(new PosFloorPayloadV2(
+            new PosFloorScopeV1(PairedLocalNode.BusinessId, null, EdgeUserScopeV1.ComputeSha256(terminal.UserId), PairedLocalNode.RoleVersion),
+            PosBundleSectionV1<PosFloorBoardV1>.Available(new PosFloorBoardV1([], [], [])),
+            PosBundleSectionV1<PosFloorOrderDetailsV2>.Available(new PosFloorOrderDetailsV2([])),
+            PosBundleSectionV1<PosFloorCustomerContactsV1>.Available(new PosFloorCustomerContactsV1([])),
+            PosBundleSectionV1<PosFloorCourierRosterV1>.Available(new PosFloorCourierRosterV1(
+                [new PosFloorCourierAuthorityV1(courierId, courier.UserId.ToString("D"), "Ali", true, true, 1)]))),
+            JsonSerializerOptions.Web), terminal, null);
+        var read = await node.SendAsync(HttpMethod.Get, "/local-node/hybrid-edge/operational-read/orders?orderSyncId=" + order, terminal);
+        var snapshot = read.Body.GetProperty("orders")[0].GetProperty("snapshot").Deserialize<PosOpenOrderSnapshot>(JsonSerializerOptions.Web)!;
+
+        var assigned = await SendUntilLeaseHeldAsync(node, terminal, "delivery.lifecycle", order, new
+        {
+            action = "AssignCourier", courierName = "Ali", courierStableSyncId = courierId,
+            courierUserStableSyncId = courier.UserId.ToString("D"), expectedCourierRevision = 1L,
+            expectedDeliverySnapshotSha256 = HybridEdgePosDeliveryLifecycleKernelEvidenceEvaluatorV2.ComputeCanonicalOrderSnapshotHash(
+                snapshot, PairedLocalNode.BusinessId),
+            expectedOrderVersion = 1, items = Array.Empty<object>(), orderSyncId = order, targetDeliveryStatus = (string?)null,
+        });
+
+        Assert.True(assigned.Status == HttpStatusCode.Accepted, assigned.Body.ToString());
     }
 }

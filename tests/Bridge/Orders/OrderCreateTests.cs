@@ -176,7 +176,7 @@ public sealed class OrderCreateTests
                 [HybridEdgePosOrderCreateItemV1.Create(PosBundlePayloads.ProductId, null, [], quantity, null)],
                 null,
                 delivery ? null : "Paket 1",
-                delivery ? HybridEdgePosOrderDeliveryContextV1.Create("Atatürk Cd. 1", null, null, null, null, null, null, null) : null);
+                delivery ? HybridEdgePosOrderDeliveryContextV1.Create("Ataturk Cd. 1", null, null, null, null, null, null, null) : null);
             using var payload = JsonDocument.Parse(HybridEdgePosOrderCreatePayloadV2.CreateCanonicalPayload(orderId, body));
             var envelope = HybridEdgeOperationalCommandEnvelope.Create(
                 "order.created", 2, 2, "pos-kernel-v12", orderId, key, "order", orderId, 0,
