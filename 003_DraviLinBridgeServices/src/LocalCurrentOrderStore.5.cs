@@ -205,9 +205,10 @@ internal sealed partial class LocalCurrentOrderStore
         }
 
         // Payment, refund and post-admission overlay mutations leave the local copy untouched
-        // here; they return null so no invalidation is scheduled for them.
+        // here; they return null so no invalidation is scheduled for them. A delivery step is
+        // materialized below, so the copy's revision follows the journal's for a later payment.
         if (IsPaymentOrRefundMutation(command.CommandType)
-            || IsPostAdmissionOrderOverlayMutation(command.CommandType))
+            || (IsPostAdmissionOrderOverlayMutation(command.CommandType) && command.CommandType != "delivery.lifecycle"))
         {
             return null;
         }

@@ -44,7 +44,7 @@ public sealed class CourierTests
     }
 
     /// <summary>The body of a courier's cash collection of <paramref name="amount"/> on the order.</summary>
-    private static object Collection(string orderId, long orderVersion, decimal amount) => new
+    internal static object Collection(string orderId, long orderVersion, decimal amount) => new
     {
         amount,
         courierCollection = new { notes = (string?)null },

@@ -44,6 +44,16 @@ public sealed class DiscountDeliveryTests
     public async Task ACourierOfTheSignedRosterIsAssignedToACreatedDeliveryOrder()
     {
         await using var node = await PairedLocalNode.StartAsync();
+        await AssignCourierAsync(node);
+    }
+
+    /// <summary>
+    /// A delivery order the terminal creates, with a courier of the signed roster (a lease of its
+    /// own user) assigned to it.
+    /// </summary>
+    internal static async Task<(string Order, LocalNodeTerminal Terminal, LocalNodeTerminal Courier, string CourierId)>
+        AssignCourierAsync(PairedLocalNode node)
+    {
         var terminal = await node.LeaseAsync();
         var courier = await node.LeaseAsync("pos-courier-1", null, "CanViewDelivery");
         var bootstrap = JsonNode.Parse(PosBundlePayloads.Bootstrap(terminal, stockModule: true).GetRawText())!;
@@ -73,5 +83,6 @@ public sealed class DiscountDeliveryTests
         });
 
         Assert.True(assigned.Status == HttpStatusCode.Accepted, assigned.Body.ToString());
+        return (order, terminal, courier, courierId);
     }
 }

@@ -23,7 +23,7 @@ public sealed class TableMoveMergeTests
     {
         await using var node = await TableCommandsTests.StartAsync();
         var terminal = await node.LeaseAsync();
-        node.Serve("pos-bootstrap-v1", PosBundlePayloads.Bootstrap(terminal), terminal, OrderReadAndRepairTests.Generation("pos-bootstrap-v1"));
+        node.Serve("pos-bootstrap-v1", PosBundlePayloads.Bootstrap(terminal), terminal, null);
         var floor = ServeFloor(node, terminal, [(_order, _source)],
             new PosFloorTableV3(_source, null, "Masa 1", 4, 1, true, false, "Occupied", 1, _order, 1),
             new PosFloorTableV3(_target, null, "Masa 2", 4, 2, true, false, "Free", 1, null, null));
@@ -44,7 +44,7 @@ public sealed class TableMoveMergeTests
         var second = Guid.NewGuid().ToString("D");
         await using var node = await TableCommandsTests.StartAsync();
         var terminal = await node.LeaseAsync();
-        node.Serve("pos-bootstrap-v1", PosBundlePayloads.Bootstrap(terminal), terminal, OrderReadAndRepairTests.Generation("pos-bootstrap-v1"));
+        node.Serve("pos-bootstrap-v1", PosBundlePayloads.Bootstrap(terminal), terminal, null);
         var floor = ServeFloor(node, terminal, [(_order, _source), (second, _target)],
             new PosFloorTableV3(_source, null, "Masa 1", 4, 1, true, false, "Occupied", 1, _order, 1),
             new PosFloorTableV3(_target, null, "Masa 2", 4, 2, true, false, "Occupied", 1, second, 1));
@@ -84,7 +84,7 @@ public sealed class TableMoveMergeTests
             PosBundleSectionV1<PosFloorOrderDetailsV2>.Available(new PosFloorOrderDetailsV2([.. details])),
             PosBundleSectionV1<PosFloorCustomerContactsV1>.Available(new PosFloorCustomerContactsV1([])),
             PosBundleSectionV1<PosFloorCourierRosterV1>.Available(new PosFloorCourierRosterV1([]))), JsonSerializerOptions.Web);
-        node.Serve("pos-floor-v3", floor, terminal, OrderReadAndRepairTests.Generation("pos-floor-v3"));
+        node.Serve("pos-floor-v3", floor, terminal, null);
         return CanonicalJsonV1.ComputeSha256Hex(CanonicalJsonV1.CanonicalizeToUtf8(JsonSerializer.SerializeToUtf8Bytes(floor)));
     }
 }
