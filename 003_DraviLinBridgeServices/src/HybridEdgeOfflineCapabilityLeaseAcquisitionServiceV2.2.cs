@@ -365,7 +365,8 @@ internal sealed partial class HybridEdgeOfflineCapabilityLeaseAcquisitionService
         AcquireInventoryOrderLifecycleAsync(
             HybridEdgeOfflineCapabilityLeaseAcquisitionRequest request,
             string action,
-            CancellationToken cancellationToken)
+            CancellationToken cancellationToken,
+            IHybridEdgeOfflineCapabilityLeaseRetentionGate? activationGate = null)
     {
         HybridEdgePosInventoryOrderLifecycleLeaseBindingV2 binding;
         try
@@ -389,7 +390,7 @@ internal sealed partial class HybridEdgeOfflineCapabilityLeaseAcquisitionService
             cancellationToken,
             activeLeaseOnly: false,
             forceRenewal: false,
-            activationGate: null);
+            activationGate);
     }
 
     public Task<HybridEdgeOfflineCapabilityLeaseAcquisitionResultV2>

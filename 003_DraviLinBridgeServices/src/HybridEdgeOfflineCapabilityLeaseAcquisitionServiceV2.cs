@@ -130,7 +130,8 @@ internal interface IHybridEdgeOfflineCapabilityLeaseAcquisitionServiceV2
     Task<HybridEdgeOfflineCapabilityLeaseAcquisitionResultV2> AcquireInventoryOrderLifecycleAsync(
         HybridEdgeOfflineCapabilityLeaseAcquisitionRequest request,
         string action,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        IHybridEdgeOfflineCapabilityLeaseRetentionGate? activationGate = null)
         => Task.FromResult(HybridEdgeOfflineCapabilityLeaseAcquisitionResultV2.Rejected(
             "offline_capability_lease_v2_command_unsupported"));
 

@@ -157,6 +157,12 @@ internal sealed partial class HybridEdgePosCommandIntakeCoreV2 : IHybridEdgePosC
             if (HybridEdgeOfflineCapabilityLeaseOrderTableEvidenceV2.IsOrderTableDescriptor(descriptor))
                 capabilityWarmup = () => _ = _leaseAcquisition.AcquireForWarmupAsync(
                     leaseRequest, descriptor, _leaseRetentionGate, CancellationToken.None);
+            // An inventory lifecycle lease is bound to the payload's action: it is asked for with
+            // that action after the answer, the same way.
+            else if (descriptor.CommandType == "inventory.order-stock-lifecycle")
+                capabilityWarmup = () => _ = _leaseAcquisition.AcquireInventoryOrderLifecycleAsync(leaseRequest,
+                    HybridEdgePosInventoryOrderLifecyclePayloadV2.Parse(plan.CanonicalPayload).Action, CancellationToken.None,
+                    _leaseRetentionGate);
 
             long leaseStarted = Stopwatch.GetTimestamp();
             HybridEdgeOfflineCapabilityLeaseAcquisitionResultV2 lease = await TryAcquireLocalLeaseAsync(

@@ -8,7 +8,8 @@ internal sealed record HybridEdgePosInventoryOrderLifecycleCommandIntakeResultV2
     string Reason,
     string? ReceiptId,
     long? LocalSequence,
-    string? ResultSha256 = null)
+    string? ResultSha256 = null,
+    Action? AfterResponseWarmup = null)
 {
     internal const string AcceptedReason =
         "edge_pos_inventory_order_lifecycle_command_accepted";
@@ -33,14 +34,16 @@ internal sealed record HybridEdgePosInventoryOrderLifecycleCommandIntakeResultV2
     }
 
     internal static HybridEdgePosInventoryOrderLifecycleCommandIntakeResultV2 Rejected(
-        string reason)
+        string reason,
+        Action? afterResponseWarmup = null)
     {
         return new HybridEdgePosInventoryOrderLifecycleCommandIntakeResultV2(
             false,
             reason,
             null,
             null,
-            null);
+            null,
+            afterResponseWarmup);
     }
 }
 
@@ -96,7 +99,8 @@ internal sealed class HybridEdgePosInventoryOrderLifecycleCommandIntakeServiceV2
                         ? result.Reason == HybridEdgePosInventoryOrderLifecycleCommandIntakeResultV2.RuntimeUnavailableReason
                             ? HybridEdgePosInventoryOrderLifecycleCommandIntakeResultV2.RuntimeUnavailableReason
                             : HybridEdgePosInventoryOrderLifecycleCommandIntakeResultV2.RequiresOnlineReason
-                        : result.Reason);
+                        : result.Reason,
+                    result.AfterResponse);
     }
 
     /// <summary>

@@ -103,7 +103,7 @@ internal sealed class HybridEdgePosInventoryOrderLifecycleVerifiedSideEffectFact
                         command.CommandType,
                         typedOverlay.PreviousLifecycleVersion,
                         typedOverlay.ResultingLifecycleVersion,
-                        typedOverlay.CommandSha256,
+                        command.ComputeCanonicalSha256(),
                         typedOverlay.KernelResultSha256,
                         "pos-inventory-order-lifecycle-v2",
                         canonicalOverlay));

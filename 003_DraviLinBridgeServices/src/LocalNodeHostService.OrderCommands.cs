@@ -204,6 +204,8 @@ public sealed partial class LocalNodeHostService
                 {
                     QueueInventoryCatalogCatchUp(protectedLease);
                 }
+
+                result.AfterResponseWarmup?.Invoke();
             },
             cancellationToken).ConfigureAwait(false);
         return true;

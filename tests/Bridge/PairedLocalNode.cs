@@ -366,6 +366,19 @@ internal sealed class PairedLocalNode : IAsyncDisposable
             return (HttpStatusCode.OK, JsonSerializer.SerializeToElement(CloudSigning.SignCapabilityLease(Host.TrustKey, scope), JsonSerializerOptions.Web));
         }
 
+        // The inventory lifecycle lease names its action, and so the permission it needs, by its body.
+        if (request.Path == HybridEdgeOfflineCapabilityLeaseCloudClientV2.LeasePath + "/inventory-order-lifecycle" &&
+            request.LocalDeviceId is { } stockDevice && _principalLeases.TryGetValue(stockDevice, out var stockPrincipal))
+        {
+            var scope = CloudSigning.CreateCapabilityLeaseScope(
+                HybridEdgePosCommandRegistryV2.Require("inventory.order-stock-lifecycle", 2, "pos-inventory-order-lifecycle-kernel-v2"),
+                BusinessId, NodeId, stockDevice, CloudDeviceId, stockPrincipal.BridgeTokenId, stockPrincipal.UserId, RoleVersion,
+                stockPrincipal.LeaseId, stockPrincipal.ExpiresAtUtc, ParentAuthority(stockPrincipal),
+                DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds()),
+                HybridEdgePosInventoryOrderLifecycleLeaseBindingV2.Require(request.Body.GetProperty("action").GetString()!).RequiredUserPermissions);
+            return (HttpStatusCode.OK, JsonSerializer.SerializeToElement(CloudSigning.SignCapabilityLease(Host.TrustKey, scope), JsonSerializerOptions.Web));
+        }
+
         return request.Path == HybridEdgeOfflineCapabilityLeaseCloudClientV2.LeasePath &&
                request.LocalDeviceId is { } deviceId &&
                _principalLeases.TryGetValue(deviceId, out var principal)
