@@ -65,7 +65,7 @@ public sealed class CashMovementTests
     /// The cloud's side of a register with an open shift: the cash-movement lease, and the signed
     /// shift snapshot of the latest lease (with the shift open) as the lease answer and bundle.
     /// </summary>
-    private sealed class CashCloud(string shiftId)
+    internal sealed class CashCloud(string shiftId)
     {
         private HybridEdgeOfflineCapabilityLeaseScopeV2? _lease;
         private long _version;
