@@ -90,6 +90,7 @@ public sealed class ConflictRepairTests
         var again = await node.SendAsync(HttpMethod.Post, resolve, owner, body);
         var after = await node.SendAsync(HttpMethod.Get, QueuePath, owner);
         var unleased = await node.SendAsync(HttpMethod.Get, QueuePath, null);
+        var badCursor = await node.SendAsync(HttpMethod.Get, QueuePath + "?cursor=-1", owner);
 
         Assert.Equal(moved.Body.GetProperty("receiptId").GetString(), receiptId);
         Assert.Equal("cash-movement.created", parked.GetProperty("commandType").GetString());
@@ -105,5 +106,6 @@ public sealed class ConflictRepairTests
         Assert.Equal(resolved.Body.GetProperty("resolutionSha256").GetString(), again.Body.GetProperty("resolutionSha256").GetString());
         Assert.Empty(after.Body.GetProperty("items").EnumerateArray());
         Assert.Equal(HttpStatusCode.Unauthorized, unleased.Status);
+        Assert.Equal(HttpStatusCode.BadRequest, badCursor.Status);
     }
 }
