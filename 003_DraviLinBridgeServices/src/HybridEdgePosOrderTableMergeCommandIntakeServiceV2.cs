@@ -100,6 +100,8 @@ internal sealed class HybridEdgePosOrderTableMergeCommandIntakeServiceV2
             {
                 "journal_conflict" =>
                     HybridEdgePosOrderTableMergeIntakeResultV2.JournalConflictReason,
+                HybridEdgePosOrderTableMergeIntakeResultV2.KernelRejectedReason =>
+                    HybridEdgePosOrderTableMergeIntakeResultV2.KernelRejectedReason,
                 HybridEdgePosOrderTableMergeIntakeResultV2.MoneyUnsyncedReason =>
                     HybridEdgePosOrderTableMergeIntakeResultV2.MoneyUnsyncedReason,
                 HybridEdgePosOrderTableMergeIntakeResultV2.QrAccessBoundReason =>

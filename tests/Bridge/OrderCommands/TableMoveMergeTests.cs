@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using DraviLin.Bridge.Services;
 using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Commands;
@@ -38,13 +39,17 @@ public sealed class TableMoveMergeTests
         Assert.True(moved.Status == HttpStatusCode.Accepted, moved.Body.ToString());
     }
 
-    [Fact]
-    public async Task AnOrderIsMergedIntoTheOrderOnAnotherTable()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task AnOrderIsMergedIntoTheOrderOnAnotherTable_OrRefusedByTheKernelWhereThePolicyHasNoDineIn(bool dineIn)
     {
         var second = Guid.NewGuid().ToString("D");
         await using var node = await TableCommandsTests.StartAsync();
         var terminal = await node.LeaseAsync();
-        node.Serve("pos-bootstrap-v1", PosBundlePayloads.Bootstrap(terminal), terminal, null);
+        var bootstrap = JsonNode.Parse(PosBundlePayloads.Bootstrap(terminal).GetRawText())!;
+        bootstrap["business"]!["allowDineIn"] = dineIn;
+        node.Serve("pos-bootstrap-v1", JsonSerializer.SerializeToElement(bootstrap), terminal, null);
         var floor = ServeFloor(node, terminal, [(_order, _source), (second, _target)],
             new PosFloorTableV3(_source, null, "Masa 1", 4, 1, true, false, "Occupied", 1, _order, 1),
             new PosFloorTableV3(_target, null, "Masa 2", 4, 2, true, false, "Occupied", 1, second, 1));
@@ -57,7 +62,15 @@ public sealed class TableMoveMergeTests
             sourceTableSyncId = _source, targetOrderSyncId = second, targetTableSyncId = _target,
         });
 
-        Assert.True(merged.Status == HttpStatusCode.Accepted, merged.Body.ToString());
+        if (dineIn)
+        {
+            Assert.True(merged.Status == HttpStatusCode.Accepted, merged.Body.ToString());
+            return;
+        }
+
+        // A rule of the kernel refuses it (409): no journal outage to retry.
+        Assert.True(merged.Status == HttpStatusCode.Conflict, merged.Body.ToString());
+        Assert.Equal("edge_pos_table_merge_kernel_rejected", merged.Body.GetProperty("reason").GetString());
     }
 
     /// <summary>
