@@ -94,6 +94,7 @@ internal sealed class HybridEdgePosOrderTableMoveCommandIntakeServiceV2
         "capability_lease_unavailable" => "edge_pos_table_move_capability_lease_unavailable",
         "capability_lease_rejected" => "edge_pos_table_move_capability_lease_rejected",
         "journal_conflict" => "edge_pos_table_move_journal_conflict",
+        "edge_pos_table_move_kernel_rejected" => "edge_pos_table_move_kernel_rejected",
         "edge_pos_table_transfer_qr_bound" => "edge_pos_table_transfer_qr_bound",
         "edge_pos_table_move_target_qr_busy" => "edge_pos_table_move_target_qr_busy",
         "edge_pos_table_move_runtime_unavailable" => "edge_pos_table_move_runtime_unavailable",

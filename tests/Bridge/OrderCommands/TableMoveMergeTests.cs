@@ -19,12 +19,16 @@ public sealed class TableMoveMergeTests
     private readonly string _target = Guid.NewGuid().ToString("D");
     private readonly string _order = Guid.NewGuid().ToString("D");
 
-    [Fact]
-    public async Task AnOrderOnATableIsMovedToAFreeTable()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task AnOrderOnATableIsMovedToAFreeTable_OrRefusedByTheKernelWhereThePolicyHasNoDineIn(bool dineIn)
     {
         await using var node = await TableCommandsTests.StartAsync();
         var terminal = await node.LeaseAsync();
-        node.Serve("pos-bootstrap-v1", PosBundlePayloads.Bootstrap(terminal), terminal, null);
+        var bootstrap = JsonNode.Parse(PosBundlePayloads.Bootstrap(terminal).GetRawText())!;
+        bootstrap["business"]!["allowDineIn"] = dineIn;
+        node.Serve("pos-bootstrap-v1", JsonSerializer.SerializeToElement(bootstrap), terminal, null);
         var floor = ServeFloor(node, terminal, [(_order, _source)],
             new PosFloorTableV3(_source, null, "Masa 1", 4, 1, true, false, "Occupied", 1, _order, 1),
             new PosFloorTableV3(_target, null, "Masa 2", 4, 2, true, false, "Free", 1, null, null));
@@ -36,7 +40,14 @@ public sealed class TableMoveMergeTests
             expectedTargetTableOccupancyVersion = 1, orderSyncId = _order, sourceTableSyncId = _source, targetTableSyncId = _target,
         });
 
-        Assert.True(moved.Status == HttpStatusCode.Accepted, moved.Body.ToString());
+        if (dineIn)
+        {
+            Assert.True(moved.Status == HttpStatusCode.Accepted, moved.Body.ToString());
+            return;
+        }
+
+        Assert.True(moved.Status == HttpStatusCode.Conflict, moved.Body.ToString());
+        Assert.Equal("edge_pos_table_move_kernel_rejected", moved.Body.GetProperty("reason").GetString());
     }
 
     [Theory]
