@@ -30,6 +30,7 @@ internal sealed class HybridEdgeFullOfflineShiftAuthorityRuntimeV1
     private readonly HybridEdgeVerifiedLeaderResolver _verifiedLeaderResolver;
     private readonly HybridEdgeShiftAuthorityRefreshCadenceV1 _cadence;
     private readonly ILogger<HybridEdgeFullOfflineShiftAuthorityRuntimeV1> _logger;
+    private readonly HybridEdgeBranchAuthorityStore? _branchAuthorityStore;
     private readonly SemaphoreSlim _askNow = new(0, 1);
     private readonly CancellationTokenSource _stopping = new();
     private LocalNodeDeviceLeaseValidationResult? _lastLease;
@@ -44,8 +45,10 @@ internal sealed class HybridEdgeFullOfflineShiftAuthorityRuntimeV1
         HybridEdgeVerifiedLeaderResolver verifiedLeaderResolver,
         HybridEdgeShiftAuthorityRefreshCadenceV1 cadence,
         ILogger<HybridEdgeFullOfflineShiftAuthorityRuntimeV1> logger,
-        BridgeCloudRecoverySignal? cloudRecovery = null)
+        BridgeCloudRecoverySignal? cloudRecovery = null,
+        HybridEdgeBranchAuthorityStore? branchAuthorityStore = null)
     {
+        _branchAuthorityStore = branchAuthorityStore;
         _configurationService = configurationService ?? throw new ArgumentNullException(nameof(configurationService));
         _trustedClock = trustedClock ?? throw new ArgumentNullException(nameof(trustedClock));
         _cloudClient = cloudClient ?? throw new ArgumentNullException(nameof(cloudClient));
@@ -140,7 +143,33 @@ internal sealed class HybridEdgeFullOfflineShiftAuthorityRuntimeV1
         }
 
         _cadence.ObserveAnswered();
+        await TryWriteBranchAuthorityAsync(scope, cancellationToken).ConfigureAwait(false);
         return true;
+    }
+
+    /// <summary>
+    /// The authority the cloud just issued becomes the branch authority under the verified leader
+    /// (the store refuses it unless that leader is current and the authority is its scope's).
+    /// </summary>
+    private async Task TryWriteBranchAuthorityAsync(
+        HybridEdgeFullOfflineShiftAuthorityPrincipalScopeV1 scope,
+        CancellationToken cancellationToken)
+    {
+        var trustedNowUtc = await _trustedClock.GetTrustedUtcNowAsync(cancellationToken).ConfigureAwait(false);
+        if (_branchAuthorityStore is null ||
+            !_verifiedLeaderResolver.TryResolve(_configurationService.GetConfiguration(), trustedNowUtc, out var leader) ||
+            leader is null ||
+            await LoadCurrentAsync(scope, trustedNowUtc, cancellationToken).ConfigureAwait(false) is not { } authority)
+        {
+            return;
+        }
+
+        var write = await _branchAuthorityStore.TryWriteFromVerifiedShiftAuthorityAsync(
+            authority, leader, scope.BranchId, null, cancellationToken: cancellationToken).ConfigureAwait(false);
+        if (!write.Succeeded)
+        {
+            _logger.LogWarning("The full-offline shift authority did not become the branch authority: {Reason}.", write.Reason);
+        }
     }
 
     public async Task<bool> AcceptReconciliationAuthorityAsync(

@@ -1,5 +1,5 @@
 // Stand-in for the DraviLin cloud backend's Bridge routes: the one-time pairing, device
-// registration, the heartbeat (runtime policy, simple trust, server time and an unpaid
+// registration, the heartbeat (runtime policy, simple trust unless turned off, server time and an unpaid
 // subscription standing), terminal identity proofs with their principal leases, and the keyless
 // writer challenge and acquire.
 using System.Security.Cryptography;
@@ -13,6 +13,9 @@ namespace DraviLin.Cloud.StandIn;
 internal static class BridgeRoutes
 {
     internal const string DeviceTokenHeader = "X-Bridge-Device-Token";
+
+    /// <summary>Whether the heartbeat announces simple trust (on unless started with <c>--simple-trust off</c>).</summary>
+    internal static bool SimpleTrust { get; set; } = true;
 
     internal static void MapBridgeRoutes(this WebApplication app, CloudState cloud)
     {
@@ -81,7 +84,7 @@ internal static class BridgeRoutes
             return Results.Json(new BridgeHeartbeatResponseV1(
                 "ok",
                 policy,
-                SimpleTrust: true,
+                SimpleTrust: SimpleTrust,
                 SubscriptionStanding: new BridgeSubscriptionStandingV1(
                     BridgeSubscriptionStandingV1.EndedState, null, null, "unpaid", now),
                 ServerUtc: now,

@@ -15,6 +15,7 @@ using DraviLin.Cloud.StandIn;
 var options = CloudStandInOptions.Parse(args);
 LanRoutes.ManagedLanEnabled = string.Join(" ", args).Contains("--managed-lan on", StringComparison.Ordinal);
 PrintRoutes.PrinterDispatchEnabled = string.Join(" ", args).Contains("--printer-dispatch on", StringComparison.Ordinal);
+BridgeRoutes.SimpleTrust = !string.Join(" ", args).Contains("--simple-trust off", StringComparison.Ordinal);
 var signingKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
 if (options.PublicKeyOut is { } publicKeyOut)
 {
