@@ -68,6 +68,16 @@ internal static class CashRoutes
     }
 
     /// <summary>
+    /// Holds one shift open on the cloud's side from the start, as one opened online at another
+    /// till (`--open-shift on`), with 100 in its drawer.
+    /// </summary>
+    internal static void OpenShiftAtStart()
+    {
+        var shiftId = Guid.NewGuid().ToString("D");
+        Shifts[shiftId] = new HybridEdgeLocalCurrentCashShiftStateV1(shiftId, true, DateTimeOffset.UtcNow, null, 100m, 100m, null, null);
+    }
+
+    /// <summary>
     /// The signed snapshot of the register a cash-shift lifecycle lease comes with: the register
     /// (the lease's Bridge, at the writer's fencing epoch), the lease's authority, and the shift
     /// the cloud holds open on it, if any, captured when the lease is issued. Each snapshot is

@@ -16,6 +16,11 @@ var options = CloudStandInOptions.Parse(args);
 LanRoutes.ManagedLanEnabled = string.Join(" ", args).Contains("--managed-lan on", StringComparison.Ordinal);
 PrintRoutes.PrinterDispatchEnabled = string.Join(" ", args).Contains("--printer-dispatch on", StringComparison.Ordinal);
 BridgeRoutes.SimpleTrust = !string.Join(" ", args).Contains("--simple-trust off", StringComparison.Ordinal);
+if (string.Join(" ", args).Contains("--open-shift on", StringComparison.Ordinal))
+{
+    CashRoutes.OpenShiftAtStart();
+}
+
 var signingKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
 if (options.PublicKeyOut is { } publicKeyOut)
 {
