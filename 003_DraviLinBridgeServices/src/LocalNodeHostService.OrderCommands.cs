@@ -162,11 +162,14 @@ public sealed partial class LocalNodeHostService
             return false;
         }
 
+        using var refusal = HybridEdgeOperationRefusalCode.Begin();
         var result = await _hybridEdgePosOrderOperationalStateCommandIntakeServiceV2
             .TryAcceptAsync(request, protectedLease, cancellationToken).ConfigureAwait(false);
+        // The kernel's refusal code, when it refused, goes with the reason it maps to.
+        var code = HybridEdgeOperationRefusalCode.AppliesTo(result.Reason) ? HybridEdgeOperationRefusalCode.Read() : null;
         await WriteOrderCommandResponseAsync(
             stream, request, HybridEdgePosOrderOperationalStateCommandIntakeServiceV2.Status(result), result.IsAccepted,
-            result.Reason, result.ReceiptId, result.LocalSequence, result.ResultSha256, result.AfterResponseWarmup,
+            code is null ? result.Reason : result.Reason + ":" + code, result.ReceiptId, result.LocalSequence, result.ResultSha256, result.AfterResponseWarmup,
             cancellationToken).ConfigureAwait(false);
         return true;
     }
