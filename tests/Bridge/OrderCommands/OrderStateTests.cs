@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using DraviLin.Tests.Bridge.Payments;
 using static DraviLin.Tests.Bridge.OrderCommands.OrderReadAndRepairTests;
 
 namespace DraviLin.Tests.Bridge.OrderCommands;
@@ -14,10 +15,11 @@ namespace DraviLin.Tests.Bridge.OrderCommands;
 public sealed class OrderStateTests
 {
     [Fact]
-    public async Task ACreatedOrderIsPreparedReadiedInTheKitchenAndServed_ButNotCompletedUnpaid()
+    public async Task ACreatedOrderIsCompletedOncePaid_AfterItsStatusesAndAKitchenStep()
     {
         await using var node = await PairedLocalNode.StartAsync();
         var terminal = await node.LeaseAsync();
+        PaymentCloud.ServePaymentBundles(node, terminal);
         var bootstrap = JsonNode.Parse(PosBundlePayloads.Bootstrap(terminal, stockModule: true).GetRawText())!;
         bootstrap["business"]!["kitchenModuleEnabled"] = true;
         var order = await CreateOrderAsync(node, terminal, bootstrap: JsonSerializer.SerializeToElement(bootstrap));
@@ -31,24 +33,29 @@ public sealed class OrderStateTests
             orderItemSyncId = itemVersion is null ? null : item, orderSyncId = order, targetStatus = target,
         };
 
-        var preparing = await SendUntilLeaseHeldAsync(node, terminal, "order.status-changed", order, State("SetStatus", 1, "Preparing"));
+        var unpaid = await SendUntilLeaseHeldAsync(node, terminal, "order.completed", order, State("Complete", 1));
+        var paid = await PaymentCloud.PostAsync(node, terminal, PaymentCloud.Envelope(
+            node, terminal, "payment.manual-created", order, 1, PaymentCloud.CardPayment(order, 1, 2 * PosBundlePayloads.ProductPrice)));
+        var processing = await SendUntilLeaseHeldAsync(node, terminal, "order.status-changed", order, State("SetStatus", 2, "Processing"));
         // The node's reads give no cloud kitchen snapshot of an order it created; the kernel checks
         // only the hash's form.
         var ready = await SendUntilLeaseHeldAsync(node, terminal, "kitchen.item-workflow", order, new
         {
-            action = "MarkReady", expectedKitchenSnapshotSha256 = new string('0', 64), expectedOrderVersion = 2,
+            action = "MarkReady", expectedKitchenSnapshotSha256 = new string('0', 64), expectedOrderVersion = 3,
             items = new[] { new { expectedItemVersion = 1, orderItemSyncId = item } }, orderSyncId = order,
         });
-        var served = await SendUntilLeaseHeldAsync(node, terminal, "order.item-status-changed", order, State("SetItemStatus", 3, "Served", 2));
-        var completed = await SendUntilLeaseHeldAsync(node, terminal, "order.completed", order, State("Complete", 4));
-        var change = await SendUntilLeaseHeldAsync(node, terminal, "payment.change-confirmed", order, State("ConfirmChange", 4));
+        var served = await SendUntilLeaseHeldAsync(node, terminal, "order.item-status-changed", order, State("SetItemStatus", 4, "Served", 2));
+        var change = await SendUntilLeaseHeldAsync(node, terminal, "payment.change-confirmed", order, State("ConfirmChange", 5));
+        var finalized = await SendUntilLeaseHeldAsync(node, terminal, "order.operations-finalized", order, State("FinalizeOperations", 5));
 
-        Assert.True(preparing.Status == HttpStatusCode.Accepted, preparing.Body.ToString());
+        // Unpaid, the order can't be completed; paid by card, it has no change to confirm.
+        Assert.Equal("edge_pos_order_state_unavailable:order-completion-invariant-invalid", unpaid.Body.GetProperty("reason").GetString());
+        Assert.True(paid.Status == HttpStatusCode.Accepted, paid.Body.ToString());
+        Assert.True(processing.Status == HttpStatusCode.Accepted, processing.Body.ToString());
         Assert.True(ready.Status == HttpStatusCode.Accepted, ready.Body.ToString());
         Assert.True(served.Status == HttpStatusCode.Accepted, served.Body.ToString());
-        Assert.True(served.Body.GetProperty("localSequence").GetInt64() > ready.Body.GetProperty("localSequence").GetInt64());
-        // Unpaid, the order can't be completed, and it has no change to confirm.
-        Assert.Equal("edge_pos_order_state_unavailable:order-completion-invariant-invalid", completed.Body.GetProperty("reason").GetString());
         Assert.Equal("edge_pos_order_state_unavailable:order-change-unavailable", change.Body.GetProperty("reason").GetString());
+        Assert.True(finalized.Status == HttpStatusCode.Accepted, finalized.Body.ToString());
+        Assert.True(finalized.Body.GetProperty("localSequence").GetInt64() > served.Body.GetProperty("localSequence").GetInt64());
     }
 }
