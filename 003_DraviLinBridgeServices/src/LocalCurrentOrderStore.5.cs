@@ -205,10 +205,11 @@ internal sealed partial class LocalCurrentOrderStore
         }
 
         // Payment, refund and post-admission overlay mutations leave the local copy untouched
-        // here; they return null so no invalidation is scheduled for them. A delivery step is
-        // materialized below, so the copy's revision follows the journal's for a later payment.
+        // here; they return null so no invalidation is scheduled for them. With overlays, an
+        // overlay step is materialized below, so the copy's revision follows the journal's (the
+        // version the read reports) for a later payment.
         if (IsPaymentOrRefundMutation(command.CommandType)
-            || (IsPostAdmissionOrderOverlayMutation(command.CommandType) && command.CommandType != "delivery.lifecycle"))
+            || (IsPostAdmissionOrderOverlayMutation(command.CommandType) && _aggregateOverlays is null))
         {
             return null;
         }

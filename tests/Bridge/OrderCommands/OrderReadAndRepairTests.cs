@@ -112,9 +112,10 @@ public sealed class OrderReadAndRepairTests
         // A takeaway order's items go to the kitchen at once: none waits to be fired.
         Assert.Equal(HttpStatusCode.Conflict, fired.Status);
         Assert.Equal("edge_pos_order_item_fire_rejected:item-fire-nothing-waiting", fired.Body.GetProperty("reason").GetString());
-        // The guest count moved the order to version 2: a command on version 1 conflicts.
-        Assert.Equal(HttpStatusCode.Conflict, stale.Status);
-        Assert.Equal("edge_pos_order_state_journal_conflict", stale.Body.GetProperty("reason").GetString());
+        // The guest count moved the order (and its local copy) to version 2: a command on version 1
+        // finds no order at its version, as after any other step.
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, stale.Status);
+        Assert.Equal("edge_pos_order_state_unavailable", stale.Body.GetProperty("reason").GetString());
         // Three portions of a line of two cannot be cancelled; one of the two can.
         Assert.Equal(HttpStatusCode.Conflict, tooMany.Status);
         Assert.Equal("edge_pos_order_item_cancel_kernel_rejected", tooMany.Body.GetProperty("reason").GetString());

@@ -34,19 +34,23 @@ public sealed class OrderStateTests
         };
 
         var unpaid = await SendUntilLeaseHeldAsync(node, terminal, "order.completed", order, State("Complete", 1));
+        // After an overlay step the terminal pays at the version the read reports.
+        await SendUntilLeaseHeldAsync(node, terminal, "order.guest-count-set", order, new { expectedOrderVersion = 1, guestCount = 2, orderSyncId = order });
+        read = await node.SendAsync(HttpMethod.Get, "/local-node/hybrid-edge/operational-read/orders?orderSyncId=" + order, terminal);
+        var version = read.Body.GetProperty("orders")[0].GetProperty("snapshot").GetProperty("version").GetInt64();
         var paid = await PaymentCloud.PostAsync(node, terminal, PaymentCloud.Envelope(
-            node, terminal, "payment.manual-created", order, 1, PaymentCloud.CardPayment(order, 1, 2 * PosBundlePayloads.ProductPrice)));
-        var processing = await SendUntilLeaseHeldAsync(node, terminal, "order.status-changed", order, State("SetStatus", 2, "Processing"));
+            node, terminal, "payment.manual-created", order, version, PaymentCloud.CardPayment(order, version, 2 * PosBundlePayloads.ProductPrice)));
+        var processing = await SendUntilLeaseHeldAsync(node, terminal, "order.status-changed", order, State("SetStatus", 3, "Processing"));
         // The node's reads give no cloud kitchen snapshot of an order it created; the kernel checks
         // only the hash's form.
         var ready = await SendUntilLeaseHeldAsync(node, terminal, "kitchen.item-workflow", order, new
         {
-            action = "MarkReady", expectedKitchenSnapshotSha256 = new string('0', 64), expectedOrderVersion = 3,
+            action = "MarkReady", expectedKitchenSnapshotSha256 = new string('0', 64), expectedOrderVersion = 4,
             items = new[] { new { expectedItemVersion = 1, orderItemSyncId = item } }, orderSyncId = order,
         });
-        var served = await SendUntilLeaseHeldAsync(node, terminal, "order.item-status-changed", order, State("SetItemStatus", 4, "Served", 2));
-        var change = await SendUntilLeaseHeldAsync(node, terminal, "payment.change-confirmed", order, State("ConfirmChange", 5));
-        var finalized = await SendUntilLeaseHeldAsync(node, terminal, "order.operations-finalized", order, State("FinalizeOperations", 5));
+        var served = await SendUntilLeaseHeldAsync(node, terminal, "order.item-status-changed", order, State("SetItemStatus", 5, "Served", 2));
+        var change = await SendUntilLeaseHeldAsync(node, terminal, "payment.change-confirmed", order, State("ConfirmChange", 6));
+        var finalized = await SendUntilLeaseHeldAsync(node, terminal, "order.operations-finalized", order, State("FinalizeOperations", 6));
 
         // Unpaid, the order can't be completed; paid by card, it has no change to confirm.
         Assert.Equal("edge_pos_order_state_unavailable:order-completion-invariant-invalid", unpaid.Body.GetProperty("reason").GetString());
