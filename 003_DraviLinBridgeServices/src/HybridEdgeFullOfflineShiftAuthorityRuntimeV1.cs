@@ -131,7 +131,8 @@ internal sealed class HybridEdgeFullOfflineShiftAuthorityRuntimeV1
 
         if (answer.Kind != HybridEdgeFullOfflineShiftAuthorityCloudRequestKindV1.Issued ||
             answer.EnvelopeUtf8 is not { } envelope ||
-            !await TryVerifyAndSaveAsync(scope, envelope, trustedNowUtc, cancellationToken).ConfigureAwait(false))
+            await TryVerifyAndSaveAsync(scope, envelope, trustedNowUtc, cancellationToken).ConfigureAwait(false)
+                is not { } authority)
         {
             var wait = _cadence.ObserveRefused();
             _logger.LogWarning(
@@ -143,7 +144,7 @@ internal sealed class HybridEdgeFullOfflineShiftAuthorityRuntimeV1
         }
 
         _cadence.ObserveAnswered();
-        await TryWriteBranchAuthorityAsync(scope, cancellationToken).ConfigureAwait(false);
+        await TryWriteBranchAuthorityAsync(authority, scope.BranchId, cancellationToken).ConfigureAwait(false);
         return true;
     }
 
@@ -152,20 +153,20 @@ internal sealed class HybridEdgeFullOfflineShiftAuthorityRuntimeV1
     /// (the store refuses it unless that leader is current and the authority is its scope's).
     /// </summary>
     private async Task TryWriteBranchAuthorityAsync(
-        HybridEdgeFullOfflineShiftAuthorityPrincipalScopeV1 scope,
+        HybridEdgeVerifiedFullOfflineShiftAuthorityV1 authority,
+        int? branchId,
         CancellationToken cancellationToken)
     {
         var trustedNowUtc = await _trustedClock.GetTrustedUtcNowAsync(cancellationToken).ConfigureAwait(false);
         if (_branchAuthorityStore is null ||
             !_verifiedLeaderResolver.TryResolve(_configurationService.GetConfiguration(), trustedNowUtc, out var leader) ||
-            leader is null ||
-            await LoadCurrentAsync(scope, trustedNowUtc, cancellationToken).ConfigureAwait(false) is not { } authority)
+            leader is null)
         {
             return;
         }
 
         var write = await _branchAuthorityStore.TryWriteFromVerifiedShiftAuthorityAsync(
-            authority, leader, scope.BranchId, null, cancellationToken: cancellationToken).ConfigureAwait(false);
+            authority, leader, branchId, null, cancellationToken: cancellationToken).ConfigureAwait(false);
         if (!write.Succeeded)
         {
             _logger.LogWarning("The full-offline shift authority did not become the branch authority: {Reason}.", write.Reason);
@@ -186,14 +187,15 @@ internal sealed class HybridEdgeFullOfflineShiftAuthorityRuntimeV1
         return scope is not null &&
                !canonicalAuthorityEnvelope.IsDefaultOrEmpty &&
                await TryVerifyAndSaveAsync(scope, canonicalAuthorityEnvelope.ToArray(), trustedNowUtc, cancellationToken)
-                   .ConfigureAwait(false);
+                   .ConfigureAwait(false) is not null;
     }
 
     /// <summary>
     /// Verifies the cloud's envelope against this Bridge's scope, with the cash shift it names,
-    /// and saves it; anything that does not verify is not kept.
+    /// and saves it, answering the verified authority; anything that does not verify is not kept
+    /// (null).
     /// </summary>
-    private async Task<bool> TryVerifyAndSaveAsync(
+    private async Task<HybridEdgeVerifiedFullOfflineShiftAuthorityV1?> TryVerifyAndSaveAsync(
         HybridEdgeFullOfflineShiftAuthorityPrincipalScopeV1 scope,
         byte[] envelopeUtf8,
         DateTimeOffset trustedNowUtc,
@@ -224,18 +226,18 @@ internal sealed class HybridEdgeFullOfflineShiftAuthorityRuntimeV1
             if (!verification.IsValid || verification.Authority is not { } authority)
             {
                 _logger.LogWarning("Full-offline shift authority was refused ({Reason}).", verification.Reason);
-                return false;
+                return null;
             }
 
             await _store.SaveAsync(authority, cancellationToken).ConfigureAwait(false);
-            return true;
+            return authority;
         }
         catch (Exception exception) when (
             exception is ArgumentException or FormatException or InvalidDataException
                 or InvalidOperationException or IOException or UnauthorizedAccessException or CryptographicException)
         {
             _logger.LogWarning(exception, "Full-offline shift authority could not be kept.");
-            return false;
+            return null;
         }
         finally
         {

@@ -204,10 +204,10 @@ internal sealed partial class LocalCurrentOrderStore
             return new PaymentRefundMaterializeSideEffect(this, key, expectedRevision);
         }
 
-        // Payment, refund and post-admission overlay mutations leave the local copy untouched
-        // here; they return null so no invalidation is scheduled for them. With overlays, an
-        // overlay step is materialized below, so the copy's revision follows the journal's (the
-        // version the read reports) for a later payment.
+        // Payment and refund mutations leave the local copy untouched here, as do post-admission
+        // overlay steps when no overlay store is present; they return null so no invalidation is
+        // scheduled for them. With overlays, an overlay step is materialized below, so the copy's
+        // revision follows the journal's (the version the read reports) for a later payment.
         if (IsPaymentOrRefundMutation(command.CommandType)
             || (IsPostAdmissionOrderOverlayMutation(command.CommandType) && _aggregateOverlays is null))
         {

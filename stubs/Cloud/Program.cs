@@ -13,10 +13,11 @@ using System.Security.Cryptography;
 using DraviLin.Cloud.StandIn;
 
 var options = CloudStandInOptions.Parse(args);
-LanRoutes.ManagedLanEnabled = string.Join(" ", args).Contains("--managed-lan on", StringComparison.Ordinal);
-PrintRoutes.PrinterDispatchEnabled = string.Join(" ", args).Contains("--printer-dispatch on", StringComparison.Ordinal);
-BridgeRoutes.SimpleTrust = !string.Join(" ", args).Contains("--simple-trust off", StringComparison.Ordinal);
-if (string.Join(" ", args).Contains("--open-shift on", StringComparison.Ordinal))
+var switches = string.Join(" ", args);
+LanRoutes.ManagedLanEnabled = switches.Contains("--managed-lan on", StringComparison.Ordinal);
+PrintRoutes.PrinterDispatchEnabled = switches.Contains("--printer-dispatch on", StringComparison.Ordinal);
+BridgeRoutes.SimpleTrust = !switches.Contains("--simple-trust off", StringComparison.Ordinal);
+if (switches.Contains("--open-shift on", StringComparison.Ordinal))
 {
     CashRoutes.OpenShiftAtStart();
 }
