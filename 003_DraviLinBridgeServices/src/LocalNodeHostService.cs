@@ -1498,13 +1498,14 @@ public sealed partial class LocalNodeHostService : IDisposable
         }
 
         HybridEdgePosOrderCreatePrefetchResultV2 result;
-        if (IsHybridEdgePosOrderRefundCapabilityPrefetchRequest(request) && request.Body.Length > 0)
+        if (IsHybridEdgePosOrderRefundCapabilityPrefetchRequest(request))
         {
-            await HandleOrderRefundReadinessPrefetchAsync(stream, request.Body, lease, prefetch, cancellationToken).ConfigureAwait(false);
-            return;
-        }
-        else if (IsHybridEdgePosOrderRefundCapabilityPrefetchRequest(request))
-        {
+            if (request.Body.Length > 0)
+            {
+                await HandleOrderRefundReadinessPrefetchAsync(stream, request.Body, lease, prefetch, cancellationToken).ConfigureAwait(false);
+                return;
+            }
+
             result = await prefetch.PrefetchOrderRefundCapabilityAsync(lease, cancellationToken).ConfigureAwait(false);
         }
         else if (request.Path.Equals(HybridEdgePosCashMovementContextPath, StringComparison.OrdinalIgnoreCase))

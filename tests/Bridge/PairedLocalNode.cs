@@ -357,26 +357,19 @@ internal sealed class PairedLocalNode : IAsyncDisposable
             request.LocalDeviceId is { } quantityDevice && _principalLeases.TryGetValue(quantityDevice, out var quantityPrincipal))
         {
             var direction = Enum.Parse<HybridEdgeOrderItemQuantityLeaseDirectionV2>(request.Body.GetProperty("direction").ToString(), true);
-            var scope = CloudSigning.CreateCapabilityLeaseScope(
-                HybridEdgePosCommandRegistryV2.Require("order.item-quantity-updated", 1, "pos-kernel-v8"), BusinessId, NodeId,
-                quantityDevice, CloudDeviceId, quantityPrincipal.BridgeTokenId, quantityPrincipal.UserId, RoleVersion,
-                quantityPrincipal.LeaseId, quantityPrincipal.ExpiresAtUtc, ParentAuthority(quantityPrincipal),
-                DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds()),
-                HybridEdgeOrderItemQuantityLeaseBindingV2.Require(direction).RequiredUserPermissions);
-            return (HttpStatusCode.OK, JsonSerializer.SerializeToElement(CloudSigning.SignCapabilityLease(Host.TrustKey, scope), JsonSerializerOptions.Web));
+            return (HttpStatusCode.OK, IssueCapabilityLease(
+                HybridEdgePosCommandRegistryV2.Require("order.item-quantity-updated", 1, "pos-kernel-v8"), quantityDevice,
+                quantityPrincipal, HybridEdgeOrderItemQuantityLeaseBindingV2.Require(direction).RequiredUserPermissions));
         }
 
         // The inventory lifecycle lease names its action, and so the permission it needs, by its body.
         if (request.Path == HybridEdgeOfflineCapabilityLeaseCloudClientV2.LeasePath + "/inventory-order-lifecycle" &&
             request.LocalDeviceId is { } stockDevice && _principalLeases.TryGetValue(stockDevice, out var stockPrincipal))
         {
-            var scope = CloudSigning.CreateCapabilityLeaseScope(
+            return (HttpStatusCode.OK, IssueCapabilityLease(
                 HybridEdgePosCommandRegistryV2.Require("inventory.order-stock-lifecycle", 2, "pos-inventory-order-lifecycle-kernel-v2"),
-                BusinessId, NodeId, stockDevice, CloudDeviceId, stockPrincipal.BridgeTokenId, stockPrincipal.UserId, RoleVersion,
-                stockPrincipal.LeaseId, stockPrincipal.ExpiresAtUtc, ParentAuthority(stockPrincipal),
-                DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds()),
-                HybridEdgePosInventoryOrderLifecycleLeaseBindingV2.Require(request.Body.GetProperty("action").GetString()!).RequiredUserPermissions);
-            return (HttpStatusCode.OK, JsonSerializer.SerializeToElement(CloudSigning.SignCapabilityLease(Host.TrustKey, scope), JsonSerializerOptions.Web));
+                stockDevice, stockPrincipal,
+                HybridEdgePosInventoryOrderLifecycleLeaseBindingV2.Require(request.Body.GetProperty("action").GetString()!).RequiredUserPermissions));
         }
 
         return request.Path == HybridEdgeOfflineCapabilityLeaseCloudClientV2.LeasePath &&
@@ -409,16 +402,25 @@ internal sealed class PairedLocalNode : IAsyncDisposable
     internal object IssueCapabilityLease(LoopbackCloudRequest request) =>
         IssueCapabilityLease(request.Body, request.LocalDeviceId!, _principalLeases[request.LocalDeviceId!]);
 
-    private object IssueCapabilityLease(JsonElement body, string deviceId, PrincipalLease principal)
+    private object IssueCapabilityLease(JsonElement body, string deviceId, PrincipalLease principal) =>
+        IssueCapabilityLease(
+            HybridEdgePosCommandRegistryV2.Require(
+                body.GetProperty("commandType").GetString()!,
+                body.GetProperty("commandContractVersion").GetInt32(),
+                body.GetProperty("engineVersion").GetString()!),
+            deviceId,
+            principal);
+
+    /// <summary>The capability lease of <paramref name="descriptor"/> the cloud signs for the principal lease, needing these user permissions.</summary>
+    private JsonElement IssueCapabilityLease(
+        HybridEdgePosCommandDescriptorV2 descriptor, string deviceId, PrincipalLease principal,
+        System.Collections.Immutable.ImmutableArray<string> requiredUserPermissions = default)
     {
-        var descriptor = HybridEdgePosCommandRegistryV2.Require(
-            body.GetProperty("commandType").GetString()!,
-            body.GetProperty("commandContractVersion").GetInt32(),
-            body.GetProperty("engineVersion").GetString()!);
         var scope = CloudSigning.CreateCapabilityLeaseScope(
-            descriptor, BusinessId, Host.Configuration.GetConfiguration().LocalNode.NodeId!, deviceId, CloudDeviceId,
+            descriptor, BusinessId, NodeId, deviceId, CloudDeviceId,
             principal.BridgeTokenId, principal.UserId, RoleVersion, principal.LeaseId, principal.ExpiresAtUtc,
-            ParentAuthority(principal), DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
+            ParentAuthority(principal), DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds()),
+            requiredUserPermissions);
         return JsonSerializer.SerializeToElement(CloudSigning.SignCapabilityLease(Host.TrustKey, scope), JsonSerializerOptions.Web);
     }
 

@@ -149,35 +149,13 @@ public sealed class OrderReadAndRepairTests
     }
 
     /// <summary>
-    /// Sends an order command as a terminal does (its canonical operational envelope) until it is
-    /// answered other than for a missing lease or signed input, which the Bridge fetches after
-    /// answering; each time made anew, as a lease binds only a command made at or after its issue.
+    /// Sends an order command as a terminal does, through <see cref="TerminalCommands.SendUntilAnsweredAsync"/>,
+    /// at the version its payload expects.
     /// </summary>
-    internal static async Task<(HttpStatusCode Status, JsonElement Body)> SendUntilLeaseHeldAsync(
-        PairedLocalNode node, LocalNodeTerminal terminal, string type, string order, object payload)
-    {
-        var descriptor = HybridEdgePosCommandRegistryV2.SourceOfflineDescriptors.Last(current => current.CommandType == type);
-        using var canonical = JsonDocument.Parse(CanonicalJsonV1.CanonicalizeToUtf8(JsonSerializer.SerializeToUtf8Bytes(payload)));
-        string Body() => System.Text.Encoding.UTF8.GetString(HybridEdgeOperationalCommandEnvelope.Create(
-            type, descriptor.CommandContractVersion, descriptor.PayloadSchemaVersion, descriptor.EngineVersion,
-            Guid.NewGuid().ToString("D"), Guid.NewGuid().ToString("D"), "order", order,
-            canonical.RootElement.GetProperty("expectedOrderVersion").GetInt64(),
-            new HybridEdgeOperationalActorBinding(PairedLocalNode.BusinessId, null, node.NodeId, terminal.DeviceId,
-                terminal.UserId.ToString("D"), PairedLocalNode.RoleVersion),
-            HybridEdgePairedLocalOperationalAuthorityCompatibilityV1.CreateBinding(), [],
-            DateTimeOffset.FromUnixTimeMilliseconds(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()), canonical.RootElement)
-            .GetCanonicalJsonUtf8());
-        var answer = await node.SendAsync(HttpMethod.Post, "/local-node/operations", terminal, Body());
-        for (var attempt = 0;
-             attempt < 50 && answer.Status is HttpStatusCode.ServiceUnavailable or HttpStatusCode.UnprocessableEntity;
-             attempt++)
-        {
-            await Task.Delay(100);
-            answer = await node.SendAsync(HttpMethod.Post, "/local-node/operations", terminal, Body());
-        }
-
-        return answer;
-    }
+    internal static Task<(HttpStatusCode Status, JsonElement Body)> SendUntilLeaseHeldAsync(
+        PairedLocalNode node, LocalNodeTerminal terminal, string type, string order, object payload) =>
+        TerminalCommands.SendUntilAnsweredAsync(node, terminal, type, "order", order,
+            JsonSerializer.SerializeToElement(payload).GetProperty("expectedOrderVersion").GetInt64(), payload);
 
     /// <summary>
     /// Creates a takeaway order as the order creation tests do: prepared, then sent until the
