@@ -19,9 +19,7 @@ public sealed class ItemCommandsTests
         var terminal = await node.LeaseAsync();
         var order = await CreateOrderAsync(node, terminal);
         ServeEmptyFloors(node, terminal);
-        var read = await node.SendAsync(HttpMethod.Get, "/local-node/hybrid-edge/operational-read/orders?orderSyncId=" + order, terminal);
-        var item = read.Body.GetProperty("orders")[0].GetProperty("snapshot").GetProperty("items")[0]
-            .GetProperty("orderItemStableSyncId").GetString();
+        var item = await FirstItemAsync(node, terminal, order);
 
         var quantity = await SendUntilLeaseHeldAsync(node, terminal, "order.item-quantity-updated", order,
             new { expectedOrderVersion = 1, items = new[] { new { orderItemSyncId = item, quantity = 3m } }, orderSyncId = order });

@@ -126,11 +126,4 @@ public sealed class MenuCampaignTests
             EdgeUserScopeV1.ComputeSha256(terminal.UserId), PairedLocalNode.RoleVersion, Generation("pos-discount-ledger-v1", json),
             issuedAt, json);
     }
-
-    private static async Task<string> FirstItemAsync(PairedLocalNode node, LocalNodeTerminal terminal, string order)
-    {
-        var read = await node.SendAsync(HttpMethod.Get, "/local-node/hybrid-edge/operational-read/orders?orderSyncId=" + order, terminal);
-        return read.Body.GetProperty("orders")[0].GetProperty("snapshot").GetProperty("items")[0]
-            .GetProperty("orderItemStableSyncId").GetString()!;
-    }
 }

@@ -70,9 +70,7 @@ public sealed class OrderReadAndRepairTests
         var terminal = await node.LeaseAsync();
         var order = await CreateOrderAsync(node, terminal);
         ServeEmptyFloors(node, terminal);
-        var read = await node.SendAsync(HttpMethod.Get, "/local-node/hybrid-edge/operational-read/orders?orderSyncId=" + order, terminal);
-        var item = read.Body.GetProperty("orders")[0].GetProperty("snapshot").GetProperty("items")[0]
-            .GetProperty("orderItemStableSyncId").GetString();
+        var item = await FirstItemAsync(node, terminal, order);
 
         // The first sends find the floor or the capability lease not yet held and have the Bridge
         // fetch them; the terminal sends again until the command is answered (bounded).
@@ -191,5 +189,13 @@ public sealed class OrderReadAndRepairTests
 
         Assert.True(accepted.Status == HttpStatusCode.Accepted, accepted.Body.ToString());
         return HybridEdgePosOrderCreateOperationIdentityV1.Derive(PairedLocalNode.BusinessId, order.IdempotencyKey).ToString("D");
+    }
+
+    /// <summary>The stable sync id of the first item of an order, as a terminal reads it.</summary>
+    internal static async Task<string> FirstItemAsync(PairedLocalNode node, LocalNodeTerminal terminal, string order)
+    {
+        var read = await node.SendAsync(HttpMethod.Get, "/local-node/hybrid-edge/operational-read/orders?orderSyncId=" + order, terminal);
+        return read.Body.GetProperty("orders")[0].GetProperty("snapshot").GetProperty("items")[0]
+            .GetProperty("orderItemStableSyncId").GetString()!;
     }
 }

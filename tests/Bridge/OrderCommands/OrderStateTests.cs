@@ -24,9 +24,7 @@ public sealed class OrderStateTests
         bootstrap["business"]!["kitchenModuleEnabled"] = true;
         var order = await CreateOrderAsync(node, terminal, bootstrap: JsonSerializer.SerializeToElement(bootstrap));
         ServeEmptyFloors(node, terminal);
-        var read = await node.SendAsync(HttpMethod.Get, "/local-node/hybrid-edge/operational-read/orders?orderSyncId=" + order, terminal);
-        var item = read.Body.GetProperty("orders")[0].GetProperty("snapshot").GetProperty("items")[0]
-            .GetProperty("orderItemStableSyncId").GetString();
+        var item = await FirstItemAsync(node, terminal, order);
         object State(string action, long version, string? target = null, long? itemVersion = null) => new
         {
             action, expectedOrderItemVersion = itemVersion, expectedOrderVersion = version,
@@ -36,7 +34,7 @@ public sealed class OrderStateTests
         var unpaid = await SendUntilLeaseHeldAsync(node, terminal, "order.completed", order, State("Complete", 1));
         // After an overlay step the terminal pays at the version the read reports.
         await SendUntilLeaseHeldAsync(node, terminal, "order.guest-count-set", order, new { expectedOrderVersion = 1, guestCount = 2, orderSyncId = order });
-        read = await node.SendAsync(HttpMethod.Get, "/local-node/hybrid-edge/operational-read/orders?orderSyncId=" + order, terminal);
+        var read = await node.SendAsync(HttpMethod.Get, "/local-node/hybrid-edge/operational-read/orders?orderSyncId=" + order, terminal);
         var version = read.Body.GetProperty("orders")[0].GetProperty("snapshot").GetProperty("version").GetInt64();
         var paid = await PaymentCloud.PostAsync(node, terminal, PaymentCloud.Envelope(
             node, terminal, "payment.manual-created", order, version, PaymentCloud.CardPayment(order, version, 2 * PosBundlePayloads.ProductPrice)));

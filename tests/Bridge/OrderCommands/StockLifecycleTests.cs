@@ -24,9 +24,7 @@ public sealed class StockLifecycleTests
         var terminal = await node.LeaseAsync();
         var order = await CreateOrderAsync(node, terminal);
         ServeEmptyFloors(node, terminal);
-        var read = await node.SendAsync(HttpMethod.Get, "/local-node/hybrid-edge/operational-read/orders?orderSyncId=" + order, terminal);
-        var item = read.Body.GetProperty("orders")[0].GetProperty("snapshot").GetProperty("items")[0]
-            .GetProperty("orderItemStableSyncId").GetString()!;
+        var item = await FirstItemAsync(node, terminal, order);
         // Creating the order reserved its two portions (lifecycle version 1) under the signed
         // catalog's revision of the product; the kitchen consumes both.
         var consume = new HybridEdgePosInventoryOrderLifecyclePayloadV2(
