@@ -1,9 +1,7 @@
 using System.Net;
 using System.Net.Http;
-using System.Text;
 using System.Text.Json;
 using DraviLin.Bridge.Services;
-using DraviLin.Cloud.StandIn;
 using DraviLin.Edge.Contracts.Bundles;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -42,8 +40,8 @@ public sealed class NoSimpleTrustCommandTests
     }
 
     /// <summary>
-    /// The cloud's side: the table commands' leases, the shift authority of an open shift signed
-    /// as the stand-in signs it for the principal lease the request names, and an unanswered send.
+    /// The cloud's side: the table commands' leases, an unanswered send, and the shift authority of
+    /// an open shift as the shift authority tests answer it.
     /// </summary>
     private static (HttpStatusCode Status, object? Body)? Answer(PairedLocalNode node, LoopbackCloudRequest request)
     {
@@ -57,16 +55,6 @@ public sealed class NoSimpleTrustCommandTests
             return (HttpStatusCode.ServiceUnavailable, null);
         }
 
-        if (request.Path != ShiftAuthorityRoutes.ShiftAuthorityPath)
-        {
-            return null;
-        }
-
-        var token = request.Body.GetProperty("principalLeaseToken").GetString()!;
-        var claims = JsonDocument.Parse(CashPayments.RegisterOpenCloud.Base64UrlDecode(token.Split('.')[1])).RootElement;
-        return (HttpStatusCode.OK, Encoding.UTF8.GetBytes(ShiftAuthorityRoutes.Sign(
-            node.Host.TrustKey, request.Body, PairedLocalNode.BusinessId, Guid.Parse(claims.GetProperty("sub").GetString()!),
-            PairedLocalNode.RoleVersion, Guid.Parse(claims.GetProperty("bridge_token_id").GetString()!),
-            Guid.Parse(claims.GetProperty("jti").GetString()!), 7, Guid.NewGuid(), 1, DateTimeOffset.UtcNow.AddHours(8))));
+        return CashPayments.ShiftAuthorityTests.ShiftAuthorityAnswer(node, request, shiftOpen: true);
     }
 }

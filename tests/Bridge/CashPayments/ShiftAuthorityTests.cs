@@ -95,7 +95,7 @@ public sealed class ShiftAuthorityTests
     /// The cloud's shift authority answer: signed, as the stand-in signs it, for the principal
     /// lease the request names and an open shift, or the refusal that no shift is open.
     /// </summary>
-    private static (HttpStatusCode Status, object? Body)? ShiftAuthorityAnswer(
+    internal static (HttpStatusCode Status, object? Body)? ShiftAuthorityAnswer(
         PairedLocalNode node, LoopbackCloudRequest request, bool shiftOpen)
     {
         if (request.Path != ShiftAuthorityRoutes.ShiftAuthorityPath)
