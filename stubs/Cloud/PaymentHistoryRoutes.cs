@@ -96,11 +96,11 @@ internal static class PaymentHistoryRoutes
         });
     }
 
-    private static bool IsKnownUser(CloudState cloud, string? proofToken) =>
+    internal static bool IsKnownUser(CloudState cloud, string? proofToken) =>
         cloud.Users.Any(user => CryptographicOperations.FixedTimeEquals(
             Encoding.UTF8.GetBytes(user.ProofToken), Encoding.UTF8.GetBytes(proofToken ?? string.Empty)));
 
-    private static IResult Refused() =>
+    internal static IResult Refused() =>
         Results.Json(new { message = "The identity proof is not valid." }, statusCode: StatusCodes.Status403Forbidden);
 
     private sealed record OrderRecordRequest(string? ProofToken, HybridEdgeLocalCurrentOrderHistoryOrderV1? Order);
