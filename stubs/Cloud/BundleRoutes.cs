@@ -1,7 +1,8 @@
 // Stand-in for the DraviLin cloud backend's signed bundles and offline capability leases. A bundle
 // is its type's payload file from the bundle folder, filled in for the asking user and signed for
-// that user's scope; a lease is signed for the command the Bridge names, under the user's
-// principal lease and the writer grant the Bridge holds.
+// that user's scope (the same signed copy again while its filled payload is unchanged); a lease is
+// signed for the command the Bridge names, under the user's principal lease and the writer grant
+// the Bridge holds.
 using System.Collections.Immutable;
 using System.Globalization;
 using System.Text.Json;
@@ -19,6 +20,8 @@ internal static class BundleRoutes
 
     internal static void MapBundleRoutes(this WebApplication app, CloudState cloud)
     {
+        // The last bundle signed for each type, user scope and terminal, with the payload it was signed over.
+        var lastSigned = new Dictionary<(string BundleType, string UserScope, string NodeId, string LocalDeviceId), SignedBundle>();
         app.MapGet(BundlePathPrefix + "{segment}", (HttpRequest http, string segment) =>
         {
             if (FindLease(cloud, http) is not { } found)
@@ -39,16 +42,29 @@ internal static class BundleRoutes
             }
 
             var (device, lease) = found;
-            var issuedAt = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 5);
-            var payload = Seal(Fill(JsonNode.Parse(File.ReadAllText(file)), cloud, device, lease, issuedAt));
-            var json = JsonSerializer.SerializeToUtf8Bytes(payload);
-            // The cloud's form of a snapshot version: the bundle type and the first 32 hex of the filled payload's canonical SHA-256.
-            var snapshotVersion = bundleType + "-" + CanonicalJsonV1.ComputeSha256Hex(CanonicalJsonV1.CanonicalizeToUtf8(json))[..32];
-            return Results.Bytes(
-                CloudSigning.SignBundle(
+            var key = (bundleType, lease.User.UserScopeSha256, lease.NodeId, lease.LocalDeviceId);
+            var now = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 5);
+            lock (lastSigned)
+            {
+                // A cloud issues one generation at an instant: the last one is served again while its payload, filled
+                // anew at its issue time, is unchanged and half its fresh time is left; a changed one is issued after it.
+                if (lastSigned.TryGetValue(key, out var last)
+                    && last.IssuedAt + CloudSigning.BundleFreshFor / 2 > now
+                    && Payload(file, cloud, device, lease, last.IssuedAt).AsSpan().SequenceEqual(last.Payload))
+                {
+                    return Results.Bytes(last.Response, "application/json");
+                }
+
+                var issuedAt = last is null || last.IssuedAt < now ? now : last.IssuedAt.AddSeconds(1);
+                var json = Payload(file, cloud, device, lease, issuedAt);
+                // The cloud's form of a snapshot version: the bundle type and the first 32 hex of the filled payload's canonical SHA-256.
+                var snapshotVersion = bundleType + "-" + CanonicalJsonV1.ComputeSha256Hex(CanonicalJsonV1.CanonicalizeToUtf8(json))[..32];
+                var response = CloudSigning.SignBundle(
                     cloud.SigningKey, bundleType, cloud.BusinessId, lease.User.UserScopeSha256, lease.User.RoleVersion,
-                    snapshotVersion, issuedAt, json),
-                "application/json");
+                    snapshotVersion, issuedAt, json);
+                lastSigned[key] = new SignedBundle(issuedAt, json, response);
+                return Results.Bytes(response, "application/json");
+            }
         });
 
         app.MapPost(CapabilityLeasePath, (HttpRequest http, CapabilityLeaseRequest request) =>
@@ -158,6 +174,10 @@ internal static class BundleRoutes
         return file is not null && File.Exists(file) ? file : null;
     }
 
+    /// <summary>A bundle type's payload file filled in for its user at an issue time.</summary>
+    private static byte[] Payload(string file, CloudState cloud, CloudDevice device, CloudPrincipalLease lease, DateTimeOffset issuedAt) =>
+        JsonSerializer.SerializeToUtf8Bytes(Seal(Fill(JsonNode.Parse(File.ReadAllText(file)), cloud, device, lease, issuedAt)));
+
     /// <summary>
     /// Fills a payload for its user: each string value naming a field (<c>$businessId</c>,
     /// <c>$userId</c>, <c>$userScopeSha256</c>, <c>$roleVersion</c>, <c>$isBusinessOwner</c>,
@@ -253,6 +273,8 @@ internal static class BundleRoutes
 
     private static string Timestamp(DateTimeOffset value) =>
         value.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'", CultureInfo.InvariantCulture);
+
+    private sealed record SignedBundle(DateTimeOffset IssuedAt, byte[] Payload, byte[] Response);
 
     private sealed record CapabilityLeaseRequest(int ContractVersion, string? CommandType, int CommandContractVersion, string? EngineVersion);
 
