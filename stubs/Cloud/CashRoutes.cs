@@ -19,8 +19,12 @@ internal static class CashRoutes
     internal const string IngestPath = "/api/v1/hybrid-edge/local-current/cash";
     internal const string PermitsPath = "/api/bridge/hybrid-edge/full-offline-register-open-permits";
 
-    /// <summary>The cloud's copy of every shift a Bridge uploaded, by shift id.</summary>
-    private static readonly ConcurrentDictionary<string, HybridEdgeLocalCurrentCashShiftStateV1> Shifts = new(StringComparer.Ordinal);
+    /// <summary>
+    /// The cloud's copy of every shift a Bridge uploaded, by shift id, at its version as the node
+    /// counts it: 1 when opened, one more for each command applied to it since.
+    /// </summary>
+    private static readonly ConcurrentDictionary<string, (HybridEdgeLocalCurrentCashShiftStateV1 State, long Version)> Shifts =
+        new(StringComparer.Ordinal);
     private static long _lifecycleSnapshotVersion;
 
     /// <summary>The register snapshot the last cash lease came with, served as its bundle.</summary>
@@ -37,18 +41,13 @@ internal static class CashRoutes
 
             var body = await JsonNode.ParseAsync(http.Body) as JsonObject;
             cloud.Keep(IngestPath, http.Headers[BridgeRoutes.DeviceTokenHeader], body);
-            if (body?["payload"] is not JsonObject payload || body["operationId"]?.GetValue<string>() is not { } operationId)
+            if (Ingest(body) is not { } answer)
             {
                 return Results.BadRequest(new { reasonCode = "local_current_cash_body_invalid" });
             }
 
-            var (disposition, reason, shift) = Apply(
-                body["commandType"]?.GetValue<string>(), payload, body["userId"]?.GetValue<string>(),
-                body["occurredAtUtc"]?.GetValue<DateTimeOffset>() ?? DateTimeOffset.UtcNow);
-            app.Logger.LogInformation("Local cash {CommandType} {Disposition} ({Reason}).", body["commandType"], disposition, reason);
-            return Results.Text(Encoding.UTF8.GetString(new HybridEdgeLocalCurrentCashIngestResponseV1(
-                1, operationId, body["idempotencyKey"]?.GetValue<string>() ?? operationId, disposition, reason,
-                disposition == "rejected" ? null : Guid.NewGuid().ToString("D"), shift).ToJsonUtf8()), "application/json");
+            app.Logger.LogInformation("Local cash {CommandType} {Disposition} ({Reason}).", body!["commandType"], answer.Disposition, answer.ReasonCode);
+            return Results.Text(Encoding.UTF8.GetString(answer.ToJsonUtf8()), "application/json");
         });
 
         app.MapPost(PermitsPath, async (HttpRequest http) =>
@@ -68,13 +67,32 @@ internal static class CashRoutes
     }
 
     /// <summary>
+    /// The answer to one uploaded cash command, applied to the cloud's copy of its shift; null when
+    /// the body names no payload or operation (the tests' loopback cloud answers through it too).
+    /// </summary>
+    internal static HybridEdgeLocalCurrentCashIngestResponseV1? Ingest(JsonObject? body)
+    {
+        if (body?["payload"] is not JsonObject payload || body["operationId"]?.GetValue<string>() is not { } operationId)
+        {
+            return null;
+        }
+
+        var (disposition, reason, shift) = Apply(
+            body["commandType"]?.GetValue<string>(), payload, body["userId"]?.GetValue<string>(),
+            body["occurredAtUtc"]?.GetValue<DateTimeOffset>() ?? DateTimeOffset.UtcNow);
+        return new HybridEdgeLocalCurrentCashIngestResponseV1(
+            1, operationId, body["idempotencyKey"]?.GetValue<string>() ?? operationId, disposition, reason,
+            disposition == "rejected" ? null : Guid.NewGuid().ToString("D"), shift);
+    }
+
+    /// <summary>
     /// Holds one shift open on the cloud's side from the start, as one opened online at another
     /// till (`--open-shift on`), with 100 in its drawer.
     /// </summary>
     internal static void OpenShiftAtStart()
     {
         var shiftId = Guid.NewGuid().ToString("D");
-        Shifts[shiftId] = new HybridEdgeLocalCurrentCashShiftStateV1(shiftId, true, DateTimeOffset.UtcNow, null, 100m, 100m, null, null);
+        Shifts[shiftId] = (new HybridEdgeLocalCurrentCashShiftStateV1(shiftId, true, DateTimeOffset.UtcNow, null, 100m, 100m, null, null), 1);
     }
 
     /// <summary>
@@ -107,37 +125,40 @@ internal static class CashRoutes
     }
 
     /// <summary>
-    /// The shift the cloud holds open, as the register's lifecycle snapshot names it (opened by
-    /// <paramref name="userId"/> unless the upload named who opened it); null when none is open.
+    /// The shift the cloud holds open, at its version, as the register's lifecycle snapshot names it
+    /// (opened by <paramref name="userId"/> unless the upload named who opened it); null when none is
+    /// open.
     /// </summary>
     internal static PosCashShiftLifecycleStateV1? FindOpenLifecycleShift(string registerStableSyncId, string userId) =>
-        Shifts.Values.Where(static shift => shift.IsOpen).OrderByDescending(static shift => shift.OpenedAtUtc)
-            .Select(shift => new PosCashShiftLifecycleStateV1(
-                shift.CashShiftSyncId, registerStableSyncId, 1, shift.OpenedByUserId ?? userId, "TRY", true,
-                shift.OpeningAmount, shift.ExpectedClosingAmount, 0m,
-                DateTimeOffset.FromUnixTimeSeconds(shift.OpenedAtUtc.ToUnixTimeSeconds()), null))
+        Shifts.Values.Where(static held => held.State.IsOpen).OrderByDescending(static held => held.State.OpenedAtUtc)
+            .Select(held => new PosCashShiftLifecycleStateV1(
+                held.State.CashShiftSyncId, registerStableSyncId, held.Version, held.State.OpenedByUserId ?? userId, "TRY", true,
+                held.State.OpeningAmount, held.State.ExpectedClosingAmount, 0m,
+                DateTimeOffset.FromUnixTimeSeconds(held.State.OpenedAtUtc.ToUnixTimeSeconds()), null))
             .FirstOrDefault();
 
     /// <summary>
     /// The shift the cloud holds open, with the number the cloud gives it (drawn from its sync id),
-    /// at version 1; null when none is open.
+    /// at its version; null when none is open.
     /// </summary>
     internal static (int CashShiftId, Guid CashShiftSyncId, long Version)? FindOpenShift() =>
-        Shifts.Values.Where(static shift => shift.IsOpen).OrderByDescending(static shift => shift.OpenedAtUtc)
-            .Select(static shift => Guid.Parse(shift.CashShiftSyncId))
-            .Select(static id => ((BitConverter.ToInt32(id.ToByteArray()) & 0x3FFFFFFF) + 1, id, 1L))
+        Shifts.Values.Where(static held => held.State.IsOpen).OrderByDescending(static held => held.State.OpenedAtUtc)
+            .Select(static held => (Id: Guid.Parse(held.State.CashShiftSyncId), held.Version))
+            .Select(static shift => ((BitConverter.ToInt32(shift.Id.ToByteArray()) & 0x3FFFFFFF) + 1, shift.Id, shift.Version))
             .Cast<(int, Guid, long)?>().FirstOrDefault();
 
     /// <summary>
     /// Applies one cash command to the cloud's copy of its shift: an open starts it, a movement
-    /// that moves the drawer changes the expected amount, a close settles it. A command on a shift
-    /// the cloud does not hold, or on one it closed, is refused with the shift's state.
+    /// that moves the drawer changes the expected amount, a close settles it; each applied command
+    /// after the open advances the shift's version by one. A command on a shift the cloud does not
+    /// hold, or on one it closed, is refused with the shift's state.
     /// </summary>
     private static (string Disposition, string Reason, HybridEdgeLocalCurrentCashShiftStateV1? Shift) Apply(
         string? commandType, JsonObject payload, string? userId, DateTimeOffset occurredAtUtc)
     {
         var shiftId = payload["cashShiftStableSyncId"]?.GetValue<string>() ?? string.Empty;
-        Shifts.TryGetValue(shiftId, out var shift);
+        Shifts.TryGetValue(shiftId, out var held);
+        var shift = held.State;
         switch (commandType, payload["operation"]?.GetValue<string>())
         {
             case ("cash-shift.lifecycle", "Open"):
@@ -148,7 +169,8 @@ internal static class CashRoutes
 
                 var opening = payload["openingAmount"]!.GetValue<decimal>();
                 shift = new HybridEdgeLocalCurrentCashShiftStateV1(shiftId, true, occurredAtUtc, null, opening, opening, null, userId);
-                return ("applied", "local_current_cash_shift_opened", Shifts[shiftId] = shift);
+                Shifts[shiftId] = (shift, 1);
+                return ("applied", "local_current_cash_shift_opened", shift);
             case ("cash-shift.lifecycle", "Close"):
                 if (shift is not { IsOpen: true })
                 {
@@ -162,7 +184,8 @@ internal static class CashRoutes
                     ActualClosingAmount = payload["actualClosingAmount"]!.GetValue<decimal>(),
                     ClosedByUserId = userId,
                 };
-                return ("applied", "local_current_cash_shift_closed", Shifts[shiftId] = shift);
+                Shifts[shiftId] = (shift, held.Version + 1);
+                return ("applied", "local_current_cash_shift_closed", shift);
             case ("cash-movement.created", _):
                 if (shift is not { IsOpen: true })
                 {
@@ -176,7 +199,8 @@ internal static class CashRoutes
                     shift = shift with { ExpectedClosingAmount = shift.ExpectedClosingAmount + (outgoing ? -amount : amount) };
                 }
 
-                return ("applied", "local_current_cash_movement_applied", Shifts[shiftId] = shift);
+                Shifts[shiftId] = (shift, held.Version + 1);
+                return ("applied", "local_current_cash_movement_applied", shift);
             default:
                 return ("rejected", "local_current_cash_command_unsupported", shift);
         }

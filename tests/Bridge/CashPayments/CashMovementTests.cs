@@ -2,9 +2,12 @@ using System.Collections.Immutable;
 using System.Net;
 using System.Net.Http;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using DraviLin.Bridge.Services;
+using DraviLin.Cloud.StandIn;
 using DraviLin.Edge.Contracts.Bundles;
 using DraviLin.Edge.Contracts.Transport;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace DraviLin.Tests.Bridge.CashPayments;
 
@@ -59,6 +62,61 @@ public sealed class CashMovementTests
         Assert.True(status == HttpStatusCode.Accepted, body.ToString());
         Assert.Equal("edge_pos_cash_movement_command_accepted", body.GetProperty("reason").GetString());
         Assert.True(body.GetProperty("localSequence").GetInt64() > 0);
+    }
+
+    [Fact]
+    public async Task After_a_local_cash_in_the_context_answers_the_shift_at_the_version_the_cloud_applied_it_at()
+    {
+        PairedLocalNode? node = null;
+        await using var started = node = await PairedLocalNode.StartAsync(request => LocalCashCloud(node!, request));
+        var terminal = await node.LeaseAsync();
+        await node.HoldWriterAuthorityAsync();
+        node.Serve("pos-bootstrap-v1", PosBundlePayloads.Bootstrap(terminal), terminal);
+        await node.SendAsync(HttpMethod.Post, "/local-node/cash/shift/open", terminal,
+            new { operationId = Guid.NewGuid().ToString("D"), openingAmount = 100m });
+        await node.SendAsync(HttpMethod.Post, "/local-node/cash/movements", terminal,
+            new { operationId = Guid.NewGuid().ToString("D"), movementType = "CashIn", amount = 25m, description = "Kasa" });
+        var dispatcher = node.Services.GetRequiredService<LocalCashDispatcher>();
+        await dispatcher.DispatchOnceAsync(CancellationToken.None);
+        await dispatcher.DispatchOnceAsync(CancellationToken.None);
+
+        var context = await node.SendAsync(HttpMethod.Get, "/local-node/operations/cash-movement/context", terminal);
+
+        // The node's own balance of the shift stays at its open (version 1, 100); the cloud's
+        // snapshot is one version past it with the cash-in, and the context answers the cloud's.
+        Assert.True(context.Status == HttpStatusCode.OK, context.Body.ToString());
+        var shift = context.Body.GetProperty("currentCashShift");
+        Assert.Equal((2L, 125m), (shift.GetProperty("version").GetInt64(), shift.GetProperty("expectedClosingAmount").GetDecimal()));
+    }
+
+    /// <summary>
+    /// The cloud's side of the local cash lane, as the cloud stand-in keeps it: each uploaded cash
+    /// command applied to its copy of the shift, and the cash-movement lease with the signed
+    /// snapshot of the shift it holds open.
+    /// </summary>
+    private static (HttpStatusCode Status, object? Body)? LocalCashCloud(PairedLocalNode node, LoopbackCloudRequest request)
+    {
+        if (request.Path == CashRoutes.IngestPath)
+        {
+            return (HttpStatusCode.OK, CashRoutes.Ingest(JsonNode.Parse(request.Body.GetRawText()) as JsonObject)!.ToJsonUtf8());
+        }
+
+        if (request.Path != HybridEdgeOfflineCapabilityLeaseCloudClientV2.LeasePath ||
+            request.Body.GetProperty("commandType").GetString() != "cash-movement.created")
+        {
+            return RegisterOpenCloud.Answer(node, request);
+        }
+
+        var lease = JsonSerializer.Deserialize<HybridEdgeOfflineCapabilityLeaseResponseV2>(
+            JsonSerializer.SerializeToElement(node.IssueCapabilityLease(request), Web), Web)!;
+        return (HttpStatusCode.OK, new
+        {
+            contractVersion = 2,
+            lease,
+            cashShiftLifecycleSnapshot = CashRoutes.SignLifecycleSnapshot(
+                node.Host.TrustKey, PairedLocalNode.BusinessId, lease.Scope, PairedLocalNode.WriterFencingEpoch,
+                CashRoutes.FindOpenLifecycleShift(lease.Scope.CloudBridgeDeviceId.ToString("D"), lease.Scope.UserId.ToString("D"))),
+        });
     }
 
     /// <summary>
