@@ -101,22 +101,11 @@ public sealed class CashMovementTests
             return (HttpStatusCode.OK, CashRoutes.Ingest(JsonNode.Parse(request.Body.GetRawText()) as JsonObject)!.ToJsonUtf8());
         }
 
-        if (request.Path != HybridEdgeOfflineCapabilityLeaseCloudClientV2.LeasePath ||
-            request.Body.GetProperty("commandType").GetString() != "cash-movement.created")
-        {
-            return RegisterOpenCloud.Answer(node, request);
-        }
-
-        var lease = JsonSerializer.Deserialize<HybridEdgeOfflineCapabilityLeaseResponseV2>(
-            JsonSerializer.SerializeToElement(node.IssueCapabilityLease(request), Web), Web)!;
-        return (HttpStatusCode.OK, new
-        {
-            contractVersion = 2,
-            lease,
-            cashShiftLifecycleSnapshot = CashRoutes.SignLifecycleSnapshot(
-                node.Host.TrustKey, PairedLocalNode.BusinessId, lease.Scope, PairedLocalNode.WriterFencingEpoch,
-                CashRoutes.FindOpenLifecycleShift(lease.Scope.CloudBridgeDeviceId.ToString("D"), lease.Scope.UserId.ToString("D"))),
-        });
+        return request.Path != HybridEdgeOfflineCapabilityLeaseCloudClientV2.LeasePath ||
+            request.Body.GetProperty("commandType").GetString() != "cash-movement.created"
+            ? RegisterOpenCloud.Answer(node, request)
+            : RegisterOpenCloud.LeaseWithSnapshot(node, request, scope =>
+                CashRoutes.FindOpenLifecycleShift(scope.CloudBridgeDeviceId.ToString("D"), scope.UserId.ToString("D")));
     }
 
     /// <summary>

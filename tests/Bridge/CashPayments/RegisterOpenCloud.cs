@@ -24,18 +24,29 @@ internal static class RegisterOpenCloud
         if (request.Path == HybridEdgeOfflineCapabilityLeaseCloudClientV2.LeasePath &&
             request.Body.GetProperty("commandType").GetString() == "cash-shift.lifecycle")
         {
-            var lease = JsonSerializer.Deserialize<HybridEdgeOfflineCapabilityLeaseResponseV2>(
-                JsonSerializer.SerializeToElement(node.IssueCapabilityLease(request), Web), Web)!;
-            return (HttpStatusCode.OK, new
-            {
-                contractVersion = 2,
-                lease,
-                cashShiftLifecycleSnapshot = CashRoutes.SignLifecycleSnapshot(
-                    node.Host.TrustKey, PairedLocalNode.BusinessId, lease.Scope, PairedLocalNode.WriterFencingEpoch, activeShift),
-            });
+            return LeaseWithSnapshot(node, request, _ => activeShift);
         }
 
         return request.Path == PermitsPath ? (HttpStatusCode.OK, Permits(node, request.Body)) : null;
+    }
+
+    /// <summary>
+    /// The lease the request asks for, with the signed snapshot of its register and the shift
+    /// <paramref name="activeShift"/> finds open for the lease's scope.
+    /// </summary>
+    internal static (HttpStatusCode Status, object? Body) LeaseWithSnapshot(
+        PairedLocalNode node, LoopbackCloudRequest request,
+        Func<HybridEdgeOfflineCapabilityLeaseScopeV2, PosCashShiftLifecycleStateV1?> activeShift)
+    {
+        var lease = JsonSerializer.Deserialize<HybridEdgeOfflineCapabilityLeaseResponseV2>(
+            JsonSerializer.SerializeToElement(node.IssueCapabilityLease(request), Web), Web)!;
+        return (HttpStatusCode.OK, new
+        {
+            contractVersion = 2,
+            lease,
+            cashShiftLifecycleSnapshot = CashRoutes.SignLifecycleSnapshot(
+                node.Host.TrustKey, PairedLocalNode.BusinessId, lease.Scope, PairedLocalNode.WriterFencingEpoch, activeShift(lease.Scope)),
+        });
     }
 
     private static object Permits(PairedLocalNode node, JsonElement body)
