@@ -114,6 +114,94 @@ internal sealed partial class LocalCashStore
         return new LocalCashDayExtras(tipsIn, tipsOut, payouts, pendingIn, pendingOut, pendingPayouts, suppliers, advances, pendingSuppliers, pendingAdvances);
     }
 
+    /// <summary>
+    /// The cash half of a day payment summary, read in the caller's transaction: this node's shifts
+    /// that operated in [startUtc, endUtc) (a shift still open operates until now), each cut to the
+    /// day from its own movements, the day's courier handovers, tips and payouts, and the cash the
+    /// couriers still hold. No cloud read informs these figures; the work the cloud has not
+    /// acknowledged by now is counted as pending.
+    /// </summary>
+    internal static async Task<LocalDayCashSection> ReadDayCashSectionAsync(SqliteConnection connection,
+        SqliteTransaction transaction, int businessId, string nodeId, DateTimeOffset startUtc, DateTimeOffset endUtc,
+        DateTimeOffset nowUtc, CancellationToken ct)
+    {
+        var rows = new List<LocalCashShiftRow>();
+        await using (var command = Command(connection, transaction, businessId, nodeId,
+            """
+            SELECT shift_sync_id,register_sync_id,register_epoch,opened_at_utc,opened_by_user_id,opening_amount,closed_at_utc,closed_by_user_id,actual_closing_amount,source,cloud_shift_sync_id,cloud_reason,updated_at_utc
+            FROM local_cash_shifts
+            WHERE business_id=$b AND node_id=$n AND opened_at_utc < $end AND coalesce(closed_at_utc, $now) >= $start
+            ORDER BY opened_at_utc, shift_sync_id
+            """))
+        {
+            command.Parameters.AddWithValue("$start", Format(startUtc));
+            command.Parameters.AddWithValue("$end", Format(endUtc));
+            command.Parameters.AddWithValue("$now", Format(nowUtc));
+            await using var reader = await command.ExecuteReaderAsync(ct).ConfigureAwait(false);
+            while (await reader.ReadAsync(ct).ConfigureAwait(false)) rows.Add(ReadShift(reader));
+        }
+
+        var shifts = new List<LocalDayCashShift>(rows.Count);
+        var pendingCount = 0;
+        foreach (var row in rows)
+        {
+            var view = await ViewAsync(connection, transaction, businessId, nodeId, row, ct).ConfigureAwait(false);
+            var (all, pending) = await ReadLocalCashAsync(connection, transaction, businessId, nodeId, row.ShiftSyncId, nowUtc, ct)
+                .ConfigureAwait(false);
+            var day = PosDayCloseRules.CashShiftDayPart(row.OpenedAtUtc, row.ClosedAtUtc, row.OpeningAmount, all, startUtc, endUtc);
+            pendingCount += pending.Count;
+            // The store keeps the opener's id only; the name reads as the cash records' unknown name.
+            shifts.Add(new LocalDayCashShift(UserDisplayName(null), row.OpenedAtUtc, row.ClosedAtUtc, row.OpeningAmount,
+                day.DayOpeningAmount, day.CashInTotal, day.CashOutTotal, day.DayClosingAmount, row.ActualClosingAmount,
+                row.ActualClosingAmount - view.ExpectedClosingAmount, row.IsOpen, day.OpenedInDay, day.ClosedInDay,
+                pending.Count > 0));
+        }
+
+        // A courier handover is a cash-in movement whose payload names the courier.
+        var handedOver = 0m;
+        var couriers = new HashSet<string>(StringComparer.Ordinal);
+        await using (var command = Command(connection, transaction, businessId, nodeId,
+            """
+            SELECT o.payload_json FROM local_cash_outbox AS o
+            INNER JOIN local_cash_movements AS m
+              ON m.business_id = o.business_id AND m.node_id = o.node_id AND m.operation_id = o.operation_id
+            WHERE o.business_id=$b AND o.node_id=$n AND o.command_type=$type
+              AND m.occurred_at_utc >= $start AND m.occurred_at_utc < $end
+            """))
+        {
+            command.Parameters.AddWithValue("$type", "cash-movement.created");
+            command.Parameters.AddWithValue("$start", Format(startUtc));
+            command.Parameters.AddWithValue("$end", Format(endUtc));
+            await using var reader = await command.ExecuteReaderAsync(ct).ConfigureAwait(false);
+            while (await reader.ReadAsync(ct).ConfigureAwait(false))
+            {
+                HybridEdgePosCashMovementPayloadV1 payload;
+                try
+                {
+                    payload = HybridEdgePosCashMovementPayloadV1.ParseLocalCurrent(Encoding.UTF8.GetBytes(reader.GetString(0)));
+                }
+                catch (InvalidDataException)
+                {
+                    continue;
+                }
+
+                if (payload.CourierStableSyncId is not { } courier) continue;
+                handedOver += payload.Amount;
+                couriers.Add(courier);
+            }
+        }
+
+        var holding = (await ReadCourierCashAsync(connection, transaction, businessId, nodeId, ct).ConfigureAwait(false))
+            .Couriers.Where(courier => courier.Amount > 0m).ToArray();
+        couriers.UnionWith(holding.Select(courier => courier.CourierStableSyncId));
+        var extras = await ReadDayExtrasAsync(connection, transaction, businessId, nodeId, startUtc, endUtc, null, ct)
+            .ConfigureAwait(false);
+        return new LocalDayCashSection(shifts, shifts.Count, shifts.Sum(shift => shift.CashInTotal),
+            shifts.Sum(shift => shift.CashOutTotal), shifts.Where(shift => shift.ClosedInDay).Sum(shift => shift.Difference ?? 0m),
+            handedOver, holding.Sum(courier => courier.Amount), couriers.Count, CloudFiguresKnown: false, pendingCount,
+            extras.TipsReceived, extras.TipsPaidOut, extras.CourierPayouts, extras.SupplierPayments, extras.StaffAdvances);
+    }
+
     private static readonly decimal MaximumAmount = 9_999_999.99m;
 
     /// <summary>

@@ -9,6 +9,8 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
 using DraviLin.PosKernel;
+using DraviLin.Shared.Enums;
+using DraviLin.Shared.Helpers;
 using Microsoft.Data.Sqlite;
 
 namespace DraviLin.Bridge.Services;
@@ -410,6 +412,152 @@ WHERE r.business_id = $businessId AND r.node_id = $nodeId
             ComplimentaryLineCount = complimentaryLines,
             ComplimentaryQuantity = complimentaryQuantity,
             ComplimentaryListValue = complimentaryListValue,
+        };
+    }
+
+    /// <summary>
+    /// The business day's payments on this node: the rows the payment history page shows for the
+    /// day (the cloud history the node holds and its own local work), aggregated per payment type,
+    /// with the local cash lane's shifts of the day. An order whose rows cannot be read is left out
+    /// and counted as unverified.
+    /// </summary>
+    public async Task<LocalDayPaymentSummary?> ReadDayPaymentSummaryAsync(
+        int businessId,
+        string nodeId,
+        DateOnly businessDate,
+        CancellationToken ct)
+    {
+        CreateKey(businessId, nodeId, Guid.Empty.ToString("D"));
+        await using var connection = await _database.OpenConnectionAsync(ct).ConfigureAwait(false);
+        await EnsurePaymentPageSchemaAsync(connection, ct).ConfigureAwait(false);
+        await using var tx = connection.BeginTransaction(deferred: true);
+        var reportDay = await BridgeReportDay.ReadStoredAsync(connection, tx, ct).ConfigureAwait(false);
+        var (startUtc, endUtc) = DaySummaryBounds(businessDate, reportDay);
+        var syncedThrough = await ReadCloudSyncedThroughAsync(
+            connection,
+            tx,
+            SyncedThroughKey(DaySummarySyncedThroughKeyPrefix, businessId, nodeId),
+            ct).ConfigureAwait(false);
+        var historyComplete = await ReadPaymentHistoryCompleteAsync(connection, tx, businessId, nodeId, ct)
+            .ConfigureAwait(false);
+        var orderKeys = await ReadPaymentPageOrderTicksAsync(connection, tx, businessId, nodeId, startUtc, endUtc, ct)
+            .ConfigureAwait(false);
+        var rows = new List<PaymentAggregationRow>();
+        int unverified = 0, refundCount = 0, unconfirmedCount = 0, orderId = 0, localPaymentId = 0;
+        decimal refundTotal = 0m, unconfirmedAmount = 0m;
+        foreach (var orderKey in orderKeys.Keys.Order(StringComparer.Ordinal))
+        {
+            orderId++;
+            var orderRows = new List<PaymentAggregationRow>();
+            try
+            {
+                // Every row of the order is read, so its rows on other days still settle its total and
+                // its reversals; only those in the day add to the figures.
+                foreach (var row in (await ReadPaymentPageOrderCoreAsync(
+                        connection, tx, businessId, nodeId, orderKey, ct).ConfigureAwait(false)).Rows)
+                {
+                    orderRows.Add(DayPaymentRow(row, orderId, --localPaymentId, startUtc, endUtc));
+                }
+            }
+            catch (Exception exception) when (exception is InvalidDataException or InvalidOperationException or FormatException)
+            {
+                unverified++;
+                continue;
+            }
+
+            var finalAmount = orderRows.Where(static row => row.Amount > 0m && !row.IsReversed).Sum(static row => row.Amount);
+            foreach (var row in orderRows)
+            {
+                row.FinalAmount = row.TotalAmount = finalAmount;
+                if (!row.IsInReportRange)
+                {
+                    continue;
+                }
+                if (row.Amount < 0m)
+                {
+                    refundCount++;
+                    refundTotal -= row.Amount;
+                }
+                // A payment with no cloud payment id yet is local work the cloud has not confirmed.
+                else if (row.PaymentId < 0 && !row.IsReversed)
+                {
+                    unconfirmedCount++;
+                    unconfirmedAmount += row.Amount;
+                }
+            }
+            rows.AddRange(orderRows);
+        }
+
+        var cash = await LocalCashStore.ReadDayCashSectionAsync(
+            connection, tx, businessId, nodeId, startUtc, endUtc, _timeProvider.GetUtcNow(), ct).ConfigureAwait(false);
+        await tx.CommitAsync(ct).ConfigureAwait(false);
+        var paymentTypes = PaymentAggregationHelper.AggregateNetPaymentActivity(rows);
+        var cashTotal = paymentTypes.Sum(static type => type.CashTotal);
+        var cardTotal = paymentTypes.Sum(static type => type.CardTotal);
+        var netTotal = paymentTypes.Sum(static type => type.TotalAmount);
+        // The cloud's own facts of this day, when the report day it last sent carries them.
+        var cloudDay = reportDay?.Days.FirstOrDefault(day => day.BusinessDate == FormatBusinessDate(businessDate));
+        return new LocalDayPaymentSummary(
+            businessId,
+            nodeId,
+            FormatBusinessDate(businessDate),
+            historyComplete,
+            syncedThrough,
+            paymentTypes,
+            cashTotal,
+            cardTotal,
+            netTotal - cashTotal - cardTotal,
+            netTotal,
+            refundCount,
+            refundTotal,
+            historyComplete && unverified == 0,
+            unconfirmedCount,
+            unconfirmedAmount,
+            unverified)
+        {
+            BusinessDayCutoffMinutes = reportDay?.CutoffMinutes ?? 0,
+            BusinessDayCutoffKnown = reportDay is not null,
+            BusinessDayStartUtc = startUtc,
+            BusinessDayEndUtc = endUtc,
+            Commissions = [],
+            GiftCardPrepayment = cloudDay?.GiftCardPrepayment,
+            CustomerAccountPaymentTotal = cloudDay?.CustomerAccountPaymentTotal,
+            CustomerAccountPaymentOrderCount = cloudDay?.CustomerAccountPaymentOrderCount,
+            Cash = cash,
+        };
+    }
+
+    /// <summary>
+    /// One payment history row as the aggregation reads it. A row without a tender category is
+    /// classified by its payment method's name, as a cloud row may carry only "Cash" or
+    /// "CreditCard"; a payment counts what it captured, not cash tendered with its change. A row
+    /// without a cloud payment id takes the given negative id.
+    /// </summary>
+    private static PaymentAggregationRow DayPaymentRow(
+        JsonObject row,
+        int orderId,
+        int localPaymentId,
+        DateTimeOffset startUtc,
+        DateTimeOffset endUtc)
+    {
+        var ticks = PaymentPageRowTicks(row);
+        var amount = row["amount"]!.GetValue<decimal>();
+        var method = row["paymentMethod"]?.GetValue<string>()?.Trim();
+        return new PaymentAggregationRow
+        {
+            OrderId = orderId,
+            PaymentId = row["id"]?.GetValue<int>() is > 0 and var id ? id : localPaymentId,
+            IsInReportRange = ticks >= startUtc.UtcTicks && ticks < endUtc.UtcTicks,
+            PaymentDate = new DateTime(ticks, DateTimeKind.Utc),
+            PaymentTypeName = method,
+            PaymentTypeCategory = row["paymentTypeCategory"]?.GetValue<int>() is { } category
+                ? (PaymentTenderCategory)category
+                : Enum.GetValues<PaymentTenderCategory>().Cast<PaymentTenderCategory?>().FirstOrDefault(
+                    known => string.Equals(known.ToString(), method, StringComparison.OrdinalIgnoreCase)),
+            AffectsCashDrawer = row["affectsCashDrawer"]?.GetValue<bool>() == true,
+            Amount = amount > 0m && row["capturedAmount"]?.GetValue<decimal>() is { } captured ? captured : amount,
+            IsReversed = row["isReversed"]?.GetValue<bool>() == true,
+            OriginalPaymentId = row["originalPaymentId"]?.GetValue<int>(),
         };
     }
 

@@ -1872,6 +1872,50 @@ WHERE key = $key AND json_extract(value, '$.reservationId') = $reservation;
         await using var connection = await _database.OpenConnectionAsync(ct).ConfigureAwait(false);
         await EnsurePaymentPageSchemaAsync(connection, ct).ConfigureAwait(false);
         await using var tx = connection.BeginTransaction(deferred: true);
+        var newest = await ReadPaymentPageOrderTicksAsync(connection, tx, businessId, nodeId, from, to, ct)
+            .ConfigureAwait(false);
+        var ordered = newest
+            .Select(static pair => new PaymentPagePosition(pair.Value, pair.Key))
+            .OrderByDescending(static position => position.Ticks)
+            .ThenBy(static position => position.Key, StringComparer.Ordinal)
+            .SkipWhile(position => after is not null && !(position.Ticks < after.Ticks ||
+                position.Ticks == after.Ticks && string.CompareOrdinal(position.Key, after.Key) > 0))
+            .ToArray();
+        var page = ordered.Take(pageSize).ToArray();
+        var payments = new JsonArray();
+        foreach (var position in page)
+        {
+            var orderRows = new JsonArray();
+            foreach (var row in await ReadPaymentPageOrderAsync(connection, tx, businessId, nodeId, position.Key, ct)
+                         .ConfigureAwait(false))
+            {
+                var ticks = PaymentPageRowTicks(row);
+                if (ticks >= fromTicks && ticks < toTicks)
+                    orderRows.Add(row.DeepClone());
+            }
+            foreach (var row in PaymentPageDisplay(orderRows))
+                payments.Add(row!.DeepClone());
+        }
+        var complete = await ReadPaymentHistoryCompleteAsync(connection, tx, businessId, nodeId, ct)
+            .ConfigureAwait(false);
+        await tx.CommitAsync(ct).ConfigureAwait(false);
+        var hasMore = ordered.Length > page.Length;
+        var last = page.LastOrDefault();
+        return new LocalPaymentHistoryPage(businessId, nodeId, payments,
+            hasMore && last is not null
+                ? last.Ticks.ToString(CultureInfo.InvariantCulture) + ":" + last.Key
+                : null,
+            hasMore, complete);
+    }
+
+    /// <summary>
+    /// The orders with payment rows dated in [from, to), each with its newest row time there: the
+    /// stored cloud rows and this node's local payments and refunds.
+    /// </summary>
+    static async Task<Dictionary<string, long>> ReadPaymentPageOrderTicksAsync(SqliteConnection connection,
+        SqliteTransaction tx, int businessId, string nodeId, DateTimeOffset from, DateTimeOffset to,
+        CancellationToken ct)
+    {
         // Orders come from the stored cloud rows and from local payments and refunds in the window.
         var newest = new Dictionary<string, long>(StringComparer.Ordinal);
         var rows = PaymentPageCommand(connection, tx, businessId, nodeId, """
@@ -1881,8 +1925,8 @@ GROUP BY order_key;
 """);
         await using (rows.ConfigureAwait(false))
         {
-            rows.Parameters.AddWithValue("$from", fromTicks);
-            rows.Parameters.AddWithValue("$to", toTicks);
+            rows.Parameters.AddWithValue("$from", from.UtcTicks);
+            rows.Parameters.AddWithValue("$to", to.UtcTicks);
             await using var reader = await rows.ExecuteReaderAsync(ct).ConfigureAwait(false);
             while (await reader.ReadAsync(ct).ConfigureAwait(false))
                 newest[reader.GetString(0)] = reader.GetInt64(1);
@@ -1908,42 +1952,17 @@ WHERE business_id=$b AND node_id=$n AND source_kind='local-operation'
                 newest[orderKey] = newest.TryGetValue(orderKey, out var known) ? Math.Max(known, ticks) : ticks;
             }
         }
-        var ordered = newest
-            .Select(static pair => new PaymentPagePosition(pair.Value, pair.Key))
-            .OrderByDescending(static position => position.Ticks)
-            .ThenBy(static position => position.Key, StringComparer.Ordinal)
-            .SkipWhile(position => after is not null && !(position.Ticks < after.Ticks ||
-                position.Ticks == after.Ticks && string.CompareOrdinal(position.Key, after.Key) > 0))
-            .ToArray();
-        var page = ordered.Take(pageSize).ToArray();
-        var payments = new JsonArray();
-        foreach (var position in page)
-        {
-            var orderRows = new JsonArray();
-            foreach (var row in await ReadPaymentPageOrderAsync(connection, tx, businessId, nodeId, position.Key, ct)
-                         .ConfigureAwait(false))
-            {
-                var ticks = PaymentPageRowTicks(row);
-                if (ticks >= fromTicks && ticks < toTicks)
-                    orderRows.Add(row.DeepClone());
-            }
-            foreach (var row in PaymentPageDisplay(orderRows))
-                payments.Add(row!.DeepClone());
-        }
-        bool complete;
+        return newest;
+    }
+
+    static async Task<bool> ReadPaymentHistoryCompleteAsync(SqliteConnection connection, SqliteTransaction tx,
+        int businessId, string nodeId, CancellationToken ct)
+    {
         var coverage = PaymentPageCommand(connection, tx, businessId, nodeId,
             "SELECT complete FROM local_payment_history_cursor WHERE business_id=$b AND node_id=$n;");
         await using (coverage.ConfigureAwait(false))
-            complete = Convert.ToInt64(await coverage.ExecuteScalarAsync(ct).ConfigureAwait(false) ?? 0L,
+            return Convert.ToInt64(await coverage.ExecuteScalarAsync(ct).ConfigureAwait(false) ?? 0L,
                 CultureInfo.InvariantCulture) == 1;
-        await tx.CommitAsync(ct).ConfigureAwait(false);
-        var hasMore = ordered.Length > page.Length;
-        var last = page.LastOrDefault();
-        return new LocalPaymentHistoryPage(businessId, nodeId, payments,
-            hasMore && last is not null
-                ? last.Ticks.ToString(CultureInfo.InvariantCulture) + ":" + last.Key
-                : null,
-            hasMore, complete);
     }
 
     /// <summary>
