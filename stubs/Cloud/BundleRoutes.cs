@@ -141,6 +141,16 @@ internal static class BundleRoutes
             CloudSigning.ParentAuthority(grant, device.PolicyRevision),
             DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds()), requiredUserPermissions);
         var signed = CloudSigning.SignCapabilityLease(cloud.SigningKey, scope);
+        var openShift = CashRoutes.FindOpenLifecycleShift(lease.CloudDeviceId.ToString("D"), lease.User.UserId.ToString("D"));
+        // A fenced cash payment lease comes with the open fence and the snapshot of its register,
+        // and only while a shift is open there.
+        if (descriptor.RequiredBundleTypes.Contains(CashPaymentLeaseSigning.FenceBundleType, StringComparer.Ordinal))
+        {
+            return openShift is null
+                ? Results.Conflict(new { error = "cash_shift_not_open" })
+                : Results.Json(CashPaymentLeaseSigning.Sign(cloud.SigningKey, cloud.BusinessId, signed, grant.FencingEpoch, openShift), Web);
+        }
+
         // A cash-shift lifecycle or cash movement lease comes with the signed snapshot of its register.
         return descriptor.CommandType is not ("cash-shift.lifecycle" or "cash-movement.created")
             ? Results.Json(signed, Web)
@@ -149,8 +159,7 @@ internal static class BundleRoutes
                 contractVersion = 2,
                 lease = signed,
                 cashShiftLifecycleSnapshot = CashRoutes.SignLifecycleSnapshot(
-                    cloud.SigningKey, cloud.BusinessId, signed.Scope, grant.FencingEpoch,
-                    CashRoutes.FindOpenLifecycleShift(lease.CloudDeviceId.ToString("D"), lease.User.UserId.ToString("D"))),
+                    cloud.SigningKey, cloud.BusinessId, signed.Scope, grant.FencingEpoch, openShift),
             }, Web);
     }
 

@@ -18,6 +18,7 @@ internal static class CloudSigning
     internal static readonly TimeSpan BundleStaleAfter = TimeSpan.FromHours(1);
     internal static readonly TimeSpan PrincipalLeaseLifetime = TimeSpan.FromHours(8);
     private static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
+    private static long _leaseFencingEpoch;
 
     /// <summary>A bundle envelope for one user's scope: fresh ten minutes, usable one hour.</summary>
     internal static byte[] SignBundle(
@@ -88,7 +89,8 @@ internal static class CloudSigning
 
     /// <summary>
     /// The scope of an offline capability lease for one command under a principal lease: it lives
-    /// as long as the command allows, and never past the principal lease.
+    /// as long as the command allows, and never past the principal lease. Each lease is a new
+    /// generation, its fencing epoch above any issued before, so a renewal replaces the one it renews.
     /// </summary>
     internal static HybridEdgeOfflineCapabilityLeaseScopeV2 CreateCapabilityLeaseScope(
         HybridEdgePosCommandDescriptorV2 descriptor,
@@ -110,7 +112,7 @@ internal static class CloudSigning
             : principalExpiresAtUtc;
         return new HybridEdgeOfflineCapabilityLeaseScopeV2(
             descriptor.OfflineLeaseScopeKey!, descriptor.RequiredCapability, descriptor.RequiredLeasePermission,
-            descriptor.CommandType, descriptor.CommandContractVersion, Guid.NewGuid(), parent.AuthorityEpoch, businessId, null,
+            descriptor.CommandType, descriptor.CommandContractVersion, Guid.NewGuid(), Interlocked.Increment(ref _leaseFencingEpoch), businessId, null,
             nodeId, localDeviceId, cloudDeviceId, bridgeTokenId, userId, EdgeUserScopeV1.ComputeSha256(userId), roleVersion,
             descriptor.EngineVersion, principalLeaseId, parent, issuedAtUtc, issuedAtUtc, expiresAt, requiredUserPermissions);
     }

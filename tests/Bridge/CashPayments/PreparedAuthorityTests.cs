@@ -82,7 +82,7 @@ public sealed class PreparedAuthorityTests
     }
 
     /// <summary>The floor the payment reads, with no table or open order of the cloud's.</summary>
-    private static void ServeEmptyFloor(PairedLocalNode node, LocalNodeTerminal terminal)
+    internal static void ServeEmptyFloor(PairedLocalNode node, LocalNodeTerminal terminal)
     {
         var scope = new PosFloorScopeV1(PairedLocalNode.BusinessId, null, EdgeUserScopeV1.ComputeSha256(terminal.UserId), PairedLocalNode.RoleVersion);
         node.Serve("pos-floor-v3", JsonSerializer.SerializeToElement(new PosFloorPayloadV3(scope,
