@@ -29,10 +29,23 @@ internal static class BundleRoutes
                 return Results.Unauthorized();
             }
 
-            // The register snapshot is served as the last lease brought it.
-            if (segment == "pos-cash-shift-lifecycle-snapshot" && CashRoutes.LastLifecycleSnapshot is { } snapshot)
+            var (device, lease) = found;
+            // The register snapshot is signed for the asking terminal: its Bridge's register, fenced by the writer grant,
+            // issued five seconds back as the bundles below are, so that the one a cash lease then brings is newer.
+            if (segment == "pos-cash-shift-lifecycle-snapshot")
             {
-                return Results.Bytes(snapshot.GetCanonicalResponseJsonUtf8(), "application/json");
+                if (device.WriterGrant is not { } grant || grant.ExpiresAtUtc <= DateTimeOffset.UtcNow)
+                {
+                    return Results.Conflict(new { error = "writer_grant_required" });
+                }
+
+                var lifecycleAuthority = CloudSigning.CreateCapabilityLeaseScope(
+                    HybridEdgePosCommandRegistryV2.Require("cash-shift.lifecycle", 2, "pos-cash-shift-lifecycle-kernel-v1"),
+                    cloud.BusinessId, lease.NodeId, lease.LocalDeviceId, lease.CloudDeviceId, lease.BridgeTokenId, lease.User.UserId,
+                    lease.User.RoleVersion, lease.LeaseId, lease.ExpiresAtUtc, CloudSigning.ParentAuthority(grant, device.PolicyRevision),
+                    DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 5));
+                return Results.Bytes(CashRoutes.ServeLifecycleSnapshot(
+                    cloud.SigningKey, cloud.BusinessId, lifecycleAuthority, grant.FencingEpoch).GetCanonicalResponseJsonUtf8(), "application/json");
             }
 
             if (!EdgeBundleRouteSegments.TryResolveCurrentBundleType(segment, out var bundleType)
@@ -41,7 +54,6 @@ internal static class BundleRoutes
                 return Results.NotFound();
             }
 
-            var (device, lease) = found;
             var key = (bundleType, lease.User.UserScopeSha256, lease.NodeId, lease.LocalDeviceId);
             var now = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 5);
             lock (lastSigned)

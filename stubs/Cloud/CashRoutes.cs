@@ -2,7 +2,8 @@
 // uploaded cash command to the cloud's copy of the node's shifts and answers with that shift's
 // state (the report of cash commands a Bridge gave up is kept by UploadRoutes.cs); and the
 // conditional register-open permits, signed for the scope the permit request and its principal
-// lease name.
+// lease name; and the signed snapshot of a terminal's register with the shift held open there,
+// which a cash lease comes with and the bundle route serves when asked.
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.Security.Cryptography;
@@ -27,8 +28,9 @@ internal static class CashRoutes
         new(StringComparer.Ordinal);
     private static long _lifecycleSnapshotVersion;
 
-    /// <summary>The register snapshot the last cash lease came with, served as its bundle.</summary>
-    internal static EdgeBundleEnvelopeV1? LastLifecycleSnapshot { get; private set; }
+    /// <summary>The last register snapshot signed for each terminal's user, with the lease and shift it names.</summary>
+    private static readonly ConcurrentDictionary<(string NodeId, string LocalDeviceId, Guid UserId), SignedLifecycleSnapshot> LastSnapshots =
+        new();
 
     internal static void MapCashRoutes(this WebApplication app, CloudState cloud)
     {
@@ -98,13 +100,14 @@ internal static class CashRoutes
     /// <summary>
     /// The signed snapshot of the register a cash-shift lifecycle lease comes with: the register
     /// (the lease's Bridge, at the writer's fencing epoch), the lease's authority, and the shift
-    /// the cloud holds open on it, if any, captured when the lease is issued. Each snapshot is
-    /// newer than the last.
+    /// the cloud holds open on it, if any, captured when the lease is issued (or at
+    /// <paramref name="capturedAtUtc"/>). Each snapshot is newer than the last.
     /// </summary>
     internal static EdgeBundleEnvelopeV1 SignLifecycleSnapshot(
         ECDsa signingKey, int businessId, HybridEdgeOfflineCapabilityLeaseScopeV2 lease, long registerEpoch,
-        PosCashShiftLifecycleStateV1? activeShift)
+        PosCashShiftLifecycleStateV1? activeShift, DateTimeOffset? capturedAtUtc = null)
     {
+        var capturedAt = capturedAtUtc ?? lease.IssuedAtUtc;
         var version = Interlocked.Increment(ref _lifecycleSnapshotVersion);
         var register = new PosCashShiftLifecycleRegisterV1(
             lease.CloudBridgeDeviceId.ToString("D"), "TRY", true, registerEpoch, lease.IssuedAtUtc, lease.ExpiresAtUtc);
@@ -112,16 +115,57 @@ internal static class CashRoutes
             new PosCashRegisterFenceScopeV2(businessId, null, lease.NodeId, lease.LocalDeviceId,
                 lease.CloudBridgeDeviceId.ToString("D"), lease.BridgeTokenId.ToString("D"), lease.UserId.ToString("D"),
                 lease.UserScopeSha256, lease.RoleVersion),
-            Guid.NewGuid().ToString("D"), version, lease.IssuedAtUtc, lease.ExpiresAtUtc, register,
+            Guid.NewGuid().ToString("D"), version, capturedAt, lease.ExpiresAtUtc, register,
             new PosCashShiftLifecycleAuthorityV1(new string('a', 64), lease.LeaseId.ToString("D"), lease.RequiredUserPermissions[0],
                 lease.Capability, lease.CommandType, lease.EngineVersion, false, lease.FencingEpoch, lease.FencingEpoch,
                 lease.IssuedAtUtc, lease.NotBeforeUtc, lease.ExpiresAtUtc),
             activeShift, false, false, 0m, ImmutableArray<PosCashShiftSecondApprovalCandidateV1>.Empty);
-        return LastLifecycleSnapshot = EdgeBundleEnvelopeV1.CreateSigned(
+        var snapshot = EdgeBundleEnvelopeV1.CreateSigned(
             "pos-cash-shift-lifecycle-snapshot-v1", businessId, null, lease.UserScopeSha256, lease.RoleVersion,
             version.ToString(System.Globalization.CultureInfo.InvariantCulture),
-            lease.IssuedAtUtc, lease.ExpiresAtUtc, lease.ExpiresAtUtc, signingKey,
+            capturedAt, lease.ExpiresAtUtc, lease.ExpiresAtUtc, signingKey,
             JsonSerializer.SerializeToUtf8Bytes(payload, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
+        LastSnapshots[(lease.NodeId, lease.LocalDeviceId, lease.UserId)] =
+            new SignedLifecycleSnapshot(lease, registerEpoch, activeShift, capturedAt, snapshot);
+        return snapshot;
+    }
+
+    /// <summary>
+    /// The register snapshot a terminal asks for as its bundle: its Bridge's register at the
+    /// writer's fencing epoch, with the shift the cloud holds open there (none when none is), under
+    /// the authority of the last cash lease signed for the terminal's user, or of
+    /// <paramref name="lifecycleAuthority"/> (a cash-shift lifecycle lease scope under the terminal's
+    /// principal lease) when there is none, it fenced another epoch or it is past half its time. It
+    /// is captured when that authority is issued, and after the last one signed for the terminal's
+    /// user (which the Bridge keeps under one scope); the last snapshot is served again while the
+    /// shift is unchanged.
+    /// </summary>
+    internal static EdgeBundleEnvelopeV1 ServeLifecycleSnapshot(
+        ECDsa signingKey, int businessId, HybridEdgeOfflineCapabilityLeaseScopeV2 lifecycleAuthority, long registerEpoch)
+    {
+        var activeShift = FindOpenLifecycleShift(
+            lifecycleAuthority.CloudBridgeDeviceId.ToString("D"), lifecycleAuthority.UserId.ToString("D"));
+        lock (LastSnapshots)
+        {
+            if (!LastSnapshots.TryGetValue(
+                    (lifecycleAuthority.NodeId, lifecycleAuthority.LocalDeviceId, lifecycleAuthority.UserId), out var last))
+            {
+                return SignLifecycleSnapshot(signingKey, businessId, lifecycleAuthority, registerEpoch, activeShift);
+            }
+
+            var capturedAt = last.CapturedAtUtc < lifecycleAuthority.IssuedAtUtc
+                ? lifecycleAuthority.IssuedAtUtc
+                : last.CapturedAtUtc.AddSeconds(1);
+            if (last.RegisterEpoch != registerEpoch
+                || last.Lease.ExpiresAtUtc - DateTimeOffset.UtcNow < (last.Lease.ExpiresAtUtc - last.Lease.IssuedAtUtc) / 2)
+            {
+                return SignLifecycleSnapshot(signingKey, businessId, lifecycleAuthority, registerEpoch, activeShift, capturedAt);
+            }
+
+            return Equals(last.ActiveShift, activeShift)
+                ? last.Snapshot
+                : SignLifecycleSnapshot(signingKey, businessId, last.Lease, registerEpoch, activeShift, capturedAt);
+        }
     }
 
     /// <summary>
@@ -205,4 +249,8 @@ internal static class CashRoutes
                 return ("rejected", "local_current_cash_command_unsupported", shift);
         }
     }
+
+    private sealed record SignedLifecycleSnapshot(
+        HybridEdgeOfflineCapabilityLeaseScopeV2 Lease, long RegisterEpoch, PosCashShiftLifecycleStateV1? ActiveShift,
+        DateTimeOffset CapturedAtUtc, EdgeBundleEnvelopeV1 Snapshot);
 }

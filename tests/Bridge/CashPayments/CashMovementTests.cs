@@ -94,7 +94,7 @@ public sealed class CashMovementTests
     /// command applied to its copy of the shift, and the cash-movement lease with the signed
     /// snapshot of the shift it holds open.
     /// </summary>
-    private static (HttpStatusCode Status, object? Body)? LocalCashCloud(PairedLocalNode node, LoopbackCloudRequest request)
+    internal static (HttpStatusCode Status, object? Body)? LocalCashCloud(PairedLocalNode node, LoopbackCloudRequest request)
     {
         if (request.Path == CashRoutes.IngestPath)
         {
