@@ -101,33 +101,43 @@ internal static class CashRoutes
     /// The signed snapshot of the register a cash-shift lifecycle lease comes with: the register
     /// (the lease's Bridge, at the writer's fencing epoch), the lease's authority, and the shift
     /// the cloud holds open on it, if any, captured when the lease is issued (or at
-    /// <paramref name="capturedAtUtc"/>). Each snapshot is newer than the last.
+    /// <paramref name="capturedAtUtc"/>), after the last one signed for the terminal's user. Each
+    /// snapshot is newer than the last.
     /// </summary>
     internal static EdgeBundleEnvelopeV1 SignLifecycleSnapshot(
         ECDsa signingKey, int businessId, HybridEdgeOfflineCapabilityLeaseScopeV2 lease, long registerEpoch,
         PosCashShiftLifecycleStateV1? activeShift, DateTimeOffset? capturedAtUtc = null)
     {
-        var capturedAt = capturedAtUtc ?? lease.IssuedAtUtc;
-        var version = Interlocked.Increment(ref _lifecycleSnapshotVersion);
-        var register = new PosCashShiftLifecycleRegisterV1(
-            lease.CloudBridgeDeviceId.ToString("D"), "TRY", true, registerEpoch, lease.IssuedAtUtc, lease.ExpiresAtUtc);
-        var payload = new PosCashShiftLifecycleSnapshotPayloadV1(
-            new PosCashRegisterFenceScopeV2(businessId, null, lease.NodeId, lease.LocalDeviceId,
-                lease.CloudBridgeDeviceId.ToString("D"), lease.BridgeTokenId.ToString("D"), lease.UserId.ToString("D"),
-                lease.UserScopeSha256, lease.RoleVersion),
-            Guid.NewGuid().ToString("D"), version, capturedAt, lease.ExpiresAtUtc, register,
-            new PosCashShiftLifecycleAuthorityV1(new string('a', 64), lease.LeaseId.ToString("D"), lease.RequiredUserPermissions[0],
-                lease.Capability, lease.CommandType, lease.EngineVersion, false, lease.FencingEpoch, lease.FencingEpoch,
-                lease.IssuedAtUtc, lease.NotBeforeUtc, lease.ExpiresAtUtc),
-            activeShift, false, false, 0m, ImmutableArray<PosCashShiftSecondApprovalCandidateV1>.Empty);
-        var snapshot = EdgeBundleEnvelopeV1.CreateSigned(
-            "pos-cash-shift-lifecycle-snapshot-v1", businessId, null, lease.UserScopeSha256, lease.RoleVersion,
-            version.ToString(System.Globalization.CultureInfo.InvariantCulture),
-            capturedAt, lease.ExpiresAtUtc, lease.ExpiresAtUtc, signingKey,
-            JsonSerializer.SerializeToUtf8Bytes(payload, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
-        LastSnapshots[(lease.NodeId, lease.LocalDeviceId, lease.UserId)] =
-            new SignedLifecycleSnapshot(lease, registerEpoch, activeShift, capturedAt, snapshot);
-        return snapshot;
+        lock (LastSnapshots)
+        {
+            var capturedAt = capturedAtUtc ?? lease.IssuedAtUtc;
+            // The Bridge keeps one snapshot for the terminal's user and refuses another captured at the same instant.
+            if (LastSnapshots.TryGetValue((lease.NodeId, lease.LocalDeviceId, lease.UserId), out var last) && last.CapturedAtUtc >= capturedAt)
+            {
+                capturedAt = last.CapturedAtUtc.AddMilliseconds(1);
+            }
+
+            var version = Interlocked.Increment(ref _lifecycleSnapshotVersion);
+            var register = new PosCashShiftLifecycleRegisterV1(
+                lease.CloudBridgeDeviceId.ToString("D"), "TRY", true, registerEpoch, lease.IssuedAtUtc, lease.ExpiresAtUtc);
+            var payload = new PosCashShiftLifecycleSnapshotPayloadV1(
+                new PosCashRegisterFenceScopeV2(businessId, null, lease.NodeId, lease.LocalDeviceId,
+                    lease.CloudBridgeDeviceId.ToString("D"), lease.BridgeTokenId.ToString("D"), lease.UserId.ToString("D"),
+                    lease.UserScopeSha256, lease.RoleVersion),
+                Guid.NewGuid().ToString("D"), version, capturedAt, lease.ExpiresAtUtc, register,
+                new PosCashShiftLifecycleAuthorityV1(new string('a', 64), lease.LeaseId.ToString("D"), lease.RequiredUserPermissions[0],
+                    lease.Capability, lease.CommandType, lease.EngineVersion, false, lease.FencingEpoch, lease.FencingEpoch,
+                    lease.IssuedAtUtc, lease.NotBeforeUtc, lease.ExpiresAtUtc),
+                activeShift, false, false, 0m, ImmutableArray<PosCashShiftSecondApprovalCandidateV1>.Empty);
+            var snapshot = EdgeBundleEnvelopeV1.CreateSigned(
+                "pos-cash-shift-lifecycle-snapshot-v1", businessId, null, lease.UserScopeSha256, lease.RoleVersion,
+                version.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                capturedAt, lease.ExpiresAtUtc, lease.ExpiresAtUtc, signingKey,
+                JsonSerializer.SerializeToUtf8Bytes(payload, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
+            LastSnapshots[(lease.NodeId, lease.LocalDeviceId, lease.UserId)] =
+                new SignedLifecycleSnapshot(lease, registerEpoch, activeShift, capturedAt, snapshot);
+            return snapshot;
+        }
     }
 
     /// <summary>
