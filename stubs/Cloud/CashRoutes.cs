@@ -100,17 +100,16 @@ internal static class CashRoutes
     /// <summary>
     /// The signed snapshot of the register a cash-shift lifecycle lease comes with: the register
     /// (the lease's Bridge, at the writer's fencing epoch), the lease's authority, and the shift
-    /// the cloud holds open on it, if any, captured when the lease is issued (or at
-    /// <paramref name="capturedAtUtc"/>), after the last one signed for the terminal's user. Each
-    /// snapshot is newer than the last.
+    /// the cloud holds open on it, if any, captured when the lease is issued, after the last one
+    /// signed for the terminal's user. Each snapshot is newer than the last.
     /// </summary>
     internal static EdgeBundleEnvelopeV1 SignLifecycleSnapshot(
         ECDsa signingKey, int businessId, HybridEdgeOfflineCapabilityLeaseScopeV2 lease, long registerEpoch,
-        PosCashShiftLifecycleStateV1? activeShift, DateTimeOffset? capturedAtUtc = null)
+        PosCashShiftLifecycleStateV1? activeShift)
     {
         lock (LastSnapshots)
         {
-            var capturedAt = capturedAtUtc ?? lease.IssuedAtUtc;
+            var capturedAt = lease.IssuedAtUtc;
             // The Bridge keeps one snapshot for the terminal's user and refuses another captured at the same instant.
             if (LastSnapshots.TryGetValue((lease.NodeId, lease.LocalDeviceId, lease.UserId), out var last) && last.CapturedAtUtc >= capturedAt)
             {
@@ -158,23 +157,16 @@ internal static class CashRoutes
         lock (LastSnapshots)
         {
             if (!LastSnapshots.TryGetValue(
-                    (lifecycleAuthority.NodeId, lifecycleAuthority.LocalDeviceId, lifecycleAuthority.UserId), out var last))
+                    (lifecycleAuthority.NodeId, lifecycleAuthority.LocalDeviceId, lifecycleAuthority.UserId), out var last)
+                || last.RegisterEpoch != registerEpoch
+                || last.Lease.ExpiresAtUtc - DateTimeOffset.UtcNow < (last.Lease.ExpiresAtUtc - last.Lease.IssuedAtUtc) / 2)
             {
                 return SignLifecycleSnapshot(signingKey, businessId, lifecycleAuthority, registerEpoch, activeShift);
             }
 
-            var capturedAt = last.CapturedAtUtc < lifecycleAuthority.IssuedAtUtc
-                ? lifecycleAuthority.IssuedAtUtc
-                : last.CapturedAtUtc.AddSeconds(1);
-            if (last.RegisterEpoch != registerEpoch
-                || last.Lease.ExpiresAtUtc - DateTimeOffset.UtcNow < (last.Lease.ExpiresAtUtc - last.Lease.IssuedAtUtc) / 2)
-            {
-                return SignLifecycleSnapshot(signingKey, businessId, lifecycleAuthority, registerEpoch, activeShift, capturedAt);
-            }
-
             return Equals(last.ActiveShift, activeShift)
                 ? last.Snapshot
-                : SignLifecycleSnapshot(signingKey, businessId, last.Lease, registerEpoch, activeShift, capturedAt);
+                : SignLifecycleSnapshot(signingKey, businessId, last.Lease, registerEpoch, activeShift);
         }
     }
 
