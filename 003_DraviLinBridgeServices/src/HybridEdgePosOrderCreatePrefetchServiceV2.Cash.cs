@@ -42,8 +42,12 @@ internal sealed partial class HybridEdgePosOrderCreatePrefetchServiceV2
         CancellationToken cancellationToken)
     {
         // The movement's capability lease comes with the register's signed shift snapshot, so it
-        // is held before the movement's inputs are read.
-        await WarmCapabilityLeaseAsync(authenticatedLease, CashMovementDescriptor, cancellationToken).ConfigureAwait(false);
+        // is held before the movement's inputs are read; without it the context is not ready.
+        if (!await WarmCapabilityLeaseAsync(authenticatedLease, CashMovementDescriptor, cancellationToken).ConfigureAwait(false))
+        {
+            return NotReady("cash_movement_context_capability_lease_unavailable");
+        }
+
         var prepared = await PrefetchCashMovementAsync(authenticatedLease, cancellationToken).ConfigureAwait(false);
         if (!prepared.Ready || _cashContext is null)
         {

@@ -44,7 +44,7 @@ public sealed class CashPrefetchTests
     /// snapshot of the asking terminal with the shift held open there, under the cash-shift
     /// lifecycle authority the cloud signs for the terminal's principal lease.
     /// </summary>
-    private static (HttpStatusCode Status, object? Body)? SnapshotCloud(PairedLocalNode node, LoopbackCloudRequest request)
+    internal static (HttpStatusCode Status, object? Body)? SnapshotCloud(PairedLocalNode node, LoopbackCloudRequest request)
     {
         if (request.Path != SnapshotPath)
         {
