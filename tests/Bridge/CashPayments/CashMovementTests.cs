@@ -32,27 +32,7 @@ public sealed class CashMovementTests
         // The terminal reads its register's cash-movement context first: the movement's lease,
         // with the cloud's signed snapshot of the open shift, and its signed inputs are held.
         var context = await node.SendAsync(HttpMethod.Get, "/local-node/operations/cash-movement/context", terminal);
-        var operationId = Guid.NewGuid().ToString("D");
-        var movement = new
-        {
-            operationId,
-            deviceId = terminal.DeviceId,
-            userId = terminal.UserId.ToString("D"),
-            entityType = "cash-shift",
-            entityId = cloud.ShiftId,
-            operationType = "cash-movement.created",
-            baseVersion = "1",
-            payload = new
-            {
-                affectsCashDrawer = true, amount = 25m, cashShiftStableSyncId = cloud.ShiftId, currencyCode = "TRY",
-                description = "Kasa", expectedCashShiftVersion = 1, movementType = "CashIn", paymentMethod = "Cash",
-                registerEpoch = PairedLocalNode.WriterFencingEpoch,
-                registerStableSyncId = PairedLocalNode.CloudDeviceId.ToString("D"), sourceOperationId = operationId,
-            },
-            idempotencyKey = operationId,
-            schemaVersion = 1,
-            createdAtUtc = DateTimeOffset.FromUnixTimeMilliseconds(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()),
-        };
+        var movement = Movement(terminal, cloud.ShiftId, PairedLocalNode.CloudDeviceId.ToString("D"), 1);
 
         var (status, body) = await node.SendAsync(HttpMethod.Post, "/local-node/operations", terminal, movement);
 
@@ -87,6 +67,25 @@ public sealed class CashMovementTests
         Assert.True(context.Status == HttpStatusCode.OK, context.Body.ToString());
         var shift = context.Body.GetProperty("currentCashShift");
         Assert.Equal((2L, 125m), (shift.GetProperty("version").GetInt64(), shift.GetProperty("expectedClosingAmount").GetDecimal()));
+    }
+
+    /// <summary>A cash-in of 25 on the shift and register named, at that shift version, as a plain intake body.</summary>
+    internal static object Movement(LocalNodeTerminal terminal, string shiftId, string registerId, long version)
+    {
+        var operationId = Guid.NewGuid().ToString("D");
+        return new
+        {
+            operationId, deviceId = terminal.DeviceId, userId = terminal.UserId.ToString("D"), entityType = "cash-shift",
+            entityId = shiftId, operationType = "cash-movement.created", baseVersion = version.ToString(System.Globalization.CultureInfo.InvariantCulture),
+            payload = new
+            {
+                affectsCashDrawer = true, amount = 25m, cashShiftStableSyncId = shiftId, currencyCode = "TRY", description = "Kasa",
+                expectedCashShiftVersion = version, movementType = "CashIn", paymentMethod = "Cash",
+                registerEpoch = PairedLocalNode.WriterFencingEpoch, registerStableSyncId = registerId, sourceOperationId = operationId,
+            },
+            idempotencyKey = operationId, schemaVersion = 1,
+            createdAtUtc = DateTimeOffset.FromUnixTimeMilliseconds(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()),
+        };
     }
 
     /// <summary>

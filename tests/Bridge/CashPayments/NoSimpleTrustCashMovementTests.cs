@@ -33,7 +33,8 @@ public sealed class NoSimpleTrustCashMovementTests
 
         // A movement on no shift is refused, but it brings the shift authority.
         var empty = Guid.Empty.ToString("D");
-        var invalid = await node.SendAsync(HttpMethod.Post, "/local-node/operations", terminal, Movement(terminal, empty, empty, 1));
+        var invalid = await node.SendAsync(
+            HttpMethod.Post, "/local-node/operations", terminal, CashMovementTests.Movement(terminal, empty, empty, 1));
         var context = await node.SendAsync(HttpMethod.Get, ContextPath, terminal);
         for (var attempt = 0; attempt < 40 && !context.Body.GetProperty("ready").GetBoolean(); attempt++)
         {
@@ -42,7 +43,7 @@ public sealed class NoSimpleTrustCashMovementTests
         }
 
         var shift = context.Body.GetProperty("currentCashShift");
-        var (status, body) = await node.SendAsync(HttpMethod.Post, "/local-node/operations", terminal, Movement(terminal,
+        var (status, body) = await node.SendAsync(HttpMethod.Post, "/local-node/operations", terminal, CashMovementTests.Movement(terminal,
             shift.GetProperty("cashShiftStableSyncId").GetString()!, shift.GetProperty("registerStableSyncId").GetString()!,
             shift.GetProperty("version").GetInt64()));
 
@@ -50,24 +51,5 @@ public sealed class NoSimpleTrustCashMovementTests
         Assert.True(context.Body.GetProperty("ready").GetBoolean(), context.Body.ToString());
         Assert.True(status == HttpStatusCode.Accepted, body.ToString());
         Assert.Equal("edge_pos_cash_movement_command_accepted", body.GetProperty("reason").GetString());
-    }
-
-    /// <summary>A cash-in of 25 on the shift and register named, as a plain intake body.</summary>
-    private static object Movement(LocalNodeTerminal terminal, string shiftId, string registerId, long version)
-    {
-        var operationId = Guid.NewGuid().ToString("D");
-        return new
-        {
-            operationId, deviceId = terminal.DeviceId, userId = terminal.UserId.ToString("D"), entityType = "cash-shift",
-            entityId = shiftId, operationType = "cash-movement.created", baseVersion = version.ToString(System.Globalization.CultureInfo.InvariantCulture),
-            payload = new
-            {
-                affectsCashDrawer = true, amount = 25m, cashShiftStableSyncId = shiftId, currencyCode = "TRY", description = "Kasa",
-                expectedCashShiftVersion = version, movementType = "CashIn", paymentMethod = "Cash",
-                registerEpoch = PairedLocalNode.WriterFencingEpoch, registerStableSyncId = registerId, sourceOperationId = operationId,
-            },
-            idempotencyKey = operationId, schemaVersion = 1,
-            createdAtUtc = DateTimeOffset.FromUnixTimeMilliseconds(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()),
-        };
     }
 }

@@ -50,21 +50,8 @@ public sealed class ConflictRepairTests
         node.Serve("pos-bootstrap-v1", PosBundlePayloads.Bootstrap(owner), owner);
         var context = await node.SendAsync(HttpMethod.Get, "/local-node/operations/cash-movement/context", owner);
         Assert.True(context.Status == HttpStatusCode.OK, context.Body.ToString());
-        var operationId = Guid.NewGuid().ToString("D");
-        var moved = await node.SendAsync(HttpMethod.Post, "/local-node/operations", owner, new
-        {
-            operationId, deviceId = owner.DeviceId, userId = owner.UserId.ToString("D"), entityType = "cash-shift",
-            entityId = cloud.ShiftId, operationType = "cash-movement.created", baseVersion = "1",
-            payload = new
-            {
-                affectsCashDrawer = true, amount = 25m, cashShiftStableSyncId = cloud.ShiftId, currencyCode = "TRY",
-                description = "Kasa", expectedCashShiftVersion = 1, movementType = "CashIn", paymentMethod = "Cash",
-                registerEpoch = PairedLocalNode.WriterFencingEpoch,
-                registerStableSyncId = PairedLocalNode.CloudDeviceId.ToString("D"), sourceOperationId = operationId,
-            },
-            idempotencyKey = operationId, schemaVersion = 1,
-            createdAtUtc = DateTimeOffset.FromUnixTimeMilliseconds(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()),
-        });
+        var moved = await node.SendAsync(HttpMethod.Post, "/local-node/operations", owner,
+            CashPayments.CashMovementTests.Movement(owner, cloud.ShiftId, PairedLocalNode.CloudDeviceId.ToString("D"), 1));
         Assert.True(moved.Status == HttpStatusCode.Accepted, moved.Body.ToString());
         await node.Services.GetRequiredService<HybridEdgeCommandDispatcherV2>().DispatchOnceAsync(CancellationToken.None);
 
