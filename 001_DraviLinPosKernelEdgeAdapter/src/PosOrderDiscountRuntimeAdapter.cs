@@ -218,7 +218,9 @@ public static class PosOrderDiscountRuntimeAdapter
             canonical.ChangeAmount,
             signedBase.Snapshot.Authority,
             canonical.ManualDiscounts.Select(MapManualDiscount).ToImmutableArray(),
-            canonical.CampaignDiscounts.Select(MapCampaignDiscount).ToImmutableArray());
+            canonical.CampaignDiscounts.Select(MapCampaignDiscount).ToImmutableArray(),
+            HasCustomerAccountCharge: false,
+            TaxLines: MapTaxLines(canonical));
     }
 
     private static PosKernelExecutionContext CreateContinuationContext(
