@@ -316,8 +316,8 @@ public static class PosOrderRefundIntentRuntimeAdapter
         {
             // Tenders with a provider ledger, or any collection mode other than 2, are sent
             // online. A tender whose mode differs from its policy entry is sent online too.
-            if (policyByStableId.TryGetValue(target.PaymentTypeStableSyncId, out var policyTender)
-                && target.CollectionMode != CollectionMode(policyTender.CollectionMode)
+            if (!policyByStableId.TryGetValue(target.PaymentTypeStableSyncId, out var policyTender)
+                || target.CollectionMode != CollectionMode(policyTender.CollectionMode)
                 || target.HasProviderLedger
                 || target.CollectionMode != 2)
             {
