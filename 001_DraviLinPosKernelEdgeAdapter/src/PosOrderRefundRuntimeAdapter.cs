@@ -991,6 +991,7 @@ public static class PosOrderRefundRuntimeAdapter
             !Equals(current.LocalOrderCreatedProof, normalizedSigned.LocalOrderCreatedProof) ||
             current.Snapshot.SnapshotSha256 !=
                 PosOrderRefundKernel.ComputeOperationalSnapshotSha256(current.Snapshot) ||
+            current.Snapshot.SnapshotSha256 != normalizedSigned.Snapshot.SnapshotSha256 ||
             !current.TenderAuthorities.SequenceEqual(normalizedSigned.TenderAuthorities) ||
             !localProofs.SequenceEqual(normalizedSigned.LocalPaymentTenderProofs) ||
             !localOrderRefundProofs.SequenceEqual(normalizedSigned.LocalOrderRefundProofs) ||
