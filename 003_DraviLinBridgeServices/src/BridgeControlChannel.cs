@@ -246,7 +246,7 @@ internal sealed class BridgeControlChannel : IAsyncDisposable
         }
 
         // The task is not awaited, and its finally block releases the slot that was taken above.
-        HandleAndRespondAsync(request, cancellationToken);
+        _ = Task.Run(() => HandleAndRespondAsync(request, cancellationToken));
     }
 
     /// <summary>
