@@ -24,7 +24,8 @@ internal sealed class BridgeTicketLogoCache
     {
         PooledConnectionLifetime = TimeSpan.FromMinutes(2),
         PooledConnectionIdleTimeout = TimeSpan.FromMinutes(1),
-        MaxConnectionsPerServer = 2
+        MaxConnectionsPerServer = 2,
+        AllowAutoRedirect = false
     }) { Timeout = TimeSpan.FromSeconds(10) };
 
     private readonly string _folder;
@@ -188,8 +189,7 @@ internal sealed class BridgeTicketLogoCache
 
     private static async Task<byte[]> DownloadAsync(string url)
     {
-        using HttpResponseMessage response = await Http.GetAsync(
-            url, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
+        using HttpResponseMessage response = await GetFollowingAllowedRedirectsAsync(new Uri(url)).ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
         // A declared length over the limit is rejected before the body is read; the byte count
         // below still guards bodies with no length or a wrong one.
@@ -208,6 +208,26 @@ internal sealed class BridgeTicketLogoCache
             buffered.Write(chunk, 0, read);
         }
         return buffered.ToArray();
+    }
+
+    /// <summary>
+    /// The handler follows no redirect itself: each one is followed here, up to 5, and only to an
+    /// address that passes the same https/public-host check as the stored one.
+    /// </summary>
+    private static async Task<HttpResponseMessage> GetFollowingAllowedRedirectsAsync(Uri address)
+    {
+        for (int redirects = 0; ; redirects++)
+        {
+            HttpResponseMessage response = await Http.GetAsync(
+                address, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
+            if ((int)response.StatusCode is < 300 or > 399 || response.Headers.Location is null)
+                return response;
+            Uri next = new(address, response.Headers.Location);
+            response.Dispose();
+            if (redirects >= 5 || !EscPosBuilder.IsAllowedLogoUrl(next.AbsoluteUri))
+                throw new InvalidOperationException("The logo address redirects to an address that is not allowed.");
+            address = next;
+        }
     }
 
     private static string Key(string url)
