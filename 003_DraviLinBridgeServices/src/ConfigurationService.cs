@@ -208,7 +208,16 @@ public class ConfigurationService
                     "The Bridge configuration snapshot is stale and cannot replace newer state. Use UpdateConfiguration for field-scoped changes.");
             }
 
-            CommitConfigurationLocked(config, forceDeviceSessionRevision: false);
+            // A snapshot from GetConfiguration may carry the runtime API URL override; the stored
+            // URL is kept in its place so the override is never persisted.
+            var candidate = CloneConfiguration(config);
+            var apiUrlOverride = BridgeRuntimeEnvironment.ResolveDevelopmentApiUrlOverrideFromEnvironment();
+            if (apiUrlOverride is not null && string.Equals(candidate.ApiUrl, apiUrlOverride, StringComparison.Ordinal))
+            {
+                candidate.ApiUrl = current.ApiUrl;
+            }
+
+            CommitConfigurationLocked(candidate, forceDeviceSessionRevision: false);
         }
     }
 
