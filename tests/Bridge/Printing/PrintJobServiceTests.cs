@@ -29,7 +29,7 @@ public sealed class PrintJobServiceTests
 
         await service.PullJobsAsync();
 
-        var printed = Encoding.GetEncoding(857).GetString(File.ReadAllBytes(Assert.Single(bridge.SinkPayloads())));
+        var printed = Encoding.GetEncoding(1254).GetString(File.ReadAllBytes(Assert.Single(bridge.SinkPayloads())));
         Assert.Contains("Adisyon No: 5001", printed);
         Assert.Contains("2x Çay", printed);
         Assert.EndsWith("\x1D\x56\x00", printed);
@@ -105,10 +105,10 @@ public sealed class PrintJobServiceTests
         var current = renderer.RenderManualDocument("RECEIPT", Payload(today));
         var stale = renderer.RenderManualDocument("RECEIPT", Payload(today.AddDays(-1)));
 
-        var currentText = Encoding.GetEncoding(857).GetString(current);
+        var currentText = Encoding.GetEncoding(1254).GetString(current);
         Assert.Contains("Adisyon No: 17\n", currentText);
         Assert.Contains("Kayıt No: 5001\n", currentText);
-        var staleText = Encoding.GetEncoding(857).GetString(stale);
+        var staleText = Encoding.GetEncoding(1254).GetString(stale);
         Assert.Contains("Adisyon No: 5001\n", staleText);
         Assert.DoesNotContain("Kayıt No", staleText);
         var facts = PrintJobService.RenderFactsOf(current);

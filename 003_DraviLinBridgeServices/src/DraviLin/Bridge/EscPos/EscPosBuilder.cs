@@ -279,8 +279,8 @@ public static partial class EscPosBuilder
         string? headerText, string? footerText, int fontScale = 1, int paperWidth = 58,
         string? salonNo = null, string? tableNo = null, DateTime? printDateTime = null, string? waiterName = null)
     {
-        // The kitchen ticket uses Windows-1254 while BuildReceipt uses 857, even though both send
-        // the same printer code page commands.
+        // The kitchen ticket uses Windows-1254, like BuildReceipt, matching the printer code page
+        // commands both send.
         Encoding enc = Encoding.GetEncoding(1254);
         string div = new string('-', paperWidth == 80 ? 42 : 32) + "\n";
         List<byte> buf = new();
@@ -721,9 +721,9 @@ public static partial class EscPosBuilder
         IReadOnlyList<(decimal Rate, decimal Amount)>? vatLines = null,
         string? recordNumber = null)
     {
-        // Code page 857 is selected here, unlike the 1254 used by the other ESC/POS builders;
-        // changing either one changes how Turkish letters are encoded.
-        Encoding enc = Encoding.GetEncoding(857);
+        // Code page 1254 is selected here, like the other ESC/POS builders; changing it changes
+        // how Turkish letters are encoded.
+        Encoding enc = Encoding.GetEncoding(1254);
         // Only exactly 80 mm gives 42 columns; every other width prints 32.
         int width = paperWidth == 80 ? 42 : 32;
         string div = new string('-', width) + "\n";
@@ -854,13 +854,13 @@ public static partial class EscPosBuilder
 
     /// <summary>
     /// Right-aligns the amount within the character width, e.g. "Tutar" with "65.00" at 32 columns
-    /// gets 22 spaces. With bold set it uses double size, so the printed line takes twice the
+    /// gets 22 spaces. With bold set it uses double size, so the padding is computed for half the
     /// width.
     /// </summary>
     private static void AddAmountLine(string label, decimal value, bool bold, Encoding enc, List<byte> buf, int width)
     {
         string amount = value.ToString("0.00");
-        int spaces = Math.Max(1, width - label.Length - amount.Length);
+        int spaces = Math.Max(1, (bold ? width / 2 : width) - label.Length - amount.Length);
         if (bold) buf.AddRange(DoubleOn);
         buf.AddRange(enc.GetBytes(label + new string(' ', spaces) + amount + "\n"));
         if (bold) buf.AddRange(DoubleOff);
@@ -881,7 +881,7 @@ public static partial class EscPosBuilder
         int paperWidth = 58,
         string? recordNumber = null)
     {
-        // Uses Windows-1254 like the kitchen ticket, not the 857 used for the receipt.
+        // Uses Windows-1254 like the kitchen ticket and the receipt.
         Encoding enc = Encoding.GetEncoding(1254);
         int width = paperWidth == 80 ? 42 : 32;
         string div = new string('-', width) + "\n";
