@@ -11,7 +11,7 @@ namespace DraviLin.Bridge.Utils
         private static readonly Regex JwtPattern = new Regex(@"\b[A-Za-z0-9\-_]{10,}\.[A-Za-z0-9\-_]{10,}\.[A-Za-z0-9\-_]{10,}\b", RegexOptions.Compiled);
         
         // Password pattern (tamamen gizli)
-        private static readonly Regex PasswordPattern = new Regex(@"(password|pwd|pass|passwd)[""\s]*[:=][""\s]*[""']?([^""',\s}]+)[""']?", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private static readonly Regex PasswordPattern = new Regex(@"(password|pwd|pass|passwd)[""\s]*[:=]\s*(""(?:[^""\\]|\\.)*""|'(?:[^'\\]|\\.)*'|[""']?[^""',\s}]+[""']?)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         
         // Email pattern (kısmi gizleme)
         private static readonly Regex EmailPattern = new Regex(@"\b([A-Za-z0-9._%+\-]+)@([A-Za-z0-9.\-]+\.[A-Za-z]{2,})\b", RegexOptions.Compiled);
