@@ -234,13 +234,14 @@ internal sealed partial class HybridEdgeAggregateOverlayStoreV2
         {
             throw InvalidOverlay();
         }
-        // A closed shift takes its closing time from its lifecycle entry; Single throws if there
-        // is not exactly one.
+        // A closed shift takes its closing time from its close lifecycle entry; Single throws if
+        // there is not exactly one.
         DateTimeOffset? closedAtUtc = current.IsOpen
             ? null
             : history.Entries
                 .Where(entry => entry.PayloadKind == "pos-cash-shift-lifecycle-v1")
                 .Select(HybridEdgeAggregateOverlayStoreV2.ReadCashShiftOpenGuardLifecycle)
+                .Where(lifecycle => !lifecycle.Intent.IsOpen)
                 .Single()
                 .Intent.OccurredAtUtc;
         // Identity fields come from the original; only version, open state, expected amount and
