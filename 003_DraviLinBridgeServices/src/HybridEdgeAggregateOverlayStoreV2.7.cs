@@ -152,7 +152,7 @@ internal sealed partial class HybridEdgeAggregateOverlayStoreV2
         }
         catch (InvalidDataException)
         {
-            return Array.Empty<string>();
+            return acked;
         }
     }
 
