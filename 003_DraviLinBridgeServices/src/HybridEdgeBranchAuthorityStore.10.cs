@@ -141,20 +141,22 @@ WHERE business_id = $business AND state_sha256 = $digest;
                 }
             }
 
-            // Uses the settings row whose key sorts last in descending order,
-            // branchAuthorityMutationTimestampUtc ahead of revisionTimestampUtc. If neither row
-            // exists, trustedNowUtc is used.
-            var now = await connection.ExecuteScalarAsync(
-                    "SELECT text_value FROM hybrid_edge_settings WHERE key IN ($state, $revision) ORDER BY key DESC LIMIT 1;",
-                    parameters: new Dictionary<string, object?>
-                    {
-                        ["$state"] = "branchAuthorityMutationTimestampUtc",
-                        ["$revision"] = "revisionTimestampUtc",
-                    }, cancellationToken: cancellationToken).ConfigureAwait(false) switch
+            // Uses the later of the branchAuthorityMutationTimestampUtc and revisionTimestampUtc
+            // settings rows. If neither row exists, trustedNowUtc is used.
+            var stamps = new List<DateTimeOffset>();
+            foreach (var settingKey in new[] { "branchAuthorityMutationTimestampUtc", "revisionTimestampUtc" })
             {
-                string text => DateTimeOffset.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal),
-                _ => trustedNowUtc,
-            };
+                if (await connection.ExecuteScalarAsync(
+                        "SELECT text_value FROM hybrid_edge_settings WHERE key = $key;",
+                        parameters: new Dictionary<string, object?>
+                        {
+                            ["$key"] = settingKey,
+                        }, cancellationToken: cancellationToken).ConfigureAwait(false) is string text)
+                {
+                    stamps.Add(DateTimeOffset.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal));
+                }
+            }
+            var now = stamps.Count == 0 ? trustedNowUtc : stamps.Max();
             // The trusted clock must not be behind the last recorded mutation time, or the new
             // record would be dated before its predecessor.
             if (trustedNowUtc < now)
