@@ -218,6 +218,12 @@ internal sealed class HybridEdgeBundleAcquisitionRequestFactory
             return Reject(PrincipalLeaseRequiredReason);
         }
 
+        var managedPrincipalLeaseError = ResolvePrincipalLeaseError(authenticatedLease);
+        if (managedPrincipalLeaseError.Length > 0)
+        {
+            return Reject(managedPrincipalLeaseError);
+        }
+
         if (requestedBranchId is not null)
         {
             return Reject(BranchNotSupportedReason);
@@ -287,6 +293,11 @@ internal sealed class HybridEdgeBundleAcquisitionRequestFactory
                 StringComparison.Ordinal))
         {
             return Reject(CloudCredentialUnavailableReason);
+        }
+
+        if (principalLeaseExpiresAtUtc <= trustedNowUtc)
+        {
+            return Reject(PrincipalLeaseExpiredReason);
         }
 
         var userId = managedLanBinding.UserId.ToString("D");
