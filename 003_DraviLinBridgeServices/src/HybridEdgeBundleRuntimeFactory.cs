@@ -231,10 +231,14 @@ internal sealed class HybridEdgeBundleRuntimeOwnedLifetime : IDisposable, IHybri
         }
         finally
         {
-            // Nested finally blocks make sure the trust provider is disposed even when disposing
-            // the cache store throws.
-            try { _cacheStore.Dispose(); }
-            finally { _trustProvider.Dispose(); }
+            // Nested finally blocks make sure the cache store and trust provider are disposed even
+            // when an earlier disposal throws.
+            try { _cacheMaintenance.Dispose(); }
+            finally
+            {
+                try { _cacheStore.Dispose(); }
+                finally { _trustProvider.Dispose(); }
+            }
         }
     }
 }
