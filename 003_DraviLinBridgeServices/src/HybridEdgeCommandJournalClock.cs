@@ -42,9 +42,9 @@ internal sealed class HybridEdgeCommandJournalClock : TimeProvider
             // as a pair.
             var timestamp = _system.GetTimestamp();
             var monotonicFloor = AdvanceHighWater(timestamp);
-            // The monotonic floor is applied only under simple trust. Otherwise the local wall
-            // clock is returned as is, though the high-water mark still advances.
-            var value = simpleActive && monotonicFloor is not null && monotonicFloor.Value > operationalFloor
+            // The monotonic floor is applied whether or not simple trust is active, and the
+            // high-water mark still advances.
+            var value = monotonicFloor is not null && monotonicFloor.Value > operationalFloor
                 ? monotonicFloor.Value
                 : operationalFloor;
             // The mark keeps the larger of the advanced floor and the returned value. For example,
