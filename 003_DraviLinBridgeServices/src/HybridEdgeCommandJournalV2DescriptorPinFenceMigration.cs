@@ -481,7 +481,35 @@ WHERE journal.operation_id IS NULL
              FROM hybrid_edge_command_v2_bundle_pins AS pin
              WHERE pin.operation_id = journal.operation_id
                AND pin.pin_ordinal = 1
-               AND pin.bundle_type = 'pos-floor-v2')));
+               AND pin.bundle_type = 'pos-floor-v2'))
+     OR (journal.command_type = 'payment.manual-created'
+         AND (SELECT COUNT(*)
+              FROM hybrid_edge_command_v2_bundle_pins AS pin
+              WHERE pin.operation_id = journal.operation_id) = 4
+         AND EXISTS (
+             SELECT 1
+             FROM hybrid_edge_command_v2_bundle_pins AS pin
+             WHERE pin.operation_id = journal.operation_id
+               AND pin.pin_ordinal = 0
+               AND pin.bundle_type = 'pos-bootstrap-v1')
+         AND EXISTS (
+             SELECT 1
+             FROM hybrid_edge_command_v2_bundle_pins AS pin
+             WHERE pin.operation_id = journal.operation_id
+               AND pin.pin_ordinal = 1
+               AND pin.bundle_type = 'pos-floor-v2')
+         AND EXISTS (
+             SELECT 1
+             FROM hybrid_edge_command_v2_bundle_pins AS pin
+             WHERE pin.operation_id = journal.operation_id
+               AND pin.pin_ordinal = 2
+               AND pin.bundle_type = 'pos-payment-policy-v1')
+         AND EXISTS (
+             SELECT 1
+             FROM hybrid_edge_command_v2_bundle_pins AS pin
+             WHERE pin.operation_id = journal.operation_id
+               AND pin.pin_ordinal = 3
+               AND pin.bundle_type = 'pos-payment-open-orders-v1')));
 """;
         await using var command = connection.CreateCommand();
         command.Transaction = transaction;
