@@ -338,7 +338,7 @@ internal static class HybridEdgeCommandJournalV2LocalCurrentSourceMigrationV1
         {
             if (foreignKeysWereEnabled)
             {
-                await SetForeignKeysAsync(connection, enabled: true, cancellationToken)
+                await SetForeignKeysAsync(connection, enabled: true, CancellationToken.None)
                     .ConfigureAwait(false);
             }
         }
