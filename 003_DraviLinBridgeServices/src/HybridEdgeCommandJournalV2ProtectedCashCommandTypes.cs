@@ -17,6 +17,7 @@ internal static class HybridEdgeCommandJournalV2ProtectedCashCommandTypes
     /// </summary>
     internal static bool IsSupported(string commandType) =>
         string.Equals(commandType, PaymentCashCreated, StringComparison.Ordinal)
+        || string.Equals(commandType, PaymentCashReversed, StringComparison.Ordinal)
         || string.Equals(commandType, PaymentRefunded, StringComparison.Ordinal)
         || string.Equals(commandType, PaymentReversed, StringComparison.Ordinal);
 }
