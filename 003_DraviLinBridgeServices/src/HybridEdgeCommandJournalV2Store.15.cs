@@ -664,7 +664,7 @@ internal sealed partial class HybridEdgeCommandJournalV2Store : IHybridEdgeComma
         // A value counts as a digest only at the fixed length, with lowercase hex digits.
         // Uppercase hex is rejected.
         return value is not null &&
-               value.Length == MaximumNoticeTextLength &&
+               value.Length == 64 &&
                value.All(static character =>
                    character is >= '0' and <= '9' or >= 'a' and <= 'f');
     }
