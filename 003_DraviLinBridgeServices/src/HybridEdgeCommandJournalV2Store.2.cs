@@ -320,6 +320,7 @@ internal sealed partial class HybridEdgeCommandJournalV2Store : IHybridEdgeComma
                         && await HasVerifiedUnchangedAckContinuationAsync(connection, transaction, request.Command, fence, cancellationToken).ConfigureAwait(false);
 
                     bool hasCurrentLocalOrderFence = !hasContiguousFence
+                        && !hasReceiptContinuation
                         && !hasUnchangedAckContinuation
                         && await HasVerifiedLocalCurrentOrderFenceAdvanceAsync(connection, transaction, request.Command, fence, cancellationToken).ConfigureAwait(false);
 
