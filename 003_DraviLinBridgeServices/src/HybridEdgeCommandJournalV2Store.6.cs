@@ -533,8 +533,14 @@ internal sealed partial class HybridEdgeCommandJournalV2Store
         {
             return null;
         }
+        var openOrdersGeneration = exactGenerations.Require("pos-payment-open-orders-v1");
+        if (!openOrdersGeneration.IsEnvelopeSignatureVerified)
+        {
+            throw new InvalidDataException(
+                "The payment open-orders generation is not signature verified.");
+        }
         var orders = PosPaymentOpenOrdersPayloadV1Validator.ParseAndValidate(
-                exactGenerations.Require("pos-payment-open-orders-v1")
+                openOrdersGeneration
                     .CanonicalPayloadUtf8,
                 command.BusinessId,
                 command.UserScopeSha256,
