@@ -260,7 +260,10 @@ internal sealed record HybridEdgeCurrentOrderItemReturnsV1(
                 || resultingItem.QuantityPaid != previousItem.QuantityPaid
                 || previousReturn.ReturnedQuantity > previousItem.QuantityPaid
                 || resultingReturn.ReturnedQuantity < previousReturn.ReturnedQuantity
-                || resultingReturn.ReturnedQuantity > resultingItem.QuantityPaid)
+                || resultingReturn.ReturnedQuantity > resultingItem.QuantityPaid
+                || (resultingReturn.ReturnedQuantity != previousReturn.ReturnedQuantity
+                    && !delta.Any(deltaItem => deltaItem is not null
+                        && string.Equals(deltaItem.OrderItemStableSyncId, itemId, StringComparison.Ordinal))))
             {
                 return false;
             }
