@@ -76,9 +76,9 @@ internal sealed class HybridEdgeInventoryAvailabilityIsolationRegistry
                 }
             }
 
-            // Only a transition from a non-empty set to an empty one counts as a change; a set
-            // that grows, shrinks without emptying or swaps members reports false.
-            var changed = _current.Count > 0 && next.Count == 0;
+            // Any difference in the set of isolated lifecycles counts as a change: growing,
+            // shrinking or swapping members.
+            var changed = _current.Count != next.Count || next.Keys.Any(key => !_current.ContainsKey(key));
             _current = next;
             // Any successful fold ends an active failure; the failure record is kept, marked
             // inactive, so health still shows the last failure.
