@@ -25,9 +25,9 @@ internal static class HybridEdgeKnownOperationV1
         }
         catch (InvalidDataException)
         {
-            // Treating unreadable journal state as known means the caller takes the replay path
-            // rather than accepting the request as new.
-            return true; // SEC: corrupt/foreign state must not acknowledge creation as replay.
+            // Unreadable journal state is not treated as known, so the caller does not take the
+            // replay path for an operation that was never stored.
+            return false; // SEC: corrupt/foreign state must not acknowledge creation as replay.
         }
     }
 
