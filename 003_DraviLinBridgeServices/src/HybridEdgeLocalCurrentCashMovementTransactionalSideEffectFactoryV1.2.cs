@@ -134,11 +134,11 @@ internal sealed partial class HybridEdgeLocalCurrentCashMovementTransactionalSid
                 command.NodeId,
                 command.OperationId,
                 cancellationToken).ConfigureAwait(false);
-            // If nothing was stored for a replayed operation, the original refund had no cash
-            // effect, so none is created now.
+            // A replayed operation with a cash allocation must have its stored movement. A missing
+            // row means the ledger and the journal disagree, and the replay is refused.
             if (existing is null)
             {
-                return null;
+                throw new InvalidDataException("The existing order-refund cash effect does not match its journal.");
             }
             // Every stored field must equal what this journal entry would produce. Any drift means
             // the ledger and the journal disagree, and the replay is refused.
