@@ -303,7 +303,7 @@ internal static class HybridEdgeLocalCurrentOrderHistoryMapperV1
             value.DeliveryOperational?.Status,
             value.DeliveryOperational?.IsWorkflowBypassed == true,
             paymentsMapped && payments.Length > 0,
-            value.Refunds.Any(refund => refund.CanonicalReversalId is null),
+            value.Refunds.Any(refund => refund?.CanonicalReversalId is null),
             false,
             items,
             value.DeliveryOperational?.IsActuallyDelivered ??
@@ -1092,7 +1092,7 @@ internal static class HybridEdgeLocalCurrentOrderHistoryMapperV1
         bool usesRefundPluralIdentity = allocation is not null &&
             refund.PaymentAllocations is { Count: > 1 } &&
             refund.PaymentAllocations.All(part =>
-                part.CanonicalLedgerPaymentId is > 0 &&
+                part?.CanonicalLedgerPaymentId is > 0 &&
                 part.OriginalPaymentId is > 0 &&
                 part.AllocatedAmount > 0M) &&
             refund.PaymentAllocations.Select(part => part.CanonicalLedgerPaymentId).Distinct().Count() ==
