@@ -21,8 +21,8 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
         Func<CancellationToken, Task<bool>>? verifyAssignedCourier = null,
         bool askPolicyRefreshOnDrawerMismatch = false)
     {
-        // The timing list exists only when diagnostics are enabled. Mark is then a no-op, and
-        // LogTotal relies on the list being non-null (the ! operator).
+        // The timing list exists only when diagnostics are enabled. Mark and LogTotal are then
+        // no-ops.
         var timings = HybridEdgeReadDiagnostics.IsEnabled ? new List<string>() : null;
         var phase = HybridEdgeReadDiagnostics.Start();
         var started = phase;
@@ -39,10 +39,18 @@ internal sealed partial class HybridEdgeLocalCurrentPaymentHostServiceV1
             phase = HybridEdgeReadDiagnostics.Start();
         }
 
-        void LogTotal() => Serilog.Log.Information(
-            "Hybrid local payment timing. TotalMs={TotalMs}, PhasesMs={PhasesMs}",
-            HybridEdgeReadDiagnostics.ElapsedMs(started),
-            string.Join(", ", timings!));
+        void LogTotal()
+        {
+            if (timings is null)
+            {
+                return;
+            }
+
+            Serilog.Log.Information(
+                "Hybrid local payment timing. TotalMs={TotalMs}, PhasesMs={PhasesMs}",
+                HybridEdgeReadDiagnostics.ElapsedMs(started),
+                string.Join(", ", timings));
+        }
 
         // This early exit returns before LogTotal. With diagnostics enabled, no timing line is
         // logged for it.
