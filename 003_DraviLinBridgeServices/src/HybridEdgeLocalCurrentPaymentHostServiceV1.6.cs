@@ -99,7 +99,11 @@ internal sealed class HybridEdgeLocalCurrentPaymentHostServiceV1
 	                        out orderRevisionLease,
 	                        out var reservationReasonCode,
 	                        out var currentRevision,
-	                        out var expectedRevision))
+	                        out var expectedRevision) ||
+	                        !string.Equals(
+	                            reservationReasonCode,
+	                            HybridEdgeLocalCurrentPaymentAttemptOutcomeCodeV1.Prepared,
+	                            StringComparison.Ordinal))
 	                    {
 	                        LogSafePreAppendDiagnostic(
 	                            reservationReasonCode,
@@ -235,6 +239,7 @@ internal sealed class HybridEdgeLocalCurrentPaymentHostServiceV1
                             executor.Journal,
                             append_request,
                             execution_ct);
+                    appendRequest = append_request;
                     var host_result = await HybridEdgeLocalCurrentPaymentApplicationV1
                         .FinalizeJournalAppendAsync(
                             executor,
@@ -699,10 +704,10 @@ internal sealed class HybridEdgeLocalCurrentPaymentHostServiceV1
         }
 
         var revision = lease.RequestedRevision;
-        var expected_next_revision = checked(revision + 1);
+        var expected_next_revision = unchecked(current_revision + 1);
         // The checks run in order: duplicate, then durable advance as a conflict, then stale when
         // the requested revision is at or below the current one, then conflict when it differs
-        // from itself + 1, then prepared.
+        // from the current one + 1, then prepared.
         reason_code =
             reserved.Result == LocalOrderRevisionReservationResultV1.Duplicate
                 ? HybridEdgeLocalCurrentPaymentAttemptOutcomeCodeV1.DuplicateReplay
