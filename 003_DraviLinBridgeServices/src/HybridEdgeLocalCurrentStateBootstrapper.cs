@@ -1570,7 +1570,7 @@ internal sealed class HybridEdgeLocalCurrentStateBootstrapper
         // This is computed before the entries are validated. It is used only when validation
         // succeeds.
         itemAllocationsAvailable = !facts.IsDefault &&
-            facts.All(value => !value.ItemAllocations.IsDefault);
+            facts.All(value => value is not null && !value.ItemAllocations.IsDefault);
 
         if (facts.IsDefault ||
             facts.Length > MaximumLedgerEntries)
@@ -1637,7 +1637,7 @@ internal sealed class HybridEdgeLocalCurrentStateBootstrapper
         failedCheck = StateCheck.RefundLedger;
 
         itemAllocationsAvailable = !facts.IsDefault &&
-            facts.All(value => !value.ItemAllocations.IsDefault);
+            facts.All(value => value is not null && !value.ItemAllocations.IsDefault);
 
         if (facts.IsDefault ||
             facts.Length > MaximumLedgerEntries)
