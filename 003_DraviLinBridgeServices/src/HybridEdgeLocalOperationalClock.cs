@@ -380,12 +380,13 @@ internal sealed class HybridEdgeLocalOperationalClock :
                     ? ServerAnchorResolution : reading.BehindTolerance;
                 // Example: with the default tolerances, server 1s ahead or 2s behind leaves the
                 // clock alone. Server 5s ahead steps it by +5s. Server 5s behind returns a step of
-                // -5s, but ReadNow still holds the old peak through the system offset race.
+                // -5s, but ReadNow still holds the old peak through LastReturned.
                 if (server - now <= behind && now - server <= ahead) return TimeSpan.Zero;
 
                 step = server - now;
                 anchor = server;
                 _anchor = CreateServerAnchor(identity, server);
+                if (now > server) _anchor.LastReturned = now;
             }
 
             // A failed persist keeps the new in-memory anchor and only reports the failure.
