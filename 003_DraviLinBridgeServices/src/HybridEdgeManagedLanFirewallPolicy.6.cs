@@ -52,6 +52,14 @@ internal sealed partial class HybridEdgeManagedLanFirewallPolicy
                     if (!allowMutation)
                         return false;
                     // A malformed exact-name rule must be replaced, but failure is non-fatal.
+                    try
+                    {
+                        rules.Remove(RuleName);
+                    }
+                    catch
+                    {
+                        // A missing rule leaves nothing to remove.
+                    }
                 }
 
                 dynamic replacement = Track(comObjects, Activator.CreateInstance(ruleType)!);
