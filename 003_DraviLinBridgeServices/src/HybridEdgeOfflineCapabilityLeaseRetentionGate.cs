@@ -331,7 +331,16 @@ internal sealed class HybridEdgeOfflineCapabilityLeaseRetentionGate : IHybridEdg
 		{
 			if (Interlocked.Exchange(ref _disposed, 1) == 0)
 			{
-				_gate.Deactivate(_ownership, _previous, _reservation);
+				try
+				{
+					_gate.Deactivate(_ownership, _previous, _reservation);
+				}
+				catch
+				{
+					// Restores the flag so a failed deactivation can be retried on the owning flow.
+					Volatile.Write(ref _disposed, 0);
+					throw;
+				}
 			}
 		}
 	}
