@@ -434,7 +434,7 @@ internal sealed partial class HybridEdgeOfflineReadProjectionV1
         var matches = body.OfType<JsonObject>().Where(row => StringValue(row, "orderSyncId") == snapshot.OrderStableSyncId).ToArray();
         // A single kitchen row, or any row at a version above the snapshot, leaves the whole order
         // untouched. Only delivery rows that are all at or below the snapshot version are rebuilt.
-        if (matches.Any(row => kitchen || !TryPositiveInt64(row, "version", out var version) || version <= snapshot.Version)) return;
+        if (matches.Any(row => kitchen || (TryPositiveInt64(row, "version", out var version) && version > snapshot.Version))) return;
         foreach (var stale in matches)
         {
             RemoveTrackedWorkflowItem(stale, requestKey);
