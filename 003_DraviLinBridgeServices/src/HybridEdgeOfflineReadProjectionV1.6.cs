@@ -230,7 +230,7 @@ internal sealed partial class HybridEdgeOfflineReadProjectionV1
             // Multi-row operations are only accepted for these order-linked commands, and any
             // inventory row must be an order lifecycle row.
             bool linkedBackOffice = operation[0].CommandType is
-                "order.created" or "order.items-moved" or "kitchen.item-workflow" or "order.item-cancelled" or
+                "order.created" or "order.items-moved" or "kitchen.item-workflow" or "delivery.lifecycle" or "order.item-cancelled" or
                 "order.item-added" or "order.item-quantity-updated" or
                 "order.item-options-replaced" or "order.menu-amended" or "order.item-status-changed" or "order.refunded";
             if (!linkedBackOffice ||
