@@ -59,8 +59,9 @@ internal sealed class HybridEdgeOperationAdmissionDedicatedKeyProviderV3 :
                     return CreateProof(challenge, reusable);
                 // The old record is quarantined before the new key is created, so an unusable
                 // record is never silently overwritten by the replacement.
-                await _stateStore.QuarantineUnrecoverableForReprovisionAsync(
-                    cancellationToken).ConfigureAwait(false);
+                if (!await _stateStore.QuarantineUnrecoverableForReprovisionAsync(
+                    cancellationToken).ConfigureAwait(false))
+                    throw Unavailable("provision_quarantine_failed");
             }
             created = CreateDedicatedKey(challenge.KeyGeneration);
             var keyId = EdgeBundleSignatureProtocolV1.ComputeKeyId(created);
