@@ -283,9 +283,9 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
     }
 
     /// <summary>
-    /// A candidate has a gap when every aggregate or discount entry written before it locally ends
-    /// at a version below the one it expects. Example: predecessors end at 3 and 4, candidate
-    /// expects 6, so 4 &lt; 6 is a gap; had one ended at 6, there is none.
+    /// A candidate has a gap when every aggregate or discount entry of its own order written before
+    /// it locally ends at a version below the one it expects. Example: predecessors end at 3 and 4,
+    /// candidate expects 6, so 4 &lt; 6 is a gap; had one ended at 6, there is none.
     /// </summary>
     private static bool HasLocalPredecessorGap(
         HybridEdgeAggregateOverlayEntryV2 candidate,
@@ -295,9 +295,12 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
         long? maximumPredecessor = null;
         foreach (HybridEdgeAggregateOverlayEntryV2 entry in aggregateEntries)
         {
-            // All aggregate entries count here, whatever their order, type or node, so an
-            // unrelated entry with a high version can hide a gap.
-            if (entry.LocalSequence < candidate.LocalSequence)
+            // Only aggregate entries for the candidate's own business, node and order count here.
+            if (entry.LocalSequence < candidate.LocalSequence
+                && entry.BusinessId == candidate.BusinessId
+                && string.Equals(entry.NodeId, candidate.NodeId, StringComparison.Ordinal)
+                && entry.AggregateType == candidate.AggregateType
+                && string.Equals(entry.AggregateId, candidate.AggregateId, StringComparison.Ordinal))
             {
                 maximumPredecessor = maximumPredecessor is { } current
                     ? Math.Max(current, entry.ResultingAggregateVersion)
@@ -306,7 +309,11 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
         }
         foreach (HybridEdgePosOrderDiscountStoredOverlayV2 entry in discountEntries)
         {
-            if (entry.LocalSequence < candidate.LocalSequence)
+            // Discounts count only for the candidate's own business, node and order too.
+            if (entry.LocalSequence < candidate.LocalSequence
+                && entry.BusinessId == candidate.BusinessId
+                && string.Equals(entry.NodeId, candidate.NodeId, StringComparison.Ordinal)
+                && string.Equals(entry.Payload.OrderStableSyncId, candidate.AggregateId, StringComparison.Ordinal))
             {
                 maximumPredecessor = maximumPredecessor is { } current
                     ? Math.Max(current, entry.Payload.ResultingOrderVersion)
