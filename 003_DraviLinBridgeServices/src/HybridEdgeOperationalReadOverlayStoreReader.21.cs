@@ -148,6 +148,7 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
                 {
                     return null;
                 }
+                paymentRowCount++;
                 continue;
             }
 
@@ -200,8 +201,8 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
                 historyRow.OriginalOrderVersion));
             paymentRowCount++;
         }
-        // Only history-backed payments increment this count. If every payment row matched a chain
-        // operation, the count stays at zero and the read returns nothing.
+        // Both chain-backed and history-backed payments increment this count. With no payment
+        // rows at all, the count stays at zero and the read returns nothing.
         if (paymentRowCount == 0 ||
             current.RefundLedger.Any(row =>
                 !operations.TryGetValue(row.SourceOperationId, out var transition) ||
