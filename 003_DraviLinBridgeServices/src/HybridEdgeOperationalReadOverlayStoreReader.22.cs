@@ -16,6 +16,7 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
         await using var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
         await using (var tx = connection.BeginTransaction(true))
         {
+            var committed = false;
             try
             {
                 var entries = await _store.ReadExactCurrentTerminalLocalOrderChainInTransactionAsync(
@@ -116,6 +117,7 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
                         cloudHead.State.Order.Version);
                 // The transaction ends here. Reading the discount ledger below happens outside it.
                 await tx.CommitAsync(cancellationToken).ConfigureAwait(false);
+                committed = true;
                 HybridEdgeLocalDiscountHistorySourceV1? creator = null;
                 // Failures while building the discount history source only leave the creator
                 // empty. Cancellation still propagates.
@@ -149,7 +151,7 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
                     effectiveEntries, effectiveDiscounts, entryIds, null, null, null, null, null, null, null), signedBase, retained, creator,
                     cloudHead?.CanonicalTerminalMetadata);
             }
-            catch (Exception)
+            catch (Exception) when (!committed)
             {
                 // Rollback ignores the caller's token so a cancelled read still releases the
                 // transaction.
