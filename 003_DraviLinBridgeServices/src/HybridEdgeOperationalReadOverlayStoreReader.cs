@@ -227,9 +227,8 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
         IReadOnlyDictionary<string, long>? tableKnownVersions = null,
         HybridEdgeSettledExclusionV1? settledExclusion = null)
     {
-        // The inventory base instant is accepted but never forwarded. The once-read is always
-        // called with inventory lifecycle evidence set to false, whatever the caller asked for.
-        _ = canonicalInventoryReadBaseUtc;
+        // The once-read is called with the inventory lifecycle evidence flag and the inventory
+        // base instant the caller asked for.
         const int maximumAttempts = 8;
         // Up to 8 fresh snapshots are attempted. Only a transient unreadable cloud terminal
         // projection loops. The quarantine branch returns after a single extra read, and any other
@@ -243,7 +242,7 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
                         nodeId,
                         cancellationToken,
                         canonicalCustomerReadBaseVersions,
-                        false,
+                        includeInventoryLifecycleEvidence,
                         floorSignedOrderScope,
                         includeLocalOrderCustomerBases,
                         includeLocalCash,
@@ -253,7 +252,8 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
                         cashReadBaseVersions,
                         tableReadBaseVersions,
                         tableKnownVersions,
-                        settledExclusion)
+                        settledExclusion,
+                        canonicalInventoryReadBaseUtc: canonicalInventoryReadBaseUtc)
                     .ConfigureAwait(false);
             }
             catch (InvalidDataException exception)
@@ -307,11 +307,11 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
                 // replay, settled, or history truth.
                 return await ReadOverlaySetOnceAsync(businessId, nodeId,
                         cancellationToken, canonicalCustomerReadBaseVersions,
-                        false, floorSignedOrderScope, includeLocalOrderCustomerBases,
+                        includeInventoryLifecycleEvidence, floorSignedOrderScope, includeLocalOrderCustomerBases,
                         includeLocalCash, orderProjectionId, paymentReadBaseVersions,
                         paymentReadCapturedAtUtc, cashReadBaseVersions,
                         tableReadBaseVersions, tableKnownVersions, settledExclusion,
-                        quarantinedProjectionId)
+                        quarantinedProjectionId, canonicalInventoryReadBaseUtc)
                     .ConfigureAwait(false);
             }
         }
