@@ -215,7 +215,7 @@ internal sealed class HybridEdgePosDiscountArtifactAcquisitionServiceV2 : IHybri
             {
                 return Unavailable(
                     HybridEdgePosDiscountArtifactAcquisitionResultV2
-                        .ArtifactUnavailableReason);
+                        .ArtifactUnavailableReason) with { PrincipalLeaseRotation = latestRotation };
             }
 
             var artifactResult = HybridEdgePosDiscountArtifactValidationV2.ValidateBundle(
@@ -228,7 +228,7 @@ internal sealed class HybridEdgePosDiscountArtifactAcquisitionServiceV2 : IHybri
             // returned.
             if (!artifactResult.IsAvailable)
             {
-                return Unavailable(artifactResult.Reason);
+                return Unavailable(artifactResult.Reason) with { PrincipalLeaseRotation = latestRotation };
             }
 
             pins.Add(HybridEdgePosDiscountArtifactValidationV2.CreatePin(
