@@ -362,9 +362,14 @@ internal sealed class HybridEdgePosOrderCreateKernelEvidenceEvaluatorV2 :
         var customer = JsonSerializer.Deserialize<PosCustomerContactPayloadV1>(
             bundle.Resources[0].Data,
             new JsonSerializerOptions(JsonSerializerDefaults.Web));
-        // Only the contact's business is checked here. Its sync id is not compared with the
-        // order's customer id.
-        if (customer is null || customer.BusinessId != command.BusinessId)
+        // The contacts must belong to the command's business, and one of them must be the
+        // order's customer.
+        if (customer is null ||
+            customer.BusinessId != command.BusinessId ||
+            !customer.Contacts.Any(contact => string.Equals(
+                contact.CustomerStableSyncId,
+                customerStableSyncId,
+                StringComparison.Ordinal)))
         {
             throw new InvalidDataException("The exact customer evidence is invalid.");
         }
