@@ -184,7 +184,8 @@ internal sealed partial class HybridEdgePosOrderCreateRuntimeService
         cancellationToken.ThrowIfCancellationRequested();
         if (bootstrapResult is null || !bootstrapResult.IsAvailable)
             return HybridEdgePosOrderCreateRuntimeResult.NotEvaluated(
-                "edge_pos_order_create_bootstrap_unavailable");
+                "edge_pos_order_create_bootstrap_unavailable",
+                bootstrapResult?.PrincipalLeaseRotation);
 
         // Each provider may hand back a successor lease. The newest one is carried forward to the
         // next acquisition and into every result, including failures, so the caller can keep the
