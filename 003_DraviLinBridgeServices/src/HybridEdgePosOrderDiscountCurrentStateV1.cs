@@ -53,7 +53,8 @@ internal static class HybridEdgePosOrderDiscountCurrentStateV1
             || view.Snapshot.Version != command.ExpectedOrderVersion
             || view.DiscountHistory is null
             || view.DiscountHistory.Version != command.ExpectedOrderVersion
-            || (view.AppliedCampaigns is null && view.Snapshot.HasCampaignHistory))
+            || (view.AppliedCampaigns is null && view.Snapshot.HasCampaignHistory)
+            || (view.AppliedCampaigns is not null && view.AppliedCampaigns.Version != command.ExpectedOrderVersion))
         {
             return new HybridEdgePosOrderDiscountCaptureV1(HybridEdgePosOrderDiscountCaptureKindV1.HeldOtherwise);
         }
