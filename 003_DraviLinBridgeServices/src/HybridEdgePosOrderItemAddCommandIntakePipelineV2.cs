@@ -637,7 +637,7 @@ internal sealed partial class HybridEdgePosOrderItemAddCommandIntakePipelineV2
         string data = JsonSerializer.Serialize(new
         {
             branchName = "KITCHEN",
-            kitchenTicket = 0,
+            kitchenTicket = kitchenTicket ? 1 : 0,
             orderUuid = order.OrderStableSyncId,
             orderNumber = order.OrderStableSyncId.Replace("-", string.Empty, StringComparison.Ordinal)[..8],
             orderType = order.OrderType,
