@@ -121,13 +121,9 @@ internal sealed class HybridEdgePosOrderItemFireRuntimeServiceV2
                 cancellationToken).ConfigureAwait(false);
             if (floor is null) return HybridEdgePosOrderItemFireRuntimeResultV2.Unavailable();
 
-            // The caller's expected order version is replaced with the version read from the
-            // cached floor order, so the kernel always evaluates the fire against the order it was
-            // given rather than a version the caller supplied.
-            var effectiveCommand = request.Command with
-            {
-                ExpectedOrderVersion = floor.Order.Version
-            };
+            // The caller's expected order version is kept, so the kernel checks it against the
+            // version of the cached floor order it was given.
+            var effectiveCommand = request.Command;
             // The adapter call is synchronous here; reading Result does not wait on any pending
             // work.
             var result = PosOrderItemFireRuntimeAdapter.Execute(
