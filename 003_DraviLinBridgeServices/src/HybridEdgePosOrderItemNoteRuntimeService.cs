@@ -225,6 +225,13 @@ internal sealed class HybridEdgePosOrderItemNoteRuntimeService
                 latestRotation);
         }
 
+        if (resolvedState?.Order is null)
+        {
+            return HybridEdgePosOrderItemNoteRuntimeResult.NotEvaluated(
+                "edge_pos_order_item_note_snapshot_binding_invalid",
+                latestRotation);
+        }
+
         // BranchId is passed as null because IsValidRequest only accepts requests with a null
         // BranchId. The binding below copies bundleRequest.BranchId, which is therefore also null.
         var adapterRequest = new PosOrderItemNoteRuntimeRequest(
