@@ -254,17 +254,8 @@ internal sealed class HybridEdgePosOrderNoteBundleSnapshotProvider
         catch (PosFloorOpenOrderSnapshotMappingException ex)
             when (string.Equals(ex.Code, "floor-v2-order-not-found", StringComparison.Ordinal))
         {
-            return new HybridEdgePosOrderNoteBundleSnapshotResult(
-                IsAvailable: true,
-                Reason: HybridEdgePosOrderNoteBundleSnapshotResult.AvailableReason,
-                Snapshot: null!,
-                Source: source,
-                Freshness: freshness,
-                ETag: acquired.ETag,
-                SnapshotVersion: envelope.Manifest.SnapshotVersion,
-                GenerationId: acquired.GenerationId,
-                PrincipalLeaseRotation: acquired.PrincipalLeaseRotation,
-                SourcePayloadSha256: envelope.PayloadSha256);
+            return HybridEdgePosOrderNoteBundleSnapshotResult.Unavailable(
+                HybridEdgePosOrderNoteBundleSnapshotResult.OrderNotFoundReason);
         }
         catch (Exception ex) when (
             ex is PosFloorOpenOrderSnapshotMappingException or
