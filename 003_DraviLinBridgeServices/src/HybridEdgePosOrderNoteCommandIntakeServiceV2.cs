@@ -133,7 +133,10 @@ internal sealed class HybridEdgePosOrderNoteCommandIntakeServiceV2
             return HybridEdgePosOrderNoteCommandIntakeResultV2.Accepted(
                 receiptId,
                 localSequence,
-                resultSha256);
+                resultSha256) with
+            {
+                AfterResponse = result.AfterResponse
+            };
         }
 
         // A refusal still carries the core's AfterResponse callback, so any work the core defers
