@@ -87,7 +87,8 @@ internal sealed class HybridEdgePosOrderTableMergeCommandIntakeServiceV2
                     HybridEdgePosOrderTableMergeIntakeResultV2.AcceptedReason,
                     result.ReceiptId,
                     result.LocalSequence,
-                    result.ResultSha256),
+                    result.ResultSha256,
+                    result.AfterResponse),
             { Kind: HybridEdgePosCommandAdmissionKindV2.RequiresOnline } =>
                 new HybridEdgePosOrderTableMergeIntakeResultV2(
                     HybridEdgePosOrderTableMergeIntakeKindV2.RequiresOnline,
