@@ -385,8 +385,8 @@ internal sealed class HybridEdgePosOrderTableMergeFloorSourceV3
             return (false, null);
         }
 
-        // Take(2) is enough to tell one match from several; zero or more than one contact leaves
-        // the customer unknown.
+        // Take(2) is enough to tell one match from several; zero contacts make the order
+        // anonymous, and more than one contact leaves the customer unknown.
         var references = payload.CustomerContacts.Data.Items
             .Where(contact => string.Equals(
                 contact.OrderSyncId,
@@ -394,9 +394,12 @@ internal sealed class HybridEdgePosOrderTableMergeFloorSourceV3
                 StringComparison.Ordinal))
             .Take(2)
             .ToArray();
-        return references.Length == 1
-            ? (true, references[0].CustomerSyncId)
-            : (false, null);
+        return references.Length switch
+        {
+            0 => (true, null),
+            1 => (true, references[0].CustomerSyncId),
+            _ => (false, null),
+        };
     }
 
     /// <summary>
