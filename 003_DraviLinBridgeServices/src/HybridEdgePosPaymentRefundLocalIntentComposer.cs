@@ -131,9 +131,10 @@ internal sealed class HybridEdgePosPaymentRefundLocalIntentComposer
     {
         if (resolver is null) return null;
         var evidence = await resolver.ResolveAsync(binding.BusinessId, binding.NodeId, request.OrderStableSyncId, request.PaymentSourceOperationId, request.ExpectedOrderVersion, policy, expectedPaymentTypeStableSyncId: null, targets, cancellationToken, requireLatestActiveVersion: false).ConfigureAwait(false);
-        // Reversed or exhausted local evidence falls back to the cached target rather than
-        // blocking the refund outright.
-        if (evidence is null || evidence.IsReversed || evidence.RemainingReturnCapacity <= decimal.Zero) return null;
+        // Reversed or exhausted local evidence blocks the refund outright. The caller's catch
+        // turns the exception into an online-required result.
+        if (evidence is null) return null;
+        if (evidence.IsReversed || evidence.RemainingReturnCapacity <= decimal.Zero) throw new InvalidOperationException("Local payment source has no remaining return capacity.");
         return evidence.CreateReversalTarget();
     }
 
