@@ -238,7 +238,8 @@ internal sealed class HybridEdgePosTableOperationalStateCommandIntakeServiceV2
                 HybridEdgePosTableOperationalStateIntakeResultV2.AcceptedReason,
                 result.ReceiptId,
                 result.LocalSequence,
-                result.ResultSha256);
+                result.ResultSha256,
+                result.AfterResponse);
         }
 
         if (result.Kind == HybridEdgePosCommandAdmissionKindV2.RequiresOnline)
