@@ -51,8 +51,8 @@ internal static class HybridEdgeStockLifecycleReadScope
         // compare against NULL and match nothing, so only active items are returned here.
         var items = await ReadRequiredIdsAsync(connection, transaction, businessId, nodeId, null, null, ct).ConfigureAwait(false);
         // Items that ValidatePublicationAsync found missing from the earlier scope are merged
-        // here. They are removed before the commit, so a failure after this point loses them.
-        if (RepairItems.TryRemove((businessId, nodeId), out var preserved)) items.UnionWith(preserved);
+        // here. They are removed only once the scope is built, so a failure keeps them for the next capture.
+        if (RepairItems.TryGetValue((businessId, nodeId), out var preserved)) items.UnionWith(preserved);
         await transaction.CommitAsync(ct).ConfigureAwait(false);
         var scope = new PosStockLifecycleReadScopeV1(
             nodeId,
@@ -61,6 +61,8 @@ internal static class HybridEdgeStockLifecycleReadScope
         // Oversize scopes are rejected rather than truncated, because truncation would silently
         // drop items.
         if (!scope.IsValid) throw new InvalidDataException("The active stock read scope exceeds one refresh batch.");
+        if (preserved is not null)
+            RepairItems.TryRemove(new KeyValuePair<(long, string), string[]>((businessId, nodeId), preserved));
         return scope;
     }
 
