@@ -7,13 +7,14 @@ internal sealed record HybridEdgeRegisterOpenPermitNonceReservationV2(
     DateTimeOffset ExpiresAtUtc)
 {
     /// <summary>
-    /// ExpiresAtUtc is never compared with trustedNowUtc, so an expired reservation still counts as
+    /// trustedNowUtc must be earlier than ExpiresAtUtc, so an expired reservation is not
     /// current. Both timestamps must be non-default with zero offset, and RequestedCount must be 1
     /// to 8.
     /// </summary>
     internal bool IsCurrent(DateTimeOffset trustedNowUtc)
         => IsValid
-           && CreatedAtUtc <= trustedNowUtc;
+           && CreatedAtUtc <= trustedNowUtc
+           && trustedNowUtc < ExpiresAtUtc;
 
     /// <summary>The same checks without the trusted time: a well-formed reservation.</summary>
     internal bool IsValid
