@@ -425,10 +425,11 @@ WHERE business_id=$b AND node_id=$n AND shift_sync_id=$shift AND closed_at_utc I
                                         ? "Bakiye yüklemek için açık kasa vardiyası gerekir; bakiye yüklenmedi. Vardiyayı açıp tekrar deneyin."
                                         : "Kasa hareketi için önce vardiya açın.");
             // courier handover: the courier and cash-handover predicates are confirmed before the local row is written
-            if (courierStableSyncId is not null && note is null)
+            if (courierStableSyncId is not null)
             {
-                note = await RequireCourierHandoverAsync(
+                var handoverNote = await RequireCourierHandoverAsync(
                     connection, transaction, businessId, nodeId, courierStableSyncId, amount, ct).ConfigureAwait(false);
+                note ??= handoverNote;
             }
 
             // courier payout: the note is resolved for the paid courier
