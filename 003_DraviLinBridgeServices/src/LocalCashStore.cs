@@ -406,7 +406,7 @@ internal sealed partial class LocalCashStore
                                 OR j.transport_state = 'acked' AND j.acked_at_utc > $since)
                          """))
         {
-            payments.Parameters.AddWithValue("$shift", open.ShiftSyncId);
+            payments.Parameters.AddWithValue("$shift", open.CloudShiftSyncId ?? open.ShiftSyncId);
             // This comparison is on text, so $since must use the same fixed seven-digit UTC format
             // as acked_at_utc, or later acks would sort wrongly.
             payments.Parameters.AddWithValue(
@@ -442,7 +442,7 @@ internal sealed partial class LocalCashStore
                 folded = Math.Max(folded, reader.GetInt64(0));
                 // A movement with no outbox row, or a done one, adds nothing here; only movements
                 // still on their way to the cloud are added.
-                if (!reader.IsDBNull(3) && reader.GetString(3) != Done)
+                if (!reader.IsDBNull(3) && reader.GetString(3) is not (Done or Rejected or Abandoned))
                 {
                     var total = decimal.Parse(reader.GetString(2), NumberStyles.Number, CultureInfo.InvariantCulture);
                     unapplied += HybridEdgePosCashMovementTypesV1.IsIncrease(reader.GetString(1)) ? total : -total;
