@@ -183,8 +183,8 @@ internal sealed partial class LocalCurrentOrderStore
                 cancellationToken).ConfigureAwait(false);
             return;
         }
-        // A row already invalidated at a later revision must not be moved back to an earlier one.
-        if (existing.IsInvalidated && existing.Revision > expectedRevision)
+        // A row at a later revision, live or invalidated, must not be moved back to an earlier one.
+        if (existing.Revision > expectedRevision)
         {
             throw InvalidCurrentRow(
                 "The local current-order row changed before invalidation.");
