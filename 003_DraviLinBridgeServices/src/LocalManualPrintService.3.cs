@@ -108,10 +108,10 @@ internal sealed partial class LocalManualPrintService
         IEnumerable<long> RaisedJobs(LocalCurrentOrderItemFact line)
             => RaisedGroups(line).Select(raise => raise.Row.LocalJobId);
 
-        // A blocked job is reported only when every line the raise row carried is still
-        // never-printed; a job that also feeds an unknown line stays out of the result.
+        // A job is reported only when it is not blocked and every line the raise row carried is
+        // still never-printed; a job that also feeds an unknown line stays out of the result.
         bool Reported(long job)
-            => blocked.Contains(job)
+            => !blocked.Contains(job)
                && raiseRowLines.TryGetValue(job, out var rowLines)
                && rowLines.All(rowLine => lineById.TryGetValue(rowLine, out var owner) && StillNeverPrinted(owner));
     }
