@@ -478,11 +478,12 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
         CreateStorageIdentity(DatabasePath);
 
     /// <summary>
-    /// Re-reads the configured path each time; comparing it with ProjectionStorageIdentity detects
-    /// a path changed after construction.
+    /// Re-reads the configured path each time unless a path override is set; comparing it with
+    /// ProjectionStorageIdentity detects a path changed after construction.
     /// </summary>
     internal string CurrentConfiguredProjectionStorageIdentity =>
-        CreateStorageIdentity(_configurationService.GetLocalNodeDatabasePath());
+        CreateStorageIdentity(
+            _databasePathOverride ?? _configurationService.GetLocalNodeDatabasePath());
 
     internal LocalNodeRealtimePublicationFence RealtimePublicationFence =>
         _configurationService.RealtimePublicationFence;
