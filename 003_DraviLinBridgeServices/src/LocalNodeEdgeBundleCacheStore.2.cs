@@ -110,6 +110,10 @@ internal sealed partial class LocalNodeEdgeBundleCacheStore : IDisposable
                         {
                             resolved = await DecryptGenerationAsync(key, scope, candidate, cancellationToken)
                                 .ConfigureAwait(false);
+                            if (!string.Equals(resolved.ResponseSha256, candidate.Manifest.GenerationId, StringComparison.Ordinal))
+                            {
+                                throw new InvalidDataException("The stored edge-cache generation digest does not match its generation.");
+                            }
                         }
                         catch (Exception exception) when (
                             exception is ArgumentException or FormatException or InvalidDataException or IOException
