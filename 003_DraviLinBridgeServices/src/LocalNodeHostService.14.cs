@@ -552,7 +552,7 @@ public sealed partial class LocalNodeHostService : IDisposable
         await WriteOrderNoteResponseThenQueueWarmupAsync(
             cancellationToken => WriteOrderRefundCapabilityPrefetchResponseAsync(
                 stream,
-                MaximumKitchenOrderStaffIds,
+                200,
                 "OK",
                 result,
                 cancellationToken),
