@@ -27,7 +27,7 @@ public sealed partial class LocalNodeHostService : IDisposable
             IReadOnlyList<JsonElement> rows,
             IEnumerable<HybridEdgeLocalOperationalOrderView> orders)
     {
-        // Net settlement per canonical order id. Payments that are not reversed add to it and
+        // Net settlement per canonical order id. Payments add to it, reversed or not, and their
         // PaymentReversal rows subtract from it. Rows without an int orderId are ignored, so
         // operation-keyed charges never receive payments.
         var settledByCanonicalOrderId = new Dictionary<int, decimal>();
@@ -40,7 +40,7 @@ public sealed partial class LocalNodeHostService : IDisposable
 
             var type = ReadRowString(row, "type");
             var amount = ReadRowDecimal(row, "amount");
-            if (type == "Payment" && !ReadRowBool(row, "isReversed"))
+            if (type == "Payment")
             {
                 // Duplicate payment rows for the same order add up. The net can go negative after
                 // reversals, and the clamp below absorbs that.
