@@ -46,10 +46,12 @@ public sealed partial class LocalNodeHostService
         }
 
         bool isRead = request.Method.Equals("GET", StringComparison.OrdinalIgnoreCase);
-        // Every non-GET path other than the movement path is treated as a shift lifecycle call
-        // (open, handover or close). A new write path added here would therefore inherit the
-        // CanManageCashShift rule.
-        var isShiftLifecycle = !isRead && !request.Path.Equals(LocalCashMovementPath, StringComparison.OrdinalIgnoreCase);
+        // Only the open, handover and close paths are treated as shift lifecycle calls. A new
+        // write path added here would therefore not inherit the CanManageCashShift rule.
+        var isShiftLifecycle = !isRead
+            && (request.Path.Equals(LocalCashOpenPath, StringComparison.OrdinalIgnoreCase)
+                || request.Path.Equals(LocalCashHandoverPath, StringComparison.OrdinalIgnoreCase)
+                || request.Path.Equals(LocalCashClosePath, StringComparison.OrdinalIgnoreCase));
         // A movement counts as a tip or store-credit top-up only when its body has a "tip" object
         // or a "storeCreditTopUpCustomerStableSyncId" value and movementType is exactly "CashIn".
         // This flag is what lets the CanTakePayments right alone authorise a write.
