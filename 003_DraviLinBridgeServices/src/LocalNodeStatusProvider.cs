@@ -420,7 +420,7 @@ public sealed class LocalNodeStatusProvider
 
    /// <summary>
    /// Empty or null input returns the fallback unchanged. Otherwise blank keys are dropped and
-   /// negatives become 0. Keys that differ only by case make ToDictionary throw.
+   /// negatives become 0. Keys that differ only by case are merged and their counts summed.
    /// </summary>
    private static IReadOnlyDictionary<string, int> NormalizeCounts(
       IReadOnlyDictionary<string, int>? counts,
@@ -433,6 +433,7 @@ public sealed class LocalNodeStatusProvider
 
       return counts
          .Where(pair => !string.IsNullOrWhiteSpace(pair.Key))
-         .ToDictionary(pair => pair.Key, pair => Math.Max(0, pair.Value), StringComparer.OrdinalIgnoreCase);
+         .GroupBy(pair => pair.Key, StringComparer.OrdinalIgnoreCase)
+         .ToDictionary(group => group.Key, group => group.Sum(pair => Math.Max(0, pair.Value)), StringComparer.OrdinalIgnoreCase);
    }
 }
