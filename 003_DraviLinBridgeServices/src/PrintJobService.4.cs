@@ -194,6 +194,7 @@ public partial class PrintJobService : IDisposable
                 // quarantine marker. Later loads stop at that marker until someone removes it by
                 // hand.
                 _journalLoadRegistrationPending = false;
+                _journalPersistFailureOnly = false;
                 _journalLoadFailed = true;
                 _printJournal.Clear();
                 QuarantinePrintJournal(ex);
