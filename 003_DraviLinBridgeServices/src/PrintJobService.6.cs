@@ -84,6 +84,15 @@ public partial class PrintJobService : IDisposable
                                 name += $"\n   Not: {notes}";
                             }
                         }
+                        else
+                        {
+                            decimal itemExtra = GetDecimalProperty(itemEl, "extraCharge");
+                            if (itemExtra > 0)
+                            {
+                                name += $"\n   (+{itemExtra:F2} ₺)";
+                                unitPrice += itemExtra;
+                            }
+                        }
                     }
                     else
                     {
