@@ -302,7 +302,7 @@ public partial class PrintJobService : IDisposable
                 && tpl.TryGetProperty("FontScale", out var fontScaleEl)
                 && fontScaleEl.ValueKind == JsonValueKind.Number)
             {
-                fontSize = fontScaleEl.GetInt32() == 2 ? 4 : 3;
+                fontSize = fontScaleEl.TryGetInt32(out var fontScale) && fontScale == 2 ? 4 : 3;
             }
 
             fontFamily = GetTemplateProperty<string>(tpl, "FontFamily");
