@@ -1406,9 +1406,9 @@ namespace DraviLin.Bridge.Services
             HasPendingUpdate = false;
             PendingUpdateVersion = null;
             _pendingUpdateInfo = null;
-            // Dropping the download task and its version lets the next scan that finds a release
-            // start a fresh download instead of treating that version as still in progress.
-            _downloadTask = null;
+            // Dropping the version (and a finished download task) lets the next scan that finds a
+            // release start a fresh download; a download still running is kept so the next one waits for it.
+            _downloadTask = _downloadTask is { IsCompleted: false } ? _downloadTask : null;
             _downloadVersion = null;
         }
 
