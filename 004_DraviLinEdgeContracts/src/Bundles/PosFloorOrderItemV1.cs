@@ -257,6 +257,26 @@ public sealed record PosFloorOrderItemV1
     [JsonInclude]
     public ImmutableArray<PosFloorOrderItemOptionV1> Options { get; }
 
+    /// <summary>Compares all values, including the canonical options element by element.</summary>
+    public bool Equals(PosFloorOrderItemV1? other) =>
+        other is not null && (ReferenceEquals(this, other) ||
+            SyncId == other.SyncId && ProductSyncId == other.ProductSyncId &&
+            MenuSyncId == other.MenuSyncId && MenuItemSyncId == other.MenuItemSyncId &&
+            MenuItemInstanceIndex == other.MenuItemInstanceIndex && MenuInstance == other.MenuInstance &&
+            MenuItemSelectionType == other.MenuItemSelectionType &&
+            MenuChoiceGroupName == other.MenuChoiceGroupName && VariantSyncId == other.VariantSyncId &&
+            DisplayName == other.DisplayName && UnitPrice == other.UnitPrice &&
+            Quantity == other.Quantity && QuantityPaid == other.QuantityPaid &&
+            TotalPrice == other.TotalPrice && ExtraCharge == other.ExtraCharge &&
+            Status == other.Status && PreparationStatus == other.PreparationStatus &&
+            IsPreparationWorkflowBypassed == other.IsPreparationWorkflowBypassed &&
+            Notes == other.Notes && CreatedAtUtc == other.CreatedAtUtc &&
+            Options.SequenceEqual(other.Options));
+
+    /// <summary>Hash code consistent with value equality.</summary>
+    public override int GetHashCode() =>
+        HashCode.Combine(SyncId, DisplayName, TotalPrice, Quantity, Options.Length);
+
 }
 
 /// <summary>One immutable selected option of an order item.</summary>
