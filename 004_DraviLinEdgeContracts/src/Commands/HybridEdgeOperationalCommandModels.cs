@@ -145,7 +145,7 @@ namespace DraviLin.Edge.Contracts.Commands
             // Order matters here. A reason containing both "session" and "conflict" resolves to
             // reauthenticate, and "writer_expired" is caught by "expired" as read_only before the
             // writer check below.
-            if (ContainsAny(normalized, "auth", "session", "lease", "role", "permission", "user_scope", "device_binding"))
+            if (ContainsAny(normalized.Replace("authority", "", StringComparison.Ordinal), "auth", "session", "lease", "role", "permission", "user_scope", "device_binding"))
                 return Create("reauthenticate", true, false, true);
             if (ContainsAny(normalized, "reconcil", "drain", "sync_pending"))
                 return Create("wait_for_writer", true, false, false);
