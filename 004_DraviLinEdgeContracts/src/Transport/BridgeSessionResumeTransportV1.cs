@@ -138,17 +138,16 @@ public sealed record HybridEdgeBridgeSessionResumeCompletionTransportV1(
     DateTimeOffset CompletedAtUtc)
 {
     /// <summary>
-    /// This override keeps the default record format, so every member, including BusinessName,
-    /// token and key identifiers and the receipt Base64Url, appears in log output, unlike the
-    /// redacted descriptor.
+    /// Redacts scope, business, token and key identifiers and receipt evidence so logging the
+    /// completion result never exposes them, matching the redacted descriptor.
     /// </summary>
     public override string ToString()
     {
         System.Text.StringBuilder builder = new();
         builder.Append(nameof(HybridEdgeBridgeSessionResumeCompletionTransportV1));
         builder.Append(" { ");
-        if (PrintMembers(builder))
-            builder.Append(' ');
+        builder.Append($"Rotated = {Rotated}, ExactReplay = {ExactReplay}, ");
+        builder.Append("Scope = [REDACTED], Generation = [REDACTED], Evidence = [REDACTED] ");
         builder.Append('}');
         return builder.ToString();
     }
