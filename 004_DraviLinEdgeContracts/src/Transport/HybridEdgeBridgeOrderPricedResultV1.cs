@@ -100,7 +100,7 @@ public sealed record HybridEdgeBridgeOrderPricedResultV1(
         IsMoney(line.TotalPrice) && !line.Options.IsDefault &&
         line.Options.Length <= MaximumOptionsPerLine &&
         line.Options.All(option => option is not null &&
-            IsCanonicalId(option.OptionGroupStableSyncId) &&
+            (option.OptionGroupStableSyncId is null || IsCanonicalId(option.OptionGroupStableSyncId)) &&
             IsCanonicalId(option.OptionStableSyncId) &&
             option.OptionGroupName is null or { Length: <= 512 } &&
             option.OptionName is null or { Length: <= 512 } && IsMoney(option.PriceDelta));
