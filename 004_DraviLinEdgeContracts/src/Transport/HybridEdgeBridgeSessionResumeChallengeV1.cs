@@ -194,11 +194,29 @@ public sealed class HybridEdgeBridgeSessionResumeChallengeV1
     {
         using var stream = new MemoryStream();
         using var writer = new Utf8JsonWriter(stream);
-        WriteCore(writer);
+        writer.WriteStartObject();
+        writer.WriteString("activationReceiptSha256", ActivationReceiptSha256);
+        writer.WriteString("bridgeTokenId", BridgeTokenId);
+        writer.WriteNumber("businessId", BusinessId);
+        writer.WriteString("challengeId", ChallengeId);
+        writer.WriteString("challengeNonce", ChallengeNonce);
         writer.WriteString(
             "challengePayloadSha256",
             ChallengePayloadSha256);
+        writer.WriteString("cloudBridgeDeviceId", CloudBridgeDeviceId);
+        writer.WriteNumber("contractVersion", ContractVersion);
+        writer.WriteNumber("currentKeyGeneration", CurrentKeyGeneration);
+        writer.WriteString("currentKeyId", CurrentKeyId);
+        writer.WriteString("expiresAtUtc", CanonicalUtcTimestampV1.Format(ExpiresAtUtc));
+        writer.WriteString("issuedAtUtc", CanonicalUtcTimestampV1.Format(IssuedAtUtc));
+        writer.WriteString("nodeId", NodeId);
+        writer.WriteString("notBeforeUtc", CanonicalUtcTimestampV1.Format(NotBeforeUtc));
+        writer.WriteString("pairingCodeId", PairingCodeId);
+        writer.WriteString("recoveryRequestId", RecoveryRequestId);
+        writer.WriteString("serverSigningKeyId", ServerSigningKeyId);
         writer.WriteString("signature", Signature);
+        writer.WriteString("tokenCommitmentSha256", TokenCommitmentSha256);
+        writer.WriteEndObject();
         writer.Flush();
         var bytes = stream.ToArray();
         if (bytes.Length > MaximumCanonicalBytes)
