@@ -7,8 +7,8 @@ namespace DraviLin.Edge.Contracts.Transport;
 
 /// <summary>
 /// Signed receipt for a completed bridge session resume. Construction always validates every field
-/// and recomputes the payload hash, so no instance can hold a hash that disagrees with its own
-/// fields.
+/// and, except for the transient instance Issue uses to compute the hash, recomputes the payload
+/// hash, so no returned instance can hold a hash that disagrees with its own fields.
 /// </summary>
 public sealed class HybridEdgeBridgeSessionResumeCompletionReceiptV1
 {
@@ -21,6 +21,15 @@ public sealed class HybridEdgeBridgeSessionResumeCompletionReceiptV1
         HybridEdgeBridgeSessionResumeDescriptorV1 descriptor,
         string tokenCommitmentSha256, DateTimeOffset completedAtUtc,
         string serverSigningKeyId, string completionPayloadSha256, string signature)
+        : this(recoveryRequestId, pairingCodeId, challengeId, descriptor, tokenCommitmentSha256, completedAtUtc, serverSigningKeyId, completionPayloadSha256, signature, true)
+    {
+    }
+
+    private HybridEdgeBridgeSessionResumeCompletionReceiptV1(
+        Guid recoveryRequestId, Guid pairingCodeId, Guid challengeId,
+        HybridEdgeBridgeSessionResumeDescriptorV1 descriptor,
+        string tokenCommitmentSha256, DateTimeOffset completedAtUtc,
+        string serverSigningKeyId, string completionPayloadSha256, string signature, bool verifyPayloadHash)
     {
         RecoveryRequestId = recoveryRequestId; PairingCodeId = pairingCodeId; ChallengeId = challengeId;
         Descriptor = descriptor ?? throw new ArgumentNullException(nameof(descriptor));
@@ -29,7 +38,7 @@ public sealed class HybridEdgeBridgeSessionResumeCompletionReceiptV1
         Validate();
         // The stored payload hash must match one recomputed from the fields. This is what rejects
         // a parsed receipt whose fields were altered after signing.
-        if (!HybridEdgeCommandTransportGuardV1.FixedTimeEqualsSha256(CompletionPayloadSha256, ComputeCompletionPayloadSha256()))
+        if (verifyPayloadHash && !HybridEdgeCommandTransportGuardV1.FixedTimeEqualsSha256(CompletionPayloadSha256, ComputeCompletionPayloadSha256()))
             throw new InvalidDataException("The session-resume completion hash is invalid.");
     }
 
@@ -62,9 +71,9 @@ public sealed class HybridEdgeBridgeSessionResumeCompletionReceiptV1
         ValidateCompletedAt(completedAtUtc);
         var keyId = EdgeBundleSignatureProtocolV1.ComputeKeyId(serverSigningKey);
         // The first instance only exists to compute the payload hash. The zero hash and the
-        // all-zero signature are never hashed, because Serialize(false) leaves both out, and they
+        // placeholder signature are never hashed, because Serialize(false) leaves both out, and they
         // only need to pass the format checks in Validate.
-        var unsigned = new HybridEdgeBridgeSessionResumeCompletionReceiptV1(recoveryRequestId, pairingCodeId, challengeId, descriptor, tokenCommitmentSha256, completedAtUtc, keyId, new string('0', 64), PlaceholderSignature());
+        var unsigned = new HybridEdgeBridgeSessionResumeCompletionReceiptV1(recoveryRequestId, pairingCodeId, challengeId, descriptor, tokenCommitmentSha256, completedAtUtc, keyId, new string('0', 64), PlaceholderSignature(), false);
         var hash = unsigned.ComputeCompletionPayloadSha256();
         var signature = HybridEdgeOperationAdmissionKeyBootstrapProtocolV3.SignHash(serverSigningKey, hash);
         return new HybridEdgeBridgeSessionResumeCompletionReceiptV1(recoveryRequestId, pairingCodeId, challengeId, descriptor, tokenCommitmentSha256, completedAtUtc, keyId, hash, signature);
@@ -167,9 +176,11 @@ public sealed class HybridEdgeBridgeSessionResumeCompletionReceiptV1
     private static void ValidateCompletedAt(DateTimeOffset value)
     { if (value == default || value.Offset != TimeSpan.Zero || !CanonicalUtcTimestampV1.TryParse(CanonicalUtcTimestampV1.Format(value), out _)) throw new ArgumentException("The session-resume completion time is invalid."); }
     /// <summary>
-    /// This is 64 zero bytes as unpadded base64url, the same length as a real P-256 r||s signature.
+    /// A throwaway P-256 key signs a fixed hash, so the placeholder is a well-formed low-S signature
+    /// that Validate accepts; it is never verified.
     /// </summary>
-    private static string PlaceholderSignature() => Convert.ToBase64String(new byte[64]).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    private static string PlaceholderSignature()
+    { using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256); return HybridEdgeOperationAdmissionKeyBootstrapProtocolV3.SignHash(key, new string('1', 64)); }
     private static string RequiredString(JsonElement root, string name) => root.GetProperty(name).ValueKind == JsonValueKind.String ? root.GetProperty(name).GetString() ?? throw new InvalidDataException($"The '{name}' member is invalid.") : throw new InvalidDataException($"The '{name}' member is invalid.");
     private static Guid RequiredGuid(JsonElement root, string name) { var value = RequiredString(root, name); HybridEdgeCommandTransportGuardV1.ValidateCanonicalUuid(value, name); return Guid.ParseExact(value, "D"); }
     private static DateTimeOffset RequiredTimestamp(JsonElement root, string name) => CanonicalUtcTimestampV1.TryParse(RequiredString(root, name), out var value) ? value : throw new InvalidDataException($"The '{name}' time is invalid.");
