@@ -136,6 +136,7 @@ public static class Permissions
     {
         "CanViewInventory" => CanViewInventory,
         "CanAdjustInventory" => CanAdjustInventory,
+        "CanCountInventory" => CanCountInventory,
         "CanManagePurchasing" => CanManagePurchasing,
         "CanViewInventoryCosts" => CanViewInventoryCosts,
         "CanTriggerReceipts" => CanTriggerReceipts,
