@@ -138,8 +138,8 @@ public sealed record UserBranchRoleChangeDto
     public required int BusinessId { get; init; }
 
     /// <summary>Grant the branch or revoke its role outright. <c>false</c>
-    /// revokes.</summary>
-    public bool WorksHere { get; init; }
+    /// revokes; an omitted flag reads as <c>true</c>, never as a revoke.</summary>
+    public bool WorksHere { get; init; } = true;
 
     /// <summary>
     /// The position to grant in this branch. Absent / omitted = unchanged.
