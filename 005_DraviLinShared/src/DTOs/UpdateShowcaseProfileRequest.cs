@@ -10,5 +10,5 @@ public sealed record UpdateShowcaseProfileRequest(
     bool ShowAsReference,
     [Required][StringLength(160)] string DisplayName,
     [Required][StringLength(80)] string City,
-    [Url][StringLength(300)] string Website,
+    [Url][StringLength(300)] string? Website,
     [Required][StringLength(40)] string ConsentVersion);
