@@ -110,7 +110,7 @@ public static class StatusHelpers
         /// </summary>
         public static readonly HashSet<string> NonActiveStatuses = new()
         {
-            Completed, Cancelled, Refunded, "Delivered", "PartiallyRefunded", "Merged", Paid, PartiallyPaid
+            Completed, Cancelled, Refunded, "Delivered", "PartiallyRefunded", "Merged", Paid
         };
     }
 
