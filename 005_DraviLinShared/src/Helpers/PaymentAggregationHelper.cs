@@ -117,6 +117,7 @@ public static class PaymentAggregationHelper
 
                 decimal refund = Math.Abs(payment.Amount);
                 decimal consumedByOriginal = 0m;
+                string balanceMethod = method;
 
                 // A refund linked to a known reversed payment draws only on that payment's
                 // balance, even if it carries a different method.
@@ -124,6 +125,7 @@ public static class PaymentAggregationHelper
                     && capturedBalances.TryGetValue(originalPaymentId, out decimal captureBalance))
                 {
                     consumedByOriginal = Math.Min(refund, captureBalance);
+                    balanceMethod = methodByPayment[originalPaymentId];
                     capturedBalances[originalPaymentId] = MoneyRounding.RoundMoney(captureBalance - consumedByOriginal, 2);
                 }
                 else if (methodBalances.TryGetValue(method, out decimal methodBalance))
@@ -147,7 +149,7 @@ public static class PaymentAggregationHelper
                 }
 
                 if (consumedByOriginal > 0m)
-                    methodBalances[method] = MoneyRounding.RoundMoney(methodBalances.GetValueOrDefault(method) - consumedByOriginal, 2);
+                    methodBalances[balanceMethod] = MoneyRounding.RoundMoney(methodBalances.GetValueOrDefault(balanceMethod) - consumedByOriginal, 2);
 
                 // Only the part not covered by a reversal reduces the total. Example: refund 50
                 // against a reversed balance of 30 subtracts 20.
