@@ -27,5 +27,5 @@ public static class GuestPaymentRefundStatuses
     /// <summary>
     /// Aynı ödeme için yeni bir iade açılmasını engelleyen durumlar.
     /// </summary>
-    public static readonly string[] Reserving = { Requested, Sent, Confirmed, ManualMark };
+    public static readonly string[] Reserving = { Requested, Sent, Confirmed, ManualMark, RefundFailedManual };
 }
