@@ -146,9 +146,9 @@ public static class TicketDeliveryBlockV1
     public static string? OwnPaymentText(string? method) =>
         method?.Trim().ToLower(new CultureInfo("tr-TR")) switch
         {
-            "kapıda nakit" or "nakit" or "cash" => "Kapıda nakit",
+            "kapıda nakit" or "nakit" or "kapıda nakıt" or "nakıt" or "cash" => "Kapıda nakit",
             "kart" or "card" or "kapıda kart" => "Kapıda kart",
-            "online ödeme" or "online" => "Online ödeme",
+            "online ödeme" or "online" or "onlıne ödeme" or "onlıne" => "Online ödeme",
             _ => null,
         };
 
