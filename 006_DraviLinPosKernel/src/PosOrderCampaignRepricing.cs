@@ -38,7 +38,7 @@ internal static class PosOrderCampaignRepricing
                 : ledger.ManualDiscountAmount != 0) ||
             ledger.TenderPaidTotal != order.AmountPaid ||
             (order.HasCampaignHistory !=
-                ledger.Campaigns.Any(entry => !entry.IsReversed) &&
+                ledger.Campaigns.Any(entry => entry is not null && !entry.IsReversed) &&
             order.HasCampaignHistory != (ledger.Campaigns.Length > 0)))
         {
             return false;
