@@ -861,9 +861,9 @@ public static class PosOrderCreateKernel
 
     private static bool HasValidDeliveryContext(PosOrderCreateCommand command)
     {
-        // This compares the raw OrderType, which is not yet trimmed or case-normalized, so a
-        // Delivery order sent as "delivery" fails here despite normalizing later.
-        if ((command.OrderType == "Delivery") != (command.Delivery is not null))
+        // The OrderType is trimmed and compared case-insensitively here, matching the later
+        // normalization, so a Delivery order sent as "delivery" is treated as Delivery.
+        if (string.Equals(command.OrderType?.Trim(), "Delivery", StringComparison.OrdinalIgnoreCase) != (command.Delivery is not null))
         {
             return false;
         }
