@@ -308,7 +308,7 @@ public static class PosOrderRefundKernel
         string? commandSha256,
         PosOrderRefundSnapshot? snapshot)
     {
-        var version = snapshot?.Order.Version ?? 0;
+        var version = snapshot?.Order?.Version ?? 0;
         // A result digest is produced only when both the command digest and the snapshot digest
         // exist. Rejections raised before the reason is normalized therefore carry a null result
         // digest.
