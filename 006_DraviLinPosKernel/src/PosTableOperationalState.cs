@@ -54,7 +54,7 @@ public static class PosTableOperationalStateKernel
             !string.Equals(context.ContractVersion, ContractVersion, StringComparison.Ordinal) ||
             !HasCanonicalContext(context))
         {
-            return Reject(null, null, table.TableStableSyncId, table.OccupancyVersion, table.Status,
+            return Reject(null, null, table.TableStableSyncId, table.OccupancyVersion, EffectiveStatus(table),
                 "kernel-binding-invalid", "The table-state kernel binding is invalid.");
         }
 
@@ -70,7 +70,7 @@ public static class PosTableOperationalStateKernel
         var preStateSha = Hash(new { context, snapshot });
         if (!context.Policy.PosModuleEnabled)
         {
-            return Reject(commandSha, preStateSha, table.TableStableSyncId, table.OccupancyVersion, table.Status,
+            return Reject(commandSha, preStateSha, table.TableStableSyncId, table.OccupancyVersion, EffectiveStatus(table),
                 "pos-module-disabled", "POS module is disabled.");
         }
 
@@ -80,38 +80,38 @@ public static class PosTableOperationalStateKernel
             return RequiresOnline(commandSha, preStateSha, table, "branch-offline-unsupported",
                 "Branch-scoped table state requires current Cloud authority.");
         if (!HasCanonicalSnapshot(snapshot) || !HasCanonicalCommand(command))
-            return Reject(commandSha, preStateSha, table.TableStableSyncId, table.OccupancyVersion, table.Status,
+            return Reject(commandSha, preStateSha, table.TableStableSyncId, table.OccupancyVersion, EffectiveStatus(table),
                 "table-state-input-invalid", "The signed table state or command is invalid.");
         // The command must name both the exact snapshot hash and the same table, or a command
         // built from another floor state could apply here.
         if (!string.Equals(command.ExpectedFloorSha256, snapshot.SnapshotHash, StringComparison.Ordinal) ||
             !string.Equals(command.TableStableSyncId, table.TableStableSyncId, StringComparison.Ordinal))
         {
-            return Reject(commandSha, preStateSha, table.TableStableSyncId, table.OccupancyVersion, table.Status,
+            return Reject(commandSha, preStateSha, table.TableStableSyncId, table.OccupancyVersion, EffectiveStatus(table),
                 "table-state-snapshot-mismatch", "The command is not bound to the exact signed table state.");
         }
         if (command.ExpectedTableVersion != table.OccupancyVersion)
         {
-            return Reject(commandSha, preStateSha, table.TableStableSyncId, table.OccupancyVersion, table.Status,
+            return Reject(commandSha, preStateSha, table.TableStableSyncId, table.OccupancyVersion, EffectiveStatus(table),
                 "stale-table-version", "The table version is stale.");
         }
         if (!table.IsActive)
         {
-            return Reject(commandSha, preStateSha, table.TableStableSyncId, table.OccupancyVersion, table.Status,
+            return Reject(commandSha, preStateSha, table.TableStableSyncId, table.OccupancyVersion, EffectiveStatus(table),
                 "table-inactive", "An inactive table cannot be changed operationally.");
         }
         // An occupied table is never changed by this kernel. Occupancy is released elsewhere, so
         // accepted results always report not occupied and no order.
         if (table.OccupyingOrderStableSyncId is not null)
         {
-            return Reject(commandSha, preStateSha, table.TableStableSyncId, table.OccupancyVersion, table.Status,
+            return Reject(commandSha, preStateSha, table.TableStableSyncId, table.OccupancyVersion, EffectiveStatus(table),
                 "table-has-active-order", "A table with an active order cannot be closed, freed or reserved.");
         }
         // Rejected instead of letting the checked increment below throw. Together with the
         // positive-version rule, this keeps the resulting version in range.
         if (table.OccupancyVersion == long.MaxValue)
         {
-            return Reject(commandSha, preStateSha, table.TableStableSyncId, table.OccupancyVersion, table.Status,
+            return Reject(commandSha, preStateSha, table.TableStableSyncId, table.OccupancyVersion, EffectiveStatus(table),
                 "table-version-overflow", "The table version cannot advance.");
         }
 
@@ -122,7 +122,7 @@ public static class PosTableOperationalStateKernel
         // "Closed".
         if (IsSameStatus(currentStatus, targetStatus) && table.IsClosed == (command.TargetState == PosTableOperationalState.Closed))
         {
-            return Reject(commandSha, preStateSha, table.TableStableSyncId, table.OccupancyVersion, table.Status,
+            return Reject(commandSha, preStateSha, table.TableStableSyncId, table.OccupancyVersion, EffectiveStatus(table),
                 "table-state-no-op", "The table already has the requested state.");
         }
 
@@ -212,7 +212,7 @@ public static class PosTableOperationalStateKernel
     private static PosTableOperationalStateResult RequiresOnline(string commandSha256, string preStateSha256,
         PosTableOccupancySnapshot table, string code, string message) =>
         NonAccepted(PosTableOperationalStateDisposition.RequiresOnline, commandSha256, preStateSha256, table.TableStableSyncId,
-            table.OccupancyVersion, table.Status, code, message);
+            table.OccupancyVersion, EffectiveStatus(table), code, message);
 
     private static PosTableOperationalStateResult Reject(string? commandSha256, string? preStateSha256,
         string? tableId, long version, string? status, string code, string message) =>
