@@ -208,7 +208,7 @@ public static class PosPaymentReversalKernel
             : ComputeResultSha256(commandSha256, preStateSha256, disposition, code, null, intents, events);
         // Without a snapshot the version falls back to 0; non-accepted results report the same
         // version before and after.
-        var version = snapshot?.Order.Version ?? 0L;
+        var version = snapshot?.Order?.Version ?? 0L;
         return new PosPaymentReversalResult(disposition, code, message, commandSha256, preStateSha256,
             resultSha256, version, version, intents, events, null);
     }
