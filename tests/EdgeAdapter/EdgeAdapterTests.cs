@@ -109,6 +109,21 @@ public sealed class TableOperationalStateAdapterTests
     }
 
     [Fact]
+    public void ClosingAClosedTableIsRefusedAndTheTableIsStillReportedClosed()
+    {
+        var command = PosTableOperationalStateCommandPayloadParser.Parse(Payload("Closed"));
+        var closed = new PosTableOperationalStateSnapshot(
+            EdgeTestData.FloorSha, new PosTableOccupancySnapshot(Table, 3, true, true, "Free", null));
+
+        var runtime = PosTableOperationalStateRuntimeAdapter.ExecuteWithContext(Request(command),
+            EdgeTestData.Bootstrap(permissions: PosTableOperationalStateRuntimeAdapter.RequiredPermission), closed);
+
+        Assert.Equal("table-state-no-op", runtime.Result.RejectionCode);
+        Assert.Equal("Closed", runtime.Result.ResultingStatus);
+        Assert.True(runtime.Result.ResultingIsClosed);
+    }
+
+    [Fact]
     public void RefusesExtraFieldsBranchScopeAndUnknownFloorGeneration()
     {
         Assert.Throws<InvalidDataException>(() =>
