@@ -258,3 +258,30 @@ public sealed class GuestServiceContractTests
             Encoding.UTF8.GetBytes(Json.Replace("CAPTURED", "2025-03-01T13:00:00+03:00"))));
     }
 }
+
+public sealed class SessionResumeContractTests
+{
+    [Fact]
+    public void ChallengeAndCompletionReceiptParseFromTheirOwnCanonicalBytes()
+    {
+        using var server = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        using var oldKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var descriptor = new HybridEdgeBridgeSessionResumeDescriptorV1(
+            7, "node-1", Guid.Parse("2c3d4e5f-0000-4000-8000-00000000000a"),
+            Guid.Parse("3d4e5f60-0000-4000-8000-00000000000b"), 2, new string('a', 64), new string('b', 64));
+        Guid recovery = Guid.Parse("4e5f6071-0000-4000-8000-00000000000c"),
+            pairing = Guid.Parse("5f607182-0000-4000-8000-00000000000d"),
+            challengeId = Guid.Parse("60718293-0000-4000-8000-00000000000e");
+        var issued = new DateTimeOffset(2025, 3, 1, 10, 0, 0, TimeSpan.Zero);
+
+        var challenge = HybridEdgeBridgeSessionResumeChallengeV1.Issue(recovery, pairing, challengeId, descriptor,
+            new string('c', 64), "bm9uY2Utbm9uY2Utbm9uY2U", issued, issued, issued.AddMinutes(2), server);
+        var parsed = HybridEdgeBridgeSessionResumeChallengeV1.ParseAndVerify(challenge.GetCanonicalJsonUtf8(), server);
+        Assert.True(parsed.VerifyOldKeyProof(HybridEdgeBridgeSessionResumeChallengeV1.SignOldKeyProof(parsed, oldKey), oldKey));
+
+        var receipt = HybridEdgeBridgeSessionResumeCompletionReceiptV1.Issue(recovery, pairing, challengeId, descriptor,
+            new string('c', 64), issued.AddMinutes(1), server);
+        Assert.Equal(receipt.ComputeCanonicalSha256(), HybridEdgeBridgeSessionResumeCompletionReceiptV1
+            .ParseAndVerify(receipt.GetCanonicalJsonUtf8(), server).ComputeCanonicalSha256());
+    }
+}
