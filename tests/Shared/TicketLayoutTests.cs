@@ -74,4 +74,16 @@ public sealed class TicketLayoutTests
         Assert.All(lines, line => Assert.True(TicketLayoutEngineV1.Fits(line, 24, false, 200)));
         Assert.Equal(text.Replace(" ", ""), string.Concat(lines).Replace(" ", ""));
     }
+
+    [Fact]
+    public void OwnDeliveryPaidOnlineInCapitalsPrintsNoCollectLine()
+    {
+        var block = TicketDeliveryBlockV1.Build(new TicketDeliveryFactsV1
+        {
+            OrderType = "Delivery", OwnPaymentMethod = "ONLINE", AmountDue = 120m,
+        });
+
+        Assert.Equal("Online ödeme", (string?)block!["payment"]);
+        Assert.Null(block["settle"]);
+    }
 }
