@@ -116,6 +116,25 @@ public sealed class PrintJobServiceTests
         Assert.Equal("5001", PrintJobService.RenderFactsOf(stale)?.OrderNumber);
     }
 
+    /// <summary>
+    /// An item's extra charge is printed under it and counted in its line total also when its note
+    /// is blank.
+    /// </summary>
+    [Fact]
+    public async Task ExtraChargeOfAnItemWithABlankNoteIsPrintedAndCounted()
+    {
+        await using var bridge = PrintingBridge.Start(LoopbackCloud.UnreachableUrl());
+        var receipt = bridge.Get<PrintJobService>().RenderManualDocument("RECEIPT", """
+            {"orderId":5001,"items":[{"name":"Çay","qty":2,"unitPrice":20,"notes":" ","extraCharge":1.5}],
+             "totals":{"total":43,"discount":0,"final":43},"template":{"ForceRaster":false,"PaperWidth":80} }
+            """);
+
+        var text = Encoding.GetEncoding(1254).GetString(receipt);
+        var lineTotal = $"{43m:0.00}";
+        Assert.Contains("2x Çay" + new string(' ', 42 - 6 - lineTotal.Length) + lineTotal + "\n", text);
+        Assert.Contains($"\n   (+{1.5m:F2} ", text);
+    }
+
     private static object ReceiptJob(string nodeId) => new
     {
         id = JobId,
