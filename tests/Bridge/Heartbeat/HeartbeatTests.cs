@@ -62,6 +62,30 @@ public sealed class HeartbeatTests
     }
 
     /// <summary>
+    /// A later answer whose cloud clock reads behind the time the node has already handed out
+    /// re-anchors the operational clock without moving it back.
+    /// </summary>
+    [Fact]
+    public async Task ACloudClockBehindTheHandedOutTimeDoesNotMoveTheClockBack()
+    {
+        var cloudAhead = TimeSpan.FromMinutes(5);
+        PairedLocalNode node = null!;
+        await using var started = node = await PairedLocalNode.StartAsync(request => request.Path == DeviceMonitorService.HeartbeatPath
+            ? (HttpStatusCode.OK, Answer(node) with { SimpleTrust = true, ServerUtc = DateTimeOffset.UtcNow + cloudAhead })
+            : null);
+        var monitor = node.Services.GetRequiredService<DeviceMonitorService>();
+        var clock = node.Services.GetRequiredService<HybridEdgeLocalOperationalClock>();
+        Assert.True(await monitor.SendHeartbeatNowAsync());
+        var handedOut = clock.TryReadAnchoredUtcNow();
+
+        cloudAhead = TimeSpan.FromMinutes(3);
+        Assert.True(await monitor.SendHeartbeatNowAsync());
+
+        var after = clock.TryReadAnchoredUtcNow();
+        Assert.True(after >= handedOut, $"{after:O} < {handedOut:O}");
+    }
+
+    /// <summary>
     /// Health and readiness through their routes: the capabilities the node serves, the cloud
     /// unreachable until a heartbeat answers, unreachable again within one heartbeat once the cloud
     /// is away (an outage the retained copies are served in), and the recovery signal raised on
