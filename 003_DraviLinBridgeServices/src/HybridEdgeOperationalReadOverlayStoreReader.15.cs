@@ -237,6 +237,7 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
         if (_database is null || _discounts is null) return null;
         await using var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
         await using var transaction = connection.BeginTransaction(deferred: true);
+        var committed = false;
         try
         {
             var aggregateEntries = await _store.ReadExactReceiptPrintLocalOrderPrefixInTransactionAsync(
@@ -301,6 +302,7 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
             }
 
             await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+            committed = true;
             var overlays = new HybridEdgeOfflineReadOverlaySetV1(
                 aggregateEntries,
                 discountEntries,
@@ -315,7 +317,7 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
                     paymentCommandsBuilder.ToImmutable(),
                     discountBindingsBuilder.ToImmutable());
         }
-        catch
+        catch when (!committed)
         {
             await transaction.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             throw;
