@@ -226,6 +226,7 @@ WHERE operation_id = $operation AND business_id = $business
         await using var connection = await _database.OpenConnectionAsync(cancellationToken)
             .ConfigureAwait(false);
         await using var transaction = connection.BeginTransaction(deferred: true);
+        var committed = false;
         try
         {
             var chain = await _store.ReadExactCurrentItemMutationLocalOrderPrefixInTransactionAsync(
@@ -233,16 +234,17 @@ WHERE operation_id = $operation AND business_id = $business
                 verifiedSignedOrderVersion: null, cancellationToken).ConfigureAwait(false)
                 ?? [];
             // Commit happens before the in-memory filtering, since nothing more is read. Any
-            // failure rolls back with a non-cancellable token so cleanup still runs after
-            // cancellation.
+            // failure before the commit rolls back with a non-cancellable token so cleanup still
+            // runs after cancellation; a failure after it is rethrown as it is.
             await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+            committed = true;
             var latest = chain.Where(entry => entry.CommandType ==
                     "delivery.lifecycle" &&
                     entry.ResultingAggregateVersion <= targetVersion)
                 .MaxBy(entry => entry.ResultingAggregateVersion);
             return latest is null ? null : HybridEdgeCurrentOrderComposerV1.ReadDeliveryState(latest);
         }
-        catch { await transaction.RollbackAsync(CancellationToken.None).ConfigureAwait(false); throw; }
+        catch when (!committed) { await transaction.RollbackAsync(CancellationToken.None).ConfigureAwait(false); throw; }
     }
 
     /// <summary>
