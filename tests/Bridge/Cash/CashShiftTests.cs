@@ -120,9 +120,12 @@ public sealed class CashShiftTests
         var categoryWithoutAccount = await node.SendAsync(HttpMethod.Post, MovementPath, terminal,
             new { operationId = Guid.NewGuid().ToString("D"), movementType = "Income", amount = 10m, transactionCategoryId = 7 });
         var notAnObject = await node.SendAsync(HttpMethod.Post, MovementPath, terminal, "[]");
+        // A courier handover with a description is still checked against the courier cash list, which is empty here.
+        var unlistedCourierHandover = await node.SendAsync(HttpMethod.Post, MovementPath, terminal,
+            new { operationId = Guid.NewGuid().ToString("D"), movementType = "CashIn", amount = 10m, description = "Kurye", courierStableSyncId = Guid.NewGuid().ToString("D") });
         var state = await node.SendAsync(HttpMethod.Get, StatePath, terminal);
 
-        foreach (var refused in new[] { closeWithoutShift, moveWithoutShift, staleClose, unapprovedClose, unknownType, categoryWithoutAccount, notAnObject })
+        foreach (var refused in new[] { closeWithoutShift, moveWithoutShift, staleClose, unapprovedClose, unknownType, categoryWithoutAccount, notAnObject, unlistedCourierHandover })
         {
             AssertRefused(refused, HttpStatusCode.Conflict, "local_cash_refused");
         }
