@@ -147,6 +147,9 @@ public sealed class CashShiftTests
 
         var opened = await Open(node, shiftManager, 100m);
         var managerMove = await Move(node, shiftManager, "CashOut", 10m);
+        // The shift right covers open, handover and close only, not a movement sent to another cash path.
+        var managerMoveElsewhere = await node.SendAsync(HttpMethod.Post, "/local-node/cash", shiftManager,
+            new { operationId = Guid.NewGuid().ToString("D"), movementType = "CashOut", amount = 10m, description = "Kasa" });
         var reporterRead = await node.SendAsync(HttpMethod.Get, StatePath, reporter);
         var reporterClose = await Close(node, reporter, 100m);
         var waiterRead = await node.SendAsync(HttpMethod.Get, StatePath, waiter);
@@ -163,6 +166,7 @@ public sealed class CashShiftTests
 
         Assert.Equal(HttpStatusCode.OK, opened.Status);
         AssertRefused(managerMove, HttpStatusCode.Forbidden, "local_cash_permission_required");
+        AssertRefused(managerMoveElsewhere, HttpStatusCode.Forbidden, "local_cash_permission_required");
         Assert.Equal(HttpStatusCode.OK, reporterRead.Status);
         Assert.True(reporterRead.Body.GetProperty("openShift").GetProperty("isOpen").GetBoolean());
         AssertRefused(reporterClose, HttpStatusCode.Forbidden, "local_cash_permission_required");
