@@ -78,6 +78,8 @@ public sealed class OrderReadAndRepairTests
             new { expectedOrderVersion = 1, guestCount = 2, orderSyncId = order });
         var fired = await SendUntilLeaseHeldAsync(node, terminal, "order.items-fired", order,
             new { expectedOrderVersion = 2, lines = new[] { new { orderItemSyncId = item } }, orderSyncId = order });
+        var staleFire = await SendUntilLeaseHeldAsync(node, terminal, "order.items-fired", order,
+            new { expectedOrderVersion = 1, lines = new[] { new { orderItemSyncId = item } }, orderSyncId = order });
         var stale = await SendUntilLeaseHeldAsync(node, terminal, "order.status-changed", order, new
         {
             action = "SetStatus", expectedOrderItemVersion = (long?)null, expectedOrderVersion = 1,
@@ -110,6 +112,8 @@ public sealed class OrderReadAndRepairTests
         // A takeaway order's items go to the kitchen at once: none waits to be fired.
         Assert.Equal(HttpStatusCode.Conflict, fired.Status);
         Assert.Equal("edge_pos_order_item_fire_rejected:item-fire-nothing-waiting", fired.Body.GetProperty("reason").GetString());
+        // A fire on version 1 is refused: the order has moved on since the terminal read it.
+        Assert.Equal("edge_pos_order_item_fire_rejected:item-fire-order-changed", staleFire.Body.GetProperty("reason").GetString());
         // The guest count moved the order (and its local copy) to version 2: a command on version 1
         // finds no order at its version, as after any other step.
         Assert.Equal(HttpStatusCode.ServiceUnavailable, stale.Status);
