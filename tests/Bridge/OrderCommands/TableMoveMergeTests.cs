@@ -29,7 +29,7 @@ public sealed class TableMoveMergeTests
         var bootstrap = JsonNode.Parse(PosBundlePayloads.Bootstrap(terminal).GetRawText())!;
         bootstrap["business"]!["allowDineIn"] = dineIn;
         node.Serve("pos-bootstrap-v1", JsonSerializer.SerializeToElement(bootstrap), terminal, null);
-        var floor = ServeFloor(node, terminal, [(_order, _source)],
+        var floor = ServeFloor(node, terminal, [(_order, _source)], [],
             new PosFloorTableV3(_source, null, "Masa 1", 4, 1, true, false, "Occupied", 1, _order, 1),
             new PosFloorTableV3(_target, null, "Masa 2", 4, 2, true, false, "Free", 1, null, null));
         await node.HoldWriterAuthorityAsync();
@@ -61,7 +61,7 @@ public sealed class TableMoveMergeTests
         var bootstrap = JsonNode.Parse(PosBundlePayloads.Bootstrap(terminal).GetRawText())!;
         bootstrap["business"]!["allowDineIn"] = dineIn;
         node.Serve("pos-bootstrap-v1", JsonSerializer.SerializeToElement(bootstrap), terminal, null);
-        var floor = ServeFloor(node, terminal, [(_order, _source), (second, _target)],
+        var floor = ServeFloor(node, terminal, [(_order, _source), (second, _target)], [],
             new PosFloorTableV3(_source, null, "Masa 1", 4, 1, true, false, "Occupied", 1, _order, 1),
             new PosFloorTableV3(_target, null, "Masa 2", 4, 2, true, false, "Occupied", 1, second, 1));
         await node.HoldWriterAuthorityAsync();
@@ -84,13 +84,39 @@ public sealed class TableMoveMergeTests
         Assert.Equal("edge_pos_table_merge_kernel_rejected", merged.Body.GetProperty("reason").GetString());
     }
 
+    [Fact]
+    public async Task AnOrderTheSignedFloorGivesNoCustomerIsNotMergedIntoTheOrderOfACustomer()
+    {
+        var second = Guid.NewGuid().ToString("D");
+        await using var node = await TableCommandsTests.StartAsync();
+        var terminal = await node.LeaseAsync();
+        node.Serve("pos-bootstrap-v1", PosBundlePayloads.Bootstrap(terminal), terminal, null);
+        // Only the target order has a customer contact on the floor: the source order is anonymous.
+        var floor = ServeFloor(node, terminal, [(_order, _source), (second, _target)],
+            [new PosFloorCustomerContactV1(second, Guid.NewGuid().ToString("D"), null, null, null, null, null, null, null, null, null, null)],
+            new PosFloorTableV3(_source, null, "Masa 1", 4, 1, true, false, "Occupied", 1, _order, 1),
+            new PosFloorTableV3(_target, null, "Masa 2", 4, 2, true, false, "Occupied", 1, second, 1));
+        await node.HoldWriterAuthorityAsync();
+
+        var merged = await TerminalCommands.SendUntilAnsweredAsync(node, terminal, "order.table-merge-requested", "order", _order, 1, new
+        {
+            expectedFloorSha256 = floor, expectedSourceOrderVersion = 1, expectedSourceTableOccupancyVersion = 1,
+            expectedTargetOrderVersion = 1, expectedTargetTableOccupancyVersion = 1, sourceOrderSyncId = _order,
+            sourceTableSyncId = _source, targetOrderSyncId = second, targetTableSyncId = _target,
+        });
+
+        Assert.True(merged.Status == HttpStatusCode.Conflict, merged.Body.ToString());
+        Assert.Equal("edge_pos_table_merge_customer_mismatch", merged.Body.GetProperty("reason").GetString());
+    }
+
     /// <summary>
     /// Serves the table floor (pos-floor-v3) with these tables and an open dine-in order of one
     /// test product on each seated table (its summary on the board and its details), new while the
     /// signed policy has no kitchen; the floor's SHA-256, which a table command names.
     /// </summary>
     private static string ServeFloor(
-        PairedLocalNode node, LocalNodeTerminal terminal, (string Order, string Table)[] seated, params PosFloorTableV3[] tables)
+        PairedLocalNode node, LocalNodeTerminal terminal, (string Order, string Table)[] seated, PosFloorCustomerContactV1[] contacts,
+        params PosFloorTableV3[] tables)
     {
         const decimal price = PosBundlePayloads.ProductPrice;
         var opened = new DateTimeOffset(2026, 12, 13, 12, 0, 0, TimeSpan.Zero);
@@ -106,7 +132,7 @@ public sealed class TableMoveMergeTests
         var floor = JsonSerializer.SerializeToElement(new PosFloorPayloadV3(scope,
             PosBundleSectionV1<PosFloorBoardV3>.Available(new PosFloorBoardV3([], [.. tables], [.. summaries])),
             PosBundleSectionV1<PosFloorOrderDetailsV2>.Available(new PosFloorOrderDetailsV2([.. details])),
-            PosBundleSectionV1<PosFloorCustomerContactsV1>.Available(new PosFloorCustomerContactsV1([])),
+            PosBundleSectionV1<PosFloorCustomerContactsV1>.Available(new PosFloorCustomerContactsV1([.. contacts])),
             PosBundleSectionV1<PosFloorCourierRosterV1>.Available(new PosFloorCourierRosterV1([]))), JsonSerializerOptions.Web);
         node.Serve("pos-floor-v3", floor, terminal, null);
         return CanonicalJsonV1.ComputeSha256Hex(CanonicalJsonV1.CanonicalizeToUtf8(JsonSerializer.SerializeToUtf8Bytes(floor)));
