@@ -120,9 +120,12 @@ public sealed class CashShiftTests
         var categoryWithoutAccount = await node.SendAsync(HttpMethod.Post, MovementPath, terminal,
             new { operationId = Guid.NewGuid().ToString("D"), movementType = "Income", amount = 10m, transactionCategoryId = 7 });
         var notAnObject = await node.SendAsync(HttpMethod.Post, MovementPath, terminal, "[]");
+        // A courier handover with a description is still checked against the courier cash list, which is empty here.
+        var unlistedCourierHandover = await node.SendAsync(HttpMethod.Post, MovementPath, terminal,
+            new { operationId = Guid.NewGuid().ToString("D"), movementType = "CashIn", amount = 10m, description = "Kurye", courierStableSyncId = Guid.NewGuid().ToString("D") });
         var state = await node.SendAsync(HttpMethod.Get, StatePath, terminal);
 
-        foreach (var refused in new[] { closeWithoutShift, moveWithoutShift, staleClose, unapprovedClose, unknownType, categoryWithoutAccount, notAnObject })
+        foreach (var refused in new[] { closeWithoutShift, moveWithoutShift, staleClose, unapprovedClose, unknownType, categoryWithoutAccount, notAnObject, unlistedCourierHandover })
         {
             AssertRefused(refused, HttpStatusCode.Conflict, "local_cash_refused");
         }
@@ -144,6 +147,9 @@ public sealed class CashShiftTests
 
         var opened = await Open(node, shiftManager, 100m);
         var managerMove = await Move(node, shiftManager, "CashOut", 10m);
+        // The shift right covers open, handover and close only, not a movement sent to another cash path.
+        var managerMoveElsewhere = await node.SendAsync(HttpMethod.Post, "/local-node/cash", shiftManager,
+            new { operationId = Guid.NewGuid().ToString("D"), movementType = "CashOut", amount = 10m, description = "Kasa" });
         var reporterRead = await node.SendAsync(HttpMethod.Get, StatePath, reporter);
         var reporterClose = await Close(node, reporter, 100m);
         var waiterRead = await node.SendAsync(HttpMethod.Get, StatePath, waiter);
@@ -160,6 +166,7 @@ public sealed class CashShiftTests
 
         Assert.Equal(HttpStatusCode.OK, opened.Status);
         AssertRefused(managerMove, HttpStatusCode.Forbidden, "local_cash_permission_required");
+        AssertRefused(managerMoveElsewhere, HttpStatusCode.Forbidden, "local_cash_permission_required");
         Assert.Equal(HttpStatusCode.OK, reporterRead.Status);
         Assert.True(reporterRead.Body.GetProperty("openShift").GetProperty("isOpen").GetBoolean());
         AssertRefused(reporterClose, HttpStatusCode.Forbidden, "local_cash_permission_required");

@@ -29,7 +29,7 @@ public sealed class PrintJobServiceTests
 
         await service.PullJobsAsync();
 
-        var printed = Encoding.GetEncoding(857).GetString(File.ReadAllBytes(Assert.Single(bridge.SinkPayloads())));
+        var printed = Encoding.GetEncoding(1254).GetString(File.ReadAllBytes(Assert.Single(bridge.SinkPayloads())));
         Assert.Contains("Adisyon No: 5001", printed);
         Assert.Contains("2x Çay", printed);
         Assert.EndsWith("\x1D\x56\x00", printed);
@@ -105,15 +105,34 @@ public sealed class PrintJobServiceTests
         var current = renderer.RenderManualDocument("RECEIPT", Payload(today));
         var stale = renderer.RenderManualDocument("RECEIPT", Payload(today.AddDays(-1)));
 
-        var currentText = Encoding.GetEncoding(857).GetString(current);
+        var currentText = Encoding.GetEncoding(1254).GetString(current);
         Assert.Contains("Adisyon No: 17\n", currentText);
         Assert.Contains("Kayıt No: 5001\n", currentText);
-        var staleText = Encoding.GetEncoding(857).GetString(stale);
+        var staleText = Encoding.GetEncoding(1254).GetString(stale);
         Assert.Contains("Adisyon No: 5001\n", staleText);
         Assert.DoesNotContain("Kayıt No", staleText);
         var facts = PrintJobService.RenderFactsOf(current);
         Assert.Equal(("legacy", 80, "17", "order-1"), (facts?.Layout, facts?.PaperWidthMm, facts?.OrderNumber, facts?.OrderSyncId));
         Assert.Equal("5001", PrintJobService.RenderFactsOf(stale)?.OrderNumber);
+    }
+
+    /// <summary>
+    /// An item's extra charge is printed under it and counted in its line total also when its note
+    /// is blank.
+    /// </summary>
+    [Fact]
+    public async Task ExtraChargeOfAnItemWithABlankNoteIsPrintedAndCounted()
+    {
+        await using var bridge = PrintingBridge.Start(LoopbackCloud.UnreachableUrl());
+        var receipt = bridge.Get<PrintJobService>().RenderManualDocument("RECEIPT", """
+            {"orderId":5001,"items":[{"name":"Çay","qty":2,"unitPrice":20,"notes":" ","extraCharge":1.5}],
+             "totals":{"total":43,"discount":0,"final":43},"template":{"ForceRaster":false,"PaperWidth":80} }
+            """);
+
+        var text = Encoding.GetEncoding(1254).GetString(receipt);
+        var lineTotal = $"{43m:0.00}";
+        Assert.Contains("2x Çay" + new string(' ', 42 - 6 - lineTotal.Length) + lineTotal + "\n", text);
+        Assert.Contains($"\n   (+{1.5m:F2} ", text);
     }
 
     private static object ReceiptJob(string nodeId) => new
