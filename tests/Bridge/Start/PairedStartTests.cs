@@ -107,9 +107,9 @@ public sealed class PairedStartTests
     private static async Task<JsonElement> RunBridgeAsync(IReadOnlyDictionary<string, string?> variables, int port)
     {
         // The program's own build output (tests/bin/<configuration>/<framework> beside
-        // 003_DraviLinBridgeServices/bin/<configuration>/<framework>), with its own dependencies.
+        // DraviLin.Bridge.Services/bin/<configuration>/<framework>), with its own dependencies.
         var build = Path.GetRelativePath(Path.Combine(AppContext.BaseDirectory, "..", "..", ".."), AppContext.BaseDirectory);
-        var program = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "003_DraviLinBridgeServices", build);
+        var program = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "DraviLin.Bridge.Services", build);
         var start = new ProcessStartInfo(
             Path.Combine(program, OperatingSystem.IsWindows() ? "DraviLin.Bridge.Services.exe" : "DraviLin.Bridge.Services"),
             "--service-console")
