@@ -8,7 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using DraviLin.Edge.Contracts.Transport;
 using Microsoft.Data.Sqlite;
-using NHybridEdgeKernel = DraviLin.PosKernel;
+using DraviLin.PosKernel;
 
 namespace DraviLin.Bridge.Services;
 

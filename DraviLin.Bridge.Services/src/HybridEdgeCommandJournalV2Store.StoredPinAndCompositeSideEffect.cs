@@ -7,12 +7,6 @@ using System.Text.Json;
 using System.Threading.Channels;
 using Microsoft.Data.Sqlite;
 using Serilog;
-using SqlCommand = Microsoft.Data.Sqlite.SqliteCommand;
-using SqlConnection = Microsoft.Data.Sqlite.SqliteConnection;
-using SqlException = Microsoft.Data.Sqlite.SqliteException;
-using SqlParameter = Microsoft.Data.Sqlite.SqliteParameter;
-using SqlTransaction = Microsoft.Data.Sqlite.SqliteTransaction;
-using SqlDataReader = Microsoft.Data.Sqlite.SqliteDataReader;
 
 namespace DraviLin.Bridge.Services;
 
@@ -76,8 +70,8 @@ internal sealed partial class HybridEdgeCommandJournalV2Store :
         }
 
         public async ValueTask ApplyAsync(
-            SqlConnection connection,
-            SqlTransaction transaction,
+            SqliteConnection connection,
+            SqliteTransaction transaction,
             HybridEdgeCommandJournalV2TransactionalWriteContext context,
             CancellationToken cancellationToken)
         {
