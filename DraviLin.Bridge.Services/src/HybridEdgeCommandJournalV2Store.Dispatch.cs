@@ -180,12 +180,12 @@ internal sealed partial class HybridEdgeCommandJournalV2Store
                 CultureInfo.InvariantCulture,
                 DateTimeStyles.AdjustToUniversal |
                     DateTimeStyles.AssumeUniversal,
-                out var value2))
+                out var dueUtc))
         {
             return null;
         }
 
-        return value2;
+        return dueUtc;
     }
 
     internal async Task<bool> HasUnresolvedCommandsAsync(
