@@ -26,8 +26,8 @@ internal sealed partial class HybridEdgeCommandJournalV2Store
                 .ConfigureAwait(false);
         ValidateRuntimePolicyAdmissionProof(proofLease.Proof, request);
         var canonicalPayload = request.Command.GetCanonicalPayloadJsonUtf8();
-        // This hash is computed from the request envelope before any database access. At line 129
-        // it is compared against the stored identity migration.
+        // This hash is computed from the request envelope before any database access. Below, it
+        // is compared against the stored identity migration.
         string expectedOperationalEnvelopeSha256 =
             HybridEdgeOperationalCommandIdentityMigrationV1.ComputeEnvelopeSha256(
                 request.OperationalEnvelope
@@ -251,18 +251,16 @@ internal sealed partial class HybridEdgeCommandJournalV2Store
                                 request.OfflineLeaseBinding,
                                 fenceBinding
                             );
-                            HybridEdgeCommandJournalV2AppendResult result =
-                                await ResolveExistingAsync(
-                                        connection,
-                                        transaction,
-                                        matches,
-                                        request,
-                                        fingerprint,
-                                        fenceBinding,
-                                        cancellationToken
-                                    )
-                                    .ConfigureAwait(false);
-                            return result;
+                            return await ResolveExistingAsync(
+                                    connection,
+                                    transaction,
+                                    matches,
+                                    request,
+                                    fingerprint,
+                                    fenceBinding,
+                                    cancellationToken
+                                )
+                                .ConfigureAwait(false);
                         }
                         catch
                         {
