@@ -307,8 +307,7 @@ internal sealed partial class HybridEdgeOfflineReadProjectionV1
                 // projections as explicit base mismatches rather than silently ignored.
                 continue;
             }
-            // BRIDGE-FLOOR-NO-OFFLINE-TABLE-MOVE-V2:
-            // a fresh unambiguous label command may replay after some later
+            // A fresh unambiguous label command may replay after some later
             // update, but the immutable original must still block a remote
             // claim. Therefore the local claimant must never be isolated or
             // quarantined in this ordinary mode. Only an explicitly captured
@@ -430,7 +429,7 @@ internal sealed partial class HybridEdgeOfflineReadProjectionV1
         DropWorkflowItemsHeldByAnotherOrder();
         CompleteKitchenEvidenceFromBridgeFloor();
         RefreshPurchaseCatalogStocks();
-        // BRIDGE-FLOOR-TABLE-LABEL-FINAL-V1 owns only authenticated rows in
+        // CompleteTableMovedFromLabels owns only authenticated rows in
         // hybrid_edge_table_move_v1.  It deliberately runs after every ordinary
         // replayed order/table-session/open-order operation so its immutable
         // three-way owner proof is the final local read answer.  No Guid order
