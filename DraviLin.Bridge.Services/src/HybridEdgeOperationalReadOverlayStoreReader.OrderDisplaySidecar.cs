@@ -215,7 +215,6 @@ internal sealed partial class HybridEdgeOperationalReadOverlayStoreReader : IHyb
                     ? (ImmutableArray<string>?)null
                     : customer.CustomerAccountSettlementPaymentSourceOperationIds.ToImmutableArray());
 
-        HybridEdgeCurrentOrderDisplaySidecarV1 sidecar = new HybridEdgeCurrentOrderDisplaySidecarV1(sidecarCustomer, canonicalTerminalMetadata);
-        return sidecar;
+        return new HybridEdgeCurrentOrderDisplaySidecarV1(sidecarCustomer, canonicalTerminalMetadata);
     }
 }
