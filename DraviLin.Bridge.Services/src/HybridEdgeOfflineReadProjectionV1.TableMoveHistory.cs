@@ -115,7 +115,7 @@ sealed partial class HybridEdgeOfflineReadProjectionV1
     /// Range is ±999999999.999999; the rounding check rejects a seventh decimal, e.g. 1.0000001.
     /// </summary>
     static bool IsLifecycleQuantity(decimal value) =>
-        value >= -999999999.999999m && value <= 999999999.999999m
+        value >= -MaximumLifecycleStockQuantity && value <= MaximumLifecycleStockQuantity
         && Math.Round(value, 6, MidpointRounding.ToEven) == value;
 
     JsonObject BuildInventoryOrderLifecycle(
