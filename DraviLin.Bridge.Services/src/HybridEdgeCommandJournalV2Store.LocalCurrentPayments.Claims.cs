@@ -550,8 +550,7 @@ WHERE candidate.source_kind = $sourceKind
                     'acked', 'rejected', 'dependency_rejected'))
             -- Simple trust: one quarantined or retried after a
             -- Cloud answer, and the movements behind it in its
-            -- order, hold only that order, not the shift, at once
-            -- (TG#1500, lanehalt-b1).
+            -- order, hold only that order, not the shift, at once.
             AND NOT EXISTS (
                 SELECT 1
                 FROM hybrid_edge_command_v2_journal AS parked_order

@@ -133,7 +133,7 @@ WHERE (
               -- type strands e.g. delivery-after-payment forever.
               -- A payment refund this Bridge took (simple trust) is
               -- held like a reversal: without it, every later command
-              -- of a refunded order waited forever (2026-10-25).
+              -- of a refunded order waited forever.
               candidate.aggregate_type = 'order'
               AND EXISTS (
                   SELECT 1
@@ -552,7 +552,7 @@ WHERE (
               -- type strands e.g. delivery-after-payment forever.
               -- A payment refund this Bridge took (simple trust) is
               -- held like a reversal: without it, every later command
-              -- of a refunded order waited forever (2026-10-25).
+              -- of a refunded order waited forever.
               candidate.aggregate_type = 'order'
               AND EXISTS (
                   SELECT 1
@@ -919,7 +919,7 @@ WHERE (
               -- type strands e.g. delivery-after-payment forever.
               -- A payment refund this Bridge took (simple trust) is
               -- held like a reversal: without it, every later command
-              -- of a refunded order waited forever (2026-10-25).
+              -- of a refunded order waited forever.
               candidate.aggregate_type = 'order'
               AND EXISTS (
                   SELECT 1

@@ -320,16 +320,16 @@ internal sealed partial class HybridEdgeCommandJournalV2Store : IHybridEdgeComma
               AND candidate.command_type IN ('payment.cash-created', 'payment.manual-created', 'payment.reversed', 'payment.refunded')
               AND candidate.aggregate_type='order' AND candidate.branch_id IS NULL
               AND candidate.transport_state='quarantined'
-              -- TG#1500 (ruling D): quarantined within the last 72 hours.
+              -- Quarantined within the last 72 hours.
               AND candidate.updated_at_utc >= $quarantineWindowStart
-              -- TG#1500 (lanehalt-b2): every conflict code; it goes into the
+              -- Every conflict code; it goes into the
               -- temporary trigger's text, so only the reason-code alphabet.
               AND length(candidate.last_error_code) BETWEEN 1 AND 128
               AND candidate.last_error_code NOT GLOB '*[^a-z0-9._-]*'
               AND candidate.retry_count >= 1
               AND (COALESCE((SELECT CAST(requeues.value AS INTEGER) FROM local_node_metadata requeues
                   WHERE requeues.key = $requeuePrefix || candidate.operation_id), 0) < $maximumRequeues
-                -- TG#542: then the slow timer, 30 minutes after the last
+                -- Then the slow timer, 30 minutes after the last
                 -- requeue, up to the fixed number of requeues.
                 OR EXISTS (SELECT 1 FROM local_node_metadata requeues
                   WHERE requeues.key = $requeuePrefix || candidate.operation_id
