@@ -267,7 +267,7 @@ internal sealed partial class HybridEdgeBranchAuthorityStore
                         current);
                 }
 
-                // V1-048 has one corrected-parent exception: unchanged child
+                // There is one corrected-parent exception: unchanged child
                 // bindings may retarget to a NEW Bridge epoch, but only after
                 // every durable child source has been drained and archived.
                 if (current is not null &&

@@ -617,7 +617,7 @@ internal sealed partial class LocalNodeEdgeBundleCacheStore : IDisposable
             WHERE manifest.business_id = $businessId
               AND manifest.node_id = $nodeId
               AND manifest.stale_until_utc <= $cutoffUtc
-              -- TG#1435: a current staff member's newest active copy of a
+              -- A current staff member's newest active copy of a
               -- prepared read (across this node's terminals) stays past its
               -- signed stale end (paired local data); any other terminal
               -- hydrates it on demand (sibling path). Older active copies on
