@@ -124,8 +124,7 @@ internal sealed partial class LocalNodeEdgeBundleCacheStore : IDisposable
                 throw new InvalidDataException(
                     "Edge bundle retention exceeded its durable batch bound.");
             }
-            int bounded = totalRows;
-            return bounded;
+            return totalRows;
         }
     }
 }
