@@ -33,7 +33,7 @@ internal sealed partial class LocalCurrentOrderStore :
         // before any database work.
         CreateKey(businessId, nodeId, Guid.Empty.ToString("D"));
         await using var connection = await _database.OpenConnectionAsync(ct).ConfigureAwait(false);
-        // v1.0.97 (payment-page) — `local_payment_history_orders` arrive via the same
+        // `local_payment_history_orders` arrive via the same
         // cloud-history replication that reconciles these rows; a database created before
         // that table must be shaped the same way the reporting path shapes it, so a node
         // that never dispatched a payment-page read cannot read "table missing" as an
@@ -205,7 +205,7 @@ WHERE r.business_id = $businessId AND r.node_id = $nodeId
             // the N+1 key/refund/payment workload they drive — so a store at the old
             // unbounded candidate count cannot hold the database lease for the length
             // of that loop while the set being assembled is thrown away anyway; the
-            // truncated result below is unchanged. v1.0.121 (P3-14).
+            // truncated result below is unchanged.
             await tx.CommitAsync(ct).ConfigureAwait(false);
             return new LocalDaySales(
                 businessId,
@@ -242,17 +242,15 @@ WHERE r.business_id = $businessId AND r.node_id = $nodeId
         // Latest typed fact per candidate. The three queries that assemble the set above
         // return presentation only (amounts, item statuses, payment-type names); these
         // are the totals/quantity the SQL could otherwise only carry inside cached JSON.
-        // v1.0.121 (P1-8).
         decimal discountTotal = 0m;
         decimal complimentaryQuantity = 0m;
         decimal complimentaryListValue = 0m;
         int complimentaryLines = 0;
         // Sequential per-order facts read: every await below dispatches on the same open
         // connection and the same transaction, which two concurrent commands on one
-        // connection cannot do (SqliteOperationInProgressException /
-        // InvalidOperationException "Transaction context is different"). v1.0.113 ran
-        // these with Task.WhenAll and bridge hosts began failing default.report.range
-        // instead. v1.0.121 (P1-9).
+        // connection cannot do (InvalidOperationException "Transaction context is
+        // different"). Run with Task.WhenAll, these reads made bridge hosts fail
+        // default.report.range.
         foreach (var age in placed.OrderBy(static entry => entry.Age).ThenBy(
             static entry => entry.Candidate.OrderStableSyncId,
             StringComparer.Ordinal))
@@ -325,7 +323,7 @@ WHERE r.business_id = $businessId AND r.node_id = $nodeId
             {
                 // Payment-type NAMES are cloud-returned PaymentType.ToString() values
                 // already stored in cached payment-page rows (freshness SQL only) -- 0
-                // LINES of cached JSON. v1.0.113 (P4-1).
+                // LINES of cached JSON.
                 var fromPages = (await ReadPaymentPageOrderCoreAsync(
                         connection, tx, businessId, nodeId, candidate.OrderStableSyncId, ct)
                     .ConfigureAwait(false)).Rows
@@ -405,7 +403,7 @@ WHERE r.business_id = $businessId AND r.node_id = $nodeId
             BusinessDayCutoffKnown = reportDay is not null,
             BusinessDayStartUtc = startUtc,
             BusinessDayEndUtc = endUtc,
-            // v1.0.100 (P1-1): the three day totals the POS report header shows —
+            // The three day totals the POS report header shows —
             // bare money facts of the orders placed above, nothing derived past
             // the store boundary.
             DiscountTotal = discountTotal,
@@ -575,7 +573,7 @@ WHERE r.business_id = $businessId AND r.node_id = $nodeId
             (DaySalesSettledStatuses.Contains(status) ||
              DaySalesWorkflowStatuses.Contains(status)) ||
         transferredHere ||
-        // Money genuinely settled → counted under the v1.0.53 improved grouping (AmountDue falls through to
+        // Money genuinely settled → counted (AmountDue falls through to
         // zero in every settled shape — money-less complimentary, zero-price, overpaid aggregate). The one
         // shape this EXCLUDES is no reconciled settlement at all: a billable order (FinalAmount>0) with a
         // real balance and its payment ledger still replaying — reading that as closed would return a
@@ -603,10 +601,9 @@ WHERE r.business_id = $businessId AND r.node_id = $nodeId
         if (candidate.IsInvalidated || candidate.Status is null)
         {
             // The typed fact got destroyed, or reconcile superseded the row's value
-            // with a reason the row itself does not name: age by the cached item rows alone
-            // (v1.0.45). The v1.0.44 version of this path inferred the day from the cached
-            // JSON's own completedAtUtc/closedAtUtc/closed, which is exactly the data that
-            // tripped this path in the first place.
+            // with a reason the row itself does not name: age by the cached item rows alone,
+            // not by the cached JSON's own completedAtUtc/closedAtUtc/closed, which is exactly
+            // the data that tripped this path in the first place.
             return fallback;
         }
         var current = candidate.Display;
@@ -616,16 +613,16 @@ WHERE r.business_id = $businessId AND r.node_id = $nodeId
                 StringComparison.Ordinal))
         {
             // The FALLBACK (authority) row's day, read from its own current-ledger
-            // columns (v1.0.45 — the shape the v1.0.44 predecessor pinned). A completion
+            // columns. A completion
             // row may also carry a NEWER cloud logical revision after the row moved back
             // to the first-value day; deriving a day from that identity's completedAt is
-            // the v1.0.53 overclaim again, shifted by one state transition. The rule
-            // mirrors the PrAM/lnsv branch below: a stamp only bounds the row when its
+            // an overclaim, shifted by one state transition. The rule
+            // mirrors the local-operation branch below: a stamp only bounds the row when its
             // logical revision has already been replaced by the CURRENT ledger value
             // (installed before completion). A durable completion that has not been
             // replaced yet — revision gap, unreadable transition — must not shrink the
             // fallback and drop the row while local HQ still keys it to the first-value
-            // day (v1.0.47 P2-1); the fallback holds.
+            // day; the fallback holds.
             return current is { CompletedAtKnown: true } &&
                    candidate.LogicalRevision is { } logicalRevision &&
                    current.LogicalRevision >= logicalRevision
