@@ -136,7 +136,7 @@ internal sealed partial class LocalCurrentOrderStore : ILocalCurrentOrderStore, 
     {
         // Pruning runs only above 1024 tracked orders. Stale entries below that count stay until
         // RemoveLocalWorkDeferral runs for their key.
-        if (Volatile.Read(ref _localWorkDeferralCount) <= 1024)
+        if (Volatile.Read(ref _localWorkDeferralCount) <= MaximumLocalWorkDeferrals)
         {
             return;
         }

@@ -60,7 +60,7 @@ ORDER BY order_item_stable_sync_id;
             // The check runs before the add, so at most 4096 items are accepted and the 4097th row
             // throws instead of being silently truncated. A partial item list would produce wrong
             // totals, so the whole read fails.
-            if (result.Count == 4096)
+            if (result.Count == MaximumItems)
             {
                 throw InvalidCurrentRow(
                     "The local current-order item count exceeds its bound.",
@@ -203,7 +203,7 @@ ORDER BY occurred_at_utc, payment_stable_sync_id;
         {
             // At most 8192 payments are accepted. Exceeding that fails the read rather than
             // returning a shortened ledger.
-            if (result.Count == 8192)
+            if (result.Count == MaximumLedgerEntries)
             {
                 throw InvalidCurrentRow(
                     "The local payment ledger exceeds its bound.",
@@ -314,7 +314,7 @@ ORDER BY occurred_at_utc, refund_stable_sync_id;
         while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
         {
             // At most 8192 refunds are accepted.
-            if (result.Count == 8192)
+            if (result.Count == MaximumLedgerEntries)
             {
                 throw InvalidCurrentRow(
                     "The local refund ledger exceeds its bound.",
@@ -398,7 +398,7 @@ ORDER BY occurred_at_utc, reference_id;
         while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
         {
             // At most 8192 stock references are accepted.
-            if (result.Count == 8192)
+            if (result.Count == MaximumStockReferences)
             {
                 throw InvalidCurrentRow(
                     "The local stock-reference count exceeds its bound.",

@@ -149,7 +149,7 @@ WHERE business_id = $businessId
         // Only a page shorter than the 256-row limit proves every marker was seen, so only then
         // can cache entries whose marker key is absent be pruned; after a full page, unseen
         // markers may just lie past the limit.
-        if (markers.Count < 256)
+        if (markers.Count < CloudRebuildMarkersPerPass)
         {
             var present = markers.Select(marker => marker.MetadataKey).ToHashSet(StringComparer.Ordinal);
             foreach (var markerKey in _cloudCopyRefreshRequested.Keys.Where(

@@ -350,7 +350,7 @@ internal sealed partial class LocalCurrentOrderStore
             expected.NodeId,
             expected.LocalDeviceId);
         if (!IsOptionalBounded(nextCursor, MaximumHistoryCursorLength)
-            || !IsBounded(coverageWatermark, 256))
+            || !IsBounded(coverageWatermark, MaximumHistoryWatermarkLength))
         {
             throw new InvalidDataException(
                 "The local-current history cursor update is invalid.");
@@ -539,7 +539,7 @@ internal sealed partial class LocalCurrentOrderStore
         // Cursor and watermark may be null when stored. A commit, however, always requires a
         // watermark.
         if (!IsOptionalBounded(metadata.Cursor, MaximumHistoryCursorLength)
-            || !IsOptionalBounded(metadata.CoverageWatermark, 256))
+            || !IsOptionalBounded(metadata.CoverageWatermark, MaximumHistoryWatermarkLength))
         {
             throw new InvalidDataException(
                 "The durable local-current history cursor fields are invalid.");

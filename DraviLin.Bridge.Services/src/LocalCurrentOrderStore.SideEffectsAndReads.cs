@@ -324,7 +324,7 @@ internal sealed partial class LocalCurrentOrderStore
         }
 
         // limit is bounded to 1..1024; for example, limit 50 returns at most 50 keys.
-        if (limit is < 1 || limit > 1024)
+        if (limit is < 1 || limit > MaximumOperationalOrderKeys)
         {
             throw new ArgumentOutOfRangeException(nameof(limit));
         }
@@ -417,7 +417,7 @@ internal sealed partial class LocalCurrentOrderStore
                     businessId,
                     nodeId,
                     reader.GetString(0))));
-                if (keys.Count > 1024)
+                if (keys.Count > MaximumOperationalOrderKeys)
                 {
                     return null;
                 }

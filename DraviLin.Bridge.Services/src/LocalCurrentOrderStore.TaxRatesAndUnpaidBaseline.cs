@@ -95,7 +95,7 @@ ON CONFLICT(key) DO UPDATE SET value = excluded.value,
         }
         // The size is checked before parsing, so an oversized stored value fails fast instead of
         // being deserialized.
-        if (json.Length > 262144)
+        if (json.Length > MaximumTaxRateMetadataBytes)
         {
             throw InvalidCurrentRow("The local KDV rate record exceeds its bound.");
         }

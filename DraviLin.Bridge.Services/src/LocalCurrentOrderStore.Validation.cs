@@ -227,7 +227,7 @@ internal sealed partial class LocalCurrentOrderStore :
             snapshot.Status is not { Length: > 0 } ||
             snapshot.CurrencyCode is not { Length: > 0 and <= 16 } ||
             snapshot.Items.IsDefault ||
-            snapshot.Items.Length > 4096 ||
+            snapshot.Items.Length > MaximumItems ||
             !IsMoney(snapshot.TotalAmount) ||
             !IsMoney(snapshot.DiscountAmount) ||
             !IsMoney(snapshot.TaxAmount) ||
@@ -304,7 +304,7 @@ internal sealed partial class LocalCurrentOrderStore :
             return;
         }
 
-        if (facts.Length > 8192)
+        if (facts.Length > MaximumLedgerEntries)
         {
             throw InvalidCurrentRow("The local payment ledger exceeds its bound.");
         }
@@ -366,7 +366,7 @@ internal sealed partial class LocalCurrentOrderStore :
             return;
         }
 
-        if (facts.Length > 8192)
+        if (facts.Length > MaximumLedgerEntries)
         {
             throw InvalidCurrentRow("The local refund ledger exceeds its bound.");
         }
@@ -420,7 +420,7 @@ internal sealed partial class LocalCurrentOrderStore :
             return;
         }
 
-        if (facts.Length > 8192)
+        if (facts.Length > MaximumStockReferences)
         {
             throw InvalidCurrentRow("The local stock-reference count exceeds its bound.");
         }

@@ -186,7 +186,7 @@ internal sealed partial class LocalCurrentOrderStore :
         }
         // Stale keys are pruned only when the candidate read came back below 256 rows. A full
         // batch may have left out orders whose request keys must stay.
-        if (candidates.Count < 256)
+        if (candidates.Count < CloudRejectedRowsPerPass)
         {
             var present = candidates
                 .Select(candidate =>
