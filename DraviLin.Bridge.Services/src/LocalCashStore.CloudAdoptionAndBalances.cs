@@ -465,7 +465,7 @@ internal sealed partial class LocalCashStore
         }
         // The sum is rounded to two decimals with midpoint values rounded away from zero, so
         // 10.005 becomes 10.01 rather than 10.00.
-        var balance_ = decimal.Round(balanceExpected + unfolded, 2, MidpointRounding.AwayFromZero);
-        return new LocalCashShiftView(shift, balance_, balanceVersion, movements);
+        var expectedClosing = decimal.Round(balanceExpected + unfolded, 2, MidpointRounding.AwayFromZero);
+        return new LocalCashShiftView(shift, expectedClosing, balanceVersion, movements);
     }
 }

@@ -193,14 +193,14 @@ internal sealed partial class LocalCashStore
             connection, transaction, businessId, nodeId, storedAt, ct).ConfigureAwait(false);
         return new CourierCashView(list.ReadAtUtc, [.. list.Couriers.Select(courier =>
         {
-            var taken_ = taken.GetValueOrDefault(courier.CourierStableSyncId);
+            var paidOut = taken.GetValueOrDefault(courier.CourierStableSyncId);
             // Collections are keyed by user id, not courier id, so a courier without a
             // UserStableSyncId never gets collections added.
             var extra = courier.UserStableSyncId is { } u && collected.TryGetValue(u, out var c) ? c : (0m, 0);
             // A courier with nothing taken and nothing collected is returned unchanged.
-            return taken_ == 0m && extra.Item2 == 0
+            return paidOut == 0m && extra.Item2 == 0
                 ? courier
-                : courier with { Amount = courier.Amount + extra.Item1 - taken_, CollectionCount = courier.CollectionCount + extra.Item2 };
+                : courier with { Amount = courier.Amount + extra.Item1 - paidOut, CollectionCount = courier.CollectionCount + extra.Item2 };
         })]);
     }
 
