@@ -1,3 +1,0 @@
-namespace DraviLin.Bridge.Services;
-
-public sealed partial class LocalNodeHostService;
