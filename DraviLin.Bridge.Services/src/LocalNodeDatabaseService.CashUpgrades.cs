@@ -214,12 +214,12 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
         await RequireAttestedCurrentSchemaFingerprintAsync(connection, null, cancellationToken);
     }
 
-    // Post-Ap XIV cash-movement carry. This is deliberately a separate transition
-    // from both Kitchen v3+Ap XII and the later physical historical noninvalidation:
+    // The cash-movement carry. This is deliberately a separate transition
+    // from both the Kitchen v3 repair and the later physical historical noninvalidation:
     // it attests the already-current/retired schemas immediately before the exact
     // transaction-local trigger delta removes the vacuous, self-contradictory frozen
-    // predecessor refund constraint. It does not invoke redated
-    // Kitchen Ap XIII and does not accept any other cash schema divergence.
+    // predecessor refund constraint. It does not invoke the redated
+    // Kitchen step and does not accept any other cash schema divergence.
     private async Task<bool> TryApplyAttestedCashMovementCarryAsync(SqliteConnection connection, CancellationToken cancellationToken)
     {
         // Immediate transaction: the marker checks, fingerprint comparisons and apply all run
@@ -256,10 +256,10 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
                 return false; // The current canonical schema is already complete and attested.
             }
 
-            // Once the later Ap XXIII compatibility marker exists, the predecessor
+            // Once the later compatibility marker (carry v2) exists, the predecessor
             // authorization below must be unavailable. Absence of that marker is not
             // itself acceptable: the exact immediate predecessor attestation below still
-            // gates promoting this Ap XIV-era sidecar to that final runtime contract.
+            // gates promoting this sidecar to that final runtime contract.
             if (await ReadMigrationMarkerCountAsync(connection, transaction, "20260928_0600_hybrid_edge_cash_movement_carry_v2", cancellationToken).ConfigureAwait(false) != 0)
             {
                 await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
@@ -299,8 +299,8 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
         }
     }
 
-    // Exact immediate predecessor reached after Kitchen v3's Ap XII repair and before
-    // the cash-movement carry. It intentionally restores Ap XI's side-table transition
+    // Exact immediate predecessor reached after Kitchen v3's repair and before
+    // the cash-movement carry. It intentionally restores the earlier side-table transition
     // guard and removes only the current trigger delta's transaction-local
     // movement-shape refund predicate. If a future runtime migration changes cash
     // triggers, this no longer matches that future predecessor.
@@ -324,9 +324,9 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
         {
             if (withManualCarry)
             {
-                // Post-Ap XXIII markers/occupancies/trigger markers must remain as
+                // The later markers/occupancies/trigger markers must remain as
                 // expected, while the historical fence guard retains only the exact
-                // Ap XI start/no-refund side-table guard. The later movement-shape
+                // earlier start/no-refund side-table guard. The later movement-shape
                 // refund addition is transaction-local, exactly as on a pre-carry
                 // retained database. The final physical/cash attestation below is
                 // separate and never trusts the historical side-table trigger's SQL text.

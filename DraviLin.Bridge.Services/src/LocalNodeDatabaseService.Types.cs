@@ -29,16 +29,16 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
         /// A live operational database created by the exact current 15.054-clean floor and proven
         /// to differ from the certified zero-byte baseline only by deterministic, reversible
         /// Order/Sale/Sale-consumption tables, indexes, triggers, and user_version. Startup must
-        /// pass the exact predecessor contract, PR-Rebuild-01 key-separation successor, and
+        /// pass the exact predecessor contract, the key-separation successor, and
         /// authenticated key authority, then atomically target-retarget it while restore-quarantined
         /// and ensure retention. An advanced current row without the zero-state proof remains
         /// retryable only while the same process is still uncertified.
         /// </summary>
         CurrentSourceMigrationRequired,
         /// <summary>
-        /// The zero-state subgeneration already present between the 15.054 floor and PR-PaymentPolicy-01.
+        /// The zero-state subgeneration already present after the 15.054 floor, before the payment-policy upgrades.
         /// It has the new order/sale/payment/Order-CIA/OTF/publish-attempt foundation but no
-        /// 15.054-clean digest; PR-PaymentPolicy-02/03 cannot run on it until the only allowed path,
+        /// 15.054-clean digest; those upgrades cannot run on it until the only allowed path,
         /// <see cref="AdmitOperationalDatabaseIfZeroStateAsync"/>, has retargeted and fenced it.
         /// </summary>
         CurrentUnattestedEmpty,
@@ -51,7 +51,7 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
         /// <summary>
         /// Anything else, notably a non-empty legacy, 15.054-clean predecessor that still lacks
         /// the exact Order/Sale foundation, a merely-prepared Key Custody Layer 1 generation,
-        /// an exact pre-PR-Rebuild-01 24-invariant generation, or an unknown key, is not valid durable
+        /// an exact 24-invariant generation from before the key separation, or an unknown key, is not valid durable
         /// proof for this operational database.
         /// </summary>
         RefuseLegacy,
@@ -139,9 +139,9 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
     }
 
     /// <summary>
-    /// Surface-local upgrade seam. Because Order/Sale persistence belongs to SQ-6, this
-    /// independent PR intentionally refuses unknown older bytes instead of hiding a data
-    /// rebuild behind an Admin foundation view.
+    /// Surface-local upgrade seam. Order/Sale persistence is owned elsewhere, so this seam
+    /// intentionally refuses unknown older bytes instead of hiding a data rebuild behind an
+    /// Admin foundation view.
     /// </summary>
     internal static class HybridEdgePurchaseDocumentVersionSchema
     {

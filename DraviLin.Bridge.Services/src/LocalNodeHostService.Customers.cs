@@ -222,7 +222,7 @@ public sealed partial class LocalNodeHostService : IDisposable
         CancellationToken cancellationToken)
     {
         // Customer reads consume an already signed and validated local
-        // snapshot. Owner approval admits a Master only for the 04D command
+        // snapshot. Owner approval admits a Master only for the customer command
         // family; it is not permission to refresh a killed/unavailable Edge
         // over a private, non-cascading host route.
         var query = TryNormalizeCustomerSearchQuery(TryGetQueryValue(request.Query, "query"));
@@ -454,7 +454,7 @@ public sealed partial class LocalNodeHostService : IDisposable
         LocalNodeDeviceLeaseValidationResult? protectedLease,
         CancellationToken cancellationToken)
     {
-        // Host answers only these exact 04D command types. The service
+        // Host answers only these exact customer command types. The service
         // repeats the exact clone/schema/raw-byte gate before any state work.
         if (_hybridEdgeCustomerOperationalCommandIntakeServiceV2 is null ||
             !HybridEdgeCustomerOperationalHostAdapterV2.Matches(request))
