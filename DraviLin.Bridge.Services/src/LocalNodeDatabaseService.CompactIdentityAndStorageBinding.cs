@@ -20,7 +20,7 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
         await using var transaction = connection.BeginTransaction();
         try
         {
-            var item = await ReadMetadataValueAsync(
+            var currentProfile = await ReadMetadataValueAsync(
                     connection,
                     transaction,
                     CurrentOperationalProfileMetadataKey,
@@ -28,7 +28,7 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
                 .ConfigureAwait(false);
             // Only stores on the current operational profile take part in this cutover; any other
             // profile leaves the transaction with nothing changed.
-            if (!string.Equals(item, CurrentOperationalProfileId, StringComparison.Ordinal))
+            if (!string.Equals(currentProfile, CurrentOperationalProfileId, StringComparison.Ordinal))
             {
                 await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
                 return;

@@ -287,9 +287,9 @@ public sealed partial class LocalNodeDatabaseService
             cancellationToken).ConfigureAwait(false);
         var terminalAggregateVersionMarkerCount = await HybridEdgeTerminalAggregateVersionSlotReleaseMigrationV1
             .ReadMigrationMarkerCountAsync(connection, transaction, cancellationToken).ConfigureAwait(false);
-        var progeny0116MarkerCount = await HybridEdgeReceiptPrintVersionSlotReleaseMigrationV1
+        var receiptVersionSlotMarkerCount = await HybridEdgeReceiptPrintVersionSlotReleaseMigrationV1
             .ReadMigrationMarkerCountAsync(connection, transaction, cancellationToken).ConfigureAwait(false);
-        if (terminalAggregateVersionMarkerCount != 1 || progeny0116MarkerCount != 1)
+        if (terminalAggregateVersionMarkerCount != 1 || receiptVersionSlotMarkerCount != 1)
         {
             throw new System.IO.InvalidDataException(
                 "The Local Node schema is not eligible for the attested aggregate-version-zero upgrade.");

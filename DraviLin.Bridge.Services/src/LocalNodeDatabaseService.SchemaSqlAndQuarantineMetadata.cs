@@ -7,7 +7,7 @@ public sealed partial class LocalNodeDatabaseService : IDisposable
     /// <summary>
     /// Gives the same result as NormalizeSchemaSql for any input, since both delegate to one normalizer.
     /// </summary>
-    internal static string sol(string sql) => HybridEdgeCommandJournalV2PaymentReversalDescriptorFenceMigration.NormalizeSql(sql);
+    internal static string NormalizeSql(string sql) => HybridEdgeCommandJournalV2PaymentReversalDescriptorFenceMigration.NormalizeSql(sql);
 
     /// <summary>
     /// Carries a SchemaVersion so stored quarantine metadata layouts can be told apart.

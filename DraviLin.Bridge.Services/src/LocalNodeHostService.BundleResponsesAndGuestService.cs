@@ -187,14 +187,14 @@ public sealed partial class LocalNodeHostService : IDisposable
 		// The reservation id is the text between the prefix and "/seat". For example,
 		// "/local-node/hybrid-edge/floor-reservations/42/seat" gives "42". The "+ 1" and "- 1"
 		// account for the prefix's trailing slash.
-		string text2 = text.Substring("/local-node/hybrid-edge/floor-reservations".Length + 1, text.Length - "/seat".Length - "/local-node/hybrid-edge/floor-reservations".Length - 1);
+		string reservationIdText = text.Substring("/local-node/hybrid-edge/floor-reservations".Length + 1, text.Length - "/seat".Length - "/local-node/hybrid-edge/floor-reservations".Length - 1);
 		// NumberStyles.None rejects signs, whitespace and separators, so only plain digits parse.
 		// Zero and negatives are never valid ids.
-		if (int.TryParse(text2, NumberStyles.None, CultureInfo.InvariantCulture, out reservationId) && reservationId > 0)
+		if (int.TryParse(reservationIdText, NumberStyles.None, CultureInfo.InvariantCulture, out reservationId) && reservationId > 0)
 		{
 			// The round-trip comparison rejects non-canonical forms such as "042". Each
 			// reservation therefore has exactly one seat path.
-			return string.Equals(reservationId.ToString(CultureInfo.InvariantCulture), text2, StringComparison.Ordinal);
+			return string.Equals(reservationId.ToString(CultureInfo.InvariantCulture), reservationIdText, StringComparison.Ordinal);
 		}
 		return false;
 	}

@@ -281,13 +281,13 @@ public sealed partial class LocalNodeHostService : IDisposable
             HybridEdgeLocalOperationalOrderList view, LocalNodeDeviceLeaseValidationResult? authenticatedLease,
             CancellationToken cancellationToken)
     {
-        var carideOrders = view.Orders
+        var chargedOrders = view.Orders
             .Where(static order =>
                 order.CustomerFinancial is { HasActiveCustomerAccountCharge: true, CustomerStableSyncId.Length: > 0 })
             .ToArray();
         // With no charged orders or no acquisition services, null tells the view to use the
         // offline projection.
-        if (carideOrders.Length == 0 || _edgeBundleAcquisition is null || _hybridEdgeOperationalReadComposer is null)
+        if (chargedOrders.Length == 0 || _edgeBundleAcquisition is null || _hybridEdgeOperationalReadComposer is null)
         {
             return null;
         }
@@ -334,7 +334,7 @@ public sealed partial class LocalNodeHostService : IDisposable
             var cacheKey = string.Join("|",
                 [binding.BusinessId.ToString(CultureInfo.InvariantCulture), binding.NodeId, binding.UserId,
                     binding.RoleVersion.ToString(CultureInfo.InvariantCulture),
-                    string.Join(",", carideOrders.Select(static order =>
+                    string.Join(",", chargedOrders.Select(static order =>
                         order.OrderStableSyncId + ":" + order.AggregateVersion.ToString(CultureInfo.InvariantCulture)))]);
             lock (_customerSettlementCacheGate)
             {
@@ -369,7 +369,7 @@ public sealed partial class LocalNodeHostService : IDisposable
                 .GroupBy(static response => response.RequestKey, StringComparer.Ordinal)
                 .ToDictionary(static group => group.Key, static group => group.First().Body, StringComparer.Ordinal);
             var settlements = new Dictionary<string, HybridEdgeCustomerCollectionSettlementV1>(StringComparer.Ordinal);
-            foreach (var ordersOfCustomer in carideOrders.GroupBy(
+            foreach (var ordersOfCustomer in chargedOrders.GroupBy(
                 static order => order.CustomerFinancial!.CustomerStableSyncId, StringComparer.Ordinal))
             {
                 if (TryReadCustomerLedgerCopy(responses, ordersOfCustomer.Key, out var debt, out var rows))

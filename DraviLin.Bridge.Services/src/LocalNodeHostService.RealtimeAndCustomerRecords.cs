@@ -8,23 +8,23 @@ public sealed partial class LocalNodeHostService : IDisposable
 {
     private sealed partial record HybridEdgeCommandStatusRealtimePayloadV2
     {
-        public int Version { get => afyy; init => afyy = value; }
-        public string ReceiptId { get => afyz; init => afyz = value; }
-        public string TransportState { get => afza; init => afza = value; }
-        public string UpdatedAtUtc { get => afzb; init => afzb = value; }
-        public string CommandType { get => afzc; init => afzc = value; }
-        public string AggregateType { get => afzd; init => afzd = value; }
-        public string AggregateId { get => afze; init => afze = value; }
-        public HybridEdgeCommandStatusRealtimeRootBinding RootBinding { get => afzf; init => afzf = value; }
+        public int Version { get => _version; init => _version = value; }
+        public string ReceiptId { get => _receiptId; init => _receiptId = value; }
+        public string TransportState { get => _transportState; init => _transportState = value; }
+        public string UpdatedAtUtc { get => _updatedAtUtc; init => _updatedAtUtc = value; }
+        public string CommandType { get => _commandType; init => _commandType = value; }
+        public string AggregateType { get => _aggregateType; init => _aggregateType = value; }
+        public string AggregateId { get => _aggregateId; init => _aggregateId = value; }
+        public HybridEdgeCommandStatusRealtimeRootBinding RootBinding { get => _rootBinding; init => _rootBinding = value; }
 
-        private int afyy;
-        private string afyz = string.Empty;
-        private string afza = string.Empty;
-        private string afzb = string.Empty;
-        private string afzc = string.Empty;
-        private string afzd = string.Empty;
-        private string afze = string.Empty;
-        private HybridEdgeCommandStatusRealtimeRootBinding afzf = null!;
+        private int _version;
+        private string _receiptId = string.Empty;
+        private string _transportState = string.Empty;
+        private string _updatedAtUtc = string.Empty;
+        private string _commandType = string.Empty;
+        private string _aggregateType = string.Empty;
+        private string _aggregateId = string.Empty;
+        private HybridEdgeCommandStatusRealtimeRootBinding _rootBinding = null!;
     }
     private sealed record HybridEdgeCommandStatusRealtimeRootBinding(
         string StreamName,
