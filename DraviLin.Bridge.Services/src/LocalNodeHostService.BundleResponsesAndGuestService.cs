@@ -70,7 +70,6 @@ public sealed partial class LocalNodeHostService : IDisposable
 			return "Vary: X-Local-Node-Access-Token, Authorization\r\n";
 		}
 		bool allowPrivateNetwork = CurrentCorsAllowPrivateNetwork.Value;
-		string text = "Vary: X-Local-Node-Access-Token, Authorization";
 		// The private-network header is appended only when enabled, and only alongside an explicit
 		// allowed origin.
 		return $"Access-Control-Allow-Origin: {allowOrigin}\r\nVary: Origin, {"X-Local-Node-Access-Token, Authorization"}\r\nAccess-Control-Allow-Methods: GET, HEAD, POST, OPTIONS\r\nAccess-Control-Allow-Headers: Content-Type, Authorization, X-Requested-With, X-Correlation-ID, X-Client-Platform, X-Local-Node-Access-Token, X-Local-Node-Pairing-Proof, X-Local-Node-Route, X-Local-Node-Route-Reason, X-Local-Node-Candidate, X-Local-Node-Support-Export-Consent, X-Local-Node-Realtime-Client-Session, X-Hybrid-Edge-Payment-Prepared-Authority, X-Hybrid-Edge-Order-Prepared-Generation, If-None-Match, X-Hybrid-Edge-Bundle-Refresh, X-Hybrid-Edge-Canonical-Order-Head-Targets, X-Hybrid-Edge-Canonical-Order-Head-Recovery, Last-Event-ID, baggage, sentry-trace\r\nAccess-Control-Expose-Headers: ETag, X-Edge-Bundle-Freshness, X-Edge-Bundle-Authorization-Basis, X-Edge-Bundle-Valid-Until-Utc\r\n{(allowPrivateNetwork ? "Access-Control-Allow-Private-Network: true\r\n" : string.Empty)}";
@@ -183,11 +182,10 @@ public sealed partial class LocalNodeHostService : IDisposable
 		{
 			return false;
 		}
-		string text = path;
 		// The reservation id is the text between the prefix and "/seat". For example,
 		// "/local-node/hybrid-edge/floor-reservations/42/seat" gives "42". The "+ 1" and "- 1"
 		// account for the prefix's trailing slash.
-		string reservationIdText = text.Substring("/local-node/hybrid-edge/floor-reservations".Length + 1, text.Length - "/seat".Length - "/local-node/hybrid-edge/floor-reservations".Length - 1);
+		string reservationIdText = path.Substring("/local-node/hybrid-edge/floor-reservations".Length + 1, path.Length - "/seat".Length - "/local-node/hybrid-edge/floor-reservations".Length - 1);
 		// NumberStyles.None rejects signs, whitespace and separators, so only plain digits parse.
 		// Zero and negatives are never valid ids.
 		if (int.TryParse(reservationIdText, NumberStyles.None, CultureInfo.InvariantCulture, out reservationId) && reservationId > 0)
