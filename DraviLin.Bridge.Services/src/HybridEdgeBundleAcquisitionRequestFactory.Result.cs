@@ -56,12 +56,10 @@ internal sealed class HybridEdgeBundleAcquisitionRequestFactoryResult
         // A created result always carries a binding, and a rejected one never does, so callers can
         // rely on IsCreated to know whether Binding is set.
         ArgumentNullException.ThrowIfNull(binding);
-        var result = new HybridEdgeBundleAcquisitionRequestFactoryResult(
+        return new HybridEdgeBundleAcquisitionRequestFactoryResult(
             isCreated: true,
             "edge_bundle_acquisition_request_created",
             binding);
-
-        return result;
     }
 
     internal static HybridEdgeBundleAcquisitionRequestFactoryResult Rejected(string reason)
