@@ -58,7 +58,7 @@ internal sealed class HybridEdgeBundleAcquisitionRequestFactoryResult
         ArgumentNullException.ThrowIfNull(binding);
         return new HybridEdgeBundleAcquisitionRequestFactoryResult(
             isCreated: true,
-            "edge_bundle_acquisition_request_created",
+            HybridEdgeBundleAcquisitionRequestFactory.CreatedReason,
             binding);
     }
 
