@@ -60,7 +60,7 @@ public sealed class HybridEdgeOfflineUserNodeVerifierV1
         // Bcrypt carries its cost inside the hash, so the iteration count must be 0. PBKDF2 must
         // use exactly 310000 iterations, and any other value is rejected rather than accepted as a
         // weaker setting.
-        if (pbkdf2Iterations != (bcrypt ? 0 : 310_000))
+        if (pbkdf2Iterations != (bcrypt ? 0 : HybridEdgeOfflineUserVerifierKdfV1.Iterations))
             throw new ArgumentOutOfRangeException(nameof(pbkdf2Iterations));
         Pbkdf2Iterations = pbkdf2Iterations;
         Position = position is null ? null : RequireIdentity(position, 100, nameof(position));
@@ -71,7 +71,7 @@ public sealed class HybridEdgeOfflineUserNodeVerifierV1
         // 44 characters.
         SaltBase64 = bcrypt
             ? saltBase64 is { Length: 0 } ? saltBase64 : throw new ArgumentException("saltBase64 is invalid.", nameof(saltBase64))
-            : RequireCanonicalBase64(saltBase64, 32, nameof(saltBase64));
+            : RequireCanonicalBase64(saltBase64, HybridEdgeOfflineUserVerifierKdfV1.SaltLength, nameof(saltBase64));
         if (!IsCanonicalUserId(userId))
             throw new ArgumentException("userId is invalid.", nameof(userId));
         UserId = userId;
@@ -82,7 +82,7 @@ public sealed class HybridEdgeOfflineUserNodeVerifierV1
             ? IsCanonicalBcryptVerifierBase64(verifierBase64)
                 ? verifierBase64
                 : throw new ArgumentException("verifierBase64 is invalid.", nameof(verifierBase64))
-            : RequireCanonicalBase64(verifierBase64, 32, nameof(verifierBase64));
+            : RequireCanonicalBase64(verifierBase64, HybridEdgeOfflineUserVerifierKdfV1.VerifierLength, nameof(verifierBase64));
         if (!IsVerifierId(verifierId))
             throw new ArgumentException("verifierId is invalid.", nameof(verifierId));
         VerifierId = verifierId;
@@ -353,15 +353,15 @@ public sealed class HybridEdgeOfflineUserProvisionProofV1
         // The nonce must be the lowercase "N" form of a non-empty GUID, using the same round-trip
         // check as the other identifiers.
         Nonce = RequireNonce(nonce);
-        if (pbkdf2Iterations != 310_000)
+        if (pbkdf2Iterations != HybridEdgeOfflineUserVerifierKdfV1.Iterations)
             throw new ArgumentOutOfRangeException(nameof(pbkdf2Iterations));
         Pbkdf2Iterations = pbkdf2Iterations;
         Position = NormalizeOptional(position, 100, nameof(position));
         RoleVersion = RequirePositive(roleVersion, nameof(roleVersion));
-        SaltBase64 = RequireCanonicalBase64(saltBase64, 32, nameof(saltBase64));
+        SaltBase64 = RequireCanonicalBase64(saltBase64, HybridEdgeOfflineUserVerifierKdfV1.SaltLength, nameof(saltBase64));
         UserId = RequireUserId(userId);
         Username = RequireIdentity(username, 256, nameof(username));
-        VerifierBase64 = RequireCanonicalBase64(verifierBase64, 32, nameof(verifierBase64));
+        VerifierBase64 = RequireCanonicalBase64(verifierBase64, HybridEdgeOfflineUserVerifierKdfV1.VerifierLength, nameof(verifierBase64));
         // Provision proofs are short-lived: expiry must come strictly after issue, and no more
         // than two minutes after it.
         if (ExpiresAtUtc <= IssuedAtUtc || ExpiresAtUtc - IssuedAtUtc > MaximumLifetime)
