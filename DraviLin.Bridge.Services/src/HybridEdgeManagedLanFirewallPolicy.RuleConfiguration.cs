@@ -29,9 +29,9 @@ internal sealed partial class HybridEdgeManagedLanFirewallPolicy
         rule.LocalPorts = port.ToString(CultureInfo.InvariantCulture);
         rule.Direction = 1;
         rule.Enabled = true;
-        // Profiles is a bitmask; 7 sets all three profile bits so the rule stays active whichever
-        // profile Windows applies to the current network.
-        rule.Profiles = 7;
+        // Profiles is a bitmask; AllProfiles sets all three profile bits so the rule stays active
+        // whichever profile Windows applies to the current network.
+        rule.Profiles = AllProfiles;
         rule.Action = 1;
         rule.InterfaceTypes = "Lan,Wireless";
         rule.RemoteAddresses = "LocalSubnet";
