@@ -316,7 +316,7 @@ public partial class PrintJobService : IDisposable
         }
         // The resolved name must be 1 to 512 characters, with no surrounding whitespace and no
         // control characters. The same rule applies to a default printer name.
-        if (printerName is not { Length: > 0 and <= 512 }
+        if (printerName is not { Length: > 0 and <= MaximumDurablePrinterTargetLength }
             || !string.Equals(printerName, printerName.Trim(), StringComparison.Ordinal)
             || printerName.Any(char.IsControl))
         {
@@ -359,7 +359,7 @@ public partial class PrintJobService : IDisposable
             || entry.NodeId is not { Length: > 0 and <= 128 }
             || entry.SourceOperationId is not { Length: > 0 and <= MaximumManualDispositionReasonLength }
             || entry.TargetPrinterId is <= 0
-            || entry.TargetPrinterName is not { Length: > 0 and <= 512 }
+            || entry.TargetPrinterName is not { Length: > 0 and <= MaximumDurablePrinterTargetLength }
             || entry.TargetPrinterName.Any(char.IsControl)
             || string.IsNullOrWhiteSpace(entry.PayloadJson)
             || Encoding.UTF8.GetByteCount(entry.PayloadJson) > MaximumDurablePrintPayloadUtf8Bytes

@@ -423,7 +423,7 @@ public partial class PrintJobService : IDisposable
                     // retry-pending row is written and EnqueueOfflineJob marks the job uncertain
                     // with the exhausted code.
                     var nextRetryCount = job.RetryCount + 1;
-                    if (nextRetryCount <= 3 &&
+                    if (nextRetryCount <= MaxRetryCount &&
                         !MarkJournalDefinitelyNotSubmittedRetryPending(job, nextRetryCount))
                     {
                         MarkJournalUncertain(job, "print_ack_uncertain");
@@ -441,7 +441,7 @@ public partial class PrintJobService : IDisposable
                         "Cloud print was definitely not submitted to the spooler and will use bounded retry. JobId={JobId}, Retry={Retry}/{MaxRetries}, EvidenceCode={EvidenceCode}, LineageReceiptId={LineageReceiptId}",
                         job.Id,
                         job.RetryCount + 1,
-                        3,
+                        MaxRetryCount,
                         execution.EvidenceCode,
                         job.LineageReceiptId);
                     // The error code passed here is used only if the retry limit or the queue
@@ -526,7 +526,7 @@ public partial class PrintJobService : IDisposable
         // Each enqueue uses one attempt, and the count is raised before the check. A job arriving
         // with RetryCount 3 becomes 4 and stops here instead of being queued.
         job.RetryCount++;
-        if (job.RetryCount > 3)
+        if (job.RetryCount > MaxRetryCount)
         {
             _offlineJobIds.TryRemove(job.Id, out _);
             MarkJournalUncertain(
@@ -535,12 +535,12 @@ public partial class PrintJobService : IDisposable
             _logger.LogCritical(
                 "Print job {JobId} exceeded bounded retry count ({MaxRetries}). Automatic retry is paused; the job is preserved for manual disposition. LineageReceiptId={LineageReceiptId}",
                 job.Id,
-                3,
+                MaxRetryCount,
                 job.LineageReceiptId);
             JobFailed?.Invoke(this, new PrintJobEventArgs
             {
                 Job = job,
-                ErrorMessage = $"Max retries ({3}) exceeded; manual disposition required."
+                ErrorMessage = $"Max retries ({MaxRetryCount}) exceeded; manual disposition required."
             });
             return;
         }

@@ -405,7 +405,7 @@ public partial class PrintJobService : IDisposable
 
         // At most 512 jobs are held; beyond that the job is only logged and not held, relying on
         // the cloud to deliver it again.
-        if (_localTerminalHolds.Count >= 512)
+        if (_localTerminalHolds.Count >= MaxLocalTerminalHolds)
         {
             _logger?.LogWarning(
                 "Print job {JobId} cannot wait for its local print: {Count} jobs are already waiting. Cloud will deliver it again. LineageReceiptId={LineageReceiptId}",
