@@ -290,7 +290,7 @@ internal sealed partial class LocalManualPrintService
     /// Text is kept only when it is 1 to 64 characters long and not all whitespace; anything else
     /// becomes null.
     /// </summary>
-    private static string? NoticeText(string? value) => value is { Length: > 0 and <= 64 } && !string.IsNullOrWhiteSpace(value) ? value : null;
+    private static string? NoticeText(string? value) => value is { Length: > 0 and <= MaximumReceiptNoticeTextLength } && !string.IsNullOrWhiteSpace(value) ? value : null;
 
     private static string AutoReceiptMarkerKey(int business, string node, string operation) => string.Create(CultureInfo.InvariantCulture, $"{AutoReceiptMarkerPrefix}{business}:{node}:{operation}");
     private static async Task MarkAutoReceiptAsync(SqliteConnection connection, SqliteTransaction transaction,

@@ -183,7 +183,7 @@ namespace DraviLin.Bridge.Services
                 // report, not to each section.
                 rowCount += section.Rows.Count;
                 if (rowCount > MaximumDayReportRows
-                    || section.Rows.Any(row => row == null || !IsSafeText(row.Label, 64, true) || !IsSafeText(row.Value, 64, false)))
+                    || section.Rows.Any(row => row == null || !IsSafeText(row.Label, MaximumDayReportCellLength, true) || !IsSafeText(row.Value, MaximumDayReportCellLength, false)))
                 {
                     return false;
                 }
