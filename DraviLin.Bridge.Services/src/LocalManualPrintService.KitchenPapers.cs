@@ -394,7 +394,7 @@ internal sealed partial class LocalManualPrintService
     private static string ManualPaperLooseKey(LocalCurrentOrderItemFact line)
         => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(
                 LooseItemKey(line.ProductStableSyncId, line.ProductName, line.Notes, LineOptionNames(line)))))
-            .Substring(0, MaximumDayReportSections);
+            .Substring(0, 16);
 
     /// <summary>
     /// Truncates to whole milliseconds since the Unix-independent tick origin, dropping
