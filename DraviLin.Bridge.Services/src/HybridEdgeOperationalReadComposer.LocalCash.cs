@@ -373,7 +373,7 @@ internal sealed partial class HybridEdgeOperationalReadComposer
                 ? response
                 : new HybridEdgeOperationalReadResponse(
                     response.RequestKey,
-                    response.Status == 204 ? DailyLookupBatch : response.Status,
+                    response.Status == 204 ? StatusCodes.Status200OK : response.Status,
                     WithTotalCount(response.Headers, answer as JsonArray),
                     ToElement(answer)));
         }
@@ -383,7 +383,7 @@ internal sealed partial class HybridEdgeOperationalReadComposer
         {
             overlaid.Add(new HybridEdgeOperationalReadResponse(
                 key,
-                DailyLookupBatch,
+                StatusCodes.Status200OK,
                 WithTotalCount(default, body),
                 ToElement(body)));
         }

@@ -52,7 +52,7 @@ internal sealed partial class HybridEdgeOperationalReadComposer
                 return;
             var response = source.Responses.FirstOrDefault(response =>
                 response.RequestKey == NodeKnownBoardRequestKey &&
-                response.Status == DailyLookupBatch);
+                response.Status == StatusCodes.Status200OK);
             // A missing board response, a non-object body or a missing "orders" array leaves the
             // selection unchanged.
             if (response?.Body.ValueKind != JsonValueKind.Object ||
