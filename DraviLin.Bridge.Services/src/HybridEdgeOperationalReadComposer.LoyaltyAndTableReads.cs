@@ -62,7 +62,7 @@ internal sealed partial class HybridEdgeOperationalReadComposer
         // Only a 200 object whose customer and program match the caller is rewritten, and
         // totalPoints must not be negative. Any other shape returns null, so the caller keeps the
         // original response.
-        if (response.Status != 200 || response.Body.ValueKind != JsonValueKind.Object || JsonNode.Parse(response.Body.GetRawText()) is not JsonObject balance
+        if (response.Status != StatusCodes.Status200OK || response.Body.ValueKind != JsonValueKind.Object || JsonNode.Parse(response.Body.GetRawText()) is not JsonObject balance
             || Integer(balance, "customerId") != customerId || Integer(balance, "programId") != programId
             || Integer(balance, "totalPoints") is not { } total || total < 0 || Integer(balance, "minimumPointsToRedeem") is not { } minimum)
             return null;
@@ -125,7 +125,7 @@ internal sealed partial class HybridEdgeOperationalReadComposer
                 known.Add(row.AggregateId);
         foreach (var response in source.Responses)
         {
-            if (response.Status != 200)
+            if (response.Status != StatusCodes.Status200OK)
                 continue;
             var isNodeKnownBoard = response.RequestKey == NodeKnownBoardRequestKey;
             if (response.RequestKey is not (NodeKnownBoardRequestKey or "GET /api/v1/kitchen/pending-items?includeTakeaway=true" or "GET /api/v1/delivery/ready-items?includeOnboardingTestOrders=false"))
@@ -182,7 +182,7 @@ internal sealed partial class HybridEdgeOperationalReadComposer
     internal static ImmutableArray<HybridEdgeOfflineReadBaseVersionV1> ReadServedBoardTableVersions(PosScreenReadResponseIndexV1 source)
     {
         var boardResponses = source.Responses.Where(static response => response.RequestKey == NodeKnownBoardRequestKey
-            && response.Status == 200).Take(2).ToArray();
+            && response.Status == StatusCodes.Status200OK).Take(2).ToArray();
         // Exactly one successful board response is required. Take(2) detects a second one, and any
         // ambiguity yields no versions.
         if (boardResponses.Length != 1 || boardResponses[0].Body.ValueKind != JsonValueKind.Object
@@ -211,7 +211,7 @@ internal sealed partial class HybridEdgeOperationalReadComposer
     {
         tableStableSyncId = null; selected = null;
         if (!selector.IsCanonical) return false;
-        var response = source.Responses.FirstOrDefault(static response => response.RequestKey == NodeKnownBoardRequestKey && response.Status == 200);
+        var response = source.Responses.FirstOrDefault(static response => response.RequestKey == NodeKnownBoardRequestKey && response.Status == StatusCodes.Status200OK);
         if (response is null || response.Body.ValueKind != JsonValueKind.Object || !response.Body.TryGetProperty("tables", out var tablesElement)
             || tablesElement.ValueKind != JsonValueKind.Array || !response.Body.TryGetProperty("orders", out var ordersElement) || ordersElement.ValueKind != JsonValueKind.Array) return false;
         var matches = tablesElement.EnumerateArray()
