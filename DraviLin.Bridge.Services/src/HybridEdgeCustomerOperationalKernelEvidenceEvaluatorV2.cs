@@ -565,7 +565,7 @@ internal sealed partial class HybridEdgeCustomerOperationalKernelEvidenceEvaluat
         }
         else
         {
-            var base1 = await CreateProtectedLocalOrderBaseAsync(
+            var protectedLocalBase = await CreateProtectedLocalOrderBaseAsync(
                     connection,
                     transaction,
                     command.BusinessId,
@@ -579,8 +579,8 @@ internal sealed partial class HybridEdgeCustomerOperationalKernelEvidenceEvaluat
             // and the settlement set stay unknown (null) instead of being forced to false and
             // empty. This keeps the original decision reproducible.
             signedBase = new OrderCustomerBaseV2(
-                base1.Base,
-                base1.CustomerStableSyncId,
+                protectedLocalBase.Base,
+                protectedLocalBase.CustomerStableSyncId,
                 preserveHistoricalMissingActiveChargeFact &&
                     !signedBaseResolution.HasExactTargetedRead
                     ? null
@@ -591,7 +591,7 @@ internal sealed partial class HybridEdgeCustomerOperationalKernelEvidenceEvaluat
                     : ImmutableHashSet<string>.Empty);
             // Entries already folded into the protected local base are replaced by its tail, so
             // nothing is applied twice.
-            aggregateEntries = base1.Tail;
+            aggregateEntries = protectedLocalBase.Tail;
         }
         var signedCustomer = new HybridEdgeCurrentOrderCustomerFinancialStateV1(
             command.AggregateId,
