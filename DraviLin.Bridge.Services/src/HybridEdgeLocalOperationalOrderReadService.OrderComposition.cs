@@ -241,7 +241,7 @@ internal sealed partial class HybridEdgeLocalOperationalOrderReadService
     }
 
     /// <summary>
-    /// Binds a current K-086 campaign total only when every campaign-specific
+    /// Binds a current campaign total only when every campaign-specific
     /// delta row belongs to the exact signed terminal/base prefix and the
     /// canonical order metadata still has the same version/total/status.
     /// Manual-discount histories and every non-campaign current-order command
