@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace DraviLin.Bridge.Services;
 
 /// <summary>
-/// C-17: the bridge-local current customer/account financial predecessor for one
+/// The bridge-local current customer/account financial predecessor for one
 /// exact order aggregate. The dispatcher owns the read model, but this adapter
 /// type is the only contract it may inject.
 /// </summary>
@@ -18,7 +18,7 @@ namespace DraviLin.Bridge.Services;
 /// </param>
 /// <param name="CustomerAccountSettlementPaymentSourceOperationIds">
 /// The immutable set of exact PHP payment-source operation ids over which a captive account
-/// settlement command may be built, or over which c-7a evidence is already established.
+/// settlement command may be built, or over which that evidence is already established.
 /// </param>
 /// <param name="HasLocalChargeSettlementCandidate">
 /// <c>true</c> only when the bridge's own exact-order dispatcher admitted this state as an

@@ -3,13 +3,13 @@ using DraviLin.PosKernel;
 namespace DraviLin.Bridge.Services;
 
 /// <summary>
-/// C-17: the PHP-owned operational mutation acknowledgement that must remain the
-/// current operational predecessor before C-7B may authorize another customer/account
-/// mutation from quote v2 on top of the exact acknowledged order aggregate.
+/// The PHP-owned operational mutation acknowledgement that must remain the
+/// current operational predecessor before another customer/account mutation may be
+/// authorized from quote v2 on top of the exact acknowledged order aggregate.
 /// </summary>
-/// <param name="OperationId">The PHP operation id printed in C-8.</param>
-/// <param name="ReceiptId">The PHP receipt id printed in C-8.</param>
-/// <param name="ResultSha256">The PHP canonical operation result hash printed in C-8.</param>
+/// <param name="OperationId">The PHP operation id.</param>
+/// <param name="ReceiptId">The PHP receipt id.</param>
+/// <param name="ResultSha256">The PHP canonical operation result hash.</param>
 /// <param name="AggregateId">The PHP aggregate id; must equal the exact order StableSyncId.</param>
 /// <param name="ResultingAggregateVersion">The resulting aggregate version; must equal the supplied snapshot version.</param>
 internal sealed record HybridEdgeCurrentOrderOperationalPredecessorV1(

@@ -3,7 +3,7 @@ using DraviLin.PosKernel;
 namespace DraviLin.Bridge.Services;
 
 /// <summary>
-/// C-17: exact bridge-local prerequisite for a bounded B5 tender direction.
+/// Exact bridge-local prerequisite for a bounded tender direction.
 /// The full order aggregate and its independently captured customer/account state
 /// are supplied only by the dispatcher; this record must never be constructed from
 /// cache heuristics.

@@ -3,7 +3,7 @@ using DraviLin.PosKernel;
 
 namespace DraviLin.Bridge.Services;
 
-/// <summary>C-18: exact stable PHP product/item allocation evidence supplied
+/// <summary>Exact stable PHP product/item allocation evidence supplied
 /// by the dispatcher only for the source payment proven by quote v1.</summary>
 internal sealed record HybridEdgePaymentReversalItemAllocationEvidenceV1(
     string OrderStableSyncId,

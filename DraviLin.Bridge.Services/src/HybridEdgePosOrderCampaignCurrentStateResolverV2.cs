@@ -267,14 +267,14 @@ internal sealed class HybridEdgePosOrderCampaignCurrentStateResolverV2
                 cancellationToken).ConfigureAwait(false)
             ?? Array.Empty<HybridEdgePosOrderDiscountStoredOverlayV2>();
         // Why: manual-discount legs fold after the floor version that registered them; the
-        // protected chain always starts at floor and terminates at the target. K2 manual
+        // protected chain always starts at floor and terminates at the target. Manual
         // discounts also fold after a quantity repricing that the signed floor cannot have seen.
         var discounts = allDiscounts
             .Where(entry => entry.State != HybridEdgePosOrderDiscountOverlayStateV2.Canonicalized
                 || entry.Payload.ResultingOrderVersion > (signedBase?.Order.Version ?? 0L))
             .ToArray();
 
-        // 51.3: the order's own durable local-current carry, folded over its own local-current
+        // The order's own durable local-current carry, folded over its own local-current
         // settlement selections on top of the authenticated projection (commutative fold).
         IReadOnlyList<HybridEdgeOwnLocalCurrentPaymentTransitionV1> ownPayments =
             Array.Empty<HybridEdgeOwnLocalCurrentPaymentTransitionV1>();
@@ -447,8 +447,8 @@ internal sealed class HybridEdgePosOrderCampaignCurrentStateResolverV2
                     continue;
                 }
 
-                // Review P1×3: a repricing accepted register-local is protected by
-                // order−dispatch (62.24).  Its append and its exact prior are therefore
+                // A repricing accepted register-local is protected by
+                // order−dispatch.  Its append and its exact prior are therefore
                 // bound not only by the entry's own content hash but by that very
                 // protected command and by the state it extends, so a repricing whose
                 // schema-valid exact payload no longer sits on this predecessor (foreign

@@ -10,7 +10,7 @@ using PaymentRefund = DraviLin.PosKernel;
 namespace DraviLin.Bridge.Services;
 
 /// <summary>
-/// Fail-closed parser for the exact Faz 7 refund payload. The parser retains no
+/// Fail-closed parser for the exact refund payload. The parser retains no
 /// cash, provider, DPAPI, settlement, or printer capability.
 /// </summary>
 internal static class HybridEdgePosPaymentRefundCommandParser
@@ -130,7 +130,7 @@ internal sealed record HybridEdgePosPaymentRefundExactEvaluation(
 
 /// <summary>
 /// The refund authority requires the replicated cash-session state and therefore
-/// must remain in the Faz 6 cloud flow even while order fallback is enabled.
+/// must remain in the cloud flow even while order fallback is enabled.
 /// </summary>
 internal sealed class HybridEdgePosPaymentRefundRequiresCloudException : Exception
 {

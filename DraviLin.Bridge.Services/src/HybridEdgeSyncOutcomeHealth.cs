@@ -6,7 +6,7 @@ using System.Text.Json.Serialization;
 namespace DraviLin.Bridge.Services;
 
 /// <summary>
-/// P0-9E true Hybrid Edge hazır-sipariş outcome health projection'ı.
+/// True Hybrid Edge hazır-sipariş outcome health projection'ı.
 /// Queue task'ından bağımsız persisted domain event read-model'i.
 /// </summary>
 public sealed record HybridEdgeSyncOutcomeHealth(

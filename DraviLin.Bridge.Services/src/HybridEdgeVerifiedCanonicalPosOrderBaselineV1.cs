@@ -1,7 +1,7 @@
 namespace DraviLin.Bridge.Services;
 
 /// <summary>
-/// PR-W0-KERNEL-15 — Edge verify PosOrder V1 floor + kernel canonical baseline.
+/// Edge verify PosOrder V1 floor + kernel canonical baseline.
 /// </summary>
 internal sealed record HybridEdgeVerifiedCanonicalPosOrderBaselineV1(
     string OrderSyncId,

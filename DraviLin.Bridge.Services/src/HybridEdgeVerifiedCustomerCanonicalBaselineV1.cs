@@ -1,7 +1,7 @@
 namespace DraviLin.Bridge.Services;
 
 /// <summary>
-/// PR-W0-KERNEL-17 — Edge verify Customer read V1 floor + kernel canonical baseline.
+/// Edge verify Customer read V1 floor + kernel canonical baseline.
 /// </summary>
 internal sealed record HybridEdgeVerifiedCustomerCanonicalBaselineV1(
     string CustomerStableSyncId,

@@ -1,7 +1,7 @@
 namespace DraviLin.Bridge.Services;
 
 /// <summary>
-/// PR-W0-KERNEL-12 — Edge dogrulanmis Kitchen baseline.
+/// Edge dogrulanmis Kitchen baseline.
 /// </summary>
 internal sealed record HybridEdgeVerifiedKitchenCanonicalBaselineV1(
     string OrderSyncId,

@@ -36,7 +36,7 @@ internal interface IHybridEdgeBundleCacheAccess
         => Task.FromResult<LocalNodeEdgeBundleCacheArtifact?>(null);
 
     /// <summary>
-    /// Same seeded-verification seam for the era-3 cash-node print settings. The caller supplies the enumerated
+    /// Same seeded-verification seam for the cash-node print settings. The caller supplies the enumerated
     /// bundle type: ordinary acquisition remains strict and service-specific, while seed recovery can evaluate
     /// exactly one origin-bound v=0 document without weakening that sibling-service binding.
     /// </summary>

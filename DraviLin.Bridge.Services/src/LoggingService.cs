@@ -11,14 +11,14 @@ namespace DraviLin.Bridge.Services;
 
 /// <summary>
 /// Bridge logging service with rolling logs and sensitive data masking
-/// P0-3.2: Added max log file size, max log files to prevent disk full
+/// Caps log file size and log file count to prevent disk full
 /// Security: KVKK compliance - masks sensitive data before logging
 /// </summary>
 public class LoggingService : IDisposable
 {
     private Serilog.Core.Logger _logger;
     private string _logPath;
-    // P0-3.2: Log rotation and cleanup configuration
+    // Log rotation and cleanup configuration
     private const int MaxLogFileSizeMB = 5;
     /// <summary>
     /// Applies to Serilog's retention and to the startup cleanup alike.
@@ -61,7 +61,7 @@ public class LoggingService : IDisposable
         CleanupOldLogs();
 
         // Configure Serilog file logging with masked sensitive data
-        // P0-3.2: Added retainedFileCountLimit (max 7 files) and fileSizeLimitBytes (5 MB) to prevent disk full
+        // retainedFileCountLimit (max 7 files) and fileSizeLimitBytes (5 MB) prevent disk full
         var newLogger = new LoggerConfiguration()
             .MinimumLevel.Information()
             .WriteTo.File(
@@ -276,7 +276,7 @@ public class LoggingService : IDisposable
 
     /// <summary>
     /// Delete old log files
-    /// P0-3.2: Added count-based cleanup to prevent disk full from many log files
+    /// Count-based cleanup prevents disk full from many log files
     /// </summary>
     private void CleanupOldLogs()
     {
@@ -299,7 +299,7 @@ public class LoggingService : IDisposable
                 }
             }
 
-            // P0-3.2: Enforce max log files count
+            // Enforce max log files count
             var remainingFiles = Directory.GetFiles(_logPath, "bridge-*.log*")
                 .Select(f => new FileInfo(f))
                 .OrderByDescending(f => f.LastWriteTimeUtc)

@@ -29,7 +29,7 @@ public class NotificationService : IAsyncDisposable, IDisposable
         TimeSpan.FromSeconds(60),
     };
 
-    // EDGE-M08: stored so DisconnectAsync can cancel an in-flight join/invoke when the lock
+    // Stored so DisconnectAsync can cancel an in-flight join/invoke when the lock
     // wait times out, instead of blocking forever on _connectionLock held by a hung join.
     private CancellationTokenSource? _connectCts;
     private volatile SignalRConnectionState _connectionState = SignalRConnectionState.Idle;
@@ -48,12 +48,12 @@ public class NotificationService : IAsyncDisposable, IDisposable
     }
 
     /// <summary>
-    /// EDGE-M08: current detailed SignalR link state (superset of the legacy bool flag).
+    /// Current detailed SignalR link state (superset of the legacy bool flag).
     /// </summary>
     public SignalRConnectionState ConnectionState => _connectionState;
 
     /// <summary>
-    /// EDGE-M08: single state transition point keeping the detailed state, the legacy bool
+    /// Single state transition point keeping the detailed state, the legacy bool
     /// event and diagnostics in sync.
     /// </summary>
     private void SetConnectionState(SignalRConnectionState newState)
@@ -85,7 +85,7 @@ public class NotificationService : IAsyncDisposable, IDisposable
 
         CancellationTokenSource? connectCts = null;
 
-        // RACE-FIX: Prevent concurrent connection attempts
+        // Prevent concurrent connection attempts
         if (!await _connectionLock.WaitAsync(TimeSpan.FromSeconds(10), cancellationToken))
         {
             _logger.LogWarning("Connection lock timeout - another connection attempt in progress");
@@ -145,7 +145,7 @@ public class NotificationService : IAsyncDisposable, IDisposable
             _hubConnection.Closed += OnClosed;
 
             // Start connection
-            // EDGE-M08: derive a cancellation token from both the caller's token and a local
+            // Derive a cancellation token from both the caller's token and a local
             // CTS so DisconnectAsync can cancel an in-flight join when the lock wait times out.
             connectCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             // Published only after the hub exists, so an earlier cancel has no source to hit; the
@@ -156,7 +156,7 @@ public class NotificationService : IAsyncDisposable, IDisposable
             // surfaces as an exception caught by the outer handler and ends in the Error state.
             await _hubConnection.StartAsync(connectCts.Token);
 
-            // EDGE-M08: StartAsync returned — the SignalR TRANSPORT is up. Whether the device is
+            // StartAsync returned — the SignalR TRANSPORT is up. Whether the device is
             // actually subscribed to its business is not yet known; it is distinguished below.
             SetConnectionState(SignalRConnectionState.Connected);
             _logger.LogInformation("SignalR transport connected to OrderHub");
@@ -221,10 +221,10 @@ public class NotificationService : IAsyncDisposable, IDisposable
     /// </summary>
     public async Task DisconnectAsync()
     {
-        // RACE-FIX: Use lock to prevent concurrent disconnect operations
+        // Use lock to prevent concurrent disconnect operations
         if (!await _connectionLock.WaitAsync(TimeSpan.FromSeconds(10)))
         {
-            // EDGE-M08: the lock is held by a connect attempt that may be hung in
+            // The lock is held by a connect attempt that may be hung in
             // StartAsync/JoinBusinessGroup (logout/disconnect must never block forever on
             // this lock). Cancel the in-flight attempt, then proceed to cleanup under the lock.
             _logger.LogWarning("Disconnect lock timeout - cancelling in-flight connect attempt");
@@ -325,7 +325,7 @@ public class NotificationService : IAsyncDisposable, IDisposable
     private async Task OnReconnected(string? arg)
     {
         _logger.LogInformation("SignalR reconnected: {ConnectionId}", arg);
-        // EDGE-M08: `arg` is the new ConnectionId — the TRANSPORT is reconnected. Re-join the
+        // `arg` is the new ConnectionId — the TRANSPORT is reconnected. Re-join the
         // business group and only report Ready once that subscription succeeds, so a join
         // failure after reconnect cannot masquerade as "notifications active".
         SetConnectionState(SignalRConnectionState.Connected);
@@ -390,7 +390,7 @@ public class NotificationService : IAsyncDisposable, IDisposable
     }
 
     /// <summary>
-    /// Async disposal for proper async cleanup - MEM-SE01 FIX: Implements IAsyncDisposable pattern.
+    /// Async disposal for proper async cleanup - implements IAsyncDisposable pattern.
     /// </summary>
     public async ValueTask DisposeAsync()
     {
@@ -404,16 +404,16 @@ public class NotificationService : IAsyncDisposable, IDisposable
     /// <summary>
     /// Dispose pattern implementation with thread-safe cleanup.
     /// </summary>
-    // RACE-FIX: Added disposed pattern to prevent double disposal and race conditions
+    // Disposed pattern to prevent double disposal and race conditions
     protected virtual void Dispose(bool disposing)
     {
-        // RACE-FIX: Atomic check and set to prevent double disposal
+        // Atomic check and set to prevent double disposal
         if (Interlocked.Exchange(ref _disposed, 1) == 1)
             return; // Already disposed
 
         if (disposing)
         {
-            // EDGE-M08: cancel an in-flight connect FIRST so a hub can be disposed even while
+            // Cancel an in-flight connect FIRST so a hub can be disposed even while
             // ConnectAsync is hung in JoinBusinessGroup.
             try
             {
@@ -425,7 +425,7 @@ public class NotificationService : IAsyncDisposable, IDisposable
 
             try
             {
-                // MEM-SE01 FIX: Improved sync disposal - don't dispose semaphore immediately
+                // Sync disposal - don't dispose semaphore immediately
                 // to avoid ObjectDisposedException for pending async operations
                 if (_hubConnection is not null)
                 {
@@ -450,7 +450,7 @@ public class NotificationService : IAsyncDisposable, IDisposable
                 _logger.LogError(ex, "Error during synchronous dispose cleanup");
             }
 
-            // MEM-SE01 FIX: Defer disposal of _connectionLock so pending operations can finish
+            // Defer disposal of _connectionLock so pending operations can finish
             // Schedule disposal on a background task after a grace period
             var semaphore = _connectionLock;
             // The semaphore is disposed only after 15 seconds so a ConnectAsync or DisconnectAsync
@@ -473,7 +473,7 @@ public class NotificationService : IAsyncDisposable, IDisposable
     }
 
     /// <summary>
-    /// Async dispose core with proper locking to prevent deadlock - MEM-SE01 FIX.
+    /// Async dispose core with proper locking to prevent deadlock.
     /// </summary>
     protected virtual async ValueTask DisposeAsyncCore()
     {

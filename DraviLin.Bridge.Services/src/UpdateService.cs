@@ -233,7 +233,7 @@ namespace DraviLin.Bridge.Services
         }
 
         /// <summary>
-        /// Decision 2: a pending update is applied at start instead of entering service — but only a
+        /// A pending update is applied at start instead of entering service — but only a
         /// verified package already on disk, so the start stays offline and bounded. Installing one with
         /// no Velopack package state behind it would be worse than the update it replaces. Returns true
         /// when the application is handed over; the caller then refuses to start.
@@ -261,7 +261,7 @@ namespace DraviLin.Bridge.Services
                     return false;
                 }
 
-                // Decision 3: the blockers now include any unsent work, so one that appears while the
+                // The blockers now include any unsent work, so one that appears while the
                 // Bridge is down is on disk in the cloud queue before the process that holds it is
                 // replaced. A decision that cannot be read waits; the start continues on this release.
                 var block = ReadStartInstallBlock(pending);
@@ -398,7 +398,7 @@ namespace DraviLin.Bridge.Services
 
             if (IsServiceHost)
             {
-                // In the service host the apply runs in the helper task the service started (decision 12).
+                // In the service host the apply runs in the helper task the service started.
                 // This loop only decides that the moment is right and (re-)starts that task when it is due;
                 // the service-control caller then stops the service only after observing a complete,
                 // same-version handoff result. A start is not proof that an update has already begun.
@@ -500,7 +500,7 @@ namespace DraviLin.Bridge.Services
         }
 
         /// <summary>
-        /// Downloads a pending release ahead of its moment (decision 1's memory is set, so the Bridge
+        /// Downloads a pending release ahead of its moment (so the Bridge
         /// already holds it and a restart then costs seconds). The actual install still waits for the
         /// decisions; this only moves the download out of the moment that will no longer wait for it.
         /// </summary>
@@ -624,7 +624,7 @@ namespace DraviLin.Bridge.Services
         }
 
         /// <summary>
-        /// Decision 2, in the service host: before serving anything, hand a release the previous run had
+        /// In the service host: before serving anything, hand a release the previous run had
         /// already downloaded to the update task and wait for it to install. Admission is the same check
         /// the puller's own apply path makes (local release package plus its signature), then the
         /// withdrawal check, then the decisions that do not require a live service — the remaining soak
@@ -899,7 +899,7 @@ namespace DraviLin.Bridge.Services
 
             if (Volatile.Read(ref _lastCheckFailed) == 1)
             {
-                // The miss is no resting state (spec 06): the occasions that ask again never ran while
+                // The miss is no resting state: the occasions that ask again never ran while
                 // it lasted, so going on is exactly what this request was for.
                 StartFailedCheckRetryIfNeeded();
                 return new BridgeControlActionResult(false, "Denetlenemedi: internete bağlanılamadı; her dakika yeniden deneniyor");
@@ -907,12 +907,12 @@ namespace DraviLin.Bridge.Services
 
             // No answer: the same runtime value the Bridge banner and the diagnostics report, so this
             // line agrees with all three instead of drifting behind a release the updater has since
-            // rewritten on disk (spec 07's single version source).
+            // rewritten on disk (the single version source).
             return new BridgeControlActionResult(true, "Bridge güncel (" + BridgeRuntimeVersion.Value + ")");
         }
 
         /// <summary>
-        /// The detail read for the banner's detail command (spec 06): a snapshot only. It reads the same
+        /// The detail read for the banner's detail command: a snapshot only. It reads the same
         /// posture the loop and the downloader already keep — what is pending, what is running, what was
         /// missed, and when the last scan finished — and reads nothing over the network, which is why it
         /// may be asked as often as the banner is drawn.
@@ -1100,7 +1100,7 @@ namespace DraviLin.Bridge.Services
         public bool HasPendingUpdate { get; private set; }
 
         /// <summary>
-        /// Decision 1, in this Bridge's words: what the release's own notes declare, through the one
+        /// What the release's own notes declare, through the one
         /// reader every check uses. Falls back to false rather than guessing when the pending release
         /// cannot be read.
         /// </summary>
@@ -1189,7 +1189,7 @@ namespace DraviLin.Bridge.Services
                 catch (Exception exception) when (
                     exception is not OperationCanceledException && pendingRestart is not null)
                 {
-                    // Decision 1: the request failed, but a release is already on disk and verified
+                    // The request failed, but a release is already on disk and verified
                     // (its package state records the digest), so it stays pending.
                     if (BridgeCloudOutageLog.IsCloudUnreachable(exception))
                     {
@@ -1622,16 +1622,16 @@ namespace DraviLin.Bridge.Services
         internal Func<bool>? HasLivePaymentAuthority { get; init; }
 
         /// <summary>
-        /// Decision 3: what the Bridge has committed and the cloud has not yet confirmed. The quiet moment
+        /// What the Bridge has committed and the cloud has not yet confirmed. The quiet moment
         /// may arrive while that still holds rows; installing then would orphan them exactly as a work
-        /// drain and a payment would (spec 03 decisions 1-3). Null where nothing reads it.
+        /// drain and a payment would. Null where nothing reads it.
         /// </summary>
         internal Func<CancellationToken, Task<BridgeUpdateUnsentWork>>? ReadUnsentWork { get; init; }
 
         /// <summary>
         /// Origin 2's whole decision and origins 1 and 3's too: the spacing since the last install, a
         /// drain that still holds work, a payment authority that may yet produce its entry, and the
-        /// fresh work still unsent (spec 03 decisions 1-3). The origin is recorded with the decision so
+        /// fresh work still unsent. The origin is recorded with the decision so
         /// both logs show which of the three openings asked and why it waited; the decision itself does
         /// not depend on it.
         /// </summary>
@@ -1779,7 +1779,7 @@ namespace DraviLin.Bridge.Services
         }
 
         /// <summary>
-        /// Decision 3 at a service start: why a release downloaded before must not be taken now. The
+        /// At a service start: why a release downloaded before must not be taken now. The
         /// remaining soak and unsent open orders or payments count; unsent work that is not known means
         /// the release waits rather than being taken unexamined.
         /// </summary>
@@ -1866,7 +1866,7 @@ namespace DraviLin.Bridge.Services
         /// <summary>
         /// Whether Cloud has answered recently, read across the ingest call, the work-queue connection
         /// and the (re)connect loop. It may decide when the staged release is installed, never the Wi-Fi
-        /// itself; an unknown answer counts as reachable (specifications 08 and 09, decision 4).
+        /// itself; an unknown answer counts as reachable.
         /// </summary>
         internal Func<bool>? CloudReachable { get; init; }
 
@@ -1876,7 +1876,7 @@ namespace DraviLin.Bridge.Services
         internal bool CanStaffApplyUpdateNow => CloudReachable?.Invoke() ?? true;
 
         /// <summary>
-        /// Read for the staff screens (specification 02, the slice's one read): the release that is
+        /// Read for the staff screens: the release that is
         /// waiting, and whether this Bridge is still waiting or is installing now. The read goes as far as
         /// deciding whether the release may be offered, so a screen never shows a release the Bridge
         /// would refuse to apply.
@@ -1897,8 +1897,8 @@ namespace DraviLin.Bridge.Services
         /// <summary>
         /// The Bridge's own button for "install this now" (Bridge/007-010): on the waiting screen,
         /// tapping it is the authority for this one release, and the install is then done at the first
-        /// moment the Bridge is idle — idle and confirmed does not wait for the usual two-hour spacing
-        /// (specification 10, decision 1). An unconfirmed momentary user can never reach this.
+        /// moment the Bridge is idle — idle and confirmed does not wait for the usual two-hour spacing.
+        /// An unconfirmed momentary user can never reach this.
         /// </summary>
         public BridgeUpdateApplyNowResultV1 ApplyWaitingUpdateNow()
         {
@@ -1915,7 +1915,7 @@ namespace DraviLin.Bridge.Services
                     "Bekleyen bir Bridge güncellemesi yok.");
             }
 
-            // Gone with Cloud the moment the tap arrives (specification 10, decision 2): an apply already
+            // Gone with Cloud the moment the tap arrives: an apply already
             // under way finishes (it is what its first attempt was doing), but a tap waits for the
             // connectivity the install still needs.
             if (!CanStaffApplyUpdateNow)
@@ -1981,7 +1981,7 @@ namespace DraviLin.Bridge.Services
 
         /// <summary>
         /// What the retry timer must not hold back: a release someone confirmed may go in at the first
-        /// moment the Bridge is idle, rather than waiting for the rest of the window (spec 10 decision 1).
+        /// moment the Bridge is idle, rather than waiting for the rest of the window.
         /// </summary>
         internal bool IsStaffConfirmedUpdateWaiting
         {
@@ -2117,7 +2117,7 @@ namespace DraviLin.Bridge.Services
             try
             {
                 var waited = TimeSpan.Zero;
-                // Idleness alone is not enough (spec 10, decision 2): an install that finds Cloud gone
+                // Idleness alone is not enough: an install that finds Cloud gone
                 // would leave the Bridge quiesced with the servers down, in a hand-off nobody there asked
                 // for. The window exists for exactly this; it runs out into the line saying it is not
                 // happening, and the Bridge picks it up at a later suitable moment without further taps.
