@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace DraviLin.Edge.Contracts.Bundles;
 
-/// <summary>Immutable POST-9E customer detail evidence.</summary>
+/// <summary>Immutable customer detail evidence.</summary>
 [JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
 public sealed record PosCustomerOperationalReadEvidenceV1
 {

@@ -5,7 +5,7 @@ using System.Text.Json.Serialization;
 
 namespace DraviLin.Edge.Contracts.Bundles;
 
-/// <summary>The complete area/table/open-order board (v3.0.2).</summary>
+/// <summary>The complete area/table/open-order board.</summary>
 [JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
 public sealed record PosFloorBoardV3
 {

@@ -51,7 +51,7 @@ public sealed record PosFloorTableV3
         OrderVersion = orderVersion;
         QrAccessBound = qrAccessBound;
 
-        // v3.0.2: Occupied ⇔ active-order binding. A table claiming Occupied
+        // Occupied ⇔ active-order binding. A table claiming Occupied
         // without a named order, or naming an order while claiming free, is
         // internally contradictory and rejected at construction.
         if ((ActiveOrderSyncId is null) == string.Equals(Status, "Occupied", StringComparison.Ordinal))
@@ -70,7 +70,7 @@ public sealed record PosFloorTableV3
     public string? ActiveOrderSyncId { get; }
     public long? OrderVersion { get; }
 
-    /// <summary>v3.0.2: the table's current QR-access grant; omitted from
+    /// <summary>The table's current QR-access grant; omitted from
     /// JSON when null.</summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public bool? QrAccessBound { get; }

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace DraviLin.Edge.Contracts.Bundles;
 
-/// <summary>Immutable POST-9E gift-card detail evidence; no PIN medium or tender code.</summary>
+/// <summary>Immutable gift-card detail evidence; no PIN medium or tender code.</summary>
 [JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
 public sealed record PosGiftCardOperationalReadEvidenceV1
 {

@@ -5,7 +5,7 @@ using System.Text.Json.Serialization;
 
 namespace DraviLin.Edge.Contracts.Bundles;
 
-/// <summary>Versioned, tenant-bound, bounded POST-9E store-credit detail read model.</summary>
+/// <summary>Versioned, tenant-bound, bounded store-credit detail read model.</summary>
 [JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
 public sealed record PosStoreCreditOperationalReadPayloadV1
 {

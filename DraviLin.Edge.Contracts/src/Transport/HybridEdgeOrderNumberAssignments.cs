@@ -12,7 +12,7 @@ public sealed record HybridEdgeOrderNumberAssignmentV1(
     Guid OrderSyncId,
     string Number,
     Guid? ReservationId,
-    // Additive wave: optional Cloud MSSQL Daily Order Number identity. Absent on
+    // Additive, optional Cloud MSSQL Daily Order Number identity. Absent on
     // the legacy emergency (Edge-configured) transport; ignored by old consumers.
     // JSON property name comes from the global camelCase policy (Daily).
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
