@@ -10,7 +10,7 @@ using DraviLin.PosKernel;
 
 namespace DraviLin.PosKernel.EdgeAdapter;
 
-/// <summary>Exact manual runtime order state required by P03 and copied by Core into the pinned local state tuple.</summary>
+/// <summary>Exact manual runtime order state, copied by Core into the pinned local state tuple.</summary>
 public sealed record PosPaymentManualRuntimeOrderState(
     PosOpenOrderSnapshot Order,
     string RevenueCenterStableSyncId,
@@ -37,7 +37,7 @@ public sealed record PosPaymentManualRuntimeCashShiftState(
     string CurrencyCode,
     bool IsOpen);
 
-/// <summary>Current-revision kernel/policy/order facts used to finish the pending P03/P04 Core bind set. No local setup, outbox, journal, or cash-shift state completes here.</summary>
+/// <summary>Current-revision kernel/policy/order facts used to finish the pending Core bind set. No local setup, outbox, journal, or cash-shift state completes here.</summary>
 public sealed record PosPaymentManualRuntimeEvaluation(
     PosKernelExecutionContext Context,
     PosPaymentCreateCommand Command,

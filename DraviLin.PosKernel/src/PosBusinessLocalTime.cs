@@ -1,7 +1,7 @@
 namespace DraviLin.PosKernel;
 
 /// <summary>
-/// PAL-019..021. Türkiye iş saat dilimi; tüm takvim ve sınır kuralları
+/// Türkiye iş saat dilimi; tüm takvim ve sınır kuralları
 /// UTC değil işletme yerel zamanında değerlendirilir.
 /// </summary>
 public static class PosBusinessLocalTime

@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace DraviLin.PosKernel;
 
 /// <summary>
-/// POS-079/100/126/127. Sipariş üzerinde kampanya işlemi komutu; beklenen
+/// Sipariş üzerinde kampanya işlemi komutu; beklenen
 /// sipariş sürümüyle birlikte gönderilir.
 /// </summary>
 public sealed record PosOrderCampaignCommand(
@@ -29,7 +29,7 @@ public sealed record PosOrderCampaignLedgerSnapshot(
     decimal TenderPaidTotal,
     ImmutableArray<PosOrderCampaignLedgerEntry> Campaigns)
 {
-    // HKM-709c. Miktar-ayrık satırlar için manuel indirim; yoksa JSON'a yazılmaz.
+    // Miktar-ayrık satırlar için manuel indirim; yoksa JSON'a yazılmaz.
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public PosOrderQuantityManualDiscount? ManualDiscount { get; init; }
 }

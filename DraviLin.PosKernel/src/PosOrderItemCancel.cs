@@ -6,7 +6,7 @@ namespace DraviLin.PosKernel;
 
 /// <summary>
 /// Iptal operasyonunun anchor-pinned girdisi. Emitter ingress şeması bu kontrattan üretilir.
-/// FIX #4: client fiyat-hesaplayıcıya DÖNÜŞ YOK — total/subtotal/VAT istemciden gelmez, normatif PosOrderItemCancelSnapshot'tan hesaplanır.
+/// Client fiyat-hesaplayıcıya DÖNÜŞ YOK — total/subtotal/VAT istemciden gelmez, normatif PosOrderItemCancelSnapshot'tan hesaplanır.
 /// </summary>
 public sealed record PosOrderItemCancelCommand(
     string OrderStableSyncId,
@@ -26,7 +26,7 @@ public sealed record PosOrderItemCancelLineCommand(
 /// <summary>
 /// Anchor-pinned normatif cancel snapshot kontratı. Decider tüm stok dizisini, endpoint kimliğini ve numaratörü TÜKETİR; üretmez.
 /// `HasVerifiedZeroNetPaymentLedger` reddin kanıt-terminalitesi için decider'a verilen kanıt-kapsama marker'ıdır (Ready sentezlemez).
-/// `AcceptsCollectedPayments` REDDEDİCİDİR: aktif koleksiyonu olan order için false → reject (LOCK #1).
+/// `AcceptsCollectedPayments` REDDEDİCİDİR: aktif koleksiyonu olan order için false → reject.
 /// </summary>
 public sealed record PosOrderItemCancelSnapshot(
     string SnapshotHash,

@@ -4,12 +4,12 @@ using System.Collections.Generic;
 namespace DraviLin.PosKernel.Reporting;
 
 /// <summary>
-/// Pos-18: gün kapanış PURE KURALLARI — ödeme komisyonu ve kasa vardiyası gün kesiti.
+/// Gün kapanış PURE KURALLARI — ödeme komisyonu ve kasa vardiyası gün kesiti.
 /// </summary>
 public static class PosDayCloseRules
 {
     /// <summary>
-    /// Pos-18: ödeme yöntemi komisyon-oranı ÇÖZÜMÜ (null/whitespace → 0; exact ordinal;
+    /// Ödeme yöntemi komisyon-oranı ÇÖZÜMÜ (null/whitespace → 0; exact ordinal;
     /// OrdinalIgnoreCase fallback; 0..100 clamp).
     /// </summary>
     public static decimal CommissionRateFor(
@@ -28,13 +28,13 @@ public static class PosDayCloseRules
     }
 
     /// <summary>
-    /// Pos-18: komisyon tutarı (rate ≤ 0 → 0; min(rate,100); MidpointRounding.ToEven round 2).
+    /// Komisyon tutarı (rate ≤ 0 → 0; min(rate,100); MidpointRounding.ToEven round 2).
     /// </summary>
     public static decimal CommissionOn(decimal amount, decimal rate)
         => rate <= 0m ? 0m : Math.Round((amount * Math.Min(rate, 100m) / 100m), 2, MidpointRounding.ToEven);
 
     /// <summary>
-    /// Pos-18b: aktif vardiyanın gün-kesit türevi. Hareket zamanı vardiya aralığına clamp edilir;
+    /// Aktif vardiyanın gün-kesit türevi. Hareket zamanı vardiya aralığına clamp edilir;
     /// gün başından önceki hareketler açılış tutarına, gün içindekiler giriş/çıkış toplamlarına
     /// katılır. <c>DayClosingAmount == DayOpeningAmount + CashInTotal − CashOutTotal</c>.
     /// </summary>
@@ -84,20 +84,20 @@ public static class PosDayCloseRules
         return new PosCashShiftDayPart(dayOpening, cashInTotal, cashOutTotal, dayClosing, count, openedInDay, closedInDay);
     }
 
-    /// <summary>Pos-18b: para girişi hareket tipleri ("Income"/"CashIn").</summary>
+    /// <summary>Para girişi hareket tipleri ("Income"/"CashIn").</summary>
     public static bool IsIncrease(string type) => type == "Income" || type == "CashIn";
 
-    /// <summary>Pos-18b: para çıkışı hareket tipleri ("Expense"/"CashOut").</summary>
+    /// <summary>Para çıkışı hareket tipleri ("Expense"/"CashOut").</summary>
     public static bool IsDecrease(string type) => type == "Expense" || type == "CashOut";
 }
 
 /// <summary>
-/// Pos-18b: kasa-hareketi satırı (tür/tutar/zaman). Yalnız giriş ve çıkış tipleri gün kesitine katılır.
+/// Kasa-hareketi satırı (tür/tutar/zaman). Yalnız giriş ve çıkış tipleri gün kesitine katılır.
 /// </summary>
 public readonly record struct PosCashShiftDayMovement(string Type, decimal Amount, DateTimeOffset AtUtc);
 
 /// <summary>
-/// Pos-18b: vardiyanın gün kesiti. OpenedInDay/ClosedInDay vardiyanın gün içinde açılıp
+/// Vardiyanın gün kesiti. OpenedInDay/ClosedInDay vardiyanın gün içinde açılıp
 /// kapandığını belirtir.
 /// </summary>
 public sealed record PosCashShiftDayPart(
