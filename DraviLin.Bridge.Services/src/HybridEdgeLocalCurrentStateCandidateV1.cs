@@ -6,9 +6,6 @@ namespace DraviLin.Bridge.Services;
 /// A provider-owned, non-authoritative candidate for one exact local order
 /// scope. Quarantine, present-positive absence, permanent suppression,
 /// reconciliation, and final posture are intentionally not part of this type.
-/// See <a
-/// href="../../../docs/operations-and-quality/hybrid-edge-local-current-state-guaranteed-backup-candidate-v1.md">the candidate
-/// specification</a>.
 /// </summary>
 internal sealed record HybridEdgeLocalCurrentStateCandidateV1
 {
