@@ -102,25 +102,25 @@ public static class Permissions
     /// </summary>
     public const string CanTriggerReceipts = "Permissions.Printers.TriggerReceipts";
 
-    // F1.1C — first-class Gift Card platform capability
+    // First-class Gift Card platform capability
     public const string CanManageGiftCards = "CanManageGiftCards";
 
-    // F1.2A — first-class Installments / Taksit platform capability
+    // First-class Installments / Taksit platform capability
     public const string CanManageInstallments = "CanManageInstallments";
 
-    // F1.2D — first-class Service Packages / Stored-Value Packages platform capability
+    // First-class Service Packages / Stored-Value Packages platform capability
     public const string CanManageServicePackages = "CanManageServicePackages";
 
-    // F1.2E — first-class Staff Schedule / Staff Shift platform capability
+    // First-class Staff Schedule / Staff Shift platform capability
     public const string CanManageStaffSchedules = "CanManageStaffSchedules";
 
-    // F1.2F — first-class Reservation / Appointment platform capability
+    // First-class Reservation / Appointment platform capability
     public const string CanManageReservations = "CanManageReservations";
 
-    // F1.2G — first-class Pet / Veterinary Record platform capability
+    // First-class Pet / Veterinary Record platform capability
     public const string CanManagePetRecords = "CanManagePetRecords";
 
-    // F3.1 — first-class QR Menu / Digital Catalog permission strings
+    // First-class QR Menu / Digital Catalog permission strings
     public const string CanViewQrMenuSettings = "Permissions.QrMenu.ViewSettings";
     public const string CanManageQrMenuSettings = "Permissions.QrMenu.ManageSettings";
     public const string CanManageQrMenuThemes = "Permissions.QrMenu.ManageThemes";

@@ -1,5 +1,4 @@
 namespace DraviLin.Shared.DTOs;
-// EOD 2026-05-22 §B.16 PART 2 (deferred TIER 2 migration)
 
 /// <summary>
 /// Musteri paketi satis kaydi DTO'su

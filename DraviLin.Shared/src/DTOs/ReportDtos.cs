@@ -17,10 +17,10 @@ public class DailySalesReportDto
     public decimal AverageOrderValue { get; set; }
     
     // Ödeme yöntemleri — kural: Cash + Card + Other = GROSS TotalSales (refund'lar
-    // VAR olan orijinal kayda dokunmadan ayrı gösterilir, EOD 2026-05-22 §13.5).
+    // VAR olan orijinal kayda dokunmadan ayrı gösterilir).
     public decimal CashPaymentTotal { get; set; }
     /// <summary>
-    /// EOD 2026-05-22 §13.4 — Cash satışların "kasaya HİÇ sayılmamış" portion'ı
+    /// Cash satışların "kasaya HİÇ sayılmamış" portion'ı
     /// (Order.DrawAmount == 0). Cash hareketlerden (DrawService) DrawAmount yazıldıkça
     /// kademeli düşer: döndürülmüş orderler artık bu bucket'tan çıkar.
     /// </summary>
@@ -37,7 +37,7 @@ public class DailySalesReportDto
     /// </summary>
     public Dictionary<string, decimal> PaymentTypes { get; set; } = new();
 
-    // EOD 2026-05-22 §13.5 — Refund toplamı. Refund kayıtları PaymentDetails'te
+    // Refund toplamı. Refund kayıtları PaymentDetails'te
     // PaymentTypeName == "İade" ile yaşar; raporda ButtonType bazlı dökümü için.
     // TotalSales bu refund'lardan ETKİLENMEZ — TotalSales = orijinal sales half.
     public decimal RefundTotal { get; set; }
@@ -47,7 +47,7 @@ public class DailySalesReportDto
     /// </summary>
     public int RefundCount { get; set; }
 
-    // D5b 2026-07-25 — payment-reversal cash-flow cancellations. Stored as
+    // Payment-reversal cash-flow cancellations. Stored as
     // negative details, so they naturally reduce CashPaymentTotal while staying
     // outside Cash+Card+Other=GROSS. Keep them visible separately for cash
     // reports/review; do not subtract them from TotalSales.
@@ -118,7 +118,7 @@ public class DailySalesReportDto
     /// this namespace.
     /// </summary>
     public List<MvUserSalesSummary> StaffPerformance { get; set; } = new();
-    /// VAT-rate breakdown (Variant A · D4): one row per distinct TaxRate across
+    /// VAT-rate breakdown: one row per distinct TaxRate across
     /// stored PosOrderDetail lines in scope, ascending by Rate. Pin-independent:
     /// driven by per-line TaxRate, independent of CurrentTaxRate setting.
     public List<VatBreakdownRow> VatBreakdown { get; set; } = new();
@@ -394,7 +394,7 @@ public class TestResultDto
 }
 
 /// <summary>
-/// Payment Type Summary DTO for RPT-004
+/// Payment Type Summary DTO
 /// </summary>
 public class PaymentTypeSummaryDto
 {
@@ -411,7 +411,7 @@ public class PaymentTypeSummaryDto
 }
 
 /// <summary>
-/// Stock Movements Summary DTO for RPT-005
+/// Stock Movements Summary DTO
 /// </summary>
 public class StockMovementsSummaryDto
 {
@@ -435,7 +435,7 @@ public class StockMovementsSummaryDto
 }
 
 /// <summary>
-/// Ingredient Stock Summary DTO for RPT-006
+/// Ingredient Stock Summary DTO
 /// </summary>
 public class IngredientStockSummaryDto
 {
@@ -466,7 +466,7 @@ public class IngredientStockSummaryDto
 }
 
 /// <summary>
-/// Recipe Cost Analysis DTO for RPT-007
+/// Recipe Cost Analysis DTO
 /// </summary>
 public class MvRecipeCostAnalysisDto
 {
@@ -500,7 +500,7 @@ public class MvRecipeCostAnalysisDto
 }
 
 /// <summary>
-/// Supplier Purchase Summary DTO for RPT-008
+/// Supplier Purchase Summary DTO
 /// </summary>
 public class SupplierPurchaseSummaryDto
 {

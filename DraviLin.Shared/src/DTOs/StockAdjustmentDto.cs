@@ -1,7 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 
 namespace DraviLin.Shared.DTOs;
-// EOD 2026-05-22 §B.16 PART 2 (deferred TIER 2 migration)
 
 public class StockAdjustmentDto
 {

@@ -2,7 +2,7 @@ namespace DraviLin.Shared.Exceptions;
 
 /// <summary>
 /// Business güvenlik ve authorization hataları.
-/// SEC-CRITICAL-002: Tenant Validation, Middleware, ve JWT için.
+/// Tenant Validation, Middleware, ve JWT için.
 /// </summary>
 public class BusinessNotFoundException : DomainException
 {
@@ -22,7 +22,7 @@ public class BusinessNotFoundException : DomainException
 
 /// <summary>
 /// Kullanıcının bu business'ı erişim yetkisi yoktur.
-/// SEC-CRITICAL-002: Yabancı business'lara erişimi engelleyen security exception.
+/// Yabancı business'lara erişimi engelleyen security exception.
 /// </summary>
 public class UnauthorizedBusinessAccessException : DomainException
 {

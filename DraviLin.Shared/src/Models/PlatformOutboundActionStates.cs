@@ -1,9 +1,9 @@
 namespace DraviLin.Shared.Models;
 
 /// <summary>
-/// Giden platform aksiyonu yaşam döngüsü (Migr-progress/09 Taslak 6.2 + sözleşme §5.2):
+/// Giden platform aksiyonu yaşam döngüsü:
 /// Order → platformOrderStatus; Menu → platformMenuStatus; HESAP bildirimleri (Store…
-/// CourierToggle) → platformAccountStatus (Q-TB05).
+/// CourierToggle) → platformAccountStatus.
 /// </summary>
 public static class PlatformOutboundActionStates
 {

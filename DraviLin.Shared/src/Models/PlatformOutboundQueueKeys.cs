@@ -1,10 +1,9 @@
 namespace DraviLin.Shared.Models;
 
 /// <summary>
-/// Sipariş-dışı platform yazımları için zengin FIFO hedef anahtarı
-/// (Migr-progress/09-yonetim-kanali-bundling-tasarimi.md Taslak 6.2). Yalnız aynı
+/// Sipariş-dışı platform yazımları için zengin FIFO hedef anahtarı. Yalnız aynı
 /// BAĞLANTI-SCOPED kuyrukta farklı hedef gruplarıyla eşlenir; sipariş coalescing'i tek
-/// boyutlu kalır — platformOrderId anahtarı korunur (önceliklendirici sipariş, Q-TB07).
+/// boyutlu kalır — platformOrderId anahtarı korunur (önceliklendirici sipariş).
 /// </summary>
 public static class PlatformOutboundQueueKeys
 {
@@ -27,7 +26,7 @@ public static class PlatformOutboundQueueKeys
     public static string For(string actionType, int? inboundOrderId)
     {
         // Sipariş-bağlı her aksiyon (kabul/ret/kurye/hazır dahil) ÖNCELİKLENDİRİCİ sipariş
-        // anahtarında: sipariş akışı her zaman platform-özel önceliği koruyabilsin (Q-TB07).
+        // anahtarında: sipariş akışı her zaman platform-özel önceliği koruyabilsin.
         if (inboundOrderId is not null) return Order;
         // Any action type not listed here, including unknown or future types, falls back to the
         // store lane and so gets latest-wins replacement.
@@ -47,8 +46,8 @@ public static class PlatformOutboundQueueKeys
 
     /// <summary>
     /// Son durum GERÇEĞİ taşıyan gruplar eski kuyruktaki bekleyen değeri yenisiyle
-    /// değiştirir (FIFO REPLACE — örn. işletme 2 düzeltme atarsa son gerçek kalsın,
-    /// hedef §5.9). Geçmiş olay niteliğindeki menu/items/prices/reviews yan yana kalır.
+    /// değiştirir (FIFO REPLACE — örn. işletme 2 düzeltme atarsa son gerçek kalsın).
+    /// Geçmiş olay niteliğindeki menu/items/prices/reviews yan yana kalır.
     /// </summary>
     public static bool LatestWins(string queueKey) =>
         queueKey is Store or Hours or Busy or Prep or Courier;

@@ -4,7 +4,7 @@ using DraviLin.Shared.Interfaces;
 namespace DraviLin.Shared.Models;
 
 /// <summary>
-/// Alış Belgesi (Faz 2.0, tasarım sözleşmesi §7 Lane A): hesap/tutarlandırma aggregate'i. Stok fiziği
+/// Alış Belgesi: hesap/tutarlandırma aggregate'i. Stok fiziği
 /// DEĞİLDİR — satır başına ayrılan maliyet tutarları <see cref="PurchaseDocumentLine.AllocatedExpense"/>
 /// üzerinden PartyLedgerTransaction'a bağlanır; fiziksel hareket yalnız aktarım sonrası üretilen
 /// <see cref="PurchaseDocumentPostingLine"/> satırlarında yaşar.
@@ -14,14 +14,14 @@ public sealed class PurchaseDocument : ITenantScopedEntity
     public Guid Id { get; set; }
     public int BusinessId { get; set; }
 
-    /// <summary>Sözleşme §1: Supplier'a kalıcı FK YOK — tedarikçi yalnız mutable olmayan SyncId + ad snapshot'ı olarak referanslanır.</summary>
+    /// <summary>Supplier'a kalıcı FK YOK — tedarikçi yalnız mutable olmayan SyncId + ad snapshot'ı olarak referanslanır.</summary>
     public Guid SupplierSyncId { get; set; }
     public string SupplierName { get; set; } = string.Empty;
 
     public string DocumentType { get; set; } = "Invoice";
     public string? DocumentNumber { get; set; }
 
-    /// <summary>Sözleşme §7/Ek B: dış e-fatura belgesine yumuşak referans — hesapta başka hiçbir alan okunmaz.</summary>
+    /// <summary>Dış e-fatura belgesine yumuşak referans — hesapta başka hiçbir alan okunmaz.</summary>
     public Guid? ElectronicDocumentId { get; set; }
     public string? DocumentKey { get; set; }
     public DateOnly DocumentDate { get; set; }
@@ -29,11 +29,11 @@ public sealed class PurchaseDocument : ITenantScopedEntity
     public string Currency { get; set; } = "TRY";
     public string BaseCurrency { get; set; } = "TRY";
 
-    /// <summary>Birim: Currency/1 BaseCurrency (Q-Y9). Bir birimlik yabancı para BaseCurrency'ye kaç birim eder.</summary>
+    /// <summary>Birim: Currency/1 BaseCurrency. Bir birimlik yabancı para BaseCurrency'ye kaç birim eder.</summary>
     public decimal ExchangeRate { get; set; } = 1m;
     public DateOnly? ExchangeRateDate { get; set; }
 
-    /// <summary>Sözleşme §7 (Kusursuz Yönetim): KDV maliyeti add-on değil WAC'a dahil etme anahtarı.</summary>
+    /// <summary>KDV maliyeti add-on değil WAC'a dahil etme anahtarı.</summary>
     public bool IncludeTaxInCost { get; set; }
     public decimal DocumentDiscountNet { get; set; }
 
@@ -47,10 +47,10 @@ public sealed class PurchaseDocument : ITenantScopedEntity
 
     public string Status { get; set; } = "ReviewRequired";
 
-    /// <summary>Sözleşme §9/Q-Y15: inceleme-öncesi HAM veri + önerilen mutabakat (server tarafından türetilir, karttan gelmez).</summary>
+    /// <summary>İnceleme-öncesi HAM veri + önerilen mutabakat (server tarafından türetilir, karttan gelmez).</summary>
     public string PreparationJson { get; set; } = "{}";
 
-    /// <summary>Optimistic concurrency (§8): her salt okunur olmayan mutasyon atomik ilerletir.</summary>
+    /// <summary>Optimistic concurrency: her salt okunur olmayan mutasyon atomik ilerletir.</summary>
     public long Revision { get; set; }
 
     public string? Notes { get; set; }
@@ -71,12 +71,12 @@ public sealed class PurchaseDocumentLine : ITenantScopedEntity
     public Guid DocumentId { get; set; }
     public int Position { get; set; }
 
-    /// <summary>Fiyat + Miktar ÜRETİLEN bilgi DEĞİLDİR, GİRDİDİR (sözleşme §7 Q-U2); yalnız explicit FOC serbest miktarı ayrı alan olarak reddedilir.</summary>
+    /// <summary>Fiyat + Miktar ÜRETİLEN bilgi DEĞİLDİR, GİRDİDİR; yalnız explicit FOC serbest miktarı ayrı alan olarak reddedilir.</summary>
     public string Description { get; set; } = string.Empty;
     public string? SupplierItemCode { get; set; }
     public string? Barcode { get; set; }
 
-    /// <summary>Miktar ve fiyat aynı ORİJİNAL birimi paylaşır (Q-A3): atomik taşıma, ayrı BaseUnitQuantity DB sütunu YOK (tek tutarlı değer, çelişkili kopya schema'da imkansız).</summary>
+    /// <summary>Miktar ve fiyat aynı ORİJİNAL birimi paylaşır: atomik taşıma, ayrı BaseUnitQuantity DB sütunu YOK (tek tutarlı değer, çelişkili kopya schema'da imkansız).</summary>
     public decimal Quantity { get; set; }
     /// <summary>
     /// Quantity and UnitPrice both use OriginalUnit; BaseQuantity is Quantity times
@@ -127,7 +127,7 @@ public sealed class PurchaseDocumentAttachment : ITenantScopedEntity
     public int BusinessId { get; set; }
     public Guid DocumentId { get; set; }
 
-    /// <summary>Sözleşme §8/P1-3: dosya adı display-only; depolama ad değil SHA-256 + benzersiz anahtarla adreslenir.</summary>
+    /// <summary>Dosya adı display-only; depolama ad değil SHA-256 + benzersiz anahtarla adreslenir.</summary>
     public string FileName { get; set; } = string.Empty;
     public string ContentType { get; set; } = string.Empty;
     public long SizeBytes { get; set; }
@@ -140,8 +140,8 @@ public sealed class PurchaseDocumentAttachment : ITenantScopedEntity
 }
 
 /// <summary>
-/// Audit/outbox yalnız fresh idempotency commit'inde yazılır; replay/retry/conflict sessizce geçer (Q-Y24).
-/// ReviewedDocumentJson + EffectsJson server-derived legacy/audit anlık görüntüsüdür (sözleşme §9 geometrisi) — saklanan girdi yalnız HeaderJson/LinesJson/AttachmentsJson (Q-Y12).
+/// Audit/outbox yalnız fresh idempotency commit'inde yazılır; replay/retry/conflict sessizce geçer.
+/// ReviewedDocumentJson + EffectsJson server-derived legacy/audit anlık görüntüsüdür — saklanan girdi yalnız HeaderJson/LinesJson/AttachmentsJson.
 /// </summary>
 public sealed class PurchaseDocumentPosting : ITenantScopedEntity
 {
@@ -150,7 +150,7 @@ public sealed class PurchaseDocumentPosting : ITenantScopedEntity
     public Guid DocumentId { get; set; }
 
     public string Action { get; set; } = "Receive";
-    /// <summary>Sözleşme §8: YalnızHEADER/SATIRLAR/EKLER kanonik SHA-256'sı üzerinden (audit anlık görüntüleri dahil EDİLMEZ — anlık görüntülerdeki tamamlanmış alış defteri kaydı kalıcı kendi-kendine aday üretiyordu).</summary>
+    /// <summary>YalnızHEADER/SATIRLAR/EKLER kanonik SHA-256'sı üzerinden (audit anlık görüntüleri dahil EDİLMEZ — anlık görüntülerdeki tamamlanmış alış defteri kaydı kalıcı kendi-kendine aday üretiyordu).</summary>
     public string PayloadSha256 { get; set; } = string.Empty;
     public long ExpectedRevision { get; set; }
     public long ResultingRevision { get; set; }
@@ -168,7 +168,7 @@ public sealed class PurchaseDocumentPosting : ITenantScopedEntity
     public string ReviewedDocumentJson { get; set; } = "{}";
     public string EffectsJson { get; set; } = "[]";
 
-    /// <summary>Olayın gerçekte gerçekleştiği yerel zaman (line/device occurredAt/raisedAt — P1 §17 Trap 7); BranchId depo/tenant düzeyi, AsOf URUN/ticari günü etkisini DEĞİŞTİRMEZ (P1-4).</summary>
+    /// <summary>Olayın gerçekte gerçekleştiği yerel zaman (line/device occurredAt/raisedAt); BranchId depo/tenant düzeyi, AsOf URUN/ticari günü etkisini DEĞİŞTİRMEZ.</summary>
     public DateTime? OccurredAtUtc { get; set; }
     public int? BranchId { get; set; }
 
@@ -212,10 +212,10 @@ public sealed class PurchaseDocumentPostingLine : ITenantScopedEntity
 }
 
 /// <summary>
-/// Alış Belgesi Faz 2.0.1 Sevkiyatı 7 (Q-Y2/Q-Y11): artış aktarımının yetkili ürettiği maliyet katmanı.
-/// Stok artışının SahipDigerTablo varyantlarının saklanan/idempotent canonical kaynağı (kart geometrisinden ASLA). B7.A4 reversal/consumption
+/// Alış Belgesi: artış aktarımının yetkili ürettiği maliyet katmanı.
+/// Stok artışının SahipDigerTablo varyantlarının saklanan/idempotent canonical kaynağı (kart geometrisinden ASLA). Reversal/consumption
 /// <see cref="InventoryLotConsumption"/>(+<see cref="InventoryLotReversal"/>) aggregate'inin temeli: maliyet/lot ömürleri
-/// tasarım §8/Q-Y18 (Faz 3) ile stok sayım/miras maliyet yolundan (AuditForm/SetStock) izlenir.
+/// stok sayım/miras maliyet yolundan (AuditForm/SetStock) izlenir.
 /// </summary>
 public sealed class InventoryPurchaseLot : ITenantScopedEntity
 {
@@ -245,8 +245,8 @@ public sealed class InventoryPurchaseLot : ITenantScopedEntity
 }
 
 /// <summary>
-/// Faz 2.0.1 Q-Y3/README §Tamam: (tenant, tedarikçi, sanal stok kaynağı) → bir kez onaylanan nitelenmiş birim matrisi — canlı ürün düzenlemesinden bağımsız,
-/// sonraki otomatik eşleşmelerde yalnız bu doğrulanmış tipe-12 kaldıraçlı formül uygulanır. Faz 2.1 stok tüketimi inverse'ini (Q-Y18) için.
+/// (tenant, tedarikçi, sanal stok kaynağı) → bir kez onaylanan nitelenmiş birim matrisi — canlı ürün düzenlemesinden bağımsız,
+/// sonraki otomatik eşleşmelerde yalnız bu doğrulanmış tipe-12 kaldıraçlı formül uygulanır. Stok tüketimi inverse'ini için.
 /// </summary>
 public sealed class SupplierItemMapping : ITenantScopedEntity
 {

@@ -92,7 +92,7 @@ public static class PurchaseDocumentCatalogCalculator
             // another year is not a duplicate.
             key = PurchaseDocumentIdentity.GetDocumentKey(
                 catalog.BusinessId, request.SupplierId, request.DocumentType,
-                request.DocumentNumber, request.DocumentDate.Year, // AA-011: fiscal year isolation.
+                request.DocumentNumber, request.DocumentDate.Year, // Fiscal year isolation.
                 request.ElectronicDocumentId, request.SupplierName);
         }
         catch (ArgumentException)

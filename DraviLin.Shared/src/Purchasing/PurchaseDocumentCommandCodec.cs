@@ -29,7 +29,7 @@ public static class PurchaseDocumentCommandCodec
     public static byte[] Encode(PurchaseDocumentPostRequest request)
     {
         ArgumentNullException.ThrowIfNull(request);
-        // AA-011: parse with the same canonical text rules used before replay keys
+        // Parse with the same canonical text rules used before replay keys
         // are accepted, instead of assigning meanings to arbitrary JSON bytes.
         var legacy = JsonSerializer.SerializeToUtf8Bytes(request, Json);
         // Starts empty so the finally block can wipe it even when canonicalization throws.

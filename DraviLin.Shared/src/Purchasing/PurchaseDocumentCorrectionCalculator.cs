@@ -37,7 +37,7 @@ public static class PurchaseDocumentCorrectionCalculator
                 !calculated.TryGetValue(effect.LineId, out var line) ||
                 !requested.TryGetValue(effect.LineId, out var quantity) ||
                 quantity != effect.IncomingQuantity ||
-                // AA-013: the full request owns the line; the preview supplies the
+                // The full request owns the line; the preview supplies the
                 // already validated stock source and resulting stock checks.
                 quantity != line.BaseQuantity - old.PostedBaseQuantity ||
                 effect.ResultingStock < 0 && quantity < 0)

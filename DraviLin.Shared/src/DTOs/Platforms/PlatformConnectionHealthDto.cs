@@ -4,10 +4,10 @@ using System.Collections.Generic;
 namespace DraviLin.Shared.DTOs.Platforms;
 
 /// <summary>
-/// #310 — bağlantının genel teknik sağlığı. Teknik içlik: mağaza yayına hazırlığı
-/// (#297) gibi <c>PlatformStoreSetupDto.Steps</c> zinciri ve oradaki kurallar olduğu
+/// Bağlantının genel teknik sağlığı. Teknik içlik: mağaza yayına hazırlığı
+/// gibi <c>PlatformStoreSetupDto.Steps</c> zinciri ve oradaki kurallar olduğu
 /// gibi yeniden kullanıldı. Yeni bir "sağlık durumu" kuralı YAZILMADI — yalnız o tek
-/// kuralın bakıldığı alan okunur, kasıtlı atlanmış kanallar (#308) ayrı bir kod ile
+/// kuralın bakıldığı alan okunur, kasıtlı atlanmış kanallar ayrı bir kod ile
 /// <c>attention</c> olmadan yansıtılır. Sürücüden TERİM değil; bilgi — ilgili eylemi
 /// olan kart kendi terimini bildirir. Okuma modeli.
 /// </summary>
@@ -20,7 +20,7 @@ public sealed record PlatformConnectionHealthDto(
     DateTime? ChangedAtUtc,
     IReadOnlyList<PlatformConnectionHealthCheckDto> Checks);
 
-/// <summary>#310 — sağlığı oluşturan tek bir kontrol.</summary>
+/// <summary>Sağlığı oluşturan tek bir kontrol.</summary>
 public sealed record PlatformConnectionHealthCheckDto(
     string Code,
     string Name,
@@ -28,8 +28,8 @@ public sealed record PlatformConnectionHealthCheckDto(
     string Label,
     string Text);
 
-/// <summary>#310 — geliştirme/test anahtarı.</summary>
+/// <summary>Geliştirme/test anahtarı.</summary>
 public sealed record PlatformTestKeyRequest(bool Refused);
 
-/// <summary>#310 — geliştirme/test anahtarı.</summary>
+/// <summary>Geliştirme/test anahtarı.</summary>
 public sealed record PlatformTestUnreachableRequest(bool Unreachable);

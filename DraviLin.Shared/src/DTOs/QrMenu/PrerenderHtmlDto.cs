@@ -1,8 +1,8 @@
 namespace DraviLin.Shared.DTOs.QrMenu;
 
 /// <summary>
-/// Googlebot gibi SEO crawler'lara şu menünün tam HTML'ini servis etmek için
-/// (T-031). Frontend React SPA static index.html'i gibi crawler'a "boş" görünür;
+/// Googlebot gibi SEO crawler'lara şu menünün tam HTML'ini servis etmek için.
+/// Frontend React SPA static index.html'i gibi crawler'a "boş" görünür;
 /// bu DTO prerender modunda gerçek içerik
 /// döndürür. <see cref="Seo"/> tag'leri servis zamanında <c>&lt;head&gt;</c>'e
 /// enjekte edilir, ki sitemap'in <c>&lt;loc&gt;</c> URL'i ile birebir uyuşsun.

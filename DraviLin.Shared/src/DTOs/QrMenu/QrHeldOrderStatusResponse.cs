@@ -1,7 +1,7 @@
 namespace DraviLin.Shared.DTOs.QrMenu;
 
 /// <summary>
-/// QR müşteri siparişinin yönetici onayı öncesi veya redde uğramadan kalan durumu (SEC-BL-06).
+/// QR müşteri siparişinin yönetici onayı öncesi veya redde uğramadan kalan durumu.
 /// </summary>
 public sealed record QrHeldOrderStatusResponse(
     bool Held,

@@ -3,7 +3,7 @@ namespace DraviLin.Shared.DTOs.QrMenu;
 /// <summary>
 /// One thing the UI needs in order to know whether publishing a menu or QR has any real
 /// consequences yet. No persistence and no separate DB table — derived on demand from
-/// data that already drives the rest of the QR ordering pipeline (AVM-PUBLICQR-003: empty
+/// data that already drives the rest of the QR ordering pipeline (empty
 /// state / readiness status).
 /// </summary>
 public record QrMenuReadinessDto
@@ -35,7 +35,7 @@ public record QrMenuReadinessItemDto
 {
     /// <summary>
     /// Stable key — never displayed, used in code/tests. Label/Detail are the localized
-    /// customer-facing strings (frontend-side localization path, S03/S09/S14 pattern).
+    /// customer-facing strings (frontend-side localization path).
     /// </summary>
     public string Key { get; set; } = string.Empty;
 

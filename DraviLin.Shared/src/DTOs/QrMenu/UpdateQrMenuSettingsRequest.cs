@@ -41,7 +41,7 @@ public record UpdateQrMenuSettingsRequest
 
     public bool? ShowPreparationTime { get; set; }
 
-    // QrMenu-6: loyalty PRD alanları
+    // Loyalty alanları
     public bool? LoyaltyEnabled { get; set; }
 
     /// <summary>
@@ -54,7 +54,7 @@ public record UpdateQrMenuSettingsRequest
 
     public bool? SmsNotificationsEnabled { get; set; }
 
-    // QrMenu-7: çok dil + oturum
+    // Çok dil + oturum
     [MaxLength(10)]
     public string? DefaultLanguage { get; set; }
 
@@ -78,7 +78,7 @@ public record UpdateQrMenuSettingsRequest
 
     public bool? RequireCustomerInfo { get; set; }
 
-    // QrMenu-8: SEO / paylaşım.
+    // SEO / paylaşım.
     [MaxLength(200)]
     public string? MetaTitle { get; set; }
 

@@ -3,7 +3,7 @@ using System.ComponentModel.DataAnnotations;
 namespace DraviLin.Shared.DTOs.QrMenu;
 
 /// <summary>
-/// Waiter çağrı bilgileri (T-035). API response'unda kullanılır.
+/// Waiter çağrı bilgileri. API response'unda kullanılır.
 /// </summary>
 public record WaiterCallDto
 {
@@ -56,7 +56,7 @@ public record WaiterCallDto
 }
 
 /// <summary>
-/// Waiter çağrı oluşturma isteği (T-035).
+/// Waiter çağrı oluşturma isteği.
 /// </summary>
 public record CreateWaiterCallRequest
 {
@@ -97,7 +97,7 @@ public record CreateWaiterCallRequest
 }
 
 /// <summary>
-/// Waiter çağrı güncelleme isteği (T-035).
+/// Waiter çağrı güncelleme isteği.
 /// </summary>
 public record UpdateWaiterCallRequest
 {

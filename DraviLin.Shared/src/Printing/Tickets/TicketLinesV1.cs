@@ -53,12 +53,12 @@ internal static class TicketLinesV1
     // The YAZICİ paper's `_printHeader` + the title detail + the final rule,
     // evaluated in its exact order: logo → business name → title → subtitle →
     // table band → number row → date row → rule. The order is serving-critical
-    // (`clarity-promise-v1` §6) and the adapters paint it top to bottom
+    // and the adapters paint it top to bottom
     // without re-sorting.
     private static void Header(TicketDocumentV1 doc, TicketComposeOptionsV1 options, TicketMetricsV1 metrics, List<TicketLineV1> lines)
     {
         var template = doc.Template;
-        // `clarity-promise-v1.md` §1A — kitchen slips carry the table, time,
+        // Kitchen slips carry the table, time,
         // order number, order note, items, variations, notes and timestamps,
         // and nothing else: no business name, logo or receipt footer. The
         // table and number lines below flow through regardless; only the
@@ -148,7 +148,7 @@ internal static class TicketLinesV1
         lines.Add(new TicketLineV1(TicketLineKindV1.RuleThick));
     }
 
-    // ---- kitchen type chit body (gatherHere-path-v1) ------------------------
+    // ---- kitchen type chit body ------------------------------------------
     // The kitchen type chit (KITCHEN _printOrderTicket / BAR _printBarTicket):
     // the product is named, the part-type (defaultProduct) variants sit
     // beneath it — atıştırmalık's beverage choice, never the menu product —
@@ -202,7 +202,7 @@ internal static class TicketLinesV1
             {
                 // A block of menu parts whose head is not on the ticket: its
                 // menu NAME first, then each part indented BELOW it. The name
-                // line carries no amount (gatherHere-path-v1): the adisyon is
+                // line carries no amount: the adisyon is
                 // the financial truth and keeps the amount; the chit only
                 // names what the guest asked for.
                 var menuName = head.Menu?.Name;
@@ -337,8 +337,7 @@ internal static class TicketLinesV1
         var painted = false;
         if (platform.Code is not null)
         {
-            // "The code line never wraps" (financial-printing-v1.md
-            // §7): one run stepped N → P until the whole line fits, then
+            // "The code line never wraps": one run stepped N → P until the whole line fits, then
             // painted there. When neither fits, the "SİPARİŞ KODU:" label
             // lands on its own line and the code follows alone.
             var full = "SİPARİŞ KODU: " + platform.Code;
@@ -466,11 +465,11 @@ internal static class TicketLinesV1
         }
     }
 
-    // ---- adisyon body (checkPageAt-v1) -------------------------------------
+    // ---- adisyon body ------------------------------------------------------
     // Walk the items exactly as the YAZICİ `_buildContent` does: per item the
     // quantity·name·price line, its variants, its parts (paid parts carry
     // their own price), its notes; then a thin rule and the totals ladder.
-    // gatherHere-path-v1 (F2): a skipped cold menu part is the KITCHEN's
+    // A skipped cold menu part is the KITCHEN's
     // alone — it never prints here, at the till, or on the mobile adisyon.
     private static void AdisyonBody(TicketDocumentV1 doc, TicketComposeOptionsV1 options, TicketMetricsV1 metrics, List<TicketLineV1> lines)
     {
