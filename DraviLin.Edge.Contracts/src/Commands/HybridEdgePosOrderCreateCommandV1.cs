@@ -17,7 +17,7 @@ public sealed record HybridEdgePosOrderCreateCommandV1
     /// <summary>Deterministic POS runtime version frozen by this command.</summary>
     public const string CurrentEngineVersion = "pos-kernel-v12";
 
-    /// <summary>The only Slice 2 capability authorized by this envelope.</summary>
+    /// <summary>The only capability authorized by this envelope.</summary>
     public const string OrderOfflineCapabilityId = "order-offline";
 
     /// <summary>Maximum accepted durable idempotency key length.</summary>
