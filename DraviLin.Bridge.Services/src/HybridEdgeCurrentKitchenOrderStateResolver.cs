@@ -311,7 +311,7 @@ internal sealed class HybridEdgeCurrentKitchenOrderStateResolver
         if (transaction.Connection != connection) throw Invalid();
         // A caller-provided floor becomes a base state with every overlay and locality flag
         // cleared.
-        var base0 = verifiedFloor is null
+        var signedBase = verifiedFloor is null
             ? null
             : new HybridEdgeCurrentOrderStateV1(verifiedFloor, null, false, false,
                 false, false, false, null, false, null, null, false);
@@ -322,7 +322,7 @@ internal sealed class HybridEdgeCurrentKitchenOrderStateResolver
             nodeId,
             orderStableSyncId,
             targetVersion,
-            base0,
+            signedBase,
             cancellationToken).ConfigureAwait(false)).Current;
         // The composed state must land exactly on the requested version for this order.
         RequireExactCurrentState(orderStableSyncId, targetVersion, current.Order);

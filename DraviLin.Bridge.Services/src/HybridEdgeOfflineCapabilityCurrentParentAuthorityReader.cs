@@ -8,15 +8,15 @@ namespace DraviLin.Bridge.Services;
 internal sealed class HybridEdgeOfflineCapabilityCurrentParentAuthorityReader
     : IHybridEdgeOfflineCapabilityCurrentParentAuthorityReader
 {
-    private readonly LocalNodeDatabaseService nlp;
-    private readonly HybridEdgeBranchAuthorityStore nlq;
+    private readonly LocalNodeDatabaseService _database;
+    private readonly HybridEdgeBranchAuthorityStore _branchAuthorityStore;
 
     public HybridEdgeOfflineCapabilityCurrentParentAuthorityReader(
         LocalNodeDatabaseService database,
         HybridEdgeBranchAuthorityStore branchAuthorityStore)
     {
-        nlp = database;
-        nlq = branchAuthorityStore;
+        _database = database;
+        _branchAuthorityStore = branchAuthorityStore;
     }
 
     public async Task<HybridEdgeOfflineCapabilityCurrentParentAuthorityV2> ReadCurrentAsync(
@@ -27,7 +27,7 @@ internal sealed class HybridEdgeOfflineCapabilityCurrentParentAuthorityReader
     {
         // The connection and transaction are disposed on every exit, including the rethrow path,
         // after the explicit rollback attempt.
-        await using SqliteConnection connection = await nlp.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        await using SqliteConnection connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
         // Deferred transaction: the fence read takes a consistent snapshot without requesting the
         // write lock up front.
         await using SqliteTransaction transaction = connection.BeginTransaction(true);
@@ -35,7 +35,7 @@ internal sealed class HybridEdgeOfflineCapabilityCurrentParentAuthorityReader
         {
             // A null branch is passed through as null rather than defaulted, so business-wide
             // authority stays distinct from any branch.
-            HybridEdgeBranchAuthorityCommandFence fence = await nlq.RequireCurrentBridgeWriterFenceAsync(
+            HybridEdgeBranchAuthorityCommandFence fence = await _branchAuthorityStore.RequireCurrentBridgeWriterFenceAsync(
                 connection,
                 transaction,
                 businessId,

@@ -277,16 +277,16 @@ internal sealed class HybridEdgePosLowStockAcknowledgementAdmissionStrategyV2
                         pin.SnapshotVersion,
                     }).ToArray(),
                 });
-            byte[] material2 = Array.Empty<byte>();
+            byte[] canonicalMaterial = Array.Empty<byte>();
             try
             {
-                material2 = CanonicalJsonV1.CanonicalizeToUtf8(material);
-                return CanonicalJsonV1.ComputeSha256Hex(material2);
+                canonicalMaterial = CanonicalJsonV1.CanonicalizeToUtf8(material);
+                return CanonicalJsonV1.ComputeSha256Hex(canonicalMaterial);
             }
             finally
             {
                 System.Security.Cryptography.CryptographicOperations.ZeroMemory(material);
-                System.Security.Cryptography.CryptographicOperations.ZeroMemory(material2);
+                System.Security.Cryptography.CryptographicOperations.ZeroMemory(canonicalMaterial);
             }
         }
         finally

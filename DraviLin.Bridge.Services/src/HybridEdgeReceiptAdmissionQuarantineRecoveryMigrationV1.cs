@@ -473,9 +473,9 @@ INSERT INTO schema_migrations (id, applied_at_utc) VALUES ($migrationId, $applie
             "SELECT COUNT(*) FROM sqlite_schema WHERE name IN (" +
             string.Join(",", RequiredSchemaObjects.Select((_, index) =>
                 "$name" + index)) + ");";
-        int index2 = 0;
+        int parameterIndex = 0;
         foreach (string objectName in RequiredSchemaObjects)
-            command.Parameters.AddWithValue("$name" + index2++, objectName);
+            command.Parameters.AddWithValue("$name" + parameterIndex++, objectName);
         // Names in sqlite_schema are unique, so the count can equal RequiredSchemaObjects.Count
         // only when every listed object exists.
         bool schemaReady = Convert.ToInt64(

@@ -568,11 +568,11 @@ public static partial class EscPosBuilder
             sbt.AppendLine(div);
         }
 
-        DateTime n0 = printDateTime ?? DateTime.Now;
+        DateTime printTime = printDateTime ?? DateTime.Now;
         var tr = new System.Globalization.CultureInfo("tr-TR");
         // Full Turkish date with month and weekday names; this text has no ".202" substring, so
         // the renderer draws it as an ordinary left-aligned line.
-        string dateStr = n0.ToString("dd MMMM yyyy dddd HH:mm", tr);
+        string dateStr = printTime.ToString("dd MMMM yyyy dddd HH:mm", tr);
 
         sbt.AppendLine(dateStr);
         sbt.AppendLine(div);
