@@ -59,12 +59,12 @@ public sealed record HybridEdgePosPurchaseOrderLifecyclePayloadV1(
             writer.WriteString("supplierStableSyncId", v.SupplierStableSyncId);
             writer.WriteEndObject();
         }
-        var raw1 = raw.ToArray();
+        var rawBytes = raw.ToArray();
         try
         {
             // The canonicalizer runs on the writer's output, and the size limit applies to its
             // result, which is the same bytes that Parse will compare against.
-            var canonical = CanonicalJsonV1.CanonicalizeToUtf8(raw1);
+            var canonical = CanonicalJsonV1.CanonicalizeToUtf8(rawBytes);
             if (canonical.Length > MaximumCanonicalPayloadBytes)
             {
                 // Both the oversized result and the intermediate buffer are cleared before they
@@ -74,7 +74,7 @@ public sealed record HybridEdgePosPurchaseOrderLifecyclePayloadV1(
             }
             return canonical;
         }
-        finally { CryptographicOperations.ZeroMemory(raw1); }
+        finally { CryptographicOperations.ZeroMemory(rawBytes); }
     }
 
     public byte[] CreateCanonicalPayload() => CreateCanonicalPayload(this);

@@ -49,10 +49,10 @@ public static class SupplierPayableRules
         // Credit is the sum of negative group balances, so it is zero or below.
         var credit = documents.Where(group => group.Balance < 0m).Sum(group => group.Balance);
         var notDue = 0m;
-        var d1 = 0m;
-        var d2 = 0m;
-        var d3 = 0m;
-        var d4 = 0m;
+        var days1To30 = 0m;
+        var days31To60 = 0m;
+        var days61To90 = 0m;
+        var over90 = 0m;
         DateOnly? oldest = null;
         DateOnly? nextDue = null;
         // Credit is applied to the earliest due debts first, and the first hits set the oldest and
@@ -79,14 +79,14 @@ public static class SupplierPayableRules
             else
             {
                 oldest ??= group.DueDate;
-                if (overdue <= 30) d1 += available;
-                else if (overdue <= 60) d2 += available;
-                else if (overdue <= 90) d3 += available;
-                else d4 += available;
+                if (overdue <= 30) days1To30 += available;
+                else if (overdue <= 60) days31To60 += available;
+                else if (overdue <= 90) days61To90 += available;
+                else over90 += available;
             }
         }
         // Credit is reported as a positive amount and holds only what no debt absorbed.
-        return new(Round(balance), Round(notDue), Round(d1), Round(d2), Round(d3), Round(d4), Round(-credit), oldest, nextDue);
+        return new(Round(balance), Round(notDue), Round(days1To30), Round(days31To60), Round(days61To90), Round(over90), Round(-credit), oldest, nextDue);
     }
 
     private static decimal Round(decimal value) => decimal.Round(value, 2, MidpointRounding.AwayFromZero);
