@@ -86,9 +86,8 @@ namespace DraviLin.Bridge.Services
             {
                 // The core's AfterResponse is carried onto the rejection, so work the core queued
                 // still runs when the answer is a refusal.
-                var rejected = HybridEdgeCustomerOperationalCommandIntakeResultV2.Rejected(MapReason(core)) with
+                return HybridEdgeCustomerOperationalCommandIntakeResultV2.Rejected(MapReason(core)) with
                 { AfterResponse = core.AfterResponse };
-                return rejected;
             }
             return HybridEdgeCustomerOperationalCommandIntakeResultV2.Accepted(core.ReceiptId, core.LocalSequence.Value, core.ResultSha256);
         }

@@ -98,13 +98,12 @@ internal sealed class HybridEdgePaymentCapabilityLeaseAcquisition
         ArgumentNullException.ThrowIfNull(request);
         ArgumentNullException.ThrowIfNull(descriptor);
         // Uses the same command filter as AcquireCreateAsync, but refusals here are not logged.
-        var result = IsPaymentCreateDescriptor(descriptor)
+        return IsPaymentCreateDescriptor(descriptor)
             ? await _paymentCreateLease
                 .TryAcquireActiveAsync(request, descriptor, cancellationToken)
                 .ConfigureAwait(false)
             : HybridEdgeOfflineCapabilityLeaseAcquisitionResultV2.Rejected(
                 "payment_capability_lease_command_invalid");
-        return result;
     }
 
     public Task<HybridEdgeExactCashShiftSnapshotArtifactV2?> TryReadExactCachedCashShiftSnapshotAsync(

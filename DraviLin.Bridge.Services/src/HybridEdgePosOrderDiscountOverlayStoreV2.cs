@@ -234,7 +234,7 @@ internal sealed class HybridEdgePosOrderDiscountOverlayStoreV2 : IHybridEdgePosO
         string orderStableSyncId,
         CancellationToken cancellationToken)
     {
-        var entries = await ReadEntriesAsync(
+        return await ReadEntriesAsync(
                 connection,
                 transaction,
                 businessId,
@@ -244,7 +244,6 @@ internal sealed class HybridEdgePosOrderDiscountOverlayStoreV2 : IHybridEdgePosO
                 maximumResultingVersion: null,
                 cancellationToken)
             .ConfigureAwait(false);
-        return entries;
     }
 
     /// <summary>
@@ -265,7 +264,7 @@ internal sealed class HybridEdgePosOrderDiscountOverlayStoreV2 : IHybridEdgePosO
             throw Invalid();
         }
 
-        var entries = await ReadEntriesAsync(
+        return await ReadEntriesAsync(
                 connection,
                 transaction,
                 businessId,
@@ -275,7 +274,6 @@ internal sealed class HybridEdgePosOrderDiscountOverlayStoreV2 : IHybridEdgePosO
                 maximumResultingVersion,
                 cancellationToken)
             .ConfigureAwait(false);
-        return entries;
     }
 
     /// <summary>

@@ -603,10 +603,9 @@ internal sealed partial class HybridEdgePosOrderItemAddCommandIntakePipelineV2
 
             // The print side effect or notice travels inside the append request. It is therefore
             // written together with the command, or not written at all.
-            HybridEdgeCommandJournalV2AppendResult result = await _journalStore
+            return await _journalStore
                 .AppendAsync(appendRequest, cancellationToken)
                 .ConfigureAwait(false);
-            return result;
         }
         finally
         {

@@ -123,7 +123,7 @@ internal sealed class HybridEdgePosOrderItemCancelKernelEvidenceEvaluatorV2 :
                 exactGenerations,
                 "pos-inventory-order-lifecycle-catalog-v2",
                 2);
-            var result = await EvaluateMaterialAsync(
+            return await EvaluateMaterialAsync(
                 connection,
                 transaction,
                 command,
@@ -131,7 +131,6 @@ internal sealed class HybridEdgePosOrderItemCancelKernelEvidenceEvaluatorV2 :
                 floor,
                 inventory,
                 cancellationToken).ConfigureAwait(false);
-            return result;
         }
         catch (OperationCanceledException)
         {

@@ -640,7 +640,7 @@ public static partial class EscPosBuilder
 
                     if (bitBuf == 8)
                     {
-                        buf.Add((byte)currentByte);
+                        buf.Add(currentByte);
                         currentByte = 0;
                         bitBuf = 0;
                     }
