@@ -34,13 +34,12 @@ public static class PosOrderItemFirePrintIntents
             StringComparer.Ordinal);
         // Lines keep the fired-id order, not the order's item order; an id absent from the order
         // throws instead of being dropped.
-        var lines = result.FiredOrderItemStableSyncIds.Select(id =>
+        return result.FiredOrderItemStableSyncIds.Select(id =>
             byId.TryGetValue(id, out var line)
                 ? line
                 : throw new ArgumentException(
                     "A fired line is missing from the resulting order.",
                     nameof(result))).Where(item => item.Quantity > 0m).ToImmutableArray();
-        return lines;
     }
 
     public static ImmutableArray<PosOperationBoundPrintIntentV1> CreateForFire(

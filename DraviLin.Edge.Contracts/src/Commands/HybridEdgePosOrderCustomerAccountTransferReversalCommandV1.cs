@@ -142,8 +142,7 @@ public sealed record HybridEdgePosOrderCustomerAccountTransferReversalCommandV1(
         var raw = stream.ToArray();
         try
         {
-            var canonical = CanonicalJsonV1.CanonicalizeToUtf8(raw);
-            return canonical;
+            return CanonicalJsonV1.CanonicalizeToUtf8(raw);
         }
         finally
         {
