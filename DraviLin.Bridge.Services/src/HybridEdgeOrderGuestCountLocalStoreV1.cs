@@ -83,9 +83,9 @@ internal static class HybridEdgeOrderGuestCountLocalStoreV1
             .ToArray();
         // Each command gets at most 500 parameters, which keeps it within SQLite's limit on bound
         // variables.
-        for (var offset = 0; offset < ids.Length; offset += 500)
+        for (var offset = 0; offset < ids.Length; offset += MaximumBatch)
         {
-            var batch = ids.Skip(offset).Take(500).ToArray();
+            var batch = ids.Skip(offset).Take(MaximumBatch).ToArray();
             await using var command = connection.CreateCommand();
             command.Transaction = transaction;
             var names = new string[batch.Length];

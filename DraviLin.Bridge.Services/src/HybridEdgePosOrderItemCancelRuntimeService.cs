@@ -332,12 +332,12 @@ internal sealed class HybridEdgePosOrderItemCancelRuntimeService
     {
         // Canonical means 1..256 characters, not all whitespace, no leading or trailing whitespace
         // and no control characters. For example " a" fails because Trim changes it.
-        return value != null && value.Length > 0 && value.Length <= 256 && !string.IsNullOrWhiteSpace(value) && string.Equals(value, value.Trim(), StringComparison.Ordinal) && !value.Any(char.IsControl);
+        return value != null && value.Length > 0 && value.Length <= MaximumIdentityLength && !string.IsNullOrWhiteSpace(value) && string.Equals(value, value.Trim(), StringComparison.Ordinal) && !value.Any(char.IsControl);
     }
 
     private static bool IsValidSnapshotVersion(string? value)
     {
-        return value != null && value.Length > 0 && value.Length <= 256 && !string.IsNullOrWhiteSpace(value) && string.Equals(value, value.Trim(), StringComparison.Ordinal) && !value.Any(char.IsControl);
+        return value != null && value.Length > 0 && value.Length <= MaximumSnapshotVersionLength && !string.IsNullOrWhiteSpace(value) && string.Equals(value, value.Trim(), StringComparison.Ordinal) && !value.Any(char.IsControl);
     }
 
     /// <summary>

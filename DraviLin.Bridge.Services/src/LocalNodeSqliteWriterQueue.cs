@@ -220,7 +220,7 @@ internal sealed class LocalNodeSqliteWriterQueue
         var interactive = string.Equals(turn.Lane, ForegroundLane, StringComparison.Ordinal);
         // Foreground holds count as slow from 1000 ms and the other lanes from 250 ms. Anything
         // shorter is recorded in the histograms only.
-        if (heldMs < (interactive ? 1000d : 250d))
+        if (heldMs < (interactive ? HybridEdgeFieldTiming.SlowForegroundTurnMs : HybridEdgeFieldTiming.SlowBackgroundTurnMs))
         {
             return;
         }
