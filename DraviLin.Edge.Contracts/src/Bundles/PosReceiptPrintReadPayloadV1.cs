@@ -76,7 +76,7 @@ public sealed record PosReceiptPrintReadEntryV1
         // PaymentCount accepts 0 through 100, the same bound as MaximumPaymentsPerReceipt.
         if (orderId <= 0
             || orderVersion <= 0
-            || paymentCount is < 0 or > 100
+            || paymentCount is < 0 or > PosReceiptPrintReadPayloadV1.MaximumPaymentsPerReceipt
             || !Guid.TryParseExact(orderSyncId, "D", out var syncId)
             || syncId == Guid.Empty
             || !string.Equals(orderSyncId, syncId.ToString("D"), StringComparison.Ordinal))

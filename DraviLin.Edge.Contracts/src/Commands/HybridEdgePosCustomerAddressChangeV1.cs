@@ -60,11 +60,11 @@ public sealed record HybridEdgePosCustomerAddressChangeV1(
             !Guid.TryParseExact(id, "D", out var identity) ||
             identity == Guid.Empty || !string.Equals(identity.ToString("D"), id, StringComparison.Ordinal) ||
             !TryText(element, "action", 8, out var action) ||
-            !TryText(element, "label", 30, out var label) ||
-            !TryText(element, "addressLine1", 200, out var addressLine1) ||
-            !TryText(element, "directions", 255, out var directions) ||
-            !TryText(element, "district", 100, out var district) ||
-            !TryText(element, "city", 100, out var city) ||
+            !TryText(element, "label", HybridEdgeCustomerAddressRulesV1.MaximumLabelLength, out var label) ||
+            !TryText(element, "addressLine1", HybridEdgeCustomerAddressRulesV1.MaximumAddressLineLength, out var addressLine1) ||
+            !TryText(element, "directions", HybridEdgeCustomerAddressRulesV1.MaximumDirectionsLength, out var directions) ||
+            !TryText(element, "district", HybridEdgeCustomerAddressRulesV1.MaximumDistrictLength, out var district) ||
+            !TryText(element, "city", HybridEdgeCustomerAddressRulesV1.MaximumCityLength, out var city) ||
             (action !=
              SaveAction && action != RemoveAction) ||
             (action == SaveAction &&

@@ -272,7 +272,7 @@ public sealed record HybridEdgeCommandDispatchBatchItemResponseV1
         string? responseSignature)
     {
         // Index lies in 0..31, matching the batch's MaximumItemCount of 32.
-        if (index is < 0 or >= 32)
+        if (index is < 0 or >= HybridEdgeCommandDispatchBatchResponseV1.MaximumItemCount)
         {
             throw new ArgumentOutOfRangeException(nameof(index));
         }
