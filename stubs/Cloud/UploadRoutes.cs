@@ -181,7 +181,7 @@ internal static class UploadRoutes
             {
                 try
                 {
-                    await Task.Delay(TimeSpan.FromMilliseconds(Math.Clamp(waitMs ?? 0, 0, 25_000)), http.HttpContext.RequestAborted);
+                    await Task.Delay(TimeSpan.FromMilliseconds(Math.Clamp(waitMs ?? 0, 0, HybridEdgeBridgeOrderHeadsContractV1.MaximumWaitMs)), http.HttpContext.RequestAborted);
                 }
                 catch (OperationCanceledException)
                 {
