@@ -5,7 +5,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Contracts = DraviLin.Edge.Contracts;
-using PaymentRefund = DraviLin.PosKernel;
+using Kernel = DraviLin.PosKernel;
 
 namespace DraviLin.Bridge.Services;
 
@@ -124,7 +124,7 @@ internal static class HybridEdgePosPaymentRefundCommandParser
 
 internal sealed record HybridEdgePosPaymentRefundExactEvaluation(
     Contracts.Transport.HybridEdgeCommandKernelEvidenceV2 Evidence,
-    PaymentRefund.PosPaymentRefundResult KernelResult,
+    Kernel.PosPaymentRefundResult KernelResult,
     Contracts.Transport.HybridEdgePosPaymentRefundPayloadV1 Payload,
     Contracts.Bundles.PosPaymentReversalTargetV2 SourceTarget);
 
