@@ -11,8 +11,8 @@ internal sealed partial class HybridEdgeOfflineReadProjectionV1
     private readonly partial struct StockLifecyclePrefixCoverage
         : IEquatable<StockLifecyclePrefixCoverage>
     {
-        private readonly StockLifecycleSourceHead bfvy;
-        private readonly long bfvz;
+        private readonly StockLifecycleSourceHead _sourceHead;
+        private readonly long _localResultingVersion;
 
         /// <summary>
         /// Value type holding a stock lifecycle source head and the local resulting version it
@@ -29,14 +29,14 @@ internal sealed partial class HybridEdgeOfflineReadProjectionV1
 
         public StockLifecycleSourceHead SourceHead
         {
-            get => bfvy;
-            init => bfvy = value;
+            get => _sourceHead;
+            init => _sourceHead = value;
         }
 
         public long LocalResultingVersion
         {
-            get => bfvz;
-            init => bfvz = value;
+            get => _localResultingVersion;
+            init => _localResultingVersion = value;
         }
 
         public override string ToString()
