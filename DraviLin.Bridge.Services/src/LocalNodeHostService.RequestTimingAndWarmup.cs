@@ -48,7 +48,7 @@ public sealed partial class LocalNodeHostService : IDisposable
             }
             // Only requests of at least one second are offered as slow read samples; faster ones
             // were recorded above as timings only.
-            if (totalMs < 1000d) return;
+            if (totalMs < HybridEdgeFieldTiming.SlowReadMs) return;
             var queueMs = Stopwatch.GetElapsedTime(acceptedAt, handlerStartedAt)
                 .TotalMilliseconds;
             HybridEdgeFieldTiming.OfferSlow(HybridEdgeFieldTiming.SlowKind.Read, totalMs,
