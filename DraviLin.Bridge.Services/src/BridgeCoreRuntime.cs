@@ -100,6 +100,11 @@ internal sealed class BridgeCoreRuntime : IBridgeServiceRuntime
         _runtimeLease?.Dispose();
         _runtimeLease = null;
         _runtimeLeaseOwned = false;
+        // A host awaiting Completion learns of the stop, exit or failed start only here, once
+        // everything above is released.
+        _completion.TrySetResult(processExitCode == 0
+            ? BridgeServiceExitCode.Success
+            : BridgeServiceExitCode.ServiceSpecific(processExitCode));
     }
 
     private async Task RunStartupAsync()
