@@ -399,7 +399,7 @@ UPDATE local_manual_print_jobs SET state='uncertain',error='restart_during_submi
         var route = routes.FirstOrDefault(r => r["isDefault"]?.GetValue<bool>() ?? false) ?? (routes.Length == 1 ? routes[0] : null);
         var printer = request.PrinterName ?? Text(route, "targetPrinterName") ?? (installed.Length == 1 ? installed[0] : null);
         if (printer == null) throw new InvalidOperationException("manual_print_select_printer");
-        if (!installed.Contains(printer)) throw new InvalidOperationException("manual_print_printer_unavailable");
+        if (!installed.Contains(printer, StringComparer.OrdinalIgnoreCase)) throw new InvalidOperationException("manual_print_printer_unavailable");
         var template = routes.FirstOrDefault(r => Text(r, "printerName")?.Equals(printer, StringComparison.OrdinalIgnoreCase) == true)
                        ?? route;
         var payload = new JsonObject
