@@ -90,8 +90,10 @@ public static class PosInventoryStockMutationKernel
         }
 
         // Binds the command to the exact signed snapshot; HasValidSnapshot already requires
-        // snapshot.SnapshotHash to equal the item's hash.
-        if (!string.Equals(command.ExpectedInventorySnapshotSha256,
+        // snapshot.SnapshotHash to equal the item's hash. A retried operation carries the snapshot
+        // hash it was first bound to, which the replay binds through the recorded command hash.
+        if (snapshot.ExistingOperation is null &&
+            !string.Equals(command.ExpectedInventorySnapshotSha256,
                 snapshot.SnapshotHash, StringComparison.Ordinal))
         {
             return Reject(commandSha256, preStateSha256, item, "inventory-snapshot-mismatch",

@@ -64,4 +64,26 @@ public sealed class InventoryStockKernelTests
         Assert.Empty(noOp.StockLedgerIntents);
         Assert.Equal("inventory-permission-denied", denied.RejectionCode);
     }
+
+    [Fact]
+    public void RetryAfterTheItemAdvancedReplaysTheRecordedOperation()
+    {
+        var command = Command(PosInventoryStockAction.RecordWaste, 1.5m);
+        var first = PosInventoryStockMutationKernel.Evaluate(Context(), command, Snapshot(4m));
+        var advancedHash = new string('b', 64);
+        var advanced = Snapshot(2.5m) with
+        {
+            SnapshotHash = advancedHash,
+            Item = Snapshot(2.5m).Item with { SnapshotHash = advancedHash, Version = 7 },
+            ExistingOperation = new PosInventoryExistingOperationSnapshot(
+                KernelTestData.OperationId, first.CommandSha256!, 4m, 2.5m, -1.5m, "stock-movement"),
+        };
+
+        var retry = PosInventoryStockMutationKernel.Evaluate(Context(), command, advanced);
+
+        Assert.Equal(PosInventoryStockDisposition.Accepted, retry.Disposition);
+        Assert.True(retry.IsDuplicate);
+        Assert.Equal(-1.5m, retry.AppliedDelta);
+        Assert.Empty(retry.StockLedgerIntents);
+    }
 }
