@@ -12,7 +12,7 @@ public static class PosInventoryStockMutationKernel
     public const string EngineVersion = "pos-inventory-stock-mutation-kernel-v1";
     public const string ContractVersion = "pos-inventory-stock-mutation-v1";
     static readonly decimal MaximumAbsoluteDelta = 999999999m;
-    static readonly decimal MaximumStockQuantity = 999999999999.999m;
+    static readonly decimal MaximumStockQuantity = 999999999.999999m;
     const int MaximumIdentityLength = 256;
     const int MaximumReasonLength = 100;
     const int MaximumNoteLength = 500;
@@ -162,6 +162,13 @@ public static class PosInventoryStockMutationKernel
         {
             return Reject(commandSha256, preStateSha256, item,
                 "quantity-exceeds-current-stock", "Quantity exceeds current stock.");
+        }
+
+        // The resulting stock must stay within the bound HasValidSnapshot reads it back with.
+        if (rawNext > MaximumStockQuantity)
+        {
+            return Reject(commandSha256, preStateSha256, item,
+                "stock-quantity-out-of-range", "The resulting stock exceeds the persisted stock range.");
         }
 
         // With a policy other than Reject, the stock is clamped at zero, so the

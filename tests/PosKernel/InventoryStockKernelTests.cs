@@ -86,4 +86,14 @@ public sealed class InventoryStockKernelTests
         Assert.Equal(-1.5m, retry.AppliedDelta);
         Assert.Empty(retry.StockLedgerIntents);
     }
+
+    [Fact]
+    public void AdjustmentPastTheStockRangeIsRefused()
+    {
+        var result = PosInventoryStockMutationKernel.Evaluate(Context(),
+            Command(PosInventoryStockAction.ManualAdjustment, 2m), Snapshot(999999999m));
+
+        Assert.Equal(PosInventoryStockDisposition.Rejected, result.Disposition);
+        Assert.Equal("stock-quantity-out-of-range", result.RejectionCode);
+    }
 }
