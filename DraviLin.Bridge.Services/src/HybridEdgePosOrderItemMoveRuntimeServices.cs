@@ -97,16 +97,12 @@ internal sealed class HybridEdgePosOrderItemMoveRuntimeServiceV2
         rotation = floor?.PrincipalLeaseRotation ?? rotation;
         if (floor is null)
             return HybridEdgePosOrderItemMoveRuntimeResultV2.Unavailable(rotation);
-        // Pin the command to the exact order versions, table occupancy versions and floor payload
-        // hash that were just read. The kernel then judges the move against this floor snapshot,
-        // not against whatever versions the caller supplied. The command returned to the caller is
-        // this effective one.
+        // Pin the command to the floor payload hash that was just read. The caller's order and
+        // table occupancy versions stay, so the kernel refuses a move built on orders or tables
+        // that changed since the caller read them. The command returned to the caller is this
+        // effective one.
         PosOrderItemMoveCommand effectiveCommand = request.Command with
         {
-            ExpectedSourceOrderVersion = floor.Snapshot.SourceOrder.Order.Version,
-            ExpectedTargetOrderVersion = floor.Snapshot.TargetOrder.Order.Version,
-            ExpectedSourceTableOccupancyVersion = floor.Snapshot.SourceTable.OccupancyVersion,
-            ExpectedTargetTableOccupancyVersion = floor.Snapshot.TargetTable.OccupancyVersion,
             ExpectedFloorSha256 = floor.PayloadSha256
         };
         PosOrderItemMoveResult result;

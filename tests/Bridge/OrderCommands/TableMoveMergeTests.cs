@@ -109,6 +109,68 @@ public sealed class TableMoveMergeTests
         Assert.Equal("edge_pos_table_merge_customer_mismatch", merged.Body.GetProperty("reason").GetString());
     }
 
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task ALineIsMovedToTheOrderOnAnotherTable_OrRefusedWhereTheSourceOrderChangedSinceTheTerminalReadIt(bool stale)
+    {
+        const decimal price = PosBundlePayloads.ProductPrice;
+        var second = Guid.NewGuid().ToString("D");
+        var line = Guid.NewGuid().ToString("D");
+        var opened = new DateTimeOffset(2026, 12, 13, 12, 0, 0, TimeSpan.Zero);
+        await using var node = await TableCommandsTests.StartAsync();
+        var terminal = await node.LeaseAsync();
+        node.Serve("pos-bootstrap-v1", PosBundlePayloads.Bootstrap(terminal), terminal, null);
+        PosFloorOrderItemV2 Line(string id) => new(id, PosBundlePayloads.ProductId, null!, null!, "Adana kebap", price, 1m, 0m, 0m,
+            price, 0m, "Pending", "Pending", false, 1, "", opened, [], new PosFloorStockReversalProofV1("none", []));
+        // Another device already changed the source order: the signed floor holds it at version 2,
+        // with two lines, one of which the terminal moves to the order on the other table.
+        (string Order, string Table, int Version, PosFloorOrderItemV2[] Items)[] seated =
+            [(_order, _source, 2, [Line(Guid.NewGuid().ToString("D")), Line(line)]), (second, _target, 1, [Line(Guid.NewGuid().ToString("D"))])];
+        var scope = new PosFloorScopeV1(PairedLocalNode.BusinessId, null, EdgeUserScopeV1.ComputeSha256(terminal.UserId), PairedLocalNode.RoleVersion);
+        // The signed policy's prices include 10 % tax, which the move recalculates.
+        decimal Tax(decimal total) => DraviLin.PosKernel.PosOrderTaxCalculator.Calculate(total, 10m, true).TaxAmount;
+        var summaries = seated.Select(seat => new PosFloorOpenOrderSummaryV1(seat.Order, seat.Table, "1", "DineIn", "New",
+            price * seat.Items.Length, 0m, Tax(price * seat.Items.Length), price * seat.Items.Length, 0m, price * seat.Items.Length, 0m, 0m,
+            seat.Version, opened, null, false, false, false));
+        var details = seated.Select(seat => new PosFloorOpenOrderV2(seat.Order, seat.Table, "1", "DineIn", "New", "TRY",
+            price * seat.Items.Length, 0m, Tax(price * seat.Items.Length), price * seat.Items.Length, 0m, price * seat.Items.Length, 0m, 0m,
+            false, seat.Version,
+            new string('d', 64), "", opened, null, false, false, 0m, 0m, [.. seat.Items], [], [], [],
+            new PosFloorDeliveryOperationalV1(null!, null!, null!, false, false, null!)));
+        PosFloorTableV3[] tables =
+        [
+            new(_source, null, "Masa 1", 4, 1, true, false, "Occupied", 1, _order, 2),
+            new(_target, null, "Masa 2", 4, 2, true, false, "Occupied", 1, second, 1),
+        ];
+        var json = JsonSerializer.SerializeToElement(new PosFloorPayloadV3(scope,
+            PosBundleSectionV1<PosFloorBoardV3>.Available(new PosFloorBoardV3([], [.. tables], [.. summaries])),
+            PosBundleSectionV1<PosFloorOrderDetailsV2>.Available(new PosFloorOrderDetailsV2([.. details])),
+            PosBundleSectionV1<PosFloorCustomerContactsV1>.Available(new PosFloorCustomerContactsV1([])),
+            PosBundleSectionV1<PosFloorCourierRosterV1>.Available(new PosFloorCourierRosterV1([]))), JsonSerializerOptions.Web);
+        node.Serve("pos-floor-v3", json, terminal, null);
+        var floor = CanonicalJsonV1.ComputeSha256Hex(CanonicalJsonV1.CanonicalizeToUtf8(JsonSerializer.SerializeToUtf8Bytes(json)));
+        await node.HoldWriterAuthorityAsync();
+        var seen = stale ? 1 : 2;
+
+        var moved = await TerminalCommands.SendUntilAnsweredAsync(node, terminal, "order.items-moved", "order", _order, seen, new
+        {
+            expectedFloorSha256 = floor, expectedSourceOrderVersion = seen, expectedSourceTableOccupancyVersion = 1,
+            expectedTargetOrderVersion = 1, expectedTargetTableOccupancyVersion = 1, items = new[] { new { orderItemSyncId = line } },
+            sourceOrderSyncId = _order, sourceTableSyncId = _source, targetOrderSyncId = second, targetTableSyncId = _target,
+        });
+
+        if (!stale)
+        {
+            Assert.True(moved.Status == HttpStatusCode.Accepted, moved.Body.ToString());
+            return;
+        }
+
+        // The terminal read the order at version 1: the move is refused (409), not made on version 2.
+        Assert.True(moved.Status == HttpStatusCode.Conflict, moved.Body.ToString());
+        Assert.Equal("edge_pos_order_item_move_rejected:item_move_order_changed", moved.Body.GetProperty("reason").GetString());
+    }
+
     /// <summary>
     /// Serves the table floor (pos-floor-v3) with these tables and an open dine-in order of one
     /// test product on each seated table (its summary on the board and its details), new while the
