@@ -107,6 +107,7 @@ public sealed record HybridEdgeOfflineCashShiftLifecycleCapabilityLeaseResponseV
                 scope.LeaseId.ToString("D"),
                 StringComparison.Ordinal) ||
             payload.Authority.FencingEpoch != scope.FencingEpoch ||
+            payload.Authority.IsRevoked ||
             scope.RequiredUserPermissions.Length != 1 ||
             !string.Equals(
                 payload.Authority.RequiredPermission,
