@@ -568,7 +568,7 @@ WHERE journal.business_id = $businessId
             // The previous stop is earlier than the point the lease became unavailable. It is
             // moved forward to trustedNowUtc only when the old fence still describes this same
             // branch, device, node and epoch, the live pending work is drained, and the journal
-            // has not moved backwards. The authority state digest must also have changed since the
+            // has not moved backwards. The authority state digest must also be unchanged since the
             // fence was taken. If any of these fails, null is returned and no boundary is chosen.
             return livePendingDrained &&
                    previous.BusinessId == current.BusinessId &&
@@ -585,7 +585,7 @@ WHERE journal.business_id = $businessId
                        StringComparison.Ordinal) &&
                    previous.JournalHighWater >= 0 &&
                    liveJournalHighWater >= previous.JournalHighWater &&
-                   !FixedTimeEqualsSha256(
+                   FixedTimeEqualsSha256(
                        previous.AuthorityStateDigestSha256,
                        current.StateDigestSha256)
                 ? trustedNowUtc
