@@ -73,54 +73,20 @@ public sealed class CashMovementTests
     public async Task A_lease_whose_shift_snapshot_names_a_revoked_authority_is_not_held_and_the_next_good_lease_is()
     {
         PairedLocalNode? node = null;
-        var cloud = new CashCloud(Guid.NewGuid().ToString("D"));
-        var revoked = true;
-        await using var started = node = await PairedLocalNode.StartAsync(request =>
-            revoked && request.Path == HybridEdgeOfflineCapabilityLeaseCloudClientV2.LeasePath
-                ? RevokedLeaseAnswer(node!, request)
-                : cloud.Answer(node!, request));
+        var cloud = new CashCloud(Guid.NewGuid().ToString("D")) { Revoked = true };
+        await using var started = node = await PairedLocalNode.StartAsync(request => cloud.Answer(node!, request));
         var terminal = await node.LeaseAsync();
         await node.HoldWriterAuthorityAsync();
         node.Serve("pos-bootstrap-v1", PosBundlePayloads.Bootstrap(terminal), terminal);
 
         var underRevoked = await node.SendAsync(HttpMethod.Get, "/local-node/operations/cash-movement/context", terminal);
-        revoked = false;
+        cloud.Revoked = false;
         var context = await node.SendAsync(HttpMethod.Get, "/local-node/operations/cash-movement/context", terminal);
 
         // The revoked authority's lease is refused, so the cloud's next (good) lease is taken.
         Assert.Equal("cash_movement_context_capability_lease_unavailable", underRevoked.Body.GetProperty("reason").GetString());
         Assert.True(context.Status == HttpStatusCode.OK && context.Body.GetProperty("ready").GetBoolean(), context.Body.ToString());
         Assert.Equal(cloud.ShiftId, context.Body.GetProperty("currentCashShift").GetProperty("cashShiftStableSyncId").GetString());
-    }
-
-    /// <summary>The cash-movement lease with a register snapshot whose authority is marked revoked.</summary>
-    private static (HttpStatusCode Status, object? Body) RevokedLeaseAnswer(PairedLocalNode node, LoopbackCloudRequest request)
-    {
-        var lease = JsonSerializer.Deserialize<HybridEdgeOfflineCapabilityLeaseResponseV2>(
-            JsonSerializer.SerializeToElement(node.IssueCapabilityLease(request), Web), Web)!;
-        var scope = lease.Scope;
-        var register = PairedLocalNode.CloudDeviceId.ToString("D");
-        var payload = new PosCashShiftLifecycleSnapshotPayloadV1(
-            new PosCashRegisterFenceScopeV2(PairedLocalNode.BusinessId, null, scope.NodeId, scope.LocalDeviceId,
-                scope.CloudBridgeDeviceId.ToString("D"), scope.BridgeTokenId.ToString("D"), scope.UserId.ToString("D"),
-                scope.UserScopeSha256, scope.RoleVersion),
-            Guid.NewGuid().ToString("D"), 1, scope.IssuedAtUtc, scope.ExpiresAtUtc,
-            new PosCashShiftLifecycleRegisterV1(register, "TRY", true, PairedLocalNode.WriterFencingEpoch, scope.IssuedAtUtc, scope.ExpiresAtUtc),
-            new PosCashShiftLifecycleAuthorityV1(new string('a', 64), scope.LeaseId.ToString("D"), scope.RequiredUserPermissions[0],
-                scope.Capability, scope.CommandType, scope.EngineVersion, true, scope.FencingEpoch, scope.FencingEpoch,
-                scope.IssuedAtUtc, scope.NotBeforeUtc, scope.ExpiresAtUtc),
-            new PosCashShiftLifecycleStateV1(Guid.NewGuid().ToString("D"), register, 1, scope.UserId.ToString("D"), "TRY", true,
-                100m, 100m, 0m, scope.IssuedAtUtc, null),
-            false, false, 0m, ImmutableArray<PosCashShiftSecondApprovalCandidateV1>.Empty);
-        return (HttpStatusCode.OK, new
-        {
-            contractVersion = 2,
-            lease,
-            cashShiftLifecycleSnapshot = EdgeBundleEnvelopeV1.CreateSigned(
-                "pos-cash-shift-lifecycle-snapshot-v1", PairedLocalNode.BusinessId, null, scope.UserScopeSha256, scope.RoleVersion,
-                "1", scope.IssuedAtUtc, scope.ExpiresAtUtc, scope.ExpiresAtUtc, node.Host.TrustKey,
-                JsonSerializer.SerializeToUtf8Bytes(payload, Web)),
-        });
     }
 
     /// <summary>A cash-in of 25 on the shift and register named, at that shift version, as a plain intake body.</summary>
@@ -172,6 +138,9 @@ public sealed class CashMovementTests
 
         internal string ShiftId { get; } = shiftId;
 
+        /// <summary>Whether the snapshot's authority is marked revoked.</summary>
+        internal bool Revoked { get; set; }
+
         internal (HttpStatusCode Status, object? Body)? Answer(PairedLocalNode node, LoopbackCloudRequest request)
         {
             if (request.Path == HybridEdgeOfflineCapabilityLeaseCloudClientV2.LeasePath &&
@@ -199,7 +168,7 @@ public sealed class CashMovementTests
                 Guid.NewGuid().ToString("D"), Interlocked.Increment(ref _version), lease.IssuedAtUtc, lease.ExpiresAtUtc,
                 new PosCashShiftLifecycleRegisterV1(register, "TRY", true, PairedLocalNode.WriterFencingEpoch, lease.IssuedAtUtc, lease.ExpiresAtUtc),
                 new PosCashShiftLifecycleAuthorityV1(new string('a', 64), lease.LeaseId.ToString("D"), lease.RequiredUserPermissions[0],
-                    lease.Capability, lease.CommandType, lease.EngineVersion, false, lease.FencingEpoch, lease.FencingEpoch,
+                    lease.Capability, lease.CommandType, lease.EngineVersion, Revoked, lease.FencingEpoch, lease.FencingEpoch,
                     lease.IssuedAtUtc, lease.NotBeforeUtc, lease.ExpiresAtUtc),
                 new PosCashShiftLifecycleStateV1(ShiftId, register, 1, lease.UserId.ToString("D"), "TRY", true, 100m, 100m, 0m,
                     lease.IssuedAtUtc, null),
