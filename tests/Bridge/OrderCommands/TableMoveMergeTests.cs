@@ -114,42 +114,17 @@ public sealed class TableMoveMergeTests
     [InlineData(true)]
     public async Task ALineIsMovedToTheOrderOnAnotherTable_OrRefusedWhereTheSourceOrderChangedSinceTheTerminalReadIt(bool stale)
     {
-        const decimal price = PosBundlePayloads.ProductPrice;
         var second = Guid.NewGuid().ToString("D");
         var line = Guid.NewGuid().ToString("D");
-        var opened = new DateTimeOffset(2026, 12, 13, 12, 0, 0, TimeSpan.Zero);
         await using var node = await TableCommandsTests.StartAsync();
         var terminal = await node.LeaseAsync();
         node.Serve("pos-bootstrap-v1", PosBundlePayloads.Bootstrap(terminal), terminal, null);
-        PosFloorOrderItemV2 Line(string id) => new(id, PosBundlePayloads.ProductId, null!, null!, "Adana kebap", price, 1m, 0m, 0m,
-            price, 0m, "Pending", "Pending", false, 1, "", opened, [], new PosFloorStockReversalProofV1("none", []));
         // Another device already changed the source order: the signed floor holds it at version 2,
         // with two lines, one of which the terminal moves to the order on the other table.
-        (string Order, string Table, int Version, PosFloorOrderItemV2[] Items)[] seated =
-            [(_order, _source, 2, [Line(Guid.NewGuid().ToString("D")), Line(line)]), (second, _target, 1, [Line(Guid.NewGuid().ToString("D"))])];
-        var scope = new PosFloorScopeV1(PairedLocalNode.BusinessId, null, EdgeUserScopeV1.ComputeSha256(terminal.UserId), PairedLocalNode.RoleVersion);
-        // The signed policy's prices include 10 % tax, which the move recalculates.
-        decimal Tax(decimal total) => DraviLin.PosKernel.PosOrderTaxCalculator.Calculate(total, 10m, true).TaxAmount;
-        var summaries = seated.Select(seat => new PosFloorOpenOrderSummaryV1(seat.Order, seat.Table, "1", "DineIn", "New",
-            price * seat.Items.Length, 0m, Tax(price * seat.Items.Length), price * seat.Items.Length, 0m, price * seat.Items.Length, 0m, 0m,
-            seat.Version, opened, null, false, false, false));
-        var details = seated.Select(seat => new PosFloorOpenOrderV2(seat.Order, seat.Table, "1", "DineIn", "New", "TRY",
-            price * seat.Items.Length, 0m, Tax(price * seat.Items.Length), price * seat.Items.Length, 0m, price * seat.Items.Length, 0m, 0m,
-            false, seat.Version,
-            new string('d', 64), "", opened, null, false, false, 0m, 0m, [.. seat.Items], [], [], [],
-            new PosFloorDeliveryOperationalV1(null!, null!, null!, false, false, null!)));
-        PosFloorTableV3[] tables =
-        [
-            new(_source, null, "Masa 1", 4, 1, true, false, "Occupied", 1, _order, 2),
-            new(_target, null, "Masa 2", 4, 2, true, false, "Occupied", 1, second, 1),
-        ];
-        var json = JsonSerializer.SerializeToElement(new PosFloorPayloadV3(scope,
-            PosBundleSectionV1<PosFloorBoardV3>.Available(new PosFloorBoardV3([], [.. tables], [.. summaries])),
-            PosBundleSectionV1<PosFloorOrderDetailsV2>.Available(new PosFloorOrderDetailsV2([.. details])),
-            PosBundleSectionV1<PosFloorCustomerContactsV1>.Available(new PosFloorCustomerContactsV1([])),
-            PosBundleSectionV1<PosFloorCourierRosterV1>.Available(new PosFloorCourierRosterV1([]))), JsonSerializerOptions.Web);
-        node.Serve("pos-floor-v3", json, terminal, null);
-        var floor = CanonicalJsonV1.ComputeSha256Hex(CanonicalJsonV1.CanonicalizeToUtf8(JsonSerializer.SerializeToUtf8Bytes(json)));
+        var floor = ServeFloor(node, terminal,
+            [(_order, _source, 2, [Guid.NewGuid().ToString("D"), line]), (second, _target, 1, [Guid.NewGuid().ToString("D")])], [],
+            new PosFloorTableV3(_source, null, "Masa 1", 4, 1, true, false, "Occupied", 1, _order, 2),
+            new PosFloorTableV3(_target, null, "Masa 2", 4, 2, true, false, "Occupied", 1, second, 1));
         await node.HoldWriterAuthorityAsync();
         var seen = stale ? 1 : 2;
 
@@ -178,18 +153,30 @@ public sealed class TableMoveMergeTests
     /// </summary>
     private static string ServeFloor(
         PairedLocalNode node, LocalNodeTerminal terminal, (string Order, string Table)[] seated, PosFloorCustomerContactV1[] contacts,
-        params PosFloorTableV3[] tables)
+        params PosFloorTableV3[] tables) =>
+        ServeFloor(node, terminal, [.. seated.Select(seat => (seat.Order, seat.Table, 1, new[] { Guid.NewGuid().ToString("D") }))],
+            contacts, tables);
+
+    /// <summary>
+    /// The same floor with each seated order at its version and with one line of the test product
+    /// under each of the line ids given; the totals carry the signed policy's 10 % included tax.
+    /// </summary>
+    private static string ServeFloor(
+        PairedLocalNode node, LocalNodeTerminal terminal, (string Order, string Table, int Version, string[] Lines)[] seated,
+        PosFloorCustomerContactV1[] contacts, params PosFloorTableV3[] tables)
     {
         const decimal price = PosBundlePayloads.ProductPrice;
+        decimal Tax(int lines) => DraviLin.PosKernel.PosOrderTaxCalculator.Calculate(price * lines, 10m, true).TaxAmount;
         var opened = new DateTimeOffset(2026, 12, 13, 12, 0, 0, TimeSpan.Zero);
         var scope = new PosFloorScopeV1(PairedLocalNode.BusinessId, null, EdgeUserScopeV1.ComputeSha256(terminal.UserId), PairedLocalNode.RoleVersion);
         var summaries = seated.Select(seat => new PosFloorOpenOrderSummaryV1(
-            seat.Order, seat.Table, "1", "DineIn", "New", price, 0m, 0m, price, 0m, price, 0m, 0m, 1, opened, null, false, false, false));
+            seat.Order, seat.Table, "1", "DineIn", "New", price * seat.Lines.Length, 0m, Tax(seat.Lines.Length), price * seat.Lines.Length, 0m,
+            price * seat.Lines.Length, 0m, 0m, seat.Version, opened, null, false, false, false));
         var details = seated.Select(seat => new PosFloorOpenOrderV2(
-            seat.Order, seat.Table, "1", "DineIn", "New", "TRY", price, 0m, 0m, price, 0m, price, 0m, 0m, false, 1, new string('d', 64), "",
-            opened, null, false, false, 0m, 0m,
-            [new PosFloorOrderItemV2(Guid.NewGuid().ToString("D"), PosBundlePayloads.ProductId, null!, null!, "Adana kebap", price, 1m, 0m, 0m,
-                price, 0m, "Pending", "Pending", false, 1, "", opened, [], new PosFloorStockReversalProofV1("none", []))], [], [], [],
+            seat.Order, seat.Table, "1", "DineIn", "New", "TRY", price * seat.Lines.Length, 0m, Tax(seat.Lines.Length), price * seat.Lines.Length, 0m,
+            price * seat.Lines.Length, 0m, 0m, false, seat.Version, new string('d', 64), "", opened, null, false, false, 0m, 0m,
+            [.. seat.Lines.Select(line => new PosFloorOrderItemV2(line, PosBundlePayloads.ProductId, null!, null!, "Adana kebap", price, 1m, 0m, 0m,
+                price, 0m, "Pending", "Pending", false, 1, "", opened, [], new PosFloorStockReversalProofV1("none", [])))], [], [], [],
             new PosFloorDeliveryOperationalV1(null!, null!, null!, false, false, null!)));
         var floor = JsonSerializer.SerializeToElement(new PosFloorPayloadV3(scope,
             PosBundleSectionV1<PosFloorBoardV3>.Available(new PosFloorBoardV3([], [.. tables], [.. summaries])),
